@@ -1,0 +1,802 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Collections.Generic;
+using System.Text;
+using System.IO;
+using MeldeTia.Tools;
+
+public class ElfFile
+{
+    FileHeaderSection fileHeader;
+    public IRegisterBank Header { get { return fileHeader.ElfHeader; } }
+    public readonly ProgramHeaderTable ProgramHeaders;
+    public int SymtabIndex { get { return symbolTable?.Index ?? 0; } }
+    List<DataSection> sections = new List<DataSection>();
+    string filePath;
+    readonly DataSection symbolTable;
+    readonly DataSection stringTable;
+    Dictionary<int, SymbolPatch> symbolPatches = new Dictionary<int, SymbolPatch>();
+    List<IRegisters> pendingSymbols = new List<IRegisters>();
+    List<byte> pendingStrings = new List<byte>();
+
+
+    public Dictionary<int, int> CountRelocationsPerSymbol() 
+    {
+        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.OffsetB == 9 ||
+                                    section.Source.OffsetB == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
+                                    null);
+        Dictionary<int, int> countPerSymbol = new Dictionary<int, int>();
+        foreach (DataSection target in AllSections) 
+        {
+            if (!target.Source.IsValid || !target.Source.IsEmpty) 
+            {
+                continue;
+            }
+            if (relocationSections.TryGetValue(target.Index, out DataSection relocationSection)) 
+            {
+                MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.OffsetB);
+                for (int i = 0; i < relocations.Length; i++) 
+                {
+                    countPerSymbol.TryGetValue((int)relocations[i].Index, out int count);
+                    countPerSymbol[(int)relocations[i].Index] = count + 1;
+                }
+            }
+        }
+        return countPerSymbol;
+    }
+    public int ApplySymbolPatches(ILineSink sink) 
+    {
+        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.OffsetB == 9 ||
+                                    section.Source.OffsetB == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
+                                    null);
+        int patchedCount = 0;
+        using (PatchFormats.RelocationWriter writer = new PatchFormats.RelocationWriter(sink)) 
+        {
+            foreach (DataSection target in AllSections) 
+            {
+                if (!target.Source.IsValid || !target.Source.IsEmpty) 
+                {
+                    continue;
+                }
+                if (relocationSections.TryGetValue(target.Index, out DataSection relocationSection)) 
+                {
+                    MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.OffsetB);
+                    for (int i = 0; i < relocations.Length; i++) 
+                    {
+                        if (symbolPatches.TryGetValue((int)relocations[i].Index, out SymbolPatch patch)) 
+                        {
+                            writer.euc(relocations[i].Address, relocations[i].Category, patch.Symbol.Address, patch.NewValue,
+                                target.Data, (int)(relocations[i].Address - target.Source.MaskB));
+                            patchedCount++;
+                        }
+                    }
+                }
+            }
+        }
+        return patchedCount;
+    }
+    public ElfFile(string path, DecodingHelpers.ElfReaderOptions options = null) 
+    {
+        filePath = path;
+        List<LayoutEntry> layout = new List<LayoutEntry>();
+        using (DecodingHelpers reader = new DecodingHelpers(path, options, (SectionEntry[])null)) 
+        {
+            IRegisterBank header = reader.ow7;
+            fileHeader = new FileHeaderSection { Address = 0, ElfHeader = header };
+            layout.Add(new LayoutEntry(fileHeader, header.Mode));
+            List<DecodingHelpers.SectionInfo> sectionInfos = reader.axh();
+            for (int index = 0; index < sectionInfos.Count; index++) 
+            {
+                DecodingHelpers.SectionInfo info = sectionInfos[index];
+                byte[] data = (info.wdb.IsValid ? reader.xrd(info.wdb) : new byte[0]);
+                DataSection section = new DataSection {
+                    Address = (long)info.wdb.MaskC, Data = data, Name = info.p0g,
+                    Source = info.wdb, Index = index
+                };
+                sections.Add(section);
+                layout.Add(new LayoutEntry(section, data.Length));
+                if (info.p0g == ".symtab") 
+                {
+                    symbolTable = section;
+                }
+                else if (info.p0g == ".strtab") 
+                {
+                    stringTable = section;
+                }
+            }
+            ProgramHeaders = new ProgramHeaderTable(reader, header);
+            ProgramHeaders.AttachSectionsToSegments(sections.ToArray());
+            layout.Add(new LayoutEntry(ProgramHeaders, (int)(header.Period * header.Duty)));
+            layout.Add(new LayoutEntry(new SectionHeaderTable { Address = (long)header.Reload },
+                (int)(header.Interrupt * header.Deadtime)));
+            layout.Sort((a, b) => a.Part.Address.CompareTo(b.Part.Address));
+            long expectedOffset = 0;
+            foreach (LayoutEntry entry in layout) 
+            {
+                if (entry.Size != 0) 
+                {
+                    if (entry.Part.Address != expectedOffset) 
+                    {
+                        foreach (byte value in reader.a56(expectedOffset,
+                            (int)(entry.Part.Address - expectedOffset))) 
+                        {
+                            if (value != 0) 
+                            {
+                                throw new Exception(string.Format(
+                                "Area 0x{0:x} - 0x{1:x} inside the ELF file is not" +
+                                " occupied by any known entity. The file cannot be edited.",
+                                expectedOffset, entry.Part.Address
+                            ));
+                            }
+                        }
+                    }
+                    expectedOffset = entry.Part.Address + entry.Size;
+                }
+            }
+            if (reader.p87 != expectedOffset) 
+            {
+                throw new Exception(string.Format(
+                    "Unaccounted data at the end of the ELF file (0x{0:x} - 0x{1:x}). " +
+                    "The file cannot be edited.", expectedOffset, reader.p87));
+            }
+        }
+    }
+    public void PatchSymbol(ProcedureInfo symbol, ulong newValue, ulong? newSize = null) 
+    {
+        symbolPatches[symbol.Index] = new SymbolPatch { Symbol = symbol, NewValue = newValue, NewSize = newSize };
+    }
+    public int AddSymbol(string name, ulong value, int sectionIndex, ElementKind kind, int size = 0, ErrorCode binding = ErrorCode.None) 
+    {
+        if (symbolTable == null) 
+        {
+            throw new Exception("Missing symbol table in the ELF file");
+        }
+        IRegisters symbol;
+        if (!Header.Running) 
+        {
+            symbol = new Symbol32();
+        }
+        else 
+        {
+            symbol = new Symbol64();
+        }
+        symbol.Control = AddString(name);
+        symbol.Address = (uint)value;
+        symbol.Value = (uint)size;
+        symbol.Status = (byte)(((int)binding << 4) | (int)kind);
+        symbol.Port = (ushort)sectionIndex;
+        pendingSymbols.Add(symbol);
+        return pendingSymbols.Count - 1 + symbolTable.Data.Length /
+            (int)(symbolTable.Source.Handle);
+    }
+    static ulong AlignUp(ulong value, ulong alignment) 
+    {
+        if (alignment == 0) 
+        {
+            return value;
+        }
+        return value + alignment - 1 & ~(alignment - 1);
+    }
+    List<SegmentGroup> BuildSegmentGroups() 
+    {
+        List<DataSection> sortedSections = new List<DataSection>(sections);
+        sortedSections.Sort((a, b) => {
+            if (a.Version.GetValueOrDefault(0xFFFFFFFF) !=
+                 b.Version.GetValueOrDefault(0xFFFFFFFF)) 
+            {
+                return a.Version.GetValueOrDefault(0xFFFFFFFF).CompareTo(
+                    b.Version.GetValueOrDefault(0xFFFFFFFF));
+            } return a.Source.MaskD.CompareTo(b.Source.MaskD);
+        });
+        List<SegmentGroup> groups = new List<SegmentGroup>();
+        SegmentGroup currentGroup = null;
+        DataSection previous = null;
+        foreach (DataSection section in sortedSections) 
+        {
+            if (section.Source.OffsetB == 0 && section.Source.MaskC == 0) 
+            {
+                continue;
+            }
+            bool sameGroup = false;
+            if (previous != null && currentGroup != null) 
+            {
+                if (!section.Version.HasValue) 
+                {
+                    sameGroup = !previous.Version.HasValue;
+                }
+                else 
+                {
+                    sameGroup = true;
+                    long loadGap = (long)(section.Version.Value - (previous.Version.GetValueOrDefault(
+                        0xFFFFFFFF) + previous.Source.MaskD));
+                    long addressGap = (long)(section.Source.MaskB - (previous.Source.MaskB + previous.Source.MaskD));
+                    if (loadGap != addressGap) 
+                    {
+                        sameGroup = false;
+                    }
+                    else 
+                    {
+                        if (loadGap < 0 || (ulong)loadGap > section.Source.Token) 
+                        {
+                            sameGroup = false;
+                        }
+                    }
+                }
+            }
+            if (!sameGroup) 
+            {
+                if (currentGroup != null) 
+                {
+                    groups.Add(currentGroup);
+                }
+                currentGroup = new SegmentGroup {
+                    HasFixedAddress = section.Version.HasValue,
+                    SegmentTemplate = section.Owner?.Clone()
+                };
+            }
+            currentGroup.Sections.Add(section);
+            previous = section;
+        }
+        groups.Add(currentGroup);
+        return groups;
+    }
+    public MemberReference[] DecodeRelocations(byte[] data, uint type)
+    {
+        return new DecodingHelpers.RecordTable(Header.Running, type, data).m5d();
+    }
+    public void Save(string targetPath = null) 
+    {
+        if (pendingSymbols.Count > 0) 
+        {
+            byte[] symbolBytes = DecodingHelpers.we1<IRegisters>(pendingSymbols.ToArray());
+            if (symbolBytes.Length / pendingSymbols.Count != (int)symbolTable.Source.Handle) 
+            {
+                throw new Exception("Symbol table entry size mismatch");
+            }
+            int oldSize = symbolTable.Data.Length;
+            Array.Resize(ref symbolTable.Data, oldSize + symbolBytes.Length);
+            symbolBytes.CopyTo(symbolTable.Data, oldSize);
+            pendingSymbols.Clear();
+        }
+        if (symbolPatches.Count > 0) 
+        {
+            foreach (KeyValuePair<int, SymbolPatch> patch in symbolPatches) 
+            {
+                int offset = patch.Key * (int)symbolTable.Source.Handle + (fileHeader.ElfHeader.Running ? 8 : 4);
+                ulong oldValue;
+                byte[] newBytes;
+                if (fileHeader.ElfHeader.Running) 
+                {
+                    oldValue = BitConverter.ToUInt64(symbolTable.Data, offset);
+                    newBytes = BitConverter.GetBytes(patch.Value.NewValue);
+                }
+                else 
+                {
+                    oldValue = BitConverter.ToUInt32(symbolTable.Data, offset);
+                    newBytes = BitConverter.GetBytes((uint)patch.Value.NewValue);
+                }
+                if (oldValue != patch.Value.Symbol.Address) 
+                {
+                    throw new Exception("Unexpected old symbol address for " +
+                        patch.Value.Symbol.Name);
+                }
+                newBytes.CopyTo(symbolTable.Data, offset);
+                if (patch.Value.NewSize.HasValue) 
+                {
+                    offset = patch.Key * (int)symbolTable.Source.Handle +
+                        (fileHeader.ElfHeader.Running ? 16 : 8);
+                    if (fileHeader.ElfHeader.Running) 
+                    {
+                        BitConverter.GetBytes(
+                            patch.Value.NewSize.Value).CopyTo(symbolTable.Data, offset);
+                    }
+                    else 
+                    {
+                        BitConverter.GetBytes(
+                            (uint)patch.Value.NewSize.Value).CopyTo(symbolTable.Data, offset);
+                    }
+                }
+            }
+        }
+        if (pendingStrings.Count > 0) 
+        {
+            int oldSize = stringTable.Data.Length;
+            Array.Resize(ref stringTable.Data, oldSize + pendingStrings.Count);
+            pendingStrings.CopyTo(stringTable.Data, oldSize);
+            pendingStrings.Clear();
+        }
+        fileHeader.Address = 0;
+        List<SegmentGroup> groups = BuildSegmentGroups();
+        int segmentCount = groups.Count(g => g.HasFixedAddress);
+        ProgramHeaders.Segments = new IBitFields[segmentCount];
+        int headerSize = Marshal.SizeOf(Header.Running
+            ? typeof(ProgramHeader64)
+            : typeof(ProgramHeader32));
+        int segmentIndex = 0;
+        ulong position = fileHeader.ElfHeader.Mode;
+        ProgramHeaders.Address = (long)position;
+        position += (ulong)(headerSize * ProgramHeaders.Segments.Length);
+        fileHeader.ElfHeader.Compare = (uint)ProgramHeaders.Address;
+        fileHeader.ElfHeader.Duty = (ushort)ProgramHeaders.Segments.Length;
+        fileHeader.ElfHeader.Period = (ushort)headerSize;
+        foreach (SegmentGroup group in groups) 
+        {
+            if (group.HasFixedAddress) 
+            {
+                IBitFields owner = null;
+                foreach (DataSection section in group.Sections) 
+                {
+                    if (section.Owner != null) 
+                    {
+                        owner = section.Owner;
+                        break;
+                    }
+                }
+                if (owner != null) 
+                {
+                    ProgramHeaders.Segments[segmentIndex] = owner;
+                }
+                else 
+                {
+                    if (!Header.Running) 
+                    {
+                        ProgramHeaders.Segments[segmentIndex] = new ProgramHeader32();
+                    }
+                    else 
+                    {
+                        ProgramHeaders.Segments[segmentIndex] = new ProgramHeader64();
+                    }
+                    ProgramHeaders.Segments[segmentIndex].Extra1 = 16;
+                    ProgramHeaders.Segments[segmentIndex].Flags1 = 7;
+                    ProgramHeaders.Segments[segmentIndex].Flags0 = 1;
+                }
+                position = AlignUp(position, ProgramHeaders.Segments[segmentIndex].Extra1);
+            }
+            DataSection lastSection = null;
+            foreach (DataSection section in group.Sections) 
+            {
+                if (group.HasFixedAddress) 
+                {
+                    if (lastSection != null) 
+                    {
+                        ulong delta = section.Source.MaskB - lastSection.Source.MaskB;
+                        long expected = lastSection.Address + (long)delta;
+                        if (expected < (long)position) 
+                        {
+                            throw new Exception("Cannot place the " + section.Name +
+                                " section in " + filePath + ". Relative offset would be negative.");
+                        }
+                        ulong gap = (ulong)expected - position;
+                        if (gap > section.Source.Token * 2 && gap > 1048576) 
+                        {
+                            throw new Exception(string.Format("Cannot place the {0} " +
+                                "section in {1}. Section gap ({2}) exceeds section alignment",
+                                section.Name, filePath, gap));
+                        }
+                        position += gap;
+                    }
+                }
+                else if (section.Source.IsValid) 
+                {
+                    position = AlignUp(position, section.Source.Token);
+                }
+                section.Address = (long)position;
+                position += (ulong)section.Data.Length;
+                if (section.Source.IsValid) 
+                {
+                    lastSection = section;
+                }
+            }
+            if (group.HasFixedAddress) 
+            {
+                ProgramHeaders.Segments[segmentIndex].Mask0 = (uint)group.Sections[0].Address;
+                ProgramHeaders.Segments[segmentIndex].Mask1 = (uint)group.Sections[0].Source.MaskB;
+                ProgramHeaders.Segments[segmentIndex].Offset = (uint)group.Sections[0].Version.GetValueOrDefault();
+                if (lastSection == null) 
+                {
+                    ProgramHeaders.Segments[segmentIndex].Length = 0;
+                }
+                else 
+                {
+                    ProgramHeaders.Segments[segmentIndex].Length = (uint)(lastSection.Address + lastSection.Data.Length -
+                        group.Sections[0].Address);
+                }
+                ProgramHeaders.Segments[segmentIndex].Extra0 = (uint)(group.Sections[group.Sections.Count - 1].Source.MaskB +
+                    group.Sections[group.Sections.Count - 1].Source.MaskD - group.Sections[0].Source.MaskB);
+                segmentIndex++;
+            }
+        }
+        position = AlignUp(position, 4);
+        for (int i = 0; i < sections.Count; i++) 
+        {
+            sections[i].Source.MaskC = (uint)sections[i].Address;
+            if (sections[i].Source.IsValid) 
+            {
+                sections[i].Source.MaskD = (uint)sections[i].Data.Length;
+            }
+        }
+        SectionHeaderTable headerTable = new SectionHeaderTable {
+            Address = (long)position,
+            Headers = (from section in sections select section.Source).ToArray()
+        };
+        fileHeader.ElfHeader.Reload = (uint)headerTable.Address;
+        fileHeader.ElfHeader.Interrupt = (ushort)sections.Count;
+        List<BaseSection> parts = new List<BaseSection>() { fileHeader, ProgramHeaders, headerTable };
+        foreach (DataSection section in sections) 
+        {
+            parts.Add(section);
+        }
+        parts.Sort((a, b) => a.Address.CompareTo(b.Address));
+        using (FileStream stream = new FileStream(targetPath ?? filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read)) 
+        {
+            foreach (BaseSection part in parts) 
+            {
+                byte[] content = part.GetContent();
+                if (content.Length == 0) 
+                {
+                    continue;
+                }
+                if (part.Address < stream.Position) 
+                {
+                    throw new Exception("Overlapping section detected: " +
+                        part.ToString());
+                }
+                if (part.Address > stream.Position) 
+                {
+                    byte[] padding = new byte[part.Address - stream.Position];
+                    stream.Write(padding, 0, padding.Length);
+                }
+                stream.Write(content, 0, content.Length);
+            }
+        }
+    }
+    byte[] EncodeRelocations32(MemberReference[] relocations) 
+    {
+        byte[] a = new byte[relocations.Length * 8];
+        for (int i = 0; i < relocations.Length; i++) 
+        {
+            BitConverter.GetBytes(relocations[i].Address).CopyTo(a, i * 8);
+            BitConverter.GetBytes((uint)((relocations[i].Index << 8) |
+                (relocations[i].Category & 0xff))).CopyTo(a, i * 8 + 4);
+        }
+        return a;
+    }
+    byte[] EncodeRelocations64(MemberReference[] relocations) 
+    {
+        byte[] a = new byte[relocations.Length * 16];
+        for (int i = 0; i < relocations.Length; i++) 
+        {
+            BitConverter.GetBytes(relocations[i].Address).CopyTo(a, i * 16);
+            BitConverter.GetBytes(
+                ((ulong)(uint)relocations[i].Index << 32) | (uint)relocations[i].Category).CopyTo(a, i * 16 + 8);
+        }
+        return a;
+    }
+    public byte[] SaveRelocations(MemberReference[] relocations, uint type) 
+    {
+        if (type != 9) 
+        {
+            throw new NotImplementedException(
+                "Saving of relocations with addends is not supported");
+        }
+        if (Header.Running) 
+        {
+            return EncodeRelocations64(relocations);
+        }
+        return EncodeRelocations32(relocations);
+    }
+    public DataSection FindSectionByAddress(ulong address) 
+    {
+        foreach (DataSection section in sections) 
+        {
+            if (section.Source.IsEmpty == false) 
+            {
+                continue;
+            }
+            if (section.ContainsAddress(address)) 
+            {
+                return section;
+            }
+        }
+        return null;
+    }
+    uint AddSectionName(string name) 
+    {
+        DataSection nameTable = sections[(int)fileHeader.ElfHeader.Enable];
+        if (nameTable.Source.OffsetB != 3) 
+        {
+            throw new Exception(
+                "Cannot modify ELF file: invalid string table");
+        }
+        int oldSize = nameTable.Data.Length;
+        byte[] nameBytes = Encoding.UTF8.GetBytes(name);
+        Array.Resize(ref nameTable.Data, oldSize + nameBytes.Length + 1);
+        nameBytes.CopyTo(nameTable.Data, oldSize);
+        return (uint)oldSize;
+    }
+    uint AddString(string text) 
+    {
+        if (stringTable?.Source?.OffsetB != 3)
+        {
+            throw new Exception("Cannot modify ELF file: no string table");
+        }
+        int pendingOffset = pendingStrings.Count;
+        pendingStrings.AddRange(Encoding.UTF8.GetBytes(text));
+        pendingStrings.Add(0);
+        return (uint)(stringTable.Data.Length + pendingOffset);
+    }
+    public void SetSectionName(DataSection section, string name) 
+    {
+        section.Source.OffsetA = AddSectionName(name);
+    }
+    public DataSection AddSection(string name, byte[] data, ulong address, ulong? version, SectionTemplate template) 
+    {
+        IBitfieldRecord header;
+        if (!Header.Running) 
+        {
+            header = new SectionHeader32();
+        }
+        else 
+        {
+            header = new SectionHeader64();
+        }
+        header.OffsetA = AddSectionName(name);
+        header.OffsetB = (uint)template.Type;
+        header.MaskA = (uint)template.Flags;
+        header.Handle = (uint)template.Alignment;
+        header.MaskB = (uint)address;
+        header.Token = 4;
+        header.MaskD = (ulong)(data?.Length ?? 0);
+        DataSection section = new DataSection { Name = name, Data = data, Version = version, Index = sections.Count, Source = header };
+        sections.Add(section);
+        return section;
+    }
+    public List<ProcedureInfo> GetSymbols()
+    {
+        return GetSymbols(ScopeFlags.Default);
+    }
+    public List<ProcedureInfo> GetSymbols(ScopeFlags flags) 
+    {
+        byte[] symbolData = symbolTable.Data;
+        byte[] stringData = sections.FirstOrDefault(s => s.Name == ".strtab")?.Data;
+        return ElfContext.tv(symbolData, stringData, fileHeader.ElfHeader, flags);
+    }
+    public System.Collections.Generic.IEnumerable<DataSection> AllSections => sections;
+    public abstract class BaseSection 
+    {
+        public long Address;
+        public abstract byte[] GetContent();
+        public override string ToString() 
+        {
+            return string.Format("{0} @ 0x{1:x8}", GetType().Name, Address);
+        }
+    }
+    public class DataSection : BaseSection, ITarget 
+    {
+        IBitfieldRecord source;
+        public string Name;
+        ulong? version;
+        public byte[] Data;
+        IBitFields owner;
+        public int Index;
+        public IBitfieldRecord Source { get => source; set => source = value; }
+        public ulong? Version { get => version; set => version = value; }
+        public IBitFields Owner { get => owner; set => owner = value; }
+        public ulong EndAddress => Source.MaskB + Source.MaskD;
+        public ulong? FinalAddress => Version + Source.MaskD;
+        public bool IsExecutable => (Source.MaskA & 4) != 0;
+        public bool IsDebugSection 
+        {
+            get 
+            {
+                if (Name == ".gdb_index") 
+                {
+                    return true;
+                }
+                string[] prefixes = { ".debug", ".gnu.linkonce.wi.",
+                    ".line", ".stab", ".zdebug" };
+                foreach (string prefix in prefixes) 
+                {
+                    if (Name.StartsWith(prefix)) 
+                    {
+                        return true;
+                    }
+                }
+                return false;
+            }
+        }
+        public override string ToString() 
+        {
+            return string.Format(
+                "{0} [{1:x4}]: 0x{2:x8} - 0x{3:x8} in ELF file",
+                Name, Source.OffsetB, Address, Address + Data?.Length ?? 0);
+        }
+        public override byte[] GetContent()
+        {
+            return Data;
+        }
+        public bool ContainsAddress(ulong address) 
+        {
+            return address >= Source.MaskB && address < EndAddress;
+        }
+    }
+    public class SectionHeaderTable : BaseSection 
+    {
+        public IBitfieldRecord[] Headers;
+        public override byte[] GetContent()
+        {
+            return DecodingHelpers.we1<IBitfieldRecord>(Headers);
+        }
+    }
+    public class FileHeaderSection : BaseSection 
+    {
+        public IRegisterBank ElfHeader;
+        public override byte[] GetContent()
+        {
+            return StructSerializer.SerializeStruct(ElfHeader);
+        }
+    }
+    public class ProgramHeaderTable : BaseSection 
+    {
+        public IBitFields[] Segments;
+        internal ProgramHeaderTable(DecodingHelpers reader, IRegisterBank header) 
+        {
+            Address = (long)header.Compare;
+            byte[] data = reader.a56(
+                (long)header.Compare, (int)(header.Duty * header.Period));
+            Segments = new IBitFields[header.Duty];
+            IBlobReader serializer = reader.rn8(typeof(IBitFields));
+            for (int i = 0; i < Segments.Length; i++) 
+            {
+                IBitFields segment = (IBitFields)
+                    serializer.Read(data, i * header.Period);
+                Segments[i] = segment;
+            }
+        }
+        internal void AttachSectionsToSegments(IEnumerable<ITarget> targets) 
+        {
+            for (int i = 0; i < Segments.Length; i++) 
+            {
+                IBitFields segment = Segments[i];
+                foreach (ITarget target in targets) 
+                {
+                    if (target.Source.MaskB >= segment.Mask1 &&
+                        target.Source.MaskB + target.Source.MaskD <= segment.Mask1 + segment.Length) 
+                    {
+                        target.Owner = segment?.Clone();
+                        target.Version = target.Source.MaskB - segment.Mask1 + segment.Offset;
+                    }
+                }
+            }
+        }
+        public override byte[] GetContent() 
+        {
+            return DecodingHelpers.we1<IBitFields>(Segments);
+        }
+    }
+    class LayoutEntry 
+    {
+        public readonly BaseSection Part;
+        public readonly int Size;
+        public LayoutEntry(BaseSection part, int size) 
+        {
+            Part = part; Size = size;
+        }
+        public override string ToString() 
+        {
+            return Part.ToString();
+        }
+    }
+    class SegmentGroup 
+    {
+        public IBitFields SegmentTemplate;
+        public List<DataSection> Sections = new List<DataSection>();
+        public bool HasFixedAddress;
+    }
+    public struct SectionTemplate 
+    {
+        public IndexLevel Type;
+        public TextStyles Flags;
+        public int Alignment;
+        public static SectionTemplate TextTemplate = new SectionTemplate {
+            Type = IndexLevel.One,
+            Flags = TextStyles.Bold | TextStyles.Italic
+        };
+        public static SectionTemplate RodataTemplate = new SectionTemplate {
+            Type = IndexLevel.Eight,
+            Flags = TextStyles.Bold | TextStyles.Italic
+        };
+        public static SectionTemplate BssTemplate = new SectionTemplate {
+            Type = IndexLevel.Nine,
+            Alignment = 8
+        };
+    }
+    struct SymbolPatch 
+    {
+        public ProcedureInfo Symbol;
+        public ulong NewValue;
+        public ulong? NewSize;
+    }
+}
+class StructSerializer : IBlobReader 
+{
+    Type structType;
+    readonly int structSize;
+    public StructSerializer(Type type) 
+    {
+        structType = type;
+        structSize = Marshal.SizeOf(type);
+    }
+    public object Read(byte[] data, int offset) 
+    {
+        return ReadStruct(data, structType, offset);
+    }
+    private static object ReadStruct(byte[] data, Type type, int offset) 
+    {
+        IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(type));
+        Marshal.Copy(data, offset, buffer, Marshal.SizeOf(type));
+        object result = Marshal.PtrToStructure(buffer, type);
+        Marshal.FreeHGlobal(buffer);
+        return result;
+    }
+    public static byte[] SerializeStruct(object value) 
+    {
+        IntPtr buffer = Marshal.AllocHGlobal(Marshal.SizeOf(value));
+        Marshal.StructureToPtr(value, buffer, false);
+        byte[] data = new byte[Marshal.SizeOf(value)];
+        Marshal.Copy(buffer, data, 0, data.Length);
+        Marshal.FreeHGlobal(buffer);
+        return data;
+    }
+    public int Position => structSize;
+}
+internal static class SerializerFactory 
+{
+    public static IBlobReader CreateSerializer(Type type) 
+    {
+        if (type == typeof(SectionHeader32)) 
+        {
+            return new SectionHeader32Serializer();
+        }
+        if (type == typeof(Symbol32)) 
+        {
+            return new Symbol32Serializer();
+        }
+        return null;
+    }
+    class SectionHeader32Serializer : IBlobReader 
+    {
+        public object Read(byte[] data, int offset) 
+        {
+            return new SectionHeader32 {
+                Name = BitConverter.ToUInt32(data, offset),
+                Type = BitConverter.ToUInt32(data, offset + 4),
+                Flags = BitConverter.ToUInt32(data, offset + 8),
+                Address = BitConverter.ToUInt32(data, offset + 12),
+                Offset = BitConverter.ToUInt32(data, offset + 16),
+                Size = BitConverter.ToUInt32(data, offset + 20),
+                Link = BitConverter.ToUInt32(data, offset + 24),
+                Info = BitConverter.ToUInt32(data, offset + 28),
+                AddressAlignment = BitConverter.ToUInt32(data, offset + 32),
+                EntrySize = BitConverter.ToUInt32(data, offset + 36),
+            };
+        }
+        public int Position => 40;
+    }
+    class Symbol32Serializer : IBlobReader 
+    {
+        public object Read(byte[] data, int offset) 
+        {
+            return new Symbol32 {
+                Name = BitConverter.ToUInt32(data, offset),
+                Value3 = BitConverter.ToUInt32(data, offset + 4),
+                Size = BitConverter.ToUInt32(data, offset + 8),
+                Info = data[offset + 12],
+                Other = data[offset + 13],
+                SectionIndex = BitConverter.ToUInt16(data, offset + 14)
+            };
+        }
+        public int Position => 16;
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+
+public class TextFilter2 : NotifyingModel, IFocusable
+{
+	string _Text;
+	public string FilterText
+	{
+		get => _Text;
+		set
+		{
+			_Text = value;
+			RaisePropertyChanged("Text");
+			FocusChanged?.Invoke(this, EventArgs.Empty);
+		}
+	}
+
+	public bool Focus(object target)
+	{
+		string text = FilterText;
+		if (string.IsNullOrEmpty(text))
+			return true;
+		if (target == null)
+			return false;
+		return target.ToString()?.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
+	}
+
+	public void Blur()
+	{
+		FilterText = null;
+	}
+
+	public bool HasFocus => string.IsNullOrEmpty(FilterText);
+	public event EventHandler FocusChanged;
+}

@@ -1,0 +1,9 @@
+namespace Dravidor.GUI.Portable.AttachedProperties
+{
+    public enum AutoFocusMode
+    {
+        None,
+        FocusOnLoad,
+        FocusAndSelectAllOnLoad
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dravidor.GUI.Portable.AttachedProperties
+{
+    public interface IElementWithFocusHook
+    {
+        void FocusProgrammatically();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dravidor.GUI.WPF.FilesAndLists
+{
+    public enum SimpleNumberEditorFormat
+    {
+        Decimal,
+        HexWithPrefix,
+        Suffixed
+    }
+}

@@ -1,0 +1,6 @@
+public struct ConnectionInfo
+{
+    public string Host;
+    public string UserName;
+    public string Path;
+}

@@ -1,0 +1,6 @@
+public struct ItemReference
+{
+    public SortOrder2 Owner;
+    public string Label;
+    public string Description;
+}

@@ -1,0 +1,1 @@
+public delegate T Producer<T>();

@@ -1,0 +1,7 @@
+namespace Dravidor.ObjectSystem
+{
+    public interface ISystematicCommandTargetWithStatus : ISystematicCommandTarget
+    {
+        event Notifier<ISystematicCommandTargetWithStatus> CommandStatusChanged;
+    }
+}

@@ -1,0 +1,4 @@
+namespace MeldeTia.Settings
+{
+    public enum YesNoAsk { Ask, Yes, No }
+}

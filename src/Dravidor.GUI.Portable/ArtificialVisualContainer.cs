@@ -1,0 +1,5 @@
+using System.Windows;
+
+public class PlaceholderElement : FrameworkElement
+{
+}

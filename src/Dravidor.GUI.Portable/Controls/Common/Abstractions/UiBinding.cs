@@ -1,0 +1,89 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Data;
+using System.ComponentModel;
+using System.Reflection;
+
+public class DependencyValueHelper
+{
+    public readonly object target;
+    public readonly PropertyInfo boundProperty;
+    public readonly BindingExpression binding;
+
+    public DependencyValueHelper(BindingExpression expr, object additionalTarget = null)
+    {
+        binding = expr;
+        if(expr != null)
+        {
+            try
+            {
+                string[] tt = expr.ParentBinding.Path.Path.Split('.');
+
+                if (tt.Length == 1)
+                {
+                    target = expr.DataItem ?? additionalTarget;
+                    boundProperty = target?.GetType().GetProperty(tt[0]);
+                }
+                else
+                {
+                    var v = expr.DataItem ?? additionalTarget;
+                    foreach (var t in tt.Take(tt.Length - 1))
+                    {
+                        var p = v.GetType().GetProperty(t);
+                        v = p.GetValue(v, new object[0]);
+                        if(v==null)
+                            throw new Exception("No target for " + p.Name);
+                    }
+
+                    boundProperty = v.GetType().GetProperty(tt.Last());
+                    target = v;
+                }
+
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    public static void WriteValue(FrameworkElement element, DependencyProperty targetProperty, object value, AccessKind propagation = AccessKind.WriteIfUnbound)
+    {
+        DependencyValueHelper binding = new DependencyValueHelper(element.GetBindingExpression(targetProperty), (propagation & AccessKind.UseDataContext) != 0 ? element.DataContext : null);
+        if (!binding.SetValue(value) && (propagation & AccessKind.WriteIfUnbound)!=0)
+            element.SetValue(targetProperty, value);
+    }
+
+
+    public bool IsBound => boundProperty != null && target != null;
+
+    public bool SetValue(object value)
+    {
+        if (!IsBound)
+            return false;
+        if(target is FrameworkElement fe)
+        {
+            foreach (PropertyDescriptor p in TypeDescriptor.GetProperties(fe, new[]{new PropertyFilterAttribute(PropertyFilterOptions.All)}))
+            {
+                if (p.Name == boundProperty.Name)
+                {
+                    var dp = DependencyPropertyDescriptor.FromProperty(p);
+                    if (dp != null)
+                    {
+                        WriteValue(fe, dp.DependencyProperty, value, AccessKind.WriteIfUnbound);
+                        return true;
+                    }
+                }
+            }
+        }
+        var tca = value?.GetType().GetCustomAttributes(typeof(TypeConverterAttribute), false).FirstOrDefault() as TypeConverterAttribute;
+        if(tca!=null)
+            value = (Activator.CreateInstance(Type.GetType(tca.ConverterTypeName)) as TypeConverter
+                    ?? throw new Exception("Failed to create a type converter for " + tca.ConverterTypeName))
+                .ConvertTo(value, boundProperty.PropertyType);
+
+        boundProperty.SetValue(target, value, new object[0]);
+        return true;
+    }
+
+}

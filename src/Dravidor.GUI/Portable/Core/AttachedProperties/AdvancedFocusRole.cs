@@ -1,0 +1,11 @@
+namespace Dravidor.GUI.Portable.AttachedProperties
+{
+    public enum AdvancedFocusRole
+    {
+        None,
+        FocusTarget,
+        FocusTargetWithSelectAll,
+        FocusInitiator,
+    }
+
+}

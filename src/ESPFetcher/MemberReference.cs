@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+public struct MemberReference {
+	public UInt64 Address;
+	public Int32 Category;
+	public Int32 Index;
+	public UInt64? Offset;
+	public bool HasCategory {
+		get { return Category != 0; }
+	}
+	public override string ToString() {
+		return string.Format("0x{0:x8} => #{1}+0x{2:x} (Type={3})", Address, Index, Offset.GetValueOrDefault(), Category);
+	}
+}

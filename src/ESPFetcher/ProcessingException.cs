@@ -1,0 +1,8 @@
+using System;
+
+public class ProcessingException : Exception
+{
+    public ProcessingException(string message) : base(message)
+    {
+    }
+}

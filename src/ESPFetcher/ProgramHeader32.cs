@@ -1,0 +1,49 @@
+using System;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential)]
+class ProgramHeader32 : IBitFields {
+	public UInt32 Type;
+	public UInt32 Offset3;
+	public UInt32 VirtualAddress;
+	public UInt32 PhysicalAddress;
+	public UInt32 FileSize;
+	public UInt32 MemorySize;
+	public UInt32 Flags;
+	public UInt32 Alignment;
+	UInt32 IBitFields.Flags0 {
+		get { return Type; }
+		set { Type = value; }
+	}
+	UInt32 IBitFields.Flags1 {
+		get { return Flags; }
+		set { Flags = value; }
+	}
+	UInt64 IBitFields.Mask0 {
+		get { return Offset3; }
+		set { Offset3 = (UInt32)value; }
+	}
+	UInt64 IBitFields.Mask1 {
+		get { return VirtualAddress; }
+		set { VirtualAddress = (UInt32)value; }
+	}
+	UInt64 IBitFields.Offset {
+		get { return PhysicalAddress; }
+		set { PhysicalAddress = (UInt32)value; }
+	}
+	UInt64 IBitFields.Length {
+		get { return FileSize; }
+		set { FileSize = (UInt32)value; }
+	}
+	UInt64 IBitFields.Extra0 {
+		get { return MemorySize; }
+		set { MemorySize = (UInt32)value; }
+	}
+	UInt64 IBitFields.Extra1 {
+		get { return Alignment; }
+		set { Alignment = (UInt32)value; }
+	}
+	public IBitFields Clone() {
+		return (ProgramHeader32)this.MemberwiseClone();
+	}
+}

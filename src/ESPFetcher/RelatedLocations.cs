@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+public class RelatedLocations
+{
+    public List<FileLocation2> Locations;
+    public List<ContextNote> Notes;
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential)]
+class SectionHeader32 : IBitfieldRecord {
+	public UInt32 Name;
+	public UInt32 Type;
+	public UInt32 Flags;
+	public UInt32 Address;
+	public UInt32 Offset;
+	public UInt32 Size;
+	public UInt32 Link;
+	public UInt32 Info;
+	public UInt32 AddressAlignment;
+	public UInt32 EntrySize;
+	UInt32 IBitfieldRecord.OffsetA {
+		get { return Name; }
+		set { Name = value; }
+	}
+	UInt32 IBitfieldRecord.OffsetB {
+		get { return Type; }
+		set { Type = value; }
+	}
+	UInt64 IBitfieldRecord.MaskA {
+		get { return Flags; }
+		set { Flags = (UInt32)value; }
+	}
+	UInt64 IBitfieldRecord.MaskB {
+		get { return Address; }
+		set { Address = (UInt32)value; }
+	}
+	UInt64 IBitfieldRecord.MaskC {
+		get { return Offset; }
+		set { Offset = (UInt32)value; }
+	}
+	UInt64 IBitfieldRecord.MaskD {
+		get { return Size; }
+		set { Size = (UInt32)value; }
+	}
+	UInt32 IBitfieldRecord.SizeA {
+		get { return Link; }
+		set { Link = value; }
+	}
+	UInt32 IBitfieldRecord.SizeB {
+		get { return Info; }
+		set { Info = value; }
+	}
+	UInt64 IBitfieldRecord.Token {
+		get { return AddressAlignment; }
+		set { AddressAlignment = (UInt32)value; }
+	}
+	UInt64 IBitfieldRecord.Handle {
+		get { return EntrySize; }
+		set { EntrySize = (UInt32)value; }
+	}
+	public bool IsEmpty {
+		get { return (Flags & 0x00000002) != 0; }
+	}
+	public bool IsValid {
+		get { return Type != 8; }
+	}
+	public override string ToString() {
+		return string.Format("Section at 0x{0:x8}, size=0x{1:x8}", Address, Size);
+	}
+	public IBitfieldRecord Clone() {
+		return (SectionHeader32)this.MemberwiseClone();
+	}
+}

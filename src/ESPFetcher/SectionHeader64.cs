@@ -1,0 +1,65 @@
+using System;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential)]
+class SectionHeader64 : IBitfieldRecord {
+	public UInt32 Name;
+	public UInt32 Type;
+	public UInt64 Flags;
+	public UInt64 Address;
+	public UInt64 Offset;
+	public UInt64 Size;
+	public UInt32 Link;
+	public UInt32 Info;
+	public UInt64 AddressAlignment;
+	public UInt64 EntrySize;
+	UInt32 IBitfieldRecord.OffsetA {
+		get { return Name; }
+		set { Name = value; }
+	}
+	UInt32 IBitfieldRecord.OffsetB {
+		get { return Type; }
+		set { Type = value; }
+	}
+	UInt64 IBitfieldRecord.MaskA {
+		get { return Flags; }
+		set { Flags = value; }
+	}
+	UInt64 IBitfieldRecord.MaskB {
+		get { return Address; }
+		set { Address = value; }
+	}
+	UInt64 IBitfieldRecord.MaskC {
+		get { return Offset; }
+		set { Offset = value; }
+	}
+	UInt64 IBitfieldRecord.MaskD {
+		get { return Size; }
+		set { Size = value; }
+	}
+	UInt32 IBitfieldRecord.SizeA {
+		get { return Link; }
+		set { Link = value; }
+	}
+	UInt32 IBitfieldRecord.SizeB {
+		get { return Info; }
+		set { Info = value; }
+	}
+	UInt64 IBitfieldRecord.Token {
+		get { return AddressAlignment; }
+		set { AddressAlignment = value; }
+	}
+	UInt64 IBitfieldRecord.Handle {
+		get { return EntrySize; }
+		set { EntrySize = value; }
+	}
+	public bool IsEmpty {
+		get { return (Flags & 0x00000002) != 0; }
+	}
+	public bool IsValid {
+		get { return Type != 8; }
+	}
+	public IBitfieldRecord Clone() {
+		return (SectionHeader64)this.MemberwiseClone();
+	}
+}

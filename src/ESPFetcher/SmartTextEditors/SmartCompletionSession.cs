@@ -1,0 +1,6 @@
+using System;
+
+public class SelectionUpdatedEventArgs : EventArgs
+{
+	public OpenState Selection;
+}

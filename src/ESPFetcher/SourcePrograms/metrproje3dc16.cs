@@ -1,0 +1,6 @@
+public class EditState
+{
+	public ZalmeZa.Editor.Coordinates.SourceCoordinates Position;
+
+	public TextRange2 Span;
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential)]
+class Symbol32 : IRegisters {
+	public UInt32 Name;
+	public UInt32 Value3;
+	public UInt32 Size;
+	public byte Info;
+	public byte Other;
+	public UInt16 SectionIndex;
+	UInt32 IRegisters.Control {
+		get { return Name; }
+		set { Name = value; }
+	}
+	byte IRegisters.Status {
+		get { return Info; }
+		set { Info = value; }
+	}
+	byte IRegisters.Mode {
+		get { return Other; }
+		set { Other = value; }
+	}
+	UInt16 IRegisters.Port {
+		get { return SectionIndex; }
+		set { SectionIndex = value; }
+	}
+	UInt64 IRegisters.Address {
+		get { return Value3; }
+		set { Value3 = (UInt32)value; }
+	}
+	UInt64 IRegisters.Value {
+		get { return Size; }
+		set { Size = (UInt32)value; }
+	}
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential)]
+class Symbol64 : IRegisters {
+	public UInt32 Name;
+	public byte Info;
+	public byte Other;
+	public UInt16 SectionIndex;
+	public UInt64 Value2;
+	public UInt64 Size;
+	UInt32 IRegisters.Control {
+		get { return Name; }
+		set { Name = value; }
+	}
+	byte IRegisters.Status {
+		get { return Info; }
+		set { Info = value; }
+	}
+	byte IRegisters.Mode {
+		get { return Other; }
+		set { Other = value; }
+	}
+	UInt16 IRegisters.Port {
+		get { return SectionIndex; }
+		set { SectionIndex = value; }
+	}
+	UInt64 IRegisters.Address {
+		get { return Value2; }
+		set { Value2 = value; }
+	}
+	UInt64 IRegisters.Value {
+		get { return Size; }
+		set { Size = value; }
+	}
+}

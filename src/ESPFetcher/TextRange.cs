@@ -1,0 +1,16 @@
+public struct TextRange
+{
+    public readonly int Start;
+    public readonly int End;
+    public TextRange(int start, int end)
+    {
+        Start = start;
+        End = end;
+    }
+
+    public bool Contains(int offset)
+    {
+        return (offset >= Start && !(offset > End));
+    }
+
+}

@@ -1,0 +1,8 @@
+using System;
+
+public class BuildException2 : System.Exception
+{
+    public BuildException2()
+    {
+    }
+}

@@ -1,0 +1,6 @@
+public abstract class ComponentBase
+{
+    protected ComponentBase()
+    {
+    }
+}

@@ -1,0 +1,6 @@
+public class DefaultSettings2
+{
+    public DefaultSettings2()
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Dravidor.GUI.Portable.AdvancedEditor
+{
+    public enum PortableDirection
+    {
+        Top,
+        Bottom,
+        Left,
+        Right
+    }
+}

@@ -1,0 +1,9 @@
+namespace MeldeTia.Text
+{
+    public enum CSVSeparatorType
+    {
+        Auto,
+        Comma,
+        Semicolon
+    }
+}

@@ -1,0 +1,6 @@
+using System;
+
+public class CancelRequestEventArgs : EventArgs
+{
+    public bool Cancel { get; set; }
+}

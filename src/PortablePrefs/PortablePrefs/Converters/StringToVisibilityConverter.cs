@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Dravidor.GUI.Portable.Converters
+{
+    public enum StringToVisibilityConverterMode
+    { 
+        Normal,
+        Inverted,
+        List
+    }
+}

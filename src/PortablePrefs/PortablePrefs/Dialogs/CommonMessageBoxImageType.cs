@@ -1,0 +1,12 @@
+namespace Dravidor.GUI.Portable.Dialogs
+{
+    public enum CommonMessageBoxImageType
+    {
+        None,
+        Info,
+        Question,
+        Warning,
+        Error,
+        Hint
+    }
+}

@@ -1,0 +1,11 @@
+using MeldeTia.Strings;
+
+namespace Dravidor.GUI.Portable.Services
+{
+    public enum FileDialogType
+    {
+        Open,
+        Save
+    }
+
+}

@@ -1,0 +1,4 @@
+public class EmptyState : StateBase
+{
+    public static EmptyState Instance = new EmptyState();
+}

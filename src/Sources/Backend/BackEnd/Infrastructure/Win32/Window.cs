@@ -1,0 +1,11 @@
+using System;
+
+public class ModeEventArgs : EventArgs
+{
+    public BuildKind Mode;
+
+	public ModeEventArgs(BuildKind mode)
+	{
+		Mode = mode;
+	}
+}

@@ -1,0 +1,6 @@
+using System;
+
+public class FlagEventArgs : EventArgs
+{
+	public bool Handled { get; set; }
+}

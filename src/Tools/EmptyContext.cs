@@ -1,0 +1,6 @@
+public class EmptyContext
+{
+    public EmptyContext()
+    {
+    }
+}

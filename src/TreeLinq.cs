@@ -1,0 +1,36 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+public static class TreeExtensions
+{
+    public static System.Collections.Generic.IEnumerable<T> IterateTree<T>(this IObservableList<T> collection) where T : NodeContainer<T>
+    {
+        foreach (var item in collection)
+        {
+            if (item == null)
+                continue;
+
+            yield return item;
+
+            foreach (var child in item.ChildNodes.IterateTree())
+                yield return child;
+        }
+    }
+
+    public static System.Collections.Generic.IEnumerable<T> IterateTree<T, TEnum>(this IObservableList<T> collection)
+        where T : FilterableNode<T, TEnum>
+        where TEnum : Enum
+    {
+        foreach (var item in collection)
+        {
+            if (item == null)
+                continue;
+
+            yield return item;
+
+            foreach (var child in item.ChildNodes.IterateTree<T, TEnum>())
+                yield return child;
+        }
+    }
+}

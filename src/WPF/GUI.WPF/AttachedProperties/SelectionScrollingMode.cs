@@ -1,0 +1,9 @@
+namespace Dravidor.GUI.WPF.AttachedProperties
+{
+    public enum SelectionScrollingMode
+    { 
+        None,
+        Simple,
+        CenterView
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZalmeZa.Editor.Interfaces
+{
+	public enum LineEndingMode
+	{
+		PlatformDefault, CRLF, LF
+	}
+}

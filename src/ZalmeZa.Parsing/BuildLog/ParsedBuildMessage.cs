@@ -1,0 +1,6 @@
+using Dravidor.ObjectSystem;
+
+namespace ZalmeZa.Parsing.BuildLog
+{
+	public enum ParsedBuildMessageType { Error, Warning, Note }
+}

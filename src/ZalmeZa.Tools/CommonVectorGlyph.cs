@@ -1,0 +1,12 @@
+using Dravidor.ObjectSystem;
+
+namespace ZalmeZa.Tools
+{
+	public enum CommonVectorGlyph
+	{
+		None,
+		Edit, Glasses, Robot, Lightning, Steps, Checkmark, Error
+	}
+
+	public enum DiffTextKind { Normal, New, Removed }
+}

@@ -1,0 +1,9 @@
+using System.Xml.Serialization;
+
+public class ItemList
+{
+    public Item[] Items;
+
+    [XmlIgnore]
+    public string Note;
+}

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Parsing.SemanticOutline;
+using ZalmeZa.Tools;
+using MeldeTia.Tools;
+
+class SemanticOutlineBuilder
+{
+	private readonly CaretOutlineController resolver;
+	private readonly TextDiff        tree;
+	private readonly OutlineNode[]    prevElements;
+	private          int[]             lineNumberHashset;
+
+	public SemanticOutlineBuilder(CaretOutlineController resolver, TextDiff tree, IEnumerable<OutlineNode> prevElements)
+	{
+		this.resolver     = resolver;
+		this.tree         = tree;
+		this.prevElements = prevElements.ToArray();
+	}
+
+	public static int CountDuplicateRounds(IEnumerable<OutlineNode> elements)
+	{
+		int? sentinel = null;
+		for (int i = 0; ; i++)
+		{
+			int lineCount = GetDistinctLineCount(elements, i);
+			if (lineCount == 0)
+				return i;
+
+			if (sentinel == null)
+				sentinel = GetDistinctLineCount(elements, int.MaxValue);
+
+			if (lineCount == sentinel)
+				return i;
+		}
+	}
+
+	private static int GetDistinctLineCount(IEnumerable<OutlineNode> elements, int firstCharacters)
+	{
+		HashSet<string> hashset  = new HashSet<string>();
+		int             distinct = 0;
+		foreach (var element in elements)
+		{
+			var name = SegmentExtensions.GetDisplayName(element.Identity, firstCharacters);
+			if (name == null)
+				continue;
+			if (hashset.Contains(name))
+				distinct++;
+			hashset.Add(name);
+		}
+
+		return distinct;
+	}
+
+	private int[] EnsureLineNumberHash()
+	{
+		if (lineNumberHashset != null)
+			return lineNumberHashset;
+		var lineMap = new int[tree.NewText.LineCount];
+		var tracker = default(DiffUtils.UnchangedRangeTracker);
+		DiffUtils.MatchCallback callback = (oldLine, newLine) => lineMap[newLine] = oldLine + 1;
+		foreach (var node in tree.Blocks)
+			switch (node)
+			{
+				case TextDiff.UnchangedBlock unchanged:
+					tracker.TakeUnchangedBefore(unchanged.Block).h12(callback);
+					break;
+				case TextDiff.ChangeBlock change:
+					tracker.TakeChangeAt(change.OldLine, change.NewLine).h12(callback);
+					lineMap[change.NewLine] = change.OldLine + 1;
+					break;
+			}
+		tracker.TakeUnchangedUpTo(tree.OldText.LineCount, tree.NewText.LineCount).h12(callback);
+
+		return lineNumberHashset = lineMap;
+	}
+
+	public PresentableSemanticOutlineNode[] BuildDiffNodes(IEnumerable<OutlineNode> newElements, PresentableSemanticOutlineNode parent)
+	{
+		var newElementsArray = newElements.ToArray();
+		int commonPrefix     = CountDuplicateRounds(prevElements.Concat(newElementsArray));
+		var allPrevNames = prevElements.ArraySelect(global => SegmentExtensions.GetDisplayName(global.Identity, commonPrefix) ?? "");
+		var comparison      =
+		        lr2.la1(allPrevNames, newElementsArray.ArraySelect(semantic => SegmentExtensions.GetDisplayName(semantic.Identity, commonPrefix) ?? ""),
+		                                        StringComparer.OrdinalIgnoreCase);
+		var nodes      = new List<PresentableSemanticOutlineNode>();
+		foreach (var hole in zl9.uda(comparison, prevElements.Length, newElementsArray.Length))
+		{
+			if (!hole.vvh && hole.y69 > 0 && hole.wai > 0)
+			{
+				//Apparently the sequence changed order
+				var repoin     = EnsureLineNumberHash();
+				var newPositions = new int[hole.wai];
+				int        prevIdx      = 0;
+				for (int i = 0; i < hole.wai; i++)
+				{
+					int line = repoin.TryGet(newElementsArray[hole.t0i + i].Coordinates.Line) - 1;
+					newPositions[i] = -1;
+					for (; prevIdx < hole.y69; prevIdx++)
+					{
+						int m = prevElements[hole.iyc + prevIdx].Coordinates.Line;
+						if (m == line)
+						{
+							newPositions[i] = prevIdx;
+							break;
+						}
+						if (m > line)
+							break;
+					}
+				}
+				foreach (var shuffled in zl9.mqi(hole.lyh(), newPositions))
+					AddNode(parent, newElementsArray, nodes, shuffled);
+			}
+			else
+				AddNode(parent, newElementsArray, nodes, hole);
+		}
+
+		return nodes.ToArray();
+
+	}
+
+	private void AddNode(PresentableSemanticOutlineNode parent, OutlineNode[] newElementsArray, List<PresentableSemanticOutlineNode> nodes,
+	                     zl9.dzf hole)
+	{
+		if (hole.vvh)
+		{
+			for (int i = 0; i < hole.p67; i++)
+			{
+				var prevVersion = prevElements[hole.iyc + i];
+				var partner     = MakePartner(prevVersion);
+				nodes.Add(new PresentableSemanticOutlineNode(parent, resolver, newElementsArray[hole.t0i + i], partner){PreviousVersionNode = prevVersion});
+			}
+		}
+		else
+		{
+			for (int i = 0; i < hole.y69; i++)
+				nodes.Add(new PresentableSemanticOutlineNode(parent, resolver, prevElements[hole.iyc + i], null) {DiffState = DiffTextKind.Removed});
+			for (int i = 0; i < hole.wai; i++)
+				nodes.Add(new PresentableSemanticOutlineNode(parent, resolver, newElementsArray[hole.t0i + i], null) {DiffState = DiffTextKind.New});
+		}
+	}
+
+	private SemanticOutlineBuilder MakePartner(OutlineNode prevVersion)
+	{
+		if ((prevVersion.Flags & EditorFeatures.Rulers) != 0)
+			return null;
+		return new SemanticOutlineBuilder(resolver, tree, CaretOutlineController.FlattenNodes(prevVersion.Children.pgc));
+	}
+}
