@@ -1,0 +1,13 @@
+// The header PackageWriter writes in front of a package: its kind, names and texts, the longest path inside
+// (Column, filled in by WritePackage), an offset and the source it came from.
+public class SearchResult
+{
+	public int Location;
+	public string Line;
+	public string File;
+	public string Match;
+	public string Context;
+	public int Column;
+	public long Offset;
+	public int Source;
+}
