@@ -29,7 +29,7 @@ public class ExtractionWriter : IFileStore
 
     protected string ResolvePath(string path)
     {
-        path = path.Replace('/', '\\');
+        path = path.Replace('/', Path.DirectorySeparatorChar);
         if (_normalizer != null)
             _normalizer(BasePath, ref path);
 

@@ -48,7 +48,17 @@ public class ProcessFactory : IExpressionParser
 
 		var records = command.Environment?.Records ?? new ModifiedEnvirionment.Record[0];
 		if (!string.IsNullOrEmpty(toolDirectory))
+		{
+			// a process is looked up in the caller's PATH, so a program in the tool directory gets its full path;
+			// the tool directory also leads the PATH the program (e.g. a batch file) passes on
+			foreach (var candidate in new[] { program, program + ".exe" })
+				if (Path.GetFileName(candidate) == candidate && File.Exists(Path.Combine(toolDirectory, candidate)))
+				{
+					program = Path.Combine(toolDirectory, candidate);
+					break;
+				}
 			records = new[] { new ModifiedEnvirionment.Record { VariableName = "PATH", Value = toolDirectory + Path.PathSeparator + "%PATH%" } }.Concat(records).ToArray();
+		}
 
 		return new ShellProcess
 		{
