@@ -85,6 +85,8 @@ public class DownloadTests : IDisposable
 		public StagedTask Progress { get; } = new StagedTask();
 		public bool IsActive => false;
 		public IDisposable BeginScope(Action action, bool immediate = false) => null;
+		public DispatchContext Commands => null;
+		public void Execute(StatusReport report) { }
 	}
 
 	[Fact]
@@ -355,5 +357,22 @@ public class DownloadTests : IDisposable
 			handled.Finish();
 		}
 		Assert.Equal(new[] { ProcessSignals.InterruptWarningKind.CtrlBreakWarning }, host.Warnings);
+	}
+
+	[Fact]
+	public void OnDemandWorkerShutdownStopsAfterTheCurrentItem()
+	{
+		var worker = new OnDemandWorker();
+		var started = new ManualResetEventSlim();
+		var release = new ManualResetEventSlim();
+		bool secondRan = false;
+		worker.Enqueue(() => { started.Set(); release.Wait(); });
+		worker.Enqueue(() => secondRan = true);
+		Assert.True(started.Wait(5000));
+		worker.Shutdown(50);	// the item still runs: this called Thread.Abort
+		release.Set();
+		worker.Shutdown(5000);
+		Assert.False(secondRan);
+		Assert.Throws<InvalidOperationException>(() => worker.Enqueue(() => { }));
 	}
 }

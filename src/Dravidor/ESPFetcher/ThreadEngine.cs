@@ -830,8 +830,7 @@ public class OnDemandWorker : IDisposable
 			shuttingDown = true;
 			thread = workerThread;
 		}
-		if (thread != null && !thread.Join(timeout))
-			thread.Abort();
+		thread?.Join(timeout);	// Thread.Abort throws on .NET 5+: the worker stops after its current item (shuttingDown)
 	}
 
 	public void AbortWorker()

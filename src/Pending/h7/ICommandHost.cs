@@ -1,0 +1,6 @@
+// Pending (H7): minimal copy of the contract-file type (ESPFetcher.2.cs), for ThreadEngine.cs; the lead merges it.
+public interface ICommandHost : IScopeProvider, IActivatable2
+{
+    DispatchContext Commands { get; }
+    void Execute(StatusReport report);
+}
