@@ -59,6 +59,7 @@ public class DownloadTests : IDisposable
 					if (range != null)
 					{
 						Ranges.Add(range);
+						Thread.Sleep(50);	// lets the other download threads start and split the range
 						var p = range.Substring(6).Split('-');
 						long from = long.Parse(p[0]), to = long.Parse(p[1]);
 						body = File.Skip((int)from).Take((int)(to - from + 1)).ToArray();
