@@ -437,7 +437,7 @@ public class Tokenizer
 		while (end < text.Length && IsIdentifierChar(text[end]))
 			end++;
 
-		return TextRange2.erd(position.Line, offset, end);
+		return TextRange2.FromLine(position.Line, offset, end);
 	}
 
 	public struct Token

@@ -300,8 +300,8 @@ public partial class SerializationHelper
     }
 
     [MethodTag]
-    public static DataCollection<T1> OpenCollection<T1>(string path, Capabilities fallback = Capabilities.None) where T1 : new() =>
-        new DataCollection<T1>(path, fallback);
+    public static ObjectFileCache<T1> OpenCollection<T1>(string path, Capabilities fallback = Capabilities.None) where T1 : new() =>
+        new ObjectFileCache<T1>(path, fallback);
 
     private class SerializerEntry
     {

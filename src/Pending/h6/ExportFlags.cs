@@ -1,0 +1,11 @@
+// Pending copy (H6) of the declaration in ESPFetcher.2.cs (contract file, H3).
+// In namespace PendingH6 (imported by PendingH6.cs): its declaring file sorts before src/Pending/ in the build, so a global copy would be reported as the duplicate.
+namespace PendingH6
+{
+    [System.Flags] public enum ExportFlags : int {
+        None = 0,
+        Read = 1,
+        Write = 2,
+        Execute = 4,
+    }
+}

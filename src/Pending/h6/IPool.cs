@@ -1,0 +1,10 @@
+// Pending copy (H6) of the declaration in ESPFetcher.2.cs (contract file, H3).
+// In namespace PendingH6 (imported by PendingH6.cs): its declaring file sorts before src/Pending/ in the build, so a global copy would be reported as the duplicate.
+namespace PendingH6
+{
+    public interface IPool<T1> : IEnumerator2<T1> where T1 : class {
+        T1 Acquire();
+        void Release();
+        void Clear();
+    }
+}
