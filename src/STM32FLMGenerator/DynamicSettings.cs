@@ -563,7 +563,7 @@ public class FileSettings2 : ChunkHostBase, ISettingsFile, IPoolProvider
 			var sr = CreateSnapshot();
 			if (_Before != null)
 			{
-				sr.CopyFrom(_Before);
+				_Before.CopyFrom(sr);
 				_Before.SaveToFile(FilePath, ScanOptions.None, null);
 				return;
 			}

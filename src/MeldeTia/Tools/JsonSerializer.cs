@@ -148,9 +148,15 @@ public static class JsonSerializer
 		}
 
 		Type type = aValue.GetType();
-		if (type == typeof(int))
+		if (type == typeof(int) || type == typeof(uint) || type == typeof(long) || type == typeof(ulong) || type == typeof(double))
 		{
-			aWriter.AppendToLastLine(aValue.ToString());
+			aWriter.AppendToLastLine(Convert.ToString(aValue, System.Globalization.CultureInfo.InvariantCulture));
+			return;
+		}
+
+		if (type == typeof(bool))
+		{
+			aWriter.AppendToLastLine((bool)aValue ? "true" : "false");
 			return;
 		}
 

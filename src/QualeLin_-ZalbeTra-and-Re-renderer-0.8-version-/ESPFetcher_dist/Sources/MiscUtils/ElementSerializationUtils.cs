@@ -128,6 +128,6 @@ public static class BlockDeserializer
 
 	public static T Deserialize<T>(byte[] buffer, int ptr = 0, BlockSerializer.SerializeOptions flags = BlockSerializer.SerializeOptions.None)
 	{
-		return (T)Parse(buffer, typeof(T), ref ptr, flags);
+		return (T)ParseArray(buffer, typeof(T), ref ptr, typeof(T).Assembly, flags);
 	}
 }

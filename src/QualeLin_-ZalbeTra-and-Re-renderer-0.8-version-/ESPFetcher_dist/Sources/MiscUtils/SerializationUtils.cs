@@ -77,6 +77,11 @@ public class BlockSerializer
 			stm.WriteAll(BitConverter.GetBytes(dd));
 			return;
 		}
+		if (value is byte)
+		{
+			stm.WriteAll(new byte[] { (byte)value });
+			return;
+		}
 		if (value is bool)
 		{
 			bool b = (bool)value;

@@ -78,7 +78,7 @@ public class SettingsDocument
 	/// </summary>
 	public void SetValueIfPresent(string key, string text) { if (text == null) return; var name = key; var value = CreateSetting(text, false); Root.ota<PathNode>(name, value, VirtualFolder.ConflictPolicy.Overwrite); }
 
-	public void CopyFrom(SettingsDocument source) { CopyItems(this.Root, source.Root, null); }
+	public void CopyFrom(SettingsDocument source) { CopyItems(source.Root, this.Root, null); }
 
 	private static void CopyItems(VirtualFolder source, VirtualFolder target, VirtualFolder baseline)
 	{
