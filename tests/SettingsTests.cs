@@ -65,6 +65,7 @@ public class SettingsTests : IDisposable
 		public string Text;
 		public bool Flag;
 		public bool Off;
+		public double Ratio;
 		public string[] Tags;
 		public JsonInner Inner;
 		public JsonInner[] Items;
@@ -75,7 +76,7 @@ public class SettingsTests : IDisposable
 	{
 		var obj = new JsonOuter
 		{
-			Count = 42, Big = 5, Text = "a \"quoted\"\tline", Flag = true, Off = false, Tags = new[] { "x", "y" },
+			Count = 42, Big = 5, Text = "a \"quoted\"\tline", Flag = true, Off = false, Ratio = 2.5, Tags = new[] { "x", "y" },
 			Inner = new JsonInner { Name = "in", Values = new[] { 1, -2 } },
 			Items = new[] { new JsonInner { Name = "i0", Values = new int[0] } },
 		};
@@ -87,6 +88,7 @@ public class SettingsTests : IDisposable
 		Assert.Equal(obj.Text, back.Text);
 		Assert.True(back.Flag);
 		Assert.False(back.Off);
+		Assert.Equal(2.5, back.Ratio);
 		Assert.Equal(obj.Tags, back.Tags);
 		Assert.Equal("in", back.Inner.Name);
 		Assert.Equal(new[] { 1, -2 }, back.Inner.Values);

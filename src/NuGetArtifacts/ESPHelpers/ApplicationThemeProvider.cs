@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using Dravidor.GUI.Portable.Theming;
 using Dravidor.GUI.Portable.CommonThemeKeys;
+using Fonts = Dravidor.GUI.Portable.CommonThemeKeys.Fonts;
 
 public class ApplicationThemeProvider : NodeBase2, IResettable, INodeContainer, INamedItem
 {
