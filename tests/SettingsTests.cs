@@ -163,6 +163,20 @@ public class SettingsTests : IDisposable
 		Assert.Contains("Invalid setting link", Assert.Throws<Exception>(() => resolver.ResolveValue("s/none")).Message);
 	}
 
+	[Fact]
+	public void SourcePathStyleFollowsAlignment()
+	{
+		var root = SourcePath.Create("/opt/sdk", Alignment.Right);
+		Assert.True(root.IsPosix);
+		Assert.False(new SourcePath(@"C:\sdk", Alignment.Right).IsPosix);
+		Assert.Null(SourcePath.Create("", Alignment.Posix));
+		var child = root.GetChild("/opt/sdk/lib/../inc/a.h");
+		Assert.Equal("inc/a.h", child.Path);
+		Assert.Equal("/opt/sdk/inc/a.h", child.FullPath);
+		Assert.True(child.IsWithin(root));
+		Assert.Equal(root, child.FromRoot("").AsRoot());
+	}
+
 	// ---- 3. Reflected settings ----
 
 	public enum EditorKind { Plain, Rich }
