@@ -82,7 +82,7 @@ public class ReflectedObject : NodeBase2
 			_Field = field;
 		}
 
-		public T Value { get { return (T)_Field.GetValue(_Container.Target); } }
+		public T Value { get { return (T)_Field.GetValue(_Container.Target); } set { _Field.SetValue(_Container.Target, value); } }
 		public string Name { get { return _Field.Name; } }
 	}
 
@@ -563,7 +563,7 @@ public class FileSettings2 : ChunkHostBase, ISettingsFile, IPoolProvider
 			var sr = CreateSnapshot();
 			if (_Before != null)
 			{
-				sr.CopyFrom(_Before);
+				_Before.CopyFrom(sr);
 				_Before.SaveToFile(FilePath, ScanOptions.None, null);
 				return;
 			}
