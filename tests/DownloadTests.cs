@@ -83,7 +83,7 @@ public class DownloadTests : IDisposable
 
 	class Record : IRecord
 	{
-		public StagedTask Progress { get; } = new StagedTask();
+		public StagedTask Progress { get; } = StagedTask.Create("test");
 		public bool IsActive => false;
 		public IDisposable BeginScope(Action action, bool immediate = false) => null;
 		public DispatchContext Commands => null;
