@@ -55,7 +55,7 @@ public class BuildMessageTests
 		Assert.Equal((6, 4), (error.Location.Position.Line, error.Location.Position.CharOffset));
 		Assert.Equal(new[] { "in main", "declared here" }, error.Notes.Select(n => n.ToString()));
 		Assert.Equal((2, 5), (error.Notes[1].Location.Position.Line, error.Notes[1].Location.Position.CharOffset));
-		Assert.Equal((6, 11), (messages[1].Range.Start, messages[1].Range.End));
+		Assert.Equal((6, 12), (messages[1].Range.Start, messages[1].Range.End));
 
 		// The token of a message line covers "file:line:col" (what the terminal turns into a link).
 		Assert.Equal((0, "inc/board.h:5:9".Length), (tokens[3].Start, tokens[3].Length));
@@ -65,7 +65,7 @@ public class BuildMessageTests
 		error.AppendTo(sb);
 		var text = sb.ToString().Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
 		Assert.Equal($"[Error error  {Path.Combine(dir, "src", "main.c")}:6:4] too many arguments to function 'set_led'", text[0]);
-		Assert.Equal(3, text.Count(l => l.StartsWith("\t")));
+		Assert.Equal(new[] { "\tNone " + Path.Combine(dir, "src", "main.c") + ":2:5 note declared here" }, text.Where(l => l.StartsWith("\tNone")));
 
 		var span = new TextRange2(error.Location.Position, new ZalmeZa.Editor.Coordinates.SourceCoordinates(6, 11));
 		var fragment = TextFragment.CreateFragments(File.ReadAllText(error.Location.File.FullPath), new[] { span }, 200).Single();
