@@ -72,3 +72,98 @@ public class BuildMessageTests
 		Assert.Equal("set_led", fragment.SpanText);
 	}
 }
+
+public class EclipseProjectTests : System.IDisposable
+{
+	readonly string _Workspace = Path.Combine(Path.GetTempPath(), "h8eclipse" + System.Guid.NewGuid().ToString("N"));
+	readonly List<string> _Errors = new List<string>();
+
+	class Sink : ILogSink
+	{
+		readonly List<string> _Errors;
+		public Sink(List<string> errors) { _Errors = errors; }
+		public void WriteError(System.Exception exception, string message) => _Errors.Add(message + ": " + exception.Message);
+	}
+
+	public void Dispose() => Directory.Delete(_Workspace, true);
+
+	string Touch(string relativePath)
+	{
+		string path = Path.Combine(_Workspace, relativePath);
+		Directory.CreateDirectory(Path.GetDirectoryName(path));
+		File.WriteAllText(path, "");
+		return path;
+	}
+
+	const string Mcu = "com.st.stm32cube.ide.mcu.gnu.managedbuild";
+
+	static string Configuration(string id, string name) => $@"
+		<cconfiguration id=""{id}"">
+			<storageModule moduleId=""cdtBuildSystem"" version=""4.0.0"">
+				<configuration artifactName=""${{ProjName}}"" id=""{id}"" name=""{name}"">
+					<folderInfo id=""{id}."">
+						<toolChain id=""tc"" superClass=""{Mcu}.toolchain.exe.debug"">
+							<tool id=""cc"" superClass=""{Mcu}.tool.c.compiler"">
+								<option id=""d1"" superClass=""{Mcu}.tool.c.compiler.option.definedsymbols""><listOptionValue value=""DEBUG""/><listOptionValue value=""USE_HAL_DRIVER""/><listOptionValue value="" STM32F407xx ""/></option>
+								<option id=""i1"" superClass=""{Mcu}.tool.c.compiler.option.includepaths""><listOptionValue value=""../Core/Inc""/><listOptionValue value=""&quot;${{workspace_loc:/Shared/inc}}&quot;""/></option>
+							</tool>
+							<tool id=""ld"" superClass=""{Mcu}.tool.c.linker"">
+								<option id=""l1"" superClass=""{Mcu}.tool.c.linker.option.libraries""><listOptionValue value=""motor""/><listOptionValue value="":libcustom.a""/><listOptionValue value=""absent""/></option>
+								<option id=""l2"" superClass=""{Mcu}.tool.c.linker.option.directories""><listOptionValue value=""../Lib""/><listOptionValue value=""${{ProjDirPath}}/Lib2""/></option>
+							</tool>
+						</toolChain>
+					</folderInfo>
+					<sourceEntries>
+						<entry excluding=""Middlewares"" flags=""VALUE_WORKSPACE_PATH|RESOLVED"" kind=""sourcePath"" name=""""/>
+						<entry flags=""VALUE_WORKSPACE_PATH|RESOLVED"" kind=""sourcePath"" name=""Core""/>
+					</sourceEntries>
+				</configuration>
+			</storageModule>
+		</cconfiguration>";
+
+	[Fact]
+	public void Stm32CubeIdeProjectGivesConfigurationsOptionsLibrariesAndSources()
+	{
+		string proj = Path.Combine(_Workspace, "Blinky");
+		string main = Touch("Blinky/Core/Src/main.c"), hal = Touch("Drivers/STM32F4xx_HAL_Driver/Src/stm32f4xx_hal.c");
+		Touch("Blinky/Core/Inc/main.h"); Touch("Blinky/Core/readme.txt"); Touch("Middlewares/FreeRTOS/tasks.c"); Touch("Shared/inc/common.h");
+		string motor = Touch("Blinky/Lib/libmotor.a"), custom = Touch("Blinky/Lib2/libcustom.a");
+		Assert.False(EclipseProject.IsProjectDirectory(proj));
+		File.WriteAllText(Path.Combine(proj, ".project"), @"<?xml version=""1.0"" encoding=""UTF-8""?>
+<projectDescription><name>Blinky</name><linkedResources>
+	<link><name>Drivers/HAL</name><type>2</type><locationURI>PARENT-1-PROJECT_LOC/Drivers/STM32F4xx_HAL_Driver</locationURI></link>
+	<link><name>Middlewares/FreeRTOS</name><type>2</type><locationURI>PARENT-1-PROJECT_LOC/Middlewares/FreeRTOS</locationURI></link>
+	<link><name>Drivers</name><type>2</type><locationURI>virtual:/virtual</locationURI></link>
+</linkedResources></projectDescription>");
+		File.WriteAllText(Path.Combine(proj, ".cproject"), @"<?xml version=""1.0"" encoding=""UTF-8""?>
+<cproject><storageModule moduleId=""org.eclipse.cdt.core.settings"">"
+			+ Configuration($"{Mcu}.config.exe.debug.1", "Debug") + Configuration($"{Mcu}.config.exe.release.2", "Release")
+			+ @"<cconfiguration id=""broken""/></storageModule></cproject>");
+		Assert.True(EclipseProject.IsProjectDirectory(proj));
+
+		var project = new EclipseProject(proj, new Sink(_Errors));
+		Assert.Equal("Blinky", project.ProjectName);
+		Assert.Equal(new[] { "Debug", "Release" }, project.Configurations.Select(c => c.ToString()));
+		Assert.Contains("broken", Assert.Single(_Errors));
+		var debug = Assert.Single(project.ValidConfigurations);
+		Assert.Equal(EclipseProject.BuildKind.Debug, debug.Kind);
+
+		var toolChain = debug.GetToolChain(Permissions2.Read | Permissions2.Execute);
+		Assert.Throws<System.Exception>(() => debug.GetToolChain(Permissions2.Write));
+		Assert.Equal(new[] { "DEBUG", "STM32F407xx" }, toolChain.CCompiler.GetOptionValues($"{Mcu}.tool.c.compiler.option.definedsymbols", "USE_HAL_DRIVER"));
+		Assert.Equal(new[] { Path.Combine(proj, "Core", "Inc"), Path.Combine(_Workspace, "Shared", "inc") },
+			toolChain.CCompiler.GetOptionValues($"{Mcu}.tool.c.compiler.option.includepaths", MarkerKind.Error));
+		Assert.Throws<System.Exception>(() => toolChain.CCompiler.GetOptionValues("no.such.option"));
+		Assert.Equal(new[] { motor, custom }, toolChain.CLinker.ResolveLibraries($"{Mcu}.tool.c.linker.option.libraries", $"{Mcu}.tool.c.linker.option.directories"));
+
+		Assert.Equal(Path.Combine(proj, "Lib"), project.ResolveLocation("\"${workspace_loc:/${ProjName}/Lib}\"", MarkerKind.None));
+		Assert.Equal(Path.Combine(_Workspace, "Middlewares", "FreeRTOS"), project.ResolveLocation("$%7BPARENT-1-PROJECT_LOC%7D/Middlewares/FreeRTOS", MarkerKind.None));
+		Assert.Null(project.ResolveLocation("Missing/dir", MarkerKind.None));
+		Assert.Equal(Path.Combine(proj, "Missing", "dir"), project.ResolveLocation("Missing/dir", MarkerKind.Warning));
+		project.LocationUnresolved += (s, e) => e.ResolvedPath = e.RequestedPath == "Moved" ? Path.Combine(proj, "Lib") : null;
+		Assert.Equal(Path.Combine(proj, "Lib"), project.ResolveLocation("Moved", MarkerKind.None));
+
+		var sources = debug.GetSourceFiles().Select(s => s.Path).OrderBy(p => p).ToArray();
+		Assert.Equal(new[] { Path.Combine(proj, "Core", "Inc", "main.h"), main, hal }.OrderBy(p => p), sources);
+	}
+}
