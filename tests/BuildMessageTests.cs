@@ -167,3 +167,170 @@ public class EclipseProjectTests : System.IDisposable
 		Assert.Equal(new[] { Path.Combine(proj, "Core", "Inc", "main.h"), main, hal }.OrderBy(p => p), sources);
 	}
 }
+
+public class BspDataTests
+{
+	class PrefixFilter : IFilter
+	{
+		public bool Accepts(string text) => text.StartsWith("#define configCPU");
+	}
+
+	static BSPEngine.ConfigurationFileTemplate FreeRtosTemplate() => new BSPEngine.ConfigurationFileTemplate
+	{
+		TargetFileName = "FreeRTOSConfig.h",
+		PropertyClasses = new[]
+		{
+			new BSPEngine.ConfigurationFilePropertyClass
+			{
+				NormalRegex = new BSPEngine.SerializableRegularExpression(@"^#define[ \t]+([A-Za-z0-9_]+)([ \t]+)(.*)$"),
+				UndefRegex = new BSPEngine.SerializableRegularExpression(@"^#undef[ \t]+([A-Za-z0-9_]+)"),
+				NameIndex = 1, IndentIndex = 2, ValueIndex = 3,
+				Template = "#define {name}{1}{value}", UndefTemplate = "#undef {0}",
+				Properties = new[] { "configUSE_PREEMPTION", "configCPU_CLOCK_HZ", "configTICK_RATE_HZ", "configMAX_PRIORITIES", "configUSE_IDLE_HOOK", "configUSE_TRACE_FACILITY" },
+			}
+		}
+	};
+
+	[Fact]
+	public void FreeRtosConfigTickRateIsMatchedAndRewrittenAlone()
+	{
+		string[] lines =
+		{
+			"#ifndef FREERTOS_CONFIG_H",
+			"#define FREERTOS_CONFIG_H",
+			"#define configUSE_PREEMPTION                     1",
+			"#define configCPU_CLOCK_HZ                       ( SystemCoreClock )",
+			"#define configTICK_RATE_HZ                       1000",
+			"#define configMAX_PRIORITIES                     ( 7 )",
+			"#ifdef USE_HOOKS",
+			"#define configUSE_IDLE_HOOK                      1",
+			"#else",
+			"#define configUSE_IDLE_HOOK                      0",
+			"#endif",
+			"#undef configUSE_TRACE_FACILITY",
+			"#endif /* FREERTOS_CONFIG_H */",
+		};
+		var matched = PropertyFileProcessor.MatchProperties(lines, FreeRtosTemplate(), new PrefixFilter());
+		// Not in the list, filtered out, or defined twice: not matched. #undef: empty value.
+		Assert.Equal(new[] { "configUSE_PREEMPTION = 1", "configTICK_RATE_HZ = 1000", "configMAX_PRIORITIES = ( 7 )", "configUSE_TRACE_FACILITY = " }, matched.Select(m => m.ToString()));
+
+		var values = matched.ToDictionary(m => m.Key, m => m.Value);
+		values["configTICK_RATE_HZ"] = "500";
+		var changes = PropertyFileProcessor.GenerateChanges(matched, values);
+		var change = Assert.Single(changes);
+		var rewritten = (string[])lines.Clone();
+		rewritten[change.LineNumber] = change.Text;
+		Assert.Equal(lines.Select((l, i) => i == 4 ? "#define configTICK_RATE_HZ                       500" : l), rewritten);
+
+		values["configMAX_PRIORITIES"] = "";
+		Assert.Equal("#undef configMAX_PRIORITIES", PropertyFileProcessor.GenerateChanges(matched, values).Single(c => c.LineNumber == 5).Text);
+	}
+
+	static BSPEngine.PropertyList Options() => new BSPEngine.PropertyList
+	{
+		PropertyGroups = new[]
+		{
+			new BSPEngine.PropertyGroup
+			{
+				UniqueID = "com.sysprogs.bspoptions.",
+				Properties = new[]
+				{
+					new BSPEngine.PropertyEntry { UniqueID = "fpu", GNUPrefix = "-mfpu=" },
+					new BSPEngine.PropertyEntry { UniqueID = "lto", GNUPrefix = "-flto", OmitPrefixIfEmpty = true },
+					new BSPEngine.PropertyEntry { UniqueID = "opt", GNUPrefix = "-O", OmitPrefixIfEmpty = true },
+					new BSPEngine.PropertyEntry { UniqueID = "unset", GNUPrefix = "-x" },
+				}
+			},
+			new BSPEngine.PropertyGroup { Properties = new[] { new BSPEngine.PropertyEntry { UniqueID = "specs" } } },
+		}
+	};
+
+	[Fact]
+	public void CommandComposerBuildsFlagsAndSplitsArguments()
+	{
+		var values = new Dictionary<string, string> { ["com.sysprogs.bspoptions.fpu"] = "fpv4-sp-d16", ["com.sysprogs.bspoptions.lto"] = "", ["com.sysprogs.bspoptions.opt"] = "s", ["specs"] = "--specs=$$SPECS$$" };
+		var ideVars = new Dictionary<string, string> { ["SPECS"] = "nano.specs" };
+		Assert.Equal("-mthumb -mfpu=fpv4-sp-d16 -Os --specs=nano.specs -g", CommandComposer.BuildFlags("-mthumb", "-g", Options(), values, ideVars));
+
+		var binding = new BSPEngine.VariableBinding { ToolchainOptionsDefinitions = "-T$$LDSCRIPT$$ -mcpu=$$CPU$$", InitialToolchainOptions = Options(), ShowMdbsMetadata = true };
+		var vars = new Dictionary<string, string> { ["LDSCRIPT"] = "STM32F407VG_flash.ld", ["SPECS"] = "nosys.specs" };
+		Assert.Equal("-TSTM32F407VG_flash.ld -mcpu=cortex-m4 -mfpu=fpv4-sp-d16 -Os --specs=nosys.specs", CommandComposer.ComposeCommand(binding, vars, new Dictionary<string, string>(values) { ["CPU"] = "cortex-m4" }));
+		Assert.Null(CommandComposer.ComposeCommand(new BSPEngine.VariableBinding(), vars, values));
+
+		Assert.Equal(new[] { "arm-none-eabi-gcc", "-c", "\"My Src/main.c\"", "-o", "main.o" }, CommandComposer.SplitArguments("arm-none-eabi-gcc -c \"My Src/main.c\"  -o main.o "));
+	}
+
+	[Fact]
+	public void ProjectModelFoldersCollectEntriesAndRulesSubstitute()
+	{
+		var root = new ProjectModel.FolderNode();
+		var hal = root.GetOrAddChild("Drivers/STM32F4xx_HAL\\Src");
+		Assert.Same(hal, root.GetOrAddChild("drivers").GetOrAddChild("stm32f4xx_hal/SRC"));
+		Assert.Same(root, root.GetOrAddChild(""));
+		hal.AddEntry("stm32f4xx_hal.c", false);
+		root.AddEntry("main.c", true);
+		Assert.Equal(new[] { "main.c", "stm32f4xx_hal.c" }, root.AllEntries.Select(e => e.ToString()));
+		Assert.Equal("Drivers", Assert.Single(root.Children).Name);
+
+		var builder = new ProjectModel.RuleBuilder { Name = "HAL", Negated = true };
+		builder.Files.Add("$$HAL$$/a.c");
+		builder.Include.Add("$$HAL$$/Inc");
+		builder.Paths.Add("hal");
+		var rule = new ProjectModel.RuleItem { Text = "hal", Criteria = builder.Build() }.Apply(s => s.Replace("$$HAL$$", "Drivers/HAL"));
+		Assert.Equal(new[] { "Drivers/HAL/a.c" }, rule.Criteria.Files);
+		Assert.Equal(new[] { "Drivers/HAL/Inc" }, rule.Criteria.Include);
+		Assert.Equal(new[] { "hal" }, rule.Criteria.Tags);
+		Assert.Equal((true, null), (rule.Criteria.IsEnabled, rule.Criteria.Exclude));
+		Assert.Equal("$$HAL$$/a.c", builder.Files[0]);
+	}
+
+	[Fact]
+	public void BspDocumentSheetAndTemplateRoundTripThroughXml()
+	{
+		var doc = new BspDocument
+		{
+			Name = "STM32F4",
+			Boards = new[] { new BspConfig { Identifier = "disco", Variables = new BSPEngine.VariableBinding { Prefix = "-mthumb", InitialToolchainOptions = Options() }, Filters = new[] { new ProjectFilter.FilterEntry { Pattern = "*.c" } }, Debug = new DebugSetup { OnReset = new[] { new BSPEngine.SysVarEntry { Key = "RESET", Value = "1" } } }, Mode = Verbosity.High } }
+		};
+		var xml = SerializationHelper.SerializeToString(doc);
+		var board = SerializationHelper.DeserializeFromString<BspDocument>(xml).Boards.Single();
+		Assert.Equal(("disco", "-mthumb", "-mfpu=", "*.c", "RESET", Verbosity.High), (board.Identifier, board.Variables.Prefix, board.Variables.InitialToolchainOptions.PropertyGroups[0].Properties[0].GNUPrefix, board.Filters[0].Pattern, board.Debug.OnReset[0].Key, board.Mode));
+
+		var legacy = SerializationHelper.DeserializeFromString<BspConfig>("<BspConfig><Identifier>old</Identifier><GDBServerAdditionalPath>C:\\tools\\bin</GDBServerAdditionalPath></BspConfig>");
+		Assert.Equal(("old", "PATH=%PATH%;C:\\tools\\bin", "mon reset"), (legacy.Identifier, legacy.AdditionalPath, legacy.ResetCommand));
+
+		var template = SerializationHelper.DeserializeFromString<BSPEngine.ConfigurationFileTemplate>(SerializationHelper.SerializeToString(FreeRtosTemplate()));
+		Assert.Equal("configTICK_RATE_HZ", template.PropertyClasses[0].NormalRegex.Match("#define configTICK_RATE_HZ 1000").Groups[1].Value);
+
+		var sheet = new ZalmeZa.RegularExpressions.RegularExpressionSheet
+		{
+			Items = new ZalmeZa.RegularExpressions.RegularExpressionSheet.Item[]
+			{
+				new ZalmeZa.RegularExpressions.RegularExpressionSheet.RuleGroup { Name = "gcc", Children = new ZalmeZa.RegularExpressions.RegularExpressionSheet.Item[] {
+					new ZalmeZa.RegularExpressions.RegularExpressionSheet.Rule { Name = "message", RegularExpression = @"^(.*):([0-9]+):([0-9]+): (error|warning): (.*)$", Mappings = new[] { new ZalmeZa.RegularExpressions.RegularExpressionSheet.FieldMapping { Field = "File", GroupIndex = 1 } } } } },
+				new ZalmeZa.RegularExpressions.RegularExpressionSheet.Rule { Name = "empty", IsEnabled = false },
+			}
+		};
+		var loaded = SerializationHelper.DeserializeFromString<ZalmeZa.RegularExpressions.RegularExpressionSheet>(SerializationHelper.SerializeToString(sheet));
+		var group = Assert.IsType<ZalmeZa.RegularExpressions.RegularExpressionSheet.RuleGroup>(loaded.Items[0]);
+		var rule = Assert.IsType<ZalmeZa.RegularExpressions.RegularExpressionSheet.Rule>(group.Children[0]);
+		Assert.Equal("main.c", rule.CreateRegex().Match("main.c:7:5: error: x").Groups[rule.Mappings[0].GroupIndex].Value);
+		Assert.Equal("1 => File", rule.Mappings[0].ToString());
+		var disabled = (ZalmeZa.RegularExpressions.RegularExpressionSheet.Rule)loaded.Items[1];
+		Assert.Equal((false, null), (disabled.IsEnabled, disabled.CreateRegex()));
+		Assert.NotSame(rule, rule.ShallowClone());
+	}
+
+	[Fact]
+	public void ImportedBspEntryRemovesItsRegistryValue()
+	{
+		if (!System.OperatingSystem.IsWindows())
+			return;	// Windows registry only; nothing to run on Linux.
+		using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Dravidor\\VisualGDB\\ImportedBSPs\\h8test"))
+			key.SetValue("bsp.xml", "C:\\BSPs\\h8");
+		new ImportedBspEntry { BspName = "h8test", ValueName = "bsp.xml" }.RemoveRegistryValue();
+		using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Dravidor\\VisualGDB\\ImportedBSPs\\h8test"))
+			Assert.Null(key.GetValue("bsp.xml"));
+		Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\Dravidor\\VisualGDB\\ImportedBSPs\\h8test");
+	}
+}

@@ -36,6 +36,13 @@ namespace BSPEngine
         public string Suffix;
     }
 
+    /// <summary>A system variable: name and value.</summary>
+    public class SysVarEntry
+    {
+        public string Key;
+        public string Value;
+    }
+
     public static class PropertyExpander
     {
         static readonly Regex VariableReference = new Regex(@"\$\$([^$]+)\$\$");
@@ -99,13 +106,6 @@ public class ValueSource
 {
     public string Value;
     public string Expression;
-}
-
-/// <summary>A system variable: name and value.</summary>
-public class SysVarEntry
-{
-    public string Key;
-    public string Value;
 }
 
 public struct ExpressionValue
