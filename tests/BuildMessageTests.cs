@@ -25,7 +25,10 @@ public class BuildMessageTests
 		var messages = new List<RangedMessage>();
 		pipeline.ResultProduced += messages.Add;
 		for (int i = 0; i < lines.Length; i++)
-			tokens?.Add(pipeline.ResolveToken(i, lines[i]));
+		{
+			var token = pipeline.ResolveToken(i, lines[i]);
+			tokens?.Add(token);
+		}
 		pipeline.FinishActiveMatch();
 		return messages;
 	}
@@ -70,6 +73,48 @@ public class BuildMessageTests
 		var span = new TextRange2(error.Location.Position, new ZalmeZa.Editor.Coordinates.SourceCoordinates(6, 11));
 		var fragment = TextFragment.CreateFragments(File.ReadAllText(error.Location.File.FullPath), new[] { span }, 200).Single();
 		Assert.Equal("set_led", fragment.SpanText);
+	}
+
+	[Fact]
+	public void MakeDirectoryAndCommandLinesGiveWorkingFolderAndTemplateContext()
+	{
+		string dir = DataDir("buildlog");
+		var messages = ParseLog(File.ReadAllLines(Path.Combine(dir, "build2.log")), new FolderResolver(dir));
+
+		Assert.Equal(2, messages.Count);
+		var error = messages[0].Message;
+		Assert.Equal(Path.GetFullPath("/home/user/fw/src/tmpl.cpp"), error.Location.File.FullPath);
+		Assert.Equal("request for member 'size' in 'value', which is of non-class type 'int'", error.Message);
+		Assert.Equal(new[] { "in int twice(T) [with T = int]", "required from here" }, error.Notes.Select(n => n.ToString()));
+		Assert.Equal((7, 16), (error.Notes[1].Location.Position.Line, error.Notes[1].Location.Position.CharOffset));
+		Assert.Equal((2, 6), (messages[0].Range.Start, messages[0].Range.End));
+
+		var fatal = messages[1].Message;
+		Assert.Equal((ParsedBuildMessageType.Error, "fatal error", "missing.h: No such file or directory"), (fatal.Type, fatal.Category, fatal.Message));
+		Assert.Equal((8, 10), (messages[1].Range.Start, messages[1].Range.End));
+	}
+
+	[Fact]
+	public void MatcherRulesForColorsWindowsPathsMissingColumnsAndLoneNotes()
+	{
+		var messages = ParseLog(new[]
+		{
+			"\x1b[01m\x1b[Ksrc/a.c:4:2: \x1b[01;35m\x1b[Kwarning: \x1b[m\x1b[Kunused [\x1b[01;35m\x1b[K-Wunused\x1b[m\x1b[K]",
+			"C:\\fw\\main.c:12: error: old style",
+			"random output",
+			"src/b.c:3:1: note: standalone",
+			"      |     ^",
+			"src/c.c: In function 'f':",
+			"Linking...",
+		}, new FolderResolver("/fw"));
+
+		Assert.Equal(new[] { ParsedBuildMessageType.Warning, ParsedBuildMessageType.Error, ParsedBuildMessageType.Note, ParsedBuildMessageType.Note }, messages.Select(m => m.Message.Type));
+		Assert.Equal(("unused", "-Wunused", 3, 1), (messages[0].Message.Message, messages[0].Message.Code, messages[0].Message.Location.Position.Line, messages[0].Message.Location.Position.CharOffset));
+		Assert.EndsWith("main.c", messages[1].Message.Location.File.FullPath);
+		Assert.Equal((11, 0, 1, 1), (messages[1].Message.Location.Position.Line, messages[1].Message.Location.Position.CharOffset, messages[1].Range.Start, messages[1].Range.End));
+		Assert.Equal(("standalone", 3, 4), (messages[2].Message.Message, messages[2].Range.Start, messages[2].Range.End));
+		// A context line that no message follows gives a note, never an error.
+		Assert.Equal((null, "in f"), (messages[3].Message.Message, messages[3].Message.Notes.Single().ToString()));
 	}
 }
 

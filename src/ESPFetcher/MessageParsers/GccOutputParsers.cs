@@ -67,8 +67,9 @@ public static class GccOutputParsers
         }
     }
 
-    /// <summary>Collects one message: "In file included from" / "In function" lines before it, the
-    /// file:line:col: error|warning|note: line, then its notes and the source excerpt lines.</summary>
+    /// <summary>Collects one message: "In file included from" / "In function" / "In instantiation of" and
+    /// "required from" lines before it, the file:line:col: error|warning|note: line, then its notes, "required from"
+    /// lines and the source excerpt lines.</summary>
     public class GccMessageMatcher : IExpressionParser2
     {
         static readonly Regex IncludedFrom = new Regex(@"^(In file included| +) from (?<file>.+?):(?<line>[0-9]+)(:(?<col>[0-9]+))?[:,]$");
@@ -158,7 +159,7 @@ public static class GccOutputParsers
             }
 
             m = RequiredFrom.Match(text);
-            if (m.Success && _HasMessage)
+            if (m.Success)
             {
                 var location = MakeLocation(m, resolver);
                 _Related.Notes.Add(new ContextNote { Kind = Priority.Low, Location = location, Name = m.Groups["text"].Value });
