@@ -297,7 +297,7 @@ public class DownloadTests : IDisposable
 		Assert.Equal("tool ran\n", File.ReadAllText(Path.Combine(dir, "result.txt")));
 		Assert.Equal(0.5, record.Progress.Progress);
 
-		var ex = Assert.ThrowsAny<Exception>(() => CommandRunner.Run(new ProcessFactory(null), new BatchCommand("sh -c \"echo why; exit 2\"", null, null), record, null, true));
+		var ex = Assert.ThrowsAny<Exception>(() => CommandRunner.Run(new ProcessFactory(null), new BatchCommand("sh -c \"echo why; exit 2\"", default, null), record, null, true));
 		Assert.Contains("exited with code 2", ex.Message);
 		Assert.EndsWith("why", ex.Message);
 	}
@@ -322,11 +322,11 @@ public class DownloadTests : IDisposable
 
 		var record = new Record();
 		var target = Path.Combine(dir, "my clone");
-		new GitCloneRunner(new ProcessFactory(null), new BatchCommand("git", null, null)).StartClone("file://" + Path.Combine(dir, "bare.git"), target, "main").Execute(record);
+		new GitCloneRunner(new ProcessFactory(null), new BatchCommand("git", default, null)).StartClone("file://" + Path.Combine(dir, "bare.git"), target, "main").Execute(record);
 		Assert.Equal("cloned", File.ReadAllText(Path.Combine(target, "readme.txt")));
 		Assert.Equal(1.0, record.Progress.Progress);
 
-		Assert.ThrowsAny<Exception>(() => new GitCloneRunner(new ProcessFactory(null), new BatchCommand("git", null, null)).StartClone(Path.Combine(dir, "none.git"), Path.Combine(dir, "c2")).Execute(record));
+		Assert.ThrowsAny<Exception>(() => new GitCloneRunner(new ProcessFactory(null), new BatchCommand("git", default, null)).StartClone(Path.Combine(dir, "none.git"), Path.Combine(dir, "c2")).Execute(record));
 	}
 
 	class Host : ProcessSignals.IInterruptHost

@@ -64,7 +64,7 @@ public class ProcessFactory : IExpressionParser
 		{
 			Command = program,
 			Arguments = arguments,
-			WorkingDirectory = command.Directory?.FullPath,
+			WorkingDirectory = command.Directory.FullPath,
 			Environment = new ModifiedEnvirionment { Records = records },
 		};
 	}
