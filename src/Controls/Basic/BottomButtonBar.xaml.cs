@@ -30,7 +30,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         {
             var m = (sender as FrameworkElement)?.DataContext as ControllerImpl.ButtonModel;
             if (m != null)
-                ButtonClicked?.Invoke(this, new ButtonClickedEventArgs(m.Type, m.ButtonIndex, m.InnerModel));
+                ButtonClicked?.Invoke(this, new ButtonClickEventArgs(m.Type, m.ButtonIndex, m.InnerModel));
         }
 
         public void CreateCustomButtons(IEnumerable<ILabelledItem> buttonsData) => Controller.CreateCustomButtons(buttonsData.ToArray());
@@ -38,7 +38,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         /// <summary>
         /// Raised when a button is clicked.
         /// </summary>
-        public event EventHandler<ButtonClickedEventArgs> ButtonClicked;
+        public event EventHandler<ButtonClickEventArgs> ButtonClicked;
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
@@ -152,14 +152,14 @@ namespace Dravidor.GUI.Portable.Controls.Basic
     }
 }
 
-public class ButtonClickedEventArgs : EventArgs
+public class ButtonClickEventArgs : EventArgs
 {
-    public readonly Dravidor.GUI.Portable.Controls.Basic.CommonBarButton Button;
+    public readonly Dravidor.GUI.Portable.Controls.Basic.CommonBarButton ClickedButton;
     public readonly int Index;
     public readonly ILabelledItem Model;
-    public ButtonClickedEventArgs(Dravidor.GUI.Portable.Controls.Basic.CommonBarButton button, int index, ILabelledItem model)
+    public ButtonClickEventArgs(Dravidor.GUI.Portable.Controls.Basic.CommonBarButton button, int index, ILabelledItem model)
     {
-        Button = button;
+        ClickedButton = button;
         Index = index;
         Model = model;
     }

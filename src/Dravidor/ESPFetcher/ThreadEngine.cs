@@ -505,7 +505,7 @@ public abstract class DispatchContext
 		return task;
 	}
 
-	public IRunningTaskView2<T1> StartObservableTask<T1>(Func<IRecord, T1> function, StagedTask progress)
+	public IRunningTaskView2<T1> StartAsyncTask<T1>(Func<IRecord, T1> function, StagedTask progress)
 	{
 		var task = new ObservableResultTask<T1>(this, function, progress);
 		task.Start2();

@@ -452,6 +452,8 @@ public enum AccessKind : int
     None = 0,
     Read = 1,
     Write = 2,
+    WriteIfUnbound = 4,
+    UseDataContext = 8,
 }
 
 public interface IProgressTracker
@@ -1093,6 +1095,7 @@ public enum Phase : int
     None = 0,
     First = 1,
     Second = 2,
+    LowPriority = 4,
 }
 
 public interface IBuilder

@@ -1,0 +1,93 @@
+using System;
+using System.Windows.Media;
+
+//Which window a WindowEventArgs speaks of: the one that became active again after a close (Global) or a newly opened one (Local)
+public enum Scope2
+{
+	Global,
+	Local,
+}
+
+//Button sets of a message box (see MessageBoxAdapter in src/ESPFetcher/pldj-32el.cs)
+public enum Month
+{
+	January,    //OK
+	February,   //OK, Cancel
+	March,      //Abort, Retry, Ignore
+	April,      //Yes, No, Cancel
+	May,        //Yes, No
+	June,       //Retry, Cancel
+}
+
+//A filter that lets a combo box show only matching items: Focus = matches, Blur = clear, HasFocus = is empty
+public interface IFocusable
+{
+	event EventHandler FocusChanged;
+	bool HasFocus { get; }
+	bool Focus(object item);
+	void Blur();
+}
+
+//Brush of an integer-valued key (an enum value) in a color set
+public interface IBrushProvider
+{
+	Brush GetBrush(int value);
+}
+
+//Loads an icon from a path given in a presentation rule
+public interface IImageProvider
+{
+	ImageSource GetImage(string path);
+}
+
+//Color of a token kind; Generation changes when the colors change
+public interface ITokenColorSource
+{
+	int Generation { get; }
+	Color? GetTokenColor(object token);
+}
+
+//An editable color in a theme color set
+public interface IThemeColorItem
+{
+	Color Value { get; set; }
+	Brush Brush { get; }
+}
+
+//Writes colors of enum values into a color set
+public interface IEnumValueSink<T> where T : Enum
+{
+	void SetColor(T value, Color color);
+}
+
+//Element that rebuilds its look after new theme resources were merged
+public interface IRefreshable
+{
+	void Refresh();
+}
+
+//Marker of an entry shown in a theme/settings editor
+public interface IComponentModel
+{
+}
+
+//Throttled action: Step() asks for a run, Index is the minimum interval between runs
+public interface IStepper
+{
+	int Index { get; set; }
+	void Step(bool force = false);
+}
+
+//Thrown by work that was stopped on purpose; reported like OperationCanceledException (not as an error)
+public class AbortedOperationException : Exception
+{
+	public AbortedOperationException()
+		: base("The operation was aborted")
+	{
+	}
+
+	public AbortedOperationException(string message)
+		: base(message)
+	{
+	}
+}
