@@ -300,7 +300,7 @@ public class AppHost : IVersionedItem
             window1ClientContentPanel.Children.Add(bar);
             Grid.SetRow(bar, rowIndex);
             Grid.SetColumnSpan(bar, 99);
-            var b = window.TryFindResource(CommonThemeKeys.ThemedWindow.BorderBrushKey) as Brush;
+            var b = window.TryFindResource(Dravidor.GUI.Portable.CommonThemeKeys.ThemedWindow.BorderBrushKey) as Brush;
             if (b != null)
             {
                 window.BorderBrush = b;

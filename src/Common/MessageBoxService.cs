@@ -29,7 +29,7 @@ public class MessageBoxService
 
     public object ShowCustomMessage(string title, string text, CommonMessageBoxImageType image, params AdvancedMessageBox.ButtonDescription[] buttons)
     {
-        var box = new AdvancedMessageBox(title, text, image, null, buttons);
+        var box = new AdvancedMessageBox(text, title, image, null, buttons);
         host.ShowWindow(box);
         return box.PressedButtonResult;
     }
@@ -92,6 +92,10 @@ public class MessageBoxService
     {
         return Show(new MessageBoxRequest(text, Month.May, image)) == LogLevel3.Trace;
     }
+
+    public bool Ask(string text, CommonMessageBoxImageType image = CommonMessageBoxImageType.Question) => Confirm(text, image);
+
+    public bool AskYesNoQuestion(string text, CommonMessageBoxImageType image = CommonMessageBoxImageType.Question) => Confirm(text, image);
 
     public void ShowMessage(string text, CommonMessageBoxImageType image)
     {

@@ -32,6 +32,7 @@ public interface IFocusable
 public interface IBrushProvider
 {
 	Brush GetBrush(int value);
+	Brush ColorByValue(int value) => GetBrush(value);
 }
 
 //Loads an icon from a path given in a presentation rule

@@ -93,6 +93,20 @@ public class ThemeManager : ThemeValueConverter
 		return preset.table;
 	}
 
+	public void Apply(System.Windows.FrameworkElement element) => ApplyResources(element);
+
+	//Colors registered for the type or its nearest registered base type; an empty registration if none
+	internal Registration FindClosestInstanceOrDefault(Type type)
+	{
+		for (; type != null; type = type.BaseType)
+		{
+			var reg = GetRegistration(type);
+			if (reg.Token != null || reg.Collection != null)
+				return reg;
+		}
+		return default(Registration);
+	}
+
 	public static System.Windows.Media.Color? TryParseColor(string text)
 	{
 		return ColorFontValueConverter.ParseColor(text);
@@ -125,6 +139,7 @@ public class ThemeManager : ThemeValueConverter
 	{
 		public BrushSet Token;
 		public IBrushProvider Collection;
+		public IBrushProvider Colors => Collection;
 
 		public bool IsComplete => Token != null && Collection != null;
 
