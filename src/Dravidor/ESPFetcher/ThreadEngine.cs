@@ -340,7 +340,7 @@ public abstract class DispatchContext
 			catch (Exception ex) when (!rethrow)
 			{
 				exception = ex;
-				result = default(T1);
+				result = fallback;
 			}
 		}
 		else
