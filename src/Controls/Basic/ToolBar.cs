@@ -15,7 +15,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
         public Thickness ItemPadding { get => ItemPaddingProperty.Get(this); set => ItemPaddingProperty.Set(this, value); }
         public Thickness ItemMargin { get => ItemMarginProperty.Get(this); set => ItemMarginProperty.Set(this, value); }
 
-        public static readonly DependencyProperty AutoStretchWeightProperty = DependencyProperty.RegisterAttached(nameof(AutoStretchWeight), typeof(double), typeof(ToolBar));
+        public static readonly DependencyProperty AutoStretchWeightProperty = DependencyProperty.RegisterAttached("AutoStretchWeight", typeof(double), typeof(ToolBar));
         public static double GetAutoStretchWeight(DependencyObject element) => (double)element.GetValue(AutoStretchWeightProperty);
         public static void SetAutoStretchWeight(DependencyObject element, double value) => element.SetValue(AutoStretchWeightProperty, value);
         double _TotalAutoStretchWeight, _RemainingAutoStretchBudget;

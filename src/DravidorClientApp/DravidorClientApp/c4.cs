@@ -66,7 +66,7 @@ public class PresentationRuleCache
             return rules?.TryGet(value)?.BuildPresentationRule(priority, size) ?? default;
         }
 
-        private class FieldRule : IValueHolder2<string>, blc, INamedItem
+        private class FieldRule : IValueHolder2<string>, IComponentModel, INamedItem
         {
             private readonly System.Reflection.FieldInfo field;
 

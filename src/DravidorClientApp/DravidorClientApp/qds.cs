@@ -26,7 +26,7 @@ internal class EnumThemeBrushes<T> : NodeBase2 where T : struct, System.Enum
     public override IEnumerable<INamedItem>
     GetChildren() => entries;
 
-    private class ThemeEntry : fk8, INamedItem
+    private class ThemeEntry : INodeContainer, INamedItem
     {
         private readonly string name;
 
@@ -55,7 +55,7 @@ internal class EnumThemeBrushes<T> : NodeBase2 where T : struct, System.Enum
         public IEnumerable<INamedItem>
         GetChildren() => brushes;
 
-        private class BrushEntry : IValueHolder2<Color>, blc, INamedItem
+        private class BrushEntry : IValueHolder2<Color>, IComponentModel, INamedItem
         {
             private readonly string name;
 

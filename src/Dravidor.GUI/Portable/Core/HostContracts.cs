@@ -29,3 +29,8 @@ public interface IRunningTaskView2<T> : IRunningTaskView
 	//The outcome, or null while the task runs
 	Outcome<T>? Result();
 }
+
+//The quick actions of an editor attachment: a source of menu items (ContextMenuBuilder.BuildMenu)
+public interface EditorBase : IItemsSource2
+{
+}

@@ -92,3 +92,33 @@ public class AbortedOperationException : Exception
 	{
 	}
 }
+
+//State that AdvancedFocusManager keeps on an element (auto focus, focus receiver or initiator); disposed when replaced
+public interface IFocusingContext : IDisposable
+{
+}
+
+//Highlight style of a filterable tree node's name: On = show the parts that match the filter
+public enum Mode
+{
+	Off,
+	On,
+}
+
+//Model of a completion popup (marker)
+public interface ICompletionPopupModel
+{
+}
+
+//Declared only in signatures so far (IPartResolver, IItemProvider)
+public class NamePair
+{
+}
+
+public class Binding2
+{
+}
+
+public class ItemEntry
+{
+}
