@@ -286,7 +286,7 @@ public class AppHost : IVersionedItem
         if (!link.StartsWith("https://") && !Directory.Exists(link))
             return;
 
-        Process.Start(link);
+        Process.Start(new ProcessStartInfo(link) { UseShellExecute = true });
     }
 
     internal void ApplyFrameless(Window window, Grid window1ClientContentPanel, int rowIndex = 0)
