@@ -217,14 +217,14 @@ public class SettingsTests : IDisposable
 		Assert.Equal(new[] { "dark" }, ((INodeContainer)children[5]).GetChildren().Select(c => c.Name));
 
 		var serializer = ChunkHostBase.CreateDefaultSerializer();
-		Assert.Equal(new[] { "4", "False", "Mono", "Plain", null, null, "10" }, children.Select(serializer.GetValue));
+		Assert.Equal(new[] { "4", "False", "Mono", "Plain", null, null, "10" }, children.Select(c => serializer.GetValue(c)));
 		serializer.SetValue(children[0], "8");
 		serializer.SetValue(children[0], "eight");
 		serializer.SetValue(children[1], "True");
 		serializer.SetValue(children[3], "Rich");
 		serializer.SetValue(children[3], "Unknown");
 		serializer.SetValue(children[6], "12");
-		Assert.Equal(new[] { "8", "True", "Mono", "Rich", null, null, "12" }, children.Select(serializer.GetValue));
+		Assert.Equal(new[] { "8", "True", "Mono", "Rich", null, null, "12" }, children.Select(c => serializer.GetValue(c)));
 	}
 
 	[Fact]

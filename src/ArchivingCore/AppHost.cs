@@ -286,7 +286,7 @@ public class AppHost : IVersionedItem
         if (!link.StartsWith("https://") && !Directory.Exists(link))
             return;
 
-        Process.Start(link);
+        Process.Start(new ProcessStartInfo(link) { UseShellExecute = true });
     }
 
     internal void ApplyFrameless(Window window, Grid window1ClientContentPanel, int rowIndex = 0)
@@ -300,7 +300,7 @@ public class AppHost : IVersionedItem
             window1ClientContentPanel.Children.Add(bar);
             Grid.SetRow(bar, rowIndex);
             Grid.SetColumnSpan(bar, 99);
-            var b = window.TryFindResource(CommonThemeKeys.ThemedWindow.BorderBrushKey) as Brush;
+            var b = window.TryFindResource(Dravidor.GUI.Portable.CommonThemeKeys.ThemedWindow.BorderBrushKey) as Brush;
             if (b != null)
             {
                 window.BorderBrush = b;
