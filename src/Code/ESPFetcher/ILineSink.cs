@@ -1,0 +1,5 @@
+/// <summary>Receives text lines (e.g. a log of the relocations patched by PatchFormats.RelocationWriter)</summary>
+public interface ILineSink
+{
+    void WriteLine(string line);
+}
