@@ -143,7 +143,7 @@ public class FileTable2
 		{
 			throw new System.IO.IOException("Cannot read DWARF line number program length");
 		}
-		EndianConverter.y49(swapBytes, buffer, 0, 4);
+		EndianConverter.ReverseArrayIfNeeded(swapBytes, buffer, 0, 4);
 		header.Timestamp = BitConverter.ToUInt32(buffer, 0);
 		if (header.Timestamp == uint.MaxValue)
 		{
@@ -151,7 +151,7 @@ public class FileTable2
 			{
 				throw new System.IO.IOException("Cannot read DWARF line number program length");
 			}
-			EndianConverter.y49(swapBytes, buffer, 0, 8);
+			EndianConverter.ReverseArrayIfNeeded(swapBytes, buffer, 0, 8);
 			header.Timestamp = BitConverter.ToUInt64(buffer, 0);
 			header.IsValid = true;
 		}
@@ -159,7 +159,7 @@ public class FileTable2
 		{
 			throw new System.IO.IOException("Cannot read DWARF compilation unit version");
 		}
-		EndianConverter.y49(swapBytes, buffer, 0, 2);
+		EndianConverter.ReverseArrayIfNeeded(swapBytes, buffer, 0, 2);
 		header.Version = BitConverter.ToUInt16(buffer, 0);
 		if (header.Version >= 5)
 		{

@@ -661,7 +661,7 @@ public class ElfFile
                 IBitFields segment = Segments[i];
                 foreach (ITarget target in targets) 
                 {
-                    if (target.Source.MaskB >= segment.Mask1 &&
+                    if (segment.Flags0 == 1 && target.Source.MaskB >= segment.Mask1 &&
                         target.Source.MaskB + target.Source.MaskD <= segment.Mask1 + segment.Length) 
                     {
                         target.Owner = segment?.Clone();
