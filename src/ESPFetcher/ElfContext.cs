@@ -103,6 +103,12 @@ public partial class ElfContext : IDisposable
         return symbols.ToArray();
     }
 
+    /// <summary>The named symbols defined in this file (no section, file, mapping or undefined symbols)</summary>
+    public ProcedureInfo[] GetProcedures()
+    {
+        return LoadSymbols(ScopeFlags.Default.ClearPending(), false).Where(s => s.Name != null).ToArray();
+    }
+
     /// <summary>
     /// Decodes a symbol table. The scope selects the symbols:
     /// Active: section and file symbols too; Pending: undefined symbols too; Final: no ARM/AArch64 mapping symbols ($a, $t, $d, $x).

@@ -204,7 +204,7 @@ public partial class GcovDetacher
         }
 
         //The coverage counters may go to another ELF section
-        var symbol = parser.Symbols.GetByIndex(ctrsRef.Index);
+        var symbol = parser.Symbols.FindByIndex(ctrsRef.Index);
         symbol = parser.FindSymbol(symbol, ctrs, true);
 
         if (symbol.Name == null)
@@ -301,7 +301,7 @@ public partial class GcovDetacher
                 UnexpectedAssignment("gcov_info", $"merge[{i}]", mergeFunctionAddr, mergeFunctionAddrRef);
                 return null;
             }
-            mergeFunctionAddresses.Add(parser.FindSymbol(parser.Symbols.GetByIndex(mergeFunctionAddrRef.Index), mergeFunctionAddr, true).Name);
+            mergeFunctionAddresses.Add(parser.FindSymbol(parser.Symbols.FindByIndex(mergeFunctionAddrRef.Index), mergeFunctionAddr, true).Name);
         }
 
         if (!object_info_section.TryReadUInt32(ref taken, out uint n_functions, out var n_functionsRef) || n_functions == 0 || n_functionsRef.HasCategory)
