@@ -20,14 +20,6 @@ public enum VisibilityState : int {
     Expanded = 1,
 }
 
-[System.Flags] public enum Permissions2 : int {
-    None = 0,
-    Read = 1,
-    Write = 2,
-    Execute = 4,
-    Delete = 8,
-}
-
 public interface IScopeHandle {
     System.IDisposable Enter();
 }

@@ -1,6 +1,6 @@
-// Pending (H2 owns ILogSink): the member EclipseProject calls.
 using System;
 
+// Pending (H2): only the member EclipseProject calls.
 public interface ILogSink
 {
     void WriteError(Exception exception, string message);
