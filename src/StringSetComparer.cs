@@ -2,7 +2,7 @@ using System;
 
 public static class Comparers
 {
-    static AccessMode GetStringComparison() => AccessMode.None;
+    static AccessMode GetStringComparison() => OperatingSystem.IsWindows() ? AccessMode.None : OperatingSystem.IsMacOS() ? AccessMode.Write : AccessMode.Read;
 
     public static AccessMode ActiveMode = GetStringComparison();
     public static System.StringComparer NameComparer = GetStringComparison() == AccessMode.Read ? System.StringComparer.Ordinal : System.StringComparer.OrdinalIgnoreCase;

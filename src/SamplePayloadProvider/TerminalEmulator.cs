@@ -301,7 +301,7 @@ public class PageCache : TerminalScreen
 
 				var desc = ClipRegion;
 				if(desc.HasArea && CaretPosition.Row == ClipRegion.Rows - 1 && CaretPosition.Column == ClipRegion.Columns && v[0] == ClipRegion.Rows && v[1] == 1)
-					ActiveBuffer.Attributes.UpdateLineIndex(CaretPosition.Row);
+					ActiveBuffer.Attributes.MarkPendingWrap(CaretPosition.Row);
 				CaretPosition = new TextPosition2(v[1] - 1, v[0] - 1);
 				break;
 			case 'd':
@@ -879,7 +879,7 @@ public class PageCache : TerminalScreen
 		var accumulatedLines = new List<string>();
 		for(int i=first_line; i <  count; i++)
 		{
-			var details = th.Attributes.TryGetDetailsAtLine(i);
+			var details = th.Attributes.GetRun(i);
 			var text = th.Document.GetLine(i);
 			accumulatedLines.Add(text);
 			if(!details.PendingWrap)
@@ -899,7 +899,7 @@ public class PageCache : TerminalScreen
 		var th = ActiveBuffer;
 		if (line < 0 || line >= th.Document.LineCount)
 			return;
-		if (th.Attributes.TryGetDetailsAtLine(line).Annotation != commandText)
+		if (th.Attributes.GetRun(line).Annotation != commandText)
 			return;
 		th.Document.ReplaceLineSubstring(new ZalmeZa.Editor.Coordinates.SourceCoordinates(line, 0),
 			th.Document.GetLine(line).Length, text);

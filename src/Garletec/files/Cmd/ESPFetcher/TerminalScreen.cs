@@ -223,7 +223,7 @@ public class TerminalScreen
     }
 
 
-    protected void AppendToScriptRecorder(string text)
+    protected void AddConsoleString(string text)
     {
         if (Log != null)
             Log.AppendLine(text);
@@ -233,7 +233,7 @@ public class TerminalScreen
     public void WriteText(string text, bool moveCursor = true)
     {
         if (string.IsNullOrEmpty(text)) return;
-        AppendToScriptRecorder("'" + text + "'");
+        AddConsoleString("'" + text + "'");
         var new_pos = PutText(this.cursor, text, CurrentStyle, true, Overwrite);
         if (moveCursor) this.CaretPosition = new_pos;
     }
@@ -813,7 +813,7 @@ public class TerminalScreen
         }
 
 
-        internal void SetAnnotation(int absLine, ILineTag tag)
+        internal void SetAnnotationAtLine(int absLine, ILineTag tag)
         {
             EnsureArrayCapacity(absLine);
             linesData[absLine].Annotation = tag;
@@ -866,13 +866,13 @@ public class TerminalScreen
     {
         bool[] handlers = new bool[0];
 
-        public void SetTabStop(int ch)
+        public void SetCharTab(int ch)
         {
             if (ch > 65536) ch = 65536;
             if (ch >= handlers.Length) Array.Resize(ref handlers, ch + 1);
             handlers[ch] = true;
         }
-        public int NextTabDistance(int cur_col, int defTabSize)
+        public int TabIntervalAfter(int cur_col, int defTabSize)
         {
             if (cur_col >= handlers.Length)
             {
@@ -886,18 +886,18 @@ public class TerminalScreen
             return 1;
         }
 
-        public void ClearAllTabStops()
+        public void ClearAllTabs()
         {
             for (int i = 0; i < handlers.Length; i++)
                 handlers[i] = false;
         }
 
-        internal void ClearTabStop(int column)
+        internal void ClearCursorTab(int column)
         {
             if (column < handlers.Length) handlers[column] = false;
         }
 
-        internal int PreviousTabDistance(int cur_col)
+        internal int TabIntervalBefore(int cur_col)
         {
             if (cur_col >= handlers.Length)
                 cur_col = handlers.Length - 1;

@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Dravidor.ObjectSystem.Keyboard;
+using Xunit;
+using ZalmeZa.Editor.Coordinates;
+
+public class TerminalTests
+{
+	// A plain-text view for the terminal screen model: each document is a list of lines.
+	class TextView : IEditorSurface, ITerminalSink
+	{
+		public int VisibleLines { get; set; } = 5;
+		public int VisibleColumns { get; set; } = 20;
+		public int LineOffset { get; set; }
+		public bool HScrollVisible { set { } }
+		public bool NeedsLineAttributes => false;
+		public bool HideCursor { get; set; }
+		public int Beeps;
+		public readonly List<Buffer> Documents = new List<Buffer>();
+		public Buffer Active;
+		public readonly List<byte> Sent = new List<byte>();
+
+		public ITextBuffer CreateEmptyDocument(IRenderer tracker)
+		{
+			var doc = new Buffer(this, tracker);
+			Documents.Add(doc);
+			return doc;
+		}
+		public void MoveCaret(SourceCoordinates coord) { }
+		public void ClearSelection(bool acrossLines) { }
+		public void Update(Anchor anchor) { }
+		public void OnLineLengthIncreased(int line) { }
+		public void RequestForcibleCursorUpdating() { }
+		public void Beep() => Beeps++;
+		public IDisposable BeginTrackingMouse() => new ActionDisposable(() => { });
+		public void SendTerminalInput(byte[] data, Grade inputSource) => Sent.AddRange(data);
+
+		public string TakeSent()
+		{
+			var s = Encoding.UTF8.GetString(Sent.ToArray());
+			Sent.Clear();
+			return s;
+		}
+
+		public class Buffer : ITextBuffer
+		{
+			readonly TextView _View;
+			public readonly IRenderer Colors;
+			public readonly List<string> Lines = new List<string> { "" };
+			public Buffer(TextView view, IRenderer colors) { _View = view; Colors = colors; }
+			public int LineCount => Lines.Count;
+			public string GetLine(int line) => line < Lines.Count ? Lines[line] : null;
+			public void Activate() => _View.Active = this;
+			public void AppendLine(string text) => Lines.Add(text);
+			public void ResetContent() { Lines.Clear(); Lines.Add(""); }
+			public void RemoveLines(int firstLine, int count)
+			{
+				Lines.RemoveRange(firstLine, Math.Min(count, Lines.Count - firstLine));
+				if (Lines.Count == 0)
+					Lines.Add("");
+			}
+			public void ReplaceLineSubstring(SourceCoordinates position, int length, string text)
+			{
+				string line = Lines[position.Line];
+				if (length < 0 || position.CharOffset + length > line.Length)
+					length = line.Length - position.CharOffset;
+				Lines[position.Line] = line.Substring(0, position.CharOffset) + text + line.Substring(position.CharOffset + length);
+			}
+			public void InsertText(SourceCoordinates position, string text)
+			{
+				if (position.Line >= Lines.Count)
+					position = new SourceCoordinates(Lines.Count - 1, Lines[Lines.Count - 1].Length);
+				string line = Lines[position.Line];
+				var parts = (line.Substring(0, position.CharOffset) + text + line.Substring(position.CharOffset)).Split('\n');
+				Lines.RemoveAt(position.Line);
+				Lines.InsertRange(position.Line, parts);
+			}
+		}
+	}
+
+	static string[] Screen(PageCache t, TextView v) => Enumerable.Range(0, v.VisibleLines).Select(r => t.GetLineText(r)).ToArray();
+
+	static string Dump(PageCache t, TextView v)
+	{
+		var sb = new StringBuilder();
+		foreach (var doc in v.Documents)
+			for (int l = 0; l < doc.LineCount; l++)
+			{
+				sb.Append(doc.Lines[l]).Append('|');
+				var cells = doc.Colors.GetRun(l).Cells;
+				for (int c = 0; cells != null && c < doc.Lines[l].Length && c < cells.Length; c++)
+					sb.Append(cells[c].IsDefault ? "." : cells[c].Foreground + "/" + cells[c].Background + (cells[c].IsBright ? "!" : "")).Append(',');
+				sb.AppendLine();
+			}
+		return sb.Append(t.CaretPosition).Append(t.ActiveBufferIndex).Append(t.Title).Append(t.CurrentDirectory).ToString();
+	}
+
+	[Fact]
+	public void PageCacheEmulatesATerminal()
+	{
+		var v = new TextView();
+		var t = new PageCache(v);
+		t.Write("hello\r\nworld\tX\a");
+		Assert.Equal(new[] { "hello", "world   X", "", "", "" }, Screen(t, v));
+		Assert.Equal(new TextPosition2(9, 1), t.CaretPosition);
+		Assert.Equal(1, v.Beeps);
+
+		t.Write("\x1b[3;2HZ\x1b[1;3H\x1b[K\x1b[2;2H\x1b[1P\x1b[A\x1b[2C!");
+		Assert.Equal(new[] { "he !", "wrld   X", " Z", "", "" }, Screen(t, v));
+
+		t.Write("\x1b[2J\x1b[1;1H\x1b[31mR\x1b[42mG\x1b[0mn\x1b[38;5;200mQ\x1b[0;91mB");
+		Assert.Equal("RGnQB", t.GetLineText(0));
+		var cells = v.Active.Colors.GetRun(0).Cells;
+		Assert.Equal(2, cells[0].Foreground);
+		Assert.Equal(3, cells[1].Background);
+		Assert.True(cells[2].IsDefault);
+		Assert.Equal(201, cells[3].Foreground);
+		Assert.True(cells[4].IsBright);
+
+		t.Write("\x1b]0;first\x07\x1b]2;build: ok\x1b\\\x1b]7;file://host/tmp/x\x07");
+		Assert.Equal("build: ok", t.Title);
+		Assert.Equal("file://host/tmp/x", t.CurrentDirectory);
+
+		// Scroll region rows 2-4: a line feed at its bottom scrolls only those rows.
+		t.Write("\x1b[2J\x1b[5;1Hfoot\x1b[2;4ra\r\nb\r\nc\r\nd");
+		Assert.Equal(new[] { "RGnQB", "b", "c", "d", "foot" }, Screen(t, v));
+
+		// The alternate screen keeps the main screen intact.
+		t.Write("\x1b[r\x1b[?1049h\x1b[1;1Hfull-screen app");
+		Assert.Equal(1, t.ActiveBufferIndex);
+		Assert.Equal("full-screen app", t.GetLineText(0));
+		t.Write("\x1b[?1049l");
+		Assert.Equal(new[] { "RGnQB", "b", "c", "d", "foot" }, Screen(t, v));
+
+		// Each sequence split over two writes gives the same screen as one write.
+		string text = "a\x1b[1;31mred\x1b[0m\r\n\x1b]0;T;x\x1b\\b\tc\x1b[2;1H\x1b[K\x1b[?1049hA\x1b[?1049l\x1b]7;/w\x07\x1b[38;5;9mz";
+		var whole = new TextView();
+		var expected = new PageCache(whole);
+		expected.Write(text);
+		for (int split = 1; split < text.Length; split++)
+		{
+			var sv = new TextView();
+			var st = new PageCache(sv);
+			st.Write(text.Substring(0, split));
+			st.Write(text.Substring(split));
+			Assert.Equal(Dump(expected, whole), Dump(st, sv));
+		}
+	}
+
+	[Fact]
+	public void PageCacheSendsKeysAndMouseAsAVtTerminal()
+	{
+		var v = new TextView();
+		var t = new PageCache(v) { Connection = v };
+		Assert.True(t.SendKey(PortableKeyCode.Up, false, PortableKeyModifiers.None));
+		t.SendKey(PortableKeyCode.Home, false, PortableKeyModifiers.None);
+		t.SendKey(PortableKeyCode.F5, false, PortableKeyModifiers.None);
+		t.SendKey(PortableKeyCode.F5, false, PortableKeyModifiers.Control);
+		t.SendKey(PortableKeyCode.F1, false, PortableKeyModifiers.Shift);
+		t.SendKey(PortableKeyCode.Delete, false, PortableKeyModifiers.None);
+		Assert.Equal("\x1b[A\x1b[H\x1b[15~\x1b[15;5~\x1b[1;2P\x1b[3~", v.TakeSent());
+
+		// Application cursor keys (DECCKM) and keypad (DECKPAM).
+		t.Write("\x1b[?1h\x1b=");
+		t.SendKey(PortableKeyCode.Up, false, PortableKeyModifiers.None);
+		t.SendKey(PortableKeyCode.Left, false, PortableKeyModifiers.Control);
+		t.SendKey(PortableKeyCode.NumPad5, false, PortableKeyModifiers.None);
+		Assert.Equal("\x1bOA\x1b[1;5D\x1bOu", v.TakeSent());
+		t.Write("\x1b[?1l\x1b>");
+		Assert.False(t.SendKey(PortableKeyCode.NumPad5, false, PortableKeyModifiers.None));
+		t.SendKey(PortableKeyCode.Down, false, PortableKeyModifiers.None);
+		Assert.Equal("\x1b[B", v.TakeSent());
+
+		// Ctrl+letter is text the view sends itself (TerminalPresenter.ProcessKeyPress): SendKey leaves it.
+		Assert.False(t.SendKey(PortableKeyCode.C, false, PortableKeyModifiers.Control));
+		Assert.Equal("", v.TakeSent());
+
+		// Mouse reports (X10 encoding) once the program asks for them.
+		var at = new TextPosition2(2, 3);
+		t.HandleInput(new KeyboardEventArgs.KeyActionEventArgs(at, KeyboardEventArgs.KeyAction.Pressed, PortableKeyModifiers.None, false));
+		Assert.Equal("", v.TakeSent());
+		t.Write("\x1b[?1000h");
+		var press = new KeyboardEventArgs.KeyActionEventArgs(at, KeyboardEventArgs.KeyAction.Pressed, PortableKeyModifiers.Control, false);
+		t.HandleInput(press);
+		t.HandleInput(new KeyboardEventArgs.KeyActionEventArgs(at, KeyboardEventArgs.KeyAction.Pressed, PortableKeyModifiers.None, true));
+		t.HandleInput(new KeyboardEventArgs.KeyCodeEventArgs(at, PortableKeyModifiers.None, 120));
+		Assert.True(press.Handled);
+		Assert.Equal("\x1b[M0#$\x1b[M##$\x1b[M`#$", v.TakeSent());
+	}
+}
