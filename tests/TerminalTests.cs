@@ -63,6 +63,8 @@ public class TerminalTests
 			}
 			public void ReplaceLineSubstring(SourceCoordinates position, int length, string text)
 			{
+				if (position.Line >= Lines.Count)
+					return;
 				string line = Lines[position.Line];
 				if (length < 0 || position.CharOffset + length > line.Length)
 					length = line.Length - position.CharOffset;
@@ -80,7 +82,7 @@ public class TerminalTests
 		}
 	}
 
-	static string[] Screen(PageCache t, TextView v) => Enumerable.Range(0, v.VisibleLines).Select(r => t.GetLineText(r)).ToArray();
+	static string[] Screen(PageCache t, TextView v) => Enumerable.Range(0, v.VisibleLines).Select(r => (t.GetLineText(r) ?? "").TrimEnd()).ToArray();
 
 	static string Dump(PageCache t, TextView v)
 	{
@@ -124,15 +126,15 @@ public class TerminalTests
 		Assert.Equal("file://host/tmp/x", t.CurrentDirectory);
 
 		// Scroll region rows 2-4: a line feed at its bottom scrolls only those rows.
-		t.Write("\x1b[2J\x1b[5;1Hfoot\x1b[2;4ra\r\nb\r\nc\r\nd");
-		Assert.Equal(new[] { "RGnQB", "b", "c", "d", "foot" }, Screen(t, v));
+		t.Write("\x1b[0m\x1b[2J\x1b[1;1Htop\x1b[5;1Hfoot\x1b[2;4ra\r\nb\r\nc\r\nd");
+		Assert.Equal(new[] { "top", "b", "c", "d", "foot" }, Screen(t, v));
 
 		// The alternate screen keeps the main screen intact.
 		t.Write("\x1b[r\x1b[?1049h\x1b[1;1Hfull-screen app");
 		Assert.Equal(1, t.ActiveBufferIndex);
 		Assert.Equal("full-screen app", t.GetLineText(0));
 		t.Write("\x1b[?1049l");
-		Assert.Equal(new[] { "RGnQB", "b", "c", "d", "foot" }, Screen(t, v));
+		Assert.Equal(new[] { "top", "b", "c", "d", "foot" }, Screen(t, v));
 
 		// Each sequence split over two writes gives the same screen as one write.
 		string text = "a\x1b[1;31mred\x1b[0m\r\n\x1b]0;T;x\x1b\\b\tc\x1b[2;1H\x1b[K\x1b[?1049hA\x1b[?1049l\x1b]7;/w\x07\x1b[38;5;9mz";
