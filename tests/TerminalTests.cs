@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Collections.Concurrent;
+using ZalmeZa.Documents;
 using Dravidor.ObjectSystem.Keyboard;
 using Xunit;
 using ZalmeZa.Editor.Coordinates;
@@ -190,5 +193,83 @@ public class TerminalTests
 		t.HandleInput(new KeyboardEventArgs.KeyCodeEventArgs(at, PortableKeyModifiers.None, 120));
 		Assert.True(press.Handled);
 		Assert.Equal("\x1b[M0#$\x1b[M##$\x1b[M`#$", v.TakeSent());
+	}
+
+	// Runs posted work on one thread, as the UI dispatcher does.
+	class QueueContext : DispatchContext
+	{
+		readonly BlockingCollection<Action> _Queue = new BlockingCollection<Action>();
+		public QueueContext() => new Thread(() => { foreach (var a in _Queue.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
+		public override bool IsSynchronous => false;
+		protected override void PostCore(Action action, Phase phase) => _Queue.Add(action);
+		protected override object InvokeOnContext(Func<object> function)
+		{
+			object result = null;
+			using (var done = new ManualResetEventSlim())
+			{
+				_Queue.Add(() => { result = function(); done.Set(); });
+				done.Wait();
+			}
+			return result;
+		}
+		public override IServiceHost CreateTimer(double interval, EventHandler handler, bool start)
+		{
+			var timer = new PostingTimer(this, (int)interval, handler);
+			if (start)
+				timer.Start();
+			return timer;
+		}
+
+		class PostingTimer : IServiceHost
+		{
+			readonly Timer _Timer;
+			readonly int _Interval;
+			public PostingTimer(QueueContext owner, int interval, EventHandler handler)
+			{
+				_Interval = interval;
+				_Timer = new Timer(_ => owner.PostCore(() => handler(this, EventArgs.Empty), Phase.None));
+			}
+			public void Start() => _Timer.Change(_Interval, _Interval);
+			public void Stop() => _Timer.Change(Timeout.Infinite, Timeout.Infinite);
+		}
+	}
+
+	[Fact]
+	public void CommandHostStreamsARealProcess()
+	{
+		var host = new CommandHost(new QueueContext());
+		var events = new List<CommandEvent>();
+		var completed = new ManualResetEventSlim();
+		var tracker = new CommandTracker();
+		host.Received += (s, e) =>
+		{
+			if (e is CommandEvent.StartedEvent started)
+				started.Tracker = tracker;
+			lock (events)
+				events.Add(e);
+			if (e is CommandEvent.CompletedEvent)
+				completed.Set();
+		};
+
+		var command = new BatchCommand("printf 'a\\nb'; read x; printf ' %s' \"$x\"; exit 3", new DocumentPath(System.IO.Path.GetTempPath()), null);
+		host.BeginCommand(new ProcessStreamPair(command));
+		Assert.True(host.IsRunningCommand);
+		host.Write(Encoding.UTF8.GetBytes("hi\n"), Grade.None);
+		Assert.True(completed.Wait(20000));
+		host.RequestPrompt();
+
+		lock (events)
+		{
+			var started = Assert.IsType<CommandEvent.StartedEvent>(events[0]);
+			Assert.Equal(command.CommandLine, started.StartInfo.Command);
+			Assert.Equal("a\nb hi", string.Concat(events.OfType<CommandEvent.OutputEvent>().Select(o => o.Text)));
+			var done = Assert.IsType<CommandEvent.CompletedEvent>(events[events.Count - 2]);
+			Assert.Equal(3, done.ExitCode);
+			Assert.Same(tracker, done.Tracker);
+			Assert.True(done.Duration > TimeSpan.Zero);
+			Assert.IsType<CommandEvent.PromptEvent>(events[events.Count - 1]);
+		}
+		Assert.False(host.IsRunningCommand);
+		host.Dispose();
 	}
 }

@@ -184,7 +184,7 @@ public class PresentationRuleCache
     AddRuleSet(System.Type type, string path, int priority)
     {
         var ruleSet = new EnumRuleSet(type, priority);
-        folder.ota(path, ruleSets[type] = ruleSet, VirtualFolder.ConflictPolicy.Strict);
+        folder.RegisterVirtualEntry(path, ruleSets[type] = ruleSet, VirtualFolder.ConflictPolicy.Strict);
         if (document != null)
         {
             var storedFolder = document.Root.FindItemByPath<VirtualFolder>(path, out var matchedLength);

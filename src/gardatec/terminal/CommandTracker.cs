@@ -6,3 +6,14 @@ using System;
 public class CommandTracker
 {
 }
+
+/// <summary>
+/// The back end a terminal view talks to (CommandHost): input bytes, terminal size, events, search text.
+/// </summary>
+public interface IInputSink
+{
+	void Write(byte[] line, Grade grade);
+	ViewSize Target { get; set; }
+	string SearchString { get; set; }
+	event EventHandler<CommandEvent> Received;
+}

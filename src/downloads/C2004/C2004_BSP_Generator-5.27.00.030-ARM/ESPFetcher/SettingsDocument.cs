@@ -71,12 +71,12 @@ public class SettingsDocument
 	/// <summary>
 	/// Adds the specified setting.
 	/// </summary>
-	public void SetValue(string key, string text) { var name = key; var value = CreateSetting(text, false); Root.ota<PathNode>(name, value, VirtualFolder.ConflictPolicy.Strict); }
+	public void SetValue(string key, string text) { var name = key; var value = CreateSetting(text, false); Root.RegisterVirtualEntry<PathNode>(name, value, VirtualFolder.ConflictPolicy.Strict); }
 
 	/// <summary>
 	/// Adds or overwrites the specified setting. If the value is null, nothing is changed.
 	/// </summary>
-	public void SetValueIfPresent(string key, string text) { if (text == null) return; var name = key; var value = CreateSetting(text, false); Root.ota<PathNode>(name, value, VirtualFolder.ConflictPolicy.Overwrite); }
+	public void SetValueIfPresent(string key, string text) { if (text == null) return; var name = key; var value = CreateSetting(text, false); Root.RegisterVirtualEntry<PathNode>(name, value, VirtualFolder.ConflictPolicy.Overwrite); }
 
 	public void CopyFrom(SettingsDocument source) { CopyItems(this.Root, source.Root, null); }
 
@@ -96,7 +96,7 @@ public class SettingsDocument
 	{
 	var baselineSetting = baseline?.FindItemByPath<Setting>(setting.Path, out _);
 	if (baselineSetting == null || baselineSetting.IsReference != setting.IsReference || baselineSetting.Value != setting.Value)
-		target.ota<Setting>(setting.Path, setting.Clone(), VirtualFolder.ConflictPolicy.Overwrite);
+		target.RegisterVirtualEntry<Setting>(setting.Path, setting.Clone(), VirtualFolder.ConflictPolicy.Overwrite);
 	}
 	else
 		throw new System.Exception("Don't know how to copy " + item);
@@ -185,7 +185,7 @@ public class SettingsDocument
 		if (content.EndsWith(":"))
 		{
 		var childSection = new SettingsDocument.SettingSection(caseInsensitive, content.TrimEnd(':'));
-		section.ota<SettingsDocument.SettingSection>(childSection.Path, childSection, VirtualFolder.ConflictPolicy.Strict);
+		section.RegisterVirtualEntry<SettingsDocument.SettingSection>(childSection.Path, childSection, VirtualFolder.ConflictPolicy.Strict);
 		ReadSection(childSection, indent);
 		continue;
 		}
