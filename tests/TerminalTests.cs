@@ -5,6 +5,8 @@ using System.Text;
 using System.Threading;
 using System.Collections.Concurrent;
 using ZalmeZa.Documents;
+using ZalmeZa.Commands;
+using GardaTec.Terminal;
 using Dravidor.ObjectSystem.Keyboard;
 using Xunit;
 using ZalmeZa.Editor.Coordinates;
@@ -271,5 +273,90 @@ public class TerminalTests
 		}
 		Assert.False(host.IsRunningCommand);
 		host.Dispose();
+	}
+
+	class Workspace : IWorkspace2
+	{
+		public bool Exists(DocumentPath path) => path.TargetID == null;
+	}
+
+	[Fact]
+	public void TerminalStateHistoryHostsPromptsAndKeys()
+	{
+		// Command history: back/forward keeps the line being typed; running a command moves it to the end.
+		var prefs = new SmartTerminalPreferences
+		{
+			CommandHistory = new[] { "make", "ls" }.Select(c => new SmartTerminalPreferences.CommandHistoryEntry { CommandLine = c }).ToArray(),
+			DirectoryHistory = new[] { "/a", "/b", "/c" }.Select(d => new SmartTerminalPreferences.DirectoryHistoryEntry { Path = new DocumentPath(d) }).ToArray(),
+		};
+		var state = new HistoryState(prefs);
+		var commands = state.CommandHistory;
+		string typed = "gi";
+		commands.CurrentRequested += (s, e) => e.Entry = new SmartTerminalPreferences.CommandHistoryEntry { CommandLine = typed };
+		void Go(bool back) { commands.Navigate(back); typed = commands.Current.CommandLine; }
+		Assert.False(commands.CanGoForward);
+		Go(true);
+		Go(true);
+		Assert.Equal("make", typed);
+		Assert.False(commands.CanGoBack);
+		Go(false);
+		Go(false);
+		Assert.Equal("gi", typed);
+		typed = "make";
+		commands.PushCurrent(true);
+		Assert.Equal(new[] { "ls", "make" }, commands.ToArray().Select(c => c.CommandLine));
+
+		// Directory history records where the terminal is on each move.
+		var dirs = state.DirectoryHistory;
+		string cwd = "/c";
+		dirs.CurrentRequested += (s, e) => e.Entry = new SmartTerminalPreferences.DirectoryHistoryEntry { Path = new DocumentPath(cwd) };
+		dirs.Navigate(true);
+		cwd = dirs.Current.Path.FullPath;
+		Assert.Equal("/b", cwd);
+		dirs.Navigate(true);
+		Assert.Equal("/a", dirs.Current.Path.FullPath);
+		Assert.True(dirs.CanGoForward);
+		cwd = "/home";
+		dirs.GoHome();
+		Assert.Equal(new[] { "/home" }, state.ToPreferences(new DocumentPath(cwd)).DirectoryHistory.Select(d => d.Path.FullPath));
+		Assert.False(dirs.CanGoBack);
+
+		// Remote host URLs for each protocol.
+		var hosts = new[]
+		{
+			new RemoteHostSettings { Transport = TransportType.SSH, UserName = "u", HostName = "h:22" },
+			new RemoteHostSettings { Transport = TransportType.Vagrant, UserName = "vagrant", HostName = "box" },
+			new RemoteHostSettings { Transport = TransportType.ManagedVM, UserName = "hyperv", HostName = "vm1" },
+			new RemoteHostSettings { Transport = TransportType.LinuxSubsystem, HostName = "Ubuntu" },
+		};
+		Assert.Equal(new[] { "git-ssh://u@h:22", "git-vagrant://vagrant@box", "git-vm://hyperv@vm1", "git-lxss://Ubuntu" }, hosts.Select(h => h.GetURLQualifier("git")));
+		foreach (var h in hosts)
+		{
+			Assert.Equal(h, RemoteHostSettings.TryParseURL("git", h.GetURLQualifier("git") + "/src/a.c", out var path));
+			Assert.Equal("/src/a.c", path);
+		}
+		Assert.Null(RemoteHostSettings.TryParseURL("svn", "git-ssh://u@h/x", out _));
+		Assert.Throws<Exception>(() => new RemoteHostSettings { Transport = TransportType.Alias, HostName = "x" }.GetURLQualifier("git"));
+
+		// Prompt: ">" on a local directory, "$ " on a target.
+		Assert.Equal(">", new Workspace().PromptFor(new DocumentPath("/tmp")));
+		Assert.Equal("$ ", new Workspace().PromptFor(new DocumentPath("/tmp", "target")));
+
+		// Key chords from key presses, parsed back from text.
+		var chord = new InputEventArgs.KeyPressEventArgs(PortableKeyCode.F5, PortableKeyModifiers.Control | PortableKeyModifiers.Shift).ToKeyChord();
+		Assert.Equal("Ctrl+Shift+F5", chord.ToString());
+		Assert.Equal(chord, KeyChord.Parse("shift + ctrl+F5"));
+		Assert.Equal(OperatingSystem.IsMacOS() ? " (⌃+⇧F5)" : " (Ctrl+Shift+F5)", chord.DescriptionSuffix);
+		Assert.False(KeyChord.Parse("Ctrl+NoSuchKey").HasKey);
+
+		// Output lines from UTF-8 chunks: CR LF split over reads, a character split over reads.
+		var reader = new LineReader();
+		var bytes = Encoding.UTF8.GetBytes("ab\r\n\x1b[31mcd\x1b[0m\r\n\né");
+		var lines = reader.Feed(bytes, 0, 3).Concat(reader.Feed(bytes, 3, bytes.Length - 4)).ToList();
+		Assert.Equal("", reader.PartialLine);
+		lines.AddRange(reader.Feed(bytes, bytes.Length - 1, 1));
+		Assert.Equal(new[] { "ab", "cd", "" }, lines.Select(EscapeSequenceParser.RemoveEscapeSequences));
+		Assert.Equal("é", reader.PartialLine);
+		Assert.Equal("title ok", EscapeSequenceParser.RemoveEscapeSequences("\x1b]0;x\x07title\x1b(B ok"));
 	}
 }

@@ -145,7 +145,7 @@ namespace ZalmeZa.Commands
 				case TransportType.SSH:
 					return protocol + "-ssh://" + UserName + "@" + HostName;
 				case TransportType.ManagedVM:
-					return protocol + "-vm-" + UserName + "://" + HostName;
+					return protocol + "-vm://" + UserName + "@" + HostName;
 				default:
 					throw new Exception($"Cannot derive a URL qualifier for remote host settings: {this}");
 			}
@@ -186,11 +186,11 @@ namespace ZalmeZa.Commands
 			if (p < 0)
 				p = rest.Length;
 
+			path = rest.Substring(p);
 			if (prefix == "lxss")
 				return new RemoteHostSettings() { Transport = TransportType.LinuxSubsystem, HostName = rest.Substring(0, p) };
 
 			var un = StringTools.SplitKeyValue(rest.Substring(0, p), '@', null, null);
-			path = rest.Substring(p);
 			if (prefix == "ssh")
 				return new RemoteHostSettings() { Transport = TransportType.SSH, UserName = un.Key, HostName = un.Value };
 			else if (prefix == "vm")
