@@ -116,6 +116,8 @@ public class TerminalTests
 
 		t.Write("\x1b[3;2HZ\x1b[1;3H\x1b[K\x1b[2;2H\x1b[1P\x1b[A\x1b[2C!");
 		Assert.Equal(new[] { "he !", "wrld   X", " Z", "", "" }, Screen(t, v));
+		t.Write("\x1b[6;1HE");
+		Assert.Equal(new[] { "he !", "wrld   X", " Z", "", "E" }, Screen(t, v));
 
 		t.Write("\x1b[2J\x1b[1;1H\x1b[31mR\x1b[42mG\x1b[0mn\x1b[38;5;200mQ\x1b[0;91mB");
 		Assert.Equal("RGnQB", t.GetLineText(0));
@@ -140,6 +142,14 @@ public class TerminalTests
 		Assert.Equal("full-screen app", t.GetLineText(0));
 		t.Write("\x1b[?1049l");
 		Assert.Equal(new[] { "top", "b", "c", "d", "foot" }, Screen(t, v));
+
+		// A line longer than the screen wraps; the rows join again into one logical line.
+		var wv = new TextView();
+		var wrapped = new PageCache(wv);
+		wrapped.Write(new string('x', 20) + "yz\r\nnext");
+		var blocks = wrapped.GetSegments(0).Blocks;
+		Assert.Equal(new[] { new string('x', 20) + "yz", "next" }, blocks.Select(b => b.Text));
+		Assert.Equal(new TextPosition2(1, 1), blocks[0].GetCoordinate(21));
 
 		// Each sequence split over two writes gives the same screen as one write.
 		string text = "a\x1b[1;31mred\x1b[0m\r\n\x1b]0;T;x\x1b\\b\tc\x1b[2;1H\x1b[K\x1b[?1049hA\x1b[?1049l\x1b]7;/w\x07\x1b[38;5;9mz";

@@ -108,7 +108,7 @@ public class TerminalScreen
         {
             if (value.Column > this.View.VisibleColumns) value.Column = this.View.VisibleColumns;
             if (value.Column < 0) value.Column = 0;
-            if (value.Row > this.View.VisibleLines) value.Row = this.View.VisibleLines - 1;
+            if (value.Row >= this.View.VisibleLines) value.Row = this.View.VisibleLines - 1;
             if (value.Row < 0) value.Row = 0;
             if (TextPosition2.AreEqual(value, this.cursor)) return;
             this.cursor = value;
