@@ -369,4 +369,34 @@ public class TerminalTests
 		Assert.Equal("é", reader.PartialLine);
 		Assert.Equal("title ok", EscapeSequenceParser.RemoveEscapeSequences("\x1b]0;x\x07title\x1b(B ok"));
 	}
+
+	[Fact]
+	public void CommandHostInterruptsTheRunningCommandForANewOne()
+	{
+		var host = new CommandHost(new QueueContext());
+		var events = new List<CommandEvent>();
+		var completed = new CountdownEvent(2);
+		host.Received += (s, e) =>
+		{
+			lock (events)
+				events.Add(e);
+			if (e is CommandEvent.CompletedEvent)
+				completed.Signal();
+		};
+		var sleeper = new ProcessStreamPair(new BatchCommand("sleep 30", null, null));
+		host.BeginCommand(sleeper);
+		var env = new ModifiedEnvirionment();
+		env.Records.Add(ModifiedEnvirionment.Record.FromString(" GREETING = hello world "));
+		host.BeginCommand(new ProcessStreamPair(new BatchCommand("printf \"$GREETING\"", null, env)));
+		Assert.True(completed.Wait(20000));
+		lock (events)
+		{
+			var interrupted = events.OfType<CommandEvent.CompletedEvent>().First();
+			Assert.True(interrupted.Interrupted);
+			Assert.Equal(-1, interrupted.ExitCode);
+			Assert.Equal("hello world", string.Concat(events.OfType<CommandEvent.OutputEvent>().Select(o => o.Text)));
+			Assert.Equal(0, events.OfType<CommandEvent.CompletedEvent>().Last().ExitCode);
+		}
+		host.Dispose();
+	}
 }
