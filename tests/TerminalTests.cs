@@ -116,8 +116,8 @@ public class TerminalTests
 
 		t.Write("\x1b[3;2HZ\x1b[1;3H\x1b[K\x1b[2;2H\x1b[1P\x1b[A\x1b[2C!");
 		Assert.Equal(new[] { "he !", "wrld   X", " Z", "", "" }, Screen(t, v));
-		t.Write("\x1b[6;1HE");
-		Assert.Equal(new[] { "he !", "wrld   X", " Z", "", "E" }, Screen(t, v));
+		t.Write("\x1b[6;1HE\x1b[3g\x1b[1;3H\x1bH\r\t+");
+		Assert.Equal(new[] { "he+!", "wrld   X", " Z", "", "E" }, Screen(t, v));
 
 		t.Write("\x1b[2J\x1b[1;1H\x1b[31mR\x1b[42mG\x1b[0mn\x1b[38;5;200mQ\x1b[0;91mB");
 		Assert.Equal("RGnQB", t.GetLineText(0));
