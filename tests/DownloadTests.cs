@@ -16,6 +16,7 @@ using Xunit;
 
 // Downloads, archives, packages and processes (issue 14). Network only to a server the test starts on 127.0.0.1;
 // bzip2, xz and git are Debian's programs.
+[Collection("Platform mode")]
 public class DownloadTests : IDisposable
 {
 	readonly string dir = Directory.CreateTempSubdirectory("dl-").FullName;
@@ -177,6 +178,11 @@ public class DownloadTests : IDisposable
 			z.Write(tar);
 		var archives = new Dictionary<string, byte[]> { ["gz"] = gz.ToArray(), ["bz2"] = Pipe("bzip2", "-c", tar), ["xz"] = Pipe("xz", "-c", tar) };
 
+		// a path of 260 characters or more is refused only where the platform mode is Windows' (AccessMode.None)
+		var savedMode = Comparers.ActiveMode;
+		Comparers.ActiveMode = AccessMode.None;
+		try
+		{
 		foreach (var kind in archives.Keys)
 		{
 			var file = Path.Combine(dir, "a.tar." + kind);
@@ -199,6 +205,11 @@ public class DownloadTests : IDisposable
 		// without a handler the too long name fails the extraction
 		using (var fs = File.OpenRead(Path.Combine(dir, "a.tar.gz")))
 			Assert.Throws<PathTooLongException>(() => ArchiveExtractor.Extract(fs, new ExtractionWriter(Path.Combine(dir, "plain")), null, tools));
+		}
+		finally
+		{
+			Comparers.ActiveMode = savedMode;
+		}
 	}
 
 	class Sink : IProgressSink
@@ -273,7 +284,7 @@ public class DownloadTests : IDisposable
 	public void ProcessOutputReaderStreamsStdoutAndStderr()
 	{
 		var lines = new Lines();
-		var env = new ModifiedEnvirionment { Records = new[] { new ModifiedEnvirionment.Record { VariableName = "GREETING", Value = "hi-$USER_PART" }, new ModifiedEnvirionment.Record { VariableName = "USER_PART", Value = "x" } } };
+		var env = new ModifiedEnvirionment { Records = new System.Collections.Generic.List<ModifiedEnvirionment.Record> { new ModifiedEnvirionment.Record { VariableName = "GREETING", Value = "hi-$USER_PART" }, new ModifiedEnvirionment.Record { VariableName = "USER_PART", Value = "x" } } };
 		using (var reader = new ProcessOutputReader("sh", "-c \"echo out:$GREETING; pwd; echo err >&2; exit 3\"", dir, env, lines))
 		{
 			reader.Flush();

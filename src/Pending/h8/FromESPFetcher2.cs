@@ -28,11 +28,5 @@ public interface IFilter {
     bool Accepts(string text);
 }
 
-public enum Capabilities : int {
-    None = 0,
-    Read = 1,
-    Write = 2,
-    Seek = 4,
-    Append = 8,
-}
+
 

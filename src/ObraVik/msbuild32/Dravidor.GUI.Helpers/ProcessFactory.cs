@@ -46,7 +46,7 @@ public class ProcessFactory : IExpressionParser
 			program = "cmd.exe";
 		}
 
-		var records = command.Environment?.Records ?? new ModifiedEnvirionment.Record[0];
+		var records = command.Environment?.Records?.ToArray() ?? new ModifiedEnvirionment.Record[0];
 		if (!string.IsNullOrEmpty(toolDirectory))
 		{
 			// a process is looked up in the caller's PATH, so a program in the tool directory gets its full path;
@@ -64,8 +64,8 @@ public class ProcessFactory : IExpressionParser
 		{
 			Command = program,
 			Arguments = arguments,
-			WorkingDirectory = command.Directory.FullPath,
-			Environment = new ModifiedEnvirionment { Records = records },
+			WorkingDirectory = command.CurrentDirectory.FullPath,
+			Environment = new ModifiedEnvirionment { Records = records.ToList() },
 		};
 	}
 }

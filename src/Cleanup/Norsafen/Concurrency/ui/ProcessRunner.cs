@@ -39,7 +39,7 @@ public abstract class ProcessRunner : IScriptSession
 		};
 		if (!string.IsNullOrEmpty(workingDirectory))
 			startInfo.WorkingDirectory = workingDirectory;
-		foreach (var record in environment?.Records ?? new ModifiedEnvirionment.Record[0])
+		foreach (var record in (System.Collections.Generic.IEnumerable<ModifiedEnvirionment.Record>)environment?.Records ?? new ModifiedEnvirionment.Record[0])
 		{
 			if (record.Value == null)
 				startInfo.Environment.Remove(record.VariableName);

@@ -1,6 +1,0 @@
-// Pending (H7): minimal copy of the contract-file type (ESPFetcher.2.cs), for ThreadEngine.cs; the lead merges it.
-public interface ICommandHost : IScopeProvider, IActivatable2
-{
-    DispatchContext Commands { get; }
-    void Execute(StatusReport report);
-}
