@@ -181,7 +181,7 @@ public abstract class MatchingFilterBase : FilterControllerBase
 			if (string.IsNullOrEmpty(text))
 				return false;
 
-			bool anyPositiveFilter = false;
+			bool anyPositiveFilter = !_Terms.Any(t => !t.IsExclusion);
 
 			foreach (var comp in _Terms)
 			{

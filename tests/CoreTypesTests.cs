@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Dravidor.GUI.WPF.Controls.Specialized;
+using MeldeTia.Collections;
+using MeldeTia.Text;
+using Xunit;
+
+public class CoreTypesTests
+{
+    enum Mark { None, Hit }
+
+    static string Show(ColoredTextBlockCollection c) =>
+        c == null ? null : string.Join("|", c.Blocks.Where(b => b.Text.Length > 0).Select(b => b.Type == 0 ? b.Text : "[" + b.Text + "]"));
+
+    // Job 2: the filter syntax ^ (starts), $ (ends), ; (or), - (excludes), matched and highlighted.
+    [Fact]
+    public void FilterSyntaxMatchesAndHighlights()
+    {
+        var m = MatchingFilterBase.CreateMatcher("^ab;cd$;-x");
+        Assert.True(m.IsMatch("ABzz"));
+        Assert.True(m.IsMatch("zzcd"));
+        Assert.False(m.IsMatch("zabz"));
+        Assert.False(m.IsMatch("abx"));
+        Assert.Equal("[ab]|-|[cd]", Show(m.Highlight("ab-cd", typeof(Mark), (int)Mark.Hit)));
+        Assert.Null(m.Highlight("abx", typeof(Mark), (int)Mark.Hit));
+
+        var plain = MatchingFilterBase.CreateMatcher("ab");
+        Assert.Equal("x|[Ab]|y|[ab]", Show(plain.Highlight("xAbyab", typeof(Mark), (int)Mark.Hit)));
+        Assert.Null(MatchingFilterBase.CreateMatcher(""));
+    }
+
+    [Fact]
+    public void ExclusionOnlyFilterKeepsTheOtherItems()
+    {
+        var m = MatchingFilterBase.CreateMatcher("-x");
+        Assert.True(m.IsMatch("abc"));
+        Assert.False(m.IsMatch("aXb"));
+    }
+
+    [Fact]
+    public void FilterableCollectionAppliesTextFilterAndPredicate()
+    {
+        var c = new FilterableCollection<string, object>((s, m) => m.IsMatch(s));
+        c.SetSource(new[] { "beta", "alpha", "bravo" });
+        Assert.Equal(3, c.FilteredItems.Length);
+        c.TextFilter = "^b";
+        Assert.Equal(new object[] { "beta", "bravo" }, c.FilteredItems);
+        c.Filter = s => s.Length > 4;
+        Assert.Equal(new object[] { "bravo" }, c.FilteredItems);
+        c.TextFilter = null;
+        c.Sort2(string.CompareOrdinal);
+        Assert.Equal(new object[] { "alpha", "bravo" }, c.FilteredItems);
+    }
+
+    [Fact]
+    public void CategoryFiltersAndTextFilter2()
+    {
+        var c = new CategoryFilterCollection<string, object>();
+        c.AddFilter("short", null, s => s.Length < 4);
+        c.AddFilter("long", null, 4, (s, min) => s.Length >= min);
+        Assert.Equal("2/2 types", c.Summary);
+        ICategoryBasedFilter longFilter = c.Filters[1];
+        longFilter.IsEnabled = false;
+        Assert.Equal("1/2 types", c.Summary);
+        Assert.True(c.Matches("abc"));
+        Assert.False(c.Matches("abcdef"));
+
+        var f = new TextFilter2();
+        int changes = 0;
+        f.FocusChanged += (s, e) => changes++;
+        f.FilterText = "ab";
+        Assert.True(f.Focus("xABy"));
+        Assert.False(f.Focus("xy"));
+        f.Blur();
+        Assert.True(f.HasFocus);
+        Assert.True(f.Focus("xy"));
+        Assert.Equal(2, changes);
+    }
+
+    // Job 4: collections.
+    [Fact]
+    public void CompactArrayCacheCreatesOnceAndGrows()
+    {
+        var cache = new CompactArrayCache<string>(2, 1, 3);
+        int created = 0;
+        Assert.Equal("v5", cache.GetOrCreate(5, i => { created++; return "v" + i; }));
+        Assert.Equal("v5", cache.GetOrCreate(5, i => { created++; return "again"; }));
+        Assert.Equal(1, created);
+        Assert.Equal(6, cache.Length);
+        Assert.Null(cache.TryGet(3));
+        Assert.Null(cache.TryGet(100));
+        Assert.Equal(new string[] { null, null, null, null, null, "v5" }, cache.ToArray());
+
+        var bytes = new CompactArray<byte>(1, 1, 2);
+        bytes.WriteInt32(0x12345678);
+        bytes.AddRange(new byte[] { 9, 8, 7 }, 1, 2);
+        Assert.Equal(6, bytes.Length);
+        Assert.Equal(0x12345678, bytes.ReadInt32At(0));
+        bytes.SetInt32At(2, -1);
+        Assert.Equal(new byte[] { 0x78, 0x56, 0xFF, 0xFF, 0xFF, 0xFF }, bytes.GetUnderlyingBuffer().Take(bytes.Length));
+        bytes[0]++;
+        Assert.Equal(0x79, bytes[0]);
+        Assert.Throws<IndexOutOfRangeException>(() => bytes[6]);
+        bytes.ClearPreservingInternalBuffer();
+        Assert.Equal(0, bytes.Length);
+        Assert.Empty(bytes);
+    }
+
+    class FlatList : List<object>, MeldeTia.Collections.IReadOnlyList<object>
+    {
+        public void UnionWith<T1>(IEnumerable<T1> removedItems)
+        {
+            foreach (var item in removedItems)
+                Remove(item);
+        }
+    }
+
+    [Fact]
+    public void SegmentedListKeepsBandsInOrder()
+    {
+        var flat = new FlatList();
+        var list = new SegmentedList<object>(flat, true);
+        var numbers = list.CreateBand<object>();
+        var words = list.CreateBand<object>();
+        words.AddItems(new object[] { "a", "b" });
+        numbers.AddItems(new object[] { 1, 2, 3 });
+        Assert.Equal(new object[] { 1, 2, 3, "a", "b" }, flat);
+        numbers.RemoveWhere(o => (int)o == 2);
+        Assert.Equal(new object[] { 1, 3, "a", "b" }, flat);
+        Assert.Equal(2, words.GetOffset());
+        Assert.Equal(new object[] { "a", "b" }, words.ToArray());
+        numbers.ClearItems();
+        Assert.Equal(new object[] { "a", "b" }, flat);
+    }
+
+    [Fact]
+    public void RangeSetsMergeNeighbours()
+    {
+        var set = new RangeSet<char>();
+        set.SetRanges(new[] { 1, 2, 3, 5 }.Select(k => new KeyValuePair<int, char>(k, 'a')));
+        set.SetValue(2, 'b');
+        Assert.Equal("1+1a 2+1b 3+1a 5+1a", string.Join(" ", set.GetRanges().Select(r => $"{r.Start}+{r.Length}{r.Value}")));
+
+        Assert.Equal(new[] { "0..2", "5..7" }, IntRangeSet.ToRanges(new[] { 0, 1, 5, 6 }).Select(r => r.ToString()));
+        var ints = new IntRangeSet();
+        ints.Add(4, 6);
+        ints.Add(0, 2);
+        Assert.Equal(2, ints.LeadingRangeLength);
+        ints.Add(2, 4);
+        Assert.Equal(6, ints.LeadingRangeLength);
+    }
+}
