@@ -150,4 +150,54 @@ public class CoreTypesTests
         ints.Add(2, 4);
         Assert.Equal(6, ints.LeadingRangeLength);
     }
+
+    // Document identity: paths are dictionary keys; local paths compare case-insensitively, target paths exactly.
+    [Fact]
+    public void DocumentPathsAsKeys()
+    {
+        var seen = new Dictionary<ZalmeZa.Documents.DocumentPath, int>();
+        seen[new ZalmeZa.Documents.DocumentPath(@"C:\Work\a.c")] = 1;
+        Assert.True(seen.ContainsKey(new ZalmeZa.Documents.DocumentPath(@"c:\work\A.C")));
+        Assert.NotEqual(new ZalmeZa.Documents.DocumentPath("/src/a.c", "board"), new ZalmeZa.Documents.DocumentPath("/src/A.c", "board"));
+        Assert.NotEqual(new ZalmeZa.Documents.DocumentPath("/src/a.c", "board"), new ZalmeZa.Documents.DocumentPath("/src/a.c"));
+
+        var virtualPath = VirtualPaths.CreateVirtualPath("scratch", "/base");
+        Assert.Equal("virtual:scratch", virtualPath.TargetID);
+        Assert.Equal("base", virtualPath.FileName);
+        Assert.False(default(ZalmeZa.Documents.DocumentPath).IsValid);
+        Assert.Equal("a.c", new ZalmeZa.Documents.DocumentPath(@"C:\Work\a.c").FileName);
+    }
+
+    [Fact]
+    public void PayloadReaderDecodesFieldsAndStopsAtTheEnd()
+    {
+        var r = new PayloadReader(new byte[] { 0xE5, 0x8E, 0x26, 0x7F, 0x80, 0x7F, 0x34, 0x12, 0xFF, 0xFF, 0xFF, 0xFF, 9 }, 0, 12);
+        Assert.Equal(624485UL, r.ReadUnsignedVarInt());
+        Assert.Equal(-1L, r.ReadSignedVarInt());
+        Assert.Equal(-128L, r.ReadSignedVarInt());
+        Assert.Equal(0x1234, r.ReadUInt16());
+        Assert.Equal(-1, r.ReadInt32());
+        Assert.Equal(0, r.Remaining);
+        Assert.Throws<System.IO.EndOfStreamException>(() => r.ReadByte());
+    }
+
+    [Fact]
+    public void EnvironmentRecordsParseAndCompare()
+    {
+        var record = ZalmeZa.Commands.ModifiedEnvirionment.Record.FromString(" PATH = %PATH%;C:\\bin ");
+        Assert.Equal("PATH", record.VariableName);
+        Assert.Equal("%PATH%;C:\\bin", record.Value);
+        Assert.Equal("", ZalmeZa.Commands.ModifiedEnvirionment.Record.FromString("FLAG").Value);
+
+        var a = new ZalmeZa.Commands.NamedEnvironment { Name = "a" };
+        var b = new ZalmeZa.Commands.NamedEnvironment { Name = "b" };
+        a.Records.Add(record);
+        b.Records.Add(ZalmeZa.Commands.ModifiedEnvirionment.Record.FromString(record.ToString()));
+        Assert.Equal(a.ToMultiLineString(), b.ToMultiLineString());
+
+        var git = new BatchCommand("\"C:\\Program Files\\git.exe\" status", new ZalmeZa.Documents.DocumentPath("/repo"), a);
+        Assert.Equal("\"C:\\Program Files\\git.exe\" clone x", git.lu1("clone x", false).CommandLine);
+        Assert.Equal("\"C:\\Program Files\\git.exe\" status -s", git.lu1("-s", true).CommandLine);
+        Assert.Same(a, git.lu1("-s", true).Environment);
+    }
 }

@@ -11,18 +11,18 @@ public struct BuildMessage
     public FileLocation2 Location;
     public FileLocation2[] Locations;
     public ContextNote[] Notes;
-    public SortOrder Severity
+    public SortOrder2 Severity
     {
         get
         {
             switch (Type)
             {
                 case ParsedBuildMessageType.Error:
-                    return SortOrder.Ascending;
+                    return SortOrder2.Ascending;
                 case ParsedBuildMessageType.Warning:
-                    return SortOrder.Descending;
+                    return SortOrder2.Descending;
                 default:
-                    return SortOrder.None;
+                    return SortOrder2.None;
             }
         }
     }

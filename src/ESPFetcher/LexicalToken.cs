@@ -3,7 +3,7 @@ using MeldeTia;
 public struct LexicalToken
 {
     public readonly string Text;
-    public SortOrder Kind;
+    public SortOrder2 Kind;
     public FileLocation2 Location;
     public int Start;
     public int Length;
@@ -13,7 +13,7 @@ public struct LexicalToken
         return string.Format("[{0} {1} {2}..{3}] {4}", Kind, Location.ToFullLocation(), Start, Start + Length, Text);
     }
 
-    public LexicalToken(string text, SortOrder kind = SortOrder.None, FileLocation2 location = default(FileLocation2))
+    public LexicalToken(string text, SortOrder2 kind = SortOrder2.None, FileLocation2 location = default(FileLocation2))
     {
         Text = text ?? "";
         this.Kind = kind;
@@ -21,13 +21,13 @@ public struct LexicalToken
         Length = Start = 0;
     }
 
-    public LexicalToken(string text, SortOrder kind, FileLocation2 location, BasicRegexGroup group) : this(text, kind, location)
+    public LexicalToken(string text, SortOrder2 kind, FileLocation2 location, BasicRegexGroup group) : this(text, kind, location)
     {
         Start = @group.Index;
         Length = @group.Length;
     }
 
-    public LexicalToken(string text, SortOrder kind, FileLocation2 location, BasicRegexGroup[] groups, int index, int count)
+    public LexicalToken(string text, SortOrder2 kind, FileLocation2 location, BasicRegexGroup[] groups, int index, int count)
         : this(text, kind, location, groups[index])
     {
         for(int i = 0; i < count; i++)

@@ -1780,7 +1780,7 @@ namespace GardaTec.Terminal
                     {
                         if (_Summary.Status is ErrorSummary es)
                         {
-                            var set = new ItemGroup(_Summary.Result.Name, ToggleMode.On, es.Messages);
+                            var set = new ItemGroup(_Summary.Result.Name, ToggleState2.On, es.Messages);
                             set.Subscriptions.Subscribe(delegate (ItemGroup sender, LineEventArgs e)
                              {
                                  _Model.HighlightTerminalRange(e);

@@ -6,7 +6,7 @@ using MeldeTia.Tools;
 public class ItemGroup
 	{
 		public readonly string Name;
-		public readonly ToggleMode Context;
+		public readonly ToggleState2 Context;
 		public RangedMessage[] Items { get { return items.ToArray(); } }
 
 		private readonly List<RangedMessage> items=new List<RangedMessage>();
@@ -14,13 +14,13 @@ public class ItemGroup
 		public EventRaiser<ItemGroup, LineEventArgs, ToggleState3> Subscriptions = new EventRaiser<ItemGroup, LineEventArgs, ToggleState3>();
 		public event EventHandler<ItemsAddedEventArgs> ItemsAdded;
 
-		public ItemGroup(string name, ToggleMode context)
+		public ItemGroup(string name, ToggleState2 context)
 		{
 			Name = name;
 			Context = context;
 		}
 
-		public ItemGroup(string name, ToggleMode context, IEnumerable<RangedMessage> initialItems) :this(name,context)
+		public ItemGroup(string name, ToggleState2 context, IEnumerable<RangedMessage> initialItems) :this(name,context)
 		{
 			items.AddRange(initialItems.ToList());
 		}

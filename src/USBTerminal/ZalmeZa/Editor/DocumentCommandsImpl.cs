@@ -1,5 +1,6 @@
 using Dravidor.ObjectSystem;
 using ZalmeZa.Editor;
+using Keyboard = Dravidor.ObjectSystem.Keyboard;
 
 public static class EditorKeyHandler
 {
