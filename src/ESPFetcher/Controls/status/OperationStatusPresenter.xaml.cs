@@ -53,8 +53,8 @@ namespace Dravidor.GUI.WPF.Controls.Status
 
 			public bool ShowCancelButton => (_Status?.ShowCancelButton ?? false) && !ShowNonDismissableStatus;
 
-			Core.OperationStatusReporter _Reporter;
-			public void SetReporter(Core.OperationStatusReporter reporter)
+			OperationStatusReporter _Reporter;
+			public void SetReporter(OperationStatusReporter reporter)
 			{
 				if (_Reporter != null)
 					_Reporter.PropertyChanged -= Reporter_PropertyChanged;
@@ -68,7 +68,7 @@ namespace Dravidor.GUI.WPF.Controls.Status
 
 			void Reporter_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 			{
-				if(e.PropertyName==nameof(Core.OperationStatusReporter.Status))
+				if(e.PropertyName==nameof(OperationStatusReporter.Status))
 				{
 					_Status = _Reporter?.Status;
 					_StatusGeneration++;
@@ -80,10 +80,10 @@ namespace Dravidor.GUI.WPF.Controls.Status
 
 		public ControllerImpl Controller { get; } = new ControllerImpl();
 
-		public static readonly DependencyProperty ReporterProperty = DependencyProperty.Register("Reporter", typeof(Core.OperationStatusReporter), typeof(OperationStatusPresenter), new PropertyMetadata(null));
-		public Core.OperationStatusReporter Reporter
+		public static readonly DependencyProperty ReporterProperty = DependencyProperty.Register("Reporter", typeof(OperationStatusReporter), typeof(OperationStatusPresenter), new PropertyMetadata(null));
+		public OperationStatusReporter Reporter
 		{
-			get { return (Core.OperationStatusReporter)GetValue(ReporterProperty); }
+			get { return (OperationStatusReporter)GetValue(ReporterProperty); }
 			set { SetValue(ReporterProperty, value); }
 		}
 
