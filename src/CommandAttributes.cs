@@ -14,7 +14,7 @@ namespace Dravidor.ObjectSystem
 		public string ContextMenuPath;
 		public object ReverseLookupTag;
 
-		public VisibleCommandAttribute(string menuItemName)
+		public VisibleCommandAttribute(string menuItemName = null)
 		{
 			MenuItemName = menuItemName;
 		}
