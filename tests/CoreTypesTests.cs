@@ -166,6 +166,17 @@ public class CoreTypesTests
         Assert.Equal("base", virtualPath.FileName);
         Assert.False(default(ZalmeZa.Documents.DocumentPath).IsValid);
         Assert.Equal("a.c", new ZalmeZa.Documents.DocumentPath(@"C:\Work\a.c").FileName);
+
+        var remote = new ZalmeZa.Documents.DocumentPath("/home/pi", "board", null);
+        Assert.Equal(new ZalmeZa.Documents.DocumentPath("/home/pi/src", "board", null), remote.CombineWithComponent("src"));
+        Assert.Equal("/etc", remote.CombineWithComponent("/etc").FullPath);
+        Assert.Equal(new ZalmeZa.Documents.DocumentPath("/home", "board", null), remote.Parent());
+        Assert.Equal("/", remote.Parent().Parent().FullPath);
+        Assert.False(remote.Parent().Parent().Parent().IsValid);
+        var local = new ZalmeZa.Documents.DocumentPath(@"C:\Work");
+        Assert.Equal(@"C:\Work\src", local.CombineWithComponent("src").ToString());
+        Assert.Equal(@"C:\", local.Parent().FullPath);
+        Assert.False(local.Parent().Parent().IsValid);
     }
 
     [Fact]

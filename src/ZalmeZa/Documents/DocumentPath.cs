@@ -47,6 +47,42 @@ namespace ZalmeZa.Documents
 
         static readonly char[] Separators = { '/', '\\' };
 
+        bool IsWindowsStyle => FullPath != null && (FullPath.IndexOf('\\') >= 0 || (FullPath.Length >= 2 && FullPath[1] == ':'));
+
+        static bool IsRooted(string path) => path.Length > 0 && (path[0] == '/' || path[0] == '\\' || (path.Length >= 2 && path[1] == ':'));
+
+        /// <summary>
+        /// The directory containing this path (same target), or an invalid path for a root ("/", "C:\\") or a bare name.
+        /// </summary>
+        public DocumentPath Parent()
+        {
+            if (FullPath == null)
+                return default(DocumentPath);
+            string path = FullPath.TrimEnd(Separators);
+            int index = path.LastIndexOfAny(Separators);
+            if (index < 0 || path.Length == 0 || (path.Length == 2 && path[1] == ':'))
+                return default(DocumentPath);
+            string parent = path.Substring(0, index);
+            if (parent.Length == 0 || (parent.Length == 2 && parent[1] == ':'))
+                parent = path.Substring(0, index + 1);
+            return new DocumentPath(parent, TargetID, _CaseSensitive);
+        }
+
+        /// <summary>
+        /// Appends a relative path (e.g. typed after "cd") with the separator style of this path; a rooted one replaces it.
+        /// ".." and "." are left for the target to normalize.
+        /// </summary>
+        public DocumentPath CombineWithComponent(string component)
+        {
+            if (string.IsNullOrEmpty(component))
+                return this;
+            if (FullPath == null || IsRooted(component))
+                return new DocumentPath(component, TargetID, _CaseSensitive);
+            char separator = IsWindowsStyle ? '\\' : '/';
+            string basePath = FullPath.EndsWith("/") || FullPath.EndsWith("\\") ? FullPath : FullPath + separator;
+            return new DocumentPath(basePath + component, TargetID, _CaseSensitive);
+        }
+
         StringComparison Comparison => IsCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
 
         public bool Equals(DocumentPath other)
@@ -67,6 +103,7 @@ namespace ZalmeZa.Documents
         public static bool operator ==(DocumentPath left, DocumentPath right) => left.Equals(right);
         public static bool operator !=(DocumentPath left, DocumentPath right) => !left.Equals(right);
 
-        public override string ToString() => TargetID == null ? FullPath : $"{TargetID}:{FullPath}";
+        /// <summary>The path itself (callers put it into command lines and PATH).</summary>
+        public override string ToString() => FullPath;
     }
 }
