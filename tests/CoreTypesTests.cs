@@ -151,6 +151,49 @@ public class CoreTypesTests
         Assert.Equal(6, ints.LeadingRangeLength);
     }
 
+    [Fact]
+    public void BitSetsDictionaryAndBoundedQueue()
+    {
+        var bits = new BitSet2(70, false);
+        bits[65] = true;
+        Assert.True(bits[65]);
+        Assert.False(bits[64]);
+        Assert.Throws<IndexOutOfRangeException>(() => bits[70]);
+        var mask = new ByteBitMask(10, true);
+        mask[3] = false;
+        Assert.Equal(0xF7, mask.GetBytes()[0]);
+        Assert.True(mask[9]);
+        var pattern = Enumerable.Range(0, 130).Select(i => i % 3 == 0).ToArray();
+        var packed = new BitSetStruct(pattern);
+        Assert.Equal(pattern, packed.EnumerateBits());
+        Assert.True(packed[129]);
+        Assert.Null(packed.TryGetBit(400));
+
+        var dict = new OrderedDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        dict["b"] = 1;
+        dict["a"] = 2;
+        dict["B"] = 3;
+        Assert.Equal(new[] { 3, 2 }, dict.Values);
+        Assert.Equal(2, dict.Count);
+
+        using (var queue = new BoundedBlockingQueue<string>(2))
+        {
+            queue.Enqueue("x");
+            queue.Enqueue("y");
+            queue.EnqueueIfCapacity("dropped");
+            Assert.Equal("x", queue.Dequeue());
+            Assert.Equal("y", queue.Dequeue());
+            Assert.Null(queue.Dequeue(10));
+            queue.EnqueueIfCapacity("z");
+            queue.CompleteAdding();
+            Assert.Equal("z", queue.Dequeue());
+            Assert.Null(queue.Dequeue(10));
+            Assert.True(queue.IsCompleted);
+            queue.Shutdown();
+            Assert.Throws<QueueShutdownException>(() => queue.Enqueue("late"));
+        }
+    }
+
     // Document identity: paths are dictionary keys; local paths compare case-insensitively, target paths exactly.
     [Fact]
     public void DocumentPathsAsKeys()

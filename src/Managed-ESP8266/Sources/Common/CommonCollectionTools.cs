@@ -128,7 +128,7 @@ public class BoundedBlockingQueue<T> : IDisposable
 	{
 		if (nonblocking)
 		{
-			this.sizeLimitEnforcementSemaphore.WaitOne(0);
+			if (!this.sizeLimitEnforcementSemaphore.WaitOne(0)) return;
 		}
 		else
 		{
