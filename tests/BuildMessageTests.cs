@@ -53,7 +53,7 @@ public class BuildMessageTests
 
 		var error = messages[1].Message;
 		Assert.Equal(ParsedBuildMessageType.Error, error.Type);
-		Assert.Equal(SortOrder.Ascending, error.Severity);
+		Assert.Equal(SortOrder2.Ascending, error.Severity);
 		Assert.Equal("too many arguments to function 'set_led'", error.Message);
 		Assert.Equal((6, 4), (error.Location.Position.Line, error.Location.Position.CharOffset));
 		Assert.Equal(new[] { "in main", "declared here" }, error.Notes.Select(n => n.ToString()));

@@ -102,13 +102,13 @@ public static class GccOutputParsers
 
         static BasicRegexGroup ToGroup(Group g) => new BasicRegexGroup { Value = g.Value, Index = g.Index, Length = g.Success ? g.Length : 0 };
 
-        static LexicalToken MakeToken(string text, SortOrder kind, FileLocation2 location, Match m)
+        static LexicalToken MakeToken(string text, SortOrder2 kind, FileLocation2 location, Match m)
         {
             var groups = new[] { ToGroup(m.Groups["file"]), ToGroup(m.Groups["line"]), ToGroup(m.Groups["col"]) };
             return new LexicalToken(text, kind, location, groups, 0, 2);
         }
 
-        static SortOrder SeverityOf(ParsedBuildMessageType type) => new BuildMessage { Type = type }.Severity;
+        static SortOrder2 SeverityOf(ParsedBuildMessageType type) => new BuildMessage { Type = type }.Severity;
 
         public ClipboardFormats Parse(string text, ref RelatedLocations locations, IPathResolver3 resolver, ref string error, out LexicalToken token, out int position)
         {
@@ -124,7 +124,7 @@ public static class GccOutputParsers
                     return ClipboardFormats.None;
                 var location = MakeLocation(m, resolver);
                 _Related.Locations.Add(location);
-                token = MakeToken(text, SortOrder.None, location, m);
+                token = MakeToken(text, SortOrder2.None, location, m);
                 return ClipboardFormats.Text;
             }
 
@@ -135,7 +135,7 @@ public static class GccOutputParsers
                     return ClipboardFormats.None;
                 var location = MakeLocation(m, resolver);
                 _Related.Notes.Add(new ContextNote { Kind = Priority.High, Location = location, Name = m.Groups["name"].Success ? m.Groups["name"].Value : m.Groups["what"].Value, Symbol = m.Groups["what"].Value });
-                token = MakeToken(text, SortOrder.None, location, m);
+                token = MakeToken(text, SortOrder2.None, location, m);
                 return ClipboardFormats.Text;
             }
 
@@ -163,7 +163,7 @@ public static class GccOutputParsers
             {
                 var location = MakeLocation(m, resolver);
                 _Related.Notes.Add(new ContextNote { Kind = Priority.Low, Location = location, Name = m.Groups["text"].Value });
-                token = MakeToken(text, SortOrder.None, location, m);
+                token = MakeToken(text, SortOrder2.None, location, m);
                 return ClipboardFormats.Text;
             }
 

@@ -1,5 +1,0 @@
-// Pending (H2 owns the global SerializeOptions): ILogger.OpenActivity (Trace.cs) takes it.
-public enum SerializeOptions
-{
-	None = 0,
-}
