@@ -1,0 +1,68 @@
+// Data types that the contract files (ESPFetcher.2.cs, Interop.cs) name in their signatures.
+
+public class AnnotationUpdate { }
+public class ChunkInfo { }
+public class CommandResult { }
+public class CompletionServices { }
+public class ConnectionOptions { }
+public class ConversionInput { }
+public class CopyResult { }
+public class EmitContext { }
+public class FilterableItems { }
+public class FormatOptions { }
+public class LineRecord { }
+public class MultiFileResult { }
+public class NodeSettings { }
+public class OptionsData { }
+public class RemoteSettings { }
+public class SelectionOptions { }
+public class SourceItem { }
+public abstract class StateBase { }
+public struct StepKey { }
+public struct StreamLength { }
+public class SymbolObserver { }
+public class TableEntry { }
+public class ToolKind
+{
+    public string Name;
+}
+
+public static class ReferenceModel
+{
+    public interface ReferenceRequest { }
+}
+
+public static class RuleHolder
+{
+    public interface IRuleSource { }
+}
+
+public static class Contracts
+{
+    public interface IEditorContext { }
+    public interface IContextSource { }
+}
+
+public static partial class SemanticContracts
+{
+    public interface IDefinition { }
+    public interface IDefinitionMarker { }
+}
+
+public class SymbolDisplay
+{
+    public readonly string container;
+    public readonly string name;
+    public readonly System.Enum options;
+    public readonly string suffix;
+
+    public SymbolDisplay(string container, string name, System.Enum options, string suffix)
+    {
+        this.container = container;
+        this.name = name;
+        this.options = options;
+        this.suffix = suffix;
+    }
+
+    public string QualifiedText => container == null ? name : container + "::" + name;
+}

@@ -1,0 +1,6 @@
+namespace MeldeTia.Text
+{
+    public class ColoredTextBlockCollection
+    {
+    }
+}

@@ -1,0 +1,4 @@
+public interface INamedNode
+{
+    string Name { get; }
+}

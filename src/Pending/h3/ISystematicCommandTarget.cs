@@ -1,0 +1,6 @@
+namespace Dravidor.ObjectSystem
+{
+    public interface ISystematicCommandTarget
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Dravidor.ObjectSystem.Keyboard
+{
+    public enum PortableKeyCode
+    {
+    }
+}

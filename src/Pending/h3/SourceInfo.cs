@@ -1,0 +1,10 @@
+public class SourceInfo
+{
+    public class Endpoint
+    {
+    }
+
+    public class Entry
+    {
+    }
+}
