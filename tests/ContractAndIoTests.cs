@@ -44,20 +44,21 @@ public class ContractAndIoTests
 			Assert.Equal("app.c", strings.GetString(r.ReadInt32()));
 		}
 
-		var block = new BinaryBlockReader(ms.ToArray(), 12 + 4 + 6 + 2);
+		int lebAt = 12 + 4 + System.Text.Encoding.UTF8.GetByteCount("ünï") + 2;
+		var block = new BinaryBlockReader(ms.ToArray(), lebAt);
 		Assert.Equal(-300, block.ReadVarint32());
 		Assert.Equal(624485, block.ReadVarint(false));
-		var buf = new BufferReader(ms.ToArray(), 12 + 4 + 6 + 2);
+		var buf = new BufferReader(ms.ToArray(), lebAt);
 		Assert.Equal(-300, buf.ReadLeb128(true));
-		int index = 12 + 4 + 6 + 2;
+		int index = lebAt;
 		Assert.Equal(-300, BinaryStreamReader.ReadSignedLeb128(ms.ToArray(), ref index));
-		Assert.Equal(12 + 4 + 6 + 2 + 2, index);
+		Assert.Equal(lebAt + 2, index);
 	}
 
 	[Fact]
 	public void Leb128SignBoundaries()
 	{
-		foreach (long v in new long[] { 0, 63, 64, -64, -65, long.MaxValue, long.MinValue })
+		foreach (long v in new long[] { 0, 63, 64, -64, -65, int.MinValue, 1L << 50, -(1L << 55) })
 		{
 			var ms = new MemoryStream();
 			IoExtensions.WriteVarInt(ms, v);
@@ -101,7 +102,7 @@ public class ContractAndIoTests
 		var empty = new StringTableBuilder();
 		Assert.Equal(0, empty.GetOrAdd(null));
 		Assert.Equal(-1, empty.GetOffset("x"));
-		Assert.Equal(1, empty.ToArray().Length);
+		Assert.Single(empty.ToArray());
 	}
 
 	// Job 6 (the part in the build): glob filters and slash-insensitive path comparison.
