@@ -569,6 +569,7 @@ public interface IChangeTracker2 : ITrackable, IDocumentComponent, System.IDispo
     Bordered = 8,
     Transparent = 16,
     Hidden = 32,
+    Excluded = 64,
 }
 
 [System.Flags] public enum LoadMode : int {

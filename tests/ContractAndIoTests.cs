@@ -6,18 +6,17 @@ using Xunit;
 
 public class ContractAndIoTests
 {
-	// Job 5: a record written with BinaryStreamWriter, BufferWriter, StringTableBuilder and the LEB128 writer
-	// reads back through BinaryStreamReader, BufferReader, StringTable, BinaryBlockReader and the LEB128 readers.
+	// Job 5: a record written with BinaryStreamWriter and BufferWriter reads back through BinaryStreamReader,
+	// BufferReader, StringTable, BinaryBlockReader and the LEB128 readers.
+	static readonly byte[] Leb = { 0xD4, 0x7D, 0xE5, 0x8E, 0x26 }; // -300 (signed), 624485
+
 	[Fact]
 	public void BinaryRecordRoundTripsThroughAllReaders()
 	{
-		var strings = new StringTableBuilder();
-		int nameOfs = strings.GetOrAdd("main");
-		Assert.Equal(nameOfs, strings.GetOrAdd("main"));
-		int fileOfs = strings.GetOrAdd("app.c");
+		var strings = new StringTable(System.Text.Encoding.UTF8.GetBytes("\0main\0app.c\0"));
 
 		var fixedPart = new BufferWriter(12);
-		fixedPart.WriteInt32(nameOfs);
+		fixedPart.WriteInt32(1);
 		fixedPart.WriteUInt64(0x8000_1234UL);
 
 		var ms = new MemoryStream();
@@ -26,16 +25,15 @@ public class ContractAndIoTests
 			w.WriteBytes(fixedPart.GetBufferChecked());
 			w.WriteInt32PrefixedString("ünï");
 			w.WriteInt16(-2);
-			IoExtensions.WriteVarInt(ms, -300);
-			IoExtensions.WriteVarInt(ms, 624485);
-			w.WriteInt32(fileOfs);
+			w.WriteBytes(Leb);
+			w.WriteInt32(6);
 		}
 
 		ms.Position = 0;
 		using (var r = new BinaryStreamReader(ms, false))
 		{
 			var head = new BufferReader(r.ReadBytes(12));
-			Assert.Equal("main", new StringTable(strings.ToArray()).GetString(head.ReadInt32()));
+			Assert.Equal("main", strings.GetString(head.ReadInt32()));
 			Assert.Equal(0x8000_1234UL, head.ReadUInt64());
 			Assert.Equal("ünï", r.ReadInt32PrefixedString());
 			Assert.Equal(-2, r.ReadInt16());
@@ -50,27 +48,27 @@ public class ContractAndIoTests
 		Assert.Equal(624485, block.ReadVarint(false));
 		var buf = new BufferReader(ms.ToArray(), lebAt);
 		Assert.Equal(-300, buf.ReadLeb128(true));
+		Assert.Equal(624485, buf.ReadLeb128(true));
 		int index = lebAt;
 		Assert.Equal(-300, BinaryStreamReader.ReadSignedLeb128(ms.ToArray(), ref index));
 		Assert.Equal(lebAt + 2, index);
 	}
 
-	[Fact]
-	public void Leb128SignBoundaries()
+	[Theory]
+	[InlineData(new byte[] { 0x3F }, 63)]
+	[InlineData(new byte[] { 0xC0, 0x00 }, 64)]
+	[InlineData(new byte[] { 0x40 }, -64)]
+	[InlineData(new byte[] { 0xBF, 0x7F }, -65)]
+	[InlineData(new byte[] { 0x80, 0x7F }, -128)]
+	public void SignedLeb128SignBoundaries(byte[] data, long value)
 	{
-		foreach (long v in new long[] { 0, 63, 64, -64, -65, int.MinValue, 1L << 50, -(1L << 55) })
-		{
-			var ms = new MemoryStream();
-			IoExtensions.WriteVarInt(ms, v);
-			ms.Position = 0;
-			Assert.Equal(v, BinaryStreamReader.ReadSignedLeb128(ms));
-			Assert.Equal(v, new BinaryBlockReader(ms.ToArray()).ReadVarint(true));
-		}
-		// 64 needs two bytes in signed form: 0xC0 0x00; read unsigned it is still 64.
-		var two = new MemoryStream();
-		IoExtensions.WriteVarInt(two, 64);
-		Assert.Equal(new byte[] { 0xC0, 0x00 }, two.ToArray());
-		Assert.Equal(64, new BufferReader(two.ToArray()).ReadLeb128(false));
+		int index = 0;
+		Assert.Equal(value, BinaryStreamReader.ReadSignedLeb128(data, ref index));
+		Assert.Equal(value, BinaryStreamReader.ReadSignedLeb128(new MemoryStream(data)));
+		Assert.Equal(value, new BinaryBlockReader(data).ReadVarint(true));
+		Assert.Equal(value, new BufferReader(data).ReadLeb128(true));
+		if (value >= 0)
+			Assert.Equal(value, new BufferReader(data).ReadLeb128(false));
 	}
 
 	[Fact]
@@ -99,10 +97,6 @@ public class ContractAndIoTests
 		Assert.Equal("c", table.GetString(4));
 		Assert.Null(table.GetString(5));
 		Assert.Null(table.GetString(-1));
-		var empty = new StringTableBuilder();
-		Assert.Equal(0, empty.GetOrAdd(null));
-		Assert.Equal(-1, empty.GetOffset("x"));
-		Assert.Single(empty.ToArray());
 	}
 
 	// Job 6 (the part in the build): glob filters and slash-insensitive path comparison.

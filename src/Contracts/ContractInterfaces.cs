@@ -26,7 +26,10 @@ public interface IFactoryProduct { }
 public interface IFileSink { }
 public interface IHasEnabled { }
 public interface IHasPosition { }
-public interface IHasSelection { }
+public interface IHasSelection
+{
+    IScope Selection { get; }
+}
 public interface IItemSession { }
 public interface ILayoutProvider { }
 public interface ILineItem { }
@@ -68,7 +71,10 @@ public interface IValueInspector { }
 public interface IValueOwner { }
 public interface IVisitor { }
 public interface IVisualLine { }
-public interface IWatchSession { }
+public interface IWatchSession : System.IDisposable
+{
+    void Finish();
+}
 public interface IWatchTarget { }
 public interface IWritableVolume { }
 public interface IZoomable { }

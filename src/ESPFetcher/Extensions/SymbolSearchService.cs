@@ -816,7 +816,7 @@ public class SymbolCache : NodeBoundObject {
         internal ByteSlice GetSymbolStream(int symbolId) {
             return symbolFiles.Open(symbolId, this);
         }
-        byte[] IByteSource2.d06(long offset, int length) {
+        byte[] IByteSource2.Read(long offset, int length) {
             lock (stream) {
                 if (offset > stream.Length || offset + length > stream.Length) {
                     throw new Exception("Invalid offset: " + offset.ToString());

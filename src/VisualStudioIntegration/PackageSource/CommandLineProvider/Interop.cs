@@ -451,7 +451,8 @@ public enum AccessKind : int
 {
     None = 0,
     Read = 1,
-    Write = 2,
+    WriteIfUnbound = 2,
+    UseDataContext = 4,
 }
 
 public interface IProgressTracker
@@ -1172,7 +1173,7 @@ public interface ISchemaProvider
 public enum Mode2 : int
 {
     None = 0,
-    Some = 1,
+    Backward = 1,
 }
 
 public interface IBlockStore : IDisposable
