@@ -578,7 +578,7 @@ public interface IChangeTracker2 : ITrackable, IDocumentComponent, System.IDispo
 }
 
 public interface IProjectNode {
-    NodeSettings Settings { get; set; }
+    ik9 Settings { get; set; }
     string Key { get; }
     TokenCategory Source { get; }
     ItemFlags Kind { get; }

@@ -12,7 +12,6 @@ public class FilterableItems { }
 public class FormatOptions { }
 public class LineRecord { }
 public class MultiFileResult { }
-public class NodeSettings { }
 public class OptionsData { }
 public class RemoteSettings { }
 public class SelectionOptions { }

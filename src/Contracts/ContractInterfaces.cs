@@ -8,7 +8,12 @@ public interface IColumnInfo { }
 public interface ICommandHandler { }
 public interface ICommandRouter { }
 public interface IComparable2 { }
-public interface ICompletionProvider { }
+public interface ICompletionProvider
+{
+    Dravidor.GUI.WPF.SmartTextEditors.BasicCompletionSuggestion[] FilteredSuggestions { get; }
+    void Apply(ref string text, ref int selectionStart, Dravidor.GUI.WPF.SmartTextEditors.BasicCompletionSuggestion suggestion, char commitChar);
+    void Reset();
+}
 public interface IControlsLayer { }
 public interface IConverter<T1> { }
 public interface ICoordinateMapper { }
@@ -20,8 +25,21 @@ public interface IDocumentSession { }
 public interface IEditRequestor { }
 public interface IEditingHost { }
 public interface IEditorContextData { }
-public interface IEditorDocument { }
-public interface IEditorHost { }
+public interface IEditorDocument
+{
+    ZalmeZa.Documents.DocumentPath Path { get; }
+}
+public interface IEditorHost
+{
+    object Tag { get; }
+    bool IsEnabled { get; set; }
+    bool IsEmpty { get; }
+    string Text { get; set; }
+    int Depth { get; }
+    TextLine GetEntry(int index);
+    string[] GetNames(bool withTerminators);
+    System.IDisposable Subscribe(IRelatedGroupRequestor requestor, string name = null, bool throwIfNested = false);
+}
 public interface IFactoryProduct { }
 public interface IFileSink { }
 public interface IHasEnabled { }
@@ -39,7 +57,13 @@ public interface ILoggerScope { }
 public interface IMessageSink { }
 public interface INamed { }
 public interface INamedEntity { }
-public interface INode { }
+public interface INode
+{
+    string Text { get; }
+    object Value { get; }
+    INode[] Children { get; }
+    void Refresh();
+}
 public interface IObserverRegistry<T1, T2> { }
 public interface IOutputTarget { }
 public interface IParameterProvider { }
@@ -55,7 +79,10 @@ public interface IRequestHandler { }
 public interface IResetTarget { }
 public interface IResolverBase { }
 public interface IResourceLocation { }
-public interface IResultSource { }
+public interface IResultSource
+{
+    BatchCommand Result { get; }
+}
 public interface IScope { }
 public interface IScriptItem { }
 public interface ISearchContext { }

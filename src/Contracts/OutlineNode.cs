@@ -1,8 +1,9 @@
 using System.Collections.Generic;
 
-// A node of a document outline (snippet merging, outline presenters).
+// A node of a document outline (snippet merging, outline presenters, scoped tree builder).
 public class OutlineNode
 {
+    public OutlineNode Parent;
     public EditorFeatures Flags;
     public readonly NodeList Children = new NodeList();
 
@@ -10,5 +11,6 @@ public class OutlineNode
     {
         public readonly List<OutlineNode> Nodes = new List<OutlineNode>();
         public IEnumerable<OutlineNode> Items => Nodes;
+        public IEnumerable<OutlineNode> pgc => Nodes;
     }
 }

@@ -82,7 +82,7 @@ public class ReflectedObject : NodeBase2
 			_Field = field;
 		}
 
-		public T Value { get { return (T)_Field.GetValue(_Container.Target); } }
+		public T Value { get { return (T)_Field.GetValue(_Container.Target); } set { _Field.SetValue(_Container.Target, value); } }
 		public string Name { get { return _Field.Name; } }
 	}
 
