@@ -19,7 +19,20 @@ public class SourceItem { }
 public abstract class StateBase { }
 public struct StepKey { }
 public struct StreamLength { }
-public class SymbolObserver { }
+
+// Watches the symbols built for one compile unit: IRetryPolicy.Decide hands one out per unit
+// (SymbolCollectionBuilder disposes it when the unit is done); the DWARF builder reports address ranges to it.
+public class SymbolObserver : System.IDisposable
+{
+    public virtual void Seek(ulong start, ulong end)
+    {
+    }
+
+    public virtual void Dispose()
+    {
+    }
+}
+
 public class TableEntry { }
 public class ToolKind
 {
