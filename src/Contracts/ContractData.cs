@@ -3,11 +3,14 @@
 public class AnnotationUpdate { }
 public class ChunkInfo { }
 public class CommandResult { }
+// Callers also need ctor(ITreeNode source, SourceCoordinates position, IDrawVisitor, ILogger, string, RenderOptions3)
+// and the fields mg9 (ITreeNode), gw (IDrawVisitor), d18 (ILogger); those types are not in the build yet.
 public class CompletionServices { }
 public class ConnectionOptions { }
 public class ConversionInput { }
 public class CopyResult { }
 public class EmitContext { }
+// Callers also need ctor(MessageKind kind, string symbol, TextRange2[] items); those types are not in the build yet.
 public class FilterableItems { }
 public class FormatOptions { }
 public class LineRecord { }
@@ -41,11 +44,13 @@ public class ToolKind
 
 public static class ReferenceModel
 {
+    // : IEditorPair (ESPFetcher.2.cs) once the contract files are in the build; callers read .Secondary.
     public interface ReferenceRequest { }
 }
 
 public static class RuleHolder
 {
+    // : IEditorPair (ESPFetcher.2.cs) once the contract files are in the build; callers read .Secondary.
     public interface IRuleSource { }
 }
 
@@ -61,6 +66,7 @@ public static partial class SemanticContracts
     public interface IDefinitionMarker { }
 }
 
+// options is a WatchOptions value (ESPFetcher.2.cs, not in the build yet).
 public class SymbolDisplay
 {
     public readonly string container;

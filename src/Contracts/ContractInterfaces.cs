@@ -15,6 +15,7 @@ public interface ICompletionProvider
     void Reset();
 }
 public interface IControlsLayer { }
+// Implementers (SymbolProviderBase.ConstantResult...) have T1 Convert(ICommandHost host); ICommandHost is in ESPFetcher.2.cs.
 public interface IConverter<T1> { }
 public interface ICoordinateMapper { }
 public interface IDecoratedText { }
@@ -23,6 +24,7 @@ public interface IDocumentContext2 { }
 public interface IDocumentInfo { }
 public interface IDocumentSession { }
 public interface IEditRequestor { }
+// EditorDocument implements EditingParameters IEditingHost.GetParameters(); EditingParameters is not in the build yet.
 public interface IEditingHost { }
 public interface IEditorContextData { }
 public interface IEditorDocument
@@ -88,6 +90,7 @@ public interface IScriptItem { }
 public interface ISearchContext { }
 public interface IShellProcess { }
 public interface ISinkBase { }
+// EditorDocument's anchors implement INestedSource ISpanBoundary.Tree; INestedSource is in Interop.cs.
 public interface ISpanBoundary { }
 public interface ITemplateEngine { }
 public interface ITextLine { }
