@@ -344,6 +344,8 @@ public interface IParserCheck {
 public enum ConnectionState : int {
     Disconnected = 0,
     Connected = 1,
+    GoPrevWord = 0,
+    GoNextWord = 1,
 }
 
 public enum Severity3 : int {
@@ -354,6 +356,8 @@ public enum Severity3 : int {
     High = 4,
     Critical = 5,
     Fatal = 6,
+    Pressed2 = 7,
+    Released = 8,
 }
 
 public enum ElementKind : int {
@@ -759,6 +763,8 @@ public enum TokenKind2 : int {
     Variable = 10,
     Constant = 11,
     Preprocessor = 12,
+    Selection = 13,
+    Match2 = 14,
 }
 
 public interface IOptionItem {
@@ -998,6 +1004,7 @@ public delegate bool MatchCallback(object item, string text);
 public enum ReadyState : int {
     Pending = 0,
     Ready = 1,
+    LineStatus = 2,
 }
 
 public interface IPool<T1> : IEnumerator2<T1> where T1 : class {
@@ -1209,6 +1216,7 @@ public enum ProgressStage : int {
     Write = 3,
     Verify = 4,
     Finish = 5,
+    Scan = 6,
 }
 
 public enum OverwriteMode : int {

@@ -696,6 +696,7 @@ public enum MatchMode : int
     None = 0,
     First = 1,
     Second = 2,
+    Folded = 3,
 }
 
 public enum RetryCount : int
@@ -755,6 +756,8 @@ public enum ItemFlags : int
     Two = 2,
     Four = 4,
     Eight = 8,
+    Hidden = 16,
+    Collapsed = 32,
 }
 
 public enum Verbosity : int
@@ -948,6 +951,7 @@ public enum Permissions : int
     Execute = 4,
     Admin = 8,
     ReadWrite = 6,
+    CaseSensitive = 8,
 }
 
 public interface CompletionContext
@@ -1094,6 +1098,7 @@ public enum Phase : int
     None = 0,
     First = 1,
     Second = 2,
+    LowPriority = 4,
 }
 
 public interface IBuilder
@@ -1205,6 +1210,9 @@ public enum ItemOptions : int
     Execute = 4,
     Hidden = 8,
     Locked = 16,
+    ShowErrors = 32,
+    Files = 64,
+    FilesAndDirectories = 128,
 }
 
 public interface IConnector
@@ -1379,7 +1387,8 @@ public delegate void Notifier<T1>(T1 sender, string name, object value);
 public enum Flag : int
 {
     None = 0,
-    Some = 1,
+    AbsoluteToRelative = 1,
+    RelativeToAbsolute = 2,
 }
 
 public interface ISelectionHandler
@@ -1486,6 +1495,7 @@ public enum FileAccess2 : int
     Archive = 128,
     Temporary = 256,
     Compressed = 512,
+    Nested = 1024,
 }
 
 [DualType(typeof(SectionHeader32), typeof(SectionHeader64))]
