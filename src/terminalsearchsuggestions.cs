@@ -52,7 +52,7 @@ public class CommandSuggestionProvider : IFlagsProvider
                     continue;
                 foreach (var dir in Directory.GetFileSystemEntries(var.Path.FullPath))
                 {
-                    if (snapshot.Source?.IsCancellationRequested ?? false)
+                    if (snapshot.Source?.IsActive ?? false)
                         throw new OperationCanceledException();
 
                     string displayName = null;

@@ -3,15 +3,12 @@
 public class AnnotationUpdate { }
 public class ChunkInfo { }
 public class CommandResult { }
-// Callers also need ctor(ITreeNode source, SourceCoordinates position, IDrawVisitor, ILogger, string, RenderOptions3)
-// and the fields mg9 (ITreeNode), gw (IDrawVisitor), d18 (ILogger); those types are not in the build yet.
-public class CompletionServices { }
+public partial class CompletionServices { }
 public class ConnectionOptions { }
 public class ConversionInput { }
 public class CopyResult { }
 public class EmitContext { }
-// Callers also need ctor(MessageKind kind, string symbol, TextRange2[] items); those types are not in the build yet.
-public class FilterableItems { }
+public partial class FilterableItems { }
 public class FormatOptions { }
 public class LineRecord { }
 public class MultiFileResult { }
@@ -42,16 +39,14 @@ public class ToolKind
     public string Name;
 }
 
-public static class ReferenceModel
+public static partial class ReferenceModel
 {
-    // : IEditorPair (ESPFetcher.2.cs) once the contract files are in the build; callers read .Secondary.
-    public interface ReferenceRequest { }
+    public partial interface ReferenceRequest { }
 }
 
-public static class RuleHolder
+public static partial class RuleHolder
 {
-    // : IEditorPair (ESPFetcher.2.cs) once the contract files are in the build; callers read .Secondary.
-    public interface IRuleSource { }
+    public partial interface IRuleSource { }
 }
 
 public static class Contracts
@@ -83,4 +78,6 @@ public class SymbolDisplay
     }
 
     public string QualifiedText => container == null ? name : container + "::" + name;
+
+    public string wa5 => name;
 }

@@ -1,5 +1,6 @@
 // Interfaces that the contract files (ESPFetcher.2.cs, Interop.cs) and their implementers name.
-// Each carries the members its callers and implementers use; the editor, outline and terminal issues flesh them out.
+// Each carries the members its callers and implementers use; members whose types are not in the build yet are in
+// WaitingMembers.cs. The editor, outline and terminal issues flesh them out.
 
 public interface IBufferInfo { }
 public interface IChangeTracker { }
@@ -8,15 +9,14 @@ public interface IColumnInfo { }
 public interface ICommandHandler { }
 public interface ICommandRouter { }
 public interface IComparable2 { }
-public interface ICompletionProvider
+public partial interface ICompletionProvider
 {
     Dravidor.GUI.WPF.SmartTextEditors.BasicCompletionSuggestion[] FilteredSuggestions { get; }
     void Apply(ref string text, ref int selectionStart, Dravidor.GUI.WPF.SmartTextEditors.BasicCompletionSuggestion suggestion, char commitChar);
     void Reset();
 }
 public interface IControlsLayer { }
-// Implementers (SymbolProviderBase.ConstantResult...) have T1 Convert(ICommandHost host); ICommandHost is in ESPFetcher.2.cs.
-public interface IConverter<T1> { }
+public partial interface IConverter<T1> { }
 public interface ICoordinateMapper { }
 public interface IDecoratedText { }
 public interface IDocumentComponent { }
@@ -24,14 +24,13 @@ public interface IDocumentContext2 { }
 public interface IDocumentInfo { }
 public interface IDocumentSession { }
 public interface IEditRequestor { }
-// EditorDocument implements EditingParameters IEditingHost.GetParameters(); EditingParameters is not in the build yet.
-public interface IEditingHost { }
+public partial interface IEditingHost { }
 public interface IEditorContextData { }
 public interface IEditorDocument
 {
     ZalmeZa.Documents.DocumentPath Path { get; }
 }
-public interface IEditorHost
+public partial interface IEditorHost
 {
     object Tag { get; }
     bool IsEnabled { get; set; }
@@ -53,7 +52,17 @@ public interface IHasSelection
 public interface IItemSession { }
 public interface ILayoutProvider { }
 public interface ILineItem { }
-public interface ILineView { }
+public partial interface ILineView
+{
+    System.Windows.Rect InlineAreaRelativeToLine { get; }
+    System.Windows.Rect EntireAreaRelativeToLine { get; }
+    System.Windows.Rect NonWhitespaceTextAreaRelativeToLine { get; }
+    IControlsLayer InteractiveControlsLayer { get; }
+    IControlsLayer SelectionHighlightLayer { get; }
+    IControlsLayer BelowSelectionHighlightLayer { get; }
+    IControlsLayer StaticOverlayLayer { get; }
+    SubLineList SubLines { get; }
+}
 public interface ILocalizedText { }
 public interface ILoggerScope { }
 public interface IMessageSink { }
@@ -68,11 +77,11 @@ public interface INode
 }
 public interface IObserverRegistry<T1, T2> { }
 public interface IOutputTarget { }
-public interface IParameterProvider { }
+public partial interface IParameterProvider { }
 public interface IPathFormatter { }
 public interface IProjectComponent { }
 public interface IQueryHandler { }
-public interface IRangeResolver { }
+public partial interface IRangeResolver { }
 public interface IReferenceResolver { }
 public interface IRegistry { }
 public interface IRelatedGroupRequestor { }
@@ -81,7 +90,7 @@ public interface IRequestHandler { }
 public interface IResetTarget { }
 public interface IResolverBase { }
 public interface IResourceLocation { }
-public interface IResultSource
+public partial interface IResultSource
 {
     BatchCommand Result { get; }
 }
@@ -90,18 +99,20 @@ public interface IScriptItem { }
 public interface ISearchContext { }
 public interface IShellProcess { }
 public interface ISinkBase { }
-// EditorDocument's anchors implement INestedSource ISpanBoundary.Tree; INestedSource is in Interop.cs.
-public interface ISpanBoundary { }
+public partial interface ISpanBoundary
+{
+    IVisualLine Behavior { get; }
+}
 public interface ITemplateEngine { }
 public interface ITextLine { }
-public interface ITokenizer { }
+public partial interface ITokenizer { }
 public interface ITrackable { }
 public interface IUndoable { }
 public interface IValueInspector { }
 public interface IValueOwner { }
-public interface IVisitor { }
+public partial interface IVisitor { }
 public interface IVisualLine { }
-public interface IWatchSession : System.IDisposable
+public partial interface IWatchSession : System.IDisposable
 {
     void Finish();
 }

@@ -22,7 +22,7 @@ namespace ZalmeZa.Parsing
 namespace ZalmeZa.Parsing.SemanticOutline
 {
     // A reference to an outline node of a document, quoted into a snippet or merge.
-    public class PersistentScope
+    public partial class PersistentScope
     {
         public readonly DocumentPath Document;
         public readonly int InstanceCount;

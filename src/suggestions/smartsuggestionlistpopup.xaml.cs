@@ -439,7 +439,7 @@ namespace GardaTec.Suggestions
             if (session == null || !item.HasValue)
                 return null;
 
-            var data = session.Source.Items.TryGet(item.Value.Index);
+            var data = session.Source.Children.TryGet(item.Value.Index);
             if (data == null)
                 return null;
 

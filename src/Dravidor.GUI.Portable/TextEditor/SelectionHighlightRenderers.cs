@@ -191,7 +191,7 @@ public class HighlightPresenter : ILayoutProvider2
 
             if (info.Line is INestedSource sl)
             {
-                var l = sl.GetItems()?.Select(s => s.Symbols).OfType<IRangeHighlight>().Distinct();
+                var l = sl.GetItems()?.Select(s => s.Behavior).OfType<IRangeHighlight>().Distinct();
                 var e = (sl as IEntryProvider)?.GetEntries();
 
                 if (l != null || e != null)

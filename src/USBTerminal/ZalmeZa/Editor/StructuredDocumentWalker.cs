@@ -10,7 +10,7 @@ namespace ZalmeZa.Editor
 		{
 			_Document = doc;
 			_Document.Changed += _Document_VisualStateChanged;
-			_Document.Document.ProcessAdvancedEditEvent += InnerDocument_ProcessAdvancedEditEvent;
+			_Document.Document.StateChanged += InnerDocument_ProcessAdvancedEditEvent;
 			_View = view;
 			_Document.Caret.CaretMoved += LogicalSelection_CaretMoved;
 		}
@@ -187,7 +187,7 @@ namespace ZalmeZa.Editor
 						var pos = type == TextDocumentCommands.RelativePositionType.PreviousWord ? word.Start : word.End;
 						if (!isSelectionExtension)
 						{
-							var docText = _Document.Document.GetLine(pos.Line).Text;
+							var docText = _Document.Document.GetEntry(pos.Line).Text;
 							if (docText != null)
 							{
 								if (type == TextDocumentCommands.RelativePositionType.NextWord)

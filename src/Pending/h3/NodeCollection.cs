@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+// Minimal stand-in for the outline's NodeCollection (the children of an OutlineNode).
+public class NodeCollection
+{
+    public readonly List<OutlineNode> Nodes = new List<OutlineNode>();
+    public IEnumerable<OutlineNode> Items => Nodes;
+    public IEnumerable<OutlineNode> pgc => Nodes;
+    public bool HasNodes => Nodes.Count > 0;
+}
