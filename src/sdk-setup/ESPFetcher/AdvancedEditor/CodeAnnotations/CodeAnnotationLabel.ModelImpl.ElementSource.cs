@@ -30,7 +30,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.CodeAnnotations
 
                 public ILayoutElement CreateLineRelatedElement(ILineView line, ILayoutElement currentElement)
                 {
-                    var tags = line.Line.GetLineItems(false)?.OfType<IAnnotationSource>().ToArray();
+                    var tags = line.Line.GetItems(false)?.OfType<IAnnotationSource>().ToArray();
                     if (tags.IsNullOrEmpty())
                         return null;
 
