@@ -1877,6 +1877,8 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
 
             public INestedSource Owner => line;
 
+            INestedSource ISpanBoundary.Tree => Owner;
+
             public SourceCoordinates Position => new SourceCoordinates(line?.Count ?? -1, Offset);
 
             public IVisualLine Behavior => behavior;
