@@ -849,8 +849,8 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
 
         public int Count => lines.Count;
 
-        public event EventHandler<SelectionChangedEventArgs2> ResultsReady;
-        public event EventHandler<SegmentChangedEventArgs> EditApplied;
+        public event EventHandler<SelectionChangedEventArgs2> Added;
+        public event EventHandler<SegmentChangedEventArgs> Removed;
 
         public IEnumerator<AugmentedDocumentView.ViewLine> GetEnumerator()
         {
@@ -866,12 +866,12 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
         public void NotifyEditApplied(IEditRequestor source, EditTranslation edit, AugmentedDocumentView.ViewLine[] oldLines, AugmentedDocumentView.ViewLine[] newLines, bool statesChanged)
         {
             var args = new SegmentChangedEventArgs(source, edit, oldLines, newLines, statesChanged);
-            EditApplied?.Invoke(this, args);
+            Removed?.Invoke(this, args);
         }
 
         public void NotifyResultsReady(bool completed, List<AugmentedDocumentView.ViewLine> changedLines = null)
         {
-            ResultsReady?.Invoke(this, new SelectionChangedEventArgs2(changedLines, completed));
+            Added?.Invoke(this, new SelectionChangedEventArgs2(changedLines, completed));
         }
     }
 
@@ -900,7 +900,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
             base.Dispose();
         }
 
-        public IPageLoader CloneLineAt(int index, ItemFlags flags = ItemFlags.None)
+        public IPageLoader GetLoader(int index, ItemFlags flags = ItemFlags.None)
         {
             IPageLoader loader = ((IRoot)lines[index])?.Build();
             var viewLine = loader as AugmentedDocumentView.ViewLine;
@@ -1497,7 +1497,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
         {
             var tracker = new TrackingAnchor(this, offset, owner, flags);
             InsertTracker(tracker);
-            if ((owner as IFlagged)?.IsFlagged ?? false)
+            if ((owner as IFlagged)?.AltersLine ?? false)
                 SplitAtTrackers();
             return tracker;
         }
@@ -1535,7 +1535,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
             Count = -1;
         }
 
-        public IEnumerable<ISpanBoundary> GetAnchors()
+        public IEnumerable<ISpanBoundary> GetItems()
         {
             if (trackers != null && fixedAnchors != null)
                 return EnumerateAnchors();

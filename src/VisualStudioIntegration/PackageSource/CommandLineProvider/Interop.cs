@@ -229,7 +229,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
 
 public interface IToggleable : IVisualLine
 {
-    bool IsOn { get; set; }
+    bool IsEmpty { get; set; }
 }
 
 public interface IScope2 : IDisposable
@@ -666,7 +666,7 @@ public interface IDiagnostics
 
 internal interface IFlagged
 {
-    bool IsFlagged { get; }
+    bool AltersLine { get; }
 }
 
 public struct ManifestInfo
@@ -1433,8 +1433,8 @@ public enum Action2 : int
 
 public interface IColumnMeta : ITokenRange, IHasSelection
 {
-    string Label { get; }
-    IEditorHost2 Style { get; }
+    string Text { get; }
+    IEditorHost2 Kind { get; }
 }
 
 public interface IAnnotationModel
