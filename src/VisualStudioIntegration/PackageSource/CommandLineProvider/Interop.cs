@@ -229,7 +229,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
 
 public interface IToggleable : IVisualLine
 {
-    bool IsOn { get; set; }
+    bool IsEmpty { get; set; }
 }
 
 public interface IScope2 : IDisposable
@@ -667,7 +667,7 @@ public interface IDiagnostics
 
 internal interface IFlagged
 {
-    bool IsFlagged { get; }
+    bool AltersLine { get; }
 }
 
 public struct ManifestInfo
@@ -697,6 +697,7 @@ public enum MatchMode : int
     None = 0,
     First = 1,
     Second = 2,
+    Folded = 3,
 }
 
 public enum RetryCount : int
@@ -756,6 +757,8 @@ public enum ItemFlags : int
     Two = 2,
     Four = 4,
     Eight = 8,
+    Hidden = 16,
+    Collapsed = 32,
 }
 
 public enum Verbosity : int
@@ -949,6 +952,7 @@ public enum Permissions : int
     Execute = 4,
     Admin = 8,
     ReadWrite = 6,
+    CaseSensitive = 8,
 }
 
 public interface CompletionContext
@@ -1175,7 +1179,7 @@ public interface ISchemaProvider
 public enum Mode2 : int
 {
     None = 0,
-    Some = 1,
+    Backward = 1,
 }
 
 public interface IBlockStore : IDisposable
@@ -1207,6 +1211,9 @@ public enum ItemOptions : int
     Execute = 4,
     Hidden = 8,
     Locked = 16,
+    ShowErrors = 32,
+    Files = 64,
+    FilesAndDirectories = 128,
 }
 
 public interface IConnector
@@ -1381,7 +1388,8 @@ public delegate void Notifier<T1>(T1 sender, string name, object value);
 public enum Flag : int
 {
     None = 0,
-    Some = 1,
+    AbsoluteToRelative = 1,
+    RelativeToAbsolute = 2,
 }
 
 public interface ISelectionHandler
@@ -1426,8 +1434,8 @@ public enum Action2 : int
 
 public interface IColumnMeta : ITokenRange, IHasSelection
 {
-    string Label { get; }
-    IEditorHost2 Style { get; }
+    string Text { get; }
+    IEditorHost2 Kind { get; }
 }
 
 public interface IAnnotationModel
@@ -1488,6 +1496,7 @@ public enum FileAccess2 : int
     Archive = 128,
     Temporary = 256,
     Compressed = 512,
+    Nested = 1024,
 }
 
 [DualType(typeof(SectionHeader32), typeof(SectionHeader64))]

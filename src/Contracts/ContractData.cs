@@ -1,0 +1,83 @@
+// Data types that the contract files (ESPFetcher.2.cs, Interop.cs) name in their signatures.
+
+public class AnnotationUpdate { }
+public class ChunkInfo { }
+public class CommandResult { }
+public partial class CompletionServices { }
+public class ConnectionOptions { }
+public class ConversionInput { }
+public class CopyResult { }
+public class EmitContext { }
+public partial class FilterableItems { }
+public class FormatOptions { }
+public class LineRecord { }
+public class MultiFileResult { }
+public class OptionsData { }
+public class RemoteSettings { }
+public class SelectionOptions { }
+public class SourceItem { }
+public abstract class StateBase { }
+public struct StepKey { }
+public struct StreamLength { }
+
+// Watches the symbols built for one compile unit: IRetryPolicy.Decide hands one out per unit
+// (SymbolCollectionBuilder disposes it when the unit is done); the DWARF builder reports address ranges to it.
+public class SymbolObserver : System.IDisposable
+{
+    public virtual void Seek(ulong start, ulong end)
+    {
+    }
+
+    public virtual void Dispose()
+    {
+    }
+}
+
+public class TableEntry { }
+public class ToolKind
+{
+    public string Name;
+}
+
+public static partial class ReferenceModel
+{
+    public partial interface ReferenceRequest { }
+}
+
+public static partial class RuleHolder
+{
+    public partial interface IRuleSource { }
+}
+
+public static class Contracts
+{
+    public interface IEditorContext { }
+    public interface IContextSource { }
+}
+
+public static partial class SemanticContracts
+{
+    public interface IDefinition { }
+    public interface IDefinitionMarker { }
+}
+
+// options is a WatchOptions value (ESPFetcher.2.cs, not in the build yet).
+public class SymbolDisplay
+{
+    public readonly string container;
+    public readonly string name;
+    public readonly System.Enum options;
+    public readonly string suffix;
+
+    public SymbolDisplay(string container, string name, System.Enum options, string suffix)
+    {
+        this.container = container;
+        this.name = name;
+        this.options = options;
+        this.suffix = suffix;
+    }
+
+    public string QualifiedText => container == null ? name : container + "::" + name;
+
+    public string wa5 => name;
+}
