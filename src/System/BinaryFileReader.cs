@@ -101,7 +101,7 @@ public class BinaryStreamReader:IDisposable
 			shift += 7;
 		}
 
-		if ((rv & (1L << (shift + 6))) != 0)
+		if (shift < 57 && (rv & (1L << (shift + 6))) != 0)
 			rv |= ~((1L << (shift + 6)) - 1);
 		return rv;
 	}
@@ -141,7 +141,7 @@ public class BinaryStreamReader:IDisposable
 			shift += 7;
 		}
 
-		if ((rv & (1L << (shift + 6))) != 0)
+		if (shift < 57 && (rv & (1L << (shift + 6))) != 0)
 			rv |= ~((1L << (shift + 6)) - 1);
 		return rv;
 	}

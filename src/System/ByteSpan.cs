@@ -70,7 +70,7 @@ public struct BufferReader
 			shift += 7;
 		}
 
-		if (sign && (rv & (1L << (shift + 6))) != 0)
+		if (sign && shift < 57 && (rv & (1L << (shift + 6))) != 0)
 			rv |= ~((1L << (shift + 6)) - 1);
 		return rv;
 	}

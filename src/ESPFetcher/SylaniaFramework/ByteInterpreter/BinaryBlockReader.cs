@@ -67,7 +67,7 @@ public class BinaryBlockReader
 				break;
 			shift += 7;
         }
-        if (bSigned && ((uRet& (1L << (shift + 6)))!=0))
+        if (bSigned && shift < 57 && ((uRet& (1L << (shift + 6)))!=0))
             uRet |= ~((1L << (shift + 6)) - 1);
         return uRet;
     }
