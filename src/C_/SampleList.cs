@@ -10,7 +10,7 @@ public class EspIdfSampleFinder : ITemplateSource
 
     public EspIdfSampleFinder(string idfPath, bool isCMake) { 
         this.isCMake = isCMake;
-        this._examplesPath = idfPath + "\\examples";
+        this._examplesPath = Path.Combine(idfPath, "examples");
     }
 
     public string ExamplesDirectory { get { return _examplesPath; } }
@@ -23,9 +23,9 @@ public class EspIdfSampleFinder : ITemplateSource
 
         var projects = Directory.GetFiles(ExamplesDirectory, searchPattern, SearchOption.AllDirectories)
             // filter only for projects - the term project in here is not well-defined
-            .Where(file => !File.Exists(Path.GetDirectoryName(Path.GetDirectoryName(file)) + "\\CMakeLists.txt"))
+            .Where(file => !File.Exists(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(file)), "CMakeLists.txt")))
             // extract the project name + dir
-            .Select(subdn => subdn.Substring(ExamplesDirectory.Length).TrimStart('\\'))
+            .Select(subdn => subdn.Substring(ExamplesDirectory.Length).TrimStart(Path.DirectorySeparatorChar))
             .Select(project => Path.GetDirectoryName(project))
             // stable-sort them in a case-insensitive manner
             .OrderBy(subdn => subdn.ToLower())

@@ -1,7 +1,14 @@
 // Pending (H7): minimal copy of ProgressExtensions (SettingsDocument.cs, out of the build): the members
-// ExtractionWriter, FileDownloader and CommandRunner use. The lead merges it.
+// ExtractionWriter, FileDownloader and CommandRunner use (H9 added RunSafely). The lead merges it.
 public static class ProgressExtensions
 {
+	public static bool RunSafely(this Stage3 stage, System.Action action)
+	{
+		stage.Begin();
+		try { action.Invoke(); return true; }
+		catch (System.Exception ex) { stage.Fail(ex); return false; }
+		finally { stage.End(); }
+	}
 	public static void ReportFraction(this IProgressSink sink, string text, long done, long total) { if (total <= 0) sink.ReportProgress(text, null); else sink.ReportProgress(text, (double)done / (double)total); }
 	public static void ReportProgress2(this IRecord record, long done, long total, string text)
 	{

@@ -1,0 +1,287 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using ESPFetcher;
+using VendorSDKManager;
+using VendorSDKManager.ESPIDF;
+using Xunit;
+
+// The ESP-IDF SDK and tool manager (issue 15): checkouts, tools.json requirements, tool and SDK downloads from the
+// GitHub stand-in (stubs/GitHubStandIn.cs, on 127.0.0.1), deletion, examples.
+public class EspIdfTests : IDisposable
+{
+	readonly string dir = Directory.CreateTempSubdirectory("idf-").FullName;
+	readonly string served, toolDir, checkouts;
+	readonly GitHubStandIn server;
+	readonly TestHost host = new TestHost();
+	readonly ESPIDFManager mgr;
+
+	public EspIdfTests()
+	{
+		served = Directory.CreateDirectory(Path.Combine(dir, "served")).FullName;
+		toolDir = Path.Combine(dir, ".espressif");
+		checkouts = Path.Combine(dir, "esp");
+		server = new GitHubStandIn(served);
+		var context = new ESPIDFContext(new SynchronousContext(null), null, toolDir, checkouts);
+		context.Rules.IDFTagListURL = server.Url + "esp-idf/tags";
+		context.Rules.VersionListURL = server.Url + "esp-idf/versions.txt";
+		context.Rules.IDFTagArchiveURL = server.Url + "releases/download/{VERSION}/esp-idf-{VERSION}.zip";
+		mgr = new ESPIDFManager(context);
+	}
+
+	public void Dispose()
+	{
+		server.Dispose();
+		foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+			File.SetAttributes(f, FileAttributes.Normal);
+		Directory.Delete(dir, true);
+	}
+
+	// A host without windows: it answers the questions with Answer and keeps them.
+	class TestHost : AppHost
+	{
+		public bool Answer = true;
+		public readonly List<string> Questions = new List<string>();
+		public TestHost() : base("test", new SynchronousContext(null)) { }
+		public override LogLevel3? HandleMessage(MessageBoxRequest args)
+		{
+			Questions.Add(args.Message);
+			return Answer ? LogLevel3.Trace : LogLevel3.All;
+		}
+	}
+
+	static byte[] Zip(params (string path, string text)[] entries)
+	{
+		var ms = new MemoryStream();
+		using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+			foreach (var (path, text) in entries)
+				using (var w = new StreamWriter(zip.CreateEntry(path).Open()))
+					w.Write(text);
+		return ms.ToArray();
+	}
+
+	// A tool archive on the server and its tools.json version entry for this computer.
+	string ServeTool(string name, string version, string sha256 = null, long? size = null)
+	{
+		var file = name + "-" + version + ".zip";
+		var data = Zip((name + "/bin/" + name, "tool " + version));
+		File.WriteAllBytes(Path.Combine(served, file), data);
+		return $"{{\"name\":\"{version}\",\"status\":\"recommended\",\"{ToolsJsonFile.CurrentPlatform}\":{{\"url\":\"{server.Url}dl/{file}\",\"size\":{size ?? data.Length},\"sha256\":\"{sha256 ?? Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant()}\"}}}}";
+	}
+
+	static string Tool(string name, string install, string version, string exportVars = "{}") =>
+		$"{{\"name\":\"{name}\",\"install\":\"{install}\",\"export_paths\":[[\"{name}\",\"bin\"]],\"export_vars\":{exportVars},\"versions\":[{version}]}}";
+
+	// tools.json: the compiler (always), openocd (always, with an export variable), qemu (on request) and a tool
+	// with no download for this computer.
+	string ToolsJson(string compilerVersion = null) => "{\"version\":1,\"tools\":[" + string.Join(",",
+		Tool("xtensa-esp32-elf", "always", compilerVersion ?? ServeTool("xtensa-esp32-elf", "12.2.0")),
+		Tool("openocd-esp32", "always", ServeTool("openocd-esp32", "v0.12.0"), "{\"OPENOCD_SCRIPTS\":\"${TOOL_PATH}/openocd-esp32/share\"}"),
+		Tool("qemu-xtensa", "on_request", ServeTool("qemu-xtensa", "8.0.0")),
+		Tool("elsewhere", "always", "{\"name\":\"1.0\",\"status\":\"recommended\",\"no-such-platform\":{\"url\":\"http://127.0.0.1:9/x.zip\",\"size\":1,\"sha256\":\"00\"}}")) + "]}";
+
+	// A minimal checkout: version file, tools/tools.json, two examples (blink with its main component and a readme).
+	static void MakeCheckout(string idf, string version, string toolsJson)
+	{
+		void Write(string rel, string text) { var p = Path.Combine(idf, rel); Directory.CreateDirectory(Path.GetDirectoryName(p)); File.WriteAllText(p, text); }
+		Write("version.txt", "v" + version + "\n");
+		Write("tools/tools.json", toolsJson);
+		Write("examples/get-started/blink/CMakeLists.txt", "project(blink)");
+		Write("examples/get-started/blink/main/CMakeLists.txt", "idf_component_register(SRCS blink.c)");
+		Write("examples/get-started/blink/readme.md", "# Blink");	// the name Describe reads (Windows ignores the case)
+		Write("examples/protocols/http_server/simple/CMakeLists.txt", "project(simple)");
+	}
+
+	void Unpacked(string tool, string version) => Directory.CreateDirectory(Path.Combine(toolDir, "tools", tool, version, tool, "bin"));
+
+	string[] Names(IOutlineSource[] reqs) => reqs.Select(r => r.Root.Name).OrderBy(n => n).ToArray();
+
+	[Fact]
+	public void FindsTheCheckoutItsToolsAndWhatIsMissing()
+	{
+		var idf = Path.Combine(checkouts, "v5.1.2", "esp-idf");
+		MakeCheckout(idf, "5.1.2", ToolsJson());
+		Unpacked("xtensa-esp32-elf", "12.2.0");
+		Unpacked("openocd-esp32", "v0.11.0");
+
+		var sdk = Assert.Single(mgr.FindInstalledSDKs());
+		Assert.Equal(("5.1.2", idf, Path.Combine(checkouts, "v5.1.2"), false), (sdk.Version, sdk.Directory, sdk.RootDirectory, sdk.IsADF));
+
+		var (vars, python) = sdk.GetEnvironment();
+		var env = vars.Records.ToDictionary(r => r.VariableName, r => r.Value);
+		Assert.Equal(idf, env["IDF_PATH"]);
+		Assert.Equal(toolDir, env["IDF_TOOLS_PATH"]);
+		Assert.Equal(Path.Combine(toolDir, "python_env", "idf5.1_py_env"), python);
+		var path = env["PATH"].Split(Path.PathSeparator);
+		Assert.Equal(Path.Combine(toolDir, "tools", "xtensa-esp32-elf", "12.2.0", "xtensa-esp32-elf", "bin"), path[0]);
+		Assert.Equal("%PATH%", path.Last());
+		Assert.Equal(Path.Combine(toolDir, "tools", "openocd-esp32", "v0.11.0") + "/openocd-esp32/share", env["OPENOCD_SCRIPTS"]);
+
+		Assert.Equal(new[] { "openocd-esp32 v0.11.0", "xtensa-esp32-elf 12.2.0" }, mgr.FindLocalToolVersions().Select(t => t.ToString()));
+		Assert.Equal(Path.Combine(toolDir, "tools", "openocd-esp32", "v0.11.0"), mgr.FindLocalToolVersions()[0].ExtractionPath);
+
+		var required = mgr.DetectRequirements(sdk.Directory, false);
+		Assert.Equal(new[] { "openocd-esp32", "xtensa-esp32-elf" }, Names(required));
+		var openocd = required.Single(r => r.Root.Equals(new ToolKind("OPENOCD-esp32")));
+		Assert.Equal(new[] { "v0.12.0", "v0.11.0" }, openocd.Items.Select(i => i.Name));
+		Assert.Equal(new string[] { null, Path.Combine(toolDir, "tools", "openocd-esp32", "v0.11.0") }, openocd.Items.Select(i => i.Description));
+
+		Assert.Equal(new[] { "openocd-esp32" }, Names(ESPIDFManager.SelectUnsatisfied(required)));
+		Assert.Equal(new[] { "openocd-esp32", "qemu-xtensa" }, Names(ESPIDFManager.SelectUnsatisfied(mgr.DetectRequirements(sdk.Directory, true))));
+	}
+
+	[Fact]
+	public void FindsCheckoutsByVersionCmakeAdfAndRegistration()
+	{
+		var cmakeOnly = Path.Combine(checkouts, "master");
+		MakeCheckout(cmakeOnly, "0", "{\"tools\":[]}");
+		File.Delete(Path.Combine(cmakeOnly, "version.txt"));
+		Directory.CreateDirectory(Path.Combine(cmakeOnly, "tools", "cmake"));
+		File.WriteAllText(Path.Combine(cmakeOnly, "tools", "cmake", "version.cmake"), "set(IDF_VERSION_MAJOR 6)\nset(IDF_VERSION_MINOR 0)\nset(IDF_VERSION_PATCH 1)\n");
+		var adf = Path.Combine(checkouts, "esp-adf", "v2.6");
+		MakeCheckout(Path.Combine(adf, "esp-idf"), "5.0", "{\"tools\":[]}");
+		Directory.CreateDirectory(Path.Combine(adf, "components", "audio_pipeline"));
+		var outside = Path.Combine(dir, "elsewhere", "idf");
+		MakeCheckout(outside, "4.4", "{\"tools\":[]}");
+		Directory.CreateDirectory(Path.Combine(checkouts, "not-a-checkout"));
+
+		mgr.SelectESP_IDFCheckout("esp-idf-", outside);
+
+		var sdks = mgr.FindInstalledSDKs();
+		Assert.Equal(new[] { ("6.0.1", cmakeOnly, false), ("5.0", adf, true), ("4.4", outside, false) }, sdks.Select(s => (s.Version, s.Directory, s.IsADF)));
+		var env = sdks[1].GetEnvironment().vars.Records.ToDictionary(r => r.VariableName, r => r.Value);
+		Assert.Equal((Path.Combine(adf, "esp-idf"), adf), (env["IDF_PATH"], env["ADF_PATH"]));
+		Assert.Throws<Exception>(() => mgr.SelectESP_IDFCheckout("esp-idf-", Path.Combine(checkouts, "not-a-checkout")));
+	}
+
+	[Fact]
+	public void DeployDownloadsChecksAndUnpacksTheMissingTools()
+	{
+		MakeCheckout(Path.Combine(checkouts, "v5.1.2", "esp-idf"), "5.1.2", ToolsJson());
+		Unpacked("xtensa-esp32-elf", "12.2.0");
+		var sdk = mgr.FindInstalledSDKs()[0];
+
+		var missing = ESPIDFManager.SelectUnsatisfied(mgr.DetectRequirements(sdk.Directory, true));
+		var result = ESPIDFManager.Deploy(missing.Select(a => a.Items.FirstOrDefault()?.GetInfo()).ToArray(), host);
+
+		Assert.Null(result.Error);
+		Assert.Equal(2, result.Value);
+		Assert.Equal(new[] { "openocd-esp32 v0.12.0", "qemu-xtensa 8.0.0", "xtensa-esp32-elf 12.2.0" }, mgr.FindLocalToolVersions().Select(t => t.ToString()));
+		Assert.Equal("tool 8.0.0", File.ReadAllText(Path.Combine(toolDir, "tools", "qemu-xtensa", "8.0.0", "qemu-xtensa", "bin", "qemu-xtensa")));
+		Assert.Empty(ESPIDFManager.SelectUnsatisfied(mgr.DetectRequirements(sdk.Directory, true)));
+		Assert.Empty(mgr.FindLocalPackageRepositories());	// the downloaded archives are gone
+	}
+
+	[Theory]
+	[InlineData("sha256")]
+	[InlineData("size")]
+	public void DeployRefusesAnArchiveOfTheWrongHashOrSize(string wrong)
+	{
+		var compiler = wrong == "sha256" ? ServeTool("xtensa-esp32-elf", "12.2.0", sha256: new string('0', 64)) : ServeTool("xtensa-esp32-elf", "12.2.0", size: 5);
+		MakeCheckout(Path.Combine(checkouts, "v5.1.2", "esp-idf"), "5.1.2", ToolsJson(compiler));
+		var compilerReq = mgr.DetectRequirements(mgr.FindInstalledSDKs()[0].Directory, false).Where(r => r.Root.Name == "xtensa-esp32-elf");
+
+		var result = ESPIDFManager.Deploy(compilerReq.Select(a => a.Items[0].GetInfo()).ToArray(), host);
+
+		Assert.Contains("xtensa-esp32-elf 12.2.0", result.Error.Message);
+		Assert.Empty(mgr.FindLocalToolVersions());
+		Assert.Empty(mgr.FindLocalPackageRepositories());
+	}
+
+	[Fact]
+	public void DeployUsesAnArchiveAlreadyDownloadedWithTheRightHash()
+	{
+		MakeCheckout(Path.Combine(checkouts, "v5.1.2", "esp-idf"), "5.1.2", ToolsJson());
+		Directory.CreateDirectory(Path.Combine(toolDir, "dist"));
+		File.Move(Path.Combine(served, "xtensa-esp32-elf-12.2.0.zip"), Path.Combine(toolDir, "dist", "xtensa-esp32-elf-12.2.0.zip"));
+		var compilerReq = mgr.DetectRequirements(mgr.FindInstalledSDKs()[0].Directory, false).Where(r => r.Root.Name == "xtensa-esp32-elf");
+
+		var result = ESPIDFManager.Deploy(compilerReq.Select(a => a.Items[0].GetInfo()).ToArray(), host);
+
+		Assert.Null(result.Error);
+		Assert.Equal("xtensa-esp32-elf 12.2.0", Assert.Single(mgr.FindLocalToolVersions()).ToString());
+	}
+
+	// What ESPIDFSelectionDialog's model does with a tag (its RenameFirstComponent, the job it sets up).
+	static void RenameFirstComponent(string zipFilePath, ref string locationInsideZip)
+	{
+		int sep = locationInsideZip.IndexOfAny(new char[] { '/', '\\' });
+		if (sep < 0)
+			return;
+		locationInsideZip = @"esp-idf" + locationInsideZip.Substring(sep);
+	}
+
+	Outcome<bool> InstallTag(string tag, string destination)
+	{
+		var job = new ArchiveDownloadJob(mgr.Downloader, tag)
+		{
+			TargetDirectory = destination,
+			ArchiveTemporaryOutputPath = destination + @".zip",
+			ArchiveURL = mgr.Context.Rules.IDFTagArchiveURL.Replace("{VERSION}", tag),
+			PathRenamerForZipFiles = RenameFirstComponent,
+			SimplifiedProgressMapping = true
+		};
+		return host.Windows.ShowMonitorDialogAndRunJob(StagedTask.Create("Installing ESP-IDF", job.Chunks), ctx => job.Contains(ctx), 100);
+	}
+
+	[Fact]
+	public void ArchiveDownloadJobInstallsATagsZipUnderEspIdf()
+	{
+		File.WriteAllBytes(Path.Combine(served, "esp-idf-v5.2.zip"), Zip(("esp-idf-v5.2/version.txt", "v5.2"), ("esp-idf-v5.2/tools/tools.json", "{\"tools\":[]}")));
+		var destination = Path.Combine(mgr.InstallationDir, "v5.2");
+
+		Assert.True(InstallTag("v5.2", destination).Value);
+
+		Assert.Equal("v5.2", File.ReadAllText(Path.Combine(destination, "esp-idf", "version.txt")));
+		Assert.False(File.Exists(destination + ".zip"));
+		var sdk = Assert.Single(mgr.FindInstalledSDKs());
+		Assert.Equal(("5.2", Path.Combine(destination, "esp-idf")), (sdk.Version, sdk.Directory));
+
+		Assert.False(InstallTag("v9.9", Path.Combine(mgr.InstallationDir, "v9.9")).Value);	// no such tag on the server
+	}
+
+	[Fact]
+	public void DeletesAfterConfirmationAndResetsTheDirectories()
+	{
+		var sdkRoot = Path.Combine(checkouts, "v5.1.2");
+		MakeCheckout(Path.Combine(sdkRoot, "esp-idf"), "5.1.2", "{\"tools\":[]}");
+		File.SetAttributes(Path.Combine(sdkRoot, "esp-idf", "version.txt"), FileAttributes.ReadOnly);
+		Unpacked("openocd-esp32", "v0.11.0");
+		var tool = mgr.FindLocalToolVersions()[0].ExtractionPath;
+
+		host.Answer = false;
+		DeletionService.Delete(host, "Deleting tools", new[] { tool });
+		Assert.True(Directory.Exists(tool));
+		Assert.Contains(tool, Assert.Single(host.Questions));
+
+		host.Answer = true;
+		DeletionService.Delete(host, "Deleting tools", new[] { tool });
+		DeletionService.Delete(host, "Deleting ESP-IDF", new[] { mgr.FindInstalledSDKs()[0].RootDirectory });
+		Assert.Empty(mgr.FindLocalToolVersions());
+		Assert.Empty(mgr.FindInstalledSDKs());
+		Assert.Equal(1, DeletionService.TryDelete(host, "Deleting", new[] { Path.Combine(dir, "served"), Path.Combine(dir, "gone") }).Value);
+
+		mgr.ResetToDefaultDirectories();
+		var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+		Assert.Equal((Environment.GetEnvironmentVariable("IDF_TOOLS_PATH") ?? Path.Combine(home, ".espressif"), Path.Combine(home, "esp")), (mgr.PreferredLocalDirectory, mgr.PreferredGlobalDirectory));
+	}
+
+	[Fact]
+	public void ListsTheExamplesOfACheckout()
+	{
+		var idf = Path.Combine(checkouts, "v5.1.2", "esp-idf");
+		MakeCheckout(idf, "5.1.2", "{\"tools\":[]}");
+
+		var samples = new EspIdfSampleFinder(idf, true).GetItems();
+
+		Assert.Equal(new[] { Path.Combine("get-started", "blink"), Path.Combine("protocols", "http_server", "simple") }, samples.Select(s => s.DisplayName));
+		Assert.Equal(Path.Combine(idf, "examples", "get-started", "blink"), samples[0].Identifier);
+		Assert.Equal("# Blink", samples[0].Describe());
+		Assert.EndsWith("doesn't exist.", samples[1].Describe());
+		Assert.Empty(new EspIdfSampleFinder(idf, false).GetItems());	// no Makefile projects
+	}
+}
