@@ -2,6 +2,8 @@
 // message boxes, the progress runner and the dispatcher the ESP-IDF manager uses. The window handling is H1's.
 // The lead merges it; the constructor with a DispatchContext is what a host without WPF (a test) needs.
 using System;
+using System.Windows;
+using System.Windows.Controls;
 
 public class AppHost
 {
@@ -33,6 +35,42 @@ public class AppHost
     public virtual Nullable<LogLevel3> HandleMessage(MessageBoxRequest args)
     {
         return default(Nullable<LogLevel3>);
+    }
+
+    public static void Report(FrameworkElement origin, Exception ex)
+    {
+        FindHost(origin, false)?.Report(ex);
+    }
+
+    public T1 ShowModel<T1>(IDialogContentProvider<T1> host)
+    {
+        ModalContentWindow window = ModalContentWindow.CreateForModel(this, host, out ModalContentWindow.IResultSlot<T1> resultHolder);
+        ShowWindow(window);
+        return resultHolder.Result;
+    }
+
+    public void RegisterHost(Control control)
+    {
+        control.Resources[typeof(AppHost)] = this;
+    }
+
+    public Nullable<bool> ShowWindow(Window window)
+    {
+        RegisterHost(window);
+        return window.ShowDialog();
+    }
+
+    public static AppHost FindHost(FrameworkElement fe, bool returnDefault = false)
+    {
+        var c = (fe != null ? Window.GetWindow(fe) : null)?.TryFindResource(typeof(AppHost)) as AppHost;
+        if (c != null)
+            return c;
+        c = fe?.TryFindResource(typeof(AppHost)) as AppHost;
+        if (c != null)
+            return c;
+        if (returnDefault)
+            return instance;
+        return null;
     }
 
     public void InvokeOnUi(Action a)

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Dravidor.GUI.Portable.Dialogs;
 using ESPFetcher;
@@ -182,22 +181,22 @@ namespace VendorSDKManager
         Dictionary<string, string> LoadRegisteredCheckouts()
         {
             var result = new Dictionary<string, string>();
-            var node = LoadEnvironmentFile()["idfInstalled"] as JsonObject;
+            var node = LoadEnvironmentFile()["idfInstalled"] as System.Text.Json.Nodes.JsonObject;
             if (node != null)
                 foreach (var kv in node)
                 {
-                    var path = (kv.Value as JsonObject)?["path"]?.GetValue<string>();
+                    var path = (kv.Value as System.Text.Json.Nodes.JsonObject)?["path"]?.GetValue<string>();
                     if (path != null)
                         result[kv.Key] = path;
                 }
             return result;
         }
 
-        JsonObject LoadEnvironmentFile()
+        System.Text.Json.Nodes.JsonObject LoadEnvironmentFile()
         {
             if (File.Exists(EnvironmentFile))
-                return JsonNode.Parse(File.ReadAllText(EnvironmentFile)) as JsonObject ?? new JsonObject();
-            return new JsonObject();
+                return System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(EnvironmentFile)) as System.Text.Json.Nodes.JsonObject ?? new System.Text.Json.Nodes.JsonObject();
+            return new System.Text.Json.Nodes.JsonObject();
         }
 
         // Registers a checkout outside the checkout directory in idf-env.json (key: prefix + a hash of its path) and selects it.
@@ -207,10 +206,10 @@ namespace VendorSDKManager
             var fullPath = Path.GetFullPath(idfDir);
             var key = prefix + Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(fullPath))).ToLowerInvariant();
             var env = LoadEnvironmentFile();
-            var installed = env["idfInstalled"] as JsonObject;
+            var installed = env["idfInstalled"] as System.Text.Json.Nodes.JsonObject;
             if (installed == null)
-                env["idfInstalled"] = installed = new JsonObject();
-            installed[key] = new JsonObject { ["version"] = "v" + version, ["path"] = fullPath };
+                env["idfInstalled"] = installed = new System.Text.Json.Nodes.JsonObject();
+            installed[key] = new System.Text.Json.Nodes.JsonObject { ["version"] = "v" + version, ["path"] = fullPath };
             env["idfSelectedId"] = key;
             Directory.CreateDirectory(PreferredLocalDirectory);
             File.WriteAllText(EnvironmentFile, env.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));

@@ -4,13 +4,12 @@ using System.Linq;
 using System.Windows.Controls;
 using System.IO;
 using Dravidor;
-using Dravidor.CommandLine;
 using Dravidor.GUI.Portable.Controls;
 using Dravidor.GUI.Portable.Dialogs;
 using System.Windows;
-using Dravidor.GUI.Controls;
 using Dravidor.GUI.Portable;
 using MeldeTia;
+using MeldeTia.Tools;
 using VendorSDKManager.ESPIDF;
 using Dravidor.GUI.Portable.Controls.Basic;
 

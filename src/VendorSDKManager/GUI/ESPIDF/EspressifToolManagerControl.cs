@@ -7,15 +7,8 @@ using Dravidor.GUI.Portable.Controls.Basic;
 using Dravidor.GUI.Portable.Controls.Trees;
 using Dravidor.GUI.Portable.Dialogs;
 using Dravidor.GUI.Portable.Services;
-using Dravidor.GUI.Portable.ViewModel;
-using ZalmeZa.Client;
 using ZalmeZa.Commands;
-using ZalmeZa.Configuration;
-using ZalmeZa.ConfigurationData;
-using ZalmeZa.Core;
 using ZalmeZa.Documents;
-using ZalmeZa.Resources;
-using ZalmeZa.Server;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -179,7 +172,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                 _Mgr = mgr;
                 Control = new EspressifToolManagerControl(this);
                 _Rescanner = new WorkDispatcher(mgr.Context.Invoker,
-                    ex => _Mgr.Context.Invoker.BeginInvoke(() => AppHost.FindHost(Control, false)?.Report(ex), Phase.None));
+                    ex => _Mgr.Context.Invoker.Dispatch(() => AppHost.FindHost(Control, false)?.Report(ex), Phase.None));
                 SDKTree.SelectionChanged += SDKTree_SelectionChanged;
                 Rescan();
             }
