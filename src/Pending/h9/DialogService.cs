@@ -1,6 +1,7 @@
 // Pending (H9): minimal version of DialogService (PackageSources/GUIToolkit/Window/Dialogs.cs, out of the build;
 // H1's area): ShowFileDialog, which the ESP-IDF files call SelectFile, and RunWithProgress, which the ESP-IDF files call ExecuteModally and ShowMonitorDialogAndRunJob. Where the
-// first commit shows an ItemizedProgressWindow (H1) until the task ends, this version waits for the task.
+// first commit shows an ItemizedProgressWindow (H1) until the task ends, this version waits for the task (so with the
+// GUI dispatcher, which gets the task's outcome through the window's message loop, it needs H1's version).
 // The lead merges it.
 using System;
 using Microsoft.Win32;
