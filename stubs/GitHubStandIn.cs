@@ -14,20 +14,32 @@ using System.Threading;
 
 public sealed class GitHubStandIn : IDisposable
 {
-	readonly HttpListener listener = new HttpListener();
+	readonly HttpListener listener;
 	public readonly string Folder;
 	public readonly string Url;
 
 	public GitHubStandIn(string folder)
 	{
 		Folder = folder;
-		var probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
-		Url = "http://127.0.0.1:" + port + "/";
-		listener.Prefixes.Add(Url);
-		listener.Start();
+		for (int attempt = 0; ; attempt++)
+		{
+			// a free port, taken before the listener binds it may be taken again by someone else: then try another
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			Url = "http://127.0.0.1:" + port + "/";
+			listener = new HttpListener();
+			listener.Prefixes.Add(Url);
+			try
+			{
+				listener.Start();
+				break;
+			}
+			catch (HttpListenerException) when (attempt < 20)
+			{
+			}
+		}
 		new Thread(() => { try { while (true) { var c = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => Serve(c)); } } catch { } }) { IsBackground = true }.Start();
 	}
 
