@@ -479,7 +479,7 @@ public class FileDownloader
 				if (ex is WebException && (ex as WebException).Status == WebExceptionStatus.Timeout)
 					return true/*Try again*/;
 				if (assignedChunk != null)
-					assignedChunk.Error = ex;
+					assignedChunk.Error = assignedChunk.Error ?? ex;	// a thread cancelled by another's failure keeps that failure
 				CancelEvent.Set();
 				return false;
 			}
