@@ -64,11 +64,14 @@ public class EspIdfTests : IDisposable
 		return ms.ToArray();
 	}
 
+	// Over 128 KB (random, so it stays that big zipped): FileDownloader fetches it in ranges on several threads.
+	static readonly string Padding = Convert.ToBase64String(RandomNumberGenerator.GetBytes(150000));
+
 	// A tool archive on the server and its tools.json version entry for this computer.
-	string ServeTool(string name, string version, string sha256 = null, long? size = null)
+	string ServeTool(string name, string version, string sha256 = null, long? size = null, bool big = false)
 	{
 		var file = name + "-" + version + ".zip";
-		var data = Zip((name + "/bin/" + name, "tool " + version));
+		var data = big ? Zip((name + "/bin/" + name, "tool " + version), (name + "/share/data", Padding)) : Zip((name + "/bin/" + name, "tool " + version));
 		File.WriteAllBytes(Path.Combine(served, file), data);
 		return $"{{\"name\":\"{version}\",\"status\":\"recommended\",\"{ToolsJsonFile.CurrentPlatform}\":{{\"url\":\"{server.Url}dl/{file}\",\"size\":{size ?? data.Length},\"sha256\":\"{sha256 ?? Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant()}\"}}}}";
 	}
@@ -77,11 +80,11 @@ public class EspIdfTests : IDisposable
 		$"{{\"name\":\"{name}\",\"install\":\"{install}\",\"export_paths\":[[\"{name}\",\"bin\"]],\"export_vars\":{exportVars},\"versions\":[{version}]}}";
 
 	// tools.json: the compiler (always), openocd (always, with an export variable), qemu (on request) and a tool
-	// with no download for this computer.
+	// with no download for this computer. The qemu archive is the big one.
 	string ToolsJson(string compilerVersion = null) => "{\"version\":1,\"tools\":[" + string.Join(",",
 		Tool("xtensa-esp32-elf", "always", compilerVersion ?? ServeTool("xtensa-esp32-elf", "12.2.0")),
 		Tool("openocd-esp32", "always", ServeTool("openocd-esp32", "v0.12.0"), "{\"OPENOCD_SCRIPTS\":\"${TOOL_PATH}/openocd-esp32/share\"}"),
-		Tool("qemu-xtensa", "on_request", ServeTool("qemu-xtensa", "8.0.0")),
+		Tool("qemu-xtensa", "on_request", ServeTool("qemu-xtensa", "8.0.0", big: true)),
 		Tool("elsewhere", "always", "{\"name\":\"1.0\",\"status\":\"recommended\",\"no-such-platform\":{\"url\":\"http://127.0.0.1:9/x.zip\",\"size\":1,\"sha256\":\"00\"}}")) + "]}";
 
 	// A minimal checkout: version file, tools/tools.json, two examples (blink with its main component and a readme).
@@ -172,6 +175,7 @@ public class EspIdfTests : IDisposable
 		Assert.Equal(2, result.Value);
 		Assert.Equal(new[] { "openocd-esp32 v0.12.0", "qemu-xtensa 8.0.0", "xtensa-esp32-elf 12.2.0" }, mgr.FindLocalToolVersions().Select(t => t.ToString()));
 		Assert.Equal("tool 8.0.0", File.ReadAllText(Path.Combine(toolDir, "tools", "qemu-xtensa", "8.0.0", "qemu-xtensa", "bin", "qemu-xtensa")));
+		Assert.Equal(Padding, File.ReadAllText(Path.Combine(toolDir, "tools", "qemu-xtensa", "8.0.0", "qemu-xtensa", "share", "data")));
 		Assert.Empty(ESPIDFManager.SelectUnsatisfied(mgr.DetectRequirements(sdk.Directory, true)));
 		Assert.Empty(mgr.FindLocalPackageRepositories());	// the downloaded archives are gone
 	}
