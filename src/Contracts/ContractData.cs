@@ -34,11 +34,6 @@ public class SymbolObserver : System.IDisposable
 }
 
 public class TableEntry { }
-public class ToolKind
-{
-    public string Name;
-}
-
 public static partial class ReferenceModel
 {
     public partial interface ReferenceRequest { }
