@@ -44,7 +44,12 @@ public partial interface IEditorHost
 public interface IFactoryProduct { }
 public interface IFileSink { }
 public interface IHasEnabled { }
-public interface IHasPosition { }
+public interface IHasPosition
+{
+    // A symbol found in the symbol index (SymbolCache.SymbolHit) and whether it has children there.
+    FileKey Position { get; }
+    bool IsValid { get; }
+}
 public interface IHasSelection
 {
     IScope Selection { get; }
@@ -122,6 +127,8 @@ public interface IVisualLine { }
 public partial interface IWatchSession : System.IDisposable
 {
     void Finish();
+    // Written here by H13 now that ReplaceOptions is in the build; drop the copy in WaitingMembers.cs's #if block.
+    void Report(FileKey key, ReplaceOptions flags);
 }
 public interface IWatchTarget { }
 public interface IWritableVolume { }

@@ -51,8 +51,12 @@ public struct FileKey
         _Names[_Count++] = new Entry(identifier, subtype == null ? (byte)0 : Convert.ToByte(subtype), qualifier);
     }
 
-    // Number of names (0 = empty key).
-    public int gyd => _Count;
+    // Number of names (0 = empty key); lowering it leaves the key of the enclosing scope.
+    public int gyd
+    {
+        get => _Count;
+        set => _Count = value;
+    }
 
     // The innermost name (the symbol's own name).
     public string tdc => _Count == 0 ? null : _Names[_Count - 1].Identifier;
@@ -88,8 +92,12 @@ public struct FileKey
         key.Clear();
         if (path.FullPath == null)
             return false;
+        string root = path.FullPath.StartsWith("/") ? "/" : null; // mkd() gives back rooted Unix paths
         foreach (var part in path.FullPath.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
-            key.AddName(part, null, null);
+        {
+            key.AddName(root + part, null, null);
+            root = null;
+        }
         return key._Count > 0;
     }
 

@@ -45,7 +45,7 @@ public class SymbolCache : NodeBoundObject {
     {
         this.bufferWriter = bufferWriter;
         this.timestamps = timestamps;
-        worker = SystematicNode?.ox.vm7();
+        worker = SystematicNode?.Data.CreateStarter();
     }
     public static void OpenSymbolFile(string fileName) {
         DumpVolume(fileName, null);
