@@ -12,7 +12,7 @@ public static class VolumeFactory
         var hash = 0x00U;
         var state = 0xDEAD7A57U;
 
-        for (var i = slice.offset; i < slice.length; ++i)
+        for (var i = slice.offset; i < slice.offset + slice.length; ++i)
         {
             var feedback = (((state >> 18) ^ (state >> 11) ^ 1) & 1);
             state <<= 1;
@@ -463,7 +463,8 @@ public static class VolumeFactory
                     cursor.ReadUInt32();
                     var ID = (int) cursor.ReadLeb128(false);
 
-                    cursor.Position += (int)cursor.ReadLeb128(false);
+                    var length = (int)cursor.ReadLeb128(false);
+                    cursor.Position += length;
                         
                     newEntryOffsets[ID - m_FirstMissingID] = chunkOffset + bucketBuffer.Length + 1;
 
