@@ -275,4 +275,45 @@ public class SymbolIndexTests : IDisposable
 			Assert.True(watcher.Contains(Info(file)));
 		}
 	}
+
+	// Past the threshold the watched files go into the new volume with the rest; unsaved documents never do.
+	[Fact]
+	public void WatchedFilesAreWrittenOnceTheThresholdIsReached()
+	{
+		var volumes = new SymbolVolumeFiles(Path.Combine(_Dir, "index"));
+		string saved = Source("saved.c", 0), unsaved = Source("unsaved.c", 1), next = Source("next.c", 2);
+		using (var cache = new SymbolCache(null, new FileTimestamps(), volumes) { OpenQueryThreshold = 1 })
+		using (var query = cache.OpenQuery(new Snapshot()))
+		{
+			var catalog = query.GetCatalog();
+			var watcher = catalog.Load();
+			Index(watcher, saved, Key("one"));
+			using (var session = watcher.Open(new DocumentInfo(new DocumentPath(unsaved), ReadOptions.Recursive, DateTime.Now)))
+			{
+				session.Report(Key("two"), ReplaceOptions.None);
+				session.Finish();
+			}
+			Index(watcher, next, Key("three"));
+			watcher.Reload();
+			Assert.Equal(new[] { 2, 1 }, catalog.GetAll().Select(s => s.TotalFiles).ToArray());
+			Assert.Equal(new[] { "saved.c" }, Names(catalog.FindDocuments(Key("one"))));
+			Assert.Equal(new[] { "unsaved.c" }, Names(catalog.FindDocuments(Key("two"))));
+		}
+	}
+
+	// An unreadable volume is reported and dropped; the cache starts over without it.
+	[Fact]
+	public void BrokenVolumeIsDropped()
+	{
+		var volumes = new SymbolVolumeFiles(Path.Combine(_Dir, "index"));
+		File.WriteAllText(volumes.GetVolumePath(0), "not a symbol index");
+		using (var cache = new SymbolCache(null, new FileTimestamps(), volumes))
+		using (var query = cache.OpenQuery(new Snapshot()))
+		{
+			var catalog = query.GetCatalog();
+			Assert.Null(catalog.FindDocuments(Key("one")));
+			Assert.Empty(catalog.GetAll());
+		}
+		Assert.False(File.Exists(volumes.GetVolumePath(0)));
+	}
 }
