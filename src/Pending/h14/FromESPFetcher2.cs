@@ -1,0 +1,58 @@
+// Pending (H3 owns the contract files): copies of the declarations in src/ESPFetcher.2.cs that the controls
+// (trees, buttons, lists, status) and the tree model they show (src/ESPFetcher.cs) use.
+// Delete this file when ESPFetcher.2.cs is in the build.
+public delegate void ResultHandler(TreeNode node);
+
+public interface IExpandable {
+    NodeInfo GetChildren(ExpandState state = ExpandState.Default);
+    bool IsLeaf { get; }
+    void SetIsExpandedFromGUIThread(bool expanded, ExpandReason reason);
+    IHasState Owner { get; }
+}
+
+public enum ExpandState : int {
+    Collapsed = 0,
+    Default = 1,
+}
+
+public enum ExpandReason : int {
+    Manual = 0,
+    Automatic = 1,
+}
+
+public enum LogLevel3 : int {
+    Off = 0,
+    Fatal = 1,
+    Error = 2,
+    Warn = 3,
+    Info = 4,
+    Debug = 5,
+    Trace = 6,
+    All = 7,
+}
+
+public interface ILinearTree {
+    System.Collections.Generic.IEnumerable<INamedNode> LinearNodeCollection { get; }
+    INamedNode Flatten();
+}
+
+public interface IDropDownHost {
+    bool IsEditable { get; }
+}
+
+public interface IResizable2 {
+    double MinWidth { get; }
+    double Width { get; set; }
+}
+
+public enum Severity3 : int {
+    Hidden = 0,
+    Info = 1,
+    Low = 2,
+    Medium = 3,
+    High = 4,
+    Critical = 5,
+    Fatal = 6,
+    Pressed2 = 7,
+    Released = 8,
+}
