@@ -56,3 +56,9 @@ public enum Severity3 : int {
     Pressed2 = 7,
     Released = 8,
 }
+
+public enum SearchScope : int {
+    All = 0,
+    Project = 1,
+    Selection = 2,
+}

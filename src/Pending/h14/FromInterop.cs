@@ -30,3 +30,11 @@ public enum AccessKind : int
     WriteIfUnbound = 4,
     UseDataContext = 8,
 }
+
+public enum LayerFlags : int
+{
+    None = 0,
+    Alpha = 1,
+    Beta = 2,
+    Gamma = 4,
+}

@@ -1,4 +1,5 @@
-public interface INamedNode
+public interface INamedNode : IExpandable
 {
     string Name { get; }
+    bool HasChildren { get; }
 }

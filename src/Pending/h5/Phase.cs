@@ -4,4 +4,5 @@ public enum Phase : int
     None = 0,
     First = 1,
     Second = 2,
+    LowPriority = 4,
 }

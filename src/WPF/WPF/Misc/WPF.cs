@@ -10,7 +10,6 @@ using System.Windows.Automation;
 using System.Windows.Interop;
 using MeldeTia.Strings;
 using System.Windows.Markup;
-using Dravidor.GUI.WPF.Behaviors;
 
 namespace Dravidor.GUI.WPF.AttachedProperties.Internal
 {

@@ -57,6 +57,15 @@ public class DependencyValueHelper
 
     public bool IsBound => boundProperty != null && target != null;
 
+    /// <summary>True if the property had a binding when this helper was made.</summary>
+    public bool WasBound => binding != null;
+
+    /// <summary>The binding expression this helper was made from.</summary>
+    public BindingExpression ParentBinding => binding;
+
+    /// <summary>Writes <paramref name="value"/> to the bound source, so that a binding made again from <see cref="ParentBinding"/> reads it back.</summary>
+    public void CreateDummyTarget(object value) => SetValue(value);
+
     public bool SetValue(object value)
     {
         if (!IsBound)
