@@ -1,59 +1,10 @@
 using System.Linq;
-using Dravidor.GUI.Portable.Controls.Basic;
 using Xunit;
 
-// Model parts of the controls (issue 16) that load without WPF.
+// Model parts of the controls (issue 16) that load without WPF. BottomButtonBar.ControllerImpl, TextLog (its entries hold a
+// WPF Color) and the nested models of UtilizationBar/AdvancedEditableComboBox load WPF and cannot run here.
 public class ControlModelTests
 {
-	// Job 1: the bottom button bar makes its buttons from "+Default;-Cancel;X" and from the common button flags.
-	[Fact]
-	public void BottomButtonBarParsesCustomButtons()
-	{
-		var c = new BottomButtonBar.ControllerImpl();
-		c.CreateCustomButtons("+_Save;-Cancel;;Retry");
-		Assert.Equal(new[] { "_Save", "Cancel", "Retry" }, c.Buttons.Select(b => b.Text));
-		Assert.Equal(new[] { true, false, false }, c.Buttons.Select(b => b.IsDefault));
-		Assert.Equal(new[] { false, true, false }, c.Buttons.Select(b => b.IsCancel));
-		Assert.Equal(new[] { 0, 1, 2 }, c.Buttons.Select(b => b.ButtonIndex));
-		Assert.Equal("Save", c.Buttons[0].AutomationID);
-
-		c.CreateCustomButtons((string)null);
-		Assert.Empty(c.Buttons);
-	}
-
-	[Fact]
-	public void BottomButtonBarMakesCommonButtonsInOrder()
-	{
-		var c = new BottomButtonBar.ControllerImpl();
-		c.CreateCommonButtons(CommonBarButton.Apply | CommonBarButton.Cancel);
-		Assert.Equal(new[] { "_Cancel", "_Apply" }, c.Buttons.Select(b => b.Text));
-		Assert.Equal(new[] { CommonBarButton.Cancel, CommonBarButton.Apply }, c.Buttons.Select(b => b.Type));
-		Assert.True(c.Buttons[0].IsCancel);
-		Assert.False(c.Buttons[1].IsDefault);
-
-		c.CreateCommonButtons(CommonBarButton.OKCancelApply);
-		Assert.True(c.Buttons[0].IsDefault);
-		Assert.Equal(3, c.Buttons.Length);
-	}
-
-	class LabelledItem : ILabelledItem
-	{
-		public string Label { get; set; }
-		public bool IsSelected { get; set; }
-		public bool IsReadOnly { get; set; }
-	}
-
-	[Fact]
-	public void BottomButtonBarTakesDefaultAndCancelFromLabelledItems()
-	{
-		var c = new BottomButtonBar.ControllerImpl();
-		var items = new[] { new LabelledItem { Label = "Yes", IsSelected = true }, new LabelledItem { Label = "No", IsReadOnly = true } };
-		c.CreateCustomButtons(items);
-		Assert.Same(items[1], c.Buttons[1].InnerModel);
-		Assert.True(c.Buttons[0].IsDefault && !c.Buttons[0].IsCancel);
-		Assert.True(c.Buttons[1].IsCancel && !c.Buttons[1].IsDefault);
-	}
-
 	// Job 4: the rules ThrottledFilter/EnumValueFilter hand to the tree: an item matching the text shows with its subtree,
 	// a group node shows if something below it matches, HideMatching expands the parents of matches until disposed.
 	static LogLevel2 TextRule(TreeNode node, MatchingFilterBase.IFilterMatcher matcher)
