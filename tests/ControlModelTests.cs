@@ -55,4 +55,32 @@ public class ControlModelTests
 		Assert.False(ThrottledFilter<ColoredBlocksViewModel>.IsOwnMatch(LogLevel2.Low));
 		Assert.Equal(LogLevel2.Medium, ThrottledFilter<ColoredBlocksViewModel>.EvaluateItem(new TreeNode("group"), item => LogLevel2.Low, LogLevel2.Medium));
 	}
+
+	// Job 3: the category filter drop-down toggles the categories of a CategoryFilterCollection; an item passes
+	// if an enabled category takes it, and the summary counts the enabled categories.
+	[Fact]
+	public void CategoryFiltersMatchThroughEnabledCategories()
+	{
+		var filters = new CategoryFilterCollection<string, object>("files");
+		int changes = 0;
+		filters.FilterChanged += (s, e) => changes++;
+		filters.AddFilter("ELF", null, f => f.EndsWith(".elf"));
+		filters.AddFilter("Binary", null, ".bin", (f, ext) => f.EndsWith(ext));
+		Assert.Equal("2/2 files", filters.Summary);
+		Assert.True(filters.Matches("a.bin"));
+		Assert.False(filters.Matches("a.hex"));
+
+		filters.Filters.Single(f => f.Name == "Binary").IsEnabled = false;
+		Assert.Equal("1/2 files", filters.Summary);
+		Assert.Equal(3, changes);
+		Assert.False(filters.Matches("a.bin"));
+		Assert.True(filters.Matches("a.elf"));
+
+		filters.AddFilter("Other", null, null);
+		Assert.True(filters.Matches("a.hex"));
+		foreach (var f in filters.Filters)
+			f.IsEnabled = null;
+		Assert.Equal("0/3 files", filters.Summary);
+		Assert.False(filters.Matches("a.elf"));
+	}
 }
