@@ -29,5 +29,13 @@ namespace PendingH9
         }
 
         public ObservableCollection<T1> ChildNodes { get; } = new ObservableCollection<T1>();
+
+        // INamedNode/IExpandable: IsLeaf is "expanded" (see the map)
+        bool _Expanded;
+        public bool HasChildren => ChildNodes.Count > 0;
+        public bool IsLeaf => _Expanded;
+        public IHasState Owner => null;
+        public void SetIsExpandedFromGUIThread(bool expanded, ExpandReason reason) => _Expanded = expanded;
+        public NodeInfo GetChildren(ExpandState state = ExpandState.Default) => default(NodeInfo);
     }
 }
