@@ -9,12 +9,12 @@ public struct FileDialogRequest
     public string DefaultExtension;
     public string InitialDirectory;
 
-    public FileDialogRequest(FileDialogType dialogType, string title, string fileName)
+    public FileDialogRequest(FileDialogType dialogType, string title, string filter)
     {
         DialogType = dialogType;
         Title = title;
-        FileName = fileName;
-        Filter = null;
+        FileName = null;
+        Filter = filter;
         DefaultExtension = null;
         InitialDirectory = null;
     }

@@ -14,6 +14,7 @@ public partial interface ICompletionProvider
     Dravidor.GUI.WPF.SmartTextEditors.BasicCompletionSuggestion[] FilteredSuggestions { get; }
     void Apply(ref string text, ref int selectionStart, Dravidor.GUI.WPF.SmartTextEditors.BasicCompletionSuggestion suggestion, char commitChar);
     void Reset();
+    OpenState Complete(string text, int caretIndex, TextChangeInfo change);
 }
 public interface IControlsLayer { }
 public partial interface IConverter<T1> { }
@@ -117,7 +118,12 @@ public interface ITrackable { }
 public interface IUndoable { }
 public interface IValueInspector { }
 public interface IValueOwner { }
-public partial interface IVisitor { }
+// The path transformer resource of FileSelector, FolderSelector and ExpandableListEditor.
+public partial interface IVisitor
+{
+    void Visit(PathTransformArgs args);
+    void VisitTail(FsAccessorRequestArgs args);
+}
 public interface IVisualLine { }
 public partial interface IWatchSession : System.IDisposable
 {

@@ -40,13 +40,6 @@ public partial interface ITokenizer
     IEnumerable<LexToken> TokenizeLine(FlaggedToken template, ref IComparable2 state);
 }
 
-// The path transformer resource of FileSelector, FolderSelector and ExpandableListEditor.
-public partial interface IVisitor
-{
-    void Visit(PathTransformArgs args);
-    void VisitTail(FsAccessorRequestArgs args);
-}
-
 // SymbolCache.WatchUpdate and VolumeBuilder.
 public partial interface IWatchSession
 {
@@ -64,12 +57,6 @@ public partial interface IResultSource
 {
     IHelpTopic Status { get; }
     LineBlocks Evaluate();
-}
-
-// SmartTextBox.
-public partial interface ICompletionProvider
-{
-    OpenState Complete(string text, int caretIndex, TextChangeInfo change);
 }
 
 // The editor's line views (layers, selection and annotation renderers).

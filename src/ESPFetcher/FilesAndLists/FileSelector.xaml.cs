@@ -227,10 +227,10 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 
                 remap.Path = accessor.Format(new FileDialogRequest
                 {
-                    FileName = Filter,
+                    Filter = Filter,
                     Title = BrowseDialogTitle,
-                    Filter = dir,
-                    DefaultExtension = remap.Path,
+                    InitialDirectory = dir,
+                    FileName = remap.Path,
                     DialogType = BrowseDialogType
                 });
 

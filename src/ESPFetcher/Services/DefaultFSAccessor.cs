@@ -19,13 +19,13 @@ public class DefaultFSAccessor : IFormatter
     {
         if (request.DialogType == default(FileDialogType))
         {
-            OpenFileDialog dlg = new OpenFileDialog { Title = request.Title, Filter = request.FileName, InitialDirectory = request.Filter, FileName = request.DefaultExtension };
-            if (!string.IsNullOrEmpty(request.DefaultExtension))
+            OpenFileDialog dlg = new OpenFileDialog { Title = request.Title, Filter = request.Filter, InitialDirectory = request.InitialDirectory, FileName = request.FileName, DefaultExt = request.DefaultExtension };
+            if (!string.IsNullOrEmpty(request.FileName))
             {
                 try
                 {
-                    dlg.InitialDirectory = Path.GetDirectoryName(request.DefaultExtension);
-                    dlg.FileName = Path.GetFileName(request.DefaultExtension);
+                    dlg.InitialDirectory = Path.GetDirectoryName(request.FileName);
+                    dlg.FileName = Path.GetFileName(request.FileName);
                 }
                 catch
                 {
@@ -36,7 +36,7 @@ public class DefaultFSAccessor : IFormatter
             return dlg.FileName;
         }
 
-        SaveFileDialog saveDlg = new SaveFileDialog { Title = request.Title, Filter = request.FileName, InitialDirectory = request.Filter, FileName = request.DefaultExtension };
+        SaveFileDialog saveDlg = new SaveFileDialog { Title = request.Title, Filter = request.Filter, InitialDirectory = request.InitialDirectory, FileName = request.FileName, DefaultExt = request.DefaultExtension };
         if (saveDlg.ShowDialog() != true)
             return null;
         return saveDlg.FileName;

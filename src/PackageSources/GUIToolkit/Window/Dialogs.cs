@@ -21,10 +21,10 @@ public class DialogService
 			var dlg = new SaveFileDialog()
 			{
 				Title = request.Title,
-				Filter = request.FileName,
-				InitialDirectory = request.Filter,
-				DefaultExt = request.InitialDirectory,
-				FileName = request.DefaultExtension
+				Filter = request.Filter,
+				InitialDirectory = request.InitialDirectory,
+				DefaultExt = request.DefaultExtension,
+				FileName = request.FileName
 			};
 			if (dlg.ShowDialog() != true)
 				return null;
@@ -35,10 +35,10 @@ public class DialogService
 			var dlg = new OpenFileDialog()
 			{
 				Title = request.Title,
-				Filter = request.FileName,
-				InitialDirectory = request.Filter,
-				DefaultExt = request.InitialDirectory,
-				FileName = request.DefaultExtension
+				Filter = request.Filter,
+				InitialDirectory = request.InitialDirectory,
+				DefaultExt = request.DefaultExtension,
+				FileName = request.FileName
 			};
 			if (dlg.ShowDialog() != true)
 				return null;
@@ -50,7 +50,7 @@ public class DialogService
 
 	public string ShowStringInput(string prompt, string name, string predefinedValue = null, string helpLink = null, Action<string> validator = null)
 	{
-		var model = new StringInputDialog.ModelImpl(prompt, name, helpLink, predefinedValue, validator);
+		var model = new StringInputDialog.ModelImpl(prompt, null, name, predefinedValue, validator);
 		return _Host.ShowModel<string>(model);
 	}
 
