@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using ZalmeZa.Editor.Coordinates;
+using DiffHunk = SequenceDiff.DiffHunk;
 
 public static class DiffUtils
 {

@@ -11,7 +11,10 @@ using ZalmeZa.Editor.Interfaces;
 public enum ComparisonKind
 {
 	Less,
-	Greater
+	Greater,
+	Equal,
+	Old2New,
+	New2Old
 }
 
 public interface IDisplayNameProvider

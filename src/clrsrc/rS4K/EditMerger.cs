@@ -49,7 +49,7 @@ public class EditMerger
 			return new TextDiff(originalText, string.Join("\n", sorted[0].Lines), AccessMask.Read);
 
 		var orig      = TextLine.SplitLines(originalText).ToList();
-		var collector = new List<lr2.DiffHunk>();
+		var collector = new List<SequenceDiff.DiffHunk>();
 		int delta     = 0;
 		foreach (var item in sorted)
 		{
@@ -69,7 +69,7 @@ public class EditMerger
 					throw new Exception("Inconsistent line counts");
 
 				foreach (var operation in subArtifact.Lines)
-					collector.Add(new lr2.DiffHunk
+					collector.Add(new SequenceDiff.DiffHunk
 					{
 						v01 = item.Start + operation.v01,
 						cq9 = item.Start + delta + operation.cq9,
@@ -78,7 +78,7 @@ public class EditMerger
 					});
 			}
 			else
-				collector.Add(new lr2.DiffHunk
+				collector.Add(new SequenceDiff.DiffHunk
 				{
 					v01 = item.Start,
 					cq9 = item.Start + delta,

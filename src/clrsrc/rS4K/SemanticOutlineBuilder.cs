@@ -83,10 +83,10 @@ class SemanticOutlineBuilder
 		int commonPrefix     = CountDuplicateRounds(prevElements.Concat(newElementsArray));
 		var allPrevNames = prevElements.ArraySelect(global => SegmentExtensions.GetDisplayName(global.Identity, commonPrefix) ?? "");
 		var comparison      =
-		        lr2.la1(allPrevNames, newElementsArray.ArraySelect(semantic => SegmentExtensions.GetDisplayName(semantic.Identity, commonPrefix) ?? ""),
+		        SequenceDiff.Compute(allPrevNames, newElementsArray.ArraySelect(semantic => SegmentExtensions.GetDisplayName(semantic.Identity, commonPrefix) ?? ""),
 		                                        StringComparer.OrdinalIgnoreCase);
 		var nodes      = new List<PresentableSemanticOutlineNode>();
-		foreach (var hole in zl9.uda(comparison, prevElements.Length, newElementsArray.Length))
+		foreach (var hole in HunkMatcher.uda(comparison, prevElements.Length, newElementsArray.Length))
 		{
 			if (!hole.vvh && hole.y69 > 0 && hole.wai > 0)
 			{
@@ -110,7 +110,7 @@ class SemanticOutlineBuilder
 							break;
 					}
 				}
-				foreach (var shuffled in zl9.mqi(hole.lyh(), newPositions))
+				foreach (var shuffled in HunkMatcher.mqi(hole.lyh(), newPositions))
 					AddNode(parent, newElementsArray, nodes, shuffled);
 			}
 			else
@@ -122,7 +122,7 @@ class SemanticOutlineBuilder
 	}
 
 	private void AddNode(PresentableSemanticOutlineNode parent, OutlineNode[] newElementsArray, List<PresentableSemanticOutlineNode> nodes,
-	                     zl9.dzf hole)
+	                     HunkMatcher.Segment hole)
 	{
 		if (hole.vvh)
 		{
