@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Xunit;
+using ZalmeZa.Editor.Coordinates;
+
+public class DiffOutlineTests
+{
+	// Applies edits given last-to-first (as TextDiff.Diff returns them) to a text.
+	static string Apply(string text, IEnumerable<TextEdit2> edits)
+	{
+		foreach (var edit in edits)
+		{
+			int start = Offset(text, edit.Range.Start), end = Offset(text, edit.Range.End);
+			text = text.Substring(0, start) + edit.NewText + text.Substring(end);
+		}
+		return text;
+	}
+
+	static int Offset(string text, SourceCoordinates pos)
+	{
+		int offset = 0;
+		for (int line = 0; line < pos.Line; line++)
+			offset = text.IndexOf('\n', offset) + 1;
+		return offset + pos.CharOffset;
+	}
+
+	[Fact]
+	public void TextDiffTurnsOldTextIntoNew()
+	{
+		const string oldText = "int a;\nint b = 1;\nint c;\nvoid f() {}\n";
+		const string newText = "int a;\nint b = 2;\nint c;\nint d;\nvoid f() {}\n";
+		var edits = TextDiff.Diff(oldText, newText, AccessMask.None);
+		Assert.Equal(newText, Apply(oldText, edits));
+
+		var diff = new TextDiff(oldText, newText);
+		var change = Assert.Single(diff.Blocks.OfType<TextDiff.ChangeBlock>());
+		Assert.Equal(1, change.OldLine);
+		Assert.Equal(TextRange2.FromLine(1, 8, 9), Assert.Single(change.Edits).Left);
+		var inserted = Assert.Single(diff.Blocks.OfType<TextDiff.UnchangedBlock>()).Block;
+		Assert.Equal((3, 0, 3, 1), (inserted.StartA, inserted.CountA, inserted.StartB, inserted.CountB));
+
+		// Re-indenting is an edit before any text of the line: skipped when blanks are ignored.
+		var reindented = new TextDiff("    x = 1;\n", "\tx = 2;\n");
+		Assert.Equal(2, reindented.EnumerateEdits(false).Count());
+		var kept = Assert.Single(reindented.EnumerateEdits(true));
+		Assert.Equal(TextRange2.FromLine(0, 5, 6), kept.Right);
+		Assert.Equal("1", kept.Capture().NewText);
+	}
+
+	[Fact]
+	public void DiffUtilsBuildCoalesceRebaseTokenize()
+	{
+		Assert.Equal(new[] { "foo", "Bar", " ", "baz", "_", "1", "(", ")" }, DiffUtils.Tokenize("fooBar baz_1()").Select(t => t.Text));
+
+		var a = LineDocument.Create("a\nb\nc", true);
+		var b = LineDocument.Create("a\nX\nY\nc", true);
+		var edit = DiffUtils.BuildEdit(new SequenceDiff.DiffHunk(1, 1, 1, 2), a, b, true);
+		Assert.Equal("a\nX\nY\nc", Apply(a.Text, new[] { edit }));
+		var atEnd = DiffUtils.BuildEdit(new SequenceDiff.DiffHunk(3, 0, 3, 1), LineDocument.Create("a\nb\nc", true), LineDocument.Create("a\nb\nc\nd", true), true);
+		Assert.Equal("a\nb\nc\nd", Apply("a\nb\nc", new[] { atEnd }));
+
+		var merged = DiffUtils.Coalesce(new[] { new SequenceDiff.DiffHunk(0, 1, 0, 1), new SequenceDiff.DiffHunk(1, 1, 1, 2), new SequenceDiff.DiffHunk(5, 1, 6, 0) }).ToArray();
+		Assert.Equal(new[] { (0, 2, 0, 3), (5, 1, 6, 0) }, merged.Select(h => (h.StartA, h.CountA, h.StartB, h.CountB)));
+		Assert.Throws<Exception>(() => DiffUtils.Coalesce(new[] { new SequenceDiff.DiffHunk(2, 1, 2, 1), new SequenceDiff.DiffHunk(1, 1, 1, 1) }).ToArray());
+
+		// Token hunk "bar" -> "quux" rebased to characters of the two lines.
+		var ta = DiffUtils.Tokenize("foo bar;").ToArray();
+		var tb = DiffUtils.Tokenize("foo quux;").ToArray();
+		var chars = DiffUtils.Rebase(new SequenceDiff.DiffHunk(2, 1, 2, 1), ta, tb, 8, 9);
+		Assert.Equal((4, 3, 4, 4), (chars.StartA, chars.CountA, chars.StartB, chars.CountB));
+	}
+
+	[Fact]
+	public void SequenceDiffFindsTheChangedRuns()
+	{
+		var hunks = SequenceDiff.Compute(new[] { "a", "b", "c", "d" }, new[] { "a", "x", "c", "d", "e" }, StringComparer.Ordinal).ToArray();
+		Assert.Equal(new[] { (1, 1, 1, 1), (4, 0, 4, 1) }, hunks.Select(h => (h.StartA, h.CountA, h.StartB, h.CountB)));
+		Assert.Empty(SequenceDiff.Compute(new[] { "a" }, new[] { "A" }, StringComparer.OrdinalIgnoreCase));
+
+		var segments = HunkMatcher.ReconstructEdits(new SequenceDiff.DiffHunk(10, 3, 20, 3), new[] { 1, -1, 2 }).ToArray();
+		Assert.Equal(new[] { "A10+1=>B20+0", "=A11,B20", "A12+0=>B21+1", "=A12,B22" }, segments.Select(Describe));
+	}
+
+	static string Describe(HunkMatcher.Segment s) => s.IsMatch ? $"=A{s.IndexA},B{s.IndexB}" : $"A{s.IndexA}+{s.CountA}=>B{s.IndexB}+{s.CountB}";
+
+	[Fact]
+	public void EditMergerMergesLineEditsIntoOneDiff()
+	{
+		const string original = "l0\nl1\nl2\nl3\n";
+		var merger = new EditMerger(new[]
+		{
+			new TextEdit3(default, 3, 3, new[] { "new" }),
+			new TextEdit3(default, 1, 2, new[] { "L1", "L1b" }),
+		});
+		var diff = merger.MergeEdits(original, "file.c");
+		Assert.Equal("l0\nL1\nL1b\nl2\nnew\nl3\n", diff.NewText.Text);
+		Assert.Equal(diff.NewText.Text, Apply(original, diff.BuildRenderItems()));
+
+		Assert.Equal("x\ny", new EditMerger(new[] { TextEdit3.ForWholeDocument(default, new[] { "x", "y" }) }).MergeEdits(original, "f").NewText.Text);
+		var overlapping = new EditMerger(new[] { new TextEdit3(default, 0, 2, new[] { "a" }), new TextEdit3(default, 1, 3, new[] { "b" }) });
+		Assert.Contains("file.c", Assert.Throws<Exception>(() => overlapping.MergeEdits(original, "file.c")).Message);
+	}
+
+	class Item : ISyntaxItem
+	{
+		public string Name;
+		public Item(string name) { Name = name; }
+		public object Value => Name;
+		public EditorFeatures Kind => EditorFeatures.None;
+		public SymbolDisplay Scope => null;
+		public TextRange2 Owner => TextRange2.Invalid;
+		public SourceCoordinates Position => SourceCoordinates.Invalid;
+		public ISyntaxItem[] Children => null;
+	}
+
+	[Fact]
+	public void RunReplacerJoinsRunsOfMatchingItems()
+	{
+		var items = new[] { "", "", "f", "", "g", "", "" }.Select(n => new Item(n)).ToArray();
+		var joined = items.ReplaceMatchingRuns(i => i.Name == "", run => new Item("<" + run.Length + ">"));
+		Assert.Equal(new[] { "<2>", "f", "<1>", "g", "<2>" }, joined.Select(i => i.Name));
+		var none = items.Where(i => i.Name != "").ToArray();
+		Assert.Same(none, none.ReplaceMatchingRuns(i => i.Name == "", run => null));
+	}
+}
