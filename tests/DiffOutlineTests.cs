@@ -124,4 +124,31 @@ public class DiffOutlineTests
 		var none = items.Where(i => i.Name != "").ToArray();
 		Assert.Same(none, none.ReplaceMatchingRuns(i => i.Name == "", run => null));
 	}
+
+	static SourceCoordinates At(int line, int ch) => new SourceCoordinates(line, ch);
+
+	[Fact]
+	public void EditBroadcasterMapsPositionsThroughEdits()
+	{
+		var broadcaster = new EditBroadcaster();
+		var session = broadcaster.CreateTracker();
+		// Two lines inserted before line 3, then "abc" replaced by "x" on line 1.
+		broadcaster.BroadcastEdit(new SpanMapping(At(3, 0), At(3, 0), At(5, 0)));
+		broadcaster.BroadcastEdit(new SpanMapping(At(1, 2), At(1, 5), At(1, 3)));
+		Assert.Equal(new TextRange2(At(6, 1), At(6, 4)), session.MapRange(new TextRange2(At(4, 1), At(4, 4))));
+		Assert.Equal(At(1, 4), session.Move(At(1, 6), ChangeTracker.MappingMode.Default));
+		var back = At(6, 1);
+		Assert.True(session.TryMove(ref back));
+		Assert.Equal(At(4, 1), back);
+
+		// A fork keeps the tracker alive after the first handle goes; a tracker made later sees only later edits.
+		var fork = session.Fork();
+		session.Dispose();
+		var later = broadcaster.CreateTracker();
+		broadcaster.BroadcastEdit(new SpanMapping(At(0, 0), At(0, 0), At(1, 0)));
+		Assert.Equal(At(7, 1), fork.Move(At(4, 1), ChangeTracker.MappingMode.Default));
+		Assert.Equal(At(5, 1), later.Move(At(4, 1), ChangeTracker.MappingMode.Default));
+		fork.Dispose();
+		later.Dispose();
+	}
 }
