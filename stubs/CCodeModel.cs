@@ -112,13 +112,13 @@ public class CCodeModel : ISchemaProvider
 			Schema = schema;
 			Name = name;
 			Nodes = nodes;
-			Version = version;
+			Index = version;
 		}
 
 		public ISyntaxItem[] Nodes { get; }
 		public ISchemaProvider Schema { get; }
 		public string Name { get; }
-		public int Version { get; }
+		public int Index { get; }
 	}
 
 	public class Item : ISyntaxItem
@@ -137,6 +137,7 @@ public class CCodeModel : ISchemaProvider
 		public TextRange2 Owner { get; }
 		public SourceCoordinates Position { get; }
 		public ISyntaxItem[] Children => null;
+		public TextEditRange Lookup(TokenKind kind) => TextEditRange.CreateForExport(this, kind);
 
 		public override string ToString() => Scope.QualifiedText + " " + Owner;
 	}

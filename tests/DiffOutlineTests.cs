@@ -113,6 +113,7 @@ public class DiffOutlineTests
 		public TextRange2 Owner => TextRange2.Invalid;
 		public SourceCoordinates Position => SourceCoordinates.Invalid;
 		public ISyntaxItem[] Children => null;
+		public TextEditRange Lookup(TokenKind kind) => default;
 	}
 
 	[Fact]

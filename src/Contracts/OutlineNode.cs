@@ -9,6 +9,17 @@ public partial class OutlineNode
     public SymbolDisplay Identity;
     public readonly NodeCollection Children = new NodeCollection();
 
+    // Icon source: the value the code model keeps for the item.
+    public object Payload => Target?.Value;
+
+    public TextRange2 Range => Location;
+
+    public string GetPathText() => GetPath().ToString();
+
+    public bool Matches(QualifiedTypeName name) => QualifiedTypeName.AreEqual(GetPath(), name);
+
+    public override string ToString() => Identity?.QualifiedText ?? "(node)";
+
     // The qualified name of this node, from the outermost node down.
     public QualifiedTypeName GetPath()
     {

@@ -8,5 +8,5 @@ namespace ZalmeZa.Tools
 		Edit, Glasses, Robot, Lightning, Steps, Checkmark, Error
 	}
 
-	public enum DiffTextKind { Normal, New, Removed }
+	public enum DiffTextKind { Normal, New, Removed, Added = New, Deleted = Removed }
 }

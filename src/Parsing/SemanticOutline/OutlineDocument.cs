@@ -1,12 +1,6 @@
 using System.Collections.Generic;
 using ZalmeZa.Documents;
 
-// A syntax tree of one version of a document (CaretOutlineController.LoadOutline).
-public interface IIndexed : ISyntaxTree
-{
-	int Version { get; }
-}
-
 // The outline of a document: the code model's syntax items wrapped in OutlineNodes.
 public class OutlineDocument
 {
@@ -17,7 +11,7 @@ public class OutlineDocument
 	OutlineDocument(ISyntaxTree tree)
 	{
 		Tree = tree;
-		Version = (tree as IIndexed)?.Version ?? 0;
+		Version = (tree as IIndexed)?.Index ?? 0;
 		AddNodes(root, null, tree?.Nodes);
 	}
 

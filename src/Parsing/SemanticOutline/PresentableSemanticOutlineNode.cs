@@ -77,7 +77,7 @@ namespace ZalmeZa.Parsing.SemanticOutline
 			_MergingContext = mergingContext;
 			if(parent != null)
 				_DiffState = parent._DiffState;
-			_Outline.RowStore.Add(this);
+			_Outline.RowStore.RestoreExpansion(this);
 		}
 
 		public IEnumerable<PresentableSemanticOutlineNode> WalkParentChain(bool includingSelf)
@@ -89,7 +89,7 @@ namespace ZalmeZa.Parsing.SemanticOutline
 		bool AreChildrenSuppressed()
 		{
 			if ((InnerNode.Flags & EditorFeatures.Rulers) != 0)
-				return _Outline.Preferences?.Outline?.HideDebugNodes ?? true;
+				return _Outline.Preferences?.Current?.HideDebugNodes ?? true;
 			return false;
 		}
 
@@ -145,7 +145,7 @@ namespace ZalmeZa.Parsing.SemanticOutline
 			var result = base.ApplyTextFilter(filter);
 			if((InnerNode.Flags & EditorFeatures.Rulers) != 0)
 				result.Options |= ParseFlags.Strict;
-			if(result.Outcome == Outcome.NotFiltered)
+			if(result.Outcome == LogLevel2.None)
 				result.Options |= ParseFlags.Lenient;
 			return result;
 		}

@@ -9,4 +9,5 @@ public interface ISyntaxItem
     TextRange2 Owner { get; }
     SourceCoordinates Position { get; }
     ISyntaxItem[] Children { get; }
+    TextEditRange Lookup(TokenKind kind);
 }

@@ -65,14 +65,14 @@ class SemanticOutlineBuilder
 			switch (node)
 			{
 				case TextDiff.UnchangedBlock unchanged:
-					tracker.TakeUnchangedBefore(unchanged.Block).h12(callback);
+					tracker.TakeUnchangedBefore(unchanged.Block).InvokeEach(callback);
 					break;
 				case TextDiff.ChangeBlock change:
-					tracker.TakeChangeAt(change.OldLine, change.NewLine).h12(callback);
+					tracker.TakeChangeAt(change.OldLine, change.NewLine).InvokeEach(callback);
 					lineMap[change.NewLine] = change.OldLine + 1;
 					break;
 			}
-		tracker.TakeUnchangedUpTo(tree.OldText.LineCount, tree.NewText.LineCount).h12(callback);
+		tracker.TakeUnchangedUpTo(tree.OldText.LineCount, tree.NewText.LineCount).InvokeEach(callback);
 
 		return lineNumberHashset = lineMap;
 	}
