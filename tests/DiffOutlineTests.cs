@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Xunit;
+using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Interfaces;
 
 public class DiffOutlineTests
 {
@@ -151,5 +153,42 @@ public class DiffOutlineTests
 		Assert.Equal(At(5, 1), later.Move(At(4, 1), ChangeTracker.MappingMode.Default));
 		fork.Dispose();
 		later.Dispose();
+	}
+
+	const string MainC = "#include <stdio.h>\n\nint counter;\n\nvoid tick(void)\n{\n    counter++;\n}\n\nint main(void)\n{\n    tick();\n    return 0;\n}\n";
+
+	class FourSpaces : IParameterProvider
+	{
+		public EditingParameters GetEditingParameters(DocumentPath path) => new EditingParameters(4, false);
+	}
+
+	static ResourceInfo OutgoingFile(string name, string text)
+	{
+		var model = new CCodeModel();
+		var lines = text.Split('\n');
+		var outline = OutlineDocument.Create(model.Resolve(new SourceDocument(text, 4), null));
+		var rules = outline.root.Nodes.Select(n => new OutlineEntry(n, Priority2.Critical, null)).ToArray();
+		return new ResourceInfo { Name = name, Tags = lines, Info = new ScanRequest(new DocumentPath("/src/" + name), rules, model, name, lines, true, 0) };
+	}
+
+	[Fact]
+	public void SnippetMergerReplacesInsertsAndReportsUnknownFiles()
+	{
+		var merger = new SnippetMerger(new[] { OutgoingFile("main.c", MainC) }, new FourSpaces());
+		var snippet = "void tick(void)\n{\n\tcounter += 2;\n}\n\nvoid reset(void)\n{\n\tcounter = 0;\n}";
+		var result = merger.BuildMergeResult(0, new[]
+		{
+			new ResourceInfo { Name = "main.c", Tags = snippet.Split('\n') },
+			new ResourceInfo { Name = "missing.c", Tags = new[] { "int x;" } },
+		});
+
+		var error = Assert.Single(result.errors);
+		Assert.Equal("missing.c", error.Position.Name);
+		Assert.Contains("Could not match 'missing.c'", error.Path);
+		Assert.Equal(new[] { "/src/main.c", "/src/main.c" }, result.changes.Select(c => c.Document.FullPath));
+		Assert.Equal("reset", Assert.Single(result.scopes).Node.LeafName);
+
+		var merged = new EditMerger(result.changes).MergeEdits(MainC, "main.c").NewText.Text;
+		Assert.Equal(MainC.Replace("    counter++;\n}\n", "    counter += 2;\n}\n\nvoid reset(void)\n{\n    counter = 0;\n}\n"), merged);
 	}
 }
