@@ -6,6 +6,8 @@ using Xunit;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
+using ZalmeZa.Parsing.SemanticOutline;
+using ZalmeZa.Tools;
 
 public class DiffOutlineTests
 {
@@ -190,5 +192,108 @@ public class DiffOutlineTests
 
 		var merged = new EditMerger(result.changes).MergeEdits(MainC, "main.c").NewText.Text;
 		Assert.Equal(MainC.Replace("    counter++;\n}\n", "    counter += 2;\n}\n\nvoid reset(void)\n{\n    counter = 0;\n}\n"), merged);
+	}
+
+	class Surface : IEditorSurface2
+	{
+		public event Action<SourceCoordinates> CaretMoved;
+		public SourceCoordinates Anchor { get; set; }
+		public void Execute(TextRange2 range, string text) { }
+		public void MoveCaret(int line, int ch) => CaretMoved?.Invoke(At(line, ch));
+	}
+
+	class Document : IEditorDocument
+	{
+		public DocumentPath Path => new DocumentPath("/src/main.c");
+	}
+
+	class Visitor : IVisitor2
+	{
+		public List<SemanticOutlineDiff> Visited = new List<SemanticOutlineDiff>();
+		public void Visit(SemanticOutlineDiff diff) => Visited.Add(diff);
+	}
+
+	class Prefs : PendingH6.IPool<SemanticOutlinePreferences>
+	{
+		public SemanticOutlinePreferences Current { get; } = new SemanticOutlinePreferences();
+		public int Index => 0;
+		public string Key => "Outline";
+		public event EventCallback<IEnumerator2<SemanticOutlinePreferences>, IndexedValueEventArgs<SemanticOutlinePreferences>> Moved { add { } remove { } }
+		public SemanticOutlinePreferences Acquire() => Current;
+		public void Release() { }
+		public void Clear() { }
+	}
+
+	const string EditedC = "#include <stdio.h>\n\nint counter;\n\nint main(void)\n{\n    counter++;\n    return 0;\n}\n\nvoid reset(void)\n{\n    counter = 0;\n}\n";
+
+	static string Describe(PresentableSemanticOutlineNode n) => n.InnerNode.Identity.Text + ":" + n.DiffState;
+
+	static CaretOutlineController LoadedOutline(Surface surface, string text)
+	{
+		var outline = new CaretOutlineController(surface, new Document(), new Visitor(), new Prefs());
+		outline.LoadOutline(new CCodeModel().Resolve(text, "main.c", 1), null, 1);
+		return outline;
+	}
+
+	static string[] Compare(CaretOutlineController outline, string newText)
+	{
+		outline.BeginComparison(new TextDiff(MainC, newText), null);
+		outline.LoadOutline(new CCodeModel().Resolve(newText, "main.c", 2), null, 2);
+		return outline.PresentableNodes.Select(Describe).ToArray();
+	}
+
+	[Fact]
+	public void OutlineDiffMarksNewRemovedAndRenamedNodes()
+	{
+		var outline = LoadedOutline(new Surface(), MainC);
+		Assert.Equal(new[] { "#include <stdio.h>:Normal", "counter:Normal", "tick:Removed", "main:Normal", "reset:New", "(uncaterogized edits):Normal" }, Compare(outline, EditedC));
+		var main = outline.PresentableNodes[3];
+		Assert.True(main.HasChanges);
+		Assert.Null(main.RenamedHint);
+		var unchanged = outline.FoldingContextView.BuildChanges().First();
+		Assert.Equal((2, "#include <stdio.h>, counter"), (unchanged.MatchCount, unchanged.DisplayText));
+
+		// A function that took the lines of another is reported as renamed, not as removed + new.
+		var renamed = LoadedOutline(new Surface(), MainC);
+		Compare(renamed, MainC.Replace("tick", "step"));
+		var step = renamed.PresentableNodes.Single(n => n.InnerNode.Identity.Text == "step");
+		Assert.Equal(DiffTextKind.Normal, step.DiffState);
+		Assert.Equal("Renamed from tick", step.RenamedHint);
+	}
+
+	[Fact]
+	public void CaretOutlineFollowsTheCaret()
+	{
+		var surface = new Surface();
+		var outline = new CaretOutlineController(surface, new Document(), new Visitor(), new Prefs());
+		var loaded = new List<string[]>();
+		outline.NodeChanges.Subscribe((s, e) => loaded.Add(outline.PresentableNodes?.Select(n => n.InnerNode.Identity.Text).ToArray()));
+		var current = new List<string>();
+		outline.CurrentNodeChanged += (s, e) => current.Add(e.Key?.InnerNode.Identity.Text + "<-" + e.Value?.InnerNode.Identity.Text);
+
+		outline.LoadOutline(new CCodeModel().Resolve(MainC, "main.c", 1), null, 1);
+		Assert.Equal(new[] { "#include <stdio.h>", "counter", "tick", "main" }, outline.PresentableNodes.Select(n => n.InnerNode.Identity.Text));
+		Assert.Single(loaded);
+		surface.MoveCaret(11, 5);
+		surface.MoveCaret(12, 1);
+		surface.MoveCaret(3, 0);
+		Assert.Equal(new[] { "main<-", "<-main" }, current);
+
+		outline.MoveCaret(At(6, 0));
+		Assert.Equal(At(6, 0), surface.Anchor);
+	}
+
+	[Fact]
+	public void NodeLocatorHighlightsTheGapAroundTheCaret()
+	{
+		var nodes = LoadedOutline(new Surface(), MainC).PresentableNodes;
+		var inside = SemanticNodeLocator.LocateHighlight(At(6, 2), null, nodes);
+		Assert.Equal("tick", inside.Node.InnerNode.Identity.Text);
+		var between = SemanticNodeLocator.LocateHighlight(At(8, 0), null, nodes);
+		Assert.Null(between.Node);
+		Assert.Equal(("main", SemanticTreeNodeHighlight.Top), (between.EndNode.InnerNode.Identity.Text, between.Highlight));
+		var after = SemanticNodeLocator.LocateHighlight(At(14, 0), null, nodes);
+		Assert.Equal(("main", SemanticTreeNodeHighlight.Bottom), (after.EndNode.InnerNode.Identity.Text, after.Highlight));
+		Assert.Equal("main", after.BuildRange().LastNode.InnerNode.Identity.Text);
 	}
 }
