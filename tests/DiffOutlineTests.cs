@@ -54,6 +54,15 @@ public class DiffOutlineTests
 	}
 
 	[Fact]
+	public void LineEndingChangesAreEditsUnlessWhitespaceIsIgnored()
+	{
+		const string crlf = "a\r\nb\r\n", lf = "a\nb\n";
+		Assert.Equal(lf, Apply(crlf, TextDiff.Diff(crlf, lf, AccessMask.None)));
+		Assert.Empty(TextDiff.Diff(crlf, lf, AccessMask.Read));
+		Assert.Equal("a\r\nx\r\nb\r\n", Apply(crlf, TextDiff.Diff(crlf, "a\r\nx\r\nb\r\n", AccessMask.None)));
+	}
+
+	[Fact]
 	public void DiffUtilsBuildCoalesceRebaseTokenize()
 	{
 		Assert.Equal(new[] { "foo", "Bar", " ", "baz", "_", "1", "(", ")" }, DiffUtils.Tokenize("fooBar baz_1()").Select(t => t.Text));
