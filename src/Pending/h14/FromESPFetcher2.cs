@@ -3,22 +3,11 @@
 // Delete this file when ESPFetcher.2.cs is in the build.
 public delegate void ResultHandler(TreeNode node);
 
-public interface IExpandable {
-    NodeInfo GetChildren(ExpandState state = ExpandState.Default);
-    bool IsLeaf { get; }
-    void SetIsExpandedFromGUIThread(bool expanded, ExpandReason reason);
-    IHasState Owner { get; }
-}
 
-public enum ExpandState : int {
-    Collapsed = 0,
-    Default = 1,
-}
 
-public enum ExpandReason : int {
-    Manual = 0,
-    Automatic = 1,
-}
+
+
+
 
 public enum LogLevel3 : int {
     Off = 0,
@@ -31,10 +20,7 @@ public enum LogLevel3 : int {
     All = 7,
 }
 
-public interface ILinearTree {
-    System.Collections.Generic.IEnumerable<INamedNode> LinearNodeCollection { get; }
-    INamedNode Flatten();
-}
+
 
 public interface IDropDownHost {
     bool IsEditable { get; }

@@ -1,14 +1,7 @@
 // Pending (H3 owns the contract files): copies of the declarations in
 // src/VisualStudioIntegration/PackageSource/CommandLineProvider/Interop.cs that the controls and the tree model use.
 // Delete this file when Interop.cs is in the build.
-public enum LogLevel2 : int
-{
-    None = 0,
-    Low = 1,
-    Medium = 2,
-    High = 3,
-    Critical = 4,
-}
+
 
 public interface IHandler : IHasState
 {
