@@ -34,7 +34,7 @@ public struct DebugEntry {
 	/// </summary>
 	public DebugType Owner {
 
-		get { return Container?.Module?.im(Data.Type); }
+		get { return Container?.Module?.Create(Data.Type); }
 	}
 
     /// <summary>
@@ -104,7 +104,7 @@ public struct DebugEntry {
 	/// </summary>
 	public System.Collections.Generic.IEnumerable<DebugRange> Ranges {
         get {
-            return Container.AddressRanges.bc1(Container, index);
+            return Container.AddressRanges.GetSequencePoints(Container, index);
         }
 	}
 

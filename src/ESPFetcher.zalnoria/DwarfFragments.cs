@@ -12,6 +12,6 @@ public struct DebugRange {
 
     public override string ToString() {
         return string.Format("{0}: {1:x} -> {2:x}", Unit, StartOffset +
-        Unit.CompileUnit.dyc, EndOffset + Unit.CompileUnit.dyc);
+        Unit.CompileUnit.BaseOffset, EndOffset + Unit.CompileUnit.BaseOffset);
     }
 }

@@ -10,7 +10,7 @@ using System.Text;
 /// and other byte ranges. Records are read through IBlobReader objects that pick the 32- or 64-bit layout
 /// (see DualTypeAttribute) and swap the byte order of big-endian files.
 /// </summary>
-public class DecodingHelpers : IDisposable
+public partial class DecodingHelpers : IDisposable
 {
     public const uint SHT_NOBITS = 8;
     public const uint SHT_RELA = 4;

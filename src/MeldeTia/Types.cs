@@ -1,4 +1,5 @@
 using ZalmeZa.ELFParser;
+using DwarfConstants = ZalmeZa.ELFParser.DwarfConstants;
 using MeldeTia.Tools;
 using System;
 using System.IO;

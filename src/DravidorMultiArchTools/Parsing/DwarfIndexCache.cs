@@ -29,7 +29,7 @@ public class DwarfIndexCache
 
 	public string ResolveKey(MemberRef key)
 	{
-		return debugFile.Types.GetName(key);
+		return debugFile.Types.GetFileName(key);
 	}
 
 	public DebugType FindTypeByName(string name)
@@ -530,7 +530,7 @@ public class DwarfIndexCache
 
 	private int[][] BuildEntriesByFile()
 	{
-		var lists = new List<int>[debugFile.Types.Count];
+		var lists = new List<int>[debugFile.Types.EntryCount];
 		for (int i = 0; i < entries.Length; i++)
 		{
 			int fileIndex = entries[i].Symbol.Abbrev.GetGlobalIndex();
@@ -542,7 +542,7 @@ public class DwarfIndexCache
 
 	private ulong[][] BuildSymbolsByFile()
 	{
-		var lists = new List<ulong>[debugFile.Types.Count];
+		var lists = new List<ulong>[debugFile.Types.EntryCount];
 		for (int unitIndex = 0; unitIndex < debugFile.Symbols.Length; unitIndex++)
 		{
 			for (int recordIndex = 0; recordIndex < debugFile.Symbols[unitIndex].EntryCount; recordIndex++)
@@ -752,7 +752,7 @@ public class DwarfIndexCache
 					size = record.Size;
 					if (size == 0)
 					{
-						int? typeSize = symbol.Container?.Module?.FindType(record.Type)?.GetSize();
+						int? typeSize = symbol.Container?.Module?.Create(record.Type)?.GetSize();
 						size = (uint)typeSize.GetValueOrDefault();
 					}
 				}
@@ -1064,7 +1064,7 @@ public class DwarfIndexCache
 				if (kind == ForRange)
 					return ranges[index].startAddress;
 				if (kind == ForUnit)
-					return units[index].CompileUnit.BaseAddress;
+					return units[index].CompileUnit.LowAddress;
 				return units[kind].GetAddress(index);
 			}
 
@@ -1087,7 +1087,7 @@ public class DwarfIndexCache
 				}
 				if (kind == ForUnit)
 				{
-					units[index].CompileUnit.BaseAddress = value;
+					units[index].CompileUnit.LowAddress = value;
 					return;
 				}
 				units[kind].SetAddress(index, value);
