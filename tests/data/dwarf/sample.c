@@ -31,8 +31,14 @@ __attribute__((noinline)) int sum_points(struct point *p, int count)
     return total;
 }
 
+static inline __attribute__((always_inline)) void bump(int value)
+{
+    counter += (u32)value;
+}
+
 __attribute__((noinline)) enum mode pick(int value)
 {
+    bump(value);
     table[value & 3][1] = value;
     return value > 2 ? MODE_ON : MODE_OFF;
 }
