@@ -64,4 +64,30 @@ public class DwarfTests
 			Assert.Null(reader.ReadEntryAfter(pick).GetEntryAt(inlinedPc + 0x40));
 		}
 	}
+
+	// `readelf --debug-dump=decodedline` rows as line@address ("-" = end of sequence)
+	const string ArmDwarf4Lines = "24@8000 25@8000 26@8000 26@8000 26@8000 26@8002 24@8004 25@800c 20@800e 20@8010 27@8010 17@8010 19@8010 20@8010 20@8010 20@8012 28@8012 19@8012 20@8018 28@801a 28@801e 28@8020 29@8022 29@8022 29@8028 26@8028 26@8028 32@802e 25@8030 31@8032 32@8032 40@8038 41@8038 34@8038 36@8038 36@8038 36@8040 42@8040 43@8040 43@8040 44@8042 44@8046 47@8050 48@8054 48@8054 49@805e 49@805e 50@8066 50@8066 50@806a 50@806c 50@806e 51@8070 -@8080";
+	const string A64Dwarf5Lines = "24@400120 25@400120 26@400120 26@400120 26@400120 25@400130 20@400134 20@40013c 27@40013c 17@40013c 19@40013c 20@40013c 20@40013c 20@400140 28@400140 19@400140 20@400148 28@40014c 28@400150 28@400154 29@400158 29@400158 29@400164 26@400164 26@400164 26@400168 26@400170 32@400170 25@400174 31@400178 31@400178 40@40017c 41@40017c 34@40017c 36@40017c 36@40017c 36@40018c 42@40018c 43@40018c 43@40018c 44@400190 44@400194 47@40019c 48@4001a4 48@4001a4 49@4001e4 49@4001e4 50@4001ec 50@4001ec 50@4001f0 50@4001f4 51@4001fc -@400208";
+
+	[Theory]
+	[InlineData("arm-dwarf4.elf", 3, ArmDwarf4Lines)]
+	[InlineData("a64-dwarf5.elf", 5, A64Dwarf5Lines)]
+	public void ReadsLineTables(string file, int lineTableVersion, string expectedRows)
+	{
+		using (var context = Open(file))
+		{
+			var unit = new LineProgramUnit();
+			var files = FileTable2.ReadLineProgram(context.DebugLine.CreateReader(true), 0, "/src", context, context.GetUnits()[0], "sample.c", unit);
+			Assert.Equal((lineTableVersion, 2, "/src/sample.c", "/src/sample.c"), ((int)unit.Header.Version, files.EntryCount, files.GetFilePath(0), files.GetFilePath(1)));
+			Assert.True(unit.HasSupportedVersion);
+
+			var usedFiles = new bool[files.EntryCount];
+			var table = LineTableReader.ReadLineTable(unit, context.DebugLine.CreateReader(true), true, ref usedFiles);
+			Assert.Equal(expectedRows, string.Join(" ", table.Rows.Select(r => (r.HasFlag(LineTableReader.RowFlags.EndSequence) ? "-" : (r.Line + 1).ToString()) + "@" + r.Address.ToString("x"))));
+			Assert.Equal("/src/sample.c", table.Rows[0].SourceFile.FullPath);
+			Assert.Equal(new[] { false, true }, usedFiles);
+			// Row flags follow is_stmt (the first rows are statements, the 6th is not)
+			Assert.Equal((true, false), (table.Rows[0].HasFlag(LineTableReader.RowFlags.IsStmt), table.Rows[5].HasFlag(LineTableReader.RowFlags.IsStmt)));
+		}
+	}
 }
