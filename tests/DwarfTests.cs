@@ -90,4 +90,65 @@ public class DwarfTests
 			Assert.Equal((true, false), (table.Rows[0].HasFlag(LineTableReader.RowFlags.IsStmt), table.Rows[5].HasFlag(LineTableReader.RowFlags.IsStmt)));
 		}
 	}
+
+	class RangeObserver : SymbolObserver
+	{
+		public readonly List<(ulong, ulong)> Ranges = new List<(ulong, ulong)>();
+		public DebugSymbolFile Written;
+		public override void Seek(ulong start, ulong end) => Ranges.Add((start, end));
+		public override void Write(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges) => Written = file;
+	}
+
+	static string TypeName(DebugType type) => type?.GetName(ParseOptions.Multiline | ParseOptions.IgnoreCase);
+
+	[Fact]
+	public void BuildsSymbolFilesWithTypesVariablesAndInlineSites()
+	{
+		using (var context = Open("arm-dwarf5.elf"))
+		using (var builder = new SymbolCollection.SymbolCollectionBuilder(context, FileAccess2.Hidden | FileAccess2.Nested | FileAccess2.Archive | FileAccess2.Temporary | FileAccess2.Read | FileAccess2.Compressed))
+		{
+			var observer = new RangeObserver();
+			var file = DebugSymbolFile.Create(builder, context.GetUnits()[0], observer, 0);
+			Assert.Same(file, observer.Written);
+			Assert.Equal(("/src/sample.c", 54), (file.FileName, file.LineInfo.Rows.Length));
+			// functions with code, in .debug_info order: low_pc and high_pc as readelf shows them
+			Assert.Equal(new[] { (0x8050UL, 0x8080UL), (0x8038UL, 0x8050UL), (0x8000UL, 0x8038UL) }, observer.Ranges);
+
+			// top-level records come first (Nested: children follow in blocks)
+			var top = file.Methods.GroupBy(m => m.Data.Name + (m.Data.IsFunction ? "()" : "")).ToDictionary(g => g.Key, g => g.First());
+			var sum = top["sum_points()"];
+			Assert.Equal((0x8000UL, 0x38U, 23, "/src/sample.c"), (sum.Data.StartAddress, sum.Data.Size, sum.Data.Line, sum.Location.File));
+			Assert.Equal(new[] { "p", "count", "total", "i", "w" }, sum.Children().Select(c => c.Data.Name));
+			Assert.Equal(new[] { true, true, false, false, false }, sum.Children().Select(c => c.Data.IsParameter));
+			Assert.Equal(("point *", 4), (TypeName(sum.Children().First().Owner), sum.Children().First().Owner.GetSize()));
+
+			// DW_AT_inline 3 (declared and inlined): no code of their own; their inline sites (DIE offsets relative to the unit)
+			var bump = top["bump()"];
+			Assert.True(bump.Data.IsCompleteFunction && !bump.Data.IsOutOfLineFunction && !bump.Data.HasValidAddress);
+			Assert.Equal(new[] { (0x1d4, 0x1b0) }, bump.Ranges.Select(r => (r.StartOffset, r.EndOffset)));
+			Assert.Equal(new[] { (0x2b8, 0x270) }, top["scale()"].Ranges.Select(r => (r.StartOffset, r.EndOffset)));
+
+			// globals: DW_OP_addr locations and their types
+			Assert.Equal((0x9098UL, "point", 8), (top["origin"].Data.StartAddress, TypeName(top["origin"].Owner), top["origin"].Owner.GetSize()));
+			Assert.Equal((0x90a0UL, "volatile unsigned int", 4), (top["counter"].Data.StartAddress, TypeName(top["counter"].Owner), top["counter"].Owner.GetSize()));
+			Assert.Equal((0x8090UL, "const const char[8]", 8), (top["name"].Data.StartAddress, TypeName(top["name"].Owner), top["name"].Owner.GetSize()));
+			Assert.Equal((false, "int[4][3]", 48), (top["table"].Data.HasAddress, TypeName(top["table"].Owner), top["table"].Owner.GetSize()));
+			Assert.Equal("unsigned int", ((TypeTable)file.Module).Types.Single(t => t.Name == "u32").ResolveTypedef().Name);
+
+			// The same unit twice through one type merger: every type is stored once and both files point at the same global types
+			var merging = new SymbolCollection.SymbolCollectionBuilder(context, FileAccess2.Delete);
+			var first = DebugSymbolFile.Create(merging, context.GetUnits()[0], null, 0);
+			var second = DebugSymbolFile.Create(merging, context.GetUnits()[0], null, 1);
+			var merged = merging.typeMerger.ToTypeTable();
+			Assert.Equal(15, merged.Types.Count());
+			Assert.Equal(Enumerable.Range(0, first.EntryCount).Select(first.GetTypeReference), Enumerable.Range(0, second.EntryCount).Select(second.GetTypeReference));
+			var stream = new MemoryStream();
+			merged.Write(new BinaryWriter(stream));
+			stream.Position = 0;
+			var loaded = CompletedTypeTable.Read(new BinaryReader(stream));
+			Assert.Equal(merged.Types.Select(t => (TypeName(t), t.GetSize())), loaded.Types.Select(t => (TypeName(t), t.GetSize())));
+			first.SetModule(loaded);
+			Assert.Equal("point", TypeName(new DebugEntry(first, Enumerable.Range(0, first.EntryCount).First(i => first.GetDocument(i).Name == "origin")).Owner));
+		}
+	}
 }
