@@ -4,7 +4,7 @@ using ZalmeZa.ELFParser;
 using System.Text;
 using MeldeTia.Tools;
 
-public class RangeListReader : IQueryProvider
+public class RangeListReader : IRangeProvider
 {
     DecodingHelpers.DwarfStreamReader stream;
     public RangeListReader(DecodingHelpers.DwarfStreamReader stream)
@@ -20,7 +20,7 @@ public class RangeListReader : IQueryProvider
         byte[] buffer = new byte[entrySize];
         stream.Position = offset;
 
-        ulong cuBaseAddress = 0;
+        ulong cuBaseAddress = cu.LowAddress;
         while (!stream.HasReached_EOF)
         {
             if (stream.Read(buffer, 0, buffer.Length) != buffer.Length)
@@ -41,7 +41,7 @@ public class RangeListReader : IQueryProvider
         return result.ToArray();
     }
 }
-public class DwarfV5RangeListReader : IQueryProvider
+public class DwarfV5RangeListReader : IRangeProvider
 {
     private DecodingHelpers.DwarfStreamReader reader;
     private IBitOperator bitOperator;

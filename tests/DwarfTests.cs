@@ -151,4 +151,59 @@ public class DwarfTests
 			Assert.Equal("point", TypeName(new DebugEntry(first, Enumerable.Range(0, first.EntryCount).First(i => first.GetDocument(i).Name == "origin")).Owner));
 		}
 	}
+
+	static SymbolCollection BuildSymbols(ElfContext context, FileAccess2 options = FileAccess2.Hidden | FileAccess2.Archive | FileAccess2.Delete)
+	{
+		using (var builder = new SymbolCollection.SymbolCollectionBuilder(context, options))
+			return builder.Build();
+	}
+
+	static DwarfIndexCache BuildIndex(ElfContext context, SymbolCollection symbols)
+	{
+		var factory = new DwarfExpressionFactory(context);
+		var frames = context.FindSection(".debug_frame");
+		var fdes = frames == null ? null : new DwarfLowLevelReader(factory, frames, 4, context.Options).BuildFdeIndex();
+		return new DwarfIndexCache(symbols, context.GetProcedures(), CacheFlags.Default, 1, ImageSectionInfo.FromFile(context), auxTables: fdes);
+	}
+
+	[Theory]
+	[InlineData("arm-dwarf4.elf", ".debug_loc", 0xd6, ".debug_ranges", 0x18)]
+	[InlineData("arm-dwarf5.elf", ".debug_loclists", 0x77, ".debug_rnglists", 0x13)]
+	public void ReadsLocationListsRangesAndVariableLocations(string file, string locSection, long totalList, string rangeSection, long inlinedRanges)
+	{
+		using (var context = Open(file))
+		{
+			// `total` in sum_points: lit0 (a value), r0, lit0 (readelf --debug-dump=loc)
+			bool v5 = locSection == ".debug_loclists";
+			var locReader = context.GetDwarfSection(locSection).SubReader(true);
+			ITokenRunner locations = v5 ? new LocationListV5Reader(locReader, 4, true, null) : new LocationListV4Reader(locReader, 4);
+			Assert.Equal(new[] { "8000-8010:30-9F", "8010-8030:50", "8030-8038:30-9F" }, locations.Run(totalList, 0x8000, true).Select(e => $"{e.Start:x}-{e.End:x}:{BitConverter.ToString(e.Expression)}"));
+
+			// the lexical block of the loop and the inlined scale() (readelf --debug-dump=Ranges; offsets relative to the unit's low_pc)
+			var symbols = BuildSymbols(context);
+			var unit = symbols.Symbols[0];
+			var rangeReader = context.GetDwarfSection(rangeSection).SubReader(true);
+			IRangeProvider ranges = v5 ? new DwarfV5RangeListReader(rangeReader, null) : new RangeListReader(rangeReader);
+			Assert.Equal(new[] { (0x8000UL, 0x8004UL), (0x800eUL, 0x802eUL) }, ranges.Query(unit.CompileUnit, v5 ? 0xc : 0).Select(r => (r.Start, r.End)));
+			Assert.Equal(new[] { (0x800eUL, 2UL), (0x8010UL, 2UL), (0x8012UL, 8UL) }, ranges.GetRange(unit, (ulong)inlinedRanges).Select(r => (r.Start, r.Length)));
+
+			// locals at a PC inside their function: `total` in r0; `pts` at DW_OP_fbreg -24 with the frame base at the CFA, which .debug_frame
+			// gives as r13+24 at 0x8060 in main (sp after the 24-byte prologue)
+			var index = BuildIndex(context, symbols);
+			var records = Enumerable.Range(0, unit.EntryCount).Select(unit.GetDocument).ToList();
+			var sumPoints = records.Single(r => r.Name == "sum_points");
+			var locator = new VariableLocator(context, index, new DwarfExpressionFactory(context), unit, sumPoints.FrameOffset, "sum_points", false);
+			var dump = new MemoryStream();
+			var writer = new StreamWriter(dump);
+			var total = locator.GetLocation(records.Single(r => r.Name == "total"), 0x8020, VariableLocator.LocationFlags.None, writer);
+			writer.Flush();
+			Assert.Equal("r0", total.ToLocation().ToString());
+			Assert.Contains("DW_OP_reg0", System.Text.Encoding.UTF8.GetString(dump.ToArray()));
+			Assert.Null(locator.GetLocation(records.Single(r => r.Name == "total"), 0x8004));
+
+			var main = records.Single(r => r.Name == "main");
+			var pts = new VariableLocator(context, index, new DwarfExpressionFactory(context), unit, main.FrameOffset, "main", false).GetLocation(records.Single(r => r.Name == "pts"), 0x8060);
+			Assert.Equal(("*(r13+0)", true), (pts.ToLocation().ToString(), pts.RequiresFrameBase));
+		}
+	}
 }
