@@ -206,4 +206,49 @@ public class DwarfTests
 			Assert.Equal(("*(r13+0)", true), (pts.ToLocation().ToString(), pts.RequiresFrameBase));
 		}
 	}
+
+	[Fact]
+	public void BuildsSavesAndLoadsSymbolCollectionsAndIndexCaches()
+	{
+		using (var context = Open("arm-dwarf4.elf"))
+		{
+			var symbols = BuildSymbols(context);
+			Assert.Equal("/src/sample.c", symbols.Symbols.Single().FileName);
+			Assert.True(symbols.FindSymbolIndex("/src/sample.c") >= 0);
+			Assert.Equal(-1, symbols.FindSymbolIndex("/src/other.c"));
+			var stream = new MemoryStream();
+			symbols.Save(new BinaryWriter(stream));
+			stream.Position = 0;
+			var loaded = SymbolCollection.Load(new BinaryReader(stream));
+			Assert.Equal(symbols.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)), loaded.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)));
+			Assert.Equal((8, "point *"), (loaded.BuildTypeMap()["point"].GetSize(), TypeName(loaded.Members.Single(m => m.Data.Name == "p").Owner)));
+
+			// ELF symbols (readelf -s: sum_points 0x8001, 56 bytes) joined with the DWARF records (decl_line 23)
+			var index = BuildIndex(context, symbols);
+			var sum = index.FindEntryByName("sum_points");
+			Assert.Equal((0x8001UL, 56UL, 23, true), (sum.Address, sum.Size, sum.Location.Line, sum.IsDefinition));
+			Assert.Equal((0x9098UL, 8UL, "point"), (index.FindEntryByName("origin").Address, index.FindEntryByName("origin").Size, TypeName(index.FindEntryByName("origin").Symbol.Owner)));
+			Assert.Equal(("sum_points", "main"), (index.GetSymbolAt(0x8020).Data.Name, index.GetSymbolAt(0x807f).Data.Name));
+			Assert.False(index.GetSymbolAt(0x8080).IsValid);
+			// by file: the functions complete in the debug info (the inline ones, DW_AT_inline 3)
+			Assert.Equal(new[] { "bump", "scale" }, index.GetSymbolsByFile("/src/sample.c").Select(s => s.Data.Name));
+			Assert.Null(index.GetSymbolsByFile("/src/other.c"));
+			Assert.Equal((8, 1), (index.FindTypeByName("point").GetSize(), index.FindTypeByName("mode").GetSize()));
+			Assert.Null(index.FindTypeByName("missing"));
+
+			// Save, then load with .text moved from 0x8000 to 0x10000: symbols, records, ranges and FDE addresses move with it
+			var saved = new MemoryStream();
+			index.Save(saved, FileAccess2.Read, 1234);
+			saved.Position = 0;
+			Assert.Throws<Exception>(() => DwarfIndexCache.Load(saved, 4321, CacheFlags.Default, FileAccess2.Read, null));
+			saved.Position = 0;
+			var moved = DwarfIndexCache.Load(saved, 1234, CacheFlags.Default, FileAccess2.Read, new[] { new SectionEntry(".text", 0x10000) });
+			Assert.Equal((0x10001UL, 0x9098UL), (moved.FindEntryByName("sum_points").Address, moved.FindEntryByName("origin").Address));
+			Assert.Equal(("sum_points", "pick"), (moved.GetSymbolAt(0x10020).Data.Name, moved.GetSymbolAt(0x10040).Data.Name));
+			Assert.False(moved.GetSymbolAt(0x8020).IsValid);
+			// .debug_frame FDEs (readelf --debug-dump=frames): pc 0x8000 @0x10, 0x8038 @0x2c, 0x8050 @0x3c
+			Assert.Equal(new[] { (0x10000UL, 0x10L), (0x10038UL, 0x2cL), (0x10050UL, 0x3cL) }, moved.auxTables.Select(d => (d.Offset, d.Increment)));
+			Assert.Equal(index.entries.Select(e => e.Name), moved.entries.Select(e => e.Name));
+		}
+	}
 }
