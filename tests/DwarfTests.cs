@@ -251,4 +251,37 @@ public class DwarfTests
 			Assert.Equal(index.entries.Select(e => e.Name), moved.entries.Select(e => e.Name));
 		}
 	}
+
+	static SizeReportSet BuildSizeReport(ElfContext context)
+	{
+		var partitions = context.Sections.Where(s => s.Header.IsAllocated && s.Header.Size > 0).Select(s => new DecodingHelpers.ModulePartition(s)).ToArray();
+		return SizeReport.Build(BuildIndex(context, BuildSymbols(context)), partitions);
+	}
+
+	[Fact]
+	public void BuildsAndComparesSizeReports()
+	{
+		using (var arm = Open("arm-dwarf4.elf"))
+		using (var a64 = Open("a64-dwarf5.elf"))
+		{
+			// readelf -S / -s: .text 0x80 = sum_points 56 + pick 24 + main 48, .data 8 = origin, .bss 4 = counter; .rodata holds name (8 of 24 bytes)
+			var armReport = BuildSizeReport(arm);
+			Assert.Equal(new[] { ".text", ".rodata", ".data", ".bss" }, armReport.Reports.Keys);
+			var text = armReport.Reports[".text"];
+			Assert.Equal(("/src/sample.c", 0x80UL, 0x80UL), (text.Groups.Single().GroupName, text.Groups.Single().TotalSize, text.AnnotatedBytes));
+			Assert.Equal(new[] { ("sum_points", 56UL), ("pick", 24UL), ("main", 48UL) }, text.Entries.Select(e => (e.SymbolName, e.Size)));
+			Assert.Equal(("origin", "/src/sample.c"), (armReport.Reports[".data"].Entries.Single().SymbolName, armReport.Reports[".data"].Entries.Single().SourceFile));
+			Assert.Equal((8UL, 4UL, 8UL), (armReport.Reports[".data"].AnnotatedBytes, armReport.Reports[".bss"].AnnotatedBytes, armReport.Reports[".rodata"].AnnotatedBytes));
+
+			// the aarch64 build of the same source: .text 0xe8 = 92 + 32 + 108. Merging matches the groups by file name.
+			var a64Report = BuildSizeReport(a64);
+			var a64Text = a64Report.Reports[".text"];
+			Assert.Equal(0xe8UL, a64Text.AnnotatedBytes);
+			text.Merge(a64Text);
+			Assert.Same(a64Text, text.Parent);
+			Assert.Same(a64Text.Groups.Single(), text.Groups.Single().Parent);
+			Assert.Equal(new[] { ("sum_points", 56UL), ("pick", 24UL), ("main", 48UL), ("sum_points", 92UL), ("pick", 32UL), ("main", 108UL) }, text.Entries.Select(e => (e.SymbolName, e.Size)));
+			Assert.Single(a64Text.Groups);
+		}
+	}
 }
