@@ -77,12 +77,12 @@ public class DwarfTests
 		using (var context = Open(file))
 		{
 			var unit = new LineProgramUnit();
-			var files = FileTable2.ReadLineProgram(context.DebugLine.CreateReader(true), 0, "/src", context, context.GetUnits()[0], "sample.c", unit);
+			var files = FileTable2.ReadLineProgram(context.DebugLine.SubReader(true), 0, "/src", context, context.GetUnits()[0], "sample.c", unit);
 			Assert.Equal((lineTableVersion, 2, "/src/sample.c", "/src/sample.c"), ((int)unit.Header.Version, files.EntryCount, files.GetFilePath(0), files.GetFilePath(1)));
 			Assert.True(unit.HasSupportedVersion);
 
 			var usedFiles = new bool[files.EntryCount];
-			var table = LineTableReader.ReadLineTable(unit, context.DebugLine.CreateReader(true), true, ref usedFiles);
+			var table = LineTableReader.ReadLineTable(unit, context.DebugLine.SubReader(true), true, ref usedFiles);
 			Assert.Equal(expectedRows, string.Join(" ", table.Rows.Select(r => (r.HasFlag(LineTableReader.RowFlags.EndSequence) ? "-" : (r.Line + 1).ToString()) + "@" + r.Address.ToString("x"))));
 			Assert.Equal("/src/sample.c", table.Rows[0].SourceFile.FullPath);
 			Assert.Equal(new[] { false, true }, usedFiles);
@@ -283,5 +283,80 @@ public class DwarfTests
 			Assert.Equal(new[] { ("sum_points", 56UL), ("pick", 24UL), ("main", 48UL), ("sum_points", 92UL), ("pick", 32UL), ("main", 108UL) }, text.Entries.Select(e => (e.SymbolName, e.Size)));
 			Assert.Single(a64Text.Groups);
 		}
+	}
+
+	[Fact]
+	public void StreamReaderDecodesLeb128StringsAndByteOrder()
+	{
+		var reader = new DecodingHelpers.DwarfStreamReader(new byte[] { 0xe5, 0x8e, 0x26, 0x7f, 0x80, 0x7f, (byte)'a', (byte)'b', 0, 0x12, 0x34, 0x56, 0x78, (byte)'z' }, true);
+		Assert.Equal((624485UL, -1L, -128L), (reader.NextULEB128(), reader.vu2(), reader.vu2()));
+		Assert.Equal(("ab", 0x1234U, 0x5678UL), (reader.gwh(), (uint)reader.ReadUInt16(), reader.ReadIntegralValue(2)));
+		Assert.Equal("z", reader.ReadString());
+		Assert.True(reader.HasReached_EOF);
+		Assert.Equal(-1, reader.ReadByte());
+		Assert.Throws<EndOfStreamException>(() => reader.r97());
+		Assert.Throws<EndOfStreamException>(() => reader.ReadUInt32());
+		reader.Position = 12;
+		Assert.Equal(2, reader.Read(new byte[4], 0, 4));
+		Assert.Equal(0x78563412U, new DecodingHelpers.DwarfStreamReader(new byte[] { 0x12, 0x34, 0x56, 0x78 }, false).ReadUInt32());
+		int position = 1;
+		Assert.Equal((624485UL, 4), (DecodingHelpers.DwarfStreamReader.ReadULEB128(new byte[] { 0x23, 0xe5, 0x8e, 0x26 }, ref position), position));
+		// attribute values widen with sign extension; references add the unit offset
+		Assert.Equal(ulong.MaxValue, new UnitHeader.RawEntry.Attribute2.ValueAttribute<sbyte>(dwarf_attribute.DW_AT_const_value, -1, UnitHeader.RawEntry.Attribute2.AttributeClass.Constant).GetNumericValue());
+		Assert.Equal(0x1a0UL, new UnitHeader.RawEntry.Attribute2.RelocatedAttribute<ushort>(dwarf_attribute.DW_AT_type, 0xa0, UnitHeader.RawEntry.Attribute2.AttributeClass.Reference, 0x100).GetNumericValue());
+	}
+
+	[Fact]
+	public void ReadsSparseAbbreviationsAndDwarf64AndBigEndianUnitHeaders()
+	{
+		// codes 1, 2 and 5 (not sequential: looked up through the index map); code 5 has an implicit constant (-3)
+		var abbrevs = new byte[] { 1, 0x11, 1, 0x03, 0x08, 0, 0, 2, 0x2e, 0, 0x03, 0x08, 0, 0, 5, 0x34, 0, 0x0b, 0x21, 0x7d, 0, 0, 0 };
+		var table = AbbreviationTable.Parse(new DecodingHelpers.DwarfStreamReader(abbrevs, false), 0);
+		Assert.Equal((dwarf_tag.DW_TAG_compile_unit, true, dwarf_tag.DW_TAG_subprogram), (table.GetAbbrev(1).Tag, table.GetAbbrev(1).HasChildren, table.GetAbbrev(2).Tag));
+		Assert.Equal((dwarf_tag.DW_TAG_variable, dwarf_form.DW_FORM_implicit_const, -3L), (table.GetAbbrev(5).Tag, table.GetAbbrev(5).Attributes[0].Form, table.GetAbbrev(5).Attributes[0].ImplicitConst));
+		Assert.Throws<Exception>(() => table.GetAbbrev(3));
+
+		// 64-bit DWARF 4 unit: 0xffffffff, 8-byte length, version, 8-byte abbreviation offset, address size
+		var dwarf64 = new byte[] { 0xff, 0xff, 0xff, 0xff, 11, 0, 0, 0, 0, 0, 0, 0, 4, 0, 0x20, 0, 0, 0, 0, 0, 0, 0, 4 };
+		var unit = Assert.Single(UnitHeader.ReadAllHeaders(new DecodingHelpers.DwarfStreamReader(dwarf64, false), false));
+		Assert.Equal((true, (ushort)4, 0x20UL, (byte)4, 23UL), (unit.Is64Bit, unit.Version, unit.AbbrevOffset, unit.AddressSize, unit.FirstEntryOffset));
+		// big-endian DWARF 5 unit: version, unit type, address size, then the abbreviation offset
+		var bigEndian = new byte[] { 0, 0, 0, 8, 0, 5, 1, 4, 0, 0, 0, 0x10 };
+		var v5 = UnitHeader.ReadHeader(new DecodingHelpers.DwarfStreamReader(bigEndian, true), true);
+		Assert.Equal(((ushort)5, 0x10UL, (byte)4, true), (v5.Version, v5.AbbrevOffset, v5.AddressSize, v5.IsBigEndian));
+		bigEndian[7] = 3;
+		Assert.Throws<Exception>(() => UnitHeader.ReadHeader(new DecodingHelpers.DwarfStreamReader(bigEndian, true), true));
+	}
+
+	static string Locate(params byte[][] programs)
+	{
+		var builder = new LocationList.ExpressionBuilder();
+		foreach (var program in programs)
+		{
+			builder.SetState();
+			if (!(new DwarfExpressionFactory(null).CreateExpression(program, default, null).RunProgram() is DwarfProgramBasedLocation.XdiaLocationCaptureObject location) || !location.TryAppendTo(builder))
+				return null;
+		}
+		return builder.Build()?.ToLocation()?.ToString();
+	}
+
+	[Fact]
+	public void EvaluatesLocationExpressionsAndCallFrameRules()
+	{
+		Assert.Equal("*(r7+12)", Locate(new byte[] { 0x77, 0x0c }));
+		Assert.Equal("*(r7+20)", Locate(new byte[] { 0x77, 0x0c, 0x23, 0x08 }));
+		Assert.Equal("r33", Locate(new byte[] { 0x90, 0x21 }));
+		// DW_OP_fbreg -24 with DW_OP_breg13 8 as the frame base: the frame base is an address, not dereferenced
+		Assert.Equal("*(r13+-16)", Locate(new byte[] { 0x91, 0x68 }, new byte[] { 0x7d, 0x08 }));
+		// values are no locations: lit0 + stack_value, reg0 + plus_uconst, an absolute address
+		Assert.Null(Locate(new byte[] { 0x30, 0x9f }));
+		Assert.Null(Locate(new byte[] { 0x50, 0x23, 0x04 }));
+		Assert.Null(Locate(new byte[] { 0x03, 0, 0x80, 0, 0 }));
+
+		// CIE: CFA = r13+0; FDE at 0x100 (code alignment 2): +2 CFA offset 8, remember, +2 offset 16, +2 restore (8), +2 CFA expression
+		var cie = new DwarfLowLevelReader.DwarfCieRecord { CodeAlignment = 2, DataAlignment = -4, AddressSize = 4, Instructions = new byte[] { 0x0c, 0x0d, 0x00 } };
+		var fde = new DwarfLowLevelReader.DwarfFdeRecord { DeclaringCie = cie, InitialLocation = 0x100, FinalPC = 0x10a, Instructions = new byte[] { 0x41, 0x0e, 0x08, 0x0a, 0x41, 0x0e, 0x10, 0x41, 0x0b, 0x41, 0x0f, 0x01, 0x9c } };
+		var rows = new ulong[] { 0x100, 0x101, 0x102, 0x104, 0x106, 0x108 }.Select(pc => DwarfLowLevelReader.GenerateRow(new DwarfExpressionFactory(null), cie, fde, null, pc).Row);
+		Assert.Equal(new[] { "CFA = r13+0", "CFA = r13+0", "CFA = r13+8", "CFA = r13+16", "CFA = r13+8", null }, rows.Select(r => r?.ToString()));
 	}
 }

@@ -258,7 +258,7 @@ public partial class DebugSymbolFile
     internal static DebugSymbolFile Create(SymbolCollection.SymbolCollectionBuilder builder, UnitHeader header, SymbolObserver observer, int fileIndexBase)
     {
         DwarfSymbolBuilder symbolBuilder = new DwarfSymbolBuilder(builder, new CompileUnitInfo(header), (long)header.Offset, observer);
-        header.Walk(builder.Source.DebugInfo.CreateReader(true), builder.Source.GetAbbreviations(header.AbbrevOffset), symbolBuilder, null);
+        header.Walk(builder.Source.DebugInfoSection.SubReader(true), builder.Source.GetAbbreviationTable(header.AbbrevOffset), symbolBuilder, null);
         LineTableReader.LineTable lineInfo = null;
         bool[] usedFiles = null;
         if (symbolBuilder.LineTableOffset != NoAddress)
@@ -270,7 +270,7 @@ public partial class DebugSymbolFile
             }
             try
             {
-                symbolBuilder.LoadLineInfo(builder.Source.DebugLine.CreateReader(true), builder.Source, header, unit);
+                symbolBuilder.LoadLineInfo(builder.Source.DebugLine.SubReader(true), builder.Source, header, unit);
             }
             catch
             {
@@ -283,7 +283,7 @@ public partial class DebugSymbolFile
                 }
                 try
                 {
-                    lineInfo = LineTableReader.ReadLineTable(unit, builder.Source.DebugLine.CreateReader(true), builder.HasOption(FileAccess2.Read), ref usedFiles);
+                    lineInfo = LineTableReader.ReadLineTable(unit, builder.Source.DebugLine.SubReader(true), builder.HasOption(FileAccess2.Read), ref usedFiles);
                 }
                 catch
                 {

@@ -16,7 +16,6 @@ public partial class ElfContext
     public DwarfSection DebugStrSection => GetDwarfSection(".debug_str");
     public DwarfSection DebugLineStrSection => GetDwarfSection(".debug_line_str");
     public DwarfSection DebugAbbrevSection => GetDwarfSection(".debug_abbrev");
-    public DwarfSection DebugInfo => DebugInfoSection;
     public DwarfSection DebugLine => GetDwarfSection(".debug_line");
 
     /// <summary>Returns a DWARF section by name (an empty one if the file does not have it)</summary>
@@ -53,8 +52,6 @@ public partial class ElfContext
         }
     }
 
-    public AbbreviationTable GetAbbreviations(ulong offset) => GetAbbreviationTable(offset);
-
     /// <summary>A DWARF section of the file; hands out independent readers over its contents</summary>
     public class DwarfSection
     {
@@ -79,8 +76,6 @@ public partial class ElfContext
             byte[] data = Section == null ? new byte[0] : context.ResolveData(Section, false);
             return new DecodingHelpers.DwarfStreamReader(data, context.NeedSwap, Name);
         }
-
-        public DecodingHelpers.DwarfStreamReader CreateReader(bool mustExist) => SubReader(mustExist);
 
         public override string ToString() => Name;
     }
