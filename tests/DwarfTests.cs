@@ -359,4 +359,16 @@ public class DwarfTests
 		var rows = new ulong[] { 0x100, 0x101, 0x102, 0x104, 0x106, 0x108 }.Select(pc => DwarfLowLevelReader.GenerateRow(new DwarfExpressionFactory(null), cie, fde, null, pc).Row);
 		Assert.Equal(new[] { "CFA = r13+0", "CFA = r13+0", "CFA = r13+8", "CFA = r13+16", "CFA = r13+8", null }, rows.Select(r => r?.ToString()));
 	}
+
+	[Fact]
+	public void FilesWithoutDebugInfoGiveEmptyCollections()
+	{
+		using (var context = new ElfContext(Path.Combine(Path.GetDirectoryName(Data("sample.c")), "..", "elf", "blink-arm.elf"), null, null, false))
+		{
+			Assert.Empty(context.GetUnits());
+			Assert.Empty(BuildSymbols(context).Symbols);
+			Assert.Equal(0, context.DebugLineStrSection.SubReader(false).Length);
+			Assert.Throws<InvalidDataException>(() => context.DebugInfoSection.SubReader(true));
+		}
+	}
 }
