@@ -68,11 +68,7 @@ public interface IStreamProcessor : IWritableVolume, IStreamSource {
     Hidden = 2,
 }
 
-public enum ConnectionStatus : int {
-    Offline = 0,
-    Connecting = 1,
-    Online = 2,
-}
+
 
 public interface IFileTimestamps {
     System.DateTime GetModified(ZalmeZa.Documents.DocumentPath path);

@@ -8,13 +8,7 @@ public interface INode2
     IComponentHost Data { get; }
 }
 
-public enum AccessFlags : int
-{
-    None = 0,
-    Read = 1,
-    Write = 2,
-    ReadWrite = 3,
-}
+
 
 public interface IToolProvider
 {
