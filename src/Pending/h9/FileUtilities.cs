@@ -2,6 +2,7 @@
 // dialogs use. DeleteWithBackup here deletes without the long-path helpers (and without a backup, which no ESP-IDF
 // caller asks for). The lead merges it.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 public static class FileUtilities
@@ -55,5 +56,40 @@ public static class FileUtilities
 				Directory.CreateDirectory(destDir);
 			CopyDirectoryContents(srcDir, destDir, filter);
 		}
+	}
+
+	// Added by H17 (GcovDetacher.Detach), as in Common/Native.cs.
+	public static IEnumerable<string> SplitSemicolonList(IEnumerable<string> paths)
+	{
+		foreach (var path in paths)
+			if (path.Contains(';'))
+				foreach (var sub in path.Split(';'))
+					yield return sub;
+			else
+				yield return path;
+	}
+
+	public static IEnumerable<string> ExpandWildcards(IEnumerable<string> paths)
+	{
+		foreach (var path in paths)
+			if (path.IndexOfAny(new[] { '?', '*' }) != -1)
+			{
+				var slashIndex = path.LastIndexOfAny(new[] { '\\', '/' });
+				string s, fileName;
+				if (slashIndex == -1)
+				{
+					s = ".";
+					fileName = path;
+				}
+				else
+				{
+					s = path.Substring(0, slashIndex);
+					fileName = path.Substring(slashIndex + 1);
+				}
+				foreach (var file in Directory.GetFiles(s, fileName))
+					yield return file;
+			}
+			else
+				yield return Path.GetFullPath(path);
 	}
 }

@@ -378,7 +378,7 @@ public partial class GcovDetacher
 
                 if (isInit || isExit)
                 {
-                    var mpim = section.SymbolIndex.FindByAddress(reloc.Address + section.Address, true);
+                    var mpim = section.SymbolIndex.FindContaining(reloc.Address + section.Address, true);
                     if (mpim.Name != null)
                         candidates[mpim] = !isInit;
                 }
