@@ -378,7 +378,8 @@ public partial class GcovDetacher
 
                 if (isInit || isExit)
                 {
-                    var mpim = section.SymbolIndex.FindContaining(reloc.Address + section.Address, true);
+                    //Thumb function symbols have bit 0 set, so a call at the very start of the function (-Os: 'b __gcov_exit') lies below the symbol value
+                    var mpim = section.SymbolIndex.FindContaining((reloc.Address + section.Address) | 1, true);
                     if (mpim.Name != null)
                         candidates[mpim] = !isInit;
                 }
