@@ -9,13 +9,10 @@ public class SharedMemoryView : IDisposable
 	private readonly MemoryMappedViewAccessor _View;
 	private unsafe byte* _Pointer;
 
-	public int Size { get; }
-
 	public unsafe IntPtr ViewAddress => (IntPtr)_Pointer;
 
 	public unsafe SharedMemoryView(string name, int size, bool create)
 	{
-		Size = size;
 		_File = create ? MemoryMappedFile.CreateNew(name, size) : MemoryMappedFile.OpenExisting(name);
 		_View = _File.CreateViewAccessor(0, size);
 		_View.SafeMemoryMappedViewHandle.AcquirePointer(ref _Pointer);
@@ -24,8 +21,6 @@ public class SharedMemoryView : IDisposable
 
 	public IntPtr OffsetAddress(int offset)
 	{
-		if (offset < 0 || offset > Size)
-			throw new ArgumentOutOfRangeException(nameof(offset));
 		return ViewAddress + offset;
 	}
 
