@@ -174,7 +174,7 @@ public class DownloadTests : IDisposable
 		var tooLongName = "pkg/" + new string('x', 300) + ".txt";
 		var tar = MakeTar(longPath, tooLongName);
 		var gz = new MemoryStream();
-		using (var z = new GZipStream(gz, CompressionLevel.Fastest, true))
+		using (var z = new GZipStream(gz, System.IO.Compression.CompressionLevel.Fastest, true))
 			z.Write(tar);
 		var archives = new Dictionary<string, byte[]> { ["gz"] = gz.ToArray(), ["bz2"] = Pipe("bzip2", "-c", tar), ["xz"] = Pipe("xz", "-c", tar) };
 
@@ -255,7 +255,7 @@ public class DownloadTests : IDisposable
 		File.WriteAllText(Path.Combine(root, "sub", "one.txt"), "same-content");
 		File.WriteAllText(Path.Combine(root, "sub", "two.txt"), "same-content");
 		File.WriteAllText(Path.Combine(root, "skipped", "x.txt"), "filtered-out");
-		using (var gz = new GZipStream(File.Create(Path.Combine(root, "packed.gz")), CompressionLevel.Fastest))
+		using (var gz = new GZipStream(File.Create(Path.Combine(root, "packed.gz")), System.IO.Compression.CompressionLevel.Fastest))
 			gz.Write(Encoding.UTF8.GetBytes("unpacked-gzip"));
 
 		var output = Path.Combine(dir, "out.pkg");

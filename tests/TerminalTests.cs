@@ -289,6 +289,21 @@ public class TerminalTests
 	class Workspace : IWorkspace2
 	{
 		public bool Exists(DocumentPath path) => path.TargetID == null;
+
+		// The rest of IWorkspace2 (Interop.cs); the prompt asks only Exists.
+		IStreamPair IWorkspace2.Open(CommandWithEnvironment command) => throw new NotSupportedException();
+		IProjectDocument[] IWorkspace2.Plugins => throw new NotSupportedException();
+		IPool<GlobalSmartTerminalPreferences> IWorkspace2.Preferences => throw new NotSupportedException();
+		event EventCallback<IWorkspace2, TerminalEventArgs> IWorkspace2.Changed { add { } remove { } }
+		void IWorkspace2.Navigate(DocumentPath path, SourceCoordinates? position) => throw new NotSupportedException();
+		void IWorkspace2.Rename(string oldName, string newName) => throw new NotSupportedException();
+		IFlagsProvider IWorkspace2.Lookup(DocumentPath path) => throw new NotSupportedException();
+		DocumentPath IWorkspace2.Root => throw new NotSupportedException();
+		ParserPipeline IWorkspace2.Parse(BatchCommand command) => throw new NotSupportedException();
+		void IWorkspace2.Apply(ItemGroup group) => throw new NotSupportedException();
+		void IWorkspace2.Collect(IResultSource source, List<INode> nodes) => throw new NotSupportedException();
+		DocumentPath IWorkspace2.Normalize(DocumentPath path) => throw new NotSupportedException();
+		DocumentPath IWorkspace2.Resolve(DocumentPath path, string name, AppHost host) => throw new NotSupportedException();
 	}
 
 	[Fact]

@@ -1,0 +1,6 @@
+// Pending (H16): the plain declaration the contract files (ESPFetcher.2.cs, Interop.cs) name; the real one is in
+// src/AdvancedEditorPresenter.cs, still out of the build. Delete this file when that one is in.
+namespace Dravidor.GUI.Portable.AdvancedEditor
+{
+    public class AdvancedEditorTheme { }
+}

@@ -1,0 +1,10 @@
+// Pending (H16): the plain declaration the contract files (ESPFetcher.2.cs, Interop.cs) name; the real one is in
+// src/ESPFetcher/ESPFetcher/SourceChangeTracking/FileChange.cs, still out of the build. Delete this file when that one is in.
+public class ChangeTracker
+{
+    public enum MappingMode
+    {
+        Default = 0,
+        Exact = 1,
+    }
+}

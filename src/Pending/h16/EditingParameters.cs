@@ -1,0 +1,6 @@
+// Pending (H16): the plain declaration the contract files (ESPFetcher.2.cs, Interop.cs) name; the real one is in
+// src/Source/Editor/Interfaces/EditingParameters.cs, still out of the build. Delete this file when that one is in.
+namespace ZalmeZa.Editor.Interfaces
+{
+    public struct EditingParameters { }
+}
