@@ -1,4 +1,0 @@
-public interface INamedNode
-{
-    string Name { get; }
-}
