@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -155,5 +156,157 @@ public class ContractAndIoTests
 
 		Match m = Regex.Match("CONFIG_FOO=y", @"=(\w)");
 		Assert.Equal("CONFIG_FOO=n", m.Groups[1].ReplaceGroup("CONFIG_FOO=y", "n"));
+	}
+
+	// Job 6: path rules of PathUtility, PathHelper, FilePathHelper and NormalizedPath.
+	[Fact]
+	public void PathsCombineNormalizeAndRelate()
+	{
+		Assert.Equal("a/b/c", PathUtility.Combine("a/b/", "c"));
+		Assert.Equal(@"C:\x\y", PathUtility.Combine(@"C:\x", "y"));
+		Assert.Equal("/abs", PathUtility.Combine("a", "/abs"));
+		Assert.Equal("/a/c/d", PathUtility.Normalize("/a/b/../c/./d"));
+		Assert.Equal("../lib/x.c", PathUtility.GetRelativePath2("/src/app", "/src/lib/x.c"));
+		Assert.Equal(".", PathUtility.GetRelativePath2("/src", "/src/"));
+		Assert.Equal(@"D:\b", PathUtility.GetRelativePath2(@"C:\a", @"D:\b"));
+		Assert.Null(PathUtility.GetRelativePath2(@"C:\a", @"D:\b", PathUtility.RelativePathOptions.None));
+		Assert.True(PathUtility.IsSubPathOf("/src/lib/x.c", "/SRC", Permissions.ReadWrite));
+		Assert.False(PathUtility.IsSubPathOf("/srcx", "/src", Permissions.ReadWrite));
+		Assert.Equal("", PathUtility.GetExtension("dir.d/file"));
+		Assert.Equal("b", PathUtility.GetBaseName("a/b.tar.gz"));
+
+		Assert.Equal("../c/d.txt", PathHelper.GetRelativePath("/a/b", "/a/c/d.txt"));
+		Assert.Equal("/a/c", PathHelper.CollapseDotSegments("/a/./b/../c"));
+		Assert.Equal("../x", PathHelper.CollapseDotSegments("../x"));
+		Assert.Equal("/", PathHelper.GetParentPath("/x"));
+		Assert.Equal("dir.v1/file.o", PathHelper.ChangeExtension("dir.v1/file", ".o"));
+		Assert.Equal("a/new.c", PathHelper.ReplaceFileName("a/old.c", "new.c"));
+
+		string tmp = Path.GetTempPath();
+		Assert.Equal(Path.Combine("..", "b", "c.txt"), FilePathHelper.ComputeRelativePath(Path.Combine(tmp, "a"), Path.Combine(tmp, "b", "c.txt")));
+		Assert.Equal("rel/x", FilePathHelper.ComputeRelativePath(tmp, "rel/x"));
+		Assert.Equal("a_b_c_d(1)", FilePathHelper.SanitizeFileName("a b:c/d(1)"));
+		Assert.Equal("a_b_c_d_1_", FilePathHelper.SanitizeFileName("a b:c/d(1)", FilePathHelper.SanitizeOptions.Extended));
+		Assert.Equal("x/y", FilePathHelper.StripBasePath("/Base", "/base/x/y"));
+		Assert.Throws<Exception>(() => FilePathHelper.StripBasePath("/other", "/base/x"));
+
+		Assert.True(NormalizedPath.AreEqual("/a/b/../c", "/a/c"));
+		Assert.False(NormalizedPath.AreEqual("/a/C", "/a/c"));
+		Assert.True(NormalizedPath.AreEqual("rel/File.txt", "rel/FILE.TXT"));
+		var set = new HashSet<NormalizedPath> { "rel/File.txt" };
+		Assert.Contains(new NormalizedPath("rel/file.txt"), set);
+		Assert.False(new NormalizedPath("").HasValue);
+	}
+
+	class Leaf : PathNode { }
+
+	// Job 6: VirtualFolder registers entries under paths, finds the deepest match and resolves conflicts.
+	[Fact]
+	public void VirtualFolderRegistersFindsAndMerges()
+	{
+		var root = new VirtualFolder();
+		var leaf = root.RegisterVirtualEntry(@"a/b\c", new Leaf());
+		Assert.Equal("a/b/c", leaf.ToPathString());
+		Assert.Same(leaf, root.FindItemByPath<Leaf>("a/b/c/rest", out int matched));
+		Assert.Equal("a/b/c/".Length, matched);
+		Assert.Null(root.FindItemByPath<Leaf>("a/x", out _));
+		Assert.Equal(3, root.AllItems.Count());
+
+		Assert.Throws<Exception>(() => root.RegisterVirtualEntry("a/b/c", new Leaf()));
+		Assert.Throws<Exception>(() => root.GetOrCreateFolder("a").GetOrCreateFolder("b").GetOrCreateFolder("c"));
+		var other = root.RegisterVirtualEntry("a/b/c", new Leaf(), VirtualFolder.ConflictPolicy.Overwrite);
+		Assert.Same(other, root.FindItemByPath<Leaf>("a/b/c", out _));
+
+		var replacement = root.RegisterVirtualEntry("a/b", new VirtualFolder(), VirtualFolder.ConflictPolicy.ReuseFolder);
+		Assert.Same(root.GetOrCreateFolder("a").GetOrCreateFolder("b"), replacement);
+		Assert.Same(other, replacement.GetItem("c"));
+		Assert.Same(replacement, other.Root);
+	}
+
+	// Job 6: FileUtilities and TempFileSession in a temporary folder.
+	[Fact]
+	public void FileUtilitiesAndTempFileSessionWorkInAFolder()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "h16files-" + Guid.NewGuid().ToString("N"));
+		string src = Path.Combine(dir, "src"), dst = Path.Combine(dir, "dst");
+		Directory.CreateDirectory(Path.Combine(src, "sub"));
+		Directory.CreateDirectory(dst);
+		try
+		{
+			File.WriteAllText(Path.Combine(src, "a.c"), "a");
+			File.WriteAllText(Path.Combine(src, "skip.o"), "o");
+			File.WriteAllText(Path.Combine(src, "sub", "b.h"), "b");
+			FileUtilities.CopyDirectoryContents(src, dst + "/", (f, isDir) => !f.EndsWith(".o"));
+			Assert.Equal("b", File.ReadAllText(Path.Combine(dst, "sub", "b.h")));
+			Assert.False(File.Exists(Path.Combine(dst, "skip.o")));
+			Assert.Equal(new[] { Path.Combine(dst, "a.c") }, FileUtilities.ResolveWildcardPath(Path.Combine(dst, "*.c")));
+			Assert.True(FileUtilities.DirectoryHasEntries(dst));
+
+			var stamp = new DateTime(2020, 1, 1);
+			File.SetLastWriteTime(Path.Combine(dst, "a.c"), stamp);
+			FileUtilities.WriteTextIfChanged(Path.Combine(dst, "a.c"), "a");
+			Assert.Equal(stamp, FileUtilities.GetFileWriteTime(Path.Combine(dst, "a.c")));
+			FileUtilities.WriteTextIfChanged(Path.Combine(dst, "a.c"), "changed");
+			Assert.Equal("changed", File.ReadAllText(Path.Combine(dst, "a.c")));
+
+			// Merge into an existing folder: files replace their namesakes, the source goes.
+			FileUtilities.MoveDirectory(src, dst);
+			Assert.False(Directory.Exists(src));
+			Assert.Equal("a", File.ReadAllText(Path.Combine(dst, "a.c")));
+			Assert.True(File.Exists(Path.Combine(dst, "skip.o")));
+
+			File.SetAttributes(Path.Combine(dst, "sub", "b.h"), FileAttributes.ReadOnly);
+			FileUtilities.DeleteWithBackup(dst, null);
+			Assert.False(Directory.Exists(dst));
+
+			string temp = Path.Combine(dir, "session");
+			using (var session = new TempFileSession())
+			{
+				session.ChangeDirectory(temp);
+				var first = session.CreateTempFile("log", ".txt");
+				var second = session.CreateTempFile("log", ".txt");
+				Assert.Equal(Path.Combine(temp, "log.txt"), first.Name);
+				Assert.Equal(Path.Combine(temp, "log2.txt"), second.Name);
+				first.Dispose();
+				Assert.False(File.Exists(first.Name));
+				Assert.True(File.Exists(Path.Combine(temp, TempFileSession.LockFileName)));
+				TempFileSession.CleanStaleDirectories(dir, "sess");
+				Assert.True(File.Exists(second.Name));
+			}
+			Assert.False(Directory.Exists(temp));
+		}
+		finally
+		{
+			if (Directory.Exists(dir))
+				Directory.Delete(dir, true);
+		}
+	}
+
+	// Job 7: key chords, command lines and enum names.
+	[Fact]
+	public void KeyChordsCommandLinesAndEnumNamesParse()
+	{
+		var chord = KeyChord.Parse("ctrl+Shift+F5");
+		Assert.Equal(Dravidor.ObjectSystem.Keyboard.PortableKeyModifiers.Control | Dravidor.ObjectSystem.Keyboard.PortableKeyModifiers.Shift, chord.Modifiers);
+		Assert.Equal(Dravidor.ObjectSystem.Keyboard.PortableKeyCode.F5, chord.Key);
+		Assert.Equal("Ctrl+Shift+F5", chord.Label);
+		Assert.Equal(chord, KeyChord.Parse(chord.ToString()));
+		Assert.False(KeyChord.Parse("Ctrl+Nope").HasKey);
+		Assert.Null(KeyChord.Parse(null).Label);
+
+		var parser = new CommandLineParser(new[] { "--out", "dir", "/v", "file1", "--pair", "a", "b", "file2", "--flag" }, true);
+		Assert.True(parser.HasSwitch("-out", out string outDir));
+		Assert.Equal("dir", outDir);
+		Assert.True(parser.HasSwitch("V"));
+		Assert.True(parser.HasSwitch("pair", out string p1, out string p2));
+		Assert.Equal(("a", "b"), (p1, p2));
+		Assert.False(parser.HasSwitch("flag", out string _));
+		Assert.False(parser.HasSwitch("missing"));
+		Assert.Equal(new[] { "file1", "file2" }, parser.GetPositionalArguments());
+		Assert.Equal(new[] { "/v" }, new CommandLineParser(new[] { "/v" }, false).GetPositionalArguments());
+
+		Assert.Equal(Dravidor.ObjectSystem.Keyboard.PortableKeyCode.F5, EnumParser<Dravidor.ObjectSystem.Keyboard.PortableKeyCode>.ParseOrNull("F5"));
+		Assert.Null(EnumParser<Dravidor.ObjectSystem.Keyboard.PortableKeyCode>.ParseOrNull("f5"));
+		Assert.Equal(Dravidor.ObjectSystem.Keyboard.PortableKeyCode.F5, EnumParser<Dravidor.ObjectSystem.Keyboard.PortableKeyCode>.CaseInsensitiveEnumParser.ParseOrNullIgnoreCase("f5"));
 	}
 }
