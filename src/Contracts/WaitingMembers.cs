@@ -1,7 +1,8 @@
-// Members of the contract types whose own types are not in the build yet (they live in ESPFetcher.2.cs,
-// Interop.cs or files that wait on them). Taken from the callers and implementers named beside each.
-// Define CONTRACT_MEMBERS (or remove the #if) once ESPFetcher.2.cs and Interop.cs are in the build.
-#if CONTRACT_MEMBERS
+// Members of the contract types, taken from the callers and implementers named beside each.
+// The members under #if CONTRACT_MEMBERS wait for types nobody holds yet or whose files are out of the build:
+// FlaggedToken (Source/Editor/FlaggedToken.cs), PathTransformArgs (ESPFetcher/FilesAndLists/PathTransformArgs.cs),
+// ReplaceOptions (symbol index), OutlineDocument and PersistentScopeOrigin (diff and outline). Move each out of the
+// #if when its type is in the build.
 using System;
 using System.Collections.Generic;
 using ZalmeZa.Documents;
@@ -34,24 +35,13 @@ public partial interface IConverter<T1>
     T1 Convert(ICommandHost host);
 }
 
-// TerminalPresenter.DocumentBackend, ItemizedProgressControl.SimpleBackend; ReferenceProviderBase calls it.
-public partial interface ITokenizer
-{
-    IEnumerable<LexToken> TokenizeLine(FlaggedToken template, ref IComparable2 state);
-}
 
 // The path transformer resource of FileSelector, FolderSelector and ExpandableListEditor.
 public partial interface IVisitor
 {
-    void Visit(PathTransformArgs args);
     void VisitTail(FsAccessorRequestArgs args);
 }
 
-// SymbolCache.WatchUpdate and VolumeBuilder.
-public partial interface IWatchSession
-{
-    void Report(FileKey key, ReplaceOptions flags);
-}
 
 // AugmentedDocumentView.SegmentLocator; StructuredDocumentWalker keeps one as the column hint.
 public partial interface IRangeResolver
@@ -137,8 +127,35 @@ public partial class FilterableItems
 public partial class OutlineNode
 {
     public readonly ISyntaxItem Target;
-    public readonly OutlineDocument Document;
     public readonly int Index;
+
+    public TextRange2 Location => Target?.Owner ?? TextRange2.Invalid;
+
+    public SourceCoordinates Coordinates => Target?.Position ?? SourceCoordinates.Invalid;
+}
+
+#if CONTRACT_MEMBERS
+// TerminalPresenter.DocumentBackend, ItemizedProgressControl.SimpleBackend; ReferenceProviderBase calls it.
+public partial interface ITokenizer
+{
+    IEnumerable<LexToken> TokenizeLine(FlaggedToken template, ref IComparable2 state);
+}
+
+// The path transformer resource of FileSelector, FolderSelector and ExpandableListEditor.
+public partial interface IVisitor
+{
+    void Visit(PathTransformArgs args);
+}
+
+// SymbolCache.WatchUpdate and VolumeBuilder.
+public partial interface IWatchSession
+{
+    void Report(FileKey key, ReplaceOptions flags);
+}
+
+public partial class OutlineNode
+{
+    public readonly OutlineDocument Document;
 
     public OutlineNode(OutlineNode parent, ISyntaxItem target, OutlineDocument document, int index)
     {
@@ -152,10 +169,6 @@ public partial class OutlineNode
             Identity = target.Scope;
         }
     }
-
-    public TextRange2 Location => Target?.Owner ?? TextRange2.Invalid;
-
-    public SourceCoordinates Coordinates => Target?.Position ?? SourceCoordinates.Invalid;
 }
 
 namespace ZalmeZa.Parsing.SemanticOutline
