@@ -217,10 +217,15 @@ public class ContractAndIoTests
 		var other = root.RegisterVirtualEntry("a/b/c", new Leaf(), VirtualFolder.ConflictPolicy.Overwrite);
 		Assert.Same(other, root.FindItemByPath<Leaf>("a/b/c", out _));
 
-		var replacement = root.RegisterVirtualEntry("a/b", new VirtualFolder(), VirtualFolder.ConflictPolicy.ReuseFolder);
-		Assert.Same(root.GetOrCreateFolder("a").GetOrCreateFolder("b"), replacement);
-		Assert.Same(other, replacement.GetItem("c"));
-		Assert.Same(replacement, other.Root);
+		var b = root.GetOrCreateFolder("a").GetOrCreateFolder("b");
+		Assert.Same(b, root.RegisterVirtualEntry("a/b", new VirtualFolder(), VirtualFolder.ConflictPolicy.ReuseFolder));
+		// A folder of another kind takes over the existing folder's entries.
+		var listed = root.RegisterVirtualEntry("a/b", new ListedVirtualFolder(true), VirtualFolder.ConflictPolicy.ReuseFolder);
+		Assert.Same(listed, root.GetOrCreateFolder("a").GetItem("b"));
+		Assert.Same(other, listed.GetItem("c"));
+		Assert.Same(listed, other.Root);
+		Assert.Equal(new IPathHolder[] { other }, listed.Entries);
+		Assert.Empty(b.Entries);
 	}
 
 	// Job 6: FileUtilities and TempFileSession in a temporary folder.
