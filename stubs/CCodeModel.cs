@@ -138,6 +138,9 @@ public class CCodeModel : ISchemaProvider
 		public SourceCoordinates Position { get; }
 		public ISyntaxItem[] Children => null;
 		public TextEditRange Lookup(TokenKind kind) => TextEditRange.CreateForExport(this, kind);
+		public IReferenceResolver Copy() => null;
+		public bool TryMatch(ref FileKey key) => false;
+		public ZalmeZa.SymbolIndexes.IndexableNameSubtype NameSubtype => default;
 
 		public override string ToString() => Scope.QualifiedText + " " + Owner;
 	}

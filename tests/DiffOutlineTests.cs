@@ -127,6 +127,9 @@ public class DiffOutlineTests
 		public SourceCoordinates Position => SourceCoordinates.Invalid;
 		public ISyntaxItem[] Children => null;
 		public TextEditRange Lookup(TokenKind kind) => default;
+		public IReferenceResolver Copy() => null;
+		public bool TryMatch(ref FileKey key) => false;
+		public ZalmeZa.SymbolIndexes.IndexableNameSubtype NameSubtype => default;
 	}
 
 	[Fact]
@@ -209,6 +212,17 @@ public class DiffOutlineTests
 		public SourceCoordinates Anchor { get; set; }
 		public void Execute(TextRange2 range, string text) { }
 		public void MoveCaret(int line, int ch) => CaretMoved?.Invoke(At(line, ch));
+		// what the outline doesn't use
+		public event EventHandler<ModeEventArgs> Scrolled { add { } remove { } }
+		public event EventHandler<FlagEventArgs> Hovered { add { } remove { } }
+		public PriorityLevel Document => default;
+		public TextRange2 Caret { get; set; }
+		public string GetLine(int line) => throw new NotSupportedException();
+		public int LineCount => throw new NotSupportedException();
+		public int GetLineLength(int line) => throw new NotSupportedException();
+		public LineRange2 GetTokenAt(SourceCoordinates position) => throw new NotSupportedException();
+		public int GetLineNumber(SourceCoordinates position) => throw new NotSupportedException();
+		public SourceCoordinates GetPosition() => Anchor;
 	}
 
 	class Document : IEditorDocument
@@ -222,7 +236,7 @@ public class DiffOutlineTests
 		public void Visit(SemanticOutlineDiff diff) => Visited.Add(diff);
 	}
 
-	class Prefs : PendingH6.IPool<SemanticOutlinePreferences>
+	class Prefs : IPool<SemanticOutlinePreferences>
 	{
 		public SemanticOutlinePreferences Current { get; } = new SemanticOutlinePreferences();
 		public int Index => 0;

@@ -815,6 +815,7 @@ public interface IOutputWriter : IOutputTarget
 public interface IInvalidator
 {
     void Invalidate(TextRange2 range, bool immediate);
+    void CompleteChanges(TextRange2 range, bool removeFromView);
 }
 
 public interface IProvider : IComparable2
