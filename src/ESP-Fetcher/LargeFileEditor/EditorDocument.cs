@@ -178,6 +178,22 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
         Updated?.Invoke(this, new FlagsEventArgs(FindOptions.None));
     }
 
+    IEditorHost IEditorSession.Document => TextSource;
+    ICaretTracker IEditorSession.Caret => this;
+    IEditorBehavior IEditorSession.Editor => Language;
+    event EventHandler<FlagsEventArgs> IEditorSession.Changed { add => Updated += value; remove => Updated -= value; }
+    EditPosition IEditorSession.Selection { get => CaretPosition; set => CaretPosition = value; }
+    EditRange IEditorSession.Mode { get => SelectionPositions; set => SelectionPositions = value; }
+    ILayoutEngine IEditorSession.Ruler => Model;
+    IEnumSink<FontStyle2> IEditorSession.Markers => Logger;
+    LexToken IEditorSession.ResolvePosition(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
+    Padding IEditorSession.Snapshot() => GetIndentationStats();
+    void IEditorSession.Restore(Weekday day, int value) => ConvertWhitespace(day, value);
+    ISpanBoundary IEditorController.Insert(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);
+    IEditingSession IEditorController.Capture() => GetLineHandle();
+    SourceCoordinates IEditorController.Resolve(EditPosition position) => ToSourceCoordinates(position);
+    SourceCoordinates ICaretTracker.CaretPosition { get => CaretCoordinates; set => CaretCoordinates = value; }
+
     public void Retokenize()
     {
         var changedLines = new List<AugmentedDocumentView.ViewLine>();

@@ -53,7 +53,7 @@ public static class TextExtensions
 
 	public static TextRange2 GetWordRange(this IEditorSession session, ConnectionState state, bool skipWhitespace, ZalmeZa.Editor.Coordinates.SourceCoordinates? position = default(ZalmeZa.Editor.Coordinates.SourceCoordinates?))
 	{
-		ZalmeZa.Editor.Coordinates.SourceCoordinates location = position ?? session.Caret.CaretCoordinates;
+		ZalmeZa.Editor.Coordinates.SourceCoordinates location = position ?? session.Caret.CaretPosition;
 		if (!location.Valid)
 		{
 			return TextRange2.Invalid;

@@ -48,7 +48,7 @@ public class CompletionSearch : IDisposable
 			throw new Exception("The search task is already running");
 
 		var command = _Terminal.Document.GetNames(false).FirstOrDefault();
-		var caretPosition = _Terminal.Caret.CaretCoordinates;
+		var caretPosition = _Terminal.Caret.CaretPosition;
 		if (command == null || caretPosition.Line != 0)
 			return;
 

@@ -54,7 +54,7 @@ class CompletionCommitter
 		searchTextOffset = 0;
 
 		var command = _Terminal.Document.GetNames(false).FirstOrDefault();
-		var caretPosition = _Terminal.Caret.CaretCoordinates;
+		var caretPosition = _Terminal.Caret.CaretPosition;
 
 		var completableBounds = StringTools.TokenizeCommandLine(command, unixPaths);
 

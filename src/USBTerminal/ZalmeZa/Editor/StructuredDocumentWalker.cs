@@ -12,7 +12,7 @@ namespace ZalmeZa.Editor
 			_Document.Changed += _Document_VisualStateChanged;
 			_Document.Document.StateChanged += InnerDocument_ProcessAdvancedEditEvent;
 			_View = view;
-			_Document.Caret.CaretMoved += LogicalSelection_CaretMoved;
+			_Document.Caret.SelectionChanged += LogicalSelection_CaretMoved;
 		}
 
 		public int PageUpDownAmount { get; set; } = 1;
@@ -29,7 +29,7 @@ namespace ZalmeZa.Editor
 				durEvent.Payload.State = new EditState
 				{
 					Position = _Document.Caret.CaretPosition,
-					Span = _Document.Caret.CurrentSelection
+					Span = _Document.Caret.Selection
 				};
 			else if (e is RestoreStateEventArgs prcEvent && prcEvent.Payload.Document is IStateRestorable undo)
 			{
@@ -37,7 +37,7 @@ namespace ZalmeZa.Editor
 				if (state != null)
 				{
 					_Document.Caret.CaretPosition = state.Position;
-					_Document.Caret.CurrentSelection = state.Span;
+					_Document.Caret.Selection = state.Span;
 				}
 			}
 		}
@@ -260,7 +260,7 @@ namespace ZalmeZa.Editor
 			if (curWord.IsValid)
 			{
 				_Document.Caret.CaretPosition = curWord.End;
-				_Document.Caret.CurrentSelection = curWord;
+				_Document.Caret.Selection = curWord;
 			}
 		}
 
@@ -272,7 +272,7 @@ namespace ZalmeZa.Editor
 				var curWord = TextExtensions.GetWordRange(_Document, ConnectionState.Disconnected, false, pos);
 				if (curWord.IsValid)
 				{
-					_Document.Caret.CurrentSelection = curWord;
+					_Document.Caret.Selection = curWord;
 				}
 			}
 			else

@@ -215,6 +215,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
 {
     IEditorHost Document { get; }
     ICaretTracker Caret { get; }
+    IEditorBehavior Editor { get; }
     event EventHandler<FlagsEventArgs> Changed;
     EditPosition Selection { get; set; }
     EditRange Mode { get; set; }
