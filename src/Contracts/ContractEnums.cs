@@ -29,7 +29,6 @@ public enum EditorFeatures
 
 public enum FlagKind { None }
 
-public enum FocusReason { None }
 
 public enum Justification { None }
 

@@ -43,7 +43,7 @@ public partial interface IEditorHost
 }
 public interface IFactoryProduct { }
 public interface IFileSink { }
-public interface IHasEnabled { }
+public partial interface IHasEnabled { }
 public interface IHasPosition { }
 public interface IHasSelection
 {

@@ -8,36 +8,10 @@ using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
 
-// TextBuffer implements it; UndoManager and StructuredDocumentWalker subscribe and edit through it.
-public partial interface IEditorHost
-{
-    event EventHandler<DocumentEventArgs> StateChanged;
-    PriorityEventSource<IEditorHost, OpenEventArgs, ErrorCode2> SnapshotSource { get; }
-    SourceCoordinates ResolveCoordinates(IEditRequestor requestor, params TextEdit2[] edits);
-}
-
-// EditorDocument implements it explicitly.
-public partial interface IEditingHost
-{
-    EditingParameters GetParameters();
-}
-
 // SnippetMerger asks it for the editing parameters of a file.
 public partial interface IParameterProvider
 {
     EditingParameters GetEditingParameters(DocumentPath path);
-}
-
-// SymbolProviderBase.ConstantResult, ReferenceProviderBase's collectors.
-public partial interface IConverter<T1>
-{
-    T1 Convert(ICommandHost host);
-}
-
-// TerminalPresenter.DocumentBackend, ItemizedProgressControl.SimpleBackend; ReferenceProviderBase calls it.
-public partial interface ITokenizer
-{
-    IEnumerable<LexToken> TokenizeLine(FlaggedToken template, ref IComparable2 state);
 }
 
 // The path transformer resource of FileSelector, FolderSelector and ExpandableListEditor.
@@ -51,12 +25,6 @@ public partial interface IVisitor
 public partial interface IWatchSession
 {
     void Report(FileKey key, ReplaceOptions flags);
-}
-
-// AugmentedDocumentView.SegmentLocator; StructuredDocumentWalker keeps one as the column hint.
-public partial interface IRangeResolver
-{
-    EditPosition? Resolve(IProjectNode node);
 }
 
 // TerminalLine; the terminal's command attachment reads Evaluate() and Result.
@@ -78,59 +46,6 @@ public partial interface ILineView
     IProjectNode Line { get; }
     ILayoutInvalidator Rebuilder { get; }
     MatchMode ViewMode { get; }
-}
-
-// EditorDocument's TrackingAnchor and FixedAnchor.
-public partial interface ISpanBoundary
-{
-    INestedSource Tree { get; }
-}
-
-// ReferenceProviderBase reads .Secondary.
-public static partial class ReferenceModel
-{
-    public partial interface ReferenceRequest : IEditorPair { }
-}
-
-public static partial class RuleHolder
-{
-    public partial interface IRuleSource : IEditorPair { }
-}
-
-// ReferenceProviderBase.OccurrenceList builds it; CompletionEngine(CompletionServices) reads mg9, gw, d18.
-public partial class CompletionServices
-{
-    public readonly ITreeNode mg9;
-    public readonly SourceCoordinates Position;
-    public readonly IDrawVisitor gw;
-    public readonly ILogger d18;
-    public readonly string Title;
-    public readonly RenderOptions3 Options;
-
-    public CompletionServices(ITreeNode source, SourceCoordinates position, IDrawVisitor filter, ILogger logger, string title, RenderOptions3 options)
-    {
-        mg9 = source;
-        Position = position;
-        gw = filter;
-        d18 = logger;
-        Title = title;
-        Options = options;
-    }
-}
-
-// ReferenceProviderBase.LineMatchCollector: the references of a symbol.
-public partial class FilterableItems
-{
-    public readonly MessageKind Kind;
-    public readonly string Symbol;
-    public readonly TextRange2[] Items;
-
-    public FilterableItems(MessageKind kind, string symbol, TextRange2[] items)
-    {
-        Kind = kind;
-        Symbol = symbol;
-        Items = items;
-    }
 }
 
 // An outline node wraps a syntax item (SemanticOutline.CreatePlaceholderNode: new OutlineNode(null, item, null, 0)).

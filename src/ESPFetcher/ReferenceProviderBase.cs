@@ -63,7 +63,7 @@ public abstract class ReferenceProviderBase : SymbolProviderBase
                     var sym = r.GetText(str);
                     if (owner.IsMatch(r.Kind, sym))
                         if (sym == symbol)
-                            refs.Add(TextRange2.FromBounds(parsed.Offset, r.Start, r.End));
+                            refs.Add(TextRange2.FromLine(parsed.Offset, r.Start, r.End));
                 }
             }
 

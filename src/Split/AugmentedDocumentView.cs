@@ -52,8 +52,8 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
     {
         var prev = visibleLines;
         if(e.IsCancelable) highlights?.OnLinesInserted(e);
-        NotifyEditsAt(e.Span.eu5.sqe.sz3);
-        NotifyEditsAt(e.Span.ua7);
+        NotifyEditsAt(e.Span.Edit.Range.Start);
+        NotifyEditsAt(e.Span.NewEnd);
         if(prev == null || prev != visibleLines || !IsRemapped)
         {
             visibleLines = null;
@@ -311,12 +311,12 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
                 ISpanBoundary prev = null;
                 foreach (var marker in (l as INestedSource)?.GetItems() ?? new ISpanBoundary[0])
                 {
-                    var start = marker.Symbols as IFocusable2;
+                    var start = marker.Behavior as IFocusable2;
                     if (start != null)
                     {
                         if (start.IsFocused)
                         {
-                            if (marker.Root == Action2.Normal && curSplit?.Augmentation == null)
+                            if (marker.AnchorFlags == Action2.Normal && curSplit?.Augmentation == null)
                             {
                                 var pa = start.End?.Tree;
                                 if (pa == null || pa == l)
@@ -332,22 +332,22 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
 
                                 continue;
                             }
-                            else if (marker.Root == Action2.Force && marker.Symbols == curSplit?.Augmentation)
+                            else if (marker.AnchorFlags == Action2.Force && marker.Behavior == curSplit?.Augmentation)
                             {
                                 curSplit.Augmentation = null;
                                 prev = start.End;
                             }
                         }
                     }
-                    else if (marker.Symbols is gma pos)
+                    else if (marker.Behavior is IRangeSource pos)
                     {
                         if (curSplit?.Augmentation == null)
                         {
                             if (curSplit == null)
                                 curSplit = StartCompositeLine(lines, l);
                             curSplit.AddSourceLine(l, prev, marker);
-                            foreach (var a in pos.GetItems().EnsureNotNull())
-                                curSplit.AddSegment(a, pos.Sequence);
+                            foreach (var a in pos.GetTokens().EnsureNotNull())
+                                curSplit.AddSegment(a, pos.Filter);
                             prev = marker;
                         }
                     }
@@ -434,20 +434,20 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
 
         foreach (var cl in logicalLines)
         {
-            var e = (cl is INestedSource x) ? x.GetItems()?.Where(m => m.Symbols is IFocusable2) : null;
+            var e = (cl is INestedSource x) ? x.GetItems()?.Where(m => m.Behavior is IFocusable2) : null;
 
             bool sameLine = cl.Count == location.Line;
             if (e != null)
                 foreach (var a in e)
                 {
-                    var t = (a.Symbols as IFocusable2);
+                    var t = (a.Behavior as IFocusable2);
                     if (t?.IsFocused != true)
                         continue;
                     if (sameLine && a.Position.CharOffset >= location.CharOffset) //Stop right before the specified location as it will be replaced
                         return l;
-                    if (a.Root == Action2.Normal)
+                    if (a.AnchorFlags == Action2.Normal)
                         l.Add(t);
-                    else if (a.Root == Action2.Force)
+                    else if (a.AnchorFlags == Action2.Force)
                     {
                         if (l.LastOrDefault() == t)
                             l.RemoveAt(l.Count - 1);

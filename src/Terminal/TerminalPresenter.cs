@@ -545,7 +545,7 @@ namespace GardaTec.Terminal
 				{
 					int last = _InnerDocument.Depth - 1;
 					int len = _InnerDocument.GetEntry(last).Text.Length;
-					_InnerDocument.ResolveCoordinates(this, new[] { new TextEdit2(TextRange2.WithinLine(last, len, len), "\n" + text, ComparisonKind.Less) });
+					_InnerDocument.ResolveCoordinates(this, new[] { new TextEdit2(TextRange2.FromLine(last, len, len), "\n" + text, ComparisonKind.Less) });
 				}
 
 				public string GetLine(int index)
@@ -555,7 +555,7 @@ namespace GardaTec.Terminal
 
 				public void InsertText(SourceCoordinates c, string text)
 				{
-					_InnerDocument.ResolveCoordinates(this, new[] { new TextEdit2(TextRange2.WithinLine(c.Line, c.CharOffset, c.CharOffset), text, ComparisonKind.Less) });
+					_InnerDocument.ResolveCoordinates(this, new[] { new TextEdit2(TextRange2.FromLine(c.Line, c.CharOffset, c.CharOffset), text, ComparisonKind.Less) });
 				}
 
 				public void RemoveLines(int firstLine, int count)
@@ -584,7 +584,7 @@ namespace GardaTec.Terminal
 					if (oldLength <= 0 || oldLength == int.MaxValue)
 						rightBorder = int.MaxValue;
 					_InnerDocument.ResolveCoordinates(this,
-						new[] { new TextEdit2(TextRange2.WithinLine(c.Line, c.CharOffset, rightBorder), newText, ComparisonKind.Less) });
+						new[] { new TextEdit2(TextRange2.FromLine(c.Line, c.CharOffset, rightBorder), newText, ComparisonKind.Less) });
 						
 				}
 

@@ -558,7 +558,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     {
         if (TrackingEnabled)
         {
-            double position = Model.Layout.ScrollPosition;
+            double position = Model.Layout.Ratio;
             if (position > lastScrollPosition && scrolledDown)
                 followEnd = true;
             else if (position < lastScrollPosition && !scrolledDown)
@@ -1090,6 +1090,8 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
             public bool AltersLine => false;
 
             public bool IsTrailing => false;
+
+            public bool Enabled => false;
 
             public IEnumerable<ITokenRange> GetTokens()
             {

@@ -13,7 +13,7 @@ public abstract class ScanOperation
 		Limit = limit;
 	}
 
-	public abstract ISpanBoundary Resolve(int index, Action2 action, ScanContext context);
+	public abstract ISpanBoundary Resolve(int index, Action2 action, ISpanProvider context);
 
 	public abstract void Dispatch(int index, IEditingSession session, params ITokenRange[] ranges);
 }

@@ -63,7 +63,7 @@ public class DocumentController
 
 	private void OnTextReceived(OutputBuffer source, string text)
 	{
-		buffer.ResolveCoordinates(null, new TextEdit2(TextRange2.WithinLine(int.MaxValue, int.MaxValue, int.MaxValue), text, ComparisonKind.Greater));
+		buffer.ResolveCoordinates(null, new TextEdit2(TextRange2.FromLine(int.MaxValue, int.MaxValue, int.MaxValue), text, ComparisonKind.Greater));
 		HasContent = true;
 	}
 

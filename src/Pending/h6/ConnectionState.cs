@@ -5,5 +5,7 @@ namespace PendingH6
     public enum ConnectionState : int {
         Disconnected = 0,
         Connected = 1,
+        GoPrevWord = 0,
+        GoNextWord = 1,
     }
 }

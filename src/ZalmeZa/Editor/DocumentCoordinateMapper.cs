@@ -16,7 +16,7 @@ public class DocumentCoordinateMapper
 		{
 			for (int count = _Host.Depth, line = 0; line < count; line++)
 			{
-				string text = _Host.GetEntry(line).FullText;
+				string text = _Host.GetEntry(line).TextWithTerminator;
 				if (text == null)
 					break;
 				if (lineStart + text.Length > aOffset)
@@ -34,7 +34,7 @@ public class DocumentCoordinateMapper
 		{
 			for (int count = _Host.Depth, line = 0; line < count; line++)
 			{
-				string text = _Host.GetEntry(line).FullText;
+				string text = _Host.GetEntry(line).TextWithTerminator;
 				if (text == null)
 					break;
 				if (line == aCoordinates.Line)

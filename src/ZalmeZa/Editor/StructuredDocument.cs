@@ -1,7 +1,7 @@
 using Dravidor.ObjectSystem;
 using Dravidor.ObjectSystem.Keyboard;
 using System;
-using TextDocumentCommands;
+using static ZalmeZa.Editor.TextDocumentCommands;
 using ZalmeZa.Editor.Auxiliary;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
@@ -109,7 +109,7 @@ namespace ZalmeZa.Editor
 						indentRes = _EditingParametersContainer.Editor?.HandleSmartIndentation(pos, aText, _EditingParametersContainer.GetParameters()) ?? default;
 						if (indentRes.Value == null && indentRes.Message == null)
 						{
-							string before = _Document.GetEntry(pos.Line).LineContent;
+							string before = _Document.GetEntry(pos.Line).Text;
 							if (pos.CharOffset >= 0 && pos.CharOffset < before.Length)
 								before = before.Substring(0, pos.CharOffset);
 							aText += IndentUtils.GetLeadingWhitespace(before);
@@ -125,12 +125,12 @@ namespace ZalmeZa.Editor
 						DoApplyEdit(new TextEdit2(_Selection.Selection, aText, ComparisonKind.Less), edit);
 					else
 					{
-						if (IsOverwriteMode && _Selection.CaretPosition.CharOffset < _Document.GetEntry(_Selection.CaretPosition.Line).LineContent?.Length)
+						if (IsOverwriteMode && _Selection.CaretPosition.CharOffset < _Document.GetEntry(_Selection.CaretPosition.Line).Text?.Length)
 						{
 							DoApplyEdit(new TextEdit2(_Selection.CaretPosition.ToRange(1), aText, ComparisonKind.Less), edit);
 							return;
 						}
-						DoApplyEdit(new TextEdit2(TextRange2.EmptyAt(_Selection.CaretPosition), aText, ComparisonKind.Less), edit);
+						DoApplyEdit(new TextEdit2(TextRange2.Empty(_Selection.CaretPosition), aText, ComparisonKind.Less), edit);
 					}
 					indentRes.Value?.Invoke(_Selection.CaretPosition.Line, _EditingParametersContainer.GetParameters());
 				}
@@ -155,12 +155,12 @@ namespace ZalmeZa.Editor
 					}
 					else
 					{
-						int? len = _Document.GetEntry(pos.Line).LineLength;
+						int? len = _Document.GetEntry(pos.Line).Length;
                         if (!len.HasValue)
                             return;
 						if (pos.CharOffset < len.Value)
 							DoApplyEdit(new TextEdit2(pos.ToRange(1), "", ComparisonKind.Less));
-						else if (_Document.GetEntry(pos.Line + 1).HasLineBreak)
+						else if (_Document.GetEntry(pos.Line + 1).HasText)
 							DoApplyEdit(new TextEdit2(new TextRange2(pos, new SourceCoordinates(pos.Line + 1, 0)), "", ComparisonKind.Less));
 					}
 				}
@@ -177,7 +177,7 @@ namespace ZalmeZa.Editor
 					if (line < _Document.Depth - 1)
 						sel = new TextRange2(new SourceCoordinates(line, 0), new SourceCoordinates(line + 1, 0));
 					else
-						sel = new TextRange2(new SourceCoordinates(line, 0), new SourceCoordinates(line, _Document.GetEntry(line).LineLength));
+						sel = new TextRange2(new SourceCoordinates(line, 0), new SourceCoordinates(line, _Document.GetEntry(line).Length));
 				}
 
 				return sel;
@@ -203,7 +203,7 @@ namespace ZalmeZa.Editor
 					DoApplyEdit(new TextEdit2(_Selection.Selection, text, ComparisonKind.Greater));
 				else
 				{
-					DoApplyEdit(new TextEdit2(TextRange2.EmptyAt(_Selection.CaretPosition), text, ComparisonKind.Greater));
+					DoApplyEdit(new TextEdit2(TextRange2.Empty(_Selection.CaretPosition), text, ComparisonKind.Greater));
 				}
 			}
 
@@ -219,7 +219,7 @@ namespace ZalmeZa.Editor
 				{
 					int prevLine = Math.Max(0, reversePos.Line - 1);
 					string nlStr = "\n";
-					if (_Document.GetEntry(prevLine).HasRealNewLine)
+					if (_Document.GetEntry(prevLine).HasCrLf)
 						nlStr = "\r\n";
 					text = nlStr + text;
 				}
@@ -239,7 +239,7 @@ namespace ZalmeZa.Editor
 				if (lc == 0)
 					return;
 
-				var endPos = _Document.GetEntry(lc-1).LineLength;
+				var endPos = _Document.GetEntry(lc-1).Length;
 				var rng = new TextRange2(new SourceCoordinates(0, 0), new SourceCoordinates(lc-1, endPos));
 				_Selection.Selection = rng;
 				_Selection.CaretPosition = rng.End;
@@ -252,7 +252,7 @@ namespace ZalmeZa.Editor
 
 			TextEdit2 MakeEditForTabChange(int aLine, bool bIncrease, ref int aPos, EditingParameters aParameters)
 			{
-				string rawLine = _Document.GetEntry(aLine).LineContent;
+				string rawLine = _Document.GetEntry(aLine).Text;
 				if (rawLine == null)
 					return null;
 
@@ -274,7 +274,7 @@ namespace ZalmeZa.Editor
 
 				if (updated == before)
 					return null;
-				return new TextEdit2(TextRange2.TextOnLine(aLine, 0, before.Length), updated, ComparisonKind.Less);
+				return new TextEdit2(TextRange2.FromLine(aLine, 0, before.Length), updated, ComparisonKind.Less);
 			}
 
 			public void HandleTab(IMessageSender aEvent, bool bShift)
@@ -310,7 +310,7 @@ namespace ZalmeZa.Editor
 						_Document.ResolveCoordinates(null, edits.ToArray());
 						SourceCoordinates newEnd = new SourceCoordinates(maxLine + 1, 0);
 						if (newEnd.Line >= _Document.Depth)
-							newEnd = new SourceCoordinates(_Document.Depth - 1, _Document.GetEntry(_Document.Depth - 1).LineLength);
+							newEnd = new SourceCoordinates(_Document.Depth - 1, _Document.GetEntry(_Document.Depth - 1).Length);
 						_Selection.Selection = new TextRange2(new SourceCoordinates(sel.Start.Line, 0), newEnd);
 					}
 					return;
@@ -318,7 +318,7 @@ namespace ZalmeZa.Editor
 
 				if (!sel.IsValid)
 				{
-					var line = _Document.GetEntry(pos.Line).LineContent;
+					var line = _Document.GetEntry(pos.Line).Text;
 					if (line == null)
 						return;
 					var before = IndentUtils.GetLeadingWhitespace(line);

@@ -46,7 +46,7 @@ class CompletionCommitter
 				filename = filename.Replace(" ", "\\ ");
 		}
 
-		_Terminal.Document.ResolveCoordinates(null, new TextEdit2[] { new TextEdit2(TextRange2.erd(0, segment.Value.StartIndex, segment.Value.EndIndex), filename, ComparisonKind.Less) });
+		_Terminal.Document.ResolveCoordinates(null, new TextEdit2[] { new TextEdit2(TextRange2.FromLine(0, segment.Value.StartIndex, segment.Value.EndIndex), filename, ComparisonKind.Less) });
 	}
 
 	public StringTools.ArgSegment? GetWordAtCaret(out int searchTextOffset)

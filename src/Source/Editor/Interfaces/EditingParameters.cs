@@ -102,7 +102,7 @@ namespace ZalmeZa.Editor.Interfaces
                 {
                     int count = lastTab.Value - i;
                     int firstWidth = GetExpandedTabSizeAtOffset(text, i + 1);
-                    edits.Add(new TextEdit2(TextRange2.erd(line, i + 1, count), new string(' ', firstWidth + (count - 1) * Indentation.IndentSize), ComparisonKind.Less));
+                    edits.Add(new TextEdit2(TextRange2.FromLine(line, i + 1, lastTab.Value + 1), new string(' ', firstWidth + (count - 1) * Indentation.IndentSize), ComparisonKind.Less));
                     lastTab = null;
                 }
             }
@@ -111,7 +111,7 @@ namespace ZalmeZa.Editor.Interfaces
             {
                 int count = lastTab.Value + 1;
                 int firstWidth = GetExpandedTabSizeAtOffset(text, 0);
-                edits.Add(new TextEdit2(TextRange2.erd(line, 0, count), new string(' ', firstWidth + (count - 1) * Indentation.IndentSize), ComparisonKind.Less));
+                edits.Add(new TextEdit2(TextRange2.FromLine(line, 0, count), new string(' ', firstWidth + (count - 1) * Indentation.IndentSize), ComparisonKind.Less));
             }
         }
 
@@ -127,7 +127,7 @@ namespace ZalmeZa.Editor.Interfaces
             if (spaces >= Indentation.IndentSize)
             {
                 int tabs = spaces / Indentation.IndentSize;
-                edits.Add(new TextEdit2(TextRange2.erd(line, 0, tabs * Indentation.IndentSize), new string('\t', tabs), ComparisonKind.Less));
+                edits.Add(new TextEdit2(TextRange2.FromLine(line, 0, tabs * Indentation.IndentSize), new string('\t', tabs), ComparisonKind.Less));
             }
         }
 

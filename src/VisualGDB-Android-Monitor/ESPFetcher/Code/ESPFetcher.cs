@@ -311,7 +311,7 @@ public static class EditorTextExtensions
 			if (a4)
 				a2 += " ";
 		}
-		a1.Execute(TextRange2.SingleLine(b.Start.Line, b.Start.CharOffset, b.End.CharOffset), a2);
+		a1.Execute(TextRange2.FromLine(b.Start.Line, b.Start.CharOffset, b.End.CharOffset), a2);
 		SourceCoordinates c = b.Start.WithCharOffset(b.Start.CharOffset + a2.Length);
 		a1.Anchor = c;
 		return c;
@@ -412,7 +412,7 @@ public class DocumentChangeTracker : LinkedNodeObject
 				if (a != null) {
 					document.LastChanged = DateTime.Now;
 					document.Version = Interlocked.Increment(ref document.owner.currentVersion);
-					document.RecordChange(a.Context.ToSpanMapping());
+					document.RecordChange(a.Context.GetChange());
 				}
 			}
 

@@ -6,7 +6,7 @@ using MeldeTia;
 using MeldeTia.Tools;
 using Dravidor.ObjectSystem;
 using ZalmeZa.Editor.Coordinates;
-using TextDocumentCommands;
+using static ZalmeZa.Editor.TextDocumentCommands;
 
 namespace ZalmeZa.Editor.Auxiliary
 {
