@@ -1,0 +1,96 @@
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using ZalmeZa.Editor.Auxiliary;
+using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Editor.Interfaces;
+
+public class EditorCoreTests
+{
+	static SourceCoordinates At(int line, int offset) => new SourceCoordinates(line, offset);
+	static TextEdit2 Edit(int line, int start, int end, string text) => new TextEdit2(TextRange2.FromLine(line, start, end), text, ComparisonKind.Less);
+
+	// Job 1: a batch of edits is applied bottom-up inside one edit group; a handler can veto one edit.
+	[Fact]
+	public void TextBufferAppliesBatchedEditsWithVetoAndEvents()
+	{
+		var buffer = new TextBuffer("int a;\r\nint b;\r\nint c;");
+		var events = new List<string>();
+		buffer.StateChanged += (s, e) =>
+		{
+			if (e is ConfirmEventArgs confirm && confirm.Context.Edit.NewText == "vetoed")
+				confirm.Accepted = true;
+			events.Add(e.GetType().Name + (e is ItemEventArgs item ? ":" + item.Context.Edit.NewText : ""));
+		};
+
+		var end = buffer.ResolveCoordinates(null, Edit(0, 4, 5, "x"), Edit(1, 4, 5, "vetoed"), Edit(2, 4, 5, "yy\nint z"));
+
+		Assert.Equal("int x;\r\nint b;\r\nint yy\r\nint z;", buffer.Text);
+		Assert.Equal(At(0, 5), end);
+		Assert.Equal(new[] { "SaveStateEventArgs", "ConfirmEventArgs:yy\nint z", "OpenEventArgs:yy\nint z", "ConfirmEventArgs:vetoed",
+			"ConfirmEventArgs:x", "OpenEventArgs:x", "RestoreStateEventArgs" }, events);
+		Assert.Equal("x;\r\nint b;\r\nint", TextExtensions.GetTextInRange(buffer, new TextRange2(At(0, 4), At(2, 3))));
+		Assert.Equal("int", TextExtensions.GetTextInRange(buffer, new TextRange2(At(2, 3), At(2, 0))));
+		Assert.Throws<System.ArgumentException>(() => buffer.ResolveCoordinates(null, Edit(0, 0, 3, "a"), Edit(0, 2, 4, "b")));
+		Assert.Throws<System.ArgumentOutOfRangeException>(() => buffer.ResolveCoordinates(null, Edit(5, 0, 0, "a")));
+	}
+
+	// Job 2: typing merges into one undo record; undo/redo restore the text; the saved state follows IsEnabled.
+	[Fact]
+	public void UndoManagerMergesTypingAndTracksSavedState()
+	{
+		var buffer = new TextBuffer("ab");
+		var undo = new UndoManager(buffer, null, null);
+		var saved = undo.CreateCurrentStateReference();
+		foreach (var (offset, ch) in new[] { (2, "c"), (3, "d"), (4, "e") })
+		{
+			buffer.ResolveCoordinates(new EditRequestor2(ch), Edit(0, offset, offset, ch));
+			buffer.IsEnabled = true; // the host marks the document modified; edits that start unmodified start at the saved state
+		}
+		buffer.ResolveCoordinates(null, Edit(0, 0, 1, ""));
+		Assert.Equal("bcde", buffer.Text);
+		Assert.True(saved.HasEditsSince);
+		Assert.Equal(Strength.None, undo.CanUndo);
+
+		undo.Undo(null);
+		Assert.Equal("abcde", buffer.Text);
+		undo.Undo(null);
+		Assert.Equal("ab", buffer.Text);
+		Assert.False(saved.HasEditsSince);
+		Assert.Equal(Strength.Normal, undo.CanUndo);
+
+		undo.Redo(null);
+		Assert.Equal("abcde", buffer.Text);
+		var afterTyping = undo.CreateCurrentStateReference();
+		buffer.ResolveCoordinates(null, Edit(0, 0, 1, "A"));
+		Assert.Equal(Strength.Normal, undo.CanRedo);
+		Assert.True(afterTyping.HasEditsSince);
+		afterTyping.RevertToState();
+		Assert.Equal("abcde", buffer.Text);
+		saved.RevertToState();
+		Assert.Equal("ab", buffer.Text);
+	}
+
+	// Job 5: the document keeps its tokenized lines, anchors, caret and selection in step with buffer edits.
+	[Fact]
+	public void EditorDocumentFollowsBufferEdits()
+	{
+		var buffer = new TextBuffer("first line\n\tsecond\nthird");
+		var doc = new EditorDocument(null, buffer, true, null, null);
+		Assert.Equal(3, doc.LineCount);
+		Assert.Equal(buffer.Text, doc.GetText());
+
+		var anchor = doc.CreateAnchor(At(1, 3), Action2.None);
+		doc.CaretCoordinates = At(2, 2);
+		doc.Selection = new TextRange2(At(2, 0), At(2, 5));
+		buffer.ResolveCoordinates(null, Edit(0, 0, 0, "new\n"));
+
+		Assert.Equal(4, doc.LineCount);
+		Assert.Equal(buffer.Text, doc.GetText());
+		Assert.Equal(At(2, 3), anchor.Position);
+		Assert.Equal(At(3, 2), doc.CaretCoordinates);
+		Assert.Equal(new TextRange2(At(3, 0), At(3, 5)), doc.Selection);
+		Assert.Equal("second", doc.GetTokenAt(At(2, 2), ClickKind.Default).GetText(buffer.GetEntry(2).Text));
+		Assert.Equal(1, doc.ChangeVersion);
+	}
+}
