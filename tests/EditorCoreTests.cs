@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
+using Dravidor.ObjectSystem.Keyboard;
+using ZalmeZa.Editor;
 using ZalmeZa.Editor.Auxiliary;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
@@ -92,5 +94,105 @@ public class EditorCoreTests
 		Assert.Equal(new TextRange2(At(3, 0), At(3, 5)), doc.Selection);
 		Assert.Equal("second", doc.GetTokenAt(At(2, 2), ClickKind.Default).GetText(buffer.GetEntry(2).Text));
 		Assert.Equal(1, doc.ChangeVersion);
+	}
+
+	class Clipboard : INamed2
+	{
+		public string Name { get; set; }
+	}
+
+	static (TextBuffer, EditorDocument, EditorCommandTarget, Clipboard) OpenEditor(string text)
+	{
+		var buffer = new TextBuffer(text);
+		var doc = new EditorDocument(null, buffer, false, null, null);
+		var clipboard = new Clipboard();
+		return (buffer, doc, new EditorCommandTarget(doc, doc.Model, null, clipboard, null), clipboard);
+	}
+
+	// Job 3: typing (a new line keeps the indentation), delete, clipboard, duplicate, select all, Tab on a selection, keys.
+	[Fact]
+	public void EditorCommandTargetEditsAtTheCaret()
+	{
+		var (buffer, doc, target, clipboard) = OpenEditor("{\n    int a;\n}");
+		ICaretTracker caret = doc;
+		caret.CaretPosition = At(1, 10);
+		target.Editing.ProcessTypedText(null, "\n");
+		target.Editing.ProcessTypedText(null, "b;");
+		Assert.Equal("{\n    int a;\n    b;\n}", buffer.Text);
+		Assert.Equal(At(2, 6), caret.CaretPosition);
+
+		target.Editing.DeleteText(null, true);
+		target.Editing.DeleteText(null, false);
+		Assert.Equal("{\n    int a;\n    b}", buffer.Text);
+
+		caret.CaretPosition = At(1, 2);
+		target.Editing.CopyToClipboard(null, true);
+		Assert.Equal("    int a;\n", clipboard.Name);
+		Assert.Equal("{\n    b}", buffer.Text);
+		target.Editing.PasteFromClipboard(null);
+		Assert.Equal("{\n    int a;\n    b}", buffer.Text);
+
+		caret.CaretPosition = At(0, 0);
+		target.Editing.DuplicateText(null);
+		Assert.Equal("{\n{\n    int a;\n    b}", buffer.Text);
+		Assert.Equal(At(1, 0), caret.CaretPosition);
+
+		target.Editing.SelectAll(null);
+		Assert.Equal(new TextRange2(At(0, 0), At(3, 6)), caret.Selection);
+		caret.Selection = new TextRange2(At(1, 0), At(3, 0));
+		target.Editing.HandleTab(null, false);
+		Assert.Equal("{\n\t{\n    \tint a;\n    b}", buffer.Text);
+		target.Editing.HandleTab(null, true);
+		target.Editing.HandleTab(null, true);
+		Assert.Equal("{\n{\nint a;\n    b}", buffer.Text);
+
+		caret.Selection = TextRange2.Invalid;
+		caret.CaretPosition = At(0, 1);
+		target.HandleKeyEvent(new InputEventArgs.KeyPressEventArgs(PortableKeyCode.D, PortableKeyModifiers.Control));
+		target.HandleKeyEvent(new InputEventArgs.TextInputEventArgs("x"));
+		target.HandleKeyEvent(new InputEventArgs.KeyPressEventArgs(PortableKeyCode.Z, PortableKeyModifiers.Control));
+		Assert.Equal("{\n{\n{\nint a;\n    b}", buffer.Text);
+
+		doc.SetReadOnly(true);
+		target.Editing.ProcessTypedText(null, "y");
+		Assert.Equal("{\n{\n{\nint a;\n    b}", buffer.Text);
+	}
+
+	// Job 4: caret movement by character, word, line, page and document; vertical moves keep the column.
+	[Fact]
+	public void WalkerMovesTheCaret()
+	{
+		var (buffer, doc, target, _) = OpenEditor("alpha beta\nx\ngamma delta\nlast");
+		ICaretTracker caret = doc;
+		void Move(TextDocumentCommands.RelativePositionType type, bool extend = false) => target.Selection.GoToRelativePosition(null, type, extend);
+
+		caret.CaretPosition = At(0, 8);
+		Move(TextDocumentCommands.RelativePositionType.Down);
+		Assert.Equal(At(1, 1), caret.CaretPosition);
+		Move(TextDocumentCommands.RelativePositionType.Down);
+		Assert.Equal(At(2, 8), caret.CaretPosition);
+		Move(TextDocumentCommands.RelativePositionType.Right);
+		Move(TextDocumentCommands.RelativePositionType.Right);
+		Move(TextDocumentCommands.RelativePositionType.Right);
+		Assert.Equal(At(2, 11), caret.CaretPosition);
+		Move(TextDocumentCommands.RelativePositionType.Right);
+		Assert.Equal(At(3, 0), caret.CaretPosition);
+		Move(TextDocumentCommands.RelativePositionType.Left);
+		Assert.Equal(At(2, 11), caret.CaretPosition);
+		Move(TextDocumentCommands.RelativePositionType.PreviousWord);
+		Assert.Equal(At(2, 6), caret.CaretPosition);
+		Move(TextDocumentCommands.RelativePositionType.StartOfLine, true);
+		Assert.Equal(At(2, 0), caret.CaretPosition);
+		Assert.Equal(new TextRange2(At(2, 6), At(2, 0)), caret.Selection);
+		Move(TextDocumentCommands.RelativePositionType.NextWord);
+		Assert.Equal(At(2, 6), caret.CaretPosition);
+		Assert.False(caret.Selection.IsValid);
+		target.PageUpDownAmount = 2;
+		Move(TextDocumentCommands.RelativePositionType.PreviousPage);
+		Assert.Equal(At(0, 6), caret.CaretPosition);
+		Move(TextDocumentCommands.RelativePositionType.EndOfDocument);
+		Assert.Equal(At(3, 4), caret.CaretPosition);
+		Move(TextDocumentCommands.RelativePositionType.StartOfDocument);
+		Assert.Equal(At(0, 0), caret.CaretPosition);
 	}
 }
