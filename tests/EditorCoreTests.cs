@@ -195,4 +195,33 @@ public class EditorCoreTests
 		Move(TextDocumentCommands.RelativePositionType.StartOfDocument);
 		Assert.Equal(At(0, 0), caret.CaretPosition);
 	}
+
+	// Job 5: tabs to spaces (also inside a line), LF to CRLF, the indentation statistics, and a detached clone.
+	[Fact]
+	public void EditorDocumentConvertsWhitespaceAndClones()
+	{
+		var buffer = new TextBuffer("a\tb\n\t\tc\n  d");
+		var doc = new EditorDocument(null, buffer, false, null, null);
+		Assert.Equal(new Padding(0, 2, 2, 1), doc.GetIndentationStats());
+
+		doc.ConvertWhitespace(Weekday.Friday, 4);
+		Assert.Equal("a   b\n        c\n  d", buffer.Text);
+		Assert.Equal(new Padding(0, 2, 0, 2), doc.GetIndentationStats());
+		doc.ConvertWhitespace(Weekday.Tuesday, 4);
+		Assert.Equal("a   b\r\n        c\r\n  d", buffer.Text);
+		Assert.Equal(new Padding(2, 0, 0, 2), doc.GetIndentationStats());
+		doc.ConvertWhitespace(Weekday.Thursday, 4);
+		Assert.Equal("a   b\r\n\t\tc\r\n  d", buffer.Text);
+
+		using (var handle = doc.GetLineHandle())
+		{
+			var copy = handle.GetHost();
+			buffer.ResolveCoordinates(null, Edit(0, 0, 1, "z"));
+			Assert.Equal("a   b", copy.Document.GetEntry(0).Text);
+			IEnumerable<ITokenRange> Tokens(int line, int start, int length) => ((IRangeSource)copy.GetLoader(line).Fetch(start, length)).GetTokens();
+			Assert.Equal(new[] { 1, 1, 1, 1, 1 }, Tokens(0, 0, 100).Select(t => t.Length));
+			Assert.Equal(3, Tokens(0, 1, 3).Count());
+			Assert.Equal(new[] { 1, 1, 1 }, Tokens(1, 0, 100).Select(t => t.Length));
+		}
+	}
 }
