@@ -224,4 +224,48 @@ public class EditorCoreTests
 			Assert.Equal(new[] { 1, 1, 1 }, Tokens(1, 0, 100).Select(t => t.Length));
 		}
 	}
+
+	// Job 7: the C/C++ tokenizer carries a block comment across lines; SplitLines follows it; word ranges;
+	// SourceText maps character offsets to UTF-8 byte offsets and lines; EditingParameters column and indent maths.
+	[Fact]
+	public void TokenizerSourceTextAndEditingParameters()
+	{
+		var tokenizer = new Tokenizer(new Dictionary<string, int> { ["DEBUG"] = 0 });
+		var state = Tokenizer.TokenKind.Whitespace;
+		string first = "int a; /* note", second = "more */ DEBUG";
+		var tokens = tokenizer.Tokenize(first, ref state, 0);
+		Assert.Equal(Tokenizer.TokenKind.Comment, state);
+		Assert.Equal("/* note", tokens.Last().GetText(first));
+		tokens = tokenizer.Tokenize(second, ref state, 0);
+		Assert.Equal(new[] { "more */", "DEBUG" }, tokens.Where(t => t.Kind != Tokenizer.TokenKind.Whitespace).Select(t => t.GetText(second)));
+		Assert.Equal(Tokenizer.TokenKind.Comment, tokens[0].Kind);
+		Assert.Equal(Tokenizer.TokenKind.Macro, tokens.Last().Kind);
+
+		var lines = tokenizer.SplitLines(first + "\n" + second + "\nnext", 0).ToList();
+		Assert.Equal(2, lines.Count);
+		Assert.True(lines[0].Line.HasLineContinuation);
+
+		Assert.Equal(TextRange2.FromLine(3, 4, 9), Tokenizer.GetWordRange("int alpha;", At(3, 6), default));
+		Assert.Equal(TextRange2.FromLine(3, 4, 9), Tokenizer.GetWordRange("int alpha;", At(3, 9), default));
+
+		var text = new SourceText("a\u00e9\nb\u20acc");
+		Assert.Equal(8, text.ToUtf8Offset(5));
+		Assert.Equal(5, text.ToSourceOffset(8));
+		Assert.Equal(8, text.ToOffset(At(1, 2)));
+		Assert.Equal("b\u20ac", text.GetUtf8Substring(4, 4));
+		Assert.Equal(0, text.FindEntryForOffset(3));
+		Assert.Equal(1, text.FindEntryForOffset(4));
+		Assert.Equal(1, text.FindEntryForOffset(9));
+		Assert.Equal("a\u00e9", new SourceText(new byte[] { 0xEF, 0xBB, 0xBF, (byte)'a', 0xC3, 0xA9 }).Text);
+
+		var parameters = new EditingParameters(4, false);
+		Assert.Equal(5, parameters.CharOffsetToColumn("a\tbc", 3));
+		Assert.Equal("  ", parameters.DoUpdateIndent("  ", false).Substring(2));
+		Assert.Equal("    ", parameters.DoUpdateIndent("      ", true));
+		Assert.Equal("\t", parameters.DoUpdateIndent("\t\t", true));
+		var edits = new List<TextEdit2>();
+		new EditingParameters(4, true).ComputeSpacesToTabsConversion(2, "         x", edits);
+		Assert.Equal(TextRange2.FromLine(2, 0, 8), edits.Single().Range);
+		Assert.Equal("\t\t", edits.Single().NewText);
+	}
 }
