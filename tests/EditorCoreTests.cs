@@ -268,4 +268,47 @@ public class EditorCoreTests
 		Assert.Equal(TextRange2.FromLine(2, 0, 8), edits.Single().Range);
 		Assert.Equal("\t\t", edits.Single().NewText);
 	}
+
+	// Job 8: completion ranking by match kind (exact, prefix, substring, scattered letters), category fallback,
+	// and the filter control's change detection.
+	[Fact]
+	public void CompletionEngineRanksMatches()
+	{
+		var items = new[] { "getv", "getValue", "forgetv", "gxetvy", "GetValue", "_getv", "value" }.Select(n => new SimpleCompletionItem(n, null)).ToList();
+		for (int i = 0; i < items.Count; i++)
+			items[i].Weight = i < 3 ? 1u : 2u;
+		var engine = new CompletionEngine(new StringCompletionSource(items));
+		var options = CompletionEngine.CompletionOptions.Default;
+
+		var result = engine.SearchCompletions("getv", options);
+		Assert.Equal(new[] { (0, CompletionEngine.MatchType.Best), (1, CompletionEngine.MatchType.CaseInsensitivePrefix), (2, CompletionEngine.MatchType.CaseSensitiveSubstring),
+			(3, CompletionEngine.MatchType.CaseSensitiveScatter), (4, CompletionEngine.MatchType.CaseInsensitivePrefix), (5, CompletionEngine.MatchType.CaseSensitiveSubstring) },
+			result.Items.Select(m => (m.Index, m.Kind)));
+		Assert.Equal(0, result.Selected.Index);
+		Assert.True(result.IsPrefix);
+		Assert.Equal(3u, result.CategoryMask);
+
+		result = engine.SearchCompletions("Gxv", options);
+		Assert.Equal((3, CompletionEngine.MatchType.CaseInsensitiveScatter), (result.Selected.Index, result.Selected.Kind));
+		Assert.False(result.IsPrefix);
+		result = engine.SearchCompletions("V", options);
+		Assert.Equal(new[] { 1, 4 }, result.Items.Where(m => m.Kind == CompletionEngine.MatchType.CaseSensitiveSubstring).Select(m => m.Index));
+
+		options.Categories = 2;
+		Assert.Equal(new[] { 3, 4, 5 }, engine.SearchCompletions("getv", options).Items.Select(m => m.Index));
+		options.Categories = 4;
+		Assert.Empty(engine.SearchCompletions("getv", options).Items);
+		Assert.Equal(6, engine.SearchWithFallback("getv", options).Count);
+
+		var control = new CompletionFilterControl(engine);
+		var first = control.ComputeFilter("getv");
+		Assert.True(first.ItemsChanged);
+		control.RememberFilter(first);
+		Assert.False(control.ComputeFilter("getv").ItemsChanged);
+		Assert.True(control.ComputeFilter("getV").ItemsChanged);
+		control.Options.Categories = 2;
+		Assert.True(control.ComputeFilter("getv").ItemsChanged);
+		control.Options.Categories = 4;
+		Assert.True(control.ComputeFilter("getv").ShouldReset);
+	}
 }

@@ -237,7 +237,7 @@ public class CompletionEngine
 											}
 										}
 									}
-									match = caseSensitive ? MatchType.CaseSensitiveSubstring : MatchType.CaseInsensitiveSubstring;
+									match = caseSensitive ? MatchType.CaseSensitiveScatter : MatchType.CaseInsensitiveScatter;
 								}
 								else
 									match = MatchType.None;
