@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 using Dravidor.ObjectSystem.Keyboard;
 using ZalmeZa.Editor;
@@ -310,5 +311,64 @@ public class EditorCoreTests
 		Assert.True(control.ComputeFilter("getv").ItemsChanged);
 		control.Options.Categories = 4;
 		Assert.True(control.ComputeFilter("getv").ShouldReset);
+	}
+
+	class WordKind : IEditorHost2
+	{
+		public LayoutFlags Flags { get; set; }
+		public object RawValueForColorMapping => null;
+		public object PresenterCache { get; set; }
+	}
+
+	// A caller's provider: words are the symbols, numbers are not.
+	class WordReferences : ReferenceProviderBase
+	{
+		public readonly WordKind Word = new WordKind();
+
+		class WordTokenizer : ITokenizer
+		{
+			readonly WordKind word;
+			public WordTokenizer(WordKind word) { this.word = word; }
+			public IEnumerable<LexToken> TokenizeLine(FlaggedToken template, ref IComparable2 state) =>
+				Regex.Matches(template.Text, @"\w+").Select(m => new LexToken(word, m.Index, m.Index + m.Length, template.Text));
+		}
+
+		protected override bool IsMatch(IEditorHost2 kind, string symbol) => kind == Word && !char.IsDigit(symbol[0]);
+		protected override ITokenizer CreateTokenizer() => new WordTokenizer(Word);
+	}
+
+	class SymbolRequest : ReferenceModel.ReferenceRequest, RuleHolder.IRuleSource, SemanticContracts.DefinitionRequest
+	{
+		public IEditorView Primary => null;
+		public SourceToken Secondary { get; set; }
+		public ReportKind Kind => ReportKind.None;
+	}
+
+	// Job 9: a provider built on ReferenceProviderBase finds a symbol's occurrences, lists the other symbols, and has a definition.
+	[Fact]
+	public void ReferenceProviderFindsOccurrences()
+	{
+		const string text = "int count = 1;\ncount += 2;\nreturn count3 + count;";
+		var provider = new WordReferences();
+		SymbolRequest At_(int line, int start, int end, string symbol) => new SymbolRequest
+		{
+			Secondary = new SourceToken(default, text, At(line, start), 0, new LexToken(provider.Word, start, end, text.Split('\n')[line]), symbol, null)
+		};
+		var count = At_(1, 0, 5, "count");
+
+		var references = provider.Lookup(count).Convert(null);
+		Assert.Equal("count", references.Symbol);
+		Assert.Equal(new[] { TextRange2.FromLine(0, 4, 9), TextRange2.FromLine(1, 0, 5), TextRange2.FromLine(2, 16, 21) }, references.Items);
+		Assert.True(provider.Get(count).IsAvailable);
+		Assert.Null(provider.Get(At_(0, 12, 13, "1")));
+		Assert.Null(provider.Lookup(At_(0, 12, 13, "1")));
+
+		var others = provider.Query(count).Convert(null).Measure(null, At(1, 0));
+		Assert.Equal(At(1, 0), others.Position);
+		Assert.Equal(new[] { "count", "count3", "int", "return" }, others.mg9.Children.Select(c => c.Caption));
+		Assert.Equal(new[] { "count", "count3", "return" }, provider.Query(At_(0, 0, 3, "int")).Convert(null).Measure(null, default).mg9.Children.Select(c => c.Caption));
+
+		provider.Word.Flags = LayoutFlags.Excluded;
+		Assert.Null(provider.Query(count));
 	}
 }
