@@ -371,4 +371,59 @@ public class EditorCoreTests
 		provider.Word.Flags = LayoutFlags.Excluded;
 		Assert.Null(provider.Query(count));
 	}
+
+	class LinesAbove : ISegmentList
+	{
+		public IPageLoader[] Segments { get; set; }
+	}
+
+	class Hint : ITokenRange
+	{
+		public int Length => 2;
+		public ItemFlags Kind => ItemFlags.None;
+		public IScope Selection => null;
+	}
+
+	class InlineHint : IRangeSource, IVisualLine
+	{
+		public IHasEnabled Filter => null;
+		public IEnumerable<ITokenRange> GetTokens() => new[] { new Hint() };
+	}
+
+	// Job 6: the line view shows augmentation lines (an old copy of a line) between the logical lines, merges inline
+	// tokens into a composite line, maps between visible positions and source coordinates, and keeps the column.
+	[Fact]
+	public void LineViewShowsAugmentations()
+	{
+		var buffer = new TextBuffer("one\ntwo\nthree");
+		var doc = new EditorDocument(null, buffer, false, null, null);
+		var view = doc.Model;
+		IEnumerable<IProjectNode> Visible() => view.Measure(null, 0, 1, false);
+		SourceCoordinates SourceOf(IProjectNode line, int offset) => view.ToSource(line.Lookup(offset, ClickKind.Default));
+		Assert.Equal(3, Visible().Count());
+		Assert.Equal(1, view.Distance(view.ToPosition(At(1, 0)), view.ToPosition(At(0, 0))));
+
+		var handle = doc.GetLineHandle();
+		var copy = handle.GetHost();
+		using (handle.Scope())
+		{
+			handle.Register(1, new LinesAbove { Segments = new[] { copy.GetLoader(1) } });
+			handle.Bind(doc, At(2, 0), new InlineHint());
+		}
+		var lines = Visible().ToList();
+		Assert.Equal(4, lines.Count);
+		Assert.Equal(SourceCoordinates.Invalid, SourceOf(lines[1], 1));
+		Assert.Equal(At(1, 1), SourceOf(lines[2], 1));
+		Assert.Equal(2, view.Distance(view.ToPosition(At(1, 0)), view.ToPosition(At(0, 0))));
+		Assert.Equal(new[] { 2, 5 }, view.Wrap(lines[3], null, 0, 1).OfType<ITokenRange>().Select(t => t.Length));
+		Assert.Equal(SourceCoordinates.Invalid, SourceOf(lines[3], 1));
+		Assert.Equal(At(2, 1), SourceOf(lines[3], 3));
+
+		Assert.Equal(At(2, 4), view.ToSource(view.ToPosition(At(2, 4))));
+		var column = view.Locate(view.ToPosition(At(2, 4)));
+		Assert.Equal(At(0, 3), view.ToSource(column.Resolve(lines[0]).Value));
+
+		handle.Dispose();
+		Assert.Equal(3, Visible().Count());
+	}
 }

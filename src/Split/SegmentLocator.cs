@@ -153,6 +153,10 @@ partial class AugmentedDocumentView
         {
             var actual = Proxy ?? this;
             var p = actual.GetSegments();
+            if (actual != this) //offset is within this line, not within the composite line that shows it
+                foreach (LineSegment2 own in p.OfType<LineSegment2>())
+                    if (own.Position.Owner == this && offset >= own.StartOffset && offset <= own.EndOffset)
+                        return new EditPosition(actual, own, offset - own.StartOffset);
             if(p.Count == 0)
                 return new EditPosition(actual, null, 0);
 
