@@ -702,3 +702,49 @@ public interface ITimeoutSettings : IDescriptor
     Recursive = 1,
     Hidden = 2,
 }
+
+// VisualStudioIntegration/PackageSource/CommandLineProvider/Interop.cs
+public interface IHitTester
+{
+    bool Hit(System.Windows.UIElement element, System.Windows.Rect area);
+}
+
+// VisualStudioIntegration/PackageSource/CommandLineProvider/Interop.cs
+internal interface IInlineHost : IScope
+{
+    int LastLayoutGeneration { get; set; }
+    ILayoutElement Presenter { get; }
+    bool EnsureIsAttachedToDestination();
+    bool IsBroken { get; }
+    int InlineX { get; set; }
+    int SubLineIfWrapped { get; set; }
+    int InlineWidth { get; set; }
+    void DetachFromElement();
+}
+
+// ESPFetcher.2.cs
+public interface ILayoutElement {
+    Severity LayoutKind { get; }
+    IControlsLayer Destination { get; }
+    System.Windows.Size Measure(System.Windows.Size availableSize);
+    void ArrangeOnLayer(ILineView line, LayerClip clip);
+}
+
+// VisualStudioIntegration/PackageSource/CommandLineProvider/Interop.cs
+public interface IAdvancedPresenter : ILayoutElement
+{
+    AutoRenderVisual Host { get; }
+}
+
+// ESPFetcher.2.cs
+public enum Severity3 : int {
+    Hidden = 0,
+    Info = 1,
+    Low = 2,
+    Medium = 3,
+    High = 4,
+    Critical = 5,
+    Fatal = 6,
+    Pressed2 = 7,
+    Released = 8,
+}
