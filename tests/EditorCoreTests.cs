@@ -426,4 +426,82 @@ public class EditorCoreTests
 		handle.Dispose();
 		Assert.Equal(3, Visible().Count());
 	}
+
+	class DeferredEdit : IDeferredEdit
+	{
+	}
+
+	// Edited lines are marked: unsaved edits as Comment, saved ones as Keyword; an edit that is not the user's only as saved.
+	[Fact]
+	public void EditorDocumentMarksEditedLinesUntilSaved()
+	{
+		var buffer = new TextBuffer("a\nb\nc\nd");
+		var doc = new EditorDocument(null, buffer, true, null, null);
+		IEnumerable<(TokenCategory, int, int)> Marks() => doc.LineStyleFeed.GetHighlightBlocks().Select(b => (b.Kind, b.Start, b.Length));
+		Assert.Empty(Marks());
+
+		buffer.ResolveCoordinates(null, Edit(1, 1, 1, "x"));
+		Assert.Equal(new[] { (TokenCategory.Comment, 1, 1) }, Marks());
+		buffer.IsEnabled = true;
+		buffer.IsEnabled = false;
+		Assert.Equal(new[] { (TokenCategory.Keyword, 1, 1) }, Marks());
+		buffer.ResolveCoordinates(new DeferredEdit(), Edit(3, 0, 0, "y"));
+		Assert.Equal(new[] { (TokenCategory.Keyword, 1, 1), (TokenCategory.Keyword, 3, 1) }, Marks());
+	}
+
+	class CommentState : IComparable2
+	{
+		public readonly Tokenizer.TokenKind Kind;
+		public CommentState(Tokenizer.TokenKind kind) { Kind = kind; }
+		public override bool Equals(object obj) => obj is CommentState other && other.Kind == Kind;
+		public override int GetHashCode() => (int)Kind;
+	}
+
+	// The language service around the tokenizer (its other members are not used here; ConnectionState has no stable name yet).
+	public class Behavior : System.Reflection.DispatchProxy
+	{
+		public ITokenizer Tokenizer;
+		protected override object Invoke(System.Reflection.MethodInfo method, object[] args) => method.Name == "get_Tokenizer" ? Tokenizer : null;
+	}
+
+	class CLanguage : ITokenizer
+	{
+		public readonly WordKind Comment = new WordKind();
+		readonly Tokenizer tokenizer = new Tokenizer();
+		public int TokenizedLines;
+		public IEnumerable<LexToken> TokenizeLine(FlaggedToken template, ref IComparable2 state)
+		{
+			TokenizedLines++;
+			var kind = (state as CommentState)?.Kind ?? global::Tokenizer.TokenKind.Whitespace;
+			var tokens = tokenizer.Tokenize(template.Text, ref kind, 0);
+			state = new CommentState(kind);
+			return tokens.Where(t => t.Kind != global::Tokenizer.TokenKind.Whitespace).Select(t => new LexToken(t.Kind == global::Tokenizer.TokenKind.Comment ? Comment : null, t.Start, t.End, template.Text)).ToArray();
+		}
+	}
+
+	// An edit that opens a block comment re-tokenizes the following lines until the tokenizer state matches again.
+	[Fact]
+	public void EditorDocumentRetokenizesFollowingLinesOnStateChange()
+	{
+		var buffer = new TextBuffer("int a;\nint b;\nint c; */ int d;\nint e;");
+		var language = new CLanguage();
+		var behavior = System.Reflection.DispatchProxy.Create<IEditorBehavior, Behavior>();
+		((Behavior)(object)behavior).Tokenizer = language;
+		var doc = new EditorDocument(null, buffer, false, null, null) { Language = behavior };
+		bool InComment(int line, int offset) => doc.GetTokenAt(At(line, offset), ClickKind.Default).Kind == language.Comment;
+		Assert.False(InComment(1, 1));
+
+		language.TokenizedLines = 0;
+		buffer.ResolveCoordinates(null, Edit(0, 6, 6, " /*"));
+		Assert.True(InComment(1, 1));
+		Assert.True(InComment(2, 1));
+		Assert.False(InComment(2, 14));
+		Assert.False(InComment(3, 1));
+		Assert.Equal(3, language.TokenizedLines);
+		Assert.Equal(buffer.Text, doc.GetText());
+
+		buffer.ResolveCoordinates(null, Edit(0, 6, 9, ""));
+		Assert.False(InComment(1, 1));
+		Assert.False(InComment(2, 1));
+	}
 }
