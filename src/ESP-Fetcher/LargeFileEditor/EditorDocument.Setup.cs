@@ -16,7 +16,7 @@ public partial class EditorDocument
     /// <param name="parameterStore">Where the editing parameters come from (null = the defaults).</param>
     /// <param name="logger">Tracing of caret and edit handling (may be null).</param>
     public EditorDocument(DocumentHost host, TextBuffer buffer, bool trackLineMarks, IParameterStore<EditingParameters> parameterStore, IEnumSink<FontStyle2> logger)
-        : base((host as NodeBoundObject)?.SystematicNode as IDocumentManager)
+        : base(host?.SystematicNode as IDocumentManager)
     {
         textBuffer = buffer;
         this.trackLineMarks = trackLineMarks;
