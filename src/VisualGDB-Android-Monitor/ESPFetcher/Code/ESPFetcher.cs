@@ -224,12 +224,12 @@ public class CompletionTracker
 		{
 			if (a2.Next != null || a2.Previous != null)
 				throw new Exception("The node has already been inserted");
-			a2.Previous = Previous;
-			TrackerNode a = Previous;
+			a2.Next = Next;
+			TrackerNode a = Next;
 			if (a != null)
-				a.Next = a2;
-			a2.Next = this;
-			Previous = a2;
+				a.Previous = a2;
+			a2.Previous = this;
+			Next = a2;
 		}
 
 		internal void SaveVersion()
