@@ -748,3 +748,19 @@ public enum Severity3 : int {
     Pressed2 = 7,
     Released = 8,
 }
+
+// VisualStudioIntegration/PackageSource/CommandLineProvider/Interop.cs
+public interface ISelectionExtender : ISelectionHandler
+{
+    void Extend(ZalmeZa.Editor.Coordinates.SourceCoordinates anchor, ZalmeZa.Editor.Coordinates.SourceCoordinates start, ZalmeZa.Editor.Coordinates.SourceCoordinates end);
+}
+
+// VisualStudioIntegration/PackageSource/CommandLineProvider/Interop.cs
+public interface ISelectionHandler
+{
+    SpanMapping[] Ranges { get; }
+    bool Contains(TextRange2 range);
+    bool TryMove(ref ZalmeZa.Editor.Coordinates.SourceCoordinates position, bool forward = true, ChangeTracker.MappingMode mode = ChangeTracker.MappingMode.Default);
+    ZalmeZa.Editor.Coordinates.SourceCoordinates Move(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ChangeTracker.MappingMode mode, bool forward = true, bool strict = false);
+    bool Check(TextRange2 range);
+}
