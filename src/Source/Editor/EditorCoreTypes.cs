@@ -134,16 +134,19 @@ public class VirtualLineBreak : ITokenRange
     public IScope Selection => null;
 }
 
-/// <summary>Indent width and whether indenting inserts tabs.</summary>
-public struct SimpleIndentationSettings
+namespace MeldeTia.Text
 {
-    public int IndentSize;
-    public bool InsertTabs;
-
-    public SimpleIndentationSettings(int indentSize, bool insertTabs)
+    /// <summary>Indent width and whether indenting inserts tabs (EditingParameters.Indentation).</summary>
+    public struct SimpleIndentationSettings
     {
-        IndentSize = indentSize;
-        InsertTabs = insertTabs;
+        public int IndentSize;
+        public bool InsertTabs;
+
+        public SimpleIndentationSettings(int indentSize, bool insertTabs)
+        {
+            IndentSize = indentSize;
+            InsertTabs = insertTabs;
+        }
     }
 }
 
