@@ -12,24 +12,33 @@ public class EditorChangeTrackingTests
 	static SourceCoordinates At(int line, int offset) => new SourceCoordinates(line, offset);
 	static TextEdit2 Edit(int line, int start, int end, string text) => new TextEdit2(TextRange2.FromLine(line, start, end), text, ComparisonKind.Less);
 
-	// The node the tracker hangs off: it counts the starts of the deferred work the tracker releases.
-	class Node : IDocumentManager, IComponentHost, IStartable
+	// The node the tracker hangs off (document manager, its component host and the starter of deferred work):
+	// proxies that count the starts of the deferred work the tracker releases.
+	public class Node : System.Reflection.DispatchProxy
 	{
 		public int Started;
-		public void Attach(DocumentHost host) { }
-		public void Detach(DocumentHost host) { }
-		public DocumentHost Root => null;
-		public IDocumentManager OpenDocument(string path, ICommandRouter router = null) => null;
-		public IDocumentOpener OpenFolder(string path, ICommandRouter router = null) => null;
-		public IComponentHost Data => this;
-		public INode2 Parent => null;
-		public PathSegment2 Children => null;
-		public ICommandRouter Layout => null;
-		public IMessageSender GetSender(CommandContext context) => null;
-		public ICommandHandler Context => null;
-		public ILoggerScope Settings => null;
-		public IStartable CreateStarter() => this;
-		public void Start() => Started++;
+		public object Data, Starter;
+		protected override object Invoke(System.Reflection.MethodInfo method, object[] args)
+		{
+			switch (method.Name)
+			{
+				case "get_Data": return Data;
+				case "CreateStarter": return Starter;
+				case "Start": Started++; return null;
+			}
+			return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? System.Activator.CreateInstance(method.ReturnType) : null;
+		}
+
+		public static IDocumentManager Create(out Node starter)
+		{
+			var manager = Create<IDocumentManager, Node>();
+			var host = Create<IComponentHost, Node>();
+			var start = Create<IStartable, Node>();
+			((Node)(object)manager).Data = host;
+			((Node)(object)host).Starter = start;
+			starter = (Node)(object)start;
+			return manager;
+		}
 	}
 
 	class Document : IEditorDocument
@@ -53,8 +62,7 @@ public class EditorChangeTrackingTests
 	[Fact]
 	public void DocumentChangeTrackerVersionsEdits()
 	{
-		var node = new Node();
-		var tracker = new DocumentChangeTracker(node);
+		var tracker = new DocumentChangeTracker(Node.Create(out var node));
 		var buffer = new TextBuffer("a\nb\nc");
 		var path = new DocumentPath("/src/main.c");
 		var subscription = tracker.Subscribe(path, buffer);
@@ -91,7 +99,7 @@ public class EditorChangeTrackingTests
 	[Fact]
 	public void CompletionTrackerWalksCaretHistory()
 	{
-		var changes = new DocumentChangeTracker(new Node());
+		var changes = new DocumentChangeTracker(Node.Create(out _));
 		var history = new CompletionTracker(changes);
 		var main = new Document { Path = new DocumentPath("/src/main.c") };
 		var other = new Document { Path = new DocumentPath("/src/other.c") };
