@@ -218,7 +218,7 @@ namespace Dravidor.GUI.Portable.Controls.Status
 				string text = string.Join("\n", items.ArraySelect(l => l.Text));
 				_LineKinds.AddRange(items.ArraySelect(l => l.Level));
 				LogDocument.TextSource.ResolveCoordinates(null,
-					new[] { new TextEdit2(TextRange2.FromCoordinates(new ZalmeZa.Editor.Coordinates.SourceCoordinates(int.MaxValue, int.MaxValue)), text + "\n", ComparisonKind.Less) });
+					new[] { new TextEdit2(TextRange2.Empty(new ZalmeZa.Editor.Coordinates.SourceCoordinates(int.MaxValue, int.MaxValue)), text + "\n", ComparisonKind.Less) });
 
 			}
 		}
