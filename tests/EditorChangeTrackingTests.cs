@@ -5,8 +5,8 @@ using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 
 // Job 10 and the Tab completion handler: VisualGDB-Android-Monitor/ESPFetcher/Code/ESPFetcher.cs (and
-// CodeCompletionBoxSpecialHandling.cs, which uses it) wait for CommandExtensions.cs; tests/Tests.csproj compiles this
-// file once src/Dravidor.csproj no longer removes them.
+// CodeCompletionBoxSpecialHandling.cs, which uses it) need CommandExtensions; tests/Tests.csproj compiles this file
+// only while src/Dravidor.csproj does not remove them.
 public class EditorChangeTrackingTests
 {
 	static SourceCoordinates At(int line, int offset) => new SourceCoordinates(line, offset);
