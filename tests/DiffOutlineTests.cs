@@ -223,6 +223,7 @@ public class DiffOutlineTests
 		public LineRange2 GetTokenAt(SourceCoordinates position) => throw new NotSupportedException();
 		public int GetLineNumber(SourceCoordinates position) => throw new NotSupportedException();
 		public SourceCoordinates GetPosition() => Anchor;
+		public string GetDisplayName(TextRange2 range, bool full) => throw new NotSupportedException();
 	}
 
 	class Document : IEditorDocument

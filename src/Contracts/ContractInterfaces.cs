@@ -44,7 +44,7 @@ public partial interface IEditorHost
 }
 public interface IFactoryProduct { }
 public interface IFileSink { }
-public interface IHasEnabled { }
+public partial interface IHasEnabled { }
 public interface IHasPosition
 {
     // A symbol found in the symbol index (SymbolCache.SymbolHit) and whether it has children there.

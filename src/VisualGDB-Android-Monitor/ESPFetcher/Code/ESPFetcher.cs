@@ -224,12 +224,12 @@ public class CompletionTracker
 		{
 			if (a2.Next != null || a2.Previous != null)
 				throw new Exception("The node has already been inserted");
-			a2.Previous = Previous;
-			TrackerNode a = Previous;
+			a2.Next = Next;
+			TrackerNode a = Next;
 			if (a != null)
-				a.Next = a2;
-			a2.Next = this;
-			Previous = a2;
+				a.Previous = a2;
+			a2.Previous = this;
+			Next = a2;
 		}
 
 		internal void SaveVersion()
@@ -311,7 +311,7 @@ public static class EditorTextExtensions
 			if (a4)
 				a2 += " ";
 		}
-		a1.Execute(TextRange2.SingleLine(b.Start.Line, b.Start.CharOffset, b.End.CharOffset), a2);
+		a1.Execute(TextRange2.FromLine(b.Start.Line, b.Start.CharOffset, b.End.CharOffset), a2);
 		SourceCoordinates c = b.Start.WithCharOffset(b.Start.CharOffset + a2.Length);
 		a1.Anchor = c;
 		return c;
@@ -412,7 +412,7 @@ public class DocumentChangeTracker : LinkedNodeObject
 				if (a != null) {
 					document.LastChanged = DateTime.Now;
 					document.Version = Interlocked.Increment(ref document.owner.currentVersion);
-					document.RecordChange(a.Context.ToSpanMapping());
+					document.RecordChange(a.Context.GetChange());
 				}
 			}
 
