@@ -286,11 +286,6 @@ public class TerminalTests
 		host.Dispose();
 	}
 
-	class Workspace : IWorkspace2
-	{
-		public bool Exists(DocumentPath path) => path.TargetID == null;
-	}
-
 	[Fact]
 	public void TerminalStateHistoryHostsPromptsAndKeys()
 	{
@@ -350,8 +345,8 @@ public class TerminalTests
 		Assert.Throws<Exception>(() => new RemoteHostSettings { Transport = TransportType.Alias, HostName = "x" }.GetURLQualifier("git"));
 
 		// Prompt: ">" on a local directory, "$ " on a target.
-		Assert.Equal(">", new Workspace().PromptFor(new DocumentPath("/tmp")));
-		Assert.Equal("$ ", new Workspace().PromptFor(new DocumentPath("/tmp", "target")));
+		Assert.Equal(">", new ProgramWorkspace(null).PromptFor(new DocumentPath("/tmp")));
+		Assert.Equal("$ ", new ProgramWorkspace(null).PromptFor(new DocumentPath("/tmp", "target")));
 
 		// Key chords from key presses, parsed back from text.
 		var chord = new InputEventArgs.KeyPressEventArgs(PortableKeyCode.F5, PortableKeyModifiers.Control | PortableKeyModifiers.Shift).ToKeyChord();
