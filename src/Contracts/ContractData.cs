@@ -11,7 +11,11 @@ public class EmitContext { }
 public partial class FilterableItems { }
 public class FormatOptions { }
 public class LineRecord { }
-public class MultiFileResult { }
+public class MultiFileResult
+{
+    // One file of a multi-file search (IExtendedSource.Entries).
+    public ZalmeZa.Documents.DocumentPath File;
+}
 public class OptionsData { }
 public class RemoteSettings { }
 public class SelectionOptions { }

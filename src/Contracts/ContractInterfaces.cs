@@ -73,7 +73,10 @@ public interface ILocalizedText { }
 public interface ILoggerScope { }
 public interface IMessageSink { }
 public interface INamed { }
-public interface INamedEntity { }
+public interface INamedEntity
+{
+    string Name { get; }
+}
 public interface INode
 {
     string Text { get; }

@@ -196,6 +196,12 @@ namespace GardaTec.Search
 			{
 				private readonly MultiFileResult _Rec;
 
+				public FileNode(ModelImpl model, MultiFileResult rec) : base(rec.File.FullPath)
+				{
+					_Rec = rec;
+					IsDocument = true;
+				}
+
 				public override ColoredTextBlockCollection HighlightBlocks => base.HighlightBlocks ?? ColoredTextBlockCollection.MakeSimple(_Rec.File.FullPath);
 
 				public override void GoTo(IWorkspace service)
