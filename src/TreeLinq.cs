@@ -33,4 +33,14 @@ public static class TreeExtensions
                 yield return child;
         }
     }
+
+    // The nodes without children, depth first.
+    public static System.Collections.Generic.IEnumerable<T> AllLeavesRecursively<T, TEnum>(IObservableList<T> collection)
+        where T : FilterableNode<T, TEnum>
+        where TEnum : Enum
+    {
+        foreach (var item in collection.IterateTree<T, TEnum>())
+            if (item.ChildNodes.Count == 0)
+                yield return item;
+    }
 }

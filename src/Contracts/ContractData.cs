@@ -19,7 +19,8 @@ public class MultiFileResult
 public class OptionsData { }
 public class RemoteSettings { }
 public class SelectionOptions { }
-public class SourceItem { }
+// A symbol search hit (IItemSource.ReadItems); the symbol results window reads it as EditorAwareQueryResult.
+public class SourceItem : EditorAwareQueryResult { }
 public abstract class StateBase { }
 public struct StepKey { }
 public struct StreamLength { }

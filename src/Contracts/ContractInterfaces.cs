@@ -55,7 +55,10 @@ public interface IHasSelection
 {
     IScope Selection { get; }
 }
-public interface IItemSession { }
+public interface IItemSession
+{
+    string Title { get; }
+}
 public interface ILayoutProvider { }
 public interface ILineItem { }
 public partial interface ILineView

@@ -64,6 +64,9 @@ public struct FileKey
     // Full text of the name, e.g. "ns::Class::Method(int)".
     public string wz5(Enum flags) => Format(flags, 0x2);
 
+    // The same text, as the symbol results window asks for it (AccessFlags.ReadWrite = with qualifiers).
+    public string GetIndexableName(Enum flags) => wz5(flags);
+
     // A copy that no longer shares storage with this key (the index reuses keys in place).
     public FileKey ic4()
     {

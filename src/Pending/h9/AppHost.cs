@@ -27,6 +27,12 @@ public class AppHost
         instance = this;
     }
 
+    // (H19) As in ArchivingCore/AppHost.cs, for BasicStatusPresenter; without a host there is nobody to report to.
+    protected internal static void ReportUnhandled(Exception ex)
+    {
+        instance?.Report(ex);
+    }
+
     public void Report(Exception ex)
     {
         Messages.ReportError(ex);

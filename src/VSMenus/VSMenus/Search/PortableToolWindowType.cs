@@ -15,6 +15,7 @@ namespace GardaTec.Search
     { 
         SymbolName,
         SymbolType,
-        Timestamp
+        Timestamp,
+        FileName
     }
 }

@@ -276,6 +276,13 @@ namespace GardaTec.Search
 				public readonly FileKey IndexableName;
 				public readonly string UniqueName;
 				public DateTime MostRecentTimestamp { get; private set; }
+
+				public SymbolGroupingNode(FileKey name, IPathResolver2 nameFormatter) : base(nameFormatter.Resolve(name, ExtraFlags.Enabled))
+				{
+					IndexableName = name;
+					UniqueName = name.GetIndexableName(AccessFlags.ReadWrite);
+					_NameFormatter = nameFormatter;
+				}
 				public override ColoredTextBlockCollection HighlightBlocks => base.HighlightBlocks;
 
 				public override void GoTo(IWorkspace ide)

@@ -1,0 +1,23 @@
+// Pending (H19): MessageKind from the contract file ESPFetcher.2.cs (owner H3/H16), for the symbol results window. Delete once it is in the build.
+public enum MessageKind : int {
+    None = 0,
+    Info = 1,
+    Warning = 2,
+    Error = 3,
+    Fatal = 4,
+    Debug = 5,
+    Trace = 6,
+    Notice = 7,
+    Success = 8,
+    Progress = 9,
+    Cancelled = 10,
+    Skipped = 11,
+    Queued = 12,
+    Started = 13,
+    Finished = 14,
+    Paused = 15,
+    Resumed = 16,
+    Timeout = 17,
+    Retry = 18,
+    Unknown = 19,
+}
