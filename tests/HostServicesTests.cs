@@ -161,4 +161,16 @@ public class HostServicesTests
 		Assert.Equal(2, changes);
 		Assert.Single(workspace.ErrorList);
 	}
+
+	// (The result nodes themselves live in the WPF window class, which doesn't load here.)
+	[Fact]
+	public void SearchInAFileGivesOneFragmentPerMatch()
+	{
+		var file = Path.Combine(NewDir(), "a.c");
+		File.WriteAllText(file, "int x;\nx = X + 1;\n");
+		var op = ResultSetOperation.FindInFile(new DocumentPath(file), "x");
+		Assert.Equal(new[] { (0, 4), (1, 0), (1, 4) }, op.GetSegments().Select(f => (f.Line, f.StartOffset)));
+		Assert.Equal("x = X + 1;", op.GetSegments()[2].Text);
+		Assert.Equal("X", op.GetSegments()[2].SpanText);
+	}
 }
