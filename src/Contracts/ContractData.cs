@@ -11,11 +11,16 @@ public class EmitContext { }
 public partial class FilterableItems { }
 public class FormatOptions { }
 public class LineRecord { }
-public class MultiFileResult { }
+public class MultiFileResult
+{
+    // One file of a multi-file search (IExtendedSource.Entries).
+    public ZalmeZa.Documents.DocumentPath File;
+}
 public class OptionsData { }
 public class RemoteSettings { }
 public class SelectionOptions { }
-public class SourceItem { }
+// A symbol search hit (IItemSource.ReadItems); the symbol results window reads it as EditorAwareQueryResult.
+public class SourceItem : EditorAwareQueryResult { }
 public abstract class StateBase { }
 public struct StepKey { }
 public struct StreamLength { }

@@ -55,7 +55,10 @@ public interface IHasSelection
 {
     IScope Selection { get; }
 }
-public interface IItemSession { }
+public interface IItemSession
+{
+    string Title { get; }
+}
 public interface ILayoutProvider { }
 public interface ILineItem { }
 public partial interface ILineView
@@ -73,7 +76,10 @@ public interface ILocalizedText { }
 public interface ILoggerScope { }
 public interface IMessageSink { }
 public interface INamed { }
-public interface INamedEntity { }
+public interface INamedEntity
+{
+    string Name { get; }
+}
 public interface INode
 {
     string Text { get; }
