@@ -1,0 +1,662 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using Dravidor.GUI.Portable.Abstractions;
+using Dravidor.ObjectSystem.Keyboard;
+using ZalmeZa.Editor;
+using ZalmeZa.Editor.Coordinates;
+using static ZalmeZa.Editor.TextDocumentCommands;
+
+namespace Dravidor.GUI.Portable.AdvancedEditor
+{
+	// The editor control: shows the lines of an IEditorSession (normally an EditorDocument) with caret and selection,
+	// routes keys and typed text to EditorCommandTarget, scrolls with AdvancedScrollBar, hosts the margins (IDockPanel)
+	// and the element layers, and asks the element sources (ILayoutProvider2) for line elements at each layout pass.
+	public class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IDocumentViewCommands
+	{
+		[Flags]
+		public enum AdvancedEditorPresenterFlags
+		{
+			None = 0,
+			ReuseRegularTextBoxColors = 1,
+			UseCodeFonts = 2,
+			EnableTerminalCaretSemantics = 4,
+			HideVerticalScrollBar = 8,
+		}
+
+		readonly AdvancedEditorPresenterFlags _Flags;
+		IEditorSession _Session;
+		EditorDocument _Document;
+		EditorCommandTarget _Commands;
+		GlyphMetrics _Glyphs;
+		Vector _ScrollOffset;
+		bool _CaretVisible = true;
+		bool _ShowLineNumberBar = true, _HideHorizontalScrollBar, _HideCaret, _IsSingleLine;
+		int _LayoutGeneration;
+		IPager _MidScrollBarOverlay;
+
+		readonly AdvancedScrollBar _VerticalScrollBar = new AdvancedScrollBar { Orientation = Orientation.Vertical, Width = 14 };
+		readonly ScrollBarTray _HorizontalTray = new ScrollBarTray();
+		readonly TextArea _TextArea;
+		readonly ElementLayer _BelowSelectionLayer = new ElementLayer(), _SelectionLayer = new ElementLayer(), _StaticOverlayLayer = new ElementLayer();
+		readonly OverlayElementPanel _InteractiveLayer = new OverlayElementPanel();
+		readonly List<IDockPanel> _Margins = new List<IDockPanel>();
+		readonly List<ILayoutProvider2> _ElementSources = new List<ILayoutProvider2>();
+		readonly Dictionary<(ILayoutProvider2, int), ElementHost> _Elements = new Dictionary<(ILayoutProvider2, int), ElementHost>();
+		readonly System.Windows.Threading.DispatcherTimer _CaretTimer;
+
+		public AdvancedEditorTheme PortableTheme { get; private set; } = new AdvancedEditorTheme();
+
+		public AdvancedEditorPresenter(IEditorSession session, AdvancedEditorPresenterFlags flags)
+		{
+			_Flags = flags;
+			Focusable = true;
+			FocusVisualStyle = null;
+			if ((flags & AdvancedEditorPresenterFlags.UseCodeFonts) != 0)
+			{
+				FontFamily = new FontFamily("Consolas, Courier New");
+				FontSize = 13;
+			}
+			if ((flags & AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors) != 0)
+			{
+				Background = SystemColors.WindowBrush;
+				Foreground = SystemColors.WindowTextBrush;
+			}
+			else
+			{
+				Background = PortableTheme.Background;
+				Foreground = PortableTheme.Foreground;
+			}
+
+			_TextArea = new TextArea(this);
+			Children.Add(_BelowSelectionLayer);
+			Children.Add(_SelectionLayer);
+			Children.Add(_TextArea);
+			Children.Add(_StaticOverlayLayer);
+			Children.Add(_InteractiveLayer);
+			Children.Add(_VerticalScrollBar);
+			Children.Add(_HorizontalTray.Control);
+			if ((flags & AdvancedEditorPresenterFlags.HideVerticalScrollBar) != 0)
+				ElementHelper.SetVisibility(_VerticalScrollBar, false);
+
+			_VerticalScrollBar.AdvancedScrollBarScrolled += (s, e) => ScrollOffset = new Vector(_ScrollOffset.X, e.Value);
+			_HorizontalTray.ScrollBar.AdvancedScrollBarScrolled += (s, e) => ScrollOffset = new Vector(e.Value, _ScrollOffset.Y);
+			_CaretTimer = CreateDisabledTimer(PortableTheme.CaretBlinkInterval, (s, e) => { _CaretVisible = !_CaretVisible; _TextArea.InvalidateVisual(); });
+			ElementHelper.MonitorTheme<AdvancedEditorTheme>(this, theme => { PortableTheme = theme; _Glyphs = null; InvalidateMeasure(); InvalidateVisual(); });
+
+			Session = session;
+		}
+
+		public static readonly DependencyProperty BackgroundProperty = Panel.BackgroundProperty.AddOwner(typeof(AdvancedEditorPresenter), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+		public static readonly DependencyProperty ForegroundProperty = System.Windows.Documents.TextElement.ForegroundProperty.AddOwner(typeof(AdvancedEditorPresenter), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
+
+		public Brush Background { get => (Brush)GetValue(BackgroundProperty); set => SetValue(BackgroundProperty, value); }
+		public Brush Foreground { get => (Brush)GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
+
+		public IEditorSession Session
+		{
+			get => _Session;
+			private set
+			{
+				_Session = value;
+				_Commands = value == null ? null : new EditorCommandTarget(value, value.Ruler, this, ClipboardText.Instance, null);
+				UpdateScrollBars();
+				InvalidateEditorLayout();
+			}
+		}
+
+		public EditorDocument Document
+		{
+			get => _Document;
+			set
+			{
+				_Document = value;
+				Session = value;
+			}
+		}
+
+		public EditorCommandTarget Commands => _Commands;
+
+		public GlyphMetrics GlyphFactory => _Glyphs ?? (_Glyphs = new GlyphMetrics(this));
+
+		public ITokenColorSource TokenColors { get; set; }
+
+		public bool ShowLineNumberBar { get => _ShowLineNumberBar; set { _ShowLineNumberBar = value; InvalidateEditorLayout(); } }
+
+		public bool HideHorizontalScrollBar { get => _HideHorizontalScrollBar; set { _HideHorizontalScrollBar = value; InvalidateMeasure(); InvalidateArrange(); } }
+
+		public bool AutoHideHScrollBar { get; set; }
+		public bool AutoHideVScrollBar { get; set; }
+
+		public bool IsSingleLine
+		{
+			get => _IsSingleLine;
+			set
+			{
+				_IsSingleLine = value;
+				InvalidateMeasure();
+			}
+		}
+
+		public bool HideCaret
+		{
+			get => _HideCaret;
+			set
+			{
+				_HideCaret = value;
+				ApplyHideCaret();
+			}
+		}
+
+		public void ApplyHideCaret()
+		{
+			_CaretTimer.IsEnabled = !_HideCaret && IsKeyboardFocusWithin;
+			_TextArea.InvalidateVisual();
+		}
+
+		public IPager MidScrollBarOverlay
+		{
+			get => _MidScrollBarOverlay;
+			set => _VerticalScrollBar.MidOverlay = _MidScrollBarOverlay = value;
+		}
+
+		public Vector ScrollOffset
+		{
+			get => _ScrollOffset;
+			set
+			{
+				var v = new Vector(Math.Max(0, value.X), Math.Max(0, Math.Min(value.Y, Math.Max(0, LineCount - 1))));
+				if (v == _ScrollOffset)
+					return;
+				_ScrollOffset = v;
+				UpdateScrollBars();
+				InvalidateEditorLayout();
+			}
+		}
+
+		public Size TextAreaSize => _TextArea.RenderSize;
+
+		public Cursor TextAreaCursor { get => _TextArea.Cursor; set => _TextArea.Cursor = value; }
+
+		// Raised for every key press and typed text before the editor handles it; a handler that sets Handled stops it.
+		public event EventHandler<InputEventArgs> PreviewPortableKeyboardEvent;
+
+		// Raised for the line-ending/indentation choice of the bottom tray when there is no session to convert.
+		public event EventHandler<Weekday> LineClassChangeRequested;
+
+		public void AddCustomElementSource(ILayoutProvider2 source)
+		{
+			_ElementSources.Add(source);
+			InvalidateEditorLayout();
+		}
+
+		public void AddMargin(IDockPanel margin)
+		{
+			_Margins.Add(margin);
+			_Margins.Sort((a, b) => a.Order.CompareTo(b.Order));
+			Children.Add(margin.Control);
+			InvalidateEditorLayout();
+		}
+
+		public void FocusOnTextArea() => Focus();
+
+		// Tuesday = CRLF, Wednesday = LF, Thursday = tabs, Friday = spaces (HorizontalScrollBarTray's choices).
+		public void RequestLineClassChange(Weekday lineClass)
+		{
+			if (lineClass == default(Weekday))
+				return;
+			if (_Session != null)
+				_Session.Restore(lineClass, TabSize);
+			else
+				LineClassChangeRequested?.Invoke(this, lineClass);
+			InvalidateEditorLayout();
+		}
+
+		public int TabSize { get; set; } = 4;
+
+		int LineCount => _Session?.Document?.Depth ?? 0;
+
+		string GetLineText(int line) => line < LineCount ? _Session.Document.GetEntry(line).Text ?? "" : "";
+
+		int LineHeight => Math.Max(1, GlyphFactory.h8e);
+
+		int VisibleLineCount => (int)Math.Ceiling(_TextArea.RenderSize.Height / LineHeight);
+
+		double GutterWidth => _ShowLineNumberBar ? GlyphFactory.v8c * 5 + PortableTheme.LineNumberBarPadding * 2 : 0;
+
+		protected virtual void OnTextAreaResized(Size newTextAreaSize)
+		{
+			UpdateScrollBars();
+			InvalidateEditorLayout();
+		}
+
+		void UpdateScrollBars()
+		{
+			_VerticalScrollBar.ViewportSize = _TextArea == null ? 0 : VisibleLineCount;
+			_VerticalScrollBar.MaxValue = Math.Max(0, LineCount - 1);
+			_VerticalScrollBar.Value = _ScrollOffset.Y;
+			_HorizontalTray.ScrollBar.ViewportSize = _TextArea?.RenderSize.Width ?? 0;
+			_HorizontalTray.ScrollBar.MaxValue = Math.Max(0, MaxLineWidth() - (_TextArea?.RenderSize.Width ?? 0) / 2);
+			_HorizontalTray.ScrollBar.Value = _ScrollOffset.X;
+		}
+
+		double MaxLineWidth()
+		{
+			int max = 0;
+			for (int i = 0; i < LineCount; i++)
+				max = Math.Max(max, ExpandTabs(GetLineText(i)).Length);
+			return max * GlyphFactory.GlyphWidth;
+		}
+
+		bool ShowsHorizontalScrollBar => !_HideHorizontalScrollBar && !_IsSingleLine;
+
+		protected override Size MeasureOverride(Size constraint)
+		{
+			foreach (var m in _Margins)
+				m.Control.Measure(constraint);
+			_VerticalScrollBar.Measure(constraint);
+			_HorizontalTray.Control.Measure(constraint);
+			double height = _IsSingleLine ? LineHeight + 2 : (double.IsInfinity(constraint.Height) ? LineHeight * Math.Max(1, LineCount) : constraint.Height);
+			return new Size(double.IsInfinity(constraint.Width) ? 100 : constraint.Width, height);
+		}
+
+		protected override Size ArrangeOverride(Size size)
+		{
+			double left = 0, right = size.Width, bottom = size.Height;
+			bool showV = (_Flags & AdvancedEditorPresenterFlags.HideVerticalScrollBar) == 0 && !_IsSingleLine && !(AutoHideVScrollBar && LineCount <= VisibleLineCount);
+			ElementHelper.SetVisibility(_VerticalScrollBar, showV);
+			ElementHelper.SetVisibility(_HorizontalTray.Control, ShowsHorizontalScrollBar);
+			if (showV)
+			{
+				right -= _VerticalScrollBar.Width;
+				_VerticalScrollBar.Arrange(new Rect(right, 0, _VerticalScrollBar.Width, size.Height));
+			}
+			if (ShowsHorizontalScrollBar)
+			{
+				double h = Math.Max(14, _HorizontalTray.Control.DesiredSize.Height);
+				bottom -= h;
+				_HorizontalTray.Control.Arrange(new Rect(0, bottom, Math.Max(0, right), h));
+			}
+			foreach (var m in _Margins)
+			{
+				double w = m.Control.DesiredSize.Width;
+				if (m.Edge == PortableDirection.Right)
+				{
+					right -= w;
+					m.Control.Arrange(new Rect(right, 0, w, Math.Max(0, bottom)));
+				}
+				else if (m.Edge == PortableDirection.Left)
+				{
+					m.Control.Arrange(new Rect(left, 0, w, Math.Max(0, bottom)));
+					left += w;
+				}
+				else
+					m.Control.Arrange(new Rect(left, 0, Math.Max(0, right - left), m.Control.DesiredSize.Height));
+			}
+
+			var oldSize = _TextArea.RenderSize;
+			var textRect = new Rect(left, 0, Math.Max(0, right - left), Math.Max(0, bottom));
+			foreach (var layer in new ElementLayer[] { _BelowSelectionLayer, _SelectionLayer, _StaticOverlayLayer })
+			{
+				layer.Offset = new Vector(textRect.X, textRect.Y);
+				layer.Clip = new RectangleGeometry(new Rect(textRect.Size));
+			}
+			_TextArea.Arrange(textRect);
+			_InteractiveLayer.Arrange(textRect);
+			if (oldSize != textRect.Size)
+				Dispatcher.BeginInvoke(new Action(() => OnTextAreaResized(textRect.Size)));
+			RunLayoutPass();
+			return size;
+		}
+
+		public void InvalidateEditorLayout()
+		{
+			InvalidateArrange();
+			_TextArea?.InvalidateVisual();
+		}
+
+		// One layout pass: every element source is asked for an element for every visible line; the new elements go
+		// on their layers and the layers drop the elements of older passes.
+		void RunLayoutPass()
+		{
+			int generation = ++_LayoutGeneration;
+			var context = new EditorContext(this);
+			var sources = new List<(ILayoutProvider2 source, Rect area)>();
+			foreach (var s in _ElementSources)
+				sources.Add((s, new Rect(_TextArea.RenderSize)));
+			foreach (var m in _Margins)
+				if (m is IEditorChild child && child.Content != null)
+					sources.Add((child.Content, new Rect(m.Control.RenderSize)));
+
+			int first = (int)_ScrollOffset.Y, count = Math.Min(VisibleLineCount, Math.Max(0, LineCount - first));
+			foreach (var (source, area) in sources)
+			{
+				using (var pass = source.BeginLayoutPass(context))
+				{
+					if (pass == null)
+						continue;
+					for (int i = 0; i < count; i++)
+					{
+						var line = new LineView(this, first + i, new Rect(area.Left, i * LineHeight, area.Width, LineHeight));
+						_Elements.TryGetValue((source, first + i), out var old);
+						var element = pass.CreateLineRelatedElement(line, old?.Presenter);
+						if (element == null)
+							continue;
+						var host = old != null && old.Presenter == element ? old : new ElementHost(element);
+						host.LastLayoutGeneration = generation;
+						_Elements[(source, first + i)] = host;
+						if (host != old && element.Destination is ILayerStore store && !store.CanScroll(host))
+							continue;
+						element.Measure(line.EntireAreaRelativeToLine.Size);
+						element.ArrangeOnLayer(line, new LayerClip(line.InlineAreaRelativeToLine));
+					}
+				}
+			}
+
+			foreach (var key in new List<(ILayoutProvider2, int)>(_Elements.Keys))
+				if (_Elements[key].LastLayoutGeneration != generation)
+					_Elements.Remove(key);
+			foreach (var layer in StoresToRefresh())
+				layer.SetOffset(generation);
+		}
+
+		IEnumerable<ILayerStore> StoresToRefresh()
+		{
+			yield return _BelowSelectionLayer;
+			yield return _SelectionLayer;
+			yield return _StaticOverlayLayer;
+			yield return _InteractiveLayer;
+			foreach (var m in _Margins)
+				if (m is IEditorChild child && child.Layer is ILayerStore store)
+					yield return store;
+		}
+
+		public SourceCoordinates PixelToCoordinates(Point textAreaPoint)
+		{
+			int line = Math.Max(0, Math.Min(LineCount - 1, (int)_ScrollOffset.Y + (int)Math.Floor(textAreaPoint.Y / LineHeight)));
+			double x = textAreaPoint.X - GutterWidth + _ScrollOffset.X;
+			int column = Math.Max(0, (int)Math.Round(x / GlyphFactory.GlyphWidth));
+			return new SourceCoordinates(line, ColumnToOffset(GetLineText(line), column));
+		}
+
+		string ExpandTabs(string text) => text.IndexOf('\t') < 0 ? text : text.Replace("\t", new string(' ', TabSize));
+
+		int OffsetToColumn(string text, int offset)
+		{
+			int column = 0;
+			for (int i = 0; i < Math.Min(offset, text.Length); i++)
+				column += text[i] == '\t' ? TabSize : 1;
+			return column + Math.Max(0, offset - text.Length);
+		}
+
+		int ColumnToOffset(string text, int column)
+		{
+			int c = 0;
+			for (int i = 0; i < text.Length; i++)
+			{
+				int w = text[i] == '\t' ? TabSize : 1;
+				if (c + w / 2.0 >= column)
+					return i;
+				c += w;
+			}
+			return text.Length;
+		}
+
+		protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
+		{
+			base.OnGotKeyboardFocus(e);
+			_CaretVisible = true;
+			ApplyHideCaret();
+		}
+
+		protected override void OnLostKeyboardFocus(KeyboardFocusChangedEventArgs e)
+		{
+			base.OnLostKeyboardFocus(e);
+			ApplyHideCaret();
+		}
+
+		protected override void OnKeyDown(KeyEventArgs e)
+		{
+			base.OnKeyDown(e);
+			if (!e.Handled)
+				e.Handled = RouteInput(KeyboardMapper.ToKeyCombination(e));
+		}
+
+		protected override void OnTextInput(TextCompositionEventArgs e)
+		{
+			base.OnTextInput(e);
+			if (!e.Handled && !string.IsNullOrEmpty(e.Text))
+				e.Handled = RouteInput(new InputEventArgs.TextInputEventArgs(e.Text));
+		}
+
+		bool RouteInput(InputEventArgs args)
+		{
+			PreviewPortableKeyboardEvent?.Invoke(this, args);
+			if (args.Handled)
+				return true;
+			if (_IsSingleLine && args is InputEventArgs.TextInputEventArgs t && (t.Text == "\r" || t.Text == "\n"))
+				return false;
+			_Commands?.HandleKeyEvent(args);
+			if (args.Handled)
+			{
+				_CaretVisible = true;
+				UpdateScrollBars();
+				ScrollCaretIntoView();
+				InvalidateEditorLayout();
+			}
+			return args.Handled;
+		}
+
+		void ScrollCaretIntoView()
+		{
+			var caret = _Session?.Caret?.CaretPosition ?? SourceCoordinates.Invalid;
+			if (caret.Line < 0)
+				return;
+			var offset = _ScrollOffset;
+			if (caret.Line < offset.Y)
+				offset.Y = caret.Line;
+			else if (caret.Line >= offset.Y + Math.Max(1, VisibleLineCount - 1))
+				offset.Y = caret.Line - Math.Max(1, VisibleLineCount - 1) + 1;
+			double x = OffsetToColumn(GetLineText(caret.Line), caret.CharOffset) * GlyphFactory.GlyphWidth;
+			double width = _TextArea.RenderSize.Width - GutterWidth;
+			if (x < offset.X)
+				offset.X = x;
+			else if (width > 0 && x > offset.X + width - GlyphFactory.GlyphWidth)
+				offset.X = x - width + GlyphFactory.GlyphWidth;
+			ScrollOffset = offset;
+		}
+
+		bool _Selecting;
+
+		protected override void OnMouseDown(MouseButtonEventArgs e)
+		{
+			base.OnMouseDown(e);
+			Focus();
+			if (e.ChangedButton != MouseButton.Left || _Session?.Caret == null)
+				return;
+			var pos = PixelToCoordinates(e.GetPosition(_TextArea));
+			var caret = _Session.Caret;
+			if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) && caret.CaretPosition.Line >= 0)
+				caret.Selection = new TextRange2(caret.Selection.IsValid ? caret.Selection.Start : caret.CaretPosition, pos);
+			else
+				caret.Selection = TextRange2.Invalid;
+			caret.CaretPosition = pos;
+			_Selecting = true;
+			CaptureMouse();
+			InvalidateEditorLayout();
+		}
+
+		protected override void OnMouseMove(MouseEventArgs e)
+		{
+			base.OnMouseMove(e);
+			if (!_Selecting || _Session?.Caret == null)
+				return;
+			var caret = _Session.Caret;
+			var pos = PixelToCoordinates(e.GetPosition(_TextArea));
+			var anchor = caret.Selection.IsValid ? caret.Selection.Start : caret.CaretPosition;
+			if (pos != anchor)
+				caret.Selection = new TextRange2(anchor, pos);
+			caret.CaretPosition = pos;
+			InvalidateEditorLayout();
+		}
+
+		protected override void OnMouseUp(MouseButtonEventArgs e)
+		{
+			base.OnMouseUp(e);
+			if (_Selecting)
+				ReleaseMouseCapture();
+			_Selecting = false;
+		}
+
+		protected override void OnMouseWheel(MouseWheelEventArgs e)
+		{
+			base.OnMouseWheel(e);
+			ScrollLines(null, -e.Delta / 40);
+			e.Handled = true;
+		}
+
+		public void ScrollLines(IMessageSender context, int delta)
+		{
+			ScrollOffset = new Vector(_ScrollOffset.X, _ScrollOffset.Y + delta);
+		}
+
+		protected override void OnRender(DrawingContext dc)
+		{
+			dc.DrawRectangle(Background, null, new Rect(RenderSize));
+		}
+
+		// Draws the visible lines: line numbers, selection, text and caret.
+		void RenderText(DrawingContext dc, Size size)
+		{
+			dc.PushClip(new RectangleGeometry(new Rect(size)));
+			int first = (int)_ScrollOffset.Y, lineHeight = LineHeight;
+			double gutter = GutterWidth, glyph = GlyphFactory.GlyphWidth;
+			var caret = _Session?.Caret;
+			var selection = caret?.Selection.IsValid == true ? caret.Selection.Normalized() : TextRange2.Invalid;
+			var caretPos = caret?.CaretPosition ?? SourceCoordinates.Invalid;
+			for (int i = 0; i * lineHeight < size.Height && first + i < LineCount; i++)
+			{
+				int line = first + i;
+				double y = i * lineHeight;
+				string text = GetLineText(line);
+				if (gutter > 0)
+				{
+					var number = (line + 1).ToString();
+					var numberRun = GlyphFactory.p8a(number, out var numberWidths);
+					double numberWidth = 0;
+					foreach (var w in numberWidths)
+						numberWidth += w;
+					dc.PushTransform(new TranslateTransform(gutter - PortableTheme.LineNumberBarPadding - numberWidth, y));
+					dc.DrawGlyphRun(PortableTheme.LineNumberText, numberRun);
+					dc.Pop();
+				}
+
+				double x0 = gutter - _ScrollOffset.X;
+				if (selection.IsValid && line >= selection.Start.Line && line <= selection.End.Line)
+				{
+					double s = line == selection.Start.Line ? OffsetToColumn(text, selection.Start.CharOffset) * glyph : 0;
+					double e = line == selection.End.Line ? OffsetToColumn(text, selection.End.CharOffset) * glyph : ExpandTabs(text).Length * glyph + PortableTheme.EndOfLineSelectionWidth;
+					if (e > s)
+						dc.DrawRectangle(PortableTheme.TextHighlight, null, new Rect(x0 + s, y, e - s, lineHeight));
+				}
+
+				var shown = ExpandTabs(text);
+				if (shown.Length > 0)
+				{
+					var run = GlyphFactory.p8a(shown, out _);
+					dc.PushTransform(new TranslateTransform(x0, y));
+					dc.DrawGlyphRun(Foreground, run);
+					dc.Pop();
+				}
+
+				if (line == caretPos.Line && !_HideCaret && _CaretVisible && IsKeyboardFocusWithin)
+				{
+					double cx = x0 + OffsetToColumn(text, caretPos.CharOffset) * glyph;
+					if ((_Flags & AdvancedEditorPresenterFlags.EnableTerminalCaretSemantics) != 0)
+						dc.DrawRectangle(Foreground, null, new Rect(cx, y, Math.Max(1, glyph), lineHeight));
+					else
+						dc.DrawRectangle(Foreground, null, new Rect(cx, y, 1, lineHeight));
+				}
+			}
+			dc.Pop();
+		}
+
+		class TextArea : FrameworkElement
+		{
+			readonly AdvancedEditorPresenter _Owner;
+			public TextArea(AdvancedEditorPresenter owner) { _Owner = owner; Cursor = Cursors.IBeam; }
+			protected override void OnRender(DrawingContext dc) => _Owner.RenderText(dc, RenderSize);
+		}
+
+		// The line a layout pass hands to the element sources; areas are relative to the destination layer.
+		class LineView : ILineView
+		{
+			readonly AdvancedEditorPresenter _Owner;
+			readonly Rect _Area;
+			public readonly int LineNumber;
+
+			public LineView(AdvancedEditorPresenter owner, int line, Rect area)
+			{
+				_Owner = owner;
+				LineNumber = line;
+				_Area = area;
+			}
+
+			public Rect InlineAreaRelativeToLine => _Area;
+			public Rect EntireAreaRelativeToLine => _Area;
+			public Rect NonWhitespaceTextAreaRelativeToLine
+			{
+				get
+				{
+					var text = _Owner.GetLineText(LineNumber);
+					int lead = text.Length - text.TrimStart().Length;
+					double x = _Owner.GutterWidth + (_Owner.OffsetToColumn(text, lead) - _Owner._ScrollOffset.X) * _Owner.GlyphFactory.GlyphWidth;
+					return new Rect(x, _Area.Top, Math.Max(0, _Owner.ExpandTabs(text.Trim()).Length * _Owner.GlyphFactory.GlyphWidth), _Area.Height);
+				}
+			}
+			public IControlsLayer InteractiveControlsLayer => _Owner._InteractiveLayer;
+			public IControlsLayer SelectionHighlightLayer => _Owner._SelectionLayer;
+			public IControlsLayer BelowSelectionHighlightLayer => _Owner._BelowSelectionLayer;
+			public IControlsLayer StaticOverlayLayer => _Owner._StaticOverlayLayer;
+			public SubLineList SubLines => new SubLineList(LineNumber, null);
+		}
+
+		// Keeps an element between layout passes; the layers drop it when its generation is old.
+		class ElementHost : IInlineHost
+		{
+			public ElementHost(ILayoutElement presenter) { Presenter = presenter; }
+			public int LastLayoutGeneration { get; set; }
+			public ILayoutElement Presenter { get; private set; }
+			public void DetachFromElement() { }
+		}
+
+		class EditorContext : IEditorContext
+		{
+			readonly AdvancedEditorPresenter _Owner;
+			public EditorContext(AdvancedEditorPresenter owner) { _Owner = owner; }
+			public AdvancedEditorTheme Theme => _Owner.PortableTheme;
+		}
+
+		// The editor's copy/paste goes through the system clipboard.
+		class ClipboardText : INamed2
+		{
+			public static readonly ClipboardText Instance = new ClipboardText();
+			public string Name
+			{
+				get
+				{
+					try { return Clipboard.ContainsText() ? Clipboard.GetText() : null; }
+					catch { return null; }
+				}
+				set
+				{
+					try { Clipboard.SetText(value ?? ""); }
+					catch { }
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,38 @@
+using System.Windows;
+
+namespace Dravidor.GUI.Portable.AdvancedEditor
+{
+	// The bottom tray of the editor: the horizontal scroll bar, shown or hidden by the editor.
+	public interface IScrollBarTray
+	{
+		AdvancedScrollBar ScrollBar { get; }
+		bool ShouldShow { set; }
+	}
+}
+
+// A layer of the editor that keeps the elements of the layout passes: CanScroll takes a new element (false if it is
+// not of a kind this layer hosts), SetOffset drops the elements not placed by the pass of the given generation.
+internal interface ILayerStore
+{
+	bool CanScroll(IInlineHost context);
+	void SetOffset(int? generation);
+}
+
+// An element of a layout pass that is a WPF control (hosted by OverlayElementPanel).
+public interface IEditorElement
+{
+	UIElement Control { get; }
+	void OnRemovedFromEditor();
+}
+
+// A margin of the editor (line numbers, line status) whose elements come from its own layout pass and go on its own layer.
+public interface IEditorChild
+{
+	ILayoutProvider2 Content { get; }
+	IControlsLayer Layer { get; }
+}
+
+// Ranges of lines per kind (scroll-bar marks, line highlights) that an editor view hands out.
+public interface LogicalOverlayAdapter<T> : IHighlighter<T> where T : struct, System.Enum
+{
+}

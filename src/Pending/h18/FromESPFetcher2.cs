@@ -1,0 +1,67 @@
+// Pending (H3 owns the contract files): the smallest copies of the declarations in src/ESPFetcher.2.cs that the
+// advanced editor control (AdvancedEditorPresenter and its layers) uses. Delete this file when ESPFetcher.2.cs is in the build.
+public enum Severity3 : int {
+    Hidden = 0,
+    Info = 1,
+    Low = 2,
+    Medium = 3,
+    High = 4,
+    Critical = 5,
+    Fatal = 6,
+    Pressed2 = 7,
+    Released = 8,
+}
+
+public interface IDockPanel {
+    System.Windows.FrameworkElement Control { get; }
+    Dravidor.GUI.Portable.AdvancedEditor.PortableDirection Edge { get; }
+    int Order { get; }
+}
+
+public enum DeviceState : int {
+    Unknown = 0,
+    Connected = 1,
+    Ready = 2,
+    Busy = 3,
+    Error = 4,
+    Sleeping = 5,
+    Off = 6,
+}
+
+public interface ICaretTracker {
+    ZalmeZa.Editor.Coordinates.SourceCoordinates CaretPosition { get; set; }
+    TextRange2 Selection { get; set; }
+}
+
+public interface IEnumBrushMap<T1> where T1 : System.Enum {
+    System.Windows.Media.Brush GetBrush(T1 value);
+}
+
+public interface IMessageSender {
+}
+
+public interface ILayoutElement {
+    Severity LayoutKind { get; }
+    IControlsLayer Destination { get; }
+    System.Windows.Size Measure(System.Windows.Size availableSize);
+    void ArrangeOnLayer(ILineView line, LayerClip clip);
+}
+
+public interface ILayoutPassSession : System.IDisposable {
+    ILayoutElement CreateLineRelatedElement(ILineView line, ILayoutElement element);
+    ReadyState Pass { get; }
+}
+
+public interface ILayoutProvider2 {
+    ILayoutPassSession BeginLayoutPass(IEditorContext context);
+}
+
+public interface IEditorContext {
+    Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorTheme Theme { get; }
+}
+
+public enum ReadyState : int {
+    Pending = 0,
+    Ready = 1,
+    LineStatus = 2,
+}

@@ -1,0 +1,67 @@
+// Pending (H3 owns the contract files): the smallest copies of the declarations in
+// src/VisualStudioIntegration/PackageSource/CommandLineProvider/Interop.cs that the advanced editor control uses.
+// Delete this file when Interop.cs is in the build.
+using System;
+using System.Collections.Generic;
+
+internal interface IInlineHost : IScope
+{
+    int LastLayoutGeneration { get; set; }
+    ILayoutElement Presenter { get; }
+    void DetachFromElement();
+}
+
+public interface IAdvancedPresenter : ILayoutElement
+{
+    AutoRenderVisual Host { get; }
+}
+
+public interface IHitTester
+{
+    bool Hit(System.Windows.UIElement element, System.Windows.Rect area);
+}
+
+public interface IPager
+{
+    int Count { get; }
+    OverlayBlock[] GetScrollBars(int first, int count, Dravidor.GUI.Portable.AdvancedEditor.ScrollBarTheme theme);
+}
+
+public interface IComparer2<T1>
+{
+    OverlayStyle Evaluate(T1 value);
+    T1 Combine(T1 first, T1 second);
+}
+
+public interface IHighlighter<T1> where T1 : struct, Enum
+{
+    int Generation { get; }
+    IEnumerable<EnumRange<T1>> GetHighlightBlocks();
+}
+
+public enum ToggleMode2 : int
+{
+    Disabled = 0,
+    Enabled = 1,
+}
+
+public interface IEditorSession
+{
+    IEditorHost Document { get; }
+    ICaretTracker Caret { get; }
+    ILayoutEngine Ruler { get; }
+    void Restore(Weekday day, int value);
+}
+
+public interface ILayoutEngine
+{
+}
+
+public interface INamed2
+{
+    string Name { get; set; }
+}
+
+public interface ConfirmationProvider
+{
+}
