@@ -10,6 +10,8 @@ public struct ScrollOffset
 
 	public int RoundedAmount => (int)Math.Round(Amount);
 
+	public double X => Amount;
+
 	public Vector AsVector => new Vector(Amount, TotalPixels);
 
 	public int TotalPixels => Lines * LineHeight;

@@ -15,7 +15,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 	// The editor control: shows the lines of an IEditorSession (normally an EditorDocument) with caret and selection,
 	// routes keys and typed text to EditorCommandTarget, scrolls with AdvancedScrollBar, hosts the margins (IDockPanel)
 	// and the element layers, and asks the element sources (ILayoutProvider2) for line elements at each layout pass.
-	public class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IDocumentViewCommands
+	public class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IDocumentViewCommands, ILayoutEngine
 	{
 		[Flags]
 		public enum AdvancedEditorPresenterFlags
@@ -34,7 +34,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		GlyphMetrics _Glyphs;
 		Vector _ScrollOffset;
 		bool _CaretVisible = true;
-		bool _ShowLineNumberBar = true, _HideHorizontalScrollBar, _HideCaret, _IsSingleLine;
+		bool _HideHorizontalScrollBar, _HideCaret, _IsSingleLine;
+		LineNumberBar _LineNumberBar;
+		readonly List<LineNode> _LineNodes = new List<LineNode>();
 		int _LayoutGeneration;
 		IPager _MidScrollBarOverlay;
 
@@ -87,6 +89,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			_CaretTimer = CreateDisabledTimer(PortableTheme.CaretBlinkInterval, (s, e) => { _CaretVisible = !_CaretVisible; _TextArea.InvalidateVisual(); });
 			ElementHelper.MonitorTheme<AdvancedEditorTheme>(this, theme => { PortableTheme = theme; _Glyphs = null; InvalidateMeasure(); InvalidateVisual(); });
 
+			_ElementSources.Add(new SelectionLayoutProvider());
+			ShowLineNumberBar = true;
 			Session = session;
 		}
 
@@ -124,7 +128,24 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 		public ITokenColorSource TokenColors { get; set; }
 
-		public bool ShowLineNumberBar { get => _ShowLineNumberBar; set { _ShowLineNumberBar = value; InvalidateEditorLayout(); } }
+		public bool ShowLineNumberBar
+		{
+			get => _LineNumberBar != null;
+			set
+			{
+				if (value == (_LineNumberBar != null))
+					return;
+				if (value)
+					AddMargin(_LineNumberBar = new LineNumberBar(this));
+				else
+				{
+					_Margins.Remove(_LineNumberBar);
+					Children.Remove(_LineNumberBar);
+					_LineNumberBar = null;
+				}
+				InvalidateEditorLayout();
+			}
+		}
 
 		public bool HideHorizontalScrollBar { get => _HideHorizontalScrollBar; set { _HideHorizontalScrollBar = value; InvalidateMeasure(); InvalidateArrange(); } }
 
@@ -225,7 +246,26 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 		int VisibleLineCount => (int)Math.Ceiling(_TextArea.RenderSize.Height / LineHeight);
 
-		double GutterWidth => _ShowLineNumberBar ? GlyphFactory.v8c * 5 + PortableTheme.LineNumberBarPadding * 2 : 0;
+		double GutterWidth => 0;
+
+		// The view-line node of a text line: the same object for the same line index, so that the layers can
+		// compare the lines of a pass with the lines of the selection.
+		LineNode GetLineNode(int line)
+		{
+			while (_LineNodes.Count <= line)
+				_LineNodes.Add(new LineNode(_LineNodes.Count));
+			return _LineNodes[line];
+		}
+
+		EditPosition ToEditPosition(SourceCoordinates position) => position.Line < 0 ? default(EditPosition) : new EditPosition(GetLineNode(position.Line), null, position.CharOffset);
+
+		// Lines (then offsets) from 'to' to 'from': positive when 'from' comes later.
+		public int? Distance(EditPosition from, EditPosition to)
+		{
+			if (!(from.Line is LineNode a) || !(to.Line is LineNode b))
+				return null;
+			return a.Index != b.Index ? a.Index - b.Index : from.Offset - to.Offset;
+		}
 
 		protected virtual void OnTextAreaResized(Size newTextAreaSize)
 		{
@@ -351,7 +391,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 						if (host != old && element.Destination is ILayerStore store && !store.CanScroll(host))
 							continue;
 						element.Measure(line.EntireAreaRelativeToLine.Size);
-						element.ArrangeOnLayer(line, new LayerClip(line.InlineAreaRelativeToLine));
+						element.ArrangeOnLayer(line, new LayerClip(line.Position));
 					}
 				}
 			}
@@ -528,41 +568,20 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			dc.DrawRectangle(Background, null, new Rect(RenderSize));
 		}
 
-		// Draws the visible lines: line numbers, selection, text and caret.
+		// Draws the text and the caret of the visible lines (the selection is on the selection layer).
 		void RenderText(DrawingContext dc, Size size)
 		{
 			dc.PushClip(new RectangleGeometry(new Rect(size)));
 			int first = (int)_ScrollOffset.Y, lineHeight = LineHeight;
 			double gutter = GutterWidth, glyph = GlyphFactory.GlyphWidth;
 			var caret = _Session?.Caret;
-			var selection = caret?.Selection.IsValid == true ? caret.Selection.Normalized() : TextRange2.Invalid;
 			var caretPos = caret?.CaretPosition ?? SourceCoordinates.Invalid;
 			for (int i = 0; i * lineHeight < size.Height && first + i < LineCount; i++)
 			{
 				int line = first + i;
 				double y = i * lineHeight;
 				string text = GetLineText(line);
-				if (gutter > 0)
-				{
-					var number = (line + 1).ToString();
-					var numberRun = GlyphFactory.p8a(number, out var numberWidths);
-					double numberWidth = 0;
-					foreach (var w in numberWidths)
-						numberWidth += w;
-					dc.PushTransform(new TranslateTransform(gutter - PortableTheme.LineNumberBarPadding - numberWidth, y));
-					dc.DrawGlyphRun(PortableTheme.LineNumberText, numberRun);
-					dc.Pop();
-				}
-
 				double x0 = gutter - _ScrollOffset.X;
-				if (selection.IsValid && line >= selection.Start.Line && line <= selection.End.Line)
-				{
-					double s = line == selection.Start.Line ? OffsetToColumn(text, selection.Start.CharOffset) * glyph : 0;
-					double e = line == selection.End.Line ? OffsetToColumn(text, selection.End.CharOffset) * glyph : ExpandTabs(text).Length * glyph + PortableTheme.EndOfLineSelectionWidth;
-					if (e > s)
-						dc.DrawRectangle(PortableTheme.TextHighlight, null, new Rect(x0 + s, y, e - s, lineHeight));
-				}
-
 				var shown = ExpandTabs(text);
 				if (shown.Length > 0)
 				{
@@ -605,8 +624,10 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				_Area = area;
 			}
 
-			public Rect InlineAreaRelativeToLine => _Area;
-			public Rect EntireAreaRelativeToLine => _Area;
+			// Where the line is on the layer; the areas below are relative to it.
+			public Rect Position => _Area;
+			public Rect InlineAreaRelativeToLine => new Rect(_Area.Size);
+			public Rect EntireAreaRelativeToLine => new Rect(_Area.Size);
 			public Rect NonWhitespaceTextAreaRelativeToLine
 			{
 				get
@@ -614,7 +635,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 					var text = _Owner.GetLineText(LineNumber);
 					int lead = text.Length - text.TrimStart().Length;
 					double x = _Owner.GutterWidth + (_Owner.OffsetToColumn(text, lead) - _Owner._ScrollOffset.X) * _Owner.GlyphFactory.GlyphWidth;
-					return new Rect(x, _Area.Top, Math.Max(0, _Owner.ExpandTabs(text.Trim()).Length * _Owner.GlyphFactory.GlyphWidth), _Area.Height);
+					return new Rect(x, 0, Math.Max(0, _Owner.ExpandTabs(text.Trim()).Length * _Owner.GlyphFactory.GlyphWidth), _Area.Height);
 				}
 			}
 			public IControlsLayer InteractiveControlsLayer => _Owner._InteractiveLayer;
@@ -622,6 +643,30 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			public IControlsLayer BelowSelectionHighlightLayer => _Owner._BelowSelectionLayer;
 			public IControlsLayer StaticOverlayLayer => _Owner._StaticOverlayLayer;
 			public SubLineList SubLines => new SubLineList(LineNumber, null);
+			public IProjectNode Line => _Owner.GetLineNode(LineNumber);
+			public MatchMode ViewMode => MatchMode.None;
+
+			// Amount: x of the character at 'offset' (int.MaxValue: the end of the line) on the layer.
+			public ScrollOffset StructuredPositionToPixels(ITokenRange anchor, int offset)
+			{
+				var text = _Owner.GetLineText(LineNumber);
+				int column = _Owner.OffsetToColumn(text, offset == int.MaxValue ? text.Length : offset);
+				return new ScrollOffset(_Owner.GutterWidth - _Owner._ScrollOffset.X + column * _Owner.GlyphFactory.GlyphWidth, 0, _Owner.LineHeight);
+			}
+		}
+
+		class LineNode : IProjectNode
+		{
+			public readonly int Index;
+			public LineNode(int index) { Index = index; }
+			public ik9 Settings { get; set; }
+			public string Key => (Index + 1).ToString();
+			public TokenCategory Source => TokenCategory.None;
+			public ItemFlags Kind => ItemFlags.None;
+			public IEnumerable<ILineItem> GetItems(bool recursive) => new ILineItem[0];
+			public IProjectNode Parent => null;
+			public EditPosition Lookup(int index, ClickKind kind) => new EditPosition(this, null, index);
+			public override string ToString() => Key;
 		}
 
 		// Keeps an element between layout passes; the layers drop it when its generation is old.
@@ -638,6 +683,18 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			readonly AdvancedEditorPresenter _Owner;
 			public EditorContext(AdvancedEditorPresenter owner) { _Owner = owner; }
 			public AdvancedEditorTheme Theme => _Owner.PortableTheme;
+			public int AutoScrollDelta => 0;
+			public ILayoutEngine View => _Owner;
+			public EditRange SelectionRange
+			{
+				get
+				{
+					var selection = _Owner._Session?.Caret?.Selection ?? TextRange2.Invalid;
+					if (!selection.IsValid || selection.Start == selection.End)
+						return default(EditRange);
+					return new EditRange(_Owner.ToEditPosition(selection.Start), _Owner.ToEditPosition(selection.End));
+				}
+			}
 		}
 
 		// The editor's copy/paste goes through the system clipboard.

@@ -36,3 +36,12 @@ public interface IEditorChild
 public interface LogicalOverlayAdapter<T> : IHighlighter<T> where T : struct, System.Enum
 {
 }
+
+// The line a layout pass hands to the element sources (the layer and area members are in src/Contracts):
+// its view-line node, how it is shown, and the pixel position of a place in it.
+public partial interface ILineView
+{
+	IProjectNode Line { get; }
+	MatchMode ViewMode { get; }
+	ScrollOffset StructuredPositionToPixels(ITokenRange anchor, int offset);
+}

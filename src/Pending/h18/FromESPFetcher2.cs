@@ -57,7 +57,26 @@ public interface ILayoutProvider2 {
 }
 
 public interface IEditorContext {
+    EditRange SelectionRange { get; }
+    int AutoScrollDelta { get; }
     Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorTheme Theme { get; }
+    ILayoutEngine View { get; }
+}
+
+internal interface IScaleConverter {
+    double ToScaled(int value);
+    int ToUnscaled(double value);
+    int Precision { get; }
+}
+
+public interface IProjectNode {
+    ik9 Settings { get; set; }
+    string Key { get; }
+    TokenCategory Source { get; }
+    ItemFlags Kind { get; }
+    System.Collections.Generic.IEnumerable<ILineItem> GetItems(bool recursive);
+    IProjectNode Parent { get; }
+    EditPosition Lookup(int index, ClickKind kind);
 }
 
 public enum ReadyState : int {

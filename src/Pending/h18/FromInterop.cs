@@ -55,6 +55,38 @@ public interface IEditorSession
 
 public interface ILayoutEngine
 {
+    int? Distance(EditPosition from, EditPosition to);
+}
+
+public interface ITokenRange : IHasSelection
+{
+    int Length { get; }
+    ItemFlags Kind { get; }
+}
+
+public enum ItemFlags : int
+{
+    None = 0,
+    One = 1,
+    Two = 2,
+    Four = 4,
+    Eight = 8,
+    Hidden = 16,
+    Collapsed = 32,
+}
+
+public enum ClickKind : int
+{
+    Default = 0,
+    Alternate = 1,
+}
+
+public enum MatchMode : int
+{
+    None = 0,
+    First = 1,
+    Second = 2,
+    Folded = 3,
 }
 
 public interface INamed2

@@ -105,9 +105,16 @@ public enum Mode
 	On,
 }
 
-//Model of a completion popup (marker)
-public interface ICompletionPopupModel
+//Model of a completion popup: the editor forwards caret moves, typed characters and the up/down keys
+//(KeyCode.None = up, KeyCode.Enter = down) to it while the popup (Control) is open.
+public interface ICompletionPopupModel : IDisposable
 {
+	object Control { get; }
+	event Action CloseRequested;
+	void OnCaretMoved(ZalmeZa.Editor.Coordinates.SourceCoordinates caretPosition);
+	WhitespaceInfo OnCharacterIntercepted(char ch);
+	bool OnCompletionKeyIntercepted(KeyCode keyCode);
+	void RefilterCollection();
 }
 
 //Declared only in signatures so far (IPartResolver, IItemProvider)

@@ -136,7 +136,7 @@ public class SelectionLayoutProvider : ILayoutProvider2
 				if (_State == HighlightState.None && ReferenceEquals(line.Line, _SelectionRange.Start.Line))
 				{
 					_State = HighlightState.Started;
-					startSubLine = line.StructuredPositionToPixels(_SelectionRange.Start.Mark, _SelectionRange.Start.Offset);
+					startSubLine = line.StructuredPositionToPixels(_SelectionRange.Start.Anchor, _SelectionRange.Start.Offset);
 				}
 				else if (_State == HighlightState.Started)
 					startSubLine = line.StructuredPositionToPixels(null, 0);
@@ -145,7 +145,7 @@ public class SelectionLayoutProvider : ILayoutProvider2
 
 				if (ReferenceEquals(line.Line, _SelectionRange.End.Line) && _AutoScrollDelta <= 0)
 				{
-					endSubLine = line.StructuredPositionToPixels(_SelectionRange.End.Mark, _SelectionRange.End.Offset);
+					endSubLine = line.StructuredPositionToPixels(_SelectionRange.End.Anchor, _SelectionRange.End.Offset);
 					_State = HighlightState.Finished;
 				}
 				else
