@@ -41,7 +41,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		IPager _MidScrollBarOverlay;
 
 		readonly AdvancedScrollBar _VerticalScrollBar = new AdvancedScrollBar { Orientation = Orientation.Vertical, Width = 14 };
-		readonly ScrollBarTray _HorizontalTray = new ScrollBarTray();
+		readonly IScrollBarTray _HorizontalTray;
+		readonly AuxiliaryControls.HorizontalScrollBarTray.ModelImpl _TrayModel;
 		readonly TextArea _TextArea;
 		readonly ElementLayer _BelowSelectionLayer = new ElementLayer(), _SelectionLayer = new ElementLayer(), _StaticOverlayLayer = new ElementLayer();
 		readonly OverlayElementPanel _InteractiveLayer = new OverlayElementPanel();
@@ -73,6 +74,12 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				Foreground = PortableTheme.Foreground;
 			}
 
+			// Code editors get the tray with the caret position and the line-ending and indentation choices;
+			// text boxes and terminals only the scroll bar.
+			if ((flags & (AdvancedEditorPresenterFlags.ReuseRegularTextBoxColors | AdvancedEditorPresenterFlags.EnableTerminalCaretSemantics)) != 0)
+				_HorizontalTray = new ScrollBarTray();
+			else
+				_HorizontalTray = new AuxiliaryControls.HorizontalScrollBarTray(_TrayModel = new AuxiliaryControls.HorizontalScrollBarTray.ModelImpl(this));
 			_TextArea = new TextArea(this);
 			Children.Add(_BelowSelectionLayer);
 			Children.Add(_SelectionLayer);
@@ -80,7 +87,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			Children.Add(_StaticOverlayLayer);
 			Children.Add(_InteractiveLayer);
 			Children.Add(_VerticalScrollBar);
-			Children.Add(_HorizontalTray.Control);
+			Children.Add(TrayControl);
 			if ((flags & AdvancedEditorPresenterFlags.HideVerticalScrollBar) != 0)
 				ElementHelper.SetVisibility(_VerticalScrollBar, false);
 
@@ -123,6 +130,25 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		}
 
 		public EditorCommandTarget Commands => _Commands;
+
+		FrameworkElement TrayControl => ((IDockPanel)_HorizontalTray).Control;
+
+		// The caret position and selection size on the bottom tray.
+		void UpdateTray()
+		{
+			var caret = _Session?.Caret;
+			if (_TrayModel == null || caret == null)
+				return;
+			var pos = caret.CaretPosition;
+			_TrayModel.CurrentCoordinates = pos.Line < 0 ? "" : $"Ln {pos.Line + 1}, Col {pos.CharOffset + 1}";
+			var sel = caret.Selection.Normalized();
+			if (!sel.IsValid || sel.Start == sel.End)
+				_TrayModel.SelectionSize = "";
+			else if (sel.Start.Line == sel.End.Line)
+				_TrayModel.SelectionSize = $"{sel.End.CharOffset - sel.Start.CharOffset} chars";
+			else
+				_TrayModel.SelectionSize = $"{sel.End.Line - sel.Start.Line + 1} lines";
+		}
 
 		public GlyphMetrics GlyphFactory => _Glyphs ?? (_Glyphs = new GlyphMetrics(this));
 
@@ -298,7 +324,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			foreach (var m in _Margins)
 				m.Control.Measure(constraint);
 			_VerticalScrollBar.Measure(constraint);
-			_HorizontalTray.Control.Measure(constraint);
+			TrayControl.Measure(constraint);
 			double height = _IsSingleLine ? LineHeight + 2 : (double.IsInfinity(constraint.Height) ? LineHeight * Math.Max(1, LineCount) : constraint.Height);
 			return new Size(double.IsInfinity(constraint.Width) ? 100 : constraint.Width, height);
 		}
@@ -308,7 +334,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			double left = 0, right = size.Width, bottom = size.Height;
 			bool showV = (_Flags & AdvancedEditorPresenterFlags.HideVerticalScrollBar) == 0 && !_IsSingleLine && !(AutoHideVScrollBar && LineCount <= VisibleLineCount);
 			ElementHelper.SetVisibility(_VerticalScrollBar, showV);
-			ElementHelper.SetVisibility(_HorizontalTray.Control, ShowsHorizontalScrollBar);
+			ElementHelper.SetVisibility(TrayControl, ShowsHorizontalScrollBar);
 			if (showV)
 			{
 				right -= _VerticalScrollBar.Width;
@@ -316,9 +342,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			}
 			if (ShowsHorizontalScrollBar)
 			{
-				double h = Math.Max(14, _HorizontalTray.Control.DesiredSize.Height);
+				double h = Math.Max(14, TrayControl.DesiredSize.Height);
 				bottom -= h;
-				_HorizontalTray.Control.Arrange(new Rect(0, bottom, Math.Max(0, right), h));
+				TrayControl.Arrange(new Rect(0, bottom, Math.Max(0, right), h));
 			}
 			foreach (var m in _Margins)
 			{
@@ -354,6 +380,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 		public void InvalidateEditorLayout()
 		{
+			UpdateTray();
 			InvalidateArrange();
 			_TextArea?.InvalidateVisual();
 		}
