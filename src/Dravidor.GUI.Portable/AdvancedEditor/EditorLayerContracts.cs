@@ -45,3 +45,37 @@ public partial interface ILineView
 	MatchMode ViewMode { get; }
 	ScrollOffset StructuredPositionToPixels(ITokenRange anchor, int offset);
 }
+
+// A range highlighted with the brush of its kind (HighlightPresenter), carried as the Behavior of a line's anchors.
+public interface IRangeHighlight
+{
+	TokenKind2 Key { get; }
+	IPositionSnapshot Start { get; }
+	IPositionSnapshot End { get; }
+}
+
+// An end of a highlighted range: its view position now.
+public interface IPositionSnapshot
+{
+	EditPosition Snapshot();
+}
+
+// The marked ranges HighlightLayoutProvider paints: each with its two ends (p19 start, tu9 end) and its kind (k3g).
+public interface IItemsSource
+{
+	System.Collections.Generic.IEnumerable<sii> Items { get; }
+}
+
+public interface sii
+{
+	IMarkerBound p19 { get; }
+	IMarkerBound tu9 { get; }
+	TokenKind2 k3g { get; }
+}
+
+// An end of a marked range: its text coordinates (n3) and its view line (mt).
+public interface IMarkerBound
+{
+	ZalmeZa.Editor.Coordinates.SourceCoordinates n3 { get; }
+	IProjectNode mt { get; }
+}

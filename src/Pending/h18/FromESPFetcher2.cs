@@ -84,3 +84,25 @@ public enum ReadyState : int {
     Ready = 1,
     LineStatus = 2,
 }
+
+public enum TokenKind2 : int {
+    None = 0,
+    Identifier = 1,
+    Keyword = 2,
+    Number = 3,
+    String = 4,
+    Comment = 5,
+    Operator = 6,
+    Punctuation = 7,
+    Type = 8,
+    Method = 9,
+    Variable = 10,
+    Constant = 11,
+    Preprocessor = 12,
+    Selection = 13,
+    Match2 = 14,
+}
+
+public interface IEntryProvider {
+    System.Collections.Generic.IEnumerable<IPairHolder> GetEntries();
+}

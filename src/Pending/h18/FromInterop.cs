@@ -97,3 +97,20 @@ public interface INamed2
 public interface ConfirmationProvider
 {
 }
+
+public interface IPairHolder
+{
+    ITokenRange First { get; }
+    ITokenRange Second { get; set; }
+    IHasEnabled Owner { get; }
+}
+
+public interface IHasKey
+{
+    TokenKind2 Key { get; }
+}
+
+public interface INestedSource : IProjectNode
+{
+    IEnumerable<ISpanBoundary> GetItems();
+}
