@@ -15,7 +15,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 	// The editor control: shows the lines of an IEditorSession (normally an EditorDocument) with caret and selection,
 	// routes keys and typed text to EditorCommandTarget, scrolls with AdvancedScrollBar, hosts the margins (IDockPanel)
 	// and the element layers, and asks the element sources (ILayoutProvider2) for line elements at each layout pass.
-	public class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IDocumentViewCommands, ILayoutEngine
+	public class AdvancedEditorPresenter : PortableSimpleControlWithChildren, IDocumentViewCommands, ILayoutEngine, ILayoutInvalidator
 	{
 		[Flags]
 		public enum AdvancedEditorPresenterFlags
@@ -215,7 +215,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			get => _ScrollOffset;
 			set
 			{
-				var v = new Vector(Math.Max(0, value.X), Math.Max(0, Math.Min(value.Y, Math.Max(0, LineCount - 1))));
+				var v = new Vector(Math.Max(0, value.X), Math.Max(0, Math.Min(value.Y, MaxScrollLine)));
 				if (v == _ScrollOffset)
 					return;
 				_ScrollOffset = v;
@@ -223,6 +223,13 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				InvalidateEditorLayout();
 			}
 		}
+
+		// Terminals keep the last line at the bottom; editors can scroll it up to the top.
+		public bool EnableTerminalScrollingLimits { get; set; }
+
+		int MaxScrollLine => Math.Max(0, EnableTerminalScrollingLimits ? LineCount - VisibleLineCount : LineCount - 1);
+
+		public PortableKeyModifiers LastKnownKeyModifiers => KeyboardMapper.GetCurrentModifiers();
 
 		public Size TextAreaSize => _TextArea.RenderSize;
 
@@ -302,7 +309,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		void UpdateScrollBars()
 		{
 			_VerticalScrollBar.ViewportSize = _TextArea == null ? 0 : VisibleLineCount;
-			_VerticalScrollBar.MaxValue = Math.Max(0, LineCount - 1);
+			_VerticalScrollBar.MaxValue = MaxScrollLine;
 			_VerticalScrollBar.Value = _ScrollOffset.Y;
 			_HorizontalTray.ScrollBar.ViewportSize = _TextArea?.RenderSize.Width ?? 0;
 			_HorizontalTray.ScrollBar.MaxValue = Math.Max(0, MaxLineWidth() - (_TextArea?.RenderSize.Width ?? 0) / 2);
@@ -399,6 +406,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 					sources.Add((child.Content, new Rect(m.Control.RenderSize)));
 
 			int first = (int)_ScrollOffset.Y, count = Math.Min(VisibleLineCount, Math.Max(0, LineCount - first));
+			var adjusters = new List<(ILayoutAdjuster, LineView)>();
 			foreach (var (source, area) in sources)
 			{
 				using (var pass = source.BeginLayoutPass(context))
@@ -419,10 +427,14 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 							continue;
 						element.Measure(line.EntireAreaRelativeToLine.Size);
 						element.ArrangeOnLayer(line, new LayerClip(line.Position));
+						if (element is ILayoutAdjuster adjuster)
+							adjusters.Add((adjuster, line));
 					}
 				}
 			}
 
+			foreach (var (adjuster, line) in adjusters)
+				adjuster.PerformFinalAdjustments(line);
 			foreach (var key in new List<(ILayoutProvider2, int)>(_Elements.Keys))
 				if (_Elements[key].LastLayoutGeneration != generation)
 					_Elements.Remove(key);
@@ -672,6 +684,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			public SubLineList SubLines => new SubLineList(LineNumber, null);
 			public IProjectNode Line => _Owner.GetLineNode(LineNumber);
 			public MatchMode ViewMode => MatchMode.None;
+			public ILayoutInvalidator Rebuilder => _Owner;
 
 			// Amount: x of the character at 'offset' (int.MaxValue: the end of the line) on the layer.
 			public ScrollOffset StructuredPositionToPixels(ITokenRange anchor, int offset)

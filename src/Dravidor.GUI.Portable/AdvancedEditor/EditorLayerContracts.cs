@@ -44,6 +44,19 @@ public partial interface ILineView
 	IProjectNode Line { get; }
 	MatchMode ViewMode { get; }
 	ScrollOffset StructuredPositionToPixels(ITokenRange anchor, int offset);
+	ILayoutInvalidator Rebuilder { get; }
+}
+
+// An element that is placed once all elements of its line are arranged (CodeAnnotationLabel: after the text's indent).
+public interface ILayoutAdjuster
+{
+	void PerformFinalAdjustments(ILineView line);
+}
+
+// Content of an annotation link that is a menu: the link's Activated event carries it and the label shows it with
+// ContextMenuBuilder.
+public interface ContextMenuSource : IHighlightable, IItemsSource2
+{
 }
 
 // A range highlighted with the brush of its kind (HighlightPresenter), carried as the Behavior of a line's anchors.
@@ -78,4 +91,18 @@ public interface IMarkerBound
 {
 	ZalmeZa.Editor.Coordinates.SourceCoordinates n3 { get; }
 	IProjectNode mt { get; }
+}
+
+// An item of a view line that LineStatusBar shows: its diff/status glyph kind (Query) and its tooltip (GetName).
+// It is global on purpose: in files that import System.Linq the global type wins over System.Linq.IQueryable.
+public interface IQueryable : ILineItem
+{
+	Step Query { get; }
+	string GetName();
+}
+
+// What an editor attachment's arrow button (ArrowButtonControl) belongs to; when it is also an EditorBase, a click
+// opens its quick actions as a menu.
+public interface IDocumentContext
+{
 }

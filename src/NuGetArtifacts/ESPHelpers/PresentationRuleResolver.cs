@@ -101,6 +101,8 @@ public class PresentationRuleResolver : IRuleLookup
             }, size));
     }
 
+    public ImageSize GetIcon(object item) => GetImageInfo(item); // the name ContextMenuBuilder uses
+
     public ImageSize GetImageInfo(object item)
     {
         if (item == null)

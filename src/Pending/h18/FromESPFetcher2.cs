@@ -106,3 +106,20 @@ public enum TokenKind2 : int {
 public interface IEntryProvider {
     System.Collections.Generic.IEnumerable<IPairHolder> GetEntries();
 }
+
+public interface ILayoutInvalidator {
+    void InvalidateEditorLayout();
+}
+
+public interface IWidgetFactory {
+    System.Windows.UIElement Create(IHighlightable item);
+}
+
+public interface IHighlightable {
+    bool IsHighlighted { get; set; }
+    event System.EventHandler Changed;
+}
+
+public interface IAnnotationNotifier : ZalmeZa.Editor.Interfaces.IClickableCodeAnnotationLink {
+    event System.EventHandler<SelectionChangedEventArgs3> Activated;
+}

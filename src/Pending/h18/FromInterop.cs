@@ -114,3 +114,24 @@ public interface INestedSource : IProjectNode
 {
     IEnumerable<ISpanBoundary> GetItems();
 }
+
+public enum Step : int
+{
+    None = 0,
+    One = 1,
+    Two = 2,
+    Three = 3,
+    Four = 4,
+    Five = 5,
+}
+
+public interface IItemsSource2
+{
+    IEnumerable<INode> Items { get; }
+}
+
+public interface IAnnotationSource
+{
+    ZalmeZa.Editor.Interfaces.IClickableCodeAnnotationLink[] Links { get; }
+    event EventHandler Changed;
+}

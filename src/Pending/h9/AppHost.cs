@@ -10,6 +10,8 @@ public class AppHost
     public readonly string AppName;
     public readonly MessageBoxService Messages;
     public readonly DialogService Windows;
+    public readonly PresentationRuleResolver Views = new PresentationRuleResolver();
+    public Dravidor.ObjectSystem.Keyboard.PortableKeyModifiers Modifiers => KeyboardMapper.GetCurrentModifiers();
     private readonly DispatchContext dispatcher;
     protected static AppHost instance;
 

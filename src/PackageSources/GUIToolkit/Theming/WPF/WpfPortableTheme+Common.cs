@@ -126,6 +126,8 @@ public class ThemeManager : ThemeValueConverter
 		_CollectionsByType[type] = coll ?? throw new ArgumentNullException(nameof(coll));
 	}
 
+	internal Registration oza(Type type) => GetRegistration(type); // the name LineStatusBar (fc1.cs) uses
+
 	internal Registration GetRegistration(Type type)
 	{
 		if (type == null)
@@ -140,6 +142,7 @@ public class ThemeManager : ThemeValueConverter
 		public BrushSet Token;
 		public IBrushProvider Collection;
 		public IBrushProvider Colors => Collection;
+		public IBrushProvider z4b => Collection;
 
 		public bool IsComplete => Token != null && Collection != null;
 
