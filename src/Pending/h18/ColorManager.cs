@@ -7,6 +7,10 @@ public class ColorManager
 {
 	private Dictionary<Type, object> _ColorsByType = new Dictionary<Type, object>();
 
+	public ColorManager(ThemeManager manager, string name, bool registerGlobally)
+	{
+	}
+
 	public IEnumBrushMap<T1> GetTyped<T1>() where T1 : Enum
 	{
 		_ColorsByType.TryGetValue(typeof(T1), out var set);

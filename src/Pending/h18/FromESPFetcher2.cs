@@ -123,3 +123,9 @@ public interface IHighlightable {
 public interface IAnnotationNotifier : ZalmeZa.Editor.Interfaces.IClickableCodeAnnotationLink {
     event System.EventHandler<SelectionChangedEventArgs3> Activated;
 }
+
+public interface IDockBinder : IDockPanel {
+    void Bind(TooltipRequestEventArgs args, IProjectNode node);
+}
+
+public delegate void PairHandler<T1, T2>(T1 first, T2 second);
