@@ -621,12 +621,14 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				double y = i * lineHeight;
 				string text = GetLineText(line);
 				double x0 = gutter - _ScrollOffset.X;
-				var shown = ExpandTabs(text);
-				if (shown.Length > 0)
+				foreach (var (start, end, brush) in ColoredSegments(line, text))
 				{
+					var shown = ExpandTabs(text.Substring(start, end - start));
+					if (shown.Length == 0)
+						continue;
 					var run = GlyphFactory.p8a(shown, out _);
-					dc.PushTransform(new TranslateTransform(x0, y));
-					dc.DrawGlyphRun(Foreground, run);
+					dc.PushTransform(new TranslateTransform(x0 + OffsetToColumn(text, start) * glyph, y));
+					dc.DrawGlyphRun(brush, run);
 					dc.Pop();
 				}
 
@@ -640,6 +642,52 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				}
 			}
 			dc.Pop();
+		}
+
+		readonly Dictionary<Color, Brush> _TokenBrushes = new Dictionary<Color, Brush>();
+		int _TokenColorGeneration;
+
+		// The brush of a token: the colour TokenColors gives its kind, or Foreground.
+		Brush GetTokenBrush(IEditorHost2 kind)
+		{
+			var colors = TokenColors;
+			if (colors == null || kind == null)
+				return Foreground;
+			if (colors.Generation != _TokenColorGeneration)
+			{
+				_TokenBrushes.Clear();
+				_TokenColorGeneration = colors.Generation;
+			}
+			var color = colors.GetTokenColor(kind.RawValueForColorMapping);
+			if (color == null)
+				return Foreground;
+			if (!_TokenBrushes.TryGetValue(color.Value, out var brush))
+			{
+				brush = new SolidColorBrush(color.Value);
+				brush.Freeze();
+				_TokenBrushes[color.Value] = brush;
+			}
+			return brush;
+		}
+
+		// The line split at its tokens (from the session), each part with its brush.
+		IEnumerable<(int start, int end, Brush brush)> ColoredSegments(int line, string text)
+		{
+			int pos = 0;
+			while (pos < text.Length)
+			{
+				var token = _Session.ResolvePosition(new SourceCoordinates(line, pos), ClickKind.Alternate);
+				if (token.End <= pos)
+					break;
+				int start = Math.Max(pos, token.Start), end = Math.Min(token.End, text.Length);
+				if (start > pos)
+					yield return (pos, start, Foreground);
+				if (end > start)
+					yield return (start, end, GetTokenBrush(token.Kind));
+				pos = Math.Max(end, pos + 1);
+			}
+			if (pos < text.Length)
+				yield return (pos, text.Length, Foreground);
 		}
 
 		class TextArea : FrameworkElement

@@ -6,4 +6,5 @@ public abstract partial class EditorDocument : IEditorSession
 	public abstract ICaretTracker Caret { get; }
 	public abstract ILayoutEngine Ruler { get; }
 	public abstract void Restore(Weekday day, int value);
+	public abstract LexToken ResolvePosition(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ClickKind kind = ClickKind.Default);
 }

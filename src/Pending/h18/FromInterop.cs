@@ -51,6 +51,12 @@ public interface IEditorSession
     ICaretTracker Caret { get; }
     ILayoutEngine Ruler { get; }
     void Restore(Weekday day, int value);
+    LexToken ResolvePosition(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ClickKind kind = ClickKind.Default);
+}
+
+public interface IEditorHost2
+{
+    object RawValueForColorMapping { get; }
 }
 
 public interface ILayoutEngine
