@@ -84,7 +84,7 @@ public class PresentationRuleCache
 
             public
             string
-            Name => field.Name;
+            Name => this.field.Name; // 'this.': in C# 14 a bare 'field' in an accessor is the property's backing field
 
             public
             string
@@ -235,6 +235,8 @@ public class PresentationRuleCache
     ///   Size information used to scale the geometry.
     ///   <para>Type: <see cref="CounterBlock" /></para>
     /// </param>
+    public GeometryIcon RenderHint(object value, CounterBlock size) => GetPresentation(value, size); // the name PathElement uses
+
     public GeometryIcon
     GetPresentation(object value, CounterBlock size)
     {

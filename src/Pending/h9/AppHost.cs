@@ -11,6 +11,7 @@ public class AppHost
     public readonly MessageBoxService Messages;
     public readonly DialogService Windows;
     public readonly PresentationRuleResolver Views = new PresentationRuleResolver();
+    public readonly PresentationRuleCache Commands = new PresentationRuleCache();
     public readonly ThemeManager Theme;
     public ThemeManager egg => Theme; // the name LineStatusBar (fc1.cs) uses
     public Dravidor.ObjectSystem.Keyboard.PortableKeyModifiers Modifiers => KeyboardMapper.GetCurrentModifiers();
