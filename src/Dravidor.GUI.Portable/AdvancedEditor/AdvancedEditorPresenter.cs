@@ -238,9 +238,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		// Raised for every key press and typed text before the editor handles it; a handler that sets Handled stops it.
 		public event EventHandler<InputEventArgs> PreviewPortableKeyboardEvent;
 
-		// Raised for the line-ending/indentation choice of the bottom tray when there is no session to convert.
-		public event EventHandler<Weekday> LineClassChangeRequested;
-
 		public void AddCustomElementSource(ILayoutProvider2 source)
 		{
 			_ElementSources.Add(source);
@@ -260,12 +257,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		// Tuesday = CRLF, Wednesday = LF, Thursday = tabs, Friday = spaces (HorizontalScrollBarTray's choices).
 		public void RequestLineClassChange(Weekday lineClass)
 		{
-			if (lineClass == default(Weekday))
+			if (lineClass == default(Weekday) || _Session == null)
 				return;
-			if (_Session != null)
-				_Session.Restore(lineClass, TabSize);
-			else
-				LineClassChangeRequested?.Invoke(this, lineClass);
+			_Session.Restore(lineClass, TabSize);
 			InvalidateEditorLayout();
 		}
 
@@ -278,8 +272,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		int LineHeight => Math.Max(1, GlyphFactory.h8e);
 
 		int VisibleLineCount => (int)Math.Ceiling(_TextArea.RenderSize.Height / LineHeight);
-
-		double GutterWidth => 0;
 
 		// The view-line node of a text line: the same object for the same line index, so that the layers can
 		// compare the lines of a pass with the lines of the selection.
@@ -456,7 +448,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		public SourceCoordinates PixelToCoordinates(Point textAreaPoint)
 		{
 			int line = Math.Max(0, Math.Min(LineCount - 1, (int)_ScrollOffset.Y + (int)Math.Floor(textAreaPoint.Y / LineHeight)));
-			double x = textAreaPoint.X - GutterWidth + _ScrollOffset.X;
+			double x = textAreaPoint.X + _ScrollOffset.X;
 			int column = Math.Max(0, (int)Math.Round(x / GlyphFactory.GlyphWidth));
 			return new SourceCoordinates(line, ColumnToOffset(GetLineText(line), column));
 		}
@@ -540,7 +532,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			else if (caret.Line >= offset.Y + Math.Max(1, VisibleLineCount - 1))
 				offset.Y = caret.Line - Math.Max(1, VisibleLineCount - 1) + 1;
 			double x = OffsetToColumn(GetLineText(caret.Line), caret.CharOffset) * GlyphFactory.GlyphWidth;
-			double width = _TextArea.RenderSize.Width - GutterWidth;
+			double width = _TextArea.RenderSize.Width;
 			if (x < offset.X)
 				offset.X = x;
 			else if (width > 0 && x > offset.X + width - GlyphFactory.GlyphWidth)
@@ -612,7 +604,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		{
 			dc.PushClip(new RectangleGeometry(new Rect(size)));
 			int first = (int)_ScrollOffset.Y, lineHeight = LineHeight;
-			double gutter = GutterWidth, glyph = GlyphFactory.GlyphWidth;
+			double glyph = GlyphFactory.GlyphWidth;
 			var caret = _Session?.Caret;
 			var caretPos = caret?.CaretPosition ?? SourceCoordinates.Invalid;
 			for (int i = 0; i * lineHeight < size.Height && first + i < LineCount; i++)
@@ -620,7 +612,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				int line = first + i;
 				double y = i * lineHeight;
 				string text = GetLineText(line);
-				double x0 = gutter - _ScrollOffset.X;
+				double x0 = -_ScrollOffset.X;
 				foreach (var (start, end, brush) in ColoredSegments(line, text))
 				{
 					var shown = ExpandTabs(text.Substring(start, end - start));
@@ -721,7 +713,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				{
 					var text = _Owner.GetLineText(LineNumber);
 					int lead = text.Length - text.TrimStart().Length;
-					double x = _Owner.GutterWidth + (_Owner.OffsetToColumn(text, lead) - _Owner._ScrollOffset.X) * _Owner.GlyphFactory.GlyphWidth;
+					double x = _Owner.OffsetToColumn(text, lead) * _Owner.GlyphFactory.GlyphWidth - _Owner._ScrollOffset.X;
 					return new Rect(x, 0, Math.Max(0, _Owner.ExpandTabs(text.Trim()).Length * _Owner.GlyphFactory.GlyphWidth), _Area.Height);
 				}
 			}
@@ -739,7 +731,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			{
 				var text = _Owner.GetLineText(LineNumber);
 				int column = _Owner.OffsetToColumn(text, offset == int.MaxValue ? text.Length : offset);
-				return new ScrollOffset(_Owner.GutterWidth - _Owner._ScrollOffset.X + column * _Owner.GlyphFactory.GlyphWidth, 0, _Owner.LineHeight);
+				return new ScrollOffset(column * _Owner.GlyphFactory.GlyphWidth - _Owner._ScrollOffset.X, 0, _Owner.LineHeight);
 			}
 		}
 
