@@ -505,12 +505,20 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 		bool RouteInput(InputEventArgs args)
 		{
+			if (InterceptForCompletionPopup(args))
+				return true;
 			PreviewPortableKeyboardEvent?.Invoke(this, args);
 			if (args.Handled)
 				return true;
 			if (_IsSingleLine && args is InputEventArgs.TextInputEventArgs t && (t.Text == "\r" || t.Text == "\n"))
 				return false;
 			_Commands?.HandleKeyEvent(args);
+			if (args.Handled && _CompletionModel != null)
+			{
+				_CompletionModel.RefilterCollection();
+				if (_CompletionModel != null && _Session?.Caret != null)
+					_CompletionModel.OnCaretMoved(_Session.Caret.CaretPosition);
+			}
 			if (args.Handled)
 			{
 				_CaretVisible = true;
@@ -519,6 +527,73 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				InvalidateEditorLayout();
 			}
 			return args.Handled;
+		}
+
+		ICompletionPopupModel _CompletionModel;
+		System.Windows.Controls.Primitives.Popup _CompletionPopup;
+
+		// Shows a completion popup below the given position (the caret if none); while it is open, the navigation keys
+		// and the typed characters go to its model first, and the model's CloseRequested closes and disposes it.
+		public void ShowCompletionPopup(SourceLocation3 location)
+		{
+			CloseCompletionPopup();
+			var model = location.Document;
+			if (model == null)
+				return;
+			var pos = location.Position ?? _Session?.Caret?.CaretPosition ?? new SourceCoordinates(0, 0);
+			_CompletionModel = model;
+			_CompletionPopup = new System.Windows.Controls.Primitives.Popup
+			{
+				Child = model.Control as UIElement,
+				PlacementTarget = _TextArea,
+				Placement = System.Windows.Controls.Primitives.PlacementMode.Relative,
+				HorizontalOffset = OffsetToColumn(GetLineText(pos.Line), pos.CharOffset) * GlyphFactory.GlyphWidth - _ScrollOffset.X,
+				VerticalOffset = (pos.Line - (int)_ScrollOffset.Y + 1) * LineHeight,
+				StaysOpen = true,
+			};
+			model.CloseRequested += CloseCompletionPopup;
+			_CompletionPopup.IsOpen = true;
+		}
+
+		void CloseCompletionPopup()
+		{
+			var model = _CompletionModel;
+			if (model == null)
+				return;
+			_CompletionModel = null;
+			model.CloseRequested -= CloseCompletionPopup;
+			_CompletionPopup.IsOpen = false;
+			_CompletionPopup.Child = null;
+			_CompletionPopup = null;
+			model.Dispose();
+		}
+
+		bool InterceptForCompletionPopup(InputEventArgs args)
+		{
+			var model = _CompletionModel;
+			if (model == null)
+				return false;
+			if (args is InputEventArgs.KeyPressEventArgs key)
+			{
+				switch (key.Key)
+				{
+					case PortableKeyCode.Up: return model.OnCompletionKeyIntercepted(KeyCode.None);
+					case PortableKeyCode.Down: return model.OnCompletionKeyIntercepted(KeyCode.Enter);
+					case PortableKeyCode.PageUp: return model.OnCompletionKeyIntercepted(KeyCode.Tab);
+					case PortableKeyCode.PageDown: return model.OnCompletionKeyIntercepted(KeyCode.Escape);
+					case PortableKeyCode.Tab: return model.OnCharacterIntercepted('\t').Ignorable;
+					case PortableKeyCode.Escape:
+						CloseCompletionPopup();
+						return true;
+				}
+			}
+			else if (args is InputEventArgs.TextInputEventArgs text)
+			{
+				foreach (var ch in text.Text)
+					if (_CompletionModel == model && model.OnCharacterIntercepted(ch).Ignorable)
+						return true;
+			}
+			return false;
 		}
 
 		void ScrollCaretIntoView()
@@ -555,6 +630,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			else
 				caret.Selection = TextRange2.Invalid;
 			caret.CaretPosition = pos;
+			_CompletionModel?.OnCaretMoved(pos);
 			_Selecting = true;
 			CaptureMouse();
 			InvalidateEditorLayout();
