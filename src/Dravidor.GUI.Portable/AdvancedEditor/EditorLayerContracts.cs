@@ -32,11 +32,6 @@ public interface IEditorChild
 	IControlsLayer Layer { get; }
 }
 
-// Ranges of lines per kind (scroll-bar marks, line highlights) that an editor view hands out.
-public interface LogicalOverlayAdapter<T> : IHighlighter<T> where T : struct, System.Enum
-{
-}
-
 // The line a layout pass hands to the element sources (the layer and area members are in src/Contracts):
 // its view-line node, how it is shown, and the pixel position of a place in it.
 public partial interface ILineView
@@ -99,10 +94,4 @@ public interface IQueryable : ILineItem
 {
 	Step Query { get; }
 	string GetName();
-}
-
-// What an editor attachment's arrow button (ArrowButtonControl) belongs to; when it is also an EditorBase, a click
-// opens its quick actions as a menu.
-public interface IDocumentContext
-{
 }
