@@ -129,3 +129,7 @@ public interface IDockBinder : IDockPanel {
 }
 
 public delegate void PairHandler<T1, T2>(T1 first, T2 second);
+
+public struct CounterBlock {
+    public int Count;
+}
