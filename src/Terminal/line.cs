@@ -21,7 +21,7 @@ public class TerminalLine : ILineTag, IResultSource
         LineText = text;
         Offset = offset;
         _Command = command;
-        ColorKind = PresenterFactory.Wrap<SpecialTerminalColor>(MatchIndex == 0 ? SpecialTerminalColor.Success : SpecialTerminalColor.Failure);
+        ColorKind = PresenterFactory.Wrap<SpecialTerminalColor>(MatchIndex == 0 ? SpecialTerminalColor.SuccessfulCommand : SpecialTerminalColor.FailedCommand);
     }
 
     public IHelpTopic Status { get; set; }
