@@ -415,4 +415,150 @@ public class TerminalTests
 		}
 		host.Dispose();
 	}
+
+	static string TempDir(params string[] entries)
+	{
+		var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h21-" + Guid.NewGuid().ToString("N"));
+		foreach (var e in entries)
+			if (e.EndsWith("/"))
+				System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, e));
+			else
+			{
+				System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(dir, e)));
+				System.IO.File.WriteAllText(System.IO.Path.Combine(dir, e), "");
+			}
+		return dir;
+	}
+
+	static ModifiedEnvirionment Env(params string[] lines)
+	{
+		var env = new ModifiedEnvirionment();
+		env.Records.AddRange(lines.Select(ModifiedEnvirionment.Record.FromString));
+		return env;
+	}
+
+	// Job 4: the directory's entries, and on the first word also the programs on PATH (from the environment set).
+	[Fact]
+	public void CommandSuggestionProviderListsEntriesAndPrograms()
+	{
+		var work = TempDir("src/", "b.c", "my file.c");
+		var bin = TempDir("mytool", "lib/");
+		var bin2 = TempDir("other");
+		try
+		{
+			var provider = new CommandSuggestionProvider();
+			var entries = provider.GetItems(new CommandSnapshot(new DocumentPath(work), null, null, ItemOptions.None));
+			Assert.Equal(new[] { "b.c:File", "my file.c:File", "src:Directory" }, entries.Select(e => e.Text + ":" + e.Kind));
+
+			// PATH=${EXTRA}:<bin> is expanded with the set's earlier variables; PATH's subdirectories are not suggested.
+			var env = Env("EXTRA=" + bin2, "PATH=${EXTRA}" + System.IO.Path.PathSeparator + bin);
+			var commands = provider.GetItems(new CommandSnapshot(new DocumentPath(work), env, null, ItemOptions.Read | ItemOptions.Write));
+			Assert.Equal(new[] { "b.c:Command", "my file.c:Command", "mytool:Command", "other:Command", "src:Directory" }, commands.Select(e => e.Text + ":" + e.Kind));
+
+			// "cd": directories only.
+			Assert.Equal(new[] { "src" }, provider.GetItems(new CommandSnapshot(new DocumentPath(work), null, null, ItemOptions.Execute)).Select(e => e.Text));
+		}
+		finally
+		{
+			System.IO.Directory.Delete(work, true);
+			System.IO.Directory.Delete(bin, true);
+			System.IO.Directory.Delete(bin2, true);
+		}
+	}
+
+	// On Windows only executables count as commands, case-insensitively, and Hidden drops their extension on PATH.
+	[Fact]
+	public void CommandSuggestionProviderKeepsWindowsExecutables()
+	{
+		var work = TempDir("Run.BAT", "notes.txt");
+		var bin = TempDir("tool.exe", "readme.md");
+		var savedMode = Comparers.ActiveMode;
+		Comparers.ActiveMode = AccessMode.None;
+		try
+		{
+			var provider = new CommandSuggestionProvider();
+			Assert.False(provider.IsVisible);
+			var env = Env("PATH=" + bin);
+			var flags = ItemOptions.Read | ItemOptions.Write | ItemOptions.Hidden;
+			Assert.Equal(new[] { "Run.BAT", "tool" }, provider.GetItems(new CommandSnapshot(new DocumentPath(work), env, null, flags)).Select(e => e.Text));
+		}
+		finally
+		{
+			Comparers.ActiveMode = savedMode;
+			System.IO.Directory.Delete(work, true);
+			System.IO.Directory.Delete(bin, true);
+		}
+	}
+
+	static EditorDocument CommandLine(string text)
+	{
+		var doc = new EditorDocument(null, new TextBuffer(text), false, null, null);
+		((ICaretTracker)doc).CaretPosition = new SourceCoordinates(0, text.Length);
+		return doc;
+	}
+
+	// Job 4: the chosen name replaces the word at the caret, after its directory, quoted as the shell needs.
+	[Fact]
+	public void CompletionCommitterQuotesNamesWithSpaces()
+	{
+		string Commit(string line, bool unixPaths, string name)
+		{
+			var doc = CommandLine(line);
+			var word = StringTools.TokenizeCommandLine(line, unixPaths).Last();
+			new CompletionCommitter(line, new SourceCoordinates(0, line.Length), word, doc, unixPaths).CommitCompletion(name);
+			return ((IEditorSession)doc).Document.GetNames(false)[0];
+		}
+
+		Assert.Equal(@"cat src/my\ file.c", Commit("cat src/my", true, "my file.c"));
+		Assert.Equal("cat \"src\\my file.c\"", Commit(@"cat src\my", false, "my file.c"));
+		Assert.Equal("cat \"my dir/a b\"", Commit("cat \"my dir/a", true, "a b"));
+		Assert.Equal(@"cat a\ b/c", Commit(@"cat a\ b/", true, "c"));
+	}
+
+	// A host without windows that answers each question with Answer.
+	class AnsweringHost : AppHost
+	{
+		public bool Answer;
+		public AnsweringHost() : base("test", new SynchronousContext(null)) { }
+		public override LogLevel3? HandleMessage(MessageBoxRequest args) => Answer ? LogLevel3.Trace : LogLevel3.All;
+	}
+
+	// Job 5: the environment set editor adds, clones and removes (when confirmed) environments, and edits NAME=value text.
+	[Fact]
+	public void EnvironmentSetEditsEnvironments()
+	{
+		var dev = new NamedEnvironment { Name = "dev" };
+		dev.Records.Add(ModifiedEnvirionment.Record.FromString("A=1"));
+		var set = new EnvironmentSet(new[] { dev });
+		set.AddEnvironment();
+		set.CloneEnvironment(set.Environments[0]);
+		Assert.Equal(new[] { "dev", "Env #2", "dev - Clone" }, set.Environments.Select(e => e.Name));
+		Assert.Same(set.Environments[2], set.SelectedEnvironment);
+		Assert.True(set.IsUnsaved);
+
+		var host = new AnsweringHost();
+		set.RemoveEnvironment(host, set.Environments[1]);
+		Assert.Equal(3, set.Environments.Count);
+		host.Answer = true;
+		set.RemoveEnvironment(host, set.Environments[1]);
+		Assert.Equal(new[] { "dev", "dev - Clone" }, set.Environments.Select(e => e.Name));
+
+		var item = set.Environments[0];
+		Assert.Equal("A=1" + Environment.NewLine, item.VariablesAsText);
+		item.VariablesAsText = " A = 2 \nPATH=/bin:${PATH}\n\nEMPTY\n";
+		item.EditMode = EnvironmentSet.EnvironmentEditMode.List;
+		item.VariableFilter = "path";
+		Assert.Equal(new[] { "PATH = /bin:${PATH}" }, item.FilteredVariables.Select(v => v.ToString()));
+		item.AddVariable();
+		item.SelectedVariable.Name = "B";
+		item.SelectedVariable.Value = "x=y";
+		item.Name = "devel";
+		set.MarkSaved();
+		Assert.False(set.IsUnsaved);
+
+		var saved = set.ToNamedEnvironments();
+		Assert.Same(dev, saved[0]);
+		Assert.Equal("devel", dev.Name);
+		Assert.Equal(new[] { "A=2", "PATH=/bin:${PATH}", "EMPTY=", "B=x=y" }, dev.Records.Select(r => r.ToString()));
+	}
 }
