@@ -102,6 +102,8 @@ public class MessageBoxService
         Show(new MessageBoxRequest(text, Month.January, image));
     }
 
+    public void Show(string text, CommonMessageBoxImageType image) => ShowMessage(text, image);
+
     public bool ConfirmWithMemory(ref YesNoAsk ask, string text)
     {
         switch (ask)

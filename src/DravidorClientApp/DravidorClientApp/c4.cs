@@ -84,7 +84,7 @@ public class PresentationRuleCache
 
             public
             string
-            Name => field.Name;
+            Name => this.field.Name;
 
             public
             string

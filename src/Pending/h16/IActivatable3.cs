@@ -1,3 +1,0 @@
-// Pending (H16): the plain declaration the contract files (ESPFetcher.2.cs, Interop.cs) name; the real one is in
-// src/Core/Core/Shared/SharedInterfaces.cs, still out of the build. Delete this file when that one is in.
-public interface IActivatable3 { }
