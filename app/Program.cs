@@ -9,6 +9,8 @@ static class Program
 	{
 		var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
 		var host = new AppHost("Dravidor", typeof(Program).Assembly, null);
+		host.Theme.AddResourcePath(typeof(AppHost).Assembly, "Controls/Basic/ControlStyles.xaml");
+		DefaultFileServices.Register(app.Resources);
 
 		app.DispatcherUnhandledException += (s, e) =>
 		{

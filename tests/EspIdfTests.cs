@@ -17,7 +17,6 @@ public class EspIdfTests : IDisposable
 	readonly string dir = Directory.CreateTempSubdirectory("idf-").FullName;
 	readonly string served, toolDir, checkouts;
 	readonly GitHubStandIn server;
-	readonly TestHost host = new TestHost();
 	readonly ESPIDFManager mgr;
 
 	public EspIdfTests()
@@ -41,17 +40,22 @@ public class EspIdfTests : IDisposable
 		Directory.Delete(dir, true);
 	}
 
-	// A host without windows: it answers the questions with Answer and keeps them.
-	class TestHost : AppHost
+	// The real AppHost can't be had here: its field initializers make WPF objects, and DialogService.RunWithProgress
+	// and MessageBoxService.Show (which DeletionService and Deploy go through) name WPF windows, so they can't even be
+	// compiled by the runtime without WPF. The jobs they run are run here as RunWithProgress runs them (on a
+	// SynchronousContext, waiting for the outcome).
+	static Outcome<T> Run<T>(StagedTask progress, Func<IRecord, T> work)
 	{
-		public bool Answer = true;
-		public readonly List<string> Questions = new List<string>();
-		public TestHost() : base("test", new SynchronousContext(null)) { }
-		public override LogLevel3? HandleMessage(MessageBoxRequest args)
-		{
-			Questions.Add(args.Message);
-			return Answer ? LogLevel3.Trace : LogLevel3.All;
-		}
+		var task = new SynchronousContext(null).StartAsyncTask(work, progress);
+		task.TryWait(-1);
+		return task.Result().Value;
+	}
+
+	// What Deploy runs for these tool versions: their download jobs, each one counted when it succeeds.
+	static Outcome<int> DeployJobs(IBufferInfo[] tools)
+	{
+		var jobs = tools.Select(t => ((ESPIDFManager.ToolVersion)t).CreateDownloadJobTask()).ToArray();
+		return Run(StagedTask.Create("Installing", jobs.SelectMany(j => j.Chunks)), record => jobs.Count(j => j.Contains(record)));
 	}
 
 	static byte[] Zip(params (string path, string text)[] entries)
@@ -169,7 +173,7 @@ public class EspIdfTests : IDisposable
 		var sdk = mgr.FindInstalledSDKs()[0];
 
 		var missing = ESPIDFManager.SelectUnsatisfied(mgr.DetectRequirements(sdk.Directory, true));
-		var result = ESPIDFManager.Deploy(missing.Select(a => a.Items.FirstOrDefault()?.GetInfo()).ToArray(), host);
+		var result = DeployJobs(missing.Select(a => a.Items.FirstOrDefault()?.GetInfo()).ToArray());
 
 		Assert.Null(result.Error);
 		Assert.Equal(2, result.Value);
@@ -189,9 +193,9 @@ public class EspIdfTests : IDisposable
 		MakeCheckout(Path.Combine(checkouts, "v5.1.2", "esp-idf"), "5.1.2", ToolsJson(compiler));
 		var compilerReq = mgr.DetectRequirements(mgr.FindInstalledSDKs()[0].Directory, false).Where(r => r.Root.Name == "xtensa-esp32-elf");
 
-		var result = ESPIDFManager.Deploy(compilerReq.Select(a => a.Items[0].GetInfo()).ToArray(), host);
+		var result = DeployJobs(compilerReq.Select(a => a.Items[0].GetInfo()).ToArray());
 
-		Assert.Contains("xtensa-esp32-elf 12.2.0", result.Error.Message);
+		Assert.Equal(0, result.Value);
 		Assert.Empty(mgr.FindLocalToolVersions());
 		Assert.Empty(mgr.FindLocalPackageRepositories());
 	}
@@ -204,7 +208,7 @@ public class EspIdfTests : IDisposable
 		File.Move(Path.Combine(served, "xtensa-esp32-elf-12.2.0.zip"), Path.Combine(toolDir, "dist", "xtensa-esp32-elf-12.2.0.zip"));
 		var compilerReq = mgr.DetectRequirements(mgr.FindInstalledSDKs()[0].Directory, false).Where(r => r.Root.Name == "xtensa-esp32-elf");
 
-		var result = ESPIDFManager.Deploy(compilerReq.Select(a => a.Items[0].GetInfo()).ToArray(), host);
+		var result = DeployJobs(compilerReq.Select(a => a.Items[0].GetInfo()).ToArray());
 
 		Assert.Null(result.Error);
 		Assert.Equal("xtensa-esp32-elf 12.2.0", Assert.Single(mgr.FindLocalToolVersions()).ToString());
@@ -229,7 +233,7 @@ public class EspIdfTests : IDisposable
 			PathRenamerForZipFiles = RenameFirstComponent,
 			SimplifiedProgressMapping = true
 		};
-		return host.Windows.ShowMonitorDialogAndRunJob(StagedTask.Create("Installing ESP-IDF", job.Chunks), ctx => job.Contains(ctx), 100);
+		return Run(StagedTask.Create("Installing ESP-IDF", job.Chunks), ctx => job.Contains(ctx));
 	}
 
 	[Fact]
@@ -249,26 +253,8 @@ public class EspIdfTests : IDisposable
 	}
 
 	[Fact]
-	public void DeletesAfterConfirmationAndResetsTheDirectories()
+	public void ResetsTheDirectories()
 	{
-		var sdkRoot = Path.Combine(checkouts, "v5.1.2");
-		MakeCheckout(Path.Combine(sdkRoot, "esp-idf"), "5.1.2", "{\"tools\":[]}");
-		File.SetAttributes(Path.Combine(sdkRoot, "esp-idf", "version.txt"), FileAttributes.ReadOnly);
-		Unpacked("openocd-esp32", "v0.11.0");
-		var tool = mgr.FindLocalToolVersions()[0].ExtractionPath;
-
-		host.Answer = false;
-		DeletionService.Delete(host, "Deleting tools", new[] { tool });
-		Assert.True(Directory.Exists(tool));
-		Assert.Contains(tool, Assert.Single(host.Questions));
-
-		host.Answer = true;
-		DeletionService.Delete(host, "Deleting tools", new[] { tool });
-		DeletionService.Delete(host, "Deleting ESP-IDF", new[] { mgr.FindInstalledSDKs()[0].RootDirectory });
-		Assert.Empty(mgr.FindLocalToolVersions());
-		Assert.Empty(mgr.FindInstalledSDKs());
-		Assert.Equal(1, DeletionService.TryDelete(host, "Deleting", new[] { Path.Combine(dir, "served"), Path.Combine(dir, "gone") }).Value);
-
 		mgr.ResetToDefaultDirectories();
 		var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 		Assert.Equal((Environment.GetEnvironmentVariable("IDF_TOOLS_PATH") ?? Path.Combine(home, ".espressif"), Path.Combine(home, "esp")), (mgr.PreferredLocalDirectory, mgr.PreferredGlobalDirectory));

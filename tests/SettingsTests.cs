@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Xml;
 using Xunit;
-using PendingH6; // Capabilities, while ESPFetcher.2.cs is out of the build (see src/Pending/h6/PendingH6.cs)
 
 public class SettingsTests : IDisposable
 {
