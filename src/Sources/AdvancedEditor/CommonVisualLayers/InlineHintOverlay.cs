@@ -15,7 +15,7 @@ public class PathElement : LayoutElement, IElementLayout
 		_LineHeight = lineHeight;
 		_BorderBrush = borderBrush;
 		_PaddingLeft = paddingLeft;
-		_BorderGraphics = host.Commands.RenderHint(content, new CounterBlock() { Count = lineHeight });
+		_BorderGraphics = host.Commands.GetPresentation(content, new CounterBlock() { Count = lineHeight });
 		_Size = new Size(_BorderGraphics.DrawingSize.Width + paddingLeft + paddingRight, _LineHeight);
 	}
 
