@@ -515,15 +515,8 @@ public class TerminalTests
 		Assert.Equal(@"cat a\ b/c", Commit(@"cat a\ b/", true, "c"));
 	}
 
-	// A host without windows that answers each question with Answer.
-	class AnsweringHost : AppHost
-	{
-		public bool Answer;
-		public AnsweringHost() : base("test", new SynchronousContext(null)) { }
-		public override LogLevel3? HandleMessage(MessageBoxRequest args) => Answer ? LogLevel3.Trace : LogLevel3.All;
-	}
-
-	// Job 5: the environment set editor adds, clones and removes (when confirmed) environments, and edits NAME=value text.
+	// Job 5: the environment set editor adds and clones environments and edits NAME=value text (removing asks through
+	// AppHost's message box, which needs WPF).
 	[Fact]
 	public void EnvironmentSetEditsEnvironments()
 	{
@@ -535,13 +528,6 @@ public class TerminalTests
 		Assert.Equal(new[] { "dev", "Env #2", "dev - Clone" }, set.Environments.Select(e => e.Name));
 		Assert.Same(set.Environments[2], set.SelectedEnvironment);
 		Assert.True(set.IsUnsaved);
-
-		var host = new AnsweringHost();
-		set.RemoveEnvironment(host, set.Environments[1]);
-		Assert.Equal(3, set.Environments.Count);
-		host.Answer = true;
-		set.RemoveEnvironment(host, set.Environments[1]);
-		Assert.Equal(new[] { "dev", "dev - Clone" }, set.Environments.Select(e => e.Name));
 
 		var item = set.Environments[0];
 		Assert.Equal("A=1" + Environment.NewLine, item.VariablesAsText);
