@@ -29,6 +29,7 @@ static class Program
 		};
 
 		var window = new Window { Title = host.AppName, Width = 1000, Height = 700, WindowStartupLocation = WindowStartupLocation.CenterScreen };
+		MainWindow.Fill(window, host);
 		host.SetMainWindow(window);
 		return app.Run(window);
 	}

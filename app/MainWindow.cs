@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using Dravidor.GUI.Portable.AdvancedEditor;
+using GardaTec.Search;
+using GardaTec.SemanticOutline;
+using VendorSDKManager;
+using VendorSDKManager.ESPIDF;
+using VendorSDKManager.GUI.ESPIDF;
+using ZalmeZa.Editor.Coordinates;
+
+// The main window's content: the program's tool windows in tabs, over the program's own host services, and the
+// files they navigate to, each in an editor tab.
+static class MainWindow
+{
+	public static void Fill(Window window, AppHost host)
+	{
+		var workspace = ProgramWorkspace.CreateDefault(host.AppName);
+		var documents = new ProgramDocumentManager(workspace);
+		var annotations = new ProgramAnnotationModel();
+		var tabs = new TabControl();
+
+		workspace.NavigationRequested += (s, e) => OpenEditor(tabs, e.Path.FullPath, e.Position);
+
+		var search = new SearchResultsToolWindow.ModelImpl(workspace, documents);
+		var symbols = new SymbolResultsToolWindow.ModelImpl(workspace, documents, annotations);
+		annotations.DocumentChanged += (model, operation) => symbols.AttachGoToOperation(operation);
+		foreach (var toolWindow in new IToolWindow[] { search, symbols })
+		{
+			documents.Attach(toolWindow);
+			var tab = new TabItem { Header = toolWindow.Name, Content = toolWindow.Control };
+			toolWindow.TitleChanged += (s, e) => tab.Header = toolWindow.Name;
+			toolWindow.RequestActivation += (s, e) => tab.IsSelected = true;
+			tabs.Items.Add(tab);
+		}
+
+		tabs.Items.Add(new TabItem { Header = "Outline", Content = new SemanticOutlinePresenter() });
+		var espIdf = new EspressifToolManagerControl.ModelImpl(new ESPIDFManager(new ESPIDFContext(host.Kind, AppContext.BaseDirectory)));
+		tabs.Items.Add(new TabItem { Header = "ESP-IDF", Content = espIdf.Control });
+
+		window.Content = tabs;
+		window.Closed += (s, e) => { search.Dispose(); symbols.Dispose(); };
+	}
+
+	// A file in the program's editor, with the caret at the position it was navigated to.
+	static void OpenEditor(TabControl tabs, string path, SourceCoordinates? position)
+	{
+		if (path == null || !File.Exists(path))
+			return;
+		var document = new EditorDocument(null, new TextBuffer(File.ReadAllText(path)), false, null, null);
+		var editor = new AdvancedEditorPresenter(document, AdvancedEditorPresenter.AdvancedEditorPresenterFlags.UseCodeFonts) { ShowLineNumberBar = true };
+		if (position.HasValue)
+			document.MoveCaret(position.Value, default(SyncFlags));
+		var tab = new TabItem { Header = Path.GetFileName(path), Content = editor, IsSelected = true };
+		tabs.Items.Add(tab);
+		editor.FocusOnTextArea();
+	}
+}
