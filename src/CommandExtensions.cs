@@ -7,7 +7,7 @@ public static class CommandExtensions
 	{
 		if (host == null)
 			return null;
-		return host.SystematicNode?.Data.CreateMessageSender(new CommandContext(host.SystematicNode, null));
+		return host.SystematicNode?.Data.GetSender(new CommandContext(host.SystematicNode, null));
 	}
 
 	public static void ReportStatus<T>(this DocumentHost host, T status, string message, Stage2 stage = Stage2.None) where T : Enum

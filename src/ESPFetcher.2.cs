@@ -418,6 +418,11 @@ public enum Alignment3 : int {
 public interface IStatusReporter {
     void Report(string text, System.Nullable<double> progress = null);
     bool IsEnabled { get; }
+    // CommandExtensions: the status, errors and status logs of a node's tool windows and documents.
+    void ReportStatus<T>(INode2 node, T status, string message, Stage2 stage) where T : System.Enum;
+    void ReportException(INode2 node, string message, System.Exception exception, Availability availability);
+    void LogException(System.Exception exception);
+    IEnumSink<T> GetStatusTracker<T>(INode2 node, T key) where T : System.Enum;
 }
 
 [System.Flags] public enum ReadOptions : int {
@@ -1263,6 +1268,7 @@ public interface IComponentHost {
     ICommandHandler Context { get; }
     ILoggerScope Settings { get; }
     IStartable CreateStarter();
+    IStatusReporter StatusReporter { get; }
 }
 
 public enum EditorCommand : int {

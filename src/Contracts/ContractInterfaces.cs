@@ -7,7 +7,11 @@ public interface IChangeTracker { }
 public interface IColorTimings { }
 public interface IColumnInfo { }
 public interface ICommandHandler { }
-public interface ICommandRouter { }
+public interface ICommandRouter
+{
+    IDocumentTypeRegistry DocumentTypes { get; }
+    CommandInvocation CreateInvocation(INode2 node, Dravidor.ObjectSystem.ISystematicCommandTarget target, DispatchMode mode);
+}
 public interface IComparable2 { }
 public partial interface ICompletionProvider
 {

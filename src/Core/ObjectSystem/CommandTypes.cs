@@ -1,7 +1,3 @@
-// NOT COMPILED YET (by H2): these name IDocumentRegistry and INode2 (Interop.cs, H3's contract file).
-// Rename to .cs when it is in the build. ICommandRouter (H3) needs
-// "CommandInvocation CreateInvocation(INode2 node, Dravidor.ObjectSystem.ISystematicCommandTarget target, DispatchMode mode)"
-// for CommandExtensions.CreateInvocation.
 using Dravidor.ObjectSystem;
 
 /// <summary>An object bound to a node of the document/object system (tool windows, editors, sessions).</summary>
@@ -23,4 +19,10 @@ public class CommandInvocation
         Target = target;
         Mode = mode;
     }
+}
+
+/// <summary>The document types a node's router knows (<see cref="ICommandRouter.DocumentTypes"/>): the router that handles a file.</summary>
+public interface IDocumentTypeRegistry
+{
+    ICommandRouter FindForPath(string path);
 }
