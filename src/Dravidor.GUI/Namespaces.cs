@@ -6,3 +6,4 @@ namespace Dravidor.GUI.Portable.Rendering.Helpers { }
 namespace Dravidor.GUI.WPF.Commands { }
 namespace Dravidor.GUI.WPF.Markup { }
 namespace Dravidor.GUI.WPF.AdvancedEditor.Native { }
+namespace MeldeTia.Interfaces { }

@@ -58,8 +58,8 @@ namespace GardaTec.Suggestions
                     int index = SelectedItem.Index + delta;
                     if (index < 0)
                         index = 0;
-                    if (index >= _LastFilteringResult.Result.MatchedItemsCount)
-                        index = _LastFilteringResult.Result.MatchedItemsCount - 1;
+                    if (index >= _LastFilteringResult.Result.Count)
+                        index = _LastFilteringResult.Result.Count - 1;
                     SelectedItem = SelectedItem.WithIndex(index);
                 }
             }
@@ -130,7 +130,7 @@ namespace GardaTec.Suggestions
 
             public void SelectItem(CompletionEngine.MatchResult item)
             {
-                var items = _LastFilteringResult.Result.FilteredItems;
+                var items = _LastFilteringResult.Result.Items;
                 if (items == null)
                     return;
 
@@ -184,7 +184,7 @@ namespace GardaTec.Suggestions
                         CloseRequested?.Invoke();
                     return result;
                 }
-                catch (System.Exception ex) { _Session.Logger.HandleException(ex, string.Format("while trying to process '{0}'", chr), Availability.None); return default(WhitespaceInfo); }
+                catch (System.Exception ex) { _Session.Logger.LogException(ex, string.Format("while trying to process '{0}'", chr), Availability.None); return default(WhitespaceInfo); }
             }
 
             public void OnCaretMoved(SourceCoordinates oldPosition)
@@ -216,7 +216,7 @@ namespace GardaTec.Suggestions
                     return;
 
                 _LastFilteringResult = _Session.GetCurrentFilter();
-                FilteredItems = _LastFilteringResult.Result.FilteredItems;
+                FilteredItems = _LastFilteringResult.Result.Items;
                 SelectedItem = _LastFilteringResult.Cursor;
                 if (FilteredItems.IsNullOrEmpty())
                     NoItemsText = "(all suggestions filtered out)";

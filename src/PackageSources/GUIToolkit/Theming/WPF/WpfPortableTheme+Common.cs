@@ -95,6 +95,12 @@ public class ThemeManager : ThemeValueConverter
 
 	public void Apply(System.Windows.FrameworkElement element) => ApplyResources(element);
 
+	// A control that takes the theme (SmartSuggestionListPopup); it is not kept, so closed popups can be collected.
+	public void AddWeakTarget(System.Windows.FrameworkElement element) => ApplyResources(element);
+
+	// The theme object of a themed control (e.g. CodeSuggestionPopupTheme), registered with its defaults on first use.
+	public IPool<T> TryGetTheme<T>() where T : class, new() => Rent<T>();
+
 	//Colors registered for the type or its nearest registered base type; an empty registration if none
 	internal Registration FindClosestInstanceOrDefault(Type type)
 	{
