@@ -31,6 +31,7 @@ namespace Dravidor.GUI.Portable.Controls.Status
 		{
 			Model = new ModelImpl();
 			InitializeComponent();
+			logEditor.TokenColors = Model.TokenColors;
 			Model.DetailLevelChanged += Model_DetailLevelChanged;
 		}
 
@@ -38,6 +39,7 @@ namespace Dravidor.GUI.Portable.Controls.Status
 		{
 			if (Model.ShowDetails)
 			{
+				logEditor.Document = Model.LogDocument;
 				var host = AppHost.FindHost(this, false);
 				if (host != null)
 				{
