@@ -8,6 +8,8 @@ public struct TextRange
         End = end;
     }
 
+    public int First => Start;
+
     public bool Contains(int offset)
     {
         return (offset >= Start && !(offset > End));

@@ -820,7 +820,7 @@ namespace GardaTec.Terminal
 			else
 			{
 				var loc = PixelCoordinatesToVisualPosition(_LastKnownRightMouseDownPos);
-				int line = Document.Ruler.CharOffsetToSourceCoordinates(loc).Line;
+				int line = Document.Ruler.ToSource(loc).Line;
 				text = Document.Document.GetEntry(line).Text;
 			}
 			new ClipboardAccessor(this).ClipboardText = text;
@@ -910,10 +910,10 @@ namespace GardaTec.Terminal
 				ILayoutElement ProvideLinkPresenter(ILineView line, ILayoutElement existingElement, LinkSegment seg, object rawTokenValue)
 				{
 					var selectorAnnotation = seg;
-					var start = line.Line.PositionToCoords(selectorAnnotation.Start, ClickKind.Default);
+					var start = line.Line.Lookup(selectorAnnotation.Start, ClickKind.Default);
 					int startX = (int)line.StructuredPositionToPixels(start.Anchor, start.Offset).X;
 
-					var end = line.Line.PositionToCoords(selectorAnnotation.Limit, ClickKind.Default);
+					var end = line.Line.Lookup(selectorAnnotation.Limit, ClickKind.Default);
 					int endX = (int)line.StructuredPositionToPixels(end.Anchor, end.Offset).X;
 
 					Rect lineBounds = line.InlineAreaRelativeToLine;

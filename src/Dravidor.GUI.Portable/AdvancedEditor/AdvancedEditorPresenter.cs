@@ -27,9 +27,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			HideVerticalScrollBar = 8,
 		}
 
+		// How ShowContentAsOverlay shows its content: None = over the top right corner of the text area.
+		public enum ActionKind { None }
+
 		readonly AdvancedEditorPresenterFlags _Flags;
 		IEditorSession _Session;
-		EditorDocument _Document;
 		EditorCommandTarget _Commands;
 		GlyphMetrics _Glyphs;
 		Vector _ScrollOffset;
@@ -113,20 +115,16 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			private set
 			{
 				_Session = value;
-				_Commands = value == null ? null : new EditorCommandTarget(value, value.Ruler, this, ClipboardText.Instance, null);
+				_Commands = value == null ? null : new EditorCommandTarget(value, value.Ruler, this, CreateClipboardAccessor(), null);
 				UpdateScrollBars();
 				InvalidateEditorLayout();
 			}
 		}
 
-		public EditorDocument Document
+		public IEditorSession Document
 		{
-			get => _Document;
-			set
-			{
-				_Document = value;
-				Session = value;
-			}
+			get => _Session;
+			set => Session = value;
 		}
 
 		public EditorCommandTarget Commands => _Commands;
@@ -238,6 +236,65 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		// Raised for every key press and typed text before the editor handles it; a handler that sets Handled stops it.
 		public event EventHandler<InputEventArgs> PreviewPortableKeyboardEvent;
 
+		// Raised for the mouse events over the text area in the cells of the visible area (Sender: column, row), the way
+		// a terminal reports them: KeyActionEventArgs for a button (Kind Pressed/Released/Repeated = left/right/middle,
+		// IsRepeat = let go), BasicKeyEventArgs for a move, KeyCodeEventArgs for the wheel (KeyCode = delta). A handler
+		// that sets Handled stops the editor's own handling (selection, scrolling).
+		public event EventHandler<KeyboardEventArgs> PreviewTerminalMouseEvent;
+
+		bool RaiseTerminalMouseEvent(MouseEventArgs e, Func<TextPosition2, PortableKeyModifiers, KeyboardEventArgs> create)
+		{
+			if (PreviewTerminalMouseEvent == null)
+				return false;
+			var p = e.GetPosition(_TextArea);
+			var args = create(new TextPosition2((int)((p.X + _ScrollOffset.X) / GlyphFactory.GlyphWidth), (int)(p.Y / LineHeight)), LastKnownKeyModifiers);
+			PreviewTerminalMouseEvent(this, args);
+			return args.Handled;
+		}
+
+		static KeyboardEventArgs.KeyAction ToTerminalButton(MouseButton button) => button == MouseButton.Left ? KeyboardEventArgs.KeyAction.Pressed
+			: button == MouseButton.Right ? KeyboardEventArgs.KeyAction.Released : KeyboardEventArgs.KeyAction.Repeated;
+
+		// True for the control that takes its part's keyboard input (a terminal whose command is running).
+		public static readonly DependencyProperty IsAutoFocusReceiverProperty = DependencyProperty.Register(nameof(IsAutoFocusReceiver), typeof(bool), typeof(AdvancedEditorPresenter), new PropertyMetadata(false));
+
+		public bool IsAutoFocusReceiver { get => (bool)GetValue(IsAutoFocusReceiverProperty); set => SetValue(IsAutoFocusReceiverProperty, value); }
+
+		// The program's host (theme, background tasks) of the window the control is in.
+		internal HostLocator _GUIServiceLocator => new HostLocator(this);
+
+		internal struct HostLocator
+		{
+			readonly FrameworkElement _Element;
+			public HostLocator(FrameworkElement element) { _Element = element; }
+			public AppHost FullContext => AppHost.FindHost(_Element, true);
+		}
+
+		protected ClipboardAccessor CreateClipboardAccessor() => new ClipboardAccessor(this);
+
+		readonly List<IDisplayable> _Overlays = new List<IDisplayable>();
+
+		// Shows the content's control over the text area (see ActionKind) until the content asks to close.
+		public void ShowContentAsOverlay(ActionKind kind, IDisplayable content)
+		{
+			if (_Overlays.Contains(content) || !(content.PresentableControl is UIElement control))
+				return;
+			_Overlays.Add(content);
+			Children.Add(control);
+			content.RequestingClose += CloseOverlay;
+			content.OnIsDisplayedChanged(true);
+			InvalidateMeasure();
+		}
+
+		void CloseOverlay(IDisplayable content, EventArgs e)
+		{
+			content.RequestingClose -= CloseOverlay;
+			_Overlays.Remove(content);
+			Children.Remove((Visual)content.PresentableControl);
+			content.OnIsDisplayedChanged(false);
+			InvalidateMeasure();
+		}
+
 		public void AddCustomElementSource(ILayoutProvider2 source)
 		{
 			_ElementSources.Add(source);
@@ -333,6 +390,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				m.Control.Measure(constraint);
 			_VerticalScrollBar.Measure(constraint);
 			TrayControl.Measure(constraint);
+			foreach (var o in _Overlays)
+				((UIElement)o.PresentableControl).Measure(constraint);
 			double height = _IsSingleLine ? LineHeight + 2 : (double.IsInfinity(constraint.Height) ? LineHeight * Math.Max(1, LineCount) : constraint.Height);
 			return new Size(double.IsInfinity(constraint.Width) ? 100 : constraint.Width, height);
 		}
@@ -380,6 +439,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			}
 			_TextArea.Arrange(textRect);
 			_InteractiveLayer.Arrange(textRect);
+			foreach (var o in _Overlays)
+			{
+				var overlay = (UIElement)o.PresentableControl;
+				overlay.Arrange(new Rect(Math.Max(textRect.Left, textRect.Right - overlay.DesiredSize.Width), textRect.Top, Math.Min(textRect.Width, overlay.DesiredSize.Width), overlay.DesiredSize.Height));
+			}
 			if (oldSize != textRect.Size)
 				Dispatcher.BeginInvoke(new Action(() => OnTextAreaResized(textRect.Size)));
 			RunLayoutPass();
@@ -453,6 +517,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				if (m is IEditorChild child && child.Layer is ILayerStore store)
 					yield return store;
 		}
+
+		// The document view's position under a point of the control.
+		public EditPosition PixelCoordinatesToVisualPosition(Point point) => _Session?.Ruler?.ToPosition(PixelToCoordinates(TranslatePoint(point, _TextArea))) ?? default(EditPosition);
 
 		public SourceCoordinates PixelToCoordinates(Point textAreaPoint)
 		{
@@ -630,6 +697,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		{
 			base.OnMouseDown(e);
 			Focus();
+			if (RaiseTerminalMouseEvent(e, (pos, mods) => new KeyboardEventArgs.KeyActionEventArgs(pos, ToTerminalButton(e.ChangedButton), mods, false)))
+				return;
 			if (e.ChangedButton != MouseButton.Left || _Session?.Caret == null)
 				return;
 			var pos = PixelToCoordinates(e.GetPosition(_TextArea));
@@ -648,6 +717,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
 			base.OnMouseMove(e);
+			if (RaiseTerminalMouseEvent(e, (pos, mods) => new KeyboardEventArgs.BasicKeyEventArgs(pos, mods)))
+				return;
 			if (!_Selecting || _Session?.Caret == null)
 				return;
 			var caret = _Session.Caret;
@@ -662,6 +733,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		protected override void OnMouseUp(MouseButtonEventArgs e)
 		{
 			base.OnMouseUp(e);
+			RaiseTerminalMouseEvent(e, (pos, mods) => new KeyboardEventArgs.KeyActionEventArgs(pos, ToTerminalButton(e.ChangedButton), mods, true));
 			if (_Selecting)
 				ReleaseMouseCapture();
 			_Selecting = false;
@@ -670,7 +742,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		protected override void OnMouseWheel(MouseWheelEventArgs e)
 		{
 			base.OnMouseWheel(e);
-			ScrollLines(null, -e.Delta / 40);
+			if (!RaiseTerminalMouseEvent(e, (pos, mods) => new KeyboardEventArgs.KeyCodeEventArgs(pos, mods, e.Delta)))
+				ScrollLines(null, -e.Delta / 40);
 			e.Handled = true;
 		}
 
@@ -820,9 +893,10 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			}
 		}
 
-		class LineNode : IProjectNode
+		class LineNode : IProjectNode, IHasCount
 		{
 			public readonly int Index;
+			public int Count => Index;
 			public LineNode(int index) { Index = index; }
 			public ik9 Settings { get; set; }
 			public string Key => (Index + 1).ToString();
@@ -864,25 +938,6 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 					if (!selection.IsValid || selection.Start == selection.End)
 						return default(EditRange);
 					return new EditRange(_Owner.ToEditPosition(selection.Start), _Owner.ToEditPosition(selection.End));
-				}
-			}
-		}
-
-		// The editor's copy/paste goes through the system clipboard.
-		class ClipboardText : INamed2
-		{
-			public static readonly ClipboardText Instance = new ClipboardText();
-			public string Name
-			{
-				get
-				{
-					try { return Clipboard.ContainsText() ? Clipboard.GetText() : null; }
-					catch { return null; }
-				}
-				set
-				{
-					try { Clipboard.SetText(value ?? ""); }
-					catch { }
 				}
 			}
 		}

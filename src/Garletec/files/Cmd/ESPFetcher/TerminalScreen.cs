@@ -927,6 +927,7 @@ public class TerminalScreen
     public struct CellLink
     {
         public ILinkAction Action;
+        public ILinkAction Target => Action;
     }
 
     public enum EraseDisplayMode { CursorToEnd, StartToCursor, WholeScreen }

@@ -176,6 +176,9 @@ public class ColorManager : IEnumSetter, ITokenColorSource
 		return result;
 	}
 
+	//The colours of the enum, registered under its name on first use
+	public IEnumBrushMap<T1> GetOrAdd<T1>() where T1 : Enum => (IEnumBrushMap<T1>)Set<T1>(typeof(T1).Name, SearchFlags2.First | SearchFlags2.Second);
+
 	void IEnumSetter.Set<T1>(string regPath, SearchFlags2 options)
 	{
 		Set<T1>(regPath, options);

@@ -37,6 +37,7 @@ public class ThemeManager : ThemeValueConverter
 	private Dictionary<Type, BrushSet> _TokensByType = new Dictionary<Type, BrushSet>();
 
 	public readonly ColorManager CommonColors;
+	public ColorManager BrushMaps => CommonColors;
 
 	public ThemeManager(string iconPath)
 	{
