@@ -221,6 +221,7 @@ public interface ISelectionSession : System.IDisposable {
 
 public interface ICaretTracker {
     ZalmeZa.Editor.Coordinates.SourceCoordinates CaretPosition { get; set; }
+    ZalmeZa.Editor.Coordinates.SourceCoordinates Coordinates => CaretPosition;
     void MoveCaret(ZalmeZa.Editor.Coordinates.SourceCoordinates position, SyncFlags flags);
     TextRange2 Selection { get; set; }
     event System.EventHandler<CoordinatesChangedEventArgs> SelectionChanged;
@@ -1008,6 +1009,7 @@ public enum ReadyState : int {
 }
 
 public interface IPool<T1> : IEnumerator2<T1> where T1 : class {
+    T1 CachedResult => Current;
     T1 Acquire();
     void Release();
     void Clear();
@@ -1325,6 +1327,7 @@ public interface IBufferStream : System.IDisposable {
 
 public interface IDocumentRegistry : INode2 {
     DocumentHost Root { get; }
+    Dravidor.ObjectSystem.KeyboardShortcutTable KeyboardShortcuts { get; }
     IDocumentManager OpenDocument(string path, ICommandRouter router = null);
     IDocumentOpener OpenFolder(string path, ICommandRouter router = null);
 }

@@ -5,5 +5,6 @@ public static class Comparers
     static AccessMode GetStringComparison() => OperatingSystem.IsWindows() ? AccessMode.None : OperatingSystem.IsMacOS() ? AccessMode.Write : AccessMode.Read;
 
     public static AccessMode ActiveMode = GetStringComparison();
+    public static class Current2 { public const AccessMode Windows = AccessMode.None; }
     public static System.StringComparer NameComparer = GetStringComparison() == AccessMode.Read ? System.StringComparer.Ordinal : System.StringComparer.OrdinalIgnoreCase;
 }

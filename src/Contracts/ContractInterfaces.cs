@@ -105,6 +105,8 @@ public interface IResourceLocation { }
 public partial interface IResultSource
 {
     BatchCommand Result { get; }
+    IHelpTopic Status { get; }
+    LineBlocks Evaluate();
 }
 public interface IScope { }
 public interface IScriptItem { }

@@ -27,13 +27,6 @@ public partial interface IWatchSession
     void Report(FileKey key, ReplaceOptions flags);
 }
 
-// TerminalLine; the terminal's command attachment reads Evaluate() and Result.
-public partial interface IResultSource
-{
-    IHelpTopic Status { get; }
-    LineBlocks Evaluate();
-}
-
 // SmartTextBox.
 public partial interface ICompletionProvider
 {

@@ -17,6 +17,8 @@ public struct TextRange2
 		this.Start = s;
 		this.End = e;
 	}
+	public static TextRange2 FromPosition(SourceCoordinates s) => Empty(s);
+
 	public static TextRange2 Empty(SourceCoordinates s)
 	{
 		return new TextRange2(s, s);

@@ -32,6 +32,8 @@ namespace GardaTec.Terminal
             Model = model;
             Model.TerminalBackend.PropertyChanged += TerminalBackend_PropertyChanged;
             InitializeComponent();
+            txtTerminal.Backend = Model.TerminalBackend;
+            txtTerminal.Analyzer = Model.CommandAnalyzer;
 
             ElementHelper.SubscribePreviewKeyDown(txtCommandLine, CommandLineEditor_PreviewKeyDown);
             ElementHelper.SubscribePreviewKeyDown(txtTerminal, TerminalPresenter_PreviewKeyDown);
@@ -1324,6 +1326,7 @@ namespace GardaTec.Terminal
                     var hasFocus = _EnableCommandEditor ? _Control.txtCommandLine.IsKeyboardFocusWithin : _Control.txtTerminal.IsKeyboardFocusWithin;
                     DirectoryContents.IsTemporarilyHidden = !value;
                     _EnableCommandEditor = value;
+                    _Control.txtTerminal.IsAutoFocusReceiver = !value;
                     RaisePropertyChanged(nameof(EnableCommandEditor));
                     if (hasFocus)
                     {

@@ -666,6 +666,7 @@ namespace GardaTec.Terminal
 				_Overlay = new TerminalSearchResultsOverlay.ModelImpl();
 				_Overlay.HandleCommand += _Overlay_HandleCommand;
 				_Presenter.ShowContentAsOverlay(ActionKind.None, _Overlay);
+				presenter.ProvideSpecialBrushes();
 				_Presenter.MidScrollBarOverlay = ScrollMarkers.CreateMarkers<SpecialTerminalColor>(_Presenter._Adapter.MakeAdapterForLogicalNumberBasedOverlay<SpecialTerminalColor>(this), presenter._GUIServiceLocator.FullContext?.Theme?.BrushMaps);
 				Request = request;
 				_MatchedLinesInOrder = _Presenter._Adapter.FindMatchingLines(Request).ArraySelect(m => m.LineNumber);

@@ -579,6 +579,9 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				e.Handled = RouteInput(new InputEventArgs.TextInputEventArgs(e.Text));
 		}
 
+		// A key or text the control did not receive itself (forwarded from another control), handled as if typed here.
+		public bool ProcessSynthesizedEvent(InputEventArgs args) => RouteInput(args);
+
 		bool RouteInput(InputEventArgs args)
 		{
 			if (InterceptForCompletionPopup(args))

@@ -18,7 +18,11 @@ public class ProgramDocumentManager : IDocumentManager
 		_Workspace = workspace;
 		Parent = parent;
 		Path = path;
+		KeyboardShortcuts = (parent as IDocumentRegistry)?.KeyboardShortcuts ?? new Dravidor.ObjectSystem.KeyboardShortcutTable();
 	}
+
+	/// <summary>Shared by the manager and the nodes it opens.</summary>
+	public Dravidor.ObjectSystem.KeyboardShortcutTable KeyboardShortcuts { get; }
 
 	/// <summary>The document or folder of this node; null for the manager itself.</summary>
 	public string Path { get; }

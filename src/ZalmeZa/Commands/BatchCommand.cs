@@ -7,6 +7,7 @@ public class BatchCommand
     public readonly string CommandLine;
     public readonly DocumentPath CurrentDirectory;
     public readonly ModifiedEnvirionment Environment;
+    public string Name => CommandLine;
 
     public BatchCommand(string commandLine, DocumentPath currentDirectory, ModifiedEnvirionment environment)
     {

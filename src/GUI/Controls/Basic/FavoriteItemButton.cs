@@ -11,6 +11,15 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 		{
 
 		}
+
+		// An icon shown as the button's content (a toolbar button without text).
+		public ImageSource Image
+		{
+			get { return (ImageSource)GetValue(ImageProperty); }
+			set { SetValue(ImageProperty, value); }
+		}
+		public static readonly DependencyProperty ImageProperty = DependencyProperty.Register(nameof(Image), typeof(ImageSource), typeof(HyperlinkButton),
+			new PropertyMetadata(null, (d, e) => ((HyperlinkButton)d).Content = new System.Windows.Controls.Image { Source = (ImageSource)e.NewValue, Width = 16, Height = 16 }));
 	}
 
 	public class FavoriteItemButton : ToggleButton
