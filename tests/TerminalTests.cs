@@ -561,4 +561,41 @@ public class TerminalTests
 		Assert.Equal("devel", dev.Name);
 		Assert.Equal(new[] { "A=2", "PATH=/bin:${PATH}", "EMPTY=", "B=x=y" }, dev.Records.Select(r => r.ToString()));
 	}
+
+	// The terminal window's "Terminal.Other" target: a command of its own and the Search command set it implements.
+	[PropertyName("Terminal.Other")]
+	class ShortcutTarget : Dravidor.ObjectSystem.ISystematicCommandTargetWithNewCommands, ZalmeZa.Parsing.ISearchCommandTarget
+	{
+		public readonly List<string> Calls = new List<string>();
+
+		[Dravidor.ObjectSystem.VisibleCommand("Clear Output", HideFromMenu = true)]
+		public void ClearOutput(IMessageSender e) => Calls.Add("clear");
+		public void Find(IMessageSender e, bool replaceMode) => Calls.Add("find " + replaceMode);
+		public void GoToNextMatch(IMessageSender e, bool backwards) => Calls.Add("next " + backwards);
+	}
+
+	[Fact]
+	public void KeyboardShortcutsRunTheBoundCommandsOfRegisteredTargets()
+	{
+		var manager = new ProgramDocumentManager(null);
+		var shortcuts = new ProgramDocumentManager(null, manager, "/tmp").KeyboardShortcuts;
+		Assert.Same(manager.KeyboardShortcuts, shortcuts);
+		var target = new ShortcutTarget();
+		shortcuts.RegisterCommandTarget(manager, target, DispatchMode.Default);
+		Assert.Equal(new[] { "Search.Find...", "Search.Next Match", "Search.Previous Match", "Search.Replace...", "Terminal.Other.Clear Output" }, shortcuts.Commands.OrderBy(c => c, StringComparer.Ordinal));
+
+		shortcuts.Bind(new KeyChord(PortableKeyModifiers.Control, PortableKeyCode.L), "Terminal.Other.Clear Output");
+		shortcuts.Bind(new KeyChord(PortableKeyModifiers.Control, PortableKeyCode.H), "Search.Replace...");
+		shortcuts.Bind(new KeyChord(PortableKeyModifiers.Shift, PortableKeyCode.F3), "Search.Previous Match");
+		shortcuts.Bind(new KeyChord(PortableKeyModifiers.Control, PortableKeyCode.K), "Terminal.Navigation.Go To Root Directory");
+		var session = manager.KeyboardShortcuts.BeginKeyboardShortcutSession(this);
+		Assert.True(session.Match(new KeyChord(PortableKeyModifiers.Control, PortableKeyCode.L)));
+		Assert.True(session.Match(new KeyChord(PortableKeyModifiers.Control, PortableKeyCode.H)));
+		Assert.True(session.Match(new KeyChord(PortableKeyModifiers.Shift, PortableKeyCode.F3)));
+		Assert.False(session.Match(new KeyChord(PortableKeyModifiers.None, PortableKeyCode.L)));
+		Assert.False(session.Match(new KeyChord(PortableKeyModifiers.Control, PortableKeyCode.K)));
+		session.Dispose();
+		Assert.False(session.Match(new KeyChord(PortableKeyModifiers.Control, PortableKeyCode.L)));
+		Assert.Equal(new[] { "clear", "find True", "next True" }, target.Calls);
+	}
 }
