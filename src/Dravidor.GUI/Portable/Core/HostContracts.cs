@@ -31,6 +31,6 @@ public interface IRunningTaskView2<T> : IRunningTaskView
 }
 
 //The quick actions of an editor attachment: a source of menu items (ContextMenuBuilder.BuildMenu)
-public interface EditorBase : IItemsSource2
+public interface EditorBase : IItemsSource2, IDocumentContext
 {
 }

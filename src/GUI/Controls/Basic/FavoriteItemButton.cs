@@ -12,7 +12,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 
 		}
 
-		//An image-only button (EnvironmentSetEditor's preset and variable buttons): the image is its content
+		// An icon shown as the button's content (a toolbar button without text).
 		public ImageSource Image
 		{
 			get { return (ImageSource)GetValue(ImageProperty); }
