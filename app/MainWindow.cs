@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using Dravidor.GUI.Portable.AdvancedEditor;
 using GardaTec.Search;
 using GardaTec.SemanticOutline;
+using GardaTec.Terminal;
 using VendorSDKManager;
 using VendorSDKManager.ESPIDF;
 using VendorSDKManager.GUI.ESPIDF;
@@ -23,10 +24,11 @@ static class MainWindow
 
 		workspace.NavigationRequested += (s, e) => OpenEditor(tabs, e.Path.FullPath, e.Position);
 
+		var terminal = new SmartTerminalToolWindow.ModelImpl(workspace, documents, host);
 		var search = new SearchResultsToolWindow.ModelImpl(workspace, documents);
 		var symbols = new SymbolResultsToolWindow.ModelImpl(workspace, documents, annotations);
 		annotations.DocumentChanged += (model, operation) => symbols.AttachGoToOperation(operation);
-		foreach (var toolWindow in new IToolWindow[] { search, symbols })
+		foreach (var toolWindow in new IToolWindow[] { terminal, search, symbols })
 		{
 			documents.Attach(toolWindow);
 			var tab = new TabItem { Header = toolWindow.Name, Content = toolWindow.Control };
@@ -40,7 +42,7 @@ static class MainWindow
 		tabs.Items.Add(new TabItem { Header = "ESP-IDF", Content = espIdf.Control });
 
 		window.Content = tabs;
-		window.Closed += (s, e) => { search.Dispose(); symbols.Dispose(); };
+		window.Closed += (s, e) => { terminal.Dispose(); search.Dispose(); symbols.Dispose(); };
 	}
 
 	// A file in the program's editor, with the caret at the position it was navigated to.

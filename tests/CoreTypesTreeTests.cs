@@ -1,7 +1,4 @@
-// NOT COMPILED YET (H2): jobs 1 and 3 of issue 4 (tree models, status and progress). These run through src/ESPFetcher.cs,
-// TreeViewContext.cs, ViewModels.cs, TextSearchModel.cs, TreeNode.cs, Errors.cs and SettingsDocument.cs (StagedTask), which
-// build only once H3's contract files (src/ESPFetcher.2.cs, Interop.cs) and the .cs.pending files of H2 are in.
-// All 7 tests passed against those sources in a scratch build with the contract declarations. Rename to .cs then.
+// Jobs 1 and 3 of issue 4: tree models, status and progress.
 using System;
 using System.Collections.Generic;
 using System.Linq;

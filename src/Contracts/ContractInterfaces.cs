@@ -1,6 +1,6 @@
 // Interfaces that the contract files (ESPFetcher.2.cs, Interop.cs) and their implementers name.
-// Each carries the members its callers and implementers use; members whose types are not in the build yet are in
-// WaitingMembers.cs. The editor, outline and terminal issues flesh them out.
+// Each carries the members its callers and implementers use (some are completed in partial parts beside the code
+// that uses them).
 
 public interface IBufferInfo { }
 public interface IChangeTracker { }
@@ -145,7 +145,6 @@ public interface IVisualLine { }
 public partial interface IWatchSession : System.IDisposable
 {
     void Finish();
-    // Written here by H13 now that ReplaceOptions is in the build; drop the copy in WaitingMembers.cs's #if block.
     void Report(FileKey key, ReplaceOptions flags);
 }
 public interface IWatchTarget { }

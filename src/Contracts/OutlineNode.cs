@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 // A node of a document outline (snippet merging, outline presenters, scoped tree builder).
-// The constructor from a syntax item and its Location/Coordinates are in WaitingMembers.cs.
+// The constructor from a syntax item and its Location/Coordinates are in OutlineNodeMembers.cs.
 public partial class OutlineNode
 {
     public OutlineNode Parent;

@@ -1,4 +1,3 @@
-// NOT COMPILED YET (by H2): derives from IProgressSink (src/ESPFetcher.2.cs, H3's contract file). Rename to .cs when that file is in.
 using System;
 
 /// <summary>A tracked operation: reports progress and debug lines, holds the error it ended with; disposing it ends the operation.</summary>

@@ -1,5 +1,3 @@
-// NOT COMPILED YET (by H2): these types name ReadOptions, RenderOptions4 (src/ESPFetcher.2.cs) and EventCallback
-// (Interop.cs), H3's contract files. Rename this file to .cs when both contract files are in the build.
 using System;
 using ZalmeZa.Documents;
 

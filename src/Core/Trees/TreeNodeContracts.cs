@@ -1,6 +1,3 @@
-// NOT COMPILED YET (by H2): these contracts name NodeInfo/TreeNode (src/ESPFetcher.cs), NodeChangeArgs
-// (TreeViewContext.cs) and IRefreshable2 (SharedInterfaces.cs), which build only once src/ESPFetcher.2.cs
-// (H3's contract file) is in. Rename to .cs then.
 using System.Collections.Generic;
 
 // Contracts of the tree models (NodeTree, NodeTreeModel<T>/FilteredNodeTree<T>, NodeBase<T>, ObservableTreeList<T>).

@@ -1,5 +1,4 @@
-// Members of the contract types (src/Contracts, H3) that the editor core uses, taken out of WaitingMembers.cs
-// (#if CONTRACT_MEMBERS) now that their types are in the build (issue 11).
+// Members of the contract types (src/Contracts) that the editor core uses (issue 11).
 using System;
 using System.Collections.Generic;
 using ZalmeZa.Editor.Coordinates;

@@ -1,7 +1,6 @@
 using ZalmeZa.Editor.Coordinates;
 
-// The OutlineNode members src/Contracts/WaitingMembers.cs holds under #if CONTRACT_MEMBERS, live now that
-// ISyntaxItem and OutlineDocument are in the build (drop one of the two when the contract members are switched on).
+// An outline node wraps a syntax item (SemanticOutline.CreatePlaceholderNode: new OutlineNode(null, item, null, 0)).
 public partial class OutlineNode
 {
     public readonly ISyntaxItem Target;

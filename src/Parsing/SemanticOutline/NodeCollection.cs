@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-// Minimal stand-in for the outline's NodeCollection (the children of an OutlineNode).
+// The children of an OutlineNode.
 public class NodeCollection
 {
     public readonly List<OutlineNode> Nodes = new List<OutlineNode>();
