@@ -11,39 +11,9 @@ using ZalmeZa.Editor.Coordinates;
 
 public class HostServicesTests
 {
-	// Runs posted work and timer ticks on one thread, as the UI dispatcher does.
-	class OneThreadContext : DispatchContext
-	{
-		readonly BlockingCollection<Action> _Queue = new BlockingCollection<Action>();
-		public OneThreadContext() => new Thread(() => { foreach (var a in _Queue.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
-		public override bool IsSynchronous => false;
-		protected override void PostCore(Action action, Phase phase) => _Queue.Add(action);
-		protected override object InvokeOnContext(Func<object> function) => throw new NotSupportedException();
-		public override IServiceHost CreateTimer(double interval, EventHandler handler, bool start)
-		{
-			var timer = new Ticker(this, (int)interval, handler);
-			if (start)
-				timer.Start();
-			return timer;
-		}
-
-		class Ticker : IServiceHost
-		{
-			readonly Timer _Timer;
-			readonly int _Interval;
-			public Ticker(OneThreadContext owner, int interval, EventHandler handler)
-			{
-				_Interval = interval;
-				_Timer = new Timer(_ => owner.PostCore(() => handler(this, EventArgs.Empty), Phase.None));
-			}
-			public void Start() => _Timer.Change(_Interval, _Interval);
-			public void Stop() => _Timer.Change(Timeout.Infinite, Timeout.Infinite);
-		}
-	}
-
 	static string NewDir()
 	{
-		var dir = Path.Combine(Path.GetTempPath(), "h19-" + Guid.NewGuid().ToString("N"));
+		var dir = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
 		return dir;
 	}
@@ -52,7 +22,7 @@ public class HostServicesTests
 	public void OpenRunsTheCommandThroughCommandHost()
 	{
 		IWorkspace2 workspace = new ProgramWorkspace(null);
-		var host = new CommandHost(new OneThreadContext());
+		var host = new CommandHost(new TerminalTests.QueueContext());
 		var output = "";
 		CommandEvent.CompletedEvent done = null;
 		var completed = new ManualResetEventSlim();

@@ -209,7 +209,7 @@ public class TerminalTests
 	}
 
 	// Runs posted work on one thread, as the UI dispatcher does.
-	class QueueContext : DispatchContext
+	internal class QueueContext : DispatchContext
 	{
 		readonly BlockingCollection<Action> _Queue = new BlockingCollection<Action>();
 		public QueueContext() => new Thread(() => { foreach (var a in _Queue.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
