@@ -6,7 +6,7 @@ using Xunit;
 
 public class DialogModelTests : IDisposable
 {
-	readonly string _Dir = Path.Combine(Path.GetTempPath(), "h15-paths-" + Guid.NewGuid().ToString("N"));
+	readonly string _Dir = Path.Combine(Path.GetTempPath(), "dravidor-paths-" + Guid.NewGuid().ToString("N"));
 
 	public DialogModelTests()
 	{

@@ -13,7 +13,7 @@ public class HostServicesTests
 {
 	static string NewDir()
 	{
-		var dir = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
+		var dir = Path.Combine(Path.GetTempPath(), "dravidor-host-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
 		return dir;
 	}

@@ -8,7 +8,7 @@ using Xunit;
 
 public class SettingsTests : IDisposable
 {
-	readonly string _Dir = Path.Combine(Path.GetTempPath(), "h6-settings-" + Guid.NewGuid().ToString("N"));
+	readonly string _Dir = Path.Combine(Path.GetTempPath(), "dravidor-settings-" + Guid.NewGuid().ToString("N"));
 
 	public SettingsTests() => Directory.CreateDirectory(_Dir);
 

@@ -418,7 +418,7 @@ public class TerminalTests
 
 	static string TempDir(params string[] entries)
 	{
-		var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h21-" + Guid.NewGuid().ToString("N"));
+		var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dravidor-terminal-" + Guid.NewGuid().ToString("N"));
 		foreach (var e in entries)
 			if (e.EndsWith("/"))
 				System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, e));
