@@ -20,6 +20,7 @@ namespace GardaTec.Terminal
 			Model = model;
 			_Service = service;
 			InitializeComponent();
+			editorHost.Content = new Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter(model.CommandLineDocument, Dravidor.GUI.Portable.AdvancedEditor.AdvancedEditorPresenter.AdvancedEditorPresenterFlags.UseCodeFonts);
 		}
 		public ModelImpl Model { get; }
 
