@@ -9,6 +9,7 @@ using GardaTec.Terminal;
 using VendorSDKManager;
 using VendorSDKManager.ESPIDF;
 using VendorSDKManager.GUI.ESPIDF;
+using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 
 // The main window's content: the program's tool windows in tabs, over the program's own host services, and the
@@ -22,7 +23,8 @@ static class MainWindow
 		var annotations = new ProgramAnnotationModel();
 		var tabs = new TabControl();
 
-		workspace.NavigationRequested += (s, e) => OpenEditor(tabs, e.Path.FullPath, e.Position);
+		var outline = new SemanticOutlinePresenter();
+		workspace.NavigationRequested += (s, e) => OpenEditor(tabs, e.Path, e.Position, outline, workspace);
 
 		var terminal = new SmartTerminalToolWindow.ModelImpl(workspace, documents, host);
 		var search = new SearchResultsToolWindow.ModelImpl(workspace, documents);
@@ -37,7 +39,7 @@ static class MainWindow
 			tabs.Items.Add(tab);
 		}
 
-		tabs.Items.Add(new TabItem { Header = "Outline", Content = new SemanticOutlinePresenter() });
+		tabs.Items.Add(new TabItem { Header = "Outline", Content = outline });
 		var espIdf = new EspressifToolManagerControl.ModelImpl(new ESPIDFManager(new ESPIDFContext(host.Kind, AppContext.BaseDirectory)));
 		tabs.Items.Add(new TabItem { Header = "ESP-IDF", Content = espIdf.Control });
 
@@ -45,16 +47,26 @@ static class MainWindow
 		window.Closed += (s, e) => { terminal.Dispose(); search.Dispose(); symbols.Dispose(); };
 	}
 
-	// A file in the program's editor, with the caret at the position it was navigated to.
-	static void OpenEditor(TabControl tabs, string path, SourceCoordinates? position)
+	// A file in the program's editor, with the caret at the position it was navigated to; the outline follows its
+	// caret (C and header files, read by the C code model stand-in in stubs/).
+	static void OpenEditor(TabControl tabs, DocumentPath path, SourceCoordinates? position, SemanticOutlinePresenter outline, ProgramWorkspace workspace)
 	{
-		if (path == null || !File.Exists(path))
+		if (!path.IsValid || !File.Exists(path.FullPath))
 			return;
-		var document = new EditorDocument(null, new TextBuffer(File.ReadAllText(path)), false, null, null);
+		var text = File.ReadAllText(path.FullPath);
+		var document = new EditorDocument(null, new TextBuffer(text), false, null, null);
 		var editor = new AdvancedEditorPresenter(document, AdvancedEditorPresenter.AdvancedEditorPresenterFlags.UseCodeFonts) { ShowLineNumberBar = true };
+		var extension = Path.GetExtension(path.FullPath).ToLowerInvariant();
+		if (extension == ".c" || extension == ".h")
+		{
+			var surface = new EditorSurface(document, path);
+			var controller = new CaretOutlineController(surface, surface, null, workspace.OutlinePreferences);
+			controller.LoadOutline(new CCodeModel().Resolve(text, Path.GetFileName(path.FullPath)), null, 1);
+			outline.Outline = controller;
+		}
 		if (position.HasValue)
 			document.MoveCaret(position.Value, default(SyncFlags));
-		var tab = new TabItem { Header = Path.GetFileName(path), Content = editor, IsSelected = true };
+		var tab = new TabItem { Header = Path.GetFileName(path.FullPath), Content = editor, IsSelected = true };
 		tabs.Items.Add(tab);
 		editor.FocusOnTextArea();
 	}

@@ -288,8 +288,10 @@ public class DiffOutlineTests
 	[Fact]
 	public void CaretOutlineFollowsTheCaret()
 	{
-		var surface = new Surface();
-		var outline = new CaretOutlineController(surface, new Document(), new Visitor(), new Prefs());
+		// the program's editor surface over an editor document, as the main window joins them
+		var document = new EditorDocument(null, new TextBuffer(MainC), false, null, null);
+		var surface = new EditorSurface(document, new DocumentPath("/src/main.c"));
+		var outline = new CaretOutlineController(surface, surface, new Visitor(), new Prefs());
 		var loaded = new List<string[]>();
 		outline.NodeChanges.Subscribe((s, e) => loaded.Add(outline.PresentableNodes?.Select(n => n.InnerNode.Identity.Text).ToArray()));
 		var current = new List<string>();
@@ -298,13 +300,13 @@ public class DiffOutlineTests
 		outline.LoadOutline(new CCodeModel().Resolve(MainC, "main.c", 1), null, 1);
 		Assert.Equal(new[] { "#include <stdio.h>", "counter", "tick", "main" }, outline.PresentableNodes.Select(n => n.InnerNode.Identity.Text));
 		Assert.Single(loaded);
-		surface.MoveCaret(11, 5);
-		surface.MoveCaret(12, 1);
-		surface.MoveCaret(3, 0);
+		document.MoveCaret(At(11, 5), SyncFlags.Append);
+		document.MoveCaret(At(12, 1), SyncFlags.Append);
+		document.MoveCaret(At(3, 0), SyncFlags.Append);
 		Assert.Equal(new[] { "main<-", "<-main" }, current);
 
 		outline.MoveCaret(At(6, 0));
-		Assert.Equal(At(6, 0), surface.Anchor);
+		Assert.Equal(At(6, 0), document.CaretCoordinates);
 	}
 
 	[Fact]

@@ -5,6 +5,7 @@ using System.Linq;
 using GardaTec.Terminal;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
+using ZalmeZa.Parsing.SemanticOutline;
 
 /// <summary>A request to show a file in the program's editor (at a position, if given).</summary>
 public class NavigationRequestEventArgs : EventArgs
@@ -57,6 +58,9 @@ public class ProgramWorkspace : IWorkspace2, IWorkspace
 	public event EventCallback<IWorkspace2, TerminalEventArgs> Changed;
 
 	public IPool<GlobalSmartTerminalPreferences> Preferences => _Settings.Rent<GlobalSmartTerminalPreferences>();
+
+	/// <summary>The code outline's settings, in the same settings file.</summary>
+	public IPool<SemanticOutlinePreferences> OutlinePreferences => _Settings.Rent<SemanticOutlinePreferences>();
 
 	/// <summary>The document shown in the editor (the last one navigated to, or what the main window sets).</summary>
 	public DocumentPath Root => _ActiveDocument;
