@@ -357,8 +357,8 @@ public enum Severity3 : int {
     High = 4,
     Critical = 5,
     Fatal = 6,
-    Pressed2 = 7,
-    Released = 8,
+    Pressed2 = 1,
+    Released = 2,
 }
 
 public enum ElementKind : int {

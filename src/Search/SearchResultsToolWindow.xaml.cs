@@ -220,7 +220,7 @@ namespace GardaTec.Search
 
 			public void GoToSelectedItem()
 			{
-				SelectedNode?.GoTo(_IDE);
+				Tree.SelectedNode?.GoTo(_IDE);
 			}
 
 			internal void StopActiveOperation()

@@ -581,7 +581,7 @@ namespace GardaTec.Terminal
 					if (c.Line < 0 || c.Line >= _InnerDocument.Depth)
 						return;
 					int rightBorder = c.CharOffset + oldLength;
-					if (oldLength <= 0 || oldLength == int.MaxValue)
+					if (oldLength < 0 || oldLength == int.MaxValue)
 						rightBorder = int.MaxValue;
 					_InnerDocument.ResolveCoordinates(this,
 						new[] { new TextEdit2(TextRange2.FromLine(c.Line, c.CharOffset, rightBorder), newText, ComparisonKind.Less) });

@@ -101,6 +101,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			_ElementSources.Add(new SelectionLayoutProvider());
 			ShowLineNumberBar = true;
 			Session = session;
+			Loaded += (s, e) => ScrollCaretIntoView();
 		}
 
 		public static readonly DependencyProperty BackgroundProperty = Panel.BackgroundProperty.AddOwner(typeof(AdvancedEditorPresenter), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.AffectsRender));
@@ -114,12 +115,27 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			get => _Session;
 			private set
 			{
+				if (_Session != null)
+				{
+					_Session.Changed -= OnSessionChanged;
+					_Session.Caret.SelectionChanged -= OnCaretMoved;
+				}
 				_Session = value;
+				if (value != null)
+				{
+					value.Changed += OnSessionChanged;
+					value.Caret.SelectionChanged += OnCaretMoved;
+				}
 				_Commands = value == null ? null : new EditorCommandTarget(value, value.Ruler, this, CreateClipboardAccessor(), null);
 				UpdateScrollBars();
 				InvalidateEditorLayout();
 			}
 		}
+
+		// Changes the control didn't make itself (terminal output, undo, caret moves from the outline or from navigation)
+		// show on the UI thread; a moved caret is scrolled into view.
+		void OnSessionChanged(object sender, EventArgs e) => Dispatcher.BeginInvoke(new Action(() => { UpdateScrollBars(); InvalidateEditorLayout(); }));
+		void OnCaretMoved(object sender, EventArgs e) => Dispatcher.BeginInvoke(new Action(ScrollCaretIntoView));
 
 		public IEditorSession Document
 		{

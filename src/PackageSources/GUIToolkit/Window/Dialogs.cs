@@ -50,7 +50,7 @@ public class DialogService
 
 	public string ShowStringInput(string prompt, string name, string predefinedValue = null, string helpLink = null, Action<string> validator = null)
 	{
-		var model = new StringInputDialog.ModelImpl(prompt, null, name, predefinedValue, validator);
+		var model = new StringInputDialog.ModelImpl(prompt, name, helpLink, predefinedValue, validator);
 		return _Host.ShowModel<string>(model);
 	}
 
