@@ -1,8 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Dravidor.GUI.Portable.AdvancedEditor;
+using Dravidor.GUI.WPF.Controls.Status;
 using GardaTec.Search;
 using GardaTec.SemanticOutline;
 using GardaTec.Terminal;
@@ -13,13 +16,16 @@ using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 
 // The main window's content: the program's tool windows in tabs, over the program's own host services, and the
-// files they navigate to, each in an editor tab.
+// files they navigate to, each in an editor tab. Above the tabs, a find field (in the active editor tab's file, into
+// the search results) and a go-to-symbol field (in the terminal's current folder, into the symbol results); below
+// them, the status line.
 static class MainWindow
 {
 	public static void Fill(Window window, AppHost host)
 	{
 		var workspace = ProgramWorkspace.CreateDefault(host.AppName);
-		var documents = new ProgramDocumentManager(workspace);
+		var status = new MeldeTia.OperationStatusReporter();
+		var documents = new ProgramDocumentManager(workspace, data: new ProgramComponentHost(status, host.Report));
 		var annotations = new ProgramAnnotationModel();
 		var tabs = new TabControl();
 
@@ -42,9 +48,45 @@ static class MainWindow
 		tabs.Items.Add(new TabItem { Header = "Outline", Content = outline });
 		var espIdf = new EspressifToolManagerControl.ModelImpl(new ESPIDFManager(new ESPIDFContext(host.Kind, AppContext.BaseDirectory)));
 		tabs.Items.Add(new TabItem { Header = "ESP-IDF", Content = espIdf.Control });
+		tabs.SelectionChanged += (s, e) =>
+		{
+			if (e.Source == tabs && (tabs.SelectedItem as TabItem)?.Tag is DocumentPath file)
+				workspace.ActiveDocument = file;
+		};
 
-		window.Content = tabs;
-		window.Closed += (s, e) => { terminal.Dispose(); search.Dispose(); symbols.Dispose(); };
+		var find = new TextBox { Width = 250 };
+		find.KeyDown += (s, e) =>
+		{
+			if (e.Key != Key.Enter || !workspace.ActiveDocument.IsValid)
+				return;
+			search.AttachSearchOperation(ResultSetOperation.FindInFile(workspace.ActiveDocument, find.Text));
+			tabs.Items.OfType<TabItem>().First(t => t.Content == search.Control).IsSelected = true;
+		};
+		var symbolCache = new SymbolCache(documents, new FileTimestamps(), new SymbolVolumeFiles(Path.Combine(ProgramWorkspace.DataFolder(host.AppName), "Symbols", "index")));
+		var goToSymbol = new TextBox { Width = 250 };
+		goToSymbol.KeyDown += (s, e) =>
+		{
+			if (e.Key != Key.Enter || !terminal.CurrentDirectory.IsValid)
+				return;
+			var operation = new ProgramSymbolSearch(symbolCache, new CCodeModel(), terminal.CurrentDirectory.FullPath, goToSymbol.Text);
+			annotations.Anchor = operation;
+			operation.Refresh();
+		};
+		var fields = new StackPanel { Orientation = Orientation.Horizontal };
+		fields.Children.Add(new Label { Content = "Find in file:" });
+		fields.Children.Add(find);
+		fields.Children.Add(new Label { Content = "Go to symbol:" });
+		fields.Children.Add(goToSymbol);
+		var statusLine = new OperationStatusPresenter { Reporter = status };
+
+		var content = new DockPanel();
+		DockPanel.SetDock(fields, Dock.Top);
+		DockPanel.SetDock(statusLine, Dock.Bottom);
+		content.Children.Add(fields);
+		content.Children.Add(statusLine);
+		content.Children.Add(tabs);
+		window.Content = content;
+		window.Closed += (s, e) => { terminal.Dispose(); search.Dispose(); symbols.Dispose(); symbolCache.Dispose(); };
 	}
 
 	// A file in the program's editor, with the caret at the position it was navigated to; the outline follows its
@@ -66,7 +108,7 @@ static class MainWindow
 		}
 		if (position.HasValue)
 			document.MoveCaret(position.Value, default(SyncFlags));
-		var tab = new TabItem { Header = Path.GetFileName(path.FullPath), Content = editor, IsSelected = true };
+		var tab = new TabItem { Header = Path.GetFileName(path.FullPath), Content = editor, Tag = path, IsSelected = true };
 		tabs.Items.Add(tab);
 		editor.FocusOnTextArea();
 	}

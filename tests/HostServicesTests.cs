@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Dravidor.ObjectSystem;
 using GardaTec.Terminal;
+using MeldeTia;
 using Xunit;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
@@ -130,6 +132,40 @@ public class HostServicesTests
 		workspace.Apply(new ItemGroup("make", ToggleState2.On, messages));
 		Assert.Equal(2, changes);
 		Assert.Single(workspace.ErrorList);
+	}
+
+	[PropertyName("Test")]
+	class CommandTarget : ISystematicCommandTarget
+	{
+		public IMessageSender Sender;
+		[VisibleCommand("Run")]
+		public void Run(IMessageSender e) => Sender = e;
+	}
+
+	// The program's component host, given to the nodes of its document manager: statuses reach the status line,
+	// exceptions the program's report, and a command message the command of that name on the target node.
+	[Fact]
+	public void ComponentHostReportsToTheStatusLineAndTheProgram()
+	{
+		var status = new OperationStatusReporter();
+		var errors = new List<Exception>();
+		var documents = new ProgramDocumentManager(new ProgramWorkspace(null), data: new ProgramComponentHost(status, errors.Add));
+		var dir = NewDir();
+		var volumes = new SymbolVolumeFiles(Path.Combine(dir, "index"));
+		File.WriteAllText(volumes.GetVolumePath(0), "not a symbol index");
+		using (var cache = new SymbolCache(documents, new FileTimestamps(), volumes))
+		{
+			new ProgramSymbolSearch(cache, new CCodeModel(), dir, "main").Refresh();
+			Assert.Equal("failed to load volume #0", Assert.Single(errors).Message);
+			Assert.NotNull(errors[0].InnerException);
+			Assert.Matches(@"^Symbols of .* - \d+ms$", ((OperationStatusReporter.StatusBase.Progress)status.Status).Message);
+
+			var target = new CommandTarget();
+			documents.KeyboardShortcuts.RegisterCommandTarget(documents, target, DispatchMode.Default);
+			var sender = cache.GetCommand();
+			sender.Send(documents, "Test.Run", null);
+			Assert.Same(sender, target.Sender);
+		}
 	}
 
 	// (The result nodes themselves live in the WPF window class, which doesn't load here.)

@@ -301,6 +301,31 @@ public class SymbolIndexTests : IDisposable
 		}
 	}
 
+	// The program's go-to-symbol operation over a folder of C files: each query indexes the folder into the cache and
+	// quotes the symbols whose names contain the text at their lines.
+	[Fact]
+	public void GoToSymbolFindsTheFunctionsOfTheFolder()
+	{
+		File.WriteAllText(Path.Combine(_Dir, "a.c"), "int add(int a, int b)\n{\n\treturn a + b;\n}\n");
+		File.WriteAllText(Path.Combine(_Dir, "b.c"), "#include <stdio.h>\n\nint add_twice(int a)\n{\n\treturn add(a, a);\n}\n");
+		using (var cache = new SymbolCache(null, new FileTimestamps(), new SymbolVolumeFiles(Path.Combine(_Dir, "index"))))
+		{
+			var search = new ProgramSymbolSearch(cache, new CCodeModel(), _Dir, "add");
+			bool changed = false;
+			search.Changed += (s, e) => changed = true;
+			search.Refresh();
+			int position = 0;
+			var items = search.ReadItems(ref position).OrderBy(i => i.Return.Line).ToArray();
+			Assert.True(changed);
+			Assert.Equal(new[] { "a.c:0 add", "b.c:2 add_twice" }, items.Select(i => string.Format("{0}:{1} {2}", i.File.Path.FileName, i.Position.Line, i.Return.SpanText)));
+
+			var missing = new ProgramSymbolSearch(cache, new CCodeModel(), _Dir, "sub");
+			missing.Refresh();
+			position = 0;
+			Assert.Empty(missing.ReadItems(ref position));
+		}
+	}
+
 	// An unreadable volume is reported and dropped; the cache starts over without it.
 	[Fact]
 	public void BrokenVolumeIsDropped()

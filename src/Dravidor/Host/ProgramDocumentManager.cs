@@ -6,18 +6,20 @@ using ZalmeZa.Documents;
 /// <summary>
 /// The program's document manager (<see cref="IDocumentManager"/>): the tool windows attach to it, and documents
 /// opened through it are shown in the editor by the workspace (<see cref="ProgramWorkspace.Navigate"/>).
-/// Each opened document or folder is a child node whose <see cref="Parent"/> is the manager.
+/// Each opened document or folder is a child node whose <see cref="Parent"/> is the manager; all share the manager's
+/// component host (<see cref="Data"/>).
 /// </summary>
 public class ProgramDocumentManager : IDocumentManager
 {
 	readonly ProgramWorkspace _Workspace;
 	readonly List<DocumentHost> _Hosts = new List<DocumentHost>();
 
-	public ProgramDocumentManager(ProgramWorkspace workspace, INode2 parent = null, string path = null)
+	public ProgramDocumentManager(ProgramWorkspace workspace, INode2 parent = null, string path = null, IComponentHost data = null)
 	{
 		_Workspace = workspace;
 		Parent = parent;
 		Path = path;
+		Data = data ?? parent?.Data;
 		KeyboardShortcuts = (parent as IDocumentRegistry)?.KeyboardShortcuts ?? new Dravidor.ObjectSystem.KeyboardShortcutTable();
 	}
 
@@ -73,13 +75,13 @@ public class ProgramDocumentManager : IDocumentManager
 		}
 
 		public IDocumentManager Open(string path, ICommandRouter router = null) => _Owner.OpenDocument(System.IO.Path.Combine(_Path, path), router);
-		public IComponentHost Data => null;
+		public IComponentHost Data => _Owner.Data;
 		public INode2 Parent => _Owner;
 		public PathSegment2 Children => null;
 		public ICommandRouter Layout => null;
 	}
 
-	public IComponentHost Data => null;
+	public IComponentHost Data { get; }
 	public INode2 Parent { get; }
 	public PathSegment2 Children => null;
 	public ICommandRouter Layout => null;

@@ -39,10 +39,13 @@ public class ProgramWorkspace : IWorkspace2, IWorkspace
 		Tag = new WorkspaceTag(settings);
 	}
 
-	/// <summary>The settings file kept in the program's folder under the user's application data.</summary>
+	/// <summary>The program's folder under the user's application data.</summary>
+	public static string DataFolder(string appName) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), appName);
+
+	/// <summary>The settings file kept in the program's data folder.</summary>
 	public static ProgramWorkspace CreateDefault(string appName)
 	{
-		var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), appName);
+		var dir = DataFolder(appName);
 		Directory.CreateDirectory(dir);
 		return new ProgramWorkspace(new FileSettings2(Path.Combine(dir, "Settings.txt"), true));
 	}

@@ -47,9 +47,15 @@ namespace Dravidor.ObjectSystem
 		// Runs the command bound to the chord; false if none is bound or its target is not registered.
 		public bool Invoke(KeyChord chord)
 		{
-			if (!_Bindings.TryGetValue(chord, out var name) || !_Commands.TryGetValue(name, out var command))
+			return _Bindings.TryGetValue(chord, out var name) && Invoke(name, null, null);
+		}
+
+		// Runs the named command with the sender and the message's arguments; false if no target registered it.
+		public bool Invoke(string name, IMessageSender sender, object[] args)
+		{
+			if (!_Commands.TryGetValue(name, out var command))
 				return false;
-			command.Method.Invoke(command.Target, new object[] { null }.Concat(command.Extra).ToArray());
+			command.Method.Invoke(command.Target, new object[] { sender }.Concat(command.Extra).Concat(args ?? new object[0]).ToArray());
 			return true;
 		}
 
