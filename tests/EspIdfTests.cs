@@ -10,7 +10,7 @@ using VendorSDKManager;
 using VendorSDKManager.ESPIDF;
 using Xunit;
 
-// The ESP-IDF SDK and tool manager (issue 15): checkouts, tools.json requirements, tool and SDK downloads from the
+// The ESP-IDF SDK and tool manager: checkouts, tools.json requirements, tool and SDK downloads from the
 // GitHub stand-in (stubs/GitHubStandIn.cs, on 127.0.0.1), deletion, examples.
 public class EspIdfTests : IDisposable
 {
@@ -51,11 +51,11 @@ public class EspIdfTests : IDisposable
 		return task.Result().Value;
 	}
 
-	// What Deploy runs for these tool versions: their download jobs, each one counted when it succeeds.
-	static Outcome<int> DeployJobs(IBufferInfo[] tools)
+	// The download job Deploy runs for a requirement's recommended version (download, size and SHA-256 check, unpack).
+	static bool Install(IOutlineSource requirement)
 	{
-		var jobs = tools.Select(t => ((ESPIDFManager.ToolVersion)t).CreateDownloadJobTask()).ToArray();
-		return Run(StagedTask.Create("Installing", jobs.SelectMany(j => j.Chunks)), record => jobs.Count(j => j.Contains(record)));
+		var job = ((ESPIDFManager.ToolVersion)requirement.Items[0]).CreateDownloadJobTask();
+		return Run(StagedTask.Create("Installing", job.Chunks), job.Contains).Value;
 	}
 
 	static byte[] Zip(params (string path, string text)[] entries)
@@ -72,16 +72,16 @@ public class EspIdfTests : IDisposable
 	static readonly string Padding = Convert.ToBase64String(RandomNumberGenerator.GetBytes(150000));
 
 	// A tool archive on the server and its tools.json version entry for this computer.
-	string ServeTool(string name, string version, string sha256 = null, long? size = null, bool big = false)
+	string ServeTool(string name, string version, string sha256 = null, long? size = null, bool big = false, byte[] data = null)
 	{
 		var file = name + "-" + version + ".zip";
-		var data = big ? Zip((name + "/bin/" + name, "tool " + version), (name + "/share/data", Padding)) : Zip((name + "/bin/" + name, "tool " + version));
+		data ??= big ? Zip((name + "/bin/" + name, "tool " + version), (name + "/share/data", Padding)) : Zip((name + "/bin/" + name, "tool " + version));
 		File.WriteAllBytes(Path.Combine(served, file), data);
 		return $"{{\"name\":\"{version}\",\"status\":\"recommended\",\"{ToolsJsonFile.CurrentPlatform}\":{{\"url\":\"{server.Url}dl/{file}\",\"size\":{size ?? data.Length},\"sha256\":\"{sha256 ?? Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant()}\"}}}}";
 	}
 
-	static string Tool(string name, string install, string version, string exportVars = "{}") =>
-		$"{{\"name\":\"{name}\",\"install\":\"{install}\",\"export_paths\":[[\"{name}\",\"bin\"]],\"export_vars\":{exportVars},\"versions\":[{version}]}}";
+	static string Tool(string name, string install, string version, string exportVars = "{}", string overrides = "[]") =>
+		$"{{\"name\":\"{name}\",\"install\":\"{install}\",\"export_paths\":[[\"{name}\",\"bin\"]],\"export_vars\":{exportVars},\"versions\":[{version}],\"platform_overrides\":{overrides}}}";
 
 	// tools.json: the compiler (always), openocd (always, with an export variable), qemu (on request) and a tool
 	// with no download for this computer. The qemu archive is the big one.
@@ -141,6 +141,20 @@ public class EspIdfTests : IDisposable
 		Assert.Equal(new[] { "openocd-esp32", "qemu-xtensa" }, Names(ESPIDFManager.SelectUnsatisfied(mgr.DetectRequirements(sdk.Directory, true))));
 	}
 
+	// The platform_overrides entry that lists this computer's platform replaces the fields it sets; the others don't apply.
+	[Fact]
+	public void AppliesThePlatformOverrideOfThisComputer()
+	{
+		var idf = Path.Combine(checkouts, "v5.1.2", "esp-idf");
+		MakeCheckout(idf, "5.1.2", "{\"tools\":[" + Tool("qemu-xtensa", "on_request", ServeTool("qemu-xtensa", "8.0.0"), overrides:
+			$"[{{\"install\":\"never\",\"platforms\":[\"no-such-platform\"]}},{{\"install\":\"always\",\"export_paths\":[[\"qemu-xtensa\",\"bin2\"]],\"platforms\":[\"win32\",\"{ToolsJsonFile.CurrentPlatform}\"]}}]") + "]}");
+		Unpacked("qemu-xtensa", "8.0.0");
+
+		Assert.Equal(new[] { "qemu-xtensa" }, Names(mgr.DetectRequirements(idf, false)));
+		var env = mgr.FindInstalledSDKs()[0].GetEnvironment().vars.Records.ToDictionary(r => r.VariableName, r => r.Value);
+		Assert.StartsWith(Path.Combine(toolDir, "tools", "qemu-xtensa", "8.0.0", "qemu-xtensa", "bin2") + Path.PathSeparator, env["PATH"]);
+	}
+
 	[Fact]
 	public void FindsCheckoutsByVersionCmakeAdfAndRegistration()
 	{
@@ -165,18 +179,33 @@ public class EspIdfTests : IDisposable
 		Assert.Throws<Exception>(() => mgr.SelectESP_IDFCheckout("esp-idf-", Path.Combine(checkouts, "not-a-checkout")));
 	}
 
+	// git from ESP-IDF's idf-git tool, in a tool directory whose path has a space (as in C:\Users\John Doe\.espressif).
 	[Fact]
-	public void DeployDownloadsChecksAndUnpacksTheMissingTools()
+	public void FetchesTheSubmodulesWithAGitInAFolderWithASpace()
+	{
+		mgr.PreferredLocalDirectory = Path.Combine(dir, "John Doe", ".espressif");
+		var git = Path.Combine(mgr.ToolsDirectory, "idf-git", "2.39.2", "cmd", "git.exe");
+		Directory.CreateDirectory(Path.GetDirectoryName(git));
+		File.WriteAllText(git, "#!/bin/sh\necho \"$@\" > git.log\n");
+		File.SetUnixFileMode(git, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+		var idf = Path.Combine(checkouts, "master", "esp-idf");
+		MakeCheckout(idf, "6.0", "{\"tools\":[]}");
+		Directory.CreateDirectory(Path.Combine(idf, ".git"));
+
+		mgr.UpdateGitSubmodules("esp-idf-", idf);
+
+		Assert.Equal("submodule update --init --recursive\n", File.ReadAllText(Path.Combine(idf, "git.log")));
+	}
+
+	[Fact]
+	public void DownloadJobsDownloadCheckAndUnpackTheMissingTools()
 	{
 		MakeCheckout(Path.Combine(checkouts, "v5.1.2", "esp-idf"), "5.1.2", ToolsJson());
 		Unpacked("xtensa-esp32-elf", "12.2.0");
 		var sdk = mgr.FindInstalledSDKs()[0];
 
-		var missing = ESPIDFManager.SelectUnsatisfied(mgr.DetectRequirements(sdk.Directory, true));
-		var result = DeployJobs(missing.Select(a => a.Items.FirstOrDefault()?.GetInfo()).ToArray());
+		Assert.All(ESPIDFManager.SelectUnsatisfied(mgr.DetectRequirements(sdk.Directory, true)), r => Assert.True(Install(r)));
 
-		Assert.Null(result.Error);
-		Assert.Equal(2, result.Value);
 		Assert.Equal(new[] { "openocd-esp32 v0.12.0", "qemu-xtensa 8.0.0", "xtensa-esp32-elf 12.2.0" }, mgr.FindLocalToolVersions().Select(t => t.ToString()));
 		Assert.Equal("tool 8.0.0", File.ReadAllText(Path.Combine(toolDir, "tools", "qemu-xtensa", "8.0.0", "qemu-xtensa", "bin", "qemu-xtensa")));
 		Assert.Equal(Padding, File.ReadAllText(Path.Combine(toolDir, "tools", "qemu-xtensa", "8.0.0", "qemu-xtensa", "share", "data")));
@@ -187,42 +216,39 @@ public class EspIdfTests : IDisposable
 	[Theory]
 	[InlineData("sha256")]
 	[InlineData("size")]
-	public void DeployRefusesAnArchiveOfTheWrongHashOrSize(string wrong)
+	public void ADownloadJobRefusesAnArchiveOfTheWrongHashOrSize(string wrong)
 	{
 		var compiler = wrong == "sha256" ? ServeTool("xtensa-esp32-elf", "12.2.0", sha256: new string('0', 64)) : ServeTool("xtensa-esp32-elf", "12.2.0", size: 5);
 		MakeCheckout(Path.Combine(checkouts, "v5.1.2", "esp-idf"), "5.1.2", ToolsJson(compiler));
-		var compilerReq = mgr.DetectRequirements(mgr.FindInstalledSDKs()[0].Directory, false).Where(r => r.Root.Name == "xtensa-esp32-elf");
 
-		var result = DeployJobs(compilerReq.Select(a => a.Items[0].GetInfo()).ToArray());
-
-		Assert.Equal(0, result.Value);
+		Assert.False(Install(Compiler()));
 		Assert.Empty(mgr.FindLocalToolVersions());
 		Assert.Empty(mgr.FindLocalPackageRepositories());
 	}
 
 	[Fact]
-	public void DeployUsesAnArchiveAlreadyDownloadedWithTheRightHash()
+	public void AnArchiveThatDoesNotUnpackLeavesNoToolVersion()
+	{
+		MakeCheckout(Path.Combine(checkouts, "v5.1.2", "esp-idf"), "5.1.2", ToolsJson(ServeTool("xtensa-esp32-elf", "12.2.0", data: Encoding.ASCII.GetBytes("not an archive"))));
+
+		Assert.False(Install(Compiler()));
+		Assert.Empty(mgr.FindLocalToolVersions());
+	}
+
+	[Fact]
+	public void ADownloadJobUsesAnArchiveAlreadyDownloadedWithTheRightHash()
 	{
 		MakeCheckout(Path.Combine(checkouts, "v5.1.2", "esp-idf"), "5.1.2", ToolsJson());
 		Directory.CreateDirectory(Path.Combine(toolDir, "dist"));
 		File.Move(Path.Combine(served, "xtensa-esp32-elf-12.2.0.zip"), Path.Combine(toolDir, "dist", "xtensa-esp32-elf-12.2.0.zip"));
-		var compilerReq = mgr.DetectRequirements(mgr.FindInstalledSDKs()[0].Directory, false).Where(r => r.Root.Name == "xtensa-esp32-elf");
 
-		var result = DeployJobs(compilerReq.Select(a => a.Items[0].GetInfo()).ToArray());
-
-		Assert.Null(result.Error);
+		Assert.True(Install(Compiler()));
 		Assert.Equal("xtensa-esp32-elf 12.2.0", Assert.Single(mgr.FindLocalToolVersions()).ToString());
 	}
 
-	// What ESPIDFSelectionDialog's model does with a tag (its RenameFirstComponent, the job it sets up).
-	static void RenameFirstComponent(string zipFilePath, ref string locationInsideZip)
-	{
-		int sep = locationInsideZip.IndexOfAny(new char[] { '/', '\\' });
-		if (sep < 0)
-			return;
-		locationInsideZip = @"esp-idf" + locationInsideZip.Substring(sep);
-	}
+	IOutlineSource Compiler() => mgr.DetectRequirements(mgr.FindInstalledSDKs()[0].Directory, false).Single(r => r.Root.Name == "xtensa-esp32-elf");
 
+	// The job ESPIDFSelectionDialog's model sets up for a tag (the model itself is nested in a WPF control).
 	Outcome<bool> InstallTag(string tag, string destination)
 	{
 		var job = new ArchiveDownloadJob(mgr.Downloader, tag)
@@ -230,7 +256,7 @@ public class EspIdfTests : IDisposable
 			TargetDirectory = destination,
 			ArchiveTemporaryOutputPath = destination + @".zip",
 			ArchiveURL = mgr.Context.Rules.IDFTagArchiveURL.Replace("{VERSION}", tag),
-			PathRenamerForZipFiles = RenameFirstComponent,
+			PathRenamerForZipFiles = ESPIDFManager.RenameFirstComponent,
 			SimplifiedProgressMapping = true
 		};
 		return Run(StagedTask.Create("Installing ESP-IDF", job.Chunks), ctx => job.Contains(ctx));
@@ -255,9 +281,10 @@ public class EspIdfTests : IDisposable
 	[Fact]
 	public void ResetsTheDirectories()
 	{
+		Environment.SetEnvironmentVariable("IDF_TOOLS_PATH", null);	// only these tests read it
 		mgr.ResetToDefaultDirectories();
-		var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-		Assert.Equal((Environment.GetEnvironmentVariable("IDF_TOOLS_PATH") ?? Path.Combine(home, ".espressif"), Path.Combine(home, "esp")), (mgr.PreferredLocalDirectory, mgr.PreferredGlobalDirectory));
+		var home = Environment.GetEnvironmentVariable("HOME");
+		Assert.Equal((home + "/.espressif", home + "/esp"), (mgr.PreferredLocalDirectory, mgr.PreferredGlobalDirectory));
 	}
 
 	[Fact]

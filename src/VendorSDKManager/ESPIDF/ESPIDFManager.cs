@@ -215,6 +215,15 @@ namespace VendorSDKManager
             File.WriteAllText(EnvironmentFile, env.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
 
+        // A release zip's paths (esp-idf-<tag>/...) as they are unpacked into a checkout's directory: esp-idf/...
+        public static void RenameFirstComponent(string zipFilePath, ref string locationInsideZip)
+        {
+            int sep = locationInsideZip.IndexOfAny(new char[] { '/', '\\' });
+            if (sep < 0)
+                return;
+            locationInsideZip = @"esp-idf" + locationInsideZip.Substring(sep);
+        }
+
         // The archives downloaded to the dist directory.
         public string[] FindLocalPackageRepositories()
         {
@@ -369,14 +378,15 @@ namespace VendorSDKManager
             return requirements.Where(r => r.Items.FirstOrDefault()?.Description == null).ToArray();
         }
 
-        // The tool versions unpacked under the tool directory.
+        // The tool versions unpacked under the tool directory (an unpack that failed leaves an empty version directory).
         public ToolInfo[] FindLocalToolVersions()
         {
             var result = new List<ToolInfo>();
             if (Directory.Exists(ToolsDirectory))
                 foreach (var toolDir in Directory.GetDirectories(ToolsDirectory).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
                     foreach (var versionDir in Directory.GetDirectories(toolDir).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
-                        result.Add(new ToolInfo(new ToolKind(Path.GetFileName(toolDir)), Path.GetFileName(versionDir), versionDir));
+                        if (InstalledPath(toolDir, Path.GetFileName(versionDir)) != null)
+                            result.Add(new ToolInfo(new ToolKind(Path.GetFileName(toolDir)), Path.GetFileName(versionDir), versionDir));
             return result.ToArray();
         }
 
@@ -467,7 +477,7 @@ namespace VendorSDKManager
         public GitCloneRunner UpdateGitModuleForIDFOrThrow()
         {
             var git = FindGit() ?? throw new Exception("git was not found. Please install it or add it to PATH.");
-            return new GitCloneRunner(new ProcessFactory(Context.ExtractorDirectory), new BatchCommand(git, default, null));
+            return new GitCloneRunner(new ProcessFactory(Context.ExtractorDirectory), new BatchCommand("\"" + git + "\"", default, null));
         }
 
         // Fetches the submodules of a git checkout (a release zip has them already) and registers the checkout.
@@ -476,7 +486,7 @@ namespace VendorSDKManager
             if (Directory.Exists(Path.Combine(idfDir, ".git")))
             {
                 var git = FindGit() ?? throw new Exception("git was not found. Please install it or add it to PATH.");
-                var command = new BatchCommand(git, new DocumentPath(idfDir), null).lu1("submodule update --init --recursive", true);
+                var command = new BatchCommand("\"" + git + "\"", new DocumentPath(idfDir), null).lu1("submodule update --init --recursive", true);
                 CommandRunner.Run(new ProcessFactory(Context.ExtractorDirectory), command, null);
             }
             SelectESP_IDFCheckout(prefix, idfDir);

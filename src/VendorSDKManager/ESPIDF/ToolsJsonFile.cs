@@ -89,6 +89,15 @@ namespace ESPFetcher
 
         static ToolEntry ParseTool(JsonElement t)
         {
+            // the platform_overrides entry whose platforms hold this computer's replaces the fields it sets
+            var o = t.TryGetProperty("platform_overrides", out var po) ? po.EnumerateArray().FirstOrDefault(e => e.TryGetProperty("platforms", out var ps) && ps.EnumerateArray().Any(p => p.GetString() == CurrentPlatform)) : default;
+            if (o.ValueKind == JsonValueKind.Object)
+            {
+                var merged = System.Text.Json.Nodes.JsonNode.Parse(t.GetRawText()).AsObject();
+                foreach (var p in o.EnumerateObject())
+                    merged[p.Name] = System.Text.Json.Nodes.JsonNode.Parse(p.Value.GetRawText());
+                t = System.Text.Json.JsonSerializer.SerializeToElement(merged);
+            }
             var tool = new ToolEntry
             {
                 Name = GetString(t, "name"),

@@ -102,7 +102,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                                 TargetDirectory = DestinationDir,
                                 ArchiveTemporaryOutputPath = DestinationDir + @".zip",
                                 ArchiveURL = url,
-                                PathRenamerForZipFiles = RenameFirstComponent,
+                                PathRenamerForZipFiles = ESPIDFManager.RenameFirstComponent,
                                 SimplifiedProgressMapping = true
                             };
                             stages.AddRange(job.Chunks);
@@ -207,13 +207,6 @@ namespace VendorSDKManager.GUI.ESPIDF
                     if (!tool.Contains(ctx))
                         ctx.Progress.SetPendingReview(new StatusReport(StatusReportType.Error, @"Could not install all packages", null));
                 }
-            }
-            void RenameFirstComponent(string zipFilePath, ref string locationInsideZip)
-            {
-                int sep = locationInsideZip.IndexOfAny(new char[] { '/', '\\' });
-                if (sep < 0)
-                    return;
-                locationInsideZip = @"esp-idf" + locationInsideZip.Substring(sep);
             }
 
             public MeldeTia.Tasks.IRunningTask IDFFetchFTask

@@ -698,7 +698,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                     var res = dlg.Windows.ExecuteModally(StagedTask.Create("Building project", new Stage3[] { stage }), writer =>
                     {
                         using (var sw = stage.BeginScope())
-                            CommandRunner.Run(new ProcessFactory(_Mgr.Context.ExtractorDirectory), new BatchCommand(batFile, new DocumentPath(spec.TargetPath), null), writer, null, false);
+                            CommandRunner.Run(new ProcessFactory(_Mgr.Context.ExtractorDirectory), new BatchCommand("\"" + batFile + "\"", new DocumentPath(spec.TargetPath), null), writer, null, false);
                         return true;
                     }, 100);
                     if (res.IsSuccess)
