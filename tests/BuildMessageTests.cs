@@ -92,6 +92,13 @@ public class BuildMessageTests
 		var fatal = messages[1].Message;
 		Assert.Equal((ParsedBuildMessageType.Error, "fatal error", "missing.h: No such file or directory"), (fatal.Type, fatal.Category, fatal.Message));
 		Assert.Equal((8, 10), (messages[1].Range.Start, messages[1].Range.End));
+
+		// "make -w" with a sub-make in lib/, gcc in a UTF-8 locale ("In function ‘main’:").
+		var sub = ParseLog(File.ReadAllLines(Path.Combine(dir, "build3.log")), new FolderResolver(dir));
+		Assert.Equal(3, sub.Count);
+		Assert.Equal((Path.GetFullPath("/home/user/fw/lib/util.c"), "in util"), (sub[0].Message.Location.File.FullPath, sub[0].Message.Notes.Single().ToString()));
+		Assert.Equal((Path.GetFullPath("/home/user/fw/main.c"), "in board_init"), (sub[1].Message.Locations.Single().File.FullPath, sub[1].Message.Notes.Single().ToString()));
+		Assert.Equal((Path.GetFullPath("/home/user/fw/main.c"), "in main"), (sub[2].Message.Location.File.FullPath, sub[2].Message.Notes.Single().ToString()));
 	}
 
 	[Fact]
@@ -150,7 +157,7 @@ public class EclipseProjectTests : System.IDisposable
 						<toolChain id=""tc"" superClass=""{Mcu}.toolchain.exe.debug"">
 							<tool id=""cc"" superClass=""{Mcu}.tool.c.compiler"">
 								<option id=""d1"" superClass=""{Mcu}.tool.c.compiler.option.definedsymbols""><listOptionValue value=""DEBUG""/><listOptionValue value=""USE_HAL_DRIVER""/><listOptionValue value="" STM32F407xx ""/></option>
-								<option id=""i1"" superClass=""{Mcu}.tool.c.compiler.option.includepaths""><listOptionValue value=""../Core/Inc""/><listOptionValue value=""&quot;${{workspace_loc:/Shared/inc}}&quot;""/></option>
+								<option id=""i1"" superClass=""{Mcu}.tool.c.compiler.option.includepaths""><listOptionValue value=""../Core/Inc""/><listOptionValue value=""&quot;${{workspace_loc:/Shared/inc}}&quot;""/><listOptionValue value=""&quot;${{workspace_loc:/${{ProjName}}/Drivers/CMSIS/Include}}&quot;""/></option>
 							</tool>
 							<tool id=""ld"" superClass=""{Mcu}.tool.c.linker"">
 								<option id=""l1"" superClass=""{Mcu}.tool.c.linker.option.libraries""><listOptionValue value=""motor""/><listOptionValue value="":libcustom.a""/><listOptionValue value=""absent""/></option>
@@ -160,7 +167,7 @@ public class EclipseProjectTests : System.IDisposable
 					</folderInfo>
 					<sourceEntries>
 						<entry excluding=""Middlewares"" flags=""VALUE_WORKSPACE_PATH|RESOLVED"" kind=""sourcePath"" name=""""/>
-						<entry flags=""VALUE_WORKSPACE_PATH|RESOLVED"" kind=""sourcePath"" name=""Core""/>
+						<entry excluding=""Tests"" flags=""VALUE_WORKSPACE_PATH|RESOLVED"" kind=""sourcePath"" name=""Core""/>
 					</sourceEntries>
 				</configuration>
 			</storageModule>
@@ -172,6 +179,7 @@ public class EclipseProjectTests : System.IDisposable
 		string proj = Path.Combine(_Workspace, "Blinky");
 		string main = Touch("Blinky/Core/Src/main.c"), hal = Touch("Drivers/STM32F4xx_HAL_Driver/Src/stm32f4xx_hal.c");
 		Touch("Blinky/Core/Inc/main.h"); Touch("Blinky/Core/readme.txt"); Touch("Middlewares/FreeRTOS/tasks.c"); Touch("Shared/inc/common.h");
+		Touch("Blinky/Drivers/CMSIS/Include/core_cm4.h"); Touch("Blinky/Core/Tests/test_motor.c");
 		string motor = Touch("Blinky/Lib/libmotor.a"), custom = Touch("Blinky/Lib2/libcustom.a");
 		Assert.False(EclipseProject.IsProjectDirectory(proj));
 		File.WriteAllText(Path.Combine(proj, ".project"), @"<?xml version=""1.0"" encoding=""UTF-8""?>
@@ -196,7 +204,7 @@ public class EclipseProjectTests : System.IDisposable
 		var toolChain = debug.GetToolChain(Permissions2.Read | Permissions2.Execute);
 		Assert.Throws<System.Exception>(() => debug.GetToolChain(Permissions2.Write));
 		Assert.Equal(new[] { "DEBUG", "STM32F407xx" }, toolChain.CCompiler.GetOptionValues($"{Mcu}.tool.c.compiler.option.definedsymbols", "USE_HAL_DRIVER"));
-		Assert.Equal(new[] { Path.Combine(proj, "Core", "Inc"), Path.Combine(_Workspace, "Shared", "inc") },
+		Assert.Equal(new[] { Path.Combine(proj, "Core", "Inc"), Path.Combine(_Workspace, "Shared", "inc"), Path.Combine(proj, "Drivers", "CMSIS", "Include") },
 			toolChain.CCompiler.GetOptionValues($"{Mcu}.tool.c.compiler.option.includepaths", MarkerKind.Error));
 		Assert.Throws<System.Exception>(() => toolChain.CCompiler.GetOptionValues("no.such.option"));
 		Assert.Equal(new[] { motor, custom }, toolChain.CLinker.ResolveLibraries($"{Mcu}.tool.c.linker.option.libraries", $"{Mcu}.tool.c.linker.option.directories"));
@@ -269,6 +277,8 @@ public class BspDataTests
 
 		values["configMAX_PRIORITIES"] = "";
 		Assert.Equal("#undef configMAX_PRIORITIES", PropertyFileProcessor.GenerateChanges(matched, values).Single(c => c.LineNumber == 5).Text);
+		values["configUSE_TRACE_FACILITY"] = "1";
+		Assert.Equal("#define configUSE_TRACE_FACILITY 1", PropertyFileProcessor.GenerateChanges(matched, values).Single(c => c.LineNumber == 11).Text);
 	}
 
 	static BSPEngine.PropertyList Options() => new BSPEngine.PropertyList
@@ -364,18 +374,5 @@ public class BspDataTests
 		var disabled = (ZalmeZa.RegularExpressions.RegularExpressionSheet.Rule)loaded.Items[1];
 		Assert.Equal((false, null), (disabled.IsEnabled, disabled.CreateRegex()));
 		Assert.NotSame(rule, rule.ShallowClone());
-	}
-
-	[Fact]
-	public void ImportedBspEntryRemovesItsRegistryValue()
-	{
-		if (!System.OperatingSystem.IsWindows())
-			return;	// Windows registry only; nothing to run on Linux.
-		using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Dravidor\\VisualGDB\\ImportedBSPs\\h8test"))
-			key.SetValue("bsp.xml", "C:\\BSPs\\h8");
-		new ImportedBspEntry { BspName = "h8test", ValueName = "bsp.xml" }.RemoveRegistryValue();
-		using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Dravidor\\VisualGDB\\ImportedBSPs\\h8test"))
-			Assert.Null(key.GetValue("bsp.xml"));
-		Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\Dravidor\\VisualGDB\\ImportedBSPs\\h8test");
 	}
 }

@@ -106,7 +106,7 @@ public class PropertyFileProcessor
                 continue;
 
             string indent = " ";
-            if (c.IndentIndex > 0)
+            if (c.IndentIndex > 0 && x.Match.Groups[c.IndentIndex].Success)
                 indent = x.Match.Groups[c.IndentIndex].Value;
 
             string newLine = "";

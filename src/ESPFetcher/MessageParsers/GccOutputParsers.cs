@@ -14,18 +14,24 @@ public static class GccOutputParsers
     }
 
     internal static readonly Regex CompilerInvocation = new Regex(@"^\s*(?<cmd>""[^""]*(gcc|g\+\+|clang|clang\+\+|c\+\+|cc)(-[0-9.]+)?(\.exe)?""|\S*(gcc|g\+\+|clang|clang\+\+|c\+\+|cc)(-[0-9.]+)?(\.exe)?)\s+(?<args>.*)$", RegexOptions.IgnoreCase);
-    static readonly Regex EnteringDirectory = new Regex(@"^\S*make(\[[0-9]+\])?: Entering directory [`'""](?<dir>.*)['""]\s*$");
+    static readonly Regex MakeDirectory = new Regex(@"^\S*make(\[[0-9]+\])?: (?<step>Entering|Leaving) directory [`'""](?<dir>.*)['""]\s*$");
 
     public class GccCommandLineParser : IStringParser
     {
+        readonly Stack<string> _Directories = new Stack<string>();
+
         public int Length => 10;
 
         public ICommandParser Parse(string text, ref TextHolder holder)
         {
-            var m = EnteringDirectory.Match(text);
+            var m = MakeDirectory.Match(text);
             if (m.Success)
             {
-                holder.Text = m.Groups["dir"].Value;
+                if (m.Groups["step"].Value == "Leaving")
+                    _Directories.TryPop(out _);
+                else
+                    _Directories.Push(m.Groups["dir"].Value);
+                _Directories.TryPeek(out holder.Text);
                 return null;
             }
 
@@ -49,7 +55,7 @@ public static class GccOutputParsers
             action = null;
             var m = CompilerInvocation.Match(text);
             if (!m.Success)
-                return VisibilityState.Collapsed;
+                return MakeDirectory.IsMatch(text) ? VisibilityState.Expanded : VisibilityState.Collapsed;  // make's directory line ends the command's output
             action = new CommandLineAction { Command = m.Groups["cmd"].Value.Trim('"'), Arguments = m.Groups["args"].Value, WorkingDirectory = WorkingDirectory };
             return VisibilityState.Expanded;
         }
@@ -73,7 +79,7 @@ public static class GccOutputParsers
     public class GccMessageMatcher : IExpressionParser2
     {
         static readonly Regex IncludedFrom = new Regex(@"^(In file included| +) from (?<file>.+?):(?<line>[0-9]+)(:(?<col>[0-9]+))?[:,]$");
-        static readonly Regex InFunction = new Regex(@"^(?<file>.+?): (?<what>(In [a-z ]+ '(?<name>.*)')|At top level|At global scope):$");
+        static readonly Regex InFunction = new Regex(@"^(?<file>.+?): (?<what>(In [a-z ]+ ['‘](?<name>.*)['’])|At top level|At global scope):$");
         static readonly Regex Message = new Regex(@"^(?<file>.+?):(?<line>[0-9]+):((?<col>[0-9]+):)? (?<kind>fatal error|error|warning|note): (?<text>.*?)( \[(?<code>-W[^\]]+)\])?$");
         static readonly Regex RequiredFrom = new Regex(@"^(?<file>.+?):(?<line>[0-9]+):((?<col>[0-9]+):)? +(required|instantiated) from (?<text>.*)$");
         static readonly Regex Excerpt = new Regex(@"^ *[0-9]* \|");

@@ -96,6 +96,7 @@ public class EclipseProject
                 location = location.Substring("${workspace_loc:/${ProjName}/".Length).TrimEnd(new char[] {
                         '}'
                     });
+                flags &= ~MarkerKind.Error;
             }
             else if (location.StartsWith("${workspace_loc:/"))
             {
@@ -314,7 +315,7 @@ public class EclipseProject
                         if (extension == ".c" || extension == ".cpp" || extension == ".cc" || extension == ".s" || extension == ".h" || extension == ".hpp")
                         {
                             string relativePath = file.Substring(directory.Length).TrimStart(new char[] {
-                                    '\\'
+                                    '\\', '/'
                                 }).Replace('\\', '/');
                             if (!excludedPaths.Contains(relativePath))
                             {

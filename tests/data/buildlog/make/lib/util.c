@@ -1,0 +1,5 @@
+int util(void)
+{
+    int spare;
+    return 0;
+}

@@ -1,0 +1,7 @@
+#include "board.h"
+
+int main(void)
+{
+    int count;
+    return board_init();
+}
