@@ -120,18 +120,23 @@ public class TerminalTests
 		t.Write("\x1b[6;1HE\x1b[3g\x1b[1;3H\x1bH\r\t+");
 		Assert.Equal(new[] { "he+!", "wrld   X", " Z", "", "E" }, Screen(t, v));
 
-		t.Write("\x1b[2J\x1b[1;1H\x1b[31mR\x1b[42mG\x1b[0mn\x1b[38;5;200mQ\x1b[0;91mB");
-		Assert.Equal("RGnQB", t.GetLineText(0));
+		t.Write("\x1b[2J\x1b[1;1H\x1b[31mR\x1b[42mG\x1b[0mn\x1b[38;5;200mQ\x1b[0;91mB\x1b[0;1;38;5;255;48;5;99;42mW");
+		Assert.Equal("RGnQBW", t.GetLineText(0));
 		var cells = v.Active.Colors.GetRun(0).Cells;
 		Assert.Equal(2, cells[0].Foreground);
 		Assert.Equal(3, cells[1].Background);
 		Assert.True(cells[2].IsDefault);
 		Assert.Equal(201, cells[3].Foreground);
 		Assert.True(cells[4].IsBright);
+		Assert.Equal((255, 3, true), (cells[5].Foreground, cells[5].Background, cells[5].IsBright));
 
-		t.Write("\x1b]0;first\x07\x1b]2;build: ok\x1b\\\x1b]7;file://host/tmp/x\x07");
-		Assert.Equal("build: ok", t.Title);
+		t.Write("\x1b]0;first\x07\x1b]2;build; ok\x1b\\\x1b]7;file://host/tmp/x\x07");
+		Assert.Equal("build; ok", t.Title);
 		Assert.Equal("file://host/tmp/x", t.CurrentDirectory);
+
+		// Explicit moves (CSI C/D, G, H) stop at the last column.
+		t.Write("\x1b[0m\x1b[2J\x1b[1;1H\x1b[999C\x1b[3D1\x1b[99G2\x1b[3;99H3");
+		Assert.Equal(new[] { new string(' ', 16) + "1  2", "", new string(' ', 19) + "3", "", "" }, Screen(t, v));
 
 		// Scroll region rows 2-4: a line feed at its bottom scrolls only those rows.
 		t.Write("\x1b[0m\x1b[2J\x1b[1;1Htop\x1b[5;1Hfoot\x1b[2;4ra\r\nb\r\nc\r\nd");
@@ -143,6 +148,9 @@ public class TerminalTests
 		Assert.Equal("full-screen app", t.GetLineText(0));
 		t.Write("\x1b[?1049l");
 		Assert.Equal(new[] { "top", "b", "c", "d", "foot" }, Screen(t, v));
+		t.Write("\x1b[?1049h");
+		Assert.Equal(new[] { "", "", "", "", "" }, Screen(t, v));
+		t.Write("\x1b[?1049l");
 
 		// A line longer than the screen wraps; the rows join again into one logical line.
 		var wv = new TextView();
@@ -178,7 +186,9 @@ public class TerminalTests
 		t.SendKey(PortableKeyCode.F5, false, PortableKeyModifiers.Control);
 		t.SendKey(PortableKeyCode.F1, false, PortableKeyModifiers.Shift);
 		t.SendKey(PortableKeyCode.Delete, false, PortableKeyModifiers.None);
-		Assert.Equal("\x1b[A\x1b[H\x1b[15~\x1b[15;5~\x1b[1;2P\x1b[3~", v.TakeSent());
+		t.SendKey(PortableKeyCode.Up, false, PortableKeyModifiers.Control);
+		t.SendKey(PortableKeyCode.Home, false, PortableKeyModifiers.Shift);
+		Assert.Equal("\x1b[A\x1b[H\x1b[15~\x1b[15;5~\x1b[1;2P\x1b[3~\x1b[1;5A\x1b[1;2H", v.TakeSent());
 
 		// Application cursor keys (DECCKM) and keypad (DECKPAM).
 		t.Write("\x1b[?1h\x1b=");
@@ -342,6 +352,12 @@ public class TerminalTests
 		dirs.Navigate(true);
 		Assert.Equal("/a", dirs.Current.Path.FullPath);
 		Assert.True(dirs.CanGoForward);
+		// Forward again goes back up to the newest folder: moving through the history keeps its order.
+		cwd = "/a";
+		dirs.Navigate(false);
+		cwd = dirs.Current.Path.FullPath;
+		dirs.Navigate(false);
+		Assert.Equal("/c", dirs.Current.Path.FullPath);
 		cwd = "/home";
 		dirs.GoHome();
 		Assert.Equal(new[] { "/home" }, state.ToPreferences(new DocumentPath(cwd)).DirectoryHistory.Select(d => d.Path.FullPath));
@@ -386,6 +402,21 @@ public class TerminalTests
 		Assert.Equal("title ok", EscapeSequenceParser.RemoveEscapeSequences("\x1b]0;x\x07title\x1b(B ok"));
 	}
 
+	// A real process whose exit is asked for only once it is disposed, noting the thread that asks.
+	class WatchedProcess : IStreamPair
+	{
+		readonly ProcessStreamPair _Process;
+		readonly ManualResetEventSlim _Disposed = new ManualResetEventSlim();
+		public volatile Thread Waiter;
+		public WatchedProcess(ProcessStreamPair process) => _Process = process;
+		public CommandStartInfo Info => _Process.Info;
+		public System.IO.Stream Input => _Process.Input;
+		public System.IO.Stream Output => _Process.Output;
+		public void Write(ViewSize size) => _Process.Write(size);
+		public int? Read(int timeout) { Waiter = Thread.CurrentThread; _Disposed.Wait(); return _Process.Read(timeout); }
+		public void Dispose() { _Process.Dispose(); _Disposed.Set(); }
+	}
+
 	[Fact]
 	public void CommandHostInterruptsTheRunningCommandForANewOne()
 	{
@@ -399,18 +430,21 @@ public class TerminalTests
 			if (e is CommandEvent.CompletedEvent)
 				completed.Signal();
 		};
-		var sleeper = new ProcessStreamPair(new BatchCommand("sleep 30", default, null));
+		var sleeper = new WatchedProcess(new ProcessStreamPair(new BatchCommand("sleep 30", default, null)));
 		host.BeginCommand(sleeper);
-		var env = new ModifiedEnvirionment();
-		env.Records.Add(ModifiedEnvirionment.Record.FromString(" GREETING = hello world "));
-		host.BeginCommand(new ProcessStreamPair(new BatchCommand("printf \"$GREETING\"", default, env)));
+		Assert.True(SpinWait.SpinUntil(() => sleeper.Waiter != null, 20000));
+		// Values may refer to the inherited environment and to earlier values: $NAME, ${NAME} and %NAME%.
+		var env = Env(" GREETING = hello world ", "PATH=$PATH:/nowhere", "WHO=${GREETING}, %GREETING%");
+		host.BeginCommand(new ProcessStreamPair(new BatchCommand("printf %s \"$WHO\"; ls -d /", default, env)));
 		Assert.True(completed.Wait(20000));
+		// The interrupted command's thread waiting for its exit ends.
+		Assert.True(sleeper.Waiter.Join(20000));
 		lock (events)
 		{
 			var interrupted = events.OfType<CommandEvent.CompletedEvent>().First();
 			Assert.True(interrupted.Interrupted);
 			Assert.Equal(-1, interrupted.ExitCode);
-			Assert.Equal("hello world", string.Concat(events.OfType<CommandEvent.OutputEvent>().Select(o => o.Text)));
+			Assert.Equal("hello world, hello world/\n", string.Concat(events.OfType<CommandEvent.OutputEvent>().Select(o => o.Text)));
 			Assert.Equal(0, events.OfType<CommandEvent.CompletedEvent>().Last().ExitCode);
 		}
 		host.Dispose();
@@ -526,6 +560,7 @@ public class TerminalTests
 		set.AddEnvironment();
 		set.CloneEnvironment(set.Environments[0]);
 		Assert.Equal(new[] { "dev", "Env #2", "dev - Clone" }, set.Environments.Select(e => e.Name));
+		Assert.Equal("A=1" + Environment.NewLine, set.Environments[2].VariablesAsText);
 		Assert.Same(set.Environments[2], set.SelectedEnvironment);
 		Assert.True(set.IsUnsaved);
 

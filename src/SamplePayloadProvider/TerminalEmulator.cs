@@ -146,7 +146,7 @@ public class PageCache : TerminalScreen
 					_PartialInput = value.Substring(index);
 					return _PartialInput.Length;
 				}
-				ProcessVT103OSC(value.Substring(index + 2, nStEnd - index - 2).Split(';'), c);
+				ProcessVT103OSC(value.Substring(index + 2, nStEnd - index - 2).Split(';', 2), c);
 				return nBelEnd + 1;
 			case '[':
 				int nCloseCommand = EscapeSequenceParser.FindCsiTerminator(value, index + 2);
@@ -291,7 +291,7 @@ public class PageCache : TerminalScreen
 			case '`':
 				if (echo != null)
 					echo.WroteCommand(string.Format("Set X= {0}", nFirstParam));
-				CaretPosition = new TextPosition2(nFirstParam - 1, CaretPosition.Row);
+				CaretPosition = new TextPosition2(Math.Min(nFirstParam - 1, View.VisibleColumns - 1), CaretPosition.Row);
 				break;
 			case 'H':
 			case 'f':
@@ -302,7 +302,7 @@ public class PageCache : TerminalScreen
 				var desc = ClipRegion;
 				if(desc.HasArea && CaretPosition.Row == ClipRegion.Rows - 1 && CaretPosition.Column == ClipRegion.Columns && v[0] == ClipRegion.Rows && v[1] == 1)
 					ActiveBuffer.Attributes.MarkPendingWrap(CaretPosition.Row);
-				CaretPosition = new TextPosition2(v[1] - 1, v[0] - 1);
+				CaretPosition = new TextPosition2(Math.Min(v[1] - 1, View.VisibleColumns - 1), v[0] - 1);
 				break;
 			case 'd':
 				if (echo != null)
@@ -416,23 +416,23 @@ public class PageCache : TerminalScreen
 					{
 						CurrentStyle.IsInverse = false;
 					}
-					else if (code == 38 && i == 0 && Params.Length == 3 && Params[1] == "5")
+					else if (code == 38 && i + 2 < Params.Length && Params[i + 1] == "5")
 					{
 						int iParam;
-						if (int.TryParse(Params[2], out iParam))
-							CurrentStyle.Foreground = (byte)(iParam + 1);
-						i = Params.Length - 1;
+						if (int.TryParse(Params[i + 2], out iParam))
+							CurrentStyle.Foreground = (byte)Math.Min(iParam + 1, 255);
+						i += 2;
 					}
 					else if (code == 39)
 					{
 						CurrentStyle.Foreground = 0;
 					}
-					else if (code == 48 && i == 0 && Params.Length == 3 && Params[1] == "5")
+					else if (code == 48 && i + 2 < Params.Length && Params[i + 1] == "5")
 					{
 						int iParam;
-						if (int.TryParse(Params[2], out iParam))
-							CurrentStyle.Background = (byte)(iParam + 1);
-						i = Params.Length - 1;
+						if (int.TryParse(Params[i + 2], out iParam))
+							CurrentStyle.Background = (byte)Math.Min(iParam + 1, 255);
+						i += 2;
 					}
 					else if (code == 49)
 					{
@@ -592,6 +592,8 @@ public class PageCache : TerminalScreen
 				case 47:
 				case 1049:
 					ActiveBufferIndex = bSet ? 1 : 0;
+					if (bSet && nFeatureID == 1049)
+						EraseDisplay(EraseDisplayMode.WholeScreen);
 					break;
 				case 2004:
 					BracketedPasteMode = bSet;
@@ -833,7 +835,7 @@ public class PageCache : TerminalScreen
 				if (ModifierSum != 0)
 				{
 					int nControlComponent = ModifierSum + 1;
-					if (seq.Length == 3 && seq[0] == '\x001b' && seq[1]== 'O')
+					if (seq.Length == 3 && seq[0] == '\x001b' && (seq[1]== 'O' || seq[1] == '['))
 						seq = string.Format("\x001b[1;{0}{1}", nControlComponent, seq[2]);
 					else
 						seq = seq.Insert(seq.Length - 1, ";" + nControlComponent.ToString());

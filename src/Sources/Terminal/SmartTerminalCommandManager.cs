@@ -75,9 +75,10 @@ public class HistoryState
             else
                 ++NewIndex;
             var OldEmpty = GetEmptyElement();
-            if ((_Flags & HistoryFlags.AddOnNavigate) != 0)
+            bool moved = _Position >= _Directories.Count || !OldEmpty.IsMatch(_Directories[_Position], DefaultKind.Default);
+            if ((_Flags & HistoryFlags.AddOnNavigate) != 0 && moved)
                 PushCurrent(false);
-            else if (_Position >= _Directories.Count || !OldEmpty.IsMatch(_Directories[_Position], DefaultKind.Default))
+            else if (moved)
                 _EmptyWorkingDirectory = GetEmptyElement();
 
             if (NewIndex < 0)

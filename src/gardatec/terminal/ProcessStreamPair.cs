@@ -15,6 +15,9 @@ public class ProcessStreamPair : IStreamPair
 	readonly AnonymousPipeClientStream _Writer;
 	int _OpenPumps = 2;
 
+	// The references a value may make to the inherited environment: %NAME%, ${NAME} and $NAME.
+	static readonly Substitution.Delimiters[] References = { Substitution.Percent, Substitution.DollarBraces, new Substitution.Delimiters("$", "", "[a-zA-Z_][a-zA-Z0-9_]*") };
+
 	public CommandStartInfo Info { get; }
 	public Stream Input => _Reader;
 	public Stream Output => _Process.StandardInput.BaseStream;
@@ -50,7 +53,12 @@ public class ProcessStreamPair : IStreamPair
 			if (string.IsNullOrEmpty(record.Value))
 				startInfo.Environment.Remove(record.VariableName);
 			else
-				startInfo.Environment[record.VariableName] = record.Value;
+			{
+				var value = record.Value;
+				foreach (var syntax in References)
+					value = Substitution.Substitute(value, syntax, name => startInfo.Environment.TryGetValue(name, out var inherited) ? inherited : null);
+				startInfo.Environment[record.VariableName] = value;
+			}
 		}
 
 		_Reader = new AnonymousPipeServerStream(PipeDirection.In);

@@ -148,7 +148,7 @@ public class CommandHost : NotifyingModel, IInputSink, IDisposable
 
 		void WaitThreadProc()
 		{
-			for (; ; )
+			while (!_Disposed)
 			{
 				try
 				{

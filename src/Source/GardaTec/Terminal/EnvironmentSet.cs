@@ -75,7 +75,8 @@ public class EnvironmentSet : NotifyingModel
     {
         if (other != null)
         {
-            var newEnv = new EnvironmentItem(this, new NamedEnvironment() { Name = other.Name + " - Clone"});
+            other.OnLeaveTextMode();
+            var newEnv = new EnvironmentItem(this, new NamedEnvironment() { Name = other.Name + " - Clone", Records = other._EnvironmentVariables.Select(v => v.ToRecord()).ToList() });
             Environments.Add(newEnv);
             SelectedEnvironment = newEnv;
             IsUnsaved = true;
@@ -106,7 +107,7 @@ public class EnvironmentSet : NotifyingModel
     {
         EnvironmentSet _Parent;
         NamedEnvironment _EditedEnvironment;
-        EnvironmentVariable[] _EnvironmentVariables;
+        internal EnvironmentVariable[] _EnvironmentVariables;
 
         public EnvironmentItem(EnvironmentSet parent, NamedEnvironment env)
         {
@@ -165,7 +166,7 @@ public class EnvironmentSet : NotifyingModel
             }
         }
 
-        private void OnLeaveTextMode()
+        internal void OnLeaveTextMode()
         {
             if (_EnvVariablesAsTextOverwrite)
             {

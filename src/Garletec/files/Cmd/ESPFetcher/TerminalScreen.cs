@@ -185,7 +185,7 @@ public class TerminalScreen
 
 
     public void MoveCaretBy(int x, int y, bool bStayInSafezone = false)
-    { TextPosition2 p = this.cursor; p.Column += x; p.Row += y; if (p.Row < 0) p.Row = 0; MoveCaretBy(p, bStayInSafezone); }
+    { TextPosition2 p = this.cursor; p.Column += x; p.Row += y; if (p.Row < 0) p.Row = 0; if (p.Column >= View.VisibleColumns) p.Column = View.VisibleColumns - 1; MoveCaretBy(p, bStayInSafezone); }
 
 
     protected void MoveCaretBy(TextPosition2 newPos, bool bStayInSafezone = false)
