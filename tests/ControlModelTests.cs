@@ -1,7 +1,7 @@
 using System.Linq;
 using Xunit;
 
-// Model parts of the controls (issue 16) that load without WPF. BottomButtonBar.ControllerImpl, TextLog (its entries hold a
+// Model parts of the controls that load without WPF. BottomButtonBar.ControllerImpl, TextLog (its entries hold a
 // WPF Color) and the nested models of UtilizationBar/AdvancedEditableComboBox load WPF and cannot run here.
 public class ControlModelTests
 {

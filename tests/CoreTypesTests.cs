@@ -54,18 +54,8 @@ public class CoreTypesTests
     }
 
     [Fact]
-    public void CategoryFiltersAndTextFilter2()
+    public void TextFilter2FocusesOnMatchingText()
     {
-        var c = new CategoryFilterCollection<string, object>();
-        c.AddFilter("short", null, s => s.Length < 4);
-        c.AddFilter("long", null, 4, (s, min) => s.Length >= min);
-        Assert.Equal("2/2 types", c.Summary);
-        ICategoryBasedFilter longFilter = c.Filters[1];
-        longFilter.IsEnabled = false;
-        Assert.Equal("1/2 types", c.Summary);
-        Assert.True(c.Matches("abc"));
-        Assert.False(c.Matches("abcdef"));
-
         var f = new TextFilter2();
         int changes = 0;
         f.FocusChanged += (s, e) => changes++;

@@ -1,4 +1,4 @@
-// Jobs 1 and 3 of issue 4: tree models, status and progress.
+// Tree models (job 1), status and progress (job 3).
 using System;
 using System.Collections.Generic;
 using System.Linq;

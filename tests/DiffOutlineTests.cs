@@ -91,6 +91,10 @@ public class DiffOutlineTests
 		var hunks = SequenceDiff.Compute(new[] { "a", "b", "c", "d" }, new[] { "a", "x", "c", "d", "e" }, StringComparer.Ordinal).ToArray();
 		Assert.Equal(new[] { (1, 1, 1, 1), (4, 0, 4, 1) }, hunks.Select(h => (h.StartA, h.CountA, h.StartB, h.CountB)));
 		Assert.Empty(SequenceDiff.Compute(new[] { "a" }, new[] { "A" }, StringComparer.OrdinalIgnoreCase));
+		// A big file with a line changed near each end: two one-line hunks.
+		var big = Enumerable.Range(0, 9000).Select(i => "line " + i).ToArray();
+		var edited = big.Select((line, i) => i == 1 || i == 8998 ? "changed" : line).ToArray();
+		Assert.Equal(new[] { (1, 1, 1, 1), (8998, 1, 8998, 1) }, SequenceDiff.Compute(big, edited, StringComparer.Ordinal).Select(h => (h.StartA, h.CountA, h.StartB, h.CountB)));
 
 		var segments = HunkMatcher.ReconstructEdits(new SequenceDiff.DiffHunk(10, 3, 20, 3), new[] { 1, -1, 2 }).ToArray();
 		Assert.Equal(new[] { "A10+1=>B20+0", "=A11,B20", "A12+0=>B21+1", "=A12,B22" }, segments.Select(Describe));
@@ -110,6 +114,9 @@ public class DiffOutlineTests
 		var diff = merger.MergeEdits(original, "file.c");
 		Assert.Equal("l0\nL1\nL1b\nl2\nnew\nl3\n", diff.NewText.Text);
 		Assert.Equal(diff.NewText.Text, Apply(original, diff.BuildRenderItems()));
+		var deleted = new EditMerger(new[] { new TextEdit3(default, 1, 3, new string[0]) }).MergeEdits(original, "file.c");
+		Assert.Equal("l0\nl3\n", deleted.NewText.Text);
+		Assert.Equal(deleted.NewText.Text, Apply(original, deleted.BuildRenderItems()));
 
 		Assert.Equal("x\ny", new EditMerger(new[] { TextEdit3.ForWholeDocument(default, new[] { "x", "y" }) }).MergeEdits(original, "f").NewText.Text);
 		var overlapping = new EditMerger(new[] { new TextEdit3(default, 0, 2, new[] { "a" }), new TextEdit3(default, 1, 3, new[] { "b" }) });
@@ -259,9 +266,9 @@ public class DiffOutlineTests
 		return outline;
 	}
 
-	static string[] Compare(CaretOutlineController outline, string newText)
+	static string[] Compare(CaretOutlineController outline, string newText, string oldText = MainC)
 	{
-		outline.BeginComparison(new TextDiff(MainC, newText), null);
+		outline.BeginComparison(new TextDiff(oldText, newText), null);
 		outline.LoadOutline(new CCodeModel().Resolve(newText, "main.c", 2), null, 2);
 		return outline.PresentableNodes.Select(Describe).ToArray();
 	}
@@ -283,6 +290,10 @@ public class DiffOutlineTests
 		var step = renamed.PresentableNodes.Single(n => n.InnerNode.Identity.Text == "step");
 		Assert.Equal(DiffTextKind.Normal, step.DiffState);
 		Assert.Equal("Renamed from tick", step.RenamedHint);
+
+		// A line added at the end of a file with no final newline (the line break after "int b;" is an edit outside the nodes).
+		var atEnd = LoadedOutline(new Surface(), "int a;\nint b;");
+		Assert.Equal(new[] { "a:Normal", "b:Normal", "c:New", "(uncaterogized edits):Normal" }, Compare(atEnd, "int a;\nint b;\nint c;", "int a;\nint b;"));
 	}
 
 	[Fact]

@@ -14,7 +14,7 @@ using ZalmeZa.Commands;
 using ZalmeZa.Documents;
 using Xunit;
 
-// Downloads, archives, packages and processes (issue 14). Network only to a server the test starts on 127.0.0.1;
+// Downloads, archives, packages and processes. Network only to a server the test starts on 127.0.0.1;
 // bzip2, xz and git are Debian's programs.
 [Collection("Platform mode")]
 public class DownloadTests : IDisposable

@@ -10,7 +10,7 @@ using VendorSDKManager;
 using VendorSDKManager.ESPIDF;
 using Xunit;
 
-// The ESP-IDF SDK and tool manager (issue 15): checkouts, tools.json requirements, tool and SDK downloads from the
+// The ESP-IDF SDK and tool manager: checkouts, tools.json requirements, tool and SDK downloads from the
 // GitHub stand-in (stubs/GitHubStandIn.cs, on 127.0.0.1), deletion, examples.
 public class EspIdfTests : IDisposable
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Xunit;
 
-// counter.o/counter.elf and their source are in tests/data/gcov (build.sh rebuilds them); the expected values were read off
+// counter.o, counter-v4t.o, counter.elf and their source are in tests/data/gcov (build.sh rebuilds them); the expected values were read off
 // `arm-none-eabi-readelf -S -s -r -x .data counter.o` and `readelf -s counter.elf`. Detach rewrites its input, so the tests
 // work on copies in a temp folder.
 public class GcovTests : IDisposable
@@ -64,6 +64,15 @@ public class GcovTests : IDisposable
 
 		var bound = SymbolResolver.ResolveSymbols(Data("gcov", "counter.elf"), new[] { coverage }).Items.Single();
 		Assert.Equal(new[] { 0UL, 0x20000088UL, 0x20000080UL }, bound.Symbols.Select(s => s.Value));
+	}
+
+	[Fact]
+	public void DetachesTheConstructorsOfAnArmV4TObject()
+	{
+		// arm7tdmi ARM code: 'bx lr' in both constructors carries an R_ARM_V4BX relocation with symbol index 0.
+		string obj = Copy("gcov", "counter-v4t.o");
+		Assert.Equal(1, new GcovDetacher().Detach(Path.Combine(_Dir, "app"), new[] { obj }, NodeFlags.Secondary).BlockCount);
+		Assert.DoesNotContain(SectionNames(obj), n => n.StartsWith(".init_array") || n.StartsWith(".fini_array"));
 	}
 
 	[Fact]

@@ -4,7 +4,7 @@ using System.Reflection;
 using Dravidor.GUI.Portable.Dialogs;
 using Xunit;
 
-// Error reports (issue 3, job 2): the request MessageBoxService.ReportError shows. The box itself, and Show with its
+// Error reports: the request MessageBoxService.ReportError shows. The box itself, and Show with its
 // Showing hook, name WPF windows, which the runtime can't load here; the request and its details are plain code.
 public class MessageBoxTests
 {

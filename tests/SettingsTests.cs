@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -49,6 +50,24 @@ public class SettingsTests : IDisposable
 		string indented = root.ToJsonString(JsonNode.JsonFormat.None);
 		Assert.Contains("\n  \"n\": -5,\n", indented);
 		Assert.Equal(compact, JsonText.Parse(indented).ToJsonString(JsonNode.JsonFormat.Compact));
+	}
+
+	[Fact]
+	public void JsonNumbersAreReadAndWrittenIndependentOfTheCulture()
+	{
+		var culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+		try
+		{
+			var root = (JsonNode.JsonObject)JsonText.Parse("{\"r\":0.25}");
+			Assert.Equal(0.25, ((JsonNode.JsonDouble)root.SelectPath("r")).Value);
+			Assert.Equal("0.25", root.SelectPath("r").ToString());
+			Assert.Equal("{\"r\":0.25}", root.ToJsonString(JsonNode.JsonFormat.Compact));
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
 	}
 
 	public class JsonInner

@@ -221,6 +221,7 @@ public class SymbolIndexTests : IDisposable
 		{
 			var catalog = query.GetCatalog();
 			Assert.Equal(new[] { "f0.c" }, Names(catalog.FindDocuments(Key("ns", "beta"))));
+			Assert.Empty(catalog.FindDocuments(Key()));
 			var gamma = catalog.SearchDocuments("gamma", 10).Single();
 			Assert.Equal("gamma", gamma.Position.tdc);
 			Assert.Equal(new[] { "f2.c" }, Names(gamma.Paths));

@@ -19,17 +19,20 @@ public class TextUtilityTests
 	{
 		var sorted = new[] { "a10", "a2", "A1", "b" }.OrderBy(s => s, new NaturalStringComparer(true)).ToArray();
 		Assert.Equal(new[] { "A1", "a2", "a10", "b" }, sorted);
+		var exact = new[] { "B2", "b2", "a10", "a2" }.OrderBy(s => s, new NaturalStringComparer()).ToArray();
+		Assert.Equal(new[] { "a2", "a10", "b2", "B2" }, exact);
 	}
 
 	[Fact]
 	public void Utf8UtilitiesMapByteOffsetsToCharOffsets()
 	{
-		byte[] buf = new byte[] { 0xEF, 0xBB, 0xBF }.Concat(Encoding.UTF8.GetBytes("aé€b\nx")).ToArray();
-		int[] offsets = { 3, 4, 6, 9, 11 };
+		// U+1F600 is 4 bytes and two chars (a surrogate pair); 17 is the end of the buffer.
+		byte[] buf = new byte[] { 0xEF, 0xBB, 0xBF }.Concat(Encoding.UTF8.GetBytes("aé€b\nx\U0001F600y")).ToArray();
+		int[] offsets = { 3, 4, 6, 9, 11, 16, 17 };
 		Utf8Utilities.ShiftOffsetsDown(buf, offsets);
-		Assert.Equal(new[] { 0, 1, 2, 3, 5 }, offsets);
+		Assert.Equal(new[] { 0, 1, 2, 3, 5, 8, 9 }, offsets);
 		Utf8Utilities.ShiftOffsetsUp(buf, offsets);
-		Assert.Equal(new[] { 3, 4, 6, 9, 11 }, offsets);
+		Assert.Equal(new[] { 3, 4, 6, 9, 11, 16, 17 }, offsets);
 		Assert.Equal(3, Utf8Utilities.GetUtf8SequenceLength(0xE2));
 	}
 

@@ -79,7 +79,7 @@ public class NaturalStringComparer : IComparer<string>
 			}
 			else
 			{
-				int nonNumericComparison = StringComparer.InvariantCultureIgnoreCase.Compare(tokens1[i], tokens2[i]);
+				int nonNumericComparison = (ignoreCase ? StringComparer.InvariantCultureIgnoreCase : StringComparer.InvariantCulture).Compare(tokens1[i], tokens2[i]);
 				if (nonNumericComparison != 0)
 					return nonNumericComparison;
 			}

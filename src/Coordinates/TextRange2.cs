@@ -27,11 +27,6 @@ public struct TextRange2
 	{
 		return new TextRange2(new SourceCoordinates(lineNum, charStart), new SourceCoordinates(lineNum, charEnd));
 	}
-	// The range of count characters from charStart on one line.
-	public static TextRange2 erd(int lineNum, int charStart, int count)
-	{
-		return FromLine(lineNum, charStart, charStart + count);
-	}
 	public static TextRange2 OnLine(int lineNum, int charStart, int charEnd)
 	{
 		return FromLine(lineNum, charStart, charEnd);

@@ -51,8 +51,8 @@ public class LineDocument
 
 	public string GetRange(int startLine, int startChar, int endLine, int endChar)
 	{
-		int start = Lines[startLine].Offset + startChar;
-		int end = Lines[endLine].Offset + endChar;
+		int start = startLine == LineCount ? Text.Length : Lines[startLine].Offset + startChar;
+		int end = endLine == LineCount ? Text.Length : Lines[endLine].Offset + endChar;
 		return Text.Substring(start, end - start);
 	}
 

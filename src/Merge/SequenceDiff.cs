@@ -4,7 +4,8 @@ using System.Collections.Generic;
 // Longest-common-subsequence diff of two sequences (lines of two texts, tokens of two lines, outline node names).
 public class SequenceDiff
 {
-	// Larger middles (after the common head and tail are cut) are reported as one replaced block.
+	// Larger middles (after the common head and tail are cut) are split at their middle item of a and its nearest equal
+	// in b, and both sides are compared apart; a middle item without an equal leaves one replaced block.
 	const long MaxTableSize = 1L << 26;
 
 	// One changed region: CountA items at StartA in A are replaced by CountB items at StartB in B.
@@ -60,6 +61,22 @@ public class SequenceDiff
 		var result = new List<DiffHunk>();
 		if (n == 0 && m == 0)
 			return result;
+		if (n > 0 && m > 0 && (long)(n + 1) * (m + 1) > MaxTableSize)
+		{
+			int mid = head + n / 2, guess = head + (int)((long)(n / 2) * m / n);
+			for (int d = 0; d < m; d++)
+			{
+				int j = guess + d;
+				if (j >= head + m || !comparer.Equals(a[mid], b[j]))
+					j = guess - d;
+				if (j < head || !comparer.Equals(a[mid], b[j]))
+					continue;
+				result.AddRange(Compute(a[..mid], b[..j], comparer));
+				foreach (var hunk in Compute(a[(mid + 1)..], b[(j + 1)..], comparer))
+					result.Add(new DiffHunk(hunk.StartA + mid + 1, hunk.CountA, hunk.StartB + j + 1, hunk.CountB));
+				return result;
+			}
+		}
 		if (n == 0 || m == 0 || (long)(n + 1) * (m + 1) > MaxTableSize)
 		{
 			result.Add(new DiffHunk(head, n, head, m));

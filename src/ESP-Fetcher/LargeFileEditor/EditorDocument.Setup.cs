@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
 
-// The other part of EditorDocument (issue 11): the constructor that builds the line model over a text buffer and
+// The other part of EditorDocument: the constructor that builds the line model over a text buffer and
 // wires the buffer, the line view and the caret/selection trackers to the handlers in EditorDocument.cs, and the
 // session members its contracts ask for.
 public partial class EditorDocument

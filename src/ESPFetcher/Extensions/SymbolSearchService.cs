@@ -334,7 +334,7 @@ public class SymbolCache : NodeBoundObject {
         public void AddPendingDocuments(FileKey key, ref HitCollector collector) {
             string name = key.wz5(AccessFlags.ReadWrite);
             PathNode node;
-            if (nodes.TryGetValue(name, out node)) {
+            if (name != null && nodes.TryGetValue(name, out node)) {
                 if (collector == null) {
                     collector = new HitCollector(key, -1);
                 }

@@ -432,12 +432,12 @@ public abstract class JsonNode
 		/// </summary>
 		public override string ToString()
 		{
-			return Value.ToString();
+			return Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		protected override void WriteTo(JsonWriter dest, Indent ic)
 		{
-			dest.Write(Value.ToString(), ic);
+			dest.Write(Value.ToString(System.Globalization.CultureInfo.InvariantCulture), ic);
 		}
 	}
 

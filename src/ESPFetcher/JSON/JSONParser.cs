@@ -40,7 +40,7 @@ public static class JsonText
 			else
 			{
 				double num;
-				if (double.TryParse(text, out num))
+				if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
 				{
 					Result = new JsonNode.JsonDouble { Value = num };
 				}

@@ -1,4 +1,4 @@
-// Members of the contract types (src/Contracts) that the editor core uses (issue 11).
+// Members of the contract types (src/Contracts) that the editor core uses.
 using System;
 using System.Collections.Generic;
 using ZalmeZa.Editor.Coordinates;

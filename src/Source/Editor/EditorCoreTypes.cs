@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using ZalmeZa.Editor.Coordinates;
 using ZalmeZa.Editor.Interfaces;
 
-// The editor core's own contracts (issue 11): what EditorDocument, its line view, the undo manager and the
+// The editor core's own contracts: what EditorDocument, its line view, the undo manager and the
 // command target need from each other and from their callers. Members are the ones the callers use.
 
 /// <summary>What a document view change asks of its presenter (FlagsEventArgs.Flags).</summary>

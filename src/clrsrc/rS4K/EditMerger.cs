@@ -57,11 +57,10 @@ public class EditMerger
 				throw new Exception("Found overlapping edits to " + originalPath);
 			lastLine = item.End;
 			var repl = item.Lines.ArraySelect(x => TextLine.Create(x, false));
-			if (item.Start != item.End)
+			if (item.Start != item.End && item.InsertedLineCount > 0)
 			{
 				var prefix   = TextLine.JoinLines(orig.Slice(item.Start + delta, item.RemovedLineCount));
 				var renamed  = string.Join("\n", item.Lines);
-				orig.RemoveRange(item.Start + delta, item.End - item.Start);
 				var subArtifact = new TextDiff.SourceInput(prefix, renamed);
 				if (subArtifact.OldText.LineCount != item.RemovedLineCount)
 					throw new Exception("Inconsistent line counts");
@@ -82,8 +81,10 @@ public class EditMerger
 				{
 					v01 = item.Start,
 					cq9 = item.Start + delta,
+					a3c = item.RemovedLineCount,
 					sl5 = item.InsertedLineCount
 				});
+			orig.RemoveRange(item.Start + delta, item.End - item.Start);
 			orig.InsertRange(item.Start + delta, repl);
 			delta += item.InsertedLineCount - item.RemovedLineCount;
 		}

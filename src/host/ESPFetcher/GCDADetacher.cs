@@ -398,7 +398,7 @@ public partial class GcovDetacher
                     {
                         result.Add(target);
                     }
-                    else if (reloc.Index != gcov_init.Index)
+                    else if (reloc.Index != 0 && reloc.Index != gcov_init.Index) // symbol 0: R_ARM_V4BX on ARMv4T's 'bx lr'
                     {
                         if (!isExit || reloc.Index != gcov_exit.Index)
                             isValid = false;

@@ -5,6 +5,8 @@ set -e
 cd "$(dirname "$0")"
 ARM="arm-none-eabi-gcc -mcpu=cortex-m3 -mthumb -Os"
 $ARM --coverage -fprofile-dir=/src -fprofile-prefix-path="$PWD" -c counter.c -o counter.o
+# ARMv4T: 'bx lr' carries an R_ARM_V4BX relocation with symbol index 0
+arm-none-eabi-gcc -mcpu=arm7tdmi -marm -Os --coverage -fprofile-dir=/src -fprofile-prefix-path="$PWD" -c counter.c -o counter-v4t.o
 $ARM -nostdlib -Wl,-z,max-page-size=4 -T ../elf/cortexm.ld -Wl,-e,accumulate -Wl,--defsym=__gcov_init=0 -Wl,--defsym=__gcov_exit=0 -Wl,--defsym=__gcov_merge_add=0 counter.o -o counter.elf
-arm-none-eabi-strip --strip-debug -R .comment counter.o counter.elf
-rm -f counter.gcno
+arm-none-eabi-strip --strip-debug -R .comment counter.o counter-v4t.o counter.elf
+rm -f counter.gcno counter-v4t.gcno
