@@ -128,7 +128,7 @@ public class TerminalTests
 		Assert.True(cells[2].IsDefault);
 		Assert.Equal(201, cells[3].Foreground);
 		Assert.True(cells[4].IsBright);
-		Assert.Equal((255, 3, true), (cells[5].Foreground, cells[5].Background, cells[5].IsBright));
+		Assert.Equal(((short)256, (short)3, true), (cells[5].Foreground, cells[5].Background, cells[5].IsBright));
 
 		t.Write("\x1b]0;first\x07\x1b]2;build; ok\x1b\\\x1b]7;file://host/tmp/x\x07");
 		Assert.Equal("build; ok", t.Title);

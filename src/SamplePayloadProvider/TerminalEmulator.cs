@@ -420,7 +420,7 @@ public class PageCache : TerminalScreen
 					{
 						int iParam;
 						if (int.TryParse(Params[i + 2], out iParam))
-							CurrentStyle.Foreground = (byte)Math.Min(iParam + 1, 255);
+							CurrentStyle.Foreground = (short)(iParam + 1);
 						i += 2;
 					}
 					else if (code == 39)
@@ -431,7 +431,7 @@ public class PageCache : TerminalScreen
 					{
 						int iParam;
 						if (int.TryParse(Params[i + 2], out iParam))
-							CurrentStyle.Background = (byte)Math.Min(iParam + 1, 255);
+							CurrentStyle.Background = (short)(iParam + 1);
 						i += 2;
 					}
 					else if (code == 49)

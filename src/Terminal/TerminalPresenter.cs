@@ -974,7 +974,7 @@ namespace GardaTec.Terminal
 
 			private Brush LocateBackgroundBrush(TerminalScreen.CellStyle style)
 			{
-				byte index = style.IsInverse ? style.Foreground : style.Background;
+				int index = style.IsInverse ? style.Foreground : style.Background;
 
 				return _NormalBrushes.TryGet(index - 1) ?? GetDefaultBrush(style.IsInverse);
 			}

@@ -605,7 +605,7 @@ public class TerminalScreen
 
     public struct CellStyle
     {
-        public byte Foreground, Background; public bool IsBright;// foreground and background colors and bright flag
+        public short Foreground, Background; public bool IsBright;// foreground and background colors and bright flag
         public bool IsInverse;
         public ColorExtension Extension; public CellLink Link;
 
@@ -616,7 +616,7 @@ public class TerminalScreen
         }
 
 
-        static string ColorToString(byte colValue) { if (colValue >= cols.Length) return "Invalid"; return cols[colValue]; }
+        static string ColorToString(short colValue) { if (colValue >= cols.Length) return "Invalid"; return cols[colValue]; }
         public bool IsDefault { get { return Foreground == 0 && Background == 0 && !IsBright && !IsInverse && Extension == null && Link.Action == null; } }
         public override string ToString()
         {
