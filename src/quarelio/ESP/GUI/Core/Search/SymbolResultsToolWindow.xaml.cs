@@ -336,6 +336,8 @@ namespace GardaTec.Search
 
 				public override ColoredTextBlockCollection HighlightBlocks => _Model._Preferences.Current.ShowQuotesInsteadOfSymbolNames ? _NormalBlocks : ColoredTextBlockCollection.MakeSimple(_NameFormatter.Resolve(Record.Item, ExtraFlags.Enabled));
 
+				public override string LineNumberText => string.Format("{0}", Record.Position.Line + 1);
+
 				public override void GoTo(IWorkspace ide)
 				{
 					ide.Locate(Record.File.Path, Record.Position.Line, Record.Position.CharOffset);
