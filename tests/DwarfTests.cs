@@ -34,9 +34,9 @@ public class DwarfTests
 	}
 
 	[Theory]
-	[InlineData("arm-dwarf4.elf", 4, 4, 0xb, 0x1f8, 0x8000UL, 0x18c, 0x803aUL, 0x1ba, 0x1de)]
-	[InlineData("a64-dwarf5.elf", 5, 8, 0xc, 0x226, 0x400120UL, 0x1a8, 0x400180UL, 0x1dc, 0x20c)]
-	public void ReadsUnitsAbbreviationsAndEntries(string file, int version, int addressSize, long firstEntry, int sumPoints, ulong sumPointsPc, int pick, ulong inlinedPc, long inlinedOffset, long bump)
+	[InlineData("arm-dwarf4.elf", 4, 4, 0xb, 0x1f8, 0x8000UL, 0x18c, 0x803aUL, 0x8040UL, 0x1ba, 0x1de)]
+	[InlineData("a64-dwarf5.elf", 5, 8, 0xc, 0x226, 0x400120UL, 0x1a8, 0x400180UL, 0x40018cUL, 0x1dc, 0x20c)]
+	public void ReadsUnitsAbbreviationsAndEntries(string file, int version, int addressSize, long firstEntry, int sumPoints, ulong sumPointsPc, int pick, ulong inlinedPc, ulong inlinedEnd, long inlinedOffset, long bump)
 	{
 		using (var context = Open(file))
 		{
@@ -62,6 +62,7 @@ public class DwarfTests
 			var inlined = reader.ReadEntryAfter(pick).GetEntryAt(inlinedPc);
 			Assert.Equal((dwarf_tag.DW_TAG_inlined_subroutine, inlinedOffset, (ulong)bump), (inlined.Tag, inlined.Offset, inlined.GetNumericValue(dwarf_attribute.DW_AT_abstract_origin)));
 			Assert.Null(reader.ReadEntryAfter(pick).GetEntryAt(inlinedPc + 0x40));
+			Assert.Null(reader.ReadEntryAfter(pick).GetEntryAt(inlinedEnd)); // high_pc is one past the end
 		}
 	}
 
@@ -282,6 +283,17 @@ public class DwarfTests
 			Assert.Same(a64Text.Groups.Single(), text.Groups.Single().Parent);
 			Assert.Equal(new[] { ("sum_points", 56UL), ("pick", 24UL), ("main", 48UL), ("sum_points", 92UL), ("pick", 32UL), ("main", 108UL) }, text.Entries.Select(e => (e.SymbolName, e.Size)));
 			Assert.Single(a64Text.Groups);
+		}
+
+		// util.c in the compile directory /src/: the Thumb function util_unused (0x8005, 8 bytes) ends .text, util_table starts .rodata at 0x800c
+		using (var util = Open("arm-util.elf"))
+		{
+			var text = BuildSizeReport(util).Reports[".text"];
+			Assert.Equal(8UL, text.Entries.Single(e => e.SymbolName == "util_unused").Size);
+			// merging matches the group by its normalised name and lists it once
+			var other = BuildSizeReport(util).Reports[".text"];
+			text.Merge(other);
+			Assert.Equal("/src//util.c", other.Groups.Single().GroupName);
 		}
 	}
 

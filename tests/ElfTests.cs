@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using Xunit;
 
 // The ELF files and their sources are in tests/data/elf (build.sh rebuilds them); the expected values were read off `readelf -S -s -r -l`.
@@ -152,6 +153,13 @@ public class ElfTests
 		var expected = little.GetSymbols(ScopeFlags.Empty);
 		Assert.Equal(17, expected.Count);
 		Assert.Equal(expected, big.GetSymbols(ScopeFlags.Empty));
+
+		// relocations, as the file and the context decode them
+		Func<ElfFile, IEnumerable<MemberReference>> relocations = f => f.AllSections.Where(s => s.Source.OffsetB == DecodingHelpers.SHT_REL).SelectMany(s => f.DecodeRelocations(s.Data, s.Source.OffsetB));
+		Assert.Equal(7, relocations(little).Count());
+		Assert.Equal(relocations(little), relocations(big));
+		using (var context = new ElfContext(Data("blink-armbe.o"), DecodingHelpers.ElfReaderOptions.AllFiles, null, false))
+			Assert.Equal(relocations(little), context.Sections.Where(s => s.Header.Type == DecodingHelpers.SHT_REL).SelectMany(context.ReadRelocations));
 	}
 
 	[Fact]
@@ -165,6 +173,35 @@ public class ElfTests
 			var saved = new ElfFile(target);
 			Assert.Equal(new[] { (1u, 0x400120UL, 0x74UL), (1u, 0x4001a8UL, 8UL) }, saved.ProgramHeaders.Segments.Select(p => (p.Flags0, p.Mask1, p.Length)));
 			Assert.Equal(new ElfFile(source).GetSymbols(), saved.GetSymbols());
+		}
+		finally
+		{
+			File.Delete(source);
+			File.Delete(target);
+		}
+	}
+
+	[Fact]
+	public void SavedProgramRunsWithItsPatch()
+	{
+		// exit-a64.elf: a PIE linked at 0 at the default page size (64 KiB). Saved, it keeps its two LOAD segments (from .gnu.hash and
+		// .dynamic; none for the unallocated sections at 0), each at a file offset congruent to its address
+		string source = TempCopy("exit-a64.elf"), target = source + ".out";
+		try
+		{
+			var file = new ElfFile(source);
+			Section(file, ".data").Data[0] = 7; // exit_code: 42 => 7
+			file.Save(target);
+			var segments = new ElfFile(target).ProgramHeaders.Segments;
+			Assert.Equal(new[] { 0x120UL, 0x10170UL }, segments.Select(p => p.Mask1));
+			Assert.All(segments, p => Assert.Equal(p.Mask1 % p.Extra1, p.Mask0 % p.Extra1));
+			if (OperatingSystem.IsLinux() && RuntimeInformation.OSArchitecture == Architecture.Arm64)
+			{
+				File.SetUnixFileMode(target, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+				var run = Process.Start(target);
+				run.WaitForExit();
+				Assert.Equal(7, run.ExitCode);
+			}
 		}
 		finally
 		{
@@ -191,6 +228,13 @@ public class ElfTests
 			using (var context = new ElfContext(path, DecodingHelpers.ElfReaderOptions.AllFiles, null, true))
 				Assert.False(context.IsValid);
 			Assert.Throws<InvalidDataException>(() => new ElfContext(path, DecodingHelpers.ElfReaderOptions.AllFiles, null, false));
+			// cut inside the file header, and before the section headers (at 732)
+			foreach (int length in new[] { 40, 700 })
+			{
+				File.WriteAllBytes(path, bytes.Take(length).ToArray());
+				using (var context = new ElfContext(path, null, null, true))
+					Assert.False(context.IsValid);
+			}
 			Assert.Throws<InvalidDataException>(() => new ElfFile(Data("blink-arm.o")));
 		}
 		finally

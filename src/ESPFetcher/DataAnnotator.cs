@@ -20,6 +20,8 @@ public class SizeReport
             int dx = sess.FindSection(chunk.Address);
             if (dx == -1)
                 continue;
+            if (prev != null && sess.FindSection(prev.Address) != dx)
+                prev = null;
             if (prev?.Address != chunk.Address)
             {
                 if (prev != null && prev.Address <= chunk.Address && prev.Address + prev.Size > chunk.Address)
@@ -83,7 +85,7 @@ public class SizeReport
             if (byName.TryGetValue(NormalizedPath.ToDisplayString(group.GroupName) ?? "", out target))
             {
                 group.Absorb(target);
-                byName.Remove(group.GroupName ?? "");
+                byName.Remove(NormalizedPath.ToDisplayString(group.GroupName) ?? "");
             }
         }
         other.Groups.AddRange(byName.Values.Where((x) => !string.IsNullOrEmpty(x.GroupName)));

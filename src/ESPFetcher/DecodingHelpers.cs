@@ -245,20 +245,22 @@ public partial class DecodingHelpers : IDisposable
         public override string ToString() => $"{Name} [#{Index}]";
     }
 
-    /// <summary>The records of a relocation section (SHT_REL or SHT_RELA), little-endian</summary>
+    /// <summary>The records of a relocation section (SHT_REL or SHT_RELA); big-endian fields are swapped</summary>
     public class RecordTable
     {
         readonly bool is64Bit;
         readonly uint type;
         readonly byte[] data;
+        readonly bool bigEndian;
 
-        public RecordTable(bool is64Bit, uint type, byte[] data)
+        public RecordTable(bool is64Bit, uint type, byte[] data, bool bigEndian)
         {
             if (type != SHT_REL && type != SHT_RELA)
                 throw new ArgumentException("Not a relocation section type: " + type);
             this.is64Bit = is64Bit;
             this.type = type;
             this.data = data;
+            this.bigEndian = bigEndian;
         }
 
         public int EntrySize => (is64Bit ? 16 : 8) + (type == SHT_RELA ? (is64Bit ? 8 : 4) : 0);
@@ -267,6 +269,14 @@ public partial class DecodingHelpers : IDisposable
         public MemberReference[] m5d()
         {
             int size = EntrySize;
+            byte[] data = this.data;
+            if (bigEndian)
+            {
+                // every field of a record is as wide as an address
+                data = (byte[])data.Clone();
+                for (int offset = 0; offset + (is64Bit ? 8 : 4) <= data.Length; offset += is64Bit ? 8 : 4)
+                    Array.Reverse(data, offset, is64Bit ? 8 : 4);
+            }
             MemberReference[] result = new MemberReference[data.Length / size];
             for (int i = 0; i < result.Length; i++)
             {

@@ -33,9 +33,12 @@ public partial class ElfContext : IDisposable
         try
         {
             reader = new DecodingHelpers(path, Options, sectionOverrides);
+            reader.axh();
         }
-        catch (InvalidDataException)
+        catch (Exception e) when (e is InvalidDataException || e is EndOfStreamException)
         {
+            reader?.Dispose();
+            reader = null;
             if (!ignoreInvalidFiles)
                 throw;
             return;
@@ -70,7 +73,7 @@ public partial class ElfContext : IDisposable
     /// <summary>Decodes the relocations of a SHT_REL or SHT_RELA section</summary>
     public List<MemberReference> ReadRelocations(DecodingHelpers.Section relocationSection)
     {
-        return new DecodingHelpers.RecordTable(Is64Bit, relocationSection.Header.Type, ResolveData(relocationSection, false)).m5d().ToList();
+        return new DecodingHelpers.RecordTable(Is64Bit, relocationSection.Header.Type, ResolveData(relocationSection, false), NeedSwap).m5d().ToList();
     }
 
     /// <summary>

@@ -1794,7 +1794,7 @@ public partial class DebugSymbolFile
                 if (lowPc != NoAddress && highPc != NoAddress)
                 {
                     ulong end = lowPc + ToRelativeAddress(_version, lowPc, highPc);
-                    if (_address >= lowPc && _address <= end && lowPc >= _bestStart)
+                    if (_address >= lowPc && _address < end && lowPc >= _bestStart)
                     {
                         Found = entry;
                         _bestStart = lowPc;

@@ -243,7 +243,7 @@ public class ElfFile
     }
     public MemberReference[] DecodeRelocations(byte[] data, uint type)
     {
-        return new DecodingHelpers.RecordTable(Header.Running, type, data).m5d();
+        return new DecodingHelpers.RecordTable(Header.Running, type, data, Header.Overflow).m5d();
     }
     public void Save(string targetPath = null) 
     {
@@ -351,7 +351,7 @@ public class ElfFile
                     ProgramHeaders.Segments[segmentIndex].Flags1 = 7;
                     ProgramHeaders.Segments[segmentIndex].Flags0 = 1;
                 }
-                position = AlignUp(position, ProgramHeaders.Segments[segmentIndex].Extra1);
+                position += (group.Sections[0].Source.MaskB - position) % Math.Max(ProgramHeaders.Segments[segmentIndex].Extra1, 1);
             }
             DataSection lastSection = null;
             foreach (DataSection section in group.Sections) 
@@ -661,7 +661,7 @@ public class ElfFile
                 IBitFields segment = Segments[i];
                 foreach (ITarget target in targets) 
                 {
-                    if (segment.Flags0 == 1 && target.Source.MaskB >= segment.Mask1 &&
+                    if (segment.Flags0 == 1 && target.Source.IsEmpty && target.Source.MaskB >= segment.Mask1 &&
                         target.Source.MaskB + target.Source.MaskD <= segment.Mask1 + segment.Length) 
                     {
                         target.Owner = segment?.Clone();

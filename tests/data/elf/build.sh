@@ -9,3 +9,4 @@ $ARM -nostdlib -T cortexm.ld -Wl,-q -Wl,-z,max-page-size=4 blink.c -o blink-arm.
 arm-none-eabi-strip --strip-debug -R .comment blink-arm.elf blink-arm.o blink-armbe.o
 gcc -Os -nostdlib -static -fno-pie -no-pie -fno-asynchronous-unwind-tables -Wl,-q -Wl,-z,max-page-size=16 -Wl,--build-id=none prog64.c -o prog64.elf
 strip --strip-debug -R .comment prog64.elf
+gcc -Os -nostdlib -static-pie -fno-asynchronous-unwind-tables -fno-unwind-tables -Wl,--build-id=none -Wl,-z,norelro exit.c -o exit-a64.elf
