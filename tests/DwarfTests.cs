@@ -294,6 +294,15 @@ public class DwarfTests
 			var other = BuildSizeReport(util).Reports[".text"];
 			text.Merge(other);
 			Assert.Equal("/src//util.c", other.Groups.Single().GroupName);
+
+			// reports of different files: the other report keeps its own groups, this one gains the unmatched ones
+			using (var arm = Open("arm-dwarf4.elf"))
+			{
+				var sample = BuildSizeReport(arm).Reports[".text"];
+				sample.Merge(other);
+				Assert.Equal("/src//util.c", other.Groups.Single().GroupName);
+				Assert.Equal(new[] { "/src/sample.c", "/src//util.c" }, sample.Groups.Select(g => g.GroupName));
+			}
 		}
 	}
 

@@ -88,7 +88,7 @@ public class SizeReport
                 byName.Remove(NormalizedPath.ToDisplayString(group.GroupName) ?? "");
             }
         }
-        other.Groups.AddRange(byName.Values.Where((x) => !string.IsNullOrEmpty(x.GroupName)));
+        Groups.AddRange(byName.Values.Where((x) => !string.IsNullOrEmpty(x.GroupName)));
     }
 
     public class SymbolEntry
