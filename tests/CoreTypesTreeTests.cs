@@ -120,6 +120,15 @@ public class CoreTypesTreeTests
         scope.Dispose();
         Assert.False(m.Expanded);
         Assert.Single(store.ExpandedNodes);
+
+        store.RestoreExpansion(m);
+        scope = store.CreateFilterScope("filters");
+        scope.Track(m);
+        m.UserToggles();
+        m.UserToggles();
+        scope.Dispose();
+        Assert.True(m.Expanded);
+        Assert.Equal(2, store.ExpandedNodes.Length);
     }
 
     class Checkable : CheckableTreeNode<Checkable, Mark>

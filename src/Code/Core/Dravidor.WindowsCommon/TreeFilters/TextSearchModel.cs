@@ -16,7 +16,7 @@ public class ExpansionStateStore
         bool? newState = node.IsLeaf == node.IsDefaultExpanded ? (bool?)null : node.IsLeaf;
         if (_States.TryGetValue(id, out var state))
         {
-            state.UserExpanded = null;
+            state.UserExpanded = newState;
             if (state.IsEmpty)
                 _States.Remove(id);
         }
