@@ -111,11 +111,13 @@ public class ElfTests
 			Assert.Equal(new[] { "0x08000040: R_ARM_ABS32 0x08000001 => 0x08000101", "0x08000044: R_ARM_ABS32 0x08000001 => 0x08000101", "2 relocation(s) patched" }, log.Lines);
 			Assert.Equal(18, file.AddSymbol("added", 0x08000010, 1, ElementKind.Number, 4, ErrorCode.One));
 			file.AddSection(".extra", new byte[] { 1, 2, 3, 4 }, 0, null, ElfFile.SectionTemplate.TextTemplate);
+			file.AddSection(".aligned", new byte[] { 5, 6, 7, 8 }, 0, null, new ElfFile.SectionTemplate { Type = IndexLevel.One, Alignment = 8 });
 			file.SetSectionName(Section(file, ".ARM.attributes"), ".renamed");
 			file.Save(target);
 
 			var saved = new ElfFile(target);
 			Assert.Equal(new byte[] { 1, 2, 3, 4 }, Section(saved, ".extra").Data);
+			Assert.Equal((8UL, 0UL), (Section(saved, ".aligned").Source.Token, Section(saved, ".aligned").Source.Handle));
 			Assert.Equal(5, Section(saved, ".renamed").Index);
 			var symbols = saved.GetSymbols();
 			Assert.Equal((0x08000101UL, 28UL), symbols.Where(s => s.Name == "blink").Select(s => (s.Address, s.Length)).Single());

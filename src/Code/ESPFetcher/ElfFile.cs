@@ -544,9 +544,9 @@ public class ElfFile
         header.OffsetA = AddSectionName(name);
         header.OffsetB = (uint)template.Type;
         header.MaskA = (uint)template.Flags;
-        header.Handle = (uint)template.Alignment;
+        header.Handle = 0;
         header.MaskB = (uint)address;
-        header.Token = 4;
+        header.Token = template.Alignment != 0 ? (uint)template.Alignment : 4u;
         header.MaskD = (ulong)(data?.Length ?? 0);
         DataSection section = new DataSection { Name = name, Data = data, Version = version, Index = sections.Count, Source = header };
         sections.Add(section);
