@@ -57,18 +57,18 @@ public class Utf8Utilities
 		int iCurrentByte, iCurrentChar;
 		iCurrentChar = iCurrentByte = GetBomLength(buf);
 		int iNextChar = 0;
-		for (; iCurrentByte < buf.Length; iCurrentByte++)
+		for (; iCurrentByte <= buf.Length; iCurrentByte++)
 		{
 			while (iNextChar < charPositions.Length && charPositions[iNextChar].Key <= iCurrentByte)
 			{
 				charPositions[iNextChar++].Key -= iCurrentChar;
 			}
-			if (iNextChar >= charPositions.Length)
+			if (iNextChar >= charPositions.Length || iCurrentByte == buf.Length)
 				break;
 			int iLength = GetUtf8SequenceLength(buf[iCurrentByte]);
 			if (iLength < 1)
 				iLength = 1;
-			iCurrentChar += (iLength - 1);
+			iCurrentChar += iLength == 4 ? 2 : iLength - 1;
 			iCurrentByte += (iLength - 1);
 		}
 	}
