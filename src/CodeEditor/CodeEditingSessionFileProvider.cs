@@ -12,7 +12,7 @@ public struct TextEditRange
         Replacement = replacement;
     }
 
-    public bool IsInvalid => Span.IsValid;
+    public bool IsInvalid => !Span.IsValid;
 
     public TextEditRange(SourceCoordinates start, SourceCoordinates end)
     {
@@ -72,7 +72,7 @@ public struct TextEditRange
     {
         var span = item.Owner;
         int leadingLines = position.Line - span.Start.Line + 1;
-        int trailingLines = 0;
+        int trailingLines = span.End.Line - position.Line + 1;
         if (kind == TokenKind.Number)
         {
             if (leadingLines <= 0 || !position.Valid)
