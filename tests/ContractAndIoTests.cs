@@ -261,8 +261,13 @@ public class ContractAndIoTests
 			Assert.True(File.Exists(Path.Combine(dst, "skip.o")));
 
 			File.SetAttributes(Path.Combine(dst, "sub", "b.h"), FileAttributes.ReadOnly);
+			string outside = Path.Combine(dir, "outside");
+			Directory.CreateDirectory(outside);
+			File.WriteAllText(Path.Combine(outside, "keep.c"), "k");
+			Directory.CreateSymbolicLink(Path.Combine(dst, "link"), outside);
 			FileUtilities.DeleteWithBackup(dst, null);
 			Assert.False(Directory.Exists(dst));
+			Assert.True(File.Exists(Path.Combine(outside, "keep.c")));
 
 			string temp = Path.Combine(dir, "session");
 			using (var session = new TempFileSession())

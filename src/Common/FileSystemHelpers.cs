@@ -51,6 +51,7 @@ public static class FileSystemHelpers
         if (Directory.Exists(path.Path))
         {
             bool childFailed = false;
+            if ((File.GetAttributes(path.Path) & FileAttributes.ReparsePoint) == 0)
             foreach (var entry in Directory.GetFileSystemEntries(path.Path))
                 dyb(LongPath.FromRawPath(entry), slot => { childFailed = true; onFailure(slot); });
             if (!childFailed)
