@@ -344,7 +344,7 @@ public static class StringTools
 		{
 			for (int i = 0; i < format.Length; i++)
 			{
-				if (format[i] == '}' && i < format.Length - 1 && format[i + 1] == '}')
+				if (num == 0 && format[i] == '}' && i < format.Length - 1 && format[i + 1] == '}')
 				{
 					stringBuilder.Append(format[i]);
 					i++;
