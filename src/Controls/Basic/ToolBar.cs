@@ -40,9 +40,9 @@ namespace Dravidor.GUI.Portable.Controls.Basic
             }
 
             _TotalAutoStretchWeight = autoStretchWeight;
-            _RemainingAutoStretchBudget = availableSize.Width - totalWidth;
+            _RemainingAutoStretchBudget = double.IsInfinity(availableSize.Width) ? 0 : availableSize.Width - totalWidth;
 
-            return new Size(availableSize.Width, Math.Round(height) + Padding.VerticalSum() + ItemPadding.VerticalSum() + ItemMargin.VerticalSum());
+            return new Size(double.IsInfinity(availableSize.Width) ? totalWidth : availableSize.Width, Math.Round(height) + Padding.VerticalSum() + ItemPadding.VerticalSum() + ItemMargin.VerticalSum());
         }
 
         protected override Size ArrangeOverride(Size finalSize)
