@@ -59,7 +59,10 @@ public class CoreTypesTests
         var f = new TextFilter2();
         int changes = 0;
         f.FocusChanged += (s, e) => changes++;
+        var names = new List<string>();
+        f.PropertyChanged += (s, e) => names.Add(e.PropertyName);
         f.FilterText = "ab";
+        Assert.Equal(new[] { "FilterText" }, names);
         Assert.True(f.Focus("xABy"));
         Assert.False(f.Focus("xy"));
         f.Blur();

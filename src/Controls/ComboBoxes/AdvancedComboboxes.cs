@@ -9,7 +9,7 @@ public class TextFilter2 : NotifyingModel, IFocusable
 		set
 		{
 			_Text = value;
-			RaisePropertyChanged("Text");
+			RaisePropertyChanged(nameof(FilterText));
 			FocusChanged?.Invoke(this, EventArgs.Empty);
 		}
 	}
