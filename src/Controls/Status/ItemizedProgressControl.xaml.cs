@@ -103,7 +103,11 @@ namespace Dravidor.GUI.Portable.Controls.Status
 			{ get { return _Progress; }
 				set
 				{
+					if (_ShowDetails)
+						_Progress?.AttachListener(null);
 					_Progress = value;
+					if (_ShowDetails)
+						_Progress?.AttachListener(this);
 					RaisePropertyChanged(nameof(Progress));
 				}
 			}
