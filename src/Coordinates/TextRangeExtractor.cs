@@ -29,7 +29,7 @@ public static class TextRangeExtractor
 				else
 					iFooCharOffset = s.Length;
 			}
-			if (iFooCharOffset == 0 || string.IsNullOrEmpty(s))
+			if (iLine == iEnd && (iFooCharOffset == 0 || string.IsNullOrEmpty(s)))
 				break;   //do not *really* include the empty last string
 			if (iFirstCharOffset > s.Length)
 				iFirstCharOffset = s.Length;
