@@ -85,7 +85,7 @@ public class KeyedFileStore<TFwkObject, TInternalObject> where TInternalObject :
 
 		while (File.Exists(fileName) || _FileToEntryMap.ContainsKey(safeName))
 		{
-			safeName = name + ++suffixIndex + _FileExtension;
+			safeName = FilePathHelper.SanitizeFileName(name, FilePathHelper.SanitizeOptions.Standard) + ++suffixIndex + _FileExtension;
 			fileName = Path.Combine(_Folder, safeName);
 		}
 
