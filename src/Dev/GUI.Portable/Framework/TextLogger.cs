@@ -8,6 +8,7 @@ using System.Windows.Media;
 public class LogBuffer
 {
     List<LogEntry> _Entries = new List<LogEntry>();
+    int _Generation;
     public int Count => _Entries.Count;
     public struct LogEntry
     {
@@ -58,6 +59,7 @@ public class LogBuffer
         lock (_Entries)
         {
             _Entries.Clear();
+            _Generation++;
         }
         Changed?.Invoke(this, EventArgs.Empty);
     }
@@ -80,6 +82,7 @@ public class LogBuffer
     {
         private LogBuffer _Buffer;
         int _Position;
+        int _Generation;
         public LogReader(LogBuffer buffer)
         {
             _Buffer = buffer;
@@ -89,6 +92,11 @@ public class LogBuffer
         {
             lock (_Buffer._Entries)
             {
+                if (_Generation != _Buffer._Generation)
+                {
+                    _Position = 0;
+                    _Generation = _Buffer._Generation;
+                }
                 LogEntry[] result = _Buffer._Entries.Skip(_Position).ToArray();
                 _Position = _Buffer._Entries.Count;
                 return result;
