@@ -53,7 +53,7 @@ public static class DiffUtils
 		return new TextEdit2(
 			new TextRange2(insertionPos, deletionPos),
 			sb.ToString(),
-			!oldToNew ? ComparisonKind.Old2New : ComparisonKind.New2Old);
+			oldToNew ? ComparisonKind.Old2New : ComparisonKind.New2Old);
 	}
 
 	static CharClass CharClassOf(char cr)
