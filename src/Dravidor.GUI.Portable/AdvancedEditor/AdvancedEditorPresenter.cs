@@ -745,6 +745,8 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			var anchor = caret.Selection.IsValid ? caret.Selection.Start : caret.CaretPosition;
 			if (pos != anchor)
 				caret.Selection = new TextRange2(anchor, pos);
+			else
+				caret.Selection = TextRange2.Invalid;
 			caret.CaretPosition = pos;
 			InvalidateEditorLayout();
 		}
