@@ -94,7 +94,7 @@ public class DependencyValueHelper
             }
         }
         var tca = value?.GetType().GetCustomAttributes(typeof(TypeConverterAttribute), false).FirstOrDefault() as TypeConverterAttribute;
-        if(tca!=null)
+        if(tca!=null && !boundProperty.PropertyType.IsInstanceOfType(value))
             value = (Activator.CreateInstance(Type.GetType(tca.ConverterTypeName)) as TypeConverter
                     ?? throw new Exception("Failed to create a type converter for " + tca.ConverterTypeName))
                 .ConvertTo(value, boundProperty.PropertyType);
