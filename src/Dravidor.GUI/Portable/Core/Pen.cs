@@ -41,8 +41,9 @@ namespace Dravidor.GUI.Portable.Abstractions
 			}
 			public void AddRange(IEnumerable<System.Windows.Media.Visual> visuals)
 			{
-				_VisualChildren.AddRange(visuals);
-				foreach (var v in visuals)
+				var list = visuals.ToList();
+				_VisualChildren.AddRange(list);
+				foreach (var v in list)
 					_Control.DoAddChild(v);
 			}
 			public void Add(System.Windows.Media.Visual visual)
@@ -83,7 +84,9 @@ namespace Dravidor.GUI.Portable.Abstractions
 
 		protected sealed override int VisualChildrenCount => Children.Count;
 
-		protected override System.Windows.Size MeasureOverride(System.Windows.Size constraint) => constraint;
+		protected override System.Windows.Size MeasureOverride(System.Windows.Size constraint) => new System.Windows.Size(
+			double.IsInfinity(constraint.Width) ? 0 : constraint.Width,
+			double.IsInfinity(constraint.Height) ? 0 : constraint.Height);
 		[Obsolete("Use VisualChildren.Add() instead", true)]
 		protected new void AddVisualChild(System.Windows.Media.Visual v) => base.AddVisualChild(v);
 
