@@ -159,9 +159,9 @@ public class LinkingExtractionWriter : ExtractionWriter
             {
                 //Limit absolute links to the downloaded package for now                    
                 var abs = s.LinkTarget;
-                if (pkg != null && abs.StartsWith(pkg))
+                if (pkg != null && abs.StartsWith(pkg) && CalcAbsLevel(abs.Substring(pkg.TrimEnd('/').Length + 1), true) <= 0)
                 {
-                    for (int i = CalcAbsLevel(s.EntryName, false); i-- > 0;)
+                    for (int i = CalcAbsLevel(s.EntryName, false) - 1; i-- > 0;)
                         relTarget += "../";
                     relTarget += abs.Substring(pkg.TrimEnd('/').Length + 1);
                     relTarget = relTarget.Replace('/', '\\');
