@@ -30,7 +30,7 @@ namespace Dravidor.GUI.Portable.Converters
 						else
 							return null;
 						if(targetType == typeof(double))
-							return double.Parse(selected);
+							return double.Parse(selected, System.Globalization.CultureInfo.InvariantCulture);
 						if (targetType == typeof(int))
 							return int.Parse(selected);
 						if (targetType == typeof(TextDecorationCollection))

@@ -17,13 +17,13 @@ namespace Dravidor.GUI.Portable.Converters
 					foreach (var x in formula.Split(';'))
 					{
 						if (x.StartsWith("-"))
-							rval -= double.Parse(x.Substring(1));
+							rval -= double.Parse(x.Substring(1), System.Globalization.CultureInfo.InvariantCulture);
 						if (x.StartsWith("+"))
-							rval += double.Parse(x.Substring(1));
+							rval += double.Parse(x.Substring(1), System.Globalization.CultureInfo.InvariantCulture);
 						if (x.StartsWith("*"))
-							rval *= double.Parse(x.Substring(1));
+							rval *= double.Parse(x.Substring(1), System.Globalization.CultureInfo.InvariantCulture);
 						if (x.StartsWith("/"))
-							rval /= double.Parse(x.Substring(1));
+							rval /= double.Parse(x.Substring(1), System.Globalization.CultureInfo.InvariantCulture);
 					}
 					return rval;
 				}
