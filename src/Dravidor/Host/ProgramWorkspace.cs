@@ -170,7 +170,7 @@ public class ProgramWorkspace : IWorkspace2, IWorkspace
 		for (int i = 0; i < parts.Length; i++)
 		{
 			var part = parts[i];
-			if (i > 0 && (part == "" || part == "."))
+			if (i > 0 && ((part == "" && !(i == 1 && parts[0] == "" && parts.Length > 2)) || part == "."))
 				continue;
 			if (part == ".." && result.Count > 1)
 				result.RemoveAt(result.Count - 1);
