@@ -57,7 +57,7 @@ public class CompletionSearch : IDisposable
 
 		foreach (var chunk in completableBounds)
 		{
-			if (caretPosition.CharOffset <= chunk.EndIndex)
+			if (caretPosition.CharOffset >= chunk.StartIndex && caretPosition.CharOffset <= chunk.EndIndex)
 			{
 				searchSegment = chunk;
 				break;
