@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Xml.XPath;
+using System.Globalization;
 using System.Reflection;
 using System.Windows.Media;
 using MeldeTia.Collections;
@@ -106,12 +107,14 @@ public class PresentationRuleCache
                 {
                     if (parts[i] == @"A" || parts[i] == @"a")
                     {
-                        if (double.TryParse(parts[i + 1], out var radius))
-                            parts[i + 1] = (radius * factor).ToString();
+                        if (double.TryParse(parts[i + 1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var radius))
+                            parts[i + 1] = (radius * factor).ToString(CultureInfo.InvariantCulture);
+                        if (double.TryParse(parts[i + 2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var radiusY))
+                            parts[i + 2] = (radiusY * factor).ToString(CultureInfo.InvariantCulture);
                         i += 5;
                     }
-                    else if (double.TryParse(parts[i], out var number))
-                        parts[i] = (number * factor).ToString();
+                    else if (double.TryParse(parts[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number))
+                        parts[i] = (number * factor).ToString(CultureInfo.InvariantCulture);
                 }
 
                 return string.Join(" ", parts);
