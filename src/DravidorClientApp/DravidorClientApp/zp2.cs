@@ -14,6 +14,8 @@ public class PollingTimer : System.IDisposable
 
     private System.Windows.Threading.DispatcherTimer timer;
 
+    private bool disposed;
+
     /// <summary>
     ///   Gets or sets whether the underlying timer is running.
     /// </summary>
@@ -95,8 +97,12 @@ public class PollingTimer : System.IDisposable
         return element == null || intervalMs == 0 ? null : new PollingTimer(element, intervalMs, action, priority);
     }
 
-    public void Dispose() => IsTimerEnabled = false;
+    public void Dispose()
+    {
+        disposed = true;
+        IsTimerEnabled = false;
+    }
 
     private void
-    OnVisibilityChanged(bool isVisible) => timer.IsEnabled = isVisible;
+    OnVisibilityChanged(bool isVisible) => timer.IsEnabled = isVisible && !disposed;
 }
