@@ -311,6 +311,7 @@ public class BspDataTests
 		var vars = new Dictionary<string, string> { ["LDSCRIPT"] = "STM32F407VG_flash.ld", ["SPECS"] = "nosys.specs" };
 		Assert.Equal("-TSTM32F407VG_flash.ld -mcpu=cortex-m4 -mfpu=fpv4-sp-d16 -Os --specs=nosys.specs", CommandComposer.ComposeCommand(binding, vars, new Dictionary<string, string>(values) { ["CPU"] = "cortex-m4" }));
 		Assert.Null(CommandComposer.ComposeCommand(new BSPEngine.VariableBinding(), vars, values));
+		Assert.Equal("-TSTM32F407VG_flash.ld", CommandComposer.ComposeCommand(new BSPEngine.VariableBinding { ToolchainOptionsDefinitions = "-T$$LDSCRIPT$$", ShowMdbsMetadata = true }, vars, values));
 
 		Assert.Equal(new[] { "arm-none-eabi-gcc", "-c", "\"My Src/main.c\"", "-o", "main.o" }, CommandComposer.SplitArguments("arm-none-eabi-gcc -c \"My Src/main.c\"  -o main.o "));
 	}

@@ -13,7 +13,7 @@ public static class CommandComposer
             return null;
 
         string properties1 = null;
-        if (binding.ShowMdbsMetadata)
+        if (binding.ShowMdbsMetadata && binding.InitialToolchainOptions != null)
         {
             properties1 = BuildFlags(binding.Prefix, binding.Suffix, binding.InitialToolchainOptions, translationSettings, properties);
         }
