@@ -100,7 +100,7 @@ public class NodeTree : NotifyingModel, IHandler, IHasState
 
         foreach (var root in Roots.OfType<TreeNode>())
         {
-            if (!root.IsDisabled)
+            if (root.IsDisabled)
                 return false;
         }
 

@@ -32,6 +32,7 @@ public class CoreTypesTreeTests
 
         tree.ApplyPredicate(n => n.Label == "a21");
         Assert.Equal("a,a2", Labels(tree.LinearNodeCollection));
+        Assert.False(tree.AreAllEnabled());
         using (tree.HideMatching(n => n.Label == "a21"))
             Assert.Equal("a,a2,a21", Labels(tree.LinearNodeCollection));
         Assert.True(a2.IsCollapsed);
@@ -41,6 +42,7 @@ public class CoreTypesTreeTests
         Assert.Equal("a,a1,b", Labels(tree.LinearNodeCollection));
         tree.ApplyPredicate(null);
         Assert.Equal("a,a1,a2,b", Labels(tree.LinearNodeCollection));
+        Assert.True(tree.AreAllEnabled());
 
         tree.SetSelection(a1);
         Assert.Same(a1, owner.Setting);
