@@ -68,7 +68,7 @@ public class AbbreviationTable {
 			lvalue4.Clear();
 			while (true) {
                 var lvalue7 = (dwarf_attribute)(ushort)reader.r97();
-				var lvalue8 = (dwarf_form)(byte)reader.r97();
+				var lvalue8 = (dwarf_form)(ushort)reader.r97();
 				var lvalue9 = 0L;
 				if (lvalue7 == 0 && lvalue8 == 0)
 					break;

@@ -128,7 +128,7 @@ public class FileTable2
 		for (int i = 0; i < formats.Length; i++)
 		{
 			formats[i].ContentType = (dwarf_file_table_content_type)reader.r97();
-			formats[i].Form = (dwarf_form)(byte)reader.r97();
+			formats[i].Form = (dwarf_form)(ushort)reader.r97();
 		}
 		return formats;
 	}

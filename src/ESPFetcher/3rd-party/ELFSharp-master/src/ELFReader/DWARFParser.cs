@@ -400,7 +400,7 @@ public partial class UnitHeader
 				{
 					var attributeForm = cmd.Form;
 					if (attributeForm == dwarf_form.DW_FORM_indirect)
-						attributeForm = (dwarf_form)(byte)infoReader.ReadLEB128U32();
+						attributeForm = (dwarf_form)(ushort)infoReader.ReadLEB128U32();
 
 					var val = ReadAttribute(infoReader, cmd, attributeForm, buffer, ignore);
 					if (!ignore)
@@ -733,7 +733,7 @@ public partial class UnitHeader
 			{
 				var attributeForm = cmd.Form;
 				if (attributeForm == dwarf_form.DW_FORM_indirect)
-					attributeForm = (dwarf_form)(byte)Stream.ReadLEB128U32();
+					attributeForm = (dwarf_form)(ushort)Stream.ReadLEB128U32();
 
 				var val = Header.ReadAttribute(Stream, cmd, attributeForm, scratchBuffer, false);
 				attribs[val.Name] = val;
