@@ -8,6 +8,7 @@ using System.Windows.Media;
 public class TextLog
 {
 	List<LogEntry> _Lines = new List<LogEntry>();
+	int _ClearCount;
 	public TextLog() { }
 
 	public int Count => _Lines.Count;		
@@ -44,7 +45,10 @@ public class TextLog
 	public void Clear()
 	{
 		lock (_Lines)
+		{
 			_Lines.Clear();
+			_ClearCount++;
+		}
 		Changed?.Invoke(this, EventArgs.Empty);
 	}
 
@@ -57,6 +61,7 @@ public class TextLog
 	{
 		TextLog _Buffer;
 		int _LastProcessedFeedID;
+		int _LastClearCount;
 
 		public LogReader(TextLog buffer)
 		{
@@ -67,6 +72,11 @@ public class TextLog
 		{
 			lock (_Buffer._Lines)
 			{
+				if (_LastClearCount != _Buffer._ClearCount)
+				{
+					_LastClearCount = _Buffer._ClearCount;
+					_LastProcessedFeedID = 0;
+				}
 				var result = _Buffer._Lines.Skip(_LastProcessedFeedID).ToArray();
 				_LastProcessedFeedID = _Buffer._Lines.Count;
 				return result;
