@@ -148,7 +148,7 @@ public class SizeReport
         public void FoldInto(SizeReport.SymbolEntry newParent)
         {
             FoldedInto = newParent;
-            newParent.IsFolded = true;
+            IsFolded = true;
         }
 
         public SizeReportSet Report => this.Group?.Report?.Root;
