@@ -73,6 +73,8 @@ public class BuildMessageTests
 		var span = new TextRange2(error.Location.Position, new ZalmeZa.Editor.Coordinates.SourceCoordinates(6, 11));
 		var fragment = TextFragment.CreateFragments(File.ReadAllText(error.Location.File.FullPath), new[] { span }, 200).Single();
 		Assert.Equal("set_led", fragment.SpanText);
+		var stale = new TextRange2(new ZalmeZa.Editor.Coordinates.SourceCoordinates(0, 1), new ZalmeZa.Editor.Coordinates.SourceCoordinates(5, 0));
+		Assert.Equal("c", TextFragment.CreateFragments("ab\ncd", new[] { stale, TextRange2.FromLine(1, 0, 1) }, 200).Single().SpanText);
 	}
 
 	[Fact]

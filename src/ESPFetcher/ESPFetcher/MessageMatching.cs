@@ -77,6 +77,13 @@ public struct TextFragment
 			return new TextFragment();
 		}
 
+		if (span.Start.Line < 0 || span.Start.Line >= allLines.Length || span.End.Line < 0 || span.End.Line >= allLines.Length)
+			return new TextFragment();
+		if (span.Start.CharOffset < 0 || span.Start.CharOffset > allLines[span.Start.Line].Length)
+			return new TextFragment();
+		if (span.End.CharOffset < 0 || span.End.CharOffset > allLines[span.End.Line].Length)
+			return new TextFragment();
+
 		//We won't display individual lines in such case
 		StringBuilder sb = new StringBuilder();
 		TextFragment lane = new TextFragment()
