@@ -272,6 +272,7 @@ public class SymbolIndexTests : IDisposable
 			watcher.Reload();
 			Assert.False(File.Exists(volumes.GetVolumePath(0)));
 			Assert.Equal(new[] { "main.c" }, Names(catalog.FindDocuments(Key("ns", "main"))));
+			Assert.Empty(catalog.FindDocuments(Key("ns")));
 			Assert.Equal("ns::main", catalog.FindByName("mai", 10).Single().Position.wz5(AccessFlags.ReadWrite));
 			Assert.True(watcher.Contains(Info(file)));
 		}

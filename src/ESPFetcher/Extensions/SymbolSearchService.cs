@@ -1420,7 +1420,7 @@ public class SymbolCache : NodeBoundObject {
                     result = collected.ToArray();
                 }
                 if (result == null) {
-                    throw new Exception("Document list has not been computed");
+                    result = new DocumentPath[0];
                 }
                 return result;
             }
