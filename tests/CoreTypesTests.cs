@@ -134,6 +134,8 @@ public class CoreTypesTests
         set.SetRanges(new[] { 1, 2, 3, 5 }.Select(k => new KeyValuePair<int, char>(k, 'a')));
         set.SetValue(2, 'b');
         Assert.Equal("1+1a 2+1b 3+1a 5+1a", string.Join(" ", set.GetRanges().Select(r => $"{r.Start}+{r.Length}{r.Value}")));
+        set.ReplaceSegment(0, 0, new[] { 'a' });
+        Assert.Equal("0+1a 2+1a 3+1b 4+1a 6+1a", string.Join(" ", set.GetRanges().Select(r => $"{r.Start}+{r.Length}{r.Value}")));
 
         Assert.Equal(new[] { "0..2", "5..7" }, IntRangeSet.ToRanges(new[] { 0, 1, 5, 6 }).Select(r => r.ToString()));
         var ints = new IntRangeSet();

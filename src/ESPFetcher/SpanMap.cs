@@ -121,6 +121,16 @@ public class RangeSet<T>
         }
         else
         {
+            var offset = (v.Length - length);
+            if (offset != 0)
+            {
+                var shiftNode = curNode;
+                while (shiftNode != null)
+                {
+                    shiftNode.Value.Range.Start += offset;
+                    shiftNode = shiftNode.Next;
+                }
+            }
             LinkedListNode<RangeNode> last = null;
             foreach (var span in spans)
             {
@@ -131,15 +141,6 @@ public class RangeSet<T>
                 else
                 {
                     last = _spans.AddAfter(last, new RangeNode { Range = span });
-                }
-            }
-            var offset = (v.Length - length);
-            if (offset != 0)
-            {
-                while (curNode != null)
-                {
-                    curNode.Value.Range.Start += offset;
-                    curNode = curNode.Next;
                 }
             }
         }
