@@ -8,7 +8,7 @@ public class BitHelper
 {
 	public static ulong GetBits(ulong uValue, int iOffset, int iLength)
 	{
-		ulong uMask = (((ulong)1 << iLength) - 1);
+		ulong uMask = iLength >= 64 ? ulong.MaxValue : (((ulong)1 << iLength) - 1);
 		ulong uResult = 0;
 		uResult = (uValue >> iOffset) & uMask;
 		return uResult;
@@ -17,7 +17,7 @@ public class BitHelper
 	public static ulong SetBits(ulong uSource, int iOffset, int iLength, ulong uVal)
 	{
 		// make mask with 0 bits in the right place
-		ulong uMask = ((ulong)1 << iLength) - 1;
+		ulong uMask = iLength >= 64 ? ulong.MaxValue : ((ulong)1 << iLength) - 1;
 		uMask <<= iOffset;
 		uMask = ~uMask;
 
@@ -171,6 +171,7 @@ public class BitHelper
     public static string ToBinaryString(ulong uVal, int iOffset, int iLength)
 	{
 		string sRet = "";
+		uVal >>= iOffset;
 		for (int i=Math.Min(iLength, 64)-1; i>=0; i--)
 		{
 			if (((long)uVal &(1L<<i)) == (1L<<i))
@@ -309,7 +310,7 @@ public class BitHelper
 
 	public static ulong ExtractBits(ulong uValue, int iOffset, int iLength)
 	{
-		ulong uBitMask = (((ulong)1 << iLength) - 1);
+		ulong uBitMask = iLength >= 64 ? ulong.MaxValue : (((ulong)1 << iLength) - 1);
 		ulong uResult = 0;
 		uResult = (uValue >> iOffset) & uBitMask;
 		return uResult;
@@ -317,7 +318,7 @@ public class BitHelper
 
 	public static ulong ReplaceBitRange(ulong uSource, ulong uVal, int iOffset, int iLength)
 	{
-		ulong uMask = (((ulong)1 << iLength) - 1) << iOffset;
+		ulong uMask = (iLength >= 64 ? ulong.MaxValue : (((ulong)1 << iLength) - 1)) << iOffset;
 
 		// clear bits
 		ulong uRet = uSource & (~uMask);
