@@ -166,6 +166,8 @@ public class ContractAndIoTests
 		Assert.Equal(@"C:\x\y", PathUtility.Combine(@"C:\x", "y"));
 		Assert.Equal("/abs", PathUtility.Combine("a", "/abs"));
 		Assert.Equal("/a/c/d", PathUtility.Normalize("/a/b/../c/./d"));
+		Assert.Equal("b", PathUtility.Normalize("a/../b"));
+		Assert.Equal("../../a", PathUtility.Normalize("../../a"));
 		Assert.Equal("../lib/x.c", PathUtility.GetRelativePath2("/src/app", "/src/lib/x.c"));
 		Assert.Equal(".", PathUtility.GetRelativePath2("/src", "/src/"));
 		Assert.Equal(@"D:\b", PathUtility.GetRelativePath2(@"C:\a", @"D:\b"));

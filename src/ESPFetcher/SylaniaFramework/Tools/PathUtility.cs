@@ -238,9 +238,12 @@ public static class PathUtility
             string sName = parts[i].TrimStart('\\', '/'); 
             if (sName == ".")
                 parts.RemoveAt(i--);
-            else if (sName == ".." && i > 0)
+            else if (sName == ".." && i > 0 && parts[i - 1].TrimStart('\\', '/') != "..")
             {
+                bool bFirstUnrooted = (i == 1 && parts[0].TrimStart('\\', '/') == parts[0]);
                 parts.RemoveRange(i - 1, 2);
+                if (bFirstUnrooted && parts.Count > 0)
+                    parts[0] = parts[0].TrimStart('\\', '/');
                 i -= 2;
             }
         }
