@@ -126,7 +126,7 @@ public static class SequenceHelpers {
                 return item;
             }
         }
-        return default(T1);
+        return defaultValue;
     }
     
     
@@ -288,7 +288,16 @@ public static class SequenceHelpers {
                         yield break;
         }
         var seen = new Dictionary<T1, bool>();
+        bool seenNull = false;
         foreach (T1 item in source) {
+                        if ((item == null)) {
+                            if (seenNull) {
+                                continue;
+                            }
+                            seenNull = true;
+                            yield return item;
+                            continue;
+                        }
                         if (seen.ContainsKey(item)) {
                             continue;
                         }
@@ -405,8 +414,6 @@ public static class SequenceHelpers {
                 var itemT2 = target[args.OldStartingIndex];
                 target.RemoveAt(args.OldStartingIndex);
                 index = args.NewStartingIndex;
-                if (index > args.OldStartingIndex)
-                    index--;
                 target.Insert(index, itemT2);
                 break;
             }
