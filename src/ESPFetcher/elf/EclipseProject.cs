@@ -19,7 +19,7 @@ public class EclipseProject
     private readonly ILogSink logSink;
     private readonly XmlDocument projectDocument;
     private readonly XmlDocument cprojectDocument;
-    private Regex parentLocationRegex = new Regex(@"(\$%7B|)PARENT-([0-9]+)-PROJECT_LOC(|..|%7D)/(.*)");
+    private Regex parentLocationRegex = new Regex(@"(\$%7B|)PARENT-([0-9]+)-PROJECT_LOC(|\}|%7D)/(.*)");
 
     public string CProjectPath
     {
