@@ -205,7 +205,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 						break;
 
 					case Step.Five:
-						var halfRect = (int)(_bounds.Height - side - gap - thick) / 2;
+						var halfRect = (int)_bounds.Top + (int)(_bounds.Height - side - gap - thick) / 2;
 						dc.DrawLine(pen, new Point(_bounds.Left, halfRect + side / 2), new Point(_bounds.Right, halfRect + side / 2));
 						dc.DrawLine(pen, new Point(midHor, halfRect), new Point(midHor, halfRect + side));
 						pen = new Pen(_brushes?.GetBrush(Step.Two), gap);
