@@ -39,8 +39,7 @@ public class WindowOrderHost : AppHost
     {
         if (window.Style != null)
         {
-            WindowOrderWorkaround.GetWorkaroundMode(window);
-            (GetOrCreateSession(window) as OwnerWindowTracker)?.ApplyOwner(Dravidor.GUI.WPF.AttachedProperties.Internal.WindowOrderWorkaroundMode.Win32);
+            (GetOrCreateSession(window) as OwnerWindowTracker)?.ApplyOwner(WindowOrderWorkaround.GetWorkaroundMode(window));
         }
         return base.ShowWindow(window);
     }
