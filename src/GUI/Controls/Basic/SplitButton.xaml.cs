@@ -210,12 +210,15 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 				{
 					cm.PlacementTarget = this;
 					cm.Placement = PlacementMode.Bottom;
-					cm.Closed += (s, e) =>
+					RoutedEventHandler onClosed = null;
+					onClosed = (s, e) =>
 					{
+						cm.Closed -= onClosed;
 						if (_LastKnownPopup == cm)
 							_LastKnownPopup = null;
 						OnDropDownClosed();
 					};
+					cm.Closed += onClosed;
 					DropDownOpening?.Invoke(this, new DropDownOpeningEventArgs(cm));
 					IsDropDownOpen = true;
 					cm.IsOpen = true;
