@@ -52,7 +52,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 			public bool ShowReorderingButtons 
 			{
 				get{ return _ShowReorderingButtons;}
-				set{_ShowReorderingButtons = value; RaisePropertyChanged("ShowReorderingButtons");}
+				set{_ShowReorderingButtons = value; RaisePropertyChanged("ShowReorderingButtons"); RaisePropertyChanged("ReorderingButtonVisibility");}
 			}
 
 			string _SummaryLine;

@@ -694,7 +694,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 		public bool ShowReorderingButtons
 		{
 			get { return _ShowReorderingButtons; }
-			set { _ShowReorderingButtons = value; OnPropertyChanged("ShowReorderingButtons"); }
+			set { _ShowReorderingButtons = value; OnPropertyChanged("ShowReorderingButtons"); OnPropertyChanged("ReorderingButtonVisibility"); }
 		}
 
 		public Visibility ReorderingButtonVisibility { get { return ShowReorderingButtons ? Visibility.Visible : Visibility.Collapsed; } }
