@@ -307,6 +307,8 @@ public class BinaryImage
 
 		public static SectionPosition operator +(SectionPosition position, uint delta)
 		{
+			if (!position.HasSection)
+				return position;
 			return new SectionPosition(position.Section, position.Offset + delta, position.Size - delta);
 		}
 
