@@ -21,7 +21,7 @@ public class LineReader
 
 			bool previousWasCarriageReturn = _lastWasCarriageReturn;
 			_lastWasCarriageReturn = _buffer[end] == '\r';
-			if (!previousWasCarriageReturn || end != start)
+			if (!previousWasCarriageReturn || end != start || _buffer[end] != '\n')
 				lines.Add(_buffer.Substring(start, end - start));
 			start = end + 1;
 		}

@@ -43,6 +43,7 @@ public class TextUtilityTests
 		byte[] data = Encoding.UTF8.GetBytes("r\u00e9sum\u00e9\r\nnext\n");
 		var lines = reader.Feed(data, 0, 2).Concat(reader.Feed(data, 2, data.Length - 2)).ToList();
 		Assert.Equal(new[] { "r\u00e9sum\u00e9", "next" }, lines);
+		Assert.Equal(new[] { "a", "", "b" }, new LineReader().Feed(Encoding.UTF8.GetBytes("a\r\rb\n"), 0, 5));
 	}
 
 	[Fact]
