@@ -46,7 +46,7 @@ public class WizardModel : NotifyingModel
 	/// <summary>
 	/// Index of the currently displayed page
 	/// </summary>
-	public int SelectedPageIndex { get { return _SelectedPageIndex; } set { _SelectedPageIndex = value; RaisePropertyChanged("SelectedPageIndex"); RaisePropertyChanged("SelectedPage"); UpdateGui(); } }
+	public int SelectedPageIndex { get { return _SelectedPageIndex; } set { _SelectedPageIndex = value; RaisePropertyChanged("SelectedPageIndex"); RaisePropertyChanged("CurrentPage"); UpdateGui(); } }
 
 	/// <summary>
 	/// Whether the user can go back to the previous page
