@@ -837,7 +837,7 @@ public struct TypeRef
 
     public bool IsNull
     {
-        get { return Offset.IsValid; }
+        get { return !Offset.IsValid; }
     }
     public GlobalTypeRef Offset
     {
