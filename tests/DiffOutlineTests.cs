@@ -44,6 +44,9 @@ public class DiffOutlineTests
 		Assert.Equal(TextRange2.FromLine(1, 8, 9), Assert.Single(change.Edits).Left);
 		var inserted = Assert.Single(diff.Blocks.OfType<TextDiff.UnchangedBlock>()).Block;
 		Assert.Equal((3, 0, 3, 1), (inserted.StartA, inserted.CountA, inserted.StartB, inserted.CountB));
+		// A new line is paired with the old line it shares the most tokens with, not the last one it shares any with.
+		var paired = new TextDiff("int x = foo(baz);\nbar);\nreturn y;\n", "int x = foo(bar);\nreturn z;\n");
+		Assert.Equal(new[] { 0, 2 }, paired.Blocks.OfType<TextDiff.ChangeBlock>().Select(c => c.OldLine));
 
 		// Re-indenting is an edit before any text of the line: skipped when blanks are ignored.
 		var reindented = new TextDiff("    x = 1;\n", "\tx = 2;\n");

@@ -190,8 +190,8 @@ public partial class TextDiff
                     {
                         if (histA[k] > histA[bestMatch])
                             bestMatch = k;
-                        histA[k] = 0;
                     }
+                    Array.Clear(histA, 0, histA.Length);
                     if (lastB >= 0)
                         ret[lastB] = bestMatch;
 
