@@ -172,6 +172,7 @@ public class FileDownloader
 				using (var client = CreateWebClient())
 				{
 					var downloadCompleted = new ManualResetEvent(false);
+					bool cancelled = false;
 					DateTime startingTime = DateTime.Now;
 					if (accumulatedReporter != null)
 					{
@@ -187,6 +188,7 @@ public class FileDownloader
 						};
 						((IScopeProvider)accumulatedReporter).BeginScope(() =>
 						{
+							cancelled = true;
 							downloadCompleted.Set();
 							client.CancelAsync();
 						}, true);
@@ -206,6 +208,8 @@ public class FileDownloader
 							throw new OperationCanceledException();
 						}
 					}
+					if (cancelled)
+						throw new OperationCanceledException();
 					if (lastException != null)
 					{
 						var webEx = lastException as WebException;
@@ -392,17 +396,18 @@ public class FileDownloader
 				var RQ = (HttpWebRequest)WebRequest.Create(Url);
 				if (_proxy != null)
 					RQ.Proxy = _proxy;
-				var CurrentChunkSize = assignedChunk.Size;
+				var CurrentChunkSize = assignedChunk.Remaining;
+				var CurrentOffset = assignedChunk.Offset + assignedChunk.Downloaded;
 
-				if (assignedChunk.Offset > int.MaxValue || (assignedChunk.Offset + CurrentChunkSize) > int.MaxValue)
+				if (CurrentOffset > int.MaxValue || (CurrentOffset + CurrentChunkSize) > int.MaxValue)
 				{
 					var method = RQ.GetType().GetMethod("AddRange", new Type[] { typeof(long), typeof(long) });
 					if (method == null)
 						throw new Exception("No 64-bit AddRange() method in HttpWebRequest");
-					method.Invoke(RQ, new object[] {assignedChunk.Offset, assignedChunk.Offset + CurrentChunkSize - 1});
+					method.Invoke(RQ, new object[] {CurrentOffset, CurrentOffset + CurrentChunkSize - 1});
 				}
 				else
-					RQ.AddRange((int)assignedChunk.Offset, (int)(assignedChunk.Offset + CurrentChunkSize - 1));
+					RQ.AddRange((int)CurrentOffset, (int)(CurrentOffset + CurrentChunkSize - 1));
 				RQ.Timeout = 10000;
 				var asyncResult = RQ.BeginGetResponse(null, null);
 				if (WaitHandle.WaitAny(new WaitHandle[] { CancelEvent, asyncResult.AsyncWaitHandle }, 600000) != 1)
