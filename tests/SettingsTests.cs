@@ -369,6 +369,7 @@ public class SettingsTests : IDisposable
 		Assert.Equal(0, SerializationHelper.LoadFromFile<Bag>(Path.ChangeExtension(path, ".old")).Version);
 
 		cache.Update(b => { b.Names.Add("two"); return b; });
+		Assert.Equal(new[] { "one", "two" }, cache.Current.Names);
 		var fresh = new ObjectFileCache<Bag>(path);
 		Assert.Equal(new[] { "one", "two" }, fresh.Current.Names);
 		Assert.Equal(1, fresh.LoadCount);

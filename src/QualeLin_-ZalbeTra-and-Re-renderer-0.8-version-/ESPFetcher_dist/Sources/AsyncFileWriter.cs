@@ -74,7 +74,7 @@ public abstract class FileBackedStore<T> where T : new()
 		catch (Exception) when ((Flags & Capabilities.Write) != 0)
 		{
 			LastAcquisitionTimeForCurrentThread = DateTime.Now;
-			return _inMemoryCopy = new T();
+			return _inMemoryCopy != null ? _inMemoryCopy : new T();
 		}
 	}
 
@@ -132,6 +132,8 @@ public abstract class FileBackedStore<T> where T : new()
 	{
 		try
 		{
+			lock (SyncRoot)
+			{
 			Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
 			int attempts = 0;
 			while (true)
@@ -158,6 +160,7 @@ public abstract class FileBackedStore<T> where T : new()
 						fs.Position = 0;
 						SerializationHelper.WriteTypedToStream(newValue, fs);
 						fs.SetLength(fs.Position);
+						_inMemoryCopy = newValue;
 						break;
 					}
 				}
@@ -166,6 +169,8 @@ public abstract class FileBackedStore<T> where T : new()
 					System.Threading.Thread.Sleep(100);
 				}
 				attempts++;
+			}
+			TimestampOfLastCachedCopy = File.GetLastWriteTime(FilePath);
 			}
 		}
 		catch when ((Flags & Capabilities.Append) != 0)
