@@ -1367,22 +1367,22 @@ public partial class DebugSymbolFile
 
             public void Resolve(DwarfSymbolBuilder builder)
             {
-                if (Resolved)
+                if (!Resolved)
                 {
-                    return;
+                    if (referenceOffset >= 0L)
+                    {
+                        ResolveSpecification(builder);
+                    }
+                    ApplyDetails(builder);
+                    Resolved = true;
                 }
-                if (referenceOffset >= 0L)
-                {
-                    ResolveSpecification(builder);
-                }
-                ApplyDetails(builder);
-                Resolved = true;
                 if (_isDeclaration && !_isReferenced)
                 {
                     Record.Flags |= DebugRecord.DocFlags.Merged;
                 }
                 if (_isDeclaration && _isReferenced)
                 {
+                    Record.Flags &= unchecked((byte)~DebugRecord.DocFlags.Merged);
                     if (builder._inlineSites == null || !Record.IsCompleteFunction)
                     {
                         IsDiscarded = true;
