@@ -217,9 +217,16 @@ public class SettingsTests : IDisposable
 		public int Size { get; set; } = 10;
 	}
 
+	public struct Pad
+	{
+		public int Left;
+	}
+
 	public class Other
 	{
+		public const int Max = 9;
 		public int Level = 1;
+		[FieldMarker] public Pad Margin;
 	}
 
 	class Host : ChunkHostBase
@@ -262,9 +269,10 @@ public class SettingsTests : IDisposable
 
 		int moved = 0;
 		pool.Moved += (s, e) => moved++;
-		var doc = SettingsDocument.LoadFile(WriteFile("h.txt", "base = 3", "Group:", "\tOther:", "\t\tLevel => base", "Editor:", "\tColors:", "\t\tBack = red", "\tProfiles:", "\t\tlight:", "\t\t\tBack = beige"));
+		var doc = SettingsDocument.LoadFile(WriteFile("h.txt", "base = 3", "Group:", "\tOther:", "\t\tLevel => base", "\t\tMax = 3", "\t\tMargin:", "\t\t\tLeft = 5", "Editor:", "\tColors:", "\t\tBack = red", "\tProfiles:", "\t\tlight:", "\t\t\tBack = beige"));
 		host.ApplyTree(doc);
 		Assert.Equal(3, other.Level);
+		Assert.Equal(5, other.Margin.Left);
 		Assert.Equal("red", pool.Current.Colors.Back);
 		Assert.Equal("beige", pool.Current.Profiles["light"].Back);
 		Assert.Equal(1, moved);

@@ -20,10 +20,18 @@ public class ReflectedObject : NodeBase2
 	}
 	public override string Name { get { return _Key ?? base.Name; } }
 
+	private void WriteBack()
+	{
+		if (Origin.Owner == null)
+			return;
+		Origin.Field.SetValue(Origin.Owner.Target, Target);
+		Origin.Owner.WriteBack();
+	}
+
 
 	protected virtual INamedItem CreateFieldEntry(FieldInfo field)
 	{
-		if (field.IsInitOnly)
+		if (field.IsInitOnly || field.IsLiteral)
 			return null;
 		var fieldType = field.FieldType;
 		if (fieldType == typeof(int))
@@ -82,7 +90,7 @@ public class ReflectedObject : NodeBase2
 			_Field = field;
 		}
 
-		public T Value { get { return (T)_Field.GetValue(_Container.Target); } set { _Field.SetValue(_Container.Target, value); } }
+		public T Value { get { return (T)_Field.GetValue(_Container.Target); } set { _Field.SetValue(_Container.Target, value); _Container.WriteBack(); } }
 		public string Name { get { return _Field.Name; } }
 	}
 
@@ -104,7 +112,7 @@ public class ReflectedObject : NodeBase2
 		public T Value
 		{
 			get { return (T)_Field.GetValue(_Container.Target, new object[0]); }
-			set { _Field.SetValue(_Container.Target, value, new object[0]); }
+			set { _Field.SetValue(_Container.Target, value, new object[0]); _Container.WriteBack(); }
 		}
 
 		public string Name { get { return _Field.Name; } }
@@ -130,6 +138,7 @@ public class ReflectedObject : NodeBase2
 			set
 			{
 				_Field.SetValue(_Container.Target, value);
+				_Container.WriteBack();
 			}
 		}
 	}
@@ -272,7 +281,7 @@ public abstract class ChunkHostBase : IPoolProvider
 
 
 		var gs = new ChunkRegistration<T>(this, ch, subtreePath);
-		_RegisteredObjects[(obj as object).GetType()] = gs;
+		_RegisteredObjects[typeof(T)] = gs;
 		return gs;
 	}
 
