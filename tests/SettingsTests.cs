@@ -191,6 +191,8 @@ public class SettingsTests : IDisposable
 		var child = root.GetChild("/opt/sdk/lib/../inc/a.h");
 		Assert.Equal("inc/a.h", child.Path);
 		Assert.Equal("/opt/sdk/inc/a.h", child.FullPath);
+		Assert.Equal("a.h", child.FileName);
+		Assert.True(root.GetChild("lib/a.tar.gz").HasExtension(".GZ"));
 		Assert.True(child.IsWithin(root));
 		Assert.Equal(root, child.FromRoot("").AsRoot());
 	}

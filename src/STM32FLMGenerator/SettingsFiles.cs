@@ -124,7 +124,7 @@ public class RootedPath
 	public bool HasExtension(string value, bool ignoreCase = true)
 	{
 		var f = FileName;
-		var i = f.IndexOf('.');
+		var i = f.LastIndexOf('.');
 		if (i == -1)
 			return value == "." || string.IsNullOrEmpty(value);
 		var ext = f.Substring(i);
