@@ -151,6 +151,8 @@ public class TerminalTests
 		t.Write("\x1b[?1049h");
 		Assert.Equal(new[] { "", "", "", "", "" }, Screen(t, v));
 		t.Write("\x1b[?1049l");
+		t.Write("\x1b[2;3;H*\x1b[3;1;;H+");
+		Assert.Equal(new[] { "top", "b *", "+", "d", "foot" }, Screen(t, v));
 
 		// A line longer than the screen wraps; the rows join again into one logical line.
 		var wv = new TextView();
@@ -159,6 +161,7 @@ public class TerminalTests
 		var blocks = wrapped.GetSegments(0).Blocks;
 		Assert.Equal(new[] { new string('x', 20) + "yz", "next" }, blocks.Select(b => b.Text));
 		Assert.Equal(new TextPosition2(1, 1), blocks[0].GetCoordinate(21));
+		Assert.Equal(new[] { "next" }, wrapped.GetSegments(2).Blocks.Select(b => b.Text));
 
 		// Each sequence split over two writes gives the same screen as one write.
 		string text = "a\x1b[1;31mred\x1b[0m\r\n\x1b]0;T;x\x1b\\b\tc\x1b[2;1H\x1b[K\x1b[?1049hA\x1b[?1049l\x1b]7;/w\x07\x1b[38;5;9mz";

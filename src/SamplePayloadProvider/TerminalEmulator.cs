@@ -653,7 +653,7 @@ public class PageCache : TerminalScreen
 		for (int i = 0; i < result.Length; i++)
 		{
 			if (i >= values.Length || !int.TryParse(values[i], out result[i]))
-				result[i] = defaults[i];
+				result[i] = i < defaults.Length ? defaults[i] : 0;
 		}
 		return result;
 	}
@@ -875,7 +875,7 @@ public class PageCache : TerminalScreen
 	public LineBlocks GetSegments(int first_line, int maxLines = int.MaxValue)
 	{
 		var th = ActiveBuffer;
-		var count = Math.Min(th.Document.LineCount, first_line + maxLines);
+		var count = (int)Math.Min(th.Document.LineCount, (long)first_line + maxLines);
 		var lines = new List<LineBlocks.LineBlock>();
 		int iBase = first_line;
 		var accumulatedLines = new List<string>();
