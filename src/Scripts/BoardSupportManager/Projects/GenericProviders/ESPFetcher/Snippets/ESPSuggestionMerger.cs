@@ -570,7 +570,7 @@ public class SnippetMerger
                 foreach (var node in NodesToInsert)
                 {
                     var scopeSource = new DocumentScopeSource(Anchor.document.Path, node);
-                    int scopeNumber = scopeIndex + 1;
+                    int scopeNumber = scopeIndex + scopes.Count + 1;
                     PersistentScope scope = scopeSource.CreateScope(new ReferencedNodeQuotingMode.Full(), scopeNumber);
                     scopes.Add(scope);
                 }
