@@ -217,7 +217,7 @@ public class SourceText
                 {
                     Line = line.LineNumber,
                     StartOffset = position.CharOffset,
-                    Length = end - position.CharOffset,
+                    Length = Math.Max(0, end - position.CharOffset),
                     Text = line.Text
                 };
             }
