@@ -417,6 +417,7 @@ public class EditorCoreTests
 		Assert.Equal(2, view.Distance(view.ToPosition(At(1, 0)), view.ToPosition(At(0, 0))));
 		Assert.Equal(new[] { 2, 5 }, view.Wrap(lines[3], null, 0, 1).OfType<ITokenRange>().Select(t => t.Length));
 		Assert.Equal(SourceCoordinates.Invalid, SourceOf(lines[3], 1));
+		Assert.Equal(SourceCoordinates.Invalid, view.ToSource(lines[3].Lookup(1, ClickKind.Alternate)));
 		Assert.Equal(At(2, 1), SourceOf(lines[3], 3));
 
 		Assert.Equal(At(2, 4), view.ToSource(view.ToPosition(At(2, 4))));

@@ -164,7 +164,7 @@ partial class AugmentedDocumentView
             for (int pieceIndex = 0; pieceIndex < p.Count; pieceIndex++)
             {
                 ITokenRange a = p[pieceIndex];
-                if (kind == ClickKind.Alternate && totalPos >= offset)
+                if (kind == ClickKind.Alternate && (totalPos >= offset || totalPos + a.Length > offset))
                     return new EditPosition(actual, a, offset - totalPos);
                 if (totalPos == offset && a is IHasOutline outline && outline.Outline == default)
                     return new EditPosition(actual, a, offset - totalPos);
