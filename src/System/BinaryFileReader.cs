@@ -8,7 +8,7 @@ public class BinaryStreamReader:IDisposable
 	private readonly bool _OwnsStream;
 	private byte[] _TempBuffer;
 
-	public BinaryStreamReader(string path) : this(new FileStream(path, FileMode.Open), true) { }
+	public BinaryStreamReader(string path) : this(new FileStream(path, FileMode.Open, FileAccess.Read), true) { }
 
 	public BinaryStreamReader(Stream s, bool ownsStream)
 	{
