@@ -855,6 +855,8 @@ namespace GardaTec.Terminal
                 _PreviousDirectory = _CurrentDirectory;
                 _CurrentDirectory = path;
                 _FetchedItems = null;
+                _UpdateTask?.Cancel();
+                _UpdateTask = null;
                 UpdateOperation();
             }
 
@@ -912,12 +914,19 @@ namespace GardaTec.Terminal
                                     {
                                     }
 
-                                    _FetchedItems = items;
-                                    _GuiService.Kind.Dispatch(() => { ApplyFilter(newSel); }, Phase.None);
+                                    _GuiService.Kind.Dispatch(() =>
+                                    {
+                                        if (requestedDir == _CurrentDirectory)
+                                        {
+                                            _FetchedItems = items;
+                                            ApplyFilter(newSel);
+                                        }
+                                    }, Phase.None);
                                 }
                                 catch (Exception ex)
                                 {
-                                    ErrorText = ex.Message;
+                                    if (requestedDir == _CurrentDirectory)
+                                        ErrorText = ex.Message;
                                 }
                             }, null);
                         }
