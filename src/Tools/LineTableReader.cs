@@ -392,7 +392,7 @@ public static class LineTableReader
 			long offset = unit.ProgramStart;
 			long end = unit.StartOffset + (long)unit.Header.Timestamp + unit.OffsetSize;
 			LineStateMachine state = new LineStateMachine(unit, callback);
-			while (offset < end)
+			while (offset < end && offset < reader.GetLength())
 			{
 				byte opcode = reader.ReadByte(ref offset);
 				if (opcode == 0)
