@@ -179,6 +179,9 @@ public abstract class CheckableTreeNode<TOwner, TEnum> : FilterableNode<TOwner, 
             if (child as CheckableTreeNode<TOwner, TEnum> is CheckableTreeNode<TOwner, TEnum> modlistChildNode)
                 modlistChildNode.PropagateCheckState();
 
+        if (ChildNodes.Count == 0)
+            return;
+
         var newState = ComputeCheckState();
         if (_Visibility != newState)
         {

@@ -158,6 +158,9 @@ public class CoreTypesTreeTests
         x.VisibleCheckState = false;
         Assert.False(root.VisibleCheckState);
         Assert.True(root.IsUnsaved);
+        root.PropagateCheckState();
+        Assert.False(root.VisibleCheckState);
+        Assert.False(x.VisibleCheckState);
 
         x.HandleRenameAction(SearchScope.All);
         x.RenameLabel = "x2";
