@@ -408,7 +408,7 @@ namespace VendorSDKManager.GUI.ESPIDF
 
                 internal void RecomputeStatus()
                 {
-                    Status = Enumerable.Max(ChildNodes.OfType<ToolVersionNode>(), a => a.Status);
+                    Status = ChildNodes.OfType<ToolVersionNode>().Select(a => a.Status).DefaultIfEmpty(ToolStatus.None).Max();
                 }
 
                 public override string PhysicalDirectory { get; }
