@@ -122,6 +122,16 @@ public class EditorChangeTrackingTests
 		otherSession.Commit();
 		back = history.GetAdjacentNode(Mode2.Backward);
 		Assert.Equal((main.Path, At(100, 3)), (back.Path, back.Location));
+
+		// Back from the newest node and forward to it again: it moves by the edits made since it was left.
+		session.Commit();
+		buffer.ResolveCoordinates(null, Edit(0, 0, 0, "w\n"));
+		session.Apply(At(101, 3), SyncFlags.None);
+		using (history.GetAdjacentNode(Mode2.Backward).Track())
+			otherSession.Commit();
+		buffer.ResolveCoordinates(null, Edit(0, 0, 0, "v\n"));
+		var forward = history.GetAdjacentNode(Mode2.None);
+		Assert.Equal((main.Path, At(102, 3)), (forward.Path, forward.Location));
 	}
 
 	class AnchoredText : IAnchoredDocument

@@ -118,6 +118,7 @@ public class CompletionTracker
 	private void AddNode(DocumentEntry a2, SourceCoordinates a3, bool a4)
 	{
 		if ((object)activeNode?.Document == (object)a2) {
+			currentNode?.SaveVersion();
 			currentNode = activeNode;
 		} else {
 			if ((object)a2 == (object)currentNode?.Document) {
