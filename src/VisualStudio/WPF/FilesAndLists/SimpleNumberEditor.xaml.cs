@@ -96,7 +96,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 				{
 					default:
 					case TargetType.Int:
-						RawValue = int.Parse(text, styles) * factor;
+						RawValue = checked(int.Parse(text, styles) * factor);
 						break;
 					case TargetType.UInt:
 						RawValue = uint.Parse(text, styles) * (uint)factor;
@@ -322,7 +322,17 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 
 			public void ApplyDelta(int delta, int MinHexCharacters, SimpleNumberEditorFormat format)
 			{
-				var currentValue = ParseValue().ToLong();
+				NumberWrapper parsedValue;
+				try
+				{
+					parsedValue = ParseValue();
+				}
+				catch (Exception ex)
+				{
+					ErrorText = ex.Message;
+					return;
+				}
+				var currentValue = parsedValue.ToLong();
 				currentValue += delta;
 				if (_MinValue != null)
 				{
