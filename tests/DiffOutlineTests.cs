@@ -321,6 +321,10 @@ public class DiffOutlineTests
 
 		outline.MoveCaret(At(6, 0));
 		Assert.Equal(At(6, 0), document.CaretCoordinates);
+
+		outline.Dispose();
+		document.MoveCaret(At(11, 5), SyncFlags.Append);
+		Assert.Equal(new[] { "main<-", "<-main" }, current);
 	}
 
 	[Fact]

@@ -123,7 +123,10 @@ public class CaretOutlineController : IDisposable
 					SetCaretNode(rootNode, new CaretChangeArgs());
 				}
 				else
+				{
+					ActionDisposable.Dispose(ref newTracker);
 					SetCaretNode(null, new CaretChangeArgs());
+				}
 			}
 		}
 	}
@@ -223,6 +226,8 @@ public class CaretOutlineController : IDisposable
 
 	public void Dispose()
 	{
+		myEditorSurface.CaretMoved -= OnCaretChanged;
+		ActionDisposable.Dispose(ref myExpansionTracker);
 		ActionDisposable.Dispose(ref mySession);
 	}
 
