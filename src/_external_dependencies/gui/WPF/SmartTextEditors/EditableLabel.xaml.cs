@@ -294,7 +294,7 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
 				return;
 
 			Controller.IsEditing = false;
-			var args = new EditCompletedEventArgs() { Trigger = trigger };
+			var args = new EditCompletedEventArgs() { Trigger = trigger, SuppressListBoxUpdate = trigger == EditEndTrigger.LostFocus && _SuppressListBoxUpdateOnLostFocus };
 
 			switch (trigger)
 			{
@@ -333,6 +333,8 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
 			}
 		}
 
+		bool _SuppressListBoxUpdateOnLostFocus;
+
 		private void EditBox_LostFocus(object sender, RoutedEventArgs e)
 		{
 			bool suppressListBoxUpdate = false;
@@ -344,7 +346,8 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
 				if (ourListBox == focusedListBox)
 					suppressListBoxUpdate = true;
 			}
-			EndEdit(EditEndTrigger.LostFocus, suppressListBoxUpdate);
+			_SuppressListBoxUpdateOnLostFocus = suppressListBoxUpdate;
+			EndEdit(EditEndTrigger.LostFocus, true);
 		}
 
 		private void EditBox_PreviewKeyDown(object sender, SmartTextBox.PreviewEditKeyEventArgs e)
