@@ -691,6 +691,8 @@ public class StagedTask : NotifyingModel
 		int i = stages.IndexOf(stage);
 		if (i < 0) return;
 		stages.RemoveAt(i);
+		foreach (var replacement in replacements)
+			replacement.Attach(this);
 		stages.InsertRange(i, replacements);
 		UpdateObservableStages();
 		}
