@@ -51,6 +51,10 @@ public class LocationListV4Reader : ITokenRunner
                     if (this.stream.Read(program, 0, program.Length) != program.Length)
                         throw new IOException(string.Format("Failed to read {0} bytes from {1}", program.Length, this.stream));
                 }
+                else
+                {
+                    this.stream.Position = programOffset + length;
+                }
 
                 entries.Add(new LocationListEntry(baseAddress + begin, baseAddress + end, programOffset, length, program));
             }

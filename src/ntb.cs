@@ -103,6 +103,10 @@ public class LocationListV5Reader : ITokenRunner
                 if (stream.Read(program, 0, program.Length) != program.Length)
                     break;
             }
+            else
+            {
+                stream.Position = programOffset + length;
+            }
             result.Add(new LocationListEntry(r0, r1, programOffset, length, program));
         }
         return result.ToArray();

@@ -179,6 +179,7 @@ public class DwarfTests
 			var locReader = context.GetDwarfSection(locSection).SubReader(true);
 			ITokenRunner locations = v5 ? new LocationListV5Reader(locReader, 4, true, null) : new LocationListV4Reader(locReader, 4);
 			Assert.Equal(new[] { "8000-8010:30-9F", "8010-8030:50", "8030-8038:30-9F" }, locations.Run(totalList, 0x8000, true).Select(e => $"{e.Start:x}-{e.End:x}:{BitConverter.ToString(e.Expression)}"));
+			Assert.Equal(new[] { "8000-8010:2", "8010-8030:1", "8030-8038:2" }, locations.Run(totalList, 0x8000, false).Select(e => $"{e.Start:x}-{e.End:x}:{e.Length}"));
 
 			// the lexical block of the loop and the inlined scale() (readelf --debug-dump=Ranges; offsets relative to the unit's low_pc)
 			var symbols = BuildSymbols(context);
