@@ -52,6 +52,8 @@ public class GcovTests : IDisposable
 		var D = ObjectCoverage.RelocKind.Data;
 		var S = ObjectCoverage.RelocKind.String;
 		Assert.Equal(new[] { (16u, D), (20u, S), (78u, D), (98u, S), (102u, D), (122u, S), (56u, D), (126u, D), (130u, D) }, coverage.Relocations.Select(r => (r.Offset, r.Kind)));
+		// no relocation at the file-name offset (16): no name
+		Assert.Null(new ObjectCoverage { Data = coverage.Data, Relocations = coverage.Relocations.Skip(1).ToArray() }.FileName);
 		// filename -> 60, functions -> 126 -> { 78, 102 }; counter symbols 1 and 2; ctrs[0].num 2 and 1
 		Assert.Equal(new[] { 60, 126, 78, 102, 1, 2, 0, 0, 2, 1 }, new[] { 16, 56, 126, 130, 98, 122, 78, 102, 94, 118 }.Select(o => BitConverter.ToInt32(coverage.Data, o)));
 

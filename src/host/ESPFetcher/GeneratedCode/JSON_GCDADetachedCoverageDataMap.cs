@@ -37,7 +37,7 @@ public struct ObjectCoverage
             int version1 = 3 * 4;
             if (NaturalStringComparer.Compare(Version, "12.0", false) >= 0)
                 version1 += 1 * 4; //Checksum
-            var reloc = Relocations?.FirstOrDefault(r => r.Offset == version1);
+            var reloc = Relocations?.Where(r => r.Offset == version1).Select(r => (ObjectCoverage.Relocation?)r).FirstOrDefault();
             if (Data != null && reloc != null && reloc.Value.Kind == RelocKind.Data)
             {
                 if (reloc.Value.Offset < Data.Length)
