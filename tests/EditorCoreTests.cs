@@ -245,6 +245,7 @@ public class EditorCoreTests
 		var lines = tokenizer.SplitLines(first + "\n" + second + "\nnext", 0).ToList();
 		Assert.Equal(2, lines.Count);
 		Assert.True(lines[0].Line.HasLineContinuation);
+		Assert.Equal((1, 3), tokenizer.SplitLines("a;\nint b;", 3).Select(l => (l.Line.LineNumber, l.Tokens.Length)).Single());
 
 		Assert.Equal(TextRange2.FromLine(3, 4, 9), Tokenizer.GetWordRange("int alpha;", At(3, 6), default));
 		Assert.Equal(TextRange2.FromLine(3, 4, 9), Tokenizer.GetWordRange("int alpha;", At(3, 9), default));

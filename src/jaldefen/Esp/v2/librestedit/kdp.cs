@@ -29,7 +29,7 @@ public static class TokenLines
 			int skip = 0;
 			if (!started)
 			{
-				if (startOffset > lineEnd)
+				if (startOffset > lineEnd || (startOffset == lineEnd && !reachedEnd && lineEnd < text.Length))
 				{
 					pos = lineEnd;
 					lineNumber++;
