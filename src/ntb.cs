@@ -20,7 +20,7 @@ public class LocationListV5Reader : ITokenRunner
             long r = stream.Position;
             ulong f = stream.ReadUInt32();
             bool dwarf64 = false;
-            if (f == 0)
+            if (f == 0xffffffff)
             {
                 dwarf64 = true;
                 f = stream.ReadUInt64();
