@@ -160,7 +160,7 @@ public abstract class SeekableStream : Stream
 				newPosition = Position + offset;
 				break;
 			case SeekOrigin.End:
-				newPosition = Length - offset;
+				newPosition = Length + offset;
 				break;
 			default:
 				throw new ArgumentException("Invalid seek origin");
