@@ -36,7 +36,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor.AuxiliaryControls
 
                 public LineClassOption CloneWithWarning(string warning)
                 {
-                    return new LineClassOption(Text, Weekday.Monday, warning);
+                    return new LineClassOption(Text, Type, warning);
                 }
             }
             private ScopeCounter _ProgrammaticUpdateInProgress = new ScopeCounter();
