@@ -222,6 +222,13 @@ public class DwarfTests
 			symbols.Save(new BinaryWriter(stream));
 			stream.Position = 0;
 			var loaded = SymbolCollection.Load(new BinaryReader(stream));
+			// with the file-to-unit line map (Compressed): a loaded collection saves the same bytes again
+			var withLines = new MemoryStream();
+			BuildSymbols(context, FileAccess2.Hidden | FileAccess2.Archive | FileAccess2.Delete | FileAccess2.Compressed).Save(new BinaryWriter(withLines));
+			withLines.Position = 0;
+			var resaved = new MemoryStream();
+			SymbolCollection.Load(new BinaryReader(withLines)).Save(new BinaryWriter(resaved));
+			Assert.Equal(withLines.ToArray(), resaved.ToArray());
 			Assert.Equal(symbols.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)), loaded.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)));
 			Assert.Equal((8, "point *"), (loaded.BuildTypeMap()["point"].GetSize(), TypeName(loaded.Members.Single(m => m.Data.Name == "p").Owner)));
 

@@ -109,6 +109,8 @@ public class FileTable
         }
         if (this.lineMapBuilder != null)
             this.lineMapBuilder.Build().Write(bw);
+        else if (this.lineIndex != null)
+            this.lineIndex.Write(bw);
         else
             LineMapBuilder.WriteEmpty(bw);
     }
