@@ -20,7 +20,7 @@ public class LocationListV5Reader : ITokenRunner
             long r = stream.Position;
             ulong f = stream.ReadUInt32();
             bool dwarf64 = false;
-            if (f == 0)
+            if (f == 0xffffffff)
             {
                 dwarf64 = true;
                 f = stream.ReadUInt64();
@@ -102,6 +102,10 @@ public class LocationListV5Reader : ITokenRunner
                 program = new byte[length];
                 if (stream.Read(program, 0, program.Length) != program.Length)
                     break;
+            }
+            else
+            {
+                stream.Position = programOffset + length;
             }
             result.Add(new LocationListEntry(r0, r1, programOffset, length, program));
         }

@@ -73,6 +73,8 @@ public class BuildMessageTests
 		var span = new TextRange2(error.Location.Position, new ZalmeZa.Editor.Coordinates.SourceCoordinates(6, 11));
 		var fragment = TextFragment.CreateFragments(File.ReadAllText(error.Location.File.FullPath), new[] { span }, 200).Single();
 		Assert.Equal("set_led", fragment.SpanText);
+		var stale = new TextRange2(new ZalmeZa.Editor.Coordinates.SourceCoordinates(0, 1), new ZalmeZa.Editor.Coordinates.SourceCoordinates(5, 0));
+		Assert.Equal("c", TextFragment.CreateFragments("ab\ncd", new[] { stale, TextRange2.FromLine(1, 0, 1) }, 200).Single().SpanText);
 	}
 
 	[Fact]
@@ -311,6 +313,7 @@ public class BspDataTests
 		var vars = new Dictionary<string, string> { ["LDSCRIPT"] = "STM32F407VG_flash.ld", ["SPECS"] = "nosys.specs" };
 		Assert.Equal("-TSTM32F407VG_flash.ld -mcpu=cortex-m4 -mfpu=fpv4-sp-d16 -Os --specs=nosys.specs", CommandComposer.ComposeCommand(binding, vars, new Dictionary<string, string>(values) { ["CPU"] = "cortex-m4" }));
 		Assert.Null(CommandComposer.ComposeCommand(new BSPEngine.VariableBinding(), vars, values));
+		Assert.Equal("-TSTM32F407VG_flash.ld", CommandComposer.ComposeCommand(new BSPEngine.VariableBinding { ToolchainOptionsDefinitions = "-T$$LDSCRIPT$$", ShowMdbsMetadata = true }, vars, values));
 
 		Assert.Equal(new[] { "arm-none-eabi-gcc", "-c", "\"My Src/main.c\"", "-o", "main.o" }, CommandComposer.SplitArguments("arm-none-eabi-gcc -c \"My Src/main.c\"  -o main.o "));
 	}

@@ -166,6 +166,8 @@ public class ContractAndIoTests
 		Assert.Equal(@"C:\x\y", PathUtility.Combine(@"C:\x", "y"));
 		Assert.Equal("/abs", PathUtility.Combine("a", "/abs"));
 		Assert.Equal("/a/c/d", PathUtility.Normalize("/a/b/../c/./d"));
+		Assert.Equal("b", PathUtility.Normalize("a/../b"));
+		Assert.Equal("../../a", PathUtility.Normalize("../../a"));
 		Assert.Equal("../lib/x.c", PathUtility.GetRelativePath2("/src/app", "/src/lib/x.c"));
 		Assert.Equal(".", PathUtility.GetRelativePath2("/src", "/src/"));
 		Assert.Equal(@"D:\b", PathUtility.GetRelativePath2(@"C:\a", @"D:\b"));
@@ -261,8 +263,13 @@ public class ContractAndIoTests
 			Assert.True(File.Exists(Path.Combine(dst, "skip.o")));
 
 			File.SetAttributes(Path.Combine(dst, "sub", "b.h"), FileAttributes.ReadOnly);
+			string outside = Path.Combine(dir, "outside");
+			Directory.CreateDirectory(outside);
+			File.WriteAllText(Path.Combine(outside, "keep.c"), "k");
+			Directory.CreateSymbolicLink(Path.Combine(dst, "link"), outside);
 			FileUtilities.DeleteWithBackup(dst, null);
 			Assert.False(Directory.Exists(dst));
+			Assert.True(File.Exists(Path.Combine(outside, "keep.c")));
 
 			string temp = Path.Combine(dir, "session");
 			using (var session = new TempFileSession())

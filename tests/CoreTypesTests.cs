@@ -59,7 +59,10 @@ public class CoreTypesTests
         var f = new TextFilter2();
         int changes = 0;
         f.FocusChanged += (s, e) => changes++;
+        var names = new List<string>();
+        f.PropertyChanged += (s, e) => names.Add(e.PropertyName);
         f.FilterText = "ab";
+        Assert.Equal(new[] { "FilterText" }, names);
         Assert.True(f.Focus("xABy"));
         Assert.False(f.Focus("xy"));
         f.Blur();
@@ -131,6 +134,8 @@ public class CoreTypesTests
         set.SetRanges(new[] { 1, 2, 3, 5 }.Select(k => new KeyValuePair<int, char>(k, 'a')));
         set.SetValue(2, 'b');
         Assert.Equal("1+1a 2+1b 3+1a 5+1a", string.Join(" ", set.GetRanges().Select(r => $"{r.Start}+{r.Length}{r.Value}")));
+        set.ReplaceSegment(0, 0, new[] { 'a' });
+        Assert.Equal("0+1a 2+1a 3+1b 4+1a 6+1a", string.Join(" ", set.GetRanges().Select(r => $"{r.Start}+{r.Length}{r.Value}")));
 
         Assert.Equal(new[] { "0..2", "5..7" }, IntRangeSet.ToRanges(new[] { 0, 1, 5, 6 }).Select(r => r.ToString()));
         var ints = new IntRangeSet();

@@ -32,6 +32,7 @@ public class CoreTypesTreeTests
 
         tree.ApplyPredicate(n => n.Label == "a21");
         Assert.Equal("a,a2", Labels(tree.LinearNodeCollection));
+        Assert.False(tree.AreAllEnabled());
         using (tree.HideMatching(n => n.Label == "a21"))
             Assert.Equal("a,a2,a21", Labels(tree.LinearNodeCollection));
         Assert.True(a2.IsCollapsed);
@@ -41,6 +42,7 @@ public class CoreTypesTreeTests
         Assert.Equal("a,a1,b", Labels(tree.LinearNodeCollection));
         tree.ApplyPredicate(null);
         Assert.Equal("a,a1,a2,b", Labels(tree.LinearNodeCollection));
+        Assert.True(tree.AreAllEnabled());
 
         tree.SetSelection(a1);
         Assert.Same(a1, owner.Setting);
@@ -120,6 +122,15 @@ public class CoreTypesTreeTests
         scope.Dispose();
         Assert.False(m.Expanded);
         Assert.Single(store.ExpandedNodes);
+
+        store.RestoreExpansion(m);
+        scope = store.CreateFilterScope("filters");
+        scope.Track(m);
+        m.UserToggles();
+        m.UserToggles();
+        scope.Dispose();
+        Assert.True(m.Expanded);
+        Assert.Equal(2, store.ExpandedNodes.Length);
     }
 
     class Checkable : CheckableTreeNode<Checkable, Mark>
@@ -147,6 +158,9 @@ public class CoreTypesTreeTests
         x.VisibleCheckState = false;
         Assert.False(root.VisibleCheckState);
         Assert.True(root.IsUnsaved);
+        root.PropagateCheckState();
+        Assert.False(root.VisibleCheckState);
+        Assert.False(x.VisibleCheckState);
 
         x.HandleRenameAction(SearchScope.All);
         x.RenameLabel = "x2";

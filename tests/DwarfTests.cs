@@ -179,6 +179,7 @@ public class DwarfTests
 			var locReader = context.GetDwarfSection(locSection).SubReader(true);
 			ITokenRunner locations = v5 ? new LocationListV5Reader(locReader, 4, true, null) : new LocationListV4Reader(locReader, 4);
 			Assert.Equal(new[] { "8000-8010:30-9F", "8010-8030:50", "8030-8038:30-9F" }, locations.Run(totalList, 0x8000, true).Select(e => $"{e.Start:x}-{e.End:x}:{BitConverter.ToString(e.Expression)}"));
+			Assert.Equal(new[] { "8000-8010:2", "8010-8030:1", "8030-8038:2" }, locations.Run(totalList, 0x8000, false).Select(e => $"{e.Start:x}-{e.End:x}:{e.Length}"));
 
 			// the lexical block of the loop and the inlined scale() (readelf --debug-dump=Ranges; offsets relative to the unit's low_pc)
 			var symbols = BuildSymbols(context);
@@ -221,6 +222,13 @@ public class DwarfTests
 			symbols.Save(new BinaryWriter(stream));
 			stream.Position = 0;
 			var loaded = SymbolCollection.Load(new BinaryReader(stream));
+			// with the file-to-unit line map (Compressed): a loaded collection saves the same bytes again
+			var withLines = new MemoryStream();
+			BuildSymbols(context, FileAccess2.Hidden | FileAccess2.Archive | FileAccess2.Delete | FileAccess2.Compressed).Save(new BinaryWriter(withLines));
+			withLines.Position = 0;
+			var resaved = new MemoryStream();
+			SymbolCollection.Load(new BinaryReader(withLines)).Save(new BinaryWriter(resaved));
+			Assert.Equal(withLines.ToArray(), resaved.ToArray());
 			Assert.Equal(symbols.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)), loaded.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)));
 			Assert.Equal((8, "point *"), (loaded.BuildTypeMap()["point"].GetSize(), TypeName(loaded.Members.Single(m => m.Data.Name == "p").Owner)));
 

@@ -191,6 +191,8 @@ public class SettingsTests : IDisposable
 		var child = root.GetChild("/opt/sdk/lib/../inc/a.h");
 		Assert.Equal("inc/a.h", child.Path);
 		Assert.Equal("/opt/sdk/inc/a.h", child.FullPath);
+		Assert.Equal("a.h", child.FileName);
+		Assert.True(root.GetChild("lib/a.tar.gz").HasExtension(".GZ"));
 		Assert.True(child.IsWithin(root));
 		Assert.Equal(root, child.FromRoot("").AsRoot());
 	}
@@ -217,9 +219,16 @@ public class SettingsTests : IDisposable
 		public int Size { get; set; } = 10;
 	}
 
+	public struct Pad
+	{
+		public int Left;
+	}
+
 	public class Other
 	{
+		public const int Max = 9;
 		public int Level = 1;
+		[FieldMarker] public Pad Margin;
 	}
 
 	class Host : ChunkHostBase
@@ -262,9 +271,10 @@ public class SettingsTests : IDisposable
 
 		int moved = 0;
 		pool.Moved += (s, e) => moved++;
-		var doc = SettingsDocument.LoadFile(WriteFile("h.txt", "base = 3", "Group:", "\tOther:", "\t\tLevel => base", "Editor:", "\tColors:", "\t\tBack = red", "\tProfiles:", "\t\tlight:", "\t\t\tBack = beige"));
+		var doc = SettingsDocument.LoadFile(WriteFile("h.txt", "base = 3", "Group:", "\tOther:", "\t\tLevel => base", "\t\tMax = 3", "\t\tMargin:", "\t\t\tLeft = 5", "Editor:", "\tColors:", "\t\tBack = red", "\tProfiles:", "\t\tlight:", "\t\t\tBack = beige"));
 		host.ApplyTree(doc);
 		Assert.Equal(3, other.Level);
+		Assert.Equal(5, other.Margin.Left);
 		Assert.Equal("red", pool.Current.Colors.Back);
 		Assert.Equal("beige", pool.Current.Profiles["light"].Back);
 		Assert.Equal(1, moved);
@@ -369,6 +379,7 @@ public class SettingsTests : IDisposable
 		Assert.Equal(0, SerializationHelper.LoadFromFile<Bag>(Path.ChangeExtension(path, ".old")).Version);
 
 		cache.Update(b => { b.Names.Add("two"); return b; });
+		Assert.Equal(new[] { "one", "two" }, cache.Current.Names);
 		var fresh = new ObjectFileCache<Bag>(path);
 		Assert.Equal(new[] { "one", "two" }, fresh.Current.Names);
 		Assert.Equal(1, fresh.LoadCount);
