@@ -1,6 +1,6 @@
 // STAND-IN for the IDE's C/C++ code model (the parser behind ISchemaProvider/ISyntaxItem that the real program
 // gets from its host IDE). It is compiled into the tests and into app/, where the code outline tab uses it. It reads
-// a small C file with the project's own Tokenizer (src/librasrc/csharp.cs) and reports its top-level items: functions
+// a small C file with the project's own Tokenizer (src/Tokenizer.cs) and reports its top-level items: functions
 // (with their bodies), prototypes, variables, struct/union/enum definitions and preprocessor lines. Nothing is nested
 // and no types are resolved.
 using System.Collections.Generic;

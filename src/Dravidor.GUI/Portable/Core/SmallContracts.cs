@@ -8,7 +8,7 @@ public enum Scope2
 	Local,
 }
 
-//Button sets of a message box (see MessageBoxAdapter in src/ESPFetcher/pldj-32el.cs)
+//Button sets of a message box (see MessageBoxAdapter in src/ESPFetcher/WindowOrderHost.cs)
 public enum Month
 {
 	January,    //OK

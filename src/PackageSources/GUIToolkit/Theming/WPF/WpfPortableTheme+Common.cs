@@ -133,7 +133,7 @@ public class ThemeManager : ThemeValueConverter
 		_CollectionsByType[type] = coll ?? throw new ArgumentNullException(nameof(coll));
 	}
 
-	internal Registration oza(Type type) => GetRegistration(type); // the name LineStatusBar (fc1.cs) uses
+	internal Registration oza(Type type) => GetRegistration(type); // the name LineStatusBar uses
 
 	internal Registration GetRegistration(Type type)
 	{
