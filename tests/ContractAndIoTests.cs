@@ -7,7 +7,7 @@ using Xunit;
 
 public class ContractAndIoTests
 {
-	// Job 5: a record written with BinaryStreamWriter and BufferWriter reads back through BinaryStreamReader,
+	// A record written with BinaryStreamWriter and BufferWriter reads back through BinaryStreamReader,
 	// BufferReader, StringTable, BinaryBlockReader and the LEB128 readers.
 	static readonly byte[] Leb = { 0xD4, 0x7D, 0xE5, 0x8E, 0x26 }; // -300 (signed), 624485
 
@@ -102,7 +102,7 @@ public class ContractAndIoTests
 		Assert.Null(table.GetString(-1));
 	}
 
-	// Job 6 (the part in the build): glob filters and slash-insensitive path comparison.
+	// Glob filters and slash-insensitive path comparison.
 	[Fact]
 	public void GlobFiltersMatchPathsAndComparerIgnoresSlashKind()
 	{
@@ -124,7 +124,7 @@ public class ContractAndIoTests
 		Assert.NotEqual(0, SlashNormalizingComparer.CultureSensitive.Compare(@"a\B", "a/b"));
 	}
 
-	// Job 7 (the part in the build): versions, token files, macro substitution and group replacement.
+	// Versions, token files, macro substitution and group replacement.
 	[Fact]
 	public void TextHelpersParseAndSubstitute()
 	{
@@ -158,7 +158,7 @@ public class ContractAndIoTests
 		Assert.Equal("CONFIG_FOO=n", m.Groups[1].ReplaceGroup("CONFIG_FOO=y", "n"));
 	}
 
-	// Job 6: path rules of PathUtility, PathHelper, FilePathHelper and NormalizedPath.
+	// Path rules of PathUtility, PathHelper, FilePathHelper and NormalizedPath.
 	[Fact]
 	public void PathsCombineNormalizeAndRelate()
 	{
@@ -202,7 +202,7 @@ public class ContractAndIoTests
 
 	class Leaf : PathNode { }
 
-	// Job 6: VirtualFolder registers entries under paths, finds the deepest match and resolves conflicts.
+	// VirtualFolder registers entries under paths, finds the deepest match and resolves conflicts.
 	[Fact]
 	public void VirtualFolderRegistersFindsAndMerges()
 	{
@@ -230,7 +230,7 @@ public class ContractAndIoTests
 		Assert.Empty(b.Entries);
 	}
 
-	// Job 6: FileUtilities and TempFileSession in a temporary folder.
+	// FileUtilities and TempFileSession in a temporary folder.
 	[Fact]
 	public void FileUtilitiesAndTempFileSessionWorkInAFolder()
 	{
@@ -294,7 +294,7 @@ public class ContractAndIoTests
 		}
 	}
 
-	// Job 7: key chords, command lines and enum names.
+	// Key chords, command lines and enum names.
 	[Fact]
 	public void KeyChordsCommandLinesAndEnumNamesParse()
 	{

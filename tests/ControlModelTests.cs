@@ -5,7 +5,7 @@ using Xunit;
 // WPF Color) and the nested models of UtilizationBar/AdvancedEditableComboBox load WPF and cannot run here.
 public class ControlModelTests
 {
-	// Job 4: the rules ThrottledFilter/EnumValueFilter hand to the tree: an item matching the text shows with its subtree,
+	// The rules ThrottledFilter/EnumValueFilter hand to the tree: an item matching the text shows with its subtree,
 	// a group node shows if something below it matches, HideMatching expands the parents of matches until disposed.
 	static LogLevel2 TextRule(TreeNode node, MatchingFilterBase.IFilterMatcher matcher)
 		=> ThrottledFilter<ColoredBlocksViewModel>.EvaluateItem(node, matcher == null ? null : item => item.GetAvailability(matcher), LogLevel2.Medium);
@@ -56,7 +56,7 @@ public class ControlModelTests
 		Assert.Equal(LogLevel2.Medium, ThrottledFilter<ColoredBlocksViewModel>.EvaluateItem(new TreeNode("group"), item => LogLevel2.Low, LogLevel2.Medium));
 	}
 
-	// Job 3: the category filter drop-down toggles the categories of a CategoryFilterCollection; an item passes
+	// The category filter drop-down toggles the categories of a CategoryFilterCollection; an item passes
 	// if an enabled category takes it, and the summary counts the enabled categories.
 	[Fact]
 	public void CategoryFiltersMatchThroughEnabledCategories()

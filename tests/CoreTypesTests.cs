@@ -13,7 +13,7 @@ public class CoreTypesTests
     static string Show(ColoredTextBlockCollection c) =>
         c == null ? null : string.Join("|", c.Blocks.Where(b => b.Text.Length > 0).Select(b => b.Type == 0 ? b.Text : "[" + b.Text + "]"));
 
-    // Job 2: the filter syntax ^ (starts), $ (ends), ; (or), - (excludes), matched and highlighted.
+    // The filter syntax ^ (starts), $ (ends), ; (or), - (excludes), matched and highlighted.
     [Fact]
     public void FilterSyntaxMatchesAndHighlights()
     {
@@ -71,7 +71,7 @@ public class CoreTypesTests
         Assert.Equal(2, changes);
     }
 
-    // Job 4: collections.
+    // Collections.
     [Fact]
     public void CompactArrayCacheCreatesOnceAndGrows()
     {

@@ -1,4 +1,4 @@
-// Tree models (job 1), status and progress (job 3).
+// Tree models, status and progress.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +16,7 @@ public class CoreTypesTreeTests
 
     static string Labels(IEnumerable<TreeNode> nodes) => string.Join(",", nodes.Select(n => n.Label));
 
-    // Job 1: NodeTree flattens the enabled, expanded nodes; predicates and rules filter; HideMatching expands and restores.
+    // NodeTree flattens the enabled, expanded nodes; predicates and rules filter; HideMatching expands and restores.
     [Fact]
     public void NodeTreeFlattensFiltersAndRestores()
     {
@@ -168,7 +168,7 @@ public class CoreTypesTreeTests
         Assert.Equal("x2", x.Name);
     }
 
-    // Job 3: status reports and the operation status reporter.
+    // Status reports and the operation status reporter.
     [Fact]
     public void StatusReportFromException()
     {

@@ -4,8 +4,8 @@ using Xunit;
 using ZalmeZa.Documents;
 using ZalmeZa.Editor.Coordinates;
 
-// Job 10 and the Tab completion handler: VisualGDB-Android-Monitor/ESPFetcher/Code/ESPFetcher.cs (and
-// CodeCompletionBoxSpecialHandling.cs, which uses it) need CommandExtensions; tests/Tests.csproj compiles this file
+// The change tracker and the Tab completion handler: VisualGDB-Android-Monitor/ESPFetcher/Code/CompletionTracker.cs (and
+// FilterContext.cs, which uses it) need CommandExtensions; tests/Tests.csproj compiles this file
 // only while src/Dravidor.csproj does not remove them.
 public class EditorChangeTrackingTests
 {
@@ -58,7 +58,7 @@ public class EditorChangeTrackingTests
 		Assert.Equal(new byte[] { (byte)'y' }, codec.Create().LoadBytes("y"));
 	}
 
-	// Job 10: the change tracker versions the edits of subscribed buffers (typing merges into one change).
+	// The change tracker versions the edits of subscribed buffers (typing merges into one change).
 	[Fact]
 	public void DocumentChangeTrackerVersionsEdits()
 	{
@@ -94,7 +94,7 @@ public class EditorChangeTrackingTests
 		Assert.Empty(tracker.GetChangedDocuments());
 	}
 
-	// Job 10: caret history: a jump of 10 lines or more, or to another document, makes a node; back and forward walk them,
+	// Caret history: a jump of 10 lines or more, or to another document, makes a node; back and forward walk them,
 	// and a node follows the edits made since it was left.
 	[Fact]
 	public void CompletionTrackerWalksCaretHistory()

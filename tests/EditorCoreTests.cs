@@ -13,7 +13,7 @@ public class EditorCoreTests
 	static SourceCoordinates At(int line, int offset) => new SourceCoordinates(line, offset);
 	static TextEdit2 Edit(int line, int start, int end, string text) => new TextEdit2(TextRange2.FromLine(line, start, end), text, ComparisonKind.Less);
 
-	// Job 1: a batch of edits is applied bottom-up inside one edit group; a handler can veto one edit.
+	// A batch of edits is applied bottom-up inside one edit group; a handler can veto one edit.
 	[Fact]
 	public void TextBufferAppliesBatchedEditsWithVetoAndEvents()
 	{
@@ -38,7 +38,7 @@ public class EditorCoreTests
 		Assert.Throws<System.ArgumentOutOfRangeException>(() => buffer.ResolveCoordinates(null, Edit(5, 0, 0, "a")));
 	}
 
-	// Job 2: typing merges into one undo record; undo/redo restore the text; the saved state follows IsEnabled.
+	// Typing merges into one undo record; undo/redo restore the text; the saved state follows IsEnabled.
 	[Fact]
 	public void UndoManagerMergesTypingAndTracksSavedState()
 	{
@@ -74,7 +74,7 @@ public class EditorCoreTests
 		Assert.Equal("ab", buffer.Text);
 	}
 
-	// Job 5: the document keeps its tokenized lines, anchors, caret and selection in step with buffer edits.
+	// The document keeps its tokenized lines, anchors, caret and selection in step with buffer edits.
 	[Fact]
 	public void EditorDocumentFollowsBufferEdits()
 	{
@@ -110,7 +110,7 @@ public class EditorCoreTests
 		return (buffer, doc, new EditorCommandTarget(doc, doc.Model, null, clipboard, null), clipboard);
 	}
 
-	// Job 3: typing (a new line keeps the indentation), delete, clipboard, duplicate, select all, Tab on a selection, keys.
+	// Typing (a new line keeps the indentation), delete, clipboard, duplicate, select all, Tab on a selection, keys.
 	[Fact]
 	public void EditorCommandTargetEditsAtTheCaret()
 	{
@@ -159,7 +159,7 @@ public class EditorCoreTests
 		Assert.Equal("{\n{\n{\nint a;\n    b}", buffer.Text);
 	}
 
-	// Job 4: caret movement by character, word, line, page and document; vertical moves keep the column.
+	// Caret movement by character, word, line, page and document; vertical moves keep the column.
 	[Fact]
 	public void WalkerMovesTheCaret()
 	{
@@ -197,7 +197,7 @@ public class EditorCoreTests
 		Assert.Equal(At(0, 0), caret.CaretPosition);
 	}
 
-	// Job 5: tabs to spaces (also inside a line), LF to CRLF, the indentation statistics, and a detached clone.
+	// Tabs to spaces (also inside a line), LF to CRLF, the indentation statistics, and a detached clone.
 	[Fact]
 	public void EditorDocumentConvertsWhitespaceAndClones()
 	{
@@ -226,7 +226,7 @@ public class EditorCoreTests
 		}
 	}
 
-	// Job 7: the C/C++ tokenizer carries a block comment across lines; SplitLines follows it; word ranges;
+	// The C/C++ tokenizer carries a block comment across lines; SplitLines follows it; word ranges;
 	// SourceText maps character offsets to UTF-8 byte offsets and lines; EditingParameters column and indent maths.
 	[Fact]
 	public void TokenizerSourceTextAndEditingParameters()
@@ -271,7 +271,7 @@ public class EditorCoreTests
 		Assert.Equal("\t\t", edits.Single().NewText);
 	}
 
-	// Job 8: completion ranking by match kind (exact, prefix, substring, scattered letters), category fallback,
+	// Completion ranking by match kind (exact, prefix, substring, scattered letters), category fallback,
 	// and the filter control's change detection.
 	[Fact]
 	public void CompletionEngineRanksMatches()
@@ -345,7 +345,7 @@ public class EditorCoreTests
 		public ReportKind Kind => ReportKind.None;
 	}
 
-	// Job 9: a provider built on ReferenceProviderBase finds a symbol's occurrences, lists the other symbols, and has a definition.
+	// A provider built on ReferenceProviderBase finds a symbol's occurrences, lists the other symbols, and has a definition.
 	[Fact]
 	public void ReferenceProviderFindsOccurrences()
 	{
@@ -391,7 +391,7 @@ public class EditorCoreTests
 		public IEnumerable<ITokenRange> GetTokens() => new[] { new Hint() };
 	}
 
-	// Job 6: the line view shows augmentation lines (an old copy of a line) between the logical lines, merges inline
+	// The line view shows augmentation lines (an old copy of a line) between the logical lines, merges inline
 	// tokens into a composite line, maps between visible positions and source coordinates, and keeps the column.
 	[Fact]
 	public void LineViewShowsAugmentations()

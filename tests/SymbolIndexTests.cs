@@ -36,7 +36,7 @@ public class SymbolIndexTests : IDisposable
 
 	FileStream Open(string name) => new FileStream(Path.Combine(_Dir, name), FileMode.Open, FileAccess.Read);
 
-	// Job 1: strings added to a writable volume are found by value and by ID, also after the volume is written and read back.
+	// Strings added to a writable volume are found by value and by ID, also after the volume is written and read back.
 	[Fact]
 	public void HashTableVolumeWritesAndReadsBack()
 	{
@@ -115,7 +115,7 @@ public class SymbolIndexTests : IDisposable
 		Assert.Equal(alpha, table.Lookup(inside, Direction.Backward, false));
 	}
 
-	// Job 2: multi-part names are interned, read back by ID, found by their innermost name string, and reloaded.
+	// Multi-part names are interned, read back by ID, found by their innermost name string, and reloaded.
 	[Fact]
 	public void SymbolIndexInternsNamesAndReloads()
 	{
@@ -193,7 +193,7 @@ public class SymbolIndexTests : IDisposable
 
 	static string[] Names(DocumentPath[] paths) => paths.Select(p => Path.GetFileName(p.FullPath)).OrderBy(n => n).ToArray();
 
-	// Job 3: files re-indexed through the watcher are written to volumes that later caches read, check against the
+	// Files re-indexed through the watcher are written to volumes that later caches read, check against the
 	// files' timestamps, search and merge; OpenSymbolFile dumps the volume chain.
 	[Fact]
 	public void SymbolCacheIndexesFilesAcrossBuilds()

@@ -474,7 +474,7 @@ public class TerminalTests
 		return env;
 	}
 
-	// Job 4: the directory's entries, and on the first word also the programs on PATH (from the environment set).
+	// The directory's entries, and on the first word also the programs on PATH (from the environment set).
 	[Fact]
 	public void CommandSuggestionProviderListsEntriesAndPrograms()
 	{
@@ -534,7 +534,7 @@ public class TerminalTests
 		return doc;
 	}
 
-	// Job 4: the chosen name replaces the word at the caret, after its directory, quoted as the shell needs.
+	// The chosen name replaces the word at the caret, after its directory, quoted as the shell needs.
 	[Fact]
 	public void CompletionCommitterQuotesNamesWithSpaces()
 	{
@@ -552,7 +552,7 @@ public class TerminalTests
 		Assert.Equal(@"cat a\ b/c", Commit(@"cat a\ b/", true, "c"));
 	}
 
-	// Job 5: the environment set editor adds and clones environments and edits NAME=value text (removing asks through
+	// The environment set editor adds and clones environments and edits NAME=value text (removing asks through
 	// AppHost's message box, which needs WPF).
 	[Fact]
 	public void EnvironmentSetEditsEnvironments()
