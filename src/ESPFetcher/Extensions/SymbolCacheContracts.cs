@@ -37,18 +37,18 @@ public interface IChangeSnapshot : IDisposable
 public class CacheSettings
 {
     /// <summary>Number of re-indexed files kept in memory before the watcher starts writing a new volume.</summary>
-    public int vm5;
+    public int PendingFileLimit;
 
     /// <summary>Percentage of the previous volume's file count up to which newer volumes are merged into one.</summary>
-    public int nmg;
+    public int MergePercent;
 
     /// <summary>A volume with at most this percentage of valid (unchanged) files is rewritten.</summary>
-    public int r38;
+    public int RewritePercent;
 
     /// <summary>The most files a volume after one with <paramref name="totalFiles"/> files holds before it stands alone.</summary>
-    public int x4h(int totalFiles)
+    public int MaxMergedFiles(int totalFiles)
     {
-        return (int)((long)totalFiles * nmg / 100L);
+        return (int)((long)totalFiles * MergePercent / 100L);
     }
 }
 

@@ -17,7 +17,7 @@ public class SymbolCache : NodeBoundObject {
     private IChangeSnapshot currentSnapshot;
     public int OpenQueryThreshold {
         set {
-            settings.vm5 = value;
+            settings.PendingFileLimit = value;
         }
     }
     internal static int ToCacheTimestamp(DateTime value) {
@@ -36,9 +36,9 @@ public class SymbolCache : NodeBoundObject {
     private object syncRoot = new object();
     private ReferenceTable references = new ReferenceTable();
     private CacheSettings settings = new CacheSettings() {
-        vm5 = 10,
-        nmg = 50,
-        r38 = 30
+        PendingFileLimit = 10,
+        MergePercent = 50,
+        RewritePercent = 30
     };
     private List<IChangeSnapshot> retiredSnapshots = new List<IChangeSnapshot>();
     public SymbolCache(IDocumentManager manager, IFileTimestamps timestamps, IBufferWriter bufferWriter) : base(manager)
@@ -72,7 +72,7 @@ public class SymbolCache : NodeBoundObject {
         int sizeLimit = -1;
         for (int i = 0; i < volumes.Count; i++) {
             FileValidationSummary stats = volumes[i].Stats;
-            if (stats.ValidFiles <= (long)stats.TotalFiles * (long)settings.r38 / 100L) {
+            if (stats.ValidFiles <= (long)stats.TotalFiles * (long)settings.RewritePercent / 100L) {
                 start = i;
                 break;
             }
@@ -80,7 +80,7 @@ public class SymbolCache : NodeBoundObject {
                 start = i;
                 break;
             }
-            sizeLimit = settings.x4h(stats.TotalFiles);
+            sizeLimit = settings.MaxMergedFiles(stats.TotalFiles);
         }
         if (start > 0) {
             int mergedFiles = 0;
@@ -90,7 +90,7 @@ public class SymbolCache : NodeBoundObject {
             }
             for (; start > 0; start--) {
                 FileValidationSummary stats = volumes[start - 1].Stats;
-                if (mergedFiles <= settings.x4h(stats.TotalFiles)) {
+                if (mergedFiles <= settings.MaxMergedFiles(stats.TotalFiles)) {
                     break;
                 }
                 mergedFiles += stats.ValidFiles;
@@ -298,7 +298,7 @@ public class SymbolCache : NodeBoundObject {
             return false;
         }
         public bool ExceedsThreshold(CacheSettings settings) {
-            return activeCount >= settings.vm5;
+            return activeCount >= settings.PendingFileLimit;
         }
         public void CommitPending(VolumeWriter writer) {
             List<WatchEntry> pending = new List<WatchEntry>();
