@@ -5,7 +5,7 @@ using System.IO;
 ///     Writes a readable dump of a symbol cache volume while it is loaded (see <see cref="SymbolCache.OpenSymbolFile"/>):
 ///     where each part of the volume lies in the file, the totals and the indexed files with their timestamps.
 /// </summary>
-public class vfd : IDisposable
+public class VolumeDump : IDisposable
 {
     /// <summary>The parts of a volume.</summary>
     public enum ygi
@@ -29,33 +29,33 @@ public class vfd : IDisposable
     private readonly Stream m_Stream;
     private readonly StreamWriter m_Writer;
 
-    public vfd(Stream stream, string dumpPath)
+    public VolumeDump(Stream stream, string dumpPath)
     {
         m_Stream = stream;
         m_Writer = new StreamWriter(dumpPath, false);
     }
 
     /// <summary>Notes where the part read until the result is disposed lies.</summary>
-    public IDisposable cq1(ygi section)
+    public IDisposable BeginSection(ygi section)
     {
         long start = m_Stream.Position;
-        return new ActionDisposable(() => b43(string.Format("{0}: offset {1}, {2} bytes", SectionNames[(int)section], start, m_Stream.Position - start)));
+        return new ActionDisposable(() => WriteLine(string.Format("{0}: offset {1}, {2} bytes", SectionNames[(int)section], start, m_Stream.Position - start)));
     }
 
-    public void b43(string line)
+    public void WriteLine(string line)
     {
         m_Writer.WriteLine(line);
     }
 
     /// <summary>Lists the files of the volume with their timestamps.</summary>
-    public void mb4(SymbolIndex fileTable, OffsetTable fileTimes)
+    public void WriteFiles(SymbolIndex fileTable, OffsetTable fileTimes)
     {
         for (int fileId = 0; fileId < fileTimes.wz4; fileId++)
         {
             if (fileTimes[fileId] == 0)
                 continue;
             var key = fileTable.Sample(fileId, Direction.Backward);
-            b43(string.Format("File #{0}: {1} @ {2:u}", fileId, key.gyd == 0 ? null : key.mkd().ToString(), DateTime.UnixEpoch.AddSeconds(fileTimes[fileId])));
+            WriteLine(string.Format("File #{0}: {1} @ {2:u}", fileId, key.gyd == 0 ? null : key.mkd().ToString(), DateTime.UnixEpoch.AddSeconds(fileTimes[fileId])));
         }
     }
 

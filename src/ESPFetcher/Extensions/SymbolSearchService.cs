@@ -52,7 +52,7 @@ public class SymbolCache : NodeBoundObject {
     }
     private static void DumpVolume(string fileName, CacheVolume previous) {
         using (FileStream rawStream = new FileStream(fileName, FileMode.Open))
-        using (vfd dumpTracer = new vfd(rawStream, fileName + ".dmp")) {
+        using (VolumeDump dumpTracer = new VolumeDump(rawStream, fileName + ".dmp")) {
             using (CacheVolume volume = new CacheVolume(previous, rawStream, null, dumpTracer)) {
                 int next;
                 if (int.TryParse(Path.GetExtension(fileName).TrimStart('.'), out next)) {
@@ -689,7 +689,7 @@ public class SymbolCache : NodeBoundObject {
                 return validity.IsFullyValid;
             }
         }
-        public CacheVolume(CacheVolume previous, Stream stream, ReferenceTable references, vfd dumpTracer = null) {
+        public CacheVolume(CacheVolume previous, Stream stream, ReferenceTable references, VolumeDump dumpTracer = null) {
             this.stream = stream;
             this.references = references;
             BinaryReader reader = new BinaryReader(this.stream);
@@ -714,31 +714,31 @@ public class SymbolCache : NodeBoundObject {
             }
             int tagLength = reader.ReadInt32();
             previousTag = reader.ReadBytes(tagLength);
-            using (dumpTracer?.cq1(vfd.ygi.e8g)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.e8g)) {
                 FileTable = SymbolIndex.Load(previous != null ? previous.FileTable : null, this.stream);
             }
-            using (dumpTracer?.cq1(vfd.ygi.ttb)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.ttb)) {
                 SymbolTable = SymbolIndex.Load(previous != null ? previous.SymbolTable : null, this.stream);
             }
             totalFiles = reader.ReadInt32();
             missingFiles = reader.ReadInt32();
             header = rr9.h1c(reader);
-            using (dumpTracer?.cq1(vfd.ygi.enf)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.enf)) {
                 fileTimes = rr9.kw5(reader);
             }
-            using (dumpTracer?.cq1(vfd.ygi.t34)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.t34)) {
                 childMask = rr9.zp5(reader);
             }
-            using (dumpTracer?.cq1(vfd.ygi.nn4)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.nn4)) {
                 fileSymbols = VolumeFactory2.OpenReader(this.stream);
             }
-            using (dumpTracer?.cq1(vfd.ygi.vx1)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.vx1)) {
                 symbolFiles = VolumeFactory2.OpenReader(this.stream);
             }
-            using (dumpTracer?.cq1(vfd.ygi.gqg)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.gqg)) {
                 childIndex = VolumeFactory2.OpenReader(this.stream);
             }
-            using (dumpTracer?.cq1(vfd.ygi.o64)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.o64)) {
                 languageIndex = VolumeFactory2.OpenReader(this.stream);
             }
             if (previous != null) {
@@ -748,11 +748,11 @@ public class SymbolCache : NodeBoundObject {
                 throw new Exception("Volume size does not match the header");
             }
             if (dumpTracer != null) {
-                dumpTracer.b43("Volume GUID: " + volumeGuid.ToString());
-                dumpTracer.b43(string.Format("Total files: {0}, new files: {1}, file table size: {2}", (object)FileTable.Height, (object)(FileTable.Height - FileTable.Width), (object)fileTimes.wz4));
-                dumpTracer.b43(string.Format("Total symbols: {0}, new symbols: {1}", (object)SymbolTable.Height, (object)(SymbolTable.Height - SymbolTable.Width)));
+                dumpTracer.WriteLine("Volume GUID: " + volumeGuid.ToString());
+                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", (object)FileTable.Height, (object)(FileTable.Height - FileTable.Width), (object)fileTimes.wz4));
+                dumpTracer.WriteLine(string.Format("Total symbols: {0}, new symbols: {1}", (object)SymbolTable.Height, (object)(SymbolTable.Height - SymbolTable.Width)));
             }
-            dumpTracer?.mb4(FileTable, fileTimes);
+            dumpTracer?.WriteFiles(FileTable, fileTimes);
         }
         public void Dispose() {
             stream?.Dispose();
