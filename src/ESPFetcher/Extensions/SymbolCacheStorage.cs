@@ -189,24 +189,24 @@ public static class VolumeFactory2
 
 /// <summary>
 ///     Writes and reads the fixed tables of a <see cref="SymbolCache"/> volume: the symbol reference counts (read
-///     lazily through <see cref="v05"/>), the file timestamps and the mask of symbols that have children.
+///     lazily through <see cref="BlockLocation"/>), the file timestamps and the mask of symbols that have children.
 /// </summary>
-public static class rr9
+public static class VolumeBlocks
 {
     /// <summary>Where a block of fixed-size records lies in the volume stream.</summary>
-    public struct v05
+    public struct BlockLocation
     {
         public readonly long Offset;
         public readonly int Length;
 
-        public v05(long offset, int length)
+        public BlockLocation(long offset, int length)
         {
             Offset = offset;
             Length = length;
         }
 
         /// <summary>Reads the block from the volume.</summary>
-        public byte[] abh(IByteSource2 source)
+        public byte[] Read(IByteSource2 source)
         {
             if (Length == 0)
                 return new byte[0];
@@ -215,7 +215,7 @@ public static class rr9
     }
 
     /// <summary>Writes a block of records of <paramref name="recordSize"/> bytes.</summary>
-    public static void leb(BinaryWriter writer, byte[] data, int recordSize)
+    public static void Write(BinaryWriter writer, byte[] data, int recordSize)
     {
         if (data.Length % recordSize != 0)
             throw new ArgumentException("The data is not made of whole records");
@@ -223,27 +223,27 @@ public static class rr9
         writer.Write(data);
     }
 
-    /// <summary>Skips a block written by <see cref="leb(BinaryWriter, byte[], int)"/> and tells where it is.</summary>
-    public static v05 h1c(BinaryReader reader)
+    /// <summary>Skips a block written by <see cref="Write(BinaryWriter, byte[], int)"/> and tells where it is.</summary>
+    public static BlockLocation SkipBlock(BinaryReader reader)
     {
         var length = reader.ReadInt32();
         var stream = reader.BaseStream;
         if (length < 0 || length > stream.Length - stream.Position)
             throw new Exception("Unexpected data length");
-        var block = new v05(stream.Position, length);
+        var block = new BlockLocation(stream.Position, length);
         stream.Position += length;
         return block;
     }
 
-    public static void leb(BinaryWriter writer, CompactArray<int> values)
+    public static void Write(BinaryWriter writer, CompactArray<int> values)
     {
         writer.Write(values.Length);
         for (int i = 0; i < values.Length; i++)
             writer.Write(values[i]);
     }
 
-    /// <summary>Reads a table written by <see cref="leb(BinaryWriter, CompactArray{int})"/>.</summary>
-    public static OffsetTable kw5(BinaryReader reader)
+    /// <summary>Reads a table written by <see cref="Write(BinaryWriter, CompactArray{int})"/>.</summary>
+    public static OffsetTable ReadOffsetTable(BinaryReader reader)
     {
         var count = reader.ReadInt32();
         if (count < 0 || (long)count * 4 > reader.BaseStream.Length - reader.BaseStream.Position)
@@ -251,7 +251,7 @@ public static class rr9
         return new OffsetTable(reader.ReadBytes(count * 4));
     }
 
-    public static void leb(BinaryWriter writer, ByteBitMask mask)
+    public static void Write(BinaryWriter writer, ByteBitMask mask)
     {
         var bytes = mask.GetBytes();
         writer.Write(mask.Length);
@@ -259,8 +259,8 @@ public static class rr9
         writer.Write(bytes);
     }
 
-    /// <summary>Reads a mask written by <see cref="leb(BinaryWriter, ByteBitMask)"/>.</summary>
-    public static ByteBitMask zp5(BinaryReader reader)
+    /// <summary>Reads a mask written by <see cref="Write(BinaryWriter, ByteBitMask)"/>.</summary>
+    public static ByteBitMask ReadBitMask(BinaryReader reader)
     {
         var length = reader.ReadInt32();
         var byteCount = reader.ReadInt32();

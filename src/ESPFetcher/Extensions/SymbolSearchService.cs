@@ -679,7 +679,7 @@ public class SymbolCache : NodeBoundObject {
         private readonly IStreamOpener languageIndex;
         private readonly OffsetTable fileTimes;
         private readonly ByteBitMask childMask;
-        private readonly rr9.v05 header;
+        private readonly VolumeBlocks.BlockLocation header;
         public readonly int volumeIndex;
         public readonly byte[] previousTag;
         private VolumeValidity validity;
@@ -722,12 +722,12 @@ public class SymbolCache : NodeBoundObject {
             }
             totalFiles = reader.ReadInt32();
             missingFiles = reader.ReadInt32();
-            header = rr9.h1c(reader);
+            header = VolumeBlocks.SkipBlock(reader);
             using (dumpTracer?.BeginSection(VolumeDump.ygi.enf)) {
-                fileTimes = rr9.kw5(reader);
+                fileTimes = VolumeBlocks.ReadOffsetTable(reader);
             }
             using (dumpTracer?.BeginSection(VolumeDump.ygi.t34)) {
-                childMask = rr9.zp5(reader);
+                childMask = VolumeBlocks.ReadBitMask(reader);
             }
             using (dumpTracer?.BeginSection(VolumeDump.ygi.nn4)) {
                 fileSymbols = VolumeFactory2.OpenReader(this.stream);
@@ -781,7 +781,7 @@ public class SymbolCache : NodeBoundObject {
             validity = ComputeValidity(timestamps, query.fileIndex);
         }
         private VolumeValidity ComputeValidity(IFileTimestamps timestamps, Dictionary<string, DocumentInfo> fileIndex) {
-            bo6 referenceData = new bo6(header.abh(this), 8);
+            bo6 referenceData = new bo6(header.Read(this), 8);
             FileKey key;
             key = default(FileKey);
             BitSet2 mask = new BitSet2(fileTimes.wz4, true);
@@ -805,7 +805,7 @@ public class SymbolCache : NodeBoundObject {
             return result;
         }
         public void ReleaseInvalid(ReferenceTable table) {
-            bo6 referenceData = new bo6(header.abh(this), 8);
+            bo6 referenceData = new bo6(header.Read(this), 8);
             table.LoadReferences(volumeIndex, referenceData);
             for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
                 if (!validity.IsFileValid(fileId) && fileTimes[fileId] != 0) {
@@ -1038,9 +1038,9 @@ public class SymbolCache : NodeBoundObject {
             }
             writer.Write(fileCount);
             writer.Write(usedSlots);
-            rr9.leb(writer, slotData, 8);
-            rr9.leb(writer, fileSizes);
-            rr9.leb(writer, childMask);
+            VolumeBlocks.Write(writer, slotData, 8);
+            VolumeBlocks.Write(writer, fileSizes);
+            VolumeBlocks.Write(writer, childMask);
             fileStreams.Load(stream);
             fileSymbols.Load(stream);
             childLinks.Load(stream);
