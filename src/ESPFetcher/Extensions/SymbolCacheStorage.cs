@@ -273,22 +273,22 @@ public static class VolumeBlocks
 /// <summary>
 ///     A view of fixed-size records holding 32-bit fields (the reference count and parent of each symbol).
 /// </summary>
-public class bo6
+public class RecordView
 {
     private readonly byte[] m_Data;
     private readonly int m_RecordSize;
 
-    public bo6(byte[] data, int recordSize)
+    public RecordView(byte[] data, int recordSize)
     {
         m_Data = data;
         m_RecordSize = recordSize;
     }
 
     /// <summary>Number of records.</summary>
-    public int ey4 => m_Data.Length / m_RecordSize;
+    public int Count => m_Data.Length / m_RecordSize;
 
     /// <summary>The 32-bit field at <paramref name="fieldOffset"/> of record <paramref name="index"/>.</summary>
-    public int la9(int index, int fieldOffset)
+    public int ReadField(int index, int fieldOffset)
     {
         return BitConverter.ToInt32(m_Data, index * m_RecordSize + fieldOffset);
     }

@@ -587,7 +587,7 @@ public class SymbolCache : NodeBoundObject {
                 return slots.Length;
             }
         }
-        public void LoadReferences(int volumeIndex, bo6 data) {
+        public void LoadReferences(int volumeIndex, RecordView data) {
             if (volumeIndex == 0) {
                 Reset();
             } else if (volumeIndex != nextVolume) {
@@ -595,13 +595,13 @@ public class SymbolCache : NodeBoundObject {
             }
             nextVolume = volumeIndex + 1;
             int oldLength = slots.Length;
-            int count = data.ey4;
+            int count = data.Count;
             if (count > slots.Length) {
-                Array.Resize(ref slots, data.ey4);
+                Array.Resize(ref slots, data.Count);
             }
             for (int i = 1; i < count; i++) {
-                int refs = data.la9(i, 0);
-                int parent = data.la9(i, 4);
+                int refs = data.ReadField(i, 0);
+                int parent = data.ReadField(i, 4);
                 AddReference(i, refs);
                 if (i >= oldLength) {
                     slots[i].Parent = parent;
@@ -781,7 +781,7 @@ public class SymbolCache : NodeBoundObject {
             validity = ComputeValidity(timestamps, query.fileIndex);
         }
         private VolumeValidity ComputeValidity(IFileTimestamps timestamps, Dictionary<string, DocumentInfo> fileIndex) {
-            bo6 referenceData = new bo6(header.Read(this), 8);
+            RecordView referenceData = new RecordView(header.Read(this), 8);
             FileKey key;
             key = default(FileKey);
             BitSet2 mask = new BitSet2(fileTimes.wz4, true);
@@ -805,7 +805,7 @@ public class SymbolCache : NodeBoundObject {
             return result;
         }
         public void ReleaseInvalid(ReferenceTable table) {
-            bo6 referenceData = new bo6(header.Read(this), 8);
+            RecordView referenceData = new RecordView(header.Read(this), 8);
             table.LoadReferences(volumeIndex, referenceData);
             for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
                 if (!validity.IsFileValid(fileId) && fileTimes[fileId] != 0) {
