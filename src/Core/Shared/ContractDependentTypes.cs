@@ -1,7 +1,7 @@
 using System;
 using ZalmeZa.Documents;
 
-/// <summary>A document's state as the change tracker reports it. l24/p3i/cjf are the names the symbol index uses.</summary>
+/// <summary>A document's state as the change tracker reports it.</summary>
 public struct DocumentInfo
 {
     public readonly DocumentPath Path;
@@ -16,11 +16,8 @@ public struct DocumentInfo
         LastChanged = lastChanged;
     }
 
-    public DocumentPath l24 => Path;
-    public DateTime p3i => LastChanged;
-    public ReadOptions cjf => Options;
     /// <summary>True if the document has unsaved changes (its text differs from the file on disk).</summary>
-    public bool lm8 => (Options & ReadOptions.Recursive) != 0;
+    public bool HasUnsavedChanges => (Options & ReadOptions.Recursive) != 0;
 
     public override string ToString() => $"{Path} ({Options}, {LastChanged})";
 }

@@ -272,8 +272,8 @@ public class SymbolCache : NodeBoundObject {
         }
         public IWatchSession BeginWatch(DocumentInfo file, bool isActive) {
             WatchEntry entry;
-            if (!entries.TryGetValue(file.l24, out entry)) {
-                entries[file.l24] = entry = new WatchEntry(file.l24);
+            if (!entries.TryGetValue(file.Path, out entry)) {
+                entries[file.Path] = entry = new WatchEntry(file.Path);
             }
             if (isActive != entry.IsActive) {
                 entry.IsActive = isActive;
@@ -287,10 +287,10 @@ public class SymbolCache : NodeBoundObject {
         }
         public bool IsUpToDate(DocumentInfo file) {
             WatchEntry entry;
-            return entries.TryGetValue(file.l24, out entry) && entry.Entry.p3i == file.p3i;
+            return entries.TryGetValue(file.Path, out entry) && entry.Entry.LastChanged == file.LastChanged;
         }
         public bool TryBeginWatch(DocumentInfo file, bool isActive, out IWatchSession session) {
-            if (entries.ContainsKey(file.l24)) {
+            if (entries.ContainsKey(file.Path)) {
                 session = BeginWatch(file, isActive);
                 return true;
             }
@@ -312,7 +312,7 @@ public class SymbolCache : NodeBoundObject {
             key = default(FileKey);
             foreach (WatchEntry entry in pending) {
                 if (FileKey.bc3(entry.Path, ref key)) {
-                    using (IWatchSession session = writer.BeginFileWrite(key, ToCacheTimestamp(entry.Entry.p3i), -1)) {
+                    using (IWatchSession session = writer.BeginFileWrite(key, ToCacheTimestamp(entry.Entry.LastChanged), -1)) {
                         entry.End(this, session);
                         session.Finish();
                     }
@@ -325,9 +325,9 @@ public class SymbolCache : NodeBoundObject {
             }
             foreach (DocumentInfo file in files) {
                 WatchEntry entry;
-                if (entries.TryGetValue(file.l24, out entry) && entry.Entry.p3i != file.p3i) {
+                if (entries.TryGetValue(file.Path, out entry) && entry.Entry.LastChanged != file.LastChanged) {
                     entry.End(this, null);
-                    entries.Remove(file.l24);
+                    entries.Remove(file.Path);
                 }
             }
         }
@@ -505,7 +505,7 @@ public class SymbolCache : NodeBoundObject {
             private bool active;
             public DocumentPath Path {
                 get {
-                    return Entry.l24;
+                    return Entry.Path;
                 }
             }
             public DocumentInfo Entry {
@@ -535,7 +535,7 @@ public class SymbolCache : NodeBoundObject {
                 Entry = new DocumentInfo(path, ReadOptions.None, DateTime.MinValue);
             }
             public IWatchSession Begin(WatchRegistry registry, DocumentInfo file) {
-                if (Entry.p3i == file.p3i) {
+                if (Entry.LastChanged == file.LastChanged) {
                     return null;
                 }
                 foreach (Subscription subscription in subscriptions) {
@@ -762,12 +762,12 @@ public class SymbolCache : NodeBoundObject {
             key = default(FileKey);
             if (validity.HasMask && changedFiles != null) {
                 foreach (DocumentInfo file in changedFiles) {
-                    if (FileKey.bc3(file.l24, ref key)) {
+                    if (FileKey.bc3(file.Path, ref key)) {
                         int fileId = FindFileId(key, Direction.Backward);
                         if (fileId > 0) {
                             int stored = fileTimes.dt3(fileId).GetValueOrDefault();
                             if (stored != 0) {
-                                int current = ToCacheTimestamp(file.p3i);
+                                int current = ToCacheTimestamp(file.LastChanged);
                                 ChangeKind change = validity.SetValid(fileId, stored == current);
                                 if (change != ChangeKind.None) {
                                     references.ApplyChanges(fileSymbols.Open(fileId, this), change);
@@ -792,7 +792,7 @@ public class SymbolCache : NodeBoundObject {
                     int current;
                     DocumentInfo info;
                     if (fileIndex.TryGetValue(key.wz5(AccessFlags.None), out info)) {
-                        current = ToCacheTimestamp(info.p3i);
+                        current = ToCacheTimestamp(info.LastChanged);
                     } else {
                         current = ToCacheTimestamp(timestamps.GetModified(key.mkd()));
                     }
@@ -1172,7 +1172,7 @@ public class SymbolCache : NodeBoundObject {
             FileKey key;
             key = default(FileKey);
             foreach (DocumentInfo file in DataExtensions.EnsureNotNull(this.snapshot.Items())) {
-                if (FileKey.bc3(file.l24, ref key)) {
+                if (FileKey.bc3(file.Path, ref key)) {
                     fileIndex[key.wz5(AccessFlags.None)] = file;
                 }
             }
@@ -1210,8 +1210,8 @@ public class SymbolCache : NodeBoundObject {
             DocumentInfo[] files = changes?.Tools;
             if (files != null) {
                 for (int i = 0; i < files.Length; i++) {
-                    if ((files[i].cjf & ReadOptions.Hidden) == 0) {
-                        files[i] = new DocumentInfo(files[i].l24, files[i].cjf, owner.timestamps.GetModified(files[i].l24));
+                    if ((files[i].Options & ReadOptions.Hidden) == 0) {
+                        files[i] = new DocumentInfo(files[i].Path, files[i].Options, owner.timestamps.GetModified(files[i].Path));
                     }
                 }
             }
@@ -1229,7 +1229,7 @@ public class SymbolCache : NodeBoundObject {
             public QueryCursor(SymbolQuery query, DocumentInfo[] changedFiles) {
                 this.query = query;
                 cache = query.owner;
-                files = changedFiles != null ? changedFiles.Where(file => !file.lm8).Select(file => file.l24).ToArray() : null;
+                files = changedFiles != null ? changedFiles.Where(file => !file.HasUnsavedChanges).Select(file => file.Path).ToArray() : null;
             }
             public DocumentPath[] Files {
                 get {
@@ -1296,7 +1296,7 @@ public class SymbolCache : NodeBoundObject {
                 return 0;
             }
             public bool Contains(DocumentInfo file) {
-                if (!FileKey.bc3(file.l24, ref currentKey)) {
+                if (!FileKey.bc3(file.Path, ref currentKey)) {
                     return false;
                 }
                 if (cache.watches.IsUpToDate(file)) {
@@ -1304,14 +1304,14 @@ public class SymbolCache : NodeBoundObject {
                 }
                 int fileId;
                 int stored = FindTimestamp(currentKey, out fileId);
-                if (stored != 0 && stored == ToCacheTimestamp(file.p3i)) {
+                if (stored != 0 && stored == ToCacheTimestamp(file.LastChanged)) {
                     return true;
                 }
                 return false;
             }
             public IWatchSession Open(DocumentInfo file) {
-                bool indexable = (file.cjf & (ReadOptions.Recursive | ReadOptions.Hidden)) == 0;
-                if (!FileKey.bc3(file.l24, ref currentKey)) {
+                bool indexable = (file.Options & (ReadOptions.Recursive | ReadOptions.Hidden)) == 0;
+                if (!FileKey.bc3(file.Path, ref currentKey)) {
                     return null;
                 }
                 IWatchSession session;
@@ -1320,7 +1320,7 @@ public class SymbolCache : NodeBoundObject {
                 }
                 int fileId;
                 int stored = FindTimestamp(currentKey, out fileId);
-                if (stored != 0 && stored == ToCacheTimestamp(file.p3i)) {
+                if (stored != 0 && stored == ToCacheTimestamp(file.LastChanged)) {
                     return null;
                 }
                 if (indexable) {
@@ -1337,7 +1337,7 @@ public class SymbolCache : NodeBoundObject {
                             cache.watches.CommitPending(writer);
                             pendingFlushed = true;
                         }
-                        return writer.BeginFileWrite(currentKey, ToCacheTimestamp(file.p3i), fileId);
+                        return writer.BeginFileWrite(currentKey, ToCacheTimestamp(file.LastChanged), fileId);
                     }
                 }
                 return cache.watches.BeginWatch(file, indexable);
