@@ -145,7 +145,7 @@ public class SymbolCache : NodeBoundObject {
             foreach (HitCollector record in records.Values) {
                 foreach (CacheVolume volume in volumes) {
                     if (volume.HasSymbol(record.fileId)) {
-                        record.MarkDirty();
+                        record.MarkHasChildren();
                         break;
                     }
                 }
@@ -168,7 +168,7 @@ public class SymbolCache : NodeBoundObject {
                         SymbolHit hit = new SymbolHit(key, id);
                         foreach (CacheVolume volume in volumes) {
                             if (volume.HasSymbol(hit.fileId)) {
-                                hit.MarkDirty();
+                                hit.MarkHasChildren();
                                 break;
                             }
                         }
@@ -379,7 +379,7 @@ public class SymbolCache : NodeBoundObject {
             foreach (HitCollector record in records.Values) {
                 PathNode node;
                 if (nodes.TryGetValue(record.Position.wz5(AccessFlags.ReadWrite), out node) && node.HasChildren) {
-                    record.MarkDirty();
+                    record.MarkHasChildren();
                 }
             }
         }
@@ -398,7 +398,7 @@ public class SymbolCache : NodeBoundObject {
             foreach (SymbolHit hit in records.Values) {
                 PathNode node;
                 if (nodes.TryGetValue(hit.Position.wz5(AccessFlags.ReadWrite), out node) && node.HasChildren) {
-                    hit.MarkDirty();
+                    hit.MarkHasChildren();
                 }
             }
         }
@@ -1394,7 +1394,7 @@ public class SymbolCache : NodeBoundObject {
                 valid = value;
             }
         }
-        public void MarkDirty() {
+        public void MarkHasChildren() {
             IsValid = true;
         }
         public SymbolHit(FileKey key, int fileId) {
