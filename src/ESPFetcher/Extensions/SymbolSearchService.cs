@@ -144,7 +144,7 @@ public class SymbolCache : NodeBoundObject {
             }
             foreach (HitCollector record in records.Values) {
                 foreach (CacheVolume volume in volumes) {
-                    if (volume.HasSymbol(record.fileId)) {
+                    if (volume.HasChildren(record.fileId)) {
                         record.MarkHasChildren();
                         break;
                     }
@@ -167,7 +167,7 @@ public class SymbolCache : NodeBoundObject {
                     if (key.tdc?.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0) {
                         SymbolHit hit = new SymbolHit(key, id);
                         foreach (CacheVolume volume in volumes) {
-                            if (volume.HasSymbol(hit.fileId)) {
+                            if (volume.HasChildren(hit.fileId)) {
                                 hit.MarkHasChildren();
                                 break;
                             }
@@ -911,7 +911,7 @@ public class SymbolCache : NodeBoundObject {
                 }
             }
         }
-        public bool HasSymbol(int symbolId) {
+        public bool HasChildren(int symbolId) {
             return symbolId > 0 && symbolId < childMask.Length && childMask[symbolId];
         }
         private struct VolumeValidity {
