@@ -133,18 +133,18 @@ public class SymbolCache : NodeBoundObject {
     }
     private IHasPosition[] FindChildren(SymbolQuery query, IHasPosition parent, int maxCount) {
         Dictionary<string, HitCollector> records = new Dictionary<string, HitCollector>();
-        int refFileID = 0;
+        int parentId = 0;
         SymbolHit parentHit = parent as SymbolHit;
         if (parentHit != null) {
-            refFileID = parentHit.fileId;
+            parentId = parentHit.symbolId;
         }
-        if (volumes.Count > 0 && refFileID >= 0) {
+        if (volumes.Count > 0 && parentId >= 0) {
             foreach (CacheVolume volume in volumes) {
-                volume.CollectPath(refFileID, records, maxCount);
+                volume.CollectPath(parentId, records, maxCount);
             }
             foreach (HitCollector record in records.Values) {
                 foreach (CacheVolume volume in volumes) {
-                    if (volume.HasChildren(record.fileId)) {
+                    if (volume.HasChildren(record.symbolId)) {
                         record.MarkHasChildren();
                         break;
                     }
@@ -167,7 +167,7 @@ public class SymbolCache : NodeBoundObject {
                     if (key.tdc?.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0) {
                         SymbolHit hit = new SymbolHit(key, id);
                         foreach (CacheVolume volume in volumes) {
-                            if (volume.HasChildren(hit.fileId)) {
+                            if (volume.HasChildren(hit.symbolId)) {
                                 hit.MarkHasChildren();
                                 break;
                             }
@@ -1380,7 +1380,7 @@ public class SymbolCache : NodeBoundObject {
     private class SymbolHit : IHasPosition {
         private readonly FileKey position;
         private bool valid;
-        public readonly int fileId;
+        public readonly int symbolId;
         public FileKey Position {
             get {
                 return position;
@@ -1397,9 +1397,9 @@ public class SymbolCache : NodeBoundObject {
         public void MarkHasChildren() {
             IsValid = true;
         }
-        public SymbolHit(FileKey key, int fileId) {
+        public SymbolHit(FileKey key, int symbolId) {
             position = key.ic4();
-            this.fileId = fileId;
+            this.symbolId = symbolId;
         }
         public override string ToString() {
             return Position.ToString();
@@ -1408,7 +1408,7 @@ public class SymbolCache : NodeBoundObject {
     private class HitCollector : SymbolHit, IDocumentGroup, IHasPosition {
         private HashSet<DocumentPath> paths;
         private HashSet<int> fileIds = new HashSet<int>();
-        public HitCollector(FileKey key, int fileId) : base(key, fileId) {
+        public HitCollector(FileKey key, int symbolId) : base(key, symbolId) {
         }
         public DocumentPath[] Paths {
             get {
@@ -1444,7 +1444,7 @@ public class SymbolCache : NodeBoundObject {
             paths.Add(path);
         }
         public void CollectFromVolume(CacheVolume volume) {
-            ByteSlice data = volume.GetSymbolStream(fileId);
+            ByteSlice data = volume.GetSymbolStream(symbolId);
             BinaryBlockReader reader = data.CreateReader();
             int id = 0;
             while (!reader.AtEnd) {
