@@ -873,7 +873,7 @@ public class SymbolCache : NodeBoundObject {
         public int FindFileId(FileKey key, Direction direction) {
             return HashTableExtensions.Lookup<FileKey>(FileTable, key, direction, false);
         }
-        public int GetFileSize(int fileId) {
+        public int GetTimestamp(int fileId) {
             return fileTimes.dt3(fileId).GetValueOrDefault();
         }
         public FileValidationSummary Stats {
@@ -977,7 +977,7 @@ public class SymbolCache : NodeBoundObject {
         private readonly SymbolIndex symbolTable;
         private int fileCount;
         private readonly IStreamProvider fileStreams;
-        private readonly CompactArray<int> fileSizes;
+        private readonly CompactArray<int> fileTimestamps;
         private readonly IStreamProcessor fileSymbols;
         private readonly IStreamProcessor childLinks;
         private readonly IStreamProcessor languageLinks;
@@ -987,7 +987,7 @@ public class SymbolCache : NodeBoundObject {
             symbolTable = SymbolIndex.CreateWritable(AccessFlags.ReadWrite, previous != null ? previous.SymbolTable : null);
             WriterPrepass prepass = new WriterPrepass();
             fileStreams = VolumeFactory2.CreateMemoryWriter();
-            fileSizes = new CompactArray<int>(1024, 4, 3);
+            fileTimestamps = new CompactArray<int>(1024, 4, 3);
             fileSymbols = VolumeFactory2.CreateDeduplicatingWriter(prepass);
             childLinks = VolumeFactory2.CreateDeduplicatingWriter(prepass);
             languageLinks = VolumeFactory2.CreateDeduplicatingWriter(prepass);
@@ -999,7 +999,7 @@ public class SymbolCache : NodeBoundObject {
             if (fileId <= 0) {
                 return null;
             }
-            if (fileSizes.TryGet(fileId) != 0) {
+            if (fileTimestamps.TryGet(fileId) != 0) {
                 return null;
             }
             return new VolumeBuilder(this, fileId, timestamp);
@@ -1039,7 +1039,7 @@ public class SymbolCache : NodeBoundObject {
             writer.Write(fileCount);
             writer.Write(usedSlots);
             VolumeBlocks.Write(writer, slotData, 8);
-            VolumeBlocks.Write(writer, fileSizes);
+            VolumeBlocks.Write(writer, fileTimestamps);
             VolumeBlocks.Write(writer, childMask);
             fileStreams.Load(stream);
             fileSymbols.Load(stream);
@@ -1055,8 +1055,8 @@ public class SymbolCache : NodeBoundObject {
         public int FindFileId(FileKey key, Direction direction) {
             return HashTableExtensions.Lookup<FileKey>(fileTable, key, direction, false);
         }
-        public int GetFileSize(int fileId) {
-            return fileSizes.TryGet(fileId);
+        public int GetTimestamp(int fileId) {
+            return fileTimestamps.TryGet(fileId);
         }
         private class WriterPrepass : IRenderFactory {
             public IBinarySerializer Create(StreamLength length) {
@@ -1147,10 +1147,10 @@ public class SymbolCache : NodeBoundObject {
                         previous = symbolId;
                     }
                 }
-                if (writer.fileSizes.ProvideSlot(fileId) == 0) {
+                if (writer.fileTimestamps.ProvideSlot(fileId) == 0) {
                     writer.fileCount++;
                 }
-                writer.fileSizes.ProvideSlot(fileId) = timestamp;
+                writer.fileTimestamps.ProvideSlot(fileId) = timestamp;
             }
         }
     }
@@ -1288,7 +1288,7 @@ public class SymbolCache : NodeBoundObject {
                             break;
                         }
                     }
-                    int timestamp = reader.GetFileSize(fileId);
+                    int timestamp = reader.GetTimestamp(fileId);
                     if (timestamp > 0) {
                         return timestamp;
                     }
@@ -1463,6 +1463,6 @@ public class SymbolCache : NodeBoundObject {
     }
     private interface IVolumeReader {
         int FindFileId(FileKey key, Direction direction);
-        int GetFileSize(int fileId);
+        int GetTimestamp(int fileId);
     }
 }
