@@ -34,7 +34,7 @@ public class GitCloneRunner
 			if (recursive)
 				s += " --recursive";
 
-			var command = gitCommand.lu1(s, true);
+			var command = gitCommand.WithArguments(s, true);
 			return new CloneOperation(this, command, "Cloning " + repository + "...");
 		}
 

@@ -245,8 +245,8 @@ public class CoreTypesTests
         Assert.Equal(a.ToMultiLineString(), b.ToMultiLineString());
 
         var git = new BatchCommand("\"C:\\Program Files\\git.exe\" status", new ZalmeZa.Documents.DocumentPath("/repo"), a);
-        Assert.Equal("\"C:\\Program Files\\git.exe\" clone x", git.lu1("clone x", false).CommandLine);
-        Assert.Equal("\"C:\\Program Files\\git.exe\" status -s", git.lu1("-s", true).CommandLine);
-        Assert.Same(a, git.lu1("-s", true).Environment);
+        Assert.Equal("\"C:\\Program Files\\git.exe\" clone x", git.WithArguments("clone x", false).CommandLine);
+        Assert.Equal("\"C:\\Program Files\\git.exe\" status -s", git.WithArguments("-s", true).CommandLine);
+        Assert.Same(a, git.WithArguments("-s", true).Environment);
     }
 }

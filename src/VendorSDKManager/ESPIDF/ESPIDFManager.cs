@@ -486,7 +486,7 @@ namespace VendorSDKManager
             if (Directory.Exists(Path.Combine(idfDir, ".git")))
             {
                 var git = FindGit() ?? throw new Exception("git was not found. Please install it or add it to PATH.");
-                var command = new BatchCommand("\"" + git + "\"", new DocumentPath(idfDir), null).lu1("submodule update --init --recursive", true);
+                var command = new BatchCommand("\"" + git + "\"", new DocumentPath(idfDir), null).WithArguments("submodule update --init --recursive", true);
                 CommandRunner.Run(new ProcessFactory(Context.ExtractorDirectory), command, null);
             }
             SelectESP_IDFCheckout(prefix, idfDir);

@@ -20,7 +20,7 @@ public class BatchCommand
     /// Returns the same command with other arguments: <paramref name="append"/> adds them after the current ones,
     /// otherwise they replace everything after the executable (the first, possibly quoted, token).
     /// </summary>
-    public BatchCommand lu1(string arguments, bool append)
+    public BatchCommand WithArguments(string arguments, bool append)
     {
         string commandLine = CommandLine ?? "";
         if (!append)
