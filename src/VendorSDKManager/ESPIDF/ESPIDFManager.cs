@@ -340,27 +340,27 @@ namespace VendorSDKManager
 
         // The tools the description asks for (always; on_request too if optional ones are included) that have a
         // download for this computer.
-        public static ToolRequirement[] GetPackages(PackageDescription spd)
+        public static ToolRequirement[] GetPackages(PackageDescription description)
         {
             var result = new List<ToolRequirement>();
-            foreach (var tool in spd.File.Tools)
+            foreach (var tool in description.File.Tools)
             {
-                if (!tool.IsRequired(spd.IncludeOptional))
+                if (!tool.IsRequired(description.IncludeOptional))
                     continue;
-                var recommended = tool.Versions.FirstOrDefault(v => v.Status == "recommended" && v.GetDownload(spd.Platform) != null)
-                    ?? tool.Versions.FirstOrDefault(v => v.GetDownload(spd.Platform) != null);
+                var recommended = tool.Versions.FirstOrDefault(v => v.Status == "recommended" && v.GetDownload(description.Platform) != null)
+                    ?? tool.Versions.FirstOrDefault(v => v.GetDownload(description.Platform) != null);
                 if (recommended == null)
                     continue;
 
-                var toolDir = Path.Combine(spd.Manager.ToolsDirectory, tool.Name);
-                var items = new List<ToolVersion> { new ToolVersion(spd.Manager, tool, recommended.Name, recommended.GetDownload(spd.Platform), InstalledPath(toolDir, recommended.Name)) };
+                var toolDir = Path.Combine(description.Manager.ToolsDirectory, tool.Name);
+                var items = new List<ToolVersion> { new ToolVersion(description.Manager, tool, recommended.Name, recommended.GetDownload(description.Platform), InstalledPath(toolDir, recommended.Name)) };
                 if (Directory.Exists(toolDir))
                     foreach (var dir in Directory.GetDirectories(toolDir).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
                     {
                         var name = Path.GetFileName(dir);
                         var path = InstalledPath(toolDir, name);
                         if (name != recommended.Name && path != null)
-                            items.Add(new ToolVersion(spd.Manager, tool, name, tool.Versions.FirstOrDefault(v => v.Name == name)?.GetDownload(spd.Platform), path));
+                            items.Add(new ToolVersion(description.Manager, tool, name, tool.Versions.FirstOrDefault(v => v.Name == name)?.GetDownload(description.Platform), path));
                     }
                 result.Add(new ToolRequirement(tool, toolDir, items.ToArray()));
             }
