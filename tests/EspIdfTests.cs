@@ -55,7 +55,7 @@ public class EspIdfTests : IDisposable
 	static bool Install(IOutlineSource requirement)
 	{
 		var job = ((ESPIDFManager.ToolVersion)requirement.Items[0]).CreateDownloadJobTask();
-		return Run(StagedTask.Create("Installing", job.Chunks), job.Contains).Value;
+		return Run(StagedTask.Create("Installing", job.Chunks), job.Run).Value;
 	}
 
 	static byte[] Zip(params (string path, string text)[] entries)
@@ -259,7 +259,7 @@ public class EspIdfTests : IDisposable
 			PathRenamerForZipFiles = ESPIDFManager.RenameFirstComponent,
 			SimplifiedProgressMapping = true
 		};
-		return Run(StagedTask.Create("Installing ESP-IDF", job.Chunks), ctx => job.Contains(ctx));
+		return Run(StagedTask.Create("Installing ESP-IDF", job.Chunks), ctx => job.Run(ctx));
 	}
 
 	[Fact]

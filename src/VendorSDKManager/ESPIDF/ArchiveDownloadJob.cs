@@ -31,7 +31,7 @@ public class ArchiveDownloadJob
     public Stage3[] Chunks => new[] { _DownloadStage, _ExtractionStage };
 
     // Runs the job; false if a stage failed (its error is in the task's log).
-    public bool Contains(IRecord record)
+    public bool Run(IRecord record)
     {
         return _DownloadStage.RunSafely(() => Download(record)) && _ExtractionStage.RunSafely(() => Extract(record));
     }

@@ -403,7 +403,7 @@ namespace VendorSDKManager
                 {
                     if (record.IsActive)
                         throw new OperationCanceledException();
-                    if (!job.Contains(record))
+                    if (!job.Run(record))
                         failed.Add(job.Name);
                 }
                 if (failed.Count > 0)

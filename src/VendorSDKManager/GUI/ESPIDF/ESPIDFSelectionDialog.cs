@@ -130,7 +130,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                             }
                             if (job != null)
                             {
-                                if (!job.Contains(ctx))
+                                if (!job.Run(ctx))
                                     throw new Exception("Failed to download " + tag);
                             }
                             else if (gitCmd != null)
@@ -204,7 +204,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                 ctx.Progress.ReplaceStage(placeholder, toolDownloadingJobs.SelectMany((e) => e.Chunks).ToArray());
                 foreach (var tool in toolDownloadingJobs)
                 {
-                    if (!tool.Contains(ctx))
+                    if (!tool.Run(ctx))
                         ctx.Progress.SetPendingReview(new StatusReport(StatusReportType.Error, @"Could not install all packages", null));
                 }
             }
