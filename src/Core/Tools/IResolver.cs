@@ -18,7 +18,7 @@ public interface IResolver<T> : INamedItem
 	/// <summary>
 	/// Stores the object.
 	/// </summary>
-	void Add3(T value);
+	void Save(T value);
 	/// <summary>
 	/// Deletes the stored object.
 	/// </summary>

@@ -90,7 +90,7 @@ public class KeyedFileStore<TFwkObject, TInternalObject> where TInternalObject :
 		}
 
 		IResolver<TInternalObject> ret = _ObjectMap[key] = _FileToEntryMap[safeName] = new FileEntry(this, safeName, key, val, default(DateTime));
-		ret.Add3(val);
+		ret.Save(val);
 		return ret;
 	}
 
@@ -147,7 +147,7 @@ public class KeyedFileStore<TFwkObject, TInternalObject> where TInternalObject :
 
 		public string Name => Path.ChangeExtension(_RelativeFileName, "").TrimEnd('.');
 
-		public void Add3(TInternalObject val)
+		public void Save(TInternalObject val)
 		{
 			Directory.CreateDirectory(_Owner._Folder);
 			SerializationHelper.SaveToFile(val, Key);
