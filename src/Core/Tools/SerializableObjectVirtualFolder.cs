@@ -59,8 +59,8 @@ public class KeyedFileStore<TFwkObject, TInternalObject> where TInternalObject :
 				{
 					_FileToEntryMap.Remove(kv.Key);
 					IResolver<TInternalObject> mappedVal;
-					if (_ObjectMap.TryGetValue(kv.Value.Key2, out mappedVal) && (mappedVal == kv.Value))
-						_ObjectMap.Remove(kv.Value.Key2);
+					if (_ObjectMap.TryGetValue(kv.Value.ObjectKey, out mappedVal) && (mappedVal == kv.Value))
+						_ObjectMap.Remove(kv.Value.ObjectKey);
 				}
 			}
 		}
@@ -123,13 +123,13 @@ public class KeyedFileStore<TFwkObject, TInternalObject> where TInternalObject :
 		private TInternalObject _CachedValue;
 		private DateTime _LoadedModificationDate;
 
-		public readonly TFwkObject Key2;
+		public readonly TFwkObject ObjectKey;
 
 		public FileEntry(KeyedFileStore<TFwkObject, TInternalObject> owner, string relativeFileName, TFwkObject key, TInternalObject val, DateTime fileModificationDate)
 		{
 			_Owner = owner;
 			_CachedValue = val;
-			Key2 = key;
+			ObjectKey = key;
 			_RelativeFileName = relativeFileName;
 			_LoadedModificationDate = fileModificationDate;
 		}
@@ -138,7 +138,7 @@ public class KeyedFileStore<TFwkObject, TInternalObject> where TInternalObject :
 			: this(owner, relativeFileName, default(TFwkObject), default(TInternalObject), default(DateTime))
 		{
 			var val = Resolve(ScanState.Some);
-			Key2 = owner._KeyGenerator(val);
+			ObjectKey = owner._KeyGenerator(val);
 		}
 
 		public TInternalObject Current => Resolve(ScanState.None);
@@ -181,8 +181,8 @@ public class KeyedFileStore<TFwkObject, TInternalObject> where TInternalObject :
 			File.Delete(Key);
 			_Owner._FileToEntryMap.Remove(_RelativeFileName);
 			IResolver<TInternalObject> existing;
-			if (_Owner._ObjectMap.TryGetValue(Key2, out existing) && existing == this)
-				_Owner._ObjectMap.Remove(Key2);
+			if (_Owner._ObjectMap.TryGetValue(ObjectKey, out existing) && existing == this)
+				_Owner._ObjectMap.Remove(ObjectKey);
 		}
 	}
 }
