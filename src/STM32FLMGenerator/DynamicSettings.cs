@@ -235,7 +235,7 @@ public abstract class ChunkHostBase : IPoolProvider
 	{
 		if (string.IsNullOrEmpty(subtreePath))
 			throw new Exception("Subtree path should not be empty");
-		_RegisteredNodes.AddItem<NodeBase2>(subtreePath, mappedSetting, VirtualFolder.ConflictPolicy.Strict);
+		_RegisteredNodes.RegisterVirtualEntry<NodeBase2>(subtreePath, mappedSetting, VirtualFolder.ConflictPolicy.Strict);
 		if (_CurrentNode != null)
 		{
 			var sn = _CurrentNode.Root.FindItemByPath<VirtualFolder>(subtreePath, out var length);
@@ -490,7 +490,7 @@ public abstract class ChunkHostBase : IPoolProvider
 							continue;
 						setting = SettingsDocument.CreateSetting(text, false);
 					}
-					target.AddItem<PathNode>(valueEntry.Name, setting, VirtualFolder.ConflictPolicy.Strict);
+					target.RegisterVirtualEntry<PathNode>(valueEntry.Name, setting, VirtualFolder.ConflictPolicy.Strict);
 				}
 			}
 		}

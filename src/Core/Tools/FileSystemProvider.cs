@@ -110,10 +110,6 @@ public class VirtualFolder : PathNode, ISymbolSet
 		return RegisterVirtualEntry(names, 0, val, mode);
 	}
 
-	public T AddItem<T>(string fullPath, T val, ConflictPolicy mode = ConflictPolicy.Strict) where T : IPathHolder => RegisterVirtualEntry(fullPath, val, mode);
-
-	public T AddIfNotExist<T>(string fullPath, T val, ConflictPolicy mode = ConflictPolicy.Strict) where T : IPathHolder => RegisterVirtualEntry(fullPath, val, mode);
-
 	private T RegisterVirtualEntry<T>(string[] tokens, int iTokenStart, T val, ConflictPolicy mode) where T : IPathHolder
 	{
 		if (iTokenStart == tokens.Length - 1)

@@ -34,7 +34,7 @@ public class PresentationRuleResolver : IRuleLookup
     private StaticFieldRuleSet CreateRuleSet(Type type, string path, int size)
     {
         var ruleSet = new StaticFieldRuleSet(type, size);
-        mRoot.AddIfNotExist(path, mRuleSets[type] = ruleSet, VirtualFolder.ConflictPolicy.Strict);
+        mRoot.RegisterVirtualEntry(path, mRuleSets[type] = ruleSet, VirtualFolder.ConflictPolicy.Strict);
         if (mDocument != null)
         {
             var folder = mDocument.Root.FindItemByPath<VirtualFolder>(path, out int matchedLength);
