@@ -44,8 +44,8 @@ public interface IObservableList<T> : IList<T>
 public interface IDocumentList<T> where T : class, INamedNode
 {
     /// <summary>Lock guarding the node lists.</summary>
-    object First { get; }
+    object NodesLock { get; }
     /// <summary>Lock guarding the pending updates.</summary>
-    object Last { get; }
-    void AddRange(IRefreshable2<T> node);
+    object PendingUpdatesLock { get; }
+    void ScheduleRefresh(IRefreshable2<T> node);
 }

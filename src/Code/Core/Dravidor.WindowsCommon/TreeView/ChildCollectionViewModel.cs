@@ -34,7 +34,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
         {
             int flag = value ? 1 : 0;
             if (Interlocked.Exchange(ref _ExpandedFlag, flag) != flag)
-                _Scheduler.AddRange(this);
+                _Scheduler.ScheduleRefresh(this);
         }
     }
 
@@ -47,7 +47,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
     private void UpdateChildren(IEnumerable<T1> nodes, ViewportMode mode)
     {
         var newNodes = nodes.ToList();
-        lock (_Scheduler.First)
+        lock (_Scheduler.NodesLock)
         {
             if (_Nodes == null)
                 _Nodes = new List<T1>();
@@ -56,7 +56,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
             _Nodes.AddRange(newNodes);
         }
 
-        lock (_Scheduler.Last)
+        lock (_Scheduler.PendingUpdatesLock)
         {
             if (_PendingNodes != null && mode == ViewportMode.Scrolling)
                 _PendingNodes.AddRange(newNodes);
@@ -72,12 +72,12 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
                 _HasNodes = true;
         }
 
-        _Scheduler.AddRange(this);
+        _Scheduler.ScheduleRefresh(this);
     }
 
     protected void RequestRefresh()
     {
-        _Scheduler.AddRange(this);
+        _Scheduler.ScheduleRefresh(this);
     }
 
     protected sealed override void LoadInitialChildren(IObservableList<T1> children)
@@ -113,7 +113,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
 
         public IEnumerator<T1> GetEnumerator()
         {
-            lock (_Owner._Scheduler.First)
+            lock (_Owner._Scheduler.NodesLock)
             {
                 IEnumerable<T1> snapshot = _Owner._Nodes?.ToArray() ?? new T1[0];
                 return snapshot.GetEnumerator();

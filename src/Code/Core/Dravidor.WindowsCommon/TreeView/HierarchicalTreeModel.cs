@@ -45,7 +45,7 @@ public class UpdateScheduler<T1> : ISemanticTreeModel, IDocumentList<T1>, IDispo
         if (nodes.Length == 0)
             return;
 
-        lock (Last)
+        lock (PendingUpdatesLock)
         {
             using (_Model.Begin(true))
             {
@@ -70,14 +70,14 @@ public class UpdateScheduler<T1> : ISemanticTreeModel, IDocumentList<T1>, IDispo
         _Printer?.Print(string.Format("[{0}] updated {1} nodes in {2} msec. Got {3} linear nodes.", _UpdateNumber, nodes.Length, elapsed, _Model.LinearNodeCollection.Count()));
     }
 
-    public object First => _SyncRoot;
-    public object Last => _AccessLock;
+    public object NodesLock => _SyncRoot;
+    public object PendingUpdatesLock => _AccessLock;
 
-    public void AddRange(IRefreshable2<T1> node)
+    public void ScheduleRefresh(IRefreshable2<T1> node)
     {
         if (_Context?.IsSynchronous ?? true)
         {
-            lock (Last)
+            lock (PendingUpdatesLock)
                 node.Refresh();
             return;
         }
