@@ -22,7 +22,7 @@ public abstract class CheckableTreeNode<TOwner, TEnum> : FilterableNode<TOwner, 
     private readonly LayerFlags _Badge;
     private bool? _Visibility;
 
-    public abstract void Reload();
+    public abstract void Delete();
 
     public CheckableTreeNode(TEnum type, string name = null, TOwner parent = null)
         : base(type, name)

@@ -139,7 +139,7 @@ public class CoreTypesTreeTests
         {
             parent?.ChildNodes.Add(this);
         }
-        public override void Reload() { }
+        public override void Delete() { }
     }
 
     [Fact]

@@ -54,7 +54,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 				                        {
 				                            case Key.Delete:
 					                                if (AppHost.FindHost(this, false).Messages.Ask("Are you sure you want to delete '" + node.Name + "'?", CommonMessageBoxImageType.Question))
-					                                    node.Reload();
+					                                    node.Delete();
 					                                break;
 				                            case Key.F2:
 					                                node.HandleRenameAction(SearchScope.All);

@@ -11,7 +11,7 @@ namespace MeldeTia.Trees.Presentable
         LayerFlags Badge { get; }
         ColoredTextBlockCollection HighlightBlocks { get; }
         bool? VisibleCheckState { get; set; }
-        void Reload();
+        void Delete();
         void Attach(IEditableTreeNode node);
         void HandleRenameAction(SearchScope scope);
     }
