@@ -268,9 +268,6 @@ public class BrushSet
             Background = background;
             Transparency = 0;
         }
-        
-        // The highlight brush (HighlightLayoutProvider).
-        public Brush uqd => Background;
 
         public BrushPair WithForeground(Brush brush) => new BrushPair(brush, Background) {Transparency = Transparency};
         public BrushPair WithBackground(Brush b) => new BrushPair(Foreground, b) { Transparency = Transparency };

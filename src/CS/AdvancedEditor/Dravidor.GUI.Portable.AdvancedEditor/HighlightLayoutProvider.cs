@@ -82,7 +82,7 @@ public class HighlightLayoutProvider : ILayoutProvider2
 				}
 
 				if (activeSpans.Count > 0)
-					if (provider.brushes.GetPair(activeSpans.Last().Marker.k3g).uqd is Brush brush)
+					if (provider.brushes.GetPair(activeSpans.Last().Marker.k3g).Background is Brush brush)
 					{
 						Rect area = line.InlineAreaRelativeToLine;
 						if (!startsHere)
