@@ -47,7 +47,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 	{
 		if (serviceAccessService != null)
 			return serviceAccessService as IEnumBrushMap<Step>;
-		serviceAccessService = _ManagedServiceAccessor.Host?.egg.oza(typeof(Step)).z4b;
+		serviceAccessService = _ManagedServiceAccessor.Host?.egg.GetRegistration(typeof(Step)).Collection;
 		return serviceAccessService as IEnumBrushMap<Step>;
 	}
 

@@ -133,8 +133,6 @@ public class ThemeManager : ThemeValueConverter
 		_CollectionsByType[type] = coll ?? throw new ArgumentNullException(nameof(coll));
 	}
 
-	internal Registration oza(Type type) => GetRegistration(type); // the name LineStatusBar uses
-
 	internal Registration GetRegistration(Type type)
 	{
 		if (type == null)
@@ -149,7 +147,6 @@ public class ThemeManager : ThemeValueConverter
 		public BrushSet Token;
 		public IBrushProvider Collection;
 		public IBrushProvider Colors => Collection;
-		public IBrushProvider z4b => Collection;
 
 		public bool IsComplete => Token != null && Collection != null;
 
