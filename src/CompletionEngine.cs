@@ -58,12 +58,12 @@ public class CompletionEngine
 
 	bool IsBold(int index)
 	{
-		return (Source.Children[index].Owner & RenderFlags.Bold) != 0;
+		return (Source.Children[index].RenderFlags & RenderFlags.Bold) != 0;
 	}
 
 	bool IsItalic(int index)
 	{
-		return (Source.Children[index].Owner & RenderFlags.Italic) != 0;
+		return (Source.Children[index].RenderFlags & RenderFlags.Italic) != 0;
 	}
 
 	int GetLeadingUnderscores(int index)

@@ -462,11 +462,11 @@ namespace GardaTec.Suggestions
                 case "DisplayText":
                     return data.Name;
                 case "FontWeight":
-                    return (data.Owner & RenderFlags.Bold) != 0 ? FontWeights.Bold : FontWeights.Normal;
+                    return (data.RenderFlags & RenderFlags.Bold) != 0 ? FontWeights.Bold : FontWeights.Normal;
                 case "OverlayIcon":
-                    if ((data.Owner & RenderFlags.Underline) != 0)
+                    if ((data.RenderFlags & RenderFlags.Underline) != 0)
                         return GreenOverlay;
-                    else if ((data.Owner & RenderFlags.Strike) != 0)
+                    else if ((data.RenderFlags & RenderFlags.Strike) != 0)
                         return YellowOverlay;
                     return null;
             }

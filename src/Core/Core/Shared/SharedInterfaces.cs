@@ -46,7 +46,7 @@ public interface IDescriptor
     string Name { get; }
     string Caption { get; }
     CompletionKind Kind { get; }
-    RenderFlags Owner { get; }
+    RenderFlags RenderFlags { get; }
     IFileLocation Resolve(DocumentationRequest request);
     int Count { get; }
     uint Weight { get; }

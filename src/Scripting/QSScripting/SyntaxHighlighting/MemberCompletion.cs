@@ -34,7 +34,7 @@ public class SimpleCompletionItem : IDescriptor
 		get { return _kind; }
 		set { _kind = value; }
 	}
-	public RenderFlags Owner
+	public RenderFlags RenderFlags
 	{
 		get { return _owner; }
 		set { _owner = value; }
