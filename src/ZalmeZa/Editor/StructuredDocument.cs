@@ -14,9 +14,9 @@ namespace ZalmeZa.Editor
 		EditingCommandsHandler _Editing;
 		UndoManager _Undo;
 		bool _IsReadOnly;
-		public EditorCommandTarget(IEditorSession aDocument, ILayoutEngine aSignalProvider, IDocumentViewCommands aView, INamed2 aClipboard, ConfirmationProvider aTextSource)
+		public EditorCommandTarget(IEditorSession aDocument, ILayoutEngine aSignalProvider, IDocumentViewCommands aView, INamed2 aClipboard, ConfirmationProvider aConfirmationProvider)
 		{
-			_Undo = new UndoManager(aDocument.Document, aDocument.Markers, aTextSource);
+			_Undo = new UndoManager(aDocument.Document, aDocument.Markers, aConfirmationProvider);
 			_Walker = new StructuredDocumentWalker(aDocument, aSignalProvider);
 			View = aView;
 			_Editing = new EditingCommandsHandler(aDocument.Document, aDocument.Caret, aClipboard, aDocument);

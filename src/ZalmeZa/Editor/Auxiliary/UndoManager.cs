@@ -20,12 +20,12 @@ namespace ZalmeZa.Editor.Auxiliary
 		private List<EditRecord> _RedoStack = new List<EditRecord>();
 		private int _CurrentStateNumber;
 		private int _SavedStateNumber = -1;
-		public UndoManager(IEditorHost innerDocument, IEnumSink<FontStyle2> logger, ConfirmationProvider ctl)
+		public UndoManager(IEditorHost innerDocument, IEnumSink<FontStyle2> logger, ConfirmationProvider interactivity)
 		{
 			_InnerDocument = innerDocument;
 			_Logger = logger;
 			_InnerDocument.StateChanged += _InnerDocument_ProcessAdvancedEditEvent;
-			_Interactivity = ctl;
+			_Interactivity = interactivity;
 		}
 
 		public bool IsReadOnly { get; internal set; }
@@ -293,23 +293,23 @@ namespace ZalmeZa.Editor.Auxiliary
 					return $"({Range}): '{TextEdit2.Escape(OldText)}' => '{TextEdit2.Escape(NewText)}'";
 				}
 
-				public static RecordedEdit Combine(RecordedEdit a1, RecordedEdit a2, bool sequential)
+				public static RecordedEdit Combine(RecordedEdit first, RecordedEdit second, bool sequential)
 				{
-					var newRange = a2.Range.MoveTo(a1.Range.End);
-					var newLines = sequential ? a1.SavedLineStates : a2.SavedLineStates;
-					var sm = sequential ? a2 : a1;
+					var newRange = second.Range.MoveTo(first.Range.End);
+					var newLines = sequential ? first.SavedLineStates : second.SavedLineStates;
+					var sm = sequential ? second : first;
 					if (newLines.HasOverride && sm.Range.End.Line > sm.Range.Start.Line && sm.SavedLineStates.HasOverride)
 					{
 						if (sequential)
 						{
-							newLines = new Overrides(new BitSetStruct(SequenceHelpers.Concat(new IEnumerable<bool>[] { a1.SavedLineStates.Start?.EnumerateBits(), a2.SavedLineStates.Start?.EnumerateBits()?.Skip(1) })), new BitSetStruct(SequenceHelpers.Concat(new IEnumerable<bool>[] { a1.SavedLineStates.End?.EnumerateBits(), a2.SavedLineStates.End?.EnumerateBits()?.Skip(1) })));
+							newLines = new Overrides(new BitSetStruct(SequenceHelpers.Concat(new IEnumerable<bool>[] { first.SavedLineStates.Start?.EnumerateBits(), second.SavedLineStates.Start?.EnumerateBits()?.Skip(1) })), new BitSetStruct(SequenceHelpers.Concat(new IEnumerable<bool>[] { first.SavedLineStates.End?.EnumerateBits(), second.SavedLineStates.End?.EnumerateBits()?.Skip(1) })));
 						}
 						else
 						{
-							newLines = new Overrides(new BitSetStruct(SequenceHelpers.Concat(new IEnumerable<bool>[] { a1.SavedLineStates.Start?.EnumerateBits()?.Take((a1.SavedLineStates.Start?.Length ?? 1) - 1), a2.SavedLineStates.Start?.EnumerateBits() })), new BitSetStruct(SequenceHelpers.Concat(new IEnumerable<bool>[] { a1.SavedLineStates.End?.EnumerateBits()?.Take((a1.SavedLineStates.End?.Length ?? 1) - 1), a2.SavedLineStates.End?.EnumerateBits() })));
+							newLines = new Overrides(new BitSetStruct(SequenceHelpers.Concat(new IEnumerable<bool>[] { first.SavedLineStates.Start?.EnumerateBits()?.Take((first.SavedLineStates.Start?.Length ?? 1) - 1), second.SavedLineStates.Start?.EnumerateBits() })), new BitSetStruct(SequenceHelpers.Concat(new IEnumerable<bool>[] { first.SavedLineStates.End?.EnumerateBits()?.Take((first.SavedLineStates.End?.Length ?? 1) - 1), second.SavedLineStates.End?.EnumerateBits() })));
 						}
 					}
-					return new RecordedEdit(new TextRange2(a1.Range.Start, newRange.End), a1.OldText + a2.OldText, a1.NewText + a2.NewText, newLines);
+					return new RecordedEdit(new TextRange2(first.Range.Start, newRange.End), first.OldText + second.OldText, first.NewText + second.NewText, newLines);
 				}
 
 				public TextEdit2 MakeReverseEdit()
