@@ -58,7 +58,7 @@ namespace GardaTec.Search
 				CanStop = false;
 				if(_AttachedMultiSearch != null)
 				{
-					_AttachedMultiSearch.Updated -= S2_Completed;
+					_AttachedMultiSearch.Updated -= MultiSearch_Updated;
 					_AttachedMultiSearch = null;
 				}
 
@@ -77,7 +77,7 @@ namespace GardaTec.Search
 				{
 					Tree.Nodes.Clear();
 					_AttachedMultiSearch = op2;
-					op2.Updated += S2_Completed;
+					op2.Updated += MultiSearch_Updated;
 					if(!op2.IsDirty)
 					{
 						UpdateMultiFileOperation(true);
@@ -87,7 +87,7 @@ namespace GardaTec.Search
 				}
 			}
 
-			private void S2_Completed(object sender, EventArgs e)
+			private void MultiSearch_Updated(object sender, EventArgs e)
 			{
 				UpdateMultiFileOperation(true);
 			}
