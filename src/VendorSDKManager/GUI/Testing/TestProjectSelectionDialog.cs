@@ -41,10 +41,10 @@ namespace VendorSDKManager.GUI
                 _BasePath = @"c:\projects\idftest";
                 _Suffix = suffix;
                 _ExampleTree = new FilteredNodeTree<ExampleNodeBase>(true);
-                _ExampleTree.SelectionChanged += _LibraryTree_SelectionChanged;
+                _ExampleTree.SelectionChanged += _ExampleTree_SelectionChanged;
             }
 
-            void _LibraryTree_SelectionChanged(object sender, KeyedEventArgs<ExampleNodeBase, ISemanticTreeModel> e)
+            void _ExampleTree_SelectionChanged(object sender, KeyedEventArgs<ExampleNodeBase, ISemanticTreeModel> e)
             {
                 var node = e.Key as ExampleNode;
                 if (node != null)
