@@ -5,7 +5,7 @@ using System.Linq;
 using Dravidor.GUI.Portable.Dialogs;
 
 // Deletes SDK checkouts, tool versions and example copies (directories or files), one stage per path, in the
-// host's progress window. Delete asks first; TryDelete and DeletePaths are for callers that have asked already.
+// host's progress window. Delete asks first; TryDelete is for callers that have asked already.
 public static class DeletionService
 {
     public static void Delete(AppHost host, string title, string[] paths)
@@ -39,8 +39,6 @@ public static class DeletionService
             return deleted;
         }, 100);
     }
-
-    public static Outcome<int> DeletePaths(AppHost host, string title, string[] paths) => TryDelete(host, title, paths);
 
     // Git marks its objects read-only, which Directory.Delete refuses on Windows; links are removed, not followed.
     static void DeleteDirectory(DirectoryInfo dir, IRecord record)

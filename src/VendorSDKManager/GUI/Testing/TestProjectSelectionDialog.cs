@@ -218,7 +218,7 @@ namespace VendorSDKManager.GUI
                 var ret = new SampleProjectSpec(path, TargetFolder ?? throw new Exception("Please select a target folder"), TargetDevice);
 
                 if (Directory.Exists(ret.TargetPath) && _Service.Messages.AskYesNoQuestion(ret.TargetPath + " already exists. Do you want to delete it?", CommonMessageBoxImageType.Question))
-                    DeletionService.DeletePaths(_Service, "Deleting previous version", new string[] { ret.TargetPath }).ThrowIfFailed();
+                    DeletionService.TryDelete(_Service, "Deleting previous version", new string[] { ret.TargetPath }).ThrowIfFailed();
                 return ret;
             }
         }
