@@ -22,7 +22,7 @@ public static class DeletionService
     public static Outcome<int> TryDelete(AppHost host, string title, string[] paths)
     {
         var stages = paths.Select(p => new Stage3("Deleting " + p + "...")).ToArray();
-        return host.Windows.ExecuteModally(StagedTask.Create(title, stages), record =>
+        return host.Windows.RunWithProgress(StagedTask.Create(title, stages), record =>
         {
             int deleted = 0;
             for (int i = 0; i < paths.Length; i++)

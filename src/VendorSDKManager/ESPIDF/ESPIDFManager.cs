@@ -396,7 +396,7 @@ namespace VendorSDKManager
         {
             var jobs = tools.Select(t => (t as ToolVersion ?? throw new ArgumentException("Not a tool version: " + t)).CreateDownloadJobTask()).ToArray();
             var task = StagedTask.Create("Installing " + jobs.Length + " package(s)", jobs.SelectMany(j => j.Chunks));
-            return host.Windows.ExecuteModally(task, record =>
+            return host.Windows.RunWithProgress(task, record =>
             {
                 var failed = new List<string>();
                 foreach (var job in jobs)

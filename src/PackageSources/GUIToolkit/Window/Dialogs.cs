@@ -78,11 +78,4 @@ public class DialogService
 			throw new OperationCanceledException();
 		return result.GetValueOrDefault();
 	}
-
-	//The names the ESP-IDF files call these by
-	public string SelectFile(FileDialogRequest request) => ShowFileDialog(request);
-
-	public Outcome<T1> ExecuteModally<T1>(StagedTask args, Func<IRecord, T1> provider, int maxForegroundMilliseconds = 100) => RunWithProgress(args, provider, maxForegroundMilliseconds);
-
-	public Outcome<T1> ShowMonitorDialogAndRunJob<T1>(StagedTask args, Func<IRecord, T1> provider, int maxForegroundMilliseconds = 100) => RunWithProgress(args, provider, maxForegroundMilliseconds);
 }

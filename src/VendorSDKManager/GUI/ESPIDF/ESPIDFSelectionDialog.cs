@@ -118,7 +118,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                         stages.Add(placeholder);
                         installJob = StagedTask.Create("Installing ESP-IDF", stages);
 
-                        if (!_Service.Windows.ShowMonitorDialogAndRunJob<bool>(installJob, (ctx) =>
+                        if (!_Service.Windows.RunWithProgress<bool>(installJob, (ctx) =>
                         {
                             if (deleteDir)
                             {
@@ -169,7 +169,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                             stages.Insert(0, deletionStage);
                         var installJob = StagedTask.Create("Installing ESP-ADF", stages);
 
-                        if (!_Service.Windows.ShowMonitorDialogAndRunJob<bool>(installJob, (ctx) =>
+                        if (!_Service.Windows.RunWithProgress<bool>(installJob, (ctx) =>
                         {
                             if (deleteDir)
                             {

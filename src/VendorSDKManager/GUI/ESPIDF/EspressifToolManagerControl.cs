@@ -645,7 +645,7 @@ namespace VendorSDKManager.GUI.ESPIDF
             {
                 var dlg = AppHost.FindHost(Control, false);
                 var file = new FileDialogRequest(FileDialogType.Open, "Locate ESP-IDF", "CMakeLists.txt files|CMakeLists.txt");
-                string existing = dlg.Windows.SelectFile(file);
+                string existing = dlg.Windows.ShowFileDialog(file);
                 if (existing != null)
                 {
                     var espidfDir = Path.GetDirectoryName(existing);
@@ -695,7 +695,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                     File.WriteAllText(batFile, build.ToString());
 
                     var stage = new Stage3("Building project");
-                    var res = dlg.Windows.ExecuteModally(StagedTask.Create("Building project", new Stage3[] { stage }), writer =>
+                    var res = dlg.Windows.RunWithProgress(StagedTask.Create("Building project", new Stage3[] { stage }), writer =>
                     {
                         using (var sw = stage.BeginScope())
                             CommandRunner.Run(new ProcessFactory(_Mgr.Context.ExtractorDirectory), new BatchCommand("\"" + batFile + "\"", new DocumentPath(spec.TargetPath), null), writer, null, false);
