@@ -31,7 +31,7 @@ namespace GardaTec.Suggestions
 				explicitParentPopup.PreviewMouseDown += ExplicitPopup_PreviewMouseDown;
 			}
 
-			host.Theme.Apply(this);
+			host.Theme.ApplyResources(this);
 		}
 
 		///<summary>Activates the link when a mouse button is pressed over it</summary>

@@ -177,7 +177,7 @@ namespace GardaTec.Terminal
 		{
 			var set = _SpecialBrushes;
 			if (set == null)
-				_SpecialBrushes = set = _GUIServiceLocator.FullContext?.Theme?.BrushMaps?.GetOrAdd<SpecialTerminalColor>();
+				_SpecialBrushes = set = _GUIServiceLocator.FullContext?.Theme?.CommonColors?.GetOrAdd<SpecialTerminalColor>();
 			return set;
 		}
 		IEnumBrushMap<SpecialTerminalColor> _SpecialBrushes;
@@ -667,7 +667,7 @@ namespace GardaTec.Terminal
 				_Overlay.HandleCommand += _Overlay_HandleCommand;
 				_Presenter.ShowContentAsOverlay(ActionKind.None, _Overlay);
 				presenter.ProvideSpecialBrushes();
-				_Presenter.MidScrollBarOverlay = ScrollMarkers.CreateMarkers<SpecialTerminalColor>(_Presenter._Adapter.MakeAdapterForLogicalNumberBasedOverlay<SpecialTerminalColor>(this), presenter._GUIServiceLocator.FullContext?.Theme?.BrushMaps);
+				_Presenter.MidScrollBarOverlay = ScrollMarkers.CreateMarkers<SpecialTerminalColor>(_Presenter._Adapter.MakeAdapterForLogicalNumberBasedOverlay<SpecialTerminalColor>(this), presenter._GUIServiceLocator.FullContext?.Theme?.CommonColors);
 				Request = request;
 				_MatchedLinesInOrder = _Presenter._Adapter.FindMatchingLines(Request).ArraySelect(m => m.LineNumber);
 				_MatchedLineSet = DataExtensions.ToHashSet(_MatchedLinesInOrder, null);

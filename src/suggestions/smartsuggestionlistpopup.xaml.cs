@@ -364,11 +364,11 @@ namespace GardaTec.Suggestions
         {
             Controller = new ControllerImpl(session, this, svc, quickInfoDelay);
             InitializeComponent();
-            svc.Theme.AddWeakTarget(this);
+            svc.Theme.ApplyResources(this);
             svc.RegisterHost(this);
             Controller.TooltipDisplayRequested += _TooltipManager_TooltipDisplayRequested;
 
-            var theme = svc.Theme.TryGetTheme<CodeSuggestionPopupTheme>();
+            var theme = svc.Theme.Rent<CodeSuggestionPopupTheme>();
             if (theme != null)
             {
                 var font = theme.Current.Font;

@@ -22,7 +22,7 @@ namespace Dravidor.GUI.Portable.Converters
 					if (host == null)
 						return values[2];
 					var colorMap = host.Theme.FindClosestInstanceOrDefault(values[0].GetType());
-					return colorMap.Colors?.ColorByValue(System.Convert.ToInt32(values[0])) ?? values[2];
+					return colorMap.Collection?.ColorByValue(System.Convert.ToInt32(values[0])) ?? values[2];
 				}
 			}
 			catch { }

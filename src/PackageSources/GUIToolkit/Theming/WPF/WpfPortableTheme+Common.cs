@@ -37,7 +37,6 @@ public class ThemeManager : ThemeValueConverter
 	private Dictionary<Type, BrushSet> _TokensByType = new Dictionary<Type, BrushSet>();
 
 	public readonly ColorManager CommonColors;
-	public ColorManager BrushMaps => CommonColors;
 
 	public ThemeManager(string iconPath)
 	{
@@ -94,14 +93,6 @@ public class ThemeManager : ThemeValueConverter
 		return preset.table;
 	}
 
-	public void Apply(System.Windows.FrameworkElement element) => ApplyResources(element);
-
-	// A control that takes the theme (SmartSuggestionListPopup); it is not kept, so closed popups can be collected.
-	public void AddWeakTarget(System.Windows.FrameworkElement element) => ApplyResources(element);
-
-	// The theme object of a themed control (e.g. CodeSuggestionPopupTheme), registered with its defaults on first use.
-	public IPool<T> TryGetTheme<T>() where T : class, new() => Rent<T>();
-
 	//Colors registered for the type or its nearest registered base type; an empty registration if none
 	internal Registration FindClosestInstanceOrDefault(Type type)
 	{
@@ -146,7 +137,6 @@ public class ThemeManager : ThemeValueConverter
 	{
 		public BrushSet Token;
 		public IBrushProvider Collection;
-		public IBrushProvider Colors => Collection;
 
 		public bool IsComplete => Token != null && Collection != null;
 
