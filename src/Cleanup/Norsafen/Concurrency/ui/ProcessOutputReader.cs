@@ -7,14 +7,14 @@ using System;
 public class ProcessOutputReader : ProcessRunner
 	{
 		Thread errorThread,outputThread;
-		public ProcessOutputReader(ZalmeZa.Commands.CommandLineAction action,IRecordHandler handler,string textOption=null,bool flag=false,ProcessSignals.IInterruptHost interruptHost=null,bool secondFlag=true)
-			:base(action,handler,textOption,flag,interruptHost,secondFlag)
+		public ProcessOutputReader(ZalmeZa.Commands.CommandLineAction action,IRecordHandler handler,string breakWrapperPath=null,bool useCtrlBreak=false,ProcessSignals.IInterruptHost interruptHost=null,bool start=true)
+			:base(action,handler,breakWrapperPath,useCtrlBreak,interruptHost,start)
 		{
 		}
 
 		public ProcessOutputReader(string command,string arguments,string workingDirectory,
-			ZalmeZa.Commands.ModifiedEnvirionment  environment,IRecordHandler handler,string textOption=null,bool flag=false,ProcessSignals.IInterruptHost interruptHost=null)
-			:base(command,arguments,workingDirectory,environment,handler,textOption,flag,interruptHost,true)
+			ZalmeZa.Commands.ModifiedEnvirionment  environment,IRecordHandler handler,string breakWrapperPath=null,bool useCtrlBreak=false,ProcessSignals.IInterruptHost interruptHost=null)
+			:base(command,arguments,workingDirectory,environment,handler,breakWrapperPath,useCtrlBreak,interruptHost,true)
 		{
 		}
 
