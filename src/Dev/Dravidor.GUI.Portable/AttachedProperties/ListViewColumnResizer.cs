@@ -13,7 +13,7 @@ namespace Dravidor.GUI.Portable.AttachedProperties
         static readonly DependencyProperty AutoSizeContextProperty = DependencyProperty.RegisterAttached("AutoColumnSizeContext", typeof(object), typeof(ListViewColumnResizer), new PropertyMetadata());
         public static readonly DependencyProperty AutoSizedColumnWeightProperty = DependencyProperty.RegisterAttached("AutoSizedColumnWeight", typeof(double), typeof(ListViewColumnResizer), new PropertyMetadata(double.NaN));
         public static readonly DependencyProperty HasAutoSizedColumnsProperty = DependencyProperty.RegisterAttached("HasAutoSizedColumns", typeof(bool), typeof(ListViewColumnResizer), new PropertyMetadata(false, OnAutoSizedColumnsChanged));
-        public static readonly DependencyProperty GridViewHeaderPaddingProperty = DependencyProperty.RegisterAttached("GridViewHeaderPadding", typeof(Thickness?), typeof(ListViewColumnResizer), new PropertyMetadata(null, DoRemoveHeaderPadding));
+        public static readonly DependencyProperty GridViewHeaderPaddingProperty = DependencyProperty.RegisterAttached("GridViewHeaderPadding", typeof(Thickness?), typeof(ListViewColumnResizer), new PropertyMetadata(null, OnGridViewHeaderPaddingChanged));
 
         public static double GetAutoSizedColumnWeight(DependencyObject obj)
         {
@@ -66,7 +66,7 @@ namespace Dravidor.GUI.Portable.AttachedProperties
             }
         }
 
-        static void DoRemoveHeaderPadding(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        static void OnGridViewHeaderPaddingChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is ListView lv)
             {
