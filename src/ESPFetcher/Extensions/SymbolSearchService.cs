@@ -749,8 +749,8 @@ public class SymbolCache : NodeBoundObject {
             }
             if (dumpTracer != null) {
                 dumpTracer.WriteLine("Volume GUID: " + volumeGuid.ToString());
-                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", (object)FileTable.Height, (object)(FileTable.Height - FileTable.Width), (object)fileTimes.wz4));
-                dumpTracer.WriteLine(string.Format("Total symbols: {0}, new symbols: {1}", (object)SymbolTable.Height, (object)(SymbolTable.Height - SymbolTable.Width)));
+                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", FileTable.Height, FileTable.Height - FileTable.Width, fileTimes.wz4));
+                dumpTracer.WriteLine(string.Format("Total symbols: {0}, new symbols: {1}", SymbolTable.Height, SymbolTable.Height - SymbolTable.Width));
             }
             dumpTracer?.WriteFiles(FileTable, fileTimes);
         }
