@@ -696,7 +696,7 @@ public class SymbolCache : NodeBoundObject {
             if (!reader.ReadBytes(Signature.Length).SequenceEqual(Signature)) {
                 throw new Exception("Mismatching symbol cache signature");
             }
-            if (reader.ReadInt32() != 1) {
+            if (reader.ReadInt32() != FormatVersion) {
                 throw new Exception("Unexpected format version");
             }
             long start = this.stream.Position;
@@ -1012,7 +1012,7 @@ public class SymbolCache : NodeBoundObject {
         public bool WriteVolume(Stream stream, Guid previousGuid, ByteSlice previousTag) {
             BinaryWriter writer = new BinaryWriter(stream);
             writer.Write(new byte[Signature.Length]);
-            writer.Write(1);
+            writer.Write(FormatVersion);
             long sizePosition = writer.BaseStream.Position;
             writer.Write(0L);
             writer.Write(Guid.NewGuid().ToByteArray());
