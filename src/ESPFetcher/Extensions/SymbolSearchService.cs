@@ -248,7 +248,7 @@ public class SymbolCache : NodeBoundObject {
     }
     private static readonly byte[] Signature = System.Text.Encoding.UTF8.GetBytes("FASTSYMBOLINDEX");
     private class WatchRegistry {
-        private int activeCount;
+        private int indexableCount;
         public bool HasEntries {
             get {
                 return entries.Count > 0 || nodes.Count > 0;
@@ -270,17 +270,17 @@ public class SymbolCache : NodeBoundObject {
             }
             return node;
         }
-        public IWatchSession BeginWatch(DocumentInfo file, bool isActive) {
+        public IWatchSession BeginWatch(DocumentInfo file, bool indexable) {
             WatchEntry entry;
             if (!entries.TryGetValue(file.Path, out entry)) {
                 entries[file.Path] = entry = new WatchEntry(file.Path);
             }
-            if (isActive != entry.IsActive) {
-                entry.IsActive = isActive;
-                if (isActive) {
-                    activeCount++;
+            if (indexable != entry.IsIndexable) {
+                entry.IsIndexable = indexable;
+                if (indexable) {
+                    indexableCount++;
                 } else {
-                    activeCount--;
+                    indexableCount--;
                 }
             }
             return entry.Begin(this, file);
@@ -289,22 +289,22 @@ public class SymbolCache : NodeBoundObject {
             WatchEntry entry;
             return entries.TryGetValue(file.Path, out entry) && entry.Entry.LastChanged == file.LastChanged;
         }
-        public bool TryBeginWatch(DocumentInfo file, bool isActive, out IWatchSession session) {
+        public bool TryBeginWatch(DocumentInfo file, bool indexable, out IWatchSession session) {
             if (entries.ContainsKey(file.Path)) {
-                session = BeginWatch(file, isActive);
+                session = BeginWatch(file, indexable);
                 return true;
             }
             session = null;
             return false;
         }
         public bool ExceedsThreshold(CacheSettings settings) {
-            return activeCount >= settings.PendingFileLimit;
+            return indexableCount >= settings.PendingFileLimit;
         }
         public void CommitPending(VolumeWriter writer) {
             List<WatchEntry> pending = new List<WatchEntry>();
             FileKey key;
             foreach (KeyValuePair<DocumentPath, WatchEntry> pair in entries.ToArray()) {
-                if (pair.Value.IsActive) {
+                if (pair.Value.IsIndexable) {
                     pending.Add(pair.Value);
                     entries.Remove(pair.Key);
                 }
@@ -502,7 +502,7 @@ public class SymbolCache : NodeBoundObject {
         }
         internal class WatchEntry {
             private DocumentInfo entry;
-            private bool active;
+            private bool indexable;
             public DocumentPath Path {
                 get {
                     return Entry.Path;
@@ -516,17 +516,17 @@ public class SymbolCache : NodeBoundObject {
                     entry = value;
                 }
             }
-            public bool IsActive {
+            public bool IsIndexable {
                 get {
-                    return active;
+                    return indexable;
                 }
                 internal set {
-                    active = value;
+                    indexable = value;
                 }
             }
             private HashSet<Subscription> subscriptions = new HashSet<Subscription>();
-            public WatchEntry(bool isActive) {
-                IsActive = isActive;
+            public WatchEntry(bool indexable) {
+                IsIndexable = indexable;
             }
             public override string ToString() {
                 return Path.ToString();
@@ -552,8 +552,8 @@ public class SymbolCache : NodeBoundObject {
                     subscription.Node.Unsubscribe(subscription, registry);
                 }
                 subscriptions.Clear();
-                if (IsActive) {
-                    registry.activeCount--;
+                if (IsIndexable) {
+                    registry.indexableCount--;
                 }
             }
             private class WatchUpdate : IWatchSession, IDisposable {
