@@ -679,7 +679,7 @@ public class SymbolCache : NodeBoundObject {
         private readonly IStreamOpener languageIndex;
         private readonly OffsetTable fileTimes;
         private readonly ByteBitMask childMask;
-        private readonly VolumeBlocks.BlockLocation header;
+        private readonly VolumeBlocks.BlockLocation referenceBlock;
         public readonly int volumeIndex;
         public readonly byte[] previousTag;
         private VolumeValidity validity;
@@ -722,7 +722,7 @@ public class SymbolCache : NodeBoundObject {
             }
             totalFiles = reader.ReadInt32();
             missingFiles = reader.ReadInt32();
-            header = VolumeBlocks.SkipBlock(reader);
+            referenceBlock = VolumeBlocks.SkipBlock(reader);
             using (dumpTracer?.BeginSection(VolumeDump.ygi.enf)) {
                 fileTimes = VolumeBlocks.ReadOffsetTable(reader);
             }
@@ -781,7 +781,7 @@ public class SymbolCache : NodeBoundObject {
             validity = ComputeValidity(timestamps, query.fileIndex);
         }
         private VolumeValidity ComputeValidity(IFileTimestamps timestamps, Dictionary<string, DocumentInfo> fileIndex) {
-            RecordView referenceData = new RecordView(header.Read(this), 8);
+            RecordView referenceData = new RecordView(referenceBlock.Read(this), 8);
             FileKey key;
             key = default(FileKey);
             BitSet2 mask = new BitSet2(fileTimes.wz4, true);
@@ -805,7 +805,7 @@ public class SymbolCache : NodeBoundObject {
             return result;
         }
         public void ReleaseInvalid(ReferenceTable table) {
-            RecordView referenceData = new RecordView(header.Read(this), 8);
+            RecordView referenceData = new RecordView(referenceBlock.Read(this), 8);
             table.LoadReferences(volumeIndex, referenceData);
             for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
                 if (!validity.IsFileValid(fileId) && fileTimes[fileId] != 0) {
