@@ -672,7 +672,7 @@ public class SymbolCache : NodeBoundObject {
         public readonly SymbolIndex FileTable;
         public readonly SymbolIndex SymbolTable;
         private readonly int totalFiles;
-        private readonly int missingFiles;
+        private readonly int usedSymbols;
         private readonly IStreamOpener fileSymbols;
         private readonly IStreamOpener symbolFiles;
         private readonly IStreamOpener childIndex;
@@ -721,7 +721,7 @@ public class SymbolCache : NodeBoundObject {
                 SymbolTable = SymbolIndex.Load(previous != null ? previous.SymbolTable : null, this.stream);
             }
             totalFiles = reader.ReadInt32();
-            missingFiles = reader.ReadInt32();
+            usedSymbols = reader.ReadInt32();
             referenceBlock = VolumeBlocks.SkipBlock(reader);
             using (dumpTracer?.BeginSection(VolumeDump.ygi.enf)) {
                 fileTimes = VolumeBlocks.ReadOffsetTable(reader);
@@ -882,7 +882,7 @@ public class SymbolCache : NodeBoundObject {
                     Details = ConnectionStatus.Connecting,
                     TotalFiles = totalFiles,
                     ValidFiles = totalFiles - validity.MissingCount,
-                    MissingFiles = missingFiles,
+                    MissingFiles = usedSymbols,
                     SkippedFiles = FileTable.Height - FileTable.Width,
                     ErrorCount = SymbolTable.Height - SymbolTable.Width
                 };
