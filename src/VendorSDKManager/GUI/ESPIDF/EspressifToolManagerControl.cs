@@ -629,12 +629,12 @@ namespace VendorSDKManager.GUI.ESPIDF
                 ModelImpl _ModelImpl;
                 public ModalModel(ModelImpl modelImpl) => _ModelImpl = modelImpl;
 
-                public bool CompleteOrThrow(ButtonClickEventArgs progress)
+                public bool CompleteOrThrow(ButtonClickEventArgs result)
                 {
                     return true;
                 }
 
-                public System.Windows.Controls.UserControl ConfigureWindowAndCreateControl(AppHost parentDialog, ModalContentWindow window, BottomButtonBar bbb)
+                public System.Windows.Controls.UserControl ConfigureWindowAndCreateControl(AppHost parentDialog, ModalContentWindow window, BottomButtonBar bar)
                 {
                     window.Title = "Manage ESP-IDF checkouts";
                     return _ModelImpl.Control;
