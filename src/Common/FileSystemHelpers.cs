@@ -26,7 +26,7 @@ public struct LongPath
     public override string ToString() => Path;
 }
 
-/// <summary>An entry that <see cref="FileSystemHelpers.dyb"/> could not delete: its raw path and why.
+/// <summary>An entry that <see cref="FileSystemHelpers.DeleteTree"/> could not delete: its raw path and why.
 /// Holder is <see cref="JobState2.Running"/> if the entry is in use (it can still be moved away),
 /// <see cref="JobState2.Paused"/> if access to it is denied.</summary>
 public struct ContainerSlot
@@ -46,14 +46,14 @@ public static class FileSystemHelpers
 
     /// <summary>Deletes a file or a directory tree (read-only entries included). Each entry that can't be deleted is
     /// reported to <paramref name="onFailure"/>; the rest of the tree is still deleted.</summary>
-    public static void dyb(LongPath path, Action<ContainerSlot> onFailure)
+    public static void DeleteTree(LongPath path, Action<ContainerSlot> onFailure)
     {
         if (Directory.Exists(path.Path))
         {
             bool childFailed = false;
             if ((File.GetAttributes(path.Path) & FileAttributes.ReparsePoint) == 0)
             foreach (var entry in Directory.GetFileSystemEntries(path.Path))
-                dyb(LongPath.FromRawPath(entry), slot => { childFailed = true; onFailure(slot); });
+                DeleteTree(LongPath.FromRawPath(entry), slot => { childFailed = true; onFailure(slot); });
             if (!childFailed)
                 DeleteEntry(path.Path, true, onFailure);
         }
@@ -84,7 +84,7 @@ public static class FileSystemHelpers
     }
 
     /// <summary>Moves a file or directory.</summary>
-    public static void lki(LongPath source, LongPath target, rk8 flags)
+    public static void Move(LongPath source, LongPath target, rk8 flags)
     {
         if (Directory.Exists(source.Path))
             Directory.Move(source.Path, target.Path);

@@ -9,7 +9,7 @@ public static class FileUtilities
 	public static void DeleteWithBackup(string path, string backupPath, bool allowExclusionDelete = false)
 	{
 		var errorList = new List<ContainerSlot>();
-		FileSystemHelpers.dyb(LongPath.FromAnyPath(path), i =>
+		FileSystemHelpers.DeleteTree(LongPath.FromAnyPath(path), i =>
 		{
 			if (i.Holder == JobState2.Running && backupPath != null)
 			{
@@ -17,7 +17,7 @@ public static class FileUtilities
 					Directory.CreateDirectory(backupPath);
 				try
 				{
-					FileSystemHelpers.lki(LongPath.FromRawPath(i.Key), LongPath.FromAnyPath(string.Format("{0}\\{1}-{2}", backupPath, Guid.NewGuid(), PathHelper.NormalizePath(i.Key))), FileSystemHelpers.rk8.yke);
+					FileSystemHelpers.Move(LongPath.FromRawPath(i.Key), LongPath.FromAnyPath(string.Format("{0}\\{1}-{2}", backupPath, Guid.NewGuid(), PathHelper.NormalizePath(i.Key))), FileSystemHelpers.rk8.yke);
 					return;
 				}
 				catch { }
