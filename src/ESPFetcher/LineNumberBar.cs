@@ -25,7 +25,7 @@ public class LineNumberBar : PortableSimpleControlWithChildren, IEditorChild, ID
 
 	protected override Size MeasureOverride(Size constraint)
 	{
-		return new Size(_width = _presenter.GlyphFactory.v8c * 5 + _presenter.PortableTheme.LineNumberBarPadding * 2, constraint.Height);
+		return new Size(_width = _presenter.GlyphFactory.MWidth * 5 + _presenter.PortableTheme.LineNumberBarPadding * 2, constraint.Height);
 	}
 
 	protected override void OnRender(DrawingContext dc)
@@ -81,8 +81,8 @@ public class LineNumberBar : PortableSimpleControlWithChildren, IEditorChild, ID
                 return element;
             }
 
-            var newRun = _this._presenter.GlyphFactory.p8a(p, out var advanceWidths);
-			return new LineNumberElement(_this, newRun, advanceWidths, _this._presenter.PortableTheme.LineNumberText, _this._presenter.GlyphFactory.h8e, _this._lineNumbersCanvas, p)
+            var newRun = _this._presenter.GlyphFactory.GetGlyphRun(p, out var advanceWidths);
+			return new LineNumberElement(_this, newRun, advanceWidths, _this._presenter.PortableTheme.LineNumberText, _this._presenter.GlyphFactory.LineHeight, _this._lineNumbersCanvas, p)
             {
                 LayoutKind = Severity.Error,
             };

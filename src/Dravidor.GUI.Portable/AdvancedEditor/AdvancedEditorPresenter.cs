@@ -342,7 +342,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 		string GetLineText(int line) => line < LineCount ? _Session.Document.GetEntry(line).Text ?? "" : "";
 
-		int LineHeight => Math.Max(1, GlyphFactory.h8e);
+		int LineHeight => Math.Max(1, GlyphFactory.LineHeight);
 
 		int VisibleLineCount => (int)Math.Ceiling(_TextArea.RenderSize.Height / LineHeight);
 
@@ -797,7 +797,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 					var shown = ExpandTabs(text.Substring(start, end - start));
 					if (shown.Length == 0)
 						continue;
-					var run = GlyphFactory.p8a(shown, out _);
+					var run = GlyphFactory.GetGlyphRun(shown, out _);
 					dc.PushTransform(new TranslateTransform(x0 + OffsetToColumn(text, start) * glyph, y));
 					dc.DrawGlyphRun(brush, run);
 					dc.Pop();

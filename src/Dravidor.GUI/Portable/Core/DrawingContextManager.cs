@@ -39,10 +39,6 @@ public class GlyphMetrics
 		return new GlyphRun(_CachedTypeface, 0, false, _FontSize, glyphIndexes, new Point(0, baseline), sizes, null, null, null, null, null, null);
 	}
 
-	// The names the editor margins use (AdvancedEditorPresenter.GlyphFactory).
-	public GlyphRun p8a(string text, out double[] sizes) => GetGlyphRun(text, out sizes);
-	public int h8e => LineHeight;
-	public double v8c => MWidth;
 	public double GlyphWidth => MWidth;
 	public double VerticalEM => LineHeight;
 
