@@ -9,7 +9,7 @@ static class ScopedTreeBuilder
 		{
 		case ReferencedNodeQuotingMode.Brief _:
 			gen.RecordKind(element, Priority2.High);
-			foreach(var child in element.Children.pgc)
+			foreach(var child in element.Children.Nodes)
 				if((child.Flags & EditorFeatures.Bookmarks) == 0)
 					gen.RecordKind(child, Priority2.Normal);
 			break;
@@ -31,7 +31,7 @@ static class ScopedTreeBuilder
 				}
 				else if (indexAfterLast==0)
 				{
-					foreach (var brief in parent.Children.pgc)
+					foreach (var brief in parent.Children.Nodes)
 						if ((brief.Flags & EditorFeatures.Bookmarks) == 0 && brief != scan)
 							gen.RecordKind(brief, Priority2.Normal);
 					if ((parent.Flags & EditorFeatures.Navigation) != 0)

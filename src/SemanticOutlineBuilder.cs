@@ -146,6 +146,6 @@ class SemanticOutlineBuilder
 	{
 		if ((prevVersion.Flags & EditorFeatures.Rulers) != 0)
 			return null;
-		return new SemanticOutlineBuilder(resolver, tree, CaretOutlineController.FlattenNodes(prevVersion.Children.pgc));
+		return new SemanticOutlineBuilder(resolver, tree, CaretOutlineController.FlattenNodes(prevVersion.Children.Nodes));
 	}
 }

@@ -5,7 +5,6 @@ public class NodeCollection
 {
     public readonly List<OutlineNode> Nodes = new List<OutlineNode>();
     public IEnumerable<OutlineNode> Items => Nodes;
-    public IEnumerable<OutlineNode> pgc => Nodes;
     public IEnumerable<OutlineNode> PrimaryChildNodeSet => Nodes;
     public bool HasNodes => Nodes.Count > 0;
     public bool HasSubNodes => Nodes.Count > 0;
