@@ -57,7 +57,7 @@ static class ScopedTreeBuilder
 			QualifiedTypeName name = scope.Node;
 			if(name.HasSegments)
 			{
-				var root = request.Outline.a1h(scope.Node);
+				var root = request.Outline.FindNode(scope.Node);
 				if (root != null)
 					ProcessBriefSiblings(gen, root, scope.Mode);
 			}

@@ -53,8 +53,6 @@ public class OutlineDocument
 		return null;
 	}
 
-	public OutlineNode a1h(QualifiedTypeName name) => FindNode(name); // the name ScopedTreeBuilder uses
-
 	public static DocumentScopeSource FindLocation(OutlineNode node, DocumentPath path)
 	{
 		return new DocumentScopeSource(path, node);
