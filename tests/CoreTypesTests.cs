@@ -58,16 +58,16 @@ public class CoreTypesTests
     {
         var f = new TextFilter2();
         int changes = 0;
-        f.FocusChanged += (s, e) => changes++;
+        f.FilterChanged += (s, e) => changes++;
         var names = new List<string>();
         f.PropertyChanged += (s, e) => names.Add(e.PropertyName);
         f.FilterText = "ab";
         Assert.Equal(new[] { "FilterText" }, names);
-        Assert.True(f.Focus("xABy"));
-        Assert.False(f.Focus("xy"));
-        f.Blur();
-        Assert.True(f.HasFocus);
-        Assert.True(f.Focus("xy"));
+        Assert.True(f.Matches("xABy"));
+        Assert.False(f.Matches("xy"));
+        f.Clear();
+        Assert.True(f.IsEmpty);
+        Assert.True(f.Matches("xy"));
         Assert.Equal(2, changes);
     }
 

@@ -15,7 +15,7 @@ namespace Dravidor.GUI.Portable.Controls.ComboBoxes
 
 		void AdvancedComboBox_DropDownOpened(object sender, EventArgs e)
 		{
-			Filter?.Blur();
+			Filter?.Clear();
 		}
 
 		public static readonly TypedDependencyProperty<IEnumerable> UnfilteredItemsSourceProperty = PropertyRegistrar<IEnumerable>.Register2<AdvancedComboBox>(nameof(UnfilteredItemsSource), null, RenderOptions2.None2);
@@ -45,9 +45,9 @@ namespace Dravidor.GUI.Portable.Controls.ComboBoxes
             else if (FilterProperty.IsPropertyKey(e.Property))
             {
                 if (e.OldValue is IFocusable oldFilter)
-                    oldFilter.FocusChanged -= Filter_RefilteringRequested;
+                    oldFilter.FilterChanged -= Filter_RefilteringRequested;
                 if (e.NewValue is IFocusable filter)
-                    filter.FocusChanged += Filter_RefilteringRequested;
+                    filter.FilterChanged += Filter_RefilteringRequested;
                 this.ApplyFilter();
             }
 		}
@@ -65,8 +65,8 @@ namespace Dravidor.GUI.Portable.Controls.ComboBoxes
 			_FilterApplied = true;
 			var selection = SelectedItem;
 			var filter = Filter;
-            if (filter?.HasFocus == false) 
-				ItemsSource = itemsSource.OfType<object>().Where(a => filter.Focus(a) || a == selection).ToArray();
+            if (filter?.IsEmpty == false) 
+				ItemsSource = itemsSource.OfType<object>().Where(a => filter.Matches(a) || a == selection).ToArray();
 			else
 				ItemsSource = itemsSource;
 		}

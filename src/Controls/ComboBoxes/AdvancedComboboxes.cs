@@ -10,11 +10,11 @@ public class TextFilter2 : NotifyingModel, IFocusable
 		{
 			_Text = value;
 			RaisePropertyChanged(nameof(FilterText));
-			FocusChanged?.Invoke(this, EventArgs.Empty);
+			FilterChanged?.Invoke(this, EventArgs.Empty);
 		}
 	}
 
-	public bool Focus(object target)
+	public bool Matches(object target)
 	{
 		string text = FilterText;
 		if (string.IsNullOrEmpty(text))
@@ -24,11 +24,11 @@ public class TextFilter2 : NotifyingModel, IFocusable
 		return target.ToString()?.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
 	}
 
-	public void Blur()
+	public void Clear()
 	{
 		FilterText = null;
 	}
 
-	public bool HasFocus => string.IsNullOrEmpty(FilterText);
-	public event EventHandler FocusChanged;
+	public bool IsEmpty => string.IsNullOrEmpty(FilterText);
+	public event EventHandler FilterChanged;
 }

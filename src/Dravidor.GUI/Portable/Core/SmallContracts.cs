@@ -19,13 +19,13 @@ public enum Month
 	June,       //Retry, Cancel
 }
 
-//A filter that lets a combo box show only matching items: Focus = matches, Blur = clear, HasFocus = is empty
+//A filter that lets a combo box show only matching items
 public interface IFocusable
 {
-	event EventHandler FocusChanged;
-	bool HasFocus { get; }
-	bool Focus(object item);
-	void Blur();
+	event EventHandler FilterChanged;
+	bool IsEmpty { get; }
+	bool Matches(object item);
+	void Clear();
 }
 
 //Brush of an integer-valued key (an enum value) in a color set
