@@ -703,7 +703,7 @@ public abstract class DispatchContext
 			return outcome;
 		}
 
-		public bool Cancel2()
+		public bool HasOutcome()
 		{
 			return outcome.HasValue;
 		}

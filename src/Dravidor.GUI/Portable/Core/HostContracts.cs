@@ -21,7 +21,7 @@ public interface IRunningTaskView : IRunningTask
 	//Raised on the UI thread when the task has finished (successfully or not)
 	event EventHandler Completed;
 	//True once the task has an outcome
-	bool Cancel2();
+	bool HasOutcome();
 }
 
 public interface IRunningTaskView2<T> : IRunningTaskView

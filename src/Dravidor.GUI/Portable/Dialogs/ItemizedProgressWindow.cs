@@ -48,8 +48,8 @@ public class ItemizedProgressWindow : Window
 		};
 	}
 
-	//The task has an outcome (ObservableResultTask.Cancel2 returns whether it has one)
-	private bool HasEnded => _Task.Cancel2();
+	//The task has an outcome
+	private bool HasEnded => _Task.HasOutcome();
 
 	private void Task_Completed(object sender, EventArgs e)
 	{
