@@ -33,7 +33,7 @@ public class GuiFoundationDispatchTests
 			throttle.Step();
 		Assert.Equal(2, runs);
 
-		throttle.Index = 0;
+		throttle.Interval = 0;
 		throttle.Step();
 		Assert.Equal(3, runs);
 	}

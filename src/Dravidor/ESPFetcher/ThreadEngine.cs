@@ -187,19 +187,19 @@ public class ThrottledAction : IStepper
 	public ThrottledAction(DispatchContext context, int interval, int maxCalls, Action updateAction)
 	{
 		this.context = context;
-		Index = interval;
+		Interval = interval;
 		this.maxCalls = maxCalls;
 		this.updateAction = updateAction ?? throw new ArgumentNullException("updateAction");
 	}
 
-	public int Index { get; set; }
+	public int Interval { get; set; }
 
 	public void Step(bool force = false)
 	{
 		bool restart = false;
 		lock (limiter)
 		{
-			if (!limiter.TryAcquire(Index, maxCalls, out restart))
+			if (!limiter.TryAcquire(Interval, maxCalls, out restart))
 				return;
 		}
 
@@ -217,7 +217,7 @@ public class ThrottledAction : IStepper
 				if (restart)
 				{
 					timer?.Stop();
-					timer = context.CreateTimer(Index, OnTimer, true);
+					timer = context.CreateTimer(Interval, OnTimer, true);
 				}
 			}
 			catch

@@ -72,10 +72,10 @@ public interface IComponentModel : IValueEntry
 {
 }
 
-//Throttled action: Step() asks for a run, Index is the minimum interval between runs
+//Throttled action: Step() asks for a run, Interval is the minimum interval between runs
 public interface IStepper
 {
-	int Index { get; set; }
+	int Interval { get; set; }
 	void Step(bool force = false);
 }
 

@@ -65,7 +65,7 @@ public class UpdateScheduler<T1> : ISemanticTreeModel, IDocumentList<T1>, IDispo
         int delay = elapsed * 10;
         if (delay < MinimumUpdateDelay)
             delay = MinimumUpdateDelay;
-        _Throttle.Index = delay;
+        _Throttle.Interval = delay;
 
         _Printer?.Print(string.Format("[{0}] updated {1} nodes in {2} msec. Got {3} linear nodes.", _UpdateNumber, nodes.Length, elapsed, _Model.LinearNodeCollection.Count()));
     }
