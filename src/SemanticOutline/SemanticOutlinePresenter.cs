@@ -10,7 +10,7 @@ namespace GardaTec.SemanticOutline
 	///<summary>Interaction logic for SemanticOutlinePresenter.xaml</summary>
 	public partial class SemanticOutlinePresenter : UserControl, IHasKind
 	{
-		AppHost IHasKind.Kind { get { return _Service.Host; } }
+		AppHost IHasKind.Host { get { return _Service.Host; } }
 
 		public static readonly TypedDependencyProperty<string> FilterTipProperty = PropertyRegistrar<string>.Register2<SemanticOutlinePresenter>(nameof(FilterTip), null, RenderOptions2.None);
 		public static readonly TypedDependencyProperty<CaretOutlineController> OutlineProperty = PropertyRegistrar<CaretOutlineController>.Register2<SemanticOutlinePresenter>(nameof(Outline), null, RenderOptions2.None);

@@ -11,7 +11,7 @@ public interface IVersionedItem
 //An element or model that knows the AppHost it lives in (EnumToBrushConverter reads the theme through it)
 public interface IHasKind
 {
-	AppHost Kind { get; }
+	AppHost Host { get; }
 }
 
 //A background task with staged progress, as ItemizedProgressWindow shows it

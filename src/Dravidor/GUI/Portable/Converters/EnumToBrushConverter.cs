@@ -18,7 +18,7 @@ namespace Dravidor.GUI.Portable.Converters
 			{
 				if (values[1] is IHasKind)
 				{
-					var host = (values[1] as IHasKind)?.Kind;
+					var host = (values[1] as IHasKind)?.Host;
 					if (host == null)
 						return values[2];
 					var colorMap = host.Theme.FindClosestInstanceOrDefault(values[0].GetType());
