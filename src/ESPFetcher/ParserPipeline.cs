@@ -16,7 +16,7 @@ public class ParserPipeline
     public ParserPipeline(IEnumerable<ISymbolLookup> commands, IEnumerable<IStringParser> argumentPatterns, IPathResolver3 resolver)
     {
         PathResolver = resolver ?? new DefaultPathResolver();
-        _Commands = commands.OrderBy(c => c.Count).ToArray();
+        _Commands = commands.OrderBy(c => c.Order).ToArray();
         _ArgumentPatterns = argumentPatterns.OrderBy(c => c.Length).ToArray();
         _state = new ActiveMatchState();
     }

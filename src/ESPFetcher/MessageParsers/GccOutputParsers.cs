@@ -63,7 +63,7 @@ public static class GccOutputParsers
 
     public class GccMessageLookup : ISymbolLookup
     {
-        public int Count => 10;
+        public int Order => 10;
 
         public IExpressionParser2 Find(string text, ICommandParser command)
         {

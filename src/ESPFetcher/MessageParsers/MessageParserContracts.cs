@@ -1,9 +1,9 @@
 using ZalmeZa.Commands;
 
-/// <summary>Recognises the first line of a compiler message and returns a matcher that collects the message (ParserPipeline orders them by Count).</summary>
+/// <summary>Recognises the first line of a compiler message and returns a matcher that collects the message (ParserPipeline orders them by Order, lowest first).</summary>
 public interface ISymbolLookup
 {
-    int Count { get; }
+    int Order { get; }
     IExpressionParser2 Find(string text, ICommandParser command);
 }
 
