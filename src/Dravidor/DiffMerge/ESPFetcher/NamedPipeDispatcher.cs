@@ -8,7 +8,7 @@ public class PipeServer : IDisposable
     private ConnectionHandler _handler;
     protected PipeServerHandle serverPipe;
     protected string pipeName;
-    private bool _running;
+    private bool _stopping;
     public bool DisposeHandles = true;
     private readonly bool _messageMode;
 
@@ -28,7 +28,7 @@ public class PipeServer : IDisposable
             System.Threading.Thread.CurrentThread.Name = "Server thread";
             serverPipe.WaitForConnection();
 
-            if (_running)
+            if (_stopping)
                 return;
 
             var cur = Interlocked.Exchange(ref serverPipe, PipeServerHandle.Create(pipeName, PipeNative.PipeOpenMode.Duplex, _messageMode));
@@ -53,7 +53,7 @@ public class PipeServer : IDisposable
 
     public void Dispose()
     {
-        _running = true;
+        _stopping = true;
         try
         {
             using (PipeClientHandle.Open(pipeName, System.IO.FileAccess.ReadWrite, 1000))
