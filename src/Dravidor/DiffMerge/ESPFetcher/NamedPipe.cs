@@ -138,9 +138,9 @@ public class PipeClientHandle : PipeHandle
     {
     }
 
-    public static PipeClientHandle Open(string pipename, FileAccess a, int timeoutinms = 1000)
+    public static PipeClientHandle Open(string pipename, FileAccess access, int timeoutinms = 1000)
     {
-        return new PipeClientHandle(PipeNative.OpenPipeClient(pipename, a, timeoutinms));
+        return new PipeClientHandle(PipeNative.OpenPipeClient(pipename, access, timeoutinms));
     }
 }
 
@@ -168,23 +168,23 @@ public class PipeNative
         return handle;
     }
 
-    public static IntPtr OpenPipeClient(string pipename, FileAccess a, int timeoutinms)
+    public static IntPtr OpenPipeClient(string pipename, FileAccess access, int timeoutinms)
     {
         string lpFileName = "\\\\.\\pipe\\" + pipename;
         if (pipename.StartsWith("\\\\.\\pipe"))
             lpFileName = pipename;
-        uint num1 = 0;
-        if ((a & FileAccess.Read) > 0)
-            num1 |= GenericRead;
-        if ((a & FileAccess.Write) > 0)
-            num1 |= GenericWrite;
+        uint desiredAccess = 0;
+        if ((access & FileAccess.Read) > 0)
+            desiredAccess |= GenericRead;
+        if ((access & FileAccess.Write) > 0)
+            desiredAccess |= GenericWrite;
         DateTime now = DateTime.Now;
         int elapsed;
         do
         {
-            IntPtr num2 = CreateFile(lpFileName, num1, 0U, IntPtr.Zero, 3U, 0U, IntPtr.Zero);
-            if (!IsInvalid(num2))
-                return num2;
+            IntPtr handle = CreateFile(lpFileName, desiredAccess, 0U, IntPtr.Zero, 3U, 0U, IntPtr.Zero);
+            if (!IsInvalid(handle))
+                return handle;
             if (Marshal.GetLastWin32Error() != ErrorPipeBusy)
                 break;
             elapsed = (int)(DateTime.Now - now).TotalMilliseconds;
