@@ -4,9 +4,9 @@ public class HandlesEventArgs : EventArgs
 {
     public readonly IntPtr[] Handles;
     public IntPtr Handle;
-    public HandlesEventArgs(IntPtr[] des, IntPtr newAsc)
+    public HandlesEventArgs(IntPtr[] candidates, IntPtr defaultWindow)
     {
-        Handles = des;
-        Handle = newAsc;
+        Handles = candidates;
+        Handle = defaultWindow;
     }
 }
