@@ -97,13 +97,13 @@ public class ProgramWorkspace : IWorkspace2, IWorkspace
 	}
 
 	/// <summary>Shows a text (a command's output) as a document: saved as "title.txt" in the temporary folder and opened.</summary>
-	public void Rename(string oldName, string newName)
+	public void Rename(string text, string title)
 	{
-		var name = string.Concat(newName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+		var name = string.Concat(title.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
 		var dir = Path.Combine(Path.GetTempPath(), "Dravidor");
 		Directory.CreateDirectory(dir);
 		var file = Path.Combine(dir, name + ".txt");
-		File.WriteAllText(file, oldName);
+		File.WriteAllText(file, text);
 		Navigate(new DocumentPath(file), null);
 	}
 
