@@ -25,27 +25,27 @@ public class HttpDownloader
         public override long Length => _response.ContentLength;
     }
     
-    public Stream OpenStream(EndpointConfig q, IScopeProvider c = null)
+    public Stream OpenStream(EndpointConfig endpoint, IScopeProvider scope = null)
     {
-        var url = q.Name;
+        var url = endpoint.Name;
 
         for (int cnt = 0; ; cnt++)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
-            foreach (var header in q.Headers.EnsureNotNull())
+            foreach (var header in endpoint.Headers.EnsureNotNull())
                 request.Headers.Add(header.Name, header.Value);
 
-            request.Timeout = q.TimeoutMs;
+            request.Timeout = endpoint.TimeoutMs;
             request.AllowAutoRedirect = true;
             
-            if (c != null)
-                c.BeginScope(request.Abort, false);
+            if (scope != null)
+                scope.BeginScope(request.Abort, false);
 
-            if (q.Url != null)
+            if (endpoint.Url != null)
             {
                 request.Method = "POST";
-                request.ContentType = q.Body ?? "application/json";
-                var buf = Encoding.UTF8.GetBytes(q.Url);
+                request.ContentType = endpoint.Body ?? "application/json";
+                var buf = Encoding.UTF8.GetBytes(endpoint.Url);
                 request.ContentLength = buf.Length;
                 using (var str = request.GetRequestStream())
                     str.Write(buf, 0, buf.Length);
