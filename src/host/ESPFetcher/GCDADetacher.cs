@@ -105,23 +105,23 @@ public partial class GcovDetacher
     public ObjectCoverage[] ReadObjectCoverage(string objectFile, Dictionary<string, PatchedMethodInfo> patchedMethods)
     {
         List<ObjectCoverage> blocks = new List<ObjectCoverage>();
-        using (var afd = new ElfContext(objectFile, DecodingHelpers.ElfReaderOptions.AllFiles, (SectionEntry[])null, true))
+        using (var elf = new ElfContext(objectFile, DecodingHelpers.ElfReaderOptions.AllFiles, (SectionEntry[])null, true))
         {
-            if (!afd.IsValid)
+            if (!elf.IsValid)
                 return new ObjectCoverage[0];
 
             ScopeFlags scope = ScopeFlags.Empty;
             scope.Pending = true;
             scope.Deferred = true;
-            BinaryImage parser = new BinaryImage(afd, scope);
+            BinaryImage parser = new BinaryImage(elf, scope);
 
             var infoBlocks = FindNativeInitAndExitMethods(parser, out var nativeMethods);
             int detachedBlocks = 0;
-            foreach (var kv in infoBlocks)
+            foreach (var infoBlock in infoBlocks)
             {
                 try
                 {
-                    var block = TryParseDetachedSectionMapping(parser, kv);
+                    var block = TryParseDetachedSectionMapping(parser, infoBlock);
                     if (block != null)
                     {
                         blocks.Add(block.ToGcovInfo());
@@ -130,7 +130,7 @@ public partial class GcovDetacher
                 }
                 catch (Exception ex)
                 {
-                    StatusChanged(ex.Message);
+                    ReportDiagnostic(ex.Message);
                 }
             }
 
@@ -153,9 +153,9 @@ public partial class GcovDetacher
 
     public event Action<string> Diagnostic;
 
-    private void StatusChanged(string obj)
+    private void ReportDiagnostic(string message)
     {
-        Diagnostic?.Invoke(obj);
+        Diagnostic?.Invoke(message);
     }
 
     private void UnexpectedAssignment(string what, string field, uint value, MemberReference reference)
@@ -163,7 +163,7 @@ public partial class GcovDetacher
         string s = $"Unexpected {what}::{field}: 0x{value:x8} ";
         if (reference.HasCategory)
             s += $" [-> #{reference.Index}]";
-        StatusChanged(s);
+        ReportDiagnostic(s);
     }
 
     bool TryMapFunctionInfo(BinaryImage parser, BinaryImage.SectionPosition object_info_section, BinaryImage.SectionPosition object_info_struct_position, BlockBuilder map, BlockBuilder.BlockRef infoStructure, out BlockBuilder.BlockRef result)
@@ -179,7 +179,7 @@ public partial class GcovDetacher
         var keyPtrStruct = parser.ResolveRelocation(keyPtr, keyRef, false);
         if (!keyPtrStruct.SameLocation(object_info_section))
         {
-            StatusChanged($"Unexpected gcov_fn_info::key: {keyPtrStruct}");
+            ReportDiagnostic($"Unexpected gcov_fn_info::key: {keyPtrStruct}");
             return false;
         }
 
@@ -209,14 +209,14 @@ public partial class GcovDetacher
 
         if (symbol.Name == null)
         {
-            StatusChanged($"Failed to resolve target symbol name for {ctrsRef}");
+            ReportDiagnostic($"Failed to resolve target symbol name for {ctrsRef}");
             return false;
         }
 
         int expectedSize = (int)num_ctrs * 8;
         if (symbol.Length != 0 && (int)symbol.Length > expectedSize)
         {
-            StatusChanged($"Mismatching counter symbol size: {symbol.Length}, expected {expectedSize}");
+            ReportDiagnostic($"Mismatching counter symbol size: {symbol.Length}, expected {expectedSize}");
             return false;
         }
 
@@ -233,8 +233,8 @@ public partial class GcovDetacher
         //Newer GCC versions contain additional 'checksum' field that changes the structure layout.
 
         int taken = 0;
-        BlockBuilder result1 = new BlockBuilder();
-        StatusChanged($"Checking if {object_info_section} is a valid gcov_info block...");
+        BlockBuilder builder = new BlockBuilder();
+        ReportDiagnostic($"Checking if {object_info_section} is a valid gcov_info block...");
         if (!object_info_section.TryReadUInt32(ref taken, out uint gcc_version, out var versionRef) || gcc_version == 0 || versionRef.HasCategory)
         {
             UnexpectedAssignment("gcov_info", "version", gcc_version, versionRef);
@@ -274,7 +274,7 @@ public partial class GcovDetacher
         string filename = parser.ResolveRelocation(filenameRef, filenameAddr, false).ReadString(0, null);
         if (filename?.EndsWith(".gcda", StringComparison.InvariantCultureIgnoreCase) != true)
         {
-            StatusChanged($"Invalid gcda filename: {filename}");
+            ReportDiagnostic($"Invalid gcda filename: {filename}");
             return null;
         }
 
@@ -317,14 +317,14 @@ public partial class GcovDetacher
             return null;
         }
 
-        var infoStructure = result1.AddBytes(object_info_section.Section.Data, (int)object_info_section.Offset, taken);
-        var filenameStructure = result1.AddBytes(Encoding.UTF8.GetBytes(filename + "\0"));
+        var infoStructure = builder.AddBytes(object_info_section.Section.Data, (int)object_info_section.Offset, taken);
+        var filenameStructure = builder.AddBytes(Encoding.UTF8.GetBytes(filename + "\0"));
 
-        result1.WritePointer(infoStructure, offsetOfFilename, filenameStructure);
+        builder.WritePointer(infoStructure, offsetOfFilename, filenameStructure);
         for (int i = 0; i < mergeFunctionAddresses.Count; i++)
         {
             if (mergeFunctionAddresses[i] != null)
-                result1.WriteString(infoStructure, offsetOfMergeFunctions + i * 4, mergeFunctionAddresses[i]);
+                builder.WriteString(infoStructure, offsetOfMergeFunctions + i * 4, mergeFunctionAddresses[i]);
         }
 
         var functionsInfoSection = parser.ResolveRelocation(functionsInfoAddrRef, functionsInfoAddr, false);
@@ -338,10 +338,10 @@ public partial class GcovDetacher
                 return null;
             }
 
-            var elsKey = parser.ResolveRelocation(functionInfoRef, functionRef, false);
-            if (!TryMapFunctionInfo(parser, object_info_section, elsKey, result1, infoStructure, out var newFunction))
+            var functionInfo = parser.ResolveRelocation(functionInfoRef, functionRef, false);
+            if (!TryMapFunctionInfo(parser, object_info_section, functionInfo, builder, infoStructure, out var newFunction))
             {
-                StatusChanged($"Invalid function #{i}");
+                ReportDiagnostic($"Invalid function #{i}");
                 return null;
             }
 
@@ -350,13 +350,13 @@ public partial class GcovDetacher
 
         //Build the array referenced from 'functions'.
 
-        var functionInfosStructure = result1.AddBytes(new byte[functionInfos.Count * 4]);
-        result1.WritePointer(infoStructure, offsetOfFunctions, functionInfosStructure);
+        var functionInfosStructure = builder.AddBytes(new byte[functionInfos.Count * 4]);
+        builder.WritePointer(infoStructure, offsetOfFunctions, functionInfosStructure);
 
         for (int i = 0; i < functionInfos.Count; i++)
-            result1.WritePointer(functionInfosStructure, i * 4, functionInfos[i]);
+            builder.WritePointer(functionInfosStructure, i * 4, functionInfos[i]);
 
-        return result1;
+        return builder;
     }
 
     HashSet<BinaryImage.SectionPosition> FindNativeInitAndExitMethods(BinaryImage parser, out Dictionary<int, ProcedureInfo> nativeMethods)
@@ -379,18 +379,18 @@ public partial class GcovDetacher
                 if (isInit || isExit)
                 {
                     //Thumb function symbols have bit 0 set, so a call at the very start of the function (-Os: 'b __gcov_exit') lies below the symbol value
-                    var mpim = section.SymbolIndex.FindContaining((reloc.Address + section.Address) | 1, true);
-                    if (mpim.Name != null)
-                        candidates[mpim] = !isInit;
+                    var function = section.SymbolIndex.FindContaining((reloc.Address + section.Address) | 1, true);
+                    if (function.Name != null)
+                        candidates[function] = !isInit;
                 }
             }
 
             foreach (var kv in candidates)
             {
-                var mpim = kv.Key;
+                var function = kv.Key;
                 var isExit = kv.Value;
                 bool isValid = true;
-                foreach (var reloc in section.GetSymbolsContaining(mpim))
+                foreach (var reloc in section.GetSymbolsContaining(function))
                 {
                     uint symbolNameOffset = BitConverter.ToUInt32(section.Data, (int)reloc.Address);
                     var target = parser.ResolveRelocation(reloc, symbolNameOffset, false);
@@ -407,7 +407,7 @@ public partial class GcovDetacher
 
                 if (isValid)
                 {
-                    nativeMethods[mpim.Index] = mpim;
+                    nativeMethods[function.Index] = function;
                 }
             }
         }
@@ -432,7 +432,7 @@ public partial class GcovDetacher
         public ObjectCoverage[] Coverage;
     }
 
-    public DetachStats Detach(string outputPath, IEnumerable<string> sourceLibraryPaths, NodeFlags pflags)
+    public DetachStats Detach(string outputPath, IEnumerable<string> sourceLibraryPaths, NodeFlags flags)
     {
         List<string> filesToPatch = new List<string>();
         DetachStats result = new DetachStats();
@@ -446,11 +446,11 @@ public partial class GcovDetacher
 
             result.FileCount++;
 
-            if ((pflags & NodeFlags.Primary) != 0 && File.Exists(target) && File.GetLastWriteTime(target) >= File.GetLastWriteTime(path))
+            if ((flags & NodeFlags.Primary) != 0 && File.Exists(target) && File.GetLastWriteTime(target) >= File.GetLastWriteTime(path))
                 continue;
 
             Dictionary<string, PatchedMethodInfo> patchedFunctions = null;
-            if ((pflags & NodeFlags.Secondary) != 0)
+            if ((flags & NodeFlags.Secondary) != 0)
                 patchedFunctions = new Dictionary<string, PatchedMethodInfo>();
 
             var mappings = ReadObjectCoverage(path, patchedFunctions) ?? new ObjectCoverage[0];
@@ -459,7 +459,7 @@ public partial class GcovDetacher
 
             if (patchedFunctions != null && patchedFunctions.Count > 0)
             {
-                var amd = File.GetLastWriteTime(path);
+                var lastWriteTime = File.GetLastWriteTime(path);
                 var f = new ElfFile(path, DecodingHelpers.ElfReaderOptions.AllFiles);
                 foreach (var m in f.AllSections)
                 {
@@ -467,7 +467,7 @@ public partial class GcovDetacher
                         f.SetSectionName(m, ".detached." + m.Name);
                 }
                 f.Save(null);
-                File.SetLastWriteTime(path, amd);
+                File.SetLastWriteTime(path, lastWriteTime);
             }
 
             var data = BlockSerializer.Serialize(new CoveragePayload { Coverage = mappings }, BlockSerializer.SerializeOptions.None);
