@@ -30,9 +30,9 @@ public class TextItemList : IItemCollectionSource
     public class TextItem : IBuildableItem
     {
         private string title;
-        public TextItem(string path)
+        public TextItem(string title)
         {
-            Title = path;
+            Title = title;
         }
 
         public string Title
@@ -57,10 +57,10 @@ public class TextItemList : IItemCollectionSource
                 set { text = value; }
             }
 
-            public TextEditor(TextItem c)
+            public TextEditor(TextItem item)
             {
-                owner = c;
-                Text = c.Title;
+                owner = item;
+                Text = item.Title;
             }
 
             public void Release()
