@@ -34,10 +34,10 @@ public struct ObjectCoverage
     {
         get
         {
-            int version1 = 3 * 4;
+            int filenameOffset = 3 * 4;
             if (NaturalStringComparer.Compare(Version, "12.0", false) >= 0)
-                version1 += 1 * 4; //Checksum
-            var reloc = Relocations?.Where(r => r.Offset == version1).Select(r => (ObjectCoverage.Relocation?)r).FirstOrDefault();
+                filenameOffset += 1 * 4; //Checksum
+            var reloc = Relocations?.Where(r => r.Offset == filenameOffset).Select(r => (ObjectCoverage.Relocation?)r).FirstOrDefault();
             if (Data != null && reloc != null && reloc.Value.Kind == RelocKind.Data)
             {
                 if (reloc.Value.Offset < Data.Length)
