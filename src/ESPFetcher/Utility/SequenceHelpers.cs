@@ -261,8 +261,8 @@ public static class SequenceHelpers {
         var dictionary = new Dictionary<T1, T2>();
         if ((source != null)) {
             foreach (T3 item in source) {
-                var kvpr = pairSelector(item);
-                dictionary[kvpr.Key] = kvpr.Value;
+                var pair = pairSelector(item);
+                dictionary[pair.Key] = pair.Value;
             }
         }
         return dictionary;
@@ -406,15 +406,15 @@ public static class SequenceHelpers {
             case NotifyCollectionChangedAction.Move: {
                 if (args.OldItems.Count !=  1)
                     throw new Exception("Moving multiple items is not implemented");
-                var ocT2 = target as ObservableCollection<T2>;
-                if (ocT2 != null) {
-                    ocT2.Move(args.OldStartingIndex, args.NewStartingIndex);
+                var observableTarget = target as ObservableCollection<T2>;
+                if (observableTarget != null) {
+                    observableTarget.Move(args.OldStartingIndex, args.NewStartingIndex);
                     return;
                 }
-                var itemT2 = target[args.OldStartingIndex];
+                var movedItem = target[args.OldStartingIndex];
                 target.RemoveAt(args.OldStartingIndex);
                 index = args.NewStartingIndex;
-                target.Insert(index, itemT2);
+                target.Insert(index, movedItem);
                 break;
             }
             case NotifyCollectionChangedAction.Reset:
