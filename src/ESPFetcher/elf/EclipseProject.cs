@@ -171,7 +171,7 @@ public class EclipseProject
                 LocationResolveArgs args = new LocationResolveArgs();
                 args.RequestedPath = location;
                 args.FullPath = fullPath;
-                this.LocationUnresolved?.Invoke((object)this, args);
+                this.LocationUnresolved?.Invoke(this, args);
                 if (args.ResolvedPath != null)
                 {
                     if (File.Exists(args.ResolvedPath) || Directory.Exists(args.ResolvedPath))
@@ -586,7 +586,7 @@ public class EclipseProject
                 {
                     if (!optional)
                     {
-                        throw new Exception(string.Format("Failed to locate the '{0}' option for '{1}' in {2}", (object)optionId, (object)this.Configuration.Id, (object)this.Configuration.Project.CProjectPath));
+                        throw new Exception(string.Format("Failed to locate the '{0}' option for '{1}' in {2}", optionId, this.Configuration.Id, this.Configuration.Project.CProjectPath));
                     }
 
                     return new string[0];
@@ -627,13 +627,13 @@ public class EclipseProject
                 OptionSetting setting;
                 if (!this.options.TryGetValue(optionId, out setting))
                 {
-                    throw new Exception(string.Format("Failed to locate the '{0}' option for '{1}' in {2}", (object)optionId, (object)this.Configuration.Id, (object)this.Configuration.Project.CProjectPath));
+                    throw new Exception(string.Format("Failed to locate the '{0}' option for '{1}' in {2}", optionId, this.Configuration.Id, this.Configuration.Project.CProjectPath));
                 }
 
-                string value = setting.Value ?? throw new Exception(string.Format("Missing value forthe '{0}' option for '{1}' in {2}", (object)optionId, (object)this.Configuration.Id, (object)this.Configuration.Project.CProjectPath));
+                string value = setting.Value ?? throw new Exception(string.Format("Missing value forthe '{0}' option for '{1}' in {2}", optionId, this.Configuration.Id, this.Configuration.Project.CProjectPath));
                 if (kind.HasValue)
                 {
-                    value = this.Configuration.Project.ResolveLocation(value, kind.Value) ?? throw new Exception(string.Format("Invalid value for the '{0}' option for '{1}' in {2}", (object)optionId, (object)this.Configuration.Id, (object)this.Configuration.Project.CProjectPath));
+                    value = this.Configuration.Project.ResolveLocation(value, kind.Value) ?? throw new Exception(string.Format("Invalid value for the '{0}' option for '{1}' in {2}", optionId, this.Configuration.Id, this.Configuration.Project.CProjectPath));
                 }
 
                 return value;

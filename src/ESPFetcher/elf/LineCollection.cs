@@ -9,7 +9,7 @@ public struct LineCollection
 
     public override string ToString()
     {
-        return string.Format("({0} lines)", (object)this.Lines?.Length);
+        return string.Format("({0} lines)", this.Lines?.Length);
     }
 
     public struct LabeledLine
