@@ -78,10 +78,10 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
         int expected = ofs;
         foreach(var l in e.OldItems)
         {
-            int i2 = l.GetIndexIn(this);
-            if (l.Proxy == null && i2 >= 0 && i2 < prev.Count && prev[i2] == l)
+            int index = l.GetIndexIn(this);
+            if (l.Proxy == null && index >= 0 && index < prev.Count && prev[index] == l)
             {
-                if (i2 == expected++)
+                if (index == expected++)
                     continue;
             }
             failed = true;
@@ -131,27 +131,27 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
         if (!(node is ViewLine split))
             yield break;
 
-        IList<ITokenRange> p = split.GetSegments();
+        IList<ITokenRange> segments = split.GetSegments();
         
         int index;
         {
-            ITokenRange p5 = from as ITokenRange;
-            if (p5 != null)
-                index = p.IndexOf(p5);
+            ITokenRange fromSegment = from as ITokenRange;
+            if (fromSegment != null)
+                index = segments.IndexOf(fromSegment);
             else
-                index = direction > 0 ? 0 : p.Count - 1;
+                index = direction > 0 ? 0 : segments.Count - 1;
         }
         index = index + offset;
 
         if (direction > 0)
         {
-            for(int i = index; i < p.Count; i += direction)
-                yield return p[i];
+            for(int i = index; i < segments.Count; i += direction)
+                yield return segments[i];
         }
         else
         {
             for(int i = index; i >= 0; i += direction)
-                yield return p[i];
+                yield return segments[i];
         }
     }
 
@@ -318,8 +318,8 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
                         {
                             if (marker.AnchorFlags == Action2.Normal && curSplit?.Augmentation == null)
                             {
-                                var pa = start.End?.Tree;
-                                if (pa == null || pa == l)
+                                var endLine = start.End?.Tree;
+                                if (endLine == null || endLine == l)
                                     continue; //Bad tag usage or we're already at tag end
 
                                 if(curSplit == null)
@@ -466,12 +466,12 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
     public IEditingSession CreateAugmentation(EditorDocument document)
     {
         var i = augmentations.IndexOf(x => x == null) ?? augmentations.Count;
-        var aa = new AugmentationSet(this, i, document);
+        var set = new AugmentationSet(this, i, document);
         if(i == augmentations.Count)
-            augmentations.Add(aa);
+            augmentations.Add(set);
         else
-            augmentations[i] = aa;
-        return aa;
+            augmentations[i] = set;
+        return set;
     }
 
     public void NotifyLinesChanged(IEnumerable<AugmentedDocumentView.ViewLine> lines)
