@@ -103,12 +103,12 @@ partial class AugmentedDocumentView
 
         public void Advance(IProjectNode node, int offset)
         {
-            ViewLine l2;
-            if ((l2 = node as ViewLine) != null)
+            ViewLine line;
+            if ((line = node as ViewLine) != null)
             {
                 pendingLine = null; //Cancel transient positioning
                 var lines = owner.GetVisibleLines();
-                position = Math.Max(0, Math.Min(l2.GetIndexIn(owner) + offset, lines.Count));
+                position = Math.Max(0, Math.Min(line.GetIndexIn(owner) + offset, lines.Count));
             }
         }
 
@@ -152,28 +152,28 @@ partial class AugmentedDocumentView
         public EditPosition Lookup(int offset, ClickKind kind = ClickKind.Default)
         {
             var actual = Proxy ?? this;
-            var p = actual.GetSegments();
+            var segments = actual.GetSegments();
             if (actual != this) //offset is within this line, not within the composite line that shows it
-                foreach (LineSegment2 own in p.OfType<LineSegment2>())
+                foreach (LineSegment2 own in segments.OfType<LineSegment2>())
                     if (own.Position.Owner == this && offset >= own.StartOffset && offset <= own.EndOffset)
                         return new EditPosition(actual, own, offset - own.StartOffset);
-            if(p.Count == 0)
+            if(segments.Count == 0)
                 return new EditPosition(actual, null, 0);
 
             int totalPos = 0;
-            for (int pieceIndex = 0; pieceIndex < p.Count; pieceIndex++)
+            for (int pieceIndex = 0; pieceIndex < segments.Count; pieceIndex++)
             {
-                ITokenRange a = p[pieceIndex];
-                if (kind == ClickKind.Alternate && (totalPos >= offset || totalPos + a.Length > offset))
-                    return new EditPosition(actual, a, offset - totalPos);
-                if (totalPos == offset && a is IHasOutline outline && outline.Outline == default)
-                    return new EditPosition(actual, a, offset - totalPos);
-                totalPos += a.Length;
+                ITokenRange segment = segments[pieceIndex];
+                if (kind == ClickKind.Alternate && (totalPos >= offset || totalPos + segment.Length > offset))
+                    return new EditPosition(actual, segment, offset - totalPos);
+                if (totalPos == offset && segment is IHasOutline outline && outline.Outline == default)
+                    return new EditPosition(actual, segment, offset - totalPos);
+                totalPos += segment.Length;
                
                 if (kind == ClickKind.Default && totalPos >= offset)
-                    return new EditPosition(actual, a, offset - (totalPos - a.Length));
-                if (pieceIndex == p.Count - 1)
-                    return new EditPosition(actual, a, a.Length);
+                    return new EditPosition(actual, segment, offset - (totalPos - segment.Length));
+                if (pieceIndex == segments.Count - 1)
+                    return new EditPosition(actual, segment, segment.Length);
             }
             return default(EditPosition);
         }
@@ -339,18 +339,18 @@ partial class AugmentedDocumentView
 
                         int start = p.Start?.Position.CharOffset ?? 0;
                         int end = p.End?.Position.CharOffset ?? int.MaxValue;
-                        bool f1 = false;
+                        bool started = false;
                         foreach (var l in p.Line.GetSegments())
                         {
-                            var z = l as LineSegment2;
-                            if (z != null)
+                            var lineSegment = l as LineSegment2;
+                            if (lineSegment != null)
                             {
-                                if (z.StartOffset >= start)
-                                    f1 = true;
-                                if (z.StartOffset >= end)
+                                if (lineSegment.StartOffset >= start)
+                                    started = true;
+                                if (lineSegment.StartOffset >= end)
                                     break; //End has been reached
                             }
-                            if(f1)
+                            if(started)
                                 segments.Add(l);
                         }
                     }
@@ -487,19 +487,19 @@ partial class AugmentedDocumentView
         int column;
         public EditPosition? Resolve(IProjectNode node)
         {
-            var val = node as ViewLine;
-            if (val == null)
+            var line = node as ViewLine;
+            if (line == null)
                 return null;
 
-            var ls = val.GetSegments();
-            if (ls.Count == 0)
+            var segments = line.GetSegments();
+            if (segments.Count == 0)
                 return new EditPosition(node, null, 0);
 
-            foreach (LineSegment2 l in ls.OfType<LineSegment2>())
+            foreach (LineSegment2 l in segments.OfType<LineSegment2>())
                 if (l.EndColumn >= column)
                     return (l is IColumnMeta) ? new EditPosition(node, l, column - l.StartColumn) : ((column == l.StartColumn) ? new EditPosition(node, l, 0) : new EditPosition(node, l, 1));
 
-            return new EditPosition(node, ls.LastOrDefault(), ls.LastOrDefault().Length);
+            return new EditPosition(node, segments.LastOrDefault(), segments.LastOrDefault().Length);
         }
     }
     public class EmptyEditContext : nt7, qne
@@ -575,8 +575,8 @@ partial class AugmentedDocumentView
             scopeDepth++;
             return new ActionDisposable(() => 
             {
-                var v = --scopeDepth;
-                if(v == 0 && (refreshPending || refresh))
+                var depth = --scopeDepth;
+                if(depth == 0 && (refreshPending || refresh))
                 {
                     Refresh();
                     refreshPending = false;
@@ -908,9 +908,9 @@ partial class AugmentedDocumentView
                         }
                     }
 
-                    var med = ext.OfType<gd7<T1>>().FirstOrDefault();
-                    if (comparer.Equals(med?.Key ?? default(T1), default(T1)) == false)
-                        items.Add(new ColoredLine(line, med));
+                    var lineHighlight = ext.OfType<gd7<T1>>().FirstOrDefault();
+                    if (comparer.Equals(lineHighlight?.Key ?? default(T1), default(T1)) == false)
+                        items.Add(new ColoredLine(line, lineHighlight));
                 }
                 itemsGeneration = owner.generation;
             }
