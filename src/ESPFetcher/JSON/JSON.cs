@@ -9,7 +9,7 @@ using MeldeTia.Tools;
 /// </summary>
 public abstract class JsonNode
 {
-	protected abstract void WriteTo(JsonWriter dest, Indent ic);
+	protected abstract void WriteTo(JsonWriter dest, Indent indent);
 
 	/// <summary>
 	/// Clones the current object.
@@ -224,29 +224,29 @@ public abstract class JsonNode
 			return null;
 		}
 
-		protected override void WriteTo(JsonWriter dest, Indent ic)
+		protected override void WriteTo(JsonWriter dest, Indent indent)
 		{
-			dest.Write("{", ic);
-			var jictmp = ic.Next();
-			dest.WriteNewLine(jictmp);
+			dest.Write("{", indent);
+			var innerIndent = indent.Next();
+			dest.WriteNewLine(innerIndent);
 			KeyValuePair<string, JsonNode>[] array = Entries?.ToArray() ?? new KeyValuePair<string, JsonNode>[0];
 			if (array.Length != 0)
 			{
 				for (int i = 0; i < array.Length; i++)
 				{
-					dest.Write(JsonText.Quote(array[i].Key), jictmp);
-					dest.Write(":", jictmp);
-					dest.WriteSpace(jictmp);
-					array[i].Value.WriteTo(dest, jictmp);
+					dest.Write(JsonText.Quote(array[i].Key), innerIndent);
+					dest.Write(":", innerIndent);
+					dest.WriteSpace(innerIndent);
+					array[i].Value.WriteTo(dest, innerIndent);
 					if (i != array.Length - 1)
 					{
-						dest.Write(",", jictmp);
-						dest.WriteNewLine(jictmp);
+						dest.Write(",", innerIndent);
+						dest.WriteNewLine(innerIndent);
 					}
 				}
 			}
-			dest.WriteNewLine(ic);
-			dest.Write("}", ic);
+			dest.WriteNewLine(indent);
+			dest.Write("}", indent);
 		}
 
 		public void AddFromQueryString(string options, bool recursive)
@@ -263,13 +263,13 @@ public abstract class JsonNode
 				}
 				return;
 			}
-			var text2 = StringTools.SplitKeyValueTrimmed(options, '=', null, null);
-			if (text2.Key == null)
+			var pair = StringTools.SplitKeyValueTrimmed(options, '=', null, null);
+			if (pair.Key == null)
 			{
 				return;
 			}
-			JsonNode value = JsonText.Parse(text2.Value);
-			Set(text2.Key, value);
+			JsonNode value = JsonText.Parse(pair.Value);
+			Set(pair.Key, value);
 		}
 	}
 
@@ -393,9 +393,9 @@ public abstract class JsonNode
 			return Value;
 		}
 
-		protected override void WriteTo(JsonWriter dest, Indent ic)
+		protected override void WriteTo(JsonWriter dest, Indent indent)
 		{
-			dest.Write(JsonText.Quote(Value), ic);
+			dest.Write(JsonText.Quote(Value), indent);
 		}
 	}
 
@@ -414,9 +414,9 @@ public abstract class JsonNode
 			return Value.ToString();
 		}
 
-		protected override void WriteTo(JsonWriter dest, Indent ic)
+		protected override void WriteTo(JsonWriter dest, Indent indent)
 		{
-			dest.Write(Value.ToString(), ic);
+			dest.Write(Value.ToString(), indent);
 		}
 	}
 
@@ -435,9 +435,9 @@ public abstract class JsonNode
 			return Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 		}
 
-		protected override void WriteTo(JsonWriter dest, Indent ic)
+		protected override void WriteTo(JsonWriter dest, Indent indent)
 		{
-			dest.Write(Value.ToString(System.Globalization.CultureInfo.InvariantCulture), ic);
+			dest.Write(Value.ToString(System.Globalization.CultureInfo.InvariantCulture), indent);
 		}
 	}
 
@@ -456,9 +456,9 @@ public abstract class JsonNode
 			return Value.ToString();
 		}
 
-		protected override void WriteTo(JsonWriter dest, Indent ic)
+		protected override void WriteTo(JsonWriter dest, Indent indent)
 		{
-			dest.Write(Value.ToString().ToLower(), ic);
+			dest.Write(Value.ToString().ToLower(), indent);
 		}
 	}
 
@@ -475,9 +475,9 @@ public abstract class JsonNode
 			return "(null)";
 		}
 
-		protected override void WriteTo(JsonWriter dest, Indent ic)
+		protected override void WriteTo(JsonWriter dest, Indent indent)
 		{
-			dest.Write("null", ic);
+			dest.Write("null", indent);
 		}
 	}
 
@@ -579,25 +579,25 @@ public abstract class JsonNode
 			return $"JSON list of {Items?.Length ?? 0} elements";
 		}
 
-		protected override void WriteTo(JsonWriter dest, Indent ic)
+		protected override void WriteTo(JsonWriter dest, Indent indent)
 		{
-			dest.Write("[", ic);
-			var ictmp = ic.Next();
-			dest.WriteNewLine(ictmp);
+			dest.Write("[", indent);
+			var innerIndent = indent.Next();
+			dest.WriteNewLine(innerIndent);
 			if (Items != null && Items.Length != 0)
 			{
 				for (int i = 0; i < Items.Length; i++)
 				{
-					Items[i].WriteTo(dest, ictmp);
+					Items[i].WriteTo(dest, innerIndent);
 					if (i != Items.Length - 1)
 					{
-						dest.Write(",", ictmp);
-						dest.WriteNewLine(ictmp);
+						dest.Write(",", innerIndent);
+						dest.WriteNewLine(innerIndent);
 					}
 				}
 			}
-			dest.WriteNewLine(ic);
-			dest.Write("]", ic);
+			dest.WriteNewLine(indent);
+			dest.Write("]", indent);
 		}
 
 		/// <summary>
