@@ -18,15 +18,15 @@ public class ScopeCounter
 
 	public class ScopeToken : IDisposable
 	{
-		private ScopeCounter end;
-		public ScopeToken(ScopeCounter end)
+		private ScopeCounter owner;
+		public ScopeToken(ScopeCounter owner)
 		{
-			this.end = end;
-			IsFirstAcquirer = Interlocked.Increment(ref end._access) == 1;
+			this.owner = owner;
+			IsFirstAcquirer = Interlocked.Increment(ref owner._access) == 1;
 		}
 		public void Dispose()
 		{
-			Interlocked.Decrement(ref end._access);
+			Interlocked.Decrement(ref owner._access);
 		}
 		public readonly bool IsFirstAcquirer;
 	}
