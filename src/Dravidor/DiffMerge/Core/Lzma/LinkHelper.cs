@@ -143,13 +143,13 @@ public class LinkingExtractionWriter : ExtractionWriter
         return true;
     }
 
-    public void CreateLinks(List<ArchiveEntry> sym, out List<string> failed, string pkg, Action<string> SetWriteTime)
+    public void CreateLinks(List<ArchiveEntry> entries, out List<string> failed, string packageRoot, Action<string> SetWriteTime)
     {
         failed = new List<string>();
 
         List<PendingLink> toCopy = new List<PendingLink>();
 
-        foreach (var s in sym)
+        foreach (var s in entries)
         {
             if (string.IsNullOrEmpty(s.LinkTarget))
                 continue;
@@ -159,11 +159,11 @@ public class LinkingExtractionWriter : ExtractionWriter
             {
                 //Limit absolute links to the downloaded package for now                    
                 var abs = s.LinkTarget;
-                if (pkg != null && abs.StartsWith(pkg) && CalcAbsLevel(abs.Substring(pkg.TrimEnd('/').Length + 1), true) <= 0)
+                if (packageRoot != null && abs.StartsWith(packageRoot) && CalcAbsLevel(abs.Substring(packageRoot.TrimEnd('/').Length + 1), true) <= 0)
                 {
                     for (int i = CalcAbsLevel(s.EntryName, false) - 1; i-- > 0;)
                         relTarget += "../";
-                    relTarget += abs.Substring(pkg.TrimEnd('/').Length + 1);
+                    relTarget += abs.Substring(packageRoot.TrimEnd('/').Length + 1);
                     relTarget = relTarget.Replace('/', '\\');
                 }
             }
