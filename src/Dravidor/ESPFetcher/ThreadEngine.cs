@@ -470,7 +470,7 @@ public abstract class DispatchContext
 		var task = new FunctionTask<T1>(this, function, completion);
 		if (status != null)
 			task.Execute(status);
-		task.Start2();
+		task.Start();
 		return task;
 	}
 
@@ -501,14 +501,14 @@ public abstract class DispatchContext
 				failureHandler?.Invoke(ex);
 			}
 		});
-		task.Start2();
+		task.Start();
 		return task;
 	}
 
 	public IRunningTaskView2<T1> StartAsyncTask<T1>(Func<IRecord, T1> function, StagedTask progress)
 	{
 		var task = new ObservableResultTask<T1>(this, function, progress);
-		task.Start2();
+		task.Start();
 		return task;
 	}
 
@@ -578,7 +578,7 @@ public abstract class DispatchContext
 			StatusMessage = new StatusReport(ex);
 		}
 
-		public void Start2()
+		public void Start()
 		{
 			if (WorkerThread != null)
 				throw new Exception("The task has already been started");
