@@ -337,14 +337,14 @@ public static class StringTools
 			return null;
 		}
 		
-		int num = 0;
-		int num2 = -1;
+		int depth = 0;
+		int start = -1;
 		StringBuilder stringBuilder = new StringBuilder();
 		checked
 		{
 			for (int i = 0; i < format.Length; i++)
 			{
-				if (num == 0 && format[i] == '}' && i < format.Length - 1 && format[i + 1] == '}')
+				if (depth == 0 && format[i] == '}' && i < format.Length - 1 && format[i + 1] == '}')
 				{
 					stringBuilder.Append(format[i]);
 					i++;
@@ -356,32 +356,32 @@ public static class StringTools
 				}
 				else if (format[i] == '{')
 				{
-					if (num == 0)
+					if (depth == 0)
 					{
-						num2 = i;
+						start = i;
 					}
-					num++;
+					depth++;
 				}
 				else if (format[i] == '}')
 				{
-					if (num <= 0)
+					if (depth <= 0)
 					{
 						throw new Exception("Unexpected '}' in format string");
 					}
-					num--;
-					if (num == 0)
+					depth--;
+					if (depth == 0)
 					{
-						string text = format.Substring(num2 + 1, i - num2 - 1);
-						int num3 = -2;
+						string text = format.Substring(start + 1, i - start - 1);
+						int delimiterIndex = -2;
 						do
 						{
-							num3 = text.IndexOf(delimiter, num3 + 2);
-						} while (num3 != -1 && num3 < text.Length - 2 && text[num3 + 1] == delimiter);
+							delimiterIndex = text.IndexOf(delimiter, delimiterIndex + 2);
+						} while (delimiterIndex != -1 && delimiterIndex < text.Length - 2 && text[delimiterIndex + 1] == delimiter);
 						string arg = null;
-						if (num3 != -1)
+						if (delimiterIndex != -1)
 						{
-							arg = text.Substring(num3 + 1);
-							text = text.Substring(0, num3);
+							arg = text.Substring(delimiterIndex + 1);
+							text = text.Substring(0, delimiterIndex);
 						}
 						if (text.Contains("{"))
 						{
@@ -390,7 +390,7 @@ public static class StringTools
 						stringBuilder.Append(formatter(text, arg));
 					}
 				}
-				else if (num == 0)
+				else if (depth == 0)
 				{
 					stringBuilder.Append(format[i]);
 				}
@@ -502,8 +502,8 @@ public static class StringTools
 	{
 		checked
 		{
-			int num = 0;
-			bool flag = false;
+			int start = 0;
+			bool inQuotes = false;
 			List<string> list = new List<string>();
 			if (str == null)
 			{
@@ -513,20 +513,20 @@ public static class StringTools
 			{
 				if (str[i] == '"')
 				{
-					flag = !flag;
+					inQuotes = !inQuotes;
 				}
-				else if (str[i] == ' ' && !flag)
+				else if (str[i] == ' ' && !inQuotes)
 				{
-					if (i != num)
+					if (i != start)
 					{
-						list.Add(str.Substring(num, i - num));
+						list.Add(str.Substring(start, i - start));
 					}
-					num = i + 1;
+					start = i + 1;
 				}
 			}
-			if (num != str.Length)
+			if (start != str.Length)
 			{
-				list.Add(str.Substring(num));
+				list.Add(str.Substring(start));
 			}
 			return list;
 		}
@@ -991,9 +991,9 @@ public static class StringTools
 
 	public static List<ArgSegment> TokenizeCommandLine(string str, bool honorEscapes = false)
 	{
-		int num = 0;
-		bool flag = false;
-		bool flag2 = false;
+		int start = 0;
+		bool inQuotes = false;
+		bool escaped = false;
 		checked
 		{
 			List<ArgSegment> list = new List<ArgSegment>();
@@ -1005,26 +1005,26 @@ public static class StringTools
 			{
 				if (str[i] == '"')
 				{
-					flag = !flag;
+					inQuotes = !inQuotes;
 				}
-				else if (str[i] == ' ' && !flag && !flag2)
+				else if (str[i] == ' ' && !inQuotes && !escaped)
 				{
-					if (i != num)
+					if (i != start)
 					{
-						list.Add(new ArgSegment(num, i, str.Substring(num, i - num)));
+						list.Add(new ArgSegment(start, i, str.Substring(start, i - start)));
 					}
-					num = i + 1;
+					start = i + 1;
 				}
-				if (honorEscapes && !flag2 && str[i] == '\\')
+				if (honorEscapes && !escaped && str[i] == '\\')
 				{
-					flag2 = true;
+					escaped = true;
 					continue;
 				}
-				flag2 = false;
+				escaped = false;
 			}
-			if (num != str.Length)
+			if (start != str.Length)
 			{
-				list.Add(new ArgSegment(num, str.Length, str.Substring(num)));
+				list.Add(new ArgSegment(start, str.Length, str.Substring(start)));
 			}
 			return list;
 		}
