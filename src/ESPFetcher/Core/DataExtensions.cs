@@ -415,14 +415,14 @@ namespace MeldeTia.Tools
 		}
 		public static int? IndexOf<T1>(this IEnumerable<T1> source, Func<T1, bool> predicate)
 		{
-			int num = 0;
+			int index = 0;
 			foreach(T1 current in source)
 			{
 				if(predicate(current))
 				{
-					return new int?(num);
+					return new int?(index);
 				}
-				num++;
+				index++;
 			}
 			return null;
 		}
@@ -461,14 +461,14 @@ namespace MeldeTia.Tools
 			}
 			return result;
 		}
-		public static int IndexOf(this byte[] data, byte value, int start = 0, int count = 2147483647)
+		public static int IndexOf(this byte[] data, byte value, int start = 0, int count = int.MaxValue)
 		{
-			int num = start + count;
-			if(num < start || num > data.Length)
+			int end = start + count;
+			if(end < start || end > data.Length)
 			{
-				num = data.Length;
+				end = data.Length;
 			}
-			for(int i = start; i < num; i++)
+			for(int i = start; i < end; i++)
 			{
 				if(data[i] == value)
 				{
@@ -485,14 +485,14 @@ namespace MeldeTia.Tools
 			}
 			while(low < high)
 			{
-				int num = (high + low) / 2;
-				if(comparer(list[num], value) < 0)
+				int middle = (high + low) / 2;
+				if(comparer(list[middle], value) < 0)
 				{
-					low = num + 1;
+					low = middle + 1;
 				}
 				else
 				{
-					high = num - 1;
+					high = middle - 1;
 				}
 			}
 			for(; low > 0 && comparer(list[low], value) > 0; low--);
@@ -563,40 +563,40 @@ namespace MeldeTia.Tools
 				return default(T1);
 			}
 			T1 result = default(T1);
-			bool flag = false;
+			bool found = false;
 			using(IEnumerator<T1> enumerator = source.GetEnumerator())
 			{
 				while(enumerator.MoveNext())
 				{
 					T1 current = enumerator.Current;
-					if(flag)
+					if(found)
 					{
 						return default(T1);
 					}
 					result = current;
-					flag = true;
+					found = true;
 				}
 			}
 			return result;
 		}
 		public static T1 MaxOrDefaultBy<T1, T2>(this IEnumerable<T1> source, Func<T1, T2> selector) where T2 : IComparable<T2>
 		{
-			bool flag = false;
+			bool found = false;
 			T1 result = default(T1);
-			T2 left = default(T2);
+			T2 maxKey = default(T2);
 			foreach(T1 current in source)
 			{
-				T2 right = selector(current);
-				if(!flag)
+				T2 key = selector(current);
+				if(!found)
 				{
 					result = current;
-					left = right;
-					flag = true;
+					maxKey = key;
+					found = true;
 				}
-				else if(right.CompareTo(left) > 0)
+				else if(key.CompareTo(maxKey) > 0)
 				{
 					result = current;
-					left = right;
+					maxKey = key;
 				}
 			}
 			return result;
