@@ -158,10 +158,10 @@ public class ExtractionWriter : IFileStore
 
     public void Truncate(string path, long valueOfProcessedData, long total)
     {
-        var _prevUpdated = this._progressInfo;
-        if (_prevUpdated == null)
+        var progress = this._progressInfo;
+        if (progress == null)
             return;
-        ProgressExtensions.ReportFraction(_prevUpdated, null, valueOfProcessedData, total);
+        ProgressExtensions.ReportFraction(progress, null, valueOfProcessedData, total);
     }
 
     public void SetAccessTime(string path, DateTime utc)
