@@ -11,26 +11,26 @@ public class ConfirmationService : ConfirmationProvider
     {
         get
         {
-            var d = host?.Kind;
-            if (d == null)
+            var dispatcher = host?.Kind;
+            if (dispatcher == null)
             {
-                var ctx = AppHost.FindHost(element);
-                if (ctx == null)
+                var elementHost = AppHost.FindHost(element);
+                if (elementHost == null)
                     return null;
-                d = ctx.Kind;
+                dispatcher = elementHost.Kind;
             }
 
-            return d;
+            return dispatcher;
         }
     }
-    public ConfirmationService(FrameworkElement fe)
+    public ConfirmationService(FrameworkElement element)
     {
-        element = fe;
+        this.element = element;
     }
 
-    public ConfirmationService(AppHost context)
+    public ConfirmationService(AppHost host)
     {
-        host = context;
+        this.host = host;
     }
 
     public bool? ConfirmYesNo(string text)
