@@ -72,7 +72,7 @@ public class CompletionSearch : IDisposable
 
 		IsSearching = true;
 
-		_SearchTask = _TaskQueue.RunBackgroundTask(a =>
+		_SearchTask = _TaskQueue.RunBackgroundTask(host =>
 		{
 			try
 			{
@@ -102,7 +102,7 @@ public class CompletionSearch : IDisposable
 					triggers |= ToggleMode2.Enabled;
 				}
 
-				var suggestions = _Settings.GetItems(new CommandSnapshot(new DocumentPath(directory, _LocalWorkingDirectory.TargetID), environment, a, extraFlags));
+				var suggestions = _Settings.GetItems(new CommandSnapshot(new DocumentPath(directory, _LocalWorkingDirectory.TargetID), environment, host, extraFlags));
 
 				_TaskQueue.Dispatch(() => PopulateResultsAndShowPopup(suggestions, committer, searchComparison, triggers, caretPosition), Phase.None);
 			}
