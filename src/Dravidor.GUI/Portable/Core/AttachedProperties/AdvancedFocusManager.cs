@@ -204,7 +204,6 @@ namespace Dravidor.GUI.Portable.AttachedProperties
 		}
 		public static void FocusOnPrimaryTarget(DependencyObject node)
 		{
-			var role = GetAdvancedFocusRole(node);
 			(node.GetValue(FocusingContextProperty) as FocusInitiatorContext)?.FocusOnPrimaryTarget();
 			return;
 		}
