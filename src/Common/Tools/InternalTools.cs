@@ -16,13 +16,13 @@ public static class StringTools
 			return null;
 		}
 		
-		int num = s.IndexOf(ch);
-		if (num == -1)
+		int index = s.IndexOf(ch);
+		if (index == -1)
 		{
 			return defaultIfNotFound;
 		}
 		
-		return s.Substring(num + 1);
+		return s.Substring(index + 1);
 	}
 
 	public static IEnumerable<int> IndexesOf(string s, char ch)
@@ -41,13 +41,13 @@ public static class StringTools
 			return null;
 		}
 		
-		int num = s.LastIndexOf(ch);
-		if (num == -1)
+		int index = s.LastIndexOf(ch);
+		if (index == -1)
 		{
 			return defaultIfNotFound;
 		}
 		
-		return s.Substring(num + 1);
+		return s.Substring(index + 1);
 	}
 
 	public static string SubstringBeforeFirst(string s, char ch, string defaultIfNotFound = null)
@@ -57,13 +57,13 @@ public static class StringTools
 			return null;
 		}
 		
-		int num = s.IndexOf(ch);
-		if (num == -1)
+		int index = s.IndexOf(ch);
+		if (index == -1)
 		{
 			return defaultIfNotFound;
 		}
 		
-		return s.Substring(0, num);
+		return s.Substring(0, index);
 	}
 
 	public static string SubstringBeforeLast(string s, char ch, string defaultIfNotFound = null)
@@ -73,13 +73,13 @@ public static class StringTools
 			return null;
 		}
 		
-		int num = s.LastIndexOf(ch);
-		if (num == -1)
+		int index = s.LastIndexOf(ch);
+		if (index == -1)
 		{
 			return defaultIfNotFound;
 		}
 		
-		return s.Substring(0, num);
+		return s.Substring(0, index);
 	}
 
 	public static string FormatSizeTruncated(long bytes, bool appendBytes = false)
@@ -113,37 +113,37 @@ public static class StringTools
 	public static string FormatBinarySize(long bytes, bool appendBytes = true)
 	{
 		string text = "";
-		double num;
+		double scaled;
 		
 		if (bytes >= 1099511627776L)
 		{
-			num = (double)bytes / 1099511627776.0;
+			scaled = (double)bytes / 1099511627776.0;
 			text = "T";
 		}
 		else
 		{
 			if (bytes >= 1073741824L)
 			{
-				num = (double)bytes / 1073741824.0;
+				scaled = (double)bytes / 1073741824.0;
 				text = "G";
 			}
 			else
 			{
 				if (bytes >= 1048576L)
 				{
-					num = (double)bytes / 1048576.0;
+					scaled = (double)bytes / 1048576.0;
 					text = "M";
 				}
 				else
 				{
 					if (bytes >= 1024L)
 					{
-						num = (double)bytes / 1024.0;
+						scaled = (double)bytes / 1024.0;
 						text = "K";
 					}
 					else
 					{
-						num = (double)bytes;
+						scaled = (double)bytes;
 					}
 				}
 			}
@@ -153,58 +153,58 @@ public static class StringTools
 			text = ((!(text == "")) ? (text + "B") : " bytes");
 		}
 		
-		double fraction = Math.Abs(num - Math.Round(num));
+		double fraction = Math.Abs(scaled - Math.Round(scaled));
 		
-		if (!(num < 16.0) || !(fraction > 0.05))
+		if (!(scaled < 16.0) || !(fraction > 0.05))
 		{
-			return string.Format("{0:f0}", num) + text;
+			return string.Format("{0:f0}", scaled) + text;
 		}
-		return string.Format("{0:f1}", num) + text;
+		return string.Format("{0:f1}", scaled) + text;
 	}
 
 	public static string FormatDecimalSize(long bytes)
 	{
 		string text = "";
-		double num;
+		double scaled;
 		if (bytes >= 1000000000000L)
 		{
-			num = (double)bytes / 1000000000000.0;
+			scaled = (double)bytes / 1000000000000.0;
 			text = "T";
 		}
 		else
 		{
 			if (bytes >= 1000000000L)
 			{
-				num = (double)bytes / 1000000000.0;
+				scaled = (double)bytes / 1000000000.0;
 				text = "G";
 			}
 			else
 			{
 				if (bytes >= 1000000L)
 				{
-					num = (double)bytes / 1000000.0;
+					scaled = (double)bytes / 1000000.0;
 					text = "M";
 				}
 				else
 				{
 					if (bytes >= 1000L)
 					{
-						num = (double)bytes / 1000.0;
+						scaled = (double)bytes / 1000.0;
 						text = "K";
 					}
 					else
 					{
-						num = (double)bytes;
+						scaled = (double)bytes;
 					}
 				}
 			}
 		}
-		double fraction = Math.Abs(num - Math.Round(num));
-		if (!(num < 16.0) || !(fraction > 0.05))
+		double fraction = Math.Abs(scaled - Math.Round(scaled));
+		if (!(scaled < 16.0) || !(fraction > 0.05))
 		{
-			return string.Format("{0:f0}", num) + text;
+			return string.Format("{0:f0}", scaled) + text;
 		}
-		return string.Format("{0:f1}", num) + text;
+		return string.Format("{0:f1}", scaled) + text;
 	}
 
 	private static void populate_size_suffix(ref ulong value, ref string suffix, ulong multiplier,
@@ -248,84 +248,84 @@ public static class StringTools
 	{
 		checked
 		{
-			int num = index;
-			while (num < data.Length && data[num] != 0)
+			int end = index;
+			while (end < data.Length && data[end] != 0)
 			{
-				num++;
+				end++;
 			}
 			
-			return encoding.GetString(data, index, num - index);
+			return encoding.GetString(data, index, end - index);
 		}
 	}
 
 	public static KeyValuePair<string, string> SplitKeyValue(string str, char ch,
 		string strIfEmpty = null, string strIfNotFound = null)
 	{
-		int num = str?.IndexOf(ch) ?? (-1);
+		int separatorIndex = str?.IndexOf(ch) ?? (-1);
 		checked
 		{
-			if (num == -1)
+			if (separatorIndex == -1)
 			{
 				return new KeyValuePair<string, string>(strIfEmpty, strIfNotFound);
 			}
-			return new KeyValuePair<string, string>(str.Substring(0, num), str.Substring(num + 1));
+			return new KeyValuePair<string, string>(str.Substring(0, separatorIndex), str.Substring(separatorIndex + 1));
 		}
 	}
 
 	public static KeyValuePair<string, string> SplitKeyValueTrimmed(string str, char ch,
 		string strIfEmpty = null, string strIfNotFound = null)
 	{
-		int num = str?.IndexOf(ch) ?? (-1);
+		int separatorIndex = str?.IndexOf(ch) ?? (-1);
 		checked
 		{
-			if (num == -1)
+			if (separatorIndex == -1)
 			{
 				return new KeyValuePair<string, string>(strIfEmpty?.Trim(), strIfNotFound?.Trim());
 			}
-			return new KeyValuePair<string, string>(str.Substring(0, num).Trim(), str.Substring(num + 1).Trim());
+			return new KeyValuePair<string, string>(str.Substring(0, separatorIndex).Trim(), str.Substring(separatorIndex + 1).Trim());
 		}
 	}
 
 	public static KeyValuePair<string, string> SplitKeyValueTrimmed(string str, string val,
 		string strIfEmpty = null, string strIfNotFound = null)
 	{
-		int num = str?.IndexOf(val) ?? (-1);
+		int separatorIndex = str?.IndexOf(val) ?? (-1);
 		checked
 		{
-			if (num == -1)
+			if (separatorIndex == -1)
 			{
 				return new KeyValuePair<string, string>(strIfEmpty?.Trim(), strIfNotFound?.Trim());
 			}
-			return new KeyValuePair<string, string>(str.Substring(0, num).Trim(),
-				str.Substring(num + val.Length).Trim());
+			return new KeyValuePair<string, string>(str.Substring(0, separatorIndex).Trim(),
+				str.Substring(separatorIndex + val.Length).Trim());
 		}
 	}
 
 	public static KeyValuePair<string, string> SplitKeyValue(string str, string val,
 		string strIfEmpty = null, string strIfNotFound = null)
 	{
-		int num = str?.IndexOf(val) ?? (-1);
+		int separatorIndex = str?.IndexOf(val) ?? (-1);
 		checked
 		{
-			if (num == -1)
+			if (separatorIndex == -1)
 			{
 				return new KeyValuePair<string, string>(strIfEmpty, strIfNotFound);
 			}
-			return new KeyValuePair<string, string>(str.Substring(0, num), str.Substring(num + val.Length));
+			return new KeyValuePair<string, string>(str.Substring(0, separatorIndex), str.Substring(separatorIndex + val.Length));
 		}
 	}
 
 	public static KeyValuePair<string, string> SplitKeyValueAtLast(string str, char ch,
 		string strIfEmpty = null, string strIfNotFound = null)
 	{
-		int num = str?.LastIndexOf(ch) ?? (-1);
+		int separatorIndex = str?.LastIndexOf(ch) ?? (-1);
 		checked
 		{
-			if (num == -1)
+			if (separatorIndex == -1)
 			{
 				return new KeyValuePair<string, string>(strIfEmpty, strIfNotFound);
 			}
-			return new KeyValuePair<string, string>(str.Substring(0, num), str.Substring(num + 1));
+			return new KeyValuePair<string, string>(str.Substring(0, separatorIndex), str.Substring(separatorIndex + 1));
 		}
 	}
 
@@ -401,33 +401,33 @@ public static class StringTools
 
 	public static int CommonPrefixLength(string a, string b)
 	{
-		int num = Math.Min(a.Length, b.Length);
+		int length = Math.Min(a.Length, b.Length);
 		checked
 		{
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < length; i++)
 			{
 				if (a[i] != b[i])
 				{
 					return i;
 				}
 			}
-			return num;
+			return length;
 		}
 	}
 
 	public static int CommonPrefixLengthIgnoreCase(string a, string b)
 	{
-		int num = Math.Min(a.Length, b.Length);
+		int length = Math.Min(a.Length, b.Length);
 		checked
 		{
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < length; i++)
 			{
 				if (char.ToLower(a[i]) != char.ToLower(b[i]))
 				{
 					return i;
 				}
 			}
-			return num;
+			return length;
 		}
 	}
 
@@ -584,10 +584,10 @@ public static class StringTools
 			return null;
 		}
 		
-		int num = s.IndexOf(' ');
-		if (num != -1)
+		int space = s.IndexOf(' ');
+		if (space != -1)
 		{
-			s = s.Substring(0, num);
+			s = s.Substring(0, space);
 		}
 		
 		if (s.StartsWith("0x", StringComparison.InvariantCultureIgnoreCase))
@@ -615,38 +615,38 @@ public static class StringTools
 			return null;
 		}
 		
-		ulong num;
+		ulong multiplier;
 		
 		switch (char.ToUpper(s[s.Length - 1]))
 		{
 			case 'K':
-				num = 1024;
+				multiplier = 1024;
 				break;
 			case 'M':
-				num = 1048576;
+				multiplier = 1048576;
 				break;
 			case 'G':
-				num = 1073741824;
+				multiplier = 1073741824;
 				break;
 			default:
-				num = 1;
+				multiplier = 1;
 				break;
 		}
 		
-		if (num != 1)
+		if (multiplier != 1)
 		{
 			s = s.Substring(0, s.Length - 1);
 		}
-		ulong? num2 = ParseNumber(s);
+		ulong? number = ParseNumber(s);
 		ulong? result;
-		if (num2 == null)
+		if (number == null)
 		{
 			result = null;
 		}
 		else
 		{
-			ulong value = num2.GetValueOrDefault();
-			result = value * num;
+			ulong value = number.GetValueOrDefault();
+			result = value * multiplier;
 		}
 		return result;
 	}
@@ -660,43 +660,43 @@ public static class StringTools
 			return null;
 		}
 
-		ulong num;
+		ulong multiplier;
 		
 		checked
 		{
 			switch (char.ToUpper(s[s.Length - 1]))
 			{
 				case 'K':
-					num = 1000;
+					multiplier = 1000;
 					break;
 				case 'M':
-					num = 1000000;
+					multiplier = 1000000;
 					break;
 				case 'G':
-					num = 1000000000;
+					multiplier = 1000000000;
 					break;
 				default:
-					num = 1;
+					multiplier = 1;
 					break;
 			}
 		}
 		
-		if (num != 1)
+		if (multiplier != 1)
 		{
 			s = s.Substring(0, s.Length - 1);
 		}
 		
-		ulong? num2 = ParseNumber(s);
+		ulong? number = ParseNumber(s);
 		
 		ulong? result;
-		if (num2 == null)
+		if (number == null)
 		{
 			result = null;
 		}
 		else
 		{
-			ulong value = num2.GetValueOrDefault();
-			result = value * num;
+			ulong value = number.GetValueOrDefault();
+			result = value * multiplier;
 		}
 		return result;
 	}
@@ -810,36 +810,36 @@ public static class StringTools
 		}
 		
 		string[] array = new string[] { "ns", "us", "ms" };
-		double num = nanoseconds / speedMultipler * 1000000000.0;
+		double value = nanoseconds / speedMultipler * 1000000000.0;
 		foreach (string text in array)
 		{
-			if (num < 10000.0)
+			if (value < 10000.0)
 			{
-				return string.Format("{0:f0} " + text, Math.Round(num));
+				return string.Format("{0:f0} " + text, Math.Round(value));
 			}
-			num /= 1000.0;
+			value /= 1000.0;
 		}
-		return string.Format("{0:f0} sec", Math.Round(num));
+		return string.Format("{0:f0} sec", Math.Round(value));
 	}
 
 	public static string CommonPrefixOfAll(IEnumerable<string> names, bool ignoreCase)
 	{
-		string text = null;
+		string prefix = null;
 		checked
 		{
-			foreach (string text2 in names)
+			foreach (string name in names)
 			{
-				if (!string.IsNullOrEmpty(text2))
+				if (!string.IsNullOrEmpty(name))
 				{
-					if (text == null)
+					if (prefix == null)
 					{
-						text = text2;
+						prefix = name;
 					}
-					int num = ignoreCase ? CommonPrefixLengthIgnoreCase(text, text2) : 
-						CommonPrefixLength(text, text2);
-					if (num >= 0)
+					int length = ignoreCase ? CommonPrefixLengthIgnoreCase(prefix, name) : 
+						CommonPrefixLength(prefix, name);
+					if (length >= 0)
 					{
-						text = text.Substring(0, num);
+						prefix = prefix.Substring(0, length);
 					}
 					else
 					{
@@ -847,7 +847,7 @@ public static class StringTools
 					}
 				}
 			}
-			return text;
+			return prefix;
 		}
 	}
 
@@ -860,13 +860,13 @@ public static class StringTools
 	{
 		checked
 		{
-			int num = s.Length;
-			while (num > 0 && (s[num - 1] == '\r' || s[num - 1] == '\n'))
+			int end = s.Length;
+			while (end > 0 && (s[end - 1] == '\r' || s[end - 1] == '\n'))
 			{
-				num--;
+				end--;
 			}
-			string result = s.Substring(num);
-			s = s.Substring(0, num);
+			string result = s.Substring(end);
+			s = s.Substring(0, end);
 			return result;
 		}
 	}
@@ -882,24 +882,23 @@ public static class StringTools
 
 	public static LineEndingStyle DetectLineEnding(string text)
 	{
-		int num = 0;
-		int num2 = 0;
-		string text2 = text;
+		int crCount = 0;
+		int lfCount = 0;
 		checked
 		{
-			for (int i = 0; i < text2.Length; i++)
+			for (int i = 0; i < text.Length; i++)
 			{
-				char c = text2[i];
+				char c = text[i];
 				if (c == '\r')
 				{
-					num++;
+					crCount++;
 				}
 				else if (c == '\n')
 				{
-					num2++;
+					lfCount++;
 				}
 			}
-			if (num < num2 / 2)
+			if (crCount < lfCount / 2)
 			{
 				return LineEndingStyle.LineFeed;
 			}
@@ -909,12 +908,12 @@ public static class StringTools
 
 	public static string ConvertLineEndingsLike(string text, string eolProvidingFile)
 	{
-		LineEndingStyle eoLSignature = DetectLineEnding(eolProvidingFile);
-		LineEndingStyle eoLSignature2 = DetectLineEnding(text);
-		if (eoLSignature != eoLSignature2)
+		LineEndingStyle targetStyle = DetectLineEnding(eolProvidingFile);
+		LineEndingStyle textStyle = DetectLineEnding(text);
+		if (targetStyle != textStyle)
 		{
 			text = text.Replace("\r\n", "\n");
-			if (eoLSignature == LineEndingStyle.CrLf)
+			if (targetStyle == LineEndingStyle.CrLf)
 			{
 				text = text.Replace("\n", "\r\n");
 			}
