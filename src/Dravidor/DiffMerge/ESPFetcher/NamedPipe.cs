@@ -32,9 +32,9 @@ public class NamedPipeStream : Stream
         if (offset == 0)
             return _pipe.Read(buffer, count);
         var tmp = new byte[count];
-        int num = _pipe.Read(tmp, count);
-        Array.Copy(tmp, 0, buffer, offset, num);
-        return num;
+        int read = _pipe.Read(tmp, count);
+        Array.Copy(tmp, 0, buffer, offset, read);
+        return read;
     }
 
     public override long Seek(long offset, SeekOrigin origin)
@@ -52,22 +52,22 @@ public class NamedPipeStream : Stream
         byte[] copy = null;
         while (count > 0)
         {
-            int num;
+            int written;
             if (offset == 0)
-                num = _pipe.Write(buffer, count);
+                written = _pipe.Write(buffer, count);
             else
             {
                 if (copy == null)
                     copy = new byte[count];
                 Array.Copy(buffer, offset, copy, 0, count);
-                num = _pipe.Write(copy, count);
+                written = _pipe.Write(copy, count);
             }
 
-            if (num == 0)
+            if (written == 0)
                 throw new IOException("Failed to write to a named pipe");
 
-            offset += num;
-            count -= num;
+            offset += written;
+            count -= written;
         }
     }
 
@@ -292,39 +292,39 @@ public class ReadBuffer : IDisposable
 
     public int ReadAvailable(byte[] buf, int start, int count, bool allAsOne)
     {
-        int head = count;
+        int remaining = count;
 
-        bool eofmode = false;
+        bool readOnce = false;
 
-        int rc = 0;
+        int copied = 0;
         while (true)
         {
-            int l = Math.Min(dataInBufLen, head);
+            int l = Math.Min(dataInBufLen, remaining);
             if (l != 0)
             {
                 Array.Copy(rdBuf, bufpos, buf, start, l);
-                rc += l;
+                copied += l;
                 start += l;
-                head -= l;
+                remaining -= l;
                 
                 bufpos += l;
                 dataInBufLen -= l;
             }
             
-            if (head == 0)
-                return rc;
+            if (remaining == 0)
+                return copied;
             
-            if (eofmode && !allAsOne)
-                return rc;
+            if (readOnce && !allAsOne)
+                return copied;
             
             bufpos = 0;
 
             int r = _pipe.Read(rdBuf, rdBuf.Length);
             dataInBufLen = Math.Max(r, 0);
             if (r <= 0)
-                return rc == 0 ? r : rc;
+                return copied == 0 ? r : copied;
 
-            eofmode = true;
+            readOnce = true;
         }
     }
 
