@@ -11,11 +11,11 @@ public class ArchiveExtractor
 
     public static void ExtractGzip(Stream str, IFileStore dest)
     {
-        using (var uc = new GZipStream(str, CompressionMode.Decompress, true))
+        using (var gzip = new GZipStream(str, CompressionMode.Decompress, true))
         {
-            var other = new EntryExtractor(uc, dest);
-            other.SourceStream = str;
-            other.Extract(false);
+            var extractor = new EntryExtractor(gzip, dest);
+            extractor.SourceStream = str;
+            extractor.Extract(false);
         }
     }
 
@@ -56,9 +56,9 @@ public class ArchiveExtractor
         }
     }
 
-    public static void ExtractViaProcess(FileStream fs, IFileStore writer, IOperationContext log, string bzip2ExePath, string bzip2Args, bool createInPipe)
+    public static void ExtractViaProcess(FileStream fs, IFileStore writer, IOperationContext log, string toolPath, string toolArguments, bool createInPipe)
     {
-        var p = Process.Start(new ProcessStartInfo(bzip2ExePath, bzip2Args)
+        var p = Process.Start(new ProcessStartInfo(toolPath, toolArguments)
         {
             CreateNoWindow = true,
             UseShellExecute = false,
@@ -105,9 +105,9 @@ public class ArchiveExtractor
                 }).Start();
             }
 
-            var other = new EntryExtractor(new FullReadStream(p.StandardOutput.BaseStream), writer);
-            other.SourceStream = fs;
-            other.Extract(false);
+            var extractor = new EntryExtractor(new FullReadStream(p.StandardOutput.BaseStream), writer);
+            extractor.SourceStream = fs;
+            extractor.Extract(false);
         }
         finally
         {
