@@ -9,26 +9,26 @@ public static class FileUtilities
 	public static void DeleteWithBackup(string path, string backupPath, bool allowExclusionDelete = false)
 	{
 		var errorList = new List<ContainerSlot>();
-		FileSystemHelpers.DeleteTree(LongPath.FromAnyPath(path), i =>
+		FileSystemHelpers.DeleteTree(LongPath.FromAnyPath(path), failure =>
 		{
-			if (i.Holder == JobState2.Running && backupPath != null)
+			if (failure.Holder == JobState2.Running && backupPath != null)
 			{
 				if (!Directory.Exists(backupPath))
 					Directory.CreateDirectory(backupPath);
 				try
 				{
-					FileSystemHelpers.Move(LongPath.FromRawPath(i.Key), LongPath.FromAnyPath(string.Format("{0}\\{1}-{2}", backupPath, Guid.NewGuid(), PathHelper.NormalizePath(i.Key))), FileSystemHelpers.rk8.yke);
+					FileSystemHelpers.Move(LongPath.FromRawPath(failure.Key), LongPath.FromAnyPath(string.Format("{0}\\{1}-{2}", backupPath, Guid.NewGuid(), PathHelper.NormalizePath(failure.Key))), FileSystemHelpers.rk8.yke);
 					return;
 				}
 				catch { }
 			}
-			errorList.Add(i);
+			errorList.Add(failure);
 		});
 
 		int failedCount = 0;
-		foreach (var i in errorList)
+		foreach (var failure in errorList)
 		{
-			if (i.Holder == JobState2.Paused && allowExclusionDelete)
+			if (failure.Holder == JobState2.Paused && allowExclusionDelete)
 				continue;
 			failedCount++;
 		}
