@@ -565,15 +565,15 @@ public static class StringTools
 		return text + " " + unit + "s";
 	}
 
-	public static bool TryParseNumber(string s, out ulong u64)
+	public static bool TryParseNumber(string s, out ulong value)
 	{
-		ulong? nullable = ParseNumber(s);
-		if (nullable != null)
+		ulong? parsed = ParseNumber(s);
+		if (parsed != null)
 		{
-			u64 = nullable.Value;
+			value = parsed.Value;
 			return true;
 		}
-		u64 = 0uL;
+		value = 0uL;
 		return false;
 	}
 
