@@ -116,20 +116,20 @@ public static class JsonText
 		return mb.ToString();
 	}
 
-	public static bool TryParseUnsignedLong(string s, out ulong i)
+	public static bool TryParseUnsignedLong(string s, out ulong value)
 	{
 		if (s == null)
 		{
-			i = 0;
+			value = 0;
 			return false;
 		}
 		var space = s.IndexOf(' ');
 		if (space != -1)
 			s = s.Substring(0, space);
 		if (s.StartsWith("0x"))
-			return ulong.TryParse(s.Substring(2), NumberStyles.AllowHexSpecifier, null, out i);
+			return ulong.TryParse(s.Substring(2), NumberStyles.AllowHexSpecifier, null, out value);
 
-		return ulong.TryParse(s, out i);
+		return ulong.TryParse(s, out value);
 	}
 
 	public static JsonNode Parse(string json)
