@@ -430,34 +430,34 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
 
     List<IFocusable2> FindOpenFocusables(SourceType location)
     {
-        var l = new List<IFocusable2>();
+        var open = new List<IFocusable2>();
 
-        foreach (var cl in logicalLines)
+        foreach (var line in logicalLines)
         {
-            var e = (cl is INestedSource x) ? x.GetItems()?.Where(m => m.Behavior is IFocusable2) : null;
+            var markers = (line is INestedSource x) ? x.GetItems()?.Where(m => m.Behavior is IFocusable2) : null;
 
-            bool sameLine = cl.Count == location.Line;
-            if (e != null)
-                foreach (var a in e)
+            bool sameLine = line.Count == location.Line;
+            if (markers != null)
+                foreach (var marker in markers)
                 {
-                    var t = (a.Behavior as IFocusable2);
-                    if (t?.IsFocused != true)
+                    var focusable = (marker.Behavior as IFocusable2);
+                    if (focusable?.IsFocused != true)
                         continue;
-                    if (sameLine && a.Position.CharOffset >= location.CharOffset) //Stop right before the specified location as it will be replaced
-                        return l;
-                    if (a.AnchorFlags == Action2.Normal)
-                        l.Add(t);
-                    else if (a.AnchorFlags == Action2.Force)
+                    if (sameLine && marker.Position.CharOffset >= location.CharOffset) //Stop right before the specified location as it will be replaced
+                        return open;
+                    if (marker.AnchorFlags == Action2.Normal)
+                        open.Add(focusable);
+                    else if (marker.AnchorFlags == Action2.Force)
                     {
-                        if (l.LastOrDefault() == t)
-                            l.RemoveAt(l.Count - 1);
+                        if (open.LastOrDefault() == focusable)
+                            open.RemoveAt(open.Count - 1);
                         else
-                            l.Remove(t);
+                            open.Remove(focusable);
                     }
                 }
 
             if(sameLine) //Everything after this point will be regenerated anyway
-                return l;
+                return open;
         }
 
         return null;
