@@ -460,13 +460,13 @@ public partial class GcovDetacher
             if (patchedFunctions != null && patchedFunctions.Count > 0)
             {
                 var lastWriteTime = File.GetLastWriteTime(path);
-                var f = new ElfFile(path, DecodingHelpers.ElfReaderOptions.AllFiles);
-                foreach (var m in f.AllSections)
+                var elfFile = new ElfFile(path, DecodingHelpers.ElfReaderOptions.AllFiles);
+                foreach (var section in elfFile.AllSections)
                 {
-                    if (patchedFunctions.TryGetValue(m.Name, out var block))
-                        f.SetSectionName(m, ".detached." + m.Name);
+                    if (patchedFunctions.TryGetValue(section.Name, out var block))
+                        elfFile.SetSectionName(section, ".detached." + section.Name);
                 }
-                f.Save(null);
+                elfFile.Save(null);
                 File.SetLastWriteTime(path, lastWriteTime);
             }
 
