@@ -169,9 +169,9 @@ public class LinkingExtractionWriter : ExtractionWriter
             }
             else
             {
-                int l = CalcAbsLevel(s.LinkTarget, true);
-                int h = CalcAbsLevel(s.EntryName, false) - 1;
-                if (l <= h)
+                int targetLevelsUp = CalcAbsLevel(s.LinkTarget, true);
+                int entryDepth = CalcAbsLevel(s.EntryName, false) - 1;
+                if (targetLevelsUp <= entryDepth)
                     relTarget = s.LinkTarget.Replace('/', '\\');
             }
 
