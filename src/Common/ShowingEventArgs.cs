@@ -5,8 +5,8 @@ public class ShowingEventArgs : EventArgs
 {
     public readonly MessageBoxRequest Request;
     public Nullable<LogLevel3> Result;
-    public ShowingEventArgs(MessageBoxRequest args)
+    public ShowingEventArgs(MessageBoxRequest request)
     {
-        Request = args;
+        Request = request;
     }
 }
