@@ -6,9 +6,9 @@ using Dravidor.GUI.Portable.Services;
 public class MessageBoxService
 {
     private readonly AppHost host;
-    public MessageBoxService(AppHost context)
+    public MessageBoxService(AppHost host)
     {
-        host = context;
+        this.host = host;
     }
     public static Exception UnwrapException(Exception ex) => StatusReport.UnwrapInvocation(ex);
     public event Action<Exception> ErrorReported;
