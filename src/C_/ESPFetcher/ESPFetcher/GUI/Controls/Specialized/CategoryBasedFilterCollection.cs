@@ -8,9 +8,9 @@ public class CategoryFilterCollection<TItem, TIcon> : NotifyingModel, ICategoryB
 {
 
 	private List<FilterItem> _Filters = new List<FilterItem>();
-	public CategoryFilterCollection(string DisplayNameHint = "types") 
+	public CategoryFilterCollection(string displayNameHint = "types") 
 	{
-		_DisplayNameHint = DisplayNameHint;
+		_DisplayNameHint = displayNameHint;
 	}
 
 	private void UpdateProperties()
