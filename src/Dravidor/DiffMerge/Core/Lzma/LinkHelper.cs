@@ -21,12 +21,12 @@ public class LinkingExtractionWriter : ExtractionWriter
         public readonly string EntryPath;
         public bool Created;
 
-        public PendingLink(string loc, string path, string src, string dir)
+        public PendingLink(string linkPath, string relativeTarget, string entryPath, string baseDir)
         {
-            LinkPath = loc;
-            RelativeTarget = path;
-            ResolvedTarget = Path.Combine(dir ?? Path.GetDirectoryName(loc), path);
-            EntryPath = src;
+            LinkPath = linkPath;
+            RelativeTarget = relativeTarget;
+            ResolvedTarget = Path.Combine(baseDir ?? Path.GetDirectoryName(linkPath), relativeTarget);
+            EntryPath = entryPath;
         }
     }
 
@@ -93,7 +93,7 @@ public class LinkingExtractionWriter : ExtractionWriter
         }
     }
 
-    private bool CopyLink(string link, string target, string probablesrc, bool isDirectory)
+    private bool CopyLink(string link, string target, string resolvedTarget, bool isDirectory)
     {
         if (GetFileAttributes(link) != InvalidFileAttributes && !isDirectory)
         {
@@ -110,13 +110,13 @@ public class LinkingExtractionWriter : ExtractionWriter
         {
             try
             {
-                ReparsePoints.CreateJunction(link, probablesrc);
+                ReparsePoints.CreateJunction(link, resolvedTarget);
             }
             catch
             {
                 try
                 {
-                    CopyDirectory(probablesrc, link, true);
+                    CopyDirectory(resolvedTarget, link, true);
                     return true;
                 }
                 catch
@@ -127,11 +127,11 @@ public class LinkingExtractionWriter : ExtractionWriter
         }
         else
         {
-            if (!CreateHardLink(link, probablesrc, IntPtr.Zero))
+            if (!CreateHardLink(link, resolvedTarget, IntPtr.Zero))
             {
                 try
                 {
-                    System.IO.File.Copy(probablesrc, link);
+                    System.IO.File.Copy(resolvedTarget, link);
                 }
                 catch
                 {
