@@ -94,8 +94,8 @@ public class WorkDispatcher
 		if (toComplete.Length != 0)
 			Queue.Dispatch(() =>
 			   {
-				   foreach (var q in toComplete)
-					   q.Work.CompleteFromGUIThread();
+				   foreach (var item in toComplete)
+					   item.Work.CompleteFromGUIThread();
 			   }, Phase.None);
 	}
 
