@@ -11,9 +11,9 @@ public static class DiffUtils
 		var sb = new System.Text.StringBuilder();
 		var eolLength = 0;
 
-		for (int i = 0; i < mlr.sl5; ++i)
+		for (int i = 0; i < mlr.CountB; ++i)
 		{
-			var boundaries = source.Lines[mlr.cq9 + i];
+			var boundaries = source.Lines[mlr.StartB + i];
 			sb.Append(boundaries.GetText(source.Text, ChangeFlags.Removed));
 			eolLength = boundaries.NewlineLength;
 		}
@@ -21,33 +21,33 @@ public static class DiffUtils
 		SourceCoordinates insertionPos;
 		SourceCoordinates deletionPos;
 
-		if (mlr.iaa == immutableSnapshot.LineCount)
+		if (mlr.EndA == immutableSnapshot.LineCount)
 		{
 			deletionPos = new SourceCoordinates(immutableSnapshot.LineCount - 1, immutableSnapshot.Lines[immutableSnapshot.LineCount - 1].Length);
 			sb.Length -= eolLength;
 
-			if (mlr.sl5 == 0)
+			if (mlr.CountB == 0)
 			{
-				if (mlr.v01 == 0)
+				if (mlr.StartA == 0)
 					throw new Exception("Deleting the only document line is not allowed");
-				insertionPos = new SourceCoordinates(mlr.v01 - 1, immutableSnapshot.Lines[mlr.v01 - 1].Length);
+				insertionPos = new SourceCoordinates(mlr.StartA - 1, immutableSnapshot.Lines[mlr.StartA - 1].Length);
 			}
-			else if (mlr.a3c == 0)
+			else if (mlr.CountA == 0)
 			{
 				insertionPos = deletionPos;
-				var eol = mlr.cq9 > 0 ? source.Lines[mlr.cq9 - 1].GetNewline(source.Text) : "\n";
+				var eol = mlr.StartB > 0 ? source.Lines[mlr.StartB - 1].GetNewline(source.Text) : "\n";
 				sb.Insert(0, eol);
 			}
 			else
-				insertionPos = new SourceCoordinates(mlr.v01, 0);
+				insertionPos = new SourceCoordinates(mlr.StartA, 0);
 		}
 		else
 		{
 			if (sb.Length > 0 && sb[sb.Length - 1] != '\n')
 				sb.Append("\n");
 
-			insertionPos = new SourceCoordinates(mlr.v01, 0);
-			deletionPos = new SourceCoordinates(mlr.iaa, 0);
+			insertionPos = new SourceCoordinates(mlr.StartA, 0);
+			deletionPos = new SourceCoordinates(mlr.EndA, 0);
 		}
 
 		return new TextEdit2(
@@ -79,8 +79,8 @@ public static class DiffUtils
 			int lcOnA = 0;
 			int lcOnB = 0;
 
-			if (cur.a3c > 0 || cur.sl5 > 0)
-				for (; ai < range.v01; ++ai)
+			if (cur.CountA > 0 || cur.CountB > 0)
+				for (; ai < range.StartA; ++ai)
 				{
 					if (lc(ai))
 						++lcOnA;
@@ -90,19 +90,19 @@ public static class DiffUtils
 
 			if (lcOnA > 0 && lcOnB == 0)
 			{
-				cur.sl5 += lcOnA + range.sl5;
-				cur.a3c += lcOnA + range.a3c;
-				ai = range.iaa;
+				cur.CountB += lcOnA + range.CountB;
+				cur.CountA += lcOnA + range.CountA;
+				ai = range.EndA;
 				continue;
 			}
-			else if (cur.a3c > 0 || cur.sl5 > 0)
+			else if (cur.CountA > 0 || cur.CountB > 0)
 				yield return cur;
 
 			cur = range;
-			ai = range.iaa;
+			ai = range.EndA;
 		}
 
-		if (cur.a3c > 0 || cur.sl5 > 0)
+		if (cur.CountA > 0 || cur.CountB > 0)
 			yield return cur;
 	}
 
@@ -119,11 +119,11 @@ public static class DiffUtils
 	{
 		var wa = new DiffHunk()
 		{
-			v01 = (segmentsA.Length <= mlr.v01) ? a0inB : segmentsA[mlr.v01].Offset,
-			cq9 = (segmentsB.Length <= mlr.cq9) ? b0inB : segmentsB[mlr.cq9].Offset
+			StartA = (segmentsA.Length <= mlr.StartA) ? a0inB : segmentsA[mlr.StartA].Offset,
+			StartB = (segmentsB.Length <= mlr.StartB) ? b0inB : segmentsB[mlr.StartB].Offset
 		};
-		wa.a3c = (mlr.a3c == 0) ? 0 : segmentsA[mlr.iaa - 1].End - wa.v01;
-		wa.sl5 = (mlr.sl5 == 0) ? 0 : segmentsB[mlr.gie - 1].End - wa.cq9;
+		wa.CountA = (mlr.CountA == 0) ? 0 : segmentsA[mlr.EndA - 1].End - wa.StartA;
+		wa.CountB = (mlr.CountB == 0) ? 0 : segmentsB[mlr.EndB - 1].End - wa.StartB;
 		return wa;
 	}
 
@@ -131,14 +131,14 @@ public static class DiffUtils
 	{
 		DiffHunk prev = default(DiffHunk);
 		foreach (var range in mlr)
-			if (prev.t4e && prev.iaa == range.v01 && prev.gie == range.cq9)
+			if (!prev.IsEmpty && prev.EndA == range.StartA && prev.EndB == range.StartB)
 			{
-				prev.a3c += range.a3c;
-				prev.sl5 += range.sl5;
+				prev.CountA += range.CountA;
+				prev.CountB += range.CountB;
 			}
-			else if (prev.t4e)
+			else if (!prev.IsEmpty)
 			{
-				if (range.v01 <= prev.iaa)
+				if (range.StartA <= prev.EndA)
 					throw new Exception("Inconsistent diff records");
 
 				yield return prev;
@@ -147,7 +147,7 @@ public static class DiffUtils
 			else
 				prev = range;
 
-		if (prev.t4e)
+		if (!prev.IsEmpty)
 			yield return prev;
 	}
 
@@ -157,17 +157,17 @@ public static class DiffUtils
 
 		foreach (var range in mlr)
 		{
-			while (ai < range.v01)
+			while (ai < range.StartA)
 				yield return new AlignedPair(ai++, bi++);
 
-			for (int i = 0; i < range.a3c; ++i)
-				yield return new AlignedPair(range.v01 + i, -1);
+			for (int i = 0; i < range.CountA; ++i)
+				yield return new AlignedPair(range.StartA + i, -1);
 
-			for (int i = 0; i < range.sl5; ++i)
-				yield return new AlignedPair(-1, range.cq9 + i);
+			for (int i = 0; i < range.CountB; ++i)
+				yield return new AlignedPair(-1, range.StartB + i);
 
-			ai = range.iaa;
-			bi = range.gie;
+			ai = range.EndA;
+			bi = range.EndB;
 		}
 
 		while (ai < aFinalLinesCount)
@@ -263,11 +263,11 @@ public static class DiffUtils
 		{
 			MatchBlock block = default(MatchBlock);
 
-			if (nextA < hunk.v01)
-				block = new MatchBlock(nextA, nextB, hunk.v01 - nextA);
+			if (nextA < hunk.StartA)
+				block = new MatchBlock(nextA, nextB, hunk.StartA - nextA);
 
-			nextA = hunk.iaa;
-			nextB = hunk.gie;
+			nextA = hunk.EndA;
+			nextB = hunk.EndB;
 
 			return block;
 		}
@@ -276,10 +276,10 @@ public static class DiffUtils
 		{
 			return TakeUnchangedBefore(new DiffHunk()
 			{
-				v01 = indexA,
-				cq9 = indexB,
-				sl5 = 1,
-				a3c = 1
+				StartA = indexA,
+				StartB = indexB,
+				CountB = 1,
+				CountA = 1
 			});
 		}
 

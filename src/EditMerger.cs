@@ -70,19 +70,19 @@ public class EditMerger
 				foreach (var operation in subArtifact.Lines)
 					collector.Add(new SequenceDiff.DiffHunk
 					{
-						v01 = item.Start + operation.v01,
-						cq9 = item.Start + delta + operation.cq9,
-						a3c = operation.a3c,
-						sl5 = operation.sl5
+						StartA = item.Start + operation.StartA,
+						StartB = item.Start + delta + operation.StartB,
+						CountA = operation.CountA,
+						CountB = operation.CountB
 					});
 			}
 			else
 				collector.Add(new SequenceDiff.DiffHunk
 				{
-					v01 = item.Start,
-					cq9 = item.Start + delta,
-					a3c = item.RemovedLineCount,
-					sl5 = item.InsertedLineCount
+					StartA = item.Start,
+					StartB = item.Start + delta,
+					CountA = item.RemovedLineCount,
+					CountB = item.InsertedLineCount
 				});
 			orig.RemoveRange(item.Start + delta, item.End - item.Start);
 			orig.InsertRange(item.Start + delta, repl);

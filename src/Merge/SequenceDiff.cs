@@ -9,8 +9,7 @@ public class SequenceDiff
 	const long MaxTableSize = 1L << 26;
 
 	// One changed region: CountA items at StartA in A are replaced by CountB items at StartB in B.
-	// DiffUtils and EditMerger know the fields as v01/cq9/a3c/sl5 (iaa/gie = ends, t4e = not empty),
-	// the outline code as OldStart/OldEnd/NewStart/NewEnd.
+	// The outline code knows the bounds as OldStart/OldEnd/NewStart/NewEnd.
 	public struct DiffHunk
 	{
 		public int StartA, CountA, StartB, CountB;
@@ -23,14 +22,6 @@ public class SequenceDiff
 		public int OldEnd => EndA;
 		public int NewStart => StartB;
 		public int NewEnd => EndB;
-
-		public int v01 { get => StartA; set => StartA = value; }
-		public int cq9 { get => StartB; set => StartB = value; }
-		public int a3c { get => CountA; set => CountA = value; }
-		public int sl5 { get => CountB; set => CountB = value; }
-		public int iaa => EndA;
-		public int gie => EndB;
-		public bool t4e => !IsEmpty;
 
 		public DiffHunk(int startA, int countA, int startB, int countB)
 		{
