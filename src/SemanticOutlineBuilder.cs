@@ -86,21 +86,21 @@ class SemanticOutlineBuilder
 		        SequenceDiff.Compute(allPrevNames, newElementsArray.ArraySelect(semantic => SegmentExtensions.GetDisplayName(semantic.Identity, commonPrefix) ?? ""),
 		                                        StringComparer.OrdinalIgnoreCase);
 		var nodes      = new List<PresentableSemanticOutlineNode>();
-		foreach (var hole in HunkMatcher.uda(comparison, prevElements.Length, newElementsArray.Length))
+		foreach (var hole in HunkMatcher.Split(comparison, prevElements.Length, newElementsArray.Length))
 		{
-			if (!hole.vvh && hole.y69 > 0 && hole.wai > 0)
+			if (!hole.IsMatch && hole.CountA > 0 && hole.CountB > 0)
 			{
 				//Apparently the sequence changed order
 				var repoin     = EnsureLineNumberHash();
-				var newPositions = new int[hole.wai];
+				var newPositions = new int[hole.CountB];
 				int        prevIdx      = 0;
-				for (int i = 0; i < hole.wai; i++)
+				for (int i = 0; i < hole.CountB; i++)
 				{
-					int line = repoin.TryGet(newElementsArray[hole.t0i + i].Coordinates.Line) - 1;
+					int line = repoin.TryGet(newElementsArray[hole.IndexB + i].Coordinates.Line) - 1;
 					newPositions[i] = -1;
-					for (; prevIdx < hole.y69; prevIdx++)
+					for (; prevIdx < hole.CountA; prevIdx++)
 					{
-						int m = prevElements[hole.iyc + prevIdx].Coordinates.Line;
+						int m = prevElements[hole.IndexA + prevIdx].Coordinates.Line;
 						if (m == line)
 						{
 							newPositions[i] = prevIdx;
@@ -110,7 +110,7 @@ class SemanticOutlineBuilder
 							break;
 					}
 				}
-				foreach (var shuffled in HunkMatcher.mqi(hole.lyh(), newPositions))
+				foreach (var shuffled in HunkMatcher.ReconstructEdits(hole.ToHunk(), newPositions))
 					AddNode(parent, newElementsArray, nodes, shuffled);
 			}
 			else
@@ -124,21 +124,21 @@ class SemanticOutlineBuilder
 	private void AddNode(PresentableSemanticOutlineNode parent, OutlineNode[] newElementsArray, List<PresentableSemanticOutlineNode> nodes,
 	                     HunkMatcher.Segment hole)
 	{
-		if (hole.vvh)
+		if (hole.IsMatch)
 		{
-			for (int i = 0; i < hole.p67; i++)
+			for (int i = 0; i < hole.Count; i++)
 			{
-				var prevVersion = prevElements[hole.iyc + i];
+				var prevVersion = prevElements[hole.IndexA + i];
 				var partner     = MakePartner(prevVersion);
-				nodes.Add(new PresentableSemanticOutlineNode(parent, resolver, newElementsArray[hole.t0i + i], partner){PreviousVersionNode = prevVersion});
+				nodes.Add(new PresentableSemanticOutlineNode(parent, resolver, newElementsArray[hole.IndexB + i], partner){PreviousVersionNode = prevVersion});
 			}
 		}
 		else
 		{
-			for (int i = 0; i < hole.y69; i++)
-				nodes.Add(new PresentableSemanticOutlineNode(parent, resolver, prevElements[hole.iyc + i], null) {DiffState = DiffTextKind.Removed});
-			for (int i = 0; i < hole.wai; i++)
-				nodes.Add(new PresentableSemanticOutlineNode(parent, resolver, newElementsArray[hole.t0i + i], null) {DiffState = DiffTextKind.New});
+			for (int i = 0; i < hole.CountA; i++)
+				nodes.Add(new PresentableSemanticOutlineNode(parent, resolver, prevElements[hole.IndexA + i], null) {DiffState = DiffTextKind.Removed});
+			for (int i = 0; i < hole.CountB; i++)
+				nodes.Add(new PresentableSemanticOutlineNode(parent, resolver, newElementsArray[hole.IndexB + i], null) {DiffState = DiffTextKind.New});
 		}
 	}
 

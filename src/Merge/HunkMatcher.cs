@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 // Splits diff hunks into runs of matched and changed items.
-// SemanticOutlineBuilder knows it as zl9 (uda = Split, mqi = ReconstructEdits, dzf = Segment).
 public static class HunkMatcher
 {
 	// A run of items: matched (IsMatch, Count items from IndexA/IndexB) or changed (CountA items at IndexA replaced by CountB at IndexB).
@@ -14,18 +13,10 @@ public static class HunkMatcher
 
 		public int Count => IsMatch ? CountA : Math.Max(CountA, CountB);
 
-		public bool vvh => IsMatch;
-		public int p67 => Count;
-		public int iyc => IndexA;
-		public int t0i => IndexB;
-		public int y69 => CountA;
-		public int wai => CountB;
-
 		public static Segment Match(int indexA, int indexB, int count) => new Segment { IsMatch = true, IndexA = indexA, IndexB = indexB, CountA = count, CountB = count };
 		public static Segment Change(int indexA, int countA, int indexB, int countB) => new Segment { IndexA = indexA, IndexB = indexB, CountA = countA, CountB = countB };
 
 		public SequenceDiff.DiffHunk ToHunk() => new SequenceDiff.DiffHunk(IndexA, CountA, IndexB, CountB);
-		public SequenceDiff.DiffHunk lyh() => ToHunk();
 
 		public override string ToString()
 		{
@@ -50,8 +41,6 @@ public static class HunkMatcher
 			yield return Segment.Match(ai, bi, countA - ai);
 	}
 
-	public static IEnumerable<Segment> uda(IEnumerable<SequenceDiff.DiffHunk> hunks, int countA, int countB) => Split(hunks, countA, countB);
-
 	// Pairs items inside one hunk: matches[i] is the item of A (counted from hunk.StartA, negative = none) that item i of B
 	// (counted from hunk.StartB) corresponds to. Pairs that keep the order are reported one by one as matches, the rest as changes.
 	public static IEnumerable<Segment> ReconstructEdits(SequenceDiff.DiffHunk hunk, int[] matches)
@@ -71,6 +60,4 @@ public static class HunkMatcher
 		if (hunk.CountA > nextA || hunk.CountB > pendingB)
 			yield return Segment.Change(hunk.StartA + nextA, hunk.CountA - nextA, hunk.StartB + pendingB, hunk.CountB - pendingB);
 	}
-
-	public static IEnumerable<Segment> mqi(SequenceDiff.DiffHunk hunk, int[] matches) => ReconstructEdits(hunk, matches);
 }
