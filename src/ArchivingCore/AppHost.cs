@@ -24,7 +24,6 @@ public class AppHost : IVersionedItem
     private readonly Assembly assembly;
     private readonly LocalDataStoreSlot dataSlot;
     public readonly ThemeManager Theme;
-    public ThemeManager egg => Theme; // the name LineStatusBar uses
     public readonly MessageBoxService Messages;
     public readonly DialogService Windows;
     private readonly DispatchContext dispatcher;

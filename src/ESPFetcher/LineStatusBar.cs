@@ -47,7 +47,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 	{
 		if (serviceAccessService != null)
 			return serviceAccessService as IEnumBrushMap<Step>;
-		serviceAccessService = _ManagedServiceAccessor.Host?.egg.GetRegistration(typeof(Step)).Collection;
+		serviceAccessService = _ManagedServiceAccessor.Host?.Theme.GetRegistration(typeof(Step)).Collection;
 		return serviceAccessService as IEnumBrushMap<Step>;
 	}
 
