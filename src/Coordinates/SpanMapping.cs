@@ -4,7 +4,7 @@ public struct SpanMapping
 {
 	public readonly SourceCoordinates SourceStart;  //start of the changed original range in SourceText
 	public readonly SourceCoordinates SourceEnd;    //end of the same range within the source document
-	public readonly SourceCoordinates TargetStart;   //end of the range within the drived document
+	public readonly SourceCoordinates TargetEnd;   //end of the range within the drived document
 	public TextRange2 SourceRange
 	{
 		get
@@ -16,12 +16,12 @@ public struct SpanMapping
 	{
 		get
 		{
-			return SourceStart.Line == SourceEnd.Line && SourceStart.Line == TargetStart.Line;
+			return SourceStart.Line == SourceEnd.Line && SourceStart.Line == TargetEnd.Line;
 		}
 	}
 	public TextDelta GetShift()
 	{
-		return TargetStart - SourceEnd;
+		return TargetEnd - SourceEnd;
 	}
 	private bool IsSourceEmpty
 	{
@@ -34,32 +34,32 @@ public struct SpanMapping
 	{
 		get
 		{
-			return SourceStart == TargetStart;
+			return SourceStart == TargetEnd;
 		}
 	}
-	public SpanMapping(SourceCoordinates aStart, SourceCoordinates aOriginalEnd, SourceCoordinates SourceEnd)
+	public SpanMapping(SourceCoordinates aStart, SourceCoordinates aOriginalEnd, SourceCoordinates aTargetEnd)
 	{
 		this.SourceStart = aStart;
 		this.SourceEnd = aOriginalEnd;
-		this.TargetStart = SourceEnd;
+		this.TargetEnd = aTargetEnd;
 	}
 	public override string ToString()
 	{
-		return string.Format("[{0} .. {1}] => {2}", this.SourceStart, this.SourceEnd, this.TargetStart);
+		return string.Format("[{0} .. {1}] => {2}", this.SourceStart, this.SourceEnd, this.TargetEnd);
 	}
-	public static SpanMapping? Merge(SpanMapping a1, SpanMapping a2)
+	public static SpanMapping? Merge(SpanMapping aFirst, SpanMapping aSecond)
 	{
-		if (a1.IsSourceEmpty && a2.IsSourceEmpty)
+		if (aFirst.IsSourceEmpty && aSecond.IsSourceEmpty)
 		{
-			if (a2.SourceStart == a1.TargetStart)
-				return new SpanMapping(a1.SourceStart, a1.SourceStart, a2.TargetStart);
+			if (aSecond.SourceStart == aFirst.TargetEnd)
+				return new SpanMapping(aFirst.SourceStart, aFirst.SourceStart, aSecond.TargetEnd);
 		}
-		else if (a1.IsTargetAtSourceStart && a2.IsTargetAtSourceStart)
+		else if (aFirst.IsTargetAtSourceStart && aSecond.IsTargetAtSourceStart)
 		{
-			if (a2.SourceStart == a1.TargetStart)
-				return new SpanMapping(a1.SourceStart, a2.SourceEnd + (a1.SourceEnd - a1.TargetStart), a1.SourceStart);
-			if (a2.SourceEnd == a1.SourceStart)
-				return new SpanMapping(a2.SourceStart, a1.SourceEnd, a2.SourceStart);
+			if (aSecond.SourceStart == aFirst.TargetEnd)
+				return new SpanMapping(aFirst.SourceStart, aSecond.SourceEnd + (aFirst.SourceEnd - aFirst.TargetEnd), aFirst.SourceStart);
+			if (aSecond.SourceEnd == aFirst.SourceStart)
+				return new SpanMapping(aSecond.SourceStart, aFirst.SourceEnd, aSecond.SourceStart);
 		}
 		return null;
 	}
@@ -79,9 +79,9 @@ public struct SpanMapping
 		if (position.Valid && position >= SourceStart)
 		{
 			if (position > SourceEnd)
-				result = TargetStart + (position - SourceEnd);
+				result = TargetEnd + (position - SourceEnd);
 			else
-				result = TargetStart;
+				result = TargetEnd;
 			return true;
 		}
 		return false;

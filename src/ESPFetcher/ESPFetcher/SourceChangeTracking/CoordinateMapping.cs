@@ -48,7 +48,7 @@ public class SpanBoundaries
 	{
 		var before = mapping.SourceStart;
 		var after = mapping.SourceEnd;
-		var newValue = mapping.TargetStart;
+		var newValue = mapping.TargetEnd;
 		for (int i = 0; i < Boundaries.Length; i++)
 		{
 			if (!Boundaries[i].Position.Valid)

@@ -7,7 +7,7 @@ public class EditBroadcaster
 	public void BroadcastEdit(SpanMapping mapping)
 	{
 		foreach (var tr in _ActiveTrackersArray)
-			tr.Extend(mapping.SourceStart, mapping.SourceEnd, mapping.TargetStart);
+			tr.Extend(mapping.SourceStart, mapping.SourceEnd, mapping.TargetEnd);
 	}
 	public ISession CreateTracker()
 	{
