@@ -89,7 +89,7 @@ public class SegmentedList<T>
             _Factory.Validate();
             var removedItems = MeldeTia.Tools.DataExtensions.ToHashSet<T1>(System.Linq.Enumerable.Where(this, a => filter(a)), null);
             _Items?.RemoveAll(removedItems.Contains);
-            _Factory._Factory.UnionWith(removedItems);
+            _Factory._Factory.RemoveItems(removedItems);
             ItemCount -= removedItems.Count;
             _Factory.Validate();
         }

@@ -102,7 +102,7 @@ public class CoreTypesTests
 
     class FlatList : List<object>, MeldeTia.Collections.IReadOnlyList<object>
     {
-        public void UnionWith<T1>(IEnumerable<T1> removedItems)
+        public void RemoveItems<T1>(IEnumerable<T1> removedItems)
         {
             foreach (var item in removedItems)
                 Remove(item);

@@ -10,6 +10,6 @@ namespace MeldeTia.Collections
         void InsertRange(int index, IEnumerable<T> items);
         void RemoveRange(int index, int count);
         /// <summary>Removes the given items from the list (SegmentedList's RemoveWhere passes the removed set).</summary>
-        void UnionWith<T1>(IEnumerable<T1> removedItems) where T1 : T;
+        void RemoveItems<T1>(IEnumerable<T1> removedItems) where T1 : T;
     }
 }
