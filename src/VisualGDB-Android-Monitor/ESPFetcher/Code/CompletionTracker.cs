@@ -29,20 +29,20 @@ public class CompletionTracker
 			private set { caret = value; }
 		}
 
-		public TrackingSession(CompletionTracker a2, IEditorDocument a3, SourceCoordinates a4)
+		public TrackingSession(CompletionTracker owner, IEditorDocument editorDocument, SourceCoordinates initialCaret)
 		{
-			tracker = a2;
-			document = a3;
-			Caret = a4;
-			tracker.sessions.Add(a3, this);
+			tracker = owner;
+			document = editorDocument;
+			Caret = initialCaret;
+			tracker.sessions.Add(editorDocument, this);
 		}
 
-		public void Apply(SourceCoordinates a2, SyncFlags a3)
+		public void Apply(SourceCoordinates newCaret, SyncFlags flags)
 		{
-			Caret = a2;
-			if ((a3 & SyncFlags.Write) != 0)
+			Caret = newCaret;
+			if ((flags & SyncFlags.Write) != 0)
 				return;
-			tracker.OnCaretMoved(this, a2);
+			tracker.OnCaretMoved(this, newCaret);
 		}
 
 		public DocumentPath Path {
@@ -69,9 +69,9 @@ public class CompletionTracker
 	{
 		public readonly DocumentPath Path;
 
-		public DocumentEntry(DocumentPath a2)
+		public DocumentEntry(DocumentPath path)
 		{
-			Path = a2;
+			Path = path;
 		}
 
 		public override string ToString()
@@ -88,14 +88,14 @@ public class CompletionTracker
 	private Dictionary<DocumentPath, DocumentEntry> entries = new Dictionary<DocumentPath, DocumentEntry>();
 	public int LineThreshold = 10;
 
-	public CompletionTracker(DocumentChangeTracker a2)
+	public CompletionTracker(DocumentChangeTracker documentChangeTracker)
 	{
-		changeTracker = a2;
+		changeTracker = documentChangeTracker;
 	}
 
-	public ISelectionSession CreateSession(IEditorDocument a2, SourceCoordinates a3)
+	public ISelectionSession CreateSession(IEditorDocument editorDocument, SourceCoordinates initialCaret)
 	{
-		return new TrackingSession(this, a2, a3);
+		return new TrackingSession(this, editorDocument, initialCaret);
 	}
 
 	public void Reset()
@@ -105,62 +105,61 @@ public class CompletionTracker
 		sessions.Clear();
 	}
 
-	private void OnCommit(TrackingSession a2)
+	private void OnCommit(TrackingSession session)
 	{
-		if ((object)a2 == (object)activeSession)
+		if (session == activeSession)
 			return;
-		activeSession = a2;
-		if (a2.Node == null)
-			a2.Node = entries.GetOrInsert(a2.Path, (DocumentPath a1) => new DocumentEntry(a1));
-		AddNode(a2.Node, a2.Caret, false);
+		activeSession = session;
+		if (session.Node == null)
+			session.Node = entries.GetOrInsert(session.Path, (DocumentPath path) => new DocumentEntry(path));
+		AddNode(session.Node, session.Caret, false);
 	}
 
-	private void AddNode(DocumentEntry a2, SourceCoordinates a3, bool a4)
+	private void AddNode(DocumentEntry entry, SourceCoordinates position, bool isFinal)
 	{
-		if ((object)activeNode?.Document == (object)a2) {
+		if (activeNode?.Document == entry) {
 			currentNode?.SaveVersion();
 			currentNode = activeNode;
 		} else {
-			if ((object)a2 == (object)currentNode?.Document) {
+			if (entry == currentNode?.Document) {
 				if (currentNode?.IsFinal == false) {
-					currentNode.IsFinal = a4;
-					currentNode.Position = a3;
+					currentNode.IsFinal = isFinal;
+					currentNode.Position = position;
 					return;
 				}
 			}
-			TrackerNode a = new TrackerNode(this, a2, a3, a4);
+			TrackerNode node = new TrackerNode(this, entry, position, isFinal);
 			currentNode?.SaveVersion();
-			currentNode?.InsertAfter(a);
-			currentNode = a;
+			currentNode?.InsertAfter(node);
+			currentNode = node;
 			return;
 		}
 	}
 
-	private void OnCaretMoved(TrackingSession a2, SourceCoordinates a3)
+	private void OnCaretMoved(TrackingSession session, SourceCoordinates newCaret)
 	{
-		if ((object)a2 != (object)activeSession)
+		if (session != activeSession)
 			return;
-		if (currentNode != null && (object)currentNode.Document == (object)a2.Node && Math.Abs(currentNode.Position.Line - a3.Line) < LineThreshold) {
-			currentNode.Position = a3;
+		if (currentNode != null && currentNode.Document == session.Node && Math.Abs(currentNode.Position.Line - newCaret.Line) < LineThreshold) {
+			currentNode.Position = newCaret;
 		} else {
-			AddNode(a2.Node, a2.Caret, true);
+			AddNode(session.Node, session.Caret, true);
 		}
 	}
 
-	public ITrackerNode GetAdjacentNode(Mode2 a2)
+	public ITrackerNode GetAdjacentNode(Mode2 direction)
 	{
-		TrackerNode a;
-		if (a2 != Mode2.Backward) {
-			a = currentNode?.Next;
+		TrackerNode node;
+		if (direction != Mode2.Backward) {
+			node = currentNode?.Next;
 		} else {
-			a = currentNode?.Previous;
+			node = currentNode?.Previous;
 		}
-		TrackerNode b = a;
-		if (b == null) {
-			return a;
+		if (node == null) {
+			return node;
 		}
-		b.UpdateFromChanges();
-		return a;
+		node.UpdateFromChanges();
+		return node;
 	}
 
 	private class TrackerNode : ITrackerNode
@@ -193,12 +192,12 @@ public class CompletionTracker
 			private set { previous = value; }
 		}
 
-		public TrackerNode(CompletionTracker a2, DocumentEntry a3, SourceCoordinates a4, bool a5)
+		public TrackerNode(CompletionTracker owner, DocumentEntry entry, SourceCoordinates initialPosition, bool final)
 		{
-			tracker = a2;
-			Document = a3;
-			Position = a4;
-			IsFinal = a5;
+			tracker = owner;
+			Document = entry;
+			Position = initialPosition;
+			IsFinal = final;
 		}
 
 		public override string ToString()
@@ -208,9 +207,9 @@ public class CompletionTracker
 
 		public IDisposable Track()
 		{
-			ActionDisposable a = new ActionDisposable(EndTracking);
+			ActionDisposable disposable = new ActionDisposable(EndTracking);
 			tracker.activeNode = this;
-			return a;
+			return disposable;
 		}
 
 		public DocumentPath Path {
@@ -221,16 +220,16 @@ public class CompletionTracker
 			get { return Position; }
 		}
 
-		public void InsertAfter(TrackerNode a2)
+		public void InsertAfter(TrackerNode node)
 		{
-			if (a2.Next != null || a2.Previous != null)
+			if (node.Next != null || node.Previous != null)
 				throw new Exception("The node has already been inserted");
-			a2.Next = Next;
-			TrackerNode a = Next;
-			if (a != null)
-				a.Previous = a2;
-			a2.Previous = this;
-			Next = a2;
+			node.Next = Next;
+			TrackerNode oldNext = Next;
+			if (oldNext != null)
+				oldNext.Previous = node;
+			node.Previous = this;
+			Next = node;
 		}
 
 		internal void SaveVersion()
@@ -240,14 +239,14 @@ public class CompletionTracker
 
 		internal void UpdateFromChanges()
 		{
-			List<SpanMapping> e = tracker.changeTracker.GetChangesSince(Path, savedVersion);
-			SourceCoordinates a = Position;
-			foreach (var c in e.EnsureNotNull<SpanMapping>()) {
-				SourceCoordinates d;
-				if (c.TryMap(a, out d))
-					a = d;
+			List<SpanMapping> changes = tracker.changeTracker.GetChangesSince(Path, savedVersion);
+			SourceCoordinates pos = Position;
+			foreach (var change in changes.EnsureNotNull<SpanMapping>()) {
+				SourceCoordinates mapped;
+				if (change.TryMap(pos, out mapped))
+					pos = mapped;
 			}
-			Position = a;
+			Position = pos;
 			savedVersion = tracker.changeTracker.BeginVersion();
 		}
 
@@ -260,62 +259,62 @@ public class CompletionTracker
 
 public static class EditorTextExtensions
 {
-	public static TextRange2 GetSegmentAt(this IDisplayNameProvider a1, SourceCoordinates a2, ConnectionState a3)
+	public static TextRange2 GetSegmentAt(this IDisplayNameProvider provider, SourceCoordinates position, ConnectionState mode)
 	{
-		return Tokenizer.GetWordRange(a1.GetLineText(a2.Line), a2, a3);
+		return Tokenizer.GetWordRange(provider.GetLineText(position.Line), position, mode);
 	}
 
-	public static string GetLineText(this IDisplayNameProvider a1, int a2)
+	public static string GetLineText(this IDisplayNameProvider provider, int line)
 	{
-		return a1.GetDisplayName(new TextRange2(new SourceCoordinates(a2, 0), new SourceCoordinates(a2, int.MaxValue)), true);
+		return provider.GetDisplayName(new TextRange2(new SourceCoordinates(line, 0), new SourceCoordinates(line, int.MaxValue)), true);
 	}
 
-	public static string GetFullText(this ILineIndex a1)
+	public static string GetFullText(this ILineIndex index)
 	{
-		return ((IDisplayNameProvider)a1).GetDisplayName(TextRange2.Everything, true);
+		return ((IDisplayNameProvider)index).GetDisplayName(TextRange2.Everything, true);
 	}
 
-	public static string[] GetLines(this ILineIndex a1)
+	public static string[] GetLines(this ILineIndex index)
 	{
-		return a1.GetFullText()?.Split(new char[] { '\n' }, StringSplitOptions.None);
+		return index.GetFullText()?.Split(new char[] { '\n' }, StringSplitOptions.None);
 	}
 
-	public static string ComputeCompletionFilter(this IAnchoredDocument a1, SourceCoordinates a2, out TextRange2 a3, out bool a4, ILogger a5 = null)
+	public static string ComputeCompletionFilter(this IAnchoredDocument document, SourceCoordinates start, out TextRange2 range, out bool isAtWordEnd, ILogger logger = null)
 	{
-		a3 = default(TextRange2);
-		a4 = false;
+		range = default(TextRange2);
+		isAtWordEnd = false;
 		try {
-			SourceCoordinates a = a1.Anchor;
-			a3 = new TextRange2(a2, a);
-			if (a <= a2 || a3.Start.Line != a3.End.Line)
+			SourceCoordinates anchor = document.Anchor;
+			range = new TextRange2(start, anchor);
+			if (anchor <= start || range.Start.Line != range.End.Line)
 				return "";
-			int b = a3.End.CharOffset - a3.Start.CharOffset;
-			string c = ((IDisplayNameProvider)a1).GetDisplayName(new TextRange2(a3.Start, a3.End.WithCharOffset(int.MaxValue)), true);
-			string d = c.Substring(0, b);
-			a4 = (d.Length == c.Length || !Tokenizer.IsIdentifierChar(c[d.Length]));
-			if (a5 != null)
-				a5.Log(string.Format("Updated filter for ({0}): '{1}' ({2} characters)", a3, d, d?.Length), ExportFlags.None);
-			return d;
-		} catch (Exception h) {
-			if (a5 != null)
-				a5.LogException(h, "while trying to compute completion filter", Availability.None);
+			int length = range.End.CharOffset - range.Start.CharOffset;
+			string lineText = ((IDisplayNameProvider)document).GetDisplayName(new TextRange2(range.Start, range.End.WithCharOffset(int.MaxValue)), true);
+			string filter = lineText.Substring(0, length);
+			isAtWordEnd = (filter.Length == lineText.Length || !Tokenizer.IsIdentifierChar(lineText[filter.Length]));
+			if (logger != null)
+				logger.Log(string.Format("Updated filter for ({0}): '{1}' ({2} characters)", range, filter, filter?.Length), ExportFlags.None);
+			return filter;
+		} catch (Exception ex) {
+			if (logger != null)
+				logger.LogException(ex, "while trying to compute completion filter", Availability.None);
 			return "";
 		}
 	}
 
-	public static SourceCoordinates InsertCompletion(this IAnchoredDocument a1, string a2, bool a3 = false, bool a4 = false)
+	public static SourceCoordinates InsertCompletion(this IAnchoredDocument document, string text, bool cutAtCaret = false, bool appendSpace = false)
 	{
-		SourceCoordinates a = a1.Anchor;
-		TextRange2 b = a1.GetSegmentAt(a, ConnectionState.Disconnected);
-		if (a3 && a.Line == b.Start.Line && a.Line == b.End.Line && a.CharOffset < b.End.CharOffset) {
-			b = new TextRange2(b.Start, b.End.WithCharOffset(a.CharOffset));
-			if (a4)
-				a2 += " ";
+		SourceCoordinates anchor = document.Anchor;
+		TextRange2 word = document.GetSegmentAt(anchor, ConnectionState.Disconnected);
+		if (cutAtCaret && anchor.Line == word.Start.Line && anchor.Line == word.End.Line && anchor.CharOffset < word.End.CharOffset) {
+			word = new TextRange2(word.Start, word.End.WithCharOffset(anchor.CharOffset));
+			if (appendSpace)
+				text += " ";
 		}
-		a1.Execute(TextRange2.FromLine(b.Start.Line, b.Start.CharOffset, b.End.CharOffset), a2);
-		SourceCoordinates c = b.Start.WithCharOffset(b.Start.CharOffset + a2.Length);
-		a1.Anchor = c;
-		return c;
+		document.Execute(TextRange2.FromLine(word.Start.Line, word.Start.CharOffset, word.End.CharOffset), text);
+		SourceCoordinates newAnchor = word.Start.WithCharOffset(word.Start.CharOffset + text.Length);
+		document.Anchor = newAnchor;
+		return newAnchor;
 	}
 }
 
@@ -325,16 +324,16 @@ public class Utf8BomEncoding : ITextCodec
 	{
 		private bool writeBom;
 
-		public BomAwareEncoder(bool a2)
+		public BomAwareEncoder(bool emitBom)
 		{
-			writeBom = a2;
+			writeBom = emitBom;
 		}
 
-		public byte[] LoadBytes(string a2)
+		public byte[] LoadBytes(string text)
 		{
 			if (writeBom)
-				return Encoding.UTF8.GetBytes("\xFEFF" + a2);
-			return Encoding.UTF8.GetBytes(a2);
+				return Encoding.UTF8.GetBytes(ByteOrderMark + text);
+			return Encoding.UTF8.GetBytes(text);
 		}
 	}
 
@@ -345,16 +344,16 @@ public class Utf8BomEncoding : ITextCodec
 		return new BomAwareEncoder(false);
 	}
 
-	public string Decode(byte[] a2, out IByteSource a3)
+	public string Decode(byte[] bytes, out IByteSource encoder)
 	{
-		string a = Encoding.UTF8.GetString(a2);
-		if (a.Length > 0 && a[0] == '\xFEFF') {
-			a3 = new BomAwareEncoder(true);
-			a = a.Substring(1);
+		string text = Encoding.UTF8.GetString(bytes);
+		if (text.Length > 0 && text[0] == ByteOrderMark) {
+			encoder = new BomAwareEncoder(true);
+			text = text.Substring(1);
 		} else {
-			a3 = new BomAwareEncoder(false);
+			encoder = new BomAwareEncoder(false);
 		}
-		return a;
+		return text;
 	}
 }
 
@@ -366,10 +365,10 @@ public struct DocumentChange {
 		get { return info.Path; }
 	}
 
-	public DocumentChange(DocumentInfo a2, string a3)
+	public DocumentChange(DocumentInfo documentInfo, string sourceText)
 	{
-		info = a2;
-		text = a3;
+		info = documentInfo;
+		text = sourceText;
 	}
 }
 
@@ -382,10 +381,10 @@ public class DocumentChangeTracker : LinkedNodeObject
 			public readonly SpanMapping Change;
 			public readonly int Version;
 
-			public VersionedChange(int a2, SpanMapping a3)
+			public VersionedChange(int changeVersion, SpanMapping mapping)
 			{
-				Change = a3;
-				Version = a2;
+				Change = mapping;
+				Version = changeVersion;
 			}
 
 			public override string ToString()
@@ -400,20 +399,20 @@ public class DocumentChangeTracker : LinkedNodeObject
 			private readonly TextBuffer buffer;
 			private bool isLocked;
 
-			public ChangeSubscription(TrackedDocument a2, TextBuffer a3)
+			public ChangeSubscription(TrackedDocument trackedDocument, TextBuffer textBuffer)
 			{
-				document = a2;
-				buffer = a3;
+				document = trackedDocument;
+				buffer = textBuffer;
 				buffer.StateChanged += new EventHandler<DocumentEventArgs>(OnStateChanged);
 			}
 
-			private void OnStateChanged(object a2, DocumentEventArgs a3)
+			private void OnStateChanged(object sender, DocumentEventArgs e)
 			{
-				OpenEventArgs a = a3 as OpenEventArgs;
-				if (a != null) {
+				OpenEventArgs openArgs = e as OpenEventArgs;
+				if (openArgs != null) {
 					document.LastChanged = DateTime.Now;
 					document.Version = Interlocked.Increment(ref document.owner.currentVersion);
-					document.RecordChange(a.Context.GetChange());
+					document.RecordChange(openArgs.Context.GetChange());
 				}
 			}
 
@@ -428,7 +427,7 @@ public class DocumentChangeTracker : LinkedNodeObject
 
 			public void Dispose()
 			{
-				if ((object)document.subscription == (object)this) {
+				if (document.subscription == this) {
 					buffer.StateChanged -= new EventHandler<DocumentEventArgs>(OnStateChanged);
 					document.subscription = null;
 					document.RemoveIfUnused();
@@ -449,11 +448,11 @@ public class DocumentChangeTracker : LinkedNodeObject
 		private int version;
 		private ChangeSubscription subscription;
 
-		public TrackedDocument(DocumentChangeTracker a2, DocumentPath a3)
+		public TrackedDocument(DocumentChangeTracker tracker, DocumentPath path)
 		{
-			owner = a2;
-			Path = a3;
-			Version = a2.currentVersion;
+			owner = tracker;
+			Path = path;
+			Version = tracker.currentVersion;
 		}
 
 		public override string ToString()
@@ -481,32 +480,31 @@ public class DocumentChangeTracker : LinkedNodeObject
 
 		public DocumentInfo Info {
 			get {
-				ReadOptions a = (subscription?.IsLocked ?? false) ? ReadOptions.Recursive : ReadOptions.None;
+				ReadOptions options = (subscription?.IsLocked ?? false) ? ReadOptions.Recursive : ReadOptions.None;
 				if (subscription?.IsVisible ?? false)
-					a |= ReadOptions.Hidden;
-				return new DocumentInfo(Path, a, LastChanged);
+					options |= ReadOptions.Hidden;
+				return new DocumentInfo(Path, options, LastChanged);
 			}
 		}
 
-		private void RecordChange(SpanMapping a2)
+		private void RecordChange(SpanMapping change)
 		{
-			SpanMapping a;
-			if (current.Version > 0 && (object)owner.lastChangedDocument == (object)this) {
+			SpanMapping merged;
+			if (current.Version > 0 && owner.lastChangedDocument == this) {
 				if (current.Version == owner.changeCounter) {
-					SpanMapping? b = SpanMapping.Merge(current.Change, a2);
-					if (b.HasValue) {
-						a = b.Value;
-						current = new VersionedChange(current.Version, a);
+					SpanMapping? mergeResult = SpanMapping.Merge(current.Change, change);
+					if (mergeResult.HasValue) {
+						merged = mergeResult.Value;
+						current = new VersionedChange(current.Version, merged);
 						return;
 					}
 				}
 			}
 			(history ?? (history = new List<VersionedChange>())).Add(current);
 
-			var tmp = owner;
-			int a1 = tmp.changeCounter + 1;
-			tmp.changeCounter = a1;
-			current = new VersionedChange(a1, a2);
+			int newCounter = owner.changeCounter + 1;
+			owner.changeCounter = newCounter;
+			current = new VersionedChange(newCounter, change);
 			owner.lastChangedDocument = this;
 		}
 
@@ -516,12 +514,12 @@ public class DocumentChangeTracker : LinkedNodeObject
 				owner.documents.Remove(Path);
 		}
 
-		public ILockable Subscribe(TextBuffer a2)
+		public ILockable Subscribe(TextBuffer textBuffer)
 		{
-			ChangeSubscription a = new ChangeSubscription(this, a2);
+			ChangeSubscription newSubscription = new ChangeSubscription(this, textBuffer);
 			if (subscription == null)
-				subscription = a;
-			return a;
+				subscription = newSubscription;
+			return newSubscription;
 		}
 
 		public DocumentChange Open()
@@ -529,17 +527,17 @@ public class DocumentChangeTracker : LinkedNodeObject
 			return new DocumentChange(Info, subscription?.GetSourceText());
 		}
 
-		public List<SpanMapping> GetChangesAfter(ChangeVersion a2)
+		public List<SpanMapping> GetChangesAfter(ChangeVersion version)
 		{
-			List<SpanMapping> a = new List<SpanMapping>();
+			List<SpanMapping> result = new List<SpanMapping>();
 			if (history != null)
-				foreach (var c in history) {
-					if (c.Version > a2.Value)
-						a.Add(c.Change);
+				foreach (var entry in history) {
+					if (entry.Version > version.Value)
+						result.Add(entry.Change);
 				}
-			if (current.Version > a2.Value)
-				a.Add(current.Change);
-			return a;
+			if (current.Version > version.Value)
+				result.Add(current.Change);
+			return result;
 		}
 	}
 
@@ -552,9 +550,9 @@ public class DocumentChangeTracker : LinkedNodeObject
 			return string.Format("#{0}", Value);
 		}
 
-		public ChangeVersion(int a2)
+		public ChangeVersion(int value)
 		{
-			Value = a2;
+			Value = value;
 		}
 	}
 
@@ -575,8 +573,8 @@ public class DocumentChangeTracker : LinkedNodeObject
 	private int changeCounter = 1;
 	private int oldestSnapshotVersion = int.MaxValue;
 
-	public DocumentChangeTracker(IDocumentManager a2)
-		: base(a2)
+	public DocumentChangeTracker(IDocumentManager documentManager)
+		: base(documentManager)
 	{
 	}
 
@@ -587,52 +585,52 @@ public class DocumentChangeTracker : LinkedNodeObject
 		snapshots.Clear();
 	}
 
-	public ILockable Subscribe(DocumentPath a2, TextBuffer a3)
+	public ILockable Subscribe(DocumentPath path, TextBuffer textBuffer)
 	{
 		Release();
-		return documents.GetOrInsert(a2, CreateDocument).Subscribe(a3);
+		return documents.GetOrInsert(path, CreateDocument).Subscribe(textBuffer);
 	}
 
 	public DocumentInfo[] GetChangedDocuments()
 	{
 		Release();
-		return documents.Values.Where((TrackedDocument a1) => a1.IsDirty).ArraySelect((TrackedDocument a1) => a1.Info);
+		return documents.Values.Where((TrackedDocument doc) => doc.IsDirty).ArraySelect((TrackedDocument doc) => doc.Info);
 	}
 
-	public DocumentChange[] GetChanges(DocumentPath a2, bool a3 = false)
+	public DocumentChange[] GetChanges(DocumentPath firstPath, bool onlyActive = false)
 	{
-		List<DocumentChange> b = new List<DocumentChange>();
-		foreach (var d in documents.Values) {
+		List<DocumentChange> result = new List<DocumentChange>();
+		foreach (var doc in documents.Values) {
 			try {
-				if (a3 && !d.IsActive)
+				if (onlyActive && !doc.IsActive)
 					continue;
-				DocumentChange e = d.Open();
-				if (e.text != null && e.info.LastChanged != default(DateTime))
-					b.Add(e);
-			} catch (Exception g) {
-				CommandExtensions.ReportException(this, g, "failed to open " + d.Path.ToString());
+				DocumentChange change = doc.Open();
+				if (change.text != null && change.info.LastChanged != default(DateTime))
+					result.Add(change);
+			} catch (Exception ex) {
+				CommandExtensions.ReportException(this, ex, "failed to open " + doc.Path.ToString());
 			}
 		}
-		if (a2.IsValid) {
-			int i = b.IndexOf((DocumentChange a1) => a1.info.Path == a2).GetValueOrDefault(-1);
+		if (firstPath.IsValid) {
+			int i = result.IndexOf((DocumentChange change) => change.info.Path == firstPath).GetValueOrDefault(-1);
 			if (i > 0) {
-				DocumentChange k = b[i];
+				DocumentChange first = result[i];
 				for (int l = i; l > 0; l--)
-					b[l] = b[l - 1];
-				b[0] = k;
+					result[l] = result[l - 1];
+				result[0] = first;
 			}
 		}
-		return b.ToArray();
+		return result.ToArray();
 	}
 
 	private void UpdateOldestSnapshot()
 	{
 		Release();
 		oldestSnapshotVersion = int.MaxValue;
-		foreach (ChangeSnapshot b in snapshots)
-			oldestSnapshotVersion = Math.Min(oldestSnapshotVersion, b.StartVersion);
-		foreach (TrackedDocument e in documents.Values.ToArray())
-			e.RemoveIfUnused();
+		foreach (ChangeSnapshot snapshot in snapshots)
+			oldestSnapshotVersion = Math.Min(oldestSnapshotVersion, snapshot.StartVersion);
+		foreach (TrackedDocument doc in documents.Values.ToArray())
+			doc.RemoveIfUnused();
 	}
 
 	public IChangeSnapshot CreateSnapshot()
@@ -640,14 +638,14 @@ public class DocumentChangeTracker : LinkedNodeObject
 		return new ChangeSnapshot(this);
 	}
 
-	public List<SpanMapping> GetChangesSince(DocumentPath a2, ChangeVersion a3)
+	public List<SpanMapping> GetChangesSince(DocumentPath path, ChangeVersion version)
 	{
-		return documents.GetOrDefault(a2)?.GetChangesAfter(a3) ?? new List<SpanMapping>();
+		return documents.GetOrDefault(path)?.GetChangesAfter(version) ?? new List<SpanMapping>();
 	}
 
-	private TrackedDocument CreateDocument(DocumentPath a2)
+	private TrackedDocument CreateDocument(DocumentPath path)
 	{
-		return new TrackedDocument(this, a2);
+		return new TrackedDocument(this, path);
 	}
 
 	private class ChangeSnapshot : IChangeSnapshot, IDisposable
@@ -656,12 +654,12 @@ public class DocumentChangeTracker : LinkedNodeObject
 		private readonly DocumentInfo[] items;
 		public readonly int StartVersion;
 
-		public ChangeSnapshot(DocumentChangeTracker a2)
+		public ChangeSnapshot(DocumentChangeTracker owner)
 		{
-			StartVersion = a2.currentVersion;
-			a2.oldestSnapshotVersion = Math.Min(a2.oldestSnapshotVersion, StartVersion);
-			tracker = a2;
-			items = a2.GetChangedDocuments().ArrayWhere((DocumentInfo a1) => (a1.Options & ReadOptions.Hidden) != 0);
+			StartVersion = owner.currentVersion;
+			owner.oldestSnapshotVersion = Math.Min(owner.oldestSnapshotVersion, StartVersion);
+			tracker = owner;
+			items = owner.GetChangedDocuments().ArrayWhere((DocumentInfo info) => (info.Options & ReadOptions.Hidden) != 0);
 			tracker.snapshots.Add(this);
 		}
 
@@ -674,7 +672,7 @@ public class DocumentChangeTracker : LinkedNodeObject
 		public IToolProvider Begin()
 		{
 			tracker.Release();
-			return new SnapshotView(tracker.documents.Values.Where(IsChangedSinceStart).ArraySelect((TrackedDocument a1) => a1.Info));
+			return new SnapshotView(tracker.documents.Values.Where(IsChangedSinceStart).ArraySelect((TrackedDocument doc) => doc.Info));
 		}
 
 		public DocumentInfo[] Items()
@@ -682,18 +680,18 @@ public class DocumentChangeTracker : LinkedNodeObject
 			return items;
 		}
 
-		private bool IsChangedSinceStart(TrackedDocument a2)
+		private bool IsChangedSinceStart(TrackedDocument doc)
 		{
-			return a2.Version > StartVersion;
+			return doc.Version > StartVersion;
 		}
 
 		private class SnapshotView : IToolProvider
 		{
 			private readonly DocumentInfo[] tools;
 
-			public SnapshotView(DocumentInfo[] a2)
+			public SnapshotView(DocumentInfo[] documents)
 			{
-				tools = a2;
+				tools = documents;
 			}
 
 			public DocumentInfo[] Tools {
