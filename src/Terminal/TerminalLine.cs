@@ -3,29 +3,29 @@ using GardaTec.Terminal;
 public class TerminalLine : ILineTag, IResultSource
 {
     readonly PageCache _Cache;
-    public readonly int? MatchIndex;
+    public readonly int? ExitCode;
     public readonly string LineText;
     readonly BatchCommand _Command;
-    public int Row;
-    public int Column;
+    public int SummaryStart;
+    public int SummaryLength;
     public readonly IEditorHost2 ColorKind;
     public readonly int Offset;
     public BatchCommand Result => _Command;
     public readonly ItemList2 Marks = new ItemList2();
-    public int HitIndex = -1;
+    public int SummaryLineIndex = -1;
 
     public TerminalLine(PageCache cache, BatchCommand command, CommandEvent.CompletedEvent completedEvent, string text, int offset)
     {
         _Cache = cache;
-        MatchIndex = completedEvent?.ExitCode;
+        ExitCode = completedEvent?.ExitCode;
         LineText = text;
         Offset = offset;
         _Command = command;
-        ColorKind = PresenterFactory.Wrap<SpecialTerminalColor>(MatchIndex == 0 ? SpecialTerminalColor.SuccessfulCommand : SpecialTerminalColor.FailedCommand);
+        ColorKind = PresenterFactory.Wrap<SpecialTerminalColor>(ExitCode == 0 ? SpecialTerminalColor.SuccessfulCommand : SpecialTerminalColor.FailedCommand);
     }
 
     public IHelpTopic Status { get; set; }
     public IQuickActionHost Renderer { get; set; }
 
-    public LineBlocks Evaluate() => _Cache.GetSegments(Offset, HitIndex);
+    public LineBlocks Evaluate() => _Cache.GetSegments(Offset, SummaryLineIndex);
 }

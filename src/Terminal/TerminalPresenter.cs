@@ -467,7 +467,7 @@ namespace GardaTec.Terminal
 
 									var tag = new TerminalLine(Controller, cookie.Setup.Shell, nce, msg, cookie.DocLine);
 									tag.Renderer = analyzer.CreateCommandAttachment(tag);
-									tag.HitIndex = Controller.AppendLine2(msg, tag);
+									tag.SummaryLineIndex = Controller.AppendLine2(msg, tag);
 									_ParsingTask?.Cancel();
 									var job = tag.Renderer?.CreateMessageExtractionJob();
 									if(job != null)
@@ -485,9 +485,9 @@ namespace GardaTec.Terminal
 											{
 												var suffix = " and produced " + summary;
 												tag.Status = fi;
-												tag.Column = summary.Length;
-												tag.Row = msg.Length + suffix.Length - tag.Column;
-												Controller.ReplaceLine(tag.HitIndex, tag, msg + suffix);
+												tag.SummaryLength = summary.Length;
+												tag.SummaryStart = msg.Length + suffix.Length - tag.SummaryLength;
+												Controller.ReplaceLine(tag.SummaryLineIndex, tag, msg + suffix);
 											}
 										}, null);
 								}
@@ -610,7 +610,7 @@ namespace GardaTec.Terminal
 						var tag = _Colors.GetRun(t.Limit).Annotation as TerminalLine;
 						if (tag != null)
 						{
-							var image = tag.MatchIndex == 0 ? CommonVectorGlyph.DiamondIconArrow : CommonVectorGlyph.DiamondIcon;
+							var image = tag.ExitCode == 0 ? CommonVectorGlyph.DiamondIconArrow : CommonVectorGlyph.DiamondIcon;
 							t.Dispatch(0, _Augmentations, new ITokenRange[] { new PendingScope(image, ActivationState.Inactive, tag.ColorKind)
 							{
 								Index = 2
@@ -880,9 +880,9 @@ namespace GardaTec.Terminal
 						return null;
 
 					var attrs = _Presenter._Adapter.GetAttributesForDocumentLine(mapped.Count);
-					if (attrs.Annotation is TerminalLine tag && tag.Column > 0)
+					if (attrs.Annotation is TerminalLine tag && tag.SummaryLength > 0)
 					{
-						return ProvideLinkPresenter(line, existingElement, new LinkSegment(tag.Row, tag.Row + tag.Column)
+						return ProvideLinkPresenter(line, existingElement, new LinkSegment(tag.SummaryStart, tag.SummaryStart + tag.SummaryLength)
 						{ Action = tag.Renderer.OnLinkClicked }, tag.ColorKind?.RawValueForColorMapping);
 					}
 
