@@ -11,10 +11,10 @@ using ZalmeZa.Tools;
 public struct CommandWithEnvironment
 {
 	public readonly BatchCommand Command;
-	public readonly ViewSize Environment;
-	public CommandWithEnvironment(BatchCommand command, ViewSize environment)
+	public readonly ViewSize TerminalSize;
+	public CommandWithEnvironment(BatchCommand command, ViewSize terminalSize)
 	{
 		Command = command;
-		Environment = environment;
+		TerminalSize = terminalSize;
 	}
 }

@@ -80,7 +80,7 @@ public class ProgramWorkspace : IWorkspace2, IWorkspace
 		if (target != null)
 			throw new NotSupportedException("Commands can only run on this computer, not on " + target);
 		var process = new ProcessStreamPair(command.Command);
-		process.Write(command.Environment);
+		process.Write(command.TerminalSize);
 		return process;
 	}
 
