@@ -17,19 +17,19 @@ public class ValueHolder<T1> where T1 : class
 
 	public event Action<T1> ValueChanged;
 
-	public void SetValue(BuildKind PC, T1 Value)
+	public void SetValue(BuildKind mode, T1 newValue)
 	{
-		if (this.Value == Value && PC == BuildKind.Release)
-			Value = default(T1);
-		else if (this.Value == Value || PC != default(BuildKind))
+		if (this.Value == newValue && mode == BuildKind.Release)
+			newValue = default(T1);
+		else if (this.Value == newValue || mode != default(BuildKind))
 		{
-			if (PC != BuildKind.Profile || this.Value != null)
+			if (mode != BuildKind.Profile || this.Value != null)
 				return;
 		}
-		if (Value != this.Value)
+		if (newValue != this.Value)
 		{
-			this.Value = Value;
-			ValueChanged?.Invoke(Value);
+			this.Value = newValue;
+			ValueChanged?.Invoke(newValue);
 		}
 	}
 }
