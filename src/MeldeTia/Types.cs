@@ -99,34 +99,34 @@ public abstract class DebugType : UnitHeader.IDebugNode
         this.Resolver = table;
         SetOffset(GlobalTypeRef.FromIndex(index));
     }
-    internal virtual void Save(BinaryWriter a1)
+    internal virtual void Save(BinaryWriter writer)
     {
-        a1.Write((byte)Kind);
-        a1.Write(Name ?? "");
+        writer.Write((byte)Kind);
+        writer.Write(Name ?? "");
     }
-    internal virtual void Load(BinaryReader a1)
+    internal virtual void Load(BinaryReader reader)
     {
-        Name = a1.ReadString().NullIfEmpty();
+        Name = reader.ReadString().NullIfEmpty();
     }
     public override string ToString() { return Name; }
 
-    private static List<T1> EnsureList<T1>(ref ICollection<T1> p1)
+    private static List<T1> EnsureList<T1>(ref ICollection<T1> collection)
     {
-        List<T1> l = p1 as List<T1>;
+        List<T1> l = collection as List<T1>;
         if (l == null)
-            p1 = l = Enumerable.ToList(p1);
+            collection = l = Enumerable.ToList(collection);
         return l;
     }
-    private static T1[] EnsureArray<T1>(ref ICollection<T1> p1)
+    private static T1[] EnsureArray<T1>(ref ICollection<T1> collection)
     {
-        T1[] l = p1 as T1[];
+        T1[] l = collection as T1[];
         if (l == null)
-            p1 = l = Enumerable.ToArray(p1);
+            collection = l = Enumerable.ToArray(collection);
         return l;
     }
-    internal static DebugType ReadType(BinaryReader a1)
+    internal static DebugType ReadType(BinaryReader reader)
     {
-        NodeKind k = (NodeKind)a1.ReadByte();
+        NodeKind k = (NodeKind)reader.ReadByte();
         DebugType ret;
         switch (k)
         {
@@ -139,7 +139,7 @@ public abstract class DebugType : UnitHeader.IDebugNode
             case NodeKind.Void: ret = new VoidType(); break;
             default: throw new Exception(string.Format("Invalid type: {0:x2}", (int)k));
         }
-        ret.Load(a1);
+        ret.Load(reader);
         return ret;
     }
     public virtual void RemapIndices(int[] map)
@@ -191,15 +191,15 @@ public abstract class DebugType : UnitHeader.IDebugNode
     {
         public GlobalTypeRef TargetOffset;
 
-        internal override void Save(BinaryWriter a1)
+        internal override void Save(BinaryWriter writer)
         {
-            base.Save(a1);
-            BinaryExtensions.WriteRef(a1, TargetOffset);
+            base.Save(writer);
+            BinaryExtensions.WriteRef(writer, TargetOffset);
         }
-        internal override void Load(BinaryReader a1)
+        internal override void Load(BinaryReader reader)
         {
-            base.Load(a1);
-            TargetOffset = BinaryExtensions.ReadTypeRef(a1);
+            base.Load(reader);
+            TargetOffset = BinaryExtensions.ReadTypeRef(reader);
         }
         internal DebugType Target
         {
@@ -224,28 +224,28 @@ public abstract class DebugType : UnitHeader.IDebugNode
         {
             get { return NodeKind.Qualified; }
         }
-        internal override void Save(BinaryWriter a1)
+        internal override void Save(BinaryWriter writer)
         {
-            base.Save(a1);
-            a1.Write((byte)Qualifier);
+            base.Save(writer);
+            writer.Write((byte)Qualifier);
         }
-        internal override void Load(BinaryReader a1)
+        internal override void Load(BinaryReader reader)
         {
-            base.Load(a1);
-            Qualifier = (TypeQualifier)a1.ReadByte();
+            base.Load(reader);
+            Qualifier = (TypeQualifier)reader.ReadByte();
         }
         internal override bool Equals(DebugType other, IRangeComparer context)
         {
             QualifiedType stb = other as QualifiedType;
             return stb != null && Name == stb.Name && context.Compare(ref TargetOffset, ref stb.TargetOffset) && Qualifier == stb.Qualifier;
         }
-        internal override TypeHash ComputeHash(IRangeComparer flags, ViewState a3)
+        internal override TypeHash ComputeHash(IRangeComparer comparer, ViewState state)
         {
             TypeHash hc = TypeHash.FromHash(-1433901723);
             hc.Combine(EqualityComparer<string>.Default.GetHashCode(Name));
-            if (a3 == ViewState.Shown)
-                hc.Combine(Target?.ComputeCachedHash(flags, false));
-            hc.Combine(TargetOffset, flags, a3);
+            if (state == ViewState.Shown)
+                hc.Combine(Target?.ComputeCachedHash(comparer, false));
+            hc.Combine(TargetOffset, comparer, state);
             hc.Combine(Qualifier.GetHashCode());
             return hc;
         }
@@ -287,29 +287,29 @@ public abstract class DebugType : UnitHeader.IDebugNode
         {
             get { return NodeKind.Pointer; }
         }
-        internal override void Save(BinaryWriter a1)
+        internal override void Save(BinaryWriter writer)
         {
-            base.Save(a1);
-            a1.Write(Size);
+            base.Save(writer);
+            writer.Write(Size);
         }
-        internal override void Load(BinaryReader a1)
+        internal override void Load(BinaryReader reader)
         {
-            base.Load(a1);
-            Size = a1.ReadInt32();
+            base.Load(reader);
+            Size = reader.ReadInt32();
         }
         internal override bool Equals(DebugType other, IRangeComparer context)
         {
             PointerType tt = other as PointerType;
             return tt != null && Name == tt.Name && context.Compare(ref TargetOffset, ref tt.TargetOffset) && Size == tt.Size;
         }
-        internal override TypeHash ComputeHash(IRangeComparer flags, ViewState a3)
+        internal override TypeHash ComputeHash(IRangeComparer comparer, ViewState state)
         {
             TypeHash hc = TypeHash.FromHash(-1855219454);
             hc.Combine(EqualityComparer<string>.Default.GetHashCode(Name));
-            if (a3 == ViewState.Shown)
-                hc.Combine(Target?.ComputeCachedHash(flags, false));
+            if (state == ViewState.Shown)
+                hc.Combine(Target?.ComputeCachedHash(comparer, false));
             else
-                hc.Combine(TargetOffset, flags, a3);
+                hc.Combine(TargetOffset, comparer, state);
             hc.Combine(Size.GetHashCode());
             return hc;
         }
@@ -335,15 +335,15 @@ public abstract class DebugType : UnitHeader.IDebugNode
         {
             get { return !ByteSize.HasValue; }
         }
-        internal override void Save(BinaryWriter a1)
+        internal override void Save(BinaryWriter writer)
         {
-            base.Save(a1);
-            a1.Write(ByteSize.GetValueOrDefault(-1));
+            base.Save(writer);
+            writer.Write(ByteSize.GetValueOrDefault(-1));
         }
-        internal override void Load(BinaryReader a1)
+        internal override void Load(BinaryReader reader)
         {
-            base.Load(a1);
-            ByteSize = a1.ReadInt32();
+            base.Load(reader);
+            ByteSize = reader.ReadInt32();
             if (ByteSize == -1)
                 ByteSize = null;
         }
@@ -359,21 +359,21 @@ public abstract class DebugType : UnitHeader.IDebugNode
         {
             get { return NodeKind.Base; }
         }
-        internal override void Save(BinaryWriter a1)
+        internal override void Save(BinaryWriter writer)
         {
-            base.Save(a1);
-            a1.Write(ByteSize.GetValueOrDefault(-1));
-            a1.Write((ushort)Tag);
-            a1.Write((ushort)Encoding);
+            base.Save(writer);
+            writer.Write(ByteSize.GetValueOrDefault(-1));
+            writer.Write((ushort)Tag);
+            writer.Write((ushort)Encoding);
         }
-        internal override void Load(BinaryReader a1)
+        internal override void Load(BinaryReader reader)
         {
-            base.Load(a1);
-            ByteSize = a1.ReadInt32();
+            base.Load(reader);
+            ByteSize = reader.ReadInt32();
             if (ByteSize == -1)
                 ByteSize = null;
-            Tag = (DwarfConstants.dwarf_tag)a1.ReadUInt16();
-            Encoding = (DwarfConstants.dwarf_encoding)a1.ReadUInt16();
+            Tag = (DwarfConstants.dwarf_tag)reader.ReadUInt16();
+            Encoding = (DwarfConstants.dwarf_encoding)reader.ReadUInt16();
         }
         public override int? GetSize()
         {
@@ -384,7 +384,7 @@ public abstract class DebugType : UnitHeader.IDebugNode
             BaseType tt = other as BaseType;
             return tt != null && Name == tt.Name && ByteSize == tt.ByteSize && Tag == tt.Tag && Encoding == tt.Encoding;
         }
-        internal override TypeHash ComputeHash(IRangeComparer flags, ViewState a3)
+        internal override TypeHash ComputeHash(IRangeComparer comparer, ViewState state)
         {
             TypeHash hc = TypeHash.FromHash(-650343031);
             hc.Combine(EqualityComparer<string>.Default.GetHashCode(Name));
@@ -415,28 +415,28 @@ public abstract class DebugType : UnitHeader.IDebugNode
         {
             get { return NodeKind.Function; }
         }
-        internal override void Save(BinaryWriter a1)
+        internal override void Save(BinaryWriter writer)
         {
-            base.Save(a1);
-            a1.Write(ByteSize.GetValueOrDefault(-1));
-            BinaryExtensions.WriteRef(a1, Identity);
-            a1.Write(Convention);
-            a1.Write(Parameters.Count());
+            base.Save(writer);
+            writer.Write(ByteSize.GetValueOrDefault(-1));
+            BinaryExtensions.WriteRef(writer, Identity);
+            writer.Write(Convention);
+            writer.Write(Parameters.Count());
             foreach (Parameter2 p in Parameters)
-                p.Save(a1);
+                p.Save(writer);
         }
-        internal override void Load(BinaryReader a1)
+        internal override void Load(BinaryReader reader)
         {
-            base.Load(a1);
-            ByteSize = a1.ReadInt32();
+            base.Load(reader);
+            ByteSize = reader.ReadInt32();
             if (ByteSize == -1)
                 ByteSize = null;
-            Identity = BinaryExtensions.ReadMemberRef(a1);
-            Convention = a1.ReadInt32();
-            int count = a1.ReadInt32();
+            Identity = BinaryExtensions.ReadMemberRef(reader);
+            Convention = reader.ReadInt32();
+            int count = reader.ReadInt32();
             Parameter2[] parameters = new Parameter2[count];
             for (int i = 0; i < count; i++)
-                parameters[i].Load(a1);
+                parameters[i].Load(reader);
             Parameters = parameters;
         }
         public override void RemapIndices(int[] map)
@@ -455,17 +455,17 @@ public abstract class DebugType : UnitHeader.IDebugNode
                 && EqualityComparer<MemberRef>.Default.Equals(Identity, tt.Identity)
                 && Convention == tt.Convention;
         }
-        internal override TypeHash ComputeHash(IRangeComparer flags, ViewState a3)
+        internal override TypeHash ComputeHash(IRangeComparer comparer, ViewState state)
         {
             TypeHash hc = TypeHash.FromHash(-1043059242);
             hc.Combine(EqualityComparer<string>.Default.GetHashCode(Name));
-            if (a3 != ViewState.Shown)
+            if (state != ViewState.Shown)
             {
                 hc.Combine(ByteSize.GetHashCode());
                 hc.Combine(Identity.GetHashCode());
                 hc.Combine(Convention.GetHashCode());
                 foreach (Parameter2 p in Parameters)
-                    hc.Combine(p.ComputeHash(Resolver, flags, a3));
+                    hc.Combine(p.ComputeHash(Resolver, comparer, state));
             }
             return hc;
         }
@@ -493,25 +493,25 @@ public abstract class DebugType : UnitHeader.IDebugNode
             private const int ValueMask = 1073741823;
             private const int FlagsMask = -1073741824;
 
-            internal void Save(BinaryWriter a1)
+            internal void Save(BinaryWriter writer)
             {
-                a1.Write(ParamName ?? "");
-                a1.Write(Index);
-                BinaryExtensions.WriteRef(a1, Target);
-                a1.Write(LeadingQualifier);
-                a1.Write(TrailingQualifier);
-                BinaryExtensions.WriteRef(a1, Identity);
-                a1.Write(m_Packed);
+                writer.Write(ParamName ?? "");
+                writer.Write(Index);
+                BinaryExtensions.WriteRef(writer, Target);
+                writer.Write(LeadingQualifier);
+                writer.Write(TrailingQualifier);
+                BinaryExtensions.WriteRef(writer, Identity);
+                writer.Write(m_Packed);
             }
-            internal void Load(BinaryReader a1)
+            internal void Load(BinaryReader reader)
             {
-                ParamName = a1.ReadString().NullIfEmpty();
-                Index = a1.ReadInt32();
-                Target = BinaryExtensions.ReadTypeRef(a1);
-                LeadingQualifier = a1.ReadSByte();
-                TrailingQualifier = a1.ReadSByte();
-                Identity = BinaryExtensions.ReadMemberRef(a1);
-                m_Packed = a1.ReadInt32();
+                ParamName = reader.ReadString().NullIfEmpty();
+                Index = reader.ReadInt32();
+                Target = BinaryExtensions.ReadTypeRef(reader);
+                LeadingQualifier = reader.ReadSByte();
+                TrailingQualifier = reader.ReadSByte();
+                Identity = BinaryExtensions.ReadMemberRef(reader);
+                m_Packed = reader.ReadInt32();
             }
             public int PackedValue
             {
@@ -613,31 +613,31 @@ public abstract class DebugType : UnitHeader.IDebugNode
         {
             get { return NodeKind.Composite; }
         }
-        internal override void Save(BinaryWriter a1)
+        internal override void Save(BinaryWriter writer)
         {
-            base.Save(a1);
-            a1.Write(ByteSize.GetValueOrDefault(-1));
-            BinaryExtensions.WriteRef(a1, Identity);
-            a1.Write(Alignment);
-            a1.Write(Members.Count);
+            base.Save(writer);
+            writer.Write(ByteSize.GetValueOrDefault(-1));
+            BinaryExtensions.WriteRef(writer, Identity);
+            writer.Write(Alignment);
+            writer.Write(Members.Count);
             foreach (Member nt in Members)
             {
-                a1.Write(nt.Name ?? "");
-                a1.Write(nt.Offset);
+                writer.Write(nt.Name ?? "");
+                writer.Write(nt.Offset);
             }
         }
-        internal override void Load(BinaryReader a1)
+        internal override void Load(BinaryReader reader)
         {
-            base.Load(a1);
-            ByteSize = a1.ReadInt32();
+            base.Load(reader);
+            ByteSize = reader.ReadInt32();
             if (ByteSize == -1)
                 ByteSize = null;
-            Identity = BinaryExtensions.ReadMemberRef(a1);
-            Alignment = a1.ReadInt32();
-            int count = a1.ReadInt32();
+            Identity = BinaryExtensions.ReadMemberRef(reader);
+            Alignment = reader.ReadInt32();
+            int count = reader.ReadInt32();
             Members.Clear();
             for (int i = 0; i < count; i++)
-                Members.Add(new Member { Name = a1.ReadString().NullIfEmpty(), Offset = a1.ReadUInt64() });
+                Members.Add(new Member { Name = reader.ReadString().NullIfEmpty(), Offset = reader.ReadUInt64() });
         }
         public override void RemapIndices(int[] map)
         {
@@ -652,14 +652,14 @@ public abstract class DebugType : UnitHeader.IDebugNode
                 && Identity.Equals(tt.Identity) && Alignment == tt.Alignment
                 && Members.SequenceEqual(tt.Members);
         }
-        internal override TypeHash ComputeHash(IRangeComparer flags, ViewState a3)
+        internal override TypeHash ComputeHash(IRangeComparer comparer, ViewState state)
         {
             TypeHash hc = TypeHash.FromHash(-17257215);
             hc.Combine(EqualityComparer<string>.Default.GetHashCode(Name));
-            if (a3 != ViewState.Shown)
+            if (state != ViewState.Shown)
             {
                 hc.Combine(ByteSize.GetHashCode());
-                hc.Combine(TargetOffset, flags, a3);
+                hc.Combine(TargetOffset, comparer, state);
                 hc.Combine(Identity.GetHashCode());
                 hc.Combine(Alignment.GetHashCode());
                 foreach (Member m in Members)
@@ -711,24 +711,24 @@ public abstract class DebugType : UnitHeader.IDebugNode
         {
             get { return NodeKind.Array; }
         }
-        internal override void Save(BinaryWriter a1)
+        internal override void Save(BinaryWriter writer)
         {
-            base.Save(a1);
-            a1.Write(Dimensions.Count());
+            base.Save(writer);
+            writer.Write(Dimensions.Count());
             foreach (Dimension d in Dimensions)
             {
-                a1.Write(d.LowerBound);
-                a1.Write(d.UpperBound);
-                BinaryExtensions.WriteRef(a1, d.Target);
+                writer.Write(d.LowerBound);
+                writer.Write(d.UpperBound);
+                BinaryExtensions.WriteRef(writer, d.Target);
             }
         }
-        internal override void Load(BinaryReader a1)
+        internal override void Load(BinaryReader reader)
         {
-            base.Load(a1);
-            int count = a1.ReadInt32();
+            base.Load(reader);
+            int count = reader.ReadInt32();
             Dimension[] dimensions = new Dimension[count];
             for (int i = 0; i < count; i++)
-                dimensions[i] = new Dimension { LowerBound = a1.ReadInt32(), UpperBound = a1.ReadInt32(), Target = BinaryExtensions.ReadTypeRef(a1) };
+                dimensions[i] = new Dimension { LowerBound = reader.ReadInt32(), UpperBound = reader.ReadInt32(), Target = BinaryExtensions.ReadTypeRef(reader) };
             Dimensions = dimensions;
         }
         internal override bool Equals(DebugType other, IRangeComparer context)
@@ -737,13 +737,13 @@ public abstract class DebugType : UnitHeader.IDebugNode
             return tt != null && Name == tt.Name && context.Compare(ref TargetOffset, ref tt.TargetOffset)
                 && Dimension.AreEquivalent(EnsureArray(ref Dimensions), EnsureArray(ref tt.Dimensions), context);
         }
-        internal override TypeHash ComputeHash(IRangeComparer flags, ViewState a3)
+        internal override TypeHash ComputeHash(IRangeComparer comparer, ViewState state)
         {
             TypeHash hc = TypeHash.FromHash(213370793);
             hc.Combine(EqualityComparer<string>.Default.GetHashCode(Name));
-            hc.Combine(TargetOffset, flags, a3);
+            hc.Combine(TargetOffset, comparer, state);
             foreach (Dimension r in Dimensions)
-                hc.Combine(r.ComputeHash(Resolver, flags, a3));
+                hc.Combine(r.ComputeHash(Resolver, comparer, state));
             return hc;
         }
         internal override void ResolveOffsets(ResolveContext context)
@@ -807,7 +807,7 @@ public abstract class DebugType : UnitHeader.IDebugNode
             VoidType tt = other as VoidType;
             return tt != null && Name == tt.Name;
         }
-        internal override TypeHash ComputeHash(IRangeComparer flags, ViewState a3)
+        internal override TypeHash ComputeHash(IRangeComparer comparer, ViewState state)
         {
             return TypeHash.FromHash(539060726 + EqualityComparer<string>.Default.GetHashCode(Name));
         }
