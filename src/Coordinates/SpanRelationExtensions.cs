@@ -1,12 +1,12 @@
 public static class SpanRelationExtensions
 {
-	public static bool IsOverlapping(this Count8 rrp)
+	public static bool IsOverlapping(this Count8 relation)
 	{
-		return rrp == Count8.Seven || rrp == Count8.Eight;
+		return relation == Count8.Seven || relation == Count8.Eight;
 	}
-	public static bool IsIntersecting(this Count8 sp)
+	public static bool IsIntersecting(this Count8 relation)
 	{
-		switch (sp)
+		switch (relation)
 		{
 			case Count8.None:
 			case Count8.One:

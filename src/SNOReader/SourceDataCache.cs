@@ -1306,7 +1306,7 @@ public partial class DebugSymbolFile
                 LineTable.LineTableBuilder rangeBuilder = new LineTable.LineTableBuilder();
                 foreach (KeyValuePair<long, InlineSite> site in _inlineSites.Where(s => s.Value.CallSites != null).OrderBy(s => s.Value.EntryIndex))
                 {
-                    rangeBuilder.Add4(site.Value.EntryIndex, (int)(site.Key - BaseAddress), site.Value.CallSites);
+                    rangeBuilder.AddCallSites(site.Value.EntryIndex, (int)(site.Key - BaseAddress), site.Value.CallSites);
                 }
                 addressRanges = rangeBuilder.Build();
             }
@@ -1668,7 +1668,7 @@ public partial class DebugSymbolFile
 
         internal class LineTableBuilder
         {
-            public void Add4(int methodIndex, int offset, List<int> callSites)
+            public void AddCallSites(int methodIndex, int offset, List<int> callSites)
             {
                 if (callSites == null)
                 {

@@ -566,7 +566,7 @@ public class PageCache : TerminalScreen
 		return true;
 	}
 
-	private void OnWindowResized(int v1, int v2)
+	private void OnWindowResized(int columns, int rows)
 	{
 	}
 
