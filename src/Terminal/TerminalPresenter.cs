@@ -441,15 +441,15 @@ namespace GardaTec.Terminal
 
 			private void _Backend_TerminalEvent(object sender, CommandEvent terminalEvent)
 			{
-				if (terminalEvent is CommandEvent.OutputEvent de)
-					Controller.Write(de.Text);
+				if (terminalEvent is CommandEvent.OutputEvent output)
+					Controller.Write(output.Text);
 
-				if (terminalEvent is CommandEvent.CompletedEvent nce)
+				if (terminalEvent is CommandEvent.CompletedEvent completed)
 				{
 					if (Controller.ActiveBufferIndex != 0)
 						Controller.ActiveBufferIndex = 0;
 					Controller.FinishEdit();
-					if (nce.Tracker is SessionCookie cookie)
+					if (completed.Tracker is SessionCookie cookie)
 					{
 						var analyzer = _Presenter.Analyzer;
 						if (analyzer != null)
@@ -459,13 +459,13 @@ namespace GardaTec.Terminal
 							{
 								try
 								{
-									var msg = "Command exited after " + nce.DurationText + " with ";
-									if (nce.ExitCode.HasValue)
-										msg += $"code {nce.ExitCode}";
+									var msg = "Command exited after " + completed.DurationText + " with ";
+									if (completed.ExitCode.HasValue)
+										msg += $"code {completed.ExitCode}";
 									else
 										msg += "unknown exit code";
 
-									var tag = new TerminalLine(Controller, cookie.Setup.Shell, nce, msg, cookie.DocLine);
+									var tag = new TerminalLine(Controller, cookie.Setup.Shell, completed, msg, cookie.DocLine);
 									tag.Renderer = analyzer.CreateCommandAttachment(tag);
 									tag.SummaryLineIndex = Controller.AppendLine2(msg, tag);
 									_ParsingTask?.Cancel();
