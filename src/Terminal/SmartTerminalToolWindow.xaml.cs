@@ -318,11 +318,11 @@ namespace GardaTec.Terminal
             }
         }
 
-        void CurrentDirectoryLabel_ChunkClicked(CurrentDirectoryLabel arg1, ChunkClickedArgs arg2)
+        void CurrentDirectoryLabel_ChunkClicked(CurrentDirectoryLabel sender, ChunkClickedArgs e)
         {
             try
             {
-                Model.CurrentDirectory = new DocumentPath(arg2.Target, Model.CurrentDirectory.TargetID, null);
+                Model.CurrentDirectory = new DocumentPath(e.Target, Model.CurrentDirectory.TargetID, null);
             }
             catch (Exception ex)
             {
@@ -943,8 +943,8 @@ namespace GardaTec.Terminal
                 else
                     Items = _FetchedItems?.Where(a => a.Text.IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1).ToArray();
 
-                if (explicitSelection is string psz)
-                    SelectedItem = Items?.FirstOrDefault(o => o.Text == psz) ?? Items?.FirstOrDefault();
+                if (explicitSelection is string text)
+                    SelectedItem = Items?.FirstOrDefault(o => o.Text == text) ?? Items?.FirstOrDefault();
                 else if (Items?.Contains(oldSel) == true)
                     SelectedItem = oldSel;
                 else
@@ -976,8 +976,8 @@ namespace GardaTec.Terminal
 
             public bool UpdateFilterFromAltKeyPress(TextBox textBox, PortableKeyCode key)
             {
-                char psz = KeyToChar(key);
-                if (psz != 0)
+                char ch = KeyToChar(key);
+                if (ch != 0)
                 {
                     var prefix = Filter ?? "";
                     var pos = textBox.SelectionStart;
@@ -986,7 +986,7 @@ namespace GardaTec.Terminal
                     if (pos < 0)
                         pos = 0;
 
-                    Filter = prefix.Substring(0, pos) + psz.ToString() + prefix.Substring(pos);
+                    Filter = prefix.Substring(0, pos) + ch.ToString() + prefix.Substring(pos);
                     textBox.SelectionStart = pos + 1;
                     return true;
                 }
@@ -1123,10 +1123,10 @@ namespace GardaTec.Terminal
 
             public void SetFavoriteCommandFlag(BatchCommand cmd, bool isFavorite)
             {
-                var ent = _History?.CommandHistory?.ToArray()?.FirstOrDefault(a => a.CommandLine == cmd.CommandLine);
-                if (ent != null)
+                var entry = _History?.CommandHistory?.ToArray()?.FirstOrDefault(a => a.CommandLine == cmd.CommandLine);
+                if (entry != null)
                 {
-                    ent.IsFavorite = isFavorite;
+                    entry.IsFavorite = isFavorite;
                     MarkPreferencesDirty();
                 }
             }
@@ -1148,9 +1148,9 @@ namespace GardaTec.Terminal
                     throw new Exception("The terminal is running another command");
             }
 
-            private void OnDocumentEdited(IEditorHost arg1, OpenEventArgs arg2)
+            private void OnDocumentEdited(IEditorHost sender, OpenEventArgs e)
             {
-                if (arg2.Document is EditRequestor2 && EnableAggressiveCompletion)
+                if (e.Document is EditRequestor2 && EnableAggressiveCompletion)
                     if (_CompletionSession?.IsSearching != true && !_InnerDocument.IsEmpty)
                         ShowCompletionPopup(true);
             }
@@ -1175,25 +1175,25 @@ namespace GardaTec.Terminal
                 }
             }
 
-            private void _SelectedProject_TerminalProjectEvent(IProjectDocument arg1, TerminalContextEventArgs arg2)
+            private void _SelectedProject_TerminalProjectEvent(IProjectDocument sender, TerminalContextEventArgs e)
             {
-                if (arg1 != _SelectedProject)
+                if (sender != _SelectedProject)
                     return;
-                if (arg2 is TerminalContextEventArgs.ContextEventArgs lp && _History != null)
+                if (e is TerminalContextEventArgs.ContextEventArgs lp && _History != null)
                 {
                     lp.Context.LocalPreferences = _History.ToPreferences(CurrentDirectory);
                     lp.Context.LocalPreferences.SelectedEnvironmentSet = SelectedEnvironmentSet?.Environment.Name;
                     lp.Context.Settings = new CommonTerminalSettings { Environments = EnvironmentSets?.Where(a => a.ShouldExport).ArraySelect(a => a.Environment) };
                 }
-                else if (arg2 is TerminalContextEventArgs.PlainEventArgs)
+                else if (e is TerminalContextEventArgs.PlainEventArgs)
                     ApplyProjectSettings();
             }
 
             public bool HasMultipleProjects => _Projects?.Length > 1;
 
-            private void _Target_SmartTerminalEvent(object arg1, TerminalEventArgs arg2)
+            private void _Target_SmartTerminalEvent(object sender, TerminalEventArgs e)
             {
-                if (arg2 is TerminalEventArgs.SessionEventArgs)
+                if (e is TerminalEventArgs.SessionEventArgs)
                     UpdateProjectList();
             }
 
@@ -1919,12 +1919,12 @@ namespace GardaTec.Terminal
                 Root,
             }
 
-            public bool PreviewKeyPress(KeyChord arg2)
+            public bool PreviewKeyPress(KeyChord chord)
             {
-                if (_Control.txtTerminal.IsKeyboardFocusWithin && !EnableCommandEditor && _Control.txtTerminal.ProcessKeyPress(arg2))
+                if (_Control.txtTerminal.IsKeyboardFocusWithin && !EnableCommandEditor && _Control.txtTerminal.ProcessKeyPress(chord))
                     return true;
 
-                if (arg2.Key == PortableKeyCode.Escape)
+                if (chord.Key == PortableKeyCode.Escape)
                 {
                     var evt = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromDependencyObject(_Control), 0, Key.Escape)
                     {
