@@ -8,19 +8,19 @@ public class ChangeTracker : ISelectionExtender, ISelectionHandler
 	private bool _Broken;
 	LinkedList<ChangeSegment> _Adjustments = new LinkedList<ChangeSegment>();
 	CursorTracker _InsertionCursor = new CursorTracker(), _LookupCursor = new CursorTracker();
-	List<SpanMapping> _Fields = new List<SpanMapping>();
+	List<SpanMapping> _Edits = new List<SpanMapping>();
 
 	public ChangeTracker()
 	{
 		_Adjustments.AddFirst(new ChangeSegment() { Shift = PositionDelta.Zero, Start = TrackedPosition.Origin, Length = PositionDelta.Unbounded });
 	}
 
-	public SpanMapping[] Ranges => _Fields.ToArray();
+	public SpanMapping[] Ranges => _Edits.ToArray();
 
 	public void Extend(SourceCoordinates start, SourceCoordinates oldEnd, SourceCoordinates newEnd)
 	{
 		ApplyEdit(new TrackedPosition(start), new TrackedPosition(oldEnd), new TrackedPosition(newEnd));
-		_Fields.Add(new SpanMapping(start, oldEnd, newEnd));
+		_Edits.Add(new SpanMapping(start, oldEnd, newEnd));
 	}
 
 	public bool Contains(TextRange2 range)
@@ -132,7 +132,7 @@ public class ChangeTracker : ISelectionExtender, ISelectionHandler
 
 	public TextRange2 MapSourceRange(TextRange2 input)
 	{
-		if (_Fields.Count == 0)
+		if (_Edits.Count == 0)
 			return input;
 		if (!Check(input))
 			throw new ArgumentException("Failed to map source file range that was interrupted by custom edits");
@@ -153,7 +153,7 @@ public class ChangeTracker : ISelectionExtender, ISelectionHandler
 
 	public SourceCoordinates Move(SourceCoordinates cur, MappingMode mode, bool throwIfInconsistent = true, bool inclusiveEnd = false)
 	{
-		if (_Fields.Count == 0)
+		if (_Edits.Count == 0)
 			return cur;
 		return MapToCurrent(new TrackedPosition(cur), mode, throwIfInconsistent, inclusiveEnd).Position;
 	}
@@ -261,7 +261,7 @@ public class ChangeTracker : ISelectionExtender, ISelectionHandler
 
 	public override string ToString()
 	{
-		return $"[{_Fields.Count} changes]";
+		return $"[{_Edits.Count} changes]";
 	}
 
 	private struct TrackedPosition
