@@ -115,12 +115,12 @@ public partial class TextDiff
             }
             else if (trivialLines && diff.CountB > 0 && diff.CountA > 0)
             {
-                var a2 = Enumerable.Range(0, diff.CountA).SelectMany(x => DiffUtils.Tokenize(la[diff.StartA + x], x, false)).ToArray();
-                var b2 = Enumerable.Range(0, diff.CountB).SelectMany(x => DiffUtils.Tokenize(lb[diff.StartB + x], x, false)).ToArray();
-                var subDiff = SequenceDiff.Compute(a2.Select(x => x.Text).ToArray(),
-                    b2.Select(x => x.Text).ToArray(), StringComparer.Ordinal);
+                var tokensA = Enumerable.Range(0, diff.CountA).SelectMany(x => DiffUtils.Tokenize(la[diff.StartA + x], x, false)).ToArray();
+                var tokensB = Enumerable.Range(0, diff.CountB).SelectMany(x => DiffUtils.Tokenize(lb[diff.StartB + x], x, false)).ToArray();
+                var subDiff = SequenceDiff.Compute(tokensA.Select(x => x.Text).ToArray(),
+                    tokensB.Select(x => x.Text).ToArray(), StringComparer.Ordinal);
 
-                var matches = GetMatches(subDiff, diff.CountA, diff.CountB, a2, b2);
+                var matches = GetMatches(subDiff, diff.CountA, diff.CountB, tokensA, tokensB);
 
                 foreach (var edit in HunkMatcher.ReconstructEdits(diff, matches))
                 {
