@@ -12,31 +12,31 @@ public static class TextRangeExtractor
 		{
 			string s = iLine <= countOfLines ? Text[iLine] : string.Empty;
 			int iFirstCharOffset;
-			int iFooCharOffset;
+			int iEndCharOffset;
 			if (iLine == fTextRange.Start.Line)
 			{
 				iFirstCharOffset = fTextRange.Start.CharOffset;
 				if (iLine == fTextRange.End.Line)  //single-line range
-					iFooCharOffset = fTextRange.End.CharOffset;
+					iEndCharOffset = fTextRange.End.CharOffset;
 				else
-					iFooCharOffset = s.Length;
+					iEndCharOffset = s.Length;
 			}
 			else
 			{
 				iFirstCharOffset = 0;
 				if (iLine == iEnd)
-					iFooCharOffset = fTextRange.End.CharOffset;
+					iEndCharOffset = fTextRange.End.CharOffset;
 				else
-					iFooCharOffset = s.Length;
+					iEndCharOffset = s.Length;
 			}
-			if (iLine == iEnd && (iFooCharOffset == 0 || string.IsNullOrEmpty(s)))
+			if (iLine == iEnd && (iEndCharOffset == 0 || string.IsNullOrEmpty(s)))
 				break;   //do not *really* include the empty last string
 			if (iFirstCharOffset > s.Length)
 				iFirstCharOffset = s.Length;
-			if (iFooCharOffset > s.Length)
-				iFooCharOffset = s.Length;
+			if (iEndCharOffset > s.Length)
+				iEndCharOffset = s.Length;
 
-			if (iFirstCharOffset < 0 || iFirstCharOffset > s.Length || iFooCharOffset < iFirstCharOffset)
+			if (iFirstCharOffset < 0 || iFirstCharOffset > s.Length || iEndCharOffset < iFirstCharOffset)
 			{
 
                 throw new Exception("Invalid text range: " + fTextRange.ToString());
@@ -44,7 +44,7 @@ public static class TextRangeExtractor
             string start = "";
 			if (AddSpacesToBeginning && iFirstCharOffset > 0)
 				start = new string(' ', iFirstCharOffset);
-			rgsRange.Add(start + s.Substring(iFirstCharOffset, iFooCharOffset - iFirstCharOffset));
+			rgsRange.Add(start + s.Substring(iFirstCharOffset, iEndCharOffset - iFirstCharOffset));
 		}
 		return rgsRange.ToArray();
 	}
