@@ -26,7 +26,7 @@ public struct DebugEntry {
 	/// </summary>
 	public DebugSymbolFile.DebugRecord Data {
 
-        get { return Container?.GetDocument(index) ?? DebugSymbolFile.DebugRecord.Create(0); }
+        get { return Container?.GetRecord(index) ?? DebugSymbolFile.DebugRecord.Create(0); }
 	}
 
     /// <summary>

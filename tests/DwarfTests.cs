@@ -116,7 +116,7 @@ public class DwarfTests
 			Assert.Equal(new[] { (0x8050UL, 0x8080UL), (0x8038UL, 0x8050UL), (0x8000UL, 0x8038UL) }, observer.Ranges);
 
 			// top-level records come first (Nested: children follow in blocks)
-			var top = file.Methods.GroupBy(m => m.Data.Name + (m.Data.IsFunction ? "()" : "")).ToDictionary(g => g.Key, g => g.First());
+			var top = file.Entries.GroupBy(m => m.Data.Name + (m.Data.IsFunction ? "()" : "")).ToDictionary(g => g.Key, g => g.First());
 			var sum = top["sum_points()"];
 			Assert.Equal((0x8000UL, 0x38U, 23, "/src/sample.c"), (sum.Data.StartAddress, sum.Data.Size, sum.Data.Line, sum.Location.File));
 			Assert.Equal(new[] { "p", "count", "total", "i", "w" }, sum.Children().Select(c => c.Data.Name));
@@ -149,7 +149,7 @@ public class DwarfTests
 			var loaded = CompletedTypeTable.Read(new BinaryReader(stream));
 			Assert.Equal(merged.Types.Select(t => (TypeName(t), t.GetSize())), loaded.Types.Select(t => (TypeName(t), t.GetSize())));
 			first.SetModule(loaded);
-			Assert.Equal("point", TypeName(new DebugEntry(first, Enumerable.Range(0, first.EntryCount).First(i => first.GetDocument(i).Name == "origin")).Owner));
+			Assert.Equal("point", TypeName(new DebugEntry(first, Enumerable.Range(0, first.EntryCount).First(i => first.GetRecord(i).Name == "origin")).Owner));
 		}
 	}
 
@@ -192,7 +192,7 @@ public class DwarfTests
 			// locals at a PC inside their function: `total` in r0; `pts` at DW_OP_fbreg -24 with the frame base at the CFA, which .debug_frame
 			// gives as r13+24 at 0x8060 in main (sp after the 24-byte prologue)
 			var index = BuildIndex(context, symbols);
-			var records = Enumerable.Range(0, unit.EntryCount).Select(unit.GetDocument).ToList();
+			var records = Enumerable.Range(0, unit.EntryCount).Select(unit.GetRecord).ToList();
 			var sumPoints = records.Single(r => r.Name == "sum_points");
 			var locator = new VariableLocator(context, index, new DwarfExpressionFactory(context), unit, sumPoints.FrameOffset, "sum_points", false);
 			var dump = new MemoryStream();

@@ -12,7 +12,7 @@ public class SymbolCollection
     private const int FormatVersion = 2;
     private Dictionary<string, int> fileIndex;
 
-    public IEnumerable<DebugEntry> Members => Symbols.SelectMany((x) => x.Methods);
+    public IEnumerable<DebugEntry> Members => Symbols.SelectMany((x) => x.Entries);
 
     public IEnumerable<DebugType> AllTypeDefs
     {

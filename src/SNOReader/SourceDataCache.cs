@@ -93,7 +93,7 @@ public partial class DebugSymbolFile
         return new DebugSymbolFile(fileName, data, strings, fileTable, typeTable, null, flags, topLevelCount, compileUnit, addressRanges);
     }
 
-    public DebugRecord GetDocument(int index)
+    public DebugRecord GetRecord(int index)
     {
         if (index < 0 || index >= EntryCount)
         {
@@ -119,18 +119,18 @@ public partial class DebugSymbolFile
         return default(DebugEntry);
     }
 
-    public IEnumerable<DebugRecord> Documents
+    public IEnumerable<DebugRecord> Records
     {
         get
         {
             for (int i = 0; i < EntryCount; i++)
             {
-                yield return GetDocument(i);
+                yield return GetRecord(i);
             }
         }
     }
 
-    public IEnumerable<DebugEntry> Methods
+    public IEnumerable<DebugEntry> Entries
     {
         get
         {

@@ -167,7 +167,7 @@ public class DwarfIndexCache
 			for (int recordIndex = 0; recordIndex < unit.EntryCount; recordIndex++)
 			{
 				IndexEntry.EntryChainNode node = null;
-				DebugSymbolFile.DebugRecord record = unit.GetDocument(recordIndex);
+				DebugSymbolFile.DebugRecord record = unit.GetRecord(recordIndex);
 				if ((cacheFlags & CacheFlags.IncludeFunctions) == 0 && record.IsFunction)
 					continue;
 				if ((cacheFlags & CacheFlags.IncludeVariables) == 0 && !record.IsFunction)
@@ -455,7 +455,7 @@ public class DwarfIndexCache
 		{
 			map = symbolsByName = DataExtensions.ToOverridingDictionary(
 				debugFile.Symbols
-					.SelectMany(f => (IEnumerable<DebugEntry>)f.Methods)
+					.SelectMany(f => (IEnumerable<DebugEntry>)f.Entries)
 					.Where(s => s.Data.IsCompleteFunction)
 					.GroupBy(s => s.Data.DisplayName ?? ""),
 				g => g.Key,
@@ -547,7 +547,7 @@ public class DwarfIndexCache
 		{
 			for (int recordIndex = 0; recordIndex < debugFile.Symbols[unitIndex].EntryCount; recordIndex++)
 			{
-				DebugSymbolFile.DebugRecord record = debugFile.Symbols[unitIndex].GetDocument(recordIndex);
+				DebugSymbolFile.DebugRecord record = debugFile.Symbols[unitIndex].GetRecord(recordIndex);
 				if (record.IsCompleteFunction && !DataExtensions.IsNullOrEmpty(record.DisplayName))
 				{
 					int fileIndex = record.File.GetGlobalIndex();
@@ -623,7 +623,7 @@ public class DwarfIndexCache
 		{
 			if (recordIndex < 0)
 				return default(DebugSymbolFile.DebugRecord);
-			return DataExtensions.TryGet(collection.Symbols, unitIndex)?.GetDocument(recordIndex) ?? default(DebugSymbolFile.DebugRecord);
+			return DataExtensions.TryGet(collection.Symbols, unitIndex)?.GetRecord(recordIndex) ?? default(DebugSymbolFile.DebugRecord);
 		}
 
 		public void Write(ref BufferWriter writer)
