@@ -23,7 +23,7 @@ public class VariableLocator
         this.symbolFile = symbolFile;
         this.functionName = functionName;
         this.frameBaseIsCfa = frameBaseIsCfa;
-        unitReader = symbolFile.CreateWriter(context);
+        unitReader = symbolFile.CreateReader(context);
         var functionRecord = unitReader.ReadEntryAfter(functionOffset, true);
         if (functionRecord == null)
             throw new Exception("Failed to load function record");

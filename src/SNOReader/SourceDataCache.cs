@@ -320,7 +320,7 @@ public partial class DebugSymbolFile
         return directory;
     }
 
-    public UnitHeader.UnitReader CreateWriter(ElfContext context)
+    public UnitHeader.UnitReader CreateReader(ElfContext context)
     {
         return new UnitHeader.UnitReader(context, CompileUnit.BaseOffset);
     }
