@@ -25,17 +25,17 @@ public class ApplicationThemeProvider : NodeBase2, IResettable, INodeContainer, 
 
     protected virtual void SetResourceValue(PropertyInfo prop, object value)
     {
-        ThemeResourceKey cpropa = prop.GetValue(null, null) as ThemeResourceKey;
-        if (cpropa == null)
+        ThemeResourceKey resourceKey = prop.GetValue(null, null) as ThemeResourceKey;
+        if (resourceKey == null)
         {
-            cpropa = new ThemeResourceKey(prop);
+            resourceKey = new ThemeResourceKey(prop);
             if (prop.GetSetMethod(false) != null)
-                prop.SetValue(null, cpropa, null);
+                prop.SetValue(null, resourceKey, null);
         }
 
-        cpropa.Value = value;
+        resourceKey.Value = value;
         if (Application.Current != null)
-            Application.Current.Resources[cpropa] = value;
+            Application.Current.Resources[resourceKey] = value;
     }
 
     protected virtual object GetResourceValue(PropertyInfo theme)
@@ -123,11 +123,11 @@ public class ApplicationThemeProvider : NodeBase2, IResettable, INodeContainer, 
         private readonly PropertyInfo mPropertyS;
         private readonly string mName;
 
-        public FontThemeEntry(ApplicationThemeProvider owner, PropertyInfo ff, PropertyInfo sz, string name)
+        public FontThemeEntry(ApplicationThemeProvider owner, PropertyInfo fontFamilyProperty, PropertyInfo fontSizeProperty, string name)
         {
             mOwner = owner;
-            mPropertyFF = ff;
-            mPropertyS = sz;
+            mPropertyFF = fontFamilyProperty;
+            mPropertyS = fontSizeProperty;
             mName = name;
         }
 
