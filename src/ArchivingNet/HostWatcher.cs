@@ -27,10 +27,10 @@ public class HostWatcher
 
     public static void WatchHost(FrameworkElement fe, Action<AppHost> onOwnershipChange)
     {
-        var o = new HostWatcher(fe);
-        if (o.Host != null)
-            onOwnershipChange(o.Host);
-        o.HostChanged += (s, ctx) => onOwnershipChange(ctx);
+        var watcher = new HostWatcher(fe);
+        if (watcher.Host != null)
+            onOwnershipChange(watcher.Host);
+        watcher.HostChanged += (s, newHost) => onOwnershipChange(newHost);
     }
 
     public void ReportHostError(Exception ex)
