@@ -588,7 +588,7 @@ public interface IChangeTracker2 : ITrackable, IDocumentComponent, System.IDispo
 }
 
 public interface IProjectNode {
-    ik9 Settings { get; set; }
+    NodeSettings Settings { get; set; }
     string Key { get; }
     TokenCategory Source { get; }
     ItemFlags Kind { get; }

@@ -129,8 +129,8 @@ partial class AugmentedDocumentView
             protected get { return visibleIndex; }
             set { visibleIndex = value; }
         }
-        ik9 settings;
-        public ik9 Settings
+        NodeSettings settings;
+        public NodeSettings Settings
         {
             get { return settings; }
             set { settings = value; }

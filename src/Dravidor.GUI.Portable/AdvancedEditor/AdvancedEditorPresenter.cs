@@ -919,7 +919,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			public readonly int Index;
 			public int Count => Index;
 			public LineNode(int index) { Index = index; }
-			public ik9 Settings { get; set; }
+			public NodeSettings Settings { get; set; }
 			public string Key => (Index + 1).ToString();
 			public TokenCategory Source => TokenCategory.None;
 			public ItemFlags Kind => ItemFlags.None;
