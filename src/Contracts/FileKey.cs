@@ -25,7 +25,12 @@ public struct FileKey
     private Entry[] _Names;
     private int _Count;
 
-    public int NamesUsed => _Count;
+    // Number of names (0 = empty key); lowering it leaves the key of the enclosing scope.
+    public int NamesUsed
+    {
+        get => _Count;
+        set => _Count = value;
+    }
 
     public Entry this[int index]
     {
@@ -49,13 +54,6 @@ public struct FileKey
         else if (_Count == _Names.Length)
             Array.Resize(ref _Names, _Count * 2);
         _Names[_Count++] = new Entry(identifier, subtype == null ? (byte)0 : Convert.ToByte(subtype), qualifier);
-    }
-
-    // Number of names (0 = empty key); lowering it leaves the key of the enclosing scope.
-    public int gyd
-    {
-        get => _Count;
-        set => _Count = value;
     }
 
     // The innermost name (the symbol's own name).

@@ -259,9 +259,9 @@ public class SymbolCache : NodeBoundObject {
             PathNode node;
             if (!nodes.TryGetValue(name, out node)) {
                 FileKey parentKey = key;
-                parentKey.gyd--;
+                parentKey.NamesUsed--;
                 PathNode parent = null;
-                if (parentKey.gyd == 0) {
+                if (parentKey.NamesUsed == 0) {
                     parent = root;
                 } else {
                     parent = GetNode(parentKey);
@@ -851,7 +851,7 @@ public class SymbolCache : NodeBoundObject {
                 }
                 if (references.IsReferenced(id)) {
                     FileKey key = SymbolTable.Sample(id, Direction.Backward);
-                    if (key.gyd > 0) {
+                    if (key.NamesUsed > 0) {
                         string name = key.wz5(AccessFlags.ReadWrite);
                         HitCollector record;
                         if (!records.TryGetValue(name, out record)) {
@@ -892,7 +892,7 @@ public class SymbolCache : NodeBoundObject {
             for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
                 if (fileTimes[fileId] != 0 && validity.IsFileValid(fileId)) {
                     FileKey key = FileTable.Sample(fileId, Direction.Backward);
-                    if (key.gyd != 0) {
+                    if (key.NamesUsed != 0) {
                         using (IWatchSession session = writer.BeginFileWrite(key, fileTimes[fileId], -1)) {
                             ByteSlice data = fileSymbols.Open(fileId, this);
                             BinaryBlockReader reader = data.CreateReader();
@@ -901,7 +901,7 @@ public class SymbolCache : NodeBoundObject {
                                 long delta = reader.ReadVarint(false);
                                 symbolId += (int)delta;
                                 key = SymbolTable.Sample(symbolId, Direction.Backward);
-                                if (key.gyd != 0) {
+                                if (key.NamesUsed != 0) {
                                     session.Report(key, ReplaceOptions.None);
                                 }
                             }
@@ -1116,7 +1116,7 @@ public class SymbolCache : NodeBoundObject {
                     FileKey parentKey = key;
                     int childId = symbolId;
                     while (isNew) {
-                        parentKey.gyd--;
+                        parentKey.NamesUsed--;
                         int parentId = writer.symbolTable.Measure(parentKey, Direction.Backward, true, out isNew);
                         if (parentId < 0) {
                             break;
