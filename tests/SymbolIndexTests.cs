@@ -139,7 +139,7 @@ public class SymbolIndexTests : IDisposable
 			var loaded = SymbolIndex.Load(null, stream);
 			var back = default(FileKey);
 			Assert.True(loaded.ReadInto(id, Direction.Backward, ref back));
-			Assert.Equal("ns::run(int)", back.wz5(AccessFlags.ReadWrite));
+			Assert.Equal("ns::run(int)", back.GetIndexableName(AccessFlags.ReadWrite));
 			Assert.Equal((byte)IndexableNameSubtype.Namespace, back[0].Subtype);
 			Assert.Equal((byte)IndexableNameSubtype.Function, back[1].Subtype);
 			Assert.Equal(id, loaded.Lookup(key, Direction.Backward, false));
@@ -159,7 +159,7 @@ public class SymbolIndexTests : IDisposable
 		int id = index.Lookup(first, Direction.Backward, true);
 		Assert.Equal(id, index.Lookup(second, Direction.Backward, true));
 		var back = index.Sample(id, Direction.Backward);
-		Assert.Equal("run", back.wz5(AccessFlags.ReadWrite));
+		Assert.Equal("run", back.GetIndexableName(AccessFlags.ReadWrite));
 		Assert.Equal(0, back[0].Subtype);
 	}
 
@@ -273,7 +273,7 @@ public class SymbolIndexTests : IDisposable
 			Assert.False(File.Exists(volumes.GetVolumePath(0)));
 			Assert.Equal(new[] { "main.c" }, Names(catalog.FindDocuments(Key("ns", "main"))));
 			Assert.Empty(catalog.FindDocuments(Key("ns")));
-			Assert.Equal("ns::main", catalog.FindByName("mai", 10).Single().Position.wz5(AccessFlags.ReadWrite));
+			Assert.Equal("ns::main", catalog.FindByName("mai", 10).Single().Position.GetIndexableName(AccessFlags.ReadWrite));
 			Assert.True(watcher.Contains(Info(file)));
 		}
 	}

@@ -59,11 +59,8 @@ public struct FileKey
     // The innermost name (the symbol's own name).
     public string tdc => _Count == 0 ? null : _Names[_Count - 1].Identifier;
 
-    // Full text of the name, e.g. "ns::Class::Method(int)".
-    public string wz5(Enum flags) => Format(flags, 0x2);
-
-    // The same text, as the symbol results window asks for it (AccessFlags.ReadWrite = with qualifiers).
-    public string GetIndexableName(Enum flags) => wz5(flags);
+    // Full text of the name, e.g. "ns::Class::Method(int)" (AccessFlags.ReadWrite = with qualifiers).
+    public string GetIndexableName(Enum flags) => Format(flags, 0x2);
 
     // A copy that no longer shares storage with this key (the index reuses keys in place).
     public FileKey ic4()
@@ -120,5 +117,5 @@ public struct FileKey
         return string.Join("::", parts);
     }
 
-    public override string ToString() => wz5(null);
+    public override string ToString() => GetIndexableName(null);
 }

@@ -30,7 +30,7 @@ public class ProgramSymbolSearch : IItemSource, IItemSession, IPathResolver2
 	public IItemSession Session => this;
 	public IPathResolver2 Provider => this;
 	public string Root => _Folder;
-	public string Resolve(FileKey key, ExtraFlags flags) => key.wz5(flags);
+	public string Resolve(FileKey key, ExtraFlags flags) => key.GetIndexableName(flags);
 	public bool IsBusy => false;
 	public event EventHandler Changed;
 

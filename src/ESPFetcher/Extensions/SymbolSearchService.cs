@@ -151,7 +151,7 @@ public class SymbolCache : NodeBoundObject {
                 }
             }
         }
-        watches.CollectByFileRecord(parentHit != null ? parentHit.Position.wz5(AccessFlags.ReadWrite) : null, records, maxCount);
+        watches.CollectByFileRecord(parentHit != null ? parentHit.Position.GetIndexableName(AccessFlags.ReadWrite) : null, records, maxCount);
         return records.Values.ToArray();
     }
     private IHasPosition[] FindByName(SymbolQuery query, string name, int maxCount) {
@@ -172,7 +172,7 @@ public class SymbolCache : NodeBoundObject {
                                 break;
                             }
                         }
-                        records[key.wz5(AccessFlags.ReadWrite)] = hit;
+                        records[key.GetIndexableName(AccessFlags.ReadWrite)] = hit;
                         if (maxCount >= 0 && records.Count >= maxCount) {
                             break;
                         }
@@ -255,7 +255,7 @@ public class SymbolCache : NodeBoundObject {
             }
         }
         private PathNode GetNode(FileKey key) {
-            string name = key.wz5(AccessFlags.ReadWrite);
+            string name = key.GetIndexableName(AccessFlags.ReadWrite);
             PathNode node;
             if (!nodes.TryGetValue(name, out node)) {
                 FileKey parentKey = key;
@@ -332,7 +332,7 @@ public class SymbolCache : NodeBoundObject {
             }
         }
         public void AddPendingDocuments(FileKey key, ref HitCollector collector) {
-            string name = key.wz5(AccessFlags.ReadWrite);
+            string name = key.GetIndexableName(AccessFlags.ReadWrite);
             PathNode node;
             if (name != null && nodes.TryGetValue(name, out node)) {
                 if (collector == null) {
@@ -378,7 +378,7 @@ public class SymbolCache : NodeBoundObject {
             }
             foreach (HitCollector record in records.Values) {
                 PathNode node;
-                if (nodes.TryGetValue(record.Position.wz5(AccessFlags.ReadWrite), out node) && node.HasChildren) {
+                if (nodes.TryGetValue(record.Position.GetIndexableName(AccessFlags.ReadWrite), out node) && node.HasChildren) {
                     record.MarkHasChildren();
                 }
             }
@@ -397,7 +397,7 @@ public class SymbolCache : NodeBoundObject {
             }
             foreach (SymbolHit hit in records.Values) {
                 PathNode node;
-                if (nodes.TryGetValue(hit.Position.wz5(AccessFlags.ReadWrite), out node) && node.HasChildren) {
+                if (nodes.TryGetValue(hit.Position.GetIndexableName(AccessFlags.ReadWrite), out node) && node.HasChildren) {
                     hit.MarkHasChildren();
                 }
             }
@@ -791,7 +791,7 @@ public class SymbolCache : NodeBoundObject {
                 if (fileTimes[fileId] != 0 && FileTable.ReadInto(fileId, Direction.Backward, ref key)) {
                     int current;
                     DocumentInfo info;
-                    if (fileIndex.TryGetValue(key.wz5(AccessFlags.None), out info)) {
+                    if (fileIndex.TryGetValue(key.GetIndexableName(AccessFlags.None), out info)) {
                         current = ToCacheTimestamp(info.LastChanged);
                     } else {
                         current = ToCacheTimestamp(timestamps.GetModified(key.mkd()));
@@ -852,7 +852,7 @@ public class SymbolCache : NodeBoundObject {
                 if (references.IsReferenced(id)) {
                     FileKey key = SymbolTable.Sample(id, Direction.Backward);
                     if (key.NamesUsed > 0) {
-                        string name = key.wz5(AccessFlags.ReadWrite);
+                        string name = key.GetIndexableName(AccessFlags.ReadWrite);
                         HitCollector record;
                         if (!records.TryGetValue(name, out record)) {
                             records[name] = record = new HitCollector(key, id);
@@ -1173,7 +1173,7 @@ public class SymbolCache : NodeBoundObject {
             key = default(FileKey);
             foreach (DocumentInfo file in DataExtensions.EnsureNotNull(this.snapshot.Items())) {
                 if (FileKey.bc3(file.Path, ref key)) {
-                    fileIndex[key.wz5(AccessFlags.None)] = file;
+                    fileIndex[key.GetIndexableName(AccessFlags.None)] = file;
                 }
             }
             lock (this.owner.syncRoot) {
