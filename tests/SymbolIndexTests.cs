@@ -223,9 +223,9 @@ public class SymbolIndexTests : IDisposable
 			Assert.Equal(new[] { "f0.c" }, Names(catalog.FindDocuments(Key("ns", "beta"))));
 			Assert.Empty(catalog.FindDocuments(Key()));
 			var gamma = catalog.SearchDocuments("gamma", 10).Single();
-			Assert.Equal("gamma", gamma.Position.tdc);
+			Assert.Equal("gamma", gamma.Position.ShortName);
 			Assert.Equal(new[] { "f2.c" }, Names(gamma.Paths));
-			Assert.Equal(new[] { "alpha" }, catalog.FindByName("LPH", 10).Select(h => h.Position.tdc).ToArray());
+			Assert.Equal(new[] { "alpha" }, catalog.FindByName("LPH", 10).Select(h => h.Position.ShortName).ToArray());
 
 			var watcher = catalog.Load();
 			Assert.True(watcher.Contains(Info(files[0])));

@@ -57,7 +57,7 @@ public struct FileKey
     }
 
     // The innermost name (the symbol's own name).
-    public string tdc => _Count == 0 ? null : _Names[_Count - 1].Identifier;
+    public string ShortName => _Count == 0 ? null : _Names[_Count - 1].Identifier;
 
     // Full text of the name, e.g. "ns::Class::Method(int)" (AccessFlags.ReadWrite = with qualifiers).
     public string GetIndexableName(Enum flags) => Format(flags, 0x2);

@@ -80,13 +80,13 @@ public class ProgramSymbolSearch : IItemSource, IItemSession, IPathResolver2
 		foreach (var path in files.Where(p => File.Exists(p.FullPath)))
 		{
 			var lines = File.ReadAllLines(path.FullPath);
-			foreach (var item in Symbols(string.Join("\n", lines)).Where(n => n.Scope.name == symbol.tdc))
+			foreach (var item in Symbols(string.Join("\n", lines)).Where(n => n.Scope.name == symbol.ShortName))
 				yield return new SourceItem
 				{
 					Item = symbol,
 					File = new ResultDocument(path, File.GetLastWriteTime(path.FullPath)),
 					Position = item.Position,
-					Return = new TextFragment { Line = item.Position.Line, StartOffset = item.Position.CharOffset, Length = symbol.tdc.Length, Text = lines[item.Position.Line] },
+					Return = new TextFragment { Line = item.Position.Line, StartOffset = item.Position.CharOffset, Length = symbol.ShortName.Length, Text = lines[item.Position.Line] },
 				};
 		}
 	}

@@ -164,7 +164,7 @@ public class SymbolCache : NodeBoundObject {
                 }
                 if (references.IsReferenced(id)) {
                     FileKey key = symbolTable.Sample(id, Direction.Backward);
-                    if (key.tdc?.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0) {
+                    if (key.ShortName?.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0) {
                         SymbolHit hit = new SymbolHit(key, id);
                         foreach (CacheVolume volume in volumes) {
                             if (volume.HasChildren(hit.symbolId)) {
@@ -455,7 +455,7 @@ public class SymbolCache : NodeBoundObject {
                     this.parent.children.Add(this);
                 }
                 Name = name;
-                Language = key.tdc;
+                Language = key.ShortName;
                 Record = key.ic4();
             }
             internal Subscription Subscribe(WatchEntry watch, ReplaceOptions flags) {
