@@ -63,7 +63,7 @@ public struct FileKey
     public string GetIndexableName(Enum flags) => Format(flags, 0x2);
 
     // A copy that no longer shares storage with this key (the index reuses keys in place).
-    public FileKey ic4()
+    public FileKey Clone()
     {
         var copy = new FileKey();
         if (_Count > 0)

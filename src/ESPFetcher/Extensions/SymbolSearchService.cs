@@ -456,7 +456,7 @@ public class SymbolCache : NodeBoundObject {
                 }
                 Name = name;
                 Language = key.ShortName;
-                Record = key.ic4();
+                Record = key.Clone();
             }
             internal Subscription Subscribe(WatchEntry watch, ReplaceOptions flags) {
                 bool existing = false;
@@ -1398,7 +1398,7 @@ public class SymbolCache : NodeBoundObject {
             IsValid = true;
         }
         public SymbolHit(FileKey key, int symbolId) {
-            position = key.ic4();
+            position = key.Clone();
             this.symbolId = symbolId;
         }
         public override string ToString() {
