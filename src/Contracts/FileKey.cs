@@ -76,7 +76,7 @@ public struct FileKey
     }
 
     // The document a file key stands for.
-    public DocumentPath mkd()
+    public DocumentPath ToDocumentPath()
     {
         var parts = new List<string>();
         for (int i = 0; i < _Count; i++)
@@ -90,7 +90,7 @@ public struct FileKey
         key.Clear();
         if (path.FullPath == null)
             return false;
-        string root = path.FullPath.StartsWith("/") ? "/" : null; // mkd() gives back rooted Unix paths
+        string root = path.FullPath.StartsWith("/") ? "/" : null; // ToDocumentPath() gives back rooted Unix paths
         foreach (var part in path.FullPath.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
         {
             key.AddName(root + part, null, null);

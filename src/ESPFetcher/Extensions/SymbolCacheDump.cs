@@ -55,7 +55,7 @@ public class VolumeDump : IDisposable
             if (fileTimes[fileId] == 0)
                 continue;
             var key = fileTable.Sample(fileId, Direction.Backward);
-            WriteLine(string.Format("File #{0}: {1} @ {2:u}", fileId, key.NamesUsed == 0 ? null : key.mkd().ToString(), DateTime.UnixEpoch.AddSeconds(fileTimes[fileId])));
+            WriteLine(string.Format("File #{0}: {1} @ {2:u}", fileId, key.NamesUsed == 0 ? null : key.ToDocumentPath().ToString(), DateTime.UnixEpoch.AddSeconds(fileTimes[fileId])));
         }
     }
 

@@ -794,7 +794,7 @@ public class SymbolCache : NodeBoundObject {
                     if (fileIndex.TryGetValue(key.GetIndexableName(AccessFlags.None), out info)) {
                         current = ToCacheTimestamp(info.LastChanged);
                     } else {
-                        current = ToCacheTimestamp(timestamps.GetModified(key.mkd()));
+                        current = ToCacheTimestamp(timestamps.GetModified(key.ToDocumentPath()));
                     }
                     if (current != fileTimes[fileId]) {
                         result.SetValid(fileId, false);
@@ -1433,7 +1433,7 @@ public class SymbolCache : NodeBoundObject {
             }
             foreach (int id in fileIds) {
                 if (fileTable.ReadInto(id, Direction.Backward, ref key)) {
-                    paths.Add(key.mkd());
+                    paths.Add(key.ToDocumentPath());
                 }
             }
         }
