@@ -85,7 +85,7 @@ public struct FileKey
     }
 
     // Fills a file key from a document path, one name per path component.
-    public static bool bc3(DocumentPath path, ref FileKey key)
+    public static bool FromDocumentPath(DocumentPath path, ref FileKey key)
     {
         key.Clear();
         if (path.FullPath == null)

@@ -311,7 +311,7 @@ public class SymbolCache : NodeBoundObject {
             }
             key = default(FileKey);
             foreach (WatchEntry entry in pending) {
-                if (FileKey.bc3(entry.Path, ref key)) {
+                if (FileKey.FromDocumentPath(entry.Path, ref key)) {
                     using (IWatchSession session = writer.BeginFileWrite(key, ToCacheTimestamp(entry.Entry.LastChanged), -1)) {
                         entry.End(this, session);
                         session.Finish();
@@ -762,7 +762,7 @@ public class SymbolCache : NodeBoundObject {
             key = default(FileKey);
             if (validity.HasMask && changedFiles != null) {
                 foreach (DocumentInfo file in changedFiles) {
-                    if (FileKey.bc3(file.Path, ref key)) {
+                    if (FileKey.FromDocumentPath(file.Path, ref key)) {
                         int fileId = FindFileId(key, Direction.Backward);
                         if (fileId > 0) {
                             int stored = fileTimes.dt3(fileId).GetValueOrDefault();
@@ -1172,7 +1172,7 @@ public class SymbolCache : NodeBoundObject {
             FileKey key;
             key = default(FileKey);
             foreach (DocumentInfo file in DataExtensions.EnsureNotNull(this.snapshot.Items())) {
-                if (FileKey.bc3(file.Path, ref key)) {
+                if (FileKey.FromDocumentPath(file.Path, ref key)) {
                     fileIndex[key.GetIndexableName(AccessFlags.None)] = file;
                 }
             }
@@ -1296,7 +1296,7 @@ public class SymbolCache : NodeBoundObject {
                 return 0;
             }
             public bool Contains(DocumentInfo file) {
-                if (!FileKey.bc3(file.Path, ref currentKey)) {
+                if (!FileKey.FromDocumentPath(file.Path, ref currentKey)) {
                     return false;
                 }
                 if (cache.watches.IsUpToDate(file)) {
@@ -1311,7 +1311,7 @@ public class SymbolCache : NodeBoundObject {
             }
             public IWatchSession Open(DocumentInfo file) {
                 bool indexable = (file.Options & (ReadOptions.Recursive | ReadOptions.Hidden)) == 0;
-                if (!FileKey.bc3(file.Path, ref currentKey)) {
+                if (!FileKey.FromDocumentPath(file.Path, ref currentKey)) {
                     return null;
                 }
                 IWatchSession session;
