@@ -16,7 +16,7 @@ public class DocumentScopeSource
 		SourceNode = element;
 	}
 
-	public string DisplayName => SourceNode?.Identity.wa5 ?? Document.FileName;
+	public string DisplayName => SourceNode?.Identity.Text ?? Document.FileName;
 
 	public PersistentScope CreateScope(ReferencedNodeQuotingMode semanticQuotingMode, int instanceCount) => new PersistentScope(Document, instanceCount, SourceNode?.GetPath() ?? default(QualifiedTypeName), semanticQuotingMode) { Origin = Origin };
 }

@@ -84,8 +84,6 @@ public class SymbolDisplay
 
     public string QualifiedText => container == null ? name : container + "::" + name;
 
-    public string wa5 => name;
-
     // The name shown for an outline node.
     public string Text => name;
 }
