@@ -22,7 +22,7 @@ public class CompletionEngine
 	}
 
 	public CompletionEngine(CompletionServices services)
-		: this(services.mg9, services.gw, services.d18)
+		: this(services.Source, services.Filter, services.Logger)
 	{
 	}
 

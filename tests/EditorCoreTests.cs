@@ -366,8 +366,8 @@ public class EditorCoreTests
 
 		var others = provider.Query(count).Convert(null).Measure(null, At(1, 0));
 		Assert.Equal(At(1, 0), others.Position);
-		Assert.Equal(new[] { "count", "count3", "int", "return" }, others.mg9.Children.Select(c => c.Caption));
-		Assert.Equal(new[] { "count", "count3", "return" }, provider.Query(At_(0, 0, 3, "int")).Convert(null).Measure(null, default).mg9.Children.Select(c => c.Caption));
+		Assert.Equal(new[] { "count", "count3", "int", "return" }, others.Source.Children.Select(c => c.Caption));
+		Assert.Equal(new[] { "count", "count3", "return" }, provider.Query(At_(0, 0, 3, "int")).Convert(null).Measure(null, default).Source.Children.Select(c => c.Caption));
 
 		provider.Word.Flags = LayoutFlags.Excluded;
 		Assert.Null(provider.Query(count));

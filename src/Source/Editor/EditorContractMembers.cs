@@ -67,22 +67,22 @@ public partial interface IHasEnabled
     bool Enabled { get; }
 }
 
-// ReferenceProviderBase.OccurrenceList builds it; CompletionEngine(CompletionServices) reads mg9, gw, d18.
+// ReferenceProviderBase.OccurrenceList builds it; CompletionEngine(CompletionServices) reads Source, Filter, Logger.
 public partial class CompletionServices
 {
-    public readonly ITreeNode mg9;
+    public readonly ITreeNode Source;
     public readonly SourceCoordinates Position;
-    public readonly IDrawVisitor gw;
-    public readonly ILogger d18;
+    public readonly IDrawVisitor Filter;
+    public readonly ILogger Logger;
     public readonly string Title;
     public readonly RenderOptions3 Options;
 
     public CompletionServices(ITreeNode source, SourceCoordinates position, IDrawVisitor filter, ILogger logger, string title, RenderOptions3 options)
     {
-        mg9 = source;
+        Source = source;
         Position = position;
-        gw = filter;
-        d18 = logger;
+        Filter = filter;
+        Logger = logger;
         Title = title;
         Options = options;
     }
