@@ -143,7 +143,7 @@ namespace MeldeTia.Text
     }
 }
 
-/// <summary>A line of a UTF-8 byte buffer (LineSplitter.o2h): its number, its first byte and where its newline ends.</summary>
+/// <summary>A line of a UTF-8 byte buffer (LineSplitter.SplitLines): its number, its first byte and where its newline ends.</summary>
 public struct LineInfo
 {
     public readonly int LineNumber;
@@ -162,7 +162,7 @@ public struct LineInfo
 public static class LineSplitter
 {
     /// <summary>Splits UTF-8 bytes at '\n' into lines.</summary>
-    public static IEnumerable<LineInfo> o2h(byte[] bytes)
+    public static IEnumerable<LineInfo> SplitLines(byte[] bytes)
     {
         int line = 0, start = 0;
         for (int i = 0; i < bytes.Length; i++)

@@ -44,7 +44,7 @@ public class SourceText
 
     public IEnumerable<global::LineInfo> EnumerateSegments()
     {
-        return LineSplitter.o2h(Utf8Bytes);
+        return LineSplitter.SplitLines(Utf8Bytes);
     }
 
     public SourceText(string text)
