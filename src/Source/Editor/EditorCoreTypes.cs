@@ -188,7 +188,7 @@ public interface nt7 : FocusReason
 }
 
 /// <summary>An edit context (AugmentedDocumentView.EmptyEditContext).</summary>
-public interface qne
+public interface IEditContext
 {
 }
 
