@@ -502,7 +502,7 @@ partial class AugmentedDocumentView
             return new EditPosition(node, segments.LastOrDefault(), segments.LastOrDefault().Length);
         }
     }
-    public class EmptyEditContext : nt7, IEditContext
+    public class EmptyEditContext : IEditContextFocusReason, IEditContext
     {
     }
     class AugmentationSet : IEditingSession, IDisposable

@@ -183,7 +183,7 @@ public interface FocusReason
 }
 
 /// <summary>An edit context as a focus reason (AugmentedDocumentView.EmptyEditContext).</summary>
-public interface nt7 : FocusReason
+public interface IEditContextFocusReason : FocusReason
 {
 }
 
