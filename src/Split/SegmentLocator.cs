@@ -902,13 +902,13 @@ partial class AugmentedDocumentView
                     {
                         foreach (var l in aug.Segments.EnsureNotNull().OfType<ViewLine>())
                         {
-                            var highlight = l.GetItems(false)?.OfType<gd7<T1>>().FirstOrDefault();
+                            var highlight = l.GetItems(false)?.OfType<ILineHighlight<T1>>().FirstOrDefault();
                             if (comparer.Equals(highlight?.Key ?? default(T1), default(T1)) == false)
                                 items.Add(new ColoredLine(l, highlight));
                         }
                     }
 
-                    var lineHighlight = ext.OfType<gd7<T1>>().FirstOrDefault();
+                    var lineHighlight = ext.OfType<ILineHighlight<T1>>().FirstOrDefault();
                     if (comparer.Equals(lineHighlight?.Key ?? default(T1), default(T1)) == false)
                         items.Add(new ColoredLine(line, lineHighlight));
                 }
@@ -919,8 +919,8 @@ partial class AugmentedDocumentView
         public struct ColoredLine
         {
             public ViewLine Line;
-            public gd7<T1> Highlight;
-            public ColoredLine(ViewLine line, gd7<T1> highlight)
+            public ILineHighlight<T1> Highlight;
+            public ColoredLine(ViewLine line, ILineHighlight<T1> highlight)
             {
                 Line = line;
                 Highlight = highlight;

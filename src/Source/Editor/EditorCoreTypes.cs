@@ -193,7 +193,7 @@ public interface IEditContext
 }
 
 /// <summary>A line item that colours its line with a value of T (the view's segment highlights).</summary>
-public interface gd7<T> : ILineItem where T : struct, Enum
+public interface ILineHighlight<T> : ILineItem where T : struct, Enum
 {
     T Key { get; }
 }
