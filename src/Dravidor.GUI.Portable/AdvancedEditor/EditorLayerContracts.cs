@@ -68,24 +68,24 @@ public interface IPositionSnapshot
 	EditPosition Snapshot();
 }
 
-// The marked ranges HighlightLayoutProvider paints: each with its two ends (p19 start, tu9 end) and its kind (k3g).
+// The marked ranges HighlightLayoutProvider paints: each with its two ends (Start, End) and its kind.
 public interface IItemsSource
 {
-	System.Collections.Generic.IEnumerable<sii> Items { get; }
+	System.Collections.Generic.IEnumerable<IMarkedRange> Items { get; }
 }
 
-public interface sii
+public interface IMarkedRange
 {
-	IMarkerBound p19 { get; }
-	IMarkerBound tu9 { get; }
-	TokenKind2 k3g { get; }
+	IMarkerBound Start { get; }
+	IMarkerBound End { get; }
+	TokenKind2 Kind { get; }
 }
 
-// An end of a marked range: its text coordinates (n3) and its view line (mt).
+// An end of a marked range: its text coordinates and its view line.
 public interface IMarkerBound
 {
-	ZalmeZa.Editor.Coordinates.SourceCoordinates n3 { get; }
-	IProjectNode mt { get; }
+	ZalmeZa.Editor.Coordinates.SourceCoordinates Position { get; }
+	IProjectNode Line { get; }
 }
 
 // An item of a view line that LineStatusBar shows: its diff/status glyph kind (Query) and its tooltip (GetName).

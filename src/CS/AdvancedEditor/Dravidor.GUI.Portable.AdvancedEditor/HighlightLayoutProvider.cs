@@ -39,11 +39,11 @@ public class HighlightLayoutProvider : ILayoutProvider2
 		class HighlightSpan
 		{
 			public readonly TextRange2 Span;
-			public readonly sii Marker;
+			public readonly IMarkedRange Marker;
 
-			public HighlightSpan(sii marker)
+			public HighlightSpan(IMarkedRange marker)
 			{
-				Span = new TextRange2(marker.p19?.n3 ?? SourceCoordinates.Invalid, marker.tu9?.n3 ?? SourceCoordinates.Invalid);
+				Span = new TextRange2(marker.Start?.Position ?? SourceCoordinates.Invalid, marker.End?.Position ?? SourceCoordinates.Invalid);
 				Marker = marker;
 			}
 
@@ -68,7 +68,7 @@ public class HighlightLayoutProvider : ILayoutProvider2
 			public ILayoutElement CreateLineRelatedElement(ILineView line, ILayoutElement previous)
 			{
 				bool startsHere = false;
-				while (nextIndex < spans.Length && PositionExtensions.DistanceBetween(view, spans[nextIndex].Marker.p19.mt, line.Line) <= 0)
+				while (nextIndex < spans.Length && PositionExtensions.DistanceBetween(view, spans[nextIndex].Marker.Start.Line, line.Line) <= 0)
 				{
 					if (activeSpans.Count == 0)
 						startsHere = true;
@@ -77,12 +77,12 @@ public class HighlightLayoutProvider : ILayoutProvider2
 
 				for (int i = 0; i < activeSpans.Count; i++)
 				{
-					if (PositionExtensions.DistanceBetween(view, activeSpans[i].Marker.tu9.mt, line.Line) < 0)
+					if (PositionExtensions.DistanceBetween(view, activeSpans[i].Marker.End.Line, line.Line) < 0)
 						activeSpans.RemoveAt(i--);
 				}
 
 				if (activeSpans.Count > 0)
-					if (provider.brushes.GetPair(activeSpans.Last().Marker.k3g).Background is Brush brush)
+					if (provider.brushes.GetPair(activeSpans.Last().Marker.Kind).Background is Brush brush)
 					{
 						Rect area = line.InlineAreaRelativeToLine;
 						if (!startsHere)
