@@ -21,8 +21,6 @@ public class OffsetTable
 
     public int Count => m_Values.Length;
 
-    public int wz4 => m_Values.Length;
-
     public int AllocatedSize => m_Values.Length * 4;
 
     public int this[int index]

@@ -50,7 +50,7 @@ public class VolumeDump : IDisposable
     /// <summary>Lists the files of the volume with their timestamps.</summary>
     public void WriteFiles(SymbolIndex fileTable, OffsetTable fileTimes)
     {
-        for (int fileId = 0; fileId < fileTimes.wz4; fileId++)
+        for (int fileId = 0; fileId < fileTimes.Count; fileId++)
         {
             if (fileTimes[fileId] == 0)
                 continue;

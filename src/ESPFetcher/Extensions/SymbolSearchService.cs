@@ -749,7 +749,7 @@ public class SymbolCache : NodeBoundObject {
             }
             if (dumpTracer != null) {
                 dumpTracer.WriteLine("Volume GUID: " + volumeGuid.ToString());
-                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", FileTable.Height, FileTable.Height - FileTable.Width, fileTimes.wz4));
+                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", FileTable.Height, FileTable.Height - FileTable.Width, fileTimes.Count));
                 dumpTracer.WriteLine(string.Format("Total symbols: {0}, new symbols: {1}", SymbolTable.Height, SymbolTable.Height - SymbolTable.Width));
             }
             dumpTracer?.WriteFiles(FileTable, fileTimes);
@@ -784,10 +784,10 @@ public class SymbolCache : NodeBoundObject {
             RecordView referenceData = new RecordView(referenceBlock.Read(this), 8);
             FileKey key;
             key = default(FileKey);
-            BitSet2 mask = new BitSet2(fileTimes.wz4, true);
+            BitSet2 mask = new BitSet2(fileTimes.Count, true);
             references.LoadReferences(volumeIndex, referenceData);
             VolumeValidity result = new VolumeValidity(mask);
-            for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
+            for (int count = fileTimes.Count, fileId = 0; fileId < count; fileId++) {
                 if (fileTimes[fileId] != 0 && FileTable.ReadInto(fileId, Direction.Backward, ref key)) {
                     int current;
                     DocumentInfo info;
@@ -807,7 +807,7 @@ public class SymbolCache : NodeBoundObject {
         public void ReleaseInvalid(ReferenceTable table) {
             RecordView referenceData = new RecordView(referenceBlock.Read(this), 8);
             table.LoadReferences(volumeIndex, referenceData);
-            for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
+            for (int count = fileTimes.Count, fileId = 0; fileId < count; fileId++) {
                 if (!validity.IsFileValid(fileId) && fileTimes[fileId] != 0) {
                     table.ApplyChanges(fileSymbols.Open(fileId, this), ChangeKind.Removed);
                 }
@@ -889,7 +889,7 @@ public class SymbolCache : NodeBoundObject {
             }
         }
         public void WriteValidFiles(VolumeWriter writer) {
-            for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
+            for (int count = fileTimes.Count, fileId = 0; fileId < count; fileId++) {
                 if (fileTimes[fileId] != 0 && validity.IsFileValid(fileId)) {
                     FileKey key = FileTable.Sample(fileId, Direction.Backward);
                     if (key.NamesUsed != 0) {
