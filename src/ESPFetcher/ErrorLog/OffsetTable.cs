@@ -30,7 +30,7 @@ public class OffsetTable
     }
 
     /// <summary>The value at the index, or null if the table has no such entry.</summary>
-    public int? dt3(int index)
+    public int? TryGet(int index)
     {
         if (index < 0 || index >= m_Values.Length)
             return null;

@@ -765,7 +765,7 @@ public class SymbolCache : NodeBoundObject {
                     if (FileKey.FromDocumentPath(file.Path, ref key)) {
                         int fileId = FindFileId(key, Direction.Backward);
                         if (fileId > 0) {
-                            int stored = fileTimes.dt3(fileId).GetValueOrDefault();
+                            int stored = fileTimes.TryGet(fileId).GetValueOrDefault();
                             if (stored != 0) {
                                 int current = ToCacheTimestamp(file.LastChanged);
                                 ChangeKind change = validity.SetValid(fileId, stored == current);
@@ -874,7 +874,7 @@ public class SymbolCache : NodeBoundObject {
             return HashTableExtensions.Lookup<FileKey>(FileTable, key, direction, false);
         }
         public int GetTimestamp(int fileId) {
-            return fileTimes.dt3(fileId).GetValueOrDefault();
+            return fileTimes.TryGet(fileId).GetValueOrDefault();
         }
         public FileValidationSummary Stats {
             get {
