@@ -338,7 +338,7 @@ public class BspDataTests
 		Assert.Equal(new[] { "Drivers/HAL/a.c" }, rule.Criteria.Files);
 		Assert.Equal(new[] { "Drivers/HAL/Inc" }, rule.Criteria.Include);
 		Assert.Equal(new[] { "hal" }, rule.Criteria.Tags);
-		Assert.Equal((true, null), (rule.Criteria.IsEnabled, rule.Criteria.Exclude));
+		Assert.Equal((true, null), (rule.Criteria.IsNegated, rule.Criteria.Exclude));
 		Assert.Equal("$$HAL$$/a.c", builder.Files[0]);
 	}
 

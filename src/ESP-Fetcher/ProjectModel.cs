@@ -40,7 +40,7 @@ public class ProjectModel
         public string Name;
         public string Category;
         public string[] Tags;
-        public bool IsEnabled;
+        public bool IsNegated;
     }
 
     public class RuleCriteria : RuleBase
@@ -95,7 +95,7 @@ public class ProjectModel
                 Name = Name,
                 Category = Category,
                 Tags = ToArrayOrNull(Paths),
-                IsEnabled = Negated,
+                IsNegated = Negated,
                 Files = ToArrayOrNull(Files),
                 Directories = ToArrayOrNull(Directories),
                 Patterns = ToArrayOrNull(Patterns),
