@@ -60,7 +60,7 @@ public class ExtractionWriter : IFileStore
         return true;
     }
 
-    public void SetTimestamp(string relpath, DateTime ltu)
+    public void CreateDirectory(string relpath, DateTime ltu)
     {
         var realpath = ResolvePath(relpath);
         if (realpath == null)

@@ -37,7 +37,7 @@ public class ArchiveExtractor
             if (fp.relativePath != null)
             {
                 if (fp.IsDirectory)
-                    dest.SetTimestamp(fp.relativePath, default(DateTime));
+                    dest.CreateDirectory(fp.relativePath, default(DateTime));
                 else
                 {
                     using (var outStream = dest.OpenRead(fp.relativePath))

@@ -26,7 +26,7 @@ public class EntryExtractor
             {
                 var time = entry.ModificationTime.UtcDateTime;
                 if (entry.EntryType == TarEntryType.Directory)
-                    _dest.SetTimestamp(entry.Name, ignoreTimestamps ? default(DateTime) : time);
+                    _dest.CreateDirectory(entry.Name, ignoreTimestamps ? default(DateTime) : time);
                 else if (entry.EntryType == TarEntryType.RegularFile || entry.EntryType == TarEntryType.V7RegularFile || entry.EntryType == TarEntryType.ContiguousFile)
                 {
                     bool written = false;

@@ -347,7 +347,7 @@ public interface IRemoteRecord : ISchemaProvider
 
 public interface IFileStore
 {
-    void SetTimestamp(string path, DateTime time);
+    void CreateDirectory(string path, DateTime time);
     System.IO.Stream OpenRead(string path);
     void Truncate(string path, long offset, long length);
     void SetAccessTime(string path, DateTime time);
