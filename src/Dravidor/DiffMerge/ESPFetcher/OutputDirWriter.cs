@@ -164,7 +164,7 @@ public class ExtractionWriter : IFileStore
         ProgressExtensions.ReportFraction(progress, null, valueOfProcessedData, total);
     }
 
-    public void SetAccessTime(string path, DateTime utc)
+    public void SetFileWriteTime(string path, DateTime utc)
     {
         var realpath = ResolvePath(path);
         if (realpath == null)

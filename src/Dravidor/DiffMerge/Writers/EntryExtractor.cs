@@ -39,7 +39,7 @@ public class EntryExtractor
                         }
                     }
                     if (written && !ignoreTimestamps)
-                        _dest.SetAccessTime(entry.Name, time);
+                        _dest.SetFileWriteTime(entry.Name, time);
                 }
                 else
                     continue;

@@ -350,7 +350,7 @@ public interface IFileStore
     void CreateDirectory(string path, DateTime time);
     System.IO.Stream OpenRead(string path);
     void Truncate(string path, long offset, long length);
-    void SetAccessTime(string path, DateTime time);
+    void SetFileWriteTime(string path, DateTime time);
 }
 
 public interface IRecord : ICommandHost, IScopeProvider, IActivatable2
