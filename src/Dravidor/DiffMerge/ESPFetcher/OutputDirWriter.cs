@@ -91,7 +91,7 @@ public class ExtractionWriter : IFileStore
         }
     }
 
-    public Stream OpenRead(string relpath)
+    public Stream CreateFile(string relpath)
     {
         var realpath = ResolvePath(relpath);
         if (realpath == null)

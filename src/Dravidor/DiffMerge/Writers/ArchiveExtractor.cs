@@ -40,7 +40,7 @@ public class ArchiveExtractor
                     dest.CreateDirectory(fp.relativePath, default(DateTime));
                 else
                 {
-                    using (var outStream = dest.OpenRead(fp.relativePath))
+                    using (var outStream = dest.CreateFile(fp.relativePath))
                     {
                         if (outStream != null)              //skip downloaded files
                         {

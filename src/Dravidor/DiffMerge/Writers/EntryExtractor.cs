@@ -30,7 +30,7 @@ public class EntryExtractor
                 else if (entry.EntryType == TarEntryType.RegularFile || entry.EntryType == TarEntryType.V7RegularFile || entry.EntryType == TarEntryType.ContiguousFile)
                 {
                     bool written = false;
-                    using (var output = _dest.OpenRead(entry.Name))
+                    using (var output = _dest.CreateFile(entry.Name))
                     {
                         if (output != null && entry.DataStream != null)
                         {

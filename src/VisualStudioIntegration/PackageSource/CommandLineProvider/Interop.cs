@@ -348,7 +348,7 @@ public interface IRemoteRecord : ISchemaProvider
 public interface IFileStore
 {
     void CreateDirectory(string path, DateTime time);
-    System.IO.Stream OpenRead(string path);
+    System.IO.Stream CreateFile(string path);
     void Truncate(string path, long offset, long length);
     void SetFileWriteTime(string path, DateTime time);
 }
