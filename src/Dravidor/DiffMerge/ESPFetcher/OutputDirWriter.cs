@@ -156,7 +156,7 @@ public class ExtractionWriter : IFileStore
         return false;
     }
 
-    public void Truncate(string path, long valueOfProcessedData, long total)
+    public void ReportProgress(string path, long valueOfProcessedData, long total)
     {
         var progress = this._progressInfo;
         if (progress == null)

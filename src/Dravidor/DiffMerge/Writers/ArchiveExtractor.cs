@@ -46,7 +46,7 @@ public class ArchiveExtractor
                         {
                             r.Extract(fp, outStream, new ZipArchiveReader.ZipProgressCallback((offset, len) =>
                             {
-                                dest.Truncate(fp.relativePath, total + (long)offset, (long)r.TotalSize);
+                                dest.ReportProgress(fp.relativePath, total + (long)offset, (long)r.TotalSize);
                             }));
                         }
                     }

@@ -45,7 +45,7 @@ public class EntryExtractor
                     continue;
 
                 if (SourceStream != null && SourceStream.CanSeek)
-                    _dest.Truncate(entry.Name, SourceStream.Position, SourceStream.Length);
+                    _dest.ReportProgress(entry.Name, SourceStream.Position, SourceStream.Length);
             }
         }
     }

@@ -349,7 +349,7 @@ public interface IFileStore
 {
     void CreateDirectory(string path, DateTime time);
     System.IO.Stream CreateFile(string path);
-    void Truncate(string path, long offset, long length);
+    void ReportProgress(string path, long processed, long total);
     void SetFileWriteTime(string path, DateTime time);
 }
 
