@@ -13,18 +13,18 @@ public partial class SerializationHelper
         public string SavedFileName = null;
     }
 
-    private static Dictionary<Type, SerializerEntry> streamWriter = new Dictionary<Type, SerializerEntry>();
+    private static Dictionary<Type, SerializerEntry> serializersByType = new Dictionary<Type, SerializerEntry>();
     private const string InvalidFileNameChars = "/\\@:<>*?[].";
     public const string XsiNamespace = "http://www.w3.org/2001/XMLSchema-instance";
 
     private static XmlSerializer CreateAndCacheSerializer(Type type, Type[] involvesTypes)
     {
         SerializerEntry serializerCache;
-        lock (streamWriter)
+        lock (serializersByType)
         {
-            if (!streamWriter.TryGetValue(type, out serializerCache))
+            if (!serializersByType.TryGetValue(type, out serializerCache))
             {
-                streamWriter[type] = serializerCache = new SerializerEntry(type);
+                serializersByType[type] = serializerCache = new SerializerEntry(type);
             }
 
             if ((involvesTypes == null) || (involvesTypes.Length == 0))
@@ -52,7 +52,7 @@ public partial class SerializationHelper
     }
 
     [MethodTag]
-    public static T1 DeserializeFromString<T1>(string str, params Type[] va)
+    public static T1 DeserializeFromString<T1>(string str, params Type[] extraTypes)
     {
         T1 result;
         if (string.IsNullOrEmpty(str))
@@ -61,7 +61,7 @@ public partial class SerializationHelper
             return result;
         }
 
-        XmlSerializer serializer = CreateAndCacheSerializer(typeof(T1), va);
+        XmlSerializer serializer = CreateAndCacheSerializer(typeof(T1), extraTypes);
         using (var reader = new StringReader(str))
         {
             result = (T1)serializer.Deserialize(reader);
@@ -71,27 +71,27 @@ public partial class SerializationHelper
     }
 
     [MethodTag]
-    public static T1 LoadFromStream<T1>(Stream stream, params Type[] va) =>
-        (T1)CreateAndCacheSerializer(typeof(T1), va).Deserialize(stream);
+    public static T1 LoadFromStream<T1>(Stream stream, params Type[] extraTypes) =>
+        (T1)CreateAndCacheSerializer(typeof(T1), extraTypes).Deserialize(stream);
 
-    public static void WriteToStream(object obj, Stream stream, params Type[] va) =>
-        CreateAndCacheSerializer(obj.GetType(), va).Serialize(stream, obj);
+    public static void WriteToStream(object obj, Stream stream, params Type[] extraTypes) =>
+        CreateAndCacheSerializer(obj.GetType(), extraTypes).Serialize(stream, obj);
 
-    public static void WriteTypedToStream<T1>(T1 obj, Stream stream, params Type[] va) =>
-        CreateAndCacheSerializer(typeof(T1), va).Serialize(stream, obj);
+    public static void WriteTypedToStream<T1>(T1 obj, Stream stream, params Type[] extraTypes) =>
+        CreateAndCacheSerializer(typeof(T1), extraTypes).Serialize(stream, obj);
 
-    public static void SaveToFile(object obj, string qse, params Type[] va)
+    public static void SaveToFile(object obj, string path, params Type[] extraTypes)
     {
-        XmlSerializer serializer = CreateAndCacheSerializer(obj.GetType(), va);
-        using (var fileStream = File.Create(qse))
+        XmlSerializer serializer = CreateAndCacheSerializer(obj.GetType(), extraTypes);
+        using (var fileStream = File.Create(path))
         {
             serializer.Serialize(fileStream, obj);
         }
     }
 
-    public static byte[] SaveToBytes(object obj, params Type[] va)
+    public static byte[] SaveToBytes(object obj, params Type[] extraTypes)
     {
-        XmlSerializer serializer = CreateAndCacheSerializer(obj.GetType(), va);
+        XmlSerializer serializer = CreateAndCacheSerializer(obj.GetType(), extraTypes);
         using (var memoryStream = new MemoryStream())
         {
             serializer.Serialize(memoryStream, obj);
@@ -99,14 +99,14 @@ public partial class SerializationHelper
         }
     }
 
-    public static string SerializeToString(object obj, params Type[] va)
+    public static string SerializeToString(object obj, params Type[] extraTypes)
     {
         if (obj == null)
         {
             return null;
         }
 
-        XmlSerializer serializer = CreateAndCacheSerializer(obj.GetType(), va);
+        XmlSerializer serializer = CreateAndCacheSerializer(obj.GetType(), extraTypes);
         using (var stringWriter = new StringWriter())
         {
             serializer.Serialize(stringWriter, obj);
@@ -130,23 +130,23 @@ public partial class SerializationHelper
     }
 
     [MethodTag]
-    public static T1 LoadFromBytes<T1>(byte[] formKeyUpgradeTemplate, params Type[] va)
+    public static T1 LoadFromBytes<T1>(byte[] data, params Type[] extraTypes)
     {
-        XmlSerializer serializer = CreateAndCacheSerializer(typeof(T1), va);
-        using (var memoryStream = new MemoryStream(formKeyUpgradeTemplate))
+        XmlSerializer serializer = CreateAndCacheSerializer(typeof(T1), extraTypes);
+        using (var memoryStream = new MemoryStream(data))
         {
             return (T1)serializer.Deserialize(memoryStream);
         }
     }
 
     [MethodTag]
-    public static T1 LoadFromFile<T1>(string qse, params Type[] va)
+    public static T1 LoadFromFile<T1>(string path, params Type[] extraTypes)
     {
-        XmlSerializer serializer = CreateAndCacheSerializer(typeof(T1), va);
+        XmlSerializer serializer = CreateAndCacheSerializer(typeof(T1), extraTypes);
 
-        if (!qse.EndsWith(".gz", StringComparison.InvariantCultureIgnoreCase) && File.Exists(qse))
+        if (!path.EndsWith(".gz", StringComparison.InvariantCultureIgnoreCase) && File.Exists(path))
         {
-            using (var fileStream = File.OpenRead(qse))
+            using (var fileStream = File.OpenRead(path))
             {
                 try
                 {
@@ -154,12 +154,12 @@ public partial class SerializationHelper
                 }
                 catch (XmlException ex)
                 {
-                    throw new XmlException("Error parsing " + qse + ": " + ex.Message, ex);
+                    throw new XmlException("Error parsing " + path + ": " + ex.Message, ex);
                 }
             }
         }
 
-        string gzPath = qse;
+        string gzPath = path;
         if (!gzPath.EndsWith(".gz", StringComparison.InvariantCultureIgnoreCase))
         {
             gzPath += ".gz";
@@ -180,7 +180,7 @@ public partial class SerializationHelper
                 }
             }
         }
-        throw new Exception(qse + " does not exist!");
+        throw new Exception(path + " does not exist!");
     }
 
     public static void SaveToAppData<T1>(T1 obj, string dirName, string fileName, string extension)
@@ -248,14 +248,14 @@ public partial class SerializationHelper
         return type.Name;
     }
 
-    public static object DeserializeElementAs(XmlElement node, Type type, params Type[] va)
+    public static object DeserializeElementAs(XmlElement node, Type type, params Type[] extraTypes)
     {
         if (node == null)
         {
             return null;
         }
 
-        XmlSerializer serializer = CreateAndCacheSerializer(type, va);
+        XmlSerializer serializer = CreateAndCacheSerializer(type, extraTypes);
         XmlElement newNode = node.OwnerDocument.CreateElement(GetXmlTypeName(type));
         foreach (object child in node.ChildNodes)
         {
@@ -273,8 +273,8 @@ public partial class SerializationHelper
     }
 
     [MethodTag]
-    public static T1 DeserializeElement<T1>(XmlElement node, params Type[] va) =>
-        (T1)DeserializeElementAs(node, typeof(T1), va);
+    public static T1 DeserializeElement<T1>(XmlElement node, params Type[] extraTypes) =>
+        (T1)DeserializeElementAs(node, typeof(T1), extraTypes);
 
     public static XmlElement SerializeToElement(object obj, string name, bool isElemnet)
     {
@@ -351,10 +351,10 @@ public partial class SerializationHelper
         public readonly T1 Value;
         public readonly DateTime Timestamp;
 
-        public TimestampedValue(T1 value, DateTime svrVsu)
+        public TimestampedValue(T1 value, DateTime timestamp)
         {
             Value = value;
-            Timestamp = svrVsu;
+            Timestamp = timestamp;
         }
     }
 }
