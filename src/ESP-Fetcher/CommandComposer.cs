@@ -4,28 +4,28 @@ using BSPEngine;
 
 public static class CommandComposer
 {
-    public static string ComposeCommand(VariableBinding binding, Dictionary<string, string> properties, Dictionary<string, string> translationSettings)
+    public static string ComposeCommand(VariableBinding binding, Dictionary<string, string> variables, Dictionary<string, string> propertyValues)
     {
         string toolchainOptions = null;
         if (binding.ToolchainOptionsDefinitions != null)
-            toolchainOptions = PropertyExpander.InterpolateJsonVariables(binding.ToolchainOptionsDefinitions, properties, translationSettings);
+            toolchainOptions = PropertyExpander.InterpolateJsonVariables(binding.ToolchainOptionsDefinitions, variables, propertyValues);
         else if (binding.InitialToolchainOptions == null)
             return null;
 
-        string properties1 = null;
+        string propertyFlags = null;
         if (binding.ShowMdbsMetadata && binding.InitialToolchainOptions != null)
         {
-            properties1 = BuildFlags(binding.Prefix, binding.Suffix, binding.InitialToolchainOptions, translationSettings, properties);
+            propertyFlags = BuildFlags(binding.Prefix, binding.Suffix, binding.InitialToolchainOptions, propertyValues, variables);
         }
 
-        if (string.IsNullOrEmpty(properties1))
+        if (string.IsNullOrEmpty(propertyFlags))
             return toolchainOptions;
         if (string.IsNullOrEmpty(toolchainOptions))
-            return properties1;
-        return toolchainOptions + " " + properties1;
+            return propertyFlags;
+        return toolchainOptions + " " + propertyFlags;
     }
 
-    public static string BuildFlags(string prefix, string suffix, PropertyList definition, Dictionary<string, string> properties, Dictionary<string, string> IdeVarsDefinitions)
+    public static string BuildFlags(string prefix, string suffix, PropertyList definition, Dictionary<string, string> properties, Dictionary<string, string> variables)
     {
         StringBuilder sb = new StringBuilder();
         if (!string.IsNullOrEmpty(prefix))
@@ -45,8 +45,8 @@ public static class CommandComposer
                     fullName = group.UniqueID + prop.UniqueID;
                 if (properties.TryGetValue(fullName, out propVal))
                 {
-                    if (propVal != null && propVal.Contains("$$") && IdeVarsDefinitions != null)
-                        propVal = PropertyExpander.InterpolateJsonVariables(propVal, IdeVarsDefinitions, null);
+                    if (propVal != null && propVal.Contains("$$") && variables != null)
+                        propVal = PropertyExpander.InterpolateJsonVariables(propVal, variables, null);
 
                     if (sb.Length != 0 && sb[sb.Length - 1] != ' ')
                         sb.Append(' ');
