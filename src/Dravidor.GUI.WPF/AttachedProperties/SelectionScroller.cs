@@ -114,17 +114,17 @@ namespace Dravidor.GUI.WPF.AttachedProperties
 				{
 					try
 					{
-						if (_Box.Template.FindName("PART_ScrollViewer", _Box) is ScrollViewer scr2)
+						if (_Box.Template.FindName("PART_ScrollViewer", _Box) is ScrollViewer scrollViewer)
 						{
-							var height = (int)scr2.ViewportHeight;
+							var height = (int)scrollViewer.ViewportHeight;
 							var index = _Box.Items.IndexOf(item);
 							if (index >= 0)
 							{
-								var index2 = index - (height / 2);
-								if (index2 < 0)
-									index2 = 0;
-								if (Math.Abs((int)scr2.VerticalOffset - index2) > height / 4)
-									scr2.ScrollToVerticalOffset(index2);
+								var firstVisibleIndex = index - (height / 2);
+								if (firstVisibleIndex < 0)
+									firstVisibleIndex = 0;
+								if (Math.Abs((int)scrollViewer.VerticalOffset - firstVisibleIndex) > height / 4)
+									scrollViewer.ScrollToVerticalOffset(firstVisibleIndex);
 							}
 						}
 						if (cont == null)
