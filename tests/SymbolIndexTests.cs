@@ -42,10 +42,10 @@ public class SymbolIndexTests : IDisposable
 	{
 		var table = VolumeFactory.WrapWritable(null);
 		bool added;
-		int alpha = table.Measure(Slice("alpha"), Direction.Backward, true, out added);
+		int alpha = table.GetOrAddId(Slice("alpha"), Direction.Backward, true, out added);
 		Assert.True(added);
 		int beta = table.Lookup(Slice("beta"), Direction.Backward, true);
-		Assert.Equal(alpha, table.Measure(Slice("alpha"), Direction.Backward, true, out added));
+		Assert.Equal(alpha, table.GetOrAddId(Slice("alpha"), Direction.Backward, true, out added));
 		Assert.False(added);
 		Assert.Equal("beta", Text(table.Sample(beta, Direction.Backward)));
 		Assert.Equal(0, table.Lookup(Slice(""), Direction.Backward, true));
@@ -124,7 +124,7 @@ public class SymbolIndexTests : IDisposable
 		key.AddName("ns", IndexableNameSubtype.Namespace, null);
 		key.AddName("run", IndexableNameSubtype.Function, "(int)");
 		bool added;
-		int id = index.Measure(key, Direction.Backward, true, out added);
+		int id = index.GetOrAddId(key, Direction.Backward, true, out added);
 		Assert.True(added);
 		int nameId;
 		Assert.Equal(id, index.Lookup(key, Direction.Backward, false, out nameId, out added));

@@ -8,7 +8,7 @@ using System.IO;
 public interface IHashTable<T> : IStreamSource
 {
     /// <summary>Finds the ID of a value (Backward: also in the older volumes), adding it if missing and allowed; -1 if not found.</summary>
-    int Measure(T value, Direction direction, bool addIfMissing, out bool addedEntry);
+    int GetOrAddId(T value, Direction direction, bool addIfMissing, out bool addedEntry);
 
     /// <summary>The value with the given ID, or the default value if no volume in reach holds it.</summary>
     T Sample(int id, Direction direction);

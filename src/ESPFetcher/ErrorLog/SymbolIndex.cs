@@ -109,10 +109,10 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
     public int LookupName(string str, Direction direction, bool addIfMissing)
     {
         bool throwaway;
-        return m_StringStore.Measure(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(str ?? "")), direction, addIfMissing, out throwaway);
+        return m_StringStore.GetOrAddId(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(str ?? "")), direction, addIfMissing, out throwaway);
     }
 
-    public int Measure(FileKey symbol, Direction direction, bool addIfMissing, out bool addedEntry)
+    public int GetOrAddId(FileKey symbol, Direction direction, bool addIfMissing, out bool addedEntry)
     {
         int temp;
         return Lookup(symbol, direction, addIfMissing, out temp, out addedEntry);
@@ -130,7 +130,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
             var entry = symbol[i];
 
             bool throwaway;
-            id = m_StringStore.Measure(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(entry.Identifier ?? "")), Direction.Backward, addIfMissing, out throwaway);
+            id = m_StringStore.GetOrAddId(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(entry.Identifier ?? "")), Direction.Backward, addIfMissing, out throwaway);
             if (id < 0 && !addIfMissing)
                 return -1;
             VarintExtensions.WriteVarint(encodedSymbol, id, false);
@@ -140,7 +140,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
                 long varInt = 0;
                 if ((m_Flags & AccessFlags.Write) != 0)
                 {
-                    varInt = m_StringStore.Measure(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(entry.Qualifier ?? "")), Direction.Backward, addIfMissing, out throwaway);
+                    varInt = m_StringStore.GetOrAddId(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(entry.Qualifier ?? "")), Direction.Backward, addIfMissing, out throwaway);
                     if (varInt < 0)
                         return -1;
                 }
@@ -152,7 +152,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
             }
         }
 
-        return m_EncodedStore.Measure(new ByteSlice(encodedSymbol.GetUnderlyingBuffer(), 0, encodedSymbol.Length), direction, addIfMissing, out addedEntry);
+        return m_EncodedStore.GetOrAddId(new ByteSlice(encodedSymbol.GetUnderlyingBuffer(), 0, encodedSymbol.Length), direction, addIfMissing, out addedEntry);
     }
 
     public void Load(Stream fileStream)
@@ -179,6 +179,6 @@ public static class HashTableExtensions
     public static int Lookup<T>(this IHashTable<T> table, T value, Direction direction, bool addIfMissing)
     {
         bool addedEntry;
-        return table.Measure(value, direction, addIfMissing, out addedEntry);
+        return table.GetOrAddId(value, direction, addIfMissing, out addedEntry);
     }
 }

@@ -137,7 +137,7 @@ public static class VolumeFactory
 
         public override Guid VolumeId => m_VolumeId;
 
-        int IHashTable<ByteSlice>.Measure(ByteSlice buffer, Direction direction, bool addIfMissing, out bool addedEntry)
+        int IHashTable<ByteSlice>.GetOrAddId(ByteSlice buffer, Direction direction, bool addIfMissing, out bool addedEntry)
         {
             if (addIfMissing)
                 throw new NonWritableVolumeException();
@@ -487,7 +487,7 @@ public static class VolumeFactory
             fileStream.Position = end;
         }
 
-        int IHashTable<ByteSlice>.Measure(ByteSlice buffer, Direction direction, bool addIfMissing, out bool addedEntry)
+        int IHashTable<ByteSlice>.GetOrAddId(ByteSlice buffer, Direction direction, bool addIfMissing, out bool addedEntry)
         {
             return FindOrAdd(buffer, ComputeHash(buffer), direction, addIfMissing, out addedEntry);
         }

@@ -1117,7 +1117,7 @@ public class SymbolCache : NodeBoundObject {
                     int childId = symbolId;
                     while (isNew) {
                         parentKey.NamesUsed--;
-                        int parentId = writer.symbolTable.Measure(parentKey, Direction.Backward, true, out isNew);
+                        int parentId = writer.symbolTable.GetOrAddId(parentKey, Direction.Backward, true, out isNew);
                         if (parentId < 0) {
                             break;
                         }
