@@ -47,7 +47,7 @@ public class SymbolIndexTests : IDisposable
 		int beta = table.Lookup(Slice("beta"), Direction.Backward, true);
 		Assert.Equal(alpha, table.GetOrAddId(Slice("alpha"), Direction.Backward, true, out added));
 		Assert.False(added);
-		Assert.Equal("beta", Text(table.Sample(beta, Direction.Backward)));
+		Assert.Equal("beta", Text(table.GetValue(beta, Direction.Backward)));
 		Assert.Equal(0, table.Lookup(Slice(""), Direction.Backward, true));
 
 		using (var stream = Create("strings.vol"))
@@ -56,7 +56,7 @@ public class SymbolIndexTests : IDisposable
 		{
 			var loaded = VolumeFactory.WrapReadOnly(null, stream);
 			Assert.Equal(alpha, loaded.Lookup(Slice("alpha"), Direction.Backward, false));
-			Assert.Equal("beta", Text(loaded.Sample(beta, Direction.Backward)));
+			Assert.Equal("beta", Text(loaded.GetValue(beta, Direction.Backward)));
 			Assert.Equal(-1, loaded.Lookup(Slice("gamma"), Direction.Backward, false));
 			Assert.Throws<VolumeFactory.NonWritableVolumeException>(() => loaded.Lookup(Slice("gamma"), Direction.Backward, true));
 		}
@@ -81,8 +81,8 @@ public class SymbolIndexTests : IDisposable
 		second.Load(secondBytes);
 
 		var secondLoaded = VolumeFactory.WrapReadOnly(firstLoaded, new MemoryStream(secondBytes.ToArray()));
-		Assert.Equal("alpha", Text(secondLoaded.Sample(alpha, Direction.Backward)));
-		Assert.True(secondLoaded.Sample(alpha, Direction.Forward).IsEmpty);
+		Assert.Equal("alpha", Text(secondLoaded.GetValue(alpha, Direction.Backward)));
+		Assert.True(secondLoaded.GetValue(alpha, Direction.Forward).IsEmpty);
 		Assert.Equal(gamma, secondLoaded.Lookup(Slice("gamma"), Direction.Forward, false));
 		Assert.Throws<VolumeFactory.MismatchedVolumeException>(() => VolumeFactory.WrapReadOnly(null, new MemoryStream(secondBytes.ToArray())));
 	}
@@ -101,7 +101,7 @@ public class SymbolIndexTests : IDisposable
 		{
 			Assert.Equal(ids[i], table.Lookup(Slice("symbol_" + i), Direction.Backward, false));
 			Assert.Equal(ids[i], loaded.Lookup(Slice("symbol_" + i), Direction.Backward, false));
-			Assert.Equal("symbol_" + i, Text(loaded.Sample(ids[i], Direction.Backward)));
+			Assert.Equal("symbol_" + i, Text(loaded.GetValue(ids[i], Direction.Backward)));
 		}
 	}
 
@@ -158,7 +158,7 @@ public class SymbolIndexTests : IDisposable
 		second.AddName("run", IndexableNameSubtype.Variable, null);
 		int id = index.Lookup(first, Direction.Backward, true);
 		Assert.Equal(id, index.Lookup(second, Direction.Backward, true));
-		var back = index.Sample(id, Direction.Backward);
+		var back = index.GetValue(id, Direction.Backward);
 		Assert.Equal("run", back.GetIndexableName(AccessFlags.ReadWrite));
 		Assert.Equal(0, back[0].Subtype);
 	}

@@ -11,7 +11,7 @@ public interface IHashTable<T> : IStreamSource
     int GetOrAddId(T value, Direction direction, bool addIfMissing, out bool addedEntry);
 
     /// <summary>The value with the given ID, or the default value if no volume in reach holds it.</summary>
-    T Sample(int id, Direction direction);
+    T GetValue(int id, Direction direction);
 
     int Width { get; }
 

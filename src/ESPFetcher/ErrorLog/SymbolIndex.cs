@@ -68,7 +68,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
 
     public bool ReadInto(int ID, Direction direction, ref FileKey entry)
     {
-        var buffer = m_EncodedStore.Sample(ID, direction);
+        var buffer = m_EncodedStore.GetValue(ID, direction);
         if (buffer.length == 0)
             return false;
 
@@ -78,7 +78,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
         while (reader.position < buffer.EndOffset)
         {
             var stringID = (int)reader.ReadVarint(false);
-            var str = m_StringStore.Sample(stringID, direction);
+            var str = m_StringStore.GetValue(stringID, direction);
 
             var symbolName = str.IsEmpty ? null : Encoding.UTF8.GetString(str.data, str.offset, str.length);
             var subtype = IndexableNameSubtype.None;
@@ -94,7 +94,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
                 }
                 if ((m_Flags & AccessFlags.Write) != 0)
                 {
-                    str = m_StringStore.Sample((int) value, direction);
+                    str = m_StringStore.GetValue((int) value, direction);
                     if (!str.IsEmpty)
                         qualifier = Encoding.UTF8.GetString(str.data, str.offset, str.length);
                 }
@@ -165,7 +165,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
         m_EncodedStore.Load(fileStream);
     }
 
-    public FileKey Sample(int ID, Direction direction)
+    public FileKey GetValue(int ID, Direction direction)
     {
         FileKey entry = default(FileKey);
         if (!ReadInto(ID, direction, ref entry))

@@ -199,12 +199,12 @@ public static class VolumeFactory
             throw new NotSupportedException("Cannot re-save loaded read-only volumes");
         }
 
-        public ByteSlice Sample(int ID, Direction direction)
+        public ByteSlice GetValue(int ID, Direction direction)
         {
             if (ID < m_EntryCount)
             {
                 if (direction == Direction.Backward && parent != null)
-                    return parent.Sample(ID, direction);
+                    return parent.GetValue(ID, direction);
                 return default(ByteSlice);
             }
             if (ID - m_EntryCount >= m_EntryOffsets.Count)
@@ -492,12 +492,12 @@ public static class VolumeFactory
             return FindOrAdd(buffer, ComputeHash(buffer), direction, addIfMissing, out addedEntry);
         }
 
-        public ByteSlice Sample(int ID, Direction direction)
+        public ByteSlice GetValue(int ID, Direction direction)
         {
             if (ID < m_FirstMissingID)
             {
                 if (direction == Direction.Backward && parent != null)
-                    return parent.Sample(ID, direction);
+                    return parent.GetValue(ID, direction);
                 return default(ByteSlice);
             }
 

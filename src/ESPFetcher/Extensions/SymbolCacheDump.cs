@@ -54,7 +54,7 @@ public class VolumeDump : IDisposable
         {
             if (fileTimes[fileId] == 0)
                 continue;
-            var key = fileTable.Sample(fileId, Direction.Backward);
+            var key = fileTable.GetValue(fileId, Direction.Backward);
             WriteLine(string.Format("File #{0}: {1} @ {2:u}", fileId, key.NamesUsed == 0 ? null : key.ToDocumentPath().ToString(), DateTime.UnixEpoch.AddSeconds(fileTimes[fileId])));
         }
     }

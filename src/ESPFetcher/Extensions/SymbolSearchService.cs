@@ -163,7 +163,7 @@ public class SymbolCache : NodeBoundObject {
                     throw new OperationCanceledException();
                 }
                 if (references.IsReferenced(id)) {
-                    FileKey key = symbolTable.Sample(id, Direction.Backward);
+                    FileKey key = symbolTable.GetValue(id, Direction.Backward);
                     if (key.ShortName?.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0) {
                         SymbolHit hit = new SymbolHit(key, id);
                         foreach (CacheVolume volume in volumes) {
@@ -850,7 +850,7 @@ public class SymbolCache : NodeBoundObject {
                     throw new Exception("Invalid file ID");
                 }
                 if (references.IsReferenced(id)) {
-                    FileKey key = SymbolTable.Sample(id, Direction.Backward);
+                    FileKey key = SymbolTable.GetValue(id, Direction.Backward);
                     if (key.NamesUsed > 0) {
                         string name = key.GetIndexableName(AccessFlags.ReadWrite);
                         HitCollector record;
@@ -891,7 +891,7 @@ public class SymbolCache : NodeBoundObject {
         public void WriteValidFiles(VolumeWriter writer) {
             for (int count = fileTimes.Count, fileId = 0; fileId < count; fileId++) {
                 if (fileTimes[fileId] != 0 && validity.IsFileValid(fileId)) {
-                    FileKey key = FileTable.Sample(fileId, Direction.Backward);
+                    FileKey key = FileTable.GetValue(fileId, Direction.Backward);
                     if (key.NamesUsed != 0) {
                         using (IWatchSession session = writer.BeginFileWrite(key, fileTimes[fileId], -1)) {
                             ByteSlice data = fileSymbols.Open(fileId, this);
@@ -900,7 +900,7 @@ public class SymbolCache : NodeBoundObject {
                             while (!reader.AtEnd) {
                                 long delta = reader.ReadVarint(false);
                                 symbolId += (int)delta;
-                                key = SymbolTable.Sample(symbolId, Direction.Backward);
+                                key = SymbolTable.GetValue(symbolId, Direction.Backward);
                                 if (key.NamesUsed != 0) {
                                     session.Report(key, ReplaceOptions.None);
                                 }
