@@ -2,7 +2,7 @@ using System.IO;
 
 /// <summary>
 ///     A table of values interned under integer IDs, stored as a chain of volumes (see <see cref="VolumeFactory"/>).
-///     ID 0 is the empty value. <see cref="Width"/> is the first ID this volume holds (the IDs below it are in the
+///     ID 0 is the empty value. <see cref="FirstId"/> is the first ID this volume holds (the IDs below it are in the
 ///     hosted, older volumes), <see cref="Height"/> is one past its last ID. <see cref="IStreamSource.Load(Stream)"/> writes the volume.
 /// </summary>
 public interface IHashTable<T> : IStreamSource
@@ -13,7 +13,7 @@ public interface IHashTable<T> : IStreamSource
     /// <summary>The value with the given ID, or the default value if no volume in reach holds it.</summary>
     T GetValue(int id, Direction direction);
 
-    int Width { get; }
+    int FirstId { get; }
 
     int Height { get; }
 }

@@ -27,9 +27,9 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
         get { return m_StringStore.CanWrite && m_EncodedStore.CanWrite; }
     }
 
-    public int Width
+    public int FirstId
     {
-        get { return m_EncodedStore.Width; }
+        get { return m_EncodedStore.FirstId; }
     }
 
     public int Height

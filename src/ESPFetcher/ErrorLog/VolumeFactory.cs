@@ -72,7 +72,7 @@ public static class VolumeFactory
 
         public bool CanWrite => false;
 
-        public int Width => m_EntryCount;
+        public int FirstId => m_EntryCount;
         public int Height => m_EntryCount + m_ChunkLength;
 
         public bool CanRead => true;
@@ -235,7 +235,7 @@ public static class VolumeFactory
 
         private BucketInfo[] m_Buckets;
 
-        public int Width => m_FirstMissingID;
+        public int FirstId => m_FirstMissingID;
 
         public int Height => m_FirstMissingID + m_EntryOffsets.Length;
 

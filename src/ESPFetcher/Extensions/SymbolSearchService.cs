@@ -749,8 +749,8 @@ public class SymbolCache : NodeBoundObject {
             }
             if (dumpTracer != null) {
                 dumpTracer.WriteLine("Volume GUID: " + volumeGuid.ToString());
-                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", FileTable.Height, FileTable.Height - FileTable.Width, fileTimes.Count));
-                dumpTracer.WriteLine(string.Format("Total symbols: {0}, new symbols: {1}", SymbolTable.Height, SymbolTable.Height - SymbolTable.Width));
+                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", FileTable.Height, FileTable.Height - FileTable.FirstId, fileTimes.Count));
+                dumpTracer.WriteLine(string.Format("Total symbols: {0}, new symbols: {1}", SymbolTable.Height, SymbolTable.Height - SymbolTable.FirstId));
             }
             dumpTracer?.WriteFiles(FileTable, fileTimes);
         }
@@ -883,8 +883,8 @@ public class SymbolCache : NodeBoundObject {
                     TotalFiles = totalFiles,
                     ValidFiles = totalFiles - validity.MissingCount,
                     MissingFiles = usedSymbols,
-                    SkippedFiles = FileTable.Height - FileTable.Width,
-                    ErrorCount = SymbolTable.Height - SymbolTable.Width
+                    SkippedFiles = FileTable.Height - FileTable.FirstId,
+                    ErrorCount = SymbolTable.Height - SymbolTable.FirstId
                 };
             }
         }
