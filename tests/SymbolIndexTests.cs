@@ -76,7 +76,7 @@ public class SymbolIndexTests : IDisposable
 		Assert.Equal(alpha, second.Lookup(Slice("alpha"), Direction.Backward, true));
 		Assert.Equal(-1, second.Lookup(Slice("alpha"), Direction.Forward, false));
 		int gamma = second.Lookup(Slice("gamma"), Direction.Backward, true);
-		Assert.Equal(firstLoaded.Height, gamma);
+		Assert.Equal(firstLoaded.EndId, gamma);
 		var secondBytes = new MemoryStream();
 		second.Load(secondBytes);
 

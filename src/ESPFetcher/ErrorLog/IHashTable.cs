@@ -3,7 +3,7 @@ using System.IO;
 /// <summary>
 ///     A table of values interned under integer IDs, stored as a chain of volumes (see <see cref="VolumeFactory"/>).
 ///     ID 0 is the empty value. <see cref="FirstId"/> is the first ID this volume holds (the IDs below it are in the
-///     hosted, older volumes), <see cref="Height"/> is one past its last ID. <see cref="IStreamSource.Load(Stream)"/> writes the volume.
+///     hosted, older volumes), <see cref="EndId"/> is one past its last ID. <see cref="IStreamSource.Load(Stream)"/> writes the volume.
 /// </summary>
 public interface IHashTable<T> : IStreamSource
 {
@@ -15,5 +15,5 @@ public interface IHashTable<T> : IStreamSource
 
     int FirstId { get; }
 
-    int Height { get; }
+    int EndId { get; }
 }

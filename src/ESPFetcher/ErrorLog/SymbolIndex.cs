@@ -32,9 +32,9 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
         get { return m_EncodedStore.FirstId; }
     }
 
-    public int Height
+    public int EndId
     {
-        get { return m_EncodedStore.Height; }
+        get { return m_EncodedStore.EndId; }
     }
             
     private SymbolIndex(AccessFlags indexedFields, IHashTable<ByteSlice> stringStore, IHashTable<ByteSlice> encodedStore, int subtypeBits)

@@ -73,7 +73,7 @@ public static class VolumeFactory
         public bool CanWrite => false;
 
         public int FirstId => m_EntryCount;
-        public int Height => m_EntryCount + m_ChunkLength;
+        public int EndId => m_EntryCount + m_ChunkLength;
 
         public bool CanRead => true;
 
@@ -237,7 +237,7 @@ public static class VolumeFactory
 
         public int FirstId => m_FirstMissingID;
 
-        public int Height => m_FirstMissingID + m_EntryOffsets.Length;
+        public int EndId => m_FirstMissingID + m_EntryOffsets.Length;
 
         public override int ByteLength => m_ChunkBuffer.Length + m_Buckets.Length * 8 + m_EntryOffsets.Length * 4;
 
@@ -325,7 +325,7 @@ public static class VolumeFactory
             m_CharCountShift = 10;
             m_BucketMask = (1 << m_CharCountShift) - 1;
             m_Buckets = new BucketInfo[1 << m_CharCountShift];
-            m_FirstMissingID = hostedVolume?.Height ?? 1;
+            m_FirstMissingID = hostedVolume?.EndId ?? 1;
         }
 
         public int FindOrAdd(ByteSlice buffer, uint CRC, Direction direction, bool addIfMissing, out bool addedEntry)

@@ -749,8 +749,8 @@ public class SymbolCache : NodeBoundObject {
             }
             if (dumpTracer != null) {
                 dumpTracer.WriteLine("Volume GUID: " + volumeGuid.ToString());
-                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", FileTable.Height, FileTable.Height - FileTable.FirstId, fileTimes.Count));
-                dumpTracer.WriteLine(string.Format("Total symbols: {0}, new symbols: {1}", SymbolTable.Height, SymbolTable.Height - SymbolTable.FirstId));
+                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", FileTable.EndId, FileTable.EndId - FileTable.FirstId, fileTimes.Count));
+                dumpTracer.WriteLine(string.Format("Total symbols: {0}, new symbols: {1}", SymbolTable.EndId, SymbolTable.EndId - SymbolTable.FirstId));
             }
             dumpTracer?.WriteFiles(FileTable, fileTimes);
         }
@@ -846,7 +846,7 @@ public class SymbolCache : NodeBoundObject {
             while (!reader.AtEnd) {
                 int delta = (int)reader.ReadVarint(false);
                 id += delta;
-                if (id < 0 || id >= SymbolTable.Height) {
+                if (id < 0 || id >= SymbolTable.EndId) {
                     throw new Exception("Invalid file ID");
                 }
                 if (references.IsReferenced(id)) {
@@ -865,7 +865,7 @@ public class SymbolCache : NodeBoundObject {
             }
         }
         internal bool IsValidFile(int fileId) {
-            if (fileId < 0 || fileId >= FileTable.Height) {
+            if (fileId < 0 || fileId >= FileTable.EndId) {
                 throw new Exception("Invalid file ID");
             }
             return validity.IsFileValid(fileId);
@@ -883,8 +883,8 @@ public class SymbolCache : NodeBoundObject {
                     TotalFiles = totalFiles,
                     ValidFiles = totalFiles - validity.MissingCount,
                     MissingFiles = usedSymbols,
-                    SkippedFiles = FileTable.Height - FileTable.FirstId,
-                    ErrorCount = SymbolTable.Height - SymbolTable.FirstId
+                    SkippedFiles = FileTable.EndId - FileTable.FirstId,
+                    ErrorCount = SymbolTable.EndId - SymbolTable.FirstId
                 };
             }
         }
@@ -1023,7 +1023,7 @@ public class SymbolCache : NodeBoundObject {
             }
             fileTable.Load(stream);
             symbolTable.Load(stream);
-            ByteBitMask childMask = new ByteBitMask(symbolTable.Height, false);
+            ByteBitMask childMask = new ByteBitMask(symbolTable.EndId, false);
             byte[] slotData = new byte[slots.Length * 8];
             int usedSlots = 0;
             for (int i = 0; i < slots.Length; i++) {
