@@ -61,7 +61,7 @@ public static class VolumeFactory
 
     private class ReadOnlyVolume : VolumeBase, IHashTable<ByteSlice>, IStreamSource
     {
-        private int m_CharCountShift;
+        private int m_BucketCountShift;
         private readonly int BucketMask;
         private readonly int m_EntryCount;
         private OffsetTable m_BucketOffsets;
@@ -89,10 +89,10 @@ public static class VolumeFactory
             if (expectedPreviousVolumeGuid != (previousVolume?.VolumeId ?? Guid.Empty))
                 throw new MismatchedVolumeException();
 
-            m_CharCountShift = reader.ReadInt32();
-            if (m_CharCountShift < 0 || m_CharCountShift > 30)
+            m_BucketCountShift = reader.ReadInt32();
+            if (m_BucketCountShift < 0 || m_BucketCountShift > 30)
                 throw new Exception("Unexpected bucket count");
-            BucketMask = (1 << m_CharCountShift) - 1;
+            BucketMask = (1 << m_BucketCountShift) - 1;
 
             m_EntryCount = reader.ReadInt32();
             var bucketCount = reader.ReadInt32();
@@ -101,7 +101,7 @@ public static class VolumeFactory
             if (m_EntryCount < 0 || m_ChunkLength < 0)
                 throw new Exception("Unexpected entry count");
 
-            if (bucketCount != 1 << m_CharCountShift)
+            if (bucketCount != 1 << m_BucketCountShift)
                 throw new Exception("Unexpected bucket count");
 
             m_BucketOffsets = new OffsetTable(ReadExact(reader, stream, (long)bucketCount * 4));
@@ -245,9 +245,9 @@ public static class VolumeFactory
 
         private CompactArray<byte> m_ChunkBuffer = new CompactArray<byte>(1024, 4, 3);
         private CompactArray<int> m_EntryOffsets = new CompactArray<int>(1024, 4, 3);
-        private byte[] temporaryHeaderBuffer2 = new byte[4];
+        private byte[] m_NullChainLink = new byte[4];
 
-        private int m_CharCountShift;
+        private int m_BucketCountShift;
 
         private int m_BucketMask;
 
@@ -255,22 +255,22 @@ public static class VolumeFactory
 
         private bool m_Corrupted = false;
 
-        private void Regroup(int newCharCountShift)
+        private void Regroup(int newBucketCountShift)
         {
             var newBuffer = new CompactArray<byte>(m_ChunkBuffer.Length, 4, 3);
 
-            var newBuckets = new BucketInfo[1 << newCharCountShift];
+            var newBuckets = new BucketInfo[1 << newBucketCountShift];
 
             newBuffer.Add(0); //Offset 0 marks the end of a chain
 
             var cursor = new BufferReader(m_ChunkBuffer.GetUnderlyingBuffer(), 0);
-            var newBucketMask = (1 << newCharCountShift) - 1;
+            var newBucketMask = (1 << newBucketCountShift) - 1;
 
-            var lastEntryPosition = new int[1 << newCharCountShift];
+            var lastEntryPosition = new int[1 << newBucketCountShift];
             
-            for (var z = 0; z < (1 << m_CharCountShift); ++z)
+            for (var bucketIndex = 0; bucketIndex < (1 << m_BucketCountShift); ++bucketIndex)
             {
-                var chunkRef = m_Buckets[z].firstEntry;
+                var chunkRef = m_Buckets[bucketIndex].firstEntry;
 
                 while (chunkRef != 0)
                 {
@@ -297,7 +297,7 @@ public static class VolumeFactory
 
                     lastEntryPosition[bucket] = newBuffer.Length;
 
-                    newBuffer.AddRange(temporaryHeaderBuffer2);
+                    newBuffer.AddRange(m_NullChainLink);
 
                     chunkRef = cursor.ReadInt32();
 
@@ -310,7 +310,7 @@ public static class VolumeFactory
 
             m_ChunkBuffer = newBuffer;
             m_Buckets = newBuckets;
-            m_CharCountShift = newCharCountShift;
+            m_BucketCountShift = newBucketCountShift;
             m_BucketMask = newBucketMask;
         }
 
@@ -322,9 +322,9 @@ public static class VolumeFactory
         public WritableVolume(ReadOnlyVolume hostedVolume) : base(hostedVolume)
         {
             m_ChunkBuffer.Add(0); // Offset 0 marks the end of a chain
-            m_CharCountShift = 10;
-            m_BucketMask = (1 << m_CharCountShift) - 1;
-            m_Buckets = new BucketInfo[1 << m_CharCountShift];
+            m_BucketCountShift = 10;
+            m_BucketMask = (1 << m_BucketCountShift) - 1;
+            m_Buckets = new BucketInfo[1 << m_BucketCountShift];
             m_FirstMissingID = hostedVolume?.EndId ?? 1;
         }
 
@@ -366,7 +366,7 @@ public static class VolumeFactory
                         VarintExtensions.WriteVarint(m_ChunkBuffer, newEntryID, false);
                         VarintExtensions.WriteVarint(m_ChunkBuffer, buffer.length, false);
                         m_ChunkBuffer.AddRange(buffer.data, buffer.offset, buffer.length);
-                        m_ChunkBuffer.AddRange(temporaryHeaderBuffer2);
+                        m_ChunkBuffer.AddRange(m_NullChainLink);
 
                         m_EntryOffsets.Add(newEntryStart);
 
@@ -378,8 +378,8 @@ public static class VolumeFactory
                         else
                             m_Buckets[bucket].firstEntry = newEntryStart;
 
-                        if ((newEntryID - m_FirstMissingID) * 4 > (1 << m_CharCountShift))
-                            Regroup(m_CharCountShift + 1);
+                        if ((newEntryID - m_FirstMissingID) * 4 > (1 << m_BucketCountShift))
+                            Regroup(m_BucketCountShift + 1);
 
                         CanRead = true;
                         addedEntry = true;
@@ -434,7 +434,7 @@ public static class VolumeFactory
             writer.Write(FormatVersion);
             writer.Write(VolumeId.ToByteArray());
             writer.Write((parent?.VolumeId ?? Guid.Empty).ToByteArray());
-            writer.Write(m_CharCountShift);
+            writer.Write(m_BucketCountShift);
             writer.Write(m_FirstMissingID);
 
             writer.Write(m_Buckets.Length);
