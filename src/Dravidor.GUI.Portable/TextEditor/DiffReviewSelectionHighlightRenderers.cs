@@ -11,8 +11,8 @@ public class StaticHighlightPresenter : HighlightPresenter
     {
         return info.StaticOverlayLayer;
     }
-    protected override bool IsHighlightable(TokenKind2 a)
+    protected override bool IsHighlightable(TokenKind2 kind)
     {
-        return a == TokenKind2.Selection || a == TokenKind2.Match2;
+        return kind == TokenKind2.Selection || kind == TokenKind2.Match2;
     }
 }

@@ -24,7 +24,7 @@ public class HighlightPresenter : ILayoutProvider2
         return new HighlightLayoutPass(this, viewInfo.View, _owner, viewInfo.Theme);
     }
 
-    protected virtual bool IsHighlightable(TokenKind2 a)
+    protected virtual bool IsHighlightable(TokenKind2 kind)
     {
         return true;
     }
