@@ -58,9 +58,9 @@ public class ReflectedObject : NodeBase2
 		return null;
 	}
 
-	protected virtual INodeContainer CreateChild(string key, object subChunk, FieldContext desc)
+	protected virtual INodeContainer CreateChild(string key, object subChunk, FieldContext origin)
 	{
-		return new ReflectedObject(subChunk, key, desc);
+		return new ReflectedObject(subChunk, key, origin);
 	}
 
 	public struct FieldContext
@@ -68,10 +68,10 @@ public class ReflectedObject : NodeBase2
 		public readonly ReflectedObject Owner;
 		public readonly FieldInfo Field;
 
-		public FieldContext(ReflectedObject v, FieldInfo fi)
+		public FieldContext(ReflectedObject owner, FieldInfo field)
 		{
-			this.Owner = v;
-			this.Field = fi;
+			this.Owner = owner;
+			this.Field = field;
 		}
 	}
 
@@ -322,13 +322,13 @@ public abstract class ChunkHostBase : IPoolProvider
 		return root;
 	}
 
-	public void ApplyTree(SettingsDocument sr)
+	public void ApplyTree(SettingsDocument document)
 	{
-		_CurrentNode = sr;
-		SubtreeSync.LoadTree(sr, _RegisteredNodes, sr.Root, new SettingsDocument.SettingLinkResolver(sr), Serializer);
+		_CurrentNode = document;
+		SubtreeSync.LoadTree(document, _RegisteredNodes, document.Root, new SettingsDocument.SettingLinkResolver(document), Serializer);
 		Version++;
-		foreach (var kv in _RegisteredObjects.Values)
-			kv.Notify();
+		foreach (var registration in _RegisteredObjects.Values)
+			registration.Notify();
 	}
 
 	public IValueStore Serializer
@@ -569,14 +569,14 @@ public class FileSettings2 : ChunkHostBase, ISettingsFile, IPoolProvider
 		if (_WasRead && FilePath != null)
 		{
 			_WasRead = false;
-			var sr = CreateSnapshot();
+			var snapshot = CreateSnapshot();
 			if (_Before != null)
 			{
-				_Before.CopyFrom(sr);
+				_Before.CopyFrom(snapshot);
 				_Before.SaveToFile(FilePath, ScanOptions.None, null);
 				return;
 			}
-			sr.SaveToFile(FilePath, ScanOptions.None, null);
+			snapshot.SaveToFile(FilePath, ScanOptions.None, null);
 		}
 	}
 	public void LoadFromFile()
