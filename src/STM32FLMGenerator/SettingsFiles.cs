@@ -53,17 +53,17 @@ public class RootedPath
 	{
 		if (container == null || container.Equals(Root))
 			return this;
-		string lo = FullPath;
-		if (lo.StartsWith(container.RootPath) && lo.Length > container.RootPath.Length)
+		string fullPath = FullPath;
+		if (fullPath.StartsWith(container.RootPath) && fullPath.Length > container.RootPath.Length)
 		{
-			if (lo[container.RootPath.Length] == '\\' || lo[container.RootPath.Length] == '/')
-				return container.GetChild(lo.Substring(container.RootPath.Length + 1));
+			if (fullPath[container.RootPath.Length] == '\\' || fullPath[container.RootPath.Length] == '/')
+				return container.GetChild(fullPath.Substring(container.RootPath.Length + 1));
 		}
 
 		if (container.IsPosix)
-			return container.GetChild(PathHelper.GetRelativePath(container.RootPath, lo, true));
+			return container.GetChild(PathHelper.GetRelativePath(container.RootPath, fullPath, true));
 		else
-			return container.GetChild(FilePathHelper.ComputeRelativePath(container.RootPath, lo, false));
+			return container.GetChild(FilePathHelper.ComputeRelativePath(container.RootPath, fullPath, false));
 
 	}
 
@@ -74,7 +74,7 @@ public class RootedPath
 
 	public override bool Equals(object obj)
 	{
-		return obj is RootedPath pl && EqualityComparer<SourcePath>.Default.Equals(Root, pl.Root) && Path == pl.Path;
+		return obj is RootedPath other && EqualityComparer<SourcePath>.Default.Equals(Root, other.Root) && Path == other.Path;
 	}
 	public override int GetHashCode()
 	{
