@@ -62,9 +62,6 @@ public class DependencyValueHelper
 
     public bool UpdateValue(object value) => SetValue(value);
 
-    /// <summary>Writes <paramref name="value"/> through the binding to its source; false if there is no bound source, so that the caller sets the property itself.</summary>
-    public bool IsBindingTargetUpdateInProgress(object value) => SetValue(value);
-
     /// <summary>True if the property had a binding when this helper was made.</summary>
     public bool WasBound => binding != null;
 

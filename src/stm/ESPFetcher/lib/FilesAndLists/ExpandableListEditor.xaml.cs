@@ -723,7 +723,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 						if (!ArraysEqual(Array == null ? null : Array.Data, array))
 						{
 							var be = BindingOperations.GetBindingExpression(this, ArrayProperty);
-							if (!new DependencyValueHelper(be, null).IsBindingTargetUpdateInProgress(array))
+							if (!new DependencyValueHelper(be, null).SetValue(array))
 								Array = new ArrayWrapper(array);
 						}
 						TextChanged?.Invoke(this, EventArgs.Empty);
@@ -748,7 +748,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 						if (Text != calcText)
 						{
 							var be = BindingOperations.GetBindingExpression(this, TextProperty);
-							if (!new DependencyValueHelper(be, null).IsBindingTargetUpdateInProgress(calcText))
+							if (!new DependencyValueHelper(be, null).SetValue(calcText))
 								Text = calcText;
 						}
 						TextChanged?.Invoke(this, EventArgs.Empty);
@@ -810,14 +810,14 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 				if (Text != val)
 				{
 					var be = BindingOperations.GetBindingExpression(this, TextProperty);
-					if (!new DependencyValueHelper(be, null).IsBindingTargetUpdateInProgress(val))
+					if (!new DependencyValueHelper(be, null).SetValue(val))
 						Text = val;
 				}
 
 				if (!ArraysEqual(Array == null ? null : Array.Data, updated))
 				{
 					var be = BindingOperations.GetBindingExpression(this, ArrayProperty);
-					if (!new DependencyValueHelper(be, null).IsBindingTargetUpdateInProgress(updated))
+					if (!new DependencyValueHelper(be, null).SetValue(updated))
 						Array = new ArrayWrapper(updated);
 				}
 			}
