@@ -79,7 +79,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 						var newBinding = GetBindingExpression(IsCheckedProperty);
 						if (_IsCheckedBinding?.WasBound == true && newBinding == null)
 						{
-							_IsCheckedBinding.CreateDummyTarget(e.NewValue);
+							_IsCheckedBinding.SetValue(e.NewValue);
 							SetBinding(IsCheckedProperty, _IsCheckedBinding.ParentBinding.ParentBinding);
 						}
 						else

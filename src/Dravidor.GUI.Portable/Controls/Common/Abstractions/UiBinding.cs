@@ -68,9 +68,6 @@ public class DependencyValueHelper
     /// <summary>The binding expression this helper was made from.</summary>
     public BindingExpression ParentBinding => binding;
 
-    /// <summary>Writes <paramref name="value"/> to the bound source, so that a binding made again from <see cref="ParentBinding"/> reads it back.</summary>
-    public void CreateDummyTarget(object value) => SetValue(value);
-
     public bool SetValue(object value)
     {
         if (!IsBound)
