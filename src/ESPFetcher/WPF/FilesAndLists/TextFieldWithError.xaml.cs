@@ -138,7 +138,7 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 						newValue = converter.ConvertBack(Controller.Text, bexpr.Target.PropertyType, null, System.Globalization.CultureInfo.CurrentCulture);
 					else
 						newValue = Convert.ChangeType(Controller.Text, bexpr.Target.PropertyType);
-					bexpr.UpdateValue(newValue);
+					bexpr.SetValue(newValue);
 					Controller.ErrorText = null;
 				}
 				catch(Exception ex)

@@ -60,8 +60,6 @@ public class DependencyValueHelper
     /// <summary>The source property the binding writes to (TextFieldWithError converts its text to its type).</summary>
     public PropertyInfo Target => boundProperty;
 
-    public bool UpdateValue(object value) => SetValue(value);
-
     /// <summary>True if the property had a binding when this helper was made.</summary>
     public bool WasBound => binding != null;
 
