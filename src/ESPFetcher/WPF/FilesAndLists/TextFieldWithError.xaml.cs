@@ -135,9 +135,9 @@ namespace Dravidor.GUI.WPF.FilesAndLists
 					var bexpr = new DependencyValueHelper(this.GetBindingExpression(ValueProperty), null);
 					object newValue;
 					if (converter != null)
-						newValue = converter.ConvertBack(Controller.Text, bexpr.Target.PropertyType, null, System.Globalization.CultureInfo.CurrentCulture);
+						newValue = converter.ConvertBack(Controller.Text, bexpr.boundProperty.PropertyType, null, System.Globalization.CultureInfo.CurrentCulture);
 					else
-						newValue = Convert.ChangeType(Controller.Text, bexpr.Target.PropertyType);
+						newValue = Convert.ChangeType(Controller.Text, bexpr.boundProperty.PropertyType);
 					bexpr.SetValue(newValue);
 					Controller.ErrorText = null;
 				}

@@ -57,9 +57,6 @@ public class DependencyValueHelper
 
     public bool IsBound => boundProperty != null && target != null;
 
-    /// <summary>The source property the binding writes to (TextFieldWithError converts its text to its type).</summary>
-    public PropertyInfo Target => boundProperty;
-
     /// <summary>True if the property had a binding when this helper was made.</summary>
     public bool WasBound => binding != null;
 
