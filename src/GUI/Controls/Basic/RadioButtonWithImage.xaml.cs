@@ -80,7 +80,7 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 						if (_IsCheckedBinding?.WasBound == true && newBinding == null)
 						{
 							_IsCheckedBinding.SetValue(e.NewValue);
-							SetBinding(IsCheckedProperty, _IsCheckedBinding.ParentBinding.ParentBinding);
+							SetBinding(IsCheckedProperty, _IsCheckedBinding.binding.ParentBinding);
 						}
 						else
 							_IsCheckedBinding = new DependencyValueHelper(newBinding, null);

@@ -60,9 +60,6 @@ public class DependencyValueHelper
     /// <summary>True if the property had a binding when this helper was made.</summary>
     public bool WasBound => binding != null;
 
-    /// <summary>The binding expression this helper was made from.</summary>
-    public BindingExpression ParentBinding => binding;
-
     public bool SetValue(object value)
     {
         if (!IsBound)
