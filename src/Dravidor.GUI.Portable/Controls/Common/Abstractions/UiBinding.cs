@@ -18,26 +18,26 @@ public class DependencyValueHelper
         {
             try
             {
-                string[] tt = expr.ParentBinding.Path.Path.Split('.');
+                string[] pathParts = expr.ParentBinding.Path.Path.Split('.');
 
-                if (tt.Length == 1)
+                if (pathParts.Length == 1)
                 {
                     target = expr.DataItem ?? additionalTarget;
-                    boundProperty = target?.GetType().GetProperty(tt[0]);
+                    boundProperty = target?.GetType().GetProperty(pathParts[0]);
                 }
                 else
                 {
-                    var v = expr.DataItem ?? additionalTarget;
-                    foreach (var t in tt.Take(tt.Length - 1))
+                    var owner = expr.DataItem ?? additionalTarget;
+                    foreach (var part in pathParts.Take(pathParts.Length - 1))
                     {
-                        var p = v.GetType().GetProperty(t);
-                        v = p.GetValue(v, new object[0]);
-                        if(v==null)
+                        var p = owner.GetType().GetProperty(part);
+                        owner = p.GetValue(owner, new object[0]);
+                        if(owner==null)
                             throw new Exception("No target for " + p.Name);
                     }
 
-                    boundProperty = v.GetType().GetProperty(tt.Last());
-                    target = v;
+                    boundProperty = owner.GetType().GetProperty(pathParts.Last());
+                    target = owner;
                 }
 
             }
