@@ -34,7 +34,7 @@ public class TooltipHoverMonitor : IDisposable
         var args = new TooltipRequestEventArgs(_initialArgs);
         ContentRequested?.Invoke(this, args);
 
-        if ((args.Content as System.Windows.UIElement) is System.Windows.UIElement tooltip)
+        if (args.Content is System.Windows.UIElement tooltip)
         {
             _activePopup = new Popup()
             {
@@ -55,7 +55,7 @@ public class TooltipHoverMonitor : IDisposable
     {
         if (_activePopup?.IsOpen ?? false)
         {
-            if ((_activePopup?.Child as System.Windows.FrameworkElement) is System.Windows.FrameworkElement state)
+            if (_activePopup?.Child is System.Windows.FrameworkElement state)
             {
                 var ms = e.GetPosition(state);
                 double dx = 0, dy = 0;
@@ -123,9 +123,9 @@ public class TooltipHoverMonitor : IDisposable
         _showPopupTimer = null;
     }
 
-    void OnVisibilityChanged(bool obj)
+    void OnVisibilityChanged(bool isVisible)
     {
-        _refreshTimer.IsEnabled = obj;
+        _refreshTimer.IsEnabled = isVisible;
     }
 
     void OnPopupClosed(object sender, EventArgs e)
