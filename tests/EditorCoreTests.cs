@@ -99,7 +99,7 @@ public class EditorCoreTests
 
 	class Clipboard : INamed2
 	{
-		public string Name { get; set; }
+		public string Text { get; set; }
 	}
 
 	static (TextBuffer, EditorDocument, EditorCommandTarget, Clipboard) OpenEditor(string text)
@@ -128,7 +128,7 @@ public class EditorCoreTests
 
 		caret.CaretPosition = At(1, 2);
 		target.Editing.CopyToClipboard(null, true);
-		Assert.Equal("    int a;\n", clipboard.Name);
+		Assert.Equal("    int a;\n", clipboard.Text);
 		Assert.Equal("{\n    b}", buffer.Text);
 		target.Editing.PasteFromClipboard(null);
 		Assert.Equal("{\n    int a;\n    b}", buffer.Text);

@@ -28,7 +28,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			});
 		}
 
-		string INamed2.Name
+		string INamed2.Text
 		{
 			get => ClipboardText;
 			set => ClipboardText = value;

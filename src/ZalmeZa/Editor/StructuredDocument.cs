@@ -186,7 +186,7 @@ namespace ZalmeZa.Editor
 			public void CopyToClipboard(IMessageSender e, bool cut)
 			{
 				var sel = GetEffectiveCopyRange(out var bRange);
-				_Clipboard.Name = TextExtensions.GetTextInRange(_Document, sel);
+				_Clipboard.Text = TextExtensions.GetTextInRange(_Document, sel);
 				if (cut && !IsReadOnly && _Selection.CanUndo())
 					DoApplyEdit(new TextEdit2(sel, "", ComparisonKind.Less));
 			}
@@ -195,7 +195,7 @@ namespace ZalmeZa.Editor
 				if (IsReadOnly || !_Selection.CanUndo())
 					return;
 
-				var text = _Clipboard.Name;
+				var text = _Clipboard.Text;
 				if (string.IsNullOrEmpty(text))
 					return;
 

@@ -551,7 +551,7 @@ public interface IRequestHandler2
 
 public interface INamed2
 {
-    string Name { get; set; }
+    string Text { get; set; }
 }
 
 public interface IDocumentProvider
