@@ -182,7 +182,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     ICaretTracker IEditorSession.Caret => this;
     IEditorBehavior IEditorSession.Editor => Language;
     event EventHandler<FlagsEventArgs> IEditorSession.Changed { add => Updated += value; remove => Updated -= value; }
-    EditPosition IEditorSession.Selection { get => CaretPosition; set => CaretPosition = value; }
+    EditPosition IEditorSession.CaretPosition { get => CaretPosition; set => CaretPosition = value; }
     EditRange IEditorSession.Mode { get => SelectionPositions; set => SelectionPositions = value; }
     ILayoutEngine IEditorSession.Ruler => Model;
     IEnumSink<FontStyle2> IEditorSession.Markers => Logger;

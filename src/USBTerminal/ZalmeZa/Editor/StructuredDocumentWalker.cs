@@ -233,7 +233,7 @@ namespace ZalmeZa.Editor
 		public void GoToRelativePosition(IMessageSender editor, TextDocumentCommands.RelativePositionType type, bool isSelectionExtension)
 		{
 			var cachedVerticalAlignment = _ColumnAlignentForVerticalNavigation;
-			var pos = GetCaretPosAfterMove(type, _Document.Selection, ref cachedVerticalAlignment, isSelectionExtension);
+			var pos = GetCaretPosAfterMove(type, _Document.CaretPosition, ref cachedVerticalAlignment, isSelectionExtension);
 
 			switch (type)
 			{
@@ -286,12 +286,12 @@ namespace ZalmeZa.Editor
 
 			if (isSelectionExtension && !_BasePosition.HasLine)
 			{
-				_BasePosition = _Document.Selection;
+				_BasePosition = _Document.CaretPosition;
 				_BaseViewMode = viewHint;
 			}
 
 			if (!doNotSetCaret)
-				_Document.Selection = position;
+				_Document.CaretPosition = position;
 
 			if (isSelectionExtension)
 			{

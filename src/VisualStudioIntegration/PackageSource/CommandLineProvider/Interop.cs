@@ -217,7 +217,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
     ICaretTracker Caret { get; }
     IEditorBehavior Editor { get; }
     event EventHandler<FlagsEventArgs> Changed;
-    EditPosition Selection { get; set; }
+    EditPosition CaretPosition { get; set; }
     EditRange Mode { get; set; }
     ILayoutEngine Ruler { get; }
     int LineCount { get; }
