@@ -183,7 +183,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     IEditorBehavior IEditorSession.Editor => Language;
     event EventHandler<FlagsEventArgs> IEditorSession.Changed { add => Updated += value; remove => Updated -= value; }
     EditPosition IEditorSession.CaretPosition { get => CaretPosition; set => CaretPosition = value; }
-    EditRange IEditorSession.Mode { get => SelectionPositions; set => SelectionPositions = value; }
+    EditRange IEditorSession.SelectionPositions { get => SelectionPositions; set => SelectionPositions = value; }
     ILayoutEngine IEditorSession.Ruler => Model;
     IEnumSink<FontStyle2> IEditorSession.Markers => Logger;
     LexToken IEditorSession.ResolvePosition(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);

@@ -56,8 +56,8 @@ namespace ZalmeZa.Editor
 			switch (type)
 			{
 				case TextDocumentCommands.RelativePositionType.Left:
-					if (_Document.Mode.IsValid && !isSelectionExtension)
-						return _Document.Mode.NormalizeWith(_View).Start;
+					if (_Document.SelectionPositions.IsValid && !isSelectionExtension)
+						return _Document.SelectionPositions.NormalizeWith(_View).Start;
 					if (position.Offset > 1)
 						return new EditPosition(position.Line, position.Anchor, position.Offset - 1);
 					else if (position.Offset == 1)
@@ -94,8 +94,8 @@ namespace ZalmeZa.Editor
 						return new EditPosition(previousLine, null, 0);
 					return new EditPosition(previousLine, lastRun, lastRun.Length);
 				case TextDocumentCommands.RelativePositionType.Right:
-					if (_Document.Mode.IsValid && !isSelectionExtension)
-						return _Document.Mode.NormalizeWith(_View).End;
+					if (_Document.SelectionPositions.IsValid && !isSelectionExtension)
+						return _Document.SelectionPositions.NormalizeWith(_View).End;
 					if (position.Anchor != null && position.Offset < position.Anchor.Length)
 						return new EditPosition(position.Line, position.Anchor, position.Offset + 1);
 
@@ -297,11 +297,11 @@ namespace ZalmeZa.Editor
 			{
 				if (_BaseViewMode != null && viewHint != null && _BaseViewMode != viewHint)
 					return;
-				_Document.Mode = new EditRange(_BasePosition, position);
+				_Document.SelectionPositions = new EditRange(_BasePosition, position);
 			}
 			else
 			{
-				_Document.Mode = default(EditRange);
+				_Document.SelectionPositions = default(EditRange);
 				if (doNotSetCaret)
 					_BasePosition = position;
 				else

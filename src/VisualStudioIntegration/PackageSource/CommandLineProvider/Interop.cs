@@ -218,7 +218,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
     IEditorBehavior Editor { get; }
     event EventHandler<FlagsEventArgs> Changed;
     EditPosition CaretPosition { get; set; }
-    EditRange Mode { get; set; }
+    EditRange SelectionPositions { get; set; }
     ILayoutEngine Ruler { get; }
     int LineCount { get; }
     IEnumSink<FontStyle2> Markers { get; }
