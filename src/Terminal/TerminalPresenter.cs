@@ -821,7 +821,7 @@ namespace GardaTec.Terminal
 			else
 			{
 				var loc = PixelCoordinatesToVisualPosition(_LastKnownRightMouseDownPos);
-				int line = Document.Ruler.ToSource(loc).Line;
+				int line = Document.Model.ToSource(loc).Line;
 				text = Document.Document.GetEntry(line).Text;
 			}
 			new ClipboardAccessor(this).ClipboardText = text;

@@ -126,7 +126,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 					value.Changed += OnSessionChanged;
 					value.Caret.SelectionChanged += OnCaretMoved;
 				}
-				_Commands = value == null ? null : new EditorCommandTarget(value, value.Ruler, this, CreateClipboardAccessor(), null);
+				_Commands = value == null ? null : new EditorCommandTarget(value, value.Model, this, CreateClipboardAccessor(), null);
 				UpdateScrollBars();
 				InvalidateEditorLayout();
 			}
@@ -535,7 +535,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		}
 
 		// The document view's position under a point of the control.
-		public EditPosition PixelCoordinatesToVisualPosition(Point point) => _Session?.Ruler?.ToPosition(PixelToCoordinates(TranslatePoint(point, _TextArea))) ?? default(EditPosition);
+		public EditPosition PixelCoordinatesToVisualPosition(Point point) => _Session?.Model?.ToPosition(PixelToCoordinates(TranslatePoint(point, _TextArea))) ?? default(EditPosition);
 
 		public SourceCoordinates PixelToCoordinates(Point textAreaPoint)
 		{

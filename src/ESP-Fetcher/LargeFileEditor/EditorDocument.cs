@@ -184,7 +184,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     event EventHandler<FlagsEventArgs> IEditorSession.Changed { add => Updated += value; remove => Updated -= value; }
     EditPosition IEditorSession.CaretPosition { get => CaretPosition; set => CaretPosition = value; }
     EditRange IEditorSession.SelectionPositions { get => SelectionPositions; set => SelectionPositions = value; }
-    ILayoutEngine IEditorSession.Ruler => Model;
+    ILayoutEngine IEditorSession.Model => Model;
     IEnumSink<FontStyle2> IEditorSession.Markers => Logger;
     LexToken IEditorSession.ResolvePosition(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
     Padding IEditorSession.Snapshot() => GetIndentationStats();

@@ -203,7 +203,7 @@ namespace ZalmeZa.Editor
 						}
 						if (pos == _Document.Caret.CaretPosition)
 							return type == TextDocumentCommands.RelativePositionType.PreviousWord ? GetCaretPosAfterMove(TextDocumentCommands.RelativePositionType.Left, position, ref coordsHint, isSelectionExtension) : GetCaretPosAfterMove(TextDocumentCommands.RelativePositionType.Right, position, ref coordsHint, isSelectionExtension);
-						return _Document.Ruler.ToPosition(pos);
+						return _Document.Model.ToPosition(pos);
 					}
 					break;
 			}
@@ -268,7 +268,7 @@ namespace ZalmeZa.Editor
 		{
 			if(selectionExtension)
 			{
-				var pos = _Document.Ruler.ToSource(position);
+				var pos = _Document.Model.ToSource(position);
 				var curWord = TextExtensions.GetWordRange(_Document, ConnectionState.Disconnected, false, pos);
 				if (curWord.IsValid)
 				{

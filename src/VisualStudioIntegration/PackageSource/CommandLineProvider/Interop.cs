@@ -219,7 +219,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
     event EventHandler<FlagsEventArgs> Changed;
     EditPosition CaretPosition { get; set; }
     EditRange SelectionPositions { get; set; }
-    ILayoutEngine Ruler { get; }
+    ILayoutEngine Model { get; }
     int LineCount { get; }
     IEnumSink<FontStyle2> Markers { get; }
     void SetReadOnly(bool readOnly);
