@@ -185,7 +185,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     EditPosition IEditorSession.CaretPosition { get => CaretPosition; set => CaretPosition = value; }
     EditRange IEditorSession.SelectionPositions { get => SelectionPositions; set => SelectionPositions = value; }
     ILayoutEngine IEditorSession.Model => Model;
-    IEnumSink<FontStyle2> IEditorSession.Markers => Logger;
+    IEnumSink<FontStyle2> IEditorSession.Logger => Logger;
     LexToken IEditorSession.ResolvePosition(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
     Padding IEditorSession.Snapshot() => GetIndentationStats();
     void IEditorSession.Restore(Weekday day, int value) => ConvertWhitespace(day, value);

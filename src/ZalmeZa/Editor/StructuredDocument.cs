@@ -16,7 +16,7 @@ namespace ZalmeZa.Editor
 		bool _IsReadOnly;
 		public EditorCommandTarget(IEditorSession aDocument, ILayoutEngine aSignalProvider, IDocumentViewCommands aView, INamed2 aClipboard, ConfirmationProvider aConfirmationProvider)
 		{
-			_Undo = new UndoManager(aDocument.Document, aDocument.Markers, aConfirmationProvider);
+			_Undo = new UndoManager(aDocument.Document, aDocument.Logger, aConfirmationProvider);
 			_Walker = new StructuredDocumentWalker(aDocument, aSignalProvider);
 			View = aView;
 			_Editing = new EditingCommandsHandler(aDocument.Document, aDocument.Caret, aClipboard, aDocument);

@@ -221,7 +221,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
     EditRange SelectionPositions { get; set; }
     ILayoutEngine Model { get; }
     int LineCount { get; }
-    IEnumSink<FontStyle2> Markers { get; }
+    IEnumSink<FontStyle2> Logger { get; }
     void SetReadOnly(bool readOnly);
     LexToken ResolvePosition(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ClickKind kind = ClickKind.Default);
     Padding Snapshot();
