@@ -847,7 +847,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			int pos = 0;
 			while (pos < text.Length)
 			{
-				var token = _Session.ResolvePosition(new SourceCoordinates(line, pos), ClickKind.Alternate);
+				var token = _Session.GetTokenAt(new SourceCoordinates(line, pos), ClickKind.Alternate);
 				if (token.End <= pos)
 					break;
 				int start = Math.Max(pos, token.Start), end = Math.Min(token.End, text.Length);

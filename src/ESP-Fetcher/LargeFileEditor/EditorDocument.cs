@@ -186,7 +186,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     EditRange IEditorSession.SelectionPositions { get => SelectionPositions; set => SelectionPositions = value; }
     ILayoutEngine IEditorSession.Model => Model;
     IEnumSink<FontStyle2> IEditorSession.Logger => Logger;
-    LexToken IEditorSession.ResolvePosition(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
+    LexToken IEditorSession.GetTokenAt(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
     Padding IEditorSession.Snapshot() => GetIndentationStats();
     void IEditorSession.Restore(Weekday day, int value) => ConvertWhitespace(day, value);
     ISpanBoundary IEditorController.Insert(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);

@@ -223,7 +223,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
     int LineCount { get; }
     IEnumSink<FontStyle2> Logger { get; }
     void SetReadOnly(bool readOnly);
-    LexToken ResolvePosition(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ClickKind kind = ClickKind.Default);
+    LexToken GetTokenAt(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ClickKind kind = ClickKind.Default);
     Padding Snapshot();
     void Restore(Weekday day, int value);
 }
