@@ -187,7 +187,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     ILayoutEngine IEditorSession.Model => Model;
     IEnumSink<FontStyle2> IEditorSession.Logger => Logger;
     LexToken IEditorSession.GetTokenAt(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
-    Padding IEditorSession.Snapshot() => GetIndentationStats();
+    Padding IEditorSession.GetIndentationStats() => GetIndentationStats();
     void IEditorSession.Restore(Weekday day, int value) => ConvertWhitespace(day, value);
     ISpanBoundary IEditorController.Insert(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);
     IEditingSession IEditorController.Capture() => GetLineHandle();

@@ -224,7 +224,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
     IEnumSink<FontStyle2> Logger { get; }
     void SetReadOnly(bool readOnly);
     LexToken GetTokenAt(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ClickKind kind = ClickKind.Default);
-    Padding Snapshot();
+    Padding GetIndentationStats();
     void Restore(Weekday day, int value);
 }
 
