@@ -332,7 +332,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		{
 			if (lineClass == default(Weekday) || _Session == null)
 				return;
-			_Session.Restore(lineClass, TabSize);
+			_Session.ConvertWhitespace(lineClass, TabSize);
 			InvalidateEditorLayout();
 		}
 

@@ -188,7 +188,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     IEnumSink<FontStyle2> IEditorSession.Logger => Logger;
     LexToken IEditorSession.GetTokenAt(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
     Padding IEditorSession.GetIndentationStats() => GetIndentationStats();
-    void IEditorSession.Restore(Weekday day, int value) => ConvertWhitespace(day, value);
+    void IEditorSession.ConvertWhitespace(Weekday kind, int tabSize) => ConvertWhitespace(kind, tabSize);
     ISpanBoundary IEditorController.Insert(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);
     IEditingSession IEditorController.Capture() => GetLineHandle();
     SourceCoordinates IEditorController.Resolve(EditPosition position) => ToSourceCoordinates(position);

@@ -225,7 +225,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
     void SetReadOnly(bool readOnly);
     LexToken GetTokenAt(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ClickKind kind = ClickKind.Default);
     Padding GetIndentationStats();
-    void Restore(Weekday day, int value);
+    void ConvertWhitespace(Weekday kind, int tabSize);
 }
 
 public interface IToggleable : IVisualLine
