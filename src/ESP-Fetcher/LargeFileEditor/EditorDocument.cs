@@ -189,7 +189,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     LexToken IEditorSession.GetTokenAt(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
     Padding IEditorSession.GetIndentationStats() => GetIndentationStats();
     void IEditorSession.ConvertWhitespace(Weekday kind, int tabSize) => ConvertWhitespace(kind, tabSize);
-    ISpanBoundary IEditorController.Insert(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);
+    ISpanBoundary IEditorController.CreateAnchor(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);
     IEditingSession IEditorController.Capture() => GetLineHandle();
     SourceCoordinates IEditorController.Resolve(EditPosition position) => ToSourceCoordinates(position);
     SourceCoordinates ICaretTracker.CaretPosition { get => CaretCoordinates; set => CaretCoordinates = value; }

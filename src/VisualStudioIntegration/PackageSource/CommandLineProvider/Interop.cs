@@ -1166,7 +1166,7 @@ public struct Span
 public interface IEditorController : IEditorSession, DocumentHost, IDisposable, IEditingHost
 {
     void Close();
-    ISpanBoundary Insert(ZalmeZa.Editor.Coordinates.SourceCoordinates position, Action2 action, IVisualLine line = null);
+    ISpanBoundary CreateAnchor(ZalmeZa.Editor.Coordinates.SourceCoordinates position, Action2 action, IVisualLine line = null);
     void Undo();
     IEditingSession Capture();
     ZalmeZa.Editor.Coordinates.SourceCoordinates Resolve(EditPosition position);
