@@ -190,7 +190,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     Padding IEditorSession.GetIndentationStats() => GetIndentationStats();
     void IEditorSession.ConvertWhitespace(Weekday kind, int tabSize) => ConvertWhitespace(kind, tabSize);
     ISpanBoundary IEditorController.CreateAnchor(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);
-    IEditingSession IEditorController.Capture() => GetLineHandle();
+    IEditingSession IEditorController.GetLineHandle() => GetLineHandle();
     SourceCoordinates IEditorController.Resolve(EditPosition position) => ToSourceCoordinates(position);
     SourceCoordinates ICaretTracker.CaretPosition { get => CaretCoordinates; set => CaretCoordinates = value; }
 

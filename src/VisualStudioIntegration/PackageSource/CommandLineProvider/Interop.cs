@@ -1168,7 +1168,7 @@ public interface IEditorController : IEditorSession, DocumentHost, IDisposable, 
     void Close();
     ISpanBoundary CreateAnchor(ZalmeZa.Editor.Coordinates.SourceCoordinates position, Action2 action, IVisualLine line = null);
     void Undo();
-    IEditingSession Capture();
+    IEditingSession GetLineHandle();
     ZalmeZa.Editor.Coordinates.SourceCoordinates Resolve(EditPosition position);
 }
 
