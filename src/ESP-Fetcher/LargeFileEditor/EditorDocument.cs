@@ -191,7 +191,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     void IEditorSession.ConvertWhitespace(Weekday kind, int tabSize) => ConvertWhitespace(kind, tabSize);
     ISpanBoundary IEditorController.CreateAnchor(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);
     IEditingSession IEditorController.GetLineHandle() => GetLineHandle();
-    SourceCoordinates IEditorController.Resolve(EditPosition position) => ToSourceCoordinates(position);
+    SourceCoordinates IEditorController.ToSourceCoordinates(EditPosition position) => ToSourceCoordinates(position);
     SourceCoordinates ICaretTracker.CaretPosition { get => CaretCoordinates; set => CaretCoordinates = value; }
 
     public void Retokenize()

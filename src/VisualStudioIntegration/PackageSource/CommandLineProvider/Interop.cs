@@ -1169,7 +1169,7 @@ public interface IEditorController : IEditorSession, DocumentHost, IDisposable, 
     ISpanBoundary CreateAnchor(ZalmeZa.Editor.Coordinates.SourceCoordinates position, Action2 action, IVisualLine line = null);
     void Undo();
     IEditingSession GetLineHandle();
-    ZalmeZa.Editor.Coordinates.SourceCoordinates Resolve(EditPosition position);
+    ZalmeZa.Editor.Coordinates.SourceCoordinates ToSourceCoordinates(EditPosition position);
 }
 
 public interface ISchemaProvider
