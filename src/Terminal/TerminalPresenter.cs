@@ -404,7 +404,7 @@ namespace GardaTec.Terminal
 				{
 					_LastReportedTerminalSize = newValue;
 					if (_Backend != null)
-						_Backend.Target = newValue;
+						_Backend.TerminalSize = newValue;
 				}
 			}
 
@@ -416,7 +416,7 @@ namespace GardaTec.Terminal
 				}
 				_Backend = value;
 				if (_Backend != null && _LastReportedTerminalSize.Columns > 0)
-					_Backend.Target = _LastReportedTerminalSize;
+					_Backend.TerminalSize = _LastReportedTerminalSize;
 				if (_Backend != null)
 				{
 					_Backend.Received += _Backend_TerminalEvent;

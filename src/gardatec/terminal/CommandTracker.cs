@@ -13,7 +13,7 @@ public class CommandTracker
 public interface IInputSink
 {
 	void Write(byte[] line, Grade grade);
-	ViewSize Target { get; set; }
+	ViewSize TerminalSize { get; set; }
 	string SearchString { get; set; }
 	event EventHandler<CommandEvent> Received;
 }

@@ -41,13 +41,13 @@ public class CommandHost : NotifyingModel, IInputSink, IDisposable
 		}
 	}
 
-	public ViewSize Target
+	public ViewSize TerminalSize
 	{
 		get => _Target;
 		set
 		{
 			_Target = value;
-			_Process?.backend?.Write(Target);
+			_Process?.backend?.Write(TerminalSize);
 		}
 	}
 
@@ -135,7 +135,7 @@ public class CommandHost : NotifyingModel, IInputSink, IDisposable
 
 			_StartTime = DateTime.Now;
 			tracker = commandTracker;
-			var options = owner.Target;
+			var options = owner.TerminalSize;
 			if (options.Columns > 0)
 				_Executor.Enqueue(() => backend.Write(options));
 		}
