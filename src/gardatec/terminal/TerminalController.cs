@@ -5,24 +5,24 @@ public class CommandHost : NotifyingModel, IInputSink, IDisposable
 {
 	RunningCommand _Process;
 	string _SearchString;
-	readonly ThrottledAction _Gd;
+	readonly ThrottledAction _FlushThrottle;
 	readonly DispatchContext _Dispatcher;
 	readonly IServiceHost _Timer;
 	ViewSize _Target;
 
-	public CommandHost(DispatchContext d)
+	public CommandHost(DispatchContext dispatcher)
 	{
-		_Gd = new ThrottledAction(d, 300, 10, OnGDispatcherFlushed);
-		_Dispatcher = d;
-		_Timer = d.CreateTimer(50, OnTimer, false);
+		_FlushThrottle = new ThrottledAction(dispatcher, 300, 10, FlushPendingOutput);
+		_Dispatcher = dispatcher;
+		_Timer = dispatcher.CreateTimer(50, OnTimer, false);
 	}
 
 	void OnTimer(object sender, EventArgs e)
 	{
-		OnGDispatcherFlushed();
+		FlushPendingOutput();
 	}
 
-	private void OnGDispatcherFlushed()
+	private void FlushPendingOutput()
 	{
 		var process = _Process;
 		if (process == null)
@@ -68,7 +68,7 @@ public class CommandHost : NotifyingModel, IInputSink, IDisposable
 		if (terminal == _Process?.backend)
 			return;
 
-		OnGDispatcherFlushed();
+		FlushPendingOutput();
 
 		if (_Process != null)
 		{
@@ -135,9 +135,9 @@ public class CommandHost : NotifyingModel, IInputSink, IDisposable
 
 			_StartTime = DateTime.Now;
 			tracker = commandTracker;
-			var options = owner.TerminalSize;
-			if (options.Columns > 0)
-				_Executor.Enqueue(() => backend.Write(options));
+			var size = owner.TerminalSize;
+			if (size.Columns > 0)
+				_Executor.Enqueue(() => backend.Write(size));
 		}
 
 		public void StartThreads()
@@ -152,17 +152,17 @@ public class CommandHost : NotifyingModel, IInputSink, IDisposable
 			{
 				try
 				{
-					var x = backend.Read(500);
-					if (x.HasValue)
+					var exitCodeIfExited = backend.Read(500);
+					if (exitCodeIfExited.HasValue)
 					{
-						int exitCode = x.Value;
+						int exitCode = exitCodeIfExited.Value;
 						IsRunning = false;
 						_Owner._Dispatcher.Dispatch(() =>
 						{
 							_EndTime = DateTime.Now;
 							_ExitCode = exitCode;
 							_Owner._Timer.Start();
-							_Owner.OnGDispatcherFlushed();
+							_Owner.FlushPendingOutput();
 							_Owner.RaisePropertyChanged(nameof(IsRunningCommand));
 						}, Phase.None);
 						break;
@@ -195,7 +195,7 @@ public class CommandHost : NotifyingModel, IInputSink, IDisposable
 								_PendingData += text;
 						}
 
-						_Owner._Gd.Step(false);
+						_Owner._FlushThrottle.Step(false);
 					}
 				}
 			}
@@ -240,7 +240,7 @@ public class CommandHost : NotifyingModel, IInputSink, IDisposable
 		void OnReadFinished()
 		{
 			_ReadFinished = true;
-			_Owner.OnGDispatcherFlushed();
+			_Owner.FlushPendingOutput();
 		}
 	}
 }
