@@ -65,7 +65,7 @@ public partial class EditorDocument
     /// <summary>Whether the text may be edited through the caret (false once the session is read-only).</summary>
     bool ICaretTracker.CanUndo() => !isReadOnly;
 
-    IEditorBehavior IEditingHost.Editor => Language;
+    IEditorBehavior IEditingHost.Language => Language;
 
     public void Close()
     {

@@ -180,7 +180,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
 
     IEditorHost IEditorSession.Document => TextSource;
     ICaretTracker IEditorSession.Caret => this;
-    IEditorBehavior IEditorSession.Editor => Language;
+    IEditorBehavior IEditorSession.Language => Language;
     event EventHandler<FlagsEventArgs> IEditorSession.Changed { add => Updated += value; remove => Updated -= value; }
     EditPosition IEditorSession.CaretPosition { get => CaretPosition; set => CaretPosition = value; }
     EditRange IEditorSession.SelectionPositions { get => SelectionPositions; set => SelectionPositions = value; }

@@ -70,7 +70,7 @@ public static class TextExtensions
 				location.CharOffset--;
 			}
 		}
-		TextRange2 wordRange = session.Editor?.GetWordExtents(location, state) ?? TextRange2.Invalid;
+		TextRange2 wordRange = session.Language?.GetWordExtents(location, state) ?? TextRange2.Invalid;
 		if (!wordRange.IsValid)
 		{
 			wordRange = Tokenizer.GetWordRange(lineText, location, state);

@@ -17,7 +17,7 @@ public partial interface IEditingHost
 {
     EditingParameters GetParameters();
     // EditorCommandTarget's typing handler asks it for smart indentation.
-    IEditorBehavior Editor { get; }
+    IEditorBehavior Language { get; }
 }
 
 // SymbolProviderBase.ConstantResult, ReferenceProviderBase's collectors.

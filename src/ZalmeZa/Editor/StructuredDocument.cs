@@ -106,7 +106,7 @@ namespace ZalmeZa.Editor
 					var pos = _Selection.CaretPosition;
 					if (pos.Valid)
 					{
-						indentRes = _EditingParametersContainer.Editor?.HandleSmartIndentation(pos, aText, _EditingParametersContainer.GetParameters()) ?? default;
+						indentRes = _EditingParametersContainer.Language?.HandleSmartIndentation(pos, aText, _EditingParametersContainer.GetParameters()) ?? default;
 						if (indentRes.Value == null && indentRes.Message == null)
 						{
 							string before = _Document.GetEntry(pos.Line).Text;

@@ -215,7 +215,7 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
 {
     IEditorHost Document { get; }
     ICaretTracker Caret { get; }
-    IEditorBehavior Editor { get; }
+    IEditorBehavior Language { get; }
     event EventHandler<FlagsEventArgs> Changed;
     EditPosition CaretPosition { get; set; }
     EditRange SelectionPositions { get; set; }
