@@ -318,7 +318,7 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
                         {
                             if (marker.AnchorFlags == Action2.Normal && curSplit?.Augmentation == null)
                             {
-                                var endLine = start.End?.Tree;
+                                var endLine = start.End?.Line;
                                 if (endLine == null || endLine == l)
                                     continue; //Bad tag usage or we're already at tag end
 

@@ -1842,7 +1842,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
 
             public int MoveCount { get; private set; }
 
-            INestedSource ISpanBoundary.Tree => Line;
+            INestedSource ISpanBoundary.Line => Line;
 
             public TrackingAnchor(DocumentLine line, int offset, IVisualLine behavior, Action2 flags) : base(line, offset)
             {
@@ -1895,7 +1895,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
 
             public INestedSource Owner => line;
 
-            INestedSource ISpanBoundary.Tree => Owner;
+            INestedSource ISpanBoundary.Line => Owner;
 
             public SourceCoordinates Position => new SourceCoordinates(line?.Count ?? -1, Offset);
 

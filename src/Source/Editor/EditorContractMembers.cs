@@ -42,7 +42,7 @@ public partial interface IRangeResolver
 // TrackingAnchor and FixedAnchor are disposed to remove them; AugmentationSet tracks them as resources.
 public partial interface ISpanBoundary : IDisposable
 {
-    INestedSource Tree { get; }
+    INestedSource Line { get; }
     SourceCoordinates Position { get; }
     EditPosition ToVisualPosition();
     /// <summary>How many times an edit moved the anchor.</summary>
