@@ -213,7 +213,7 @@ public class PresentationRuleCache
     }
 
     public bool
-    HasAnyRules => ruleSets.Values.Any(ruleSet => ruleSet?.HasUndefinedValues ?? false);
+    HasUndefinedRules => ruleSets.Values.Any(ruleSet => ruleSet?.HasUndefinedValues ?? false);
 
     /// <summary>
     ///   Attaches the settings document and loads the registered rules from it.</summary>
