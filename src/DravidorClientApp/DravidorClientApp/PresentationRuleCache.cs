@@ -205,7 +205,7 @@ public class PresentationRuleCache
     ///   <para>Type: <see cref="SettingsDocument" /></para>
     /// </returns>
     public SettingsDocument
-    CreateRuleSet()
+    CreateSnapshot()
     {
         var result = new SettingsDocument(false);
         ChunkHostBase.SubtreeSync.SaveTree(result.Root, folder, null, ChunkHostBase.CreateDefaultSerializer());
