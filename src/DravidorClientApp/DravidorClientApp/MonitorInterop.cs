@@ -18,7 +18,7 @@ public static class MonitorInterop
     public static MonitorInfo
     GetMonitorData(nint window)
     {
-        var  monitor = MonitorFromWindow(window, 2);
+        var  monitor = MonitorFromWindow(window, MonitorDefaultToNearest);
         MonitorInfo   info = new MonitorInfo
         {
             Size = Marshal.SizeOf(typeof(MonitorInfo))
