@@ -66,7 +66,7 @@ partial class AugmentedDocumentView
             }
         }
 
-        double IProgressTracker.Ratio
+        double IProgressTracker.ScrollPosition
         {
             get
             {

@@ -558,7 +558,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     {
         if (TrackingEnabled)
         {
-            double position = Model.Layout.Ratio;
+            double position = Model.Layout.ScrollPosition;
             if (position > lastScrollPosition && scrolledDown)
                 followEnd = true;
             else if (position < lastScrollPosition && !scrolledDown)

@@ -460,7 +460,7 @@ public enum AccessKind : int
 public interface IProgressTracker
 {
     int Total { get; }
-    double Ratio { get; set; }
+    double ScrollPosition { get; set; }
     void Advance(IProjectNode node, int amount);
     void Reset();
     IProjectNode Source { get; }
