@@ -1,6 +1,6 @@
 public class ElementLayer : VisualChildContainer, ILayerStore, IControlsLayer
 {
-	bool ILayerStore.CanScroll(IInlineHost context)
+	bool ILayerStore.TryAddElement(IInlineHost context)
 	{
 		if (context.Presenter is IAdvancedPresenter presenter)
 		{

@@ -32,7 +32,7 @@ internal class OverlayElementPanel : PortableSimpleControlWithChildren, ILayerSt
 		return size;
 	}
 
-	public bool CanScroll(IInlineHost context)
+	public bool TryAddElement(IInlineHost context)
 	{
 		if (context.Presenter is IEditorElement presenter)
 		{

@@ -504,7 +504,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 						var host = old != null && old.Presenter == element ? old : new ElementHost(element);
 						host.LastLayoutGeneration = generation;
 						_Elements[(source, first + i)] = host;
-						if (host != old && element.Destination is ILayerStore store && !store.CanScroll(host))
+						if (host != old && element.Destination is ILayerStore store && !store.TryAddElement(host))
 							continue;
 						element.Measure(line.EntireAreaRelativeToLine.Size);
 						element.ArrangeOnLayer(line, new LayerClip(line.Position));

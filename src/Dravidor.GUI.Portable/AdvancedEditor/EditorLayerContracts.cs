@@ -10,11 +10,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 	}
 }
 
-// A layer of the editor that keeps the elements of the layout passes: CanScroll takes a new element (false if it is
+// A layer of the editor that keeps the elements of the layout passes: TryAddElement takes a new element (false if it is
 // not of a kind this layer hosts), SetOffset drops the elements not placed by the pass of the given generation.
 internal interface ILayerStore
 {
-	bool CanScroll(IInlineHost context);
+	bool TryAddElement(IInlineHost element);
 	void SetOffset(int? generation);
 }
 
