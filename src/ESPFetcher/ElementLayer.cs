@@ -14,7 +14,7 @@ public class ElementLayer : VisualChildContainer, ILayerStore, IControlsLayer
 		return false;
 	}
 
-	public void SetOffset(int? generation)
+	public void RemoveStaleElements(int? generation)
 	{
 		for (int i = _knownAdorners.Count - 1; i >= 0; i--)
 		{

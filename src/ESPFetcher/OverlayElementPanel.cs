@@ -67,7 +67,7 @@ internal class OverlayElementPanel : PortableSimpleControlWithChildren, ILayerSt
 
 	Dictionary<UIElement, ElementRecord> _knownOverlays = new Dictionary<UIElement, ElementRecord>();
 	HashSet<IInlineHost> _pendingOverlays = new HashSet<IInlineHost>();
-	public void SetOffset(int? generation)
+	public void RemoveStaleElements(int? generation)
 	{
 		foreach (var p in _knownOverlays.ToArray())
 		{

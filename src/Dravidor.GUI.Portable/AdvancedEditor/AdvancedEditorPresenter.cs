@@ -520,7 +520,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				if (_Elements[key].LastLayoutGeneration != generation)
 					_Elements.Remove(key);
 			foreach (var layer in StoresToRefresh())
-				layer.SetOffset(generation);
+				layer.RemoveStaleElements(generation);
 		}
 
 		IEnumerable<ILayerStore> StoresToRefresh()

@@ -11,11 +11,11 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 }
 
 // A layer of the editor that keeps the elements of the layout passes: TryAddElement takes a new element (false if it is
-// not of a kind this layer hosts), SetOffset drops the elements not placed by the pass of the given generation.
+// not of a kind this layer hosts), RemoveStaleElements drops the elements not placed by the pass of the given generation.
 internal interface ILayerStore
 {
 	bool TryAddElement(IInlineHost element);
-	void SetOffset(int? generation);
+	void RemoveStaleElements(int? generation);
 }
 
 // An element of a layout pass that is a WPF control (hosted by OverlayElementPanel).
