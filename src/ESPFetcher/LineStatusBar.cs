@@ -93,10 +93,10 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 					var eData = Step.None;
 					foreach (var curdw in dwElementTypes.EnsureNotNull())
 					{
-						if (curdw.Query != eData)
+						if (curdw.StatusKind != eData)
 						{
 							if (eData == 0)
-								eData = curdw.Query;
+								eData = curdw.StatusKind;
 							else
 							{
 								eData = Step.Five;

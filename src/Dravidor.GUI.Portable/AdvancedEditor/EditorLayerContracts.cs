@@ -88,10 +88,10 @@ public interface IMarkerBound
 	IProjectNode Line { get; }
 }
 
-// An item of a view line that LineStatusBar shows: its diff/status glyph kind (Query) and its tooltip (GetName).
+// An item of a view line that LineStatusBar shows: its diff/status glyph kind and its tooltip.
 // It is global on purpose: in files that import System.Linq the global type wins over System.Linq.IQueryable.
 public interface IQueryable : ILineItem
 {
-	Step Query { get; }
+	Step StatusKind { get; }
 	string GetName();
 }
