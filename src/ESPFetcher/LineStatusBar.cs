@@ -63,7 +63,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 			var p = line?.GetItems(true)?.OfType<IQueryable>()?.ToArray();
 			if (p != null && p.Length == 1)
 			{
-				var tooltip = p[0].GetName();
+				var tooltip = p[0].GetTooltip();
 				if (tooltip != null)
 					args.Content = new TextBlock() { Text = tooltip };
 			}

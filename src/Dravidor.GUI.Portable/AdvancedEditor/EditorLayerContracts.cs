@@ -93,5 +93,5 @@ public interface IMarkerBound
 public interface IQueryable : ILineItem
 {
 	Step StatusKind { get; }
-	string GetName();
+	string GetTooltip();
 }
