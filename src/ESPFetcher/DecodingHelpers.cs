@@ -131,7 +131,7 @@ public partial class DecodingHelpers : IDisposable
             byte[] names = ow7.Enable < result.Count ? xrd(result[ow7.Enable].wdb) : null;
             foreach (SectionInfo info in result)
             {
-                info.p0g = names == null ? null : ReadString(names, (int)info.wdb.OffsetA);
+                info.p0g = names == null ? null : ReadString(names, (int)info.wdb.Name);
                 if (sectionOverrides != null && info.p0g != null)
                 {
                     foreach (SectionEntry entry in sectionOverrides)
@@ -227,7 +227,7 @@ public partial class DecodingHelpers : IDisposable
             Name = name;
             Header = new SectionHeaderInfo
             {
-                NameOffset = header.OffsetA,
+                NameOffset = header.Name,
                 Type = header.OffsetB,
                 Flags = header.MaskA,
                 Address = header.MaskB,

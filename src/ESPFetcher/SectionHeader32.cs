@@ -13,7 +13,7 @@ class SectionHeader32 : IBitfieldRecord {
 	public UInt32 Info;
 	public UInt32 AddressAlignment;
 	public UInt32 EntrySize;
-	UInt32 IBitfieldRecord.OffsetA {
+	UInt32 IBitfieldRecord.Name {
 		get { return Name; }
 		set { Name = value; }
 	}

@@ -13,7 +13,7 @@ class SectionHeader64 : IBitfieldRecord {
 	public UInt32 Info;
 	public UInt64 AddressAlignment;
 	public UInt64 EntrySize;
-	UInt32 IBitfieldRecord.OffsetA {
+	UInt32 IBitfieldRecord.Name {
 		get { return Name; }
 		set { Name = value; }
 	}

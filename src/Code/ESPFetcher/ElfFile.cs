@@ -528,7 +528,7 @@ public class ElfFile
     }
     public void SetSectionName(DataSection section, string name) 
     {
-        section.Source.OffsetA = AddSectionName(name);
+        section.Source.Name = AddSectionName(name);
     }
     public DataSection AddSection(string name, byte[] data, ulong address, ulong? version, SectionTemplate template) 
     {
@@ -541,7 +541,7 @@ public class ElfFile
         {
             header = new SectionHeader64();
         }
-        header.OffsetA = AddSectionName(name);
+        header.Name = AddSectionName(name);
         header.OffsetB = (uint)template.Type;
         header.MaskA = (uint)template.Flags;
         header.Handle = 0;

@@ -1504,7 +1504,7 @@ public enum FileAccess2 : int
 [DualType(typeof(SectionHeader32), typeof(SectionHeader64))]
 public interface IBitfieldRecord
 {
-    uint OffsetA { get; set; }
+    uint Name { get; set; }
     uint OffsetB { get; set; }
     ulong MaskA { get; set; }
     ulong MaskB { get; set; }
