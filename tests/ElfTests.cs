@@ -69,14 +69,14 @@ public class ElfTests
 		var counts = obj.CountRelocationsPerSymbol();
 		Assert.Equal(new Dictionary<int, int> { [1] = 2, [2] = 1, [7] = 1, [11] = 2, [15] = 1 }, counts);
 		var rodata = Section(obj, ".rel.rodata");
-		var relocs = obj.DecodeRelocations(rodata.Data, rodata.Source.OffsetB);
+		var relocs = obj.DecodeRelocations(rodata.Data, rodata.Source.Type);
 		Assert.Equal(new[] { (0UL, 2, 11), (4UL, 2, 11), (8UL, 2, 15) }, relocs.Select(r => (r.Address, r.Category, r.Index)));
 		Assert.Null(relocs[0].Offset);
 
 		// RELA with addends (AArch64): .rela.eh_frame, 2nd entry is R_AARCH64_PREL32 .text + 8
 		var elf64 = new ElfFile(Data("prog64.elf"));
 		var ehFrame = Section(elf64, ".rela.eh_frame");
-		var rela = elf64.DecodeRelocations(ehFrame.Data, ehFrame.Source.OffsetB)[1];
+		var rela = elf64.DecodeRelocations(ehFrame.Data, ehFrame.Source.Type)[1];
 		Assert.Equal((0x400188UL, 0x105, 1, (ulong?)8), (rela.Address, rela.Category, rela.Index, rela.Offset));
 
 		using (var context = new ElfContext(Data("blink-arm.o"), DecodingHelpers.ElfReaderOptions.AllFiles, null, false))
@@ -157,7 +157,7 @@ public class ElfTests
 		Assert.Equal(expected, big.GetSymbols(ScopeFlags.Empty));
 
 		// relocations, as the file and the context decode them
-		Func<ElfFile, IEnumerable<MemberReference>> relocations = f => f.AllSections.Where(s => s.Source.OffsetB == DecodingHelpers.SHT_REL).SelectMany(s => f.DecodeRelocations(s.Data, s.Source.OffsetB));
+		Func<ElfFile, IEnumerable<MemberReference>> relocations = f => f.AllSections.Where(s => s.Source.Type == DecodingHelpers.SHT_REL).SelectMany(s => f.DecodeRelocations(s.Data, s.Source.Type));
 		Assert.Equal(7, relocations(little).Count());
 		Assert.Equal(relocations(little), relocations(big));
 		using (var context = new ElfContext(Data("blink-armbe.o"), DecodingHelpers.ElfReaderOptions.AllFiles, null, false))

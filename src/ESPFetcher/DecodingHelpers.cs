@@ -228,7 +228,7 @@ public partial class DecodingHelpers : IDisposable
             Header = new SectionHeaderInfo
             {
                 NameOffset = header.Name,
-                Type = header.OffsetB,
+                Type = header.Type,
                 Flags = header.MaskA,
                 Address = header.MaskB,
                 Offset = header.MaskC,

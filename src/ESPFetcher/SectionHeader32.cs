@@ -17,7 +17,7 @@ class SectionHeader32 : IBitfieldRecord {
 		get { return Name; }
 		set { Name = value; }
 	}
-	UInt32 IBitfieldRecord.OffsetB {
+	UInt32 IBitfieldRecord.Type {
 		get { return Type; }
 		set { Type = value; }
 	}

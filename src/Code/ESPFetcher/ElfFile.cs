@@ -23,8 +23,8 @@ public class ElfFile
 
     public Dictionary<int, int> CountRelocationsPerSymbol() 
     {
-        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.OffsetB == 9 ||
-                                    section.Source.OffsetB == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
+        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == 9 ||
+                                    section.Source.Type == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
                                     null);
         Dictionary<int, int> countPerSymbol = new Dictionary<int, int>();
         foreach (DataSection target in AllSections) 
@@ -35,7 +35,7 @@ public class ElfFile
             }
             if (relocationSections.TryGetValue(target.Index, out DataSection relocationSection)) 
             {
-                MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.OffsetB);
+                MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.Type);
                 for (int i = 0; i < relocations.Length; i++) 
                 {
                     countPerSymbol.TryGetValue((int)relocations[i].Index, out int count);
@@ -47,8 +47,8 @@ public class ElfFile
     }
     public int ApplySymbolPatches(ILineSink sink) 
     {
-        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.OffsetB == 9 ||
-                                    section.Source.OffsetB == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
+        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == 9 ||
+                                    section.Source.Type == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
                                     null);
         int patchedCount = 0;
         using (PatchFormats.RelocationWriter writer = new PatchFormats.RelocationWriter(sink)) 
@@ -61,7 +61,7 @@ public class ElfFile
                 }
                 if (relocationSections.TryGetValue(target.Index, out DataSection relocationSection)) 
                 {
-                    MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.OffsetB);
+                    MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.Type);
                     for (int i = 0; i < relocations.Length; i++) 
                     {
                         if (symbolPatches.TryGetValue((int)relocations[i].Index, out SymbolPatch patch)) 
@@ -194,7 +194,7 @@ public class ElfFile
         DataSection previous = null;
         foreach (DataSection section in sortedSections) 
         {
-            if (section.Source.OffsetB == 0 && section.Source.MaskC == 0) 
+            if (section.Source.Type == 0 && section.Source.MaskC == 0) 
             {
                 continue;
             }
@@ -504,7 +504,7 @@ public class ElfFile
     uint AddSectionName(string name) 
     {
         DataSection nameTable = sections[(int)fileHeader.ElfHeader.Enable];
-        if (nameTable.Source.OffsetB != 3) 
+        if (nameTable.Source.Type != 3) 
         {
             throw new Exception(
                 "Cannot modify ELF file: invalid string table");
@@ -517,7 +517,7 @@ public class ElfFile
     }
     uint AddString(string text) 
     {
-        if (stringTable?.Source?.OffsetB != 3)
+        if (stringTable?.Source?.Type != 3)
         {
             throw new Exception("Cannot modify ELF file: no string table");
         }
@@ -542,7 +542,7 @@ public class ElfFile
             header = new SectionHeader64();
         }
         header.Name = AddSectionName(name);
-        header.OffsetB = (uint)template.Type;
+        header.Type = (uint)template.Type;
         header.MaskA = (uint)template.Flags;
         header.Handle = 0;
         header.MaskB = (uint)address;
@@ -610,7 +610,7 @@ public class ElfFile
         {
             return string.Format(
                 "{0} [{1:x4}]: 0x{2:x8} - 0x{3:x8} in ELF file",
-                Name, Source.OffsetB, Address, Address + Data?.Length ?? 0);
+                Name, Source.Type, Address, Address + Data?.Length ?? 0);
         }
         public override byte[] GetContent()
         {

@@ -1505,7 +1505,7 @@ public enum FileAccess2 : int
 public interface IBitfieldRecord
 {
     uint Name { get; set; }
-    uint OffsetB { get; set; }
+    uint Type { get; set; }
     ulong MaskA { get; set; }
     ulong MaskB { get; set; }
     ulong MaskC { get; set; }
