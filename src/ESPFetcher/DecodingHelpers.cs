@@ -229,7 +229,7 @@ public partial class DecodingHelpers : IDisposable
             {
                 NameOffset = header.Name,
                 Type = header.Type,
-                Flags = header.MaskA,
+                Flags = header.Flags,
                 Address = header.MaskB,
                 Offset = header.MaskC,
                 Size = header.MaskD,

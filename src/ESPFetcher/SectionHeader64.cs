@@ -21,7 +21,7 @@ class SectionHeader64 : IBitfieldRecord {
 		get { return Type; }
 		set { Type = value; }
 	}
-	UInt64 IBitfieldRecord.MaskA {
+	UInt64 IBitfieldRecord.Flags {
 		get { return Flags; }
 		set { Flags = value; }
 	}

@@ -543,7 +543,7 @@ public class ElfFile
         }
         header.Name = AddSectionName(name);
         header.Type = (uint)template.Type;
-        header.MaskA = (uint)template.Flags;
+        header.Flags = (uint)template.Flags;
         header.Handle = 0;
         header.MaskB = (uint)address;
         header.Token = template.Alignment != 0 ? (uint)template.Alignment : 4u;
@@ -585,7 +585,7 @@ public class ElfFile
         public IBitFields Owner { get => owner; set => owner = value; }
         public ulong EndAddress => Source.MaskB + Source.MaskD;
         public ulong? FinalAddress => Version + Source.MaskD;
-        public bool IsExecutable => (Source.MaskA & 4) != 0;
+        public bool IsExecutable => (Source.Flags & 4) != 0;
         public bool IsDebugSection 
         {
             get 

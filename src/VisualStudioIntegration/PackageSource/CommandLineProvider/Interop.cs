@@ -1506,7 +1506,7 @@ public interface IBitfieldRecord
 {
     uint Name { get; set; }
     uint Type { get; set; }
-    ulong MaskA { get; set; }
+    ulong Flags { get; set; }
     ulong MaskB { get; set; }
     ulong MaskC { get; set; }
     ulong MaskD { get; set; }
