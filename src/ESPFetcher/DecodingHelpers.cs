@@ -136,7 +136,7 @@ public partial class DecodingHelpers : IDisposable
                 {
                     foreach (SectionEntry entry in sectionOverrides)
                         if (entry.Name == info.p0g)
-                            info.wdb.MaskB = entry.Address;
+                            info.wdb.Address = entry.Address;
                 }
             }
         }
@@ -230,7 +230,7 @@ public partial class DecodingHelpers : IDisposable
                 NameOffset = header.Name,
                 Type = header.Type,
                 Flags = header.Flags,
-                Address = header.MaskB,
+                Address = header.Address,
                 Offset = header.MaskC,
                 Size = header.MaskD,
                 Link = header.SizeA,

@@ -25,7 +25,7 @@ class SectionHeader32 : IBitfieldRecord {
 		get { return Flags; }
 		set { Flags = (UInt32)value; }
 	}
-	UInt64 IBitfieldRecord.MaskB {
+	UInt64 IBitfieldRecord.Address {
 		get { return Address; }
 		set { Address = (UInt32)value; }
 	}

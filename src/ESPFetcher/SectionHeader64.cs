@@ -25,7 +25,7 @@ class SectionHeader64 : IBitfieldRecord {
 		get { return Flags; }
 		set { Flags = value; }
 	}
-	UInt64 IBitfieldRecord.MaskB {
+	UInt64 IBitfieldRecord.Address {
 		get { return Address; }
 		set { Address = value; }
 	}

@@ -67,7 +67,7 @@ public class ElfFile
                         if (symbolPatches.TryGetValue((int)relocations[i].Index, out SymbolPatch patch)) 
                         {
                             writer.euc(relocations[i].Address, relocations[i].Category, patch.Symbol.Address, patch.NewValue,
-                                target.Data, (int)(relocations[i].Address - target.Source.MaskB));
+                                target.Data, (int)(relocations[i].Address - target.Source.Address));
                             patchedCount++;
                         }
                     }
@@ -210,7 +210,7 @@ public class ElfFile
                     sameGroup = true;
                     long loadGap = (long)(section.Version.Value - (previous.Version.GetValueOrDefault(
                         0xFFFFFFFF) + previous.Source.MaskD));
-                    long addressGap = (long)(section.Source.MaskB - (previous.Source.MaskB + previous.Source.MaskD));
+                    long addressGap = (long)(section.Source.Address - (previous.Source.Address + previous.Source.MaskD));
                     if (loadGap != addressGap) 
                     {
                         sameGroup = false;
@@ -351,7 +351,7 @@ public class ElfFile
                     ProgramHeaders.Segments[segmentIndex].Flags1 = 7;
                     ProgramHeaders.Segments[segmentIndex].Flags0 = 1;
                 }
-                position += (group.Sections[0].Source.MaskB - position) % Math.Max(ProgramHeaders.Segments[segmentIndex].Extra1, 1);
+                position += (group.Sections[0].Source.Address - position) % Math.Max(ProgramHeaders.Segments[segmentIndex].Extra1, 1);
             }
             DataSection lastSection = null;
             foreach (DataSection section in group.Sections) 
@@ -360,7 +360,7 @@ public class ElfFile
                 {
                     if (lastSection != null) 
                     {
-                        ulong delta = section.Source.MaskB - lastSection.Source.MaskB;
+                        ulong delta = section.Source.Address - lastSection.Source.Address;
                         long expected = lastSection.Address + (long)delta;
                         if (expected < (long)position) 
                         {
@@ -391,7 +391,7 @@ public class ElfFile
             if (group.HasFixedAddress) 
             {
                 ProgramHeaders.Segments[segmentIndex].Mask0 = (uint)group.Sections[0].Address;
-                ProgramHeaders.Segments[segmentIndex].Mask1 = (uint)group.Sections[0].Source.MaskB;
+                ProgramHeaders.Segments[segmentIndex].Mask1 = (uint)group.Sections[0].Source.Address;
                 ProgramHeaders.Segments[segmentIndex].Offset = (uint)group.Sections[0].Version.GetValueOrDefault();
                 if (lastSection == null) 
                 {
@@ -402,8 +402,8 @@ public class ElfFile
                     ProgramHeaders.Segments[segmentIndex].Length = (uint)(lastSection.Address + lastSection.Data.Length -
                         group.Sections[0].Address);
                 }
-                ProgramHeaders.Segments[segmentIndex].Extra0 = (uint)(group.Sections[group.Sections.Count - 1].Source.MaskB +
-                    group.Sections[group.Sections.Count - 1].Source.MaskD - group.Sections[0].Source.MaskB);
+                ProgramHeaders.Segments[segmentIndex].Extra0 = (uint)(group.Sections[group.Sections.Count - 1].Source.Address +
+                    group.Sections[group.Sections.Count - 1].Source.MaskD - group.Sections[0].Source.Address);
                 segmentIndex++;
             }
         }
@@ -545,7 +545,7 @@ public class ElfFile
         header.Type = (uint)template.Type;
         header.Flags = (uint)template.Flags;
         header.Handle = 0;
-        header.MaskB = (uint)address;
+        header.Address = (uint)address;
         header.Token = template.Alignment != 0 ? (uint)template.Alignment : 4u;
         header.MaskD = (ulong)(data?.Length ?? 0);
         DataSection section = new DataSection { Name = name, Data = data, Version = version, Index = sections.Count, Source = header };
@@ -583,7 +583,7 @@ public class ElfFile
         public IBitfieldRecord Source { get => source; set => source = value; }
         public ulong? Version { get => version; set => version = value; }
         public IBitFields Owner { get => owner; set => owner = value; }
-        public ulong EndAddress => Source.MaskB + Source.MaskD;
+        public ulong EndAddress => Source.Address + Source.MaskD;
         public ulong? FinalAddress => Version + Source.MaskD;
         public bool IsExecutable => (Source.Flags & 4) != 0;
         public bool IsDebugSection 
@@ -618,7 +618,7 @@ public class ElfFile
         }
         public bool ContainsAddress(ulong address) 
         {
-            return address >= Source.MaskB && address < EndAddress;
+            return address >= Source.Address && address < EndAddress;
         }
     }
     public class SectionHeaderTable : BaseSection 
@@ -661,11 +661,11 @@ public class ElfFile
                 IBitFields segment = Segments[i];
                 foreach (ITarget target in targets) 
                 {
-                    if (segment.Flags0 == 1 && target.Source.IsEmpty && target.Source.MaskB >= segment.Mask1 &&
-                        target.Source.MaskB + target.Source.MaskD <= segment.Mask1 + segment.Length) 
+                    if (segment.Flags0 == 1 && target.Source.IsEmpty && target.Source.Address >= segment.Mask1 &&
+                        target.Source.Address + target.Source.MaskD <= segment.Mask1 + segment.Length) 
                     {
                         target.Owner = segment?.Clone();
-                        target.Version = target.Source.MaskB - segment.Mask1 + segment.Offset;
+                        target.Version = target.Source.Address - segment.Mask1 + segment.Offset;
                     }
                 }
             }

@@ -1507,7 +1507,7 @@ public interface IBitfieldRecord
     uint Name { get; set; }
     uint Type { get; set; }
     ulong Flags { get; set; }
-    ulong MaskB { get; set; }
+    ulong Address { get; set; }
     ulong MaskC { get; set; }
     ulong MaskD { get; set; }
     uint SizeA { get; set; }
