@@ -110,7 +110,7 @@ public partial class DecodingHelpers : IDisposable
     {
         if (!header.IsValid)
             return new byte[0];
-        return a56((long)header.MaskC, (int)header.MaskD);
+        return a56((long)header.Offset, (int)header.MaskD);
     }
 
     /// <summary>Reads all section headers with their names</summary>
@@ -231,7 +231,7 @@ public partial class DecodingHelpers : IDisposable
                 Type = header.Type,
                 Flags = header.Flags,
                 Address = header.Address,
-                Offset = header.MaskC,
+                Offset = header.Offset,
                 Size = header.MaskD,
                 Link = header.SizeA,
                 Info = header.SizeB,

@@ -29,7 +29,7 @@ class SectionHeader32 : IBitfieldRecord {
 		get { return Address; }
 		set { Address = (UInt32)value; }
 	}
-	UInt64 IBitfieldRecord.MaskC {
+	UInt64 IBitfieldRecord.Offset {
 		get { return Offset; }
 		set { Offset = (UInt32)value; }
 	}

@@ -29,7 +29,7 @@ class SectionHeader64 : IBitfieldRecord {
 		get { return Address; }
 		set { Address = value; }
 	}
-	UInt64 IBitfieldRecord.MaskC {
+	UInt64 IBitfieldRecord.Offset {
 		get { return Offset; }
 		set { Offset = value; }
 	}

@@ -91,7 +91,7 @@ public class ElfFile
                 DecodingHelpers.SectionInfo info = sectionInfos[index];
                 byte[] data = (info.wdb.IsValid ? reader.xrd(info.wdb) : new byte[0]);
                 DataSection section = new DataSection {
-                    Address = (long)info.wdb.MaskC, Data = data, Name = info.p0g,
+                    Address = (long)info.wdb.Offset, Data = data, Name = info.p0g,
                     Source = info.wdb, Index = index
                 };
                 sections.Add(section);
@@ -194,7 +194,7 @@ public class ElfFile
         DataSection previous = null;
         foreach (DataSection section in sortedSections) 
         {
-            if (section.Source.Type == 0 && section.Source.MaskC == 0) 
+            if (section.Source.Type == 0 && section.Source.Offset == 0) 
             {
                 continue;
             }
@@ -410,7 +410,7 @@ public class ElfFile
         position = AlignUp(position, 4);
         for (int i = 0; i < sections.Count; i++) 
         {
-            sections[i].Source.MaskC = (uint)sections[i].Address;
+            sections[i].Source.Offset = (uint)sections[i].Address;
             if (sections[i].Source.IsValid) 
             {
                 sections[i].Source.MaskD = (uint)sections[i].Data.Length;

@@ -1508,7 +1508,7 @@ public interface IBitfieldRecord
     uint Type { get; set; }
     ulong Flags { get; set; }
     ulong Address { get; set; }
-    ulong MaskC { get; set; }
+    ulong Offset { get; set; }
     ulong MaskD { get; set; }
     uint SizeA { get; set; }
     uint SizeB { get; set; }
