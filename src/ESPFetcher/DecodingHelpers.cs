@@ -110,7 +110,7 @@ public partial class DecodingHelpers : IDisposable
     {
         if (!header.IsValid)
             return new byte[0];
-        return a56((long)header.Offset, (int)header.MaskD);
+        return a56((long)header.Offset, (int)header.Size);
     }
 
     /// <summary>Reads all section headers with their names</summary>
@@ -232,7 +232,7 @@ public partial class DecodingHelpers : IDisposable
                 Flags = header.Flags,
                 Address = header.Address,
                 Offset = header.Offset,
-                Size = header.MaskD,
+                Size = header.Size,
                 Link = header.SizeA,
                 Info = header.SizeB,
                 Alignment = header.Token,

@@ -33,7 +33,7 @@ class SectionHeader32 : IBitfieldRecord {
 		get { return Offset; }
 		set { Offset = (UInt32)value; }
 	}
-	UInt64 IBitfieldRecord.MaskD {
+	UInt64 IBitfieldRecord.Size {
 		get { return Size; }
 		set { Size = (UInt32)value; }
 	}

@@ -33,7 +33,7 @@ class SectionHeader64 : IBitfieldRecord {
 		get { return Offset; }
 		set { Offset = value; }
 	}
-	UInt64 IBitfieldRecord.MaskD {
+	UInt64 IBitfieldRecord.Size {
 		get { return Size; }
 		set { Size = value; }
 	}

@@ -187,7 +187,7 @@ public class ElfFile
             {
                 return a.Version.GetValueOrDefault(0xFFFFFFFF).CompareTo(
                     b.Version.GetValueOrDefault(0xFFFFFFFF));
-            } return a.Source.MaskD.CompareTo(b.Source.MaskD);
+            } return a.Source.Size.CompareTo(b.Source.Size);
         });
         List<SegmentGroup> groups = new List<SegmentGroup>();
         SegmentGroup currentGroup = null;
@@ -209,8 +209,8 @@ public class ElfFile
                 {
                     sameGroup = true;
                     long loadGap = (long)(section.Version.Value - (previous.Version.GetValueOrDefault(
-                        0xFFFFFFFF) + previous.Source.MaskD));
-                    long addressGap = (long)(section.Source.Address - (previous.Source.Address + previous.Source.MaskD));
+                        0xFFFFFFFF) + previous.Source.Size));
+                    long addressGap = (long)(section.Source.Address - (previous.Source.Address + previous.Source.Size));
                     if (loadGap != addressGap) 
                     {
                         sameGroup = false;
@@ -403,7 +403,7 @@ public class ElfFile
                         group.Sections[0].Address);
                 }
                 ProgramHeaders.Segments[segmentIndex].Extra0 = (uint)(group.Sections[group.Sections.Count - 1].Source.Address +
-                    group.Sections[group.Sections.Count - 1].Source.MaskD - group.Sections[0].Source.Address);
+                    group.Sections[group.Sections.Count - 1].Source.Size - group.Sections[0].Source.Address);
                 segmentIndex++;
             }
         }
@@ -413,7 +413,7 @@ public class ElfFile
             sections[i].Source.Offset = (uint)sections[i].Address;
             if (sections[i].Source.IsValid) 
             {
-                sections[i].Source.MaskD = (uint)sections[i].Data.Length;
+                sections[i].Source.Size = (uint)sections[i].Data.Length;
             }
         }
         SectionHeaderTable headerTable = new SectionHeaderTable {
@@ -547,7 +547,7 @@ public class ElfFile
         header.Handle = 0;
         header.Address = (uint)address;
         header.Token = template.Alignment != 0 ? (uint)template.Alignment : 4u;
-        header.MaskD = (ulong)(data?.Length ?? 0);
+        header.Size = (ulong)(data?.Length ?? 0);
         DataSection section = new DataSection { Name = name, Data = data, Version = version, Index = sections.Count, Source = header };
         sections.Add(section);
         return section;
@@ -583,8 +583,8 @@ public class ElfFile
         public IBitfieldRecord Source { get => source; set => source = value; }
         public ulong? Version { get => version; set => version = value; }
         public IBitFields Owner { get => owner; set => owner = value; }
-        public ulong EndAddress => Source.Address + Source.MaskD;
-        public ulong? FinalAddress => Version + Source.MaskD;
+        public ulong EndAddress => Source.Address + Source.Size;
+        public ulong? FinalAddress => Version + Source.Size;
         public bool IsExecutable => (Source.Flags & 4) != 0;
         public bool IsDebugSection 
         {
@@ -662,7 +662,7 @@ public class ElfFile
                 foreach (ITarget target in targets) 
                 {
                     if (segment.Flags0 == 1 && target.Source.IsEmpty && target.Source.Address >= segment.Mask1 &&
-                        target.Source.Address + target.Source.MaskD <= segment.Mask1 + segment.Length) 
+                        target.Source.Address + target.Source.Size <= segment.Mask1 + segment.Length) 
                     {
                         target.Owner = segment?.Clone();
                         target.Version = target.Source.Address - segment.Mask1 + segment.Offset;

@@ -1509,7 +1509,7 @@ public interface IBitfieldRecord
     ulong Flags { get; set; }
     ulong Address { get; set; }
     ulong Offset { get; set; }
-    ulong MaskD { get; set; }
+    ulong Size { get; set; }
     uint SizeA { get; set; }
     uint SizeB { get; set; }
     ulong Token { get; set; }
