@@ -233,7 +233,7 @@ public partial class DecodingHelpers : IDisposable
                 Address = header.Address,
                 Offset = header.Offset,
                 Size = header.Size,
-                Link = header.SizeA,
+                Link = header.Link,
                 Info = header.SizeB,
                 Alignment = header.Token,
                 EntrySize = header.Handle,

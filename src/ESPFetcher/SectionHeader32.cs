@@ -37,7 +37,7 @@ class SectionHeader32 : IBitfieldRecord {
 		get { return Size; }
 		set { Size = (UInt32)value; }
 	}
-	UInt32 IBitfieldRecord.SizeA {
+	UInt32 IBitfieldRecord.Link {
 		get { return Link; }
 		set { Link = value; }
 	}

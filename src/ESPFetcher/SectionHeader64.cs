@@ -37,7 +37,7 @@ class SectionHeader64 : IBitfieldRecord {
 		get { return Size; }
 		set { Size = value; }
 	}
-	UInt32 IBitfieldRecord.SizeA {
+	UInt32 IBitfieldRecord.Link {
 		get { return Link; }
 		set { Link = value; }
 	}

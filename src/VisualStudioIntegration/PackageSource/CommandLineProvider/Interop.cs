@@ -1510,7 +1510,7 @@ public interface IBitfieldRecord
     ulong Address { get; set; }
     ulong Offset { get; set; }
     ulong Size { get; set; }
-    uint SizeA { get; set; }
+    uint Link { get; set; }
     uint SizeB { get; set; }
     ulong Token { get; set; }
     ulong Handle { get; set; }
