@@ -151,7 +151,7 @@ public class ElfTests
 		var little = new ElfFile(Data("blink-arm.o"), DecodingHelpers.ElfReaderOptions.AllFiles);
 		var big = new ElfFile(Data("blink-armbe.o"), DecodingHelpers.ElfReaderOptions.AllFiles);
 		Assert.True(big.Header.Overflow);
-		Assert.Equal(little.AllSections.Select(s => (s.Name, s.Address, s.Source.Size, s.Source.SizeB)), big.AllSections.Select(s => (s.Name, s.Address, s.Source.Size, s.Source.SizeB)));
+		Assert.Equal(little.AllSections.Select(s => (s.Name, s.Address, s.Source.Size, s.Source.Info)), big.AllSections.Select(s => (s.Name, s.Address, s.Source.Size, s.Source.Info)));
 		var expected = little.GetSymbols(ScopeFlags.Empty);
 		Assert.Equal(17, expected.Count);
 		Assert.Equal(expected, big.GetSymbols(ScopeFlags.Empty));

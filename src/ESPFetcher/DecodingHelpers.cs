@@ -234,7 +234,7 @@ public partial class DecodingHelpers : IDisposable
                 Offset = header.Offset,
                 Size = header.Size,
                 Link = header.Link,
-                Info = header.SizeB,
+                Info = header.Info,
                 Alignment = header.Token,
                 EntrySize = header.Handle,
             };

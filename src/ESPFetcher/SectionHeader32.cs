@@ -41,7 +41,7 @@ class SectionHeader32 : IBitfieldRecord {
 		get { return Link; }
 		set { Link = value; }
 	}
-	UInt32 IBitfieldRecord.SizeB {
+	UInt32 IBitfieldRecord.Info {
 		get { return Info; }
 		set { Info = value; }
 	}

@@ -24,7 +24,7 @@ public class ElfFile
     public Dictionary<int, int> CountRelocationsPerSymbol() 
     {
         Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == 9 ||
-                                    section.Source.Type == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
+                                    section.Source.Type == 4 select section).ToOverridingDictionary(s => (int)s.Source.Info,
                                     null);
         Dictionary<int, int> countPerSymbol = new Dictionary<int, int>();
         foreach (DataSection target in AllSections) 
@@ -48,7 +48,7 @@ public class ElfFile
     public int ApplySymbolPatches(ILineSink sink) 
     {
         Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == 9 ||
-                                    section.Source.Type == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
+                                    section.Source.Type == 4 select section).ToOverridingDictionary(s => (int)s.Source.Info,
                                     null);
         int patchedCount = 0;
         using (PatchFormats.RelocationWriter writer = new PatchFormats.RelocationWriter(sink)) 

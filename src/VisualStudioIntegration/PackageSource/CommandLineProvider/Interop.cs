@@ -1511,7 +1511,7 @@ public interface IBitfieldRecord
     ulong Offset { get; set; }
     ulong Size { get; set; }
     uint Link { get; set; }
-    uint SizeB { get; set; }
+    uint Info { get; set; }
     ulong Token { get; set; }
     ulong Handle { get; set; }
     bool IsEmpty { get; }
