@@ -235,7 +235,7 @@ public partial class DecodingHelpers : IDisposable
                 Size = header.Size,
                 Link = header.Link,
                 Info = header.Info,
-                Alignment = header.Token,
+                Alignment = header.AddressAlignment,
                 EntrySize = header.Handle,
             };
         }

@@ -45,7 +45,7 @@ class SectionHeader64 : IBitfieldRecord {
 		get { return Info; }
 		set { Info = value; }
 	}
-	UInt64 IBitfieldRecord.Token {
+	UInt64 IBitfieldRecord.AddressAlignment {
 		get { return AddressAlignment; }
 		set { AddressAlignment = value; }
 	}

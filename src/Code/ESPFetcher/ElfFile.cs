@@ -217,7 +217,7 @@ public class ElfFile
                     }
                     else 
                     {
-                        if (loadGap < 0 || (ulong)loadGap > section.Source.Token) 
+                        if (loadGap < 0 || (ulong)loadGap > section.Source.AddressAlignment) 
                         {
                             sameGroup = false;
                         }
@@ -368,7 +368,7 @@ public class ElfFile
                                 " section in " + filePath + ". Relative offset would be negative.");
                         }
                         ulong gap = (ulong)expected - position;
-                        if (gap > section.Source.Token * 2 && gap > 1048576) 
+                        if (gap > section.Source.AddressAlignment * 2 && gap > 1048576) 
                         {
                             throw new Exception(string.Format("Cannot place the {0} " +
                                 "section in {1}. Section gap ({2}) exceeds section alignment",
@@ -379,7 +379,7 @@ public class ElfFile
                 }
                 else if (section.Source.IsValid) 
                 {
-                    position = AlignUp(position, section.Source.Token);
+                    position = AlignUp(position, section.Source.AddressAlignment);
                 }
                 section.Address = (long)position;
                 position += (ulong)section.Data.Length;
@@ -546,7 +546,7 @@ public class ElfFile
         header.Flags = (uint)template.Flags;
         header.Handle = 0;
         header.Address = (uint)address;
-        header.Token = template.Alignment != 0 ? (uint)template.Alignment : 4u;
+        header.AddressAlignment = template.Alignment != 0 ? (uint)template.Alignment : 4u;
         header.Size = (ulong)(data?.Length ?? 0);
         DataSection section = new DataSection { Name = name, Data = data, Version = version, Index = sections.Count, Source = header };
         sections.Add(section);

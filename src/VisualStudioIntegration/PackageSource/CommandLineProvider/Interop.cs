@@ -1512,7 +1512,7 @@ public interface IBitfieldRecord
     ulong Size { get; set; }
     uint Link { get; set; }
     uint Info { get; set; }
-    ulong Token { get; set; }
+    ulong AddressAlignment { get; set; }
     ulong Handle { get; set; }
     bool IsEmpty { get; }
     bool IsValid { get; }
