@@ -117,7 +117,7 @@ public class ElfTests
 
 			var saved = new ElfFile(target);
 			Assert.Equal(new byte[] { 1, 2, 3, 4 }, Section(saved, ".extra").Data);
-			Assert.Equal((8UL, 0UL), (Section(saved, ".aligned").Source.AddressAlignment, Section(saved, ".aligned").Source.Handle));
+			Assert.Equal((8UL, 0UL), (Section(saved, ".aligned").Source.AddressAlignment, Section(saved, ".aligned").Source.EntrySize));
 			Assert.Equal(5, Section(saved, ".renamed").Index);
 			var symbols = saved.GetSymbols();
 			Assert.Equal((0x08000101UL, 28UL), symbols.Where(s => s.Name == "blink").Select(s => (s.Address, s.Length)).Single());

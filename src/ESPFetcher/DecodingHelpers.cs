@@ -236,7 +236,7 @@ public partial class DecodingHelpers : IDisposable
                 Link = header.Link,
                 Info = header.Info,
                 Alignment = header.AddressAlignment,
-                EntrySize = header.Handle,
+                EntrySize = header.EntrySize,
             };
         }
 

@@ -49,7 +49,7 @@ class SectionHeader32 : IBitfieldRecord {
 		get { return AddressAlignment; }
 		set { AddressAlignment = (UInt32)value; }
 	}
-	UInt64 IBitfieldRecord.Handle {
+	UInt64 IBitfieldRecord.EntrySize {
 		get { return EntrySize; }
 		set { EntrySize = (UInt32)value; }
 	}

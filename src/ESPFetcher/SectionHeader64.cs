@@ -49,7 +49,7 @@ class SectionHeader64 : IBitfieldRecord {
 		get { return AddressAlignment; }
 		set { AddressAlignment = value; }
 	}
-	UInt64 IBitfieldRecord.Handle {
+	UInt64 IBitfieldRecord.EntrySize {
 		get { return EntrySize; }
 		set { EntrySize = value; }
 	}

@@ -168,7 +168,7 @@ public class ElfFile
         symbol.Port = (ushort)sectionIndex;
         pendingSymbols.Add(symbol);
         return pendingSymbols.Count - 1 + symbolTable.Data.Length /
-            (int)(symbolTable.Source.Handle);
+            (int)(symbolTable.Source.EntrySize);
     }
     static ulong AlignUp(ulong value, ulong alignment) 
     {
@@ -250,7 +250,7 @@ public class ElfFile
         if (pendingSymbols.Count > 0) 
         {
             byte[] symbolBytes = DecodingHelpers.we1<IRegisters>(pendingSymbols.ToArray());
-            if (symbolBytes.Length / pendingSymbols.Count != (int)symbolTable.Source.Handle) 
+            if (symbolBytes.Length / pendingSymbols.Count != (int)symbolTable.Source.EntrySize) 
             {
                 throw new Exception("Symbol table entry size mismatch");
             }
@@ -263,7 +263,7 @@ public class ElfFile
         {
             foreach (KeyValuePair<int, SymbolPatch> patch in symbolPatches) 
             {
-                int offset = patch.Key * (int)symbolTable.Source.Handle + (fileHeader.ElfHeader.Running ? 8 : 4);
+                int offset = patch.Key * (int)symbolTable.Source.EntrySize + (fileHeader.ElfHeader.Running ? 8 : 4);
                 ulong oldValue;
                 byte[] newBytes;
                 if (fileHeader.ElfHeader.Running) 
@@ -284,7 +284,7 @@ public class ElfFile
                 newBytes.CopyTo(symbolTable.Data, offset);
                 if (patch.Value.NewSize.HasValue) 
                 {
-                    offset = patch.Key * (int)symbolTable.Source.Handle +
+                    offset = patch.Key * (int)symbolTable.Source.EntrySize +
                         (fileHeader.ElfHeader.Running ? 16 : 8);
                     if (fileHeader.ElfHeader.Running) 
                     {
@@ -544,7 +544,7 @@ public class ElfFile
         header.Name = AddSectionName(name);
         header.Type = (uint)template.Type;
         header.Flags = (uint)template.Flags;
-        header.Handle = 0;
+        header.EntrySize = 0;
         header.Address = (uint)address;
         header.AddressAlignment = template.Alignment != 0 ? (uint)template.Alignment : 4u;
         header.Size = (ulong)(data?.Length ?? 0);

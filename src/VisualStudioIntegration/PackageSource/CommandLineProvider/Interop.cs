@@ -1513,7 +1513,7 @@ public interface IBitfieldRecord
     uint Link { get; set; }
     uint Info { get; set; }
     ulong AddressAlignment { get; set; }
-    ulong Handle { get; set; }
+    ulong EntrySize { get; set; }
     bool IsEmpty { get; }
     bool IsValid { get; }
     IBitfieldRecord Clone();
