@@ -53,7 +53,7 @@ class SectionHeader32 : IBitfieldRecord {
 		get { return EntrySize; }
 		set { EntrySize = (UInt32)value; }
 	}
-	public bool IsEmpty {
+	public bool IsAllocated {
 		get { return (Flags & 0x00000002) != 0; }
 	}
 	public bool IsValid {

@@ -53,7 +53,7 @@ class SectionHeader64 : IBitfieldRecord {
 		get { return EntrySize; }
 		set { EntrySize = value; }
 	}
-	public bool IsEmpty {
+	public bool IsAllocated {
 		get { return (Flags & 0x00000002) != 0; }
 	}
 	public bool IsValid {

@@ -29,7 +29,7 @@ public class ElfFile
         Dictionary<int, int> countPerSymbol = new Dictionary<int, int>();
         foreach (DataSection target in AllSections) 
         {
-            if (!target.Source.IsValid || !target.Source.IsEmpty) 
+            if (!target.Source.IsValid || !target.Source.IsAllocated) 
             {
                 continue;
             }
@@ -55,7 +55,7 @@ public class ElfFile
         {
             foreach (DataSection target in AllSections) 
             {
-                if (!target.Source.IsValid || !target.Source.IsEmpty) 
+                if (!target.Source.IsValid || !target.Source.IsAllocated) 
                 {
                     continue;
                 }
@@ -490,7 +490,7 @@ public class ElfFile
     {
         foreach (DataSection section in sections) 
         {
-            if (section.Source.IsEmpty == false) 
+            if (section.Source.IsAllocated == false) 
             {
                 continue;
             }
@@ -661,7 +661,7 @@ public class ElfFile
                 IBitFields segment = Segments[i];
                 foreach (ITarget target in targets) 
                 {
-                    if (segment.Flags0 == 1 && target.Source.IsEmpty && target.Source.Address >= segment.Mask1 &&
+                    if (segment.Flags0 == 1 && target.Source.IsAllocated && target.Source.Address >= segment.Mask1 &&
                         target.Source.Address + target.Source.Size <= segment.Mask1 + segment.Length) 
                     {
                         target.Owner = segment?.Clone();

@@ -1514,7 +1514,7 @@ public interface IBitfieldRecord
     uint Info { get; set; }
     ulong AddressAlignment { get; set; }
     ulong EntrySize { get; set; }
-    bool IsEmpty { get; }
+    bool IsAllocated { get; }
     bool IsValid { get; }
     IBitfieldRecord Clone();
 }
