@@ -108,7 +108,7 @@ public partial class DecodingHelpers : IDisposable
     /// <summary>Reads the contents of a section</summary>
     public byte[] xrd(IBitfieldRecord header)
     {
-        if (!header.IsValid)
+        if (!header.HasFileData)
             return new byte[0];
         return a56((long)header.Offset, (int)header.Size);
     }

@@ -56,7 +56,7 @@ class SectionHeader64 : IBitfieldRecord {
 	public bool IsAllocated {
 		get { return (Flags & 0x00000002) != 0; }
 	}
-	public bool IsValid {
+	public bool HasFileData {
 		get { return Type != 8; }
 	}
 	public IBitfieldRecord Clone() {

@@ -29,7 +29,7 @@ public class ElfFile
         Dictionary<int, int> countPerSymbol = new Dictionary<int, int>();
         foreach (DataSection target in AllSections) 
         {
-            if (!target.Source.IsValid || !target.Source.IsAllocated) 
+            if (!target.Source.HasFileData || !target.Source.IsAllocated) 
             {
                 continue;
             }
@@ -55,7 +55,7 @@ public class ElfFile
         {
             foreach (DataSection target in AllSections) 
             {
-                if (!target.Source.IsValid || !target.Source.IsAllocated) 
+                if (!target.Source.HasFileData || !target.Source.IsAllocated) 
                 {
                     continue;
                 }
@@ -89,7 +89,7 @@ public class ElfFile
             for (int index = 0; index < sectionInfos.Count; index++) 
             {
                 DecodingHelpers.SectionInfo info = sectionInfos[index];
-                byte[] data = (info.wdb.IsValid ? reader.xrd(info.wdb) : new byte[0]);
+                byte[] data = (info.wdb.HasFileData ? reader.xrd(info.wdb) : new byte[0]);
                 DataSection section = new DataSection {
                     Address = (long)info.wdb.Offset, Data = data, Name = info.p0g,
                     Source = info.wdb, Index = index
@@ -377,13 +377,13 @@ public class ElfFile
                         position += gap;
                     }
                 }
-                else if (section.Source.IsValid) 
+                else if (section.Source.HasFileData) 
                 {
                     position = AlignUp(position, section.Source.AddressAlignment);
                 }
                 section.Address = (long)position;
                 position += (ulong)section.Data.Length;
-                if (section.Source.IsValid) 
+                if (section.Source.HasFileData) 
                 {
                     lastSection = section;
                 }
@@ -411,7 +411,7 @@ public class ElfFile
         for (int i = 0; i < sections.Count; i++) 
         {
             sections[i].Source.Offset = (uint)sections[i].Address;
-            if (sections[i].Source.IsValid) 
+            if (sections[i].Source.HasFileData) 
             {
                 sections[i].Source.Size = (uint)sections[i].Data.Length;
             }

@@ -1515,7 +1515,7 @@ public interface IBitfieldRecord
     ulong AddressAlignment { get; set; }
     ulong EntrySize { get; set; }
     bool IsAllocated { get; }
-    bool IsValid { get; }
+    bool HasFileData { get; }
     IBitfieldRecord Clone();
 }
 
