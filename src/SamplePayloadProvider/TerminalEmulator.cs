@@ -768,7 +768,7 @@ public class PageCache : TerminalScreen
 				return;
 			flags |= m0.ModifierFlags;
 		}
-		SendMouseEvent(flags, m0.Sender.Column, m0.Sender.Row);
+		SendMouseEvent(flags, m0.Position.Column, m0.Position.Row);
 	}
 
 	private void ProcessMouseMoveEvent(KeyboardEventArgs.BasicKeyEventArgs e)
@@ -785,15 +785,15 @@ public class PageCache : TerminalScreen
 			default:
 				return;
 		}
-		if (TextPosition2.AreEqual(e.Sender, _LastMouseCoordinates))
+		if (TextPosition2.AreEqual(e.Position, _LastMouseCoordinates))
 			return;
-		_LastMouseCoordinates = e.Sender;
-		SendMouseEvent(button + 32, e.Sender.Column, e.Sender.Row);
+		_LastMouseCoordinates = e.Position;
+		SendMouseEvent(button + 32, e.Position.Column, e.Position.Row);
 	}
 
 	private void ProcessMouseWheelEvent(KeyboardEventArgs.KeyCodeEventArgs e)
 	{
-		var coords = e.Sender;
+		var coords = e.Position;
 		int button = 64 + (e.KeyCode <= 0 ? 1 : 0);
 		var mode = _MouseEmulationMode;
 		if (mode < MouseMode2.Normal || mode > MouseMode2.AnyEvent)

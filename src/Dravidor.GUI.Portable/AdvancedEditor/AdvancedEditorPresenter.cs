@@ -252,7 +252,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		// Raised for every key press and typed text before the editor handles it; a handler that sets Handled stops it.
 		public event EventHandler<InputEventArgs> PreviewPortableKeyboardEvent;
 
-		// Raised for the mouse events over the text area in the cells of the visible area (Sender: column, row), the way
+		// Raised for the mouse events over the text area in the cells of the visible area (Position: column, row), the way
 		// a terminal reports them: KeyActionEventArgs for a button (Kind Pressed/Released/Repeated = left/right/middle,
 		// IsRepeat = let go), BasicKeyEventArgs for a move, KeyCodeEventArgs for the wheel (KeyCode = delta). A handler
 		// that sets Handled stops the editor's own handling (selection, scrolling).

@@ -3,7 +3,7 @@ using Dravidor.ObjectSystem.Keyboard;
 
 public class KeyboardEventArgs : EventArgs
 {
-	public TextPosition2 Sender;
+	public TextPosition2 Position;
 	private bool _Handled;
 
 	public bool Handled
@@ -19,9 +19,9 @@ public class KeyboardEventArgs : EventArgs
 		get { return _Modifiers; }
 	}
 
-	public KeyboardEventArgs(TextPosition2 sender, PortableKeyModifiers modifiers)
+	public KeyboardEventArgs(TextPosition2 position, PortableKeyModifiers modifiers)
 	{
-		this.Sender = sender;
+		this.Position = position;
 		this._Modifiers = modifiers;
 	}
 
@@ -48,8 +48,8 @@ public class KeyboardEventArgs : EventArgs
 		public KeyAction Kind;
 		public readonly bool IsRepeat;
 
-		public KeyActionEventArgs(TextPosition2 sender, KeyAction kind, PortableKeyModifiers modifiers, bool isRepeat)
-			: base(sender, modifiers)
+		public KeyActionEventArgs(TextPosition2 position, KeyAction kind, PortableKeyModifiers modifiers, bool isRepeat)
+			: base(position, modifiers)
 		{
 			Kind = kind;
 			IsRepeat = isRepeat;
@@ -58,8 +58,8 @@ public class KeyboardEventArgs : EventArgs
 
 	public class BasicKeyEventArgs : KeyboardEventArgs
 	{
-		public BasicKeyEventArgs(TextPosition2 sender, PortableKeyModifiers modifiers)
-			: base(sender, modifiers)
+		public BasicKeyEventArgs(TextPosition2 position, PortableKeyModifiers modifiers)
+			: base(position, modifiers)
 		{
 		}
 	}
@@ -73,8 +73,8 @@ public class KeyboardEventArgs : EventArgs
 			get { return _KeyCode; }
 		}
 
-		public KeyCodeEventArgs(TextPosition2 sender, PortableKeyModifiers modifiers, int keyCode)
-			: base(sender, modifiers)
+		public KeyCodeEventArgs(TextPosition2 position, PortableKeyModifiers modifiers, int keyCode)
+			: base(position, modifiers)
 		{
 			_KeyCode = keyCode;
 		}
