@@ -96,7 +96,7 @@ public class DwarfTests
 	{
 		public readonly List<(ulong, ulong)> Ranges = new List<(ulong, ulong)>();
 		public DebugSymbolFile Written;
-		public override void Seek(ulong start, ulong end) => Ranges.Add((start, end));
+		public override void AddRange(ulong start, ulong end) => Ranges.Add((start, end));
 		public override void Write(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges) => Written = file;
 	}
 

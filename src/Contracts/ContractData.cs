@@ -29,7 +29,7 @@ public struct StreamLength { }
 // (SymbolCollectionBuilder disposes it when the unit is done); the DWARF builder reports address ranges to it.
 public class SymbolObserver : System.IDisposable
 {
-    public virtual void Seek(ulong start, ulong end)
+    public virtual void AddRange(ulong start, ulong end)
     {
     }
 

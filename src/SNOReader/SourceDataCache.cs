@@ -1515,7 +1515,7 @@ public partial class DebugSymbolFile
                     if (Record.StartAddress != NoAddress && _highPc != 0ul)
                     {
                         Record.Size = (uint)ToRelativeAddress(builder._unitInfo.MinInstLength, Record.StartAddress, _highPc);
-                        builder._observer?.Seek(Record.StartAddress, Record.StartAddress + Record.Size);
+                        builder._observer?.AddRange(Record.StartAddress, Record.StartAddress + Record.Size);
                     }
                 }
             }
