@@ -97,7 +97,7 @@ public class DwarfTests
 		public readonly List<(ulong, ulong)> Ranges = new List<(ulong, ulong)>();
 		public DebugSymbolFile Written;
 		public override void AddRange(ulong start, ulong end) => Ranges.Add((start, end));
-		public override void Write(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges) => Written = file;
+		public override void OnSymbolFileBuilt(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges) => Written = file;
 	}
 
 	static string TypeName(DebugType type) => type?.GetName(ParseOptions.Multiline | ParseOptions.IgnoreCase);

@@ -34,7 +34,7 @@ public class SymbolObserver : System.IDisposable
     }
 
     /// <summary>Called once the symbol file of the unit is built; ranges is the unit's DW_AT_ranges (null if it has none)</summary>
-    public virtual void Write(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges)
+    public virtual void OnSymbolFileBuilt(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges)
     {
     }
 

@@ -1311,7 +1311,7 @@ public partial class DebugSymbolFile
                 addressRanges = rangeBuilder.Build();
             }
             DebugSymbolFile result = new DebugSymbolFile(SourcePath, EncodeRecords(records, flags, out byte[] strings), strings, _builder.typeDictionary, (IFactoryProvider)_typeTable, lineInfo, flags, topLevelCount, _unitInfo, addressRanges);
-            _observer?.Write(result, _rangesAttribute);
+            _observer?.OnSymbolFileBuilt(result, _rangesAttribute);
             return result;
         }
 
