@@ -25,7 +25,7 @@ public abstract class StateBase { }
 public struct StepKey { }
 public struct StreamLength { }
 
-// Watches the symbols built for one compile unit: IRetryPolicy.Decide hands one out per unit
+// Watches the symbols built for one compile unit: IRetryPolicy.BeginUnit hands one out per unit
 // (SymbolCollectionBuilder disposes it when the unit is done); the DWARF builder reports address ranges to it.
 public class SymbolObserver : System.IDisposable
 {

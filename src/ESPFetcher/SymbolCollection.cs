@@ -137,7 +137,7 @@ public class SymbolCollection
                 try
                 {
                     bool abort = false;
-                    using (var observer = Progress?.Decide(unit, i, units.Length, ref abort))
+                    using (var observer = Progress?.BeginUnit(unit, i, units.Length, ref abort))
                     {
                         if (abort)
                             break;

@@ -518,7 +518,7 @@ public interface ILabelled<T1>
 
 public interface IRetryPolicy
 {
-    SymbolObserver Decide(UnitHeader header, int attempt, int limit, ref bool cancel);
+    SymbolObserver BeginUnit(UnitHeader header, int index, int count, ref bool cancel);
     bool ShouldRetry(UnitHeader header, Exception exception);
     void Log(string message);
 }
