@@ -147,7 +147,7 @@ public class SymbolCollection
                 }
                 catch (Exception ex)
                 {
-                    if ((Progress?.ShouldRetry(unit, ex) ?? false) || HasOption(FileAccess2.Admin))
+                    if ((Progress?.SkipFailedUnit(unit, ex) ?? false) || HasOption(FileAccess2.Admin))
                         continue;
                     throw;
                 }

@@ -519,7 +519,7 @@ public interface ILabelled<T1>
 public interface IRetryPolicy
 {
     SymbolObserver BeginUnit(UnitHeader header, int index, int count, ref bool cancel);
-    bool ShouldRetry(UnitHeader header, Exception exception);
+    bool SkipFailedUnit(UnitHeader header, Exception exception);
     void Log(string message);
 }
 
