@@ -49,7 +49,7 @@ public static class CommandRunner
 		using (record?.BeginScope(reader.Kill, true))
 		{
 			reader.Flush();
-			if (record?.IsActive == true)
+			if (record?.IsCancellationRequested == true)
 				throw new OperationCanceledException();
 			if (reader.ExitCode != 0)
 				throw new Exception(string.Format("{0} exited with code {1}:\n{2}", command.CommandLine, reader.ExitCode, string.Join("\n", handler.LastLines)));

@@ -39,7 +39,7 @@ public interface IBreakpointHost {
 }
 
 public interface IActivatable2 {
-    bool IsActive { get; }
+    bool IsCancellationRequested { get; }
 }
 
 public interface ILabelStore {

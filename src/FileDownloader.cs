@@ -125,7 +125,7 @@ public class FileDownloader
 								((IScopeProvider)accumulatedReporter).BeginScope(downloader.Cancel, true);
 								downloader.ProgressChanged += (session, done, total, bytesPerSecond) =>
 									accumulatedReporter.ReportProgress2(done, total, string.Format("Average speed: {0}KB/s", bytesPerSecond / 1024));
-								if (accumulatedReporter.IsActive)
+								if (accumulatedReporter.IsCancellationRequested)
 									throw new OperationCanceledException();
 							}
 							accumulatedReporter?.WriteDebugLine("Downloading " + URL + " using " + threads.ToString() + " parallel threads...", LogLevel.Debug);
@@ -166,7 +166,7 @@ public class FileDownloader
 						}
 					}
 				}
-				if (accumulatedReporter?.IsActive ?? false)
+				if (accumulatedReporter?.IsCancellationRequested ?? false)
 					throw new OperationCanceledException();
 				accumulatedReporter?.WriteDebugLine("Trying to download the file with a single thread...", LogLevel.Debug);
 				using (var client = CreateWebClient())
@@ -202,7 +202,7 @@ public class FileDownloader
 					client.DownloadFileAsync(new Uri(URL), fileName);
 					while (!downloadCompleted.WaitOne(300))
 					{
-						if (accumulatedReporter?.IsActive ?? false)
+						if (accumulatedReporter?.IsCancellationRequested ?? false)
 						{
 							client.CancelAsync();
 							throw new OperationCanceledException();

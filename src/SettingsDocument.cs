@@ -416,17 +416,17 @@ public class FieldFlagAttribute : System.Attribute
 public class ShutdownNotifier : IScopeProvider, IActivatable2
 {
 	private object syncRoot = new object();
-	private bool isActive;
+	private bool isCancellationRequested;
 	private System.Collections.Generic.HashSet<Subscription> subscriptions = new System.Collections.Generic.HashSet<Subscription>();
 
-	public bool IsActive { get => this.isActive; private set => this.isActive = value; }
+	public bool IsCancellationRequested { get => this.isCancellationRequested; private set => this.isCancellationRequested = value; }
 
 	public void Shutdown()
 	{
 		System.Action[] callbacks;
 		lock (syncRoot)
 		{
-		IsActive = true;
+		IsCancellationRequested = true;
 		callbacks = subscriptions.Select(subscription => subscription.Callback).ToArray();
 		subscriptions.RemoveWhere(subscription => !subscription.IsOneTime);
 		}
@@ -440,7 +440,7 @@ public class ShutdownNotifier : IScopeProvider, IActivatable2
 
 	public System.IDisposable BeginScope(System.Action callback, bool isOneTime = false)
 	{
-		lock (syncRoot) if (!IsActive) return new Subscription(this, callback, isOneTime);
+		lock (syncRoot) if (!IsCancellationRequested) return new Subscription(this, callback, isOneTime);
 		callback?.Invoke();
 		return null;
 	}
@@ -523,7 +523,7 @@ public static class ProgressExtensions
 	{
 		private readonly IRecord record;
 		public ProgressAdapter(IRecord record) { this.record = record; }
-		public bool AbortRequested => record.IsActive;
+		public bool AbortRequested => record.IsCancellationRequested;
 		public void ReportProgress(string text, double? progress = null) => ProgressExtensions.ReportProgress3(this.record, progress ?? -1, text);
 		public void ReportDebugLine(string text, LogLevel level = LogLevel.Debug) => ProgressExtensions.WriteDebugLine(this.record, text, level);
 		public void AttachException(System.Exception ex, string context = null) => ProgressExtensions.WriteDebugLine(this.record, context + ": " + ex.Message, LogLevel.Info);

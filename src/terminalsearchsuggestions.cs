@@ -52,7 +52,7 @@ public class CommandSuggestionProvider : IFlagsProvider
                     continue;
                 foreach (var dir in Directory.GetFileSystemEntries(var.Path.FullPath))
                 {
-                    if (snapshot.Source?.IsActive ?? false)
+                    if (snapshot.Source?.IsCancellationRequested ?? false)
                         throw new OperationCanceledException();
 
                     string displayName = null;

@@ -85,7 +85,7 @@ public class DownloadTests : IDisposable
 	class Record : IRecord
 	{
 		public StagedTask Progress { get; } = StagedTask.Create("test");
-		public bool IsActive => false;
+		public bool IsCancellationRequested => false;
 		public IDisposable BeginScope(Action action, bool immediate = false) => null;
 		public DispatchContext Commands => null;
 		public void Execute(StatusReport report) { }

@@ -151,11 +151,11 @@ public class WorkDispatcher
 			this.IsDeferred = Deferred;
 		}
 
-		public bool IsActive { get; private set; }
+		public bool IsCancellationRequested { get; private set; }
 
 		public bool IsClaimed { get; internal set; }
 
-		public void Cancel() => IsActive = true;
+		public void Cancel() => IsCancellationRequested = true;
 
 		public void Execute() => Work.Run(this);
 
@@ -545,7 +545,7 @@ public abstract class DispatchContext
 			RaisePropertyChanged("StatusMessage");
 		}
 
-		public bool IsActive => shutdownNotifier.IsActive;
+		public bool IsCancellationRequested => shutdownNotifier.IsCancellationRequested;
 
 		public bool IsRunning => WorkerThread?.IsAlive ?? false;
 

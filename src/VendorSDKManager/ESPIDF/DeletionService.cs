@@ -43,7 +43,7 @@ public static class DeletionService
     // Git marks its objects read-only, which Directory.Delete refuses on Windows; links are removed, not followed.
     static void DeleteDirectory(DirectoryInfo dir, IRecord record)
     {
-        if (record?.IsActive == true)
+        if (record?.IsCancellationRequested == true)
             throw new OperationCanceledException();
         if ((dir.Attributes & FileAttributes.ReparsePoint) == 0)
         {

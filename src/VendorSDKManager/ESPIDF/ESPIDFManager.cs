@@ -401,7 +401,7 @@ namespace VendorSDKManager
                 var failed = new List<string>();
                 foreach (var job in jobs)
                 {
-                    if (record.IsActive)
+                    if (record.IsCancellationRequested)
                         throw new OperationCanceledException();
                     if (!job.Run(record))
                         failed.Add(job.Name);
