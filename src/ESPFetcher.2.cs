@@ -1000,7 +1000,7 @@ public interface INamed3 : ILogSink2 {
 
 public interface IExpandable {
     NodeInfo GetChildren(ExpandState state = ExpandState.Default);
-    bool IsLeaf { get; }
+    bool IsExpanded { get; }
     void SetIsExpandedFromGUIThread(bool expanded, ExpandReason reason);
     IHasState Owner { get; }
 }

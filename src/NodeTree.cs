@@ -546,7 +546,7 @@ public class TreeNode : IExpandable
         get => (object)parent?.LastEnabledNode == (object)this;
     }
 
-    bool IExpandable.IsLeaf => !IsCollapsed;
+    bool IExpandable.IsExpanded => !IsCollapsed;
 
     void IExpandable.SetIsExpandedFromGUIThread(bool newValue, ExpandReason reason)
     {

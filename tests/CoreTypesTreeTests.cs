@@ -93,7 +93,7 @@ public class CoreTypesTreeTests
         public bool IsDefaultExpanded { get; set; }
         public event EventCallback<ITreeViewNode, EventArgs> NodeExpandedChangedByUser;
         public ITreeViewNode Parent2 => null;
-        public bool IsLeaf => Expanded;
+        public bool IsExpanded => Expanded;
         public IHasState Owner => null;
         public NodeInfo GetChildren(ExpandState state = ExpandState.Default) => default;
         public void SetIsExpandedFromGUIThread(bool expanded, ExpandReason reason) => Expanded = expanded;

@@ -185,7 +185,7 @@ public class CaretOutlineController : IDisposable
 			}
 			else
 				FoldingContextView = null;
-			if (refArray != null && refArray.Length == 1 && !refArray[0].IsLeaf)
+			if (refArray != null && refArray.Length == 1 && !refArray[0].IsExpanded)
 				refArray[0].SetIsExpandedFromGUIThread(true, ExpandReason.Manual);
 			myNodeChanges.Raise(this, new NodeListEventArgs(refArray));
 			PresentableNodes = refArray;

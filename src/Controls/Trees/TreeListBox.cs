@@ -105,7 +105,7 @@ namespace Dravidor.GUI.Portable.Controls.Trees
 				if (node != null)
 				{
 					if (node.HasChildren)
-						node.SetIsExpandedFromGUIThread(!node.IsLeaf, ExpandReason.Automatic);
+						node.SetIsExpandedFromGUIThread(!node.IsExpanded, ExpandReason.Automatic);
 				}
 			}
 		}

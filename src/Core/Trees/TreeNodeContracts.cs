@@ -8,7 +8,7 @@ public interface IHasSetting
     TreeNode Setting { get; set; }
 }
 
-/// <summary>A node of a filterable tree view model. Note: IsLeaf (from <see cref="IExpandable"/>) means "is expanded".</summary>
+/// <summary>A node of a filterable tree view model.</summary>
 public interface INamedNode : IExpandable
 {
     string Name { get; }

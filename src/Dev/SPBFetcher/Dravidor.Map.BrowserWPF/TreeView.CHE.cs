@@ -79,7 +79,7 @@ public class TreeItemView : NodeTree
 
         if (source.GetChildren(ExpandState.Collapsed).HasChildren)
         {
-            source.SetIsExpandedFromGUIThread(!source.IsLeaf, ExpandReason.Automatic);
+            source.SetIsExpandedFromGUIThread(!source.IsExpanded, ExpandReason.Automatic);
         }
     }
     
@@ -165,7 +165,7 @@ public class TreeItemView : NodeTree
                     var loc = e.GetPosition(this);
                     if (_ToggleHitArea.Contains(loc) && _Node.GetChildren(ExpandState.Default).HasChildren)
                     {
-                        _Node.SetIsExpandedFromGUIThread(!_Node.IsLeaf, ExpandReason.Automatic);
+                        _Node.SetIsExpandedFromGUIThread(!_Node.IsExpanded, ExpandReason.Automatic);
                     }
                     e.Handled = true;
             }

@@ -13,7 +13,7 @@ public class ExpansionStateStore
         if (id == null)
             return;
 
-        bool? newState = node.IsLeaf == node.IsDefaultExpanded ? (bool?)null : node.IsLeaf;
+        bool? newState = node.IsExpanded == node.IsDefaultExpanded ? (bool?)null : node.IsExpanded;
         if (_States.TryGetValue(id, out var state))
         {
             state.UserExpanded = newState;
@@ -122,7 +122,7 @@ public class ExpansionStateStore
 
             _Entries.Add(entry);
             entry.Node = node;
-            if (!node.IsLeaf)
+            if (!node.IsExpanded)
                 node.SetIsExpandedFromGUIThread(true, ExpandReason.Manual);
         }
 

@@ -29,7 +29,7 @@ public class NodeBase<T1> : NotifyingModel, IChildContainer<T1>, INamedNode, IEx
 
     bool _IsExpanded = true;
 
-    public virtual bool IsLeaf
+    public virtual bool IsExpanded
     {
         get
         {

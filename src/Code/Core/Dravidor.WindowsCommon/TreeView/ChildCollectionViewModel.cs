@@ -20,14 +20,14 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
     protected DeferredNodeBase(IDocumentList<T1> scheduler, bool defaultExpansion, string name = null) : base(name)
     {
         _Scheduler = scheduler;
-        base.IsLeaf = defaultExpansion;
-        _ExpandedFlag = base.IsLeaf ? 1 : 0;
+        base.IsExpanded = defaultExpansion;
+        _ExpandedFlag = base.IsExpanded ? 1 : 0;
         _Children = new ChildCollection2(this);
     }
 
     public new ChildCollection2 ChildNodes => _Children;
 
-    public new bool IsLeaf
+    public new bool IsExpanded
     {
         get { return _ExpandedFlag != 0; }
         set
@@ -87,7 +87,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
 
     void IRefreshable2<T1>.Refresh()
     {
-        base.IsLeaf = IsLeaf;
+        base.IsExpanded = IsExpanded;
         if (_PendingNodes != null)
         {
             if (_PendingMode == ViewportMode.Fixed)

@@ -205,7 +205,7 @@ public class NodeTreeModel<T1> : NotifyingModel, IHierarchyView<T1>, ILinearTree
                     IsFirstEnabledRoot = isFirst,
                     IsLastEnabledSibling = ReferenceEquals(node, lastVisible),
                     Depth = _ParentStack.Count,
-                    IsCollapsed = !node.IsLeaf,
+                    IsCollapsed = !node.IsExpanded,
                 };
 
                 foreach (int parent in _ParentStack)
@@ -225,7 +225,7 @@ public class NodeTreeModel<T1> : NotifyingModel, IHierarchyView<T1>, ILinearTree
 
                 isFirst = false;
                 _Nodes.Add(node);
-                if (node.IsLeaf)
+                if (node.IsExpanded)
                 {
                     _ParentStack.Push(index);
                     AddNodes(node.GetChildNodes(true));
