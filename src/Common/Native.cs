@@ -17,7 +17,7 @@ public static class FileUtilities
 					Directory.CreateDirectory(backupPath);
 				try
 				{
-					FileSystemHelpers.Move(LongPath.FromRawPath(failure.Key), LongPath.FromAnyPath(string.Format("{0}\\{1}-{2}", backupPath, Guid.NewGuid(), PathHelper.NormalizePath(failure.Key))), FileSystemHelpers.rk8.yke);
+					FileSystemHelpers.Move(LongPath.FromRawPath(failure.Key), LongPath.FromAnyPath(string.Format("{0}\\{1}-{2}", backupPath, Guid.NewGuid(), PathHelper.GetFileName(failure.Key))), FileSystemHelpers.rk8.yke);
 					return;
 				}
 				catch { }

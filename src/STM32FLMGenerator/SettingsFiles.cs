@@ -23,7 +23,7 @@ public class RootedPath
 
 	public string FullPath { get { return Root.ResolvePath(Path); } }
 
-	public string FileName { get { return PathHelper.NormalizePath(Path); } }
+	public string FileName { get { return PathHelper.GetFileName(Path); } }
 
 	public RootedPath(SourcePath root, string path)
 	{

@@ -891,7 +891,7 @@ namespace GardaTec.Terminal
                             try
                             {
                                 if (PathHelper.GetParentPath(_PreviousDirectory.FullPath) == _CurrentDirectory.FullPath)
-                                    newSel = PathHelper.NormalizePath(_PreviousDirectory.FullPath);
+                                    newSel = PathHelper.GetFileName(_PreviousDirectory.FullPath);
                             }
                             catch
                             {
@@ -1298,7 +1298,7 @@ namespace GardaTec.Terminal
                 }
 
                 DirectoryContents.UpdateDirectory(path);
-                DirectoryDropDown.Title = PathHelper.NormalizePath(path.FullPath);
+                DirectoryDropDown.Title = PathHelper.GetFileName(path.FullPath);
             }
 
             DocumentPath _CurrentDirectory;

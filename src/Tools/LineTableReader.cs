@@ -362,7 +362,7 @@ public static class LineTableReader
 
 			public override string ToString()
 			{
-				string text = string.Format("{0}:{1}  => {2:x8}", PathHelper.NormalizePath(Unit.GetFileName(File)), Line, Address);
+				string text = string.Format("{0}:{1}  => {2:x8}", PathHelper.GetFileName(Unit.GetFileName(File)), Line, Address);
 				if (IsStmt)
 				{
 					text += " [stmt]";
