@@ -41,11 +41,11 @@ public class FileTable
 
     public string GetFileName(MemberRef id)
     {
-        var ptr = locations?.TryGet(id.GetGlobalIndex());
-        if (ptr == null || ptr.Value.fileName == null)
+        var location = locations?.TryGet(id.GetGlobalIndex());
+        if (location == null || location.Value.fileName == null)
             return null;
-        string fn = this.filePaths?.TryGet(ptr.Value.fileId);
-        return DebugSymbolFile.CombinePath(fn, ptr.Value.fileName);
+        string directory = this.filePaths?.TryGet(location.Value.fileId);
+        return DebugSymbolFile.CombinePath(directory, location.Value.fileName);
     }
 
     public string GetFileNameById(int id)
@@ -78,21 +78,21 @@ public class FileTable
         return index;
     }
 
-    internal int GetOrAddLocation(int fileId, string fnID, bool create)
+    internal int GetOrAddLocation(int fileId, string fileName, bool create)
     {
         if (fileIdsByPath == null || locationIds == null)
             throw new Exception("File table has been completed and is not writable");
 
-        var fnd = new FileLocation(fileId, fnID);
-        int cid;
-        if (this.locationIds.TryGetValue(fnd, out cid))
-            return cid;
+        var location = new FileLocation(fileId, fileName);
+        int locationId;
+        if (this.locationIds.TryGetValue(location, out locationId))
+            return locationId;
 
-        if (!create || fileId < 0 || string.IsNullOrEmpty(fnID) || fnID.StartsWith("<"))
+        if (!create || fileId < 0 || string.IsNullOrEmpty(fileName) || fileName.StartsWith("<"))
             return -1;
-        locationIds[fnd] = cid = this.locations.Count;
-        locations.Add(fnd);
-        return cid;
+        locationIds[location] = locationId = this.locations.Count;
+        locations.Add(location);
+        return locationId;
     }
 
     public void WriteTo(BinaryWriter bw)
@@ -102,10 +102,10 @@ public class FileTable
             bw.Write(s);
 
         bw.Write(locations.Count);
-        foreach (var fnID in locations)
+        foreach (var location in locations)
         {
-            bw.Write(fnID.fileId);
-            bw.Write(fnID.fileName);
+            bw.Write(location.fileId);
+            bw.Write(location.fileName);
         }
         if (this.lineMapBuilder != null)
             this.lineMapBuilder.Build().Write(bw);
@@ -119,15 +119,15 @@ public class FileTable
     {
         FileTable table = new FileTable();
 
-        int g = br.ReadInt32();
-        table.filePaths.Capacity = g;
-        for (int i = 0; i < g; i++)
+        int pathCount = br.ReadInt32();
+        table.filePaths.Capacity = pathCount;
+        for (int i = 0; i < pathCount; i++)
             table.filePaths.Add(br.ReadString());
 
-        int l = br.ReadInt32();
-        table.locations.Capacity = l;
+        int locationCount = br.ReadInt32();
+        table.locations.Capacity = locationCount;
 
-        for (int i = 0; i < l; i++)
+        for (int i = 0; i < locationCount; i++)
             table.locations.Add(new FileLocation { fileId = br.ReadInt32(), fileName = br.ReadString() });
 
         table.lineIndex = LineIndex.Read(br);
@@ -137,13 +137,13 @@ public class FileTable
 
     #endregion
 
-    public void AddMapping(int vaSlot, int exceptionId)
+    public void AddMapping(int locationId, int unitIndex)
     {
         if (fileIdsByPath == null || locationIds == null)
             throw new Exception("File table has been completed and is not writable");
 
-        var vaToFnMap = this.lineMapBuilder ?? (this.lineMapBuilder = new LineMapBuilder());
-        vaToFnMap.AddValue(vaSlot, exceptionId);
+        var builder = this.lineMapBuilder ?? (this.lineMapBuilder = new LineMapBuilder());
+        builder.AddValue(locationId, unitIndex);
     }
 
     public IEnumerable<int> GetLineIndices(string path)
@@ -169,21 +169,21 @@ public class FileTable
 
     private class LineMapBuilder
     {
-        public void AddValue(int vaNumber, int fnID)
+        public void AddValue(int slot, int value)
         {
-            this.slots.ProvideSlot(vaNumber).Add2(fnID);
+            this.slots.ProvideSlot(slot).Add(value);
         }
 
         public LineIndex Build()
         {
-            List<int> l1 = new List<int>();
-            List<int> l2 = new List<int>();
+            List<int> values = new List<int>();
+            List<int> ends = new List<int>();
             foreach (var entry in this.slots)
             {
-                entry.AppendValues(l1);
-                l2.Add(l1.Count); 
+                entry.AppendValues(values);
+                ends.Add(values.Count); 
             }
-            return new LineIndex(l2, l1);
+            return new LineIndex(ends, values);
         }
 
         public static void WriteEmpty(BinaryWriter bw)
@@ -198,7 +198,7 @@ public class FileTable
             private int firstValue;
             private List<int> moreValues;
 
-            public void Add2(int value)
+            public void Add(int value)
             {
                 if (this.firstValue == 0)
                 {
@@ -229,19 +229,19 @@ public class FileTable
 
         internal static LineIndex Read(BinaryReader br)
         {
-            int presentExceptions = br.ReadInt32();
-            if (presentExceptions == 0)
+            int slotCount = br.ReadInt32();
+            if (slotCount == 0)
                 return null;
-            List<int> sizes = new List<int>(presentExceptions);
-            for (int r = 0; r < presentExceptions; r++)
-                sizes.Add(br.ReadInt32());
+            List<int> ends = new List<int>(slotCount);
+            for (int r = 0; r < slotCount; r++)
+                ends.Add(br.ReadInt32());
 
-            int ucnt = sizes.Last();
-            var files = new List<int>(ucnt);
-            for (int r = 0; r < ucnt; r++)
-                files.Add(br.ReadInt32());
+            int valueCount = ends.Last();
+            var values = new List<int>(valueCount);
+            for (int r = 0; r < valueCount; r++)
+                values.Add(br.ReadInt32());
 
-            return new LineIndex(sizes, files);
+            return new LineIndex(ends, values);
         }
 
         private List<int> ends;
@@ -253,7 +253,7 @@ public class FileTable
             if (string.IsNullOrEmpty(path))
                 return null;
 
-            List<int> l;
+            List<int> indices;
             lock (this)
             {
                 if (this.filesByName == null)
@@ -267,10 +267,10 @@ public class FileTable
                     }
                 }
             }
-            if (!filesByName.TryGetValue(NormalizePath(path), out l))
+            if (!filesByName.TryGetValue(NormalizePath(path), out indices))
                 return null;
 
-            return this.Enumerate(l);
+            return this.Enumerate(indices);
         }
 
         private IEnumerable<int> Enumerate(IEnumerable<int> indices)
@@ -307,9 +307,9 @@ internal struct FileLocation
     public string fileName;
     public int fileId;
 
-    public FileLocation(int fileId, string fnID)
+    public FileLocation(int fileId, string fileName)
     {
-        this.fileName = fnID;
+        this.fileName = fileName;
         this.fileId = fileId;
     }
 
