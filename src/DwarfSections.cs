@@ -35,10 +35,10 @@ public class AbbreviationTable {
 		if (indexMap != null) {
 			if (code != 0 && code <= sequentialCount)
 				return abbreviations[(int)code - 1];
-			int lvalue;
-			if (!indexMap.TryGetValue(code, out lvalue))
+			int index;
+			if (!indexMap.TryGetValue(code, out index))
 				throw new Exception("Invalid DWARF abbreviation index: " + code);
-            return abbreviations[lvalue];
+            return abbreviations[index];
 		}
 		if (code == 0 || code > abbreviations.Count)
 			throw new Exception("Invalid DWARF abbreviation index: " + code);
@@ -51,41 +51,41 @@ public class AbbreviationTable {
 	/// <param name="reader">The reader over the abbreviation section.</param>
 	/// <param name="offset">The offset of the table.</param>
 	public static AbbreviationTable Parse(DecodingHelpers.DwarfStreamReader reader, ulong offset) {
-        var lvalue = new System.Collections.Generic.List<AbbreviationTable.Abbreviation>();
-        System.Collections.Generic.Dictionary<uint, int> lvalue2 = null;
-        var lvalue3 = 0u;
+        var abbreviations = new System.Collections.Generic.List<AbbreviationTable.Abbreviation>();
+        System.Collections.Generic.Dictionary<uint, int> indexMap = null;
+        var sequentialCount = 0u;
         reader.Seek((long)offset, System.IO.SeekOrigin.Begin);
-        var lvalue4 = new System.Collections.Generic.List<AbbreviationTable.AttributeSpec>();
+        var attributes = new System.Collections.Generic.List<AbbreviationTable.AttributeSpec>();
 
         while (true) {
-            var lvalue5 = reader.r97();
-            if (lvalue5 == 0)
+            var code = reader.r97();
+            if (code == 0)
                 break;
 
-            var lvalue6 = new AbbreviationTable.Abbreviation();
-            lvalue6.Tag = (dwarf_tag)(ushort)reader.r97();
-			lvalue6.HasChildren = reader.ReadByte() != 0;
-			lvalue4.Clear();
+            var abbreviation = new AbbreviationTable.Abbreviation();
+            abbreviation.Tag = (dwarf_tag)(ushort)reader.r97();
+			abbreviation.HasChildren = reader.ReadByte() != 0;
+			attributes.Clear();
 			while (true) {
-                var lvalue7 = (dwarf_attribute)(ushort)reader.r97();
-				var lvalue8 = (dwarf_form)(ushort)reader.r97();
-				var lvalue9 = 0L;
-				if (lvalue7 == 0 && lvalue8 == 0)
+                var attribute = (dwarf_attribute)(ushort)reader.r97();
+				var form = (dwarf_form)(ushort)reader.r97();
+				var implicitConst = 0L;
+				if (attribute == 0 && form == 0)
 					break;
-				if (lvalue8 == dwarf_form.DW_FORM_implicit_const)
-					lvalue9 = reader.vu2();
-                lvalue4.Add(new AbbreviationTable.AttributeSpec {Attribute = lvalue7, Form = lvalue8, ImplicitConst = lvalue9});
+				if (form == dwarf_form.DW_FORM_implicit_const)
+					implicitConst = reader.vu2();
+                attributes.Add(new AbbreviationTable.AttributeSpec {Attribute = attribute, Form = form, ImplicitConst = implicitConst});
             }
-			if (lvalue5 != lvalue.Count + 1 && lvalue2 == null) {
-				lvalue3 = (uint)lvalue.Count;
-                lvalue2 = new System.Collections.Generic.Dictionary<uint, int>();
+			if (code != abbreviations.Count + 1 && indexMap == null) {
+				sequentialCount = (uint)abbreviations.Count;
+                indexMap = new System.Collections.Generic.Dictionary<uint, int>();
 			}
-			if (lvalue2 != null)
-				lvalue2[lvalue5] = lvalue.Count;
-            lvalue6.Attributes = lvalue4.ToArray();
-            lvalue.Add(lvalue6);
+			if (indexMap != null)
+				indexMap[code] = abbreviations.Count;
+            abbreviation.Attributes = attributes.ToArray();
+            abbreviations.Add(abbreviation);
         }
-        return new AbbreviationTable(lvalue, lvalue2, lvalue3);
+        return new AbbreviationTable(abbreviations, indexMap, sequentialCount);
 	}
 
 	public struct AttributeSpec {
