@@ -32,7 +32,7 @@ public struct DebugEntry {
     /// <summary>
 	/// Gets the type of this entry as resolved by the module, or null.
 	/// </summary>
-	public DebugType Owner {
+	public DebugType Type {
 
 		get { return Container?.Module?.Create(Data.Type); }
 	}

@@ -121,7 +121,7 @@ public class DwarfTests
 			Assert.Equal((0x8000UL, 0x38U, 23, "/src/sample.c"), (sum.Data.StartAddress, sum.Data.Size, sum.Data.Line, sum.Location.File));
 			Assert.Equal(new[] { "p", "count", "total", "i", "w" }, sum.Children().Select(c => c.Data.Name));
 			Assert.Equal(new[] { true, true, false, false, false }, sum.Children().Select(c => c.Data.IsParameter));
-			Assert.Equal(("point *", 4), (TypeName(sum.Children().First().Owner), sum.Children().First().Owner.GetSize()));
+			Assert.Equal(("point *", 4), (TypeName(sum.Children().First().Type), sum.Children().First().Type.GetSize()));
 
 			// DW_AT_inline 3 (declared and inlined): no code of their own; their inline sites (DIE offsets relative to the unit)
 			var bump = top["bump()"];
@@ -130,10 +130,10 @@ public class DwarfTests
 			Assert.Equal(new[] { (0x2b8, 0x270) }, top["scale()"].Ranges.Select(r => (r.StartOffset, r.EndOffset)));
 
 			// globals: DW_OP_addr locations and their types
-			Assert.Equal((0x9098UL, "point", 8), (top["origin"].Data.StartAddress, TypeName(top["origin"].Owner), top["origin"].Owner.GetSize()));
-			Assert.Equal((0x90a0UL, "volatile unsigned int", 4), (top["counter"].Data.StartAddress, TypeName(top["counter"].Owner), top["counter"].Owner.GetSize()));
-			Assert.Equal((0x8090UL, "const const char[8]", 8), (top["name"].Data.StartAddress, TypeName(top["name"].Owner), top["name"].Owner.GetSize()));
-			Assert.Equal((false, "int[4][3]", 48), (top["table"].Data.HasAddress, TypeName(top["table"].Owner), top["table"].Owner.GetSize()));
+			Assert.Equal((0x9098UL, "point", 8), (top["origin"].Data.StartAddress, TypeName(top["origin"].Type), top["origin"].Type.GetSize()));
+			Assert.Equal((0x90a0UL, "volatile unsigned int", 4), (top["counter"].Data.StartAddress, TypeName(top["counter"].Type), top["counter"].Type.GetSize()));
+			Assert.Equal((0x8090UL, "const const char[8]", 8), (top["name"].Data.StartAddress, TypeName(top["name"].Type), top["name"].Type.GetSize()));
+			Assert.Equal((false, "int[4][3]", 48), (top["table"].Data.HasAddress, TypeName(top["table"].Type), top["table"].Type.GetSize()));
 			Assert.Equal("unsigned int", ((TypeTable)file.Module).Types.Single(t => t.Name == "u32").ResolveTypedef().Name);
 
 			// The same unit twice through one type merger: every type is stored once and both files point at the same global types
@@ -149,7 +149,7 @@ public class DwarfTests
 			var loaded = CompletedTypeTable.Read(new BinaryReader(stream));
 			Assert.Equal(merged.Types.Select(t => (TypeName(t), t.GetSize())), loaded.Types.Select(t => (TypeName(t), t.GetSize())));
 			first.SetModule(loaded);
-			Assert.Equal("point", TypeName(new DebugEntry(first, Enumerable.Range(0, first.EntryCount).First(i => first.GetRecord(i).Name == "origin")).Owner));
+			Assert.Equal("point", TypeName(new DebugEntry(first, Enumerable.Range(0, first.EntryCount).First(i => first.GetRecord(i).Name == "origin")).Type));
 		}
 	}
 
@@ -230,13 +230,13 @@ public class DwarfTests
 			SymbolCollection.Load(new BinaryReader(withLines)).Save(new BinaryWriter(resaved));
 			Assert.Equal(withLines.ToArray(), resaved.ToArray());
 			Assert.Equal(symbols.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)), loaded.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)));
-			Assert.Equal((8, "point *"), (loaded.BuildTypeMap()["point"].GetSize(), TypeName(loaded.Members.Single(m => m.Data.Name == "p").Owner)));
+			Assert.Equal((8, "point *"), (loaded.BuildTypeMap()["point"].GetSize(), TypeName(loaded.Members.Single(m => m.Data.Name == "p").Type)));
 
 			// ELF symbols (readelf -s: sum_points 0x8001, 56 bytes) joined with the DWARF records (decl_line 23)
 			var index = BuildIndex(context, symbols);
 			var sum = index.FindEntryByName("sum_points");
 			Assert.Equal((0x8001UL, 56UL, 23, true), (sum.Address, sum.Size, sum.Location.Line, sum.IsDefinition));
-			Assert.Equal((0x9098UL, 8UL, "point"), (index.FindEntryByName("origin").Address, index.FindEntryByName("origin").Size, TypeName(index.FindEntryByName("origin").Symbol.Owner)));
+			Assert.Equal((0x9098UL, 8UL, "point"), (index.FindEntryByName("origin").Address, index.FindEntryByName("origin").Size, TypeName(index.FindEntryByName("origin").Symbol.Type)));
 			Assert.Equal(("sum_points", "main"), (index.GetSymbolAt(0x8020).Data.Name, index.GetSymbolAt(0x807f).Data.Name));
 			Assert.False(index.GetSymbolAt(0x8080).IsValid);
 			// by file: the functions complete in the debug info (the inline ones, DW_AT_inline 3)

@@ -822,8 +822,8 @@ public class DwarfIndexCache
 			{
 				if (expectedSize >= 0)
 				{
-					DebugType currentType = entry.Symbol.Owner;
-					DebugType newType = newReference.GetSymbol(entry.owner.debugFile).Owner;
+					DebugType currentType = entry.Symbol.Type;
+					DebugType newType = newReference.GetSymbol(entry.owner.debugFile).Type;
 					bool isLarger = (newType?.GetSize()).GetValueOrDefault() > (currentType?.GetSize()).GetValueOrDefault();
 
 					if (expectedSize > 0)
