@@ -67,7 +67,7 @@ public struct DebugEntry {
     /// <summary>
 	/// Gets the file reference of this entry.
 	/// </summary>
-	public MemberRef Abbrev {
+	public MemberRef FileRef {
         get { return Container?.GetFileRef(index) ?? MemberRef.Invalid; }
 	}
 

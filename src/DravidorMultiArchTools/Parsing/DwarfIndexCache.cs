@@ -533,7 +533,7 @@ public class DwarfIndexCache
 		var lists = new List<int>[debugFile.Types.EntryCount];
 		for (int i = 0; i < entries.Length; i++)
 		{
-			int fileIndex = entries[i].Symbol.Abbrev.GetGlobalIndex();
+			int fileIndex = entries[i].Symbol.FileRef.GetGlobalIndex();
 			if (fileIndex >= 0 && fileIndex < lists.Length)
 				(lists[fileIndex] ?? (lists[fileIndex] = new List<int>())).Add(i);
 		}
