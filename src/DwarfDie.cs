@@ -74,7 +74,7 @@ public struct DebugEntry {
 	/// <summary>
 	/// Gets the file name of this entry.
 	/// </summary>
-	public string Name {
+	public string FileName {
         get {
             var lvalue = Container?.GetFileRef(index) ?? MemberRef.Invalid;
             return Container?.GetFileName(lvalue);
