@@ -47,9 +47,9 @@ public struct DebugEntry {
     /// </summary>
 	public System.Collections.Generic.IEnumerable<DebugEntry> Children() {
 
-        var lvalue = new ChildEnumerator(-2);
-        lvalue.Origin = this;
-        return lvalue;
+        var enumerator = new ChildEnumerator(-2);
+        enumerator.Origin = this;
+        return enumerator;
 
 	}
 
@@ -76,8 +76,8 @@ public struct DebugEntry {
 	/// </summary>
 	public string FileName {
         get {
-            var lvalue = Container?.GetFileRef(index) ?? MemberRef.Invalid;
-            return Container?.GetFileName(lvalue);
+            var fileRef = Container?.GetFileRef(index) ?? MemberRef.Invalid;
+            return Container?.GetFileName(fileRef);
         }
 	}
 
@@ -86,8 +86,8 @@ public struct DebugEntry {
 	/// </summary>
 	public SourceLocation Location {
 		get {
-            var lvalue = Data;
-            return new SourceLocation(Container?.GetFileName(lvalue.File), lvalue.Line);
+            var record = Data;
+            return new SourceLocation(Container?.GetFileName(record.File), record.Line);
         }
 	}
 
@@ -196,15 +196,15 @@ public struct DebugEntry {
 		[DebuggerHidden]
 		IEnumerator<DebugEntry> IEnumerable<DebugEntry>.GetEnumerator()
 		{
-            DebugEntry.ChildEnumerator lvalue;
+            DebugEntry.ChildEnumerator enumerator;
 			if (state == -2 && initialThreadId == System.Threading.Thread.CurrentThread.ManagedThreadId) {
 				state = 0;
-				lvalue = this;
+				enumerator = this;
 			} else {
-				lvalue = new DebugEntry.ChildEnumerator(0);
+				enumerator = new DebugEntry.ChildEnumerator(0);
 			}
-			lvalue.Parent = Origin;
-			return lvalue;
+			enumerator.Parent = Origin;
+			return enumerator;
 		}
 
 		[DebuggerHidden]
