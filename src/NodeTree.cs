@@ -815,13 +815,13 @@ public static class NodeTraversal
             EnableAll(node);
             return true;
         }
-        bool flag = false;
+        bool anyChildMatches = false;
         foreach (TreeNode child in node.Children)
         {
-            flag |= EnableMatching(child, predicate);
+            anyChildMatches |= EnableMatching(child, predicate);
         }
-        node.IsDisabled = !flag;
-        return flag;
+        node.IsDisabled = !anyChildMatches;
+        return anyChildMatches;
     }
 
     public static bool ApplyRule(TreeNode node, Func<TreeNode, LogLevel2> rule, bool expandMatches = false)
@@ -843,17 +843,17 @@ public static class NodeTraversal
 
             default:
             {
-                bool flag = false;
+                bool anyChildMatches = false;
                 foreach (TreeNode child in node.Children)
                 {
-                    flag |= ApplyRule(child, rule, expandMatches);
+                    anyChildMatches |= ApplyRule(child, rule, expandMatches);
                 }
-                node.IsDisabled = !flag;
-                if (flag && expandMatches)
+                node.IsDisabled = !anyChildMatches;
+                if (anyChildMatches && expandMatches)
                 {
                     node.IsCollapsed = false;
                 }
-                return flag;
+                return anyChildMatches;
             }
         }
     }
@@ -893,51 +893,51 @@ public static class NodeTraversal
 
     public static bool ApplyRule(TreeNode node, Func<TreeNode, LogLevel2> firstRule, Func<TreeNode, LogLevel2> secondRule, bool? firstCached = null, bool? secondCached = null)
     {
-        bool? flag = EvaluateCached<TreeNode>(ref firstCached, node, firstRule);
-        bool? flag2 = EvaluateCached<TreeNode>(ref secondCached, node, secondRule);
-        bool flag3 = false;
+        bool? firstResult = EvaluateCached<TreeNode>(ref firstCached, node, firstRule);
+        bool? secondResult = EvaluateCached<TreeNode>(ref secondCached, node, secondRule);
+        bool anyChildEnabled = false;
         foreach (TreeNode child in node.Children)
         {
-            flag3 |= ApplyRule(child, firstRule, secondRule, firstCached, secondCached);
+            anyChildEnabled |= ApplyRule(child, firstRule, secondRule, firstCached, secondCached);
         }
-        if (flag == null)
+        if (firstResult == null)
         {
-            flag = new bool?(flag3);
+            firstResult = new bool?(anyChildEnabled);
         }
-        if (flag2 == null)
+        if (secondResult == null)
         {
-            flag2 = new bool?(flag3);
+            secondResult = new bool?(anyChildEnabled);
         }
-        bool flag4 = flag.Value && flag2.Value;
-        node.IsDisabled = !flag4;
-        return flag4;
+        bool enabled = firstResult.Value && secondResult.Value;
+        node.IsDisabled = !enabled;
+        return enabled;
     }
 
     public static bool ApplyRule(TreeNode node, Func<TreeNode, LogLevel2> firstRule, Func<TreeNode, LogLevel2> secondRule, Func<TreeNode, LogLevel2> thirdRule, bool? firstCached = null, bool? secondCached = null, bool? thirdCached = null)
     {
-        bool? flag = EvaluateCached<TreeNode>(ref firstCached, node, firstRule);
-        bool? flag2 = EvaluateCached<TreeNode>(ref secondCached, node, secondRule);
-        bool? flag3 = EvaluateCached<TreeNode>(ref thirdCached, node, thirdRule);
-        bool flag4 = false;
+        bool? firstResult = EvaluateCached<TreeNode>(ref firstCached, node, firstRule);
+        bool? secondResult = EvaluateCached<TreeNode>(ref secondCached, node, secondRule);
+        bool? thirdResult = EvaluateCached<TreeNode>(ref thirdCached, node, thirdRule);
+        bool anyChildEnabled = false;
         foreach (TreeNode child in node.Children)
         {
-            flag4 |= ApplyRule(child, firstRule, secondRule, thirdRule, firstCached, secondCached, thirdCached);
+            anyChildEnabled |= ApplyRule(child, firstRule, secondRule, thirdRule, firstCached, secondCached, thirdCached);
         }
-        if (flag == null)
+        if (firstResult == null)
         {
-            flag = new bool?(flag4);
+            firstResult = new bool?(anyChildEnabled);
         }
-        if (flag2 == null)
+        if (secondResult == null)
         {
-            flag2 = new bool?(flag4);
+            secondResult = new bool?(anyChildEnabled);
         }
-        if (flag3 == null)
+        if (thirdResult == null)
         {
-            flag3 = new bool?(flag4);
+            thirdResult = new bool?(anyChildEnabled);
         }
-        bool flag5 = flag.Value && flag2.Value && flag3.Value;
-        node.IsDisabled = !flag5;
-        return flag5;
+        bool enabled = firstResult.Value && secondResult.Value && thirdResult.Value;
+        node.IsDisabled = !enabled;
+        return enabled;
     }
 
     public delegate bool NodePredicate(TreeNode node);
