@@ -471,7 +471,7 @@ public class TreeNode : IExpandable
         get => parent?.ParentNode;
     }
 
-    public IEnumerable<TreeNode> Descendants(bool includeStart)
+    public IEnumerable<TreeNode> Ancestors(bool includeStart)
     {
         for (var node = includeStart ? this : Parent; node != null; node = node.Parent)
             yield return node;
