@@ -431,7 +431,7 @@ public class TreeNode : IExpandable
             Node = this,
             Label = Label,
             HasChildren = Children.Count > 0 || DetachHandler != null,
-            IsFirstEnabledRoot = (object)parent?.FirstEnabledNode == (object)this,
+            IsFirstEnabledRoot = parent?.FirstEnabledNode == this,
             IsLastEnabledSibling = IsLastEnabledSibling,
             Depth = Level,
             IsCollapsed = IsCollapsed
@@ -543,7 +543,7 @@ public class TreeNode : IExpandable
 
     public bool IsLastEnabledSibling
     {
-        get => (object)parent?.LastEnabledNode == (object)this;
+        get => parent?.LastEnabledNode == this;
     }
 
     bool IExpandable.IsExpanded => !IsCollapsed;
@@ -772,7 +772,7 @@ public class NodeList : IList<TreeNode>
             if (node.IsDisabled)
                 continue;
 
-            if ((object)node == (object)selectedNode)
+            if (node == selectedNode)
                 selectedIndex = nodes.Count;
 
             nodes.Add(node);
