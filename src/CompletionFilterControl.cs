@@ -131,7 +131,7 @@ public class CompletionFilterControl : IDisposable
 				_reverseValue = reverseValue;
 			}
 
-			bool RV(bool v)
+			bool ApplyReverse(bool v)
 			{
 				return v != _reverseValue;
 			}
@@ -148,12 +148,12 @@ public class CompletionFilterControl : IDisposable
 
 			public bool IsChecked
 			{
-				get { return RV(_getter(_control)); }
+				get { return ApplyReverse(_getter(_control)); }
 				set
 				{
-					if (value == RV(_getter(_control)))
+					if (value == ApplyReverse(_getter(_control)))
 						return;
-					_setter(_control, RV(value));
+					_setter(_control, ApplyReverse(value));
 				}
 			}
 
