@@ -86,7 +86,7 @@ public class CompletionFilterControl : IDisposable
 
 	static class CategoryFilterFactory
 	{
-		static string Up(string s, bool show)
+		static string WithShowPrefix(string s, bool show)
 		{
 			if (show)
 				s = "Show " + s;
@@ -98,7 +98,7 @@ public class CompletionFilterControl : IDisposable
 			List<ICategoryFilterButton> buttons = new List<ICategoryFilterButton>
 			{
 				new ToggleFilterButton(control, typing? "suggestion popup when typing" : "Suggest names as you type them", 'q', SpecialCategoryIcon.Event, s => s.SuggestOnTyping, (s, v) => s.SuggestOnTyping = v, false),
-				new ToggleFilterButton(control, Up(@"non-inherited members first", !typing), 'i', SpecialCategoryIcon.UpOrange, s => s.Options.NonInheritedFirst, (s, v) => s.Options.NonInheritedFirst = v, false),
+				new ToggleFilterButton(control, WithShowPrefix(@"non-inherited members first", !typing), 'i', SpecialCategoryIcon.UpOrange, s => s.Options.NonInheritedFirst, (s, v) => s.Options.NonInheritedFirst = v, false),
 				new ToggleFilterButton(control,  typing ? "compatible items" : "Show members with compatible types first", 'z', SpecialCategoryIcon.GreenLED, s => s.Options.CompatibleFirst, (s, v) => s.Options.CompatibleFirst = v, false),
 				new ToggleFilterButton(control, typing ? "items matching typed text" : "Filter suggestions based on typed text", 'h', SpecialCategoryIcon.Filter, s => s.Options.RequireMatch, (s, v) => s.Options.RequireMatch = v, false),
 				new ToggleFilterButton(control, typing ? "accessible items" : "Show inaccessible members", 'a', SpecialCategoryIcon.Lock, s => s.Options.HideInaccessible, (s, v) => s.Options.HideInaccessible = v, !typing),
