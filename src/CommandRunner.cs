@@ -56,5 +56,4 @@ public static class CommandRunner
 		}
 	}
 
-	public static void clb(IExpressionParser parser, BatchCommand command, IRecord record, Func<string, double?> progressParser, bool quiet) => Run(parser, command, record, progressParser, quiet);
 }

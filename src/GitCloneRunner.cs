@@ -58,7 +58,7 @@ public class GitCloneRunner
 
 			public void Execute(IRecord record)
 			{
-				CommandRunner.clb(owner.parser, command, record, owner.ParseProgress, true);
+				CommandRunner.Run(owner.parser, command, record, owner.ParseProgress, true);
 			}
 		}
 	}
