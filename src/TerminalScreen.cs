@@ -10,13 +10,13 @@ public class TerminalScreen
     protected readonly IEditorSurface View;
 
     int currentWindow; string caption; TextPosition2 cursor;
-    bool disableUpdateOps, awaitingLineChange, awaitingCursorChange, awaitingLineChange2;// to enable silent updates, useful for mass text updates
+    bool disableUpdateOps, awaitingLineChange, awaitingCursorChange, awaitingTruncation;// to enable silent updates, useful for mass text updates
 
     protected bool Overwrite;
 
-    LinkTracker altParserMemo;
+    LinkTracker linkTracker;
     public CellStyle CurrentStyle;
-    ScrollRegion altProvider;
+    ScrollRegion scrollRegion;
     ScreenBuffer[] windows = new ScreenBuffer[2];
     public TabStops Tabs = new TabStops();
     bool _allowWordWrap = true;
@@ -123,7 +123,7 @@ public class TerminalScreen
         disableUpdateOps = false;
         if (awaitingLineChange) { View.Update(Anchor.PartialLines); awaitingLineChange = false; }
         if (awaitingCursorChange) { awaitingCursorChange = false; View.Update(Anchor.Top); }
-        if (awaitingLineChange2) { TruncateOldLinesIfAllowed(); awaitingLineChange2 = false; }
+        if (awaitingTruncation) { TruncateOldLinesIfAllowed(); awaitingTruncation = false; }
         UpdateCaret();
     }
 
@@ -191,11 +191,11 @@ public class TerminalScreen
     protected void MoveCaretBy(TextPosition2 newPos, bool bStayInSafezone = false)
     {
         bool hadScrolled = false;
-        if (altProvider != null & bStayInSafezone)
+        if (scrollRegion != null & bStayInSafezone)
         {
-            while (newPos.Row > altProvider.Bottom)
+            while (newPos.Row > scrollRegion.Bottom)
             {
-                ScrollBufferContent(altProvider.Top, 1, true);
+                ScrollBufferContent(scrollRegion.Top, 1, true);
                 newPos.Row--;
                 this.View.RequestForcibleCursorUpdating();
             }
@@ -216,7 +216,7 @@ public class TerminalScreen
         if (hadScrolled)
         {
             if (disableUpdateOps)
-                awaitingLineChange2 = true;
+                awaitingTruncation = true;
             else
                 TruncateOldLinesIfAllowed();
         }
@@ -256,17 +256,17 @@ public class TerminalScreen
 
     public void EraseDisplay(EraseDisplayMode direction)
     {
-        var us2 = this.cursor;
+        var caret = this.cursor;
         switch (direction)
         {
             case EraseDisplayMode.CursorToEnd:
                 EraseLine(EraseLineMode.CursorToEnd);
-                for (int nLine = us2.Row + 1; nLine < View.VisibleLines; nLine++)
+                for (int nLine = caret.Row + 1; nLine < View.VisibleLines; nLine++)
                     ClearFrom(nLine, 0, CurrentStyle);
                 break;
             case EraseDisplayMode.StartToCursor:
                 EraseLine(EraseLineMode.StartToCursor);
-                for (int nLine = 0; nLine < us2.Row; nLine++)
+                for (int nLine = 0; nLine < caret.Row; nLine++)
                     ClearFrom(nLine, 0, CurrentStyle);
                 break;
             case EraseDisplayMode.WholeScreen:
@@ -310,9 +310,9 @@ public class TerminalScreen
 
     protected void ReleaseLinkTracker()
     {
-        if (this.altParserMemo != null)
-            this.altParserMemo.Release();
-        this.altParserMemo = null;
+        if (this.linkTracker != null)
+            this.linkTracker.Release();
+        this.linkTracker = null;
     }
 
 
@@ -323,7 +323,7 @@ public class TerminalScreen
 
 
 
-    protected TextPosition2 PutText(TextPosition2 atPos, string str, CellStyle _new_charAttr, bool bConsumeOriginalChars = true, bool mustCompletelyReWriteLine = false)
+    protected TextPosition2 PutText(TextPosition2 atPos, string str, CellStyle charStyle, bool bConsumeOriginalChars = true, bool mustCompletelyReWriteLine = false)
     {
         if (_allowWordWrap && atPos.Column >= this.View.VisibleColumns)
         {
@@ -345,11 +345,11 @@ public class TerminalScreen
             int charsLeftThisLine = this.View.VisibleColumns - atPos.Column;
             if (str.Length > charsLeftThisLine)
             {
-                atPos = PutText(atPos, str.Substring(0, charsLeftThisLine), _new_charAttr, true);
+                atPos = PutText(atPos, str.Substring(0, charsLeftThisLine), charStyle, true);
                 for (int offs = charsLeftThisLine; offs < str.Length; )
                 {
                     var nextCol = Math.Min(str.Length - offs, this.View.VisibleColumns);
-                    atPos = PutText(atPos, str.Substring(offs, nextCol), _new_charAttr, true);
+                    atPos = PutText(atPos, str.Substring(offs, nextCol), charStyle, true);
                     offs += nextCol;
                 }
                 return atPos;
@@ -358,17 +358,17 @@ public class TerminalScreen
 
         var sp = ToSourceCoordinates(atPos);
         var doc = ActiveBuffer.Document; var lineLenBefore = doc.GetLine(sp.Line).Length;
-        if (altParserMemo == null || !altParserMemo.IsTracking)
+        if (linkTracker == null || !linkTracker.IsTracking)
         {
-            var altParser = CreateLinkDetector();
-            if (altParser != null)
-                altParserMemo = new LinkTracker(altParser, sp);
+            var linkDetector = CreateLinkDetector();
+            if (linkDetector != null)
+                linkTracker = new LinkTracker(linkDetector, sp);
         }
 
-        var remappedCharacterCoords = altParserMemo == null ? null : altParserMemo.TrackText(str, sp);
+        var remappedCharacterCoords = linkTracker == null ? null : linkTracker.TrackText(str, sp);
         if (mustCompletelyReWriteLine)
             ActiveBuffer.Attributes.InsertCells(atPos, str.Length);
-        ActiveBuffer.Attributes.WriteCells(atPos, str.Length, _new_charAttr, remappedCharacterCoords);
+        ActiveBuffer.Attributes.WriteCells(atPos, str.Length, charStyle, remappedCharacterCoords);
 
         if (mustCompletelyReWriteLine)
             doc.ReplaceLineSubstring(sp, 0, str);
@@ -396,7 +396,7 @@ public class TerminalScreen
     }
 
 
-    protected void ClearFrom(int nLine, int nStartingPos, CellStyle suggestAttrs)
+    protected void ClearFrom(int nLine, int nStartingPos, CellStyle fillStyle)
     {
         TextPosition2 coordsInWorkingWnd = new TextPosition2(nStartingPos, nLine);
         SourceCoordinates scr = ToSourceCoordinates(coordsInWorkingWnd);
@@ -405,12 +405,12 @@ public class TerminalScreen
         this.ActiveBuffer.Document.ReplaceLineSubstring(scr, -1, "");
         EnsureEditableCoordinates(this.cursor);
 
-        if (!suggestAttrs.IsDefault)
+        if (!fillStyle.IsDefault)
         {
             var nCharsToWrite = View.VisibleColumns - nStartingPos;
             if (nCharsToWrite > 0)
             {
-                ActiveBuffer.Attributes.WriteCells(coordsInWorkingWnd, nCharsToWrite, suggestAttrs, null);
+                ActiveBuffer.Attributes.WriteCells(coordsInWorkingWnd, nCharsToWrite, fillStyle, null);
                 this.ActiveBuffer.Document.ReplaceLineSubstring(scr, -1, new string(' ', nCharsToWrite));
             }
         }
@@ -436,7 +436,7 @@ public class TerminalScreen
         if (allow_new_lines)
         {
             var nMaxLine = Math.Min(doc.LineCount, ActiveBuffer.TopLine + View.VisibleLines);
-            if (altProvider != null) nMaxLine = Math.Min(nMaxLine, ActiveBuffer.TopLine + altProvider.Bottom + 1);
+            if (scrollRegion != null) nMaxLine = Math.Min(nMaxLine, ActiveBuffer.TopLine + scrollRegion.Bottom + 1);
             doc.InsertText(new SourceCoordinates(nMaxLine, 0), new string('\n', nScrollBy));
             ActiveBuffer.Attributes.ShiftLinesDown(nMaxLine, nScrollBy);
         }
@@ -453,8 +453,8 @@ public class TerminalScreen
     protected void DeleteLines(int lineStart, int lineCount, bool allowNewLinesAutoAdding = true)
     {
         int visibleWndLines = View.VisibleLines;
-        if (altProvider != null && altProvider.Contains(lineStart))
-            visibleWndLines = altProvider.Bottom + 1;
+        if (scrollRegion != null && scrollRegion.Contains(lineStart))
+            visibleWndLines = scrollRegion.Bottom + 1;
         var absLine = lineStart + ActiveBuffer.TopLine;
         ActiveBuffer.InsertNewLines(absLine, lineCount);
         if (allowNewLinesAutoAdding && ActiveBuffer.Document.LineCount > this.ActiveBuffer.TopLine + visibleWndLines)
@@ -473,18 +473,18 @@ public class TerminalScreen
     }
 
 
-    public bool HasScrollRegion { get { return altProvider != null; } }
+    public bool HasScrollRegion { get { return scrollRegion != null; } }
     public void SetScrollRegion(int nFrom, int nTo)
     {
         if ((nFrom == 0 && nTo == View.VisibleLines - 1) || nTo <= nFrom) { ResetScrollRegion(); return; }
-        altProvider = new ScrollRegion { Top = nFrom, Bottom = nTo };
+        scrollRegion = new ScrollRegion { Top = nFrom, Bottom = nTo };
         CaretPosition = new TextPosition2(0, nFrom);
         EnsureEditableCoordinates(this.cursor);
     }
 
-    public void ResetScrollRegion() { altProvider = null; CaretPosition = new TextPosition2(0, 0); EnsureEditableCoordinates(this.cursor); }
-    protected int ScrollRegionTop { get { return altProvider == null ? 0 : altProvider.Top; } }
-    protected int ScrollRegionBottom { get { return altProvider == null ? View.VisibleLines - 1 : altProvider.Bottom; } }
+    public void ResetScrollRegion() { scrollRegion = null; CaretPosition = new TextPosition2(0, 0); EnsureEditableCoordinates(this.cursor); }
+    protected int ScrollRegionTop { get { return scrollRegion == null ? 0 : scrollRegion.Top; } }
+    protected int ScrollRegionBottom { get { return scrollRegion == null ? View.VisibleLines - 1 : scrollRegion.Bottom; } }
 
 
     public void NewLine()
@@ -532,12 +532,12 @@ public class TerminalScreen
         public int LineOffset;
         public int LineLimit;
 
-        int originalTopLine;
+        int topLine;
 
         public int TopLine
         {
-            get { return originalTopLine; }
-            set { originalTopLine = value; }
+            get { return topLine; }
+            set { topLine = value; }
         }
 
 
@@ -638,10 +638,10 @@ public class TerminalScreen
 
     protected class LineAttributeStore : IRenderer
     {
-        TerminalScreen m_eModel;
+        TerminalScreen m_Screen;
         LineInfo[] linesData;
 
-        public LineAttributeStore(TerminalScreen eModel) { this.m_eModel = eModel; }
+        public LineAttributeStore(TerminalScreen screen) { this.m_Screen = screen; }
 
         public LineInfo GetRun(int absLine)
         {
@@ -673,11 +673,11 @@ public class TerminalScreen
         }
 
 
-        internal void WriteCells(TextPosition2 from, int charCount, CellStyle makeThis, CellLink[] links = null)
+        internal void WriteCells(TextPosition2 from, int charCount, CellStyle style, CellLink[] links = null)
         {
-            SourceCoordinates sc = this.m_eModel.ToSourceCoordinates(from);
+            SourceCoordinates sc = this.m_Screen.ToSourceCoordinates(from);
             var absFrom = from.Column;
-            if (makeThis.IsDefault && links == null && !m_eModel.View.NeedsLineAttributes)
+            if (style.IsDefault && links == null && !m_Screen.View.NeedsLineAttributes)
             {
                 if (this.linesData == null || sc.Line >= this.linesData.Length)
                     return;
@@ -687,18 +687,18 @@ public class TerminalScreen
             effectiveLine.IsWrapped = false;
             effectiveLine.PendingWrap = false;
             effectiveLine.LastModified = DateTime.Now;
-            if (makeThis.IsDefault && links == null && effectiveLine.Cells == null)
+            if (style.IsDefault && links == null && effectiveLine.Cells == null)
                 return;
-            if (effectiveLine.Cells == null || effectiveLine.Cells.Length < this.m_eModel.View.VisibleColumns)
-                Array.Resize(ref effectiveLine.Cells, this.m_eModel.View.VisibleColumns);
-            if (absFrom == -1 || absFrom > this.m_eModel.View.VisibleColumns)
-                absFrom = this.m_eModel.View.VisibleColumns;
-            var remainingSpace = this.m_eModel.View.VisibleColumns - absFrom;
+            if (effectiveLine.Cells == null || effectiveLine.Cells.Length < this.m_Screen.View.VisibleColumns)
+                Array.Resize(ref effectiveLine.Cells, this.m_Screen.View.VisibleColumns);
+            if (absFrom == -1 || absFrom > this.m_Screen.View.VisibleColumns)
+                absFrom = this.m_Screen.View.VisibleColumns;
+            var remainingSpace = this.m_Screen.View.VisibleColumns - absFrom;
             if (charCount == -1 || charCount > remainingSpace)
                 charCount = remainingSpace;
             for (int i = 0; i < charCount; i++)
             {
-                effectiveLine.Cells[absFrom + i] = makeThis;
+                effectiveLine.Cells[absFrom + i] = style;
                 if (links != null && i < links.Length)
                     effectiveLine.Cells[absFrom + i].Link = links[i];
                 else
@@ -709,7 +709,7 @@ public class TerminalScreen
 
         public void ClearLine(int nAbsLine)
         {
-            SourceCoordinates sc = this.m_eModel.ToSourceCoordinates(new TextPosition2(0, nAbsLine));
+            SourceCoordinates sc = this.m_Screen.ToSourceCoordinates(new TextPosition2(0, nAbsLine));
             if (linesData != null && sc.Line < linesData.Length)
                 linesData[sc.Line] = new LineInfo();
         }
@@ -756,7 +756,7 @@ public class TerminalScreen
 
         public void DeleteCells(TextPosition2 pos, int count)
         {
-            SourceCoordinates sc = this.m_eModel.ToSourceCoordinates(pos);
+            SourceCoordinates sc = this.m_Screen.ToSourceCoordinates(pos);
             if (linesData == null || sc.Line >= linesData.Length)
                 return;
             ref var effectiveLine = ref linesData[sc.Line];
@@ -778,7 +778,7 @@ public class TerminalScreen
 
         public void InsertCells(TextPosition2 pos, int count)
         {
-            SourceCoordinates sc = this.m_eModel.ToSourceCoordinates(pos);
+            SourceCoordinates sc = this.m_Screen.ToSourceCoordinates(pos);
             if (linesData == null || sc.Line >= linesData.Length || linesData[sc.Line].Cells == null)
                 return;
             ref var effectiveLine = ref linesData[sc.Line];
@@ -807,7 +807,7 @@ public class TerminalScreen
 
         public void MarkPendingWrap(int nLine)
         {
-            SourceCoordinates sc = this.m_eModel.ToSourceCoordinates(new TextPosition2(0, nLine));
+            SourceCoordinates sc = this.m_Screen.ToSourceCoordinates(new TextPosition2(0, nLine));
             EnsureArrayCapacity(sc.Line);
             linesData[sc.Line].PendingWrap = true;
         }
@@ -864,23 +864,23 @@ public class TerminalScreen
 
     public class TabStops
     {
-        bool[] handlers = new bool[0];
+        bool[] stops = new bool[0];
 
         public void SetCharTab(int ch)
         {
             if (ch > 65536) ch = 65536;
-            if (ch >= handlers.Length) Array.Resize(ref handlers, ch + 1);
-            handlers[ch] = true;
+            if (ch >= stops.Length) Array.Resize(ref stops, ch + 1);
+            stops[ch] = true;
         }
         public int TabIntervalAfter(int cur_col, int defTabSize)
         {
-            if (cur_col >= handlers.Length)
+            if (cur_col >= stops.Length)
             {
                 if (defTabSize <= 0) defTabSize = 8;
                 return defTabSize - (cur_col % defTabSize);
             }
-            for (int i = cur_col + 1; i < handlers.Length; i++)
-                if (handlers[i])
+            for (int i = cur_col + 1; i < stops.Length; i++)
+                if (stops[i])
                     return i - cur_col;
 
             return 1;
@@ -888,22 +888,22 @@ public class TerminalScreen
 
         public void ClearAllTabs()
         {
-            for (int i = 0; i < handlers.Length; i++)
-                handlers[i] = false;
+            for (int i = 0; i < stops.Length; i++)
+                stops[i] = false;
         }
 
         internal void ClearCursorTab(int column)
         {
-            if (column < handlers.Length) handlers[column] = false;
+            if (column < stops.Length) stops[column] = false;
         }
 
         internal int TabIntervalBefore(int cur_col)
         {
-            if (cur_col >= handlers.Length)
-                cur_col = handlers.Length - 1;
+            if (cur_col >= stops.Length)
+                cur_col = stops.Length - 1;
             if (cur_col <= 0) return 0;
             for (int i = cur_col - 1; i > 0; i--)
-                if (handlers[i]) return cur_col - i;
+                if (stops[i]) return cur_col - i;
             return cur_col;
         }
     }
@@ -950,14 +950,14 @@ public struct TextPosition2
         Column = column;
         Row = row;
     }
-    public static bool AreEqual(TextPosition2 a1, TextPosition2 a2)
+    public static bool AreEqual(TextPosition2 left, TextPosition2 right)
     {
-        return a1.Column == a2.Column && a1.Row == a2.Row;
+        return left.Column == right.Column && left.Row == right.Row;
     }
 
-    public static bool AreNotEqual(TextPosition2 a1, TextPosition2 a2)
+    public static bool AreNotEqual(TextPosition2 left, TextPosition2 right)
     {
-        return !AreEqual(a1, a2);
+        return !AreEqual(left, right);
     }
     public override string ToString()
         => string.Format("X={0}, Y={1}", Column, Row);
