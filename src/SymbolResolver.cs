@@ -8,12 +8,12 @@ public class SymbolResolver
     public static ItemBag ResolveSymbols(string fileName, IEnumerable<ObjectCoverage> objects)
     {
         var matches = new List<ObjectCoverage>();
-        using (var e = new ElfContext(fileName, (DecodingHelpers.ElfReaderOptions)null, (SectionEntry[])null, true))
+        using (var elf = new ElfContext(fileName, (DecodingHelpers.ElfReaderOptions)null, (SectionEntry[])null, true))
         {
-            var procedures = e.GetProcedures().ToOverridingDictionary(ig => ig.Name);
-            foreach (var cn in objects)
+            var procedures = elf.GetProcedures().ToOverridingDictionary(procedure => procedure.Name);
+            foreach (var coverage in objects)
             {
-                var result = ApplySymbolAddresses(cn, procedures);
+                var result = ApplySymbolAddresses(coverage, procedures);
                 if (result.IsValid)
                     matches.Add(result);
             }
@@ -33,8 +33,8 @@ public class SymbolResolver
             if (coverage.Relocations[c].Kind == ObjectCoverage.RelocKind.String)
             {
                 int index = coverage.ReadRelocValue(coverage.Relocations[c]) ?? -1;
-                ObjectCoverage.SymbolEntry f = (coverage.Symbols == null) ? default(ObjectCoverage.SymbolEntry) : coverage.Symbols.TryGet(index);
-                if ((f.Name != null) && !f.IsUnsized && procedures.TryGetValue(f.Name, out var procedure))
+                ObjectCoverage.SymbolEntry symbol = (coverage.Symbols == null) ? default(ObjectCoverage.SymbolEntry) : coverage.Symbols.TryGet(index);
+                if ((symbol.Name != null) && !symbol.IsUnsized && procedures.TryGetValue(symbol.Name, out var procedure))
                 {
                     coverage.Symbols[index].Value = procedure.Address;
                     matchCount++;
