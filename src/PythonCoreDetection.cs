@@ -443,10 +443,10 @@ public class CompletedTypeTable : IFactoryProvider
                 return true;
             }
 
-            private static void MarkCollision(DebugType a1, DebugType a2)
+            private static void MarkCollision(DebugType first, DebugType second)
             {
-                a2.EnsureCache().IncrementCounter();
-                a1.EnsureCache().IncrementCounter();
+                second.EnsureCache().IncrementCounter();
+                first.EnsureCache().IncrementCounter();
             }
         }
     }
