@@ -205,8 +205,8 @@ public class CompletedTypeTable : IFactoryProvider
 
         public DebugType GetTypeByIndex(GlobalTypeRef typeRef)
         {
-            int i2 = typeRef.GetGlobalIndex();
-            return this.types.TryGet(i2 - 1);
+            int index = typeRef.GetGlobalIndex();
+            return this.types.TryGet(index - 1);
         }
 
         internal IDisposable EnterLocalScope(TypeTable localTable, int offset)
@@ -266,8 +266,8 @@ public class CompletedTypeTable : IFactoryProvider
 
             public override string ToString()
             {
-                var vts = AllEntries.ToArray(); 
-                return string.Format("({0} groups, {1} types)",vts.Length,  TypeCount);
+                var entries = AllEntries.ToArray(); 
+                return string.Format("({0} groups, {1} types)",entries.Length,  TypeCount);
             }
 
             public int TypeCount
