@@ -6,14 +6,14 @@ using DiffHunk = SequenceDiff.DiffHunk;
 
 public static class DiffUtils
 {
-	public static TextEdit2 BuildEdit(DiffHunk mlr, LineDocument immutableSnapshot, LineDocument source, bool oldToNew)
+	public static TextEdit2 BuildEdit(DiffHunk hunk, LineDocument immutableSnapshot, LineDocument source, bool oldToNew)
 	{
 		var sb = new System.Text.StringBuilder();
 		var eolLength = 0;
 
-		for (int i = 0; i < mlr.CountB; ++i)
+		for (int i = 0; i < hunk.CountB; ++i)
 		{
-			var boundaries = source.Lines[mlr.StartB + i];
+			var boundaries = source.Lines[hunk.StartB + i];
 			sb.Append(boundaries.GetText(source.Text, ChangeFlags.Removed));
 			eolLength = boundaries.NewlineLength;
 		}
@@ -21,33 +21,33 @@ public static class DiffUtils
 		SourceCoordinates insertionPos;
 		SourceCoordinates deletionPos;
 
-		if (mlr.EndA == immutableSnapshot.LineCount)
+		if (hunk.EndA == immutableSnapshot.LineCount)
 		{
 			deletionPos = new SourceCoordinates(immutableSnapshot.LineCount - 1, immutableSnapshot.Lines[immutableSnapshot.LineCount - 1].Length);
 			sb.Length -= eolLength;
 
-			if (mlr.CountB == 0)
+			if (hunk.CountB == 0)
 			{
-				if (mlr.StartA == 0)
+				if (hunk.StartA == 0)
 					throw new Exception("Deleting the only document line is not allowed");
-				insertionPos = new SourceCoordinates(mlr.StartA - 1, immutableSnapshot.Lines[mlr.StartA - 1].Length);
+				insertionPos = new SourceCoordinates(hunk.StartA - 1, immutableSnapshot.Lines[hunk.StartA - 1].Length);
 			}
-			else if (mlr.CountA == 0)
+			else if (hunk.CountA == 0)
 			{
 				insertionPos = deletionPos;
-				var eol = mlr.StartB > 0 ? source.Lines[mlr.StartB - 1].GetNewline(source.Text) : "\n";
+				var eol = hunk.StartB > 0 ? source.Lines[hunk.StartB - 1].GetNewline(source.Text) : "\n";
 				sb.Insert(0, eol);
 			}
 			else
-				insertionPos = new SourceCoordinates(mlr.StartA, 0);
+				insertionPos = new SourceCoordinates(hunk.StartA, 0);
 		}
 		else
 		{
 			if (sb.Length > 0 && sb[sb.Length - 1] != '\n')
 				sb.Append("\n");
 
-			insertionPos = new SourceCoordinates(mlr.StartA, 0);
-			deletionPos = new SourceCoordinates(mlr.EndA, 0);
+			insertionPos = new SourceCoordinates(hunk.StartA, 0);
+			deletionPos = new SourceCoordinates(hunk.EndA, 0);
 		}
 
 		return new TextEdit2(
@@ -56,42 +56,42 @@ public static class DiffUtils
 			oldToNew ? ComparisonKind.Old2New : ComparisonKind.New2Old);
 	}
 
-	static CharClass CharClassOf(char cr)
+	static CharClass CharClassOf(char c)
 	{
-		if (cr >= 'a' && cr <= 'z')
+		if (c >= 'a' && c <= 'z')
 			return CharClass.Lower;
-		else if ((cr >= 'A' && cr <= 'Z') || cr == '_')
+		else if ((c >= 'A' && c <= 'Z') || c == '_')
 			return CharClass.Upper;
-		else if (cr >= '0' && cr <= '9')
+		else if (c >= '0' && c <= '9')
 			return CharClass.Digit;
-		else if (char.IsWhiteSpace(cr))
+		else if (char.IsWhiteSpace(c))
 			return CharClass.Space;
 		else
 			return CharClass.Other;
 	}
 
-	public static IEnumerable<DiffHunk> FilterRecords(IEnumerable<DiffHunk> mlr, int count, Func<int, bool> lc)
+	public static IEnumerable<DiffHunk> FilterRecords(IEnumerable<DiffHunk> hunks, int count, Func<int, bool> isTrivial)
 	{
 		DiffHunk cur = default(DiffHunk);
 		int ai = 0;
-		foreach (var range in mlr)
+		foreach (var range in hunks)
 		{
-			int lcOnA = 0;
-			int lcOnB = 0;
+			int trivialCount = 0;
+			int nonTrivialCount = 0;
 
 			if (cur.CountA > 0 || cur.CountB > 0)
 				for (; ai < range.StartA; ++ai)
 				{
-					if (lc(ai))
-						++lcOnA;
+					if (isTrivial(ai))
+						++trivialCount;
 					else
-						++lcOnB;
+						++nonTrivialCount;
 				}
 
-			if (lcOnA > 0 && lcOnB == 0)
+			if (trivialCount > 0 && nonTrivialCount == 0)
 			{
-				cur.CountB += lcOnA + range.CountB;
-				cur.CountA += lcOnA + range.CountA;
+				cur.CountB += trivialCount + range.CountB;
+				cur.CountA += trivialCount + range.CountA;
 				ai = range.EndA;
 				continue;
 			}
@@ -115,22 +115,22 @@ public static class DiffUtils
 		Other
 	}
 
-	static public DiffHunk Rebase(DiffHunk mlr, TextSegment[] segmentsA, TextSegment[] segmentsB, int a0inB, int b0inB)
+	static public DiffHunk Rebase(DiffHunk hunk, TextSegment[] segmentsA, TextSegment[] segmentsB, int endA, int endB)
 	{
-		var wa = new DiffHunk()
+		var rebased = new DiffHunk()
 		{
-			StartA = (segmentsA.Length <= mlr.StartA) ? a0inB : segmentsA[mlr.StartA].Offset,
-			StartB = (segmentsB.Length <= mlr.StartB) ? b0inB : segmentsB[mlr.StartB].Offset
+			StartA = (segmentsA.Length <= hunk.StartA) ? endA : segmentsA[hunk.StartA].Offset,
+			StartB = (segmentsB.Length <= hunk.StartB) ? endB : segmentsB[hunk.StartB].Offset
 		};
-		wa.CountA = (mlr.CountA == 0) ? 0 : segmentsA[mlr.EndA - 1].End - wa.StartA;
-		wa.CountB = (mlr.CountB == 0) ? 0 : segmentsB[mlr.EndB - 1].End - wa.StartB;
-		return wa;
+		rebased.CountA = (hunk.CountA == 0) ? 0 : segmentsA[hunk.EndA - 1].End - rebased.StartA;
+		rebased.CountB = (hunk.CountB == 0) ? 0 : segmentsB[hunk.EndB - 1].End - rebased.StartB;
+		return rebased;
 	}
 
-	public static IEnumerable<DiffHunk> Coalesce(IEnumerable<DiffHunk> mlr)
+	public static IEnumerable<DiffHunk> Coalesce(IEnumerable<DiffHunk> hunks)
 	{
 		DiffHunk prev = default(DiffHunk);
-		foreach (var range in mlr)
+		foreach (var range in hunks)
 			if (!prev.IsEmpty && prev.EndA == range.StartA && prev.EndB == range.StartB)
 			{
 				prev.CountA += range.CountA;
@@ -151,11 +151,11 @@ public static class DiffUtils
 			yield return prev;
 	}
 
-	public static IEnumerable<AlignedPair> ToAlignedPairs(IEnumerable<DiffHunk> mlr, int aFinalLinesCount, int bFinal)
+	public static IEnumerable<AlignedPair> ToAlignedPairs(IEnumerable<DiffHunk> hunks, int aFinalLinesCount, int bFinal)
 	{
 		int ai = 0, bi = 0;
 
-		foreach (var range in mlr)
+		foreach (var range in hunks)
 		{
 			while (ai < range.StartA)
 				yield return new AlignedPair(ai++, bi++);
@@ -181,13 +181,13 @@ public static class DiffUtils
 		public readonly int Length;
 		public readonly string Text;
 
-		public TextSegment(int i, int off, int len, string txt)
+		public TextSegment(int lineNumber, int offset, int length, string text)
 		{
-			this.LineNumber = i;
-			this.Offset = off;
-			this.Length = len;
+			this.LineNumber = lineNumber;
+			this.Offset = offset;
+			this.Length = length;
 
-			Text = txt.Substring(off, len);
+			Text = text.Substring(offset, length);
 		}
 
 		public int End => Offset + Length;
@@ -198,34 +198,34 @@ public static class DiffUtils
 		}
 	}
 
-	public static IEnumerable<TextSegment> Tokenize(string cs, int startLine = 0, bool skipWhitespace = false)
+	public static IEnumerable<TextSegment> Tokenize(string text, int startLine = 0, bool skipWhitespace = false)
 	{
-		CharClass? pos = null;
+		CharClass? prevClass = null;
 		int lineStart = 0;
 
-		if (string.IsNullOrEmpty(cs))
+		if (string.IsNullOrEmpty(text))
 			yield break;
 
-		for (int i = 0; i < cs.Length; ++i)
+		for (int i = 0; i < text.Length; ++i)
 		{
-			var curClass = CharClassOf(cs[i]);
-			if (curClass == pos && curClass != CharClass.Other && curClass != CharClass.Space)
+			var curClass = CharClassOf(text[i]);
+			if (curClass == prevClass && curClass != CharClass.Other && curClass != CharClass.Space)
 				continue;
-			if ((pos == CharClass.Upper && curClass == CharClass.Lower && lineStart == i - 1) || i <= lineStart)
+			if ((prevClass == CharClass.Upper && curClass == CharClass.Lower && lineStart == i - 1) || i <= lineStart)
 			{
-				pos = curClass;
+				prevClass = curClass;
 				continue;
 			}
 
-			if (!skipWhitespace || pos != CharClass.Space)
-				yield return new TextSegment(startLine, lineStart, i - lineStart, cs);
+			if (!skipWhitespace || prevClass != CharClass.Space)
+				yield return new TextSegment(startLine, lineStart, i - lineStart, text);
 
 			lineStart = i;
-			pos = curClass;
+			prevClass = curClass;
 		}
 
-		if (lineStart < cs.Length && (!skipWhitespace || !pos.HasValue || pos != CharClass.Space))
-			yield return new TextSegment(startLine, lineStart, cs.Length - lineStart, cs);
+		if (lineStart < text.Length && (!skipWhitespace || !prevClass.HasValue || prevClass != CharClass.Space))
+			yield return new TextSegment(startLine, lineStart, text.Length - lineStart, text);
 	}
 
 	public struct AlignedPair
@@ -297,17 +297,17 @@ public static class DiffUtils
 		public int StartA, StartB;
 		public int Count;
 
-		public MatchBlock(int startA, int startB, int len)
+		public MatchBlock(int startA, int startB, int count)
 		{
 			StartA = startA;
 			StartB = startB;
-			Count = len;
+			Count = count;
 		}
 
-		public void InvokeEach(MatchCallback cb)
+		public void InvokeEach(MatchCallback callback)
 		{
 			for (int i = 0; i < Count; ++i)
-				cb(StartA + i, StartB + i);
+				callback(StartA + i, StartB + i);
 		}
 
 		public override string ToString()
