@@ -5,7 +5,7 @@ using MeldeTia.Collections;
 public class SegmentedList<T>
 {
     BandBase _FirstBand;
-    IReadOnlyList<T> _Factory;
+    IReadOnlyList<T> _List;
     readonly bool _DoValidation;
 
     void Validate()
@@ -17,9 +17,9 @@ public class SegmentedList<T>
             band.Validate();
     }
 
-    public SegmentedList(IReadOnlyList<T> factory, bool doValidation)
+    public SegmentedList(IReadOnlyList<T> list, bool doValidation)
     {
-        _Factory = factory;
+        _List = list;
         _DoValidation = doValidation;
     }
 
@@ -53,45 +53,45 @@ public class SegmentedList<T>
 
     class Band<T1> : BandBase, IBand<T1> where T1 : T
     {
-        readonly SegmentedList<T> _Factory;
+        readonly SegmentedList<T> _Owner;
         System.Collections.Generic.List<T1> _Items;
 
-        public Band(SegmentedList<T> factory, BandBase parent, bool doValidation) : base(parent)
+        public Band(SegmentedList<T> owner, BandBase parent, bool doValidation) : base(parent)
         {
-            _Factory = factory;
+            _Owner = owner;
             if (doValidation)
                 _Items = new System.Collections.Generic.List<T1>();
         }
 
         public void AddItems(System.Collections.Generic.IEnumerable<T1> items)
         {
-            _Factory.Validate();
+            _Owner.Validate();
             _Items?.AddRange(items);
             var offset = GetOffset();
             var itemCount = System.Linq.Enumerable.Count(items);
-            _Factory._Factory.InsertRange(offset + ItemCount, System.Linq.Enumerable.Cast<T>(items));
+            _Owner._List.InsertRange(offset + ItemCount, System.Linq.Enumerable.Cast<T>(items));
             ItemCount += itemCount;
-            _Factory.Validate();
+            _Owner.Validate();
         }
 
         public void ClearItems()
         {
-            _Factory.Validate();
+            _Owner.Validate();
             _Items?.Clear();
             var offset = GetOffset();
-            _Factory._Factory.RemoveRange(offset, ItemCount);
+            _Owner._List.RemoveRange(offset, ItemCount);
             ItemCount = 0;
-            _Factory.Validate();
+            _Owner.Validate();
         }
 
         public void RemoveWhere(System.Predicate<T1> filter)
         {
-            _Factory.Validate();
-            var removedItems = MeldeTia.Tools.DataExtensions.ToHashSet<T1>(System.Linq.Enumerable.Where(this, a => filter(a)), null);
+            _Owner.Validate();
+            var removedItems = MeldeTia.Tools.DataExtensions.ToHashSet<T1>(System.Linq.Enumerable.Where(this, item => filter(item)), null);
             _Items?.RemoveAll(removedItems.Contains);
-            _Factory._Factory.RemoveItems(removedItems);
+            _Owner._List.RemoveItems(removedItems);
             ItemCount -= removedItems.Count;
-            _Factory.Validate();
+            _Owner.Validate();
         }
 
         public int GetOffset()
@@ -106,7 +106,7 @@ public class SegmentedList<T>
         {
             var offset = GetOffset();
             for (int i = 0; i < ItemCount; i++)
-                yield return (T1)_Factory._Factory[offset + i];
+                yield return (T1)_Owner._List[offset + i];
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -119,7 +119,7 @@ public class SegmentedList<T>
             var offset = GetOffset();
             for (int i = 0; i < ItemCount; i++)
             {
-                if(!System.Collections.Generic.EqualityComparer<T1>.Default.Equals(_Items[i], (T1)_Factory._Factory[offset + i]))
+                if(!System.Collections.Generic.EqualityComparer<T1>.Default.Equals(_Items[i], (T1)_Owner._List[offset + i]))
                     throw new System.InvalidOperationException("Validation failed: item mismatch at index " + (offset + i).ToString());
             }
        }
