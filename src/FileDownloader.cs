@@ -176,15 +176,15 @@ public class FileDownloader
 					DateTime startingTime = DateTime.Now;
 					if (accumulatedReporter != null)
 					{
-						client.DownloadProgressChanged += (e, e2) =>
+						client.DownloadProgressChanged += (sender, args) =>
 						{
 							var dt = DateTime.Now - startingTime;
 							string suffix = "";
 							if (dt.TotalSeconds > 1)
-								suffix = " @" + StringTools.FormatSizeTruncated((long)(e2.BytesReceived / dt.TotalSeconds), true) + "/sec";
+								suffix = " @" + StringTools.FormatSizeTruncated((long)(args.BytesReceived / dt.TotalSeconds), true) + "/sec";
 
-							accumulatedReporter.ReportProgress2(e2.BytesReceived,
-								e2.TotalBytesToReceive, StringTools.FormatSizeTruncated(e2.BytesReceived, true) + " done" + suffix);
+							accumulatedReporter.ReportProgress2(args.BytesReceived,
+								args.TotalBytesToReceive, StringTools.FormatSizeTruncated(args.BytesReceived, true) + " done" + suffix);
 						};
 						((IScopeProvider)accumulatedReporter).BeginScope(() =>
 						{
@@ -194,9 +194,9 @@ public class FileDownloader
 						}, true);
 					}
 					Exception lastException = null;
-					client.DownloadFileCompleted += (e, e2) =>
+					client.DownloadFileCompleted += (sender, args) =>
 					{
-						lastException = e2.Error;
+						lastException = args.Error;
 						downloadCompleted.Set();
 					};
 					client.DownloadFileAsync(new Uri(URL), fileName);
