@@ -57,8 +57,7 @@ public class SettingsDocument
 	/// <param name="isReference">Indicates that this value should be treated as a link to another setting.</param>
 	public static PathNode CreateSetting(string value, bool isReference = false)
 	{
-		string text = value;
-		return new SettingsDocument.Setting(text ?? throw new System.Exception("Missing setting value"), isReference);
+		return new SettingsDocument.Setting(value ?? throw new System.Exception("Missing setting value"), isReference);
 	}
 	/// <summary>
 	/// Creates a new null setting.
@@ -71,12 +70,12 @@ public class SettingsDocument
 	/// <summary>
 	/// Adds the specified setting.
 	/// </summary>
-	public void SetValue(string key, string text) { var name = key; var value = CreateSetting(text, false); Root.RegisterVirtualEntry<PathNode>(name, value, VirtualFolder.ConflictPolicy.Strict); }
+	public void SetValue(string key, string text) { Root.RegisterVirtualEntry<PathNode>(key, CreateSetting(text, false), VirtualFolder.ConflictPolicy.Strict); }
 
 	/// <summary>
 	/// Adds or overwrites the specified setting. If the value is null, nothing is changed.
 	/// </summary>
-	public void SetValueIfPresent(string key, string text) { if (text == null) return; var name = key; var value = CreateSetting(text, false); Root.RegisterVirtualEntry<PathNode>(name, value, VirtualFolder.ConflictPolicy.Overwrite); }
+	public void SetValueIfPresent(string key, string text) { if (text == null) return; Root.RegisterVirtualEntry<PathNode>(key, CreateSetting(text, false), VirtualFolder.ConflictPolicy.Overwrite); }
 
 	public void CopyFrom(SettingsDocument source) { CopyItems(source.Root, this.Root, null); }
 
@@ -113,7 +112,7 @@ public class SettingsDocument
 		/// <summary>
 		/// Adds a value setting to this section.
 		/// </summary>
-		public void AddValue(string key, string text, bool isReference = false) { string name = key; SettingsDocument.Setting value = new SettingsDocument.Setting(text, isReference); AddTracked(name, value); }
+		public void AddValue(string key, string text, bool isReference = false) { AddTracked(key, new SettingsDocument.Setting(text, isReference)); }
 	}
 
 	public interface ISetting { string SettingName { get; } string Value { get; set; } bool IsReference { get; set; } }
