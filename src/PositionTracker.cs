@@ -33,10 +33,10 @@ internal class PositionTracker
 			cachedVisual = value;
 			if (value.HasLine)
 			{
-				SourceCoordinates lp = provider.ToSource(value);
-				if (lp.Valid)
-					logicalPosition = lp;
-				IsMismatched = !lp.Valid;
+				SourceCoordinates position = provider.ToSource(value);
+				if (position.Valid)
+					logicalPosition = position;
+				IsMismatched = !position.Valid;
 			}
 			else
 			{
@@ -61,21 +61,21 @@ internal class PositionTracker
 			mismatched = value;
 		}
 	}
-	private object cs = new object();
+	private object syncRoot = new object();
 	SourceCoordinates logicalPosition = SourceCoordinates.Invalid;
 	EditPosition cachedVisual;
 	private IPositionMapper provider;
 	private readonly bool pIsReadonly;
-	public PositionTracker(ILayoutEngine p, string sName, bool IsReadonly = false)
+	public PositionTracker(ILayoutEngine layoutEngine, string name, bool IsReadonly = false)
 	{
-		provider = p;
+		provider = layoutEngine;
 		pIsReadonly = IsReadonly;
 	}
 	public SourceCoordinates Logical
 	{
 		get
 		{
-			lock (cs)
+			lock (syncRoot)
 			{
 				return logicalPosition;
 			}
@@ -89,7 +89,7 @@ internal class PositionTracker
 	public void SetLogical(SourceCoordinates Value, SyncFlags Reason)
 	{
 		dirty = false;
-		lock (cs)
+		lock (syncRoot)
 		{
 			if (Value == logicalPosition)
 				return;
