@@ -20,9 +20,9 @@ public class CommandSuggestionProvider : IFlagsProvider
         if ((snapshot.Flags & ItemOptions.Read) != 0)
         {
             var modifiedEnvironment = new VariableStore(isWindows ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
-            foreach (var kv in Environment.GetEnvironmentVariables().OfType<System.Collections.DictionaryEntry>())
-                if (kv.Key is string && kv.Value is string)
-                    modifiedEnvironment.Set((string)kv.Key, (string)kv.Value, null);
+            foreach (var variable in Environment.GetEnvironmentVariables().OfType<System.Collections.DictionaryEntry>())
+                if (variable.Key is string && variable.Value is string)
+                    modifiedEnvironment.Set((string)variable.Key, (string)variable.Value, null);
             var delimiters = isWindows ? Substitution.Percent : Substitution.DollarBraces;
             var changes = snapshot.Environment?.Records;
             if (changes != null)
@@ -44,13 +44,13 @@ public class CommandSuggestionProvider : IFlagsProvider
         bool suppressErrors = (snapshot.Flags & ItemOptions.ShowErrors) == 0;
 
         HashSet<string> added = new HashSet<string>(sc); HashSet<string> knownExtensions = null;
-        foreach (var var in pathVars.Distinct())
+        foreach (var folder in pathVars.Distinct())
         {
             try
             {
-                if (!Directory.Exists(var.Path.FullPath))
+                if (!Directory.Exists(folder.Path.FullPath))
                     continue;
-                foreach (var dir in Directory.GetFileSystemEntries(var.Path.FullPath))
+                foreach (var dir in Directory.GetFileSystemEntries(folder.Path.FullPath))
                 {
                     if (snapshot.Source?.IsCancellationRequested ?? false)
                         throw new OperationCanceledException();
@@ -60,7 +60,7 @@ public class CommandSuggestionProvider : IFlagsProvider
                     SmartTerminalSuggestionKind kind;
                     if (Directory.Exists(dir))
                     {
-                        if (var.IsPathEntry)
+                        if (folder.IsPathEntry)
                             continue;
                         kind = SmartTerminalSuggestionKind.Directory;
                     }
@@ -78,11 +78,11 @@ public class CommandSuggestionProvider : IFlagsProvider
                                     foreach (var ext in (Environment.GetEnvironmentVariable("PATHEXT") ?? "").Split(';'))
                                         knownExtensions.Add(ext);
                                 }
-                                string ext2 = Path.GetExtension(dir).ToLower();
-                                if (!knownExtensions.Contains(ext2))
+                                string extension = Path.GetExtension(dir).ToLower();
+                                if (!knownExtensions.Contains(extension))
                                     continue;
-                                if (removeExtension && var.IsPathEntry && dir.EndsWith(ext2, StringComparison.OrdinalIgnoreCase))
-                                    displayName = Path.GetFileName(dir.Substring(0, dir.Length - ext2.Length));
+                                if (removeExtension && folder.IsPathEntry && dir.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
+                                    displayName = Path.GetFileName(dir.Substring(0, dir.Length - extension.Length));
                             }
                             kind = SmartTerminalSuggestionKind.Command;
                         }
