@@ -54,10 +54,10 @@ public class VariableLocator
 
         DwarfProgramBasedLocation location = null;
 
-        var loc = varNode.Attributes.GetOrDefault(ZalmeZa.ELFParser.DwarfConstants.dwarf_attribute.DW_AT_location);
-        if (loc is UnitHeader.RawEntry.Attribute2.NumericAttributeBase ll)
+        var attribute = varNode.Attributes.GetOrDefault(ZalmeZa.ELFParser.DwarfConstants.dwarf_attribute.DW_AT_location);
+        if (attribute is UnitHeader.RawEntry.Attribute2.NumericAttributeBase listOffset)
         {
-            var offset = (long)ll.GetNumericValue();
+            var offset = (long)listOffset.GetNumericValue();
             textDumpStream?.WriteLine($"{indent}{functionName}::{name} has a location list at 0x{offset:x}");
             if (locationListReader == null)
                 locationListReader = factory.ResolveLocationLists(context, symbolFile.CompileUnit.Language, (unitReader.Header.Version >= 5));
@@ -100,7 +100,7 @@ public class VariableLocator
                 location = factory.CreateExpression(result, symbolFile.CompileUnit, context.Options).RunProgram();
             }
         }
-        else if (loc is UnitHeader.RawEntry.Attribute2.BlockAttribute program)
+        else if (attribute is UnitHeader.RawEntry.Attribute2.BlockAttribute program)
         {
             if (textDumpStream != null)
             {
