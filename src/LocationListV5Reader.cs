@@ -17,22 +17,22 @@ public class LocationListV5Reader : ITokenRunner
         var records = new List<ListEntryHeader>();
         while (!stream.HasReached_EOF)
         {
-            long r = stream.Position;
-            ulong f = stream.ReadUInt32();
+            long start = stream.Position;
+            ulong length = stream.ReadUInt32();
             bool dwarf64 = false;
-            if (f == 0xffffffff)
+            if (length == 0xffffffff)
             {
                 dwarf64 = true;
-                f = stream.ReadUInt64();
+                length = stream.ReadUInt64();
             }
             var table = new ListEntryHeader()
             {
-                Start = r,
+                Start = start,
                 IsDwarf64 = dwarf64,
                 Version = stream.ReadUInt16(),
                 AddressSize = (byte)stream.ReadByte(),
                 SegmentSelectorSize = (byte)stream.ReadByte(),
-                Length = (long)f + (dwarf64 ? 12 : 4)
+                Length = (long)length + (dwarf64 ? 12 : 4)
             };
             stream.Position = table.End;
             if (records.Count == 0)
@@ -58,9 +58,9 @@ public class LocationListV5Reader : ITokenRunner
         this.stream.Position = offset;
         while (!stream.HasReached_EOF)
         {
-            LocationEntryKind c = (LocationEntryKind)stream.ReadByte();
-            ulong r0, r1;
-            switch (c)
+            LocationEntryKind kind = (LocationEntryKind)stream.ReadByte();
+            ulong start, end;
+            switch (kind)
             {
                 case LocationEntryKind.EndOfList://DW_LLE_end_of_list
                     return result.ToArray();
@@ -68,30 +68,30 @@ public class LocationListV5Reader : ITokenRunner
                     baseAddress = ResolveAddressIndex(currentTableIndex, stream.NextULEB128());
                     continue;
                 case LocationEntryKind.StartxEndx://DW_LLE_startx_endx
-                    r0 = ResolveAddressIndex(currentTableIndex, stream.NextULEB128());
-                    r1 = ResolveAddressIndex(currentTableIndex, stream.NextULEB128());
+                    start = ResolveAddressIndex(currentTableIndex, stream.NextULEB128());
+                    end = ResolveAddressIndex(currentTableIndex, stream.NextULEB128());
                     break;
                 case LocationEntryKind.OffsetPair://DW_LLE_offset_pair
-                    r0 = baseAddress + stream.NextULEB128();
-                    r1 = baseAddress + stream.NextULEB128();
+                    start = baseAddress + stream.NextULEB128();
+                    end = baseAddress + stream.NextULEB128();
                     break;
                 case LocationEntryKind.BaseAddressMax://DW_LLE_default_location
-                    r0 = UInt64.MaxValue;
-                    r1 = UInt64.MaxValue;
+                    start = UInt64.MaxValue;
+                    end = UInt64.MaxValue;
                     break;
                 case LocationEntryKind.BaseAddress://DW_LLE_base_address
                     baseAddress = stream.ReadIntegralValue(tables[currentTableIndex].AddressSize);
                     continue;
                 case LocationEntryKind.StartEnd://DW_LLE_start_end
-                    r0 = stream.ReadIntegralValue(tables[currentTableIndex].AddressSize);
-                    r1 = stream.ReadIntegralValue(tables[currentTableIndex].AddressSize);
+                    start = stream.ReadIntegralValue(tables[currentTableIndex].AddressSize);
+                    end = stream.ReadIntegralValue(tables[currentTableIndex].AddressSize);
                     break;
                 case LocationEntryKind.StartLength://DW_LLE_start_length
-                    r0 = stream.ReadIntegralValue(tables[currentTableIndex].AddressSize);
-                    r1 = r0 + stream.NextULEB128();
+                    start = stream.ReadIntegralValue(tables[currentTableIndex].AddressSize);
+                    end = start + stream.NextULEB128();
                     break;
                 default:
-                    throw new Exception("Unsupported location list entry type: " + c);
+                    throw new Exception("Unsupported location list entry type: " + kind);
             }
 
             int length = (int)stream.NextULEB128();
@@ -107,7 +107,7 @@ public class LocationListV5Reader : ITokenRunner
             {
                 stream.Position = programOffset + length;
             }
-            result.Add(new LocationListEntry(r0, r1, programOffset, length, program));
+            result.Add(new LocationListEntry(start, end, programOffset, length, program));
         }
         return result.ToArray();
     }
