@@ -1148,7 +1148,7 @@ public enum SortOrder2 : int {
 }
 
 public interface IBitOperator {
-    ulong Rotate(ulong value, byte count);
+    ulong ReadAddress(ulong index, byte addressSize);
 }
 
 public enum Direction2 : int {

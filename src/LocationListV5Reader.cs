@@ -47,7 +47,7 @@ public class LocationListV5Reader : ITokenRunner
 
     ulong ResolveAddressIndex(int index, ulong value)
     {
-        return bitOperator.Rotate(value, tables[index].AddressSize);
+        return bitOperator.ReadAddress(value, tables[index].AddressSize);
     }
 
     public LocationListEntry[] Run(long offset, ulong baseAddress, bool readProgram)

@@ -67,14 +67,14 @@ public class DwarfV5RangeListReader : IRangeProvider
                 case RangeEntryKind.EndOfList:
                     return ranges;
                 case RangeEntryKind.BaseAddressSelector:
-                    baseAddress = bitOperator.Rotate(unit.AddrBase + reader.NextULEB128(), addressSize);
+                    baseAddress = bitOperator.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
                     continue;
                 case RangeEntryKind.StartxEndx:
-                    start = bitOperator.Rotate(unit.AddrBase + reader.NextULEB128(), addressSize);
-                    end = bitOperator.Rotate(unit.AddrBase + reader.NextULEB128(), addressSize);
+                    start = bitOperator.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
+                    end = bitOperator.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
                     break;
                 case RangeEntryKind.StartxLength:
-                    start = bitOperator.Rotate(unit.AddrBase + reader.NextULEB128(), addressSize);
+                    start = bitOperator.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
                     end = start + reader.NextULEB128();
                     break;
                 case RangeEntryKind.OffsetPair:

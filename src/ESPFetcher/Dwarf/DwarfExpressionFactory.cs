@@ -42,7 +42,7 @@ public class DwarfExpressionFactory
             this.section = section;
         }
 
-        public ulong Rotate(ulong index, byte addressSize)
+        public ulong ReadAddress(ulong index, byte addressSize)
         {
             var reader = section.SubReader(true);
             reader.Position = HeaderSize + (long)index * addressSize;
