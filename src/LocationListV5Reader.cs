@@ -8,12 +8,12 @@ public class LocationListV5Reader : ITokenRunner
     DecodingHelpers.DwarfStreamReader stream;
     int defaultAddressLength = 0;
     private ListEntryHeader[] tables;
-    private IBitOperator bitOperator;
-    internal LocationListV5Reader(DecodingHelpers.DwarfStreamReader stream, int defaultAddressSize, bool readAllTables, IBitOperator bitOperator)
+    private IBitOperator addressTable;
+    internal LocationListV5Reader(DecodingHelpers.DwarfStreamReader stream, int defaultAddressSize, bool readAllTables, IBitOperator addressTable)
     {
         this.stream = stream;
         this.defaultAddressLength = defaultAddressSize;
-        this.bitOperator = bitOperator;
+        this.addressTable = addressTable;
         var records = new List<ListEntryHeader>();
         while (!stream.HasReached_EOF)
         {
@@ -47,7 +47,7 @@ public class LocationListV5Reader : ITokenRunner
 
     ulong ResolveAddressIndex(int index, ulong value)
     {
-        return bitOperator.ReadAddress(value, tables[index].AddressSize);
+        return addressTable.ReadAddress(value, tables[index].AddressSize);
     }
 
     public LocationListEntry[] Run(long offset, ulong baseAddress, bool readProgram)

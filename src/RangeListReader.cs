@@ -44,11 +44,11 @@ public class RangeListReader : IRangeProvider
 public class DwarfV5RangeListReader : IRangeProvider
 {
     private DecodingHelpers.DwarfStreamReader reader;
-    private IBitOperator bitOperator;
-    public DwarfV5RangeListReader(DecodingHelpers.DwarfStreamReader reader, IBitOperator bitOperator)
+    private IBitOperator addressTable;
+    public DwarfV5RangeListReader(DecodingHelpers.DwarfStreamReader reader, IBitOperator addressTable)
     {
         this.reader = reader;
-        this.bitOperator = bitOperator;
+        this.addressTable = addressTable;
     }
 
     public IEnumerable<AddressRange> Query(DebugSymbolFile.CompileUnitInfo unit, long offset)
@@ -67,14 +67,14 @@ public class DwarfV5RangeListReader : IRangeProvider
                 case RangeEntryKind.EndOfList:
                     return ranges;
                 case RangeEntryKind.BaseAddressSelector:
-                    baseAddress = bitOperator.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
+                    baseAddress = addressTable.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
                     continue;
                 case RangeEntryKind.StartxEndx:
-                    start = bitOperator.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
-                    end = bitOperator.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
+                    start = addressTable.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
+                    end = addressTable.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
                     break;
                 case RangeEntryKind.StartxLength:
-                    start = bitOperator.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
+                    start = addressTable.ReadAddress(unit.AddrBase + reader.NextULEB128(), addressSize);
                     end = start + reader.NextULEB128();
                     break;
                 case RangeEntryKind.OffsetPair:
