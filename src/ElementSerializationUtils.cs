@@ -42,20 +42,20 @@ public static class BlockDeserializer
 	static object Parse(byte[] buffer, Type t, ref int ptr, BlockSerializer.SerializeOptions flags)
 	{
 		if (t.IsArray)
-			return ParseArray(buffer, t, ref ptr, t.Assembly, flags);
+			return ParseValue(buffer, t, ref ptr, t.Assembly, flags);
 
 		object ret = Activator.CreateInstance(t);
 		foreach (var f in t.GetFields())
 		{
 			if (f.IsStatic)
 				continue;
-			f.SetValue(ret, ParseArray(buffer, f.FieldType, ref ptr, t.Assembly, flags));
+			f.SetValue(ret, ParseValue(buffer, f.FieldType, ref ptr, t.Assembly, flags));
 		}
 		return ret;
 	}
 
 
-	static object ParseArray(byte[] buffer, Type t, ref int ptr, Assembly targetAssembly, BlockSerializer.SerializeOptions flags)
+	static object ParseValue(byte[] buffer, Type t, ref int ptr, Assembly targetAssembly, BlockSerializer.SerializeOptions flags)
 	{
 		if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Nullable<>))
 		{
@@ -64,7 +64,7 @@ public static class BlockDeserializer
 			bool isNull = (buffer[ptr++] == 0);
 			if (isNull)
 				return null;
-			return ParseArray(buffer, Nullable.GetUnderlyingType(t), ref ptr, targetAssembly, flags);
+			return ParseValue(buffer, Nullable.GetUnderlyingType(t), ref ptr, targetAssembly, flags);
 		}
 
 		if (t.IsClass && (flags & BlockSerializer.SerializeOptions.NullMarkers) != 0)
@@ -114,7 +114,7 @@ public static class BlockDeserializer
 			var elemType = t.GetElementType();
 			for (int i = 0; i < count; i++)
 			{
-				var elem = ParseArray(buffer, elemType, ref ptr, targetAssembly, flags);
+				var elem = ParseValue(buffer, elemType, ref ptr, targetAssembly, flags);
 				arr.SetValue(elem, i);
 			}
 			return arr;
@@ -128,6 +128,6 @@ public static class BlockDeserializer
 
 	public static T Deserialize<T>(byte[] buffer, int ptr = 0, BlockSerializer.SerializeOptions flags = BlockSerializer.SerializeOptions.None)
 	{
-		return (T)ParseArray(buffer, typeof(T), ref ptr, typeof(T).Assembly, flags);
+		return (T)ParseValue(buffer, typeof(T), ref ptr, typeof(T).Assembly, flags);
 	}
 }
