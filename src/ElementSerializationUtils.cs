@@ -39,7 +39,7 @@ public static class BlockDeserializer
 		return result;
 	}
 
-	static object Parse(byte[] buffer, Type t, ref int ptr, BlockSerializer.SerializeOptions flags)
+	static object ParseObject(byte[] buffer, Type t, ref int ptr, BlockSerializer.SerializeOptions flags)
 	{
 		if (t.IsArray)
 			return ParseValue(buffer, t, ref ptr, t.Assembly, flags);
@@ -121,7 +121,7 @@ public static class BlockDeserializer
 		}
 
 		if (t.Assembly == targetAssembly || t.GetCustomAttributes(typeof(SerializableAttribute), false).FirstOrDefault() != null)
-			return Parse(buffer, t, ref ptr, flags);
+			return ParseObject(buffer, t, ref ptr, flags);
 
 		throw new Exception("Unsupported type: " + t);
 	}
