@@ -55,26 +55,22 @@ public class BlockSerializer
 		}
 		if (value is int)
 		{
-			var dd = (int)value;
-			stm.WriteAll(BitConverter.GetBytes(dd));
+			stm.WriteAll(BitConverter.GetBytes((int)value));
 			return;
 		}
 		if (value is uint)
 		{
-			var dd = (uint)value;
-			stm.WriteAll(BitConverter.GetBytes(dd));
+			stm.WriteAll(BitConverter.GetBytes((uint)value));
 			return;
 		}
 		if (value is ulong)
 		{
-			var dd = (ulong)value;
-			stm.WriteAll(BitConverter.GetBytes(dd));
+			stm.WriteAll(BitConverter.GetBytes((ulong)value));
 			return;
 		}
 		if (value is long)
 		{
-			var dd = (long)value;
-			stm.WriteAll(BitConverter.GetBytes(dd));
+			stm.WriteAll(BitConverter.GetBytes((long)value));
 			return;
 		}
 		if (value is byte)
