@@ -56,18 +56,18 @@ public class EditMerger
 			if (item.Start < lastLine)
 				throw new Exception("Found overlapping edits to " + originalPath);
 			lastLine = item.End;
-			var repl = item.Lines.ArraySelect(x => TextLine.Create(x, false));
+			var replacement = item.Lines.ArraySelect(x => TextLine.Create(x, false));
 			if (item.Start != item.End && item.InsertedLineCount > 0)
 			{
-				var prefix   = TextLine.JoinLines(orig.Slice(item.Start + delta, item.RemovedLineCount));
-				var renamed  = string.Join("\n", item.Lines);
-				var subArtifact = new TextDiff.SourceInput(prefix, renamed);
-				if (subArtifact.OldText.LineCount != item.RemovedLineCount)
+				var oldText   = TextLine.JoinLines(orig.Slice(item.Start + delta, item.RemovedLineCount));
+				var newText  = string.Join("\n", item.Lines);
+				var rangeDiff = new TextDiff.SourceInput(oldText, newText);
+				if (rangeDiff.OldText.LineCount != item.RemovedLineCount)
 					throw new Exception("Inconsistent line counts");
-				if (subArtifact.NewText.LineCount != item.InsertedLineCount)
+				if (rangeDiff.NewText.LineCount != item.InsertedLineCount)
 					throw new Exception("Inconsistent line counts");
 
-				foreach (var operation in subArtifact.Lines)
+				foreach (var operation in rangeDiff.Lines)
 					collector.Add(new SequenceDiff.DiffHunk
 					{
 						StartA = item.Start + operation.StartA,
@@ -85,7 +85,7 @@ public class EditMerger
 					CountB = item.InsertedLineCount
 				});
 			orig.RemoveRange(item.Start + delta, item.End - item.Start);
-			orig.InsertRange(item.Start + delta, repl);
+			orig.InsertRange(item.Start + delta, replacement);
 			delta += item.InsertedLineCount - item.RemovedLineCount;
 		}
 		return new TextDiff(TextDiff.LoadText(originalText), TextDiff.LoadText(TextLine.JoinLines(orig)), DiffUtils.Coalesce(collector), AccessMask.Read);
