@@ -28,7 +28,7 @@ public class PropertyFileProcessor
             foreach (var prop in cls.Properties ?? new string[0])
                 propertyNames[prop] = cls;
 
-        var ar = new List<MatchedProperty>();
+        var matches = new List<MatchedProperty>();
         for (int i = 0; i < normalizedLines.Length; i++)
         {
             if (filter != null && filter.Accepts(normalizedLines[i]))
@@ -63,7 +63,7 @@ public class PropertyFileProcessor
                 ConfigurationFilePropertyClass other;
                 if (name != null && value != null && propertyNames.TryGetValue(name, out other) && other.Equals(cls))
                 {
-                    ar.Add(new MatchedProperty
+                    matches.Add(new MatchedProperty
                     {
                         LineIndex = i,
                         Match = m,
@@ -72,17 +72,17 @@ public class PropertyFileProcessor
                         Rule = cls
                     });
 
-                    int x;
-                    duplicates.TryGetValue(name, out x);
-                    duplicates[name] = x + 1;
+                    int count;
+                    duplicates.TryGetValue(name, out count);
+                    duplicates[name] = count + 1;
                     break;
                 }
             }
         }
 
-        ar.RemoveAll((v) => duplicates[v.Key] > 1);
+        matches.RemoveAll((v) => duplicates[v.Key] > 1);
 
-        return ar.ToArray();
+        return matches.ToArray();
     }
 
     public struct GeneratedLine
@@ -98,24 +98,24 @@ public class PropertyFileProcessor
     public static GeneratedLine[] GenerateChanges(MatchedProperty[] parsedLines, Dictionary<string, string> newPropertyList)
     {
         List<GeneratedLine> difs = new List<GeneratedLine>();
-        foreach (var x in parsedLines)
+        foreach (var property in parsedLines)
         {
-            var c = x.Rule;
-            string v;
-            if (!newPropertyList.TryGetValue(x.Key, out v) || v == x.Value)
+            var rule = property.Rule;
+            string newValue;
+            if (!newPropertyList.TryGetValue(property.Key, out newValue) || newValue == property.Value)
                 continue;
 
             string indent = " ";
-            if (c.IndentIndex > 0 && x.Match.Groups[c.IndentIndex].Success)
-                indent = x.Match.Groups[c.IndentIndex].Value;
+            if (rule.IndentIndex > 0 && property.Match.Groups[rule.IndentIndex].Success)
+                indent = property.Match.Groups[rule.IndentIndex].Value;
 
             string newLine = "";
-            if (c.UndefTemplate != null && v == "")
-                newLine = InterpolateVariables(c.UndefTemplate, x.Key, indent, v, x.Match);
+            if (rule.UndefTemplate != null && newValue == "")
+                newLine = InterpolateVariables(rule.UndefTemplate, property.Key, indent, newValue, property.Match);
             else
-                newLine = InterpolateVariables(c.Template, x.Key, indent, v, x.Match);
+                newLine = InterpolateVariables(rule.Template, property.Key, indent, newValue, property.Match);
 
-            difs.Add(new GeneratedLine() { LineNumber = x.LineIndex, Text = newLine });
+            difs.Add(new GeneratedLine() { LineNumber = property.LineIndex, Text = newLine });
         }
         return difs.ToArray();
     }
@@ -141,45 +141,45 @@ public class PropertyFileProcessor
         return new KeyValuePair<string, string>(v.Substring(0, iColon), v.Substring(iColon + 1));
     }
 
-    static string InterpolateVariables(string v, string name, string indent, string value, Match m)
+    static string InterpolateVariables(string template, string name, string indent, string value, Match m)
     {
         string[] positional = new string[] { name, indent, value };
 
         Regex rx = new Regex(@"\{[^{}]+\}");
 
         List<Group> groups = SafeCastToList<Group>(m?.Groups);
-        string result = v;
+        string result = template;
 
-        List<Match> l = SafeCastToList<Match>(rx.Matches(v));
-        l.Sort((left, right) => right.Index.CompareTo(left.Index));
-        foreach (Match var in l)
+        List<Match> placeholders = SafeCastToList<Match>(rx.Matches(template));
+        placeholders.Sort((left, right) => right.Index.CompareTo(left.Index));
+        foreach (Match placeholder in placeholders)
         {
-            string content = var.Value.Trim(new char[] { '{', '}' });
+            string content = placeholder.Value.Trim(new char[] { '{', '}' });
             string toSub = null;
             int ipos;
             if (Int32.TryParse(content, out ipos))
             {
                 if (ipos < 0 || ipos >= positional.Length)
-                    throw new Exception(string.Format("Invalid index {0} in {1}", ipos, v));
+                    throw new Exception(string.Format("Invalid index {0} in {1}", ipos, template));
                 toSub = positional[ipos];
             }
             else if (content.StartsWith("g"))
             {
-                var vg = SplitPair(content.Substring(1), ':', content.Substring(1), "");
-                if (!Int32.TryParse(vg.Key, out ipos) || ipos < 0)
-                    throw new Exception("Invalid group index: " + content + " in " + v);
+                var pair = SplitPair(content.Substring(1), ':', content.Substring(1), "");
+                if (!Int32.TryParse(pair.Key, out ipos) || ipos < 0)
+                    throw new Exception("Invalid group index: " + content + " in " + template);
                 if (groups != null && ipos >= 0 && ipos < groups.Count)
-                    toSub = groups[ipos].Value ?? vg.Value;
+                    toSub = groups[ipos].Value ?? pair.Value;
                 else
-                    toSub = vg.Value;
+                    toSub = pair.Value;
             }
             else if (content == "name")
                 toSub = name;
             else if (content == "value")
                 toSub = value;
             else
-                throw new Exception("Unknown format argument: " + content + " in " + v);
-            result = result.Substring(0, var.Index) + toSub + result.Substring(var.Index + var.Length);
+                throw new Exception("Unknown format argument: " + content + " in " + template);
+            result = result.Substring(0, placeholder.Index) + toSub + result.Substring(placeholder.Index + placeholder.Length);
         }
         return result;
     }
