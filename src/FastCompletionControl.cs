@@ -23,14 +23,14 @@ public class FastCompletionControl : CompletionFilterControl
 		{
 			TextRange2 span;
 			bool includeCursorChar;
-			var fm = EditorTextExtensions.ComputeCompletionFilter(document, cursor, out span, out includeCursorChar, Logger);
-			Logger.Log($"Initial filter for ({span}): '{fm}' ({fm?.Length} characters)", ExportFlags.None);
+			var filterText = EditorTextExtensions.ComputeCompletionFilter(document, cursor, out span, out includeCursorChar, Logger);
+			Logger.Log($"Initial filter for ({span}): '{filterText}' ({filterText?.Length} characters)", ExportFlags.None);
 
 			var compiled = GetCurrentFilter();
 			var result = compiled.Result;
 			if (result.HasUniqueMatch && hardFilter && includeCursorChar)
 				if (result.Selected.HasIndex)
-					return callback(fm, result.Selected.Index, span);
+					return callback(filterText, result.Selected.Index, span);
 
 			if (compiled.ShouldReset)
 				Options.Categories = 0;
