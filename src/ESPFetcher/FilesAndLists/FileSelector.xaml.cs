@@ -163,23 +163,23 @@ namespace Dravidor.GUI.WPF.FilesAndLists
         /// <returns></returns>
         public IFormatter LookupFSAccessor()
         {
-            IFormatter pi = null;
+            IFormatter fsAccessor = null;
             try
             {
-                pi = TryFindResource(FSAccessorKey) as IFormatter;
+                fsAccessor = TryFindResource(FSAccessorKey) as IFormatter;
             }
             catch
             {
             }
             if (FilterRemoteFSAccessor != null)
             {
-                FsAccessorEventArgs args = new FsAccessorEventArgs() { FsAccessor = pi };
+                FsAccessorEventArgs args = new FsAccessorEventArgs() { FsAccessor = fsAccessor };
                 FilterRemoteFSAccessor(this, args);
-                pi = args.FsAccessor;
+                fsAccessor = args.FsAccessor;
             }
-            if (pi == null)
-                pi = DefaultFSAccessor.Default;
-            return pi;
+            if (fsAccessor == null)
+                fsAccessor = DefaultFSAccessor.Default;
+            return fsAccessor;
         }
 
         /// <summary>
@@ -201,15 +201,15 @@ namespace Dravidor.GUI.WPF.FilesAndLists
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             IFormatter accessor = LookupFSAccessor();
-            IVisitor pt = LookupPathTransformer();
+            IVisitor transformer = LookupPathTransformer();
             try
             {
                 PathTransformArgs remap = new PathTransformArgs { Mode = Visibility2.Visible, Path = Text, RelatedVariables = RelatedVariableNames, FsAccessor = accessor , RelativePaths = RequestRelativePaths, AllowedTransformations = AllowedPathTransformations};
 
                 if (!string.IsNullOrEmpty(remap.Path))
                 {
-                    if (pt != null)
-                        pt.Visit(remap);
+                    if (transformer != null)
+                        transformer.Visit(remap);
                     MapPath?.Invoke(this, remap);
                 }
 
@@ -249,8 +249,8 @@ namespace Dravidor.GUI.WPF.FilesAndLists
                     }
 
                     remap.Mode = Visibility2.Hidden;
-                    if (pt != null)
-                        pt.Visit(remap);
+                    if (transformer != null)
+                        transformer.Visit(remap);
                     MapPath?.Invoke(this, remap);
                     Text = remap.Path;
                 }
