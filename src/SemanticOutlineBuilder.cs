@@ -25,19 +25,19 @@ class SemanticOutlineBuilder
 		int? sentinel = null;
 		for (int i = 0; ; i++)
 		{
-			int lineCount = GetDistinctLineCount(elements, i);
+			int lineCount = CountDuplicateNames(elements, i);
 			if (lineCount == 0)
 				return i;
 
 			if (sentinel == null)
-				sentinel = GetDistinctLineCount(elements, int.MaxValue);
+				sentinel = CountDuplicateNames(elements, int.MaxValue);
 
 			if (lineCount == sentinel)
 				return i;
 		}
 	}
 
-	private static int GetDistinctLineCount(IEnumerable<OutlineNode> elements, int firstCharacters)
+	private static int CountDuplicateNames(IEnumerable<OutlineNode> elements, int firstCharacters)
 	{
 		HashSet<string> hashset  = new HashSet<string>();
 		int             distinct = 0;
