@@ -54,7 +54,7 @@ class SemanticOutlineBuilder
 		return distinct;
 	}
 
-	private int[] EnsureLineNumberHash()
+	private int[] EnsureLineMap()
 	{
 		if (lineNumberHashset != null)
 			return lineNumberHashset;
@@ -91,7 +91,7 @@ class SemanticOutlineBuilder
 			if (!hole.IsMatch && hole.CountA > 0 && hole.CountB > 0)
 			{
 				//Apparently the sequence changed order
-				var repoin     = EnsureLineNumberHash();
+				var repoin     = EnsureLineMap();
 				var newPositions = new int[hole.CountB];
 				int        prevIdx      = 0;
 				for (int i = 0; i < hole.CountB; i++)
