@@ -11,7 +11,7 @@ class SemanticOutlineBuilder
 	private readonly CaretOutlineController resolver;
 	private readonly TextDiff        tree;
 	private readonly OutlineNode[]    prevElements;
-	private          int[]             lineNumberHashset;
+	private          int[]             lineMapCache;
 
 	public SemanticOutlineBuilder(CaretOutlineController resolver, TextDiff tree, IEnumerable<OutlineNode> prevElements)
 	{
@@ -25,14 +25,14 @@ class SemanticOutlineBuilder
 		int? sentinel = null;
 		for (int i = 0; ; i++)
 		{
-			int lineCount = CountDuplicateNames(elements, i);
-			if (lineCount == 0)
+			int duplicates = CountDuplicateNames(elements, i);
+			if (duplicates == 0)
 				return i;
 
 			if (sentinel == null)
 				sentinel = CountDuplicateNames(elements, int.MaxValue);
 
-			if (lineCount == sentinel)
+			if (duplicates == sentinel)
 				return i;
 		}
 	}
@@ -40,24 +40,24 @@ class SemanticOutlineBuilder
 	private static int CountDuplicateNames(IEnumerable<OutlineNode> elements, int firstCharacters)
 	{
 		HashSet<string> hashset  = new HashSet<string>();
-		int             distinct = 0;
+		int             duplicates = 0;
 		foreach (var element in elements)
 		{
 			var name = SegmentExtensions.GetDisplayName(element.Identity, firstCharacters);
 			if (name == null)
 				continue;
 			if (hashset.Contains(name))
-				distinct++;
+				duplicates++;
 			hashset.Add(name);
 		}
 
-		return distinct;
+		return duplicates;
 	}
 
 	private int[] EnsureLineMap()
 	{
-		if (lineNumberHashset != null)
-			return lineNumberHashset;
+		if (lineMapCache != null)
+			return lineMapCache;
 		var lineMap = new int[tree.NewText.LineCount];
 		var tracker = default(DiffUtils.UnchangedRangeTracker);
 		DiffUtils.MatchCallback callback = (oldLine, newLine) => lineMap[newLine] = oldLine + 1;
@@ -74,16 +74,16 @@ class SemanticOutlineBuilder
 			}
 		tracker.TakeUnchangedUpTo(tree.OldText.LineCount, tree.NewText.LineCount).InvokeEach(callback);
 
-		return lineNumberHashset = lineMap;
+		return lineMapCache = lineMap;
 	}
 
 	public PresentableSemanticOutlineNode[] BuildDiffNodes(IEnumerable<OutlineNode> newElements, PresentableSemanticOutlineNode parent)
 	{
 		var newElementsArray = newElements.ToArray();
 		int commonPrefix     = CountDuplicateRounds(prevElements.Concat(newElementsArray));
-		var allPrevNames = prevElements.ArraySelect(global => SegmentExtensions.GetDisplayName(global.Identity, commonPrefix) ?? "");
+		var allPrevNames = prevElements.ArraySelect(element => SegmentExtensions.GetDisplayName(element.Identity, commonPrefix) ?? "");
 		var comparison      =
-		        SequenceDiff.Compute(allPrevNames, newElementsArray.ArraySelect(semantic => SegmentExtensions.GetDisplayName(semantic.Identity, commonPrefix) ?? ""),
+		        SequenceDiff.Compute(allPrevNames, newElementsArray.ArraySelect(element => SegmentExtensions.GetDisplayName(element.Identity, commonPrefix) ?? ""),
 		                                        StringComparer.OrdinalIgnoreCase);
 		var nodes      = new List<PresentableSemanticOutlineNode>();
 		foreach (var hole in HunkMatcher.Split(comparison, prevElements.Length, newElementsArray.Length))
@@ -91,22 +91,22 @@ class SemanticOutlineBuilder
 			if (!hole.IsMatch && hole.CountA > 0 && hole.CountB > 0)
 			{
 				//Apparently the sequence changed order
-				var repoin     = EnsureLineMap();
+				var lineMap     = EnsureLineMap();
 				var newPositions = new int[hole.CountB];
 				int        prevIdx      = 0;
 				for (int i = 0; i < hole.CountB; i++)
 				{
-					int line = repoin.TryGet(newElementsArray[hole.IndexB + i].Coordinates.Line) - 1;
+					int line = lineMap.TryGet(newElementsArray[hole.IndexB + i].Coordinates.Line) - 1;
 					newPositions[i] = -1;
 					for (; prevIdx < hole.CountA; prevIdx++)
 					{
-						int m = prevElements[hole.IndexA + prevIdx].Coordinates.Line;
-						if (m == line)
+						int prevLine = prevElements[hole.IndexA + prevIdx].Coordinates.Line;
+						if (prevLine == line)
 						{
 							newPositions[i] = prevIdx;
 							break;
 						}
-						if (m > line)
+						if (prevLine > line)
 							break;
 					}
 				}
