@@ -101,7 +101,7 @@ public static class ProcessSignals
              }
 		}
 
-		public void Start3()
+		public void Start()
          {
 			waiting = true;
 			signalTime = DateTime.Now;
@@ -138,7 +138,7 @@ public static class ProcessSignals
 			this.host = host;
 		}
 
-		public void Start3()
+		public void Start()
          {
 			startTime = DateTime.Now;
 		}
@@ -168,7 +168,7 @@ public static class ProcessSignals
 	
 	public interface IInterruptWatcher : IDisposable
      {
-        void Start3();
+        void Start();
         void Finish();
         void Cancel();
         void MarkHandled();

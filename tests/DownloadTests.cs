@@ -359,12 +359,12 @@ public class DownloadTests : IDisposable
 		var host = new Host();
 		using (var quick = ProcessSignals.CreateInterruptWatcher(true, host))
 		{
-			quick.Start3();
+			quick.Start();
 			quick.Finish();
 		}
 		using (var handled = ProcessSignals.CreateInterruptWatcher(true, host))
 		{
-			handled.Start3();
+			handled.Start();
 			handled.MarkHandled();
 			handled.Finish();
 		}

@@ -111,7 +111,7 @@ public abstract class ProcessRunner : IScriptSession
 		{
 			watcher?.Dispose();
 			watcher = ProcessSignals.CreateInterruptWatcher(useCtrlBreak, interruptHost);
-			watcher.Start3();
+			watcher.Start();
 		}
 	}
 
