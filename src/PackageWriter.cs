@@ -129,7 +129,7 @@ public class PackageWriter : IDisposable
 				sameChecksum.Add(file);
 		}
 
-		header.Column = maxPathLength;
+		header.MaxPathLength = maxPathLength;
 		_writer.Write(Encoding.UTF8.GetBytes(HeaderSignature));
 		_writer.Write(FormatVersion);
 		_writer.Write((int)header.Location);
@@ -137,7 +137,7 @@ public class PackageWriter : IDisposable
 		_writer.Write(header.File ?? "");
 		_writer.Write(header.Match ?? "");
 		_writer.Write(header.Context ?? "");
-		_writer.Write(header.Column);
+		_writer.Write(header.MaxPathLength);
 		_writer.Write(header.Offset);
 		_writer.Write((int)header.Source);
 

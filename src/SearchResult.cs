@@ -1,5 +1,5 @@
 // The header PackageWriter writes in front of a package: its kind, names and texts, the longest path inside
-// (Column, filled in by WritePackage), an offset and the source it came from.
+// (MaxPathLength, filled in by WritePackage), an offset and the source it came from.
 public class SearchResult
 {
 	public int Location;
@@ -7,7 +7,7 @@ public class SearchResult
 	public string File;
 	public string Match;
 	public string Context;
-	public int Column;
+	public int MaxPathLength;
 	public long Offset;
 	public int Source;
 }

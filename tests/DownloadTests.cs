@@ -265,7 +265,7 @@ public class DownloadTests : IDisposable
 
 		var text = Encoding.UTF8.GetString(Pipe("xz", "-d -c " + output, new byte[0]));
 		Assert.StartsWith(PackageWriter.HeaderSignature, text);
-		Assert.Equal(Path.Combine(root, "sub", "one.txt").Length - root.Length + 1, header.Column);
+		Assert.Equal(Path.Combine(root, "sub", "one.txt").Length - root.Length + 1, header.MaxPathLength);
 		Assert.Single(System.Text.RegularExpressions.Regex.Matches(text, "same-content"));
 		Assert.Contains("int main_function;", text);
 		Assert.Contains("unpacked-gzip", text);
