@@ -2,9 +2,9 @@ using System;
 
 public static class Comparers
 {
-    static AccessMode GetStringComparison() => OperatingSystem.IsWindows() ? AccessMode.None : OperatingSystem.IsMacOS() ? AccessMode.Write : AccessMode.Read;
+    static AccessMode DetectPlatform() => OperatingSystem.IsWindows() ? AccessMode.None : OperatingSystem.IsMacOS() ? AccessMode.Write : AccessMode.Read;
 
-    public static AccessMode ActiveMode = GetStringComparison();
+    public static AccessMode ActiveMode = DetectPlatform();
     public static class Current2 { public const AccessMode Windows = AccessMode.None; }
-    public static System.StringComparer NameComparer = GetStringComparison() == AccessMode.Read ? System.StringComparer.Ordinal : System.StringComparer.OrdinalIgnoreCase;
+    public static System.StringComparer NameComparer = DetectPlatform() == AccessMode.Read ? System.StringComparer.Ordinal : System.StringComparer.OrdinalIgnoreCase;
 }
