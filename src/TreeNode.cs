@@ -117,10 +117,10 @@ public abstract class CheckableTreeNode<TOwner, TEnum> : FilterableNode<TOwner, 
         RaisePropertyChanged(nameof(VisibleCheckState));
 
         foreach (var child in ChildNodes)
-            if (child as CheckableTreeNode<TOwner, TEnum> is CheckableTreeNode<TOwner, TEnum> modlistChildNode)
-                modlistChildNode.SetVisibleCheckState(value, false);
+            if (child is CheckableTreeNode<TOwner, TEnum> childNode)
+                childNode.SetVisibleCheckState(value, false);
 
-        if (Parent as CheckableTreeNode<TOwner, TEnum> is CheckableTreeNode<TOwner, TEnum> parentNode )
+        if (Parent is CheckableTreeNode<TOwner, TEnum> parentNode )
             parentNode.UpdateParentCheckState();
 
         MarkUnsaved();
@@ -138,7 +138,7 @@ public abstract class CheckableTreeNode<TOwner, TEnum> : FilterableNode<TOwner, 
             _Visibility = newState;
             RaisePropertyChanged(nameof(VisibleCheckState));
 
-            if (Parent as CheckableTreeNode<TOwner, TEnum> is CheckableTreeNode<TOwner, TEnum> parentNode)
+            if (Parent is CheckableTreeNode<TOwner, TEnum> parentNode)
                 parentNode.UpdateParentCheckState();
         }
     }
@@ -150,14 +150,14 @@ public abstract class CheckableTreeNode<TOwner, TEnum> : FilterableNode<TOwner, 
 
         foreach (var child in ChildNodes)
         {
-            if (child as CheckableTreeNode<TOwner, TEnum> is CheckableTreeNode<TOwner, TEnum> modlistChildNode)
+            if (child is CheckableTreeNode<TOwner, TEnum> childNode)
             {
                 if (first)
                 {
-                    commonValue = modlistChildNode.VisibleCheckState;
+                    commonValue = childNode.VisibleCheckState;
                     first = false;
                 }
-                else if (commonValue != modlistChildNode.VisibleCheckState)
+                else if (commonValue != childNode.VisibleCheckState)
                 {
                     commonValue = null;
                     break;
@@ -176,8 +176,8 @@ public abstract class CheckableTreeNode<TOwner, TEnum> : FilterableNode<TOwner, 
     public virtual void PropagateCheckState()
     {
         foreach (var child in ChildNodes)
-            if (child as CheckableTreeNode<TOwner, TEnum> is CheckableTreeNode<TOwner, TEnum> modlistChildNode)
-                modlistChildNode.PropagateCheckState();
+            if (child is CheckableTreeNode<TOwner, TEnum> childNode)
+                childNode.PropagateCheckState();
 
         if (ChildNodes.Count == 0)
             return;
