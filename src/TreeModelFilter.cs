@@ -26,8 +26,8 @@ public class NodeFilter<T> : NotifyingModel, IFilterable<T> where T : class, INa
         if (string.IsNullOrEmpty(Text))
             return FilterMatch.FromStatus(LogLevel2.None);
 
-        if (node as ITextFilterView is ITextFilterView assets)
-            return assets.ApplyTextFilter(Text);
+        if (node is ITextFilterView filterView)
+            return filterView.ApplyTextFilter(Text);
 
         var name = node.Name ?? "";
         if(name.IndexOf(Text, System.StringComparison.OrdinalIgnoreCase) >= 0)
