@@ -3,7 +3,7 @@ using Dravidor.ObjectSystem;
 
 public static class CommandExtensions
 {
-	public static IMessageSender GetCommand(this DocumentHost host)
+	public static IMessageSender GetMessageSender(this DocumentHost host)
 	{
 		if (host == null)
 			return null;

@@ -162,7 +162,7 @@ public class HostServicesTests
 
 			var target = new CommandTarget();
 			documents.KeyboardShortcuts.RegisterCommandTarget(documents, target, DispatchMode.Default);
-			var sender = cache.GetCommand();
+			var sender = cache.GetMessageSender();
 			sender.Send(documents, "Test.Run", null);
 			Assert.Same(sender, target.Sender);
 		}

@@ -74,7 +74,7 @@ public class LeftoverTests
 		// A host without a node reports nowhere and gets no sender.
 		var lone = Make<DocumentHost>(out _);
 		lone.ReportException(error, "x");
-		Assert.Null(lone.GetCommand());
+		Assert.Null(lone.GetMessageSender());
 	}
 
 	class Target : ISystematicCommandTarget { }
