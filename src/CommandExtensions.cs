@@ -41,7 +41,7 @@ public static class CommandExtensions
 		return host.SystematicNode?.Data?.StatusReporter?.GetStatusTracker(host.SystematicNode, key);
 	}
 
-	public static IDocumentManager FindCommand(this IDocumentRegistry registry, string path)
+	public static IDocumentManager OpenDocumentForPath(this IDocumentRegistry registry, string path)
 	{
 		return registry.OpenDocument(path, registry.Layout?.DocumentTypes.FindForPath(path));
 	}

@@ -64,8 +64,8 @@ public class LeftoverTests
 		Assert.Matches(@"^parse - \d+ms$", (string)status[2]);
 
 		// A file opens with the router its document type gives; an unknown one with none.
-		node.FindCommand("/src/main.c");
-		node.FindCommand("/src/readme");
+		node.OpenDocumentForPath("/src/main.c");
+		node.OpenDocumentForPath("/src/readme");
 		var opens = nodeFake.Calls.Where(c => c.Name == "OpenDocument").ToArray();
 		Assert.Equal("/src/main.c", opens[0].Args[0]);
 		Assert.NotNull(opens[0].Args[1]);
