@@ -46,7 +46,7 @@ public static class CommandExtensions
 		return registry.OpenDocument(path, registry.Layout?.DocumentTypes.FindForPath(path));
 	}
 
-	public static IDocumentManager FindMenuCommand(this IDocumentOpener opener, string path)
+	public static IDocumentManager OpenForPath(this IDocumentOpener opener, string path)
 	{
 		return opener.Open(path, opener.Layout?.DocumentTypes.FindForPath(path));
 	}
