@@ -23,15 +23,15 @@ public struct WhitespaceInfo
 		return c == '\t' || c == '\r' || c == '\n';
 	}
 
-	public static WhitespaceInfo Create(char v, bool continueParsingWord)
+	public static WhitespaceInfo Create(char c, bool continueParsingWord)
 	{
-		bool skippable = IsSkippableChar(v);
-		var pi = new WhitespaceInfo();
-		if (!continueParsingWord && (v == '\r' || v == '\n'))
-			pi.Ignorable = false;
+		bool skippable = IsSkippableChar(c);
+		var info = new WhitespaceInfo();
+		if (!continueParsingWord && (c == '\r' || c == '\n'))
+			info.Ignorable = false;
 		else
-			pi.Ignorable = skippable;
-		return pi;
+			info.Ignorable = skippable;
+		return info;
 	}
 }
 
