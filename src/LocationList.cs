@@ -78,7 +78,7 @@ public class LocationList
                 case EntryKind.Dereference:
                     return DereferenceEntry.Read3(ref reader);
                 case EntryKind.Register:
-                    return RegisterEntry.Read2(ref reader);
+                    return RegisterEntry.ReadRegister(ref reader);
                 default:
                     throw new NotSupportedException(("Invalid entry type: " + type));
             }
@@ -100,7 +100,7 @@ public class LocationList
                 writer.WriteByte((byte)EntryKind.Register);
                 writer.WriteUInt16((UInt16)Register);
             }
-            internal static LocationEntry Read2(ref BinaryBlockReader reader)
+            internal static LocationEntry ReadRegister(ref BinaryBlockReader reader)
             {
                 return new LocationEntry.RegisterEntry(reader.ReadInt16());
             }
