@@ -74,7 +74,7 @@ public class LocationList
             switch (type)
             {
                 case EntryKind.Offset:
-                    return OffsetEntry.Read4(ref reader);
+                    return OffsetEntry.ReadOffset(ref reader);
                 case EntryKind.Dereference:
                     return DereferenceEntry.Read3(ref reader);
                 case EntryKind.Register:
@@ -122,7 +122,7 @@ public class LocationList
                 writer.WriteByte((byte)EntryKind.Offset);
                 writer.WriteInt32(Offset);
             }
-            internal static LocationEntry Read4(ref BinaryBlockReader reader)
+            internal static LocationEntry ReadOffset(ref BinaryBlockReader reader)
             {
                 return new LocationEntry.OffsetEntry(reader.ReadInt32());
             }
