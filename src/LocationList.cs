@@ -76,7 +76,7 @@ public class LocationList
                 case EntryKind.Offset:
                     return OffsetEntry.ReadOffset(ref reader);
                 case EntryKind.Dereference:
-                    return DereferenceEntry.Read3(ref reader);
+                    return DereferenceEntry.ReadDereference(ref reader);
                 case EntryKind.Register:
                     return RegisterEntry.ReadRegister(ref reader);
                 default:
@@ -138,7 +138,7 @@ public class LocationList
             {
                 writer.WriteByte((byte)EntryKind.Dereference);
             }
-            internal static LocationEntry Read3(ref BinaryBlockReader reader)
+            internal static LocationEntry ReadDereference(ref BinaryBlockReader reader)
             {
                 return new LocationEntry.DereferenceEntry();
             }
