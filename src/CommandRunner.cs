@@ -30,7 +30,7 @@ public static class CommandRunner
 			}
 			var progress = progressParser?.Invoke(text);
 			if (progress.HasValue)
-				record?.ReportProgress3(progress.Value, text);
+				record?.ReportProgress(progress.Value, text);
 			else if (!quiet && record?.Progress != null)
 				record.WriteDebugLine(text, LogLevel.Info);
 		}

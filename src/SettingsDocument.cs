@@ -509,11 +509,11 @@ public static class ProgressExtensions
 			done = total;
 		if (done < 0) done = 0;
 		if (total <= 0)
-			record.ReportProgress3(-1, text);
+			record.ReportProgress(-1, text);
 		else
-			record.ReportProgress3((double)done / (double)total, text);
+			record.ReportProgress((double)done / (double)total, text);
 	}
-	public static void ReportProgress3(this IRecord record, double progress, string text = null) => record.Progress?.SetProgress(progress, text);
+	public static void ReportProgress(this IRecord record, double progress, string text = null) => record.Progress?.SetProgress(progress, text);
 	public static void WriteDebugLine(this IRecord record, string text, LogLevel level = LogLevel.Debug) => record.Progress.AddMessage(text, level);
 
 	public static IOperationContext AsProgress(this IRecord record) => record == null ? null : new ProgressAdapter(record);
@@ -523,7 +523,7 @@ public static class ProgressExtensions
 		private readonly IRecord record;
 		public ProgressAdapter(IRecord record) { this.record = record; }
 		public bool AbortRequested => record.IsCancellationRequested;
-		public void ReportProgress(string text, double? progress = null) => ProgressExtensions.ReportProgress3(this.record, progress ?? -1, text);
+		public void ReportProgress(string text, double? progress = null) => ProgressExtensions.ReportProgress(this.record, progress ?? -1, text);
 		public void ReportDebugLine(string text, LogLevel level = LogLevel.Debug) => ProgressExtensions.WriteDebugLine(this.record, text, level);
 		public void AttachException(System.Exception ex, string context = null) => ProgressExtensions.WriteDebugLine(this.record, context + ": " + ex.Message, LogLevel.Info);
 		public void Dispose() { }

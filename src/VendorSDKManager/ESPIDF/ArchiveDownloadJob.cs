@@ -95,7 +95,7 @@ public class ArchiveDownloadJob
         readonly IRecord _Record;
         public RecordLog(IRecord record) { _Record = record; }
         public bool AbortRequested => _Record.IsCancellationRequested;
-        public void ReportProgress(string text, double? progress = null) => _Record.ReportProgress3(progress ?? -1, text);
+        public void ReportProgress(string text, double? progress = null) => _Record.ReportProgress(progress ?? -1, text);
         public void ReportDebugLine(string text, LogLevel level) => _Record.WriteDebugLine(text, level);
         public void AttachException(Exception ex, string context) => _Record.WriteDebugLine(context + ": " + ex.Message, LogLevel.Info);
         public void Dispose() { }
