@@ -124,7 +124,7 @@ public class FileDownloader
 							{
 								((IScopeProvider)accumulatedReporter).BeginScope(downloader.Cancel, true);
 								downloader.ProgressChanged += (session, done, total, bytesPerSecond) =>
-									accumulatedReporter.ReportProgress2(done, total, string.Format("Average speed: {0}KB/s", bytesPerSecond / 1024));
+									accumulatedReporter.ReportProgress(done, total, string.Format("Average speed: {0}KB/s", bytesPerSecond / 1024));
 								if (accumulatedReporter.IsCancellationRequested)
 									throw new OperationCanceledException();
 							}
@@ -183,7 +183,7 @@ public class FileDownloader
 							if (dt.TotalSeconds > 1)
 								suffix = " @" + StringTools.FormatSizeTruncated((long)(args.BytesReceived / dt.TotalSeconds), true) + "/sec";
 
-							accumulatedReporter.ReportProgress2(args.BytesReceived,
+							accumulatedReporter.ReportProgress(args.BytesReceived,
 								args.TotalBytesToReceive, StringTools.FormatSizeTruncated(args.BytesReceived, true) + " done" + suffix);
 						};
 						((IScopeProvider)accumulatedReporter).BeginScope(() =>

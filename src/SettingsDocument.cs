@@ -503,7 +503,7 @@ public static class ProgressExtensions
 		catch (System.Exception ex) { stage.Fail(ex); return false; }
 		finally { stage.End(); }
 	}
-	public static void ReportProgress2(this IRecord record, long done, long total, string text)
+	public static void ReportProgress(this IRecord record, long done, long total, string text)
 	{
 		if (done > total)
 			done = total;
