@@ -22,13 +22,13 @@ public partial class DecodingHelpers : IDisposable
     List<SectionInfo> sectionInfos;
 
     /// <summary>The ELF file header</summary>
-    public readonly IRegisterBank ow7;
+    public readonly IRegisterBank FileHeader;
 
     /// <summary>The length of the file in bytes</summary>
     public readonly long p87;
 
-    public bool Is64Bit => ow7.Running;
-    public bool IsBigEndian => ow7.Overflow;
+    public bool Is64Bit => FileHeader.Running;
+    public bool IsBigEndian => FileHeader.Overflow;
 
     public DecodingHelpers(string path, ElfReaderOptions options, SectionEntry[] sectionOverrides)
     {
@@ -48,10 +48,10 @@ public partial class DecodingHelpers : IDisposable
 
             Type headerType = GetRecordType(typeof(IRegisterBank), ident[4] == 2);
             IBlobReader headerReader = CreateReader(headerType, ident[5] == 2);
-            ow7 = (IRegisterBank)headerReader.Read(a56(0, headerReader.Position), 0);
+            FileHeader = (IRegisterBank)headerReader.Read(a56(0, headerReader.Position), 0);
 
-            if (!Options.AcceptsFileType(ow7.Control))
-                throw new InvalidDataException(string.Format("{0} has an unsupported ELF file type ({1})", path, ow7.Control));
+            if (!Options.AcceptsFileType(FileHeader.Control))
+                throw new InvalidDataException(string.Format("{0} has an unsupported ELF file type ({1})", path, FileHeader.Control));
         }
         catch
         {
@@ -120,15 +120,15 @@ public partial class DecodingHelpers : IDisposable
             return sectionInfos;
 
         List<SectionInfo> result = new List<SectionInfo>();
-        int count = ow7.Interrupt;
-        if (ow7.Reload != 0 && count > 0)
+        int count = FileHeader.Interrupt;
+        if (FileHeader.Reload != 0 && count > 0)
         {
             IBlobReader reader = rn8(typeof(IBitfieldRecord));
-            byte[] table = a56((long)ow7.Reload, count * ow7.Deadtime);
+            byte[] table = a56((long)FileHeader.Reload, count * FileHeader.Deadtime);
             for (int i = 0; i < count; i++)
-                result.Add(new SectionInfo { wdb = (IBitfieldRecord)reader.Read(table, i * ow7.Deadtime) });
+                result.Add(new SectionInfo { wdb = (IBitfieldRecord)reader.Read(table, i * FileHeader.Deadtime) });
 
-            byte[] names = ow7.Enable < result.Count ? xrd(result[ow7.Enable].wdb) : null;
+            byte[] names = FileHeader.Enable < result.Count ? xrd(result[FileHeader.Enable].wdb) : null;
             foreach (SectionInfo info in result)
             {
                 info.p0g = names == null ? null : ReadString(names, (int)info.wdb.Name);

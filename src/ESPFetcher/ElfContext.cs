@@ -22,7 +22,7 @@ public partial class ElfContext : IDisposable
 
     /// <summary>False if the file could not be read as an ELF file (only when the constructor was asked not to throw)</summary>
     public bool IsValid => reader != null;
-    public IRegisterBank Header => reader?.ow7;
+    public IRegisterBank Header => reader?.FileHeader;
     public bool NeedSwap => reader?.IsBigEndian ?? false;
     public bool Is64Bit => reader?.Is64Bit ?? false;
 

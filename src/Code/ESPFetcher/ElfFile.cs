@@ -82,7 +82,7 @@ public class ElfFile
         List<LayoutEntry> layout = new List<LayoutEntry>();
         using (DecodingHelpers reader = new DecodingHelpers(path, options, (SectionEntry[])null)) 
         {
-            IRegisterBank header = reader.ow7;
+            IRegisterBank header = reader.FileHeader;
             fileHeader = new FileHeaderSection { Address = 0, ElfHeader = header };
             layout.Add(new LayoutEntry(fileHeader, header.Mode));
             List<DecodingHelpers.SectionInfo> sectionInfos = reader.axh();
