@@ -25,7 +25,7 @@ public partial class DecodingHelpers : IDisposable
     public readonly IRegisterBank FileHeader;
 
     /// <summary>The length of the file in bytes</summary>
-    public readonly long p87;
+    public readonly long FileLength;
 
     public bool Is64Bit => FileHeader.Running;
     public bool IsBigEndian => FileHeader.Overflow;
@@ -37,8 +37,8 @@ public partial class DecodingHelpers : IDisposable
         stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         try
         {
-            p87 = stream.Length;
-            byte[] ident = a56(0, Math.Min(16, (int)p87));
+            FileLength = stream.Length;
+            byte[] ident = a56(0, Math.Min(16, (int)FileLength));
             if (ident.Length < 16 || ident[0] != 0x7f || ident[1] != (byte)'E' || ident[2] != (byte)'L' || ident[3] != (byte)'F')
                 throw new InvalidDataException(path + " is not an ELF file");
             if (ident[4] != 1 && ident[4] != 2)
@@ -87,8 +87,8 @@ public partial class DecodingHelpers : IDisposable
     /// <summary>Reads 'length' bytes at the given file offset</summary>
     public byte[] a56(long offset, int length)
     {
-        if (offset < 0 || length < 0 || offset + length > p87)
-            throw new EndOfStreamException(string.Format("Cannot read 0x{0:x} bytes at 0x{1:x}: the ELF file is 0x{2:x} bytes long", length, offset, p87));
+        if (offset < 0 || length < 0 || offset + length > FileLength)
+            throw new EndOfStreamException(string.Format("Cannot read 0x{0:x} bytes at 0x{1:x}: the ELF file is 0x{2:x} bytes long", length, offset, FileLength));
         byte[] result = new byte[length];
         lock (stream)
         {

@@ -134,11 +134,11 @@ public class ElfFile
                     expectedOffset = entry.Part.Address + entry.Size;
                 }
             }
-            if (reader.p87 != expectedOffset) 
+            if (reader.FileLength != expectedOffset) 
             {
                 throw new Exception(string.Format(
                     "Unaccounted data at the end of the ELF file (0x{0:x} - 0x{1:x}). " +
-                    "The file cannot be edited.", expectedOffset, reader.p87));
+                    "The file cannot be edited.", expectedOffset, reader.FileLength));
             }
         }
     }
