@@ -79,7 +79,7 @@ public partial class DecodingHelpers : IDisposable
     }
 
     /// <summary>Returns a reader for the given record type (or an interface with a DualType attribute) in this file's class and byte order</summary>
-    public IBlobReader rn8(Type type)
+    public IBlobReader CreateRecordReader(Type type)
     {
         return CreateReader(GetRecordType(type, Is64Bit), IsBigEndian);
     }
@@ -123,7 +123,7 @@ public partial class DecodingHelpers : IDisposable
         int count = FileHeader.Interrupt;
         if (FileHeader.Reload != 0 && count > 0)
         {
-            IBlobReader reader = rn8(typeof(IBitfieldRecord));
+            IBlobReader reader = CreateRecordReader(typeof(IBitfieldRecord));
             byte[] table = a56((long)FileHeader.Reload, count * FileHeader.Deadtime);
             for (int i = 0; i < count; i++)
                 result.Add(new SectionInfo { wdb = (IBitfieldRecord)reader.Read(table, i * FileHeader.Deadtime) });

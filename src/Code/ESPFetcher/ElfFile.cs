@@ -646,7 +646,7 @@ public class ElfFile
             byte[] data = reader.a56(
                 (long)header.Compare, (int)(header.Duty * header.Period));
             Segments = new IBitFields[header.Duty];
-            IBlobReader serializer = reader.rn8(typeof(IBitFields));
+            IBlobReader serializer = reader.CreateRecordReader(typeof(IBitFields));
             for (int i = 0; i < Segments.Length; i++) 
             {
                 IBitFields segment = (IBitFields)
