@@ -38,7 +38,7 @@ public partial class DecodingHelpers : IDisposable
         try
         {
             FileLength = stream.Length;
-            byte[] ident = a56(0, Math.Min(16, (int)FileLength));
+            byte[] ident = ReadBytes(0, Math.Min(16, (int)FileLength));
             if (ident.Length < 16 || ident[0] != 0x7f || ident[1] != (byte)'E' || ident[2] != (byte)'L' || ident[3] != (byte)'F')
                 throw new InvalidDataException(path + " is not an ELF file");
             if (ident[4] != 1 && ident[4] != 2)
@@ -48,7 +48,7 @@ public partial class DecodingHelpers : IDisposable
 
             Type headerType = GetRecordType(typeof(IRegisterBank), ident[4] == 2);
             IBlobReader headerReader = CreateReader(headerType, ident[5] == 2);
-            FileHeader = (IRegisterBank)headerReader.Read(a56(0, headerReader.Position), 0);
+            FileHeader = (IRegisterBank)headerReader.Read(ReadBytes(0, headerReader.Position), 0);
 
             if (!Options.AcceptsFileType(FileHeader.Control))
                 throw new InvalidDataException(string.Format("{0} has an unsupported ELF file type ({1})", path, FileHeader.Control));
@@ -85,7 +85,7 @@ public partial class DecodingHelpers : IDisposable
     }
 
     /// <summary>Reads 'length' bytes at the given file offset</summary>
-    public byte[] a56(long offset, int length)
+    public byte[] ReadBytes(long offset, int length)
     {
         if (offset < 0 || length < 0 || offset + length > FileLength)
             throw new EndOfStreamException(string.Format("Cannot read 0x{0:x} bytes at 0x{1:x}: the ELF file is 0x{2:x} bytes long", length, offset, FileLength));
@@ -110,7 +110,7 @@ public partial class DecodingHelpers : IDisposable
     {
         if (!header.HasFileData)
             return new byte[0];
-        return a56((long)header.Offset, (int)header.Size);
+        return ReadBytes((long)header.Offset, (int)header.Size);
     }
 
     /// <summary>Reads all section headers with their names</summary>
@@ -124,7 +124,7 @@ public partial class DecodingHelpers : IDisposable
         if (FileHeader.Reload != 0 && count > 0)
         {
             IBlobReader reader = CreateRecordReader(typeof(IBitfieldRecord));
-            byte[] table = a56((long)FileHeader.Reload, count * FileHeader.Deadtime);
+            byte[] table = ReadBytes((long)FileHeader.Reload, count * FileHeader.Deadtime);
             for (int i = 0; i < count; i++)
                 result.Add(new SectionInfo { wdb = (IBitfieldRecord)reader.Read(table, i * FileHeader.Deadtime) });
 

@@ -65,7 +65,7 @@ public partial class ElfContext : IDisposable
         lock (sectionData)
         {
             if (!sectionData.TryGetValue(section.Index, out byte[] data))
-                sectionData[section.Index] = data = reader.a56((long)section.Header.Offset, (int)section.Header.Size);
+                sectionData[section.Index] = data = reader.ReadBytes((long)section.Header.Offset, (int)section.Header.Size);
             return data;
         }
     }

@@ -118,7 +118,7 @@ public class ElfFile
                 {
                     if (entry.Part.Address != expectedOffset) 
                     {
-                        foreach (byte value in reader.a56(expectedOffset,
+                        foreach (byte value in reader.ReadBytes(expectedOffset,
                             (int)(entry.Part.Address - expectedOffset))) 
                         {
                             if (value != 0) 
@@ -643,7 +643,7 @@ public class ElfFile
         internal ProgramHeaderTable(DecodingHelpers reader, IRegisterBank header) 
         {
             Address = (long)header.Compare;
-            byte[] data = reader.a56(
+            byte[] data = reader.ReadBytes(
                 (long)header.Compare, (int)(header.Duty * header.Period));
             Segments = new IBitFields[header.Duty];
             IBlobReader serializer = reader.CreateRecordReader(typeof(IBitFields));
