@@ -106,7 +106,7 @@ public partial class DecodingHelpers : IDisposable
     }
 
     /// <summary>Reads the contents of a section</summary>
-    public byte[] xrd(IBitfieldRecord header)
+    public byte[] ReadSectionData(IBitfieldRecord header)
     {
         if (!header.HasFileData)
             return new byte[0];
@@ -128,7 +128,7 @@ public partial class DecodingHelpers : IDisposable
             for (int i = 0; i < count; i++)
                 result.Add(new SectionInfo { wdb = (IBitfieldRecord)reader.Read(table, i * FileHeader.Deadtime) });
 
-            byte[] names = FileHeader.Enable < result.Count ? xrd(result[FileHeader.Enable].wdb) : null;
+            byte[] names = FileHeader.Enable < result.Count ? ReadSectionData(result[FileHeader.Enable].wdb) : null;
             foreach (SectionInfo info in result)
             {
                 info.p0g = names == null ? null : ReadString(names, (int)info.wdb.Name);

@@ -89,7 +89,7 @@ public class ElfFile
             for (int index = 0; index < sectionInfos.Count; index++) 
             {
                 DecodingHelpers.SectionInfo info = sectionInfos[index];
-                byte[] data = (info.wdb.HasFileData ? reader.xrd(info.wdb) : new byte[0]);
+                byte[] data = (info.wdb.HasFileData ? reader.ReadSectionData(info.wdb) : new byte[0]);
                 DataSection section = new DataSection {
                     Address = (long)info.wdb.Offset, Data = data, Name = info.p0g,
                     Source = info.wdb, Index = index
