@@ -114,7 +114,7 @@ public partial class DecodingHelpers : IDisposable
     }
 
     /// <summary>Reads all section headers with their names</summary>
-    public List<SectionInfo> axh()
+    public List<SectionInfo> ReadSectionInfos()
     {
         if (sectionInfos != null)
             return sectionInfos;

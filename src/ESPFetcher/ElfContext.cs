@@ -33,7 +33,7 @@ public partial class ElfContext : IDisposable
         try
         {
             reader = new DecodingHelpers(path, Options, sectionOverrides);
-            reader.axh();
+            reader.ReadSectionInfos();
         }
         catch (Exception e) when (e is InvalidDataException || e is EndOfStreamException)
         {
@@ -44,7 +44,7 @@ public partial class ElfContext : IDisposable
             return;
         }
 
-        List<DecodingHelpers.SectionInfo> infos = reader.axh();
+        List<DecodingHelpers.SectionInfo> infos = reader.ReadSectionInfos();
         for (int i = 0; i < infos.Count; i++)
             Sections.Add(new DecodingHelpers.Section(i, infos[i].p0g, infos[i].wdb));
     }

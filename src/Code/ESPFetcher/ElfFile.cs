@@ -85,7 +85,7 @@ public class ElfFile
             IRegisterBank header = reader.FileHeader;
             fileHeader = new FileHeaderSection { Address = 0, ElfHeader = header };
             layout.Add(new LayoutEntry(fileHeader, header.Mode));
-            List<DecodingHelpers.SectionInfo> sectionInfos = reader.axh();
+            List<DecodingHelpers.SectionInfo> sectionInfos = reader.ReadSectionInfos();
             for (int index = 0; index < sectionInfos.Count; index++) 
             {
                 DecodingHelpers.SectionInfo info = sectionInfos[index];
