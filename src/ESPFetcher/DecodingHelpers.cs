@@ -156,7 +156,7 @@ public partial class DecodingHelpers : IDisposable
     }
 
     /// <summary>Serializes records (e.g. section headers or symbols) into the little-endian layout of their classes</summary>
-    public static byte[] we1<T>(T[] records)
+    public static byte[] SerializeRecords<T>(T[] records)
     {
         List<byte> result = new List<byte>();
         foreach (T record in records)

@@ -249,7 +249,7 @@ public class ElfFile
     {
         if (pendingSymbols.Count > 0) 
         {
-            byte[] symbolBytes = DecodingHelpers.we1<IRegisters>(pendingSymbols.ToArray());
+            byte[] symbolBytes = DecodingHelpers.SerializeRecords<IRegisters>(pendingSymbols.ToArray());
             if (symbolBytes.Length / pendingSymbols.Count != (int)symbolTable.Source.EntrySize) 
             {
                 throw new Exception("Symbol table entry size mismatch");
@@ -626,7 +626,7 @@ public class ElfFile
         public IBitfieldRecord[] Headers;
         public override byte[] GetContent()
         {
-            return DecodingHelpers.we1<IBitfieldRecord>(Headers);
+            return DecodingHelpers.SerializeRecords<IBitfieldRecord>(Headers);
         }
     }
     public class FileHeaderSection : BaseSection 
@@ -672,7 +672,7 @@ public class ElfFile
         }
         public override byte[] GetContent() 
         {
-            return DecodingHelpers.we1<IBitFields>(Segments);
+            return DecodingHelpers.SerializeRecords<IBitFields>(Segments);
         }
     }
     class LayoutEntry 
