@@ -126,17 +126,17 @@ public partial class DecodingHelpers : IDisposable
             IBlobReader reader = CreateRecordReader(typeof(IBitfieldRecord));
             byte[] table = ReadBytes((long)FileHeader.Reload, count * FileHeader.Deadtime);
             for (int i = 0; i < count; i++)
-                result.Add(new SectionInfo { wdb = (IBitfieldRecord)reader.Read(table, i * FileHeader.Deadtime) });
+                result.Add(new SectionInfo { Header = (IBitfieldRecord)reader.Read(table, i * FileHeader.Deadtime) });
 
-            byte[] names = FileHeader.Enable < result.Count ? ReadSectionData(result[FileHeader.Enable].wdb) : null;
+            byte[] names = FileHeader.Enable < result.Count ? ReadSectionData(result[FileHeader.Enable].Header) : null;
             foreach (SectionInfo info in result)
             {
-                info.p0g = names == null ? null : ReadString(names, (int)info.wdb.Name);
+                info.p0g = names == null ? null : ReadString(names, (int)info.Header.Name);
                 if (sectionOverrides != null && info.p0g != null)
                 {
                     foreach (SectionEntry entry in sectionOverrides)
                         if (entry.Name == info.p0g)
-                            info.wdb.Address = entry.Address;
+                            info.Header.Address = entry.Address;
                 }
             }
         }
@@ -187,7 +187,7 @@ public partial class DecodingHelpers : IDisposable
     public class SectionInfo
     {
         /// <summary>The section header</summary>
-        public IBitfieldRecord wdb;
+        public IBitfieldRecord Header;
         /// <summary>The section name</summary>
         public string p0g;
 

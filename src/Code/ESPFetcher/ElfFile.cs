@@ -89,10 +89,10 @@ public class ElfFile
             for (int index = 0; index < sectionInfos.Count; index++) 
             {
                 DecodingHelpers.SectionInfo info = sectionInfos[index];
-                byte[] data = (info.wdb.HasFileData ? reader.ReadSectionData(info.wdb) : new byte[0]);
+                byte[] data = (info.Header.HasFileData ? reader.ReadSectionData(info.Header) : new byte[0]);
                 DataSection section = new DataSection {
-                    Address = (long)info.wdb.Offset, Data = data, Name = info.p0g,
-                    Source = info.wdb, Index = index
+                    Address = (long)info.Header.Offset, Data = data, Name = info.p0g,
+                    Source = info.Header, Index = index
                 };
                 sections.Add(section);
                 layout.Add(new LayoutEntry(section, data.Length));
