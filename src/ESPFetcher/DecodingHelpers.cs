@@ -131,11 +131,11 @@ public partial class DecodingHelpers : IDisposable
             byte[] names = FileHeader.Enable < result.Count ? ReadSectionData(result[FileHeader.Enable].Header) : null;
             foreach (SectionInfo info in result)
             {
-                info.p0g = names == null ? null : ReadString(names, (int)info.Header.Name);
-                if (sectionOverrides != null && info.p0g != null)
+                info.Name = names == null ? null : ReadString(names, (int)info.Header.Name);
+                if (sectionOverrides != null && info.Name != null)
                 {
                     foreach (SectionEntry entry in sectionOverrides)
-                        if (entry.Name == info.p0g)
+                        if (entry.Name == info.Name)
                             info.Header.Address = entry.Address;
                 }
             }
@@ -189,9 +189,9 @@ public partial class DecodingHelpers : IDisposable
         /// <summary>The section header</summary>
         public IBitfieldRecord Header;
         /// <summary>The section name</summary>
-        public string p0g;
+        public string Name;
 
-        public override string ToString() => p0g;
+        public override string ToString() => Name;
     }
 
     /// <summary>The fields of a section header, independent of the ELF class</summary>

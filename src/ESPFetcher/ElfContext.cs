@@ -46,7 +46,7 @@ public partial class ElfContext : IDisposable
 
         List<DecodingHelpers.SectionInfo> infos = reader.ReadSectionInfos();
         for (int i = 0; i < infos.Count; i++)
-            Sections.Add(new DecodingHelpers.Section(i, infos[i].p0g, infos[i].Header));
+            Sections.Add(new DecodingHelpers.Section(i, infos[i].Name, infos[i].Header));
     }
 
     public DecodingHelpers.Section FindSection(string name, bool throwIfMissing = false)

@@ -91,16 +91,16 @@ public class ElfFile
                 DecodingHelpers.SectionInfo info = sectionInfos[index];
                 byte[] data = (info.Header.HasFileData ? reader.ReadSectionData(info.Header) : new byte[0]);
                 DataSection section = new DataSection {
-                    Address = (long)info.Header.Offset, Data = data, Name = info.p0g,
+                    Address = (long)info.Header.Offset, Data = data, Name = info.Name,
                     Source = info.Header, Index = index
                 };
                 sections.Add(section);
                 layout.Add(new LayoutEntry(section, data.Length));
-                if (info.p0g == ".symtab") 
+                if (info.Name == ".symtab") 
                 {
                     symbolTable = section;
                 }
-                else if (info.p0g == ".strtab") 
+                else if (info.Name == ".strtab") 
                 {
                     stringTable = section;
                 }
