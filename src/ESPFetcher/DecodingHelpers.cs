@@ -266,7 +266,7 @@ public partial class DecodingHelpers : IDisposable
         public int EntrySize => (is64Bit ? 16 : 8) + (type == SHT_RELA ? (is64Bit ? 8 : 4) : 0);
 
         /// <summary>Decodes all relocations</summary>
-        public MemberReference[] m5d()
+        public MemberReference[] Decode()
         {
             int size = EntrySize;
             byte[] data = this.data;

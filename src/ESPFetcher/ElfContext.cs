@@ -73,7 +73,7 @@ public partial class ElfContext : IDisposable
     /// <summary>Decodes the relocations of a SHT_REL or SHT_RELA section</summary>
     public List<MemberReference> ReadRelocations(DecodingHelpers.Section relocationSection)
     {
-        return new DecodingHelpers.RecordTable(Is64Bit, relocationSection.Header.Type, ResolveData(relocationSection, false), NeedSwap).m5d().ToList();
+        return new DecodingHelpers.RecordTable(Is64Bit, relocationSection.Header.Type, ResolveData(relocationSection, false), NeedSwap).Decode().ToList();
     }
 
     /// <summary>

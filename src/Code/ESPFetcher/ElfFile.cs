@@ -243,7 +243,7 @@ public class ElfFile
     }
     public MemberReference[] DecodeRelocations(byte[] data, uint type)
     {
-        return new DecodingHelpers.RecordTable(Header.Running, type, data, Header.Overflow).m5d();
+        return new DecodingHelpers.RecordTable(Header.Running, type, data, Header.Overflow).Decode();
     }
     public void Save(string targetPath = null) 
     {
