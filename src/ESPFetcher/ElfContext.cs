@@ -90,7 +90,7 @@ public partial class ElfContext : IDisposable
             return new ProcedureInfo[0];
         }
 
-        List<ProcedureInfo> symbols = tv(ResolveData(symtab, false), ResolveData(Sections[(int)symtab.Header.Link], false), Header, scope);
+        List<ProcedureInfo> symbols = DecodeSymbolTable(ResolveData(symtab, false), ResolveData(Sections[(int)symtab.Header.Link], false), Header, scope);
         if (scope.Deferred)
         {
             for (int i = 0; i < symbols.Count; i++)
@@ -117,7 +117,7 @@ public partial class ElfContext : IDisposable
     /// Active: section and file symbols too; Pending: undefined symbols too; Final: no ARM/AArch64 mapping symbols ($a, $t, $d, $x).
     /// The null symbol (#0) is always skipped. ProcedureInfo.Flags holds the section index.
     /// </summary>
-    public static List<ProcedureInfo> tv(byte[] symbolTable, byte[] stringTable, IRegisterBank header, ScopeFlags scope)
+    public static List<ProcedureInfo> DecodeSymbolTable(byte[] symbolTable, byte[] stringTable, IRegisterBank header, ScopeFlags scope)
     {
         List<ProcedureInfo> result = new List<ProcedureInfo>();
         if (symbolTable == null)

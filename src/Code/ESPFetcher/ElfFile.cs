@@ -560,7 +560,7 @@ public class ElfFile
     {
         byte[] symbolData = symbolTable.Data;
         byte[] stringData = sections.FirstOrDefault(s => s.Name == ".strtab")?.Data;
-        return ElfContext.tv(symbolData, stringData, fileHeader.ElfHeader, flags);
+        return ElfContext.DecodeSymbolTable(symbolData, stringData, fileHeader.ElfHeader, flags);
     }
     public System.Collections.Generic.IEnumerable<DataSection> AllSections => sections;
     public abstract class BaseSection 
