@@ -41,11 +41,11 @@ internal class ByteSwappingBlobReader : IBlobReader
         }
     }
 
-    public int Position
+    public int RecordSize
     {
         get
         {
-            return this.inner.Position;
+            return this.inner.RecordSize;
         }
     }
 

@@ -48,7 +48,7 @@ public partial class DecodingHelpers : IDisposable
 
             Type headerType = GetRecordType(typeof(IRegisterBank), ident[4] == 2);
             IBlobReader headerReader = CreateReader(headerType, ident[5] == 2);
-            FileHeader = (IRegisterBank)headerReader.Read(ReadBytes(0, headerReader.Position), 0);
+            FileHeader = (IRegisterBank)headerReader.Read(ReadBytes(0, headerReader.RecordSize), 0);
 
             if (!Options.AcceptsFileType(FileHeader.Control))
                 throw new InvalidDataException(string.Format("{0} has an unsupported ELF file type ({1})", path, FileHeader.Control));

@@ -128,7 +128,7 @@ public partial class ElfContext : IDisposable
         if (header.Overflow)
             symbolReader = new ByteSwappingBlobReader(symbolReader, symbolType);
 
-        int entrySize = symbolReader.Position;
+        int entrySize = symbolReader.RecordSize;
         for (int index = 1; (index + 1) * entrySize <= symbolTable.Length; index++)
         {
             IRegisters symbol = (IRegisters)symbolReader.Read(symbolTable, index * entrySize);

@@ -4,5 +4,5 @@ public interface IBlobReader
     /// <summary>Reads the record at the given offset</summary>
     object Read(byte[] data, int offset);
     /// <summary>The size of one record in bytes</summary>
-    int Position { get; }
+    int RecordSize { get; }
 }

@@ -749,7 +749,7 @@ class StructSerializer : IBlobReader
         Marshal.FreeHGlobal(buffer);
         return data;
     }
-    public int Position => structSize;
+    public int RecordSize => structSize;
 }
 internal static class SerializerFactory 
 {
@@ -782,7 +782,7 @@ internal static class SerializerFactory
                 EntrySize = BitConverter.ToUInt32(data, offset + 36),
             };
         }
-        public int Position => 40;
+        public int RecordSize => 40;
     }
     class Symbol32Serializer : IBlobReader 
     {
@@ -797,6 +797,6 @@ internal static class SerializerFactory
                 SectionIndex = BitConverter.ToUInt16(data, offset + 14)
             };
         }
-        public int Position => 16;
+        public int RecordSize => 16;
     }
 }
