@@ -253,7 +253,7 @@ public class ElfTests
 		// 'bl' at 0x08001000 to 0x08001100, and to the new targets, as encoded by arm-none-eabi-ld
 		byte[] data = BitConverter.GetBytes(0xf87ef000u);
 		using (var writer = new PatchFormats.RelocationWriter(null))
-			writer.euc(0x08001000, (int)PatchFormats.RelocationWriter.ARMRelocationType.R_ARM_THM_CALL, 0x08001101, newTarget, data, 0);
+			writer.PatchRelocation(0x08001000, (int)PatchFormats.RelocationWriter.ARMRelocationType.R_ARM_THM_CALL, 0x08001101, newTarget, data, 0);
 		Assert.Equal(expected, BitConverter.ToUInt32(data, 0));
 	}
 }

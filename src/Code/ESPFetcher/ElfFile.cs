@@ -66,7 +66,7 @@ public class ElfFile
                     {
                         if (symbolPatches.TryGetValue((int)relocations[i].Index, out SymbolPatch patch)) 
                         {
-                            writer.euc(relocations[i].Address, relocations[i].Category, patch.Symbol.Address, patch.NewValue,
+                            writer.PatchRelocation(relocations[i].Address, relocations[i].Category, patch.Symbol.Address, patch.NewValue,
                                 target.Data, (int)(relocations[i].Address - target.Source.Address));
                             patchedCount++;
                         }

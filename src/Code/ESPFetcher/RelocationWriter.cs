@@ -46,7 +46,7 @@ namespace PatchFormats
         /// <param name="newSymbolValue">The symbol's new value</param>
         /// <param name="data">The contents of the section holding the field</param>
         /// <param name="offset">The offset of the field in data</param>
-        public void euc(ulong relocationAddress, int category, ulong oldSymbolValue, ulong newSymbolValue, byte[] data, int offset)
+        public void PatchRelocation(ulong relocationAddress, int category, ulong oldSymbolValue, ulong newSymbolValue, byte[] data, int offset)
         {
             ARMRelocationType type = (ARMRelocationType)category;
             uint delta = (uint)(newSymbolValue - oldSymbolValue);
