@@ -288,7 +288,7 @@ public partial class DecodingHelpers : IDisposable
                     result[i].Index = (int)(info >> 32);
                     result[i].Category = (int)(uint)info;
                     if (type == SHT_RELA)
-                        result[i].Offset = (ulong)BitConverter.ToInt64(data, offset + 16);
+                        result[i].Addend = (ulong)BitConverter.ToInt64(data, offset + 16);
                 }
                 else
                 {
@@ -297,7 +297,7 @@ public partial class DecodingHelpers : IDisposable
                     result[i].Index = (int)(info >> 8);
                     result[i].Category = (int)(info & 0xff);
                     if (type == SHT_RELA)
-                        result[i].Offset = (ulong)(long)BitConverter.ToInt32(data, offset + 8);
+                        result[i].Addend = (ulong)(long)BitConverter.ToInt32(data, offset + 8);
                 }
             }
             return result;
