@@ -286,7 +286,7 @@ public partial class DecodingHelpers : IDisposable
                     ulong info = BitConverter.ToUInt64(data, offset + 8);
                     result[i].Address = BitConverter.ToUInt64(data, offset);
                     result[i].Index = (int)(info >> 32);
-                    result[i].Category = (int)(uint)info;
+                    result[i].Type = (int)(uint)info;
                     if (type == SHT_RELA)
                         result[i].Addend = (ulong)BitConverter.ToInt64(data, offset + 16);
                 }
@@ -295,7 +295,7 @@ public partial class DecodingHelpers : IDisposable
                     uint info = BitConverter.ToUInt32(data, offset + 4);
                     result[i].Address = BitConverter.ToUInt32(data, offset);
                     result[i].Index = (int)(info >> 8);
-                    result[i].Category = (int)(info & 0xff);
+                    result[i].Type = (int)(info & 0xff);
                     if (type == SHT_RELA)
                         result[i].Addend = (ulong)(long)BitConverter.ToInt32(data, offset + 8);
                 }

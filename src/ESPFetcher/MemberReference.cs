@@ -3,13 +3,13 @@ using System.Collections.Generic;
 
 public struct MemberReference {
 	public UInt64 Address;
-	public Int32 Category;
+	public Int32 Type;
 	public Int32 Index;
 	public UInt64? Addend;
 	public bool HasCategory {
-		get { return Category != 0; }
+		get { return Type != 0; }
 	}
 	public override string ToString() {
-		return string.Format("0x{0:x8} => #{1}+0x{2:x} (Type={3})", Address, Index, Addend.GetValueOrDefault(), Category);
+		return string.Format("0x{0:x8} => #{1}+0x{2:x} (Type={3})", Address, Index, Addend.GetValueOrDefault(), Type);
 	}
 }

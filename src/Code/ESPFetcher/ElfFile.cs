@@ -66,7 +66,7 @@ public class ElfFile
                     {
                         if (symbolPatches.TryGetValue((int)relocations[i].Index, out SymbolPatch patch)) 
                         {
-                            writer.PatchRelocation(relocations[i].Address, relocations[i].Category, patch.Symbol.Address, patch.NewValue,
+                            writer.PatchRelocation(relocations[i].Address, relocations[i].Type, patch.Symbol.Address, patch.NewValue,
                                 target.Data, (int)(relocations[i].Address - target.Source.Address));
                             patchedCount++;
                         }
@@ -458,7 +458,7 @@ public class ElfFile
         {
             BitConverter.GetBytes(relocations[i].Address).CopyTo(a, i * 8);
             BitConverter.GetBytes((uint)((relocations[i].Index << 8) |
-                (relocations[i].Category & 0xff))).CopyTo(a, i * 8 + 4);
+                (relocations[i].Type & 0xff))).CopyTo(a, i * 8 + 4);
         }
         return a;
     }
@@ -469,7 +469,7 @@ public class ElfFile
         {
             BitConverter.GetBytes(relocations[i].Address).CopyTo(a, i * 16);
             BitConverter.GetBytes(
-                ((ulong)(uint)relocations[i].Index << 32) | (uint)relocations[i].Category).CopyTo(a, i * 16 + 8);
+                ((ulong)(uint)relocations[i].Index << 32) | (uint)relocations[i].Type).CopyTo(a, i * 16 + 8);
         }
         return a;
     }

@@ -67,7 +67,7 @@ public class BinaryImage
 
 	public SectionPosition ResolveRelocation(MemberReference reloc, ulong addend, bool limitToSymbolSize = false)
 	{
-		var type = (PatchFormats.RelocationWriter.ARMRelocationType)reloc.Category;
+		var type = (PatchFormats.RelocationWriter.ARMRelocationType)reloc.Type;
 		ulong offset = 0;
 		if (type == PatchFormats.RelocationWriter.ARMRelocationType.R_ARM_ABS32 || type == PatchFormats.RelocationWriter.ARMRelocationType.R_ARM_ABS32_NOI)
 			offset = addend;
