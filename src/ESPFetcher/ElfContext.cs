@@ -133,7 +133,7 @@ public partial class ElfContext : IDisposable
         {
             IRegisters symbol = (IRegisters)symbolReader.Read(symbolTable, index * entrySize);
             int kind = symbol.Status & 0x0f;
-            if (!scope.Active && (kind == STT_SECTION || kind == STT_FILE))
+            if (!scope.IncludeSectionAndFileSymbols && (kind == STT_SECTION || kind == STT_FILE))
                 continue;
             if (!scope.Pending && symbol.Port == 0)
                 continue;

@@ -3,7 +3,7 @@ using MeldeTia.Tools;
 
 public struct ScopeFlags
 {
-    public bool Active;
+    public bool IncludeSectionAndFileSymbols;
     public bool Pending;
     public bool Final;
     public bool Deferred;
@@ -30,8 +30,8 @@ public struct ScopeFlags
         return result;
     }
 
-    public static readonly ScopeFlags Default = new ScopeFlags { Active = false, Pending = true, Final = true };
-    public static readonly ScopeFlags Empty = new ScopeFlags { Active = true, Pending = false, Final = false };
+    public static readonly ScopeFlags Default = new ScopeFlags { IncludeSectionAndFileSymbols = false, Pending = true, Final = true };
+    public static readonly ScopeFlags Empty = new ScopeFlags { IncludeSectionAndFileSymbols = true, Pending = false, Final = false };
 }
 
 public struct GlobalTypeRef
