@@ -135,7 +135,7 @@ public partial class ElfContext : IDisposable
             int kind = symbol.Status & 0x0f;
             if (!scope.IncludeSectionAndFileSymbols && (kind == STT_SECTION || kind == STT_FILE))
                 continue;
-            if (!scope.Pending && symbol.Port == 0)
+            if (!scope.IncludeUndefined && symbol.Port == 0)
                 continue;
 
             string name = symbol.Control == 0 ? null : DecodingHelpers.ReadString(stringTable, (int)symbol.Control);

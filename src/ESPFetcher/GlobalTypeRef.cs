@@ -4,7 +4,7 @@ using MeldeTia.Tools;
 public struct ScopeFlags
 {
     public bool IncludeSectionAndFileSymbols;
-    public bool Pending;
+    public bool IncludeUndefined;
     public bool Final;
     public bool Deferred;
     public bool Resolved;
@@ -12,7 +12,7 @@ public struct ScopeFlags
     public ScopeFlags ClearPending()
     {
         var result = this;
-        result.Pending = false;
+        result.IncludeUndefined = false;
         return result;
     }
 
@@ -30,8 +30,8 @@ public struct ScopeFlags
         return result;
     }
 
-    public static readonly ScopeFlags Default = new ScopeFlags { IncludeSectionAndFileSymbols = false, Pending = true, Final = true };
-    public static readonly ScopeFlags Empty = new ScopeFlags { IncludeSectionAndFileSymbols = true, Pending = false, Final = false };
+    public static readonly ScopeFlags Default = new ScopeFlags { IncludeSectionAndFileSymbols = false, IncludeUndefined = true, Final = true };
+    public static readonly ScopeFlags Empty = new ScopeFlags { IncludeSectionAndFileSymbols = true, IncludeUndefined = false, Final = false };
 }
 
 public struct GlobalTypeRef

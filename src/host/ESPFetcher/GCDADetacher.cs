@@ -111,7 +111,7 @@ public partial class GcovDetacher
                 return new ObjectCoverage[0];
 
             ScopeFlags scope = ScopeFlags.Empty;
-            scope.Pending = true;
+            scope.IncludeUndefined = true;
             scope.Deferred = true;
             BinaryImage parser = new BinaryImage(elf, scope);
 
