@@ -139,7 +139,7 @@ public partial class ElfContext : IDisposable
                 continue;
 
             string name = symbol.Control == 0 ? null : DecodingHelpers.ReadString(stringTable, (int)symbol.Control);
-            if (scope.Final && IsMappingSymbol(name))
+            if (scope.SkipMappingSymbols && IsMappingSymbol(name))
                 continue;
 
             result.Add(new ProcedureInfo

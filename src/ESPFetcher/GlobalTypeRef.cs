@@ -5,7 +5,7 @@ public struct ScopeFlags
 {
     public bool IncludeSectionAndFileSymbols;
     public bool IncludeUndefined;
-    public bool Final;
+    public bool SkipMappingSymbols;
     public bool Deferred;
     public bool Resolved;
 
@@ -30,8 +30,8 @@ public struct ScopeFlags
         return result;
     }
 
-    public static readonly ScopeFlags Default = new ScopeFlags { IncludeSectionAndFileSymbols = false, IncludeUndefined = true, Final = true };
-    public static readonly ScopeFlags Empty = new ScopeFlags { IncludeSectionAndFileSymbols = true, IncludeUndefined = false, Final = false };
+    public static readonly ScopeFlags Default = new ScopeFlags { IncludeSectionAndFileSymbols = false, IncludeUndefined = true, SkipMappingSymbols = true };
+    public static readonly ScopeFlags Empty = new ScopeFlags { IncludeSectionAndFileSymbols = true, IncludeUndefined = false, SkipMappingSymbols = false };
 }
 
 public struct GlobalTypeRef
