@@ -91,7 +91,7 @@ public partial class ElfContext : IDisposable
         }
 
         List<ProcedureInfo> symbols = DecodeSymbolTable(ResolveData(symtab, false), ResolveData(Sections[(int)symtab.Header.Link], false), Header, scope);
-        if (scope.Deferred)
+        if (scope.NameSectionSymbols)
         {
             for (int i = 0; i < symbols.Count; i++)
             {

@@ -6,7 +6,7 @@ public struct ScopeFlags
     public bool IncludeSectionAndFileSymbols;
     public bool IncludeUndefined;
     public bool SkipMappingSymbols;
-    public bool Deferred;
+    public bool NameSectionSymbols;
     public bool Resolved;
 
     public ScopeFlags ClearPending()
@@ -26,7 +26,7 @@ public struct ScopeFlags
     public ScopeFlags MarkDeferred()
     {
         var result = this;
-        result.Deferred = true;
+        result.NameSectionSymbols = true;
         return result;
     }
 

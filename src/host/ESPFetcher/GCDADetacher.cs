@@ -112,7 +112,7 @@ public partial class GcovDetacher
 
             ScopeFlags scope = ScopeFlags.Empty;
             scope.IncludeUndefined = true;
-            scope.Deferred = true;
+            scope.NameSectionSymbols = true;
             BinaryImage parser = new BinaryImage(elf, scope);
 
             var infoBlocks = FindNativeInitAndExitMethods(parser, out var nativeMethods);
