@@ -109,7 +109,7 @@ public partial class ElfContext : IDisposable
     /// <summary>The named symbols defined in this file (no section, file, mapping or undefined symbols)</summary>
     public ProcedureInfo[] GetProcedures()
     {
-        return LoadSymbols(ScopeFlags.Default.ClearPending(), false).Where(s => s.Name != null).ToArray();
+        return LoadSymbols(ScopeFlags.Default.WithoutUndefined(), false).Where(s => s.Name != null).ToArray();
     }
 
     /// <summary>

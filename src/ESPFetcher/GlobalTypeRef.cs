@@ -9,7 +9,7 @@ public struct ScopeFlags
     public bool NameSectionSymbols;
     public bool Resolved;
 
-    public ScopeFlags ClearPending()
+    public ScopeFlags WithoutUndefined()
     {
         var result = this;
         result.IncludeUndefined = false;
