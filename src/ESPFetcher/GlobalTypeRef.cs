@@ -23,7 +23,7 @@ public struct ScopeFlags
         return result;
     }
 
-    public ScopeFlags MarkDeferred()
+    public ScopeFlags WithSectionNames()
     {
         var result = this;
         result.NameSectionSymbols = true;
