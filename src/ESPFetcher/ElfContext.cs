@@ -78,7 +78,7 @@ public partial class ElfContext : IDisposable
 
     /// <summary>
     /// Reads the symbol table (.symtab, or .dynsym if there is none). Section symbols get the names of their sections
-    /// when the scope asks for them (Deferred). Returns an empty array if the file has no symbols, unless mustExist is set.
+    /// when the scope asks for them (NameSectionSymbols). Returns an empty array if the file has no symbols, unless mustExist is set.
     /// </summary>
     public ProcedureInfo[] LoadSymbols(ScopeFlags scope, bool mustExist)
     {
@@ -114,7 +114,7 @@ public partial class ElfContext : IDisposable
 
     /// <summary>
     /// Decodes a symbol table. The scope selects the symbols:
-    /// Active: section and file symbols too; Pending: undefined symbols too; Final: no ARM/AArch64 mapping symbols ($a, $t, $d, $x).
+    /// IncludeSectionAndFileSymbols, IncludeUndefined, SkipMappingSymbols (no ARM/AArch64 mapping symbols: $a, $t, $d, $x).
     /// The null symbol (#0) is always skipped. ProcedureInfo.Flags holds the section index.
     /// </summary>
     public static List<ProcedureInfo> DecodeSymbolTable(byte[] symbolTable, byte[] stringTable, IRegisterBank header, ScopeFlags scope)
