@@ -136,7 +136,7 @@ public class FileTable2
 	internal static FileTable2 ReadLineProgram(DecodingHelpers.DwarfStreamReader reader, ulong offset, string compilationDirectory, ElfContext context, UnitHeader unitHeader, string primaryFileName, LineProgramUnit unit = null)
 	{
 		reader.Seek((long)offset, System.IO.SeekOrigin.Begin);
-		bool swapBytes = context.ao7;
+		bool swapBytes = context.NeedSwap;
 		PackedHeader header = default(PackedHeader);
 		byte[] buffer = new byte[8];
 		if (reader.Read(buffer, 0, 4) != 4)

@@ -9,9 +9,6 @@ public partial class ElfContext
     readonly Dictionary<string, DwarfSection> dwarfSections = new Dictionary<string, DwarfSection>();
     UnitHeader[] units;
 
-    /// <summary>Whether multi-byte values of the DWARF sections must be byte-swapped (big-endian file)</summary>
-    public bool ao7 => NeedSwap;
-
     public DwarfSection DebugInfoSection => GetDwarfSection(".debug_info");
     public DwarfSection DebugStrSection => GetDwarfSection(".debug_str");
     public DwarfSection DebugLineStrSection => GetDwarfSection(".debug_line_str");
