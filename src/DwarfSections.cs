@@ -58,22 +58,22 @@ public class AbbreviationTable {
         var attributes = new System.Collections.Generic.List<AbbreviationTable.AttributeSpec>();
 
         while (true) {
-            var code = reader.r97();
+            var code = reader.ReadLEB128U32();
             if (code == 0)
                 break;
 
             var abbreviation = new AbbreviationTable.Abbreviation();
-            abbreviation.Tag = (dwarf_tag)(ushort)reader.r97();
+            abbreviation.Tag = (dwarf_tag)(ushort)reader.ReadLEB128U32();
 			abbreviation.HasChildren = reader.ReadByte() != 0;
 			attributes.Clear();
 			while (true) {
-                var attribute = (dwarf_attribute)(ushort)reader.r97();
-				var form = (dwarf_form)(ushort)reader.r97();
+                var attribute = (dwarf_attribute)(ushort)reader.ReadLEB128U32();
+				var form = (dwarf_form)(ushort)reader.ReadLEB128U32();
 				var implicitConst = 0L;
 				if (attribute == 0 && form == 0)
 					break;
 				if (form == dwarf_form.DW_FORM_implicit_const)
-					implicitConst = reader.vu2();
+					implicitConst = reader.NextSLEB128();
                 attributes.Add(new AbbreviationTable.AttributeSpec {Attribute = attribute, Form = form, ImplicitConst = implicitConst});
             }
 			if (code != abbreviations.Count + 1 && indexMap == null) {

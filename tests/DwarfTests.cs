@@ -318,12 +318,12 @@ public class DwarfTests
 	public void StreamReaderDecodesLeb128StringsAndByteOrder()
 	{
 		var reader = new DecodingHelpers.DwarfStreamReader(new byte[] { 0xe5, 0x8e, 0x26, 0x7f, 0x80, 0x7f, (byte)'a', (byte)'b', 0, 0x12, 0x34, 0x56, 0x78, (byte)'z' }, true);
-		Assert.Equal((624485UL, -1L, -128L), (reader.NextULEB128(), reader.vu2(), reader.vu2()));
+		Assert.Equal((624485UL, -1L, -128L), (reader.NextULEB128(), reader.NextSLEB128(), reader.NextSLEB128()));
 		Assert.Equal(("ab", 0x1234U, 0x5678UL), (reader.gwh(), (uint)reader.ReadUInt16(), reader.ReadIntegralValue(2)));
 		Assert.Equal("z", reader.ReadString());
 		Assert.True(reader.HasReached_EOF);
 		Assert.Equal(-1, reader.ReadByte());
-		Assert.Throws<EndOfStreamException>(() => reader.r97());
+		Assert.Throws<EndOfStreamException>(() => reader.ReadLEB128U32());
 		Assert.Throws<EndOfStreamException>(() => reader.ReadUInt32());
 		reader.Position = 12;
 		Assert.Equal(2, reader.Read(new byte[4], 0, 4));

@@ -40,7 +40,7 @@ public class FileTable2
 	{
 		EntryFormat[] formats = ReadEntryFormats(reader);
 		byte[] buffer = new byte[8];
-		uint count = reader.r97();
+		uint count = reader.ReadLEB128U32();
 		List<FileLocation> entries = new List<FileLocation>();
 		for (uint i = 0; i < count; i++)
 		{
@@ -94,9 +94,9 @@ public class FileTable2
 		});
 		while (!string.IsNullOrEmpty(text = reader.gwh()))
 		{
-			uint directoryIndex = reader.r97();
-			reader.r97();
-			reader.r97();
+			uint directoryIndex = reader.ReadLEB128U32();
+			reader.ReadLEB128U32();
+			reader.ReadLEB128U32();
 			list.Add(new FileLocation
 			{
 				fileId = (int)directoryIndex,
@@ -127,8 +127,8 @@ public class FileTable2
 		EntryFormat[] formats = new EntryFormat[reader.ReadByte()];
 		for (int i = 0; i < formats.Length; i++)
 		{
-			formats[i].ContentType = (dwarf_file_table_content_type)reader.r97();
-			formats[i].Form = (dwarf_form)(ushort)reader.r97();
+			formats[i].ContentType = (dwarf_file_table_content_type)reader.ReadLEB128U32();
+			formats[i].Form = (dwarf_form)(ushort)reader.ReadLEB128U32();
 		}
 		return formats;
 	}
@@ -182,7 +182,7 @@ public class FileTable2
 		header.Priority = (byte)reader.ReadByte();
 		for (int i = 1; i <= header.Priority - 1; i++)
 		{
-			uint opcodeLength = reader.r97();
+			uint opcodeLength = reader.ReadLEB128U32();
 			unit?.StandardOpcodeLengths?.Add((byte)opcodeLength);
 		}
 		FileTable2 table;

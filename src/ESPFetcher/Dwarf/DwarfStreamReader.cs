@@ -131,9 +131,6 @@ public partial class DecodingHelpers
         }
 
         /// <summary>Unsigned LEB128 as uint</summary>
-        public uint r97() => (uint)NextULEB128();
-        /// <summary>Signed LEB128</summary>
-        public long vu2() => NextSLEB128();
         public uint ReadLEB128U32() => (uint)NextULEB128();
         public int ReadLEB128S32() => (int)NextSLEB128();
 
