@@ -319,7 +319,7 @@ public class DwarfTests
 	{
 		var reader = new DecodingHelpers.DwarfStreamReader(new byte[] { 0xe5, 0x8e, 0x26, 0x7f, 0x80, 0x7f, (byte)'a', (byte)'b', 0, 0x12, 0x34, 0x56, 0x78, (byte)'z' }, true);
 		Assert.Equal((624485UL, -1L, -128L), (reader.NextULEB128(), reader.NextSLEB128(), reader.NextSLEB128()));
-		Assert.Equal(("ab", 0x1234U, 0x5678UL), (reader.gwh(), (uint)reader.ReadUInt16(), reader.ReadIntegralValue(2)));
+		Assert.Equal(("ab", 0x1234U, 0x5678UL), (reader.ReadString(), (uint)reader.ReadUInt16(), reader.ReadIntegralValue(2)));
 		Assert.Equal("z", reader.ReadString());
 		Assert.True(reader.HasReached_EOF);
 		Assert.Equal(-1, reader.ReadByte());

@@ -82,7 +82,7 @@ public class FileTable2
 			compilationDirectory
 		};
 		string text;
-		while (!string.IsNullOrEmpty(text = reader.gwh()))
+		while (!string.IsNullOrEmpty(text = reader.ReadString()))
 		{
 			directoryList.Add(DebugSymbolFile.CombinePath(compilationDirectory, text));
 		}
@@ -92,7 +92,7 @@ public class FileTable2
 			fileId = 0,
 			fileName = primaryFileName
 		});
-		while (!string.IsNullOrEmpty(text = reader.gwh()))
+		while (!string.IsNullOrEmpty(text = reader.ReadString()))
 		{
 			uint directoryIndex = reader.ReadLEB128U32();
 			reader.ReadLEB128U32();

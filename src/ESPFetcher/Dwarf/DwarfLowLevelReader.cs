@@ -35,7 +35,7 @@ public class DwarfLowLevelReader
         bool isCie = is64Bit ? id == ulong.MaxValue : id == 0xffffffff;
         if (isCie)
         {
-            var cie = new DwarfCieRecord { Offset = offset, End = end, Version = (byte)reader.ReadByte(), Augmentation = reader.gwh() };
+            var cie = new DwarfCieRecord { Offset = offset, End = end, Version = (byte)reader.ReadByte(), Augmentation = reader.ReadString() };
             cie.AddressSize = addressSize;
             if (cie.Version >= 4)
             {

@@ -135,7 +135,7 @@ public partial class DecodingHelpers
         public int ReadLEB128S32() => (int)NextSLEB128();
 
         /// <summary>Reads a null-terminated UTF-8 string</summary>
-        public string gwh()
+        public string ReadString()
         {
             if (position < 0 || position >= data.Length)
                 throw new EndOfStreamException(string.Format("Cannot read a string from {0} at 0x{1:x}", name ?? "DWARF data", position));
@@ -146,8 +146,6 @@ public partial class DecodingHelpers
             position = Math.Min(end + 1, data.Length);
             return Encoding.UTF8.GetString(data, start, end - start);
         }
-
-        public string ReadString() => gwh();
 
         /// <summary>All bytes of the section (positions in the array are the reader's positions)</summary>
         public byte[] tha() => data;
