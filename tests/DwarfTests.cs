@@ -49,7 +49,7 @@ public class DwarfTests
 			unit.Walk(context.DebugInfoSection.SubReader(true), abbreviations, walker);
 			Assert.Equal(59, walker.Entries.Count);
 			Assert.Equal((firstEntry, dwarf_tag.DW_TAG_compile_unit, "sample.c"), walker.Entries[0]);
-			Assert.True(abbreviations.GetAbbrev(context.DebugInfoSection.SubReader(true).tha()[firstEntry]).HasChildren);
+			Assert.True(abbreviations.GetAbbrev(context.DebugInfoSection.SubReader(true).GetData()[firstEntry]).HasChildren);
 			Assert.Equal(new[] { "main", "pick", "bump", "sum_points", "scale" }, walker.Entries.Where(e => e.Tag == dwarf_tag.DW_TAG_subprogram).Select(e => e.Name));
 			Assert.Contains(((long)sumPoints, dwarf_tag.DW_TAG_subprogram, "sum_points"), walker.Entries);
 

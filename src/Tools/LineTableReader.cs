@@ -12,7 +12,7 @@ public static class LineTableReader
 {
 	public static void ExecuteProgram(LineProgramUnit unit, DecodingHelpers.DwarfStreamReader reader, LineTableReader.LineProgramRunner.RowCallback callback)
 	{
-		LineTableReader.LineProgramRunner.RunStateMachine(unit, new LineTableReader.LineProgramRunner.ByteReader(reader.tha()), callback);
+		LineTableReader.LineProgramRunner.RunStateMachine(unit, new LineTableReader.LineProgramRunner.ByteReader(reader.GetData()), callback);
 	}
 
 	public static LineTableReader.LineTable ReadLineTable(LineProgramUnit unit, DecodingHelpers.DwarfStreamReader reader, bool collectRows, ref bool[] usedFiles)
@@ -23,7 +23,7 @@ public static class LineTableReader
 		collector.Files = new List<SourceFile>();
 		collector.Rows = new List<LineRow>();
 		collector.HasRows = false;
-		LineTableReader.LineProgramRunner.RunStateMachine(collector.Unit, new LineTableReader.LineProgramRunner.ByteReader(reader.tha()), collector.OnRowEmitted);
+		LineTableReader.LineProgramRunner.RunStateMachine(collector.Unit, new LineTableReader.LineProgramRunner.ByteReader(reader.GetData()), collector.OnRowEmitted);
 		if (!collector.HasRows)
 		{
 			return null;

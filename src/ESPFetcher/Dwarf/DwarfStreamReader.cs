@@ -148,7 +148,7 @@ public partial class DecodingHelpers
         }
 
         /// <summary>All bytes of the section (positions in the array are the reader's positions)</summary>
-        public byte[] tha() => data;
+        public byte[] GetData() => data;
 
         /// <summary>Decodes an unsigned LEB128 value from a byte array and moves the position past it</summary>
         public static ulong ReadULEB128(byte[] data, ref int position)
