@@ -15,12 +15,12 @@ public partial class DecodingHelpers
         long position;
 
         /// <summary>Whether multi-byte values must be byte-swapped</summary>
-        public readonly bool ao7;
+        public readonly bool NeedSwap;
 
         public DwarfStreamReader(byte[] data, bool swap, string name = null)
         {
             this.data = data ?? new byte[0];
-            ao7 = swap;
+            NeedSwap = swap;
             this.name = name;
         }
 
@@ -83,7 +83,7 @@ public partial class DecodingHelpers
             for (int i = 0; i < size; i++)
             {
                 ulong b = data[position + i];
-                if (ao7)
+                if (NeedSwap)
                     result = (result << 8) | b;
                 else
                     result |= b << (8 * i);
