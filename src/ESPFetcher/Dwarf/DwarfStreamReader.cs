@@ -6,7 +6,7 @@ public partial class DecodingHelpers
 {
     /// <summary>
     /// Reads the contents of one DWARF section (or any byte array). Positions are offsets within the section;
-    /// multi-byte values are read in the file's byte order (ao7 set = swap them, a big-endian file).
+    /// multi-byte values are read in the file's byte order (NeedSwap set = swap them, a big-endian file).
     /// </summary>
     public class DwarfStreamReader
     {
