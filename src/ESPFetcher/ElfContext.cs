@@ -132,13 +132,13 @@ public partial class ElfContext : IDisposable
         for (int index = 1; (index + 1) * entrySize <= symbolTable.Length; index++)
         {
             IRegisters symbol = (IRegisters)symbolReader.Read(symbolTable, index * entrySize);
-            int kind = symbol.Status & 0x0f;
+            int kind = symbol.Info & 0x0f;
             if (!scope.IncludeSectionAndFileSymbols && (kind == STT_SECTION || kind == STT_FILE))
                 continue;
-            if (!scope.IncludeUndefined && symbol.Port == 0)
+            if (!scope.IncludeUndefined && symbol.SectionIndex == 0)
                 continue;
 
-            string name = symbol.Control == 0 ? null : DecodingHelpers.ReadString(stringTable, (int)symbol.Control);
+            string name = symbol.Name == 0 ? null : DecodingHelpers.ReadString(stringTable, (int)symbol.Name);
             if (scope.SkipMappingSymbols && IsMappingSymbol(name))
                 continue;
 
@@ -146,11 +146,11 @@ public partial class ElfContext : IDisposable
             {
                 Name = name,
                 Index = index,
-                Address = symbol.Address,
-                Length = symbol.Value,
+                Address = symbol.Value,
+                Length = symbol.Size,
                 Kind = (ElementKind)kind,
-                Visibility = (ErrorCode)(symbol.Status >> 4),
-                Flags = symbol.Port,
+                Visibility = (ErrorCode)(symbol.Info >> 4),
+                Flags = symbol.SectionIndex,
             });
         }
         return result;

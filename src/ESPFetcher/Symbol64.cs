@@ -9,27 +9,27 @@ class Symbol64 : IRegisters {
 	public UInt16 SectionIndex;
 	public UInt64 Value2;
 	public UInt64 Size;
-	UInt32 IRegisters.Control {
+	UInt32 IRegisters.Name {
 		get { return Name; }
 		set { Name = value; }
 	}
-	byte IRegisters.Status {
+	byte IRegisters.Info {
 		get { return Info; }
 		set { Info = value; }
 	}
-	byte IRegisters.Mode {
+	byte IRegisters.Other {
 		get { return Other; }
 		set { Other = value; }
 	}
-	UInt16 IRegisters.Port {
+	UInt16 IRegisters.SectionIndex {
 		get { return SectionIndex; }
 		set { SectionIndex = value; }
 	}
-	UInt64 IRegisters.Address {
+	UInt64 IRegisters.Value {
 		get { return Value2; }
 		set { Value2 = value; }
 	}
-	UInt64 IRegisters.Value {
+	UInt64 IRegisters.Size {
 		get { return Size; }
 		set { Size = value; }
 	}

@@ -161,11 +161,11 @@ public class ElfFile
         {
             symbol = new Symbol64();
         }
-        symbol.Control = AddString(name);
-        symbol.Address = (uint)value;
-        symbol.Value = (uint)size;
-        symbol.Status = (byte)(((int)binding << 4) | (int)kind);
-        symbol.Port = (ushort)sectionIndex;
+        symbol.Name = AddString(name);
+        symbol.Value = (uint)value;
+        symbol.Size = (uint)size;
+        symbol.Info = (byte)(((int)binding << 4) | (int)kind);
+        symbol.SectionIndex = (ushort)sectionIndex;
         pendingSymbols.Add(symbol);
         return pendingSymbols.Count - 1 + symbolTable.Data.Length /
             (int)(symbolTable.Source.EntrySize);
