@@ -7,7 +7,7 @@ class Symbol64 : IRegisters {
 	public byte Info;
 	public byte Other;
 	public UInt16 SectionIndex;
-	public UInt64 Value2;
+	public UInt64 Value;
 	public UInt64 Size;
 	UInt32 IRegisters.Name {
 		get { return Name; }
@@ -26,8 +26,8 @@ class Symbol64 : IRegisters {
 		set { SectionIndex = value; }
 	}
 	UInt64 IRegisters.Value {
-		get { return Value2; }
-		set { Value2 = value; }
+		get { return Value; }
+		set { Value = value; }
 	}
 	UInt64 IRegisters.Size {
 		get { return Size; }
