@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Sequential)]
 class Symbol32 : IRegisters {
 	public UInt32 Name;
-	public UInt32 Value3;
+	public UInt32 Value;
 	public UInt32 Size;
 	public byte Info;
 	public byte Other;
@@ -26,8 +26,8 @@ class Symbol32 : IRegisters {
 		set { SectionIndex = value; }
 	}
 	UInt64 IRegisters.Value {
-		get { return Value3; }
-		set { Value3 = (UInt32)value; }
+		get { return Value; }
+		set { Value = (UInt32)value; }
 	}
 	UInt64 IRegisters.Size {
 		get { return Size; }

@@ -790,7 +790,7 @@ internal static class SerializerFactory
         {
             return new Symbol32 {
                 Name = BitConverter.ToUInt32(data, offset),
-                Value3 = BitConverter.ToUInt32(data, offset + 4),
+                Value = BitConverter.ToUInt32(data, offset + 4),
                 Size = BitConverter.ToUInt32(data, offset + 8),
                 Info = data[offset + 12],
                 Other = data[offset + 13],
