@@ -125,8 +125,8 @@ public class ElfTests
 			Assert.Equal((18, 0x08000010UL, 4UL, ElementKind.Number, ErrorCode.One, 1), (added.Index, added.Address, added.Length, added.Kind, added.Visibility, added.Flags));
 			Assert.Equal(0x08000101u, BitConverter.ToUInt32(Section(saved, ".text").Data, 0x40));
 			Assert.Equal(new[] { (0x08000000UL, 0x08000000UL, 0x52UL), (0x20000000UL, 0x08000052UL, 4UL) },
-				saved.ProgramHeaders.Segments.Select(p => (p.Mask1, p.Offset, p.Length)));
-			Assert.Equal(Section(saved, ".text").Address, (long)saved.ProgramHeaders.Segments[0].Mask0);
+				saved.ProgramHeaders.Segments.Select(p => (p.VirtualAddress, p.PhysicalAddress, p.FileSize)));
+			Assert.Equal(Section(saved, ".text").Address, (long)saved.ProgramHeaders.Segments[0].Offset);
 
 			if (File.Exists("/usr/bin/readelf"))
 			{
@@ -173,7 +173,7 @@ public class ElfTests
 		{
 			new ElfFile(source).Save(target);
 			var saved = new ElfFile(target);
-			Assert.Equal(new[] { (1u, 0x400120UL, 0x74UL), (1u, 0x4001a8UL, 8UL) }, saved.ProgramHeaders.Segments.Select(p => (p.Flags0, p.Mask1, p.Length)));
+			Assert.Equal(new[] { (1u, 0x400120UL, 0x74UL), (1u, 0x4001a8UL, 8UL) }, saved.ProgramHeaders.Segments.Select(p => (p.Type, p.VirtualAddress, p.FileSize)));
 			Assert.Equal(new ElfFile(source).GetSymbols(), saved.GetSymbols());
 		}
 		finally
@@ -195,8 +195,8 @@ public class ElfTests
 			Section(file, ".data").Data[0] = 7; // exit_code: 42 => 7
 			file.Save(target);
 			var segments = new ElfFile(target).ProgramHeaders.Segments;
-			Assert.Equal(new[] { 0x120UL, 0x10170UL }, segments.Select(p => p.Mask1));
-			Assert.All(segments, p => Assert.Equal(p.Mask1 % p.Extra1, p.Mask0 % p.Extra1));
+			Assert.Equal(new[] { 0x120UL, 0x10170UL }, segments.Select(p => p.VirtualAddress));
+			Assert.All(segments, p => Assert.Equal(p.VirtualAddress % p.Alignment, p.Offset % p.Alignment));
 			if (OperatingSystem.IsLinux() && RuntimeInformation.OSArchitecture == Architecture.Arm64)
 			{
 				File.SetUnixFileMode(target, UnixFileMode.UserRead | UnixFileMode.UserExecute);

@@ -11,35 +11,35 @@ class ProgramHeader32 : IBitFields {
 	public UInt32 MemorySize;
 	public UInt32 Flags;
 	public UInt32 Alignment;
-	UInt32 IBitFields.Flags0 {
+	UInt32 IBitFields.Type {
 		get { return Type; }
 		set { Type = value; }
 	}
-	UInt32 IBitFields.Flags1 {
+	UInt32 IBitFields.Flags {
 		get { return Flags; }
 		set { Flags = value; }
 	}
-	UInt64 IBitFields.Mask0 {
+	UInt64 IBitFields.Offset {
 		get { return Offset3; }
 		set { Offset3 = (UInt32)value; }
 	}
-	UInt64 IBitFields.Mask1 {
+	UInt64 IBitFields.VirtualAddress {
 		get { return VirtualAddress; }
 		set { VirtualAddress = (UInt32)value; }
 	}
-	UInt64 IBitFields.Offset {
+	UInt64 IBitFields.PhysicalAddress {
 		get { return PhysicalAddress; }
 		set { PhysicalAddress = (UInt32)value; }
 	}
-	UInt64 IBitFields.Length {
+	UInt64 IBitFields.FileSize {
 		get { return FileSize; }
 		set { FileSize = (UInt32)value; }
 	}
-	UInt64 IBitFields.Extra0 {
+	UInt64 IBitFields.MemorySize {
 		get { return MemorySize; }
 		set { MemorySize = (UInt32)value; }
 	}
-	UInt64 IBitFields.Extra1 {
+	UInt64 IBitFields.Alignment {
 		get { return Alignment; }
 		set { Alignment = (UInt32)value; }
 	}

@@ -11,35 +11,35 @@ class ProgramHeader64 : IBitFields {
 	public UInt64 FileSize;
 	public UInt64 MemorySize;
 	public UInt64 Alignment;
-	UInt32 IBitFields.Flags0 {
+	UInt32 IBitFields.Type {
 		get { return Type; }
 		set { Type = value; }
 	}
-	UInt32 IBitFields.Flags1 {
+	UInt32 IBitFields.Flags {
 		get { return Flags; }
 		set { Flags = value; }
 	}
-	UInt64 IBitFields.Mask0 {
+	UInt64 IBitFields.Offset {
 		get { return Offset2; }
 		set { Offset2 = value; }
 	}
-	UInt64 IBitFields.Mask1 {
+	UInt64 IBitFields.VirtualAddress {
 		get { return VirtualAddress; }
 		set { VirtualAddress = value; }
 	}
-	UInt64 IBitFields.Offset {
+	UInt64 IBitFields.PhysicalAddress {
 		get { return PhysicalAddress; }
 		set { PhysicalAddress = value; }
 	}
-	UInt64 IBitFields.Length {
+	UInt64 IBitFields.FileSize {
 		get { return FileSize; }
 		set { FileSize = value; }
 	}
-	UInt64 IBitFields.Extra0 {
+	UInt64 IBitFields.MemorySize {
 		get { return MemorySize; }
 		set { MemorySize = value; }
 	}
-	UInt64 IBitFields.Extra1 {
+	UInt64 IBitFields.Alignment {
 		get { return Alignment; }
 		set { Alignment = value; }
 	}

@@ -347,11 +347,11 @@ public class ElfFile
                     {
                         ProgramHeaders.Segments[segmentIndex] = new ProgramHeader64();
                     }
-                    ProgramHeaders.Segments[segmentIndex].Extra1 = 16;
-                    ProgramHeaders.Segments[segmentIndex].Flags1 = 7;
-                    ProgramHeaders.Segments[segmentIndex].Flags0 = 1;
+                    ProgramHeaders.Segments[segmentIndex].Alignment = 16;
+                    ProgramHeaders.Segments[segmentIndex].Flags = 7;
+                    ProgramHeaders.Segments[segmentIndex].Type = 1;
                 }
-                position += (group.Sections[0].Source.Address - position) % Math.Max(ProgramHeaders.Segments[segmentIndex].Extra1, 1);
+                position += (group.Sections[0].Source.Address - position) % Math.Max(ProgramHeaders.Segments[segmentIndex].Alignment, 1);
             }
             DataSection lastSection = null;
             foreach (DataSection section in group.Sections) 
@@ -390,19 +390,19 @@ public class ElfFile
             }
             if (group.HasFixedAddress) 
             {
-                ProgramHeaders.Segments[segmentIndex].Mask0 = (uint)group.Sections[0].Address;
-                ProgramHeaders.Segments[segmentIndex].Mask1 = (uint)group.Sections[0].Source.Address;
-                ProgramHeaders.Segments[segmentIndex].Offset = (uint)group.Sections[0].Version.GetValueOrDefault();
+                ProgramHeaders.Segments[segmentIndex].Offset = (uint)group.Sections[0].Address;
+                ProgramHeaders.Segments[segmentIndex].VirtualAddress = (uint)group.Sections[0].Source.Address;
+                ProgramHeaders.Segments[segmentIndex].PhysicalAddress = (uint)group.Sections[0].Version.GetValueOrDefault();
                 if (lastSection == null) 
                 {
-                    ProgramHeaders.Segments[segmentIndex].Length = 0;
+                    ProgramHeaders.Segments[segmentIndex].FileSize = 0;
                 }
                 else 
                 {
-                    ProgramHeaders.Segments[segmentIndex].Length = (uint)(lastSection.Address + lastSection.Data.Length -
+                    ProgramHeaders.Segments[segmentIndex].FileSize = (uint)(lastSection.Address + lastSection.Data.Length -
                         group.Sections[0].Address);
                 }
-                ProgramHeaders.Segments[segmentIndex].Extra0 = (uint)(group.Sections[group.Sections.Count - 1].Source.Address +
+                ProgramHeaders.Segments[segmentIndex].MemorySize = (uint)(group.Sections[group.Sections.Count - 1].Source.Address +
                     group.Sections[group.Sections.Count - 1].Source.Size - group.Sections[0].Source.Address);
                 segmentIndex++;
             }
@@ -661,11 +661,11 @@ public class ElfFile
                 IBitFields segment = Segments[i];
                 foreach (ITarget target in targets) 
                 {
-                    if (segment.Flags0 == 1 && target.Source.IsAllocated && target.Source.Address >= segment.Mask1 &&
-                        target.Source.Address + target.Source.Size <= segment.Mask1 + segment.Length) 
+                    if (segment.Type == 1 && target.Source.IsAllocated && target.Source.Address >= segment.VirtualAddress &&
+                        target.Source.Address + target.Source.Size <= segment.VirtualAddress + segment.FileSize) 
                     {
                         target.Owner = segment?.Clone();
-                        target.Version = target.Source.Address - segment.Mask1 + segment.Offset;
+                        target.Version = target.Source.Address - segment.VirtualAddress + segment.PhysicalAddress;
                     }
                 }
             }
