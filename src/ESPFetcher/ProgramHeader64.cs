@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 class ProgramHeader64 : IBitFields {
 	public UInt32 Type;
 	public UInt32 Flags;
-	public UInt64 Offset2;
+	public UInt64 Offset;
 	public UInt64 VirtualAddress;
 	public UInt64 PhysicalAddress;
 	public UInt64 FileSize;
@@ -20,8 +20,8 @@ class ProgramHeader64 : IBitFields {
 		set { Flags = value; }
 	}
 	UInt64 IBitFields.Offset {
-		get { return Offset2; }
-		set { Offset2 = value; }
+		get { return Offset; }
+		set { Offset = value; }
 	}
 	UInt64 IBitFields.VirtualAddress {
 		get { return VirtualAddress; }
