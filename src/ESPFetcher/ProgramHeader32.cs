@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Sequential)]
 class ProgramHeader32 : IBitFields {
 	public UInt32 Type;
-	public UInt32 Offset3;
+	public UInt32 Offset;
 	public UInt32 VirtualAddress;
 	public UInt32 PhysicalAddress;
 	public UInt32 FileSize;
@@ -20,8 +20,8 @@ class ProgramHeader32 : IBitFields {
 		set { Flags = value; }
 	}
 	UInt64 IBitFields.Offset {
-		get { return Offset3; }
-		set { Offset3 = (UInt32)value; }
+		get { return Offset; }
+		set { Offset = (UInt32)value; }
 	}
 	UInt64 IBitFields.VirtualAddress {
 		get { return VirtualAddress; }
