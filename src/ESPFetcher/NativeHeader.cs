@@ -12,7 +12,7 @@ class NativeHeader : IRegisterBank {
 	public UInt32 Entry;
 	public UInt32 ProgramHeaderOffset;
 	public UInt32 SectionHeaderOffset;
-	public UInt32 Flags3;
+	public UInt32 Flags;
 	public UInt16 HeaderSize;
 	public UInt16 ProgramHeaderEntrySize;
 	public UInt16 ProgramHeaderCount;
@@ -44,8 +44,8 @@ class NativeHeader : IRegisterBank {
 		set { SectionHeaderOffset = (UInt32)value; }
 	}
 	UInt32 IRegisterBank.Prescaler {
-		get { return Flags3; }
-		set { Flags3 = value; }
+		get { return Flags; }
+		set { Flags = value; }
 	}
 	UInt16 IRegisterBank.Mode {
 		get { return HeaderSize; }
