@@ -11,7 +11,7 @@ class Elf64Header : IRegisterBank {
 	public UInt64 Entry;
 	public UInt64 ProgramHeaderOffset;
 	public UInt64 SectionHeaderOffset;
-	public UInt32 Flags3;
+	public UInt32 Flags;
 	public UInt16 HeaderSize;
 	public UInt16 ProgramHeaderEntrySize;
 	public UInt16 ProgramHeaderCount;
@@ -43,8 +43,8 @@ class Elf64Header : IRegisterBank {
 		set { SectionHeaderOffset = value; }
 	}
 	UInt32 IRegisterBank.Prescaler {
-		get { return Flags3; }
-		set { Flags3 = value; }
+		get { return Flags; }
+		set { Flags = value; }
 	}
 	UInt16 IRegisterBank.Mode {
 		get { return HeaderSize; }
