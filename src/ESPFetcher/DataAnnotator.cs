@@ -7,20 +7,20 @@ public class SizeReport
 {
     public static SizeReportSet Build(DwarfIndexCache symtab, DecodingHelpers.ModulePartition[] apps)
     {
-        var sess = new SectionLocator(apps);
-        var smg = new ReportBuilder[apps.Length];
+        var locator = new SectionLocator(apps);
+        var builders = new ReportBuilder[apps.Length];
         for (int i = 0; i < apps.Length; i++)
-            smg[i] = new ReportBuilder(apps[i]);
+            builders[i] = new ReportBuilder(apps[i]);
 
         SizeReport.SymbolEntry prev = null;
         foreach (var chunk in symtab.entries.OrderBy((x) => x, new SymbolOrderComparer()).ToArray())
         {
             if (chunk.Size == 0)
                 continue;
-            int dx = sess.FindSection(chunk.Address);
-            if (dx == -1)
+            int sectionIndex = locator.FindSection(chunk.Address);
+            if (sectionIndex == -1)
                 continue;
-            if (prev != null && sess.FindSection(prev.Address) != dx)
+            if (prev != null && locator.FindSection(prev.Address) != sectionIndex)
                 prev = null;
             if (prev?.Address != chunk.Address)
             {
@@ -28,21 +28,21 @@ public class SizeReport
                     prev.Resize(chunk.Address - prev.Address);
 
                 var location = chunk.Location;
-                var val = smg[dx].groups.GetOrInsert(location.File ?? "", (x) => new SizeReport.ModuleGroup { GroupName = location.File });
-                var chc = new SizeReport.SymbolEntry(val, chunk, location);
-                val.Symbols.Add(prev = chc);
-                val.TotalSize = val.TotalSize + chunk.Size;
+                var group = builders[sectionIndex].groups.GetOrInsert(location.File ?? "", (x) => new SizeReport.ModuleGroup { GroupName = location.File });
+                var entry = new SizeReport.SymbolEntry(group, chunk, location);
+                group.Symbols.Add(prev = entry);
+                group.TotalSize = group.TotalSize + chunk.Size;
             }
         }
 
-        var ds74 = new SizeReportSet();
-        foreach (var sm in smg)
+        var reportSet = new SizeReportSet();
+        foreach (var builder in builders)
         {
-            var result = sm.CreateReport(ds74);
-            ds74.Reports[result.Binary.Name] = result; //We use 'overriding' to gracefully handle modules with equal names
+            var result = builder.CreateReport(reportSet);
+            reportSet.Reports[result.Binary.Name] = result; //We use 'overriding' to gracefully handle modules with equal names
         }
 
-        return ds74;
+        return reportSet;
     }
 
     public readonly DecodingHelpers.ModulePartition Binary;
@@ -120,17 +120,17 @@ public class SizeReport
 
         public int ModuleIndex = -1;
 
-        public SymbolEntry(SizeReport.ModuleGroup par, DwarfIndexCache.IndexEntry sym, SourceLocation cls)
+        public SymbolEntry(SizeReport.ModuleGroup group, DwarfIndexCache.IndexEntry sym, SourceLocation location)
         {
-            Group = par;
+            Group = group;
             SymbolName = sym.Name;
             Address = sym.Address;
             Size = sym.Size;
             var record = sym.Symbol.Data;
             var spec = sym.Raw;
-            var vscSym = spec.Name;
-            ModuleIndex = cls.Line;
-            if (vscSym != null)
+            var name = spec.Name;
+            ModuleIndex = location.Line;
+            if (name != null)
             {
                 IsOptimized = spec.Kind == ElementKind.Number || spec.Kind == ElementKind.Null;
                 HasDebugInfo = spec.Visibility == ErrorCode.None;
@@ -214,12 +214,12 @@ public class SizeReport
             if (lastIndex != -1 && partitions[lastIndex].Contains((uint)address))
                 return lastIndex;
 
-            int xxa = 0;
-            while (xxa < partitions.Length)
+            int index = 0;
+            while (index < partitions.Length)
             {
-                if (partitions[xxa].Contains((uint)address))
-                    return lastIndex = xxa;
-                xxa++;
+                if (partitions[index].Contains((uint)address))
+                    return lastIndex = index;
+                index++;
             }
 
             return -1;
@@ -240,13 +240,13 @@ public class SizeReport
         { }
         public SizeReport CreateReport(SizeReportSet root)
         {
-            ulong ows = 0;
+            ulong annotatedBytes = 0;
 
             foreach (var item in groups.Values)
             {
-                ows += item.TotalSize;
+                annotatedBytes += item.TotalSize;
             }
-            return new SizeReport(root, groups.Values, this.partition) { AnnotatedBytes = ows, };
+            return new SizeReport(root, groups.Values, this.partition) { AnnotatedBytes = annotatedBytes, };
         }
 
     }
