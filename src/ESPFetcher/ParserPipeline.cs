@@ -26,10 +26,10 @@ public class ParserPipeline
 
     public event Action<RangedMessage> ResultProduced;
 
-    public LexicalToken ResolveToken(int pid, string text, int? charoffset = null, IPathResolver3 resolver = null)
+    public LexicalToken ResolveToken(int position, string text, int? charoffset = null, IPathResolver3 resolver = null)
     {
         text = EscapeSequenceParser.RemoveEscapeSequences(text);
-        StripCommand(text, out CommandLineAction mscc);
+        StripCommand(text, out CommandLineAction action);
         string t = text;
         LexicalToken result;
         result = new LexicalToken();
@@ -45,12 +45,12 @@ public class ParserPipeline
             if (_state.Matcher != null) FinishActiveMatch();
             foreach (ISymbolLookup c in _Commands)
             {
-                IExpressionParser2 nar = c.Find(text, _mostSuitableCommand);
-                if (nar != null)
+                IExpressionParser2 matcher = c.Find(text, _mostSuitableCommand);
+                if (matcher != null)
                 {
-                    _state.Matcher = nar;
+                    _state.Matcher = matcher;
                     _state.Provider = c;
-                    _state.Position = pid;
+                    _state.Position = position;
                     break;
                 }
             }
@@ -64,7 +64,7 @@ public class ParserPipeline
                 result = new LexicalToken();
         }
         if(result.Text == null) result = new LexicalToken(text);
-        _state.Offset = charoffset ?? pid;
+        _state.Offset = charoffset ?? position;
         if ((state & ClipboardFormats.Html) != 0) FinishActiveMatch();
 
         return result;
@@ -78,10 +78,10 @@ public class ParserPipeline
     }
 
 
-    void StripCommand(string text,out CommandLineAction mscc)
+    void StripCommand(string text,out CommandLineAction action)
     {
-        mscc = null;
-        if (_mostSuitableCommand?.TryParse(text, out mscc) == VisibilityState.Expanded)
+        action = null;
+        if (_mostSuitableCommand?.TryParse(text, out action) == VisibilityState.Expanded)
         {
             _mostSuitableCommand = null;
             _priority = 0;
@@ -90,12 +90,12 @@ public class ParserPipeline
         {
             if (_mostSuitableCommand == null || c.Length > _priority)
             {
-                ICommandParser s1 = c.Parse(text, ref _process);
-                if (s1 != null)
-                    if (s1.TryParse(text, out mscc) != VisibilityState.Expanded) s1 = null;
-                if (s1 != null)
+                ICommandParser parser = c.Parse(text, ref _process);
+                if (parser != null)
+                    if (parser.TryParse(text, out action) != VisibilityState.Expanded) parser = null;
+                if (parser != null)
                 {
-                    _mostSuitableCommand = s1;
+                    _mostSuitableCommand = parser;
                     _priority = c.Length;
                 }
             }
