@@ -38,18 +38,18 @@ public class CaretOutlineController : IDisposable
 
 	public event EventHandler CoordinatesChanged;
 
-	public static ColoredTextBlockCollection BuildDiffSummary(int a1, int a2)
+	public static ColoredTextBlockCollection BuildDiffSummary(int added, int deleted)
 	{
-		if (a1 == 0 && a2 == 0)
+		if (added == 0 && deleted == 0)
 			return null;
 		List<ColoredTextBlock> blocks = new List<ColoredTextBlock> { new ColoredTextBlock(" (", 0, 0) };
 
-		if (a1 > 0)
-			blocks.Add(new ColoredTextBlock("+" + a1, (int)DiffTextKind.Added, 0));
-		if (a1 > 0 && a2 > 0)
+		if (added > 0)
+			blocks.Add(new ColoredTextBlock("+" + added, (int)DiffTextKind.Added, 0));
+		if (added > 0 && deleted > 0)
 			blocks.Add(new ColoredTextBlock(", ", 0, 0));
-		if (a2 > 0)
-			blocks.Add(new ColoredTextBlock("-" + a2, (int)DiffTextKind.Deleted, 0));
+		if (deleted > 0)
+			blocks.Add(new ColoredTextBlock("-" + deleted, (int)DiffTextKind.Deleted, 0));
 		blocks.Add(new ColoredTextBlock(")", 0, 0));
 		return new ColoredTextBlockCollection(typeof(DiffTextKind), blocks.ToArray());
 	}
@@ -99,16 +99,16 @@ public class CaretOutlineController : IDisposable
 			return;
 		if (RowHostView != null || CurrentNodeChanged != null)
 		{
-			var ssp = SemanticNodeLocator.LocateHighlight(coordinates, CaretNode, PresentableNodes);
-			ssp.BuildRange();
+			var highlight = SemanticNodeLocator.LocateHighlight(coordinates, CaretNode, PresentableNodes);
+			highlight.BuildRange();
 			using (RowHostView?.HoldRowUpdating())
 			{
 				var newTracker = RowStore.CreateFilterScope("caret");
-				if (ssp.Node != null)
+				if (highlight.Node != null)
 				{
 					PresentableSemanticOutlineNode rootNode = null;
 
-					foreach (var node in ssp.Node.WalkParentChain(true).SkipWhile(x => (x.InnerNode.Flags & EditorFeatures.Basic) == 0))
+					foreach (var node in highlight.Node.WalkParentChain(true).SkipWhile(x => (x.InnerNode.Flags & EditorFeatures.Basic) == 0))
 					{
 						if (rootNode == null)
 							rootNode = node;
@@ -116,8 +116,8 @@ public class CaretOutlineController : IDisposable
 							newTracker.Track(node);
 					}
 
-					if (myExpansionTracker?.IsTracking(ssp.Node) == true)   //Should stay in viewport
-						newTracker.Track(ssp.Node);
+					if (myExpansionTracker?.IsTracking(highlight.Node) == true)   //Should stay in viewport
+						newTracker.Track(highlight.Node);
 					ActionDisposable.Dispose(ref myExpansionTracker);
 					myExpansionTracker = newTracker;
 					SetCaretNode(rootNode, new CaretChangeArgs());
@@ -147,7 +147,7 @@ public class CaretOutlineController : IDisposable
 
 	public PresentableSemanticOutlineNode[] BuildPresentableNodes()
 	{
-		return FlattenNodes(myDocument?.root.Items).Select(wf => new PresentableSemanticOutlineNode(null, this, wf, null)).ToArray();
+		return FlattenNodes(myDocument?.root.Items).Select(node => new PresentableSemanticOutlineNode(null, this, node, null)).ToArray();
 	}
 
 	public PriorityEventSource<CaretOutlineController, NodeListEventArgs, EditMode> NodeChanges => myNodeChanges;
@@ -175,7 +175,7 @@ public class CaretOutlineController : IDisposable
 			if (builder != null)
 				refArray = builder.BuildDiffNodes(nodes, null);
 			else
-				refArray = nodes.Select(wf => new PresentableSemanticOutlineNode(null, this, wf, null)).ToArray();
+				refArray = nodes.Select(node => new PresentableSemanticOutlineNode(null, this, node, null)).ToArray();
 			if (refArray != null && myComparison != null)
 			{
 				PresentableSemanticOutlineNode newNode = SemanticOutlineBuilder2.BuildChangeOutline(myComparison.comparisonOptions, this, refArray);
