@@ -27,10 +27,10 @@ public struct QualifiedTypeName
         return acc;
     }
 
-    public static bool AreEqual(QualifiedTypeName a1, QualifiedTypeName a2)
+    public static bool AreEqual(QualifiedTypeName left, QualifiedTypeName right)
     {
-       var items1 = a1.Segments;
-       var items2 = a2.Segments;
+       var items1 = left.Segments;
+       var items2 = right.Segments;
        if (items1?.Length != items2?.Length)
             return false;
         if (items1 == null && items2 == null)
@@ -41,7 +41,7 @@ public struct QualifiedTypeName
         return true;
     }
 
-    public static bool AreNotEqual(QualifiedTypeName a1, QualifiedTypeName a2) => !AreEqual(a1, a2);
+    public static bool AreNotEqual(QualifiedTypeName left, QualifiedTypeName right) => !AreEqual(left, right);
 
 
     public struct NameSegment
@@ -66,7 +66,7 @@ public struct QualifiedTypeName
 
         public override string ToString() => Name ?? "???";
 
-        public static bool AreSame(NameSegment a1, NameSegment a2) => (a1.Name == a2.Name && a1.Kind == a2.Kind && a1.Suffix == a2.Suffix && a1.Arity == a2.Arity);
-        public static bool AreDifferent(NameSegment a1, NameSegment a2) => !AreSame(a1, a2);
+        public static bool AreSame(NameSegment left, NameSegment right) => (left.Name == right.Name && left.Kind == right.Kind && left.Suffix == right.Suffix && left.Arity == right.Arity);
+        public static bool AreDifferent(NameSegment left, NameSegment right) => !AreSame(left, right);
     }
 }
