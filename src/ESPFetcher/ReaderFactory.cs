@@ -21,9 +21,9 @@ internal static partial class ReaderFactory
 
 		public int Low32Bits => (int)Value;
 
-		public UnsignedId(ulong arg1)
+		public UnsignedId(ulong value)
 		{
-			Value = arg1;
+			Value = value;
 		}
 
 		public override string ToString()
@@ -51,9 +51,9 @@ internal static partial class ReaderFactory
 
 		public int Low32Bits => (int)Value;
 
-		public SignedId(long arg1)
+		public SignedId(long value)
 		{
-			Value = arg1;
+			Value = value;
 		}
 
 		public override string ToString()
@@ -79,9 +79,9 @@ internal static partial class ReaderFactory
 
 		public readonly ulong Value;
 
-		public HexId(ulong arg1)
+		public HexId(ulong value)
 		{
-			Value = arg1;
+			Value = value;
 		}
 
 		public override string ToString()
@@ -111,9 +111,9 @@ internal static partial class ReaderFactory
 			get;
 		}
 
-		public Fixed(T1 arg1)
+		public Fixed(T1 value)
 		{
-			Value = arg1;
+			Value = value;
 		}
 
 		public override string ToString()
@@ -246,9 +246,9 @@ internal static partial class ReaderFactory
 
 		public readonly byte[] Bytes;
 
-		public ByteBlock(byte[] arg1)
+		public ByteBlock(byte[] value)
 		{
-			Bytes = arg1;
+			Bytes = value;
 		}
 
 		public override string ToString()
@@ -274,9 +274,9 @@ internal static partial class ReaderFactory
 
 		public ulong Value;
 
-		public ExtendedId(ulong arg1)
+		public ExtendedId(ulong value)
 		{
-			Value = arg1;
+			Value = value;
 		}
 
 		public override string ToString()
