@@ -90,11 +90,11 @@ public class TextLog
 			return _Lines.Count == 0;
 	}
 
-	public List<LogEntry> GetRange(int v1, int v2)
+	public List<LogEntry> GetRange(int start, int count)
 	{
 		List<LogEntry> result = new List<LogEntry>();
 		lock (_Lines)
-			for (int i = v1; i < v1 + v2; i++)
+			for (int i = start; i < start + count; i++)
 			{
 				if (i < 0 || i >= _Lines.Count)
 					break;
