@@ -87,35 +87,35 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 		{
 			if (_this.ShowStatus)
 			{
-				var dwElementTypes = context.Line?.GetItems(true)?.OfType<IQueryable>()?.ToArray();
-				if (dwElementTypes != null)
+				var items = context.Line?.GetItems(true)?.OfType<IQueryable>()?.ToArray();
+				if (items != null)
 				{
-					var eData = Step.None;
-					foreach (var curdw in dwElementTypes.EnsureNotNull())
+					var glyphKind = Step.None;
+					foreach (var item in items.EnsureNotNull())
 					{
-						if (curdw.StatusKind != eData)
+						if (item.StatusKind != glyphKind)
 						{
-							if (eData == 0)
-								eData = curdw.StatusKind;
+							if (glyphKind == 0)
+								glyphKind = item.StatusKind;
 							else
 							{
-								eData = Step.Five;
+								glyphKind = Step.Five;
 								break;
 							}
 						}
 					}
 
-					if (eData != 0)
+					if (glyphKind != 0)
 					{
-						if (oldElement is LineStatusGlyphElement element && element.GlyphKind == eData)
+						if (oldElement is LineStatusGlyphElement element && element.GlyphKind == glyphKind)
 							return oldElement;
 
 						var box = context.InlineAreaRelativeToLine;
-						var t = _this.Layer;
+						var glyphLayer = _this.Layer;
 						var x1 = 0;
 						var y = box.Top;
 						var dim = UIElementExtensions.GetRenderSize(_this);
-						return new LineStatusGlyphElement(t, new Rect(x1, y, dim.Width, box.Height), eData, _this.GetServiceAccessService());
+						return new LineStatusGlyphElement(glyphLayer, new Rect(x1, y, dim.Width, box.Height), glyphKind, _this.GetServiceAccessService());
 					}
 				}
 
@@ -131,11 +131,11 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 
 			var brush = _this._StatusBrushes.GetBrush(status);
 			var box1 = context.InlineAreaRelativeToLine;
-			var vn = _this.Layer;
+			var layer = _this.Layer;
 			var x = 0;
 			var y1 = box1.Top;
 			var dim1 = UIElementExtensions.GetRenderSize(_this);
-			return new LineStatusBrushElement(vn, brush, new Rect(x, y1, dim1.Width, box1.Height), status);
+			return new LineStatusBrushElement(layer, brush, new Rect(x, y1, dim1.Width, box1.Height), status);
 
 		}
 		public void Dispose()
