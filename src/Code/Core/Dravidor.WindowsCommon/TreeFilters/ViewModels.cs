@@ -95,14 +95,14 @@ public class NodeBase<T1> : NotifyingModel, IChildContainer<T1>, INamedNode, IEx
         }
     }
 
-    protected virtual bool IsLeaf2()
+    protected virtual bool IsFilteredOutCore()
     {
         return _IsFilteredOut;
     }
 
     bool INamedNode.IsFilteredOut
     {
-        get { return IsLeaf2(); }
+        get { return IsFilteredOutCore(); }
         set { _IsFilteredOut = value; }
     }
 

@@ -97,7 +97,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
         }
     }
 
-    protected sealed override bool IsLeaf2()
+    protected sealed override bool IsFilteredOutCore()
     {
         return false;
     }
