@@ -126,7 +126,7 @@ public class ElfTests
 			Assert.Equal(0x08000101u, BitConverter.ToUInt32(Section(saved, ".text").Data, 0x40));
 			Assert.Equal(new[] { (0x08000000UL, 0x08000000UL, 0x52UL), (0x20000000UL, 0x08000052UL, 4UL) },
 				saved.ProgramHeaders.Segments.Select(p => (p.VirtualAddress, p.PhysicalAddress, p.FileSize)));
-			Assert.Equal(Section(saved, ".text").Address, (long)saved.ProgramHeaders.Segments[0].Offset);
+			Assert.Equal(Section(saved, ".text").FileOffset, (long)saved.ProgramHeaders.Segments[0].Offset);
 
 			if (File.Exists("/usr/bin/readelf"))
 			{
@@ -151,7 +151,7 @@ public class ElfTests
 		var little = new ElfFile(Data("blink-arm.o"), DecodingHelpers.ElfReaderOptions.AllFiles);
 		var big = new ElfFile(Data("blink-armbe.o"), DecodingHelpers.ElfReaderOptions.AllFiles);
 		Assert.True(big.Header.Overflow);
-		Assert.Equal(little.AllSections.Select(s => (s.Name, s.Address, s.Source.Size, s.Source.Info)), big.AllSections.Select(s => (s.Name, s.Address, s.Source.Size, s.Source.Info)));
+		Assert.Equal(little.AllSections.Select(s => (s.Name, s.FileOffset, s.Source.Size, s.Source.Info)), big.AllSections.Select(s => (s.Name, s.FileOffset, s.Source.Size, s.Source.Info)));
 		var expected = little.GetSymbols(ScopeFlags.Empty);
 		Assert.Equal(17, expected.Count);
 		Assert.Equal(expected, big.GetSymbols(ScopeFlags.Empty));

@@ -83,7 +83,7 @@ public class ElfFile
         using (DecodingHelpers reader = new DecodingHelpers(path, options, (SectionEntry[])null)) 
         {
             IRegisterBank header = reader.FileHeader;
-            fileHeader = new FileHeaderSection { Address = 0, ElfHeader = header };
+            fileHeader = new FileHeaderSection { FileOffset = 0, ElfHeader = header };
             layout.Add(new LayoutEntry(fileHeader, header.Mode));
             List<DecodingHelpers.SectionInfo> sectionInfos = reader.ReadSectionInfos();
             for (int index = 0; index < sectionInfos.Count; index++) 
@@ -91,7 +91,7 @@ public class ElfFile
                 DecodingHelpers.SectionInfo info = sectionInfos[index];
                 byte[] data = (info.Header.HasFileData ? reader.ReadSectionData(info.Header) : new byte[0]);
                 DataSection section = new DataSection {
-                    Address = (long)info.Header.Offset, Data = data, Name = info.Name,
+                    FileOffset = (long)info.Header.Offset, Data = data, Name = info.Name,
                     Source = info.Header, Index = index
                 };
                 sections.Add(section);
@@ -108,30 +108,30 @@ public class ElfFile
             ProgramHeaders = new ProgramHeaderTable(reader, header);
             ProgramHeaders.AttachSectionsToSegments(sections.ToArray());
             layout.Add(new LayoutEntry(ProgramHeaders, (int)(header.Period * header.Duty)));
-            layout.Add(new LayoutEntry(new SectionHeaderTable { Address = (long)header.Reload },
+            layout.Add(new LayoutEntry(new SectionHeaderTable { FileOffset = (long)header.Reload },
                 (int)(header.Interrupt * header.Deadtime)));
-            layout.Sort((a, b) => a.Part.Address.CompareTo(b.Part.Address));
+            layout.Sort((a, b) => a.Part.FileOffset.CompareTo(b.Part.FileOffset));
             long expectedOffset = 0;
             foreach (LayoutEntry entry in layout) 
             {
                 if (entry.Size != 0) 
                 {
-                    if (entry.Part.Address != expectedOffset) 
+                    if (entry.Part.FileOffset != expectedOffset) 
                     {
                         foreach (byte value in reader.ReadBytes(expectedOffset,
-                            (int)(entry.Part.Address - expectedOffset))) 
+                            (int)(entry.Part.FileOffset - expectedOffset))) 
                         {
                             if (value != 0) 
                             {
                                 throw new Exception(string.Format(
                                 "Area 0x{0:x} - 0x{1:x} inside the ELF file is not" +
                                 " occupied by any known entity. The file cannot be edited.",
-                                expectedOffset, entry.Part.Address
+                                expectedOffset, entry.Part.FileOffset
                             ));
                             }
                         }
                     }
-                    expectedOffset = entry.Part.Address + entry.Size;
+                    expectedOffset = entry.Part.FileOffset + entry.Size;
                 }
             }
             if (reader.FileLength != expectedOffset) 
@@ -306,7 +306,7 @@ public class ElfFile
             pendingStrings.CopyTo(stringTable.Data, oldSize);
             pendingStrings.Clear();
         }
-        fileHeader.Address = 0;
+        fileHeader.FileOffset = 0;
         List<SegmentGroup> groups = BuildSegmentGroups();
         int segmentCount = groups.Count(g => g.HasFixedAddress);
         ProgramHeaders.Segments = new IBitFields[segmentCount];
@@ -315,9 +315,9 @@ public class ElfFile
             : typeof(ProgramHeader32));
         int segmentIndex = 0;
         ulong position = fileHeader.ElfHeader.Mode;
-        ProgramHeaders.Address = (long)position;
+        ProgramHeaders.FileOffset = (long)position;
         position += (ulong)(headerSize * ProgramHeaders.Segments.Length);
-        fileHeader.ElfHeader.Compare = (uint)ProgramHeaders.Address;
+        fileHeader.ElfHeader.Compare = (uint)ProgramHeaders.FileOffset;
         fileHeader.ElfHeader.Duty = (ushort)ProgramHeaders.Segments.Length;
         fileHeader.ElfHeader.Period = (ushort)headerSize;
         foreach (SegmentGroup group in groups) 
@@ -361,7 +361,7 @@ public class ElfFile
                     if (lastSection != null) 
                     {
                         ulong delta = section.Source.Address - lastSection.Source.Address;
-                        long expected = lastSection.Address + (long)delta;
+                        long expected = lastSection.FileOffset + (long)delta;
                         if (expected < (long)position) 
                         {
                             throw new Exception("Cannot place the " + section.Name +
@@ -381,7 +381,7 @@ public class ElfFile
                 {
                     position = AlignUp(position, section.Source.AddressAlignment);
                 }
-                section.Address = (long)position;
+                section.FileOffset = (long)position;
                 position += (ulong)section.Data.Length;
                 if (section.Source.HasFileData) 
                 {
@@ -390,7 +390,7 @@ public class ElfFile
             }
             if (group.HasFixedAddress) 
             {
-                ProgramHeaders.Segments[segmentIndex].Offset = (uint)group.Sections[0].Address;
+                ProgramHeaders.Segments[segmentIndex].Offset = (uint)group.Sections[0].FileOffset;
                 ProgramHeaders.Segments[segmentIndex].VirtualAddress = (uint)group.Sections[0].Source.Address;
                 ProgramHeaders.Segments[segmentIndex].PhysicalAddress = (uint)group.Sections[0].Version.GetValueOrDefault();
                 if (lastSection == null) 
@@ -399,8 +399,8 @@ public class ElfFile
                 }
                 else 
                 {
-                    ProgramHeaders.Segments[segmentIndex].FileSize = (uint)(lastSection.Address + lastSection.Data.Length -
-                        group.Sections[0].Address);
+                    ProgramHeaders.Segments[segmentIndex].FileSize = (uint)(lastSection.FileOffset + lastSection.Data.Length -
+                        group.Sections[0].FileOffset);
                 }
                 ProgramHeaders.Segments[segmentIndex].MemorySize = (uint)(group.Sections[group.Sections.Count - 1].Source.Address +
                     group.Sections[group.Sections.Count - 1].Source.Size - group.Sections[0].Source.Address);
@@ -410,24 +410,24 @@ public class ElfFile
         position = AlignUp(position, 4);
         for (int i = 0; i < sections.Count; i++) 
         {
-            sections[i].Source.Offset = (uint)sections[i].Address;
+            sections[i].Source.Offset = (uint)sections[i].FileOffset;
             if (sections[i].Source.HasFileData) 
             {
                 sections[i].Source.Size = (uint)sections[i].Data.Length;
             }
         }
         SectionHeaderTable headerTable = new SectionHeaderTable {
-            Address = (long)position,
+            FileOffset = (long)position,
             Headers = (from section in sections select section.Source).ToArray()
         };
-        fileHeader.ElfHeader.Reload = (uint)headerTable.Address;
+        fileHeader.ElfHeader.Reload = (uint)headerTable.FileOffset;
         fileHeader.ElfHeader.Interrupt = (ushort)sections.Count;
         List<BaseSection> parts = new List<BaseSection>() { fileHeader, ProgramHeaders, headerTable };
         foreach (DataSection section in sections) 
         {
             parts.Add(section);
         }
-        parts.Sort((a, b) => a.Address.CompareTo(b.Address));
+        parts.Sort((a, b) => a.FileOffset.CompareTo(b.FileOffset));
         using (FileStream stream = new FileStream(targetPath ?? filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read)) 
         {
             foreach (BaseSection part in parts) 
@@ -437,14 +437,14 @@ public class ElfFile
                 {
                     continue;
                 }
-                if (part.Address < stream.Position) 
+                if (part.FileOffset < stream.Position) 
                 {
                     throw new Exception("Overlapping section detected: " +
                         part.ToString());
                 }
-                if (part.Address > stream.Position) 
+                if (part.FileOffset > stream.Position) 
                 {
-                    byte[] padding = new byte[part.Address - stream.Position];
+                    byte[] padding = new byte[part.FileOffset - stream.Position];
                     stream.Write(padding, 0, padding.Length);
                 }
                 stream.Write(content, 0, content.Length);
@@ -565,11 +565,11 @@ public class ElfFile
     public System.Collections.Generic.IEnumerable<DataSection> AllSections => sections;
     public abstract class BaseSection 
     {
-        public long Address;
+        public long FileOffset;
         public abstract byte[] GetContent();
         public override string ToString() 
         {
-            return string.Format("{0} @ 0x{1:x8}", GetType().Name, Address);
+            return string.Format("{0} @ 0x{1:x8}", GetType().Name, FileOffset);
         }
     }
     public class DataSection : BaseSection, ITarget 
@@ -610,7 +610,7 @@ public class ElfFile
         {
             return string.Format(
                 "{0} [{1:x4}]: 0x{2:x8} - 0x{3:x8} in ELF file",
-                Name, Source.Type, Address, Address + Data?.Length ?? 0);
+                Name, Source.Type, FileOffset, FileOffset + Data?.Length ?? 0);
         }
         public override byte[] GetContent()
         {
@@ -642,7 +642,7 @@ public class ElfFile
         public IBitFields[] Segments;
         internal ProgramHeaderTable(DecodingHelpers reader, IRegisterBank header) 
         {
-            Address = (long)header.Compare;
+            FileOffset = (long)header.Compare;
             byte[] data = reader.ReadBytes(
                 (long)header.Compare, (int)(header.Duty * header.Period));
             Segments = new IBitFields[header.Duty];
