@@ -5,7 +5,7 @@ using System.Linq;
 /// <typeparam name="T">The type of object in the map.</typeparam>
 public class RangeSet<T>
 {
-    private T _v_def;
+    private T _defaultValue;
     private readonly LinkedList<RangeNode> _spans = new LinkedList<RangeNode>();
     private IEqualityComparer<T> _v_cmp = EqualityComparer<T>.Default;
 
@@ -113,7 +113,7 @@ public class RangeSet<T>
         var curNode = InsertEnd(start, length);
         var spans = Spanify(v
             .Select((x, i) => new { Value = x, Index = i })
-            .Where(x => !_v_cmp.Equals(x.Value, _v_def))
+            .Where(x => !_v_cmp.Equals(x.Value, _defaultValue))
             .Select(x => new KeyValuePair<int, T>(startOffset + x.Index, x.Value)));
         if (curNode == null)
         {
