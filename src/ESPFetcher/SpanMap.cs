@@ -7,7 +7,7 @@ public class RangeSet<T>
 {
     private T _defaultValue;
     private readonly LinkedList<RangeNode> _spans = new LinkedList<RangeNode>();
-    private IEqualityComparer<T> _v_cmp = EqualityComparer<T>.Default;
+    private IEqualityComparer<T> _valueComparer = EqualityComparer<T>.Default;
 
     public void SetRanges(IEnumerable<KeyValuePair<int,T>> items)
     {
@@ -28,7 +28,7 @@ public class RangeSet<T>
                 length = 1;
                 value = item.Value;
             }
-            else if (item.Key == start + length && _v_cmp.Equals(item.Value, value))
+            else if (item.Key == start + length && _valueComparer.Equals(item.Value, value))
             {
                 length++;
             }
@@ -71,7 +71,7 @@ public class RangeSet<T>
             var span = n.Value.Range;
             if (k >= span.Start && k < span.Start + span.Length) // If k is within the span...
             {
-                if (_v_cmp.Equals(v, span.Value)) // If the value is unchanged...
+                if (_valueComparer.Equals(v, span.Value)) // If the value is unchanged...
                     return; // ...do nothing.
                 if (k == span.Start && span.Length == 1)
                 {
@@ -113,7 +113,7 @@ public class RangeSet<T>
         var curNode = InsertEnd(start, length);
         var spans = Spanify(v
             .Select((x, i) => new { Value = x, Index = i })
-            .Where(x => !_v_cmp.Equals(x.Value, _defaultValue))
+            .Where(x => !_valueComparer.Equals(x.Value, _defaultValue))
             .Select(x => new KeyValuePair<int, T>(startOffset + x.Index, x.Value)));
         if (curNode == null)
         {
@@ -269,7 +269,7 @@ public class RangeSet<T>
 
     private bool TryMerge(Range2 first, Range2 second, out Range2 merged)
     {
-        if (first.End == second.Start && _v_cmp.Equals(first.Value, second.Value))
+        if (first.End == second.Start && _valueComparer.Equals(first.Value, second.Value))
         {
             merged = new Range2(first.Start, first.Length + second.Length, first.Value);
             return true;
