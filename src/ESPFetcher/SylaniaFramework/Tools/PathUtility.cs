@@ -76,32 +76,32 @@ public static class PathUtility
         return Normalize(Combine(sBase, sAppend));
     }
 
-    public static string GetRelativePath2(string s1, string s2, RelativePathOptions eOptions = RelativePathOptions.ReturnTargetIfUnrelated, Permissions ePerm = Permissions.ReadWrite)
+    public static string GetRelativePath2(string sBase, string sTarget, RelativePathOptions eOptions = RelativePathOptions.ReturnTargetIfUnrelated, Permissions ePerm = Permissions.ReadWrite)
     {
-        s1 = s1?.TrimEnd('\\', '/');
-        s2 = s2?.TrimEnd('\\', '/');
+        sBase = sBase?.TrimEnd('\\', '/');
+        sTarget = sTarget?.TrimEnd('\\', '/');
         try
         {
-            if (s2.Length == 2 && s2.EndsWith(":"))
-                s2 = s2 + "\\";
+            if (sTarget.Length == 2 && sTarget.EndsWith(":"))
+                sTarget = sTarget + "\\";
 
-            PathKind eKind = GetPathKind(s2);
+            PathKind eKind = GetPathKind(sTarget);
             if ((eKind & PathKind.Rooted)!=PathKind.Rooted)
-                return s2;
+                return sTarget;
 
             if ((eOptions & RelativePathOptions.NormalizeInputs) == RelativePathOptions.NormalizeInputs)
             {
-                s1 = FilePathHelper.GetShortPath(s1);
-                s2 = FilePathHelper.GetShortPath(s2);
+                sBase = FilePathHelper.GetShortPath(sBase);
+                sTarget = FilePathHelper.GetShortPath(sTarget);
             }
 
             // resolve . and .. segments
-            s1 = Normalize(s1);
-            s2 = Normalize(s2);
+            sBase = Normalize(sBase);
+            sTarget = Normalize(sTarget);
 
 			// find parent match, if any
-			List<string> baseParts = SplitSegments(s1);
-			List<string> targetParts = SplitSegments(s2);
+			List<string> baseParts = SplitSegments(sBase);
+			List<string> targetParts = SplitSegments(sTarget);
 
             bool bIgnoreCase = IgnoreCase(eKind, ePerm);
             int iMatch = 0;
@@ -114,7 +114,7 @@ public static class PathUtility
             {
                 // no parent, so subDir is relative by default
                 if ((eOptions & RelativePathOptions.ReturnTargetIfUnrelated) != 0)
-                    return s2;
+                    return sTarget;
                 else
                     return null;
             }
@@ -141,7 +141,7 @@ public static class PathUtility
         }
         catch (Exception e)
         {
-            throw new Exception("GetRelativePath('" + s1 + "', '" + s2 + "') failed - " + e.Message, e);
+            throw new Exception("GetRelativePath('" + sBase + "', '" + sTarget + "') failed - " + e.Message, e);
         }
     }
 
