@@ -118,7 +118,7 @@ public class TextBuffer : IEditorHost
 					NormalizeRange(ref edit.Range);
 				}
 				TextEdit2[] ordered = edits;
-				if (ordered.Length > 1 && !(((object)requestor as IReadyState)?.IsReady ?? false))
+				if (ordered.Length > 1 && !((requestor as IReadyState)?.IsReady ?? false))
 				{
 					ordered = ordered.OrderByDescending((TextEdit2 item) => item.Range.Start, new SourceCoordinatesComparer()).ToArray();
 					for (int i = 1; i < ordered.Length; i++)
