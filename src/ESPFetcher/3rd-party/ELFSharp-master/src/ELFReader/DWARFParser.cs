@@ -333,7 +333,7 @@ public partial class UnitHeader
 	public interface IEntryVisitor
 	{
 		EntryFlags GetTagFlags(dwarf_tag tag);
-		IDebugNode OnEntry(long position1, long position2, RawEntry entry, IDebugNode parent);
+		IDebugNode OnEntry(long offset, long topLevelOffset, RawEntry entry, IDebugNode parent);
 	}
 
 	public interface IStreamLocated
@@ -407,14 +407,14 @@ public partial class UnitHeader
 						actions.Add(val);
 				}
 
-				IDebugNode depth0Entry = null;
+				IDebugNode node = null;
 				if (!ignore)
 				{
 					var raw = new RawEntry(abbrev.Tag, actions.ToArray(), abbrev.HasChildren, tagStartPosition, infoReader.Position);
-					depth0Entry = handler.OnEntry(tagStartPosition, depthZeroStartAddress, raw, depthTracker.Count == 0 ? null : depthTracker.Peek());
+					node = handler.OnEntry(tagStartPosition, depthZeroStartAddress, raw, depthTracker.Count == 0 ? null : depthTracker.Peek());
 				}
 				if (abbrev.HasChildren)
-					depthTracker.Push(depth0Entry);
+					depthTracker.Push(node);
 			}
 		}
 	}
