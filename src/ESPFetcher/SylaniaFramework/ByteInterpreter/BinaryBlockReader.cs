@@ -11,14 +11,14 @@ public class BinaryBlockReader
 
 	public bool AtEnd => position >= limit;
 
-	public BinaryBlockReader(byte[] data, int iP = 0, int iLen = -1)
+	public BinaryBlockReader(byte[] data, int iStart = 0, int iLimit = -1)
 	{
 		this.data = data;
-		position = iP;
-		if (iLen < 0)
+		position = iStart;
+		if (iLimit < 0)
 			limit = data.Length;
 		else 
-			limit = iLen;
+			limit = iLimit;
 	}
 	public int Remaining => limit - position;
 
