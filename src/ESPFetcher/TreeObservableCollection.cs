@@ -76,12 +76,12 @@ internal class ObservableTreeList<T> : IObservableList<T>, IList<T> where T : cl
         if (items == null)
             return;
         var array = items.ToArray();
-        var array2 = new T[array.Length];
+        var typedItems = new T[array.Length];
         for (int i = 0; i < array.Length; i++)
-            array2[i] = array[i];
+            typedItems[i] = array[i];
         foreach (var newChild in array)
             FixupNewChild(newChild);
-        _List.InsertRange(index, array2);
+        _List.InsertRange(index, typedItems);
         OnChanged(new NodeChangeArgs.ReloadChangeArgs());
     }
 
