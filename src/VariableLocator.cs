@@ -142,10 +142,10 @@ public class VariableLocator
 
             var dwarfDataReader = new DwarfLowLevelReader(factory, debugFrame, symbolFile.CompileUnit.Language, context.Options);
 
-            int fdeIndex = indexCache?.auxTables?.BinarySearchForLowerBound(programCounter, (d, pc) => d.Offset.CompareTo(pc)) ?? -1;
+            int fdeIndex = indexCache?.auxTables?.BinarySearchForLowerBound(programCounter, (d, pc) => d.Address.CompareTo(pc)) ?? -1;
             while ((fdeIndex >= 0) && (fdeIndex < indexCache.auxTables.Length - 1))
             {
-                if (indexCache.auxTables[fdeIndex + 1].Offset <= programCounter)
+                if (indexCache.auxTables[fdeIndex + 1].Address <= programCounter)
                     fdeIndex++;
                 else
                     break;
@@ -154,9 +154,9 @@ public class VariableLocator
             {
                 var item = indexCache.auxTables[fdeIndex];
 
-                if (item.Offset > programCounter)
+                if (item.Address > programCounter)
                 {
-                    textDumpStream?.WriteLine($"{indent}FDE for 0x{item.Offset:x8} exceeds PC. Stopping.");
+                    textDumpStream?.WriteLine($"{indent}FDE for 0x{item.Address:x8} exceeds PC. Stopping.");
                     return null;
                 }
 
@@ -164,13 +164,13 @@ public class VariableLocator
 
                 if (breadcrumb?.DeclaringCie == null)
                 {
-                    textDumpStream?.WriteLine($"{indent}FDE for 0x{item.Offset:x8} is empty");
+                    textDumpStream?.WriteLine($"{indent}FDE for 0x{item.Address:x8} is empty");
                     return null;
                 }
 
                 if (textDumpStream != null)
                 {
-                    textDumpStream.WriteLine($"{indent}Loaded FDE for 0x{item.Offset:x8} from offset {item.Increment}");
+                    textDumpStream.WriteLine($"{indent}Loaded FDE for 0x{item.Address:x8} from offset {item.Increment}");
                     breadcrumb.DebugDump(textDumpStream, indent + "\t");
                 }
                 if (breadcrumb.FinalPC < programCounter)

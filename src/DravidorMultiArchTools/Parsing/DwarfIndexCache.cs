@@ -1060,7 +1060,7 @@ public class DwarfIndexCache
 				if (kind == ForSymbol)
 					return symbols[index].Address;
 				if (kind == ForAuxTable)
-					return auxTables[index].Offset;
+					return auxTables[index].Address;
 				if (kind == ForRange)
 					return ranges[index].startAddress;
 				if (kind == ForUnit)
@@ -1077,7 +1077,7 @@ public class DwarfIndexCache
 				}
 				if (kind == ForAuxTable)
 				{
-					auxTables[index].Offset = value;
+					auxTables[index].Address = value;
 					return;
 				}
 				if (kind == ForRange)

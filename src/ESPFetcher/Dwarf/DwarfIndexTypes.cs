@@ -39,21 +39,21 @@ public enum CacheFlags
 public struct AddressDelta
 {
     /// <summary>The address (relocated with the sections)</summary>
-    public ulong Offset;
+    public ulong Address;
     /// <summary>The offset of the record (e.g. the FDE within .debug_frame)</summary>
     public long Increment;
 
-    public AddressDelta(ulong offset, long increment)
+    public AddressDelta(ulong address, long increment)
     {
-        Offset = offset;
+        Address = address;
         Increment = increment;
     }
 
     public void WriteDelta(Stream stream, ref ulong lastAddress, ref long lastOffset)
     {
-        IoExtensions.WriteVarInt(stream, (long)(Offset - lastAddress));
+        IoExtensions.WriteVarInt(stream, (long)(Address - lastAddress));
         IoExtensions.WriteVarInt(stream, Increment - lastOffset);
-        lastAddress = Offset;
+        lastAddress = Address;
         lastOffset = Increment;
     }
 
@@ -64,7 +64,7 @@ public struct AddressDelta
         return new AddressDelta(lastAddress, lastOffset);
     }
 
-    public override string ToString() => $"0x{Offset:x8} => @0x{Increment:x}";
+    public override string ToString() => $"0x{Address:x8} => @0x{Increment:x}";
 }
 
 /// <summary>

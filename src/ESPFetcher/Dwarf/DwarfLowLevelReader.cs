@@ -78,7 +78,7 @@ public class DwarfLowLevelReader
                 result.Add(new AddressDelta(fde.InitialLocation, fde.Offset));
             offset = record.End;
         }
-        return result.OrderBy(d => d.Offset).ToArray();
+        return result.OrderBy(d => d.Address).ToArray();
     }
 
     /// <summary>Runs the CIE's and the FDE's instructions up to the given address and returns the CFA rule there (Row is null if the rule is not register+offset)</summary>
