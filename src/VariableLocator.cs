@@ -160,7 +160,7 @@ public class VariableLocator
                     return null;
                 }
 
-                var breadcrumb = dwarfDataReader.ReadEntryAtOffsetUnsafe(item.Increment) as DwarfLowLevelReader.DwarfFdeRecord;
+                var breadcrumb = dwarfDataReader.ReadEntryAtOffsetUnsafe(item.RecordOffset) as DwarfLowLevelReader.DwarfFdeRecord;
 
                 if (breadcrumb?.DeclaringCie == null)
                 {
@@ -170,7 +170,7 @@ public class VariableLocator
 
                 if (textDumpStream != null)
                 {
-                    textDumpStream.WriteLine($"{indent}Loaded FDE for 0x{item.Address:x8} from offset {item.Increment}");
+                    textDumpStream.WriteLine($"{indent}Loaded FDE for 0x{item.Address:x8} from offset {item.RecordOffset}");
                     breadcrumb.DebugDump(textDumpStream, indent + "\t");
                 }
                 if (breadcrumb.FinalPC < programCounter)

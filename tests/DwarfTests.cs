@@ -256,7 +256,7 @@ public class DwarfTests
 			Assert.Equal(("sum_points", "pick"), (moved.GetSymbolAt(0x10020).Data.Name, moved.GetSymbolAt(0x10040).Data.Name));
 			Assert.False(moved.GetSymbolAt(0x8020).IsValid);
 			// .debug_frame FDEs (readelf --debug-dump=frames): pc 0x8000 @0x10, 0x8038 @0x2c, 0x8050 @0x3c
-			Assert.Equal(new[] { (0x10000UL, 0x10L), (0x10038UL, 0x2cL), (0x10050UL, 0x3cL) }, moved.auxTables.Select(d => (d.Address, d.Increment)));
+			Assert.Equal(new[] { (0x10000UL, 0x10L), (0x10038UL, 0x2cL), (0x10050UL, 0x3cL) }, moved.auxTables.Select(d => (d.Address, d.RecordOffset)));
 			Assert.Equal(index.entries.Select(e => e.Name), moved.entries.Select(e => e.Name));
 		}
 	}

@@ -35,26 +35,26 @@ public enum CacheFlags
     Default = IncludeFunctions | IncludeVariables | BuildAddressRanges | UseSymbolTableRanges,
 }
 
-/// <summary>An address and the offset of the record describing it (e.g. a .debug_frame FDE for the code at Offset); stored as LEB128 deltas</summary>
+/// <summary>An address and the offset of the record describing it (e.g. a .debug_frame FDE for the code at Address); stored as LEB128 deltas</summary>
 public struct AddressDelta
 {
     /// <summary>The address (relocated with the sections)</summary>
     public ulong Address;
     /// <summary>The offset of the record (e.g. the FDE within .debug_frame)</summary>
-    public long Increment;
+    public long RecordOffset;
 
-    public AddressDelta(ulong address, long increment)
+    public AddressDelta(ulong address, long recordOffset)
     {
         Address = address;
-        Increment = increment;
+        RecordOffset = recordOffset;
     }
 
     public void WriteDelta(Stream stream, ref ulong lastAddress, ref long lastOffset)
     {
         IoExtensions.WriteVarInt(stream, (long)(Address - lastAddress));
-        IoExtensions.WriteVarInt(stream, Increment - lastOffset);
+        IoExtensions.WriteVarInt(stream, RecordOffset - lastOffset);
         lastAddress = Address;
-        lastOffset = Increment;
+        lastOffset = RecordOffset;
     }
 
     public static AddressDelta ReadDelta(Stream stream, ref ulong lastAddress, ref long lastOffset)
@@ -64,7 +64,7 @@ public struct AddressDelta
         return new AddressDelta(lastAddress, lastOffset);
     }
 
-    public override string ToString() => $"0x{Address:x8} => @0x{Increment:x}";
+    public override string ToString() => $"0x{Address:x8} => @0x{RecordOffset:x}";
 }
 
 /// <summary>
