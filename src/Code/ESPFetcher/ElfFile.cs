@@ -23,8 +23,8 @@ public class ElfFile
 
     public Dictionary<int, int> CountRelocationsPerSymbol() 
     {
-        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == 9 ||
-                                    section.Source.Type == 4 select section).ToOverridingDictionary(s => (int)s.Source.Info,
+        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == DecodingHelpers.SHT_REL ||
+                                    section.Source.Type == DecodingHelpers.SHT_RELA select section).ToOverridingDictionary(s => (int)s.Source.Info,
                                     null);
         Dictionary<int, int> countPerSymbol = new Dictionary<int, int>();
         foreach (DataSection target in AllSections) 
@@ -47,8 +47,8 @@ public class ElfFile
     }
     public int ApplySymbolPatches(ILineSink sink) 
     {
-        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == 9 ||
-                                    section.Source.Type == 4 select section).ToOverridingDictionary(s => (int)s.Source.Info,
+        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == DecodingHelpers.SHT_REL ||
+                                    section.Source.Type == DecodingHelpers.SHT_RELA select section).ToOverridingDictionary(s => (int)s.Source.Info,
                                     null);
         int patchedCount = 0;
         using (PatchFormats.RelocationWriter writer = new PatchFormats.RelocationWriter(sink)) 
@@ -475,7 +475,7 @@ public class ElfFile
     }
     public byte[] SaveRelocations(MemberReference[] relocations, uint type) 
     {
-        if (type != 9) 
+        if (type != DecodingHelpers.SHT_REL) 
         {
             throw new NotImplementedException(
                 "Saving of relocations with addends is not supported");
