@@ -6,7 +6,7 @@ using System.Linq;
 public class SymbolCollection
 {
     public readonly DebugSymbolFile[] Symbols;
-    public readonly FileTable Types;
+    public readonly FileTable Files;
     public readonly CompletedTypeTable GlobalTypes;
 
     private const int FormatVersion = 2;
@@ -38,10 +38,10 @@ public class SymbolCollection
         return result;
     }
 
-    private SymbolCollection(DebugSymbolFile[] symbols, FileTable types, CompletedTypeTable globalTypes)
+    private SymbolCollection(DebugSymbolFile[] symbols, FileTable files, CompletedTypeTable globalTypes)
     {
         Symbols = symbols;
-        Types = types;
+        Files = files;
         GlobalTypes = globalTypes;
     }
 
@@ -50,7 +50,7 @@ public class SymbolCollection
         if (GlobalTypes == null)
             throw new Exception("Cannot serialize a symbol collection without a global type dictionary");
         writer.Write(FormatVersion);
-        Types.WriteTo(writer);
+        Files.WriteTo(writer);
         GlobalTypes.Write(writer);
         writer.Write(Symbols.Length);
         foreach (var file in Symbols)
@@ -87,9 +87,9 @@ public class SymbolCollection
         if (fileIndex == null)
         {
             var index = new Dictionary<string, int>();
-            for (int i = 0; i < Types.EntryCount; i++)
+            for (int i = 0; i < Files.EntryCount; i++)
             {
-                string name = NormalizeFileName(Types.GetFileNameById(i));
+                string name = NormalizeFileName(Files.GetFileNameById(i));
                 if (!string.IsNullOrEmpty(name))
                     index[name] = i;
             }

@@ -29,7 +29,7 @@ public class DwarfIndexCache
 
 	public string ResolveKey(MemberRef key)
 	{
-		return debugFile.Types.GetFileName(key);
+		return debugFile.Files.GetFileName(key);
 	}
 
 	public DebugType FindTypeByName(string name)
@@ -530,7 +530,7 @@ public class DwarfIndexCache
 
 	private int[][] BuildEntriesByFile()
 	{
-		var lists = new List<int>[debugFile.Types.EntryCount];
+		var lists = new List<int>[debugFile.Files.EntryCount];
 		for (int i = 0; i < entries.Length; i++)
 		{
 			int fileIndex = entries[i].Symbol.FileRef.GetGlobalIndex();
@@ -542,7 +542,7 @@ public class DwarfIndexCache
 
 	private ulong[][] BuildSymbolsByFile()
 	{
-		var lists = new List<ulong>[debugFile.Types.EntryCount];
+		var lists = new List<ulong>[debugFile.Files.EntryCount];
 		for (int unitIndex = 0; unitIndex < debugFile.Symbols.Length; unitIndex++)
 		{
 			for (int recordIndex = 0; recordIndex < debugFile.Symbols[unitIndex].EntryCount; recordIndex++)
