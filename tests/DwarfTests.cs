@@ -216,8 +216,8 @@ public class DwarfTests
 		{
 			var symbols = BuildSymbols(context);
 			Assert.Equal("/src/sample.c", symbols.Symbols.Single().FileName);
-			Assert.True(symbols.FindSymbolIndex("/src/sample.c") >= 0);
-			Assert.Equal(-1, symbols.FindSymbolIndex("/src/other.c"));
+			Assert.True(symbols.FindFileIndex("/src/sample.c") >= 0);
+			Assert.Equal(-1, symbols.FindFileIndex("/src/other.c"));
 			var stream = new MemoryStream();
 			symbols.Save(new BinaryWriter(stream));
 			stream.Position = 0;

@@ -80,7 +80,7 @@ public class SymbolCollection
         return PathHelper.CollapseDotSegments(fileName);
     }
 
-    public int FindSymbolIndex(string fileName)
+    public int FindFileIndex(string fileName)
     {
         if (string.IsNullOrEmpty(fileName))
             return -1;

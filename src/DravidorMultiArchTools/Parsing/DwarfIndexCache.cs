@@ -500,7 +500,7 @@ public class DwarfIndexCache
 
 	public IndexEntry[] GetEntriesByFile(string file)
 	{
-		int fileIndex = debugFile.FindSymbolIndex(file);
+		int fileIndex = debugFile.FindFileIndex(file);
 		if (fileIndex < 0)
 			return null;
 
@@ -515,7 +515,7 @@ public class DwarfIndexCache
 
 	public DebugEntry[] GetSymbolsByFile(string file)
 	{
-		int fileIndex = debugFile.FindSymbolIndex(file);
+		int fileIndex = debugFile.FindFileIndex(file);
 		if (fileIndex < 0)
 			return null;
 
