@@ -109,7 +109,7 @@ public class SymbolCollection
         public readonly ElfContext Source;
         public readonly TypeTable TypeTable;
         private bool processed;
-        internal readonly FileTable typeDictionary = new FileTable();
+        internal readonly FileTable fileTable = new FileTable();
 
         public SymbolCollectionBuilder(ElfContext source, FileAccess2 options, IRetryPolicy progress = null)
         {
@@ -180,8 +180,8 @@ public class SymbolCollection
                 foreach (var file in files)
                     file.SetModule(types);
             }
-            typeDictionary.ReleaseLookups();
-            return new SymbolCollection(files, typeDictionary, types);
+            fileTable.ReleaseLookups();
+            return new SymbolCollection(files, fileTable, types);
         }
     }
 }

@@ -1283,7 +1283,7 @@ public partial class DebugSymbolFile
             {
                 flags |= SymbolFileFlags.HasOffsets;
             }
-            int[] fileMap = _fileTable?.ResolveFileIndices(_builder.typeDictionary, usedFiles, fileIndexBase);
+            int[] fileMap = _fileTable?.ResolveFileIndices(_builder.fileTable, usedFiles, fileIndexBase);
             for (int i = 0; i < records.Length; i++)
             {
                 records[i].File.Resolve(fileMap);
@@ -1310,7 +1310,7 @@ public partial class DebugSymbolFile
                 }
                 addressRanges = rangeBuilder.Build();
             }
-            DebugSymbolFile result = new DebugSymbolFile(SourcePath, EncodeRecords(records, flags, out byte[] strings), strings, _builder.typeDictionary, (IFactoryProvider)_typeTable, lineInfo, flags, topLevelCount, _unitInfo, addressRanges);
+            DebugSymbolFile result = new DebugSymbolFile(SourcePath, EncodeRecords(records, flags, out byte[] strings), strings, _builder.fileTable, (IFactoryProvider)_typeTable, lineInfo, flags, topLevelCount, _unitInfo, addressRanges);
             _observer?.OnSymbolFileBuilt(result, _rangesAttribute);
             return result;
         }
