@@ -96,9 +96,9 @@ public partial class ElfContext : IDisposable
             for (int i = 0; i < symbols.Count; i++)
             {
                 ProcedureInfo symbol = symbols[i];
-                if (symbol.Kind == (ElementKind)STT_SECTION && symbol.Name == null && symbol.Flags > 0 && symbol.Flags < Sections.Count)
+                if (symbol.Kind == (ElementKind)STT_SECTION && symbol.Name == null && symbol.SectionIndex > 0 && symbol.SectionIndex < Sections.Count)
                 {
-                    symbol.Name = Sections[symbol.Flags].Name;
+                    symbol.Name = Sections[symbol.SectionIndex].Name;
                     symbols[i] = symbol;
                 }
             }
@@ -150,7 +150,7 @@ public partial class ElfContext : IDisposable
                 Length = symbol.Size,
                 Kind = (ElementKind)kind,
                 Visibility = (ErrorCode)(symbol.Info >> 4),
-                Flags = symbol.SectionIndex,
+                SectionIndex = symbol.SectionIndex,
             });
         }
         return result;

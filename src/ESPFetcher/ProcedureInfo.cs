@@ -7,7 +7,7 @@ public struct ProcedureInfo
     public ElementKind Kind;
     public ErrorCode Visibility;
 
-    public int Flags;
+    public int SectionIndex;
 
     public const int Limit = 30;
 
@@ -19,7 +19,7 @@ public struct ProcedureInfo
         writer.WriteUInt64(Length);
         writer.WriteByte((byte)Kind);
         writer.WriteByte((byte)Visibility);
-        writer.WriteInt32(Flags);
+        writer.WriteInt32(SectionIndex);
     }
     internal void ReadFrom(ref BufferReader reader, StringTable strings)
     {
@@ -29,7 +29,7 @@ public struct ProcedureInfo
         Length = reader.ReadUInt64();
         Kind = (ElementKind)reader.ReadByte();
         Visibility = (ErrorCode)reader.ReadByte();
-        Flags = reader.ReadInt32();
+        SectionIndex = reader.ReadInt32();
     }
 
     public override string ToString() => $"{Name} : 0x{Address:x}";

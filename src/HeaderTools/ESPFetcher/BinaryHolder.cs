@@ -20,9 +20,9 @@ public class BinaryImage
 			return baseSymbol;
 
 		if (m_SymbolsByFileOffset == null)
-			m_SymbolsByFileOffset = Symbols.AllSymbols.Where(s => s.Kind != ElementKind.Boolean && s.Name != null).GroupBy(s => new SymbolKey(s.Flags, s.Address)).ToDictionary(s => s.Key, s => s.ToArray());
+			m_SymbolsByFileOffset = Symbols.AllSymbols.Where(s => s.Kind != ElementKind.Boolean && s.Name != null).GroupBy(s => new SymbolKey(s.SectionIndex, s.Address)).ToDictionary(s => s.Key, s => s.ToArray());
 
-		var a = new SymbolKey(baseSymbol.Flags, baseSymbol.Address + offset);
+		var a = new SymbolKey(baseSymbol.SectionIndex, baseSymbol.Address + offset);
 		var sym = m_SymbolsByFileOffset.GetOrDefault(a);
 
 		if (sym == null)
@@ -40,7 +40,7 @@ public class BinaryImage
 		List<DecodingHelpers.Section> sections = context.Sections;
 		var relocationSections = new Dictionary<int, DecodingHelpers.Section>();
 		ProcedureInfo[] symbols = context.LoadSymbols(scope, false);
-		var symbolsBySection = symbols.GroupBy(s => s.Flags).ToDictionary(g => g.Key);
+		var symbolsBySection = symbols.GroupBy(s => s.SectionIndex).ToDictionary(g => g.Key);
 
 		foreach (var sec in sections)
 		{
@@ -76,7 +76,7 @@ public class BinaryImage
 
 	public SectionPosition ResolveSymbol(ProcedureInfo symbol, ulong extraOffset, bool limitToSymbolSize = false)
 	{
-		var section = GetSection(symbol.Flags);
+		var section = GetSection(symbol.SectionIndex);
 		if (section == null)
 			return default(SectionPosition);
 
