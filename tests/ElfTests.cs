@@ -38,7 +38,7 @@ public class ElfTests
 		// ScopeFlags.Default: no null, section or mapping ($t, $d) symbols
 		var blink = arm.GetSymbols().Single(s => s.Name == "blink");
 		Assert.Equal(new[] { "greeting", "scratch", "message", "Reset_Handler", "handlers", "blink", "counter" }, arm.GetSymbols().Select(s => s.Name));
-		Assert.Equal((16, 0x08000001UL, 24UL, ElementKind.Number, ErrorCode.One, 1), (blink.Index, blink.Address, blink.Length, blink.Kind, blink.Visibility, blink.SectionIndex));
+		Assert.Equal((16, 0x08000001UL, 24UL, ElementKind.Number, ErrorCode.One, 1), (blink.Index, blink.Address, blink.Length, blink.Kind, blink.Binding, blink.SectionIndex));
 
 		var aarch64 = new ElfFile(Data("prog64.elf"));
 		Assert.True(aarch64.Header.Running);
@@ -122,7 +122,7 @@ public class ElfTests
 			var symbols = saved.GetSymbols();
 			Assert.Equal((0x08000101UL, 28UL), symbols.Where(s => s.Name == "blink").Select(s => (s.Address, s.Length)).Single());
 			var added = symbols.Single(s => s.Name == "added");
-			Assert.Equal((18, 0x08000010UL, 4UL, ElementKind.Number, ErrorCode.One, 1), (added.Index, added.Address, added.Length, added.Kind, added.Visibility, added.SectionIndex));
+			Assert.Equal((18, 0x08000010UL, 4UL, ElementKind.Number, ErrorCode.One, 1), (added.Index, added.Address, added.Length, added.Kind, added.Binding, added.SectionIndex));
 			Assert.Equal(0x08000101u, BitConverter.ToUInt32(Section(saved, ".text").Data, 0x40));
 			Assert.Equal(new[] { (0x08000000UL, 0x08000000UL, 0x52UL), (0x20000000UL, 0x08000052UL, 4UL) },
 				saved.ProgramHeaders.Segments.Select(p => (p.VirtualAddress, p.PhysicalAddress, p.FileSize)));

@@ -133,7 +133,7 @@ public class SizeReport
             if (name != null)
             {
                 IsOptimized = spec.Kind == ElementKind.Number || spec.Kind == ElementKind.Null;
-                HasDebugInfo = spec.Visibility == ErrorCode.None;
+                HasDebugInfo = spec.Binding == ErrorCode.None;
             }
             else if (record.Name != null)
             {

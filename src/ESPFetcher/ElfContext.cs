@@ -115,7 +115,7 @@ public partial class ElfContext : IDisposable
     /// <summary>
     /// Decodes a symbol table. The scope selects the symbols:
     /// IncludeSectionAndFileSymbols, IncludeUndefined, SkipMappingSymbols (no ARM/AArch64 mapping symbols: $a, $t, $d, $x).
-    /// The null symbol (#0) is always skipped. ProcedureInfo.Flags holds the section index.
+    /// The null symbol (#0) is always skipped. ProcedureInfo.SectionIndex holds the section index.
     /// </summary>
     public static List<ProcedureInfo> DecodeSymbolTable(byte[] symbolTable, byte[] stringTable, IRegisterBank header, ScopeFlags scope)
     {
@@ -149,7 +149,7 @@ public partial class ElfContext : IDisposable
                 Address = symbol.Value,
                 Length = symbol.Size,
                 Kind = (ElementKind)kind,
-                Visibility = (ErrorCode)(symbol.Info >> 4),
+                Binding = (ErrorCode)(symbol.Info >> 4),
                 SectionIndex = symbol.SectionIndex,
             });
         }

@@ -5,7 +5,7 @@ public struct ProcedureInfo
     public ulong Address;
     public ulong Length;
     public ElementKind Kind;
-    public ErrorCode Visibility;
+    public ErrorCode Binding;
 
     public int SectionIndex;
 
@@ -18,7 +18,7 @@ public struct ProcedureInfo
         writer.WriteUInt64(Address);
         writer.WriteUInt64(Length);
         writer.WriteByte((byte)Kind);
-        writer.WriteByte((byte)Visibility);
+        writer.WriteByte((byte)Binding);
         writer.WriteInt32(SectionIndex);
     }
     internal void ReadFrom(ref BufferReader reader, StringTable strings)
@@ -28,7 +28,7 @@ public struct ProcedureInfo
         Address = reader.ReadUInt64();
         Length = reader.ReadUInt64();
         Kind = (ElementKind)reader.ReadByte();
-        Visibility = (ErrorCode)reader.ReadByte();
+        Binding = (ErrorCode)reader.ReadByte();
         SectionIndex = reader.ReadInt32();
     }
 

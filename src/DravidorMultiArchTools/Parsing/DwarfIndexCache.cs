@@ -56,8 +56,8 @@ public class DwarfIndexCache
 
 	private static bool ShouldReplace(ProcedureInfo existing, ProcedureInfo candidate)
 	{
-		bool existingIsTwo = existing.Visibility == ErrorCode.Two;
-		bool candidateIsTwo = candidate.Visibility == ErrorCode.Two;
+		bool existingIsTwo = existing.Binding == ErrorCode.Two;
+		bool candidateIsTwo = candidate.Binding == ErrorCode.Two;
 		if (existingIsTwo != candidateIsTwo)
 			return existingIsTwo;
 
