@@ -70,14 +70,14 @@ public class ElfTests
 		Assert.Equal(new Dictionary<int, int> { [1] = 2, [2] = 1, [7] = 1, [11] = 2, [15] = 1 }, counts);
 		var rodata = Section(obj, ".rel.rodata");
 		var relocs = obj.DecodeRelocations(rodata.Data, rodata.Source.Type);
-		Assert.Equal(new[] { (0UL, 2, 11), (4UL, 2, 11), (8UL, 2, 15) }, relocs.Select(r => (r.Address, r.Type, r.Index)));
+		Assert.Equal(new[] { (0UL, 2, 11), (4UL, 2, 11), (8UL, 2, 15) }, relocs.Select(r => (r.Address, r.Type, r.SymbolIndex)));
 		Assert.Null(relocs[0].Addend);
 
 		// RELA with addends (AArch64): .rela.eh_frame, 2nd entry is R_AARCH64_PREL32 .text + 8
 		var elf64 = new ElfFile(Data("prog64.elf"));
 		var ehFrame = Section(elf64, ".rela.eh_frame");
 		var rela = elf64.DecodeRelocations(ehFrame.Data, ehFrame.Source.Type)[1];
-		Assert.Equal((0x400188UL, 0x105, 1, (ulong?)8), (rela.Address, rela.Type, rela.Index, rela.Addend));
+		Assert.Equal((0x400188UL, 0x105, 1, (ulong?)8), (rela.Address, rela.Type, rela.SymbolIndex, rela.Addend));
 
 		using (var context = new ElfContext(Data("blink-arm.o"), DecodingHelpers.ElfReaderOptions.AllFiles, null, false))
 		{
@@ -88,11 +88,11 @@ public class ElfTests
 			Assert.True(text.TryGetSymbol(0x3c, out var reloc));
 			var target = image.ResolveRelocation(reloc, addend);
 			Assert.Equal((".rodata", 0UL), (target.Section.Name, target.Offset));
-			Assert.Equal("handlers", image.FindSymbol(image.Symbols.FindByIndex(reloc.Index), addend).Name);
+			Assert.Equal("handlers", image.FindSymbol(image.Symbols.FindByIndex(reloc.SymbolIndex), addend).Name);
 			// message = greeting + 1: R_ARM_ABS32 against 'greeting' with the addend 1 in place
 			int offset = 0;
 			Assert.True(image.Sections[5].GetPosition(image.Symbols.FindByName("message")).TryReadUInt32(ref offset, out addend, out var pointer));
-			Assert.Equal((15, 1u), (pointer.Index, addend));
+			Assert.Equal((15, 1u), (pointer.SymbolIndex, addend));
 			Assert.Equal("ello", image.ResolveRelocation(pointer, addend).ReadString());
 		}
 	}

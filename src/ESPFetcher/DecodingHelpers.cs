@@ -285,7 +285,7 @@ public partial class DecodingHelpers : IDisposable
                 {
                     ulong info = BitConverter.ToUInt64(data, offset + 8);
                     result[i].Address = BitConverter.ToUInt64(data, offset);
-                    result[i].Index = (int)(info >> 32);
+                    result[i].SymbolIndex = (int)(info >> 32);
                     result[i].Type = (int)(uint)info;
                     if (type == SHT_RELA)
                         result[i].Addend = (ulong)BitConverter.ToInt64(data, offset + 16);
@@ -294,7 +294,7 @@ public partial class DecodingHelpers : IDisposable
                 {
                     uint info = BitConverter.ToUInt32(data, offset + 4);
                     result[i].Address = BitConverter.ToUInt32(data, offset);
-                    result[i].Index = (int)(info >> 8);
+                    result[i].SymbolIndex = (int)(info >> 8);
                     result[i].Type = (int)(info & 0xff);
                     if (type == SHT_RELA)
                         result[i].Addend = (ulong)(long)BitConverter.ToInt32(data, offset + 8);

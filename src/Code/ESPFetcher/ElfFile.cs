@@ -38,8 +38,8 @@ public class ElfFile
                 MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.Type);
                 for (int i = 0; i < relocations.Length; i++) 
                 {
-                    countPerSymbol.TryGetValue((int)relocations[i].Index, out int count);
-                    countPerSymbol[(int)relocations[i].Index] = count + 1;
+                    countPerSymbol.TryGetValue((int)relocations[i].SymbolIndex, out int count);
+                    countPerSymbol[(int)relocations[i].SymbolIndex] = count + 1;
                 }
             }
         }
@@ -64,7 +64,7 @@ public class ElfFile
                     MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.Type);
                     for (int i = 0; i < relocations.Length; i++) 
                     {
-                        if (symbolPatches.TryGetValue((int)relocations[i].Index, out SymbolPatch patch)) 
+                        if (symbolPatches.TryGetValue((int)relocations[i].SymbolIndex, out SymbolPatch patch)) 
                         {
                             writer.PatchRelocation(relocations[i].Address, relocations[i].Type, patch.Symbol.Address, patch.NewValue,
                                 target.Data, (int)(relocations[i].Address - target.Source.Address));
@@ -457,7 +457,7 @@ public class ElfFile
         for (int i = 0; i < relocations.Length; i++) 
         {
             BitConverter.GetBytes(relocations[i].Address).CopyTo(a, i * 8);
-            BitConverter.GetBytes((uint)((relocations[i].Index << 8) |
+            BitConverter.GetBytes((uint)((relocations[i].SymbolIndex << 8) |
                 (relocations[i].Type & 0xff))).CopyTo(a, i * 8 + 4);
         }
         return a;
@@ -469,7 +469,7 @@ public class ElfFile
         {
             BitConverter.GetBytes(relocations[i].Address).CopyTo(a, i * 16);
             BitConverter.GetBytes(
-                ((ulong)(uint)relocations[i].Index << 32) | (uint)relocations[i].Type).CopyTo(a, i * 16 + 8);
+                ((ulong)(uint)relocations[i].SymbolIndex << 32) | (uint)relocations[i].Type).CopyTo(a, i * 16 + 8);
         }
         return a;
     }

@@ -71,7 +71,7 @@ public class BinaryImage
 		ulong offset = 0;
 		if (type == PatchFormats.RelocationWriter.ARMRelocationType.R_ARM_ABS32 || type == PatchFormats.RelocationWriter.ARMRelocationType.R_ARM_ABS32_NOI)
 			offset = addend;
-		return ResolveSymbol(Symbols.FindByIndex(reloc.Index), offset, limitToSymbolSize);
+		return ResolveSymbol(Symbols.FindByIndex(reloc.SymbolIndex), offset, limitToSymbolSize);
 	}
 
 	public SectionPosition ResolveSymbol(ProcedureInfo symbol, ulong extraOffset, bool limitToSymbolSize = false)

@@ -139,7 +139,7 @@ public partial class GcovDetacher
                 foreach (var sec in parser.Sections)
                     if (sec.Name.StartsWith(".init_array") || sec.Name.StartsWith(".fini_array"))
                     {
-                        var affected = DataExtensions.ArrayWhere(sec.Symbols, rel => nativeMethods.ContainsKey(rel.Index));
+                        var affected = DataExtensions.ArrayWhere(sec.Symbols, rel => nativeMethods.ContainsKey(rel.SymbolIndex));
                         if (affected.Length != 0 && affected.Length == sec.Symbols.Length)
                         {
                             patchedMethods[sec.Name] = default;
@@ -162,7 +162,7 @@ public partial class GcovDetacher
     {
         string s = $"Unexpected {what}::{field}: 0x{value:x8} ";
         if (reference.HasCategory)
-            s += $" [-> #{reference.Index}]";
+            s += $" [-> #{reference.SymbolIndex}]";
         ReportDiagnostic(s);
     }
 
@@ -204,7 +204,7 @@ public partial class GcovDetacher
         }
 
         //The coverage counters may go to another ELF section
-        var symbol = parser.Symbols.FindByIndex(ctrsRef.Index);
+        var symbol = parser.Symbols.FindByIndex(ctrsRef.SymbolIndex);
         symbol = parser.FindSymbol(symbol, ctrs, true);
 
         if (symbol.Name == null)
@@ -301,7 +301,7 @@ public partial class GcovDetacher
                 UnexpectedAssignment("gcov_info", $"merge[{i}]", mergeFunctionAddr, mergeFunctionAddrRef);
                 return null;
             }
-            mergeFunctionAddresses.Add(parser.FindSymbol(parser.Symbols.FindByIndex(mergeFunctionAddrRef.Index), mergeFunctionAddr, true).Name);
+            mergeFunctionAddresses.Add(parser.FindSymbol(parser.Symbols.FindByIndex(mergeFunctionAddrRef.SymbolIndex), mergeFunctionAddr, true).Name);
         }
 
         if (!object_info_section.TryReadUInt32(ref taken, out uint n_functions, out var n_functionsRef) || n_functions == 0 || n_functionsRef.HasCategory)
@@ -373,8 +373,8 @@ public partial class GcovDetacher
             Dictionary<ProcedureInfo, bool> candidates = new Dictionary<ProcedureInfo, bool>();
             foreach (var reloc in section.Symbols)
             {
-                bool isInit = reloc.Index == gcov_init.Index;
-                bool isExit = gcov_exit.Index != 0 && reloc.Index == gcov_exit.Index;
+                bool isInit = reloc.SymbolIndex == gcov_init.Index;
+                bool isExit = gcov_exit.Index != 0 && reloc.SymbolIndex == gcov_exit.Index;
 
                 if (isInit || isExit)
                 {
@@ -398,9 +398,9 @@ public partial class GcovDetacher
                     {
                         result.Add(target);
                     }
-                    else if (reloc.Index != 0 && reloc.Index != gcov_init.Index) // symbol 0: R_ARM_V4BX on ARMv4T's 'bx lr'
+                    else if (reloc.SymbolIndex != 0 && reloc.SymbolIndex != gcov_init.Index) // symbol 0: R_ARM_V4BX on ARMv4T's 'bx lr'
                     {
-                        if (!isExit || reloc.Index != gcov_exit.Index)
+                        if (!isExit || reloc.SymbolIndex != gcov_exit.Index)
                             isValid = false;
                     }
                 }
