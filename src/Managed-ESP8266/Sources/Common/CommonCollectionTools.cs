@@ -72,11 +72,11 @@ public class UnderscorePrefixComparer : IComparer<string>
 	{
 		if (x != null && y != null)
 		{
-			int num = CountLeadingUnderscores(x);
-			int num2 = CountLeadingUnderscores(y);
-			if (num != num2)
+			int xUnderscores = CountLeadingUnderscores(x);
+			int yUnderscores = CountLeadingUnderscores(y);
+			if (xUnderscores != yUnderscores)
 			{
-				return checked(num2 - num);
+				return checked(yUnderscores - xUnderscores);
 			}
 		}
 		return this._BaseComparer.Compare(x, y);
