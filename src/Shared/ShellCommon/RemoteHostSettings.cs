@@ -190,13 +190,13 @@ namespace ZalmeZa.Commands
 			if (prefix == "lxss")
 				return new RemoteHostSettings() { Transport = TransportType.LinuxSubsystem, HostName = rest.Substring(0, p) };
 
-			var un = StringTools.SplitKeyValue(rest.Substring(0, p), '@', null, null);
+			var userAndHost = StringTools.SplitKeyValue(rest.Substring(0, p), '@', null, null);
 			if (prefix == "ssh")
-				return new RemoteHostSettings() { Transport = TransportType.SSH, UserName = un.Key, HostName = un.Value };
+				return new RemoteHostSettings() { Transport = TransportType.SSH, UserName = userAndHost.Key, HostName = userAndHost.Value };
 			else if (prefix == "vm")
-				return new RemoteHostSettings() { Transport = TransportType.ManagedVM, UserName = un.Key, HostName = un.Value };
+				return new RemoteHostSettings() { Transport = TransportType.ManagedVM, UserName = userAndHost.Key, HostName = userAndHost.Value };
 			else if (prefix == "vagrant")
-				return new RemoteHostSettings() { Transport = TransportType.Vagrant, UserName = un.Key, HostName = un.Value };
+				return new RemoteHostSettings() { Transport = TransportType.Vagrant, UserName = userAndHost.Key, HostName = userAndHost.Value };
 
 			return null;
 		}
