@@ -6,14 +6,14 @@ internal static partial class ReaderFactory
 	{
 		public class UnsignedIdReader : IValueReader<UnsignedId>
 		{
-			public string ReadText(PayloadReader val)
+			public string ReadText(PayloadReader reader)
 			{
-				return Read(val).ToString();
+				return Read(reader).ToString();
 			}
 
-			public UnsignedId Read(PayloadReader val)
+			public UnsignedId Read(PayloadReader reader)
 			{
-				return new UnsignedId(val.ReadUnsignedVarInt());
+				return new UnsignedId(reader.ReadUnsignedVarInt());
 			}
 		}
 
@@ -36,14 +36,14 @@ internal static partial class ReaderFactory
 	{
 		public class SignedIdReader : IValueReader<SignedId>
 		{
-			public string ReadText(PayloadReader val)
+			public string ReadText(PayloadReader reader)
 			{
-				return Read(val).ToString();
+				return Read(reader).ToString();
 			}
 
-			public SignedId Read(PayloadReader val)
+			public SignedId Read(PayloadReader reader)
 			{
-				return new SignedId(val.ReadSignedVarInt());
+				return new SignedId(reader.ReadSignedVarInt());
 			}
 		}
 
@@ -66,14 +66,14 @@ internal static partial class ReaderFactory
 	{
 		public class HexIdReader : IValueReader<HexId>
 		{
-			public string ReadText(PayloadReader val)
+			public string ReadText(PayloadReader reader)
 			{
-				return Read(val).ToString();
+				return Read(reader).ToString();
 			}
 
-			public HexId Read(PayloadReader val)
+			public HexId Read(PayloadReader reader)
 			{
-				return new HexId(val.ReadHex());
+				return new HexId(reader.ReadHex());
 			}
 		}
 
@@ -92,9 +92,9 @@ internal static partial class ReaderFactory
 
 	internal interface IValueReader<T1>
 	{
-		T1 Read(PayloadReader val);
+		T1 Read(PayloadReader reader);
 
-		string ReadText(PayloadReader val);
+		string ReadText(PayloadReader reader);
 	}
 
 	public struct Fixed<T1>
@@ -124,105 +124,105 @@ internal static partial class ReaderFactory
 
 	public class ByteReader : IValueReader<Fixed<byte>>
 	{
-		public string ReadText(PayloadReader val)
+		public string ReadText(PayloadReader reader)
 		{
-			return Read(val).ToString();
+			return Read(reader).ToString();
 		}
 
-		public Fixed<byte> Read(PayloadReader val)
+		public Fixed<byte> Read(PayloadReader reader)
 		{
-			return new Fixed<byte>(val.ReadByte());
+			return new Fixed<byte>(reader.ReadByte());
 		}
 	}
 
 	public class SByteReader : IValueReader<Fixed<sbyte>>
 	{
-		public string ReadText(PayloadReader val)
+		public string ReadText(PayloadReader reader)
 		{
-			return Read(val).ToString();
+			return Read(reader).ToString();
 		}
 
-		public Fixed<sbyte> Read(PayloadReader val)
+		public Fixed<sbyte> Read(PayloadReader reader)
 		{
-			return new Fixed<sbyte>((sbyte)val.ReadByte());
+			return new Fixed<sbyte>((sbyte)reader.ReadByte());
 		}
 	}
 
 	public class UInt16Reader : IValueReader<Fixed<ushort>>
 	{
-		public string ReadText(PayloadReader val)
+		public string ReadText(PayloadReader reader)
 		{
-			return Read(val).ToString();
+			return Read(reader).ToString();
 		}
 
-		public Fixed<ushort> Read(PayloadReader val)
+		public Fixed<ushort> Read(PayloadReader reader)
 		{
-			return new Fixed<ushort>(val.ReadUInt16());
+			return new Fixed<ushort>(reader.ReadUInt16());
 		}
 	}
 
 	public class Int16Reader : IValueReader<Fixed<short>>
 	{
-		public string ReadText(PayloadReader val)
+		public string ReadText(PayloadReader reader)
 		{
-			return Read(val).ToString();
+			return Read(reader).ToString();
 		}
 
-		public Fixed<short> Read(PayloadReader val)
+		public Fixed<short> Read(PayloadReader reader)
 		{
-			return new Fixed<short>(val.ReadInt16());
+			return new Fixed<short>(reader.ReadInt16());
 		}
 	}
 
 	public class UInt32Reader : IValueReader<Fixed<uint>>
 	{
-		public string ReadText(PayloadReader val)
+		public string ReadText(PayloadReader reader)
 		{
-			return Read(val).ToString();
+			return Read(reader).ToString();
 		}
 
-		public Fixed<uint> Read(PayloadReader val)
+		public Fixed<uint> Read(PayloadReader reader)
 		{
-			return new Fixed<uint>(val.ReadUInt32());
+			return new Fixed<uint>(reader.ReadUInt32());
 		}
 	}
 
 	public class Int32Reader : IValueReader<Fixed<int>>
 	{
-		public string ReadText(PayloadReader val)
+		public string ReadText(PayloadReader reader)
 		{
-			return Read(val).ToString();
+			return Read(reader).ToString();
 		}
 
-		public Fixed<int> Read(PayloadReader val)
+		public Fixed<int> Read(PayloadReader reader)
 		{
-			return new Fixed<int>(val.ReadInt32());
+			return new Fixed<int>(reader.ReadInt32());
 		}
 	}
 
 	public class UInt64Reader : IValueReader<Fixed<ulong>>
 	{
-		public string ReadText(PayloadReader val)
+		public string ReadText(PayloadReader reader)
 		{
-			return Read(val).ToString();
+			return Read(reader).ToString();
 		}
 
-		public Fixed<ulong> Read(PayloadReader val)
+		public Fixed<ulong> Read(PayloadReader reader)
 		{
-			return new Fixed<ulong>(val.ReadUInt64());
+			return new Fixed<ulong>(reader.ReadUInt64());
 		}
 	}
 
 	public class Int64Reader : IValueReader<Fixed<long>>
 	{
-		public string ReadText(PayloadReader val)
+		public string ReadText(PayloadReader reader)
 		{
-			return Read(val).ToString();
+			return Read(reader).ToString();
 		}
 
-		public Fixed<long> Read(PayloadReader val)
+		public Fixed<long> Read(PayloadReader reader)
 		{
-			return new Fixed<long>(val.ReadInt64());
+			return new Fixed<long>(reader.ReadInt64());
 		}
 	}
 
@@ -230,17 +230,17 @@ internal static partial class ReaderFactory
 	{
 		public class ByteBlockReader : IValueReader<ByteBlock>
 		{
-			public string ReadText(PayloadReader val)
+			public string ReadText(PayloadReader reader)
 			{
-				int num = (int)val.ReadUnsignedVarInt();
-				val.Skip(num);
+				int num = (int)reader.ReadUnsignedVarInt();
+				reader.Skip(num);
 				return $"({num} bytes)";
 			}
 
-			public ByteBlock Read(PayloadReader val)
+			public ByteBlock Read(PayloadReader reader)
 			{
-				int num = (int)val.ReadUnsignedVarInt();
-				return new ByteBlock(val.ReadBytes(num));
+				int num = (int)reader.ReadUnsignedVarInt();
+				return new ByteBlock(reader.ReadBytes(num));
 			}
 		}
 
@@ -261,14 +261,14 @@ internal static partial class ReaderFactory
 	{
 		public class ExtendedIdReader : IValueReader<ExtendedId>
 		{
-			public string ReadText(PayloadReader val)
+			public string ReadText(PayloadReader reader)
 			{
-				return Read(val).ToString();
+				return Read(reader).ToString();
 			}
 
-			public ExtendedId Read(PayloadReader val)
+			public ExtendedId Read(PayloadReader reader)
 			{
-				return new ExtendedId(val.Is64Bit ? val.ReadUInt64() : val.ReadUInt32());
+				return new ExtendedId(reader.Is64Bit ? reader.ReadUInt64() : reader.ReadUInt32());
 			}
 		}
 
