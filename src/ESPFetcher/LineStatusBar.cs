@@ -159,16 +159,16 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 		{
 			private Rect _bounds;
 			private readonly IEnumBrushMap<Step> _brushes;
-			private readonly Step _dwElementType;
+			private readonly Step _glyphKind;
 
-            public LineStatusGlyphElement(IControlsLayer root, Rect bounds, Step dwElementType, IEnumBrushMap<Step> brushes) : base(root)
+            public LineStatusGlyphElement(IControlsLayer root, Rect bounds, Step glyphKind, IEnumBrushMap<Step> brushes) : base(root)
             {
                 _bounds = bounds;
-				_dwElementType = dwElementType;
+				_glyphKind = glyphKind;
 				_brushes = brushes;
                 LayoutKind = Severity.Error;
             }
-			public Step GlyphKind => _dwElementType;
+			public Step GlyphKind => _glyphKind;
 
 			public override System.Windows.Size Measure(System.Windows.Size constraint)
 			{
