@@ -13,7 +13,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 	readonly AdvancedEditorPresenter _presenter;
 	readonly IEnumBrushMap<TokenCategory> _StatusBrushes;
     readonly HostWatcher _ManagedServiceAccessor;
-    IBrushProvider serviceAccessService;
+    IBrushProvider glyphBrushes;
 
     public FrameworkElement Control => this;
 	public PortableDirection Edge => PortableDirection.Left;
@@ -45,10 +45,10 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 
 	IEnumBrushMap<Step> GetServiceAccessService()
 	{
-		if (serviceAccessService != null)
-			return serviceAccessService as IEnumBrushMap<Step>;
-		serviceAccessService = _ManagedServiceAccessor.Host?.Theme.GetRegistration(typeof(Step)).Collection;
-		return serviceAccessService as IEnumBrushMap<Step>;
+		if (glyphBrushes != null)
+			return glyphBrushes as IEnumBrushMap<Step>;
+		glyphBrushes = _ManagedServiceAccessor.Host?.Theme.GetRegistration(typeof(Step)).Collection;
+		return glyphBrushes as IEnumBrushMap<Step>;
 	}
 
 	public ILayoutPassSession BeginLayoutPass(IEditorContext context)
