@@ -43,7 +43,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 		dc.DrawRectangle(_presenter.Background, null, rect);
 	}
 
-	IEnumBrushMap<Step> GetServiceAccessService()
+	IEnumBrushMap<Step> GetGlyphBrushes()
 	{
 		if (glyphBrushes != null)
 			return glyphBrushes as IEnumBrushMap<Step>;
@@ -115,7 +115,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 						var x1 = 0;
 						var y = box.Top;
 						var dim = UIElementExtensions.GetRenderSize(_this);
-						return new LineStatusGlyphElement(glyphLayer, new Rect(x1, y, dim.Width, box.Height), glyphKind, _this.GetServiceAccessService());
+						return new LineStatusGlyphElement(glyphLayer, new Rect(x1, y, dim.Width, box.Height), glyphKind, _this.GetGlyphBrushes());
 					}
 				}
 
