@@ -12,7 +12,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 	readonly TooltipHoverMonitor _managedWorkspaceAccessor;
 	readonly AdvancedEditorPresenter _presenter;
 	readonly IEnumBrushMap<TokenCategory> _StatusBrushes;
-    readonly HostWatcher _ManagedServiceAccessor;
+    readonly HostWatcher _HostWatcher;
     IBrushProvider glyphBrushes;
 
     public FrameworkElement Control => this;
@@ -28,7 +28,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 	{
 		_presenter = presenter;
 		_StatusBrushes = statusBrushes;
-		_ManagedServiceAccessor = new HostWatcher(this);
+		_HostWatcher = new HostWatcher(this);
 		Children.Add(_lineErrorCanvas);
 	}
 
@@ -47,7 +47,7 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 	{
 		if (glyphBrushes != null)
 			return glyphBrushes as IEnumBrushMap<Step>;
-		glyphBrushes = _ManagedServiceAccessor.Host?.Theme.GetRegistration(typeof(Step)).Collection;
+		glyphBrushes = _HostWatcher.Host?.Theme.GetRegistration(typeof(Step)).Collection;
 		return glyphBrushes as IEnumBrushMap<Step>;
 	}
 
