@@ -70,19 +70,19 @@ public class LineNumberBar : PortableSimpleControlWithChildren, IEditorChild, ID
 			{
 				return null;
 			}
-			var p = context.Line?.Key;
-			if (p == null)
+			var lineNumberText = context.Line?.Key;
+			if (lineNumberText == null)
             {
                 return null;
             }
             
-            if (oldElement is LineNumberElement element && element.Text == p)
+            if (oldElement is LineNumberElement element && element.Text == lineNumberText)
             {
                 return element;
             }
 
-            var newRun = _this._presenter.GlyphFactory.GetGlyphRun(p, out var advanceWidths);
-			return new LineNumberElement(_this, newRun, advanceWidths, _this._presenter.PortableTheme.LineNumberText, _this._presenter.GlyphFactory.LineHeight, _this._lineNumbersCanvas, p)
+            var newRun = _this._presenter.GlyphFactory.GetGlyphRun(lineNumberText, out var advanceWidths);
+			return new LineNumberElement(_this, newRun, advanceWidths, _this._presenter.PortableTheme.LineNumberText, _this._presenter.GlyphFactory.LineHeight, _this._lineNumbersCanvas, lineNumberText)
             {
                 LayoutKind = Severity.Error,
             };
