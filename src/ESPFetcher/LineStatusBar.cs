@@ -60,10 +60,10 @@ public class LineStatusBar : PortableSimpleControlWithChildren, IEditorChild, ID
 	{
 		if (ShowStatus)
 		{
-			var p = line?.GetItems(true)?.OfType<IQueryable>()?.ToArray();
-			if (p != null && p.Length == 1)
+			var items = line?.GetItems(true)?.OfType<IQueryable>()?.ToArray();
+			if (items != null && items.Length == 1)
 			{
-				var tooltip = p[0].GetTooltip();
+				var tooltip = items[0].GetTooltip();
 				if (tooltip != null)
 					args.Content = new TextBlock() { Text = tooltip };
 			}
