@@ -37,12 +37,9 @@ public abstract class PriorityEventSource<T1, T2, T3>
 
     public void Unsubscribe(EventCallback<T1, T2> handler)
     {
-        var match = new {
-        Target=handler
-        };
-        if (match.Target==null)
+        if (handler==null)
             return;
         lock (subscribers)
-            subscribers.RemoveAll(sub=>     (sub.Handler == match.Target)   );
+            subscribers.RemoveAll(sub=>     (sub.Handler == handler)   );
     }
 }
