@@ -4,22 +4,22 @@ using System.Windows.Controls;
 public class TextChangeInfo
 {
 	public readonly char TypedChar;
-	readonly string OldText;
+	readonly string NewText;
 	readonly TextChange[] TextChanges;
 
-	public TextChangeInfo(string oldText, System.Collections.Generic.ICollection<TextChange> changes)
+	public TextChangeInfo(string newText, System.Collections.Generic.ICollection<TextChange> changes)
 	{
 		var arr = changes != null ? System.Linq.Enumerable.ToArray(changes) : null;
-		if (arr != null && arr.Length == 1 && oldText != null && arr[0].AddedLength == 1 && arr[0].Offset >= 0 && arr[0].Offset < oldText.Length)
-			TypedChar = oldText[arr[0].Offset];
+		if (arr != null && arr.Length == 1 && newText != null && arr[0].AddedLength == 1 && arr[0].Offset >= 0 && arr[0].Offset < newText.Length)
+			TypedChar = newText[arr[0].Offset];
 
-		OldText = oldText;
+		NewText = newText;
 		TextChanges = changes != null ? System.Linq.Enumerable.ToArray(changes) : null;
 	}
 
 	public override string ToString()
 	{
-		return $"{OldText} ({TextChanges?.Length} changes)";
+		return $"{NewText} ({TextChanges?.Length} changes)";
 	}
 
 	public bool TryMapOffset(ref int position, bool allowPositionInside)
