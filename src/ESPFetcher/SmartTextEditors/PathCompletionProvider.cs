@@ -12,9 +12,9 @@ namespace Dravidor.GUI.WPF.SmartTextEditors
 	/// </summary>
 	public class PathCompletionParser : IFragmentParser
 	{
-		public ICompletionProvider Parse(CompletionContext context, string text, ref int position, char terminator)
+		public ICompletionProvider Parse(CompletionContext context, string text, ref int position, char typedChar)
 		{
-			if (terminator != '\0' && terminator != '\\' && terminator != '/')
+			if (typedChar != '\0' && typedChar != '\\' && typedChar != '/')
 				return null;
 			text = text ?? "";
 			if (position < 0 || position > text.Length)
