@@ -101,8 +101,8 @@ namespace Dravidor.GUI.Portable.Controls.Status
 			try
 			{
 				var fe = sender as FrameworkElement;
-				var st = fe?.DataContext as StatusReport;
-				string details = st?.Details;
+				var status = fe?.DataContext as StatusReport;
+				string details = status?.Details;
 				if (details == null)
 					return;
 
@@ -110,10 +110,10 @@ namespace Dravidor.GUI.Portable.Controls.Status
 				if (host == null)
 					return;
 
-				MessageBoxRequest mb = new MessageBoxRequest(st.Text, Month.January, CommonMessageBoxImageType.Error, null);
-				mb.ExpandDetails = true;
-				mb.SetDetails("show details", service => details);
-				host.Messages.Show(mb);
+				MessageBoxRequest request = new MessageBoxRequest(status.Text, Month.January, CommonMessageBoxImageType.Error, null);
+				request.ExpandDetails = true;
+				request.SetDetails("show details", service => details);
+				host.Messages.Show(request);
 			}
 			catch (Exception ex)
 			{
