@@ -27,11 +27,11 @@ public struct DialogOwner
     /// <summary>
     /// Creates a DialogOwner instance from a dependency object and a title.
     /// </summary>
-    public DialogOwner(DependencyObject source, string msg)
+    public DialogOwner(DependencyObject source, string title)
     {
 
         FullPath = null;
-        Title = msg;
+        Title = title;
         OwnerHandle = IntPtr.Zero;
         IsSaveMode = false;
         if (source is Window)
