@@ -49,7 +49,7 @@ public class CoreTypesTests
         c.Filter = s => s.Length > 4;
         Assert.Equal(new object[] { "bravo" }, c.FilteredItems);
         c.TextFilter = null;
-        c.Sort2(string.CompareOrdinal);
+        c.Sort(string.CompareOrdinal);
         Assert.Equal(new object[] { "alpha", "bravo" }, c.FilteredItems);
     }
 

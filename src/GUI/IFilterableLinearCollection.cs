@@ -35,7 +35,7 @@ public class FilterableCollection<T1, T2> : MatchingFilterBase, IFilterableLinea
 		Reapply();
 	}
 
-	public void Sort2(Comparison<T1> comparison)
+	public void Sort(Comparison<T1> comparison)
 	{
 		var list = _Items?.ToList();
 		list?.Sort(comparison);
