@@ -168,10 +168,10 @@ public class ContractAndIoTests
 		Assert.Equal("/a/c/d", PathUtility.Normalize("/a/b/../c/./d"));
 		Assert.Equal("b", PathUtility.Normalize("a/../b"));
 		Assert.Equal("../../a", PathUtility.Normalize("../../a"));
-		Assert.Equal("../lib/x.c", PathUtility.GetRelativePath2("/src/app", "/src/lib/x.c"));
-		Assert.Equal(".", PathUtility.GetRelativePath2("/src", "/src/"));
-		Assert.Equal(@"D:\b", PathUtility.GetRelativePath2(@"C:\a", @"D:\b"));
-		Assert.Null(PathUtility.GetRelativePath2(@"C:\a", @"D:\b", PathUtility.RelativePathOptions.None));
+		Assert.Equal("../lib/x.c", PathUtility.GetRelativePath("/src/app", "/src/lib/x.c"));
+		Assert.Equal(".", PathUtility.GetRelativePath("/src", "/src/"));
+		Assert.Equal(@"D:\b", PathUtility.GetRelativePath(@"C:\a", @"D:\b"));
+		Assert.Null(PathUtility.GetRelativePath(@"C:\a", @"D:\b", PathUtility.RelativePathOptions.None));
 		Assert.True(PathUtility.IsSubPathOf("/src/lib/x.c", "/SRC", Permissions.ReadWrite));
 		Assert.False(PathUtility.IsSubPathOf("/srcx", "/src", Permissions.ReadWrite));
 		Assert.Equal("", PathUtility.GetExtension("dir.d/file"));

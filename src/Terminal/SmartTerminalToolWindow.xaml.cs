@@ -1595,7 +1595,7 @@ namespace GardaTec.Terminal
 
             public void InsertRelativePath(DocumentPath newPath)
             {
-                var path = PathUtility.GetRelativePath2(CurrentDirectory.FullPath, newPath.FullPath, PathUtility.RelativePathOptions.ReturnTargetIfUnrelated, Permissions.ReadWrite);
+                var path = PathUtility.GetRelativePath(CurrentDirectory.FullPath, newPath.FullPath, PathUtility.RelativePathOptions.ReturnTargetIfUnrelated, Permissions.ReadWrite);
                 if (!string.IsNullOrEmpty(path))
                     InsertCommandLineChunk(path);
             }
@@ -1980,7 +1980,7 @@ namespace GardaTec.Terminal
                     throw new Exception("No document is currently open");
                 if (CurrentDirectory.TargetID != doc.TargetID)
                     throw new Exception("The currently open document is on a different target");
-                var path = PathUtility.GetRelativePath2(CurrentDirectory.FullPath, doc.FullPath, PathUtility.RelativePathOptions.ReturnTargetIfUnrelated, Permissions.ReadWrite);
+                var path = PathUtility.GetRelativePath(CurrentDirectory.FullPath, doc.FullPath, PathUtility.RelativePathOptions.ReturnTargetIfUnrelated, Permissions.ReadWrite);
                 if (string.IsNullOrEmpty(path))
                     throw new Exception("Failed to determine the relative path");
                 InsertCommandLineChunk(path);

@@ -37,7 +37,7 @@ public class KeyedFileStore<TFwkObject, TInternalObject> where TInternalObject :
 				{
 					try
 					{
-						string relativeFilePath = PathUtility.GetRelativePath2(folderPath, file, PathUtility.RelativePathOptions.ReturnTargetIfUnrelated, Permissions.ReadWrite).Replace('\\', '/');
+						string relativeFilePath = PathUtility.GetRelativePath(folderPath, file, PathUtility.RelativePathOptions.ReturnTargetIfUnrelated, Permissions.ReadWrite).Replace('\\', '/');
 
 						if (!_FileToEntryMap.ContainsKey(relativeFilePath))
 						{

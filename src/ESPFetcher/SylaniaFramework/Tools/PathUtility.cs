@@ -76,7 +76,7 @@ public static class PathUtility
         return Normalize(Combine(sBase, sAppend));
     }
 
-    public static string GetRelativePath2(string sBase, string sTarget, RelativePathOptions eOptions = RelativePathOptions.ReturnTargetIfUnrelated, Permissions ePerm = Permissions.ReadWrite)
+    public static string GetRelativePath(string sBase, string sTarget, RelativePathOptions eOptions = RelativePathOptions.ReturnTargetIfUnrelated, Permissions ePerm = Permissions.ReadWrite)
     {
         sBase = sBase?.TrimEnd('\\', '/');
         sTarget = sTarget?.TrimEnd('\\', '/');
