@@ -3,7 +3,7 @@ using Dravidor.ObjectSystem;
 
 public static class CommandExtensions
 {
-	public static IMessageSender GetCommand(this DocumentHost host)
+	public static IMessageSender GetMessageSender(this DocumentHost host)
 	{
 		if (host == null)
 			return null;
@@ -41,12 +41,12 @@ public static class CommandExtensions
 		return host.SystematicNode?.Data?.StatusReporter?.GetStatusTracker(host.SystematicNode, key);
 	}
 
-	public static IDocumentManager FindCommand(this IDocumentRegistry registry, string path)
+	public static IDocumentManager OpenDocumentForPath(this IDocumentRegistry registry, string path)
 	{
 		return registry.OpenDocument(path, registry.Layout?.DocumentTypes.FindForPath(path));
 	}
 
-	public static IDocumentManager FindMenuCommand(this IDocumentOpener opener, string path)
+	public static IDocumentManager OpenForPath(this IDocumentOpener opener, string path)
 	{
 		return opener.Open(path, opener.Layout?.DocumentTypes.FindForPath(path));
 	}

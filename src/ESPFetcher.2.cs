@@ -39,7 +39,7 @@ public interface IBreakpointHost {
 }
 
 public interface IActivatable2 {
-    bool IsActive { get; }
+    bool IsCancellationRequested { get; }
 }
 
 public interface ILabelStore {
@@ -588,7 +588,7 @@ public interface IChangeTracker2 : ITrackable, IDocumentComponent, System.IDispo
 }
 
 public interface IProjectNode {
-    ik9 Settings { get; set; }
+    NodeSettings Settings { get; set; }
     string Key { get; }
     TokenCategory Source { get; }
     ItemFlags Kind { get; }
@@ -1000,7 +1000,7 @@ public interface INamed3 : ILogSink2 {
 
 public interface IExpandable {
     NodeInfo GetChildren(ExpandState state = ExpandState.Default);
-    bool IsLeaf { get; }
+    bool IsExpanded { get; }
     void SetIsExpandedFromGUIThread(bool expanded, ExpandReason reason);
     IHasState Owner { get; }
 }
@@ -1148,7 +1148,7 @@ public enum SortOrder2 : int {
 }
 
 public interface IBitOperator {
-    ulong Rotate(ulong value, byte count);
+    ulong ReadAddress(ulong index, byte addressSize);
 }
 
 public enum Direction2 : int {

@@ -7,7 +7,7 @@ using Xunit;
 
 public class ContractAndIoTests
 {
-	// Job 5: a record written with BinaryStreamWriter and BufferWriter reads back through BinaryStreamReader,
+	// A record written with BinaryStreamWriter and BufferWriter reads back through BinaryStreamReader,
 	// BufferReader, StringTable, BinaryBlockReader and the LEB128 readers.
 	static readonly byte[] Leb = { 0xD4, 0x7D, 0xE5, 0x8E, 0x26 }; // -300 (signed), 624485
 
@@ -102,7 +102,7 @@ public class ContractAndIoTests
 		Assert.Null(table.GetString(-1));
 	}
 
-	// Job 6 (the part in the build): glob filters and slash-insensitive path comparison.
+	// Glob filters and slash-insensitive path comparison.
 	[Fact]
 	public void GlobFiltersMatchPathsAndComparerIgnoresSlashKind()
 	{
@@ -124,7 +124,7 @@ public class ContractAndIoTests
 		Assert.NotEqual(0, SlashNormalizingComparer.CultureSensitive.Compare(@"a\B", "a/b"));
 	}
 
-	// Job 7 (the part in the build): versions, token files, macro substitution and group replacement.
+	// Versions, token files, macro substitution and group replacement.
 	[Fact]
 	public void TextHelpersParseAndSubstitute()
 	{
@@ -158,7 +158,7 @@ public class ContractAndIoTests
 		Assert.Equal("CONFIG_FOO=n", m.Groups[1].ReplaceGroup("CONFIG_FOO=y", "n"));
 	}
 
-	// Job 6: path rules of PathUtility, PathHelper, FilePathHelper and NormalizedPath.
+	// Path rules of PathUtility, PathHelper, FilePathHelper and NormalizedPath.
 	[Fact]
 	public void PathsCombineNormalizeAndRelate()
 	{
@@ -168,10 +168,10 @@ public class ContractAndIoTests
 		Assert.Equal("/a/c/d", PathUtility.Normalize("/a/b/../c/./d"));
 		Assert.Equal("b", PathUtility.Normalize("a/../b"));
 		Assert.Equal("../../a", PathUtility.Normalize("../../a"));
-		Assert.Equal("../lib/x.c", PathUtility.GetRelativePath2("/src/app", "/src/lib/x.c"));
-		Assert.Equal(".", PathUtility.GetRelativePath2("/src", "/src/"));
-		Assert.Equal(@"D:\b", PathUtility.GetRelativePath2(@"C:\a", @"D:\b"));
-		Assert.Null(PathUtility.GetRelativePath2(@"C:\a", @"D:\b", PathUtility.RelativePathOptions.None));
+		Assert.Equal("../lib/x.c", PathUtility.GetRelativePath("/src/app", "/src/lib/x.c"));
+		Assert.Equal(".", PathUtility.GetRelativePath("/src", "/src/"));
+		Assert.Equal(@"D:\b", PathUtility.GetRelativePath(@"C:\a", @"D:\b"));
+		Assert.Null(PathUtility.GetRelativePath(@"C:\a", @"D:\b", PathUtility.RelativePathOptions.None));
 		Assert.True(PathUtility.IsSubPathOf("/src/lib/x.c", "/SRC", Permissions.ReadWrite));
 		Assert.False(PathUtility.IsSubPathOf("/srcx", "/src", Permissions.ReadWrite));
 		Assert.Equal("", PathUtility.GetExtension("dir.d/file"));
@@ -202,7 +202,7 @@ public class ContractAndIoTests
 
 	class Leaf : PathNode { }
 
-	// Job 6: VirtualFolder registers entries under paths, finds the deepest match and resolves conflicts.
+	// VirtualFolder registers entries under paths, finds the deepest match and resolves conflicts.
 	[Fact]
 	public void VirtualFolderRegistersFindsAndMerges()
 	{
@@ -230,7 +230,7 @@ public class ContractAndIoTests
 		Assert.Empty(b.Entries);
 	}
 
-	// Job 6: FileUtilities and TempFileSession in a temporary folder.
+	// FileUtilities and TempFileSession in a temporary folder.
 	[Fact]
 	public void FileUtilitiesAndTempFileSessionWorkInAFolder()
 	{
@@ -294,7 +294,7 @@ public class ContractAndIoTests
 		}
 	}
 
-	// Job 7: key chords, command lines and enum names.
+	// Key chords, command lines and enum names.
 	[Fact]
 	public void KeyChordsCommandLinesAndEnumNamesParse()
 	{

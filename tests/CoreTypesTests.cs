@@ -13,7 +13,7 @@ public class CoreTypesTests
     static string Show(ColoredTextBlockCollection c) =>
         c == null ? null : string.Join("|", c.Blocks.Where(b => b.Text.Length > 0).Select(b => b.Type == 0 ? b.Text : "[" + b.Text + "]"));
 
-    // Job 2: the filter syntax ^ (starts), $ (ends), ; (or), - (excludes), matched and highlighted.
+    // The filter syntax ^ (starts), $ (ends), ; (or), - (excludes), matched and highlighted.
     [Fact]
     public void FilterSyntaxMatchesAndHighlights()
     {
@@ -49,7 +49,7 @@ public class CoreTypesTests
         c.Filter = s => s.Length > 4;
         Assert.Equal(new object[] { "bravo" }, c.FilteredItems);
         c.TextFilter = null;
-        c.Sort2(string.CompareOrdinal);
+        c.Sort(string.CompareOrdinal);
         Assert.Equal(new object[] { "alpha", "bravo" }, c.FilteredItems);
     }
 
@@ -58,20 +58,20 @@ public class CoreTypesTests
     {
         var f = new TextFilter2();
         int changes = 0;
-        f.FocusChanged += (s, e) => changes++;
+        f.FilterChanged += (s, e) => changes++;
         var names = new List<string>();
         f.PropertyChanged += (s, e) => names.Add(e.PropertyName);
         f.FilterText = "ab";
         Assert.Equal(new[] { "FilterText" }, names);
-        Assert.True(f.Focus("xABy"));
-        Assert.False(f.Focus("xy"));
-        f.Blur();
-        Assert.True(f.HasFocus);
-        Assert.True(f.Focus("xy"));
+        Assert.True(f.Matches("xABy"));
+        Assert.False(f.Matches("xy"));
+        f.Clear();
+        Assert.True(f.IsEmpty);
+        Assert.True(f.Matches("xy"));
         Assert.Equal(2, changes);
     }
 
-    // Job 4: collections.
+    // Collections.
     [Fact]
     public void CompactArrayCacheCreatesOnceAndGrows()
     {
@@ -102,7 +102,7 @@ public class CoreTypesTests
 
     class FlatList : List<object>, MeldeTia.Collections.IReadOnlyList<object>
     {
-        public void UnionWith<T1>(IEnumerable<T1> removedItems)
+        public void RemoveItems<T1>(IEnumerable<T1> removedItems)
         {
             foreach (var item in removedItems)
                 Remove(item);
@@ -245,8 +245,8 @@ public class CoreTypesTests
         Assert.Equal(a.ToMultiLineString(), b.ToMultiLineString());
 
         var git = new BatchCommand("\"C:\\Program Files\\git.exe\" status", new ZalmeZa.Documents.DocumentPath("/repo"), a);
-        Assert.Equal("\"C:\\Program Files\\git.exe\" clone x", git.lu1("clone x", false).CommandLine);
-        Assert.Equal("\"C:\\Program Files\\git.exe\" status -s", git.lu1("-s", true).CommandLine);
-        Assert.Same(a, git.lu1("-s", true).Environment);
+        Assert.Equal("\"C:\\Program Files\\git.exe\" clone x", git.WithArguments("clone x", false).CommandLine);
+        Assert.Equal("\"C:\\Program Files\\git.exe\" status -s", git.WithArguments("-s", true).CommandLine);
+        Assert.Same(a, git.WithArguments("-s", true).Environment);
     }
 }

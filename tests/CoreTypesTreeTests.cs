@@ -1,4 +1,4 @@
-// Tree models (job 1), status and progress (job 3).
+// Tree models, status and progress.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +16,7 @@ public class CoreTypesTreeTests
 
     static string Labels(IEnumerable<TreeNode> nodes) => string.Join(",", nodes.Select(n => n.Label));
 
-    // Job 1: NodeTree flattens the enabled, expanded nodes; predicates and rules filter; HideMatching expands and restores.
+    // NodeTree flattens the enabled, expanded nodes; predicates and rules filter; HideMatching expands and restores.
     [Fact]
     public void NodeTreeFlattensFiltersAndRestores()
     {
@@ -93,7 +93,7 @@ public class CoreTypesTreeTests
         public bool IsDefaultExpanded { get; set; }
         public event EventCallback<ITreeViewNode, EventArgs> NodeExpandedChangedByUser;
         public ITreeViewNode Parent2 => null;
-        public bool IsLeaf => Expanded;
+        public bool IsExpanded => Expanded;
         public IHasState Owner => null;
         public NodeInfo GetChildren(ExpandState state = ExpandState.Default) => default;
         public void SetIsExpandedFromGUIThread(bool expanded, ExpandReason reason) => Expanded = expanded;
@@ -139,7 +139,7 @@ public class CoreTypesTreeTests
         {
             parent?.ChildNodes.Add(this);
         }
-        public override void Reload() { }
+        public override void Delete() { }
     }
 
     [Fact]
@@ -168,7 +168,7 @@ public class CoreTypesTreeTests
         Assert.Equal("x2", x.Name);
     }
 
-    // Job 3: status reports and the operation status reporter.
+    // Status reports and the operation status reporter.
     [Fact]
     public void StatusReportFromException()
     {

@@ -85,7 +85,7 @@ public class DownloadTests : IDisposable
 	class Record : IRecord
 	{
 		public StagedTask Progress { get; } = StagedTask.Create("test");
-		public bool IsActive => false;
+		public bool IsCancellationRequested => false;
 		public IDisposable BeginScope(Action action, bool immediate = false) => null;
 		public DispatchContext Commands => null;
 		public void Execute(StatusReport report) { }
@@ -265,7 +265,7 @@ public class DownloadTests : IDisposable
 
 		var text = Encoding.UTF8.GetString(Pipe("xz", "-d -c " + output, new byte[0]));
 		Assert.StartsWith(PackageWriter.HeaderSignature, text);
-		Assert.Equal(Path.Combine(root, "sub", "one.txt").Length - root.Length + 1, header.Column);
+		Assert.Equal(Path.Combine(root, "sub", "one.txt").Length - root.Length + 1, header.MaxPathLength);
 		Assert.Single(System.Text.RegularExpressions.Regex.Matches(text, "same-content"));
 		Assert.Contains("int main_function;", text);
 		Assert.Contains("unpacked-gzip", text);
@@ -359,12 +359,12 @@ public class DownloadTests : IDisposable
 		var host = new Host();
 		using (var quick = ProcessSignals.CreateInterruptWatcher(true, host))
 		{
-			quick.Start3();
+			quick.Start();
 			quick.Finish();
 		}
 		using (var handled = ProcessSignals.CreateInterruptWatcher(true, host))
 		{
-			handled.Start3();
+			handled.Start();
 			handled.MarkHandled();
 			handled.Finish();
 		}

@@ -49,7 +49,7 @@ public class DwarfTests
 			unit.Walk(context.DebugInfoSection.SubReader(true), abbreviations, walker);
 			Assert.Equal(59, walker.Entries.Count);
 			Assert.Equal((firstEntry, dwarf_tag.DW_TAG_compile_unit, "sample.c"), walker.Entries[0]);
-			Assert.True(abbreviations.GetAbbrev(context.DebugInfoSection.SubReader(true).tha()[firstEntry]).HasChildren);
+			Assert.True(abbreviations.GetAbbrev(context.DebugInfoSection.SubReader(true).GetData()[firstEntry]).HasChildren);
 			Assert.Equal(new[] { "main", "pick", "bump", "sum_points", "scale" }, walker.Entries.Where(e => e.Tag == dwarf_tag.DW_TAG_subprogram).Select(e => e.Name));
 			Assert.Contains(((long)sumPoints, dwarf_tag.DW_TAG_subprogram, "sum_points"), walker.Entries);
 
@@ -96,8 +96,8 @@ public class DwarfTests
 	{
 		public readonly List<(ulong, ulong)> Ranges = new List<(ulong, ulong)>();
 		public DebugSymbolFile Written;
-		public override void Seek(ulong start, ulong end) => Ranges.Add((start, end));
-		public override void Write(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges) => Written = file;
+		public override void AddRange(ulong start, ulong end) => Ranges.Add((start, end));
+		public override void OnSymbolFileBuilt(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges) => Written = file;
 	}
 
 	static string TypeName(DebugType type) => type?.GetName(ParseOptions.Multiline | ParseOptions.IgnoreCase);
@@ -116,12 +116,12 @@ public class DwarfTests
 			Assert.Equal(new[] { (0x8050UL, 0x8080UL), (0x8038UL, 0x8050UL), (0x8000UL, 0x8038UL) }, observer.Ranges);
 
 			// top-level records come first (Nested: children follow in blocks)
-			var top = file.Methods.GroupBy(m => m.Data.Name + (m.Data.IsFunction ? "()" : "")).ToDictionary(g => g.Key, g => g.First());
+			var top = file.Entries.GroupBy(m => m.Data.Name + (m.Data.IsFunction ? "()" : "")).ToDictionary(g => g.Key, g => g.First());
 			var sum = top["sum_points()"];
 			Assert.Equal((0x8000UL, 0x38U, 23, "/src/sample.c"), (sum.Data.StartAddress, sum.Data.Size, sum.Data.Line, sum.Location.File));
 			Assert.Equal(new[] { "p", "count", "total", "i", "w" }, sum.Children().Select(c => c.Data.Name));
 			Assert.Equal(new[] { true, true, false, false, false }, sum.Children().Select(c => c.Data.IsParameter));
-			Assert.Equal(("point *", 4), (TypeName(sum.Children().First().Owner), sum.Children().First().Owner.GetSize()));
+			Assert.Equal(("point *", 4), (TypeName(sum.Children().First().Type), sum.Children().First().Type.GetSize()));
 
 			// DW_AT_inline 3 (declared and inlined): no code of their own; their inline sites (DIE offsets relative to the unit)
 			var bump = top["bump()"];
@@ -130,10 +130,10 @@ public class DwarfTests
 			Assert.Equal(new[] { (0x2b8, 0x270) }, top["scale()"].Ranges.Select(r => (r.StartOffset, r.EndOffset)));
 
 			// globals: DW_OP_addr locations and their types
-			Assert.Equal((0x9098UL, "point", 8), (top["origin"].Data.StartAddress, TypeName(top["origin"].Owner), top["origin"].Owner.GetSize()));
-			Assert.Equal((0x90a0UL, "volatile unsigned int", 4), (top["counter"].Data.StartAddress, TypeName(top["counter"].Owner), top["counter"].Owner.GetSize()));
-			Assert.Equal((0x8090UL, "const const char[8]", 8), (top["name"].Data.StartAddress, TypeName(top["name"].Owner), top["name"].Owner.GetSize()));
-			Assert.Equal((false, "int[4][3]", 48), (top["table"].Data.HasAddress, TypeName(top["table"].Owner), top["table"].Owner.GetSize()));
+			Assert.Equal((0x9098UL, "point", 8), (top["origin"].Data.StartAddress, TypeName(top["origin"].Type), top["origin"].Type.GetSize()));
+			Assert.Equal((0x90a0UL, "volatile unsigned int", 4), (top["counter"].Data.StartAddress, TypeName(top["counter"].Type), top["counter"].Type.GetSize()));
+			Assert.Equal((0x8090UL, "const const char[8]", 8), (top["name"].Data.StartAddress, TypeName(top["name"].Type), top["name"].Type.GetSize()));
+			Assert.Equal((false, "int[4][3]", 48), (top["table"].Data.HasAddress, TypeName(top["table"].Type), top["table"].Type.GetSize()));
 			Assert.Equal("unsigned int", ((TypeTable)file.Module).Types.Single(t => t.Name == "u32").ResolveTypedef().Name);
 
 			// The same unit twice through one type merger: every type is stored once and both files point at the same global types
@@ -149,7 +149,7 @@ public class DwarfTests
 			var loaded = CompletedTypeTable.Read(new BinaryReader(stream));
 			Assert.Equal(merged.Types.Select(t => (TypeName(t), t.GetSize())), loaded.Types.Select(t => (TypeName(t), t.GetSize())));
 			first.SetModule(loaded);
-			Assert.Equal("point", TypeName(new DebugEntry(first, Enumerable.Range(0, first.EntryCount).First(i => first.GetDocument(i).Name == "origin")).Owner));
+			Assert.Equal("point", TypeName(new DebugEntry(first, Enumerable.Range(0, first.EntryCount).First(i => first.GetRecord(i).Name == "origin")).Type));
 		}
 	}
 
@@ -192,7 +192,7 @@ public class DwarfTests
 			// locals at a PC inside their function: `total` in r0; `pts` at DW_OP_fbreg -24 with the frame base at the CFA, which .debug_frame
 			// gives as r13+24 at 0x8060 in main (sp after the 24-byte prologue)
 			var index = BuildIndex(context, symbols);
-			var records = Enumerable.Range(0, unit.EntryCount).Select(unit.GetDocument).ToList();
+			var records = Enumerable.Range(0, unit.EntryCount).Select(unit.GetRecord).ToList();
 			var sumPoints = records.Single(r => r.Name == "sum_points");
 			var locator = new VariableLocator(context, index, new DwarfExpressionFactory(context), unit, sumPoints.FrameOffset, "sum_points", false);
 			var dump = new MemoryStream();
@@ -216,8 +216,8 @@ public class DwarfTests
 		{
 			var symbols = BuildSymbols(context);
 			Assert.Equal("/src/sample.c", symbols.Symbols.Single().FileName);
-			Assert.True(symbols.FindSymbolIndex("/src/sample.c") >= 0);
-			Assert.Equal(-1, symbols.FindSymbolIndex("/src/other.c"));
+			Assert.True(symbols.FindFileIndex("/src/sample.c") >= 0);
+			Assert.Equal(-1, symbols.FindFileIndex("/src/other.c"));
 			var stream = new MemoryStream();
 			symbols.Save(new BinaryWriter(stream));
 			stream.Position = 0;
@@ -230,13 +230,13 @@ public class DwarfTests
 			SymbolCollection.Load(new BinaryReader(withLines)).Save(new BinaryWriter(resaved));
 			Assert.Equal(withLines.ToArray(), resaved.ToArray());
 			Assert.Equal(symbols.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)), loaded.Members.Select(m => (m.Data.Name, m.Data.StartAddress, m.Data.Line, m.Data.Flags)));
-			Assert.Equal((8, "point *"), (loaded.BuildTypeMap()["point"].GetSize(), TypeName(loaded.Members.Single(m => m.Data.Name == "p").Owner)));
+			Assert.Equal((8, "point *"), (loaded.BuildTypeMap()["point"].GetSize(), TypeName(loaded.Members.Single(m => m.Data.Name == "p").Type)));
 
 			// ELF symbols (readelf -s: sum_points 0x8001, 56 bytes) joined with the DWARF records (decl_line 23)
 			var index = BuildIndex(context, symbols);
 			var sum = index.FindEntryByName("sum_points");
 			Assert.Equal((0x8001UL, 56UL, 23, true), (sum.Address, sum.Size, sum.Location.Line, sum.IsDefinition));
-			Assert.Equal((0x9098UL, 8UL, "point"), (index.FindEntryByName("origin").Address, index.FindEntryByName("origin").Size, TypeName(index.FindEntryByName("origin").Symbol.Owner)));
+			Assert.Equal((0x9098UL, 8UL, "point"), (index.FindEntryByName("origin").Address, index.FindEntryByName("origin").Size, TypeName(index.FindEntryByName("origin").Symbol.Type)));
 			Assert.Equal(("sum_points", "main"), (index.GetSymbolAt(0x8020).Data.Name, index.GetSymbolAt(0x807f).Data.Name));
 			Assert.False(index.GetSymbolAt(0x8080).IsValid);
 			// by file: the functions complete in the debug info (the inline ones, DW_AT_inline 3)
@@ -256,7 +256,7 @@ public class DwarfTests
 			Assert.Equal(("sum_points", "pick"), (moved.GetSymbolAt(0x10020).Data.Name, moved.GetSymbolAt(0x10040).Data.Name));
 			Assert.False(moved.GetSymbolAt(0x8020).IsValid);
 			// .debug_frame FDEs (readelf --debug-dump=frames): pc 0x8000 @0x10, 0x8038 @0x2c, 0x8050 @0x3c
-			Assert.Equal(new[] { (0x10000UL, 0x10L), (0x10038UL, 0x2cL), (0x10050UL, 0x3cL) }, moved.auxTables.Select(d => (d.Offset, d.Increment)));
+			Assert.Equal(new[] { (0x10000UL, 0x10L), (0x10038UL, 0x2cL), (0x10050UL, 0x3cL) }, moved.auxTables.Select(d => (d.Address, d.RecordOffset)));
 			Assert.Equal(index.entries.Select(e => e.Name), moved.entries.Select(e => e.Name));
 		}
 	}
@@ -318,12 +318,12 @@ public class DwarfTests
 	public void StreamReaderDecodesLeb128StringsAndByteOrder()
 	{
 		var reader = new DecodingHelpers.DwarfStreamReader(new byte[] { 0xe5, 0x8e, 0x26, 0x7f, 0x80, 0x7f, (byte)'a', (byte)'b', 0, 0x12, 0x34, 0x56, 0x78, (byte)'z' }, true);
-		Assert.Equal((624485UL, -1L, -128L), (reader.NextULEB128(), reader.vu2(), reader.vu2()));
-		Assert.Equal(("ab", 0x1234U, 0x5678UL), (reader.gwh(), (uint)reader.ReadUInt16(), reader.ReadIntegralValue(2)));
+		Assert.Equal((624485UL, -1L, -128L), (reader.NextULEB128(), reader.NextSLEB128(), reader.NextSLEB128()));
+		Assert.Equal(("ab", 0x1234U, 0x5678UL), (reader.ReadString(), (uint)reader.ReadUInt16(), reader.ReadIntegralValue(2)));
 		Assert.Equal("z", reader.ReadString());
 		Assert.True(reader.HasReached_EOF);
 		Assert.Equal(-1, reader.ReadByte());
-		Assert.Throws<EndOfStreamException>(() => reader.r97());
+		Assert.Throws<EndOfStreamException>(() => reader.ReadLEB128U32());
 		Assert.Throws<EndOfStreamException>(() => reader.ReadUInt32());
 		reader.Position = 12;
 		Assert.Equal(2, reader.Read(new byte[4], 0, 4));

@@ -38,7 +38,7 @@ public class ElfTests
 		// ScopeFlags.Default: no null, section or mapping ($t, $d) symbols
 		var blink = arm.GetSymbols().Single(s => s.Name == "blink");
 		Assert.Equal(new[] { "greeting", "scratch", "message", "Reset_Handler", "handlers", "blink", "counter" }, arm.GetSymbols().Select(s => s.Name));
-		Assert.Equal((16, 0x08000001UL, 24UL, ElementKind.Number, ErrorCode.One, 1), (blink.Index, blink.Address, blink.Length, blink.Kind, blink.Visibility, blink.Flags));
+		Assert.Equal((16, 0x08000001UL, 24UL, ElementKind.Number, ErrorCode.One, 1), (blink.Index, blink.Address, blink.Length, blink.Kind, blink.Binding, blink.SectionIndex));
 
 		var aarch64 = new ElfFile(Data("prog64.elf"));
 		Assert.True(aarch64.Header.Running);
@@ -69,15 +69,15 @@ public class ElfTests
 		var counts = obj.CountRelocationsPerSymbol();
 		Assert.Equal(new Dictionary<int, int> { [1] = 2, [2] = 1, [7] = 1, [11] = 2, [15] = 1 }, counts);
 		var rodata = Section(obj, ".rel.rodata");
-		var relocs = obj.DecodeRelocations(rodata.Data, rodata.Source.OffsetB);
-		Assert.Equal(new[] { (0UL, 2, 11), (4UL, 2, 11), (8UL, 2, 15) }, relocs.Select(r => (r.Address, r.Category, r.Index)));
-		Assert.Null(relocs[0].Offset);
+		var relocs = obj.DecodeRelocations(rodata.Data, rodata.Source.Type);
+		Assert.Equal(new[] { (0UL, 2, 11), (4UL, 2, 11), (8UL, 2, 15) }, relocs.Select(r => (r.Address, r.Type, r.SymbolIndex)));
+		Assert.Null(relocs[0].Addend);
 
 		// RELA with addends (AArch64): .rela.eh_frame, 2nd entry is R_AARCH64_PREL32 .text + 8
 		var elf64 = new ElfFile(Data("prog64.elf"));
 		var ehFrame = Section(elf64, ".rela.eh_frame");
-		var rela = elf64.DecodeRelocations(ehFrame.Data, ehFrame.Source.OffsetB)[1];
-		Assert.Equal((0x400188UL, 0x105, 1, (ulong?)8), (rela.Address, rela.Category, rela.Index, rela.Offset));
+		var rela = elf64.DecodeRelocations(ehFrame.Data, ehFrame.Source.Type)[1];
+		Assert.Equal((0x400188UL, 0x105, 1, (ulong?)8), (rela.Address, rela.Type, rela.SymbolIndex, rela.Addend));
 
 		using (var context = new ElfContext(Data("blink-arm.o"), DecodingHelpers.ElfReaderOptions.AllFiles, null, false))
 		{
@@ -88,11 +88,11 @@ public class ElfTests
 			Assert.True(text.TryGetSymbol(0x3c, out var reloc));
 			var target = image.ResolveRelocation(reloc, addend);
 			Assert.Equal((".rodata", 0UL), (target.Section.Name, target.Offset));
-			Assert.Equal("handlers", image.FindSymbol(image.Symbols.FindByIndex(reloc.Index), addend).Name);
+			Assert.Equal("handlers", image.FindSymbol(image.Symbols.FindByIndex(reloc.SymbolIndex), addend).Name);
 			// message = greeting + 1: R_ARM_ABS32 against 'greeting' with the addend 1 in place
 			int offset = 0;
 			Assert.True(image.Sections[5].GetPosition(image.Symbols.FindByName("message")).TryReadUInt32(ref offset, out addend, out var pointer));
-			Assert.Equal((15, 1u), (pointer.Index, addend));
+			Assert.Equal((15, 1u), (pointer.SymbolIndex, addend));
 			Assert.Equal("ello", image.ResolveRelocation(pointer, addend).ReadString());
 		}
 	}
@@ -117,16 +117,16 @@ public class ElfTests
 
 			var saved = new ElfFile(target);
 			Assert.Equal(new byte[] { 1, 2, 3, 4 }, Section(saved, ".extra").Data);
-			Assert.Equal((8UL, 0UL), (Section(saved, ".aligned").Source.Token, Section(saved, ".aligned").Source.Handle));
+			Assert.Equal((8UL, 0UL), (Section(saved, ".aligned").Source.AddressAlignment, Section(saved, ".aligned").Source.EntrySize));
 			Assert.Equal(5, Section(saved, ".renamed").Index);
 			var symbols = saved.GetSymbols();
 			Assert.Equal((0x08000101UL, 28UL), symbols.Where(s => s.Name == "blink").Select(s => (s.Address, s.Length)).Single());
 			var added = symbols.Single(s => s.Name == "added");
-			Assert.Equal((18, 0x08000010UL, 4UL, ElementKind.Number, ErrorCode.One, 1), (added.Index, added.Address, added.Length, added.Kind, added.Visibility, added.Flags));
+			Assert.Equal((18, 0x08000010UL, 4UL, ElementKind.Number, ErrorCode.One, 1), (added.Index, added.Address, added.Length, added.Kind, added.Binding, added.SectionIndex));
 			Assert.Equal(0x08000101u, BitConverter.ToUInt32(Section(saved, ".text").Data, 0x40));
 			Assert.Equal(new[] { (0x08000000UL, 0x08000000UL, 0x52UL), (0x20000000UL, 0x08000052UL, 4UL) },
-				saved.ProgramHeaders.Segments.Select(p => (p.Mask1, p.Offset, p.Length)));
-			Assert.Equal(Section(saved, ".text").Address, (long)saved.ProgramHeaders.Segments[0].Mask0);
+				saved.ProgramHeaders.Segments.Select(p => (p.VirtualAddress, p.PhysicalAddress, p.FileSize)));
+			Assert.Equal(Section(saved, ".text").FileOffset, (long)saved.ProgramHeaders.Segments[0].Offset);
 
 			if (File.Exists("/usr/bin/readelf"))
 			{
@@ -151,13 +151,13 @@ public class ElfTests
 		var little = new ElfFile(Data("blink-arm.o"), DecodingHelpers.ElfReaderOptions.AllFiles);
 		var big = new ElfFile(Data("blink-armbe.o"), DecodingHelpers.ElfReaderOptions.AllFiles);
 		Assert.True(big.Header.Overflow);
-		Assert.Equal(little.AllSections.Select(s => (s.Name, s.Address, s.Source.MaskD, s.Source.SizeB)), big.AllSections.Select(s => (s.Name, s.Address, s.Source.MaskD, s.Source.SizeB)));
+		Assert.Equal(little.AllSections.Select(s => (s.Name, s.FileOffset, s.Source.Size, s.Source.Info)), big.AllSections.Select(s => (s.Name, s.FileOffset, s.Source.Size, s.Source.Info)));
 		var expected = little.GetSymbols(ScopeFlags.Empty);
 		Assert.Equal(17, expected.Count);
 		Assert.Equal(expected, big.GetSymbols(ScopeFlags.Empty));
 
 		// relocations, as the file and the context decode them
-		Func<ElfFile, IEnumerable<MemberReference>> relocations = f => f.AllSections.Where(s => s.Source.OffsetB == DecodingHelpers.SHT_REL).SelectMany(s => f.DecodeRelocations(s.Data, s.Source.OffsetB));
+		Func<ElfFile, IEnumerable<MemberReference>> relocations = f => f.AllSections.Where(s => s.Source.Type == DecodingHelpers.SHT_REL).SelectMany(s => f.DecodeRelocations(s.Data, s.Source.Type));
 		Assert.Equal(7, relocations(little).Count());
 		Assert.Equal(relocations(little), relocations(big));
 		using (var context = new ElfContext(Data("blink-armbe.o"), DecodingHelpers.ElfReaderOptions.AllFiles, null, false))
@@ -173,7 +173,7 @@ public class ElfTests
 		{
 			new ElfFile(source).Save(target);
 			var saved = new ElfFile(target);
-			Assert.Equal(new[] { (1u, 0x400120UL, 0x74UL), (1u, 0x4001a8UL, 8UL) }, saved.ProgramHeaders.Segments.Select(p => (p.Flags0, p.Mask1, p.Length)));
+			Assert.Equal(new[] { (1u, 0x400120UL, 0x74UL), (1u, 0x4001a8UL, 8UL) }, saved.ProgramHeaders.Segments.Select(p => (p.Type, p.VirtualAddress, p.FileSize)));
 			Assert.Equal(new ElfFile(source).GetSymbols(), saved.GetSymbols());
 		}
 		finally
@@ -195,8 +195,8 @@ public class ElfTests
 			Section(file, ".data").Data[0] = 7; // exit_code: 42 => 7
 			file.Save(target);
 			var segments = new ElfFile(target).ProgramHeaders.Segments;
-			Assert.Equal(new[] { 0x120UL, 0x10170UL }, segments.Select(p => p.Mask1));
-			Assert.All(segments, p => Assert.Equal(p.Mask1 % p.Extra1, p.Mask0 % p.Extra1));
+			Assert.Equal(new[] { 0x120UL, 0x10170UL }, segments.Select(p => p.VirtualAddress));
+			Assert.All(segments, p => Assert.Equal(p.VirtualAddress % p.Alignment, p.Offset % p.Alignment));
 			if (OperatingSystem.IsLinux() && RuntimeInformation.OSArchitecture == Architecture.Arm64)
 			{
 				File.SetUnixFileMode(target, UnixFileMode.UserRead | UnixFileMode.UserExecute);
@@ -253,7 +253,7 @@ public class ElfTests
 		// 'bl' at 0x08001000 to 0x08001100, and to the new targets, as encoded by arm-none-eabi-ld
 		byte[] data = BitConverter.GetBytes(0xf87ef000u);
 		using (var writer = new PatchFormats.RelocationWriter(null))
-			writer.euc(0x08001000, (int)PatchFormats.RelocationWriter.ARMRelocationType.R_ARM_THM_CALL, 0x08001101, newTarget, data, 0);
+			writer.PatchRelocation(0x08001000, (int)PatchFormats.RelocationWriter.ARMRelocationType.R_ARM_THM_CALL, 0x08001101, newTarget, data, 0);
 		Assert.Equal(expected, BitConverter.ToUInt32(data, 0));
 	}
 }

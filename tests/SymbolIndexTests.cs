@@ -36,18 +36,18 @@ public class SymbolIndexTests : IDisposable
 
 	FileStream Open(string name) => new FileStream(Path.Combine(_Dir, name), FileMode.Open, FileAccess.Read);
 
-	// Job 1: strings added to a writable volume are found by value and by ID, also after the volume is written and read back.
+	// Strings added to a writable volume are found by value and by ID, also after the volume is written and read back.
 	[Fact]
 	public void HashTableVolumeWritesAndReadsBack()
 	{
 		var table = VolumeFactory.WrapWritable(null);
 		bool added;
-		int alpha = table.Measure(Slice("alpha"), Direction.Backward, true, out added);
+		int alpha = table.GetOrAddId(Slice("alpha"), Direction.Backward, true, out added);
 		Assert.True(added);
 		int beta = table.Lookup(Slice("beta"), Direction.Backward, true);
-		Assert.Equal(alpha, table.Measure(Slice("alpha"), Direction.Backward, true, out added));
+		Assert.Equal(alpha, table.GetOrAddId(Slice("alpha"), Direction.Backward, true, out added));
 		Assert.False(added);
-		Assert.Equal("beta", Text(table.Sample(beta, Direction.Backward)));
+		Assert.Equal("beta", Text(table.GetValue(beta, Direction.Backward)));
 		Assert.Equal(0, table.Lookup(Slice(""), Direction.Backward, true));
 
 		using (var stream = Create("strings.vol"))
@@ -56,7 +56,7 @@ public class SymbolIndexTests : IDisposable
 		{
 			var loaded = VolumeFactory.WrapReadOnly(null, stream);
 			Assert.Equal(alpha, loaded.Lookup(Slice("alpha"), Direction.Backward, false));
-			Assert.Equal("beta", Text(loaded.Sample(beta, Direction.Backward)));
+			Assert.Equal("beta", Text(loaded.GetValue(beta, Direction.Backward)));
 			Assert.Equal(-1, loaded.Lookup(Slice("gamma"), Direction.Backward, false));
 			Assert.Throws<VolumeFactory.NonWritableVolumeException>(() => loaded.Lookup(Slice("gamma"), Direction.Backward, true));
 		}
@@ -76,13 +76,13 @@ public class SymbolIndexTests : IDisposable
 		Assert.Equal(alpha, second.Lookup(Slice("alpha"), Direction.Backward, true));
 		Assert.Equal(-1, second.Lookup(Slice("alpha"), Direction.Forward, false));
 		int gamma = second.Lookup(Slice("gamma"), Direction.Backward, true);
-		Assert.Equal(firstLoaded.Height, gamma);
+		Assert.Equal(firstLoaded.EndId, gamma);
 		var secondBytes = new MemoryStream();
 		second.Load(secondBytes);
 
 		var secondLoaded = VolumeFactory.WrapReadOnly(firstLoaded, new MemoryStream(secondBytes.ToArray()));
-		Assert.Equal("alpha", Text(secondLoaded.Sample(alpha, Direction.Backward)));
-		Assert.True(secondLoaded.Sample(alpha, Direction.Forward).IsEmpty);
+		Assert.Equal("alpha", Text(secondLoaded.GetValue(alpha, Direction.Backward)));
+		Assert.True(secondLoaded.GetValue(alpha, Direction.Forward).IsEmpty);
 		Assert.Equal(gamma, secondLoaded.Lookup(Slice("gamma"), Direction.Forward, false));
 		Assert.Throws<VolumeFactory.MismatchedVolumeException>(() => VolumeFactory.WrapReadOnly(null, new MemoryStream(secondBytes.ToArray())));
 	}
@@ -101,7 +101,7 @@ public class SymbolIndexTests : IDisposable
 		{
 			Assert.Equal(ids[i], table.Lookup(Slice("symbol_" + i), Direction.Backward, false));
 			Assert.Equal(ids[i], loaded.Lookup(Slice("symbol_" + i), Direction.Backward, false));
-			Assert.Equal("symbol_" + i, Text(loaded.Sample(ids[i], Direction.Backward)));
+			Assert.Equal("symbol_" + i, Text(loaded.GetValue(ids[i], Direction.Backward)));
 		}
 	}
 
@@ -115,7 +115,7 @@ public class SymbolIndexTests : IDisposable
 		Assert.Equal(alpha, table.Lookup(inside, Direction.Backward, false));
 	}
 
-	// Job 2: multi-part names are interned, read back by ID, found by their innermost name string, and reloaded.
+	// Multi-part names are interned, read back by ID, found by their innermost name string, and reloaded.
 	[Fact]
 	public void SymbolIndexInternsNamesAndReloads()
 	{
@@ -124,7 +124,7 @@ public class SymbolIndexTests : IDisposable
 		key.AddName("ns", IndexableNameSubtype.Namespace, null);
 		key.AddName("run", IndexableNameSubtype.Function, "(int)");
 		bool added;
-		int id = index.Measure(key, Direction.Backward, true, out added);
+		int id = index.GetOrAddId(key, Direction.Backward, true, out added);
 		Assert.True(added);
 		int nameId;
 		Assert.Equal(id, index.Lookup(key, Direction.Backward, false, out nameId, out added));
@@ -139,7 +139,7 @@ public class SymbolIndexTests : IDisposable
 			var loaded = SymbolIndex.Load(null, stream);
 			var back = default(FileKey);
 			Assert.True(loaded.ReadInto(id, Direction.Backward, ref back));
-			Assert.Equal("ns::run(int)", back.wz5(AccessFlags.ReadWrite));
+			Assert.Equal("ns::run(int)", back.GetIndexableName(AccessFlags.ReadWrite));
 			Assert.Equal((byte)IndexableNameSubtype.Namespace, back[0].Subtype);
 			Assert.Equal((byte)IndexableNameSubtype.Function, back[1].Subtype);
 			Assert.Equal(id, loaded.Lookup(key, Direction.Backward, false));
@@ -158,8 +158,8 @@ public class SymbolIndexTests : IDisposable
 		second.AddName("run", IndexableNameSubtype.Variable, null);
 		int id = index.Lookup(first, Direction.Backward, true);
 		Assert.Equal(id, index.Lookup(second, Direction.Backward, true));
-		var back = index.Sample(id, Direction.Backward);
-		Assert.Equal("run", back.wz5(AccessFlags.ReadWrite));
+		var back = index.GetValue(id, Direction.Backward);
+		Assert.Equal("run", back.GetIndexableName(AccessFlags.ReadWrite));
 		Assert.Equal(0, back[0].Subtype);
 	}
 
@@ -193,7 +193,7 @@ public class SymbolIndexTests : IDisposable
 
 	static string[] Names(DocumentPath[] paths) => paths.Select(p => Path.GetFileName(p.FullPath)).OrderBy(n => n).ToArray();
 
-	// Job 3: files re-indexed through the watcher are written to volumes that later caches read, check against the
+	// Files re-indexed through the watcher are written to volumes that later caches read, check against the
 	// files' timestamps, search and merge; OpenSymbolFile dumps the volume chain.
 	[Fact]
 	public void SymbolCacheIndexesFilesAcrossBuilds()
@@ -223,9 +223,9 @@ public class SymbolIndexTests : IDisposable
 			Assert.Equal(new[] { "f0.c" }, Names(catalog.FindDocuments(Key("ns", "beta"))));
 			Assert.Empty(catalog.FindDocuments(Key()));
 			var gamma = catalog.SearchDocuments("gamma", 10).Single();
-			Assert.Equal("gamma", gamma.Position.tdc);
+			Assert.Equal("gamma", gamma.Position.ShortName);
 			Assert.Equal(new[] { "f2.c" }, Names(gamma.Paths));
-			Assert.Equal(new[] { "alpha" }, catalog.FindByName("LPH", 10).Select(h => h.Position.tdc).ToArray());
+			Assert.Equal(new[] { "alpha" }, catalog.FindByName("LPH", 10).Select(h => h.Position.ShortName).ToArray());
 
 			var watcher = catalog.Load();
 			Assert.True(watcher.Contains(Info(files[0])));
@@ -273,7 +273,7 @@ public class SymbolIndexTests : IDisposable
 			Assert.False(File.Exists(volumes.GetVolumePath(0)));
 			Assert.Equal(new[] { "main.c" }, Names(catalog.FindDocuments(Key("ns", "main"))));
 			Assert.Empty(catalog.FindDocuments(Key("ns")));
-			Assert.Equal("ns::main", catalog.FindByName("mai", 10).Single().Position.wz5(AccessFlags.ReadWrite));
+			Assert.Equal("ns::main", catalog.FindByName("mai", 10).Single().Position.GetIndexableName(AccessFlags.ReadWrite));
 			Assert.True(watcher.Contains(Info(file)));
 		}
 	}

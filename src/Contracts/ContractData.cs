@@ -25,16 +25,16 @@ public abstract class StateBase { }
 public struct StepKey { }
 public struct StreamLength { }
 
-// Watches the symbols built for one compile unit: IRetryPolicy.Decide hands one out per unit
+// Watches the symbols built for one compile unit: IRetryPolicy.BeginUnit hands one out per unit
 // (SymbolCollectionBuilder disposes it when the unit is done); the DWARF builder reports address ranges to it.
 public class SymbolObserver : System.IDisposable
 {
-    public virtual void Seek(ulong start, ulong end)
+    public virtual void AddRange(ulong start, ulong end)
     {
     }
 
     /// <summary>Called once the symbol file of the unit is built; ranges is the unit's DW_AT_ranges (null if it has none)</summary>
-    public virtual void Write(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges)
+    public virtual void OnSymbolFileBuilt(DebugSymbolFile file, UnitHeader.RawEntry.Attribute2.NumericAttributeBase ranges)
     {
     }
 
@@ -83,8 +83,6 @@ public class SymbolDisplay
     }
 
     public string QualifiedText => container == null ? name : container + "::" + name;
-
-    public string wa5 => name;
 
     // The name shown for an outline node.
     public string Text => name;

@@ -25,7 +25,12 @@ public struct FileKey
     private Entry[] _Names;
     private int _Count;
 
-    public int NamesUsed => _Count;
+    // Number of names (0 = empty key); lowering it leaves the key of the enclosing scope.
+    public int NamesUsed
+    {
+        get => _Count;
+        set => _Count = value;
+    }
 
     public Entry this[int index]
     {
@@ -51,24 +56,14 @@ public struct FileKey
         _Names[_Count++] = new Entry(identifier, subtype == null ? (byte)0 : Convert.ToByte(subtype), qualifier);
     }
 
-    // Number of names (0 = empty key); lowering it leaves the key of the enclosing scope.
-    public int gyd
-    {
-        get => _Count;
-        set => _Count = value;
-    }
-
     // The innermost name (the symbol's own name).
-    public string tdc => _Count == 0 ? null : _Names[_Count - 1].Identifier;
+    public string ShortName => _Count == 0 ? null : _Names[_Count - 1].Identifier;
 
-    // Full text of the name, e.g. "ns::Class::Method(int)".
-    public string wz5(Enum flags) => Format(flags, 0x2);
-
-    // The same text, as the symbol results window asks for it (AccessFlags.ReadWrite = with qualifiers).
-    public string GetIndexableName(Enum flags) => wz5(flags);
+    // Full text of the name, e.g. "ns::Class::Method(int)" (AccessFlags.ReadWrite = with qualifiers).
+    public string GetIndexableName(Enum flags) => Format(flags, 0x2);
 
     // A copy that no longer shares storage with this key (the index reuses keys in place).
-    public FileKey ic4()
+    public FileKey Clone()
     {
         var copy = new FileKey();
         if (_Count > 0)
@@ -81,7 +76,7 @@ public struct FileKey
     }
 
     // The document a file key stands for.
-    public DocumentPath mkd()
+    public DocumentPath ToDocumentPath()
     {
         var parts = new List<string>();
         for (int i = 0; i < _Count; i++)
@@ -90,12 +85,12 @@ public struct FileKey
     }
 
     // Fills a file key from a document path, one name per path component.
-    public static bool bc3(DocumentPath path, ref FileKey key)
+    public static bool FromDocumentPath(DocumentPath path, ref FileKey key)
     {
         key.Clear();
         if (path.FullPath == null)
             return false;
-        string root = path.FullPath.StartsWith("/") ? "/" : null; // mkd() gives back rooted Unix paths
+        string root = path.FullPath.StartsWith("/") ? "/" : null; // ToDocumentPath() gives back rooted Unix paths
         foreach (var part in path.FullPath.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
         {
             key.AddName(root + part, null, null);
@@ -122,5 +117,5 @@ public struct FileKey
         return string.Join("::", parts);
     }
 
-    public override string ToString() => wz5(null);
+    public override string ToString() => GetIndexableName(null);
 }

@@ -22,13 +22,13 @@ public partial class DecodingHelpers : IDisposable
     List<SectionInfo> sectionInfos;
 
     /// <summary>The ELF file header</summary>
-    public readonly IRegisterBank ow7;
+    public readonly IRegisterBank FileHeader;
 
     /// <summary>The length of the file in bytes</summary>
-    public readonly long p87;
+    public readonly long FileLength;
 
-    public bool Is64Bit => ow7.Running;
-    public bool IsBigEndian => ow7.Overflow;
+    public bool Is64Bit => FileHeader.Running;
+    public bool IsBigEndian => FileHeader.Overflow;
 
     public DecodingHelpers(string path, ElfReaderOptions options, SectionEntry[] sectionOverrides)
     {
@@ -37,8 +37,8 @@ public partial class DecodingHelpers : IDisposable
         stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         try
         {
-            p87 = stream.Length;
-            byte[] ident = a56(0, Math.Min(16, (int)p87));
+            FileLength = stream.Length;
+            byte[] ident = ReadBytes(0, Math.Min(16, (int)FileLength));
             if (ident.Length < 16 || ident[0] != 0x7f || ident[1] != (byte)'E' || ident[2] != (byte)'L' || ident[3] != (byte)'F')
                 throw new InvalidDataException(path + " is not an ELF file");
             if (ident[4] != 1 && ident[4] != 2)
@@ -48,10 +48,10 @@ public partial class DecodingHelpers : IDisposable
 
             Type headerType = GetRecordType(typeof(IRegisterBank), ident[4] == 2);
             IBlobReader headerReader = CreateReader(headerType, ident[5] == 2);
-            ow7 = (IRegisterBank)headerReader.Read(a56(0, headerReader.Position), 0);
+            FileHeader = (IRegisterBank)headerReader.Read(ReadBytes(0, headerReader.RecordSize), 0);
 
-            if (!Options.AcceptsFileType(ow7.Control))
-                throw new InvalidDataException(string.Format("{0} has an unsupported ELF file type ({1})", path, ow7.Control));
+            if (!Options.AcceptsFileType(FileHeader.Control))
+                throw new InvalidDataException(string.Format("{0} has an unsupported ELF file type ({1})", path, FileHeader.Control));
         }
         catch
         {
@@ -79,16 +79,16 @@ public partial class DecodingHelpers : IDisposable
     }
 
     /// <summary>Returns a reader for the given record type (or an interface with a DualType attribute) in this file's class and byte order</summary>
-    public IBlobReader rn8(Type type)
+    public IBlobReader CreateRecordReader(Type type)
     {
         return CreateReader(GetRecordType(type, Is64Bit), IsBigEndian);
     }
 
     /// <summary>Reads 'length' bytes at the given file offset</summary>
-    public byte[] a56(long offset, int length)
+    public byte[] ReadBytes(long offset, int length)
     {
-        if (offset < 0 || length < 0 || offset + length > p87)
-            throw new EndOfStreamException(string.Format("Cannot read 0x{0:x} bytes at 0x{1:x}: the ELF file is 0x{2:x} bytes long", length, offset, p87));
+        if (offset < 0 || length < 0 || offset + length > FileLength)
+            throw new EndOfStreamException(string.Format("Cannot read 0x{0:x} bytes at 0x{1:x}: the ELF file is 0x{2:x} bytes long", length, offset, FileLength));
         byte[] result = new byte[length];
         lock (stream)
         {
@@ -106,37 +106,37 @@ public partial class DecodingHelpers : IDisposable
     }
 
     /// <summary>Reads the contents of a section</summary>
-    public byte[] xrd(IBitfieldRecord header)
+    public byte[] ReadSectionData(IBitfieldRecord header)
     {
-        if (!header.IsValid)
+        if (!header.HasFileData)
             return new byte[0];
-        return a56((long)header.MaskC, (int)header.MaskD);
+        return ReadBytes((long)header.Offset, (int)header.Size);
     }
 
     /// <summary>Reads all section headers with their names</summary>
-    public List<SectionInfo> axh()
+    public List<SectionInfo> ReadSectionInfos()
     {
         if (sectionInfos != null)
             return sectionInfos;
 
         List<SectionInfo> result = new List<SectionInfo>();
-        int count = ow7.Interrupt;
-        if (ow7.Reload != 0 && count > 0)
+        int count = FileHeader.Interrupt;
+        if (FileHeader.Reload != 0 && count > 0)
         {
-            IBlobReader reader = rn8(typeof(IBitfieldRecord));
-            byte[] table = a56((long)ow7.Reload, count * ow7.Deadtime);
+            IBlobReader reader = CreateRecordReader(typeof(IBitfieldRecord));
+            byte[] table = ReadBytes((long)FileHeader.Reload, count * FileHeader.Deadtime);
             for (int i = 0; i < count; i++)
-                result.Add(new SectionInfo { wdb = (IBitfieldRecord)reader.Read(table, i * ow7.Deadtime) });
+                result.Add(new SectionInfo { Header = (IBitfieldRecord)reader.Read(table, i * FileHeader.Deadtime) });
 
-            byte[] names = ow7.Enable < result.Count ? xrd(result[ow7.Enable].wdb) : null;
+            byte[] names = FileHeader.Enable < result.Count ? ReadSectionData(result[FileHeader.Enable].Header) : null;
             foreach (SectionInfo info in result)
             {
-                info.p0g = names == null ? null : ReadString(names, (int)info.wdb.OffsetA);
-                if (sectionOverrides != null && info.p0g != null)
+                info.Name = names == null ? null : ReadString(names, (int)info.Header.Name);
+                if (sectionOverrides != null && info.Name != null)
                 {
                     foreach (SectionEntry entry in sectionOverrides)
-                        if (entry.Name == info.p0g)
-                            info.wdb.MaskB = entry.Address;
+                        if (entry.Name == info.Name)
+                            info.Header.Address = entry.Address;
                 }
             }
         }
@@ -156,7 +156,7 @@ public partial class DecodingHelpers : IDisposable
     }
 
     /// <summary>Serializes records (e.g. section headers or symbols) into the little-endian layout of their classes</summary>
-    public static byte[] we1<T>(T[] records)
+    public static byte[] SerializeRecords<T>(T[] records)
     {
         List<byte> result = new List<byte>();
         foreach (T record in records)
@@ -187,11 +187,11 @@ public partial class DecodingHelpers : IDisposable
     public class SectionInfo
     {
         /// <summary>The section header</summary>
-        public IBitfieldRecord wdb;
+        public IBitfieldRecord Header;
         /// <summary>The section name</summary>
-        public string p0g;
+        public string Name;
 
-        public override string ToString() => p0g;
+        public override string ToString() => Name;
     }
 
     /// <summary>The fields of a section header, independent of the ELF class</summary>
@@ -227,16 +227,16 @@ public partial class DecodingHelpers : IDisposable
             Name = name;
             Header = new SectionHeaderInfo
             {
-                NameOffset = header.OffsetA,
-                Type = header.OffsetB,
-                Flags = header.MaskA,
-                Address = header.MaskB,
-                Offset = header.MaskC,
-                Size = header.MaskD,
-                Link = header.SizeA,
-                Info = header.SizeB,
-                Alignment = header.Token,
-                EntrySize = header.Handle,
+                NameOffset = header.Name,
+                Type = header.Type,
+                Flags = header.Flags,
+                Address = header.Address,
+                Offset = header.Offset,
+                Size = header.Size,
+                Link = header.Link,
+                Info = header.Info,
+                Alignment = header.AddressAlignment,
+                EntrySize = header.EntrySize,
             };
         }
 
@@ -266,7 +266,7 @@ public partial class DecodingHelpers : IDisposable
         public int EntrySize => (is64Bit ? 16 : 8) + (type == SHT_RELA ? (is64Bit ? 8 : 4) : 0);
 
         /// <summary>Decodes all relocations</summary>
-        public MemberReference[] m5d()
+        public MemberReference[] Decode()
         {
             int size = EntrySize;
             byte[] data = this.data;
@@ -285,19 +285,19 @@ public partial class DecodingHelpers : IDisposable
                 {
                     ulong info = BitConverter.ToUInt64(data, offset + 8);
                     result[i].Address = BitConverter.ToUInt64(data, offset);
-                    result[i].Index = (int)(info >> 32);
-                    result[i].Category = (int)(uint)info;
+                    result[i].SymbolIndex = (int)(info >> 32);
+                    result[i].Type = (int)(uint)info;
                     if (type == SHT_RELA)
-                        result[i].Offset = (ulong)BitConverter.ToInt64(data, offset + 16);
+                        result[i].Addend = (ulong)BitConverter.ToInt64(data, offset + 16);
                 }
                 else
                 {
                     uint info = BitConverter.ToUInt32(data, offset + 4);
                     result[i].Address = BitConverter.ToUInt32(data, offset);
-                    result[i].Index = (int)(info >> 8);
-                    result[i].Category = (int)(info & 0xff);
+                    result[i].SymbolIndex = (int)(info >> 8);
+                    result[i].Type = (int)(info & 0xff);
                     if (type == SHT_RELA)
-                        result[i].Offset = (ulong)(long)BitConverter.ToInt32(data, offset + 8);
+                        result[i].Addend = (ulong)(long)BitConverter.ToInt32(data, offset + 8);
                 }
             }
             return result;

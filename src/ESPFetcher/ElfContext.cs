@@ -22,7 +22,7 @@ public partial class ElfContext : IDisposable
 
     /// <summary>False if the file could not be read as an ELF file (only when the constructor was asked not to throw)</summary>
     public bool IsValid => reader != null;
-    public IRegisterBank Header => reader?.ow7;
+    public IRegisterBank Header => reader?.FileHeader;
     public bool NeedSwap => reader?.IsBigEndian ?? false;
     public bool Is64Bit => reader?.Is64Bit ?? false;
 
@@ -33,7 +33,7 @@ public partial class ElfContext : IDisposable
         try
         {
             reader = new DecodingHelpers(path, Options, sectionOverrides);
-            reader.axh();
+            reader.ReadSectionInfos();
         }
         catch (Exception e) when (e is InvalidDataException || e is EndOfStreamException)
         {
@@ -44,9 +44,9 @@ public partial class ElfContext : IDisposable
             return;
         }
 
-        List<DecodingHelpers.SectionInfo> infos = reader.axh();
+        List<DecodingHelpers.SectionInfo> infos = reader.ReadSectionInfos();
         for (int i = 0; i < infos.Count; i++)
-            Sections.Add(new DecodingHelpers.Section(i, infos[i].p0g, infos[i].wdb));
+            Sections.Add(new DecodingHelpers.Section(i, infos[i].Name, infos[i].Header));
     }
 
     public DecodingHelpers.Section FindSection(string name, bool throwIfMissing = false)
@@ -65,7 +65,7 @@ public partial class ElfContext : IDisposable
         lock (sectionData)
         {
             if (!sectionData.TryGetValue(section.Index, out byte[] data))
-                sectionData[section.Index] = data = reader.a56((long)section.Header.Offset, (int)section.Header.Size);
+                sectionData[section.Index] = data = reader.ReadBytes((long)section.Header.Offset, (int)section.Header.Size);
             return data;
         }
     }
@@ -73,12 +73,12 @@ public partial class ElfContext : IDisposable
     /// <summary>Decodes the relocations of a SHT_REL or SHT_RELA section</summary>
     public List<MemberReference> ReadRelocations(DecodingHelpers.Section relocationSection)
     {
-        return new DecodingHelpers.RecordTable(Is64Bit, relocationSection.Header.Type, ResolveData(relocationSection, false), NeedSwap).m5d().ToList();
+        return new DecodingHelpers.RecordTable(Is64Bit, relocationSection.Header.Type, ResolveData(relocationSection, false), NeedSwap).Decode().ToList();
     }
 
     /// <summary>
     /// Reads the symbol table (.symtab, or .dynsym if there is none). Section symbols get the names of their sections
-    /// when the scope asks for them (Deferred). Returns an empty array if the file has no symbols, unless mustExist is set.
+    /// when the scope asks for them (NameSectionSymbols). Returns an empty array if the file has no symbols, unless mustExist is set.
     /// </summary>
     public ProcedureInfo[] LoadSymbols(ScopeFlags scope, bool mustExist)
     {
@@ -90,15 +90,15 @@ public partial class ElfContext : IDisposable
             return new ProcedureInfo[0];
         }
 
-        List<ProcedureInfo> symbols = tv(ResolveData(symtab, false), ResolveData(Sections[(int)symtab.Header.Link], false), Header, scope);
-        if (scope.Deferred)
+        List<ProcedureInfo> symbols = DecodeSymbolTable(ResolveData(symtab, false), ResolveData(Sections[(int)symtab.Header.Link], false), Header, scope);
+        if (scope.NameSectionSymbols)
         {
             for (int i = 0; i < symbols.Count; i++)
             {
                 ProcedureInfo symbol = symbols[i];
-                if (symbol.Kind == (ElementKind)STT_SECTION && symbol.Name == null && symbol.Flags > 0 && symbol.Flags < Sections.Count)
+                if (symbol.Kind == (ElementKind)STT_SECTION && symbol.Name == null && symbol.SectionIndex > 0 && symbol.SectionIndex < Sections.Count)
                 {
-                    symbol.Name = Sections[symbol.Flags].Name;
+                    symbol.Name = Sections[symbol.SectionIndex].Name;
                     symbols[i] = symbol;
                 }
             }
@@ -109,15 +109,15 @@ public partial class ElfContext : IDisposable
     /// <summary>The named symbols defined in this file (no section, file, mapping or undefined symbols)</summary>
     public ProcedureInfo[] GetProcedures()
     {
-        return LoadSymbols(ScopeFlags.Default.ClearPending(), false).Where(s => s.Name != null).ToArray();
+        return LoadSymbols(ScopeFlags.Default.WithoutUndefined(), false).Where(s => s.Name != null).ToArray();
     }
 
     /// <summary>
     /// Decodes a symbol table. The scope selects the symbols:
-    /// Active: section and file symbols too; Pending: undefined symbols too; Final: no ARM/AArch64 mapping symbols ($a, $t, $d, $x).
-    /// The null symbol (#0) is always skipped. ProcedureInfo.Flags holds the section index.
+    /// IncludeSectionAndFileSymbols, IncludeUndefined, SkipMappingSymbols (no ARM/AArch64 mapping symbols: $a, $t, $d, $x).
+    /// The null symbol (#0) is always skipped. ProcedureInfo.SectionIndex holds the section index.
     /// </summary>
-    public static List<ProcedureInfo> tv(byte[] symbolTable, byte[] stringTable, IRegisterBank header, ScopeFlags scope)
+    public static List<ProcedureInfo> DecodeSymbolTable(byte[] symbolTable, byte[] stringTable, IRegisterBank header, ScopeFlags scope)
     {
         List<ProcedureInfo> result = new List<ProcedureInfo>();
         if (symbolTable == null)
@@ -128,29 +128,29 @@ public partial class ElfContext : IDisposable
         if (header.Overflow)
             symbolReader = new ByteSwappingBlobReader(symbolReader, symbolType);
 
-        int entrySize = symbolReader.Position;
+        int entrySize = symbolReader.RecordSize;
         for (int index = 1; (index + 1) * entrySize <= symbolTable.Length; index++)
         {
             IRegisters symbol = (IRegisters)symbolReader.Read(symbolTable, index * entrySize);
-            int kind = symbol.Status & 0x0f;
-            if (!scope.Active && (kind == STT_SECTION || kind == STT_FILE))
+            int kind = symbol.Info & 0x0f;
+            if (!scope.IncludeSectionAndFileSymbols && (kind == STT_SECTION || kind == STT_FILE))
                 continue;
-            if (!scope.Pending && symbol.Port == 0)
+            if (!scope.IncludeUndefined && symbol.SectionIndex == 0)
                 continue;
 
-            string name = symbol.Control == 0 ? null : DecodingHelpers.ReadString(stringTable, (int)symbol.Control);
-            if (scope.Final && IsMappingSymbol(name))
+            string name = symbol.Name == 0 ? null : DecodingHelpers.ReadString(stringTable, (int)symbol.Name);
+            if (scope.SkipMappingSymbols && IsMappingSymbol(name))
                 continue;
 
             result.Add(new ProcedureInfo
             {
                 Name = name,
                 Index = index,
-                Address = symbol.Address,
-                Length = symbol.Value,
+                Address = symbol.Value,
+                Length = symbol.Size,
                 Kind = (ElementKind)kind,
-                Visibility = (ErrorCode)(symbol.Status >> 4),
-                Flags = symbol.Port,
+                Binding = (ErrorCode)(symbol.Info >> 4),
+                SectionIndex = symbol.SectionIndex,
             });
         }
         return result;

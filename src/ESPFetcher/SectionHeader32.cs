@@ -13,50 +13,50 @@ class SectionHeader32 : IBitfieldRecord {
 	public UInt32 Info;
 	public UInt32 AddressAlignment;
 	public UInt32 EntrySize;
-	UInt32 IBitfieldRecord.OffsetA {
+	UInt32 IBitfieldRecord.Name {
 		get { return Name; }
 		set { Name = value; }
 	}
-	UInt32 IBitfieldRecord.OffsetB {
+	UInt32 IBitfieldRecord.Type {
 		get { return Type; }
 		set { Type = value; }
 	}
-	UInt64 IBitfieldRecord.MaskA {
+	UInt64 IBitfieldRecord.Flags {
 		get { return Flags; }
 		set { Flags = (UInt32)value; }
 	}
-	UInt64 IBitfieldRecord.MaskB {
+	UInt64 IBitfieldRecord.Address {
 		get { return Address; }
 		set { Address = (UInt32)value; }
 	}
-	UInt64 IBitfieldRecord.MaskC {
+	UInt64 IBitfieldRecord.Offset {
 		get { return Offset; }
 		set { Offset = (UInt32)value; }
 	}
-	UInt64 IBitfieldRecord.MaskD {
+	UInt64 IBitfieldRecord.Size {
 		get { return Size; }
 		set { Size = (UInt32)value; }
 	}
-	UInt32 IBitfieldRecord.SizeA {
+	UInt32 IBitfieldRecord.Link {
 		get { return Link; }
 		set { Link = value; }
 	}
-	UInt32 IBitfieldRecord.SizeB {
+	UInt32 IBitfieldRecord.Info {
 		get { return Info; }
 		set { Info = value; }
 	}
-	UInt64 IBitfieldRecord.Token {
+	UInt64 IBitfieldRecord.AddressAlignment {
 		get { return AddressAlignment; }
 		set { AddressAlignment = (UInt32)value; }
 	}
-	UInt64 IBitfieldRecord.Handle {
+	UInt64 IBitfieldRecord.EntrySize {
 		get { return EntrySize; }
 		set { EntrySize = (UInt32)value; }
 	}
-	public bool IsEmpty {
+	public bool IsAllocated {
 		get { return (Flags & 0x00000002) != 0; }
 	}
-	public bool IsValid {
+	public bool HasFileData {
 		get { return Type != 8; }
 	}
 	public override string ToString() {

@@ -93,7 +93,7 @@ public partial class DebugSymbolFile
         return new DebugSymbolFile(fileName, data, strings, fileTable, typeTable, null, flags, topLevelCount, compileUnit, addressRanges);
     }
 
-    public DebugRecord GetDocument(int index)
+    public DebugRecord GetRecord(int index)
     {
         if (index < 0 || index >= EntryCount)
         {
@@ -119,18 +119,18 @@ public partial class DebugSymbolFile
         return default(DebugEntry);
     }
 
-    public IEnumerable<DebugRecord> Documents
+    public IEnumerable<DebugRecord> Records
     {
         get
         {
             for (int i = 0; i < EntryCount; i++)
             {
-                yield return GetDocument(i);
+                yield return GetRecord(i);
             }
         }
     }
 
-    public IEnumerable<DebugEntry> Methods
+    public IEnumerable<DebugEntry> Entries
     {
         get
         {
@@ -320,7 +320,7 @@ public partial class DebugSymbolFile
         return directory;
     }
 
-    public UnitHeader.UnitReader CreateWriter(ElfContext context)
+    public UnitHeader.UnitReader CreateReader(ElfContext context)
     {
         return new UnitHeader.UnitReader(context, CompileUnit.BaseOffset);
     }
@@ -1283,7 +1283,7 @@ public partial class DebugSymbolFile
             {
                 flags |= SymbolFileFlags.HasOffsets;
             }
-            int[] fileMap = _fileTable?.ResolveFileIndices(_builder.typeDictionary, usedFiles, fileIndexBase);
+            int[] fileMap = _fileTable?.ResolveFileIndices(_builder.fileTable, usedFiles, fileIndexBase);
             for (int i = 0; i < records.Length; i++)
             {
                 records[i].File.Resolve(fileMap);
@@ -1306,12 +1306,12 @@ public partial class DebugSymbolFile
                 LineTable.LineTableBuilder rangeBuilder = new LineTable.LineTableBuilder();
                 foreach (KeyValuePair<long, InlineSite> site in _inlineSites.Where(s => s.Value.CallSites != null).OrderBy(s => s.Value.EntryIndex))
                 {
-                    rangeBuilder.Add4(site.Value.EntryIndex, (int)(site.Key - BaseAddress), site.Value.CallSites);
+                    rangeBuilder.AddCallSites(site.Value.EntryIndex, (int)(site.Key - BaseAddress), site.Value.CallSites);
                 }
                 addressRanges = rangeBuilder.Build();
             }
-            DebugSymbolFile result = new DebugSymbolFile(SourcePath, EncodeRecords(records, flags, out byte[] strings), strings, _builder.typeDictionary, (IFactoryProvider)_typeTable, lineInfo, flags, topLevelCount, _unitInfo, addressRanges);
-            _observer?.Write(result, _rangesAttribute);
+            DebugSymbolFile result = new DebugSymbolFile(SourcePath, EncodeRecords(records, flags, out byte[] strings), strings, _builder.fileTable, (IFactoryProvider)_typeTable, lineInfo, flags, topLevelCount, _unitInfo, addressRanges);
+            _observer?.OnSymbolFileBuilt(result, _rangesAttribute);
             return result;
         }
 
@@ -1515,7 +1515,7 @@ public partial class DebugSymbolFile
                     if (Record.StartAddress != NoAddress && _highPc != 0ul)
                     {
                         Record.Size = (uint)ToRelativeAddress(builder._unitInfo.MinInstLength, Record.StartAddress, _highPc);
-                        builder._observer?.Seek(Record.StartAddress, Record.StartAddress + Record.Size);
+                        builder._observer?.AddRange(Record.StartAddress, Record.StartAddress + Record.Size);
                     }
                 }
             }
@@ -1668,7 +1668,7 @@ public partial class DebugSymbolFile
 
         internal class LineTableBuilder
         {
-            public void Add4(int methodIndex, int offset, List<int> callSites)
+            public void AddCallSites(int methodIndex, int offset, List<int> callSites)
             {
                 if (callSites == null)
                 {

@@ -78,10 +78,10 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
         int expected = ofs;
         foreach(var l in e.OldItems)
         {
-            int i2 = l.GetIndexIn(this);
-            if (l.Proxy == null && i2 >= 0 && i2 < prev.Count && prev[i2] == l)
+            int index = l.GetIndexIn(this);
+            if (l.Proxy == null && index >= 0 && index < prev.Count && prev[index] == l)
             {
-                if (i2 == expected++)
+                if (index == expected++)
                     continue;
             }
             failed = true;
@@ -131,27 +131,27 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
         if (!(node is ViewLine split))
             yield break;
 
-        IList<ITokenRange> p = split.GetSegments();
+        IList<ITokenRange> segments = split.GetSegments();
         
         int index;
         {
-            ITokenRange p5 = from as ITokenRange;
-            if (p5 != null)
-                index = p.IndexOf(p5);
+            ITokenRange fromSegment = from as ITokenRange;
+            if (fromSegment != null)
+                index = segments.IndexOf(fromSegment);
             else
-                index = direction > 0 ? 0 : p.Count - 1;
+                index = direction > 0 ? 0 : segments.Count - 1;
         }
         index = index + offset;
 
         if (direction > 0)
         {
-            for(int i = index; i < p.Count; i += direction)
-                yield return p[i];
+            for(int i = index; i < segments.Count; i += direction)
+                yield return segments[i];
         }
         else
         {
             for(int i = index; i >= 0; i += direction)
-                yield return p[i];
+                yield return segments[i];
         }
     }
 
@@ -318,8 +318,8 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
                         {
                             if (marker.AnchorFlags == Action2.Normal && curSplit?.Augmentation == null)
                             {
-                                var pa = start.End?.Tree;
-                                if (pa == null || pa == l)
+                                var endLine = start.End?.Line;
+                                if (endLine == null || endLine == l)
                                     continue; //Bad tag usage or we're already at tag end
 
                                 if(curSplit == null)
@@ -430,34 +430,34 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
 
     List<IFocusable2> FindOpenFocusables(SourceType location)
     {
-        var l = new List<IFocusable2>();
+        var open = new List<IFocusable2>();
 
-        foreach (var cl in logicalLines)
+        foreach (var line in logicalLines)
         {
-            var e = (cl is INestedSource x) ? x.GetItems()?.Where(m => m.Behavior is IFocusable2) : null;
+            var markers = (line is INestedSource x) ? x.GetItems()?.Where(m => m.Behavior is IFocusable2) : null;
 
-            bool sameLine = cl.Count == location.Line;
-            if (e != null)
-                foreach (var a in e)
+            bool sameLine = line.Count == location.Line;
+            if (markers != null)
+                foreach (var marker in markers)
                 {
-                    var t = (a.Behavior as IFocusable2);
-                    if (t?.IsFocused != true)
+                    var focusable = (marker.Behavior as IFocusable2);
+                    if (focusable?.IsFocused != true)
                         continue;
-                    if (sameLine && a.Position.CharOffset >= location.CharOffset) //Stop right before the specified location as it will be replaced
-                        return l;
-                    if (a.AnchorFlags == Action2.Normal)
-                        l.Add(t);
-                    else if (a.AnchorFlags == Action2.Force)
+                    if (sameLine && marker.Position.CharOffset >= location.CharOffset) //Stop right before the specified location as it will be replaced
+                        return open;
+                    if (marker.AnchorFlags == Action2.Normal)
+                        open.Add(focusable);
+                    else if (marker.AnchorFlags == Action2.Force)
                     {
-                        if (l.LastOrDefault() == t)
-                            l.RemoveAt(l.Count - 1);
+                        if (open.LastOrDefault() == focusable)
+                            open.RemoveAt(open.Count - 1);
                         else
-                            l.Remove(t);
+                            open.Remove(focusable);
                     }
                 }
 
             if(sameLine) //Everything after this point will be regenerated anyway
-                return l;
+                return open;
         }
 
         return null;
@@ -466,12 +466,12 @@ internal partial class AugmentedDocumentView : ILayoutEngine, IPositionMapper, I
     public IEditingSession CreateAugmentation(EditorDocument document)
     {
         var i = augmentations.IndexOf(x => x == null) ?? augmentations.Count;
-        var aa = new AugmentationSet(this, i, document);
+        var set = new AugmentationSet(this, i, document);
         if(i == augmentations.Count)
-            augmentations.Add(aa);
+            augmentations.Add(set);
         else
-            augmentations[i] = aa;
-        return aa;
+            augmentations[i] = set;
+        return set;
     }
 
     public void NotifyLinesChanged(IEnumerable<AugmentedDocumentView.ViewLine> lines)

@@ -177,7 +177,7 @@ namespace GardaTec.Terminal
 		{
 			var set = _SpecialBrushes;
 			if (set == null)
-				_SpecialBrushes = set = _GUIServiceLocator.FullContext?.Theme?.BrushMaps?.GetOrAdd<SpecialTerminalColor>();
+				_SpecialBrushes = set = _GUIServiceLocator.FullContext?.Theme?.CommonColors?.GetOrAdd<SpecialTerminalColor>();
 			return set;
 		}
 		IEnumBrushMap<SpecialTerminalColor> _SpecialBrushes;
@@ -404,7 +404,7 @@ namespace GardaTec.Terminal
 				{
 					_LastReportedTerminalSize = newValue;
 					if (_Backend != null)
-						_Backend.Target = newValue;
+						_Backend.TerminalSize = newValue;
 				}
 			}
 
@@ -416,7 +416,7 @@ namespace GardaTec.Terminal
 				}
 				_Backend = value;
 				if (_Backend != null && _LastReportedTerminalSize.Columns > 0)
-					_Backend.Target = _LastReportedTerminalSize;
+					_Backend.TerminalSize = _LastReportedTerminalSize;
 				if (_Backend != null)
 				{
 					_Backend.Received += _Backend_TerminalEvent;
@@ -441,15 +441,15 @@ namespace GardaTec.Terminal
 
 			private void _Backend_TerminalEvent(object sender, CommandEvent terminalEvent)
 			{
-				if (terminalEvent is CommandEvent.OutputEvent de)
-					Controller.Write(de.Text);
+				if (terminalEvent is CommandEvent.OutputEvent output)
+					Controller.Write(output.Text);
 
-				if (terminalEvent is CommandEvent.CompletedEvent nce)
+				if (terminalEvent is CommandEvent.CompletedEvent completed)
 				{
 					if (Controller.ActiveBufferIndex != 0)
 						Controller.ActiveBufferIndex = 0;
 					Controller.FinishEdit();
-					if (nce.Tracker is SessionCookie cookie)
+					if (completed.Tracker is SessionCookie cookie)
 					{
 						var analyzer = _Presenter.Analyzer;
 						if (analyzer != null)
@@ -459,15 +459,15 @@ namespace GardaTec.Terminal
 							{
 								try
 								{
-									var msg = "Command exited after " + nce.DurationText + " with ";
-									if (nce.ExitCode.HasValue)
-										msg += $"code {nce.ExitCode}";
+									var msg = "Command exited after " + completed.DurationText + " with ";
+									if (completed.ExitCode.HasValue)
+										msg += $"code {completed.ExitCode}";
 									else
 										msg += "unknown exit code";
 
-									var tag = new TerminalLine(Controller, cookie.Setup.Shell, nce, msg, cookie.DocLine);
+									var tag = new TerminalLine(Controller, cookie.Setup.Shell, completed, msg, cookie.DocLine);
 									tag.Renderer = analyzer.CreateCommandAttachment(tag);
-									tag.HitIndex = Controller.AppendLine2(msg, tag);
+									tag.SummaryLineIndex = Controller.AppendLine2(msg, tag);
 									_ParsingTask?.Cancel();
 									var job = tag.Renderer?.CreateMessageExtractionJob();
 									if(job != null)
@@ -485,9 +485,9 @@ namespace GardaTec.Terminal
 											{
 												var suffix = " and produced " + summary;
 												tag.Status = fi;
-												tag.Column = summary.Length;
-												tag.Row = msg.Length + suffix.Length - tag.Column;
-												Controller.ReplaceLine(tag.HitIndex, tag, msg + suffix);
+												tag.SummaryLength = summary.Length;
+												tag.SummaryStart = msg.Length + suffix.Length - tag.SummaryLength;
+												Controller.ReplaceLine(tag.SummaryLineIndex, tag, msg + suffix);
 											}
 										}, null);
 								}
@@ -610,7 +610,7 @@ namespace GardaTec.Terminal
 						var tag = _Colors.GetRun(t.Limit).Annotation as TerminalLine;
 						if (tag != null)
 						{
-							var image = tag.MatchIndex == 0 ? CommonVectorGlyph.DiamondIconArrow : CommonVectorGlyph.DiamondIcon;
+							var image = tag.ExitCode == 0 ? CommonVectorGlyph.DiamondIconArrow : CommonVectorGlyph.DiamondIcon;
 							t.Dispatch(0, _Augmentations, new ITokenRange[] { new PendingScope(image, ActivationState.Inactive, tag.ColorKind)
 							{
 								Index = 2
@@ -667,7 +667,7 @@ namespace GardaTec.Terminal
 				_Overlay.HandleCommand += _Overlay_HandleCommand;
 				_Presenter.ShowContentAsOverlay(ActionKind.None, _Overlay);
 				presenter.ProvideSpecialBrushes();
-				_Presenter.MidScrollBarOverlay = ScrollMarkers.CreateMarkers<SpecialTerminalColor>(_Presenter._Adapter.MakeAdapterForLogicalNumberBasedOverlay<SpecialTerminalColor>(this), presenter._GUIServiceLocator.FullContext?.Theme?.BrushMaps);
+				_Presenter.MidScrollBarOverlay = ScrollMarkers.CreateMarkers<SpecialTerminalColor>(_Presenter._Adapter.MakeAdapterForLogicalNumberBasedOverlay<SpecialTerminalColor>(this), presenter._GUIServiceLocator.FullContext?.Theme?.CommonColors);
 				Request = request;
 				_MatchedLinesInOrder = _Presenter._Adapter.FindMatchingLines(Request).ArraySelect(m => m.LineNumber);
 				_MatchedLineSet = DataExtensions.ToHashSet(_MatchedLinesInOrder, null);
@@ -821,7 +821,7 @@ namespace GardaTec.Terminal
 			else
 			{
 				var loc = PixelCoordinatesToVisualPosition(_LastKnownRightMouseDownPos);
-				int line = Document.Ruler.ToSource(loc).Line;
+				int line = Document.Model.ToSource(loc).Line;
 				text = Document.Document.GetEntry(line).Text;
 			}
 			new ClipboardAccessor(this).ClipboardText = text;
@@ -880,9 +880,9 @@ namespace GardaTec.Terminal
 						return null;
 
 					var attrs = _Presenter._Adapter.GetAttributesForDocumentLine(mapped.Count);
-					if (attrs.Annotation is TerminalLine tag && tag.Column > 0)
+					if (attrs.Annotation is TerminalLine tag && tag.SummaryLength > 0)
 					{
-						return ProvideLinkPresenter(line, existingElement, new LinkSegment(tag.Row, tag.Row + tag.Column)
+						return ProvideLinkPresenter(line, existingElement, new LinkSegment(tag.SummaryStart, tag.SummaryStart + tag.SummaryLength)
 						{ Action = tag.Renderer.OnLinkClicked }, tag.ColorKind?.RawValueForColorMapping);
 					}
 

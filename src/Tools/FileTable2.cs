@@ -40,7 +40,7 @@ public class FileTable2
 	{
 		EntryFormat[] formats = ReadEntryFormats(reader);
 		byte[] buffer = new byte[8];
-		uint count = reader.r97();
+		uint count = reader.ReadLEB128U32();
 		List<FileLocation> entries = new List<FileLocation>();
 		for (uint i = 0; i < count; i++)
 		{
@@ -82,7 +82,7 @@ public class FileTable2
 			compilationDirectory
 		};
 		string text;
-		while (!string.IsNullOrEmpty(text = reader.gwh()))
+		while (!string.IsNullOrEmpty(text = reader.ReadString()))
 		{
 			directoryList.Add(DebugSymbolFile.CombinePath(compilationDirectory, text));
 		}
@@ -92,11 +92,11 @@ public class FileTable2
 			fileId = 0,
 			fileName = primaryFileName
 		});
-		while (!string.IsNullOrEmpty(text = reader.gwh()))
+		while (!string.IsNullOrEmpty(text = reader.ReadString()))
 		{
-			uint directoryIndex = reader.r97();
-			reader.r97();
-			reader.r97();
+			uint directoryIndex = reader.ReadLEB128U32();
+			reader.ReadLEB128U32();
+			reader.ReadLEB128U32();
 			list.Add(new FileLocation
 			{
 				fileId = (int)directoryIndex,
@@ -127,8 +127,8 @@ public class FileTable2
 		EntryFormat[] formats = new EntryFormat[reader.ReadByte()];
 		for (int i = 0; i < formats.Length; i++)
 		{
-			formats[i].ContentType = (dwarf_file_table_content_type)reader.r97();
-			formats[i].Form = (dwarf_form)(ushort)reader.r97();
+			formats[i].ContentType = (dwarf_file_table_content_type)reader.ReadLEB128U32();
+			formats[i].Form = (dwarf_form)(ushort)reader.ReadLEB128U32();
 		}
 		return formats;
 	}
@@ -136,7 +136,7 @@ public class FileTable2
 	internal static FileTable2 ReadLineProgram(DecodingHelpers.DwarfStreamReader reader, ulong offset, string compilationDirectory, ElfContext context, UnitHeader unitHeader, string primaryFileName, LineProgramUnit unit = null)
 	{
 		reader.Seek((long)offset, System.IO.SeekOrigin.Begin);
-		bool swapBytes = context.ao7;
+		bool swapBytes = context.NeedSwap;
 		PackedHeader header = default(PackedHeader);
 		byte[] buffer = new byte[8];
 		if (reader.Read(buffer, 0, 4) != 4)
@@ -182,7 +182,7 @@ public class FileTable2
 		header.Priority = (byte)reader.ReadByte();
 		for (int i = 1; i <= header.Priority - 1; i++)
 		{
-			uint opcodeLength = reader.r97();
+			uint opcodeLength = reader.ReadLEB128U32();
 			unit?.StandardOpcodeLengths?.Add((byte)opcodeLength);
 		}
 		FileTable2 table;

@@ -364,11 +364,11 @@ namespace GardaTec.Suggestions
         {
             Controller = new ControllerImpl(session, this, svc, quickInfoDelay);
             InitializeComponent();
-            svc.Theme.AddWeakTarget(this);
+            svc.Theme.ApplyResources(this);
             svc.RegisterHost(this);
             Controller.TooltipDisplayRequested += _TooltipManager_TooltipDisplayRequested;
 
-            var theme = svc.Theme.TryGetTheme<CodeSuggestionPopupTheme>();
+            var theme = svc.Theme.Rent<CodeSuggestionPopupTheme>();
             if (theme != null)
             {
                 var font = theme.Current.Font;
@@ -462,11 +462,11 @@ namespace GardaTec.Suggestions
                 case "DisplayText":
                     return data.Name;
                 case "FontWeight":
-                    return (data.Owner & RenderFlags.Bold) != 0 ? FontWeights.Bold : FontWeights.Normal;
+                    return (data.RenderFlags & RenderFlags.Bold) != 0 ? FontWeights.Bold : FontWeights.Normal;
                 case "OverlayIcon":
-                    if ((data.Owner & RenderFlags.Underline) != 0)
+                    if ((data.RenderFlags & RenderFlags.Underline) != 0)
                         return GreenOverlay;
-                    else if ((data.Owner & RenderFlags.Strike) != 0)
+                    else if ((data.RenderFlags & RenderFlags.Strike) != 0)
                         return YellowOverlay;
                     return null;
             }

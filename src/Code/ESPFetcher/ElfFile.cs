@@ -23,23 +23,23 @@ public class ElfFile
 
     public Dictionary<int, int> CountRelocationsPerSymbol() 
     {
-        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.OffsetB == 9 ||
-                                    section.Source.OffsetB == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
+        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == DecodingHelpers.SHT_REL ||
+                                    section.Source.Type == DecodingHelpers.SHT_RELA select section).ToOverridingDictionary(s => (int)s.Source.Info,
                                     null);
         Dictionary<int, int> countPerSymbol = new Dictionary<int, int>();
         foreach (DataSection target in AllSections) 
         {
-            if (!target.Source.IsValid || !target.Source.IsEmpty) 
+            if (!target.Source.HasFileData || !target.Source.IsAllocated) 
             {
                 continue;
             }
             if (relocationSections.TryGetValue(target.Index, out DataSection relocationSection)) 
             {
-                MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.OffsetB);
+                MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.Type);
                 for (int i = 0; i < relocations.Length; i++) 
                 {
-                    countPerSymbol.TryGetValue((int)relocations[i].Index, out int count);
-                    countPerSymbol[(int)relocations[i].Index] = count + 1;
+                    countPerSymbol.TryGetValue((int)relocations[i].SymbolIndex, out int count);
+                    countPerSymbol[(int)relocations[i].SymbolIndex] = count + 1;
                 }
             }
         }
@@ -47,27 +47,27 @@ public class ElfFile
     }
     public int ApplySymbolPatches(ILineSink sink) 
     {
-        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.OffsetB == 9 ||
-                                    section.Source.OffsetB == 4 select section).ToOverridingDictionary(s => (int)s.Source.SizeB,
+        Dictionary<int, DataSection> relocationSections = (from section in AllSections where section.Source.Type == DecodingHelpers.SHT_REL ||
+                                    section.Source.Type == DecodingHelpers.SHT_RELA select section).ToOverridingDictionary(s => (int)s.Source.Info,
                                     null);
         int patchedCount = 0;
         using (PatchFormats.RelocationWriter writer = new PatchFormats.RelocationWriter(sink)) 
         {
             foreach (DataSection target in AllSections) 
             {
-                if (!target.Source.IsValid || !target.Source.IsEmpty) 
+                if (!target.Source.HasFileData || !target.Source.IsAllocated) 
                 {
                     continue;
                 }
                 if (relocationSections.TryGetValue(target.Index, out DataSection relocationSection)) 
                 {
-                    MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.OffsetB);
+                    MemberReference[] relocations = DecodeRelocations(relocationSection.Data, relocationSection.Source.Type);
                     for (int i = 0; i < relocations.Length; i++) 
                     {
-                        if (symbolPatches.TryGetValue((int)relocations[i].Index, out SymbolPatch patch)) 
+                        if (symbolPatches.TryGetValue((int)relocations[i].SymbolIndex, out SymbolPatch patch)) 
                         {
-                            writer.euc(relocations[i].Address, relocations[i].Category, patch.Symbol.Address, patch.NewValue,
-                                target.Data, (int)(relocations[i].Address - target.Source.MaskB));
+                            writer.PatchRelocation(relocations[i].Address, relocations[i].Type, patch.Symbol.Address, patch.NewValue,
+                                target.Data, (int)(relocations[i].Address - target.Source.Address));
                             patchedCount++;
                         }
                     }
@@ -82,25 +82,25 @@ public class ElfFile
         List<LayoutEntry> layout = new List<LayoutEntry>();
         using (DecodingHelpers reader = new DecodingHelpers(path, options, (SectionEntry[])null)) 
         {
-            IRegisterBank header = reader.ow7;
-            fileHeader = new FileHeaderSection { Address = 0, ElfHeader = header };
+            IRegisterBank header = reader.FileHeader;
+            fileHeader = new FileHeaderSection { FileOffset = 0, ElfHeader = header };
             layout.Add(new LayoutEntry(fileHeader, header.Mode));
-            List<DecodingHelpers.SectionInfo> sectionInfos = reader.axh();
+            List<DecodingHelpers.SectionInfo> sectionInfos = reader.ReadSectionInfos();
             for (int index = 0; index < sectionInfos.Count; index++) 
             {
                 DecodingHelpers.SectionInfo info = sectionInfos[index];
-                byte[] data = (info.wdb.IsValid ? reader.xrd(info.wdb) : new byte[0]);
+                byte[] data = (info.Header.HasFileData ? reader.ReadSectionData(info.Header) : new byte[0]);
                 DataSection section = new DataSection {
-                    Address = (long)info.wdb.MaskC, Data = data, Name = info.p0g,
-                    Source = info.wdb, Index = index
+                    FileOffset = (long)info.Header.Offset, Data = data, Name = info.Name,
+                    Source = info.Header, Index = index
                 };
                 sections.Add(section);
                 layout.Add(new LayoutEntry(section, data.Length));
-                if (info.p0g == ".symtab") 
+                if (info.Name == ".symtab") 
                 {
                     symbolTable = section;
                 }
-                else if (info.p0g == ".strtab") 
+                else if (info.Name == ".strtab") 
                 {
                     stringTable = section;
                 }
@@ -108,37 +108,37 @@ public class ElfFile
             ProgramHeaders = new ProgramHeaderTable(reader, header);
             ProgramHeaders.AttachSectionsToSegments(sections.ToArray());
             layout.Add(new LayoutEntry(ProgramHeaders, (int)(header.Period * header.Duty)));
-            layout.Add(new LayoutEntry(new SectionHeaderTable { Address = (long)header.Reload },
+            layout.Add(new LayoutEntry(new SectionHeaderTable { FileOffset = (long)header.Reload },
                 (int)(header.Interrupt * header.Deadtime)));
-            layout.Sort((a, b) => a.Part.Address.CompareTo(b.Part.Address));
+            layout.Sort((a, b) => a.Part.FileOffset.CompareTo(b.Part.FileOffset));
             long expectedOffset = 0;
             foreach (LayoutEntry entry in layout) 
             {
                 if (entry.Size != 0) 
                 {
-                    if (entry.Part.Address != expectedOffset) 
+                    if (entry.Part.FileOffset != expectedOffset) 
                     {
-                        foreach (byte value in reader.a56(expectedOffset,
-                            (int)(entry.Part.Address - expectedOffset))) 
+                        foreach (byte value in reader.ReadBytes(expectedOffset,
+                            (int)(entry.Part.FileOffset - expectedOffset))) 
                         {
                             if (value != 0) 
                             {
                                 throw new Exception(string.Format(
                                 "Area 0x{0:x} - 0x{1:x} inside the ELF file is not" +
                                 " occupied by any known entity. The file cannot be edited.",
-                                expectedOffset, entry.Part.Address
+                                expectedOffset, entry.Part.FileOffset
                             ));
                             }
                         }
                     }
-                    expectedOffset = entry.Part.Address + entry.Size;
+                    expectedOffset = entry.Part.FileOffset + entry.Size;
                 }
             }
-            if (reader.p87 != expectedOffset) 
+            if (reader.FileLength != expectedOffset) 
             {
                 throw new Exception(string.Format(
                     "Unaccounted data at the end of the ELF file (0x{0:x} - 0x{1:x}). " +
-                    "The file cannot be edited.", expectedOffset, reader.p87));
+                    "The file cannot be edited.", expectedOffset, reader.FileLength));
             }
         }
     }
@@ -161,14 +161,14 @@ public class ElfFile
         {
             symbol = new Symbol64();
         }
-        symbol.Control = AddString(name);
-        symbol.Address = (uint)value;
-        symbol.Value = (uint)size;
-        symbol.Status = (byte)(((int)binding << 4) | (int)kind);
-        symbol.Port = (ushort)sectionIndex;
+        symbol.Name = AddString(name);
+        symbol.Value = (uint)value;
+        symbol.Size = (uint)size;
+        symbol.Info = (byte)(((int)binding << 4) | (int)kind);
+        symbol.SectionIndex = (ushort)sectionIndex;
         pendingSymbols.Add(symbol);
         return pendingSymbols.Count - 1 + symbolTable.Data.Length /
-            (int)(symbolTable.Source.Handle);
+            (int)(symbolTable.Source.EntrySize);
     }
     static ulong AlignUp(ulong value, ulong alignment) 
     {
@@ -187,14 +187,14 @@ public class ElfFile
             {
                 return a.Version.GetValueOrDefault(0xFFFFFFFF).CompareTo(
                     b.Version.GetValueOrDefault(0xFFFFFFFF));
-            } return a.Source.MaskD.CompareTo(b.Source.MaskD);
+            } return a.Source.Size.CompareTo(b.Source.Size);
         });
         List<SegmentGroup> groups = new List<SegmentGroup>();
         SegmentGroup currentGroup = null;
         DataSection previous = null;
         foreach (DataSection section in sortedSections) 
         {
-            if (section.Source.OffsetB == 0 && section.Source.MaskC == 0) 
+            if (section.Source.Type == 0 && section.Source.Offset == 0) 
             {
                 continue;
             }
@@ -209,15 +209,15 @@ public class ElfFile
                 {
                     sameGroup = true;
                     long loadGap = (long)(section.Version.Value - (previous.Version.GetValueOrDefault(
-                        0xFFFFFFFF) + previous.Source.MaskD));
-                    long addressGap = (long)(section.Source.MaskB - (previous.Source.MaskB + previous.Source.MaskD));
+                        0xFFFFFFFF) + previous.Source.Size));
+                    long addressGap = (long)(section.Source.Address - (previous.Source.Address + previous.Source.Size));
                     if (loadGap != addressGap) 
                     {
                         sameGroup = false;
                     }
                     else 
                     {
-                        if (loadGap < 0 || (ulong)loadGap > section.Source.Token) 
+                        if (loadGap < 0 || (ulong)loadGap > section.Source.AddressAlignment) 
                         {
                             sameGroup = false;
                         }
@@ -243,14 +243,14 @@ public class ElfFile
     }
     public MemberReference[] DecodeRelocations(byte[] data, uint type)
     {
-        return new DecodingHelpers.RecordTable(Header.Running, type, data, Header.Overflow).m5d();
+        return new DecodingHelpers.RecordTable(Header.Running, type, data, Header.Overflow).Decode();
     }
     public void Save(string targetPath = null) 
     {
         if (pendingSymbols.Count > 0) 
         {
-            byte[] symbolBytes = DecodingHelpers.we1<IRegisters>(pendingSymbols.ToArray());
-            if (symbolBytes.Length / pendingSymbols.Count != (int)symbolTable.Source.Handle) 
+            byte[] symbolBytes = DecodingHelpers.SerializeRecords<IRegisters>(pendingSymbols.ToArray());
+            if (symbolBytes.Length / pendingSymbols.Count != (int)symbolTable.Source.EntrySize) 
             {
                 throw new Exception("Symbol table entry size mismatch");
             }
@@ -263,7 +263,7 @@ public class ElfFile
         {
             foreach (KeyValuePair<int, SymbolPatch> patch in symbolPatches) 
             {
-                int offset = patch.Key * (int)symbolTable.Source.Handle + (fileHeader.ElfHeader.Running ? 8 : 4);
+                int offset = patch.Key * (int)symbolTable.Source.EntrySize + (fileHeader.ElfHeader.Running ? 8 : 4);
                 ulong oldValue;
                 byte[] newBytes;
                 if (fileHeader.ElfHeader.Running) 
@@ -284,7 +284,7 @@ public class ElfFile
                 newBytes.CopyTo(symbolTable.Data, offset);
                 if (patch.Value.NewSize.HasValue) 
                 {
-                    offset = patch.Key * (int)symbolTable.Source.Handle +
+                    offset = patch.Key * (int)symbolTable.Source.EntrySize +
                         (fileHeader.ElfHeader.Running ? 16 : 8);
                     if (fileHeader.ElfHeader.Running) 
                     {
@@ -306,7 +306,7 @@ public class ElfFile
             pendingStrings.CopyTo(stringTable.Data, oldSize);
             pendingStrings.Clear();
         }
-        fileHeader.Address = 0;
+        fileHeader.FileOffset = 0;
         List<SegmentGroup> groups = BuildSegmentGroups();
         int segmentCount = groups.Count(g => g.HasFixedAddress);
         ProgramHeaders.Segments = new IBitFields[segmentCount];
@@ -315,9 +315,9 @@ public class ElfFile
             : typeof(ProgramHeader32));
         int segmentIndex = 0;
         ulong position = fileHeader.ElfHeader.Mode;
-        ProgramHeaders.Address = (long)position;
+        ProgramHeaders.FileOffset = (long)position;
         position += (ulong)(headerSize * ProgramHeaders.Segments.Length);
-        fileHeader.ElfHeader.Compare = (uint)ProgramHeaders.Address;
+        fileHeader.ElfHeader.Compare = (uint)ProgramHeaders.FileOffset;
         fileHeader.ElfHeader.Duty = (ushort)ProgramHeaders.Segments.Length;
         fileHeader.ElfHeader.Period = (ushort)headerSize;
         foreach (SegmentGroup group in groups) 
@@ -347,11 +347,11 @@ public class ElfFile
                     {
                         ProgramHeaders.Segments[segmentIndex] = new ProgramHeader64();
                     }
-                    ProgramHeaders.Segments[segmentIndex].Extra1 = 16;
-                    ProgramHeaders.Segments[segmentIndex].Flags1 = 7;
-                    ProgramHeaders.Segments[segmentIndex].Flags0 = 1;
+                    ProgramHeaders.Segments[segmentIndex].Alignment = 16;
+                    ProgramHeaders.Segments[segmentIndex].Flags = 7;
+                    ProgramHeaders.Segments[segmentIndex].Type = 1;
                 }
-                position += (group.Sections[0].Source.MaskB - position) % Math.Max(ProgramHeaders.Segments[segmentIndex].Extra1, 1);
+                position += (group.Sections[0].Source.Address - position) % Math.Max(ProgramHeaders.Segments[segmentIndex].Alignment, 1);
             }
             DataSection lastSection = null;
             foreach (DataSection section in group.Sections) 
@@ -360,15 +360,15 @@ public class ElfFile
                 {
                     if (lastSection != null) 
                     {
-                        ulong delta = section.Source.MaskB - lastSection.Source.MaskB;
-                        long expected = lastSection.Address + (long)delta;
+                        ulong delta = section.Source.Address - lastSection.Source.Address;
+                        long expected = lastSection.FileOffset + (long)delta;
                         if (expected < (long)position) 
                         {
                             throw new Exception("Cannot place the " + section.Name +
                                 " section in " + filePath + ". Relative offset would be negative.");
                         }
                         ulong gap = (ulong)expected - position;
-                        if (gap > section.Source.Token * 2 && gap > 1048576) 
+                        if (gap > section.Source.AddressAlignment * 2 && gap > 1048576) 
                         {
                             throw new Exception(string.Format("Cannot place the {0} " +
                                 "section in {1}. Section gap ({2}) exceeds section alignment",
@@ -377,57 +377,57 @@ public class ElfFile
                         position += gap;
                     }
                 }
-                else if (section.Source.IsValid) 
+                else if (section.Source.HasFileData) 
                 {
-                    position = AlignUp(position, section.Source.Token);
+                    position = AlignUp(position, section.Source.AddressAlignment);
                 }
-                section.Address = (long)position;
+                section.FileOffset = (long)position;
                 position += (ulong)section.Data.Length;
-                if (section.Source.IsValid) 
+                if (section.Source.HasFileData) 
                 {
                     lastSection = section;
                 }
             }
             if (group.HasFixedAddress) 
             {
-                ProgramHeaders.Segments[segmentIndex].Mask0 = (uint)group.Sections[0].Address;
-                ProgramHeaders.Segments[segmentIndex].Mask1 = (uint)group.Sections[0].Source.MaskB;
-                ProgramHeaders.Segments[segmentIndex].Offset = (uint)group.Sections[0].Version.GetValueOrDefault();
+                ProgramHeaders.Segments[segmentIndex].Offset = (uint)group.Sections[0].FileOffset;
+                ProgramHeaders.Segments[segmentIndex].VirtualAddress = (uint)group.Sections[0].Source.Address;
+                ProgramHeaders.Segments[segmentIndex].PhysicalAddress = (uint)group.Sections[0].Version.GetValueOrDefault();
                 if (lastSection == null) 
                 {
-                    ProgramHeaders.Segments[segmentIndex].Length = 0;
+                    ProgramHeaders.Segments[segmentIndex].FileSize = 0;
                 }
                 else 
                 {
-                    ProgramHeaders.Segments[segmentIndex].Length = (uint)(lastSection.Address + lastSection.Data.Length -
-                        group.Sections[0].Address);
+                    ProgramHeaders.Segments[segmentIndex].FileSize = (uint)(lastSection.FileOffset + lastSection.Data.Length -
+                        group.Sections[0].FileOffset);
                 }
-                ProgramHeaders.Segments[segmentIndex].Extra0 = (uint)(group.Sections[group.Sections.Count - 1].Source.MaskB +
-                    group.Sections[group.Sections.Count - 1].Source.MaskD - group.Sections[0].Source.MaskB);
+                ProgramHeaders.Segments[segmentIndex].MemorySize = (uint)(group.Sections[group.Sections.Count - 1].Source.Address +
+                    group.Sections[group.Sections.Count - 1].Source.Size - group.Sections[0].Source.Address);
                 segmentIndex++;
             }
         }
         position = AlignUp(position, 4);
         for (int i = 0; i < sections.Count; i++) 
         {
-            sections[i].Source.MaskC = (uint)sections[i].Address;
-            if (sections[i].Source.IsValid) 
+            sections[i].Source.Offset = (uint)sections[i].FileOffset;
+            if (sections[i].Source.HasFileData) 
             {
-                sections[i].Source.MaskD = (uint)sections[i].Data.Length;
+                sections[i].Source.Size = (uint)sections[i].Data.Length;
             }
         }
         SectionHeaderTable headerTable = new SectionHeaderTable {
-            Address = (long)position,
+            FileOffset = (long)position,
             Headers = (from section in sections select section.Source).ToArray()
         };
-        fileHeader.ElfHeader.Reload = (uint)headerTable.Address;
+        fileHeader.ElfHeader.Reload = (uint)headerTable.FileOffset;
         fileHeader.ElfHeader.Interrupt = (ushort)sections.Count;
         List<BaseSection> parts = new List<BaseSection>() { fileHeader, ProgramHeaders, headerTable };
         foreach (DataSection section in sections) 
         {
             parts.Add(section);
         }
-        parts.Sort((a, b) => a.Address.CompareTo(b.Address));
+        parts.Sort((a, b) => a.FileOffset.CompareTo(b.FileOffset));
         using (FileStream stream = new FileStream(targetPath ?? filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read)) 
         {
             foreach (BaseSection part in parts) 
@@ -437,14 +437,14 @@ public class ElfFile
                 {
                     continue;
                 }
-                if (part.Address < stream.Position) 
+                if (part.FileOffset < stream.Position) 
                 {
                     throw new Exception("Overlapping section detected: " +
                         part.ToString());
                 }
-                if (part.Address > stream.Position) 
+                if (part.FileOffset > stream.Position) 
                 {
-                    byte[] padding = new byte[part.Address - stream.Position];
+                    byte[] padding = new byte[part.FileOffset - stream.Position];
                     stream.Write(padding, 0, padding.Length);
                 }
                 stream.Write(content, 0, content.Length);
@@ -457,8 +457,8 @@ public class ElfFile
         for (int i = 0; i < relocations.Length; i++) 
         {
             BitConverter.GetBytes(relocations[i].Address).CopyTo(a, i * 8);
-            BitConverter.GetBytes((uint)((relocations[i].Index << 8) |
-                (relocations[i].Category & 0xff))).CopyTo(a, i * 8 + 4);
+            BitConverter.GetBytes((uint)((relocations[i].SymbolIndex << 8) |
+                (relocations[i].Type & 0xff))).CopyTo(a, i * 8 + 4);
         }
         return a;
     }
@@ -469,13 +469,13 @@ public class ElfFile
         {
             BitConverter.GetBytes(relocations[i].Address).CopyTo(a, i * 16);
             BitConverter.GetBytes(
-                ((ulong)(uint)relocations[i].Index << 32) | (uint)relocations[i].Category).CopyTo(a, i * 16 + 8);
+                ((ulong)(uint)relocations[i].SymbolIndex << 32) | (uint)relocations[i].Type).CopyTo(a, i * 16 + 8);
         }
         return a;
     }
     public byte[] SaveRelocations(MemberReference[] relocations, uint type) 
     {
-        if (type != 9) 
+        if (type != DecodingHelpers.SHT_REL) 
         {
             throw new NotImplementedException(
                 "Saving of relocations with addends is not supported");
@@ -490,7 +490,7 @@ public class ElfFile
     {
         foreach (DataSection section in sections) 
         {
-            if (section.Source.IsEmpty == false) 
+            if (section.Source.IsAllocated == false) 
             {
                 continue;
             }
@@ -504,7 +504,7 @@ public class ElfFile
     uint AddSectionName(string name) 
     {
         DataSection nameTable = sections[(int)fileHeader.ElfHeader.Enable];
-        if (nameTable.Source.OffsetB != 3) 
+        if (nameTable.Source.Type != 3) 
         {
             throw new Exception(
                 "Cannot modify ELF file: invalid string table");
@@ -517,7 +517,7 @@ public class ElfFile
     }
     uint AddString(string text) 
     {
-        if (stringTable?.Source?.OffsetB != 3)
+        if (stringTable?.Source?.Type != 3)
         {
             throw new Exception("Cannot modify ELF file: no string table");
         }
@@ -528,7 +528,7 @@ public class ElfFile
     }
     public void SetSectionName(DataSection section, string name) 
     {
-        section.Source.OffsetA = AddSectionName(name);
+        section.Source.Name = AddSectionName(name);
     }
     public DataSection AddSection(string name, byte[] data, ulong address, ulong? version, SectionTemplate template) 
     {
@@ -541,13 +541,13 @@ public class ElfFile
         {
             header = new SectionHeader64();
         }
-        header.OffsetA = AddSectionName(name);
-        header.OffsetB = (uint)template.Type;
-        header.MaskA = (uint)template.Flags;
-        header.Handle = 0;
-        header.MaskB = (uint)address;
-        header.Token = template.Alignment != 0 ? (uint)template.Alignment : 4u;
-        header.MaskD = (ulong)(data?.Length ?? 0);
+        header.Name = AddSectionName(name);
+        header.Type = (uint)template.Type;
+        header.Flags = (uint)template.Flags;
+        header.EntrySize = 0;
+        header.Address = (uint)address;
+        header.AddressAlignment = template.Alignment != 0 ? (uint)template.Alignment : 4u;
+        header.Size = (ulong)(data?.Length ?? 0);
         DataSection section = new DataSection { Name = name, Data = data, Version = version, Index = sections.Count, Source = header };
         sections.Add(section);
         return section;
@@ -560,16 +560,16 @@ public class ElfFile
     {
         byte[] symbolData = symbolTable.Data;
         byte[] stringData = sections.FirstOrDefault(s => s.Name == ".strtab")?.Data;
-        return ElfContext.tv(symbolData, stringData, fileHeader.ElfHeader, flags);
+        return ElfContext.DecodeSymbolTable(symbolData, stringData, fileHeader.ElfHeader, flags);
     }
     public System.Collections.Generic.IEnumerable<DataSection> AllSections => sections;
     public abstract class BaseSection 
     {
-        public long Address;
+        public long FileOffset;
         public abstract byte[] GetContent();
         public override string ToString() 
         {
-            return string.Format("{0} @ 0x{1:x8}", GetType().Name, Address);
+            return string.Format("{0} @ 0x{1:x8}", GetType().Name, FileOffset);
         }
     }
     public class DataSection : BaseSection, ITarget 
@@ -583,9 +583,9 @@ public class ElfFile
         public IBitfieldRecord Source { get => source; set => source = value; }
         public ulong? Version { get => version; set => version = value; }
         public IBitFields Owner { get => owner; set => owner = value; }
-        public ulong EndAddress => Source.MaskB + Source.MaskD;
-        public ulong? FinalAddress => Version + Source.MaskD;
-        public bool IsExecutable => (Source.MaskA & 4) != 0;
+        public ulong EndAddress => Source.Address + Source.Size;
+        public ulong? FinalAddress => Version + Source.Size;
+        public bool IsExecutable => (Source.Flags & 4) != 0;
         public bool IsDebugSection 
         {
             get 
@@ -610,7 +610,7 @@ public class ElfFile
         {
             return string.Format(
                 "{0} [{1:x4}]: 0x{2:x8} - 0x{3:x8} in ELF file",
-                Name, Source.OffsetB, Address, Address + Data?.Length ?? 0);
+                Name, Source.Type, FileOffset, FileOffset + Data?.Length ?? 0);
         }
         public override byte[] GetContent()
         {
@@ -618,7 +618,7 @@ public class ElfFile
         }
         public bool ContainsAddress(ulong address) 
         {
-            return address >= Source.MaskB && address < EndAddress;
+            return address >= Source.Address && address < EndAddress;
         }
     }
     public class SectionHeaderTable : BaseSection 
@@ -626,7 +626,7 @@ public class ElfFile
         public IBitfieldRecord[] Headers;
         public override byte[] GetContent()
         {
-            return DecodingHelpers.we1<IBitfieldRecord>(Headers);
+            return DecodingHelpers.SerializeRecords<IBitfieldRecord>(Headers);
         }
     }
     public class FileHeaderSection : BaseSection 
@@ -642,11 +642,11 @@ public class ElfFile
         public IBitFields[] Segments;
         internal ProgramHeaderTable(DecodingHelpers reader, IRegisterBank header) 
         {
-            Address = (long)header.Compare;
-            byte[] data = reader.a56(
+            FileOffset = (long)header.Compare;
+            byte[] data = reader.ReadBytes(
                 (long)header.Compare, (int)(header.Duty * header.Period));
             Segments = new IBitFields[header.Duty];
-            IBlobReader serializer = reader.rn8(typeof(IBitFields));
+            IBlobReader serializer = reader.CreateRecordReader(typeof(IBitFields));
             for (int i = 0; i < Segments.Length; i++) 
             {
                 IBitFields segment = (IBitFields)
@@ -661,18 +661,18 @@ public class ElfFile
                 IBitFields segment = Segments[i];
                 foreach (ITarget target in targets) 
                 {
-                    if (segment.Flags0 == 1 && target.Source.IsEmpty && target.Source.MaskB >= segment.Mask1 &&
-                        target.Source.MaskB + target.Source.MaskD <= segment.Mask1 + segment.Length) 
+                    if (segment.Type == 1 && target.Source.IsAllocated && target.Source.Address >= segment.VirtualAddress &&
+                        target.Source.Address + target.Source.Size <= segment.VirtualAddress + segment.FileSize) 
                     {
                         target.Owner = segment?.Clone();
-                        target.Version = target.Source.MaskB - segment.Mask1 + segment.Offset;
+                        target.Version = target.Source.Address - segment.VirtualAddress + segment.PhysicalAddress;
                     }
                 }
             }
         }
         public override byte[] GetContent() 
         {
-            return DecodingHelpers.we1<IBitFields>(Segments);
+            return DecodingHelpers.SerializeRecords<IBitFields>(Segments);
         }
     }
     class LayoutEntry 
@@ -749,7 +749,7 @@ class StructSerializer : IBlobReader
         Marshal.FreeHGlobal(buffer);
         return data;
     }
-    public int Position => structSize;
+    public int RecordSize => structSize;
 }
 internal static class SerializerFactory 
 {
@@ -782,7 +782,7 @@ internal static class SerializerFactory
                 EntrySize = BitConverter.ToUInt32(data, offset + 36),
             };
         }
-        public int Position => 40;
+        public int RecordSize => 40;
     }
     class Symbol32Serializer : IBlobReader 
     {
@@ -790,13 +790,13 @@ internal static class SerializerFactory
         {
             return new Symbol32 {
                 Name = BitConverter.ToUInt32(data, offset),
-                Value3 = BitConverter.ToUInt32(data, offset + 4),
+                Value = BitConverter.ToUInt32(data, offset + 4),
                 Size = BitConverter.ToUInt32(data, offset + 8),
                 Info = data[offset + 12],
                 Other = data[offset + 13],
                 SectionIndex = BitConverter.ToUInt16(data, offset + 14)
             };
         }
-        public int Position => 16;
+        public int RecordSize => 16;
     }
 }

@@ -126,7 +126,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 					value.Changed += OnSessionChanged;
 					value.Caret.SelectionChanged += OnCaretMoved;
 				}
-				_Commands = value == null ? null : new EditorCommandTarget(value, value.Ruler, this, CreateClipboardAccessor(), null);
+				_Commands = value == null ? null : new EditorCommandTarget(value, value.Model, this, CreateClipboardAccessor(), null);
 				UpdateScrollBars();
 				InvalidateEditorLayout();
 			}
@@ -252,7 +252,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		// Raised for every key press and typed text before the editor handles it; a handler that sets Handled stops it.
 		public event EventHandler<InputEventArgs> PreviewPortableKeyboardEvent;
 
-		// Raised for the mouse events over the text area in the cells of the visible area (Sender: column, row), the way
+		// Raised for the mouse events over the text area in the cells of the visible area (Position: column, row), the way
 		// a terminal reports them: KeyActionEventArgs for a button (Kind Pressed/Released/Repeated = left/right/middle,
 		// IsRepeat = let go), BasicKeyEventArgs for a move, KeyCodeEventArgs for the wheel (KeyCode = delta). A handler
 		// that sets Handled stops the editor's own handling (selection, scrolling).
@@ -332,7 +332,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		{
 			if (lineClass == default(Weekday) || _Session == null)
 				return;
-			_Session.Restore(lineClass, TabSize);
+			_Session.ConvertWhitespace(lineClass, TabSize);
 			InvalidateEditorLayout();
 		}
 
@@ -342,7 +342,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 
 		string GetLineText(int line) => line < LineCount ? _Session.Document.GetEntry(line).Text ?? "" : "";
 
-		int LineHeight => Math.Max(1, GlyphFactory.h8e);
+		int LineHeight => Math.Max(1, GlyphFactory.LineHeight);
 
 		int VisibleLineCount => (int)Math.Ceiling(_TextArea.RenderSize.Height / LineHeight);
 
@@ -504,7 +504,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 						var host = old != null && old.Presenter == element ? old : new ElementHost(element);
 						host.LastLayoutGeneration = generation;
 						_Elements[(source, first + i)] = host;
-						if (host != old && element.Destination is ILayerStore store && !store.CanScroll(host))
+						if (host != old && element.Destination is ILayerStore store && !store.TryAddElement(host))
 							continue;
 						element.Measure(line.EntireAreaRelativeToLine.Size);
 						element.ArrangeOnLayer(line, new LayerClip(line.Position));
@@ -520,7 +520,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 				if (_Elements[key].LastLayoutGeneration != generation)
 					_Elements.Remove(key);
 			foreach (var layer in StoresToRefresh())
-				layer.SetOffset(generation);
+				layer.RemoveStaleElements(generation);
 		}
 
 		IEnumerable<ILayerStore> StoresToRefresh()
@@ -535,7 +535,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 		}
 
 		// The document view's position under a point of the control.
-		public EditPosition PixelCoordinatesToVisualPosition(Point point) => _Session?.Ruler?.ToPosition(PixelToCoordinates(TranslatePoint(point, _TextArea))) ?? default(EditPosition);
+		public EditPosition PixelCoordinatesToVisualPosition(Point point) => _Session?.Model?.ToPosition(PixelToCoordinates(TranslatePoint(point, _TextArea))) ?? default(EditPosition);
 
 		public SourceCoordinates PixelToCoordinates(Point textAreaPoint)
 		{
@@ -797,7 +797,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 					var shown = ExpandTabs(text.Substring(start, end - start));
 					if (shown.Length == 0)
 						continue;
-					var run = GlyphFactory.p8a(shown, out _);
+					var run = GlyphFactory.GetGlyphRun(shown, out _);
 					dc.PushTransform(new TranslateTransform(x0 + OffsetToColumn(text, start) * glyph, y));
 					dc.DrawGlyphRun(brush, run);
 					dc.Pop();
@@ -847,7 +847,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			int pos = 0;
 			while (pos < text.Length)
 			{
-				var token = _Session.ResolvePosition(new SourceCoordinates(line, pos), ClickKind.Alternate);
+				var token = _Session.GetTokenAt(new SourceCoordinates(line, pos), ClickKind.Alternate);
 				if (token.End <= pos)
 					break;
 				int start = Math.Max(pos, token.Start), end = Math.Min(token.End, text.Length);
@@ -919,7 +919,7 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 			public readonly int Index;
 			public int Count => Index;
 			public LineNode(int index) { Index = index; }
-			public ik9 Settings { get; set; }
+			public NodeSettings Settings { get; set; }
 			public string Key => (Index + 1).ToString();
 			public TokenCategory Source => TokenCategory.None;
 			public ItemFlags Kind => ItemFlags.None;

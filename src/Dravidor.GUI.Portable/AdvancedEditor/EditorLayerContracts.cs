@@ -10,12 +10,12 @@ namespace Dravidor.GUI.Portable.AdvancedEditor
 	}
 }
 
-// A layer of the editor that keeps the elements of the layout passes: CanScroll takes a new element (false if it is
-// not of a kind this layer hosts), SetOffset drops the elements not placed by the pass of the given generation.
+// A layer of the editor that keeps the elements of the layout passes: TryAddElement takes a new element (false if it is
+// not of a kind this layer hosts), RemoveStaleElements drops the elements not placed by the pass of the given generation.
 internal interface ILayerStore
 {
-	bool CanScroll(IInlineHost context);
-	void SetOffset(int? generation);
+	bool TryAddElement(IInlineHost element);
+	void RemoveStaleElements(int? generation);
 }
 
 // An element of a layout pass that is a WPF control (hosted by OverlayElementPanel).
@@ -68,30 +68,30 @@ public interface IPositionSnapshot
 	EditPosition Snapshot();
 }
 
-// The marked ranges HighlightLayoutProvider paints: each with its two ends (p19 start, tu9 end) and its kind (k3g).
+// The marked ranges HighlightLayoutProvider paints: each with its two ends (Start, End) and its kind.
 public interface IItemsSource
 {
-	System.Collections.Generic.IEnumerable<sii> Items { get; }
+	System.Collections.Generic.IEnumerable<IMarkedRange> Items { get; }
 }
 
-public interface sii
+public interface IMarkedRange
 {
-	IMarkerBound p19 { get; }
-	IMarkerBound tu9 { get; }
-	TokenKind2 k3g { get; }
+	IMarkerBound Start { get; }
+	IMarkerBound End { get; }
+	TokenKind2 Kind { get; }
 }
 
-// An end of a marked range: its text coordinates (n3) and its view line (mt).
+// An end of a marked range: its text coordinates and its view line.
 public interface IMarkerBound
 {
-	ZalmeZa.Editor.Coordinates.SourceCoordinates n3 { get; }
-	IProjectNode mt { get; }
+	ZalmeZa.Editor.Coordinates.SourceCoordinates Position { get; }
+	IProjectNode Line { get; }
 }
 
-// An item of a view line that LineStatusBar shows: its diff/status glyph kind (Query) and its tooltip (GetName).
+// An item of a view line that LineStatusBar shows: its diff/status glyph kind and its tooltip.
 // It is global on purpose: in files that import System.Linq the global type wins over System.Linq.IQueryable.
 public interface IQueryable : ILineItem
 {
-	Step Query { get; }
-	string GetName();
+	Step StatusKind { get; }
+	string GetTooltip();
 }

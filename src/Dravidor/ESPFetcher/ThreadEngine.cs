@@ -94,8 +94,8 @@ public class WorkDispatcher
 		if (toComplete.Length != 0)
 			Queue.Dispatch(() =>
 			   {
-				   foreach (var q in toComplete)
-					   q.Work.CompleteFromGUIThread();
+				   foreach (var item in toComplete)
+					   item.Work.CompleteFromGUIThread();
 			   }, Phase.None);
 	}
 
@@ -151,11 +151,11 @@ public class WorkDispatcher
 			this.IsDeferred = Deferred;
 		}
 
-		public bool IsActive { get; private set; }
+		public bool IsCancellationRequested { get; private set; }
 
 		public bool IsClaimed { get; internal set; }
 
-		public void Cancel() => IsActive = true;
+		public void Cancel() => IsCancellationRequested = true;
 
 		public void Execute() => Work.Run(this);
 
@@ -187,19 +187,19 @@ public class ThrottledAction : IStepper
 	public ThrottledAction(DispatchContext context, int interval, int maxCalls, Action updateAction)
 	{
 		this.context = context;
-		Index = interval;
+		Interval = interval;
 		this.maxCalls = maxCalls;
 		this.updateAction = updateAction ?? throw new ArgumentNullException("updateAction");
 	}
 
-	public int Index { get; set; }
+	public int Interval { get; set; }
 
 	public void Step(bool force = false)
 	{
 		bool restart = false;
 		lock (limiter)
 		{
-			if (!limiter.TryAcquire(Index, maxCalls, out restart))
+			if (!limiter.TryAcquire(Interval, maxCalls, out restart))
 				return;
 		}
 
@@ -217,7 +217,7 @@ public class ThrottledAction : IStepper
 				if (restart)
 				{
 					timer?.Stop();
-					timer = context.CreateTimer(Index, OnTimer, true);
+					timer = context.CreateTimer(Interval, OnTimer, true);
 				}
 			}
 			catch
@@ -470,7 +470,7 @@ public abstract class DispatchContext
 		var task = new FunctionTask<T1>(this, function, completion);
 		if (status != null)
 			task.Execute(status);
-		task.Start2();
+		task.Start();
 		return task;
 	}
 
@@ -501,14 +501,14 @@ public abstract class DispatchContext
 				failureHandler?.Invoke(ex);
 			}
 		});
-		task.Start2();
+		task.Start();
 		return task;
 	}
 
 	public IRunningTaskView2<T1> StartAsyncTask<T1>(Func<IRecord, T1> function, StagedTask progress)
 	{
 		var task = new ObservableResultTask<T1>(this, function, progress);
-		task.Start2();
+		task.Start();
 		return task;
 	}
 
@@ -545,7 +545,7 @@ public abstract class DispatchContext
 			RaisePropertyChanged("StatusMessage");
 		}
 
-		public bool IsActive => shutdownNotifier.IsActive;
+		public bool IsCancellationRequested => shutdownNotifier.IsCancellationRequested;
 
 		public bool IsRunning => WorkerThread?.IsAlive ?? false;
 
@@ -578,7 +578,7 @@ public abstract class DispatchContext
 			StatusMessage = new StatusReport(ex);
 		}
 
-		public void Start2()
+		public void Start()
 		{
 			if (WorkerThread != null)
 				throw new Exception("The task has already been started");
@@ -703,7 +703,7 @@ public abstract class DispatchContext
 			return outcome;
 		}
 
-		public bool Cancel2()
+		public bool HasOutcome()
 		{
 			return outcome.HasValue;
 		}

@@ -29,7 +29,7 @@ public class DwarfIndexCache
 
 	public string ResolveKey(MemberRef key)
 	{
-		return debugFile.Types.GetFileName(key);
+		return debugFile.Files.GetFileName(key);
 	}
 
 	public DebugType FindTypeByName(string name)
@@ -56,8 +56,8 @@ public class DwarfIndexCache
 
 	private static bool ShouldReplace(ProcedureInfo existing, ProcedureInfo candidate)
 	{
-		bool existingIsTwo = existing.Visibility == ErrorCode.Two;
-		bool candidateIsTwo = candidate.Visibility == ErrorCode.Two;
+		bool existingIsTwo = existing.Binding == ErrorCode.Two;
+		bool candidateIsTwo = candidate.Binding == ErrorCode.Two;
 		if (existingIsTwo != candidateIsTwo)
 			return existingIsTwo;
 
@@ -167,7 +167,7 @@ public class DwarfIndexCache
 			for (int recordIndex = 0; recordIndex < unit.EntryCount; recordIndex++)
 			{
 				IndexEntry.EntryChainNode node = null;
-				DebugSymbolFile.DebugRecord record = unit.GetDocument(recordIndex);
+				DebugSymbolFile.DebugRecord record = unit.GetRecord(recordIndex);
 				if ((cacheFlags & CacheFlags.IncludeFunctions) == 0 && record.IsFunction)
 					continue;
 				if ((cacheFlags & CacheFlags.IncludeVariables) == 0 && !record.IsFunction)
@@ -455,7 +455,7 @@ public class DwarfIndexCache
 		{
 			map = symbolsByName = DataExtensions.ToOverridingDictionary(
 				debugFile.Symbols
-					.SelectMany(f => (IEnumerable<DebugEntry>)f.Methods)
+					.SelectMany(f => (IEnumerable<DebugEntry>)f.Entries)
 					.Where(s => s.Data.IsCompleteFunction)
 					.GroupBy(s => s.Data.DisplayName ?? ""),
 				g => g.Key,
@@ -500,7 +500,7 @@ public class DwarfIndexCache
 
 	public IndexEntry[] GetEntriesByFile(string file)
 	{
-		int fileIndex = debugFile.FindSymbolIndex(file);
+		int fileIndex = debugFile.FindFileIndex(file);
 		if (fileIndex < 0)
 			return null;
 
@@ -515,7 +515,7 @@ public class DwarfIndexCache
 
 	public DebugEntry[] GetSymbolsByFile(string file)
 	{
-		int fileIndex = debugFile.FindSymbolIndex(file);
+		int fileIndex = debugFile.FindFileIndex(file);
 		if (fileIndex < 0)
 			return null;
 
@@ -530,10 +530,10 @@ public class DwarfIndexCache
 
 	private int[][] BuildEntriesByFile()
 	{
-		var lists = new List<int>[debugFile.Types.EntryCount];
+		var lists = new List<int>[debugFile.Files.EntryCount];
 		for (int i = 0; i < entries.Length; i++)
 		{
-			int fileIndex = entries[i].Symbol.Abbrev.GetGlobalIndex();
+			int fileIndex = entries[i].Symbol.FileRef.GetGlobalIndex();
 			if (fileIndex >= 0 && fileIndex < lists.Length)
 				(lists[fileIndex] ?? (lists[fileIndex] = new List<int>())).Add(i);
 		}
@@ -542,12 +542,12 @@ public class DwarfIndexCache
 
 	private ulong[][] BuildSymbolsByFile()
 	{
-		var lists = new List<ulong>[debugFile.Types.EntryCount];
+		var lists = new List<ulong>[debugFile.Files.EntryCount];
 		for (int unitIndex = 0; unitIndex < debugFile.Symbols.Length; unitIndex++)
 		{
 			for (int recordIndex = 0; recordIndex < debugFile.Symbols[unitIndex].EntryCount; recordIndex++)
 			{
-				DebugSymbolFile.DebugRecord record = debugFile.Symbols[unitIndex].GetDocument(recordIndex);
+				DebugSymbolFile.DebugRecord record = debugFile.Symbols[unitIndex].GetRecord(recordIndex);
 				if (record.IsCompleteFunction && !DataExtensions.IsNullOrEmpty(record.DisplayName))
 				{
 					int fileIndex = record.File.GetGlobalIndex();
@@ -623,7 +623,7 @@ public class DwarfIndexCache
 		{
 			if (recordIndex < 0)
 				return default(DebugSymbolFile.DebugRecord);
-			return DataExtensions.TryGet(collection.Symbols, unitIndex)?.GetDocument(recordIndex) ?? default(DebugSymbolFile.DebugRecord);
+			return DataExtensions.TryGet(collection.Symbols, unitIndex)?.GetRecord(recordIndex) ?? default(DebugSymbolFile.DebugRecord);
 		}
 
 		public void Write(ref BufferWriter writer)
@@ -822,8 +822,8 @@ public class DwarfIndexCache
 			{
 				if (expectedSize >= 0)
 				{
-					DebugType currentType = entry.Symbol.Owner;
-					DebugType newType = newReference.GetSymbol(entry.owner.debugFile).Owner;
+					DebugType currentType = entry.Symbol.Type;
+					DebugType newType = newReference.GetSymbol(entry.owner.debugFile).Type;
 					bool isLarger = (newType?.GetSize()).GetValueOrDefault() > (currentType?.GetSize()).GetValueOrDefault();
 
 					if (expectedSize > 0)
@@ -1060,7 +1060,7 @@ public class DwarfIndexCache
 				if (kind == ForSymbol)
 					return symbols[index].Address;
 				if (kind == ForAuxTable)
-					return auxTables[index].Offset;
+					return auxTables[index].Address;
 				if (kind == ForRange)
 					return ranges[index].startAddress;
 				if (kind == ForUnit)
@@ -1077,7 +1077,7 @@ public class DwarfIndexCache
 				}
 				if (kind == ForAuxTable)
 				{
-					auxTables[index].Offset = value;
+					auxTables[index].Address = value;
 					return;
 				}
 				if (kind == ForRange)

@@ -180,18 +180,18 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
 
     IEditorHost IEditorSession.Document => TextSource;
     ICaretTracker IEditorSession.Caret => this;
-    IEditorBehavior IEditorSession.Editor => Language;
+    IEditorBehavior IEditorSession.Language => Language;
     event EventHandler<FlagsEventArgs> IEditorSession.Changed { add => Updated += value; remove => Updated -= value; }
-    EditPosition IEditorSession.Selection { get => CaretPosition; set => CaretPosition = value; }
-    EditRange IEditorSession.Mode { get => SelectionPositions; set => SelectionPositions = value; }
-    ILayoutEngine IEditorSession.Ruler => Model;
-    IEnumSink<FontStyle2> IEditorSession.Markers => Logger;
-    LexToken IEditorSession.ResolvePosition(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
-    Padding IEditorSession.Snapshot() => GetIndentationStats();
-    void IEditorSession.Restore(Weekday day, int value) => ConvertWhitespace(day, value);
-    ISpanBoundary IEditorController.Insert(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);
-    IEditingSession IEditorController.Capture() => GetLineHandle();
-    SourceCoordinates IEditorController.Resolve(EditPosition position) => ToSourceCoordinates(position);
+    EditPosition IEditorSession.CaretPosition { get => CaretPosition; set => CaretPosition = value; }
+    EditRange IEditorSession.SelectionPositions { get => SelectionPositions; set => SelectionPositions = value; }
+    ILayoutEngine IEditorSession.Model => Model;
+    IEnumSink<FontStyle2> IEditorSession.Logger => Logger;
+    LexToken IEditorSession.GetTokenAt(SourceCoordinates position, ClickKind kind) => GetTokenAt(position, kind);
+    Padding IEditorSession.GetIndentationStats() => GetIndentationStats();
+    void IEditorSession.ConvertWhitespace(Weekday kind, int tabSize) => ConvertWhitespace(kind, tabSize);
+    ISpanBoundary IEditorController.CreateAnchor(SourceCoordinates position, Action2 action, IVisualLine line) => CreateAnchor(position, action, line);
+    IEditingSession IEditorController.GetLineHandle() => GetLineHandle();
+    SourceCoordinates IEditorController.ToSourceCoordinates(EditPosition position) => ToSourceCoordinates(position);
     SourceCoordinates ICaretTracker.CaretPosition { get => CaretCoordinates; set => CaretCoordinates = value; }
 
     public void Retokenize()
@@ -558,7 +558,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
     {
         if (TrackingEnabled)
         {
-            double position = Model.Layout.Ratio;
+            double position = Model.Layout.ScrollPosition;
             if (position > lastScrollPosition && scrolledDown)
                 followEnd = true;
             else if (position < lastScrollPosition && !scrolledDown)
@@ -1842,7 +1842,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
 
             public int MoveCount { get; private set; }
 
-            INestedSource ISpanBoundary.Tree => Line;
+            INestedSource ISpanBoundary.Line => Line;
 
             public TrackingAnchor(DocumentLine line, int offset, IVisualLine behavior, Action2 flags) : base(line, offset)
             {
@@ -1895,7 +1895,7 @@ public partial class EditorDocument : NodeBoundObject, IEditorController, IEdito
 
             public INestedSource Owner => line;
 
-            INestedSource ISpanBoundary.Tree => Owner;
+            INestedSource ISpanBoundary.Line => Owner;
 
             public SourceCoordinates Position => new SourceCoordinates(line?.Count ?? -1, Offset);
 

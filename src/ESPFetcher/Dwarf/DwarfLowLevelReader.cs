@@ -35,7 +35,7 @@ public class DwarfLowLevelReader
         bool isCie = is64Bit ? id == ulong.MaxValue : id == 0xffffffff;
         if (isCie)
         {
-            var cie = new DwarfCieRecord { Offset = offset, End = end, Version = (byte)reader.ReadByte(), Augmentation = reader.gwh() };
+            var cie = new DwarfCieRecord { Offset = offset, End = end, Version = (byte)reader.ReadByte(), Augmentation = reader.ReadString() };
             cie.AddressSize = addressSize;
             if (cie.Version >= 4)
             {
@@ -78,7 +78,7 @@ public class DwarfLowLevelReader
                 result.Add(new AddressDelta(fde.InitialLocation, fde.Offset));
             offset = record.End;
         }
-        return result.OrderBy(d => d.Offset).ToArray();
+        return result.OrderBy(d => d.Address).ToArray();
     }
 
     /// <summary>Runs the CIE's and the FDE's instructions up to the given address and returns the CFA rule there (Row is null if the rule is not register+offset)</summary>

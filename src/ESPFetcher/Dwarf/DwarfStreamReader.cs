@@ -6,7 +6,7 @@ public partial class DecodingHelpers
 {
     /// <summary>
     /// Reads the contents of one DWARF section (or any byte array). Positions are offsets within the section;
-    /// multi-byte values are read in the file's byte order (ao7 set = swap them, a big-endian file).
+    /// multi-byte values are read in the file's byte order (NeedSwap set = swap them, a big-endian file).
     /// </summary>
     public class DwarfStreamReader
     {
@@ -15,12 +15,12 @@ public partial class DecodingHelpers
         long position;
 
         /// <summary>Whether multi-byte values must be byte-swapped</summary>
-        public readonly bool ao7;
+        public readonly bool NeedSwap;
 
         public DwarfStreamReader(byte[] data, bool swap, string name = null)
         {
             this.data = data ?? new byte[0];
-            ao7 = swap;
+            NeedSwap = swap;
             this.name = name;
         }
 
@@ -83,7 +83,7 @@ public partial class DecodingHelpers
             for (int i = 0; i < size; i++)
             {
                 ulong b = data[position + i];
-                if (ao7)
+                if (NeedSwap)
                     result = (result << 8) | b;
                 else
                     result |= b << (8 * i);
@@ -131,14 +131,11 @@ public partial class DecodingHelpers
         }
 
         /// <summary>Unsigned LEB128 as uint</summary>
-        public uint r97() => (uint)NextULEB128();
-        /// <summary>Signed LEB128</summary>
-        public long vu2() => NextSLEB128();
         public uint ReadLEB128U32() => (uint)NextULEB128();
         public int ReadLEB128S32() => (int)NextSLEB128();
 
         /// <summary>Reads a null-terminated UTF-8 string</summary>
-        public string gwh()
+        public string ReadString()
         {
             if (position < 0 || position >= data.Length)
                 throw new EndOfStreamException(string.Format("Cannot read a string from {0} at 0x{1:x}", name ?? "DWARF data", position));
@@ -150,10 +147,8 @@ public partial class DecodingHelpers
             return Encoding.UTF8.GetString(data, start, end - start);
         }
 
-        public string ReadString() => gwh();
-
         /// <summary>All bytes of the section (positions in the array are the reader's positions)</summary>
-        public byte[] tha() => data;
+        public byte[] GetData() => data;
 
         /// <summary>Decodes an unsigned LEB128 value from a byte array and moves the position past it</summary>
         public static ulong ReadULEB128(byte[] data, ref int position)

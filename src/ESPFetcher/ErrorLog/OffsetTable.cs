@@ -21,8 +21,6 @@ public class OffsetTable
 
     public int Count => m_Values.Length;
 
-    public int wz4 => m_Values.Length;
-
     public int AllocatedSize => m_Values.Length * 4;
 
     public int this[int index]
@@ -32,7 +30,7 @@ public class OffsetTable
     }
 
     /// <summary>The value at the index, or null if the table has no such entry.</summary>
-    public int? dt3(int index)
+    public int? TryGet(int index)
     {
         if (index < 0 || index >= m_Values.Length)
             return null;

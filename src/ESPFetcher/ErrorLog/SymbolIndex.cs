@@ -27,14 +27,14 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
         get { return m_StringStore.CanWrite && m_EncodedStore.CanWrite; }
     }
 
-    public int Width
+    public int FirstId
     {
-        get { return m_EncodedStore.Width; }
+        get { return m_EncodedStore.FirstId; }
     }
 
-    public int Height
+    public int EndId
     {
-        get { return m_EncodedStore.Height; }
+        get { return m_EncodedStore.EndId; }
     }
             
     private SymbolIndex(AccessFlags indexedFields, IHashTable<ByteSlice> stringStore, IHashTable<ByteSlice> encodedStore, int subtypeBits)
@@ -68,7 +68,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
 
     public bool ReadInto(int ID, Direction direction, ref FileKey entry)
     {
-        var buffer = m_EncodedStore.Sample(ID, direction);
+        var buffer = m_EncodedStore.GetValue(ID, direction);
         if (buffer.length == 0)
             return false;
 
@@ -78,7 +78,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
         while (reader.position < buffer.EndOffset)
         {
             var stringID = (int)reader.ReadVarint(false);
-            var str = m_StringStore.Sample(stringID, direction);
+            var str = m_StringStore.GetValue(stringID, direction);
 
             var symbolName = str.IsEmpty ? null : Encoding.UTF8.GetString(str.data, str.offset, str.length);
             var subtype = IndexableNameSubtype.None;
@@ -94,7 +94,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
                 }
                 if ((m_Flags & AccessFlags.Write) != 0)
                 {
-                    str = m_StringStore.Sample((int) value, direction);
+                    str = m_StringStore.GetValue((int) value, direction);
                     if (!str.IsEmpty)
                         qualifier = Encoding.UTF8.GetString(str.data, str.offset, str.length);
                 }
@@ -109,10 +109,10 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
     public int LookupName(string str, Direction direction, bool addIfMissing)
     {
         bool throwaway;
-        return m_StringStore.Measure(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(str ?? "")), direction, addIfMissing, out throwaway);
+        return m_StringStore.GetOrAddId(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(str ?? "")), direction, addIfMissing, out throwaway);
     }
 
-    public int Measure(FileKey symbol, Direction direction, bool addIfMissing, out bool addedEntry)
+    public int GetOrAddId(FileKey symbol, Direction direction, bool addIfMissing, out bool addedEntry)
     {
         int temp;
         return Lookup(symbol, direction, addIfMissing, out temp, out addedEntry);
@@ -130,7 +130,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
             var entry = symbol[i];
 
             bool throwaway;
-            id = m_StringStore.Measure(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(entry.Identifier ?? "")), Direction.Backward, addIfMissing, out throwaway);
+            id = m_StringStore.GetOrAddId(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(entry.Identifier ?? "")), Direction.Backward, addIfMissing, out throwaway);
             if (id < 0 && !addIfMissing)
                 return -1;
             VarintExtensions.WriteVarint(encodedSymbol, id, false);
@@ -140,7 +140,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
                 long varInt = 0;
                 if ((m_Flags & AccessFlags.Write) != 0)
                 {
-                    varInt = m_StringStore.Measure(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(entry.Qualifier ?? "")), Direction.Backward, addIfMissing, out throwaway);
+                    varInt = m_StringStore.GetOrAddId(ByteSlice.FromBytes(Encoding.UTF8.GetBytes(entry.Qualifier ?? "")), Direction.Backward, addIfMissing, out throwaway);
                     if (varInt < 0)
                         return -1;
                 }
@@ -152,7 +152,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
             }
         }
 
-        return m_EncodedStore.Measure(new ByteSlice(encodedSymbol.GetUnderlyingBuffer(), 0, encodedSymbol.Length), direction, addIfMissing, out addedEntry);
+        return m_EncodedStore.GetOrAddId(new ByteSlice(encodedSymbol.GetUnderlyingBuffer(), 0, encodedSymbol.Length), direction, addIfMissing, out addedEntry);
     }
 
     public void Load(Stream fileStream)
@@ -165,7 +165,7 @@ public class SymbolIndex : IHashTable<FileKey>, IStreamSource
         m_EncodedStore.Load(fileStream);
     }
 
-    public FileKey Sample(int ID, Direction direction)
+    public FileKey GetValue(int ID, Direction direction)
     {
         FileKey entry = default(FileKey);
         if (!ReadInto(ID, direction, ref entry))
@@ -179,6 +179,6 @@ public static class HashTableExtensions
     public static int Lookup<T>(this IHashTable<T> table, T value, Direction direction, bool addIfMissing)
     {
         bool addedEntry;
-        return table.Measure(value, direction, addIfMissing, out addedEntry);
+        return table.GetOrAddId(value, direction, addIfMissing, out addedEntry);
     }
 }

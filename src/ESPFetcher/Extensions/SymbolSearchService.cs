@@ -17,7 +17,7 @@ public class SymbolCache : NodeBoundObject {
     private IChangeSnapshot currentSnapshot;
     public int OpenQueryThreshold {
         set {
-            settings.vm5 = value;
+            settings.PendingFileLimit = value;
         }
     }
     internal static int ToCacheTimestamp(DateTime value) {
@@ -36,9 +36,9 @@ public class SymbolCache : NodeBoundObject {
     private object syncRoot = new object();
     private ReferenceTable references = new ReferenceTable();
     private CacheSettings settings = new CacheSettings() {
-        vm5 = 10,
-        nmg = 50,
-        r38 = 30
+        PendingFileLimit = 10,
+        MergePercent = 50,
+        RewritePercent = 30
     };
     private List<IChangeSnapshot> retiredSnapshots = new List<IChangeSnapshot>();
     public SymbolCache(IDocumentManager manager, IFileTimestamps timestamps, IBufferWriter bufferWriter) : base(manager)
@@ -52,7 +52,7 @@ public class SymbolCache : NodeBoundObject {
     }
     private static void DumpVolume(string fileName, CacheVolume previous) {
         using (FileStream rawStream = new FileStream(fileName, FileMode.Open))
-        using (vfd dumpTracer = new vfd(rawStream, fileName + ".dmp")) {
+        using (VolumeDump dumpTracer = new VolumeDump(rawStream, fileName + ".dmp")) {
             using (CacheVolume volume = new CacheVolume(previous, rawStream, null, dumpTracer)) {
                 int next;
                 if (int.TryParse(Path.GetExtension(fileName).TrimStart('.'), out next)) {
@@ -72,7 +72,7 @@ public class SymbolCache : NodeBoundObject {
         int sizeLimit = -1;
         for (int i = 0; i < volumes.Count; i++) {
             FileValidationSummary stats = volumes[i].Stats;
-            if (stats.ValidFiles <= (long)stats.TotalFiles * (long)settings.r38 / 100L) {
+            if (stats.ValidFiles <= (long)stats.TotalFiles * (long)settings.RewritePercent / 100L) {
                 start = i;
                 break;
             }
@@ -80,7 +80,7 @@ public class SymbolCache : NodeBoundObject {
                 start = i;
                 break;
             }
-            sizeLimit = settings.x4h(stats.TotalFiles);
+            sizeLimit = settings.MaxMergedFiles(stats.TotalFiles);
         }
         if (start > 0) {
             int mergedFiles = 0;
@@ -90,7 +90,7 @@ public class SymbolCache : NodeBoundObject {
             }
             for (; start > 0; start--) {
                 FileValidationSummary stats = volumes[start - 1].Stats;
-                if (mergedFiles <= settings.x4h(stats.TotalFiles)) {
+                if (mergedFiles <= settings.MaxMergedFiles(stats.TotalFiles)) {
                     break;
                 }
                 mergedFiles += stats.ValidFiles;
@@ -133,25 +133,25 @@ public class SymbolCache : NodeBoundObject {
     }
     private IHasPosition[] FindChildren(SymbolQuery query, IHasPosition parent, int maxCount) {
         Dictionary<string, HitCollector> records = new Dictionary<string, HitCollector>();
-        int refFileID = 0;
+        int parentId = 0;
         SymbolHit parentHit = parent as SymbolHit;
         if (parentHit != null) {
-            refFileID = parentHit.fileId;
+            parentId = parentHit.symbolId;
         }
-        if (volumes.Count > 0 && refFileID >= 0) {
+        if (volumes.Count > 0 && parentId >= 0) {
             foreach (CacheVolume volume in volumes) {
-                volume.CollectPath(refFileID, records, maxCount);
+                volume.CollectPath(parentId, records, maxCount);
             }
             foreach (HitCollector record in records.Values) {
                 foreach (CacheVolume volume in volumes) {
-                    if (volume.HasSymbol(record.fileId)) {
-                        record.MarkDirty();
+                    if (volume.HasChildren(record.symbolId)) {
+                        record.MarkHasChildren();
                         break;
                     }
                 }
             }
         }
-        watches.CollectByFileRecord(parentHit != null ? parentHit.Position.wz5(AccessFlags.ReadWrite) : null, records, maxCount);
+        watches.CollectByFileRecord(parentHit != null ? parentHit.Position.GetIndexableName(AccessFlags.ReadWrite) : null, records, maxCount);
         return records.Values.ToArray();
     }
     private IHasPosition[] FindByName(SymbolQuery query, string name, int maxCount) {
@@ -163,16 +163,16 @@ public class SymbolCache : NodeBoundObject {
                     throw new OperationCanceledException();
                 }
                 if (references.IsReferenced(id)) {
-                    FileKey key = symbolTable.Sample(id, Direction.Backward);
-                    if (key.tdc?.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0) {
+                    FileKey key = symbolTable.GetValue(id, Direction.Backward);
+                    if (key.ShortName?.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0) {
                         SymbolHit hit = new SymbolHit(key, id);
                         foreach (CacheVolume volume in volumes) {
-                            if (volume.HasSymbol(hit.fileId)) {
-                                hit.MarkDirty();
+                            if (volume.HasChildren(hit.symbolId)) {
+                                hit.MarkHasChildren();
                                 break;
                             }
                         }
-                        records[key.wz5(AccessFlags.ReadWrite)] = hit;
+                        records[key.GetIndexableName(AccessFlags.ReadWrite)] = hit;
                         if (maxCount >= 0 && records.Count >= maxCount) {
                             break;
                         }
@@ -248,20 +248,20 @@ public class SymbolCache : NodeBoundObject {
     }
     private static readonly byte[] Signature = System.Text.Encoding.UTF8.GetBytes("FASTSYMBOLINDEX");
     private class WatchRegistry {
-        private int activeCount;
+        private int indexableCount;
         public bool HasEntries {
             get {
                 return entries.Count > 0 || nodes.Count > 0;
             }
         }
         private PathNode GetNode(FileKey key) {
-            string name = key.wz5(AccessFlags.ReadWrite);
+            string name = key.GetIndexableName(AccessFlags.ReadWrite);
             PathNode node;
             if (!nodes.TryGetValue(name, out node)) {
                 FileKey parentKey = key;
-                parentKey.gyd--;
+                parentKey.NamesUsed--;
                 PathNode parent = null;
-                if (parentKey.gyd == 0) {
+                if (parentKey.NamesUsed == 0) {
                     parent = root;
                 } else {
                     parent = GetNode(parentKey);
@@ -270,49 +270,49 @@ public class SymbolCache : NodeBoundObject {
             }
             return node;
         }
-        public IWatchSession BeginWatch(DocumentInfo file, bool isActive) {
+        public IWatchSession BeginWatch(DocumentInfo file, bool indexable) {
             WatchEntry entry;
-            if (!entries.TryGetValue(file.l24, out entry)) {
-                entries[file.l24] = entry = new WatchEntry(file.l24);
+            if (!entries.TryGetValue(file.Path, out entry)) {
+                entries[file.Path] = entry = new WatchEntry(file.Path);
             }
-            if (isActive != entry.IsActive) {
-                entry.IsActive = isActive;
-                if (isActive) {
-                    activeCount++;
+            if (indexable != entry.IsIndexable) {
+                entry.IsIndexable = indexable;
+                if (indexable) {
+                    indexableCount++;
                 } else {
-                    activeCount--;
+                    indexableCount--;
                 }
             }
             return entry.Begin(this, file);
         }
         public bool IsUpToDate(DocumentInfo file) {
             WatchEntry entry;
-            return entries.TryGetValue(file.l24, out entry) && entry.Entry.p3i == file.p3i;
+            return entries.TryGetValue(file.Path, out entry) && entry.Entry.LastChanged == file.LastChanged;
         }
-        public bool TryBeginWatch(DocumentInfo file, bool isActive, out IWatchSession session) {
-            if (entries.ContainsKey(file.l24)) {
-                session = BeginWatch(file, isActive);
+        public bool TryBeginWatch(DocumentInfo file, bool indexable, out IWatchSession session) {
+            if (entries.ContainsKey(file.Path)) {
+                session = BeginWatch(file, indexable);
                 return true;
             }
             session = null;
             return false;
         }
         public bool ExceedsThreshold(CacheSettings settings) {
-            return activeCount >= settings.vm5;
+            return indexableCount >= settings.PendingFileLimit;
         }
         public void CommitPending(VolumeWriter writer) {
             List<WatchEntry> pending = new List<WatchEntry>();
             FileKey key;
             foreach (KeyValuePair<DocumentPath, WatchEntry> pair in entries.ToArray()) {
-                if (pair.Value.IsActive) {
+                if (pair.Value.IsIndexable) {
                     pending.Add(pair.Value);
                     entries.Remove(pair.Key);
                 }
             }
             key = default(FileKey);
             foreach (WatchEntry entry in pending) {
-                if (FileKey.bc3(entry.Path, ref key)) {
-                    using (IWatchSession session = writer.BeginFileWrite(key, ToCacheTimestamp(entry.Entry.p3i), -1)) {
+                if (FileKey.FromDocumentPath(entry.Path, ref key)) {
+                    using (IWatchSession session = writer.BeginFileWrite(key, ToCacheTimestamp(entry.Entry.LastChanged), -1)) {
                         entry.End(this, session);
                         session.Finish();
                     }
@@ -325,14 +325,14 @@ public class SymbolCache : NodeBoundObject {
             }
             foreach (DocumentInfo file in files) {
                 WatchEntry entry;
-                if (entries.TryGetValue(file.l24, out entry) && entry.Entry.p3i != file.p3i) {
+                if (entries.TryGetValue(file.Path, out entry) && entry.Entry.LastChanged != file.LastChanged) {
                     entry.End(this, null);
-                    entries.Remove(file.l24);
+                    entries.Remove(file.Path);
                 }
             }
         }
         public void AddPendingDocuments(FileKey key, ref HitCollector collector) {
-            string name = key.wz5(AccessFlags.ReadWrite);
+            string name = key.GetIndexableName(AccessFlags.ReadWrite);
             PathNode node;
             if (name != null && nodes.TryGetValue(name, out node)) {
                 if (collector == null) {
@@ -378,8 +378,8 @@ public class SymbolCache : NodeBoundObject {
             }
             foreach (HitCollector record in records.Values) {
                 PathNode node;
-                if (nodes.TryGetValue(record.Position.wz5(AccessFlags.ReadWrite), out node) && node.HasChildren) {
-                    record.MarkDirty();
+                if (nodes.TryGetValue(record.Position.GetIndexableName(AccessFlags.ReadWrite), out node) && node.HasChildren) {
+                    record.MarkHasChildren();
                 }
             }
         }
@@ -397,8 +397,8 @@ public class SymbolCache : NodeBoundObject {
             }
             foreach (SymbolHit hit in records.Values) {
                 PathNode node;
-                if (nodes.TryGetValue(hit.Position.wz5(AccessFlags.ReadWrite), out node) && node.HasChildren) {
-                    hit.MarkDirty();
+                if (nodes.TryGetValue(hit.Position.GetIndexableName(AccessFlags.ReadWrite), out node) && node.HasChildren) {
+                    hit.MarkHasChildren();
                 }
             }
         }
@@ -455,8 +455,8 @@ public class SymbolCache : NodeBoundObject {
                     this.parent.children.Add(this);
                 }
                 Name = name;
-                Language = key.tdc;
-                Record = key.ic4();
+                Language = key.ShortName;
+                Record = key.Clone();
             }
             internal Subscription Subscribe(WatchEntry watch, ReplaceOptions flags) {
                 bool existing = false;
@@ -502,10 +502,10 @@ public class SymbolCache : NodeBoundObject {
         }
         internal class WatchEntry {
             private DocumentInfo entry;
-            private bool active;
+            private bool indexable;
             public DocumentPath Path {
                 get {
-                    return Entry.l24;
+                    return Entry.Path;
                 }
             }
             public DocumentInfo Entry {
@@ -516,17 +516,17 @@ public class SymbolCache : NodeBoundObject {
                     entry = value;
                 }
             }
-            public bool IsActive {
+            public bool IsIndexable {
                 get {
-                    return active;
+                    return indexable;
                 }
                 internal set {
-                    active = value;
+                    indexable = value;
                 }
             }
             private HashSet<Subscription> subscriptions = new HashSet<Subscription>();
-            public WatchEntry(bool isActive) {
-                IsActive = isActive;
+            public WatchEntry(bool indexable) {
+                IsIndexable = indexable;
             }
             public override string ToString() {
                 return Path.ToString();
@@ -535,7 +535,7 @@ public class SymbolCache : NodeBoundObject {
                 Entry = new DocumentInfo(path, ReadOptions.None, DateTime.MinValue);
             }
             public IWatchSession Begin(WatchRegistry registry, DocumentInfo file) {
-                if (Entry.p3i == file.p3i) {
+                if (Entry.LastChanged == file.LastChanged) {
                     return null;
                 }
                 foreach (Subscription subscription in subscriptions) {
@@ -552,8 +552,8 @@ public class SymbolCache : NodeBoundObject {
                     subscription.Node.Unsubscribe(subscription, registry);
                 }
                 subscriptions.Clear();
-                if (IsActive) {
-                    registry.activeCount--;
+                if (IsIndexable) {
+                    registry.indexableCount--;
                 }
             }
             private class WatchUpdate : IWatchSession, IDisposable {
@@ -587,7 +587,7 @@ public class SymbolCache : NodeBoundObject {
                 return slots.Length;
             }
         }
-        public void LoadReferences(int volumeIndex, bo6 data) {
+        public void LoadReferences(int volumeIndex, RecordView data) {
             if (volumeIndex == 0) {
                 Reset();
             } else if (volumeIndex != nextVolume) {
@@ -595,13 +595,13 @@ public class SymbolCache : NodeBoundObject {
             }
             nextVolume = volumeIndex + 1;
             int oldLength = slots.Length;
-            int count = data.ey4;
+            int count = data.Count;
             if (count > slots.Length) {
-                Array.Resize(ref slots, data.ey4);
+                Array.Resize(ref slots, data.Count);
             }
             for (int i = 1; i < count; i++) {
-                int refs = data.la9(i, 0);
-                int parent = data.la9(i, 4);
+                int refs = data.ReadField(i, 0);
+                int parent = data.ReadField(i, 4);
                 AddReference(i, refs);
                 if (i >= oldLength) {
                     slots[i].Parent = parent;
@@ -672,14 +672,14 @@ public class SymbolCache : NodeBoundObject {
         public readonly SymbolIndex FileTable;
         public readonly SymbolIndex SymbolTable;
         private readonly int totalFiles;
-        private readonly int missingFiles;
+        private readonly int usedSymbols;
         private readonly IStreamOpener fileSymbols;
         private readonly IStreamOpener symbolFiles;
         private readonly IStreamOpener childIndex;
         private readonly IStreamOpener languageIndex;
         private readonly OffsetTable fileTimes;
         private readonly ByteBitMask childMask;
-        private readonly rr9.v05 header;
+        private readonly VolumeBlocks.BlockLocation referenceBlock;
         public readonly int volumeIndex;
         public readonly byte[] previousTag;
         private VolumeValidity validity;
@@ -689,14 +689,14 @@ public class SymbolCache : NodeBoundObject {
                 return validity.IsFullyValid;
             }
         }
-        public CacheVolume(CacheVolume previous, Stream stream, ReferenceTable references, vfd dumpTracer = null) {
+        public CacheVolume(CacheVolume previous, Stream stream, ReferenceTable references, VolumeDump dumpTracer = null) {
             this.stream = stream;
             this.references = references;
             BinaryReader reader = new BinaryReader(this.stream);
             if (!reader.ReadBytes(Signature.Length).SequenceEqual(Signature)) {
                 throw new Exception("Mismatching symbol cache signature");
             }
-            if (reader.ReadInt32() != 1) {
+            if (reader.ReadInt32() != FormatVersion) {
                 throw new Exception("Unexpected format version");
             }
             long start = this.stream.Position;
@@ -714,31 +714,31 @@ public class SymbolCache : NodeBoundObject {
             }
             int tagLength = reader.ReadInt32();
             previousTag = reader.ReadBytes(tagLength);
-            using (dumpTracer?.cq1(vfd.ygi.e8g)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.e8g)) {
                 FileTable = SymbolIndex.Load(previous != null ? previous.FileTable : null, this.stream);
             }
-            using (dumpTracer?.cq1(vfd.ygi.ttb)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.ttb)) {
                 SymbolTable = SymbolIndex.Load(previous != null ? previous.SymbolTable : null, this.stream);
             }
             totalFiles = reader.ReadInt32();
-            missingFiles = reader.ReadInt32();
-            header = rr9.h1c(reader);
-            using (dumpTracer?.cq1(vfd.ygi.enf)) {
-                fileTimes = rr9.kw5(reader);
+            usedSymbols = reader.ReadInt32();
+            referenceBlock = VolumeBlocks.SkipBlock(reader);
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.enf)) {
+                fileTimes = VolumeBlocks.ReadOffsetTable(reader);
             }
-            using (dumpTracer?.cq1(vfd.ygi.t34)) {
-                childMask = rr9.zp5(reader);
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.t34)) {
+                childMask = VolumeBlocks.ReadBitMask(reader);
             }
-            using (dumpTracer?.cq1(vfd.ygi.nn4)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.nn4)) {
                 fileSymbols = VolumeFactory2.OpenReader(this.stream);
             }
-            using (dumpTracer?.cq1(vfd.ygi.vx1)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.vx1)) {
                 symbolFiles = VolumeFactory2.OpenReader(this.stream);
             }
-            using (dumpTracer?.cq1(vfd.ygi.gqg)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.gqg)) {
                 childIndex = VolumeFactory2.OpenReader(this.stream);
             }
-            using (dumpTracer?.cq1(vfd.ygi.o64)) {
+            using (dumpTracer?.BeginSection(VolumeDump.ygi.o64)) {
                 languageIndex = VolumeFactory2.OpenReader(this.stream);
             }
             if (previous != null) {
@@ -748,11 +748,11 @@ public class SymbolCache : NodeBoundObject {
                 throw new Exception("Volume size does not match the header");
             }
             if (dumpTracer != null) {
-                dumpTracer.b43("Volume GUID: " + volumeGuid.ToString());
-                dumpTracer.b43(string.Format("Total files: {0}, new files: {1}, file table size: {2}", (object)FileTable.Height, (object)(FileTable.Height - FileTable.Width), (object)fileTimes.wz4));
-                dumpTracer.b43(string.Format("Total symbols: {0}, new symbols: {1}", (object)SymbolTable.Height, (object)(SymbolTable.Height - SymbolTable.Width)));
+                dumpTracer.WriteLine("Volume GUID: " + volumeGuid.ToString());
+                dumpTracer.WriteLine(string.Format("Total files: {0}, new files: {1}, file table size: {2}", FileTable.EndId, FileTable.EndId - FileTable.FirstId, fileTimes.Count));
+                dumpTracer.WriteLine(string.Format("Total symbols: {0}, new symbols: {1}", SymbolTable.EndId, SymbolTable.EndId - SymbolTable.FirstId));
             }
-            dumpTracer?.mb4(FileTable, fileTimes);
+            dumpTracer?.WriteFiles(FileTable, fileTimes);
         }
         public void Dispose() {
             stream?.Dispose();
@@ -762,12 +762,12 @@ public class SymbolCache : NodeBoundObject {
             key = default(FileKey);
             if (validity.HasMask && changedFiles != null) {
                 foreach (DocumentInfo file in changedFiles) {
-                    if (FileKey.bc3(file.l24, ref key)) {
+                    if (FileKey.FromDocumentPath(file.Path, ref key)) {
                         int fileId = FindFileId(key, Direction.Backward);
                         if (fileId > 0) {
-                            int stored = fileTimes.dt3(fileId).GetValueOrDefault();
+                            int stored = fileTimes.TryGet(fileId).GetValueOrDefault();
                             if (stored != 0) {
-                                int current = ToCacheTimestamp(file.p3i);
+                                int current = ToCacheTimestamp(file.LastChanged);
                                 ChangeKind change = validity.SetValid(fileId, stored == current);
                                 if (change != ChangeKind.None) {
                                     references.ApplyChanges(fileSymbols.Open(fileId, this), change);
@@ -781,20 +781,20 @@ public class SymbolCache : NodeBoundObject {
             validity = ComputeValidity(timestamps, query.fileIndex);
         }
         private VolumeValidity ComputeValidity(IFileTimestamps timestamps, Dictionary<string, DocumentInfo> fileIndex) {
-            bo6 referenceData = new bo6(header.abh(this), 8);
+            RecordView referenceData = new RecordView(referenceBlock.Read(this), 8);
             FileKey key;
             key = default(FileKey);
-            BitSet2 mask = new BitSet2(fileTimes.wz4, true);
+            BitSet2 mask = new BitSet2(fileTimes.Count, true);
             references.LoadReferences(volumeIndex, referenceData);
             VolumeValidity result = new VolumeValidity(mask);
-            for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
+            for (int count = fileTimes.Count, fileId = 0; fileId < count; fileId++) {
                 if (fileTimes[fileId] != 0 && FileTable.ReadInto(fileId, Direction.Backward, ref key)) {
                     int current;
                     DocumentInfo info;
-                    if (fileIndex.TryGetValue(key.wz5(AccessFlags.None), out info)) {
-                        current = ToCacheTimestamp(info.p3i);
+                    if (fileIndex.TryGetValue(key.GetIndexableName(AccessFlags.None), out info)) {
+                        current = ToCacheTimestamp(info.LastChanged);
                     } else {
-                        current = ToCacheTimestamp(timestamps.GetModified(key.mkd()));
+                        current = ToCacheTimestamp(timestamps.GetModified(key.ToDocumentPath()));
                     }
                     if (current != fileTimes[fileId]) {
                         result.SetValid(fileId, false);
@@ -805,9 +805,9 @@ public class SymbolCache : NodeBoundObject {
             return result;
         }
         public void ReleaseInvalid(ReferenceTable table) {
-            bo6 referenceData = new bo6(header.abh(this), 8);
+            RecordView referenceData = new RecordView(referenceBlock.Read(this), 8);
             table.LoadReferences(volumeIndex, referenceData);
-            for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
+            for (int count = fileTimes.Count, fileId = 0; fileId < count; fileId++) {
                 if (!validity.IsFileValid(fileId) && fileTimes[fileId] != 0) {
                     table.ApplyChanges(fileSymbols.Open(fileId, this), ChangeKind.Removed);
                 }
@@ -846,13 +846,13 @@ public class SymbolCache : NodeBoundObject {
             while (!reader.AtEnd) {
                 int delta = (int)reader.ReadVarint(false);
                 id += delta;
-                if (id < 0 || id >= SymbolTable.Height) {
+                if (id < 0 || id >= SymbolTable.EndId) {
                     throw new Exception("Invalid file ID");
                 }
                 if (references.IsReferenced(id)) {
-                    FileKey key = SymbolTable.Sample(id, Direction.Backward);
-                    if (key.gyd > 0) {
-                        string name = key.wz5(AccessFlags.ReadWrite);
+                    FileKey key = SymbolTable.GetValue(id, Direction.Backward);
+                    if (key.NamesUsed > 0) {
+                        string name = key.GetIndexableName(AccessFlags.ReadWrite);
                         HitCollector record;
                         if (!records.TryGetValue(name, out record)) {
                             records[name] = record = new HitCollector(key, id);
@@ -865,7 +865,7 @@ public class SymbolCache : NodeBoundObject {
             }
         }
         internal bool IsValidFile(int fileId) {
-            if (fileId < 0 || fileId >= FileTable.Height) {
+            if (fileId < 0 || fileId >= FileTable.EndId) {
                 throw new Exception("Invalid file ID");
             }
             return validity.IsFileValid(fileId);
@@ -873,8 +873,8 @@ public class SymbolCache : NodeBoundObject {
         public int FindFileId(FileKey key, Direction direction) {
             return HashTableExtensions.Lookup<FileKey>(FileTable, key, direction, false);
         }
-        public int GetFileSize(int fileId) {
-            return fileTimes.dt3(fileId).GetValueOrDefault();
+        public int GetTimestamp(int fileId) {
+            return fileTimes.TryGet(fileId).GetValueOrDefault();
         }
         public FileValidationSummary Stats {
             get {
@@ -882,17 +882,17 @@ public class SymbolCache : NodeBoundObject {
                     Details = ConnectionStatus.Connecting,
                     TotalFiles = totalFiles,
                     ValidFiles = totalFiles - validity.MissingCount,
-                    MissingFiles = missingFiles,
-                    SkippedFiles = FileTable.Height - FileTable.Width,
-                    ErrorCount = SymbolTable.Height - SymbolTable.Width
+                    MissingFiles = usedSymbols,
+                    SkippedFiles = FileTable.EndId - FileTable.FirstId,
+                    ErrorCount = SymbolTable.EndId - SymbolTable.FirstId
                 };
             }
         }
         public void WriteValidFiles(VolumeWriter writer) {
-            for (int count = fileTimes.wz4, fileId = 0; fileId < count; fileId++) {
+            for (int count = fileTimes.Count, fileId = 0; fileId < count; fileId++) {
                 if (fileTimes[fileId] != 0 && validity.IsFileValid(fileId)) {
-                    FileKey key = FileTable.Sample(fileId, Direction.Backward);
-                    if (key.gyd != 0) {
+                    FileKey key = FileTable.GetValue(fileId, Direction.Backward);
+                    if (key.NamesUsed != 0) {
                         using (IWatchSession session = writer.BeginFileWrite(key, fileTimes[fileId], -1)) {
                             ByteSlice data = fileSymbols.Open(fileId, this);
                             BinaryBlockReader reader = data.CreateReader();
@@ -900,8 +900,8 @@ public class SymbolCache : NodeBoundObject {
                             while (!reader.AtEnd) {
                                 long delta = reader.ReadVarint(false);
                                 symbolId += (int)delta;
-                                key = SymbolTable.Sample(symbolId, Direction.Backward);
-                                if (key.gyd != 0) {
+                                key = SymbolTable.GetValue(symbolId, Direction.Backward);
+                                if (key.NamesUsed != 0) {
                                     session.Report(key, ReplaceOptions.None);
                                 }
                             }
@@ -911,7 +911,7 @@ public class SymbolCache : NodeBoundObject {
                 }
             }
         }
-        public bool HasSymbol(int symbolId) {
+        public bool HasChildren(int symbolId) {
             return symbolId > 0 && symbolId < childMask.Length && childMask[symbolId];
         }
         private struct VolumeValidity {
@@ -977,7 +977,7 @@ public class SymbolCache : NodeBoundObject {
         private readonly SymbolIndex symbolTable;
         private int fileCount;
         private readonly IStreamProvider fileStreams;
-        private readonly CompactArray<int> fileSizes;
+        private readonly CompactArray<int> fileTimestamps;
         private readonly IStreamProcessor fileSymbols;
         private readonly IStreamProcessor childLinks;
         private readonly IStreamProcessor languageLinks;
@@ -987,7 +987,7 @@ public class SymbolCache : NodeBoundObject {
             symbolTable = SymbolIndex.CreateWritable(AccessFlags.ReadWrite, previous != null ? previous.SymbolTable : null);
             WriterPrepass prepass = new WriterPrepass();
             fileStreams = VolumeFactory2.CreateMemoryWriter();
-            fileSizes = new CompactArray<int>(1024, 4, 3);
+            fileTimestamps = new CompactArray<int>(1024, 4, 3);
             fileSymbols = VolumeFactory2.CreateDeduplicatingWriter(prepass);
             childLinks = VolumeFactory2.CreateDeduplicatingWriter(prepass);
             languageLinks = VolumeFactory2.CreateDeduplicatingWriter(prepass);
@@ -999,7 +999,7 @@ public class SymbolCache : NodeBoundObject {
             if (fileId <= 0) {
                 return null;
             }
-            if (fileSizes.TryGet(fileId) != 0) {
+            if (fileTimestamps.TryGet(fileId) != 0) {
                 return null;
             }
             return new VolumeBuilder(this, fileId, timestamp);
@@ -1012,7 +1012,7 @@ public class SymbolCache : NodeBoundObject {
         public bool WriteVolume(Stream stream, Guid previousGuid, ByteSlice previousTag) {
             BinaryWriter writer = new BinaryWriter(stream);
             writer.Write(new byte[Signature.Length]);
-            writer.Write(1);
+            writer.Write(FormatVersion);
             long sizePosition = writer.BaseStream.Position;
             writer.Write(0L);
             writer.Write(Guid.NewGuid().ToByteArray());
@@ -1023,7 +1023,7 @@ public class SymbolCache : NodeBoundObject {
             }
             fileTable.Load(stream);
             symbolTable.Load(stream);
-            ByteBitMask childMask = new ByteBitMask(symbolTable.Height, false);
+            ByteBitMask childMask = new ByteBitMask(symbolTable.EndId, false);
             byte[] slotData = new byte[slots.Length * 8];
             int usedSlots = 0;
             for (int i = 0; i < slots.Length; i++) {
@@ -1038,9 +1038,9 @@ public class SymbolCache : NodeBoundObject {
             }
             writer.Write(fileCount);
             writer.Write(usedSlots);
-            rr9.leb(writer, slotData, 8);
-            rr9.leb(writer, fileSizes);
-            rr9.leb(writer, childMask);
+            VolumeBlocks.Write(writer, slotData, 8);
+            VolumeBlocks.Write(writer, fileTimestamps);
+            VolumeBlocks.Write(writer, childMask);
             fileStreams.Load(stream);
             fileSymbols.Load(stream);
             childLinks.Load(stream);
@@ -1055,8 +1055,8 @@ public class SymbolCache : NodeBoundObject {
         public int FindFileId(FileKey key, Direction direction) {
             return HashTableExtensions.Lookup<FileKey>(fileTable, key, direction, false);
         }
-        public int GetFileSize(int fileId) {
-            return fileSizes.TryGet(fileId);
+        public int GetTimestamp(int fileId) {
+            return fileTimestamps.TryGet(fileId);
         }
         private class WriterPrepass : IRenderFactory {
             public IBinarySerializer Create(StreamLength length) {
@@ -1116,8 +1116,8 @@ public class SymbolCache : NodeBoundObject {
                     FileKey parentKey = key;
                     int childId = symbolId;
                     while (isNew) {
-                        parentKey.gyd--;
-                        int parentId = writer.symbolTable.Measure(parentKey, Direction.Backward, true, out isNew);
+                        parentKey.NamesUsed--;
+                        int parentId = writer.symbolTable.GetOrAddId(parentKey, Direction.Backward, true, out isNew);
                         if (parentId < 0) {
                             break;
                         }
@@ -1147,10 +1147,10 @@ public class SymbolCache : NodeBoundObject {
                         previous = symbolId;
                     }
                 }
-                if (writer.fileSizes.ProvideSlot(fileId) == 0) {
+                if (writer.fileTimestamps.ProvideSlot(fileId) == 0) {
                     writer.fileCount++;
                 }
-                writer.fileSizes.ProvideSlot(fileId) = timestamp;
+                writer.fileTimestamps.ProvideSlot(fileId) = timestamp;
             }
         }
     }
@@ -1172,8 +1172,8 @@ public class SymbolCache : NodeBoundObject {
             FileKey key;
             key = default(FileKey);
             foreach (DocumentInfo file in DataExtensions.EnsureNotNull(this.snapshot.Items())) {
-                if (FileKey.bc3(file.l24, ref key)) {
-                    fileIndex[key.wz5(AccessFlags.None)] = file;
+                if (FileKey.FromDocumentPath(file.Path, ref key)) {
+                    fileIndex[key.GetIndexableName(AccessFlags.None)] = file;
                 }
             }
             lock (this.owner.syncRoot) {
@@ -1210,8 +1210,8 @@ public class SymbolCache : NodeBoundObject {
             DocumentInfo[] files = changes?.Tools;
             if (files != null) {
                 for (int i = 0; i < files.Length; i++) {
-                    if ((files[i].cjf & ReadOptions.Hidden) == 0) {
-                        files[i] = new DocumentInfo(files[i].l24, files[i].cjf, owner.timestamps.GetModified(files[i].l24));
+                    if ((files[i].Options & ReadOptions.Hidden) == 0) {
+                        files[i] = new DocumentInfo(files[i].Path, files[i].Options, owner.timestamps.GetModified(files[i].Path));
                     }
                 }
             }
@@ -1229,7 +1229,7 @@ public class SymbolCache : NodeBoundObject {
             public QueryCursor(SymbolQuery query, DocumentInfo[] changedFiles) {
                 this.query = query;
                 cache = query.owner;
-                files = changedFiles != null ? changedFiles.Where(file => !file.lm8).Select(file => file.l24).ToArray() : null;
+                files = changedFiles != null ? changedFiles.Where(file => !file.HasUnsavedChanges).Select(file => file.Path).ToArray() : null;
             }
             public DocumentPath[] Files {
                 get {
@@ -1288,7 +1288,7 @@ public class SymbolCache : NodeBoundObject {
                             break;
                         }
                     }
-                    int timestamp = reader.GetFileSize(fileId);
+                    int timestamp = reader.GetTimestamp(fileId);
                     if (timestamp > 0) {
                         return timestamp;
                     }
@@ -1296,7 +1296,7 @@ public class SymbolCache : NodeBoundObject {
                 return 0;
             }
             public bool Contains(DocumentInfo file) {
-                if (!FileKey.bc3(file.l24, ref currentKey)) {
+                if (!FileKey.FromDocumentPath(file.Path, ref currentKey)) {
                     return false;
                 }
                 if (cache.watches.IsUpToDate(file)) {
@@ -1304,14 +1304,14 @@ public class SymbolCache : NodeBoundObject {
                 }
                 int fileId;
                 int stored = FindTimestamp(currentKey, out fileId);
-                if (stored != 0 && stored == ToCacheTimestamp(file.p3i)) {
+                if (stored != 0 && stored == ToCacheTimestamp(file.LastChanged)) {
                     return true;
                 }
                 return false;
             }
             public IWatchSession Open(DocumentInfo file) {
-                bool indexable = (file.cjf & (ReadOptions.Recursive | ReadOptions.Hidden)) == 0;
-                if (!FileKey.bc3(file.l24, ref currentKey)) {
+                bool indexable = (file.Options & (ReadOptions.Recursive | ReadOptions.Hidden)) == 0;
+                if (!FileKey.FromDocumentPath(file.Path, ref currentKey)) {
                     return null;
                 }
                 IWatchSession session;
@@ -1320,7 +1320,7 @@ public class SymbolCache : NodeBoundObject {
                 }
                 int fileId;
                 int stored = FindTimestamp(currentKey, out fileId);
-                if (stored != 0 && stored == ToCacheTimestamp(file.p3i)) {
+                if (stored != 0 && stored == ToCacheTimestamp(file.LastChanged)) {
                     return null;
                 }
                 if (indexable) {
@@ -1337,7 +1337,7 @@ public class SymbolCache : NodeBoundObject {
                             cache.watches.CommitPending(writer);
                             pendingFlushed = true;
                         }
-                        return writer.BeginFileWrite(currentKey, ToCacheTimestamp(file.p3i), fileId);
+                        return writer.BeginFileWrite(currentKey, ToCacheTimestamp(file.LastChanged), fileId);
                     }
                 }
                 return cache.watches.BeginWatch(file, indexable);
@@ -1380,7 +1380,7 @@ public class SymbolCache : NodeBoundObject {
     private class SymbolHit : IHasPosition {
         private readonly FileKey position;
         private bool valid;
-        public readonly int fileId;
+        public readonly int symbolId;
         public FileKey Position {
             get {
                 return position;
@@ -1394,12 +1394,12 @@ public class SymbolCache : NodeBoundObject {
                 valid = value;
             }
         }
-        public void MarkDirty() {
+        public void MarkHasChildren() {
             IsValid = true;
         }
-        public SymbolHit(FileKey key, int fileId) {
-            position = key.ic4();
-            this.fileId = fileId;
+        public SymbolHit(FileKey key, int symbolId) {
+            position = key.Clone();
+            this.symbolId = symbolId;
         }
         public override string ToString() {
             return Position.ToString();
@@ -1408,7 +1408,7 @@ public class SymbolCache : NodeBoundObject {
     private class HitCollector : SymbolHit, IDocumentGroup, IHasPosition {
         private HashSet<DocumentPath> paths;
         private HashSet<int> fileIds = new HashSet<int>();
-        public HitCollector(FileKey key, int fileId) : base(key, fileId) {
+        public HitCollector(FileKey key, int symbolId) : base(key, symbolId) {
         }
         public DocumentPath[] Paths {
             get {
@@ -1433,7 +1433,7 @@ public class SymbolCache : NodeBoundObject {
             }
             foreach (int id in fileIds) {
                 if (fileTable.ReadInto(id, Direction.Backward, ref key)) {
-                    paths.Add(key.mkd());
+                    paths.Add(key.ToDocumentPath());
                 }
             }
         }
@@ -1444,7 +1444,7 @@ public class SymbolCache : NodeBoundObject {
             paths.Add(path);
         }
         public void CollectFromVolume(CacheVolume volume) {
-            ByteSlice data = volume.GetSymbolStream(fileId);
+            ByteSlice data = volume.GetSymbolStream(symbolId);
             BinaryBlockReader reader = data.CreateReader();
             int id = 0;
             while (!reader.AtEnd) {
@@ -1463,6 +1463,6 @@ public class SymbolCache : NodeBoundObject {
     }
     private interface IVolumeReader {
         int FindFileId(FileKey key, Direction direction);
-        int GetFileSize(int fileId);
+        int GetTimestamp(int fileId);
     }
 }

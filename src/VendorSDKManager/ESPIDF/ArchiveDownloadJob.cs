@@ -31,7 +31,7 @@ public class ArchiveDownloadJob
     public Stage3[] Chunks => new[] { _DownloadStage, _ExtractionStage };
 
     // Runs the job; false if a stage failed (its error is in the task's log).
-    public bool Contains(IRecord record)
+    public bool Run(IRecord record)
     {
         return _DownloadStage.RunSafely(() => Download(record)) && _ExtractionStage.RunSafely(() => Extract(record));
     }
@@ -94,8 +94,8 @@ public class ArchiveDownloadJob
     {
         readonly IRecord _Record;
         public RecordLog(IRecord record) { _Record = record; }
-        public bool AbortRequested => _Record.IsActive;
-        public void ReportProgress(string text, double? progress = null) => _Record.ReportProgress3(progress ?? -1, text);
+        public bool AbortRequested => _Record.IsCancellationRequested;
+        public void ReportProgress(string text, double? progress = null) => _Record.ReportProgress(progress ?? -1, text);
         public void ReportDebugLine(string text, LogLevel level) => _Record.WriteDebugLine(text, level);
         public void AttachException(Exception ex, string context) => _Record.WriteDebugLine(context + ": " + ex.Message, LogLevel.Info);
         public void Dispose() { }

@@ -5,7 +5,7 @@ using System.Linq;
 using Dravidor.GUI.Portable.Dialogs;
 
 // Deletes SDK checkouts, tool versions and example copies (directories or files), one stage per path, in the
-// host's progress window. Delete asks first; TryDelete and DeletePaths are for callers that have asked already.
+// host's progress window. Delete asks first; TryDelete is for callers that have asked already.
 public static class DeletionService
 {
     public static void Delete(AppHost host, string title, string[] paths)
@@ -22,7 +22,7 @@ public static class DeletionService
     public static Outcome<int> TryDelete(AppHost host, string title, string[] paths)
     {
         var stages = paths.Select(p => new Stage3("Deleting " + p + "...")).ToArray();
-        return host.Windows.ExecuteModally(StagedTask.Create(title, stages), record =>
+        return host.Windows.RunWithProgress(StagedTask.Create(title, stages), record =>
         {
             int deleted = 0;
             for (int i = 0; i < paths.Length; i++)
@@ -40,12 +40,10 @@ public static class DeletionService
         }, 100);
     }
 
-    public static Outcome<int> DeletePaths(AppHost host, string title, string[] paths) => TryDelete(host, title, paths);
-
     // Git marks its objects read-only, which Directory.Delete refuses on Windows; links are removed, not followed.
     static void DeleteDirectory(DirectoryInfo dir, IRecord record)
     {
-        if (record?.IsActive == true)
+        if (record?.IsCancellationRequested == true)
             throw new OperationCanceledException();
         if ((dir.Attributes & FileAttributes.ReparsePoint) == 0)
         {

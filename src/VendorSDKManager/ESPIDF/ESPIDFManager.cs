@@ -340,27 +340,27 @@ namespace VendorSDKManager
 
         // The tools the description asks for (always; on_request too if optional ones are included) that have a
         // download for this computer.
-        public static ToolRequirement[] GetPackages(PackageDescription spd)
+        public static ToolRequirement[] GetPackages(PackageDescription description)
         {
             var result = new List<ToolRequirement>();
-            foreach (var tool in spd.File.Tools)
+            foreach (var tool in description.File.Tools)
             {
-                if (!tool.IsRequired(spd.IncludeOptional))
+                if (!tool.IsRequired(description.IncludeOptional))
                     continue;
-                var recommended = tool.Versions.FirstOrDefault(v => v.Status == "recommended" && v.GetDownload(spd.Platform) != null)
-                    ?? tool.Versions.FirstOrDefault(v => v.GetDownload(spd.Platform) != null);
+                var recommended = tool.Versions.FirstOrDefault(v => v.Status == "recommended" && v.GetDownload(description.Platform) != null)
+                    ?? tool.Versions.FirstOrDefault(v => v.GetDownload(description.Platform) != null);
                 if (recommended == null)
                     continue;
 
-                var toolDir = Path.Combine(spd.Manager.ToolsDirectory, tool.Name);
-                var items = new List<ToolVersion> { new ToolVersion(spd.Manager, tool, recommended.Name, recommended.GetDownload(spd.Platform), InstalledPath(toolDir, recommended.Name)) };
+                var toolDir = Path.Combine(description.Manager.ToolsDirectory, tool.Name);
+                var items = new List<ToolVersion> { new ToolVersion(description.Manager, tool, recommended.Name, recommended.GetDownload(description.Platform), InstalledPath(toolDir, recommended.Name)) };
                 if (Directory.Exists(toolDir))
                     foreach (var dir in Directory.GetDirectories(toolDir).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
                     {
                         var name = Path.GetFileName(dir);
                         var path = InstalledPath(toolDir, name);
                         if (name != recommended.Name && path != null)
-                            items.Add(new ToolVersion(spd.Manager, tool, name, tool.Versions.FirstOrDefault(v => v.Name == name)?.GetDownload(spd.Platform), path));
+                            items.Add(new ToolVersion(description.Manager, tool, name, tool.Versions.FirstOrDefault(v => v.Name == name)?.GetDownload(description.Platform), path));
                     }
                 result.Add(new ToolRequirement(tool, toolDir, items.ToArray()));
             }
@@ -396,14 +396,14 @@ namespace VendorSDKManager
         {
             var jobs = tools.Select(t => (t as ToolVersion ?? throw new ArgumentException("Not a tool version: " + t)).CreateDownloadJobTask()).ToArray();
             var task = StagedTask.Create("Installing " + jobs.Length + " package(s)", jobs.SelectMany(j => j.Chunks));
-            return host.Windows.ExecuteModally(task, record =>
+            return host.Windows.RunWithProgress(task, record =>
             {
                 var failed = new List<string>();
                 foreach (var job in jobs)
                 {
-                    if (record.IsActive)
+                    if (record.IsCancellationRequested)
                         throw new OperationCanceledException();
-                    if (!job.Contains(record))
+                    if (!job.Run(record))
                         failed.Add(job.Name);
                 }
                 if (failed.Count > 0)
@@ -486,7 +486,7 @@ namespace VendorSDKManager
             if (Directory.Exists(Path.Combine(idfDir, ".git")))
             {
                 var git = FindGit() ?? throw new Exception("git was not found. Please install it or add it to PATH.");
-                var command = new BatchCommand("\"" + git + "\"", new DocumentPath(idfDir), null).lu1("submodule update --init --recursive", true);
+                var command = new BatchCommand("\"" + git + "\"", new DocumentPath(idfDir), null).WithArguments("submodule update --init --recursive", true);
                 CommandRunner.Run(new ProcessFactory(Context.ExtractorDirectory), command, null);
             }
             SelectESP_IDFCheckout(prefix, idfDir);

@@ -14,9 +14,9 @@ namespace ZalmeZa.Editor
 		EditingCommandsHandler _Editing;
 		UndoManager _Undo;
 		bool _IsReadOnly;
-		public EditorCommandTarget(IEditorSession aDocument, ILayoutEngine aSignalProvider, IDocumentViewCommands aView, INamed2 aClipboard, ConfirmationProvider aTextSource)
+		public EditorCommandTarget(IEditorSession aDocument, ILayoutEngine aSignalProvider, IDocumentViewCommands aView, INamed2 aClipboard, ConfirmationProvider aConfirmationProvider)
 		{
-			_Undo = new UndoManager(aDocument.Document, aDocument.Markers, aTextSource);
+			_Undo = new UndoManager(aDocument.Document, aDocument.Logger, aConfirmationProvider);
 			_Walker = new StructuredDocumentWalker(aDocument, aSignalProvider);
 			View = aView;
 			_Editing = new EditingCommandsHandler(aDocument.Document, aDocument.Caret, aClipboard, aDocument);
@@ -106,7 +106,7 @@ namespace ZalmeZa.Editor
 					var pos = _Selection.CaretPosition;
 					if (pos.Valid)
 					{
-						indentRes = _EditingParametersContainer.Editor?.HandleSmartIndentation(pos, aText, _EditingParametersContainer.GetParameters()) ?? default;
+						indentRes = _EditingParametersContainer.Language?.HandleSmartIndentation(pos, aText, _EditingParametersContainer.GetParameters()) ?? default;
 						if (indentRes.Value == null && indentRes.Message == null)
 						{
 							string before = _Document.GetEntry(pos.Line).Text;
@@ -186,7 +186,7 @@ namespace ZalmeZa.Editor
 			public void CopyToClipboard(IMessageSender e, bool cut)
 			{
 				var sel = GetEffectiveCopyRange(out var bRange);
-				_Clipboard.Name = TextExtensions.GetTextInRange(_Document, sel);
+				_Clipboard.Text = TextExtensions.GetTextInRange(_Document, sel);
 				if (cut && !IsReadOnly && _Selection.CanUndo())
 					DoApplyEdit(new TextEdit2(sel, "", ComparisonKind.Less));
 			}
@@ -195,7 +195,7 @@ namespace ZalmeZa.Editor
 				if (IsReadOnly || !_Selection.CanUndo())
 					return;
 
-				var text = _Clipboard.Name;
+				var text = _Clipboard.Text;
 				if (string.IsNullOrEmpty(text))
 					return;
 

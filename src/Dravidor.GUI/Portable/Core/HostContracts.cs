@@ -11,7 +11,7 @@ public interface IVersionedItem
 //An element or model that knows the AppHost it lives in (EnumToBrushConverter reads the theme through it)
 public interface IHasKind
 {
-	AppHost Kind { get; }
+	AppHost Host { get; }
 }
 
 //A background task with staged progress, as ItemizedProgressWindow shows it
@@ -21,7 +21,7 @@ public interface IRunningTaskView : IRunningTask
 	//Raised on the UI thread when the task has finished (successfully or not)
 	event EventHandler Completed;
 	//True once the task has an outcome
-	bool Cancel2();
+	bool HasOutcome();
 }
 
 public interface IRunningTaskView2<T> : IRunningTaskView

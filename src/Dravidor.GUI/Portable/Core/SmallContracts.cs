@@ -8,7 +8,7 @@ public enum Scope2
 	Local,
 }
 
-//Button sets of a message box (see MessageBoxAdapter in src/ESPFetcher/pldj-32el.cs)
+//Button sets of a message box (see MessageBoxAdapter in src/ESPFetcher/WindowOrderHost.cs)
 public enum Month
 {
 	January,    //OK
@@ -19,13 +19,13 @@ public enum Month
 	June,       //Retry, Cancel
 }
 
-//A filter that lets a combo box show only matching items: Focus = matches, Blur = clear, HasFocus = is empty
+//A filter that lets a combo box show only matching items
 public interface IFocusable
 {
-	event EventHandler FocusChanged;
-	bool HasFocus { get; }
-	bool Focus(object item);
-	void Blur();
+	event EventHandler FilterChanged;
+	bool IsEmpty { get; }
+	bool Matches(object item);
+	void Clear();
 }
 
 //Brush of an integer-valued key (an enum value) in a color set
@@ -72,10 +72,10 @@ public interface IComponentModel : IValueEntry
 {
 }
 
-//Throttled action: Step() asks for a run, Index is the minimum interval between runs
+//Throttled action: Step() asks for a run, Interval is the minimum interval between runs
 public interface IStepper
 {
-	int Index { get; set; }
+	int Interval { get; set; }
 	void Step(bool force = false);
 }
 

@@ -60,7 +60,7 @@ public class ExtractionWriter : IFileStore
         return true;
     }
 
-    public void SetTimestamp(string relpath, DateTime ltu)
+    public void CreateDirectory(string relpath, DateTime ltu)
     {
         var realpath = ResolvePath(relpath);
         if (realpath == null)
@@ -91,7 +91,7 @@ public class ExtractionWriter : IFileStore
         }
     }
 
-    public Stream OpenRead(string relpath)
+    public Stream CreateFile(string relpath)
     {
         var realpath = ResolvePath(relpath);
         if (realpath == null)
@@ -156,15 +156,15 @@ public class ExtractionWriter : IFileStore
         return false;
     }
 
-    public void Truncate(string path, long valueOfProcessedData, long total)
+    public void ReportProgress(string path, long valueOfProcessedData, long total)
     {
-        var _prevUpdated = this._progressInfo;
-        if (_prevUpdated == null)
+        var progress = this._progressInfo;
+        if (progress == null)
             return;
-        ProgressExtensions.ReportFraction(_prevUpdated, null, valueOfProcessedData, total);
+        ProgressExtensions.ReportFraction(progress, null, valueOfProcessedData, total);
     }
 
-    public void SetAccessTime(string path, DateTime utc)
+    public void SetFileWriteTime(string path, DateTime utc)
     {
         var realpath = ResolvePath(path);
         if (realpath == null)

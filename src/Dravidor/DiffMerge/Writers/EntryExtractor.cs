@@ -26,11 +26,11 @@ public class EntryExtractor
             {
                 var time = entry.ModificationTime.UtcDateTime;
                 if (entry.EntryType == TarEntryType.Directory)
-                    _dest.SetTimestamp(entry.Name, ignoreTimestamps ? default(DateTime) : time);
+                    _dest.CreateDirectory(entry.Name, ignoreTimestamps ? default(DateTime) : time);
                 else if (entry.EntryType == TarEntryType.RegularFile || entry.EntryType == TarEntryType.V7RegularFile || entry.EntryType == TarEntryType.ContiguousFile)
                 {
                     bool written = false;
-                    using (var output = _dest.OpenRead(entry.Name))
+                    using (var output = _dest.CreateFile(entry.Name))
                     {
                         if (output != null && entry.DataStream != null)
                         {
@@ -39,13 +39,13 @@ public class EntryExtractor
                         }
                     }
                     if (written && !ignoreTimestamps)
-                        _dest.SetAccessTime(entry.Name, time);
+                        _dest.SetFileWriteTime(entry.Name, time);
                 }
                 else
                     continue;
 
                 if (SourceStream != null && SourceStream.CanSeek)
-                    _dest.Truncate(entry.Name, SourceStream.Position, SourceStream.Length);
+                    _dest.ReportProgress(entry.Name, SourceStream.Position, SourceStream.Length);
             }
         }
     }

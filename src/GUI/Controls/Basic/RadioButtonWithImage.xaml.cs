@@ -79,8 +79,8 @@ namespace Dravidor.GUI.Portable.Controls.Basic
 						var newBinding = GetBindingExpression(IsCheckedProperty);
 						if (_IsCheckedBinding?.WasBound == true && newBinding == null)
 						{
-							_IsCheckedBinding.CreateDummyTarget(e.NewValue);
-							SetBinding(IsCheckedProperty, _IsCheckedBinding.ParentBinding.ParentBinding);
+							_IsCheckedBinding.SetValue(e.NewValue);
+							SetBinding(IsCheckedProperty, _IsCheckedBinding.binding.ParentBinding);
 						}
 						else
 							_IsCheckedBinding = new DependencyValueHelper(newBinding, null);

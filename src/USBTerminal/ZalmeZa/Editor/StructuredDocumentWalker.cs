@@ -56,8 +56,8 @@ namespace ZalmeZa.Editor
 			switch (type)
 			{
 				case TextDocumentCommands.RelativePositionType.Left:
-					if (_Document.Mode.IsValid && !isSelectionExtension)
-						return _Document.Mode.NormalizeWith(_View).Start;
+					if (_Document.SelectionPositions.IsValid && !isSelectionExtension)
+						return _Document.SelectionPositions.NormalizeWith(_View).Start;
 					if (position.Offset > 1)
 						return new EditPosition(position.Line, position.Anchor, position.Offset - 1);
 					else if (position.Offset == 1)
@@ -94,8 +94,8 @@ namespace ZalmeZa.Editor
 						return new EditPosition(previousLine, null, 0);
 					return new EditPosition(previousLine, lastRun, lastRun.Length);
 				case TextDocumentCommands.RelativePositionType.Right:
-					if (_Document.Mode.IsValid && !isSelectionExtension)
-						return _Document.Mode.NormalizeWith(_View).End;
+					if (_Document.SelectionPositions.IsValid && !isSelectionExtension)
+						return _Document.SelectionPositions.NormalizeWith(_View).End;
 					if (position.Anchor != null && position.Offset < position.Anchor.Length)
 						return new EditPosition(position.Line, position.Anchor, position.Offset + 1);
 
@@ -203,7 +203,7 @@ namespace ZalmeZa.Editor
 						}
 						if (pos == _Document.Caret.CaretPosition)
 							return type == TextDocumentCommands.RelativePositionType.PreviousWord ? GetCaretPosAfterMove(TextDocumentCommands.RelativePositionType.Left, position, ref coordsHint, isSelectionExtension) : GetCaretPosAfterMove(TextDocumentCommands.RelativePositionType.Right, position, ref coordsHint, isSelectionExtension);
-						return _Document.Ruler.ToPosition(pos);
+						return _Document.Model.ToPosition(pos);
 					}
 					break;
 			}
@@ -233,7 +233,7 @@ namespace ZalmeZa.Editor
 		public void GoToRelativePosition(IMessageSender editor, TextDocumentCommands.RelativePositionType type, bool isSelectionExtension)
 		{
 			var cachedVerticalAlignment = _ColumnAlignentForVerticalNavigation;
-			var pos = GetCaretPosAfterMove(type, _Document.Selection, ref cachedVerticalAlignment, isSelectionExtension);
+			var pos = GetCaretPosAfterMove(type, _Document.CaretPosition, ref cachedVerticalAlignment, isSelectionExtension);
 
 			switch (type)
 			{
@@ -268,7 +268,7 @@ namespace ZalmeZa.Editor
 		{
 			if(selectionExtension)
 			{
-				var pos = _Document.Ruler.ToSource(position);
+				var pos = _Document.Model.ToSource(position);
 				var curWord = TextExtensions.GetWordRange(_Document, ConnectionState.Disconnected, false, pos);
 				if (curWord.IsValid)
 				{
@@ -286,22 +286,22 @@ namespace ZalmeZa.Editor
 
 			if (isSelectionExtension && !_BasePosition.HasLine)
 			{
-				_BasePosition = _Document.Selection;
+				_BasePosition = _Document.CaretPosition;
 				_BaseViewMode = viewHint;
 			}
 
 			if (!doNotSetCaret)
-				_Document.Selection = position;
+				_Document.CaretPosition = position;
 
 			if (isSelectionExtension)
 			{
 				if (_BaseViewMode != null && viewHint != null && _BaseViewMode != viewHint)
 					return;
-				_Document.Mode = new EditRange(_BasePosition, position);
+				_Document.SelectionPositions = new EditRange(_BasePosition, position);
 			}
 			else
 			{
-				_Document.Mode = default(EditRange);
+				_Document.SelectionPositions = default(EditRange);
 				if (doNotSetCaret)
 					_BasePosition = position;
 				else

@@ -118,7 +118,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                         stages.Add(placeholder);
                         installJob = StagedTask.Create("Installing ESP-IDF", stages);
 
-                        if (!_Service.Windows.ShowMonitorDialogAndRunJob<bool>(installJob, (ctx) =>
+                        if (!_Service.Windows.RunWithProgress<bool>(installJob, (ctx) =>
                         {
                             if (deleteDir)
                             {
@@ -130,7 +130,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                             }
                             if (job != null)
                             {
-                                if (!job.Contains(ctx))
+                                if (!job.Run(ctx))
                                     throw new Exception("Failed to download " + tag);
                             }
                             else if (gitCmd != null)
@@ -169,7 +169,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                             stages.Insert(0, deletionStage);
                         var installJob = StagedTask.Create("Installing ESP-ADF", stages);
 
-                        if (!_Service.Windows.ShowMonitorDialogAndRunJob<bool>(installJob, (ctx) =>
+                        if (!_Service.Windows.RunWithProgress<bool>(installJob, (ctx) =>
                         {
                             if (deleteDir)
                             {
@@ -204,7 +204,7 @@ namespace VendorSDKManager.GUI.ESPIDF
                 ctx.Progress.ReplaceStage(placeholder, toolDownloadingJobs.SelectMany((e) => e.Chunks).ToArray());
                 foreach (var tool in toolDownloadingJobs)
                 {
-                    if (!tool.Contains(ctx))
+                    if (!tool.Run(ctx))
                         ctx.Progress.SetPendingReview(new StatusReport(StatusReportType.Error, @"Could not install all packages", null));
                 }
             }

@@ -41,10 +41,10 @@ namespace VendorSDKManager.GUI
                 _BasePath = @"c:\projects\idftest";
                 _Suffix = suffix;
                 _ExampleTree = new FilteredNodeTree<ExampleNodeBase>(true);
-                _ExampleTree.SelectionChanged += _LibraryTree_SelectionChanged;
+                _ExampleTree.SelectionChanged += _ExampleTree_SelectionChanged;
             }
 
-            void _LibraryTree_SelectionChanged(object sender, KeyedEventArgs<ExampleNodeBase, ISemanticTreeModel> e)
+            void _ExampleTree_SelectionChanged(object sender, KeyedEventArgs<ExampleNodeBase, ISemanticTreeModel> e)
             {
                 var node = e.Key as ExampleNode;
                 if (node != null)
@@ -218,7 +218,7 @@ namespace VendorSDKManager.GUI
                 var ret = new SampleProjectSpec(path, TargetFolder ?? throw new Exception("Please select a target folder"), TargetDevice);
 
                 if (Directory.Exists(ret.TargetPath) && _Service.Messages.AskYesNoQuestion(ret.TargetPath + " already exists. Do you want to delete it?", CommonMessageBoxImageType.Question))
-                    DeletionService.DeletePaths(_Service, "Deleting previous version", new string[] { ret.TargetPath }).ThrowIfFailed();
+                    DeletionService.TryDelete(_Service, "Deleting previous version", new string[] { ret.TargetPath }).ThrowIfFailed();
                 return ret;
             }
         }

@@ -215,17 +215,17 @@ public interface IEditorSession : DocumentHost, IDisposable, IEditingHost
 {
     IEditorHost Document { get; }
     ICaretTracker Caret { get; }
-    IEditorBehavior Editor { get; }
+    IEditorBehavior Language { get; }
     event EventHandler<FlagsEventArgs> Changed;
-    EditPosition Selection { get; set; }
-    EditRange Mode { get; set; }
-    ILayoutEngine Ruler { get; }
+    EditPosition CaretPosition { get; set; }
+    EditRange SelectionPositions { get; set; }
+    ILayoutEngine Model { get; }
     int LineCount { get; }
-    IEnumSink<FontStyle2> Markers { get; }
+    IEnumSink<FontStyle2> Logger { get; }
     void SetReadOnly(bool readOnly);
-    LexToken ResolvePosition(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ClickKind kind = ClickKind.Default);
-    Padding Snapshot();
-    void Restore(Weekday day, int value);
+    LexToken GetTokenAt(ZalmeZa.Editor.Coordinates.SourceCoordinates position, ClickKind kind = ClickKind.Default);
+    Padding GetIndentationStats();
+    void ConvertWhitespace(Weekday kind, int tabSize);
 }
 
 public interface IToggleable : IVisualLine
@@ -347,10 +347,10 @@ public interface IRemoteRecord : ISchemaProvider
 
 public interface IFileStore
 {
-    void SetTimestamp(string path, DateTime time);
-    System.IO.Stream OpenRead(string path);
-    void Truncate(string path, long offset, long length);
-    void SetAccessTime(string path, DateTime time);
+    void CreateDirectory(string path, DateTime time);
+    System.IO.Stream CreateFile(string path);
+    void ReportProgress(string path, long processed, long total);
+    void SetFileWriteTime(string path, DateTime time);
 }
 
 public interface IRecord : ICommandHost, IScopeProvider, IActivatable2
@@ -460,7 +460,7 @@ public enum AccessKind : int
 public interface IProgressTracker
 {
     int Total { get; }
-    double Ratio { get; set; }
+    double ScrollPosition { get; set; }
     void Advance(IProjectNode node, int amount);
     void Reset();
     IProjectNode Source { get; }
@@ -518,8 +518,8 @@ public interface ILabelled<T1>
 
 public interface IRetryPolicy
 {
-    SymbolObserver Decide(UnitHeader header, int attempt, int limit, ref bool cancel);
-    bool ShouldRetry(UnitHeader header, Exception exception);
+    SymbolObserver BeginUnit(UnitHeader header, int index, int count, ref bool cancel);
+    bool SkipFailedUnit(UnitHeader header, Exception exception);
     void Log(string message);
 }
 
@@ -551,7 +551,7 @@ public interface IRequestHandler2
 
 public interface INamed2
 {
-    string Name { get; set; }
+    string Text { get; set; }
 }
 
 public interface IDocumentProvider
@@ -1166,10 +1166,10 @@ public struct Span
 public interface IEditorController : IEditorSession, DocumentHost, IDisposable, IEditingHost
 {
     void Close();
-    ISpanBoundary Insert(ZalmeZa.Editor.Coordinates.SourceCoordinates position, Action2 action, IVisualLine line = null);
+    ISpanBoundary CreateAnchor(ZalmeZa.Editor.Coordinates.SourceCoordinates position, Action2 action, IVisualLine line = null);
     void Undo();
-    IEditingSession Capture();
-    ZalmeZa.Editor.Coordinates.SourceCoordinates Resolve(EditPosition position);
+    IEditingSession GetLineHandle();
+    ZalmeZa.Editor.Coordinates.SourceCoordinates ToSourceCoordinates(EditPosition position);
 }
 
 public interface ISchemaProvider
@@ -1504,18 +1504,18 @@ public enum FileAccess2 : int
 [DualType(typeof(SectionHeader32), typeof(SectionHeader64))]
 public interface IBitfieldRecord
 {
-    uint OffsetA { get; set; }
-    uint OffsetB { get; set; }
-    ulong MaskA { get; set; }
-    ulong MaskB { get; set; }
-    ulong MaskC { get; set; }
-    ulong MaskD { get; set; }
-    uint SizeA { get; set; }
-    uint SizeB { get; set; }
-    ulong Token { get; set; }
-    ulong Handle { get; set; }
-    bool IsEmpty { get; }
-    bool IsValid { get; }
+    uint Name { get; set; }
+    uint Type { get; set; }
+    ulong Flags { get; set; }
+    ulong Address { get; set; }
+    ulong Offset { get; set; }
+    ulong Size { get; set; }
+    uint Link { get; set; }
+    uint Info { get; set; }
+    ulong AddressAlignment { get; set; }
+    ulong EntrySize { get; set; }
+    bool IsAllocated { get; }
+    bool HasFileData { get; }
     IBitfieldRecord Clone();
 }
 

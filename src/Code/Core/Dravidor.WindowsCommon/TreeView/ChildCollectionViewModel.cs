@@ -20,21 +20,21 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
     protected DeferredNodeBase(IDocumentList<T1> scheduler, bool defaultExpansion, string name = null) : base(name)
     {
         _Scheduler = scheduler;
-        base.IsLeaf = defaultExpansion;
-        _ExpandedFlag = base.IsLeaf ? 1 : 0;
+        base.IsExpanded = defaultExpansion;
+        _ExpandedFlag = base.IsExpanded ? 1 : 0;
         _Children = new ChildCollection2(this);
     }
 
     public new ChildCollection2 ChildNodes => _Children;
 
-    public new bool IsLeaf
+    public new bool IsExpanded
     {
         get { return _ExpandedFlag != 0; }
         set
         {
             int flag = value ? 1 : 0;
             if (Interlocked.Exchange(ref _ExpandedFlag, flag) != flag)
-                _Scheduler.AddRange(this);
+                _Scheduler.ScheduleRefresh(this);
         }
     }
 
@@ -47,7 +47,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
     private void UpdateChildren(IEnumerable<T1> nodes, ViewportMode mode)
     {
         var newNodes = nodes.ToList();
-        lock (_Scheduler.First)
+        lock (_Scheduler.NodesLock)
         {
             if (_Nodes == null)
                 _Nodes = new List<T1>();
@@ -56,7 +56,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
             _Nodes.AddRange(newNodes);
         }
 
-        lock (_Scheduler.Last)
+        lock (_Scheduler.PendingUpdatesLock)
         {
             if (_PendingNodes != null && mode == ViewportMode.Scrolling)
                 _PendingNodes.AddRange(newNodes);
@@ -72,12 +72,12 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
                 _HasNodes = true;
         }
 
-        _Scheduler.AddRange(this);
+        _Scheduler.ScheduleRefresh(this);
     }
 
     protected void RequestRefresh()
     {
-        _Scheduler.AddRange(this);
+        _Scheduler.ScheduleRefresh(this);
     }
 
     protected sealed override void LoadInitialChildren(IObservableList<T1> children)
@@ -87,7 +87,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
 
     void IRefreshable2<T1>.Refresh()
     {
-        base.IsLeaf = IsLeaf;
+        base.IsExpanded = IsExpanded;
         if (_PendingNodes != null)
         {
             if (_PendingMode == ViewportMode.Fixed)
@@ -97,7 +97,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
         }
     }
 
-    protected sealed override bool IsLeaf2()
+    protected sealed override bool IsFilteredOutCore()
     {
         return false;
     }
@@ -113,7 +113,7 @@ public abstract class DeferredNodeBase<T1> : NodeBase<T1>, IRefreshable2<T1> whe
 
         public IEnumerator<T1> GetEnumerator()
         {
-            lock (_Owner._Scheduler.First)
+            lock (_Owner._Scheduler.NodesLock)
             {
                 IEnumerable<T1> snapshot = _Owner._Nodes?.ToArray() ?? new T1[0];
                 return snapshot.GetEnumerator();

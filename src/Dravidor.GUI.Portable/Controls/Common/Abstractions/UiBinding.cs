@@ -18,26 +18,26 @@ public class DependencyValueHelper
         {
             try
             {
-                string[] tt = expr.ParentBinding.Path.Path.Split('.');
+                string[] pathParts = expr.ParentBinding.Path.Path.Split('.');
 
-                if (tt.Length == 1)
+                if (pathParts.Length == 1)
                 {
                     target = expr.DataItem ?? additionalTarget;
-                    boundProperty = target?.GetType().GetProperty(tt[0]);
+                    boundProperty = target?.GetType().GetProperty(pathParts[0]);
                 }
                 else
                 {
-                    var v = expr.DataItem ?? additionalTarget;
-                    foreach (var t in tt.Take(tt.Length - 1))
+                    var owner = expr.DataItem ?? additionalTarget;
+                    foreach (var part in pathParts.Take(pathParts.Length - 1))
                     {
-                        var p = v.GetType().GetProperty(t);
-                        v = p.GetValue(v, new object[0]);
-                        if(v==null)
+                        var p = owner.GetType().GetProperty(part);
+                        owner = p.GetValue(owner, new object[0]);
+                        if(owner==null)
                             throw new Exception("No target for " + p.Name);
                     }
 
-                    boundProperty = v.GetType().GetProperty(tt.Last());
-                    target = v;
+                    boundProperty = owner.GetType().GetProperty(pathParts.Last());
+                    target = owner;
                 }
 
             }
@@ -57,22 +57,8 @@ public class DependencyValueHelper
 
     public bool IsBound => boundProperty != null && target != null;
 
-    /// <summary>The source property the binding writes to (TextFieldWithError converts its text to its type).</summary>
-    public PropertyInfo Target => boundProperty;
-
-    public bool UpdateValue(object value) => SetValue(value);
-
-    /// <summary>Writes <paramref name="value"/> through the binding to its source; false if there is no bound source, so that the caller sets the property itself.</summary>
-    public bool IsBindingTargetUpdateInProgress(object value) => SetValue(value);
-
     /// <summary>True if the property had a binding when this helper was made.</summary>
     public bool WasBound => binding != null;
-
-    /// <summary>The binding expression this helper was made from.</summary>
-    public BindingExpression ParentBinding => binding;
-
-    /// <summary>Writes <paramref name="value"/> to the bound source, so that a binding made again from <see cref="ParentBinding"/> reads it back.</summary>
-    public void CreateDummyTarget(object value) => SetValue(value);
 
     public bool SetValue(object value)
     {

@@ -21,12 +21,12 @@ public class LinkingExtractionWriter : ExtractionWriter
         public readonly string EntryPath;
         public bool Created;
 
-        public PendingLink(string loc, string path, string src, string dir)
+        public PendingLink(string linkPath, string relativeTarget, string entryPath, string baseDir)
         {
-            LinkPath = loc;
-            RelativeTarget = path;
-            ResolvedTarget = Path.Combine(dir ?? Path.GetDirectoryName(loc), path);
-            EntryPath = src;
+            LinkPath = linkPath;
+            RelativeTarget = relativeTarget;
+            ResolvedTarget = Path.Combine(baseDir ?? Path.GetDirectoryName(linkPath), relativeTarget);
+            EntryPath = entryPath;
         }
     }
 
@@ -93,7 +93,7 @@ public class LinkingExtractionWriter : ExtractionWriter
         }
     }
 
-    private bool CopyLink(string link, string target, string probablesrc, bool isDirectory)
+    private bool CopyLink(string link, string target, string resolvedTarget, bool isDirectory)
     {
         if (GetFileAttributes(link) != InvalidFileAttributes && !isDirectory)
         {
@@ -110,13 +110,13 @@ public class LinkingExtractionWriter : ExtractionWriter
         {
             try
             {
-                ReparsePoints.CreateJunction(link, probablesrc);
+                ReparsePoints.CreateJunction(link, resolvedTarget);
             }
             catch
             {
                 try
                 {
-                    CopyDirectory(probablesrc, link, true);
+                    CopyDirectory(resolvedTarget, link, true);
                     return true;
                 }
                 catch
@@ -127,11 +127,11 @@ public class LinkingExtractionWriter : ExtractionWriter
         }
         else
         {
-            if (!CreateHardLink(link, probablesrc, IntPtr.Zero))
+            if (!CreateHardLink(link, resolvedTarget, IntPtr.Zero))
             {
                 try
                 {
-                    System.IO.File.Copy(probablesrc, link);
+                    System.IO.File.Copy(resolvedTarget, link);
                 }
                 catch
                 {
@@ -143,13 +143,13 @@ public class LinkingExtractionWriter : ExtractionWriter
         return true;
     }
 
-    public void CreateLinks(List<ArchiveEntry> sym, out List<string> failed, string pkg, Action<string> SetWriteTime)
+    public void CreateLinks(List<ArchiveEntry> entries, out List<string> failed, string packageRoot, Action<string> SetWriteTime)
     {
         failed = new List<string>();
 
         List<PendingLink> toCopy = new List<PendingLink>();
 
-        foreach (var s in sym)
+        foreach (var s in entries)
         {
             if (string.IsNullOrEmpty(s.LinkTarget))
                 continue;
@@ -159,19 +159,19 @@ public class LinkingExtractionWriter : ExtractionWriter
             {
                 //Limit absolute links to the downloaded package for now                    
                 var abs = s.LinkTarget;
-                if (pkg != null && abs.StartsWith(pkg) && CalcAbsLevel(abs.Substring(pkg.TrimEnd('/').Length + 1), true) <= 0)
+                if (packageRoot != null && abs.StartsWith(packageRoot) && CalcAbsLevel(abs.Substring(packageRoot.TrimEnd('/').Length + 1), true) <= 0)
                 {
                     for (int i = CalcAbsLevel(s.EntryName, false) - 1; i-- > 0;)
                         relTarget += "../";
-                    relTarget += abs.Substring(pkg.TrimEnd('/').Length + 1);
+                    relTarget += abs.Substring(packageRoot.TrimEnd('/').Length + 1);
                     relTarget = relTarget.Replace('/', '\\');
                 }
             }
             else
             {
-                int l = CalcAbsLevel(s.LinkTarget, true);
-                int h = CalcAbsLevel(s.EntryName, false) - 1;
-                if (l <= h)
+                int targetLevelsUp = CalcAbsLevel(s.LinkTarget, true);
+                int entryDepth = CalcAbsLevel(s.EntryName, false) - 1;
+                if (targetLevelsUp <= entryDepth)
                     relTarget = s.LinkTarget.Replace('/', '\\');
             }
 

@@ -18,11 +18,11 @@ namespace Dravidor.GUI.Portable.Converters
 			{
 				if (values[1] is IHasKind)
 				{
-					var host = (values[1] as IHasKind)?.Kind;
+					var host = (values[1] as IHasKind)?.Host;
 					if (host == null)
 						return values[2];
 					var colorMap = host.Theme.FindClosestInstanceOrDefault(values[0].GetType());
-					return colorMap.Colors?.ColorByValue(System.Convert.ToInt32(values[0])) ?? values[2];
+					return colorMap.Collection?.ColorByValue(System.Convert.ToInt32(values[0])) ?? values[2];
 				}
 			}
 			catch { }
