@@ -6,9 +6,12 @@ using System.Text;
 
 public class BitHelper
 {
+	// The lowest iLength bits set; all 64 for a length of 64 (a shift by 64 would wrap to 0)
+	static ulong LowBitsMask(int iLength) => iLength >= 64 ? ulong.MaxValue : ((ulong)1 << iLength) - 1;
+
 	public static ulong GetBits(ulong uValue, int iOffset, int iLength)
 	{
-		ulong uMask = iLength >= 64 ? ulong.MaxValue : (((ulong)1 << iLength) - 1);
+		ulong uMask = LowBitsMask(iLength);
 		ulong uResult = 0;
 		uResult = (uValue >> iOffset) & uMask;
 		return uResult;
@@ -17,7 +20,7 @@ public class BitHelper
 	public static ulong SetBits(ulong uSource, int iOffset, int iLength, ulong uVal)
 	{
 		// make mask with 0 bits in the right place
-		ulong uMask = iLength >= 64 ? ulong.MaxValue : ((ulong)1 << iLength) - 1;
+		ulong uMask = LowBitsMask(iLength);
 		uMask <<= iOffset;
 		uMask = ~uMask;
 
@@ -310,7 +313,7 @@ public class BitHelper
 
 	public static ulong ExtractBits(ulong uValue, int iOffset, int iLength)
 	{
-		ulong uBitMask = iLength >= 64 ? ulong.MaxValue : (((ulong)1 << iLength) - 1);
+		ulong uBitMask = LowBitsMask(iLength);
 		ulong uResult = 0;
 		uResult = (uValue >> iOffset) & uBitMask;
 		return uResult;
@@ -318,7 +321,7 @@ public class BitHelper
 
 	public static ulong ReplaceBitRange(ulong uSource, ulong uVal, int iOffset, int iLength)
 	{
-		ulong uMask = (iLength >= 64 ? ulong.MaxValue : (((ulong)1 << iLength) - 1)) << iOffset;
+		ulong uMask = LowBitsMask(iLength) << iOffset;
 
 		// clear bits
 		ulong uRet = uSource & (~uMask);
