@@ -134,43 +134,43 @@ public abstract class FileBackedStore<T> where T : new()
 		{
 			lock (SyncRoot)
 			{
-			Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-			int attempts = 0;
-			while (true)
-			{
-				try
+				Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+				int attempts = 0;
+				while (true)
 				{
-					using (var fs = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+					try
 					{
-						T t;
-						if (fs.Length == 0)
-							t = new T();
-						else
+						using (var fs = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
 						{
-							try
-							{
-								t = Read(fs);
-							}
-							catch when ((Flags & Capabilities.Append) != 0)
-							{
+							T t;
+							if (fs.Length == 0)
 								t = new T();
+							else
+							{
+								try
+								{
+									t = Read(fs);
+								}
+								catch when ((Flags & Capabilities.Append) != 0)
+								{
+									t = new T();
+								}
 							}
+							var newValue = fixup(t);
+							fs.Position = 0;
+							SerializationHelper.WriteTypedToStream(newValue, fs);
+							fs.SetLength(fs.Position);
+							_inMemoryCopy = newValue;
+							break;
 						}
-						var newValue = fixup(t);
-						fs.Position = 0;
-						SerializationHelper.WriteTypedToStream(newValue, fs);
-						fs.SetLength(fs.Position);
-						_inMemoryCopy = newValue;
-						break;
 					}
+					catch (IOException) when (attempts < MaxReadAttempts)
+					{
+						System.Threading.Thread.Sleep(100);
+					}
+					attempts++;
 				}
-				catch (IOException) when (attempts < MaxReadAttempts)
-				{
-					System.Threading.Thread.Sleep(100);
-				}
-				attempts++;
-			}
-			TimestampOfLastCachedCopy = File.GetLastWriteTime(FilePath);
+				TimestampOfLastCachedCopy = File.GetLastWriteTime(FilePath);
 			}
 		}
 		catch when ((Flags & Capabilities.Append) != 0)
