@@ -386,5 +386,30 @@ public class DownloadTests : IDisposable
 		worker.Shutdown(5000);
 		Assert.False(secondRan);
 		Assert.Throws<InvalidOperationException>(() => worker.Enqueue(() => { }));
+
+		// an item that throws does not end the worker; AbortWorker drops the queued items (Thread.Abort throws on .NET 5+)
+		var other = new OnDemandWorker();
+		var ran = new ManualResetEventSlim();
+		other.Enqueue(() => throw new InvalidOperationException("item"));
+		other.Enqueue(() => ran.Set());
+		Assert.True(ran.Wait(5000));
+		started.Reset();
+		release.Reset();
+		other.Enqueue(() => { started.Set(); release.Wait(); });
+		other.Enqueue(() => secondRan = true);
+		Assert.True(started.Wait(5000));
+		other.AbortWorker();
+		release.Set();
+		other.Shutdown(5000);
+		Assert.False(secondRan);
+
+		var semaphoreWorker = new SemaphoreWorker();
+		release.Reset();
+		semaphoreWorker.Enqueue(() => release.Wait());
+		semaphoreWorker.Enqueue(() => secondRan = true);
+		semaphoreWorker.AbortWorker();
+		release.Set();
+		Thread.Sleep(200);
+		Assert.False(secondRan);
 	}
 }

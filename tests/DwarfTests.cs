@@ -355,6 +355,12 @@ public class DwarfTests
 		Assert.Equal(((ushort)5, 0x10UL, (byte)4, true), (v5.Version, v5.AbbrevOffset, v5.AddressSize, v5.IsBigEndian));
 		bigEndian[7] = 3;
 		Assert.Throws<Exception>(() => UnitHeader.ReadHeader(new DecodingHelpers.DwarfStreamReader(bigEndian, true), true));
+		// big-endian DWARF 4 unit with one variable: a DW_FORM_block2 location (length 2, big-endian), then an inline name
+		var blockAbbrevs = new byte[] { 1, 0x34, 0, 0x02, 0x03, 0x03, 0x08, 0, 0, 0 };
+		var blockUnit = new byte[] { 0, 0, 0, 15, 0, 4, 0, 0, 0, 0, 4, 1, 0, 2, 0x91, 0x68, (byte)'x', 0, 0 };
+		var walker = new EntryList(null);
+		UnitHeader.ReadHeader(new DecodingHelpers.DwarfStreamReader(blockUnit, true), true).Walk(new DecodingHelpers.DwarfStreamReader(blockUnit, true), AbbreviationTable.Parse(new DecodingHelpers.DwarfStreamReader(blockAbbrevs, true), 0), walker);
+		Assert.Equal((11L, dwarf_tag.DW_TAG_variable, "x"), Assert.Single(walker.Entries));
 	}
 
 	static string Locate(params byte[][] programs)

@@ -56,6 +56,28 @@ public class GuiFoundationDispatchTests
 		Assert.Equal(new[] { "second" }, errors);    //work queued behind a key reports to the callback of the work that started the queue
 	}
 
+	class GuiTask : IGuiTask
+	{
+		public bool Disposed, DisposedBeforeCompletion;
+		public readonly ManualResetEventSlim Completed = new ManualResetEventSlim();
+		public bool NeedsGUIThreadCompletion => true;
+		public void Run(IKeyReceiver receiver) { }
+		public void CompleteFromGUIThread() { DisposedBeforeCompletion = Disposed; Completed.Set(); }
+		public void Dispose() => Disposed = true;
+	}
+
+	[Fact]
+	public void WorkDispatcherCompletesQueuedTasksOnTheGuiThreadBeforeDisposingThem()
+	{
+		var dispatcher = new WorkDispatcher(new SynchronousContext(null), null);
+		var task = new GuiTask();
+		dispatcher.Submit(task, WorkDispatcher.SubmitMode.Enqueue);
+		Assert.True(task.Completed.Wait(5000));
+		Assert.False(task.DisposedBeforeCompletion);
+		SpinWait.SpinUntil(() => task.Disposed, 5000);
+		Assert.True(task.Disposed);
+	}
+
 	[Fact]
 	public void ReportListsOuterAndInnerExceptions()
 	{

@@ -12,6 +12,7 @@ public class TextUtilityTests
 		Assert.Equal("c", StringTools.SubstringAfterLast("a/b/c", '/'));
 		Assert.Equal("a", StringTools.SubstringBeforeFirst("a/b/c", '/'));
 		Assert.Equal(new KeyValuePair<string, string>("KEY", "v=1"), StringTools.SplitKeyValueTrimmed(" KEY = v=1", '='));
+		Assert.Equal("25 us", StringTools.FormatDuration(25000, 1));
 	}
 
 	[Fact]

@@ -810,7 +810,7 @@ public static class StringTools
 		}
 		
 		string[] array = new string[] { "ns", "us", "ms" };
-		double value = nanoseconds / speedMultipler * 1000000000.0;
+		double value = nanoseconds / speedMultipler;
 		foreach (string text in array)
 		{
 			if (value < 10000.0)

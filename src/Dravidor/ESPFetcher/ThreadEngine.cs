@@ -85,7 +85,7 @@ public class WorkDispatcher
 			}
 			finally
 			{
-				try { i.Work?.Dispose(); }
+				try { if (!(i.Work?.NeedsGUIThreadCompletion ?? false)) i.Work?.Dispose(); }
 				catch { }
 			}
 		}
@@ -95,7 +95,7 @@ public class WorkDispatcher
 			Queue.Dispatch(() =>
 			   {
 				   foreach (var item in toComplete)
-					   item.Work.CompleteFromGUIThread();
+					   using (item.Work) item.Work.CompleteFromGUIThread();
 			   }, Phase.None);
 	}
 
@@ -801,7 +801,8 @@ public class OnDemandWorker : IDisposable
 				}
 				item = workItems.Dequeue();
 			}
-			item?.Invoke();
+			try { item?.Invoke(); }
+			catch { }
 		}
 	}
 
@@ -837,8 +838,7 @@ public class OnDemandWorker : IDisposable
 	{
 		lock (queueLock)
 		{
-			if (workerThread != null)
-				workerThread.Abort();
+			workItems.Clear();	// Thread.Abort throws on .NET 5+: the worker stops after its current item
 		}
 	}
 
@@ -908,7 +908,11 @@ public class SemaphoreWorker : IDisposable
 
 	public void AbortWorker()
 	{
-		workerThread.Abort();
+		lock (queueLock)
+		{
+			workItems.Clear();	// Thread.Abort throws on .NET 5+: the worker stops after its current item
+			SignalStop();
+		}
 	}
 
 	public void Dispose()

@@ -36,14 +36,12 @@ public class OutputBuffer
 
     public IDisposable Subscribe(PairHandler<OutputBuffer, string> handler)
     {
-        string sofar;
         lock (text)
         {
             subscribers.Add(handler);
-            sofar = text.ToString();
+            if (text.Length > 0)
+                handler(this, text.ToString());	// under the lock: a piece appended meanwhile comes after it
         }
-        if (sofar.Length > 0)
-            handler(this, sofar);
         return new ActionDisposable(() =>
         {
             lock (text)

@@ -109,6 +109,7 @@ public partial class UnitHeader
 		{
 			if (infoReader.Read(scratchBuffer, 0, 2) != 2)
 				throw new IOException("Cannot read DWARF block size from the ELF file");
+			EndianConverter.ReverseArrayIfNeeded(infoReader.NeedSwap, scratchBuffer, 0, 2);
 			return BitConverter.ToUInt16(scratchBuffer, 0);
 		}
 
@@ -116,6 +117,7 @@ public partial class UnitHeader
 		{
 			if (infoReader.Read(scratchBuffer, 0, 4) != 4)
 				throw new IOException("Cannot read DWARF block size from the ELF file");
+			EndianConverter.ReverseArrayIfNeeded(infoReader.NeedSwap, scratchBuffer, 0, 4);
 			return BitConverter.ToUInt32(scratchBuffer, 0);
 		}
 
@@ -127,6 +129,7 @@ public partial class UnitHeader
 		{
 			if (infoReader.Read(scratchBuffer, 0, 8) != 8)
 				throw new IOException("Cannot read DWARF block size from the ELF file");
+			EndianConverter.ReverseArrayIfNeeded(infoReader.NeedSwap, scratchBuffer, 0, 8);
 			return BitConverter.ToUInt64(scratchBuffer, 0);
 		}
 
